@@ -1,0 +1,13 @@
+namespace Evribex.Core.Abstractions;
+
+public enum DeliveryOutcomeKind
+{
+    /// <summary>
+    /// The numbers are pinned, so new kinds should be appended rather than reordered.
+    /// </summary>
+    Delivered = 0,
+    Deferred = 1,
+    Bounced = 2,
+    Suppressed = 3,
+    Cancelled = 4,
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Evribex.Security.Outbound;
+
+/// <summary>
+/// Result of evaluating signature rules against an outbound message.
+/// </summary>
+public sealed record SignatureEvaluationResult(
+    SignatureRule MatchedRule,
+    IReadOnlyList<SignatureCampaign> ActiveCampaigns,
+    RenderedSignature Rendered);

@@ -1,0 +1,41 @@
+namespace Evribex.Security.Spam;
+
+/// <summary>
+/// Effective Active Defense rule snapshot.
+/// </summary>
+public sealed record EffectiveActiveDefensePolicy(
+    bool HumanGatekeeper,
+    bool ChallengeAllUnknownSenders,
+    string GatekeeperStrictness,
+    string GatekeeperFallbackAction,
+    double GatekeeperMinScore,
+    int GatekeeperMinSuspiciousHits,
+    bool GatekeeperTriggerOnPhishing,
+    bool GatekeeperTriggerOnAuthFail,
+    bool GatekeeperTriggerOnQrClicktrap,
+    bool GatekeeperTriggerOnReputation,
+    int GatekeeperHoldDays,
+    int GatekeeperHoldHours,
+    bool GatekeeperSendVerifiedChallengeMail,
+    bool DeliverToSpamInsteadOfReject,
+    bool SenderReachabilityCallout,
+    bool SenderSmtpRcptProbe,
+    bool RejectFakeNullSender,
+    bool OutboundTrustAndReplyGuard,
+    bool CampaignVacuumSweep,
+    bool GreetpauseAndTarpit,
+    int GreetpauseDelayMs,
+    int ProgressiveTarpitStepMs,
+    bool FirstContactScreener,
+    bool QrAndClicktrapGuard,
+    bool TimeOfClickLinkShield,
+    bool SelfHealingCanaryTraps,
+    bool AliasLeakAndDeobfuscation,
+    int SimHashMaxHammingDistance,
+    int SwarmThresholdMailboxes,
+    int CalloutTimeoutMs,
+    bool AttachmentSandboxAndGuard = true,
+    bool AttachmentCloudHashLookup = true,
+    bool AttachmentDeepMacroAndPdfInspection = true,
+    bool ContentDisarmAndReconstruction = true,
+    bool AttachmentAutoDisarmUntrusted = false);

@@ -1,0 +1,4 @@
+namespace Evribex.Security.Spam;
+
+/// <summary>A single scored detection rule contribution.</summary>
+public sealed record SpamRuleHit(string RuleId, double ScoreDelta, string Description);

@@ -1,0 +1,4 @@
+namespace Evribex.Server.Endpoints;
+
+/// <summary>Wire value for the <c>/enabled</c> toggle.</summary>
+public sealed record DirectoryToggleDto(bool Enabled);

@@ -1,0 +1,717 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Xml.Linq;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Logging;
+using MimeKit;
+using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
+using Evribex.Core.Events;
+using Evribex.Protocols.ActiveSync;
+using Evribex.Security.Auth;
+using Evribex.Server.Services;
+
+namespace Evribex.Server.Endpoints;
+
+/// <summary>
+/// Exchange ActiveSync (EAS 12.1/14.x/16.1) endpoint.
+///
+/// The client posts a WBXML EAS request (FolderSync, Sync, ...). The server builds an XDocument
+/// response tree and finally re-encodes it as WBXML via EasWbxmlCodec.
+/// </summary>
+public static partial class ExchangeActiveSyncEndpoints
+{
+    /// <summary>
+    /// ItemOperations: Fetch (attachments by FileReference, full email bodies by ServerId) and
+    /// EmptyFolderContents.
+    /// </summary>
+    private static async Task<XDocument> HandleItemOperationsAsync(
+        Principal user,
+        XDocument reqXml,
+        int easVersion,
+        IMailStore store,
+        IBlobStore blobStore,
+        CancellationToken ct)
+    {
+        XNamespace ns = EasWbxmlCodec.NsItemOperations;
+        XElement respContainer = new XElement(ns + "Response");
+
+        var fetches = reqXml.Descendants().Where(e => e.Name.LocalName == "Fetch").ToList();
+        // CWE-770: cap the number of Fetch elements in the request. Each Fetch can drive a blob
+        // read + MIME parse + email composition.
+        const int MaxFetchesPerRequest = 100;
+        // Oversized requests are refused as a whole with a top-level Status 2, before any store or
+        // blob access and without per-Fetch results.
+        if (fetches.Count > MaxFetchesPerRequest)
+        {
+            return new XDocument(new XElement(ns + "ItemOperations",
+                new XElement(ns + "Status", "2"))); // too many fetches
+        }
+
+        // CWE-770: cumulative response-size budget shared across all attachments and Email
+        // bodies in this request.
+        var itemOpsBudget = new EasResponseBudget(Int32.MaxValue, ConfiguredLong("ActiveSync:MaxItemOperationsResponseBytes", MaxItemOperationsResponseChars));
+
+        foreach (var fetch in fetches)
+        {
+            // Checked before each fetch. Once the budget is spent, every remaining Fetch in the
+            // request gets Status 11 and touches no store.
+            if (itemOpsBudget.Exhausted)
+            {
+                // Emit Status 11 (size limit) for any further fetches in the same request.
+                respContainer.Add(new XElement(ns + "Fetch", new XElement(ns + "Status", "11")));
+                continue;
+            }
+
+            string? fileRef = fetch.Descendants().FirstOrDefault(e => e.Name.LocalName == "FileReference")?.Value?.Trim();
+            string? serverId = fetch.Descendants().FirstOrDefault(e => e.Name.LocalName == "ServerId")?.Value?.Trim();
+            string? colId = fetch.Descendants().FirstOrDefault(e => e.Name.LocalName == "CollectionId")?.Value?.Trim();
+
+            // 1) Attachment delivery via FileReference.
+            if (!string.IsNullOrEmpty(fileRef) && fileRef!.Contains(':'))
+            {
+                // The split is capped at two pieces, so "guid:3" gives ["guid", "3"]. Any further
+                // colon stays in the index part, and int.TryParse then fails, giving Status 6.
+                string[] parts = fileRef.Split(':', 2);
+                if (Guid.TryParse(parts[0], out Guid msgGuid) && int.TryParse(parts[1], out int attIdx))
+                {
+                    var msg = await store.GetMessageByIdAsync(msgGuid, ct);
+                    // CWE-639 ownership gate.
+                    if (msg is not null && msg.PrincipalId == user.Id)
+                    {
+                        await using var blobStream = await blobStore.OpenReadAsync(msg.BlobSha256Hex, ct);
+                        if (blobStream is not null)
+                        {
+                            var mime = await MimeMessage.LoadAsync(blobStream, ct);
+                            var parts2 = mime.Attachments.ToList();
+                            // attIdx indexes mime.Attachments in enumeration order. A negative or
+                            // past-the-end index ends in Status 6.
+                            if (attIdx >= 0 && attIdx < parts2.Count)
+                            {
+                                // Attachments that are not a MimePart turn into null here and also
+                                // end in Status 6.
+                                var part = parts2[attIdx] as MimePart;
+                                if (part?.Content is not null)
+                                {
+                                    using var attMs = new MemoryStream();
+                                    await part.Content.DecodeToAsync(attMs, ct);
+                                    byte[] attData = attMs.ToArray();
+                                    // Base64 inflates by 4/3, which counts toward the size cap.
+                                    itemOpsBudget.ChargeChars(((long)attData.Length + 2L) / 3L * 4L);
+                                    respContainer.Add(new XElement(ns + "Fetch",
+                                        new XElement(ns + "Status", "1"),
+                                        new XElement(EasWbxmlCodec.NsAirSyncBase + "FileReference", fileRef),
+                                        new XElement(ns + "Properties",
+                                            new XElement(EasWbxmlCodec.NsAirSyncBase + "ContentType", part.ContentType.MimeType),
+                                            new XElement(ns + "Data", Convert.ToBase64String(attData)))));
+                                    // This continue skips the Status 6 fallback. Every other path
+                                    // through the nested checks reaches it.
+                                    continue;
+                                }
+                            }
+                        }
+                    }
+                }
+                // Anything failed: emit Status 6 (object not found).
+                respContainer.Add(new XElement(ns + "Fetch",
+                    new XElement(ns + "Status", "6"),
+                    new XElement(EasWbxmlCodec.NsAirSyncBase + "FileReference", fileRef)));
+                continue;
+            }
+
+            // 2) Email full-body fetch via CollectionId + ServerId.
+            if (!string.IsNullOrEmpty(serverId) && Guid.TryParse(serverId, out Guid emailGuid))
+            {
+                var msg = await store.GetMessageByIdAsync(emailGuid, ct);
+                // CWE-639 ownership gate.
+                if (msg is not null && msg.PrincipalId == user.Id)
+                {
+                    // Re-fetch the body with the requested body preferences.
+                    var bodyPrefs = ParseBodyPreferences(fetch, true, out int truncationSize);
+                    var fullBodyApp = await BuildEmailApplicationDataAsync(msg, bodyPrefs, truncationSize, easVersion, blobStore, ct);
+                    // Strip outer ApplicationData wrapper for ItemOperations (clients expect Properties).
+                    var propsApp = new XElement(ns + "Properties", fullBodyApp.Elements());
+                    var fetchedItem = new XElement(ns + "Fetch", new XElement(ns + "Status", "1"));
+                    if (!string.IsNullOrEmpty(colId))
+                        fetchedItem.Add(new XElement(EasWbxmlCodec.NsAirSync + "CollectionId", colId));
+                    fetchedItem.Add(new XElement(EasWbxmlCodec.NsAirSync + "ServerId", serverId));
+                    fetchedItem.Add(new XElement(EasWbxmlCodec.NsAirSync + "Class", "Email"));
+                    fetchedItem.Add(propsApp);
+                    // Charge the (already-Base64/MIME-encoded) element, not the metadata row.
+                    itemOpsBudget.Charge(fetchedItem);
+
+                    respContainer.Add(fetchedItem);
+                }
+                else
+                {
+                    // A message owned by someone else gets the same Status 6 as a missing one.
+                    var ioItem = new XElement(ns + "Fetch", new XElement(ns + "Status", "6"));
+                    if (!string.IsNullOrEmpty(colId))
+                        ioItem.Add(new XElement(EasWbxmlCodec.NsAirSync + "CollectionId", colId));
+                    ioItem.Add(new XElement(EasWbxmlCodec.NsAirSync + "ServerId", serverId));
+                    respContainer.Add(ioItem);
+                }
+            }
+        }
+
+        // 3) EmptyFolderContents — Trash clearing.
+        foreach (var eec in reqXml.Descendants().Where(e => e.Name.LocalName == "EmptyFolderContents"))
+        {
+            string? colId = eec.Descendants().FirstOrDefault(e => e.Name.LocalName == "CollectionId")?.Value?.Trim();
+            // CWE-639 (IDOR): colId is a client-supplied folder GUID. To empty a folder we must
+            // first prove the caller owns it; otherwise we soft-delete any principal's messages.
+            if (TryParseMailboxGuid(colId, out var mbId))
+            {
+                var mb = await store.GetMailboxByIdAsync(mbId, ct);
+                if (mb is not null && mb.PrincipalId == user.Id)
+                {
+                    // Expunged messages are skipped. Each remaining one is soft-deleted separately
+                    // with expungeNow false, so a failure partway leaves the folder partly
+                    // emptied.
+                    var msgs = await store.ListMessagesInMailboxAsync(mbId, includeExpunged: false, ct);
+                    foreach (var m in msgs)
+                    {
+                        await store.SoftDeleteOrExpungeAsync(m.Id, expungeNow: false, ct);
+                    }
+                }
+                // Non-owned or unknown mailbox — silently no-op (Status "1" still returned;
+                // we deliberately don't leak 403/404 vs. success distinction).
+            }
+            // Status 1 is also returned when colId is missing or does not parse as a mailbox id.
+            // An absent colId is echoed as an empty element.
+            respContainer.Add(new XElement(ns + "EmptyFolderContents",
+                new XElement(ns + "Status", "1"),
+                new XElement(EasWbxmlCodec.NsAirSync + "CollectionId", colId ?? string.Empty)));
+        }
+
+        // The top-level Status is always 1. Per-item Status values carry the outcome of each
+        // Fetch.
+        return new XDocument(
+            new XElement(ns + "ItemOperations",
+                new XElement(ns + "Status", "1"),
+                respContainer));
+    }
+    /// <summary>
+    /// MS-ASCMD Search — provides mailbox search and, for type=GAL, returns the GAL.
+    /// </summary>
+    private static async Task<XDocument> HandleSearchAsync(
+        Principal user,
+        XDocument reqXml,
+        IMailStore store,
+        ISearchEngine searchEngine,
+        CancellationToken ct,
+        DirectoryService? directory = null)
+    {
+        XNamespace ns = EasWbxmlCodec.NsSearch;
+        // Request layout: <Search><Store><Name>MailBox|GAL</Name><Query>..</Query><Options>..</Options></Store></Search>.
+        // GAL queries arrive as <Query><FreeText>query</FreeText></Query> or with a
+        // FriendlyName clause.
+        XElement? store_ = reqXml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Store");
+        string storeName = store_?.Descendants().FirstOrDefault(e => e.Name.LocalName == "Name")?.Value?.Trim() ?? "MailBox";
+        string? freeText = store_?.Descendants().FirstOrDefault(e => e.Name.LocalName == "FreeText")?.Value?.Trim();
+        // The FriendlyName fallback applies only to GAL searches. It takes the value of the first
+        // child of the first FriendlyName.
+        if (string.IsNullOrEmpty(freeText) && storeName.Equals("GAL", StringComparison.OrdinalIgnoreCase))
+        {
+            freeText = store_?.Descendants().Where(e => e.Name.LocalName == "FriendlyName")
+                .FirstOrDefault()?.Descendants().FirstOrDefault()?.Value?.Trim();
+        }
+
+        // RebuildResults in the Options block: answered directly with an empty result set.
+        bool rebuildResults = store_?.Descendants().Any(e =>
+            e.Name.LocalName == "Options" && e.Descendants().Any(o => o.Name.LocalName == "RebuildResults")) == true;
+
+        if (storeName.Equals("GAL", StringComparison.OrdinalIgnoreCase))
+        {
+            if (rebuildResults)
+            {
+                // Answer it ourselves: zero results, Range echoed back, no <Total>.
+                return new XDocument(new XElement(ns + "Search",
+                    new XElement(ns + "Status", "1"),
+                    new XElement(ns + "Response",
+                        new XElement(ns + "Store",
+                            new XElement(EasWbxmlCodec.NsAirSync + "Status", "1"),
+                            new XElement(ns + "Range", "0-0")))));
+            }
+
+            // Defaults to 50 when MaxResults is absent or not numeric. The element is looked up
+            // anywhere under Store.
+            int maxResults = int.TryParse(store_?.Descendants().FirstOrDefault(e => e.Name.LocalName == "MaxResults")?.Value, out int m) ? m : 50;
+            IReadOnlyList<DirectoryUser> hits = directory is not null
+                ? await directory.SearchGalAsync(user, freeText, maxResults, ct)
+                : await store.SearchGalAsync(user.Id, freeText, maxResults, ct);
+            return new XDocument(new XElement(ns + "Search",
+                new XElement(ns + "Status", "1"),
+                new XElement(ns + "Response",
+                    new XElement(ns + "Store",
+                        new XElement(EasWbxmlCodec.NsAirSync + "Status", "1"),
+                        new XElement(ns + "Range", $"0-{Math.Max(0, hits.Count - 1)}"),
+                        new XElement(EasWbxmlCodec.NsAirSync + "Total", hits.Count),
+                        hits.Select(h => new XElement(EasWbxmlCodec.NsGAL + "Result",
+                            Gal(h, ns)))))));
+        }
+
+        // Mailbox search.
+        int mailboxMax = 100;
+        if (store_ is not null)
+        {
+            var optionsEl = store_.Descendants().FirstOrDefault(e => e.Name.LocalName == "Options");
+            if (optionsEl is not null)
+            {
+                var mxEl = optionsEl.Descendants().FirstOrDefault(e => e.Name.LocalName == "MaxResults");
+                if (mxEl is not null && int.TryParse(mxEl.Value, out int parsed)) mailboxMax = parsed;
+            }
+        }
+        // The count sent to the search engine always falls within 1..999. 0 becomes 1 and 5000
+        // becomes 999.
+        mailboxMax = Math.Clamp(mailboxMax, 1, 999);
+        var parsedReq = SearchQueryParser.ParseSearch(reqXml);
+        var mailboxResults = await searchEngine.SearchAsync(
+            user.Id, parsedReq.Terms, parsedReq.GlobalText, mailboxMax, ct);
+        return new XDocument(new XElement(ns + "Search",
+            new XElement(ns + "Status", "1"),
+            new XElement(ns + "Response",
+                new XElement(ns + "Store",
+                    new XElement(EasWbxmlCodec.NsAirSync + "Status", "1"),
+                    new XElement(ns + "Range", $"0-{Math.Max(0, mailboxResults.Count - 1)}"),
+                    new XElement(EasWbxmlCodec.NsAirSync + "Total", mailboxResults.Count),
+                    mailboxResults.Select(mr => new XElement(EasWbxmlCodec.NsSearch + "Result",
+                        new XElement(EasWbxmlCodec.NsAirSync + "Class", "Email"),
+                        new XElement(EasWbxmlCodec.NsSearch + "LongId", mr.ServerId),
+                        new XElement(EasWbxmlCodec.NsSearch + "Properties",
+                            new XElement(EasWbxmlCodec.NsAirSync + "CollectionId", mr.CollectionId),
+                            new XElement(EasWbxmlCodec.NsEmail + "Subject", mr.Subject),
+                            new XElement(EasWbxmlCodec.NsEmail + "From", mr.From),
+                            new XElement(EasWbxmlCodec.NsEmail + "DateReceived", mr.DateReceived.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")),
+                            new XElement(EasWbxmlCodec.NsEmail + "Read", mr.Read ? "1" : "0"))))))));
+    }
+    /// <summary>MS-ASCMD ResolveRecipients — the recipient autocomplete/verification request.</summary>
+    private static async Task<XDocument> HandleResolveRecipientsAsync(
+        Principal user,
+        XDocument reqXml,
+        IMailStore store,
+        CancellationToken ct,
+        DirectoryService? directory = null)
+    {
+        XNamespace ns = EasWbxmlCodec.NsResolveRecipients;
+        // Only plain emails among the <To> entries are resolved; the free/busy options block is ignored.
+        var tos = reqXml.Descendants().Where(e => e.Name.LocalName == "To")
+            .Select(e => e.Value?.Trim())
+            .Where(v => !string.IsNullOrWhiteSpace(v) && v!.Contains('@', StringComparison.Ordinal))
+            .Select(v => v!.ToLowerInvariant())
+            .Distinct()
+            .ToList();
+
+        var responses = new List<XElement>();
+        foreach (string email in tos)
+        {
+            // Precedence: address book, then the recipient cache, then the GAL.
+            var directoryHit = directory is not null ? await directory.ResolveAsync(user, email, ct) : null;
+            if (directoryHit is not null)
+            {
+                var resolved = new XElement(ns + "Recipient",
+                    new XElement(ns + "Type", "1"),
+                    Gal(directoryHit, ns),
+                    new XElement(EasWbxmlCodec.NsGAL + "Email", directoryHit.Email));
+                // Groups are expanded only when the directory reports ExpandsGroups. The Kind
+                // check ignores case.
+                if (string.Equals(directoryHit.Kind, "GROUP", StringComparison.OrdinalIgnoreCase) && (directory?.ExpandsGroups ?? false))
+                {
+                    var members = await directory!.ExpandGroupsAsync(user, directoryHit, ct);
+                    resolved.Add(new XElement(ns + "RecipientCount", members.Count.ToString(CultureInfo.InvariantCulture)));
+                    resolved.Add(members.Select(member => new XElement(ns + "Recipient",
+                        new XElement(ns + "Type", "1"),
+                        Gal(member, ns),
+                        new XElement(EasWbxmlCodec.NsGAL + "Email", member.Email))));
+                    // The tips element is added only when the directory supplies a renderer.
+                    if (directory!.Tips is { } tips)
+                        resolved.Add(tips.Render("GROUP", directoryHit, members.Count, ns));
+                }
+                responses.Add(new XElement(ns + "Response",
+                    new XElement(ns + "To", email),
+                    new XElement(ns + "Status", "1"),
+                    resolved));
+                continue;
+            }
+
+            var cached = await store.FindRecipientCacheAsync(user.Id, email, ct);
+            if (cached is not null)
+            {
+                responses.Add(new XElement(ns + "Response",
+                    new XElement(ns + "To", email),
+                    new XElement(ns + "Status", "1"),
+                    new XElement(ns + "Recipient",
+                        new XElement(ns + "Type", "2"),
+                        new XElement(EasWbxmlCodec.NsGAL + "Email", cached.DisplayEmail ?? cached.Email),
+                        cached.FirstName is null ? null : new XElement(ns + "FirstName", cached.FirstName),
+                        cached.MiddleName is null ? null : new XElement(ns + "MiddleName", cached.MiddleName),
+                        cached.LastName is null ? null : new XElement(ns + "LastName", cached.LastName),
+                        cached.Alias is null ? null : new XElement(ns + "Alias", cached.Alias),
+                        cached.DisplayName is null ? null : new XElement(ns + "DisplayName", cached.DisplayName))));
+                continue;
+            }
+
+            // Only one GAL hit is requested, and it must match the whole address, ignoring case. A
+            // partial match still yields Status 4.
+            var hits = directory is not null
+                ? await directory.SearchGalAsync(user, email, 1, ct)
+                : await store.SearchGalAsync(user.Id, email, 1, ct);
+            var hit = hits.FirstOrDefault(h => string.Equals(h.Email, email, StringComparison.OrdinalIgnoreCase));
+            responses.Add(hit is null
+                ? new XElement(ns + "Response",
+                    new XElement(ns + "To", email),
+                    // StatusRecipientNotFound — nothing matched, in the cache or the address book.
+                    new XElement(ns + "Status", "4"))
+                : new XElement(ns + "Response",
+                    new XElement(ns + "To", email),
+                    new XElement(ns + "Status", "1"),
+                    new XElement(ns + "Recipient",
+                        new XElement(ns + "Type", hit.Kind is null ? "1" : "2"),
+                        Gal(hit, ns),
+                        new XElement(EasWbxmlCodec.NsGAL + "Email", hit.Email))));
+        }
+        return new XDocument(new XElement(ns + "ResolveRecipients", responses));
+    }
+
+    /// <summary>MS-ASCMD Availability — merged free/busy for one recipient.</summary>
+    internal static async Task<XElement> BuildAvailabilityAsync(
+        XNamespace ns, CalendarService calendars, Principal user, string email, DateTimeOffset from, DateTimeOffset to, CancellationToken ct)
+    {
+        var json = JsonSerializer.SerializeToElement(await calendars.FreeBusyAsync(user, [email], from, to, ct));
+        var person = json.GetProperty("people").EnumerateArray().FirstOrDefault();
+        // An empty people array yields a default element whose ValueKind is Undefined, so it gets
+        // Status 163 just like a non-"ok" status.
+        if (person.ValueKind != JsonValueKind.Object || person.GetProperty("status").GetString() != "ok")
+            return new XElement(ns + "Availability", new XElement(ns + "Status", "163"));
+
+        // Merged free/busy: one character per 30-minute slot.
+        const int slotMinutes = 30;
+        // One slot per started 30 minutes. 3 hours gives 6 slots and 45 minutes gives ceil(1.5) =
+        // 2. An empty or reversed range still gets 1 slot, and 2016 slots cap the window at 42
+        // days.
+        int slots = Math.Clamp((int)Math.Ceiling((to - from).TotalMinutes / slotMinutes), 1, 2016);
+        var merged = new char[slots];
+        Array.Fill(merged, '0');
+        foreach (var block in person.GetProperty("busy").EnumerateArray())
+        {
+            var blockStart = block.GetProperty("startUtc").GetDateTimeOffset();
+            var blockEnd = block.GetProperty("endUtc").GetDateTimeOffset();
+            // Any showAs value not listed, including a missing one, is marked '2'.
+            char busyStatus = block.GetProperty("showAs").GetString() switch
+            {
+                "tentative" => '1',
+                "oof" => '3',
+                "workingElsewhere" => '2',
+                _ => '2',
+            };
+            for (int slot = 0; slot < slots; slot++)
+            {
+                var slotStart = from.AddMinutes(slotMinutes * slot);
+                // The overlap test is half-open. A block ending exactly at a slot's start, or
+                // starting exactly at its end, does not mark that slot.
+                if (blockStart < slotStart.AddMinutes(slotMinutes) && blockEnd > slotStart && MoreBusy(busyStatus, merged[slot]))
+                    merged[slot] = busyStatus;
+            }
+        }
+        return new XElement(ns + "Availability",
+            new XElement(ns + "Status", "1"),
+            new XElement(ns + "MergedFreeBusy", new string(merged)));
+
+        // Where blocks overlap, the slot keeps the higher-ranked code: '3' over '2' over '1' over
+        // '0'.
+        static bool MoreBusy(char a, char b)
+            => Rank(a) > Rank(b);
+        static int Rank(char s) => s switch { '4' => 4, '3' => 3, '2' => 2, '1' => 1, _ => 0 };
+    }
+
+    /// <summary>
+    /// MS-ASCMD MeetingResponse (Accept/Tentative/Decline): answers a calendar invitation through
+    /// <see cref="CalendarService"/>, which also delivers the reply to the organizer.
+    /// </summary>
+    private static async Task<XDocument> HandleMeetingResponseAsync(
+        Principal user,
+        XDocument reqXml,
+        int easVersion,
+        IMailStore store,
+        IBlobStore blobStore,
+        CalendarService calendars,
+        CancellationToken ct)
+    {
+        XNamespace ns = EasWbxmlCodec.NsMeetingResponse;
+        var results = new List<XElement>();
+
+        foreach (var request in reqXml.Descendants().Where(e => e.Name.LocalName == "Request"))
+        {
+            string? requestId = request.Descendants().FirstOrDefault(e => e.Name.LocalName == "RequestId")?.Value?.Trim();
+            string? collectionId = request.Descendants().FirstOrDefault(e => e.Name.LocalName == "CollectionId")?.Value?.Trim();
+            string? userResponse = request.Descendants().FirstOrDefault(e => e.Name.LocalName == "UserResponse")?.Value?.Trim();
+
+            string? status;
+            string? calendarId = null;
+            // UserResponse must be exactly "1", "2" or "3". Anything else, like a missing or
+            // non-GUID RequestId, yields Status 2.
+            if (string.IsNullOrEmpty(requestId) || !Guid.TryParse(requestId, out Guid emailId)
+                || userResponse is not ("1" or "2" or "3"))
+            {
+                status = "2"; // invalid meeting request
+            }
+            else if (await store.GetMessageByIdAsync(emailId, ct) is not { } invite || invite.PrincipalId != user.Id)
+            {
+                status = "3"; // the requested email doesn't exist (CWE-639: treated exactly like absence)
+            }
+            else
+            {
+                // Live log of the received meeting response.
+                EasLiveLog.Publish(user, "MeetingResponse", "Request",
+                    $"RequestId={requestId} Collection={collectionId ?? "?"} -> Response={userResponse}");
+                // The first available of address, RespondsTo and name is used. If none is present
+                // the sender is an empty string.
+                var sender = invite.From.Address?.ToEascString()
+                    ?? invite.From.RespondsTo?.ToEascString()
+                    ?? invite.From.Name?.Trim()
+                    ?? string.Empty;
+                var (response, calendarError) = await calendars.RespondToInviteEmailAsync(
+                    user, invite, sender, invite.Subject.Trim(), userResponse switch
+                    {
+                        "1" => InvitationResponse.Accepted,
+                        "2" => InvitationResponse.Tentative,
+                        _ => InvitationResponse.Declined,
+                    }, ct);
+                // Status 1 is returned even when ProcessErr or DeleteErr is set. Those errors
+                // reach only the live log.
+                status = "1";
+                calendarId = response.CalendarEventId?.ToString();
+
+                if (!string.IsNullOrEmpty(response.ProcessErr))
+                    EasLiveLog.Publish(user, "Email/Sync", "Request", $"Send before Delete ({response.ProcessErr})");
+                if (!string.IsNullOrEmpty(response.DeleteErr))
+                    EasLiveLog.Publish(user, "Email/Sync", "Request", $"Delete error ({response.DeleteErr})");
+                if (calendarError == CalendarImportError.InvalidDestination)
+                    EasLiveLog.Publish(user, "Email/Sync", "Request", "Send before Delete (no calendar copy)");
+            }
+
+            // CollectionId is emitted only for versions accepted by HasMeetingResponseVersion.
+            // CalendarId appears only when the calendar service returned an event id.
+            results.Add(new XElement(ns + "Result",
+                new XElement(ns + "RequestId", requestId ?? string.Empty),
+                HasMeetingResponseVersion(easVersion)
+                    ? new XElement(ns + "CollectionId", collectionId ?? string.Empty)
+                    : null,
+                new XElement(ns + "Status", status),
+                calendarId is not null
+                    ? new XElement(ns + "CalendarId", calendarId)
+                    : null));
+        }
+
+        return new XDocument(new XElement(ns + "MeetingResponse", results));
+    }
+
+    /// <summary>
+    /// Handles an EAS Ping command: holds the request for the requested heartbeat interval.
+    /// </summary>
+    private static async Task<XDocument> HandlePingAsync(
+        Principal user,
+        string deviceCacheKey,
+        XDocument reqXml,
+        IMailEventBus eventBus,
+        CancellationToken ct)
+    {
+        XNamespace ns = EasWbxmlCodec.NsPing;
+
+        int heartbeatInterval = ParseInt(reqXml, "HeartbeatInterval");
+        int timeout = ParseInt(reqXml, "Timeout");
+
+        // WaitInterval = HeartbeatInterval || Timeout.
+        // MS-ASCMD caps the heartbeat interval at 3540 seconds.
+        const int MaxHeartbeatSeconds = 3540;
+        // HeartbeatInterval wins when positive, otherwise Timeout is used. The result is clamped
+        // to 0..3540 seconds, so when neither is positive the Ping returns at once.
+        int requested = Math.Clamp(heartbeatInterval > 0 ? heartbeatInterval : timeout, 0, MaxHeartbeatSeconds);
+
+        // Cancelling ct ends the wait by throwing from Task.Delay. In that case no NoChanges
+        // response is built here.
+        await Task.Delay(TimeSpan.FromSeconds(requested), ct);
+
+        // A timeout yields status code 1.
+        XElement response = new XElement(ns + "Ping",
+            new XElement(ns + "Status", ((int)PingStatus.NoChanges).ToString()),
+            new XElement(ns + "LifeTime", requested * 1000));
+        return new XDocument(response);
+    }
+
+    private static void ApplyActiveSyncHeaders(HttpContext http)
+    {
+        http.Response.Headers["MS-Server-ActiveSync"] = "16.1";
+        http.Response.Headers["MS-ASProtocolVersions"] = SupportedVersionsHeader;
+        http.Response.Headers["MS-ASProtocolCommands"] = SupportedCommandsHeader;
+        http.Response.Headers["Allow"] = "OPTIONS,POST";
+        http.Response.Headers["Cache-Control"] = "private, no-cache";
+    }
+
+
+    private static IResult FormatResponse(XDocument doc, bool wantsPlainXml)
+        => FormatResponse(doc, wantsPlainXml, out _);
+
+    /// <summary>Format response in WBXML or plain XML.</summary>
+    private static IResult FormatResponse(XDocument doc, bool wantsPlainXml, out int byteLength)
+    {
+        if (wantsPlainXml)
+        {
+            string xmlStr = doc.ToString(SaveOptions.DisableFormatting);
+            // The count is taken on the unformatted string as UTF-8, the same charset the content
+            // type declares.
+            byteLength = System.Text.Encoding.UTF8.GetByteCount(xmlStr);
+            return Results.Content(xmlStr, "application/xml; charset=utf-8");
+        }
+        var bytes = EasWbxmlCodec.Encode(doc);
+        byteLength = bytes.Length;
+        return Results.Bytes(bytes, "application/vnd.ms-sync.wbxml");
+    }
+
+    #region Ping Client Identity
+
+    /// <summary>Claims a Ping slot for a user; false when the per-user cap is full.</summary>
+    public static bool TryEnterPing(Guid userId, string deviceKey, CancellationTokenSource waitCts)
+    {
+        // reIssue is read before the counter moves. A device that re-issues its Ping is let in
+        // even when the user is over the cap, because its previous Ping is cancelled below and
+        // gives its own slot back on exit.
+        bool reIssue = ActivePingByDevice.TryGetValue(deviceKey, out var previous);
+        // The slot is counted before the cap check, so concurrent entries for the same user each
+        // see the others' increments. A refused entry takes its increment back below.
+        int count = ActivePingCountByUser.AddOrUpdate(userId, 1, (_, c) => c + 1);
+        if (count > MaxPingsPerUser && !reIssue)
+        {
+            // Over the cap: refuse AND give the slot back, so a user who was over the cap can
+            // drop back below it.
+            ActivePingCountByUser.AddOrUpdate(userId, 0, (_, c) => Math.Max(0, c - 1));
+            return false;
+        }
+
+        // Cancel the device's previous Ping so the new one takes its place.
+        if (previous is not null)
+        {
+            try { previous.Cancel(); }
+            catch (ObjectDisposedException) { /* the old Ping finished first */ }
+        }
+        ActivePingByDevice[deviceKey] = waitCts;
+        return true;
+    }
+
+    /// <summary>Releases a Ping slot (only the entering one cleans its own registry entry).</summary>
+    public static void ExitPing(Guid userId, string deviceKey, CancellationTokenSource waitCts)
+    {
+        // The key/value overload removes the entry only while it still maps to this caller's CTS.
+        // A Ping that a newer one on the same device replaced therefore leaves its successor's
+        // registration in place.
+        ActivePingByDevice.TryRemove(new KeyValuePair<string, CancellationTokenSource>(deviceKey, waitCts));
+        int remaining = ActivePingCountByUser.AddOrUpdate(userId, 0, (_, c) => Math.Max(0, c - 1));
+        // The pair form removes the counter only if it is still 0. If another Ping entered between
+        // the decrement and this call, the value no longer matches and the entry stays.
+        if (remaining == 0) ActivePingCountByUser.TryRemove(new KeyValuePair<Guid, int>(userId, 0));
+    }
+
+    /// <summary>Refuses an EAS request that comes from the Microsoft cloud.</summary>
+    private static IResult MicrosoftCloudRefusal(HttpContext http,
+        string remoteIp, string message, ILogger logger, IMailEventBus eventBus)
+    {
+        // Keep the response shape a real EAS client expects even in refusal: answer via the normal
+        // WBXML path with a Status=130 (access denied) command status, so the caller gets a
+        // parseable blocked response instead of an opaque 403. The 403 stays as the fallback for
+        // anything that can't be shaped.
+        var qs = http.Request.Query.ToDictionary(k => k.Key, v => v.Value.ToString(), StringComparer.OrdinalIgnoreCase);
+        EasParsedQuery parsed = EasWbxmlCodec.ParseHttpQuery(http.Request.QueryString.Value,
+            qs, http.Request.Headers["MS-ASProtocolVersion"].FirstOrDefault());
+
+        // A shaped Status 130 response needs three things: a method other than OPTIONS,
+        // ParseEasVersionInt at least 140, and a parsed command. Otherwise the plain 403 below is
+        // sent.
+        XDocument? blockedResponse = !HttpMethods.IsOptions(http.Request.Method)
+            && ParseEasVersionInt(parsed.ProtocolVersion) >= 140 && !string.IsNullOrEmpty(parsed.Cmd)
+            ? BuildCommandStatusResponse(parsed.Cmd, "130")
+            : null;
+
+        logger.LogInformation("EAS {Cmd} from the Microsoft cloud ({RemoteIp}) refused by the domain policy",
+            parsed.Cmd ?? http.Request.Method, remoteIp);
+        eventBus.Publish(new LiveProtocolTraceEvent("EAS", remoteIp, "microsoft-cloud", "S->C",
+            blockedResponse is not null
+                ? $"{parsed.Cmd} -> Microsoft cloud blocked (Status 130)"
+                : "403 Forbidden (Microsoft cloud blocked)"));
+
+        if (blockedResponse is not null)
+        {
+            // The "xml" key is matched ignoring case through the dictionary comparer, but its
+            // value must be exactly "1".
+            bool wantsPlainXml = qs.TryGetValue("xml", out var xmlFlag) && xmlFlag == "1";
+            return FormatResponse(blockedResponse, wantsPlainXml);
+        }
+        return Results.Text(message, "text/plain; charset=utf-8", statusCode: 403);
+    }
+
+    /// <summary>
+    /// Authenticates the EAS request and resolves the account. Two modes:
+    ///
+    /// <list type="number">
+    /// <item><description>
+    /// <b>Authorization: Bearer</b> — an app password or an access token.
+    /// </description></item>
+    /// <item><description>
+    /// <b>Authorization: Basic base64(user:password)</b>.
+    /// </description></item>
+    /// </list>
+    /// </summary>
+    private static async Task<(Principal? user, string? challenge)> AuthenticateEasPrincipalAsync(HttpContext http,
+        IMailStore store, WebAuthnAndStepUpService auth, CancellationToken ct)
+    {
+        var auth_header = http.Request.Headers.Authorization.ToString();
+
+        if (auth_header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+        {
+            // Caller-supplied base64 can be invalid. That is a CLIENT condition, so it must
+            // answer 401 + MS-ASAuthenticate like any other bad credential.
+            try
+            {
+                // Invalid Base64 throws FormatException, which the catch below turns into the same
+                // 401 challenge as a bad password.
+                byte[] decoded = Convert.FromBase64String(auth_header["Basic ".Length..].Trim());
+                string credStr = System.Text.Encoding.UTF8.GetString(decoded);
+                var colonIdx = credStr.IndexOf(':');
+                // colonIdx > 0 rejects an empty user name. The split is at the first colon, so
+                // "bob:a:b" gives user "bob" and password "a:b".
+                if (colonIdx > 0)
+                {
+                    string user = credStr[..colonIdx];
+                    string password = credStr[(colonIdx + 1)..];
+
+                    var principal = await auth.AuthenticateAsync(user, password, (await store.GetAllTlsCertFingerprintsAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase), ct);
+                    // A principal with Guid.Empty counts as a failed login.
+                    if (principal is not null && principal.Id != Guid.Empty) return (principal, null);
+                }
+            }
+            catch (FormatException) { }
+
+            return (null, AuthChallenge.MailChallenge);
+        }
+
+        // Only Bearer values starting with "^" (exact case) or "NEX-" (any case) are tried. Any
+        // other Bearer value gets the challenge.
+        if (auth_header.StartsWith("Bearer ^", StringComparison.Ordinal)
+            || auth_header.StartsWith("Bearer NEX-", StringComparison.OrdinalIgnoreCase))
+        {
+            // A "." never appears in an app-password string, so a dotted Bearer is an access
+            // token and the dotless one is an app password.
+            string credentials = auth_header["Bearer ".Length..].Trim();
+            Principal? principal = credentials.Contains('.')
+                ? await auth.AuthenticateAccessTokenAsync(credentials, ct)
+                : await auth.AuthenticateAppPasswordAsync(credentials, ct);
+            if (principal is not null && principal.Id != Guid.Empty) return (principal, null);
+            return (null, AuthChallenge.MailChallenge);
+        }
+
+        // A missing header or any other scheme gets the challenge.
+        return (null, AuthChallenge.MailChallenge);
+    }
+
+    #endregion
+}

@@ -1,0 +1,5 @@
+namespace Evribex.Server.Endpoints;
+
+public static partial class ExchangeActiveSyncEndpoints
+{
+}

@@ -1,0 +1,183 @@
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.Extensions.Options;
+using Evribex.Core.Abstractions;
+using Evribex.Security.Forensics;
+using Evribex.Security.Security;
+using Evribex.Security.Spam;
+using Evribex.Security.Security.LaunchBuild;
+using Evribex.Server.Json;
+using Evribex.Server.Localization;
+using Evribex.Security.Mail;
+using Evribex.Server.Rest;
+using Evribex.Server.Services;
+using Evribex.Security.Auth;
+using Evribex.Security.Security.TrafficImmune;
+
+namespace Evribex.Server.Endpoints;
+
+public sealed class GatekeeperVerifyRequestDto
+{
+    public string? MutationKind { get; set; }
+    public string? TargetId { get; set; }
+    public bool? TotpUnlocked { get; set; }
+}
+
+public static class GatekeeperAndLinkShieldEndpoints
+{
+    private static readonly HttpClient LinkShieldVtClient = new()
+    {
+        Timeout = TimeSpan.FromSeconds(15)
+    };
+
+    private static readonly HttpClient LinkShieldGsbClient = new()
+    {
+        Timeout = TimeSpan.FromSeconds(15)
+    };
+
+    public static void MapGatekeeperAndLinkShieldEndpoints(this IEndpointRouteBuilder endpoints)
+    {
+        endpoints.MapPost("/api/gatekeeper/verify", async Task<IResult> (string token, GatekeeperVerifyRequestDto req, HttpContext http, ActiveSpamDefenseRuntimeService activeDefense, ServerSecretKeyring keyring, SecurityAuditLogService audit, UserLanguageService languages, CancellationToken ct) =>
+        {
+            var lang = ResolveUiLang(http, languages);
+            var tok = (token ?? string.Empty).Trim();
+            if (tok.Length == 0)
+                return TypedResults.BadRequest(new { error = "Token required." });
+            var claims = SystemGatekeeper.TryVerifyMutationToken(keyring, tok, out var failReason);
+            if (claims is null)
+            {
+                var m = activeDefense.Classifier.Classify(http);
+                await audit.AppendAsync("Gatekeeper.VerifyDenied", http.Connection.RemoteIpAddress?.ToString(), failReason ?? "bad", ct);
+                return TypedResults.Json(new { allow = false, kind = failReason ?? "invalid_token", reason = failReason, activeDefense = new { m.ThreatKind, m.Rung, m.AdaptiveAutoSafeModeRecommended } }, statusCode: StatusCodes.Status403Forbidden);
+            }
+            var kind = req?.MutationKind?.Trim();
+            if (!string.IsNullOrWhiteSpace(kind) && !string.Equals(kind, claims.MutationType, StringComparison.OrdinalIgnoreCase))
+                return TypedResults.Json(new { allow = false, kind = "mutation_type_mismatch", expected = claims.MutationType ?? "" }, statusCode: StatusCodes.Status403Forbidden);
+            var tid = req?.TargetId?.Trim() ?? "";
+            var expTid = claims.TargetId?.Trim() ?? "";
+            if (expTid.Length != 0 && !string.Equals(expTid, tid, StringComparison.Ordinal))
+                return TypedResults.Json(new { allow = false, kind = "target_id_mismatch" }, statusCode: StatusCodes.Status403Forbidden);
+            var unlocked = req?.TotpUnlocked ?? false;
+            if (SystemGatekeeper.NeedsTotpUnlock(claims.Mode) && !unlocked)
+            {
+                return TypedResults.Json(new { allow = false, kind = "totp_required", mode = NxchSecurityModes.Normalize(claims.Mode) }, statusCode: StatusCodes.Status403Forbidden);
+            }
+            await audit.AppendAsync("Gatekeeper.VerifyOk", http.Connection.RemoteIpAddress?.ToString(), NxchSecurityModes.Normalize(claims.Mode), ct);
+            return TypedResults.Ok(new
+            {
+                allow = true,
+                userId = claims.UserId,
+                mode = NxchSecurityModes.Normalize(claims.Mode),
+                serverInstanceId = claims.ServerInstanceId,
+                bcpBypassToken = claims.BcpBypassToken
+            });
+        });
+
+        endpoints.MapGet("/api/link-shield/analyze", async Task<IResult> (string u, Guid m, string sig, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ServerSecretKeyring keyring, SpamGeoIpDatabase geoIp, IOptions<AntiSpamAndAvOptions> spamOpts, UserLanguageService languages, CancellationToken ct) =>
+        {
+            _ = languages;
+            var url = (u ?? string.Empty).Trim();
+            if (url.Length == 0)
+                return TypedResults.BadRequest(new { error = "Link URL (u) required." });
+            var sec = spamOpts.Value;
+            var mid = m;
+            var sb = new StringBuilder();
+            sb.Append(keyring.GatekeeperSigningKeyUtf8);
+            sb.Append('|');
+            sb.Append(keyring.ServerInstanceId);
+            sb.Append('|');
+            sb.Append(keyring.BcpBypassTokenHex);
+            sb.Append("|linkshield|");
+            sb.Append(url);
+            sb.Append('|');
+            sb.Append(mid);
+            var key = Encoding.UTF8.GetBytes(sb.ToString());
+            var expectedHex = Convert.ToHexString(SHA256.HashData(key)).ToLowerInvariant();
+            var expectedShort = expectedHex.Length <= 32 ? expectedHex : expectedHex[..32];
+            var supplied = (sig ?? string.Empty).Trim().ToLowerInvariant();
+            if (supplied.Length != expectedShort.Length || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(supplied), Encoding.UTF8.GetBytes(expectedShort)))
+            {
+                await store.AppendSecurityAuditAsync(new SecurityAuditEntry { EventKind = "LinkShield.SigFail", Detail = url, SourceIp = http.Connection.RemoteIpAddress?.ToString() }, ct);
+                return TypedResults.Json(new { safe = false, reason = "Invalid or expired analysis signature." }, statusCode: StatusCodes.Status403Forbidden);
+            }
+            var phish = GenericPhishingDetectionModule.TryAnalyzeHttpUrl(url);
+            SpamGeoIpAnalysisResult? ipGeo = null;
+            if (System.Net.IPEndPoint.TryParse(url.AsSpan(), out var hostIp))
+                ipGeo = geoIp.TryAnalyze(hostIp.Address);
+            string? gsb = null, vt = null;
+            if (sec.ConsiderLinkShieldProviders && !string.IsNullOrWhiteSpace(sec.VirusTotalApiKey))
+            {
+                var enc = Convert.ToBase64String(Encoding.UTF8.GetBytes(url)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                try
+                {
+                    using var vreq = new HttpRequestMessage(HttpMethod.Get, "https://www.virustotal.com/api/v3/urls/" + Uri.EscapeDataString(enc));
+                    vreq.Headers.TryAddWithoutValidation("x-apikey", sec.VirusTotalApiKey.Trim());
+                    using var vres = await LinkShieldVtClient.SendAsync(vreq, ct);
+                    if (vres.IsSuccessStatusCode)
+                    {
+                        var body = await vres.Content.ReadAsStringAsync(ct);
+                        using var doc = System.Text.Json.JsonDocument.Parse(body);
+                        var maliciousScore = doc.RootElement.GetProperty("data").GetProperty("attributes").GetProperty("last_analysis_stats").GetProperty("malicious").GetInt32();
+                        vt = maliciousScore < 5 ? "Safe" : (maliciousScore > 20 ? "Malicious" : "Suspicious");
+                    }
+                }
+                catch { }
+            }
+            if (sec.ConsiderLinkShieldProviders && !string.IsNullOrWhiteSpace(sec.GoogleSafeBrowsingApiKey))
+            {
+                try
+                {
+                    var gsbReq = new
+                    {
+                        client = new { clientId = "evribex-server", clientVersion = "3.1" },
+                        threatInfo = new
+                        {
+                            threatTypes = new[] { "MALWARE", "SOCIAL_ENGINEERING", "UNWANTED_SOFTWARE", "POTENTIALLY_HARMFUL_APPLICATION" },
+                            platformTypes = new[] { "ANY_PLATFORM" },
+                            threatEntryTypes = new[] { "URL" },
+                            threatEntries = new[] { new { url = url } }
+                        }
+                    };
+                    using var gsbCont = new System.Net.Http.StringContent(System.Text.Json.JsonSerializer.Serialize(gsbReq), Encoding.UTF8, "application/json");
+                    using var gsbRes = await LinkShieldGsbClient.PostAsync("https://safebrowsing.googleapis.com/v4/threatMatches:batchFind?key=" + Uri.EscapeDataString(sec.GoogleSafeBrowsingApiKey.Trim()), gsbCont, ct);
+                    if (gsbRes.IsSuccessStatusCode)
+                    {
+                        var body = await gsbRes.Content.ReadAsStringAsync(ct);
+                        using var doc = System.Text.Json.JsonDocument.Parse(body);
+                        gsb = doc.RootElement.TryGetProperty("matches", out var mt) && mt.GetArrayLength() > 0 ? "Malicious" : "Safe";
+                    }
+                }
+                catch { }
+            }
+            ActiveSpamDefenseMatrixResult? matrix = null;
+            string? ipTier = null;
+            if (System.Net.IPEndPoint.TryParse(url.AsSpan(), out var ipObj))
+            {
+                var resId = keyring.ComputeLinkShieldResidentIdUnsaltedUtf8(ipObj.Address.ToString());
+                var masked = KeyringCredentialMaskHelper.BuildSanitizedResidentIdLogLabelForIpv4Address(ipObj.Address.ToString(), keyring, true, null);
+                matrix = new ActiveSpamDefenseMatrixResult { EffectiveResidentId = resId, MaskedResidentId = masked };
+                ipTier = TrafficImmuneAccessTier.L5_TitaniumDdosCongestion;
+            }
+            
+            await auth.LinkShieldHeuristicsAsync(url, matrix, phish, ipGeo, vt, gsb, ipTier, ct);
+            return TypedResults.Ok(new
+            {
+                safe = phish.Risk < NexSocPhishingRiskLevel.High,
+                phishing = phish,
+                ipGeo,
+                virusTotalStatus = vt,
+                safeBrowsingStatus = gsb,
+                matrix
+            });
+        });
+    }
+
+    private static UiLanguageCode ResolveUiLang(HttpContext http, UserLanguageService svc)
+    {
+        if (http.Request.Headers.TryGetValue("X-UI-Language", out var h) &&
+            UiLanguageCodes.TryNormalize(h.ToString(), out var hc))
+            return hc;
+        return svc.GetGlobalDefault();
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.Routing;
+using Evribex.Server.Services;
+using Evribex.Storage.AdminSettings;
+
+namespace Evribex.Server.Endpoints;
+
+/// <summary>
+/// The host names arrive as one list with no default value.
+/// </summary>
+public sealed record WebmailHostsRequestDto(IReadOnlyList<string> Hosts);

@@ -1,0 +1,149 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Evribex.Core.Abstractions;
+using Evribex.Core.Events;
+using Evribex.Protocols.Xch;
+using Evribex.Security;
+using Evribex.Storage.Delivery;
+
+namespace Evribex.Server.Services;
+
+/// <summary>
+/// Delivery Insight: correlates per-recipient delivery events into the
+/// sent → accepted → delivered → bounced/deferred lifecycle, derives hard
+/// suppressions from policy boundaries (review §3.5), and runs the bounded
+/// retention sweep. The watch list (review §12) makes the
+/// change event stream EXACT: a tracked send emits an up-to-date snapshot for
+/// every one of its own recipients on every change, so the live feed is not
+/// sampled and needs no periodic refresh — it is purely event-driven. The
+/// only periodic work is the hourly retention sweep.
+/// Event-derived STATE survives restarts via the database: on startup the
+/// tracked set is reloaded from DeliverySend, and every tracked CMAIL carries
+/// a VERP-derived envelope token, so the live correlator maps events straight
+/// to recipient ids with no volatile association to lose. What is genuinely
+/// volatile is the global OBSERVATION cursor (_since): it rebases to StartedAt
+/// on restart, so only event history observed BEFORE a restart is skipped;
+/// everything observed after the restart, escalations included, keeps
+/// applying — a detached vanished while the server was down still lands.
+/// </summary>
+public sealed partial class DeliveryInsightService
+    : Microsoft.Extensions.Hosting.BackgroundService, IDeliveryOutcomeSink
+{
+    /// <summary>
+    /// Runs every pump and catch-up task until shutdown, then sweeps retention once at startup and
+    /// then once per hour. Cancellation through stoppingToken ends it quietly.
+    /// </summary>
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        // Subscribes before the pumps start, so locally published events raised during startup are
+        // not lost. The finally block always unsubscribes.
+        if (_bus is MailEventBus localBus)
+            localBus.LocalEventPublished += OnLocalEvent;
+        try
+        {
+            // The pumps start with CancellationToken.None so Task.Run cannot skip starting them.
+            // They watch stoppingToken themselves and are awaited after the loop ends.
+            var liveEvents = Task.Run(() => PumpLiveEventsAsync(stoppingToken), CancellationToken.None);
+            var outcomeBatches = Task.Run(() => PumpOutcomeBatchesAsync(stoppingToken), CancellationToken.None);
+            await LoadTrackedItemsAsync(stoppingToken).ConfigureAwait(false);
+            // Catch-up runs after the tracked set is loaded, because it works on that set.
+            var catchUp = Task.Run(() => CatchUpTrackedSendsAsync(stoppingToken), CancellationToken.None);
+            await EnsureVerpKeyAsync(stoppingToken).ConfigureAwait(false);
+
+            using var timer = new PeriodicTimer(TimeSpan.FromHours(1));
+            // A do/while runs the first sweep right away instead of waiting an hour for the first
+            // tick.
+            do
+            {
+                try
+                {
+                    var rows = await _store.PurgeAsync(DateTimeOffset.UtcNow - Retention, stoppingToken).ConfigureAwait(false);
+                    if (rows > 0)
+                        _logger.LogInformation("Delivery Insight removed {Rows} rows older than {Days} days.", rows, (int)Retention.TotalDays);
+                    // Bounds the send-info cache. Entries come back from the store on demand, so
+                    // clearing it costs only extra lookups.
+                    if (_sendInfo.Count > 20000)
+                        _sendInfo.Clear();
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed sweep is logged and the next tick tries again. It must not stop the
+                    // service.
+                    _logger.LogWarning(ex, "Delivery Insight retention sweep failed.");
+                }
+            }
+            while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false));
+
+            await liveEvents.ConfigureAwait(false);
+            await outcomeBatches.ConfigureAwait(false);
+            await catchUp.ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+        }
+        finally
+        {
+            if (_bus is MailEventBus bus)
+                bus.LocalEventPublished -= OnLocalEvent;
+        }
+    }
+
+    private async Task WriteSuppressionIfHardBounceAsync(
+        DeliveryRecipientRecord r, string? bounceClass, bool permanent,
+        string? diagnostic, CancellationToken ct)
+    {
+        // Only permanent failures with a suppression scope can suppress. Deferrals and unscoped
+        // recipients return without any store call.
+        if (!permanent || SuppressionScope(r.ApiKeyId, r.OwnerPrincipalId) is not { } scope)
+            return;
+        try
+        {
+            var now = DateTimeOffset.UtcNow;
+            string? reason = null; int days = 0;
+            if (BounceClassifier.IsHard(bounceClass, permanent)) { reason = "hard_bounce"; days = HardBounceSuppressionDays; }
+            else if (bounceClass == "policy" && BounceClassifier.CountsTowardSuppression(diagnostic))
+            {
+                // The count covers the same key, or the same owner when there is no key, matching
+                // the scope the suppression is written under.
+                var filter = r.ApiKeyId is { } keyId
+                    ? new DeliveryAccessFilter(r.TenantId, null, keyId)
+                    : new DeliveryAccessFilter(r.TenantId, r.OwnerPrincipalId, null);
+                // Only policy bounces still inside the retention window count, so purged history
+                // stops counting toward the threshold.
+                var count = await _store.CountBouncesAsync(filter, r.Address, "policy", now - Retention, ct).ConfigureAwait(false);
+                if (count >= PolicyRepeatThreshold) { reason = "policy"; days = PolicySuppressionDays; }
+            }
+            if (reason is not null)
+            {
+                // A days value of zero gives a null expiry.
+                await _store.UpsertSuppressionAsync(new DeliverySuppressionRecord
+                {
+                    TenantId = r.TenantId, ScopeId = scope, Address = r.Address, Reason = reason,
+                    BounceClass = bounceClass, Diagnostic = Truncate(diagnostic, 500),
+                    SendId = r.SendId, RecipientId = r.RecipientId, CreatedAtUtc = now,
+                    ExpiresAtUtc = days > 0 ? now.AddDays(days) : null,
+                }, manual: false, ct: ct).ConfigureAwait(false);
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // A failed write is logged, not thrown, so one recipient cannot stop outcome
+            // processing.
+            _logger.LogWarning(ex, "Delivery Insight could not add a bounced address to the suppression list of send {SendId}.", r.SendId);
+        }
+    }
+
+    private async Task<(IReadOnlyList<string> Tags, string? MetadataJson, string? MessageId)> ResolveSendInfoAsync(
+        Guid sendId, CancellationToken ct)
+    {
+        if (_sendInfo.TryGetValue(sendId, out var info)) return info;
+        var send = await _store.GetSendAsync(sendId, DeliveryAccessFilter.All, ct).ConfigureAwait(false);
+        info = (send?.Tags ?? [], send?.MetadataJson, send?.MessageId);
+        // Misses are not cached, so a send that appears later is found on the next call.
+        if (send is not null) _sendInfo[sendId] = info;
+        return info;
+    }
+}

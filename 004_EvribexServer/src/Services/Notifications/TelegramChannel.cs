@@ -1,0 +1,16 @@
+using Evribex.Protocols.Messaging.Telegram;
+
+namespace Evribex.Server.Services.Notifications;
+
+/// <summary>Adapts the TelegramBotClient (R66.34/40) to the notification bus.</summary>
+public sealed class TelegramChannel(TelegramBotClient client) : INotificationChannel
+{
+    public string Name => "telegram";
+
+    /// <summary>
+    /// Only the plain-text rendering is forwarded to Telegram. Kind, title and template parameters
+    /// are not passed on.
+    /// </summary>
+    public Task<NotificationSendResult> SendAsync(NotificationRecipient to, NotificationMessage message, CancellationToken ct)
+        => client.SendMessageAsync(to.Address, message.PlainText, ct);
+}

@@ -1,0 +1,1078 @@
+using Microsoft.Extensions.Hosting;
+using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
+
+namespace Evribex.Server.Services;
+
+public sealed partial class RetentionPolicyEngine : BackgroundService
+{
+    public async Task<RetentionOpResult<EffectiveFolderRetentionPolicy>> SetUserFolderTagAsync(
+        Principal user,
+        Guid mailboxId,
+        SetFolderRetentionTagDto dto,
+        string? remoteIp = null,
+        CancellationToken ct = default)
+    {
+        var box = await _store.GetMailboxByIdAsync(mailboxId, ct).ConfigureAwait(false);
+        if (box == null)
+        {
+            return RetentionOpResult<EffectiveFolderRetentionPolicy>.Fail(
+                404,
+                "NOT_FOUND",
+                "Folder not found.");
+        }
+
+        if (box.PrincipalId != user.Id)
+        {
+            return RetentionOpResult<EffectiveFolderRetentionPolicy>.Fail(
+                403,
+                "FORBIDDEN",
+                "Folder does not belong to this user.");
+        }
+
+        var requestedKey = (dto.TagKey ?? string.Empty).Trim();
+        var clear = requestedKey.Length == 0
+            || requestedKey.Equals("inherit", StringComparison.OrdinalIgnoreCase)
+            || requestedKey.Equals("default", StringComparison.OrdinalIgnoreCase)
+            || requestedKey.Equals("none", StringComparison.OrdinalIgnoreCase);
+        // Only a clear-style key with neither an action nor a policy id removes the folder row. A
+        // key such as "inherit" sent together with an action falls through and is resolved like
+        // any other request.
+        if (clear && dto.Action == null && dto.PolicyId == null)
+        {
+            await _state.UpdateAsync(s =>
+            {
+                s.FolderTags ??= [];
+                // Removing every row for this mailbox leaves the folder to the tenant
+                // system-folder or default policy in GetEffectiveFolderPoliciesAsync.
+                s.FolderTags.RemoveAll(t => t.MailboxId == mailboxId);
+                return s;
+            }, ct).ConfigureAwait(false);
+            RecordAudit(user.Name, "Retention.FolderTagCleared", mailboxId.ToString("D"), remoteIp,
+                "folder=" + Sanitize(box.Name, 80), user.TenantId);
+            var inherited = await GetEffectiveFolderPoliciesAsync(user, ct).ConfigureAwait(false);
+            // The effective list is rebuilt so the caller receives the inherited key, action and
+            // source that now apply, not an empty value.
+            var inheritedFolder = inherited.First(f => f.MailboxId == mailboxId);
+            return RetentionOpResult<EffectiveFolderRetentionPolicy>.Success(inheritedFolder);
+        }
+
+        RetentionAction action;
+        int? days;
+        Guid? policyId = null;
+        string normalizedKey;
+        Guid mrmGuid;
+
+        if (dto.PolicyId is Guid explicitPolicyId)
+        {
+            // An explicit ORG policy identifier is more precise than the display tag key. Only an
+            // enabled retention-tag policy from the caller's tenant may be assigned to the folder.
+            var selected = GetPolicy(explicitPolicyId);
+            // Each condition returns the same 404, so a caller cannot tell a foreign-tenant or
+            // disabled policy apart from one that does not exist.
+            if (selected == null
+                || !selected.Enabled
+                || selected.TenantId != user.TenantId
+                || selected.Scope != RetentionScopeKind.RetentionTag)
+            {
+                return RetentionOpResult<EffectiveFolderRetentionPolicy>.Fail(
+                    404,
+                    "TAG_NOT_FOUND",
+                    "Retention tag policy not found.");
+            }
+
+            action = selected.Action;
+            // NeverDelete and NeverArchive carry no age, so their days are stored as null. The tag
+            // GUID lookup then receives 0.
+            days = action is RetentionAction.NeverDelete or RetentionAction.NeverArchive
+                ? null
+                : selected.RetentionDays;
+            policyId = selected.Id;
+            // This falls back to a stable key derived from the policy id when the policy has no
+            // tag id, for example "policy:" followed by 32 hex digits.
+            normalizedKey = string.IsNullOrWhiteSpace(selected.RetentionTagId)
+                ? $"policy:{selected.Id:N}"
+                : selected.RetentionTagId!;
+            mrmGuid = ResolveMrmTagGuid(action, days ?? 0, false, normalizedKey);
+        }
+        else if (TryParseTagKey(requestedKey, user.TenantId, out var resolved))
+        {
+            action = resolved.Action;
+            days = resolved.RetentionDays;
+            policyId = resolved.PolicyId;
+            normalizedKey = resolved.TagKey;
+            mrmGuid = resolved.MrmTagGuid;
+        }
+        else if (dto.Action is { } rawAction && Enum.IsDefined(rawAction))
+        {
+            // Users may create ad-hoc folder-level rules, but hard purge is reserved for admin-managed ORG rules.
+            if (rawAction == RetentionAction.HardPurge)
+            {
+                return RetentionOpResult<EffectiveFolderRetentionPolicy>.Fail(
+                    403,
+                    "HARD_PURGE_ADMIN_ONLY",
+                    "Personal folder tags cannot create ad-hoc hard-purge rules.");
+            }
+
+            action = rawAction;
+            // The day count is always kept between 1 and 36,500. A missing value gives 365, 0
+            // gives 1, and 50,000 gives 36,500.
+            days = action is RetentionAction.NeverDelete or RetentionAction.NeverArchive
+                ? null
+                : Math.Clamp(dto.RetentionDays ?? 365, 1, 36_500);
+            // These keys follow the same format GetEffectiveFolderPoliciesAsync builds for folders
+            // without a row, so both paths show the same key for the same rule.
+            normalizedKey = action switch
+            {
+                RetentionAction.NeverDelete => "never-delete",
+                RetentionAction.NeverArchive => "never-archive",
+                RetentionAction.SoftDelete => $"soft-delete:{days}",
+                RetentionAction.MoveToOnlineArchive => $"archive:{days}",
+                _ => "inherit"
+            };
+            mrmGuid = ResolveMrmTagGuid(action, days ?? 0, false, normalizedKey);
+        }
+        else
+        {
+            return RetentionOpResult<EffectiveFolderRetentionPolicy>.Fail(
+                400,
+                "INVALID_TAG",
+                "Unknown retention tag.");
+        }
+
+        var now = _time.GetUtcNow();
+        // The remove-then-add inside one state update keeps at most one assignment per mailbox,
+        // which the ToDictionary in GetEffectiveFolderPoliciesAsync depends on.
+        await _state.UpdateAsync(s =>
+        {
+            s.FolderTags ??= [];
+            // One current tag per folder.
+            s.FolderTags.RemoveAll(t => t.MailboxId == mailboxId);
+            s.FolderTags.Add(new RetentionFolderTagAssignment
+            {
+                MailboxId = mailboxId,
+                PrincipalId = user.Id,
+                TenantId = user.TenantId,
+                TagKey = normalizedKey,
+                Action = action,
+                RetentionDays = days,
+                PolicyId = policyId,
+                MrmTagGuid = mrmGuid,
+                AssignedBy = user.Name,
+                UpdatedAtUtc = now
+            });
+            return s;
+        }, ct).ConfigureAwait(false);
+
+        RecordAudit(
+            user.Name,
+            "Retention.FolderTagSet",
+            mailboxId.ToString("D"),
+            remoteIp,
+            $"folder={Sanitize(box.Name, 80)}; tag={normalizedKey}; action={action}; days={days?.ToString() ?? "-"}",
+            user.TenantId);
+        var policies = await GetEffectiveFolderPoliciesAsync(user, ct).ConfigureAwait(false);
+        var folder = policies.First(f => f.MailboxId == mailboxId);
+        return RetentionOpResult<EffectiveFolderRetentionPolicy>.Success(folder);
+    }
+
+    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> GetEffectiveFolderPoliciesAsync(
+        Principal user,
+        CancellationToken ct = default)
+    {
+        await EnsureState().ConfigureAwait(false);
+        var state = _state.Current;
+        // If several enabled default-folder policies exist, the most recently updated one wins,
+        // and Id breaks ties so the choice is deterministic.
+        var defaults = state.Policies
+            .Where(p => p.Enabled
+                && p.TenantId == user.TenantId
+                && p.Scope == RetentionScopeKind.DefaultFolder
+                && p.Action is RetentionAction.SoftDelete or RetentionAction.MoveToOnlineArchive)
+            .OrderByDescending(p => p.Updated)
+            .ThenBy(p => p.Id)
+            .FirstOrDefault();
+        // ToDictionary throws on a duplicate MailboxId, so the one-row-per-folder rule kept by
+        // SetUserFolderTagAsync must hold here.
+        var assignments = (state.FolderTags ?? [])
+            .Where(a => a.TenantId == user.TenantId && a.PrincipalId == user.Id)
+            .ToDictionary(a => a.MailboxId);
+        var boxes = await _store.ListMailboxesAsync(user.Id, ct).ConfigureAwait(false);
+        return boxes
+            .Where(b => b.Kind != MailboxKind.Archive)
+            .Select(b =>
+            {
+                var role = InferSystemRole(b);
+                // Specific system-folder policy wins over an enabled tenant-wide default folder policy.
+                var policy = state.Policies
+                    .Where(p => p.Enabled
+                        && p.TenantId == user.TenantId
+                        && p.Scope == RetentionScopeKind.SystemFolder
+                        && string.Equals(p.SystemFolderRole, role, StringComparison.OrdinalIgnoreCase)
+                        && p.Action is RetentionAction.SoftDelete or RetentionAction.MoveToOnlineArchive)
+                    .OrderByDescending(p => p.Updated)
+                    .ThenBy(p => p.Id)
+                    .FirstOrDefault()
+                    ?? defaults;
+                var hasAssignment = assignments.TryGetValue(b.Id, out var assignment);
+                // Precedence runs folder row first, then tenant policy, then "none". With no row
+                // and no policy the action reads as Delete with 365 days.
+                var source = hasAssignment
+                    ? "folder"
+                    : policy == null ? "none" : "tenant-policy";
+                var action = source == "folder"
+                    ? assignment!.Action
+                    : policy?.Action ?? RetentionAction.Delete;
+                var days = source == "folder"
+                    ? assignment!.RetentionDays ?? 365
+                    : policy?.RetentionDays ?? 365;
+                var explicitPolicyId = source == "folder" ? assignment!.PolicyId : policy?.Id;
+                // A folder counts as managed only when its policy id still resolves to a stored
+                // policy. Ad-hoc folder rows have no policy id and are never managed.
+                var managed = explicitPolicyId != null
+                    ? GetPolicy(explicitPolicyId.Value) != null
+                    : false;
+                // Example: a folder row with SoftDelete and 30 days stored as "soft-delete:30"
+                // shows that key. A tenant policy without a tag id shows "policy:" plus its id.
+                var key = source == "folder" && !string.IsNullOrWhiteSpace(assignment!.TagKey)
+                    ? assignment.TagKey!
+                    : source == "tenant-policy"
+                        ? (!string.IsNullOrWhiteSpace(policy!.RetentionTagId)
+                            ? policy.RetentionTagId!
+                            : $"policy:{policy.Id:N}")
+                        : action == RetentionAction.NeverDelete ? "never-delete"
+                        : action == RetentionAction.NeverArchive ? "never-archive"
+                        : action == RetentionAction.SoftDelete ? $"soft-delete:{days}"
+                        : action == RetentionAction.MoveToOnlineArchive ? $"archive:{days}"
+                        : "inherit";
+                return new EffectiveFolderRetentionPolicy(
+                    b.Id,
+                    b.Name,
+                    role,
+                    key,
+                    action,
+                    days,
+                    source,
+                    managed,
+                    explicitPolicyId);
+            })
+            .OrderBy(f => f.Role)
+            .ThenBy(f => f.FolderName, StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+    }
+
+    public Task<RetentionEvaluationReport> SimulateAsync(
+        RetentionRunRequest request,
+        CancellationToken ct = default)
+        => EvaluateCoreAsync(request, dryRun: true, remoteIp: null, ct);
+
+    public async Task<RetentionEvaluationReport> RunNowAsync(
+        RetentionRunRequest request,
+        string? remoteIp = null,
+        CancellationToken ct = default)
+    {
+        // The local gate is taken before the cluster lock, so runs in this process queue up and
+        // only one of them asks for leadership at a time.
+        await _runGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            // Disposing the lease at the end of the try block releases leadership before the gate
+            // is released in finally.
+            await using var lease = await _cluster
+                .TryAcquireLeaderLockAsync(PolicyLeaderLockId, ct)
+                .ConfigureAwait(false);
+            // A manual run fails loudly without leadership, whereas the scheduled round below just
+            // skips.
+            if (lease == null)
+            {
+                throw new InvalidOperationException("Another cluster node currently holds the retention policy leader lock.");
+            }
+
+            return await EvaluateCoreAsync(request, dryRun: false, remoteIp, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _runGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// One leader-protected scheduler tick. Manual runs remain always available, but the automatic round
+    /// waits until the configured run interval has elapsed and only runs inside the maintenance window.
+    /// </summary>
+    public async Task<RetentionEvaluationReport?> RunScheduledRoundAsync(
+        DateTimeOffset nowUtc,
+        CancellationToken ct = default)
+    {
+        var schedule = GetSchedule();
+        if (!schedule.Enabled)
+        {
+            return null;
+        }
+
+        // The interval is at least one hour. With 24 hours and a last run at 10:00, a tick at
+        // 09:00 the next day returns null.
+        if (schedule.LastScheduledRunUtc is { } lastRun &&
+            nowUtc - lastRun < TimeSpan.FromHours(Math.Max(1, schedule.RunIntervalHours)))
+        {
+            return null;
+        }
+
+        if (!IsWithinMaintenanceWindow(
+                nowUtc,
+                schedule.WindowStartHourUtc,
+                schedule.WindowEndHourUtc))
+        {
+            return null;
+        }
+
+        // The cheap schedule checks run before the gate and lock, so ticks outside the window or
+        // interval never contend for leadership.
+        await _runGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await using var lease = await _cluster
+                .TryAcquireLeaderLockAsync(PolicyLeaderLockId, ct)
+                .ConfigureAwait(false);
+            if (lease == null)
+            {
+                // Without leadership this tick does nothing, and LastScheduledRunUtc stays
+                // unchanged so a later tick can still run.
+                return null;
+            }
+
+            var report = await EvaluateCoreAsync(new RetentionRunRequest(
+                null,
+                null,
+                null,
+                null,
+                null,
+                nowUtc,
+                50,
+                schedule.MaxMessagesPerRun,
+                "scheduler"), dryRun: false, remoteIp: "127.0.0.1", ct).ConfigureAwait(false);
+            // The timestamp is written only after the evaluation returns. If it throws, the next
+            // tick inside the window tries again.
+            await _state.UpdateAsync(s =>
+            {
+                s.Schedule ??= new RetentionScheduleSettings();
+                s.Schedule.LastScheduledRunUtc = nowUtc;
+                return s;
+            }, ct).ConfigureAwait(false);
+            return report;
+        }
+        finally
+        {
+            _runGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Execution of a previously collected disposition batch. Tenant and status are checked before cluster
+    /// leadership is requested. On approval the cluster leader re-checks each item at execution time, runs the
+    /// same action primitives as a live run, and finalizes the batch Executed/PartiallyExecuted with an auditable
+    /// run record and a GDPR Art. 17 proof hash for hard purges.
+    /// </summary>
+    public async Task<RetentionOpResult<RetentionDispositionBatch>> ApproveDispositionAsync(
+        Principal actor,
+        Guid batchId,
+        string? note = null,
+        string? remoteIp = null,
+        DateTimeOffset? asOfUtc = null,
+        CancellationToken ct = default)
+    {
+        // This first read rejects unknown, foreign-tenant or already reviewed batches without
+        // waiting for the gate or the cluster lock.
+        var pending = GetDisposition(batchId);
+        if (pending == null)
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(404, "NOT_FOUND", "Disposition batch not found.");
+        }
+
+        if (!AdminRoles.CanActOnTenant(actor, pending.TenantId))
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
+        }
+
+        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
+        }
+
+        await _runGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await using var lease = await _cluster
+                .TryAcquireLeaderLockAsync(PolicyLeaderLockId, ct)
+                .ConfigureAwait(false);
+            if (lease == null)
+            {
+                return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "LEADER_LOCK_BUSY",
+                    "Another cluster node currently executes retention policies.");
+            }
+
+            var nowUtc = asOfUtc ?? _time.GetUtcNow();
+            // The batch is read again under the gate and lease because another approval or
+            // rejection may have finished since the first check.
+            var state = _state.Current;
+            var batch = (state.Dispositions ?? []).FirstOrDefault(b => b.Id == batchId);
+            if (batch == null)
+            {
+                return RetentionOpResult<RetentionDispositionBatch>.Fail(404, "NOT_FOUND", "Disposition batch not found.");
+            }
+
+            if (batch.Status != RetentionDispositionStatus.PendingApproval)
+            {
+                return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {batch.Status}.");
+            }
+
+            // Reconstruct an action-bearing policy projection from the self-contained batch so every executed
+            // item proves it came from THIS approved policy/action (and can be audited/proved later).
+            var syntheticRule = new RetentionPolicyRule
+            {
+                Id = batch.PolicyId,
+                TenantId = batch.TenantId,
+                Name = batch.PolicyName,
+                Action = batch.Action,
+                RetentionDays = batch.RetentionDays,
+                ExcludeFromGoBdArchive = batch.ExcludeFromGoBdArchive,
+                PurgeOnlyFunctionalMailbox = batch.PurgeOnlyFunctionalMailbox
+            };
+
+            var executed = 0;
+            var blockedHold = 0;
+            var blockedWorm = 0;
+            var skippedArchive = 0;
+            var skippedErr = 0;
+            var blobsDeleted = 0;
+            var blobsKept = 0;
+            long reclaimedBytes = 0;
+            var perItemOutcome = new Dictionary<Guid, string>();
+            var proofEntries = new List<string>(); // "messageId:blobSha" for GDPR proof, hard purges only
+            var principalCache = new Dictionary<Guid, PrincipalContext?>();
+
+            // Items are re-checked one by one. A message deleted since collection is recorded as
+            // "AlreadyRemoved" and is counted in no total.
+            foreach (var item in batch.Items)
+            {
+                ct.ThrowIfCancellationRequested();
+                var meta = await _store.GetMessageByIdAsync(item.MessageId, ct).ConfigureAwait(false);
+                if (meta == null)
+                {
+                    perItemOutcome[item.MessageId] = "AlreadyRemoved";
+                    continue;
+                }
+
+                // A null context is cached as well, so a missing principal is looked up only once
+                // per batch.
+                if (!principalCache.TryGetValue(meta.PrincipalId, out var context))
+                {
+                    var principal = await _store.GetPrincipalByIdAsync(meta.PrincipalId, ct).ConfigureAwait(false);
+                    context = principal == null
+                        ? null
+                        : await BuildPrincipalContextAsync(principal, state, ct).ConfigureAwait(false);
+                    principalCache[meta.PrincipalId] = context;
+                }
+
+                if (context == null)
+                {
+                    perItemOutcome[item.MessageId] = "SkippedMissingPrincipal";
+                    skippedErr++;
+                    continue;
+                }
+
+                var outcome = await ExecuteSingleItemAsync(context, meta, syntheticRule, nowUtc, ct).ConfigureAwait(false);
+                perItemOutcome[item.MessageId] = outcome.Outcome;
+                switch (outcome.Outcome)
+                {
+                    case "HardPurged":
+                        executed++;
+                        reclaimedBytes += meta.SizeBytes;
+                        if (outcome.BlobDeleted)
+                        {
+                            blobsDeleted++;
+                        }
+                        else if (outcome.BlobKeptByRef)
+                        {
+                            blobsKept++;
+                        }
+
+                        // Each entry has the form "messageId:blobSha". Only hard purges enter the
+                        // proof hash.
+                        proofEntries.Add($"{meta.Id:N}:{meta.BlobSha256Hex}");
+                        break;
+                    case "SoftDeleted":
+                        executed++;
+                        reclaimedBytes += meta.SizeBytes;
+                        break;
+                    case "Archived":
+                        executed++;
+                        break;
+                    case "BlockedByLegalHold":
+                        blockedHold++;
+                        break;
+                    case "BlockedByWormRetention":
+                        blockedWorm++;
+                        break;
+                    case "SkippedArchiveMailbox":
+                        skippedArchive++;
+                        break;
+                    default:
+                        skippedErr++;
+                        break;
+                }
+            }
+
+            var proofHash = proofEntries.Count > 0 ? ComputeGdprProofHash(proofEntries) : null;
+            // A batch is partial only when something was blocked or skipped and fewer items
+            // executed than the batch holds. For example, 10 items with 8 executed and 2
+            // "AlreadyRemoved" still end as Executed.
+            var finalStatus = blockedHold + blockedWorm + skippedArchive + skippedErr > 0 && executed < batch.Items.Count
+                ? RetentionDispositionStatus.PartiallyExecuted
+                : RetentionDispositionStatus.Executed;
+            RetentionDispositionBatch? updatedBatch = null;
+            var reviewedAt = _time.GetUtcNow();
+            var cleanNote = Sanitize(note, 300);
+            var runRecord = new RetentionRunRecord
+            {
+                RunId = Guid.CreateVersion7(),
+                TenantId = batch.TenantId,
+                PolicyId = batch.PolicyId,
+                TriggeredBy = "disposition-approve:" + actor.Name,
+                StartedAtUtc = nowUtc,
+                CompletedAtUtc = reviewedAt,
+                EvaluatedAsOfUtc = nowUtc,
+                MailboxesEvaluated = principalCache.Count,
+                MessagesEvaluated = batch.Items.Count,
+                MoveToArchiveCount = batch.Action == RetentionAction.MoveToOnlineArchive ? executed : 0,
+                SoftDeleteCount = batch.Action == RetentionAction.SoftDelete ? executed : 0,
+                HardPurgeCount = batch.Action == RetentionAction.HardPurge ? executed : 0,
+                BlockedByLegalHold = blockedHold,
+                BlockedByWormRetention = blockedWorm,
+                SkippedArchiveMailbox = skippedArchive,
+                SkippedProtectedOrError = skippedErr,
+                BlobsPhysicallyDeleted = blobsDeleted,
+                BlobsKeptByReference = blobsKept,
+                ReclaimedBytes = reclaimedBytes,
+                GdprProofHashSha256 = proofHash
+            };
+
+            await _state.UpdateAsync(s =>
+            {
+                s.Dispositions ??= [];
+                var current = s.Dispositions.FirstOrDefault(b => b.Id == batchId);
+                // The status is checked again inside the atomic update. If it is no longer
+                // pending, the batch is left as it is, though the run record and proof are still
+                // appended.
+                if (current != null && current.Status == RetentionDispositionStatus.PendingApproval)
+                {
+                    current.Status = finalStatus;
+                    current.ReviewedBy = actor.Name;
+                    current.ReviewedAtUtc = reviewedAt;
+                    current.ReviewNote = cleanNote;
+                    foreach (var item in current.Items)
+                    {
+                        item.ExecutionOutcome = perItemOutcome.TryGetValue(item.MessageId, out var outcome)
+                            ? outcome
+                            : "NotExecuted";
+                    }
+
+                    updatedBatch = current;
+                }
+
+                s.Runs ??= [];
+                s.Runs.Add(runRecord);
+                // Only the newest 200 run records are kept in insertion order. At 201 records the
+                // oldest one is dropped.
+                s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
+                if (proofHash != null)
+                {
+                    s.HardPurgeProofs ??= [];
+                    s.HardPurgeProofs.Add(new GdprHardPurgeProof
+                    {
+                        Id = Guid.CreateVersion7(),
+                        RunId = runRecord.RunId,
+                        TenantId = batch.TenantId,
+                        PolicyId = batch.PolicyId,
+                        ProofHashSha256 = proofHash,
+                        PhysicalDeletionCount = executed,
+                        ReclaimedBytes = reclaimedBytes,
+                        BlobsPhysicallyDeleted = blobsDeleted,
+                        ExecutedAtUtc = nowUtc
+                    });
+                    s.HardPurgeProofs.RemoveRange(0, Math.Max(0, s.HardPurgeProofs.Count - 200));
+                }
+
+                return s;
+            }, ct).ConfigureAwait(false);
+
+            RecordAudit(actor.Name, "Retention.DispositionApproved", batchId.ToString("D"), remoteIp,
+                $"policy={batch.PolicyId:N}; action={batch.Action}; executed={executed}; blockedHold={blockedHold}; blockedWorm={blockedWorm}; blobsDeleted={blobsDeleted}; bytes={reclaimedBytes}; note={Sanitize(cleanNote, 80)}",
+                batch.TenantId);
+            // The proof audit event is written only for hard-purge batches that actually purged
+            // something.
+            if (batch.Action == RetentionAction.HardPurge && executed > 0 && proofHash != null)
+            {
+                RecordAudit(actor.Name, "Retention.GdprHardPurgeProof", $"batch:{batchId:N}/policy:{batch.PolicyId:N}", remoteIp,
+                    $"runId={runRecord.RunId:N}; count={executed}; bytes={reclaimedBytes}; blobsDeleted={blobsDeleted}; proofSha256={proofHash}",
+                    batch.TenantId);
+            }
+
+            return RetentionOpResult<RetentionDispositionBatch>.Success(updatedBatch!);
+        }
+        finally
+        {
+            _runGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Rejects a pending batch without cluster leadership, since no message is touched. Every item outcome
+    /// becomes "Rejected" and a rejection audit event is recorded.
+    /// </summary>
+    public async Task<RetentionOpResult<RetentionDispositionBatch>> RejectDispositionAsync(
+        Principal actor,
+        Guid batchId,
+        string? note = null,
+        string? remoteIp = null,
+        CancellationToken ct = default)
+    {
+        var pending = GetDisposition(batchId);
+        if (pending == null)
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(404, "NOT_FOUND", "Disposition batch not found.");
+        }
+
+        if (!AdminRoles.CanActOnTenant(actor, pending.TenantId))
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
+        }
+
+        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
+        }
+
+        // Rejection touches no message, so it needs neither the run gate nor cluster leadership.
+        var reviewedAt = _time.GetUtcNow();
+        var cleanNote = Sanitize(note, 300);
+        RetentionDispositionBatch? updated = null;
+        await _state.UpdateAsync(s =>
+        {
+            s.Dispositions ??= [];
+            var batch = s.Dispositions.FirstOrDefault(d => d.Id == batchId);
+            // This repeats the pending check atomically, so a concurrent approval or rejection
+            // wins and this call returns the 409 below.
+            if (batch != null && batch.Status == RetentionDispositionStatus.PendingApproval)
+            {
+                batch.Status = RetentionDispositionStatus.Rejected;
+                batch.ReviewedBy = actor.Name;
+                batch.ReviewedAtUtc = reviewedAt;
+                batch.ReviewNote = cleanNote;
+                foreach (var item in batch.Items)
+                {
+                    item.ExecutionOutcome = "Rejected";
+                }
+
+                updated = batch;
+            }
+
+            TrimDispositions(s);
+            return s;
+        }, ct).ConfigureAwait(false);
+
+        if (updated == null)
+        {
+            return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", "Disposition batch could not be rejected.");
+        }
+
+        RecordAudit(actor.Name, "Retention.DispositionRejected", batchId.ToString("D"), remoteIp,
+            $"policy={updated.PolicyId:N}; items={updated.ItemCount}; note={Sanitize(cleanNote, 120)}", updated.TenantId);
+        return RetentionOpResult<RetentionDispositionBatch>.Success(updated);
+    }
+
+    private async Task<RetentionEvaluationReport> EvaluateCoreAsync(
+        RetentionRunRequest request,
+        bool dryRun,
+        string? remoteIp,
+        CancellationToken ct)
+    {
+        await EnsureState().ConfigureAwait(false);
+        var state = _state.Current;
+        var asOf = request.AsOfUtc ?? _time.GetUtcNow();
+        var startedAt = _time.GetUtcNow();
+        // The per-policy page size is always between 1 and 500.
+        var limit = Math.Clamp(request.LimitPerPolicy, 1, 500);
+        // A one-off inline rule uses Guid.Empty as its id, which later marks its batch and
+        // blocked-item filtering.
+        var policies = (request.IsOneOffPolicyRun
+                ? [new RetentionPolicyRule
+                {
+                    Id = Guid.Empty,
+                    TenantId = request.TenantId,
+                    PrincipalId = request.PrincipalId,
+                    MailboxId = request.MailboxId,
+                    Scope = RetentionScopeKind.ExplicitMailbox,
+                    Action = request.InlinePolicy!.Action,
+                    RetentionDays = request.InlinePolicy.RetentionDays,
+                    ExcludeFromGoBdArchive = request.InlinePolicy.ExcludeFromGoBdArchive,
+                    PurgeOnlyFunctionalMailbox = request.InlinePolicy.PurgeOnlyFunctionalMailbox
+                }]
+                : state.Policies.Where(p => p.Enabled))
+            .OrderBy(p => p.Execution == RetentionExecutionMode.ProtectedNextStartup ? 0 : 1)
+            .ThenBy(p => p.Id)
+            .ToArray();
+
+        var moveCount = 0;
+        var softCount = 0;
+        var hardCount = 0;
+        var blockedHold = 0;
+        var blockedWorm = 0;
+        var skippedArchive = 0;
+        var skippedErr = 0;
+        var blobsDeleted = 0;
+        var blobsKept = 0;
+        long reclaimedBytes = 0;
+        var mailboxesEvaluated = 0;
+        var messagesEvaluated = 0;
+        var dispositionItems = new List<(Guid PolicyId, RetentionDispositionItem Item)>();
+
+        foreach (var policy in policies)
+        {
+            ct.ThrowIfCancellationRequested();
+            var principals = await ResolvePrincipalsAsync(policy, ct).ConfigureAwait(false);
+            foreach (var principal in principals)
+            {
+                var context = await BuildPrincipalContextAsync(principal, state, ct).ConfigureAwait(false);
+                if (context == null)
+                {
+                    continue;
+                }
+
+                var mailboxes = await ResolveMailboxesAsync(policy, context, ct).ConfigureAwait(false);
+                foreach (var mailbox in mailboxes)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    mailboxesEvaluated++;
+                    // A default-folder policy fans out over every mailbox of the principal. Any
+                    // other scope evaluates only the resolved mailbox.
+                    var descriptors = policy.Scope == RetentionScopeKind.DefaultFolder
+                        ? await _store.ListMailboxesAsync(context.PrincipalId, ct).ConfigureAwait(false)
+                        : [mailbox];
+                    foreach (var messageMailbox in descriptors)
+                    {
+                        // Users may switch between materially different cleanup rules per folder. A policy still
+                        // supplies tenant defaults, but a folder row is authoritative for that exact folder.
+                        var policyForMailbox = ApplyFolderTagOverride(policy, context, messageMailbox, state);
+                        // A null result means the folder's own row excludes it from this policy,
+                        // so none of its messages are read.
+                        if (policyForMailbox == null)
+                        {
+                            continue;
+                        }
+
+                        var messages = await _store.ListMessagesByIds(
+                                context.PrincipalId,
+                                messageMailbox.Id,
+                                Array.Empty<Guid>(),
+                                request.Offset,
+                                limit,
+                                ct)
+                            .ConfigureAwait(false);
+                        foreach (var message in messages)
+                        {
+                            // The cutoff is exclusive, so a message received exactly at
+                            // ReceivedBeforeUtc is skipped.
+                            if (request.ReceivedBeforeUtc is { } receivedBefore &&
+                                message.ReceivedAtUtc >= receivedBefore)
+                            {
+                                continue;
+                            }
+
+                            // Messages still being ingested are counted as WORM-blocked and never
+                            // reach the age check.
+                            if (!IsIngestionComplete(message, context))
+                            {
+                                blockedWorm++;
+                                continue;
+                            }
+
+                            var anchor = GetRetentionAnchor(message);
+                            var defaultFolderPolicy = IsDefaultFolderPolicyCandidate(
+                                policyForMailbox,
+                                messageMailbox,
+                                state,
+                                context);
+                            // Default-folder policies never act on messages younger than 100 days.
+                            // A 30-day rule acts at 100 days, while a 365-day rule stays at 365.
+                            var effectiveDays = defaultFolderPolicy
+                                ? Math.Max(100, policyForMailbox.RetentionDays)
+                                : policyForMailbox.RetentionDays;
+                            // NeverDelete skips the age check, so every ingested message in scope
+                            // is counted as evaluated.
+                            if (policyForMailbox.Action != RetentionAction.NeverDelete &&
+                                anchor.AddDays(effectiveDays) > asOf)
+                            {
+                                continue;
+                            }
+
+                            messagesEvaluated++;
+                            string outcomeName;
+                            var outcomeBlobDeleted = false;
+                            var outcomeBlobKeptByRef = false;
+                            // Dry runs still add to the counters and disposition items below,
+                            // using the outcome the action would produce.
+                            if (dryRun)
+                            {
+                                // A simulation only reports what the policy would do and never touches messages.
+                                outcomeName = SimulatedOutcome(policyForMailbox.Action);
+                            }
+                            else
+                            {
+                                var executedOutcome = await ExecuteSingleItemAsync(
+                                        context,
+                                        message,
+                                        policyForMailbox,
+                                        asOf,
+                                        ct)
+                                    .ConfigureAwait(false);
+                                outcomeName = executedOutcome.Outcome;
+                                outcomeBlobDeleted = executedOutcome.BlobDeleted;
+                                outcomeBlobKeptByRef = executedOutcome.BlobKeptByRef;
+                            }
+
+                            switch (outcomeName)
+                            {
+                                case "HardPurged":
+                                    hardCount++;
+                                    reclaimedBytes += message.SizeBytes;
+                                    if (outcomeBlobDeleted)
+                                    {
+                                        blobsDeleted++;
+                                    }
+
+                                    if (outcomeBlobKeptByRef)
+                                    {
+                                        blobsKept++;
+                                    }
+
+                                    break;
+                                case "SoftDeleted":
+                                    softCount++;
+                                    reclaimedBytes += message.SizeBytes;
+                                    break;
+                                case "Archived":
+                                    moveCount++;
+                                    break;
+                                case "BlockedByLegalHold":
+                                    blockedHold++;
+                                    break;
+                                case "BlockedByWormRetention":
+                                    blockedWorm++;
+                                    break;
+                                case "SkippedArchiveMailbox":
+                                    skippedArchive++;
+                                    break;
+                                default:
+                                    // The "Simulated" outcome for actions without a simulated
+                                    // result lands here as well.
+                                    skippedErr++;
+                                    break;
+                            }
+
+                            // Collect a disposition item for action-bearing policies.
+                            if (policyForMailbox.Action != RetentionAction.NeverDelete &&
+                                policyForMailbox.Action != RetentionAction.NeverArchive)
+                            {
+                                var humanReason = ResolveHumanReason(outcomeName, policyForMailbox.Action);
+                                dispositionItems.Add((policy.Id, new RetentionDispositionItem
+                                {
+                                    MessageId = message.Id,
+                                    PrincipalId = message.PrincipalId,
+                                    MailboxId = message.MailboxId,
+                                    Mailbox = messageMailbox.Name,
+                                    Subject = message.Subject,
+                                    From = message.From,
+                                    ReceivedAtUtc = message.ReceivedAtUtc,
+                                    AgeDays = Math.Max(0, (int)(asOf - anchor).TotalDays),
+                                    StorageStage = message.StorageStage,
+                                    SizeBytes = message.SizeBytes,
+                                    BlobSha256Hex = message.BlobSha256Hex,
+                                    PerItemOutcome = outcomeName,
+                                    HumanReason = humanReason
+                                }));
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        // Persist one disposition batch per policy that collected items.
+        if (dispositionItems.Count > 0)
+        {
+            var batches = new List<RetentionDispositionBatch>();
+            var grouped = dispositionItems
+                .GroupBy(i => i.PolicyId)
+                .ToDictionary(g => g.Key, g => g.Select(i => i.Item).ToList());
+            // Batches follow the sorted policy order, so protected policies are written first.
+            foreach (var policy in policies)
+            {
+                if (!grouped.TryGetValue(policy.Id, out var items))
+                {
+                    continue;
+                }
+
+                // Only the inline one-off run drops blocked items. Stored policies keep them in
+                // the batch for review.
+                items.RemoveAll(i => policy.Id == Guid.Empty && (i.PerItemOutcome == "BlockedByLegalHold" || i.PerItemOutcome == "BlockedByWormRetention"));
+
+                if (!items.Any())
+                {
+                    continue;
+                }
+                // Each batch holds at most MaxMessagesPerRun items, taken in collection order.
+                if (items.Count > request.MaxMessagesPerRun)
+                {
+                    items = items.Take(request.MaxMessagesPerRun).ToList();
+                }
+
+                batches.Add(new RetentionDispositionBatch
+                {
+                    Id = Guid.CreateVersion7(),
+                    TenantId = request.TenantId ?? policy.TenantId,
+                    PolicyId = policy.Id,
+                    PolicyName = policy.Name,
+                    Action = policy.Action,
+                    RetentionDays = policy.RetentionDays,
+                    ExcludeFromGoBdArchive = policy.ExcludeFromGoBdArchive,
+                    PurgeOnlyFunctionalMailbox = policy.PurgeOnlyFunctionalMailbox,
+                    CreatedAtUtc = _time.GetUtcNow(),
+                    CreatedBy = request.CreatedBy,
+                    Status = RetentionDispositionStatus.PendingApproval,
+                    HumanReason = policy.Action == RetentionAction.SoftDelete ? "Past soft-delete retention"
+                        : policy.Action == RetentionAction.MoveToOnlineArchive ? "Past online-archive retention"
+                        : "Past hard-delete retention",
+                    LegalBasis = policy.ExcludeFromGoBdArchive ? "Policy excludes archive movement" : "Retention policy requires disposition",
+                    Items = items
+                });
+            }
+
+            if (batches.Count > 0)
+            {
+                await _state.UpdateAsync(s =>
+                {
+                    s.Dispositions ??= [];
+                    s.Dispositions.AddRange(batches);
+                    // The newest 200 batches by creation time are kept, and older ones, pending or
+                    // not, are dropped.
+                    s.Dispositions = s.Dispositions
+                        .OrderByDescending(b => b.CreatedAtUtc)
+                        .Take(200)
+                        .ToList();
+                    return s;
+                }, ct).ConfigureAwait(false);
+            }
+        }
+
+        var completedAt = _time.GetUtcNow();
+        var report = new RetentionEvaluationReport(
+            mailboxesEvaluated,
+            messagesEvaluated,
+            moveCount,
+            softCount,
+            hardCount,
+            blockedHold,
+            blockedWorm,
+            skippedArchive,
+            skippedErr,
+            blobsDeleted,
+            blobsKept,
+            reclaimedBytes);
+        // A proof is computed only for live runs that hard-purged at least one message.
+        var proofHash = !dryRun && hardCount > 0
+            ? ComputeGdprProofHash(report)
+            : null;
+        await _state.UpdateAsync(s =>
+        {
+            s.Runs ??= [];
+            s.Runs.Add(new RetentionRunRecord
+            {
+                RunId = Guid.CreateVersion7(),
+                TenantId = request.TenantId,
+                PolicyId = request.InlinePolicy == null && request.PolicyId == null
+                    ? null
+                    : request.PolicyId ?? Guid.Empty,
+                TriggeredBy = request.CreatedBy,
+                StartedAtUtc = startedAt,
+                CompletedAtUtc = completedAt,
+                EvaluatedAsOfUtc = asOf,
+                MailboxesEvaluated = mailboxesEvaluated,
+                MessagesEvaluated = messagesEvaluated,
+                MoveToArchiveCount = moveCount,
+                SoftDeleteCount = softCount,
+                HardPurgeCount = hardCount,
+                BlockedByLegalHold = blockedHold,
+                BlockedByWormRetention = blockedWorm,
+                SkippedArchiveMailbox = skippedArchive,
+                SkippedProtectedOrError = skippedErr,
+                BlobsPhysicallyDeleted = blobsDeleted,
+                BlobsKeptByReference = blobsKept,
+                ReclaimedBytes = reclaimedBytes,
+                GdprProofHashSha256 = proofHash
+            });
+            s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
+            if (proofHash != null)
+            {
+                s.HardPurgeProofs ??= [];
+                s.HardPurgeProofs.Add(new GdprHardPurgeProof
+                {
+                    Id = Guid.CreateVersion7(),
+                    RunId = s.Runs[^1].RunId,
+                    TenantId = request.TenantId,
+                    PolicyId = Guid.Empty,
+                    ProofHashSha256 = proofHash,
+                    PhysicalDeletionCount = hardCount,
+                    ReclaimedBytes = reclaimedBytes,
+                    BlobsPhysicallyDeleted = blobsDeleted,
+                    ExecutedAtUtc = completedAt
+                });
+                s.HardPurgeProofs.RemoveRange(0, Math.Max(0, s.HardPurgeProofs.Count - 200));
+            }
+
+            return s;
+        }, ct).ConfigureAwait(false);
+
+        RecordAudit(
+            request.CreatedBy,
+            dryRun ? "Retention.Simulation" : "Retention.Run",
+            "-",
+            remoteIp,
+            $"mailboxes={mailboxesEvaluated}; messages={messagesEvaluated}; move={moveCount}; soft={softCount}; hard={hardCount}; holds={blockedHold}; worm={blockedWorm}; bytes={reclaimedBytes}; control={request.IsOneOffPolicyRun}",
+            request.TenantId);
+        if (hardCount > 0 && proofHash != null)
+        {
+            RecordAudit(
+                request.CreatedBy,
+                "Retention.GdprHardPurgeProof",
+                "-",
+                remoteIp,
+                $"count={hardCount}; bytes={reclaimedBytes}; blobsDeleted={blobsDeleted}; proofSha256={proofHash}",
+                request.TenantId);
+        }
+
+        return report;
+    }
+
+    /// <summary>
+    /// Only actions that change messages map to the outcome names counted above. All others yield
+    /// "Simulated".
+    /// </summary>
+    private static string SimulatedOutcome(RetentionAction action) => action switch
+    {
+        RetentionAction.HardPurge => "HardPurged",
+        RetentionAction.SoftDelete => "SoftDeleted",
+        RetentionAction.MoveToOnlineArchive => "Archived",
+        _ => "Simulated"
+    };
+}
