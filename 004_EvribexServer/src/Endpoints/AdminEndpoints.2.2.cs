@@ -8,7 +8,7 @@ using Evribex.Server.Services.Operations;
 
 namespace Evribex.Server.Endpoints;
 
-internal static partial class AdminEndpoints
+public static partial class AdminEndpoints
 {
     /// <summary>
     /// Maps the routes that read and replace the blocked-hash and DNS blocklist lists.

@@ -27,7 +27,7 @@ namespace Evribex.Server.Endpoints;
 
 public static partial class AdminEndpoints
 {
-    public static WebApplication MapAdminEndpoints(this WebApplication app)
+    public static IEndpointRouteBuilder MapAdminEventTraceEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapGet("/v1/admin/events/trace", async (int? limit, HttpContext http, IMailStore store, WebAuthnMfa auth, AdminEventTraceBuffer traceBuffer, CancellationToken ct) =>
         {

@@ -30,7 +30,7 @@ public static partial class AdminEndpoints
     /// Registers the admin routes. Every handler calls RequireAdminAsync first, with the role that
     /// action needs, and returns its error result unchanged.
     /// </summary>
-    public static void MapAdminEndpoints(this WebApplication app, IConfiguration configuration)
+    public static void MapAdminEndpoints(this IEndpointRouteBuilder app, IConfiguration configuration)
     {
         // Overview for the dashboard. Tenant-scoped admins get counts and outbound stats narrowed
         // to their tenant, while server-wide fields are the same for every admin.

@@ -12,7 +12,7 @@ namespace Evribex.Server.Endpoints;
 
 public static partial class AdminEndpoints
 {
-    public static void MapAdminEndpoints(this WebApplication app)
+    public static void MapAdminUserAndDomainOverviewEndpoints(this IEndpointRouteBuilder app)
     {
         var r = app.MapGroup("/api/admin")
            .WithTags("Admin")

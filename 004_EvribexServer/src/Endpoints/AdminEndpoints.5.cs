@@ -21,7 +21,7 @@ using Microsoft.Extensions.FileSystemGlobbing.Abstractions;
 namespace Evribex.Server.Endpoints;
 public static partial class AdminEndpoints
 {
-public static void Register(WebApplication app)
+public static void MapAdminTlsCertificateAndDomainListEndpoints(this IEndpointRouteBuilder app)
 {
 app.MapPost("/api/admin/tls/cert/delete", async (
         string domainName,

@@ -12,7 +12,7 @@ using Evribex.Server.Services.Operations;
 
 namespace Evribex.Server.Endpoints;
 
-internal static partial class AdminEndpoints
+public static partial class AdminEndpoints
 {
     /// <summary>
     /// Maps the operations-alert admin routes onto the group and returns the same group so calls
