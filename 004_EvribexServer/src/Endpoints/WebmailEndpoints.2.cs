@@ -1941,5 +1941,7 @@ public static partial class WebmailEndpoints
             await store.DeleteAddressAsync(match.Address, ct);
             return Results.Ok(new { Success = true });
         });
+
+        app.MapWebmailDraftEndpoints();
     }
 }
