@@ -26,8 +26,6 @@ public sealed record CalendarMessageAnswerDto(
     string? Language = null,
     string? TimeZone = null);
 
-public sealed record AdminSharedCalendarDto(string Name);
-
 public sealed record AdminCalendarAccessDto(
     string GranteeType,
     string Grantee,

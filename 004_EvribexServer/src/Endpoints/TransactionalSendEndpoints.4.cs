@@ -21,27 +21,6 @@ namespace Evribex.Server.Endpoints;
 /// </summary>
 public static partial class TransactionalSendEndpoints
 {
-    // S∞ type-safe orchestrator result of single-recipient transactional send execution.
-    // Contains either success payload (Result + Reservation) or denial payload (HTTP status + error code + message).
-    internal sealed record SingleSendExecutionOutcome(
-        bool Succeeded,
-        int HttpStatus = 0,
-        string? ErrorCode = null,
-        string? ErrorMessage = null,
-        IReadOnlyDictionary<string, object?>? ErrorExtra = null,
-        bool IdempotentReplay = false,
-        bool SkippedAllSuppressed = false,
-        ComposeMailResultDto? Result = null,
-        TransactionalQuotaReservationResult? Reservation = null,
-        DeliverySendContext? Delivery = null,
-        string EffectiveCategory = "transactional",
-        string? StreamSlug = null,
-        IReadOnlyList<SuppressionEntryDto>? SuppressedRecipients = null,
-        bool OneClickUnsubscribeInjected = false,
-        int? RetryAfterSeconds = null,
-        string? RateLimitCategory = null,
-        string? RateLimitProvider = null);
-
     /// <summary>
     /// S∞ request-tier context passed across a bulk transactional request.
     /// Allows pre-resolving server-wide and application-specific identities once per HTTP call.

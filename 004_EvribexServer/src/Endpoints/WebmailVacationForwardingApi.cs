@@ -1,27 +1,5 @@
 namespace Evribex.Server.Endpoints;
 
-/// <summary>
-/// Request body for PUT /api/mail/vacation, consumed by the shared vacation pipeline.
-/// </summary>
-public sealed class UpdateVacationSettingsDto
-{
-    public bool Enabled { get; set; }
-    public Evribex.Core.VacationMethod Method { get; set; }
-    public string? Subject { get; set; }
-    public string? Body { get; set; }
-    public DateTimeOffset? Start { get; set; }
-    public DateTimeOffset? End { get; set; }
-    /// <summary>
-    /// Time-of-day window bounds; how they combine with Start and End and ActiveDays is decided in
-    /// the pipeline.
-    /// </summary>
-    public TimeSpan? WindowTimeOfDayStart { get; set; }
-    public TimeSpan? WindowTimeOfDayEnd { get; set; }
-    public System.Collections.Generic.List<System.DayOfWeek>? ActiveDays { get; set; }
-    public string? UserTimeZone { get; set; }
-    public int VacationOncePerNSenders { get; set; }
-}
-
 public sealed class NotificationPrefsDto
 {
     /// <summary>
@@ -35,13 +13,3 @@ public sealed class NotificationPrefsDto
     public string? ReadingPanePreference { get; set; }
 }
 
-/// <summary>
-/// An empty or blank ForwardingAddress clears the stored target; any other value must be a bare
-/// domain or a full address.
-/// </summary>
-public sealed class UpdateForwardingSettingsDto
-{
-    public bool Enabled { get; set; }
-    public string? ForwardingAddress { get; set; }
-    public bool KeepCopy { get; set; }
-}
