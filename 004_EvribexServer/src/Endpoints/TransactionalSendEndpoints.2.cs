@@ -190,6 +190,7 @@ public static partial class TransactionalSendEndpoints
     public static void MapTransactionalSendEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapEspStreamsAndPoolsAdminEndpoints();
+        app.MapGroup("/api/v1").MapTransactionalSendEndpoints(new HttpContextAccessor());
 
         app.MapPost("/api/v1/send", async (
             TransactionalSendRequestDto body,
