@@ -6,10 +6,6 @@ using System.Threading.Channels;
 using Evribex.Core.Events;
 using Evribex.Storage;
 
-public sealed record ProtocolLogFileDto(string Name, string Category, string Date, long SizeBytes);
-public sealed record ProtocolLogLineDto(string Time, string Category, string SessionId, string RemoteIp, string Direction, string Text);
-public sealed record ProtocolLogSettingsDto(bool Enabled, Dictionary<string, bool> Categories, int RetentionDays);
-
 /// <summary>
 /// Full protocol/event log. Subscribes to the in-process event bus and writes one tab-separated
 /// line per event into daily files per category. A single background writer keeps the hot path

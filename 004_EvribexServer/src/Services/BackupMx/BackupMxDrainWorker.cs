@@ -1488,9 +1488,3 @@ public sealed partial class BackupMxDrainWorker : BackgroundService
         }
     }
 }
-
-public record BackupMxDrainRuntimeSnapshot(
-    int RuntimeCurrentRatePerMin,
-    int RuntimeAllowedConnections,
-    int RuntimeActiveConnections,
-    DateTimeOffset? RuntimeNextCanaryAtUtc);

@@ -5,7 +5,7 @@ namespace Evribex.Server.Services.DnsFailover;
 /// <summary>
 /// Cloudflare DNS-API provider.
 /// </summary>
-public sealed class CloudflareDnsProvider : IDnsFailoverProvider
+public sealed partial class CloudflareDnsProvider : IDnsFailoverProvider
 {
     /// <summary>
     /// Missing fields or a null record yield empty strings and a zero TTL.

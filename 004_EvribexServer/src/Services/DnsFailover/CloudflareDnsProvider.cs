@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 namespace Evribex.Server.Services.DnsFailover;
 
 /// <summary>Cloudflare DNS provider. Auth: a single API token (Bearer). Records are created DNS only (not proxied).</summary>
-public sealed class CloudflareDnsProvider : IDnsFailoverProvider
+public sealed partial class CloudflareDnsProvider : IDnsFailoverProvider
 {
     private readonly HttpClient _http;
     private readonly string _apiToken, _baseUrl;

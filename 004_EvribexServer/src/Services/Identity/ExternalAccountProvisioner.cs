@@ -4,21 +4,6 @@ using Evribex.Core.Domain;
 
 namespace Evribex.Server.Services.Identity;
 
-/// <summary>Result of synchronizing one object.</summary>
-/// <param name="Outcome">created / updated / adopted / unchanged / disabled / enabled / skipped / conflict.</param>
-/// <param name="Name">Account name (primary address).</param>
-/// <param name="Principal">The account object after synchronization (<c>null</c> when none was found).</param>
-/// <param name="Link">Binding with updated external ID and "missing in directory" flag.</param>
-/// <param name="Changes">Human readable description of changes (regardless of <c>apply</c>).</param>
-/// <param name="Message">Reason only when skipped / conflict.</param>
-public sealed record ProvisionResult(
-    string Outcome,
-    string Name,
-    Principal? Principal,
-    PrincipalIdentityLink? Link,
-    IReadOnlyList<string> Changes,
-    string? Message);
-
 /// <summary>Creates or updates local accounts from source data.</summary>
 /// <remarks>
 /// Without identity link information, matching is by name: a human account can be taken over
