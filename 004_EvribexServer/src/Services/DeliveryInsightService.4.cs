@@ -278,10 +278,4 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
     /// <summary>Releases a stream slot <see cref="TryEnterStream(string)"/> claimed.</summary>
     public void LeaveStream(string key)
         => _streams.AddOrUpdate(key, 0, (_, v) => Math.Max(0, v - 1));
-
-    private sealed partial record WebhookWork(
-        IReadOnlyList<DeliveryEventRecord> Events,
-        IReadOnlyList<string> Tags,
-        string Metadata,
-        string MessageId);
 }

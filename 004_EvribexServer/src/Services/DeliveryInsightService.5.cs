@@ -7,7 +7,7 @@ namespace Evribex.Server.Services;
 public sealed partial class DeliveryInsightService : BackgroundService, IDeliveryOutcomeSink
 {
     /// <summary>One batch of delivery events queued for the configured webhook sinks.</summary>
-    private sealed partial record WebhookWork(
+    private sealed record WebhookWork(
         IReadOnlyList<DeliveryEventRecord> Events,
         IReadOnlyList<string> Tags,
         string Metadata,

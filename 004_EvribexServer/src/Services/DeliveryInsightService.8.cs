@@ -32,65 +32,6 @@ namespace Evribex.Server.Services;
 public sealed partial class DeliveryInsightService
     : Microsoft.Extensions.Hosting.BackgroundService, IDeliveryOutcomeSink
 {
-    /// <summary>
-    /// Runs every pump and catch-up task until shutdown, then sweeps retention once at startup and
-    /// then once per hour. Cancellation through stoppingToken ends it quietly.
-    /// </summary>
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        // Subscribes before the pumps start, so locally published events raised during startup are
-        // not lost. The finally block always unsubscribes.
-        if (_bus is MailEventBus localBus)
-            localBus.LocalEventPublished += OnLocalEvent;
-        try
-        {
-            // The pumps start with CancellationToken.None so Task.Run cannot skip starting them.
-            // They watch stoppingToken themselves and are awaited after the loop ends.
-            var liveEvents = Task.Run(() => PumpLiveEventsAsync(stoppingToken), CancellationToken.None);
-            var outcomeBatches = Task.Run(() => PumpOutcomeBatchesAsync(stoppingToken), CancellationToken.None);
-            await LoadTrackedItemsAsync(stoppingToken).ConfigureAwait(false);
-            // Catch-up runs after the tracked set is loaded, because it works on that set.
-            var catchUp = Task.Run(() => CatchUpTrackedSendsAsync(stoppingToken), CancellationToken.None);
-            await EnsureVerpKeyAsync(stoppingToken).ConfigureAwait(false);
-
-            using var timer = new PeriodicTimer(TimeSpan.FromHours(1));
-            // A do/while runs the first sweep right away instead of waiting an hour for the first
-            // tick.
-            do
-            {
-                try
-                {
-                    var rows = await _store.PurgeAsync(DateTimeOffset.UtcNow - Retention, stoppingToken).ConfigureAwait(false);
-                    if (rows > 0)
-                        _logger.LogInformation("Delivery Insight removed {Rows} rows older than {Days} days.", rows, (int)Retention.TotalDays);
-                    // Bounds the send-info cache. Entries come back from the store on demand, so
-                    // clearing it costs only extra lookups.
-                    if (_sendInfo.Count > 20000)
-                        _sendInfo.Clear();
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    // A failed sweep is logged and the next tick tries again. It must not stop the
-                    // service.
-                    _logger.LogWarning(ex, "Delivery Insight retention sweep failed.");
-                }
-            }
-            while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false));
-
-            await liveEvents.ConfigureAwait(false);
-            await outcomeBatches.ConfigureAwait(false);
-            await catchUp.ConfigureAwait(false);
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-        finally
-        {
-            if (_bus is MailEventBus bus)
-                bus.LocalEventPublished -= OnLocalEvent;
-        }
-    }
-
     private async Task WriteSuppressionIfHardBounceAsync(
         DeliveryRecipientRecord r, string? bounceClass, bool permanent,
         string? diagnostic, CancellationToken ct)

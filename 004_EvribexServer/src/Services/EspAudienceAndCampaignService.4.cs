@@ -91,9 +91,6 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         public readonly SemaphoreSlim Lock = new(1, 1);
     }
 
-    private sealed partial record DoiTokenPayload(
-        Guid t, Guid a, string e, string l, string d, long exp, string src, string tpl, string r, DateTimeOffset? iat = null);
-
     // -----------------------------------------------------------------
     //  Campaign lifecycle control
     // -----------------------------------------------------------------

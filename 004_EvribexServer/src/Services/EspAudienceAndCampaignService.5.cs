@@ -159,43 +159,4 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         string d,
         long exp,
         Guid? s);
-
-    // ─────────────────────────────────────────────────────────── Constructor
-
-    public EspAudienceAndCampaignService(
-        IEspambotAgentService espbot,
-        IClusterCoordinator cluster,
-        Evribex.Core.Events.IMailEventBus eventBus,
-        Evribex.Core.Security.IVaultedSecretResolver vaultResolver,
-        Evribex.Core.Notifications.INotificationService notifications,
-        IMailNetworkClient network,
-        IDashboardMetricsStore metrics,
-        IDashboardSettingsService settings,
-        ILogger<EspAudienceAndCampaignService> logger,
-        TimeProvider? time = null)
-    {
-        _espbot = espbot;
-        _cluster = cluster;
-        _eventBus = eventBus;
-        _vaultResolver = vaultResolver;
-        _notifications = notifications;
-        _network = network;
-        _metrics = metrics;
-        _settings = settings;
-        _logger = logger;
-        // Falls back to the system clock when no TimeProvider is given, so callers that need
-        // controlled time can pass their own.
-        _time = time ?? TimeProvider.System;
-    }
-
-    private readonly IEspambotAgentService _espbot;
-    private readonly IClusterCoordinator _cluster;
-    private readonly Evribex.Core.Events.IMailEventBus _eventBus;
-    private readonly Evribex.Core.Security.IVaultedSecretResolver _vaultResolver;
-    private readonly Evribex.Core.Notifications.INotificationService _notifications;
-    private readonly IMailNetworkClient _network;
-    private readonly IDashboardMetricsStore _metrics;
-    private readonly IDashboardSettingsService _settings;
-    private readonly ILogger<EspAudienceAndCampaignService> _logger;
-    private readonly TimeProvider _time;
 }

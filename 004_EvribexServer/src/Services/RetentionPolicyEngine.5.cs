@@ -571,12 +571,5 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
 
         /// <summary>Recent run summaries (newest first).</summary>
         public List<RetentionRunRecord> RunHistory { get; set; } = [];
-    }
-
-    /// <summary>Outcome of executing a policy against a single message meta.</summary>
-    private sealed partial record SingleItemOutcome(
-        string AuditAction,
-        string Reason,
-        bool ApprovalPending,
-        bool PolicyExceededGobdHardDelete);
+    
 }

@@ -8,7 +8,7 @@ namespace Evribex.Server.Services;
 
 public sealed partial class RetentionPolicyEngine : BackgroundService
 {
-    private sealed partial record SingleItemOutcome(
+    private sealed record SingleItemOutcome(
         string Outcome,
         string? Reason = null,
         bool BlobDeleted = false,

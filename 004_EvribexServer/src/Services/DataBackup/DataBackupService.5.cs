@@ -67,18 +67,6 @@ public sealed partial class DataBackupService
 
     sealed record WriteResult(string StoredSha, long StoredSize, string PlainSha, long PlainSize);
 
-    public sealed partial record TargetOverview(
-        Guid Id,
-        string Name,
-        string Kind,
-        string Location,
-        DataBackupRunRecord? LastRun,
-        DataBackupRunRecord? LastSuccess,
-        DataBackupVerifyRecord? LastVerification,
-        long? StorageBytes,
-        BlobLockMode ObjectLockMode,
-        DataBackupRetention Retention);
-
     /// <summary>
     /// Builds a row filter: the value in column col must be text and in set. Rows whose cell gives
     /// no text are excluded.

@@ -51,26 +51,6 @@ public sealed partial class DataBackupService
     /// <summary>Upper bound for the parallel-upload setting.</summary>
     public const int MaxUploadParallelism = 32;
 
-    /// <summary>Input shape for creating or editing a backup target.</summary>
-    public sealed class TargetInput
-    {
-        public Guid? Id { get; set; }
-        public string? Name { get; set; }
-        public string? Kind { get; set; }
-        public string? Path { get; set; }
-        public string? S3Endpoint { get; set; }
-        public string? S3Region { get; set; }
-        public string? S3Bucket { get; set; }
-        public string? S3Prefix { get; set; }
-        public string? S3AccessKey { get; set; }
-        /// <summary>Plaintext secret key; null/empty keeps the stored one on edit.</summary>
-        public string? S3SecretKey { get; set; }
-        public bool? S3ForcePathStyle { get; set; }
-        public BlobLockMode? ObjectLockMode { get; set; }
-        public int? ObjectLockDays { get; set; }
-        public DataBackupRetention? Retention { get; set; }
-    }
-
     public DataBackupService(
         System.IServiceProvider services,
         IOptions<StorageOptions> storage,
