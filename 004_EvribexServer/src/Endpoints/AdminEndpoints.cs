@@ -1,24 +1,3 @@
-using System.Security.Cryptography;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Evribex.Core.Abstractions;
-using Evribex.Core.Diagnostics;
-using Evribex.Core.Domain;
-using Evribex.Core.Dto;
-using Evribex.Core.Events;
-using Evribex.Protocols.Smtp.Smtp.Outbound;
-using Evribex.Security.Adapter;
-using Evribex.Security.Auth;
-using Evribex.Security.Tls;
-using Evribex.Server.Hubs;
-using Evribex.Server.Services;
-using Evribex.Storage.Caching;
-using Evribex.Storage.Adapter;
-using Evribex.Storage.Extensions;
-using Evribex.Storage.Repositories;
-using Npgsql;
-using System.Linq;
-
 namespace Evribex.Server.Endpoints;
 
 /// <summary>
