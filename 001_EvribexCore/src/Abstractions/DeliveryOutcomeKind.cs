@@ -6,8 +6,8 @@ public enum DeliveryOutcomeKind
     /// The numbers are pinned, so new kinds should be appended rather than reordered.
     /// </summary>
     Delivered = 0,
-    Deferred = 1,
-    Bounced = 2,
+    Transient = 1,
+    Permanent = 2,
     Suppressed = 3,
     Cancelled = 4,
 }

@@ -3,19 +3,6 @@ using Evribex.Core.Protocol.Smtp;
 
 namespace Evribex.Core.Abstractions;
 
-/// <summary>
-/// One recipient's row in a <see cref="DeliveryAttemptReport"/>.
-/// We mirror the SMTP-level classification (success / transient /
-/// permanent) plus the final response code so the durable queue
-/// store can both update its row status and write a meaningful
-/// audit entry.
-/// </summary>
-public sealed record DeliveryRecipientOutcome(
-    string Recipient,
-    DeliveryAttemptStatus Status,
-    SmtpStatus? SmtpStatus,
-    string Diagnostic);
-
 /// <summary>Per-recipient classification result, written into a <see cref="DeliveryRecipientOutcome"/>.</summary>
 public enum DeliveryAttemptStatus
 {

@@ -1,3 +1,5 @@
+using Evribex.Core.Domain;
+
 namespace Evribex.Core.Abstractions;
 
 /// <summary>

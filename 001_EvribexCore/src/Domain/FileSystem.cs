@@ -1,3 +1,5 @@
+using Evribex.Core.Abstractions;
+
 namespace Evribex.Core.Domain;
 
 /// <summary>

@@ -1,4 +1,4 @@
-namespace Evribex.Core.Domain;
+namespace Evribex.Core.Abstractions;
 
 /// <summary>Outcome of inbound journal-recipient routing.</summary>
 public enum JournalRecipientDecision
@@ -10,5 +10,5 @@ public enum JournalRecipientDecision
     Accept = 1,
 
     /// <summary>Journalling refused — reject the recipient.</summary>
-    Refuse = 2,
+    Reject = 2,
 }

@@ -5,7 +5,7 @@ namespace Evribex.Core.Events;
 /// from this base, so they get structural equality, <c>with</c>-expression support and
 /// a deconstructor.
 /// </summary>
-public abstract record ServerEvent(DateTimeOffset TimestampUtc)
+public abstract partial record ServerEvent(DateTimeOffset TimestampUtc)
 {
     /// <summary>
     /// Declared outside the primary constructor, so it is absent from the deconstructor and derived

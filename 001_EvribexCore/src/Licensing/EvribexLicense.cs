@@ -665,33 +665,33 @@ public static class EvribexLicense
                 : $"Kostenloses Kontingent ({CommunityFreeMailboxes} Konten) ausgeschöpft. Bestehender Mailverkehr läuft uneingeschränkt weiter; für weitere Konten wird eine Lizenz für die Gesamtzahl benötigt (ab {MinimumEnterpriseMailboxes} Konten).";
 
             return WithFreeTier(new LicenseEvaluationSnapshot(
-                state: LicenseStateKind.Free,
-                planName: "Community (Free)",
-                accountEmail: null,
-                licenseId: null,
-                version: 0,
-                activeUserMailboxes: activeUserMailboxes,
-                licensedMailboxes: CommunityFreeMailboxes,
-                exchangeAddonLicensedMailboxes: 0,
-                issuedAtUtc: null,
-                expiresAtUtc: null,
-                graceEndsAtUtc: null,
-                graceDaysRemaining: 0,
-                isOverLimit: overFreeAllowance,
-                requiresNewKey: belowFreeAllowance,
-                message: message,
-                deploymentId: deploymentId,
-                portalUrl: OfficialPortalUrl,
-                freeMailboxes: CommunityFreeMailboxes,
-                grantedMsProtocolMailboxes: 0,
-                exchangeAddonAccounts: 0,
-                tier: LicenseTier.Free,
-                keyTier: null,
-                unlimitedLicensedMailboxes: false,
-                brandingCustomizationAllowedFromUtc: null,
-                isTrial: false,
-                boundClusterId: null,
-                archivedMailboxes: 0));
+                State: LicenseStateKind.Free,
+                PlanName: "Community (Free)",
+                AccountEmail: null,
+                LicenseId: null,
+                Version: 0,
+                ActiveUserMailboxes: activeUserMailboxes,
+                EffectiveAllowedMailboxes: CommunityFreeMailboxes,
+                PurchasedMailboxes: 0,
+                IssuedAtUtc: null,
+                ExpiresAtUtc: null,
+                GraceEndsAtUtc: null,
+                GraceDaysRemaining: 0,
+                IsOverQuota: overFreeAllowance,
+                CanCreateMailbox: belowFreeAllowance,
+                StatusMessage: message,
+                DeploymentId: deploymentId,
+                PortalBaseUrl: OfficialPortalUrl,
+                FreeMailboxes: CommunityFreeMailboxes,
+                ExchangeAddonAccounts: 0,
+                PurchasedExchangeAddonAccounts: 0,
+                Tier: LicenseTier.Free,
+                KeyTier: null,
+                MailboxesUnlimited: false,
+                MsProtocolsUntilUtc: null,
+                MsProtocolsUnlocked: false,
+                BoundClusterId: null,
+                LicensedArchivedMailboxes: 0));
         }
 
         if (!TryVerifyTokenCore(rawToken, out var payload, out var verifyError, unitTestPublicKeyOverride) ||
@@ -711,36 +711,36 @@ public static class EvribexLicense
         if (isRevokedTombstone)
         {
             return WithFreeTier(new LicenseEvaluationSnapshot(
-                state: LicenseStateKind.Revoked,
-                planName: $"{payload.PlanName} (Widerrufen)",
-                accountEmail: payload.AccountEmail,
-                licenseId: payload.LicenseId,
-                version: payload.Version,
-                activeUserMailboxes: activeUserMailboxes,
-                licensedMailboxes: CommunityFreeMailboxes,
-                exchangeAddonLicensedMailboxes: 0,
-                issuedAtUtc: payload.IssuedAtUtc,
-                expiresAtUtc: payload.ExpiresAtUtc,
-                graceEndsAtUtc: null,
-                graceDaysRemaining: 0,
-                isOverLimit: activeUserMailboxes > CommunityFreeMailboxes,
-                requiresNewKey: activeUserMailboxes < CommunityFreeMailboxes,
-                message:
+                State: LicenseStateKind.Revoked,
+                PlanName: $"{payload.PlanName} (Widerrufen)",
+                AccountEmail: payload.AccountEmail,
+                LicenseId: payload.LicenseId,
+                Version: payload.Version,
+                ActiveUserMailboxes: activeUserMailboxes,
+                EffectiveAllowedMailboxes: CommunityFreeMailboxes,
+                PurchasedMailboxes: 0,
+                IssuedAtUtc: payload.IssuedAtUtc,
+                ExpiresAtUtc: payload.ExpiresAtUtc,
+                GraceEndsAtUtc: null,
+                GraceDaysRemaining: 0,
+                IsOverQuota: activeUserMailboxes > CommunityFreeMailboxes,
+                CanCreateMailbox: activeUserMailboxes < CommunityFreeMailboxes,
+                StatusMessage:
                     $"Lizenz für {payload.AccountEmail} wurde von der Lizenzstelle widerrufen. Anmelden können " +
                     $"sich nur noch die {CommunityFreeMailboxes} ältesten Benutzerkonten; bitte neuen " +
                     $"Lizenzschlüssel auf evribex.com abrufen.",
-                deploymentId: deploymentId,
-                portalUrl: OfficialPortalUrl,
-                freeMailboxes: CommunityFreeMailboxes,
-                grantedMsProtocolMailboxes: 0,
-                exchangeAddonAccounts: 0,
-                tier: LicenseTier.Free,
-                keyTier: tier,
-                unlimitedLicensedMailboxes: false,
-                brandingCustomizationAllowedFromUtc: null,
-                isTrial: false,
-                boundClusterId: null,
-                archivedMailboxes: 0));
+                DeploymentId: deploymentId,
+                PortalBaseUrl: OfficialPortalUrl,
+                FreeMailboxes: CommunityFreeMailboxes,
+                ExchangeAddonAccounts: 0,
+                PurchasedExchangeAddonAccounts: 0,
+                Tier: LicenseTier.Free,
+                KeyTier: tier,
+                MailboxesUnlimited: false,
+                MsProtocolsUntilUtc: null,
+                MsProtocolsUnlocked: false,
+                BoundClusterId: null,
+                LicensedArchivedMailboxes: 0));
         }
 
         // Cluster binding is checked before any expiry logic, so a key bound elsewhere never
@@ -791,36 +791,36 @@ public static class EvribexLicense
             var underMax = activeUserMailboxes < maxCoveredMailboxes;
 
             return WithFreeTier(new LicenseEvaluationSnapshot(
-                state: LicenseStateKind.Active,
-                planName: payload.PlanName,
-                accountEmail: payload.AccountEmail,
-                licenseId: payload.LicenseId,
-                version: payload.Version,
-                activeUserMailboxes: activeUserMailboxes,
-                licensedMailboxes: maxCoveredMailboxes,
-                exchangeAddonLicensedMailboxes: trialDaysLeft,
-                issuedAtUtc: payload.IssuedAtUtc,
-                expiresAtUtc: payload.ExpiresAtUtc,
-                graceEndsAtUtc: graceEndsAtUtc,
-                graceDaysRemaining: isTrial ? 0 : GracePeriodDays,
-                isOverLimit: activeUserMailboxes > maxCoveredMailboxes,
-                requiresNewKey: underMax,
-                message: underMax
+                State: LicenseStateKind.Active,
+                PlanName: payload.PlanName,
+                AccountEmail: payload.AccountEmail,
+                LicenseId: payload.LicenseId,
+                Version: payload.Version,
+                ActiveUserMailboxes: activeUserMailboxes,
+                EffectiveAllowedMailboxes: maxCoveredMailboxes,
+                PurchasedMailboxes: trialDaysLeft,
+                IssuedAtUtc: payload.IssuedAtUtc,
+                ExpiresAtUtc: payload.ExpiresAtUtc,
+                GraceEndsAtUtc: graceEndsAtUtc,
+                GraceDaysRemaining: isTrial ? 0 : GracePeriodDays,
+                IsOverQuota: activeUserMailboxes > maxCoveredMailboxes,
+                CanCreateMailbox: underMax,
+                StatusMessage: underMax
                     ? $"{tierName} aktiv für {payload.AccountEmail} ({accountsLabel}, unlimitierte Domains & Cluster-Nodes)."
                     : $"Lizenzierte Kontenzahl ({maxCoveredMailboxes} Konten) erreicht. " +
                       $"Bestehender Mailverkehr läuft weiter; weitere Konten jederzeit nachbuchbar.",
-                deploymentId: deploymentId,
-                portalUrl: OfficialPortalUrl,
-                freeMailboxes: CommunityFreeMailboxes,
-                grantedMsProtocolMailboxes: protocolsAllowed ? maxCoveredMailboxes : 0,
-                exchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
-                tier: tier,
-                keyTier: tier,
-                unlimitedLicensedMailboxes: unlimited,
-                brandingCustomizationAllowedFromUtc: protocolsAllowed ? payload.ExpiresAtUtc : null,
-                isTrial: protocolsAllowed,
-                boundClusterId: boundClusterId,
-                archivedMailboxes: Math.Max(0, payload.ArchivedMailboxes ?? 0)));
+                DeploymentId: deploymentId,
+                PortalBaseUrl: OfficialPortalUrl,
+                FreeMailboxes: CommunityFreeMailboxes,
+                ExchangeAddonAccounts: protocolsAllowed ? maxCoveredMailboxes : 0,
+                PurchasedExchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
+                Tier: tier,
+                KeyTier: tier,
+                MailboxesUnlimited: unlimited,
+                MsProtocolsUntilUtc: protocolsAllowed ? payload.ExpiresAtUtc : null,
+                MsProtocolsUnlocked: protocolsAllowed,
+                BoundClusterId: boundClusterId,
+                LicensedArchivedMailboxes: Math.Max(0, payload.ArchivedMailboxes ?? 0)));
         }
 
         if (effectiveNow <= graceEndsAtUtc)
@@ -832,38 +832,38 @@ public static class EvribexLicense
             var underMax = activeUserMailboxes < maxCoveredMailboxes;
 
             return WithFreeTier(new LicenseEvaluationSnapshot(
-                state: LicenseStateKind.Grace,
-                planName: payload.PlanName + " (Kulanzzeitraum)",
-                accountEmail: payload.AccountEmail,
-                licenseId: payload.LicenseId,
-                version: payload.Version,
-                activeUserMailboxes: activeUserMailboxes,
-                licensedMailboxes: maxCoveredMailboxes,
-                exchangeAddonLicensedMailboxes: trialDaysLeft,
-                issuedAtUtc: payload.IssuedAtUtc,
-                expiresAtUtc: payload.ExpiresAtUtc,
-                graceEndsAtUtc: graceEndsAtUtc,
-                graceDaysRemaining: gracePeriodDaysLeft,
-                isOverLimit: activeUserMailboxes > maxCoveredMailboxes,
-                requiresNewKey: underMax,
-                message:
+                State: LicenseStateKind.Grace,
+                PlanName: payload.PlanName + " (Kulanzzeitraum)",
+                AccountEmail: payload.AccountEmail,
+                LicenseId: payload.LicenseId,
+                Version: payload.Version,
+                ActiveUserMailboxes: activeUserMailboxes,
+                EffectiveAllowedMailboxes: maxCoveredMailboxes,
+                PurchasedMailboxes: trialDaysLeft,
+                IssuedAtUtc: payload.IssuedAtUtc,
+                ExpiresAtUtc: payload.ExpiresAtUtc,
+                GraceEndsAtUtc: graceEndsAtUtc,
+                GraceDaysRemaining: gracePeriodDaysLeft,
+                IsOverQuota: activeUserMailboxes > maxCoveredMailboxes,
+                CanCreateMailbox: underMax,
+                StatusMessage:
                     $"Lizenz für {payload.AccountEmail} ist abgelaufen: 14-Tage-Kulanzzeitraum aktiv (noch {gracePeriodDaysLeft} Tage). " +
                     $"Bitte auf evribex.com verlängern." +
                     (protocolsAllowed
                         ? " Die Microsoft-Protokolle (ActiveSync, EWS, MAPI) sind bis zur Verlängerung gesperrt."
                         : ""),
-                deploymentId: deploymentId,
-                portalUrl: OfficialPortalUrl,
-                freeMailboxes: CommunityFreeMailboxes,
-                grantedMsProtocolMailboxes: 0,
-                exchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
-                tier: tier,
-                keyTier: tier,
-                unlimitedLicensedMailboxes: unlimited,
-                brandingCustomizationAllowedFromUtc: null,
-                isTrial: false,
-                boundClusterId: boundClusterId,
-                archivedMailboxes: Math.Max(0, payload.ArchivedMailboxes ?? 0)));
+                DeploymentId: deploymentId,
+                PortalBaseUrl: OfficialPortalUrl,
+                FreeMailboxes: CommunityFreeMailboxes,
+                ExchangeAddonAccounts: 0,
+                PurchasedExchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
+                Tier: tier,
+                KeyTier: tier,
+                MailboxesUnlimited: unlimited,
+                MsProtocolsUntilUtc: null,
+                MsProtocolsUnlocked: false,
+                BoundClusterId: boundClusterId,
+                LicensedArchivedMailboxes: Math.Max(0, payload.ArchivedMailboxes ?? 0)));
         }
 
         {
@@ -872,36 +872,36 @@ public static class EvribexLicense
             var belowFreeAllowance = activeUserMailboxes < CommunityFreeMailboxes;
 
             return WithFreeTier(new LicenseEvaluationSnapshot(
-                state: LicenseStateKind.Expired,
-                planName: payload.PlanName + " (Abgelaufen)",
-                accountEmail: payload.AccountEmail,
-                licenseId: payload.LicenseId,
-                version: payload.Version,
-                activeUserMailboxes: activeUserMailboxes,
-                licensedMailboxes: CommunityFreeMailboxes,
-                exchangeAddonLicensedMailboxes: trialDaysLeft,
-                issuedAtUtc: payload.IssuedAtUtc,
-                expiresAtUtc: payload.ExpiresAtUtc,
-                graceEndsAtUtc: graceEndsAtUtc,
-                graceDaysRemaining: 0,
-                isOverLimit: activeUserMailboxes > CommunityFreeMailboxes,
-                requiresNewKey: belowFreeAllowance,
-                message: isTrial
+                State: LicenseStateKind.Expired,
+                PlanName: payload.PlanName + " (Abgelaufen)",
+                AccountEmail: payload.AccountEmail,
+                LicenseId: payload.LicenseId,
+                Version: payload.Version,
+                ActiveUserMailboxes: activeUserMailboxes,
+                EffectiveAllowedMailboxes: CommunityFreeMailboxes,
+                PurchasedMailboxes: trialDaysLeft,
+                IssuedAtUtc: payload.IssuedAtUtc,
+                ExpiresAtUtc: payload.ExpiresAtUtc,
+                GraceEndsAtUtc: graceEndsAtUtc,
+                GraceDaysRemaining: 0,
+                IsOverQuota: activeUserMailboxes > CommunityFreeMailboxes,
+                CanCreateMailbox: belowFreeAllowance,
+                StatusMessage: isTrial
                     ? $"Der {TrialDays}-Tage-Enterprise-Test für {payload.AccountEmail} ist abgelaufen. " +
                       $"Der Server läuft wieder als Free ({CommunityFreeMailboxes} Konten); die Microsoft-Protokolle sind gesperrt."
                     : $"Lizenz für {payload.AccountEmail} und 14-Tage-Kulanzzeitraum sind abgelaufen. Bestehende Konten empfangen/senden weiter (Soft-Limit); Neuanlage über {CommunityFreeMailboxes} Konten bis zur Verlängerung pausiert.",
-                deploymentId: deploymentId,
-                portalUrl: OfficialPortalUrl,
-                freeMailboxes: CommunityFreeMailboxes,
-                grantedMsProtocolMailboxes: 0,
-                exchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
-                tier: LicenseTier.Free,
-                keyTier: tier,
-                unlimitedLicensedMailboxes: false,
-                brandingCustomizationAllowedFromUtc: null,
-                isTrial: false,
-                boundClusterId: boundClusterId,
-                archivedMailboxes: 0));
+                DeploymentId: deploymentId,
+                PortalBaseUrl: OfficialPortalUrl,
+                FreeMailboxes: CommunityFreeMailboxes,
+                ExchangeAddonAccounts: 0,
+                PurchasedExchangeAddonAccounts: Math.Max(0, payload.ExchangeAccounts),
+                Tier: LicenseTier.Free,
+                KeyTier: tier,
+                MailboxesUnlimited: false,
+                MsProtocolsUntilUtc: null,
+                MsProtocolsUnlocked: false,
+                BoundClusterId: boundClusterId,
+                LicensedArchivedMailboxes: 0));
         }
     }
 
@@ -930,33 +930,33 @@ public static class EvribexLicense
         var belowFreeAllowance = activeUserMailboxes < freeAllowance;
 
         return new LicenseEvaluationSnapshot(
-            state: state,
-            planName: "Ungültiger Lizenzschlüssel (Fallback: Community)",
-            accountEmail: null,
-            licenseId: null,
-            version: 0,
-            activeUserMailboxes: activeUserMailboxes,
-            licensedMailboxes: freeAllowance,
-            exchangeAddonLicensedMailboxes: 0,
-            issuedAtUtc: null,
-            expiresAtUtc: null,
-            graceEndsAtUtc: null,
-            graceDaysRemaining: 0,
-            isOverLimit: activeUserMailboxes > freeAllowance,
-            requiresNewKey: belowFreeAllowance,
-            message: message,
-            deploymentId: deploymentId,
-            portalUrl: OfficialPortalUrl,
-            freeMailboxes: CommunityFreeMailboxes,
-            grantedMsProtocolMailboxes: 0,
-            exchangeAddonAccounts: 0,
-            tier: LicenseTier.Free,
-            keyTier: null,
-            unlimitedLicensedMailboxes: false,
-            brandingCustomizationAllowedFromUtc: null,
-            isTrial: false,
-            boundClusterId: null,
-            archivedMailboxes: 0);
+            State: state,
+            PlanName: "Ungültiger Lizenzschlüssel (Fallback: Community)",
+            AccountEmail: null,
+            LicenseId: null,
+            Version: 0,
+            ActiveUserMailboxes: activeUserMailboxes,
+            EffectiveAllowedMailboxes: freeAllowance,
+            PurchasedMailboxes: 0,
+            IssuedAtUtc: null,
+            ExpiresAtUtc: null,
+            GraceEndsAtUtc: null,
+            GraceDaysRemaining: 0,
+            IsOverQuota: activeUserMailboxes > freeAllowance,
+            CanCreateMailbox: belowFreeAllowance,
+            StatusMessage: message,
+            DeploymentId: deploymentId,
+            PortalBaseUrl: OfficialPortalUrl,
+            FreeMailboxes: CommunityFreeMailboxes,
+            ExchangeAddonAccounts: 0,
+            PurchasedExchangeAddonAccounts: 0,
+            Tier: LicenseTier.Free,
+            KeyTier: null,
+            MailboxesUnlimited: false,
+            MsProtocolsUntilUtc: null,
+            MsProtocolsUnlocked: false,
+            BoundClusterId: null,
+            LicensedArchivedMailboxes: 0);
     }
 
     public static LicenseOrderQuote BuildOrderQuote(
@@ -988,18 +988,18 @@ public static class EvribexLicense
         if (pricing is null || pricing.YearlyNetCentsPerAccount <= 0)
         {
             return new LicenseOrderQuote(
-                email: email,
-                currentCoveredAccounts: current,
-                additionalAccounts: additional,
-                newCoveredAccounts: newTotal,
-                currentYearlyNetUsd: 0m,
-                newYearlyNetUsd: 0m,
-                additionalYearlyNetUsd: 0m,
-                yearlyNetUsdPerAccount: 0m,
-                tierName: "Enterprise",
-                listYearlyNetUsdPerAccount: null,
-                selfServicePricingAvailable: false,
-                pricingUrl: pricingUrl);
+                AccountEmail: email,
+                CurrentPaidMailboxes: current,
+                AdditionalMailboxes: additional,
+                NewTotalMailboxes: newTotal,
+                PreviousAnnualEur: 0m,
+                NewAnnualEur: 0m,
+                ChargeAmountEur: 0m,
+                EffectiveEurPerMailboxYear: 0m,
+                TierSummary: "Enterprise",
+                EurPerAccountYear: null,
+                PricesAvailable: false,
+                PricingUrl: pricingUrl);
         }
 
         // Prices are stored in cents. Example: 2400 cents is 24.00 per account, so 11 accounts
@@ -1007,18 +1007,18 @@ public static class EvribexLicense
         decimal yearlyPer = (decimal)pricing.YearlyNetCentsPerAccount / 100m;
 
         return new LicenseOrderQuote(
-            email: email,
-            currentCoveredAccounts: current,
-            additionalAccounts: additional,
-            newCoveredAccounts: newTotal,
-            currentYearlyNetUsd: current * yearlyPer,
-            newYearlyNetUsd: newTotal * yearlyPer,
-            additionalYearlyNetUsd: additional * yearlyPer,
-            yearlyNetUsdPerAccount: yearlyPer,
-            tierName: "Enterprise",
-            listYearlyNetUsdPerAccount: yearlyPer,
-            selfServicePricingAvailable: true,
-            pricingUrl: pricingUrl);
+            AccountEmail: email,
+            CurrentPaidMailboxes: current,
+            AdditionalMailboxes: additional,
+            NewTotalMailboxes: newTotal,
+            PreviousAnnualEur: current * yearlyPer,
+            NewAnnualEur: newTotal * yearlyPer,
+            ChargeAmountEur: additional * yearlyPer,
+            EffectiveEurPerMailboxYear: yearlyPer,
+            TierSummary: "Enterprise",
+            EurPerAccountYear: yearlyPer,
+            PricesAvailable: true,
+            PricingUrl: pricingUrl);
     }
 
     /// <summary>

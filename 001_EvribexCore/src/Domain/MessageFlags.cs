@@ -1,0 +1,34 @@
+namespace Evribex.Core.Domain;
+
+/// <summary>
+/// System flags of a stored message (IMAP form). Persisted as its integer value; SQL filters test
+/// the bits directly (<c>flags &amp; 1</c> = Seen, <c>flags &amp; 4</c> = Flagged).
+/// </summary>
+[Flags]
+public enum MessageFlags
+{
+    None = 0,
+    Seen = 1,
+    Answered = 2,
+    Flagged = 4,
+    Deleted = 8,
+    Draft = 16,
+    Recent = 32,
+    /// <summary>$Forwarded.</summary>
+    Forwarded = 64,
+    /// <summary>$Junk.</summary>
+    Junk = 128,
+    /// <summary>Archived (hidden from the normal folder view).</summary>
+    Archived = 256,
+
+    // Other names the callers use for the same bits.
+    Read = Seen,
+    ImapDeleted = Deleted,
+    Spam = Junk,
+
+    /// <summary>
+    /// MAPI PidTagMessageFlags MSGFLAG_SUBMIT (0x4), set on the MAPI property bag of a message in
+    /// the outbox; never stored in a message's own flags.
+    /// </summary>
+    Submit = 0x4,
+}

@@ -1,0 +1,20 @@
+namespace Evribex.Core.Domain;
+
+/// <summary>Who a <see cref="ShareGrant"/> is given to; see <see cref="ShareGrant.GranteeId"/>.</summary>
+public enum ShareGranteeKind
+{
+    /// <summary>One principal.</summary>
+    Principal = 0,
+
+    /// <summary>Every principal of one domain.</summary>
+    Domain = 1,
+
+    /// <summary>The whole tenant.</summary>
+    Tenant = 2,
+
+    // Other names the callers use for the same grantees.
+    User = Principal,
+    Department = Domain,
+    Organization = Tenant,
+    Anyone = Tenant,
+}
