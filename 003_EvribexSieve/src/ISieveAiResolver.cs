@@ -9,7 +9,7 @@ public interface ISieveAiResolver
     bool ExtensionOffered { get; }
 
     /// <summary>The short reason the given scope is not offered right now.</summary>
-    ValueTask<string> DenyReasonAsync(SieveAiScope scope, CancellationToken ct = default);
+    ValueTask<string?> DenyReasonAsync(SieveAiScope scope, CancellationToken ct = default);
 
     /// <summary>Evaluates one query against one message.</summary>
     ValueTask<SieveAiDecision> AskAsync(SieveAiQuery query, SieveMessageContext message, CancellationToken ct = default);

@@ -12,7 +12,7 @@ namespace Evribex.Sieve;
 /// message.
 /// </summary>
 public sealed record SieveAiQuery(
-    string Question,
+    string? Question,
     IReadOnlyList<string> Categories,
     IReadOnlyList<string> ExpectedLabels,
     int? MinConfidencePercent)
@@ -59,7 +59,7 @@ public sealed record SieveAiQuery(
 /// <summary>
 /// An answer from one AI over one message.
 /// </summary>
-public sealed record SieveAiDecision(
+public readonly record struct SieveAiDecision(
     /// <summary>False when no answer was obtained: no evidence either way.</summary>
     bool Answered,
     /// <summary>For <c>:question</c>: it held.</summary>
@@ -103,7 +103,7 @@ public static class SieveAiExtension
     /// <paramref name="scope"/>, or null when it is acceptable to do so.
     /// </summary>
     public static async ValueTask<string?> UploadDenyReasonAsync(
-        ISieveAiResolver? ai, string? source, SieveAiScope scope, CancellationToken ct = default)
+        this ISieveAiResolver? ai, string? source, SieveAiScope scope, CancellationToken ct = default)
     {
         // Scripts without the extension are accepted even when no resolver is configured.
         if (!SieveEngine.UsesAi(source)) return null;

@@ -487,10 +487,10 @@ public sealed class SieveEngine
         // Days is clamped to 1..90, so :days 0 becomes 1 and :days 365 becomes 90. A blank
         // :subject is replaced by the default subject.
         state.VacationReply = new SieveVacationAction(
-            From: from,
+            RecipientAddress: from,
             Subject: string.IsNullOrWhiteSpace(vac.Subject) ? "Auto: Out of Office" : vac.Subject,
             Body: vac.Reason,
-            Days: Math.Clamp(vac.Days, 1, 90));
+            DaysBetweenReplies: Math.Clamp(vac.Days, 1, 90));
         state.Trace.Add($"vacation -> {from}");
     }
 
@@ -563,9 +563,10 @@ public sealed class SieveEngine
         }
 
         state.Trace.Add("ai-consulted");
-        var decision = await state.Ai.EvaluateAiAsync(query, state.Ct).ConfigureAwait(false);
-        state.Trace.Add($"ai-decision: {decision.Answer?.ToString() ?? "unavailable"} (conf={decision.Confidence})");
-        return decision.Passes(query);
+        var decision = await state.Ai.AskAsync(query, state.Context, state.Ct).ConfigureAwait(false);
+        var answer = !decision.Answered ? "unavailable" : query.IsCategory ? decision.Label : decision.Yes ? "yes" : "no";
+        state.Trace.Add($"{query.Describe()} -> {answer} (conf={decision.Confidence})");
+        return query.Match(decision).Hit;
     }
 
     private static bool EvaluateTest(SieveTest test, EvalState state)

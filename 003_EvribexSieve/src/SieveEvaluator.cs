@@ -23,7 +23,7 @@ public sealed record SieveMessageContext
 
     public string MessageKey { get; init; } = string.Empty;
 
-    public SieveAiScope AiScope { get; init; }
+    public SieveAiScope? AiScope { get; init; }
 
     public IReadOnlyDictionary<string, IReadOnlyList<string>> Headers { get; init; }
         = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
