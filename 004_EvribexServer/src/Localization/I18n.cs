@@ -1,0 +1,79 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Evribex.Server.Localization;
+
+/// <summary>
+/// Server-side texts (mails, public pages, notifications) in the interface languages. The texts are
+/// read from the language files <c>{code}.json</c> in <see cref="Directory"/>; a key missing from a
+/// language falls back to <see cref="UiLanguages.Fallback"/>, and a key missing there too is shown as
+/// itself. Placeholders are written <c>{name}</c> (a property of an argument object or an entry of an
+/// argument dictionary), <c>{0}</c>, <c>{1}</c> (an argument array); a single plain argument fills every placeholder.
+/// </summary>
+public static partial class I18n
+{
+    private static readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, string>> Files = new(StringComparer.Ordinal);
+
+    /// <summary>The folder that holds the language files.</summary>
+    public static string Directory { get; set; } = Path.Combine(AppContext.BaseDirectory, "wwwroot", "i18n");
+
+    /// <summary>The text for <paramref name="key"/> in <paramref name="lang"/>, with <paramref name="args"/> filled in.</summary>
+    public static string T(string? lang, string key, object? args = null)
+    {
+        var code = UiLanguages.Normalize(lang) ?? UiLanguages.Fallback;
+        if (!Load(code).TryGetValue(key, out var text)
+            && (code == UiLanguages.Fallback || !Load(UiLanguages.Fallback).TryGetValue(key, out text)))
+        {
+            text = key;
+        }
+        return args is null ? text : Fill(text, args, UiLanguages.Culture(code));
+    }
+
+    private static IReadOnlyDictionary<string, string> Load(string code) => Files.GetOrAdd(code, static c =>
+    {
+        var map = new Dictionary<string, string>(StringComparer.Ordinal);
+        var path = Path.Combine(Directory, c + ".json");
+        if (!File.Exists(path)) return map;
+        using var doc = JsonDocument.Parse(File.ReadAllText(path));
+        Flatten(doc.RootElement, string.Empty, map);
+        return map;
+    });
+
+    // Nested objects give dotted keys: {"server":{"poll":{"vote":"Vote"}}} holds "server.poll.vote".
+    private static void Flatten(JsonElement element, string prefix, Dictionary<string, string> map)
+    {
+        if (element.ValueKind == JsonValueKind.Object)
+        {
+            foreach (var p in element.EnumerateObject())
+                Flatten(p.Value, prefix.Length == 0 ? p.Name : prefix + "." + p.Name, map);
+        }
+        else if (element.ValueKind == JsonValueKind.String && prefix.Length > 0)
+        {
+            map[prefix] = element.GetString()!;
+        }
+    }
+
+    private static string Fill(string text, object args, CultureInfo culture)
+    {
+        Func<string, object?> lookup = args switch
+        {
+            object?[] list => name => int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var i) && i < list.Length ? list[i] : null,
+            IDictionary dictionary => name => dictionary.Contains(name) ? dictionary[name] : null,
+            IReadOnlyDictionary<string, object?> readOnly => name => readOnly.TryGetValue(name, out var v) ? v : null,
+            string or ValueType => _ => args,
+            _ => name => args.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(args),
+        };
+        return Placeholder().Replace(text, m =>
+        {
+            var value = lookup(m.Groups[1].Value);
+            return value is null ? m.Value : Convert.ToString(value, culture) ?? string.Empty;
+        });
+    }
+
+    [GeneratedRegex(@"\{(\w+)\}", RegexOptions.CultureInvariant)]
+    private static partial Regex Placeholder();
+}
