@@ -158,7 +158,7 @@ public static partial class EvribexCliRunner
         // the apply result, or the plan when there is nothing to apply.
         if (!opts.JsonOutput)
         {
-            await WritePlanAsync(stdout, stderr, plan, opts.UseColor, opts.Prune);
+            await WritePlanAsync(stdout, stderr, plan, opts.UseColor);
         }
         if (plan["ok"]?.GetValue<bool>() != true)
         {
@@ -437,7 +437,7 @@ public static partial class EvribexCliRunner
                 "config"                               => await ExecuteConfigAsync(client, api, opts, stdin, stdout, stderr, readEnv, stdinOverride is not null, ct),
                 "restore"                              => await ExecuteRestoreAsync(client, api, opts, stdout, stderr, readEnv, ct),
                 "backup"                               => await ExecuteBackupAsync(client, api, opts, stdout, stderr, readEnv, ct),
-                "setup"                                => await ExecuteSetupAsync(client, api, opts, stdin, stdout, stderr, readEnv, stdinOverride is not null, ct),
+                "setup"                                => await RunSetupAsync(client, opts, api, readEnv, stdout, stderr, stdin, stdinOverride is not null, ct),
                 "deploy"                               => await ExecuteDeployAsync(client, api, opts, stdin, stdout, stderr, readEnv, stdinOverride is not null, ct),
                 _                                      => await UnknownSubcommandAsync(opts.Subcommand, stderr)
             };

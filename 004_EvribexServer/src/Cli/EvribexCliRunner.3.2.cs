@@ -13,7 +13,7 @@ public static partial class EvribexCliRunner
     /// Runs one `config` subcommand (backup, list, diff, restore, import) against
     /// the admin backup endpoints below <paramref name="api"/>.
     /// </summary>
-    private static async Task<int> RunConfigAsync(string action, CliArgs opts, string api, HttpClient client,
+    private static async Task<int> RunConfigAsync(string action, CliParsedOptions opts, string api, HttpClient client,
         TextWriter stdout, TextWriter stderr, TextReader stdin, bool stdinIsScripted,
         Func<string, string?> readEnv, CancellationToken ct)
     {
@@ -159,19 +159,19 @@ public static partial class EvribexCliRunner
                     }
 
                     // Optional fields are left out of the body entirely instead of being sent as
-                    // false or empty, and an empty --sections or --domains list is treated as
+                    // false or empty, and an empty --sections list or --domain is treated as
                     // absent.
                     JsonObject RestoreBody(bool dryRun)
                     {
                         var body = new JsonObject();
                         if (opts.Sections is { Length: > 0 } sections)
                         {
-                            body["sections"] = new JsonArray(sections.Select(s => JsonValue.Create(s)).ToArray());
+                            body["sections"] = new JsonArray(sections.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => JsonValue.Create(s)).ToArray());
                         }
 
-                        if (opts.Domains is { Length: > 0 } domains)
+                        if (opts.Domain is { Length: > 0 } domain)
                         {
-                            body["domains"] = new JsonArray(domains.Select(d => JsonValue.Create(d)).ToArray());
+                            body["domain"] = domain;
                         }
 
                         if (opts.Prune)
@@ -182,11 +182,6 @@ public static partial class EvribexCliRunner
                         if (dryRun)
                         {
                             body["dryRun"] = true;
-                        }
-
-                        if (opts.SinceSafetySnapshot)
-                        {
-                            body["undo"] = true;
                         }
 
                         return body;
@@ -256,7 +251,7 @@ public static partial class EvribexCliRunner
                     }
 
                     // The apply request is built by the same RestoreBody as the preview, so
-                    // sections, domains, prune and undo match what was shown; only dryRun differs.
+                    // sections, domain and prune match what was shown; only dryRun differs.
                     var (applyCode, apply, applyBody) = await SendAsync(HttpMethod.Post, $"{api}/{Uri.EscapeDataString(id)}/restore", RestoreBody(false));
                     if (apply is null)
                     {
@@ -321,7 +316,7 @@ public static partial class EvribexCliRunner
         }
 
         // A missing positional argument reads as an empty string, never an index error.
-        string Arg(int index) => index < opts.Positional.Length ? opts.Positional[index] : string.Empty;
+        string Arg(int index) => index < opts.Positionals.Count ? opts.Positionals[index] : string.Empty;
 
         // Returns the status, the body parsed as a JSON object and the raw text. Json is null when
         // the body is not valid JSON or not an object, and an error status is reported to stderr

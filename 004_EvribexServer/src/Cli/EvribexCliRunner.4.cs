@@ -7,11 +7,6 @@ namespace Evribex.Server.Cli;
 /// </summary>
 public static partial class EvribexCliRunner
 {
-    /// <summary>
-    /// Default options produce compact, unindented JSON, one value per line.
-    /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions CompactJson = new();
-
     /// <summary>Streams an NDJSON plan to the server's <c>/api/admin/cli/apply</c> route. Supports --dry-run.</summary>
     private static async Task<int> ExecuteApplyAsync(HttpClient client, string baseUrl,
         CliParsedOptions opts, TextReader stdin, TextWriter stdout, TextWriter stderr, CancellationToken ct)

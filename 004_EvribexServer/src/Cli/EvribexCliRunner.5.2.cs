@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Evribex.Server.Core;
-using Evribex.Server.Data;
 
 namespace Evribex.Server.Cli;
 
@@ -13,7 +11,7 @@ public static partial class EvribexCliRunner
     /// and, with --data, from a data backup, through the setup API of the server.
     /// </summary>
     private static async Task<int> RunSetupAsync(
-        HttpClient client, RunOptions opts, string baseUrl, Func<string, string?> readEnv,
+        HttpClient client, CliParsedOptions opts, string baseUrl, Func<string, string?> readEnv,
         TextWriter stdout, TextWriter stderr, TextReader stdin, bool stdinIsScripted,
         CancellationToken ct)
     {
@@ -297,7 +295,7 @@ public static partial class EvribexCliRunner
             if (setupToken is not null)
             {
                 // The setup token header is sent only when its environment variable has a value.
-                message.Headers.TryAddWithoutValidation("X-Setup-Token", setupToken);
+                message.Headers.TryAddWithoutValidation("X-Evribex-Setup-Token", setupToken);
             }
             return message;
         }

@@ -15,7 +15,7 @@ public static partial class EvribexCliRunner
     /// Renders one line per change, grouped under its section heading; a missing section groups
     /// under "?". GroupBy keeps first-seen order of sections and of changes within each.
     /// </summary>
-    private static async Task WritePlanAsync(TextWriter stdout, List<JsonObject> changes, bool color)
+    private static async Task WriteBackupChangesAsync(TextWriter stdout, List<JsonObject> changes, bool color)
     {
         foreach (var group in changes.GroupBy(c => c["section"]?.GetValue<string>() ?? "?"))
         {
@@ -41,7 +41,7 @@ public static partial class EvribexCliRunner
     /// Issues go to stderr and everything else to stdout. Any severity other than "error", or none
     /// at all, prints as a warning.
     /// </summary>
-    private static async Task PrintIssuesAsync(TextWriter stdout, TextWriter stderr, JsonObject plan, bool color)
+    private static async Task WritePlanAsync(TextWriter stdout, TextWriter stderr, JsonObject plan, bool color)
     {
         var issues = plan["issues"] as JsonArray ?? [];
         foreach (var raw in issues.OfType<JsonObject>())

@@ -36,8 +36,8 @@ public static partial class EvribexCliRunner
 
         // Live config sync / cut-over is handled separately.
         if (opts.LiveSync || opts.Cutover || opts.UntilCutover)
-            return await ExecuteLiveSyncAsync(
-                client, baseUrl, opts, source, passphrase, stdout, stderr, readEnv, ct);
+            return await RunLiveSyncAsync(
+                source, opts, readEnv, passphrase, client, stdout, stderr, baseUrl, ct);
 
         // The server takes the mapping as YAML text.
         string? mapping = null;
@@ -73,8 +73,8 @@ public static partial class EvribexCliRunner
             }
             var body = await upResp.Content.ReadAsStringAsync(ct);
             // The server's answer replaces the local path as the restore source. If the answer has
-            // no "source" field, the path is kept.
-            source = JsonNode.Parse(body)?["source"]?.GetValue<string>() ?? source;
+            // no "location" field, the path is kept.
+            source = JsonNode.Parse(body)?["location"]?.GetValue<string>() ?? source;
             await stderr.WriteLineAsync(
                 $"Uploaded {Path.GetFileName(opts.RestoreSource ?? source)} as {source}.");
         }
@@ -193,19 +193,15 @@ public static partial class EvribexCliRunner
         {
             ["source"] = source,
             ["scope"] = opts.Scope,
-            ["mappingYaml"] = mapping,
+            ["mapping"] = mapping,
+            ["passphrase"] = passphrase,
             ["dryRun"] = dryRun,
             ["force"] = opts.Force,
-            ["createSafetySnapshot"] = opts.CreateSafetySnapshot,
         };
 
         async Task<(int Code, JsonObject? Body, string Raw)> CallRestoreAsync(JsonObject body)
         {
-            var path = source.StartsWith("config-backup:", StringComparison.OrdinalIgnoreCase)
-                || source.StartsWith("s3://", StringComparison.OrdinalIgnoreCase)
-                || source.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-                ? "/from-url" : "";
-            using var request = BuildRequest(HttpMethod.Post, api + path, opts);
+            using var request = BuildRequest(HttpMethod.Post, api, opts);
             request.Content = JsonContent.Create(body);
             using var response = await SendAsync(client, request, opts, stderr, ct);
             var raw = await response.Content.ReadAsStringAsync(ct);

@@ -292,7 +292,7 @@ public static partial class EvribexCliRunner
             case "restore":
                 // All of these actions share the backups endpoint and get the action passed
                 // through.
-                return await ExecuteConfigBackupAsync(client, api + "/backups", action, opts, stdin, stdout, stderr, readEnv, stdinIsScripted, ct);
+                return await RunConfigAsync(action, opts, api + "/backups", client, stdout, stderr, stdin, stdinIsScripted, readEnv, ct);
             default:
                 await stderr.WriteLineAsync("Usage: evribex-cli config <export|validate|plan|apply|history|schema|backup|list|diff|restore|import> [options]. Run 'evribex-cli help config'.");
                 return 2;
