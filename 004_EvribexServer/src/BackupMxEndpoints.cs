@@ -34,6 +34,9 @@ public static class BackupMxEndpoints
                 BackupMxHandlers.HandleDelegatedDomainChoicesAsync(domainId, ResultFormatRequest.FromRequest(format), new BackupMxApiDependencies(mailStore, backupStore, auth, Transport: transport, gatewayService: gatewayService, networkSvc: networkSvc), http, ct))
             .RequireRateLimiting(HttpHardening.BackupMxReadPolicy);
 
+        // The admin group under /api/admin/backup-mx stands in the Endpoints class of the same name.
+        Evribex.Server.Endpoints.BackupMxEndpoints.MapBackupMxEndpoints(app);
+
         // Returns the same app so calls can be chained.
         return app;
     }
