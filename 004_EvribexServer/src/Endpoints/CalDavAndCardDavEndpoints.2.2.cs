@@ -2,11 +2,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using Microsoft.Extensions.Primitives;
-using Evribex.Core.Configuration;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.Notes;
+using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
 
@@ -19,16 +20,14 @@ public static partial class CalDavAndCardDavEndpoints
     /// {family}, {family}/{user}, {family}/{user}/{collection} and
     /// {family}/{user}/{collection}/{item}. Paths deeper than four segments fall through to 404.
     /// </summary>
-    private static async Task<IResult> HandleAsync(
+    private static async Task<IResult> HandleDavRequestAsync(
         HttpContext http,
         string rawDavPath,
-        IProtocolStore store,
+        IMailStore store,
         IBlobStore blobStore,
-        IAdminAuthenticator auth,
-        IEventBus eventBus,
-        CancellationToken ct,
-        IHlcClock hlc,
-        IPrincipalDirectory directory)
+        IMailEventBus eventBus,
+        WebAuthnAndStepUpService auth,
+        CancellationToken ct)
     {
         // DAV headers go on every response, including 401 and OPTIONS, so clients can detect the
         // capabilities before they authenticate.
@@ -186,7 +185,7 @@ public static partial class CalDavAndCardDavEndpoints
         {
             // The global address book is answered before slug sanitising and collection lookup,
             // because it has no stored collection.
-            return await HandleGalRequestAsync(http, requester, segments, method, depth, ct);
+            return await HandleGalCardDav(http, segments, requester, method, depth, ct);
         }
 
         var slug = SanitizeSlug(segments[2]);
@@ -309,8 +308,8 @@ public static partial class CalDavAndCardDavEndpoints
                 var xml = await TryReadXmlBodyAsync(http.Request.Body, ct);
                 // The view function is passed through so that shared calendars return data
                 // filtered by the share rather than raw items.
-                return await HandleCollectionReportAsync(family, ownerUsername, collection, slug, calendarFamily,
-                    xml, store, ct, view);
+                return await HandleReportAsync(family, ownerUsername, slug, view, calendarFamily,
+                    xml, store, collection, ct);
             }
 
             return Results.StatusCode(StatusCodes.Status405MethodNotAllowed);
@@ -385,7 +384,7 @@ public static partial class CalDavAndCardDavEndpoints
                 // its old size. Note that body.Length counts characters.
                 var limit = await DavResourceLimits.CheckPutAsync(store, owner, collection.Id,
                     prior, body.Length, ct);
-                if (limit != DavLimitViolation.OK)
+                if (limit != DavLimitViolation.None)
                     return DavLimitResult(limit);
                 var meta = calendarFamily
                     ? ParseICalMetadata(body, href)

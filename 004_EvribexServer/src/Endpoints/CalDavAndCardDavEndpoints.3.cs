@@ -223,14 +223,14 @@ public static partial class CalDavAndCardDavEndpoints {
     // ones it sends.
     bool nameParts = req.GivenName is not null || req.FamilyName is not null;
     if (nameParts) {
-      c.Prefix = Trimmed(req.Prefix);
-      c.GivenName = Trimmed(req.GivenName);
-      c.MiddleName = Trimmed(req.MiddleName);
-      c.FamilyName = Trimmed(req.FamilyName);
-      c.Suffix = Trimmed(req.Suffix);
-      c.FullName = Trimmed(req.FullName);
+      c.Prefix = TrimOrEmpty(req.Prefix);
+      c.GivenName = TrimOrEmpty(req.GivenName);
+      c.MiddleName = TrimOrEmpty(req.MiddleName);
+      c.FamilyName = TrimOrEmpty(req.FamilyName);
+      c.Suffix = TrimOrEmpty(req.Suffix);
+      c.FullName = TrimOrEmpty(req.FullName);
     } else if (req.FullName is not null) {
-      string full = Trimmed(req.FullName);
+      string full = TrimOrEmpty(req.FullName);
       c.FullName = full;
       // "Anna Maria Schmidt" gives family "Schmidt" and given "Anna Maria". A single word like
       // "Cher" becomes the family name with an empty given name.
@@ -240,23 +240,23 @@ public static partial class CalDavAndCardDavEndpoints {
       c.Prefix = c.MiddleName = c.Suffix = string.Empty;
     }
 
-    if (req.Nickname is not null) c.Nickname = Trimmed(req.Nickname);
-    if (req.Organization is not null) c.Organization = Trimmed(req.Organization);
-    if (req.Department is not null) c.Department = Trimmed(req.Department);
-    if (req.Title is not null) c.Title = Trimmed(req.Title);
-    if (req.Notes is not null) c.Note = Trimmed(req.Notes);
+    if (req.Nickname is not null) c.Nickname = TrimOrEmpty(req.Nickname);
+    if (req.Organization is not null) c.Organization = TrimOrEmpty(req.Organization);
+    if (req.Department is not null) c.Department = TrimOrEmpty(req.Department);
+    if (req.Title is not null) c.Title = TrimOrEmpty(req.Title);
+    if (req.Notes is not null) c.Note = TrimOrEmpty(req.Notes);
 
     if (req.Emails is not null) c.Emails = Clean(req.Emails);
-    else if (req.Email is not null) ReplaceFirst(c.Emails, Trimmed(req.Email), "other");
+    else if (req.Email is not null) ReplaceFirst(c.Emails, TrimOrEmpty(req.Email), "other");
     if (req.Phones is not null) c.Phones = Clean(req.Phones);
-    else if (req.Phone is not null) ReplaceFirst(c.Phones, Trimmed(req.Phone), "cell");
+    else if (req.Phone is not null) ReplaceFirst(c.Phones, TrimOrEmpty(req.Phone), "cell");
     if (req.Urls is not null) c.Urls = Clean(req.Urls);
     if (req.Addresses is not null)
       c.Addresses = req.Addresses.Where(a => a is not null && !a.IsEmpty)
         .Select(a => new VCardAddress(string.IsNullOrWhiteSpace(a.Type) ? "home" : a.Type.Trim().ToLowerInvariant(),
-          Trimmed(a.Street), Trimmed(a.City), Trimmed(a.Region), Trimmed(a.PostalCode), Trimmed(a.Country), Trimmed(a.PoBox), Trimmed(a.Extended))).ToList();
+          TrimOrEmpty(a.Street), TrimOrEmpty(a.City), TrimOrEmpty(a.Region), TrimOrEmpty(a.PostalCode), TrimOrEmpty(a.Country), TrimOrEmpty(a.PoBox), TrimOrEmpty(a.Extended))).ToList();
     if (req.Categories is not null)
-      c.Categories = req.Categories.Select(Trimmed).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+      c.Categories = req.Categories.Select(TrimOrEmpty).Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     (string? value, Action<string> set, string label)[] dates = [
       (req.Birthday, v => c.Birthday = v, "Geburtstag"),
@@ -264,7 +264,7 @@ public static partial class CalDavAndCardDavEndpoints {
     ];
     foreach ((string? value, Action<string> set, string label) in dates) {
       if (value is null) continue;
-      string v = Trimmed(value);
+      string v = TrimOrEmpty(value);
       // A month-day value like "--03-15" is checked as "2000-03-15". Because 2000 is a leap year,
       // "--02-29" passes. An empty string passes too and clears the date.
       bool ok = v.Length == 0

@@ -91,7 +91,7 @@ public static partial class CalDavAndCardDavEndpoints
         return ms.ToArray();
     }
 
-    private static (string Uid, string? Summary, string? Location, DateTimeOffset? Start, DateTimeOffset? End) ParseICalMetadata(string rawIcs, string fallbackHref)
+    private static (string Uid, string? Summary, string? Secondary, DateTimeOffset? StartUtc, DateTimeOffset? EndUtc) ParseICalMetadata(string rawIcs, string fallbackHref)
     {
         // KF-934/KF-978: nutze den zentralen CalendarStore.Metadata(), damit Startzeiten einheitlich ermittelt werden.
         var parsed = CalendarObject.Parse(rawIcs);
@@ -112,7 +112,7 @@ public static partial class CalDavAndCardDavEndpoints
         return (uid2, summary, location, dtStart, dtEnd);
     }
 
-    private static (string Uid, string? FullName, string? PrimaryEmail, string? PrimaryPhone, string? Organization) ParseVCardMetadata(string rawVcf, string fallbackHref)
+    private static (string Uid, string? Summary, string? Secondary, DateTimeOffset? StartUtc, DateTimeOffset? EndUtc) ParseVCardMetadata(string rawVcf, string fallbackHref)
     {
         var c = VCardContact.Parse(rawVcf);
         var uid = string.IsNullOrWhiteSpace(c.Uid) ? Path.GetFileNameWithoutExtension(fallbackHref) : c.Uid;
