@@ -4,12 +4,10 @@ using Evribex.Core;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.CalDav;
 using Evribex.Protocols.Contacts;
 using Evribex.Protocols.Notes;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
-using Evribex.Server.Protocols;
 
 namespace Evribex.Server.Endpoints;
 
@@ -474,7 +472,7 @@ public static partial class CalDavAndCardDavEndpoints
             // clears it.
             string ics = AppleImapNotesBridge.BuildVTodoIcs(parsed.Uid, parsed.Title, parsed.Description, parsed.StartUtc, parsed.DueUtc,
                 nextCompleted, nextCompleted ? DateTimeOffset.UtcNow : null, parsed.Priority);
-            (_, DavResourceItem stored) = await store.PutDavItemAsync(existing with { RawData = ics }, ifMatch: null, createMissing: false, ct);
+            (_, DavResourceItem stored) = await store.PutDavItemAsync(existing with { RawData = ics }, null, false, ct);
             eventBus.Publish(new GroupwareChangedEvent(user.Id, kind, "default"));
             return Results.Ok(new { hrefName = stored.HrefName, completed = nextCompleted, etag = stored.ETag });
         });
@@ -496,7 +494,7 @@ public static partial class CalDavAndCardDavEndpoints
 
             // The task collection is tried first. Only if nothing was deleted there does the main
             // calendar get a try.
-            bool deleted = await store.DeleteDavItemAsync(col.Id, Uri.UnescapeDataString(hrefName), ifMatch: null, ct: ct);
+            bool deleted = await store.DeleteDavItemAsync(col.Id, Uri.UnescapeDataString(hrefName), null, ct);
             if (deleted)
                 eventBus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Tasks, "default"));
             else
@@ -540,7 +538,7 @@ public static partial class CalDavAndCardDavEndpoints
                     }
                 }
 
-                bool d = await store.DeleteDavItemAsync(col.Id, Uri.UnescapeDataString(name), ifMatch: null, ct: ct);
+                bool d = await store.DeleteDavItemAsync(col.Id, Uri.UnescapeDataString(name), null, ct);
                 if (d)
                 {
                     deleted.Add(name);

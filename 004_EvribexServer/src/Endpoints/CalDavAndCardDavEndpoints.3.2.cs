@@ -7,10 +7,7 @@ using Evribex.Core.Events;
 using Evribex.Protocols.Notes;
 using Evribex.Security;
 using Evribex.Security.Auth;
-using Evribex.Security.Mail;
 using Evribex.Server.Auth;
-using Evribex.Server.Handlers;
-using Evribex.Server.Infra;
 using Evribex.Server.Services;
 
 namespace Evribex.Server.Endpoints;
@@ -120,9 +117,9 @@ public static partial class CalDavAndCardDavEndpoints
                     // being lower case.
                     var matchLower = textMatch.ToLowerInvariant();
                     scopedRows = [.. rows.Where(r =>
-                        AddressBookText.GetEmailAddress(r).Contains(matchLower, StringComparison.Ordinal) ||
-                        AddressBookText.GetDisplayName(r).Contains(matchLower, StringComparison.Ordinal) ||
-                        (r.PhoneNumbers?.Contains(matchLower, StringComparison.Ordinal) ?? false))];
+                        r.Email.Contains(matchLower, StringComparison.Ordinal) ||
+                        r.Name.Contains(matchLower, StringComparison.Ordinal) ||
+                        (r.Phone?.Contains(matchLower, StringComparison.Ordinal) ?? false))];
                 }
 
                 return MultiStatusXml(scopedRows.Select(r => BuildGalItemElement(email, r, wantsData)));
@@ -141,7 +138,7 @@ public static partial class CalDavAndCardDavEndpoints
                 name = name[..name.LastIndexOf('/')];
 
             // A row can be addressed either by its href name or by its user email.
-            var r = rows.FirstOrDefault(row => GalHrefName(row) == name || row.UserEmail == name);
+            var r = rows.FirstOrDefault(row => GalHrefName(row) == name || row.Email == name);
             if (r == null) return Results.NotFound();
 
             if (method is "GET" or "HEAD")
@@ -170,12 +167,12 @@ public static partial class CalDavAndCardDavEndpoints
     // Groupware bridge — tasks over HTTP
     // =========================================================================
 
-    public static async Task<IResult> HandleUpsertTask(
-        HttpContext http,
+    public static async Task<IResult> UpsertWebmailTaskAsync(
         WebmailTaskUpsertDto req,
-        WebAuthnAndStepUpService auth,
+        HttpContext http,
         IMailStore store,
         IMailEventBus eventBus,
+        WebAuthnAndStepUpService auth,
         CancellationToken ct)
     {
         var (user, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
@@ -250,7 +247,7 @@ public static partial class CalDavAndCardDavEndpoints
         };
 
         // The If-Match check was already done above, so the store write is unconditional here.
-        var (_, stored) = await store.PutDavItemAsync(item, ifMatchEtag: null, upsert: false, ct: ct);
+        var (_, stored) = await store.PutDavItemAsync(item, null, false, ct);
         eventBus.Publish(new GroupwareChangedEvent(user.Id, targetKind, "default"));
         return Results.Ok(new { href = stored.HrefName, uid = stored.Uid, etag = stored.ETag });
     }

@@ -8,12 +8,9 @@ using Microsoft.AspNetCore.Routing;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.Http;
-using Evribex.Server.Groupware;
 using Evribex.Protocols.Notes;
 using Evribex.Protocols.Contacts;
 using Evribex.Server.Auth;
-using Evribex.Server.Delivery;
 using Evribex.Security.Auth;
 using System.Security.Cryptography;
 using System.Net.Sockets;
@@ -72,7 +69,7 @@ public static partial class CalDavAndCardDavEndpoints {
   internal static async Task<List<DavResourceItem>> MainCalendarItemsAsync(IMailStore store, Guid userId, string component, CancellationToken ct) {
     DavCollection? cal = await store.GetDavCollectionBySlugAsync(userId, DavCollectionKind.Calendar, "default", ct);
     if (cal is null) return [];
-    IReadOnlyList<DavResourceItem> items = await store.ListDavItemsAsync(cal.Id, ct: ct);
+    IReadOnlyList<DavResourceItem> items = await store.ListDavItemsAsync(cal.Id, cancellationToken: ct);
     // Items carrying a VEVENT are excluded even if they also hold the component.
     return items.Where(i => HoldsOnlyComponent(i, component)).ToList();
   }
@@ -129,7 +126,7 @@ public static partial class CalDavAndCardDavEndpoints {
     }
     if (!string.IsNullOrWhiteSpace(uid)) {
       string cleanUid = uid.Trim();
-      IReadOnlyList<DavResourceItem> items = await store.ListDavItemsAsync(collectionId, ct: ct);
+      IReadOnlyList<DavResourceItem> items = await store.ListDavItemsAsync(collectionId, cancellationToken: ct);
       // Matches the UID or the href without extension, case-insensitively; the first match in list
       // order wins.
       return items.FirstOrDefault(i => i.Uid.Equals(cleanUid, StringComparison.OrdinalIgnoreCase)

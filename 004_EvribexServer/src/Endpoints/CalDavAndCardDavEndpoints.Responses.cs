@@ -207,6 +207,16 @@ public static partial class CalDavAndCardDavEndpoints
         return Ok($"/dav/{family}/{ownerUsername}/{urlSlug}/", props);
     }
 
+    /// <summary>
+    /// Marks a cut-off result (RFC 6578 §3.6): the collection answers 507 with
+    /// number-of-matches-within-limits.
+    /// </summary>
+    private static XElement TruncatedResponse(string collectionHref) =>
+        new(NsDav + "response",
+            new XElement(NsDav + "href", collectionHref),
+            new XElement(NsDav + "status", "HTTP/1.1 507 Insufficient Storage"),
+            new XElement(NsDav + "error", new XElement(NsDav + "number-of-matches-within-limits")));
+
     /// <summary>One stored item of a collection; includeData embeds the calendar or address data.</summary>
     private static XElement BuildItemResponse(string family, string ownerUsername, string urlSlug, DavResourceItem item, bool includeData, bool isCal)
     {
