@@ -11,6 +11,8 @@ using Evribex.Core.Diagnostics;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.ActiveSync;
+using Evribex.Protocols.Delivery;
+using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Security.Outbound;
 using Evribex.Server.Localization;
@@ -31,11 +33,11 @@ public static partial class ExchangeActiveSyncEndpoints
         IMailStore store,
         IBlobStore blobStore,
         ISearchEngine searchEngine,
-        IEventBus eventBus,
-        AuthService auth,
+        IMailEventBus eventBus,
+        WebAuthnAndStepUpService auth,
         OutboundGuard outboundGuard,
-        OutboundDeliveryPipeline deliveryPipeline,
-        ComposeService composeService,
+        MailDeliveryPipeline deliveryPipeline,
+        LocalMailDeliveryAndComposeService composeService,
         IExceptionRecorder exceptionRecorder,
         ILogger logger,
         CancellationToken ct)
@@ -50,7 +52,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
         // Auth first — an unauthenticated flow (scanner probes, bad OPTIONS) must
         // get a clean 401, not trigger provisioning/mailbox job enqueues.
-        (Principal? principal, string? errorMessage) = await AuthenticateEasPrincipalAsync(http, store, auth, ct);
+        (Principal? principal, string? errorMessage) = await AuthenticateAsync(http, auth, store, ct);
 
         if (principal is null)
         {

@@ -649,69 +649,6 @@ public static partial class ExchangeActiveSyncEndpoints
         return Results.Text(message, "text/plain; charset=utf-8", statusCode: 403);
     }
 
-    /// <summary>
-    /// Authenticates the EAS request and resolves the account. Two modes:
-    ///
-    /// <list type="number">
-    /// <item><description>
-    /// <b>Authorization: Bearer</b> — an app password or an access token.
-    /// </description></item>
-    /// <item><description>
-    /// <b>Authorization: Basic base64(user:password)</b>.
-    /// </description></item>
-    /// </list>
-    /// </summary>
-    private static async Task<(Principal? user, string? challenge)> AuthenticateEasPrincipalAsync(HttpContext http,
-        IMailStore store, WebAuthnAndStepUpService auth, CancellationToken ct)
-    {
-        var auth_header = http.Request.Headers.Authorization.ToString();
-
-        if (auth_header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-        {
-            // Caller-supplied base64 can be invalid. That is a CLIENT condition, so it must
-            // answer 401 + MS-ASAuthenticate like any other bad credential.
-            try
-            {
-                // Invalid Base64 throws FormatException, which the catch below turns into the same
-                // 401 challenge as a bad password.
-                byte[] decoded = Convert.FromBase64String(auth_header["Basic ".Length..].Trim());
-                string credStr = System.Text.Encoding.UTF8.GetString(decoded);
-                var colonIdx = credStr.IndexOf(':');
-                // colonIdx > 0 rejects an empty user name. The split is at the first colon, so
-                // "bob:a:b" gives user "bob" and password "a:b".
-                if (colonIdx > 0)
-                {
-                    string user = credStr[..colonIdx];
-                    string password = credStr[(colonIdx + 1)..];
-
-                    var principal = await auth.AuthenticateAsync(user, password, (await store.GetAllTlsCertFingerprintsAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase), ct);
-                    // A principal with Guid.Empty counts as a failed login.
-                    if (principal is not null && principal.Id != Guid.Empty) return (principal, null);
-                }
-            }
-            catch (FormatException) { }
-
-            return (null, AuthChallenge.MailChallenge);
-        }
-
-        // Only Bearer values starting with "^" (exact case) or "NEX-" (any case) are tried. Any
-        // other Bearer value gets the challenge.
-        if (auth_header.StartsWith("Bearer ^", StringComparison.Ordinal)
-            || auth_header.StartsWith("Bearer NEX-", StringComparison.OrdinalIgnoreCase))
-        {
-            // A "." never appears in an app-password string, so a dotted Bearer is an access
-            // token and the dotless one is an app password.
-            string credentials = auth_header["Bearer ".Length..].Trim();
-            Principal? principal = credentials.Contains('.')
-                ? await auth.AuthenticateAccessTokenAsync(credentials, ct)
-                : await auth.AuthenticateAppPasswordAsync(credentials, ct);
-            if (principal is not null && principal.Id != Guid.Empty) return (principal, null);
-            return (null, AuthChallenge.MailChallenge);
-        }
-
-        // A missing header or any other scheme gets the challenge.
-        return (null, AuthChallenge.MailChallenge);
-    }
 
     #endregion
 }

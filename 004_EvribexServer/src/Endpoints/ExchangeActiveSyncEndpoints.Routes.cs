@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Diagnostics;
 using Evribex.Core.Events;
+using Evribex.Protocols.Delivery;
+using Evribex.Security.Auth;
 using Evribex.Security.Outbound;
 using Evribex.Server.Services;
 
@@ -22,11 +24,11 @@ public static partial class ExchangeActiveSyncEndpoints
             IMailStore store,
             IBlobStore blobStore,
             ISearchEngine searchEngine,
-            IEventBus eventBus,
-            AuthService auth,
+            IMailEventBus eventBus,
+            WebAuthnAndStepUpService auth,
             OutboundGuard outboundGuard,
-            OutboundDeliveryPipeline deliveryPipeline,
-            ComposeService composeService,
+            MailDeliveryPipeline deliveryPipeline,
+            LocalMailDeliveryAndComposeService composeService,
             IExceptionRecorder exceptionRecorder,
             ILoggerFactory loggerFactory,
             CancellationToken ct) =>
