@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 
 using Evribex.Core.Abstractions;
 using Evribex.Security.Auth;
-using Evribex.Security.Security;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Operations;
 

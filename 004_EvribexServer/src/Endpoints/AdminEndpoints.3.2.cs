@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Exceptions;
 using Evribex.Core.Licensing;
 using Evribex.Protocols.Smtp;
 using Evribex.Security.Auth;

@@ -3,9 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Security.Auth;
-using Evribex.Security.Entra;
-using Evribex.Server.DTOs;
-using Evribex.Server.Endpoints.Ops;
 using Evribex.Server.Services;
 
 namespace Evribex.Server.Endpoints;

@@ -8,22 +8,13 @@ using Evribex.Core.Domain;
 using Evribex.Core.Messages;
 using Evribex.Protocols;
 using Evribex.Security.Auth;
-using Evribex.Security.Dkim;
 using Evribex.Security.Tls;
 using Evribex.Server.Auth;
-using Evribex.Server.Protocols.Tls;
 using Evribex.Server.Security;
 using Evribex.Server.Services.Identity;
-using Evribex.Server.Services.Protocol;
-using Evribex.Server.Services.Tls;
 using Evribex.Server.Services;
 using Evribex.Storage.Abstractions;
 using Evribex.Storage.Caching;
-using Evribex.Storage.RateLimits;
-using Evribex.Storage.Messages;
-using Evribex.Storage.Sending;
-using Evribex.Storage.Sql;
-using Evribex.Storage.Health;
 
 namespace Evribex.Server.Endpoints;
 

@@ -7,12 +7,10 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Crypto;
 using Evribex.Core.Licensing;
-using Evribex.Protocols.PasswordReset;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Identity;
 using Evribex.Server.Hosting;
-using Evribex.Server.Services.Backup;
 
 namespace Evribex.Server.Endpoints;
 

@@ -4,9 +4,7 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Mvc;
 
 using Evribex.Core.Abstractions;
-using Evribex.Core.Mail;
 using Evribex.Security.Auth;
-using Evribex.Security.Security;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Operations;
 

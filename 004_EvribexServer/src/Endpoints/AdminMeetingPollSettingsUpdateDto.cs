@@ -1,8 +1,6 @@
 using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Evribex.Core.Cache;
-using Evribex.Protocols.Connections;
 using Evribex.Server.Services;
 using Evribex.Storage.Repositories;
 using Npgsql;

@@ -6,7 +6,6 @@ using Evribex.Server.Configuration;
 using Evribex.Server.Hubs;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Identity;
-using Evribex.Server.Services.Jmap;
 
 namespace Evribex.Server.Endpoints;
 

@@ -6,7 +6,6 @@ using Evribex.Core.Domain;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Localization;
-using Evribex.Server.Responses;
 using Evribex.Server.Services;
 using System.Buffers.Text;
 using System.Security.Cryptography;

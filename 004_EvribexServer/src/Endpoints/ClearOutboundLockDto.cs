@@ -1,10 +1,7 @@
 using System.Net.Sockets;
 using MimeKit;
 using Npgsql;
-using Evribex.Protocols.Smtp.Delivery;
-using Evribex.Security.Audit;
 using Evribex.Security.Auth;
-using Evribex.Security.Email;
 using Evribex.Security.Tls;
 using Evribex.Storage.Blobs;
 

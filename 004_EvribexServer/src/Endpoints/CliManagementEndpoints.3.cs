@@ -10,12 +10,9 @@ using Evribex.Core.Configuration;
 using Evribex.Core.Abstractions;
 using Evribex.Security;
 using Evribex.Security.Auth;
-using Evribex.Protocols.Sieve;
 using Evribex.Server.Endpoints;
 using Evribex.Server.Services;
-using Evribex.Server.Sieve;
 using Evribex.Server.Infrastructure;
-using Evribex.Storage.Providers.Relational;
 
 namespace Evribex.Server.Endpoints;
 

@@ -7,7 +7,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Smtp;
 using Evribex.Server.Auth;
-using Evribex.Server.Middleware;
 using Evribex.Server.Services;
 using Evribex.Storage.Caching;
 

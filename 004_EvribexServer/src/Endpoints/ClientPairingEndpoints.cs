@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using Evribex.Security;
-using Evribex.Server.Operations;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 

@@ -7,18 +7,15 @@ using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Core.Mail;
 using Evribex.Protocols.ActiveSync;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.Contacts;
 using Evribex.Protocols.Delivery;
-using Evribex.Protocols.Inbound;
 using Evribex.Protocols.Mime;
 using Evribex.Protocols.Notes;
 using Evribex.Security.Outbound;
 using Evribex.Server.Localization;
 using Evribex.Server.Services;
-using Evribex.Server.Services.Webhooks;
 using Evribex.Storage.Caching;
 
 namespace Evribex.Server.Endpoints;

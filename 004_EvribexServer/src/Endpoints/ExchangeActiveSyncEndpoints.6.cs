@@ -1,16 +1,13 @@
 using System.Net.Http;
-using Evribex.Core.Domain.Collaboration;
 using Evribex.Protocols.Smtp;
 using Evribex.Protocols.Imap;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.ActiveSync;
-using Evribex.Protocols.ContactsCard;
 using Evribex.Server.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
-using Evribex.Core.Domain.Accounts;
 using Evribex.Storage.Repositories;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;

@@ -1,6 +1,4 @@
 using Microsoft.Extensions.Options;
-using Evribex.Server.ExternalMounts;
-using Evribex.Server.RemotePlacements;
 using Npgsql;
 
 namespace Evribex.Server.Endpoints;

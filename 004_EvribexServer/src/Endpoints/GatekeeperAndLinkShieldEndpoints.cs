@@ -3,17 +3,10 @@ using System.Text;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
-using Evribex.Security.Forensics;
-using Evribex.Security.Security;
 using Evribex.Security.Spam;
-using Evribex.Security.Security.LaunchBuild;
-using Evribex.Server.Json;
 using Evribex.Server.Localization;
-using Evribex.Security.Mail;
-using Evribex.Server.Rest;
 using Evribex.Server.Services;
 using Evribex.Security.Auth;
-using Evribex.Security.Security.TrafficImmune;
 
 namespace Evribex.Server.Endpoints;
 

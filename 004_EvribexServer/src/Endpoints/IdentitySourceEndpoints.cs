@@ -5,7 +5,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Security.Auth;
-using Evribex.Security.PasswordPolicy;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Identity;

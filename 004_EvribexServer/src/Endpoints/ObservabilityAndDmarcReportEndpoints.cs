@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Xml;
 using System.Xml.Linq;
-using Evribex.Core.Bootstrapping;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Diagnostics;
 using Evribex.Security.Auth;

@@ -10,8 +10,6 @@ using Evribex.Protocols.Auth;
 using Evribex.Protocols.Ews;
 using Evribex.Protocols.Booking;
 using Evribex.Protocols.Calendar;
-using Evribex.Protocols.Caldav;
-using Evribex.Protocols.Carddav;
 using Evribex.Protocols.Contacts;
 using Evribex.Server.Localization;
 using Evribex.Server.Services;

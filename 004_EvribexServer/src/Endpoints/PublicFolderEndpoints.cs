@@ -3,7 +3,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Delivery;
 using Evribex.Security.Auth;
-using Evribex.Server.Endpoints.Contracts;
 using Evribex.Server.Services;
 using MimeKit;
 using MimeKit.Utils;

@@ -10,7 +10,6 @@ using Evribex.Core;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Auth;
-using Evribex.Protocols.Send;
 using Evribex.Storage.Caching;
 using Evribex.Server.Localization;
 using Evribex.Security.Auth;

@@ -3,7 +3,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
-using Evribex.Sieve.Context;
 using Evribex.Storage.Caching;
 using Evribex.Security.Auth;
 

@@ -1,9 +1,7 @@
 using Evribex.Core.Abstractions;
-using Evribex.Core.Abstractions.Patterns;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Auth;
-using Evribex.Protocols.Submission;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Infrastructure;

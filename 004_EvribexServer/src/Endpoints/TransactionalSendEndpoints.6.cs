@@ -11,7 +11,6 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Dns;
 using Evribex.Protocols.Delivery;
 using Evribex.Protocols.Smtp;
-using Evribex.Security.Auth.InternalAuth;
 using Evribex.Server.Services;
 using Evribex.Storage.Delivery;
 using Microsoft.Extensions.Options;

@@ -10,7 +10,6 @@ using Evribex.Protocols.Smtp;
 using Evribex.Protocols.Delivery;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Notes;
-using Evribex.Protocols.Groupware;
 using Evribex.Security.Auth;
 using Evribex.Security.Spam;
 using Evribex.Server.Auth;

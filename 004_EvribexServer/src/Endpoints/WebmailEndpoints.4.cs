@@ -2,13 +2,11 @@ using System.Net.Mail;
 using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Platform;
 using Evribex.Security.Auth;
 using Evribex.Security.Spam;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Evribex.Sieve;
-using Evribex.Sieve.Runtime;
 using Evribex.Storage;
 using Npgsql;
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Routing;
 using Evribex.Server.Services;
-using Evribex.Storage.AdminSettings;
 
 namespace Evribex.Server.Endpoints;
 
