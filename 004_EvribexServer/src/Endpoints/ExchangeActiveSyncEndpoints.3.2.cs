@@ -105,7 +105,7 @@ public static partial class ExchangeActiveSyncEndpoints
         Dictionary<string, string> query = http.Request.Query.ToDictionary(
             static k => k.Key, static v => v.Value.ToString(), StringComparer.OrdinalIgnoreCase);
         string? protocolHeader = http.Request.Headers["MS-ASProtocolVersion"].FirstOrDefault();
-        EasRequestQuery de = EasWbxmlCodec.ParseHttpQuery(http.Request.QueryString.Value, query, protocolHeader);
+        EasParsedQuery de = EasWbxmlCodec.ParseHttpQuery(http.Request.QueryString.Value, query, protocolHeader);
         int versionInt = ParseEasVersionInt(de.ProtocolVersion);
 
         // The item state store is null when StorageOptions is not registered. This context is set

@@ -248,7 +248,7 @@ public static partial class ExchangeActiveSyncEndpoints
                         new XElement(EasWbxmlCodec.NsAirSync + "Status", "1"),
                         new XElement(ns + "Range", $"0-{Math.Max(0, hits.Count - 1)}"),
                         new XElement(EasWbxmlCodec.NsAirSync + "Total", hits.Count),
-                        hits.Select(h => new XElement(EasWbxmlCodec.NsGAL + "Result",
+                        hits.Select(h => new XElement(EasWbxmlCodec.NsGal + "Result",
                             Gal(h, ns)))))));
         }
 
@@ -313,7 +313,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 var resolved = new XElement(ns + "Recipient",
                     new XElement(ns + "Type", "1"),
                     Gal(directoryHit, ns),
-                    new XElement(EasWbxmlCodec.NsGAL + "Email", directoryHit.Email));
+                    new XElement(EasWbxmlCodec.NsGal + "Email", directoryHit.Email));
                 // Groups are expanded only when the directory reports ExpandsGroups. The Kind
                 // check ignores case.
                 if (string.Equals(directoryHit.Kind, "GROUP", StringComparison.OrdinalIgnoreCase) && (directory?.ExpandsGroups ?? false))
@@ -323,7 +323,7 @@ public static partial class ExchangeActiveSyncEndpoints
                     resolved.Add(members.Select(member => new XElement(ns + "Recipient",
                         new XElement(ns + "Type", "1"),
                         Gal(member, ns),
-                        new XElement(EasWbxmlCodec.NsGAL + "Email", member.Email))));
+                        new XElement(EasWbxmlCodec.NsGal + "Email", member.Email))));
                     // The tips element is added only when the directory supplies a renderer.
                     if (directory!.Tips is { } tips)
                         resolved.Add(tips.Render("GROUP", directoryHit, members.Count, ns));
@@ -343,7 +343,7 @@ public static partial class ExchangeActiveSyncEndpoints
                     new XElement(ns + "Status", "1"),
                     new XElement(ns + "Recipient",
                         new XElement(ns + "Type", "2"),
-                        new XElement(EasWbxmlCodec.NsGAL + "Email", cached.DisplayEmail ?? cached.Email),
+                        new XElement(EasWbxmlCodec.NsGal + "Email", cached.DisplayEmail ?? cached.Email),
                         cached.FirstName is null ? null : new XElement(ns + "FirstName", cached.FirstName),
                         cached.MiddleName is null ? null : new XElement(ns + "MiddleName", cached.MiddleName),
                         cached.LastName is null ? null : new XElement(ns + "LastName", cached.LastName),
@@ -369,7 +369,7 @@ public static partial class ExchangeActiveSyncEndpoints
                     new XElement(ns + "Recipient",
                         new XElement(ns + "Type", hit.Kind is null ? "1" : "2"),
                         Gal(hit, ns),
-                        new XElement(EasWbxmlCodec.NsGAL + "Email", hit.Email))));
+                        new XElement(EasWbxmlCodec.NsGal + "Email", hit.Email))));
         }
         return new XDocument(new XElement(ns + "ResolveRecipients", responses));
     }

@@ -23,8 +23,8 @@ namespace Evribex.Server.Endpoints;
 public static partial class ExchangeActiveSyncEndpoints
 {
     private static readonly TimeSpan DeviceStateTtl = TimeSpan.FromDays(7);
-    private static readonly EasDeviceStateCache<XDocument> LastSyncRequestByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
-    private static readonly EasDeviceStateCache<int> LastPingHeartbeatByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<XDocument> LastSyncRequestByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<int> LastPingHeartbeatByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
     /// <summary>
     /// When the host zone is plain UTC with no daylight saving, task times fall back to
     /// Europe/Berlin; any other host zone is used as is.
@@ -36,9 +36,9 @@ public static partial class ExchangeActiveSyncEndpoints
     // Per-request context for the current EAS request.
     private static readonly AsyncLocal<EasRequestContext?> CurrentEas = new();
     // Last cursor issued per (device, folder); bounded + TTL.
-    private static readonly EasDeviceStateCache<long> IssuedCursorByDeviceFolder = new(maxDevices: 50000, maxEntriesPerDevice: 8192, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<long> IssuedCursorByDeviceFolder = new(maxEntries: 50000, maxPerOwner: 8192, ttl: DeviceStateTtl);
     // Folder sets remembered from the last Ping per device.
-    private static readonly EasDeviceStateCache<string[]> LastPingFoldersByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<string[]> LastPingFoldersByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
     // Account-level shared calendars. AsyncLocal so async request continuations see the value.
     private static readonly AsyncLocal<SharedCalendarDav?> CurrentSharedCalendars = new();
     private sealed class EasResponseBudget(int items, long chars)
@@ -55,7 +55,7 @@ public static partial class ExchangeActiveSyncEndpoints
         public void Charge(XElement item)
         {
             ItemsLeft--;
-            CharsLeft -= EstimateChars(item);
+            CharsLeft -= Evribex.Server.Ews.EwsLimits.EstimateChars(item);
         }
 
         public void ChargeChars(long chars) => CharsLeft -= chars;
