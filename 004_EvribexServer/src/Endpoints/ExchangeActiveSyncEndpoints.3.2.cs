@@ -324,7 +324,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 {
                     // A Provision from a device in a wipe state is answered here and returns
                     // early. It never reaches the normal HandleProvision in the switch below.
-                    XDocument wipeResponse = await HandleProvisionWipeAsync(principal, deviceRecord, request, devices, ct);
+                    XDocument wipeResponse = await HandleRemoteWipeProvisionAsync(principal, request, deviceRecord, devices, ct);
                     logger.LogWarning(
                         "EAS Provision remote wipe for {User} Dev={DeviceType}/{DeviceId}: {State}",
                         principal.Name, de.DeviceType, de.DeviceId,
@@ -346,15 +346,15 @@ public static partial class ExchangeActiveSyncEndpoints
                 "foldercreate" => await HandleFolderCreateAsync(principal, request, store, ct),
                 "folderupdate" => await HandleFolderUpdateAsync(principal, request, store, ct),
                 "folderdelete" => await HandleFolderDeleteAsync(principal, request, store, services.GetService(typeof(IMapiStore)) as IMapiStore, ct),
-                "sync" => await HandleSyncWithEmptyBodyCacheAsync(principal, deviceId, requestBytes.Length == 0, request, versionInt, store, blobStore, eventBus, ct),
+                "sync" => await HandleSyncAsync(principal, request, requestBytes.Length == 0, deviceId, versionInt, store, blobStore, eventBus, ct),
                 "getitemestimate" => await HandleGetItemEstimateAsync(principal, request, versionInt, store, ct),
                 "moveitems" => await HandleMoveItemsAsync(principal, request, store, ct),
                 "itemoperations" => await HandleItemOperationsAsync(principal, request, versionInt, store, blobStore, ct),
                 "search" => await HandleSearchAsync(principal, request, store, searchEngine, ct, services.GetService(typeof(DirectoryService)) as DirectoryService),
                 "resolverecipients" => await HandleResolveRecipientsAsync(principal, request, store, ct, services.GetService(typeof(DirectoryService)) as DirectoryService),
-                "meetingresponse" => await HandleMeetingResponseAsync(principal, request, versionInt, store, blobStore, ct),
+                "meetingresponse" => await ModifyMeetingResponseAsync(request, versionInt, store, principal, blobStore, ct),
                 "validatecert" => HandleValidateCert(request),
-                "ping" => await HandlePingAsync(principal, deviceId, request, eventBus, ct),
+                "ping" => await HandlePingAsync(principal, request, deviceId, eventBus, ct),
                 _ => new XDocument(new XElement(EasWbxmlCodec.NsAirSync + "Sync", new XElement(EasWbxmlCodec.NsAirSync + "Status", "1")))
             };
 

@@ -165,17 +165,6 @@ public static partial class ExchangeActiveSyncEndpoints
     private static string? Leaf(XElement parent, string localName) =>
         parent.Descendants().FirstOrDefault(e => e.Name.LocalName == localName)?.Value?.Trim();
 
-    /// <summary>Whole number of the first element with that local name; 0 when missing or unreadable.</summary>
-    private static int ParseInt(XDocument doc, string localName) =>
-        int.TryParse(doc.Descendants().FirstOrDefault(e => e.Name.LocalName == localName)?.Value?.Trim(),
-            NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0;
-
-    /// <summary>Ping status codes (MS-ASCMD 2.2.3.177.9).</summary>
-    private enum PingStatus
-    {
-        NoChanges = 1,
-    }
-
     /// <summary>Remembers the cursor just handed to this device for a folder, so a later Ping can tell whether the folder moved on.</summary>
     private static void RecordIssuedCursor(Principal user, string collectionId, long cursor) =>
         IssuedCursorByDeviceFolder.Set($"{user.Id:N}", string.Concat(CurrentEas.Value?.DeviceId ?? string.Empty, "|", collectionId), cursor);
