@@ -113,9 +113,9 @@ public static partial class ExchangeActiveSyncEndpoints
             bool isDav = !isVirtualFolder && TryResolveDavKind(collectionId, out _, out _);
             if (collectionId.StartsWith("mbx:", StringComparison.OrdinalIgnoreCase))
             {
-                respCol = await SyncMailboxCollectionAsync(user, collectionId, sinceModSeq, filterType,
-                    itemBudget, getChanges, bodyPrefs, colMimeSupport, easVersion, reqCol,
-                    store, blobStore, eventBus, ct, budget);
+                respCol = await SyncCollectionAsync(reqCol, collectionId, sinceModSeq, filterType,
+                    itemBudget, getChanges, bodyPrefs, colMimeSupport, easVersion, user,
+                    store, blobStore, eventBus, budget, ct);
             }
             else if (collectionId.StartsWith("cal:", StringComparison.OrdinalIgnoreCase))
             {

@@ -129,7 +129,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 {
                     // Re-fetch the body with the requested body preferences.
                     var bodyPrefs = ParseBodyPreferences(fetch, true, out int truncationSize);
-                    var fullBodyApp = await BuildEmailApplicationDataAsync(msg, bodyPrefs, truncationSize, easVersion, blobStore, ct);
+                    var fullBodyApp = await BuildMessageApplicationDataXmlAsync(msg, truncationSize, bodyPrefs, blobStore, ct, easVersion);
                     // Strip outer ApplicationData wrapper for ItemOperations (clients expect Properties).
                     var propsApp = new XElement(ns + "Properties", fullBodyApp.Elements());
                     var fetchedItem = new XElement(ns + "Fetch", new XElement(ns + "Status", "1"));

@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 
+using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 
 using Evribex.Core.Events;
@@ -36,7 +37,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
         int colMimeSupport,
 
-        string? easVersion,
+        int easVersion,
 
         Principal user,
 
@@ -44,7 +45,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
         IBlobStore blobStore,
 
-        IEventBus eventBus,
+        IMailEventBus eventBus,
 
         EasResponseBudget? budget,
 
@@ -350,7 +351,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
                     }
 
-                    var body = await BuildEmailApplicationDataAsync(msg, bps, outMime, easVersion, blobStore, ct);
+                    var body = await BuildMessageApplicationDataXmlAsync(msg, outMime, bps, blobStore, ct, easVersion);
 
                     var added = new XElement(ns + "Fetch",
 
@@ -635,9 +636,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
                 }
 
-                var body = await BuildEmailApplicationDataAsync(msg, bodyPrefs, colMimeSupport,
-
-                    easVersion, blobStore, ct);
+                var body = await BuildMessageApplicationDataXmlAsync(msg, colMimeSupport, bodyPrefs, blobStore, ct, easVersion);
 
                 var op = "Add";
 

@@ -74,7 +74,10 @@ public static partial class ExchangeActiveSyncEndpoints
         public T? Service<T>() where T : class => Http.RequestServices.GetService(typeof(T)) as T;
     }
 
-    private sealed record EasBodyPreference(int Type, int? TruncationSize, bool AllOrNone, int? PreviewMaxChars);
+    private sealed record EasBodyPreference(int Type, int? TruncationSize, bool AllOrNone, int? PreviewMaxChars)
+    {
+        public bool MimeTruncationExplicit { get; init; }
+    }
     private sealed record EasFolderDescriptor(string ServerId, string ParentId, string DisplayName, string TypeCode);
     /// <summary>
     /// Strips a whole run of reply/forward prefixes, each optionally with a bracketed count: "Re:

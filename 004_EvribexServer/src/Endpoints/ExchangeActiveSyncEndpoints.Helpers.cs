@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.Xml.Linq;
 using Microsoft.Extensions.Configuration;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.ActiveSync;
+using Evribex.Server.Services;
 
 namespace Evribex.Server.Endpoints;
 
@@ -168,4 +170,181 @@ public static partial class ExchangeActiveSyncEndpoints
     /// <summary>Remembers the cursor just handed to this device for a folder, so a later Ping can tell whether the folder moved on.</summary>
     private static void RecordIssuedCursor(Principal user, string collectionId, long cursor) =>
         IssuedCursorByDeviceFolder.Set($"{user.Id:N}", string.Concat(CurrentEas.Value?.DeviceId ?? string.Empty, "|", collectionId), cursor);
+
+    /// <summary>The key a device still presents from an older provisioning; it is sent back to Provision (Status 143).</summary>
+    private const uint LegacyPoisonedPolicyKey = 987654321;
+
+    /// <summary>
+    /// The command's own response element with only a Status, for the statuses every command can
+    /// carry (110 server error, 129 blocked, 130 denied, 140 wipe, 142/143 provisioning). Null for
+    /// commands without such a document (GetAttachment), which then fall back to plain HTTP.
+    /// </summary>
+    private static XDocument? BuildCommandStatusResponse(string? cmd, string status)
+    {
+        XName? root = (cmd ?? string.Empty).ToLowerInvariant() switch
+        {
+            "sync" => EasWbxmlCodec.NsAirSync + "Sync",
+            "foldersync" => EasWbxmlCodec.NsFolderHierarchy + "FolderSync",
+            "foldercreate" => EasWbxmlCodec.NsFolderHierarchy + "FolderCreate",
+            "folderupdate" => EasWbxmlCodec.NsFolderHierarchy + "FolderUpdate",
+            "folderdelete" => EasWbxmlCodec.NsFolderHierarchy + "FolderDelete",
+            "getitemestimate" => EasWbxmlCodec.NsGetItemEstimate + "GetItemEstimate",
+            "moveitems" => EasWbxmlCodec.NsMove + "MoveItems",
+            "meetingresponse" => EasWbxmlCodec.NsMeetingResponse + "MeetingResponse",
+            "search" => EasWbxmlCodec.NsSearch + "Search",
+            "settings" => EasWbxmlCodec.NsSettings + "Settings",
+            "ping" => EasWbxmlCodec.NsPing + "Ping",
+            "itemoperations" => EasWbxmlCodec.NsItemOperations + "ItemOperations",
+            "provision" => EasWbxmlCodec.NsProvision + "Provision",
+            "resolverecipients" => EasWbxmlCodec.NsResolveRecipients + "ResolveRecipients",
+            "validatecert" => EasWbxmlCodec.NsValidateCert + "ValidateCert",
+            "sendmail" => EasWbxmlCodec.NsComposeMail + "SendMail",
+            "smartreply" => EasWbxmlCodec.NsComposeMail + "SmartReply",
+            "smartforward" => EasWbxmlCodec.NsComposeMail + "SmartForward",
+            _ => null,
+        };
+        return root is null ? null : new XDocument(new XElement(root, new XElement(root.Namespace + "Status", status)));
+    }
+
+    /// <summary>Status 143: the device must provision again before this command.</summary>
+    private static XDocument? BuildPolicyRefreshResponse(string? cmd) => BuildCommandStatusResponse(cmd, "143");
+
+    /// <summary>Root element and Status of a response, for the command log line.</summary>
+    private static string SummarizeEasResponse(string? cmd, XDocument response)
+    {
+        var root = response.Root;
+        if (root is null) return "empty";
+        var status = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Status")?.Value
+            ?? root.Descendants().FirstOrDefault(e => e.Name.LocalName == "Status")?.Value;
+        return status is null ? root.Name.LocalName : $"{root.Name.LocalName} Status={status}";
+    }
+
+    /// <summary>Groupware folder ids: "cal:", "card:", "notes:" and "tasks:" with the collection slug ("default" when empty).</summary>
+    private static bool TryResolveDavKind(string? collectionId, out DavCollectionKind kind, out string slug)
+    {
+        kind = DavCollectionKind.Calendar;
+        slug = string.Empty;
+        if (string.IsNullOrEmpty(collectionId)) return false;
+        var colon = collectionId.IndexOf(':');
+        if (colon <= 0) return false;
+        switch (collectionId[..colon].ToLowerInvariant())
+        {
+            case "cal": kind = DavCollectionKind.Calendar; break;
+            case "card": kind = DavCollectionKind.AddressBook; break;
+            case "notes": kind = DavCollectionKind.Notes; break;
+            case "tasks": kind = DavCollectionKind.Tasks; break;
+            default: return false;
+        }
+        slug = collectionId[(colon + 1)..];
+        if (slug.Length == 0) slug = "default";
+        return true;
+    }
+
+    /// <summary>
+    /// The user's own collection for a kind and slug, or, for a shared-calendar slug, the sharer's
+    /// calendar with the share entry. Null when neither exists.
+    /// </summary>
+    private static async Task<(DavCollection collection, Principal owner, SharedCalendarDav.Entry? shared)?> ResolveEasDavCollectionAsync(
+        Principal user, DavCollectionKind kind, string slug, IMailStore store, CancellationToken ct)
+    {
+        if (kind == DavCollectionKind.Calendar && SharedCalendarDav.IsSharedSlug(slug))
+        {
+            var entry = CurrentSharedCalendars.Value is { } shared ? await shared.OpenAsync(user, slug, ct) : null;
+            return entry is null ? null : (entry.Access.Col, entry.Access.Owner, entry);
+        }
+        var col = await store.GetDavCollectionBySlugAsync(user.Id, kind, slug, ct);
+        return col is null ? null : (col, user, null);
+    }
+
+    /// <summary>FilterType of a collection's Options, when the request names one.</summary>
+    private static bool TryParseExplicitFilterType(XElement collection, out int filterType)
+    {
+        filterType = 0;
+        var text = collection.Descendants().FirstOrDefault(e => e.Name.LocalName == "FilterType")?.Value?.Trim();
+        return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out filterType);
+    }
+
+    /// <summary>FilterType of a collection, 0 (no filter) when missing.</summary>
+    private static int ParseFilterType(XElement collection) =>
+        TryParseExplicitFilterType(collection, out var filterType) ? filterType : 0;
+
+    /// <summary>
+    /// Oldest date a FilterType lets through (MS-ASCMD: 1 one day, 2 three days, 3 one week, 4 two
+    /// weeks, 5 one month, 6 three months, 7 six months); no cutoff for 0 and the other values.
+    /// </summary>
+    private static DateTimeOffset? ResolveFilterCutoffUtc(int filterType)
+    {
+        var now = DateTimeOffset.UtcNow;
+        return filterType switch
+        {
+            1 => now.AddDays(-1),
+            2 => now.AddDays(-3),
+            3 => now.AddDays(-7),
+            4 => now.AddDays(-14),
+            5 => now.AddMonths(-1),
+            6 => now.AddMonths(-3),
+            7 => now.AddMonths(-6),
+            _ => null,
+        };
+    }
+
+    /// <summary>The item class a folder id stands for when GetItemEstimate names none.</summary>
+    private static string InferClassFromCollectionId(string collectionId) =>
+        TryResolveDavKind(collectionId, out var kind, out _)
+            ? kind switch
+            {
+                DavCollectionKind.Calendar => "Calendar",
+                DavCollectionKind.AddressBook => "Contacts",
+                DavCollectionKind.Notes => "Notes",
+                _ => "Tasks",
+            }
+            : "Email";
+
+    /// <summary>
+    /// BodyPreference entries of a collection's Options or a Fetch, and its MIMESupport (0 when
+    /// missing). An explicit MIMETruncation counts only outside a Fetch.
+    /// </summary>
+    private static IReadOnlyList<EasBodyPreference> ParseBodyPreferences(XElement scope, bool fetch, out int mimeSupport)
+    {
+        static int? IntOf(XElement parent, string localName) =>
+            int.TryParse(parent.Elements().FirstOrDefault(e => e.Name.LocalName == localName)?.Value?.Trim(),
+                NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : null;
+
+        mimeSupport = scope.Descendants().Where(e => e.Name.LocalName == "MIMESupport")
+            .Select(e => int.TryParse(e.Value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0)
+            .FirstOrDefault();
+        bool mimeTruncation = !fetch && scope.Descendants().Any(e => e.Name.LocalName == "MIMETruncation");
+        var prefs = new List<EasBodyPreference>();
+        foreach (var bp in scope.Descendants().Where(e => e.Name.LocalName == "BodyPreference"))
+        {
+            var type = IntOf(bp, "Type");
+            if (type is null) continue;
+            var allOrNone = bp.Elements().FirstOrDefault(e => e.Name.LocalName == "AllOrNone")?.Value?.Trim() == "1";
+            prefs.Add(new EasBodyPreference(type.Value, IntOf(bp, "TruncationSize"), allOrNone, IntOf(bp, "Preview"))
+            {
+                MimeTruncationExplicit = mimeTruncation && type.Value == 4,
+            });
+        }
+        return prefs;
+    }
+
+    /// <summary>Trimmed text of the first element with that local name anywhere below, or null.</summary>
+    private static string? GetLocalVal(XElement appData, string localName) =>
+        appData.Descendants().FirstOrDefault(e => e.Name.LocalName == localName)?.Value?.Trim();
+
+    /// <summary>Text of the Body's Data (AirSyncBase) or of an older plain Body element; empty when none.</summary>
+    private static string ExtractEasBodyText(XElement appData)
+    {
+        var body = appData.Elements().FirstOrDefault(e => e.Name.LocalName == "Body");
+        if (body is null) return string.Empty;
+        var data = body.Elements().FirstOrDefault(e => e.Name.LocalName == "Data");
+        return data?.Value ?? (body.HasElements ? string.Empty : body.Value);
+    }
+
+    /// <summary>A file-name stem for an item href: letters, digits and - _ . @ stay, all else goes; an empty result gets a fresh id.</summary>
+    private static string SanitizeHrefStem(string raw)
+    {
+        var cleaned = new string(raw.Trim().Where(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.' or '@').ToArray());
+        return cleaned.Length == 0 ? Guid.CreateVersion7().ToString("N") : cleaned;
+    }
 }
