@@ -1,9 +1,12 @@
 using System.Globalization;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Microsoft.Extensions.Configuration;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.ActiveSync;
+using MimeKit;
 using Evribex.Server.Services;
 
 namespace Evribex.Server.Endpoints;
@@ -347,4 +350,45 @@ public static partial class ExchangeActiveSyncEndpoints
         var cleaned = new string(raw.Trim().Where(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.' or '@').ToArray());
         return cleaned.Length == 0 ? Guid.CreateVersion7().ToString("N") : cleaned;
     }
+
+    /// <summary>An address header as its display form, e.g. "Anna Muster" &lt;anna@example.org&gt;, bob@example.org.</summary>
+    private static string FormatInternetAddressList(InternetAddressList addresses) => addresses.ToString();
+
+    /// <summary>Decoded size of an attachment part: base64 content counts three bytes per four characters.</summary>
+    private static long EstimateMimeEntitySize(MimeEntity entity)
+    {
+        if (entity is MimePart { Content: { } content } part)
+        {
+            var stream = content.Stream;
+            long length = stream.CanSeek ? stream.Length : 0;
+            return part.ContentTransferEncoding == ContentEncoding.Base64 ? length * 3 / 4 : length;
+        }
+        if (entity is MessagePart { Message: { } message })
+        {
+            using var ms = new MemoryStream();
+            message.WriteTo(ms);
+            return ms.Length;
+        }
+        return 0;
+    }
+
+    private static readonly Regex HtmlScriptOrStyle = new("<(script|style)\\b[^>]*>.*?</\\1\\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    private static readonly Regex HtmlTag = new("<[^>]+>", RegexOptions.Compiled);
+    private static readonly Regex WhitespaceRun = new("\\s+", RegexOptions.Compiled);
+
+    /// <summary>Text of an HTML body: script and style blocks and all tags dropped, entities decoded.</summary>
+    private static string StripHtmlTags(string? html)
+    {
+        if (string.IsNullOrEmpty(html)) return string.Empty;
+        var text = HtmlTag.Replace(HtmlScriptOrStyle.Replace(html, " "), " ");
+        return WebUtility.HtmlDecode(text).Trim();
+    }
+
+    /// <summary>Every run of white space as one space, trimmed.</summary>
+    private static string CollapseWhitespace(string? text) =>
+        string.IsNullOrEmpty(text) ? string.Empty : WhitespaceRun.Replace(text, " ").Trim();
+
+    /// <summary>The subject without its run of reply/forward prefixes (see SubjectPrefixRegex).</summary>
+    private static string NormalizeThreadTopic(string subject) =>
+        SubjectPrefixRegex.Replace(subject ?? string.Empty, string.Empty).Trim();
 }

@@ -105,13 +105,13 @@ public static partial class ExchangeActiveSyncEndpoints
 					if (invite is { } parsed)
 					{
 						string messageClassForInvite =
-							EasMeetingRequestMapper.MessageClassFor(parsed.Method);
+							EasMeetingRequestMapper.MessageClassFor(parsed.method);
 						// A method that maps back to IPM.Note adds nothing, so the message then
 						// stays plain mail with no MeetingRequest element.
 						if (!string.Equals(messageClassForInvite, "IPM.Note", StringComparison.Ordinal))
 						{
 							messageClass = messageClassForInvite;
-							meetingRequestElement = EasMeetingRequestMapper.Build(parsed.Object, parsed.Method, easVersion);
+							meetingRequestElement = EasMeetingRequestMapper.Build(parsed.cal, parsed.method, easVersion);
 						}
 					}
 				}
@@ -242,7 +242,7 @@ public static partial class ExchangeActiveSyncEndpoints
 			else
 			{
 				emittedBody = EasWbxmlCodec.TruncateUtf8Safe(body, cap,
-					ref truncated);
+					out truncated);
 			}
 		}
 
@@ -269,7 +269,7 @@ public static partial class ExchangeActiveSyncEndpoints
 				if (preview.Length > previewCap)
 				{
 					preview = EasWbxmlCodec.TruncateUtf8Safe(preview, previewCap,
-						ref previewTruncated);
+						out previewTruncated);
 				}
 
 				if (!string.IsNullOrEmpty(preview))
