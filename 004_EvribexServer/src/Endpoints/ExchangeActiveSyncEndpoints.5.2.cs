@@ -45,7 +45,7 @@ public static partial class ExchangeActiveSyncEndpoints
             var toText = toEl.Value.Trim();
             IReadOnlyList<DirectoryEntry> hits = directory == null || toText.Length == 0
                 ? Array.Empty<DirectoryEntry>()
-                : await directory.SearchAsync(user, toText, limit: MaxPingsPerUser, searchScope: null, ct);
+                : await directory.SearchAsync(user, toText, limit: MaxPingsPerUser, types: null, ct);
 
             // External-invitee branch: if directory search found nothing AND availability was
             // requested AND the To is shaped like an email, fall through to the principals table.
@@ -117,7 +117,7 @@ public static partial class ExchangeActiveSyncEndpoints
         {
             var entries = directory == null
                 ? Array.Empty<DirectoryEntry>()
-                : await directory.SearchAsync(user, queryText, 50, searchScope: null, ct);
+                : await directory.SearchAsync(user, queryText, 50, types: null, ct);
             foreach (var e in entries)
             {
                 var props = new XElement(ns + "Properties",
@@ -141,17 +141,8 @@ public static partial class ExchangeActiveSyncEndpoints
         {
             var hits = await searchEngine.SearchAsync(
                 new SearchQuery(
-                    TenantId: user.Id,
-                    DomainId: null,
+                    PrincipalId: user.Id,
                     Text: queryText,
-                    FromAddress: null,
-                    ToAddress: null,
-                    SubjectContains: null,
-                    Flags: null,
-                    Since: null,
-                    Until: null,
-                    MinSize: null,
-                    MaxSize: null,
                     Limit: 25,
                     Offset: 0),
                 ct);
