@@ -193,7 +193,7 @@ public static partial class ExchangeActiveSyncEndpoints
         // chars is a UTF-16 string length, not a byte count. Too many events maps to status "6",
         // and every other violation maps to "9".
         var viol = await DavResourceLimits.CheckPutAsync(store, owner, collectionId, existing, chars, ct);
-        if (viol == DavLimitViolation.TooManyEvents)
+        if (viol == DavLimitViolation.TooManyItems)
             throw new EasDavLimitException("6");
         if (viol != DavLimitViolation.None)
             throw new EasDavLimitException("9");

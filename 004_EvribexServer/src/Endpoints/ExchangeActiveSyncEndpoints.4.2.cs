@@ -76,7 +76,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 || (!collectionId.Contains(':') && Guid.TryParse(msgTok, out _));
 
             MailMessageMeta? meta = null;
-            var found = isMessageRef && Guid.TryParse(
+            var found = isMessageRef & Guid.TryParse(
                 msgTok.Contains(':') ? msgTok[(msgTok.LastIndexOf(':') + 1)..] : msgTok, out var mid);
             if (found)
             {

@@ -148,7 +148,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 var master = obj.EnsureMaster(item.Uid);
                 master.SetText("SUMMARY", item.Summary);
                 var start = item.StartUtc ?? item.UpdatedAtUtc;
-                obj.SetTimes(master, start, item.EndUtc ?? start.AddHours(1));
+                obj.SetTimes(master, start, item.EndUtc ?? start.AddHours(1), false, null);
             }
             return EasCalendarMapper.ToEas(obj, user.Name, item.Uid, airSync);
         }
@@ -254,6 +254,9 @@ public static partial class ExchangeActiveSyncEndpoints
             saveInSent = reqXml.Descendants().Any(e => e.Name.LocalName == "SaveInSentItems") || easQuery.SaveInSent;
             replaceMime = reqXml.Descendants().Any(e => e.Name.LocalName == "ReplaceMime");
             XElement? sendItemSource = reqXml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Source");
+            // A Source child's trimmed text, or null when it is missing or blank.
+            string? Ids(string name) =>
+                sendItemSource?.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value?.Trim() is { Length: > 0 } v ? v : null;
             sourceItemId = Ids("LongId") ?? Ids("ItemId") ?? sourceItemId;
         }
         else if (rawBody.Length > 0)
@@ -337,13 +340,13 @@ public static partial class ExchangeActiveSyncEndpoints
 
         MailSubmitStatus result = await MailSubmission.SubmitAsync(
             sender, mime,
-            requestedSenderAddress: chosenFrom,
-            sentTarget: target, store, blobStore, outboundGuard, deliveryPipeline, eventBus,
-            transportRules, transportRuleMode: "ActiveSync",
+            chosenFrom,
+            target, store, blobStore, outboundGuard, deliveryPipeline, eventBus,
+            transportRules, "ActiveSync",
             ct, centralSignatures, dlpService);
 
         // NoRecipients maps to 119 and every other non-accepted result to 120.
-        if (result != MailSubmitStatus.Accepted)
+        if (result != MailSubmitStatus.Sent)
         {
             XDocument fail = new(new XElement(EasWbxmlCodec.NsComposeMail + respRootName,
                 new XElement(EasWbxmlCodec.NsComposeMail + "Status", result == MailSubmitStatus.NoRecipients ? "119" : "120")));
@@ -425,10 +428,10 @@ public static partial class ExchangeActiveSyncEndpoints
                 {
                     // includeAll is passed only when since > 0; the initial key "0" is answered
                     // above without a count.
-                    IReadOnlyList<MailMessageMeta> pending = await store.ListMessagesInMailboxAsync(mbId, includeAll: since > 0, ct);
+                    IReadOnlyList<MailMessageMeta> pending = await store.ListMessagesInMailboxAsync(mbId, includeSoftDeleted: since > 0, ct);
                     // Only messages with Seq above the key count; the cutoff skips older messages,
                     // but a message with no time is always counted.
-                    int count = pending.Count(m => m.Seq > since && !(cutoff is { } cut && m.TimeUtc != default && m.TimeUtc < cut));
+                    int count = pending.Count(m => m.ModSeq > since && !(cutoff is { } cut && m.InternalDateUtc != default && m.InternalDateUtc < cut));
                     root.Add(new XElement(ns + "Response", new XElement(ns + "Status", "1"),
                         new XElement(ns + "Collection",
                             new XElement(ns + "Class", itemClass),
@@ -453,8 +456,8 @@ public static partial class ExchangeActiveSyncEndpoints
                     DateTimeOffset? davCutoff = kind == DavCollectionKind.Calendar ? cutoff : null;
                     // Items are dated by their cached start time, or by their last update when
                     // there is none.
-                    int count = pending.Count(it => it.SeqNo > since
-                        && InclusiveEasCutoff(it.CachedStartUtc ?? it.UpdatedAtUtc, davCutoff));
+                    int count = pending.Count(it => it.SyncSeq > since
+                        && InclusiveEasCutoff(it.StartUtc ?? it.UpdatedAtUtc, davCutoff));
                     root.Add(new XElement(ns + "Response", new XElement(ns + "Status", "1"),
                         new XElement(ns + "Collection",
                             new XElement(ns + "Class", itemClass),

@@ -169,10 +169,10 @@ public static partial class ExchangeActiveSyncEndpoints
                     // Expunged messages are skipped. Each remaining one is soft-deleted separately
                     // with expungeNow false, so a failure partway leaves the folder partly
                     // emptied.
-                    var msgs = await store.ListMessagesInMailboxAsync(mbId, includeExpunged: false, ct);
+                    var msgs = await store.ListMessagesInMailboxAsync(mbId, includeSoftDeleted: false, ct);
                     foreach (var m in msgs)
                     {
-                        await store.SoftDeleteOrExpungeAsync(m.Id, expungeNow: false, ct);
+                        await store.SoftDeleteOrExpungeAsync(m.Id, hardDelete: false, ct);
                     }
                 }
                 // Non-owned or unknown mailbox — silently no-op (Status "1" still returned;

@@ -391,4 +391,34 @@ public static partial class ExchangeActiveSyncEndpoints
     /// <summary>The subject without its run of reply/forward prefixes (see SubjectPrefixRegex).</summary>
     private static string NormalizeThreadTopic(string subject) =>
         SubjectPrefixRegex.Replace(subject ?? string.Empty, string.Empty).Trim();
+
+    /// <summary>True when there is no cutoff or the date lies on or after it.</summary>
+    private static bool InclusiveEasCutoff(DateTimeOffset when, DateTimeOffset? cutoffUtc) =>
+        cutoffUtc is not { } cut || when >= cut;
+
+    /// <summary>
+    /// Email ApplicationData fields (lower case) the Sync Change fast path handles on its own; a
+    /// Change carrying any other field takes the full path.
+    /// </summary>
+    private static readonly HashSet<string> KnownEmailFields = new(StringComparer.Ordinal) { "read" };
+
+    /// <summary>
+    /// Whether a folder moved past the cursor last issued for it: a mail folder by its highest
+    /// mod-seq, a groupware folder by its collection sync sequence. Unknown or foreign folders
+    /// report no change.
+    /// </summary>
+    private static async Task<bool> FolderHasChangesSinceAsync(Principal user, string folderId, long cursor, IMailStore store, CancellationToken ct)
+    {
+        if (TryParseMailboxGuid(folderId, out var mailboxId))
+        {
+            var box = await store.GetMailboxByIdAsync(mailboxId, ct);
+            return box is not null && box.PrincipalId == user.Id && box.HighestModSeq > cursor;
+        }
+        if (TryResolveDavKind(folderId, out var kind, out var slug))
+        {
+            var resolved = await ResolveEasDavCollectionAsync(user, kind, slug, store, ct);
+            return resolved is { } r && r.collection.SyncSeq > cursor;
+        }
+        return false;
+    }
 }
