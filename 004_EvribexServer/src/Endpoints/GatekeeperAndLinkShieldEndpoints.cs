@@ -166,11 +166,11 @@ public static class GatekeeperAndLinkShieldEndpoints
         });
     }
 
-    private static UiLanguageCode ResolveUiLang(HttpContext http, UserLanguageService svc)
+    private static string ResolveUiLang(HttpContext http, UserLanguageService svc)
     {
         if (http.Request.Headers.TryGetValue("X-UI-Language", out var h) &&
-            UiLanguageCodes.TryNormalize(h.ToString(), out var hc))
+            UiLanguages.Normalize(h.ToString()) is { } hc)
             return hc;
-        return svc.GetGlobalDefault();
+        return svc.DefaultLanguage;
     }
 }

@@ -961,7 +961,7 @@ public static class WebmailAiAssistantEndpoints
                 var otherMetas = await store.ListMessagesInMailboxAsync(companion.Id, false, ct);
                 // Companion messages flagged Deleted are dropped. The anchor folder's own list is
                 // taken as the store returns it.
-                all.AddRange(otherMetas.Where(m => (m.Flags & MailMessageFlags.Deleted) == 0));
+                all.AddRange(otherMetas.Where(m => (m.Flags & MessageFlags.Deleted) == 0));
             }
         }
 
@@ -1104,8 +1104,8 @@ public static class WebmailAiAssistantEndpoints
         subject = meta.Subject,
         date = meta.InternalDateUtc,
         hasAttachments = meta.HasAttachments,
-        seen = (meta.Flags & MailMessageFlags.Seen) != 0,
-        flagged = (meta.Flags & MailMessageFlags.Flagged) != 0
+        seen = (meta.Flags & MessageFlags.Seen) != 0,
+        flagged = (meta.Flags & MessageFlags.Flagged) != 0
     };
 
     /// <summary>
