@@ -432,7 +432,7 @@ public static class AuthAndSecurityEndpoints
             var targetEntry = ring.FirstOrDefault(x => x.Grant.PrincipalId == req.PrincipalId);
             // FirstOrDefault on the tuple list yields a default entry with a null token when no
             // keyed session belongs to the requested principal.
-            if (string.IsNullOrEmpty(targetEntry.Token))
+            if (string.IsNullOrEmpty(targetEntry.RawToken))
             {
                 return Results.Json(new { error = "ACCOUNT_SESSION_EXPIRED", message = "Sitzung für dieses Konto ist abgelaufen. Bitte erneut anmelden." }, statusCode: 401);
             }
@@ -462,7 +462,7 @@ public static class AuthAndSecurityEndpoints
 
             // Touch runs after every refusal check, so a refused switch does not refresh the
             // target session's activity.
-            if (sessionTrackerForSwitch is not null && !sessionTrackerForSwitch.Touch(targetEntry.Token, targetEntry.Grant, http))
+            if (sessionTrackerForSwitch is not null && !sessionTrackerForSwitch.Touch(targetEntry.RawToken, targetEntry.Grant, http))
             {
                 return Results.Json(new { error = "ACCOUNT_SESSION_EXPIRED", message = "Sitzung durch Inaktivität abgelaufen." }, statusCode: 401);
             }
@@ -471,7 +471,7 @@ public static class AuthAndSecurityEndpoints
 
             // HttpOnly cookies cannot be read by document.cookie; we must send the keyring tokens
             // we can revalidate on this request. The switch target goes first in its surface set.
-            var orderedTokens = new List<string>(ring.Count) { targetEntry.Token };
+            var orderedTokens = new List<string>(ring.Count) { targetEntry.RawToken };
             foreach (var (rawTok, grant) in ring)
             {
                 // Every token of the target principal is skipped, not only the chosen one. This
@@ -486,17 +486,17 @@ public static class AuthAndSecurityEndpoints
             {
                 // On the admin scope, the mail cookie keeps pointing at its current session when
                 // that session is still in the ring. The switch changes only the admin cookie.
-                var currentAdminKey = !string.IsNullOrWhiteSpace(mailVal) && ring.Any(x => string.Equals(x.Token, mailVal!.Trim(), StringComparison.Ordinal))
+                var currentAdminKey = !string.IsNullOrWhiteSpace(mailVal) && ring.Any(x => string.Equals(x.RawToken, mailVal!.Trim(), StringComparison.Ordinal))
                     ? mailVal!.Trim()
-                    : targetEntry.Token;
+                    : targetEntry.RawToken;
 
-                HttpAuthHelper.WriteKeyringCookies(http, currentAdminKey, orderedTokens, adminScopeToken: targetEntry.Token, writeDefaultAdminCookie: false);
+                HttpAuthHelper.WriteKeyringCookies(http, currentAdminKey, orderedTokens, adminScopeToken: targetEntry.RawToken, writeDefaultAdminCookie: false);
             }
             else
             {
                 // On the mail scope, the target becomes the mail session, and the default admin
                 // cookie is written alongside it.
-                HttpAuthHelper.WriteKeyringCookies(http, targetEntry.Token, orderedTokens, adminScopeToken: null, writeDefaultAdminCookie: true);
+                HttpAuthHelper.WriteKeyringCookies(http, targetEntry.RawToken, orderedTokens, adminScopeToken: null, writeDefaultAdminCookie: true);
             }
 
             var mfa = await authSvc.GetMfaStatusAsync(principal, ct);
@@ -984,7 +984,7 @@ public static class AuthAndSecurityEndpoints
             if (entry.Grant.PrincipalId == targetPrincipalId.Value)
             {
                 await EmptyTrashIfConfigured(entry.Grant.PrincipalId);
-                authSvc.RevokeSession(entry.Token);
+                authSvc.RevokeSession(entry.RawToken);
                 http.RequestServices.GetService<SessionActivityService>()?.PersistRevocationsSnapshot();
                 continue;
             }

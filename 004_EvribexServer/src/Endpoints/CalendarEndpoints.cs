@@ -602,7 +602,7 @@ label{display:block;margin-top:10px;font-size:13px;color:var(--muted)}.note{padd
                 b.Append($"<p style=\"margin:14px 0 4px;color:var(--muted)\">{E(I18n.T(lang, "server.calendar.attachments"))}</p>");
                 foreach (var f in v.Files)
                 {
-                    b.Append($"<div><a href=\"/invite/{E(token)}/files/{f.Index}\">{E(f.Name)}</a> <span style=\"color:var(--muted)\">({FormatSize(f.Size)})</span></div>");
+                    b.Append($"<div><a href=\"/invite/{E(token)}/files/{f.Id}\">{E(f.FileName)}</a> <span style=\"color:var(--muted)\">({FormatSize(f.SizeBytes)})</span></div>");
                 }
             }
             if (!v.Cancelled)

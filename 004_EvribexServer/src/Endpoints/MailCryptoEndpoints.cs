@@ -168,7 +168,7 @@ public static class MailCryptoEndpoints
             var res = await crypto.ExportPgpPublicAsync(p, id, ct);
             // The armored key is plain ASCII text, so ASCII encoding gives its exact bytes.
             return res is null ? Results.NotFound()
-                                : Results.File(System.Text.Encoding.ASCII.GetBytes(res.Value.AsciiArmor),
+                                : Results.File(System.Text.Encoding.ASCII.GetBytes(res.Value.Armored),
                                                "application/pgp-keys", res.Value.FileName);
         });
 
@@ -286,7 +286,7 @@ public static class MailCryptoEndpoints
             ? !string.IsNullOrEmpty(req.CurrentPassword)
               && PasswordHasher.Verify(req.CurrentPassword!, p.PasswordPhc!)
             : (await auth.ValidateAndConsumeStepUpAsync(p, "manage-mfa",
-                req.StepUpToken, ct)).ok;
+                req.StepUpToken, ct)).IsValid;
         if (!ok)
         {
             // The first failure starts at 1. A failure after the window has expired starts again

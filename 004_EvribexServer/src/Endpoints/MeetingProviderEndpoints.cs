@@ -73,14 +73,14 @@ public static class MeetingProviderEndpoints
                     return TenantScopeGuard.ServerAdminOnly("globale Video-Meeting-Provider und Geheimnisse ändern");
                 var tenantOnly = await settings.UpdateTenantDefaultAsync(
                     admin.TenantId, req.TenantDefaultProvider, admin, ip, ct);
-                if (!tenantOnly.ok)
-                    return Results.BadRequest(new { error = tenantOnly.error!, message = tenantOnly.message! });
+                if (!tenantOnly.Ok)
+                    return Results.BadRequest(new { error = tenantOnly.Code!, message = tenantOnly.Message! });
             }
             else
             {
                 var update = await settings.UpdateGlobalAsync(req, admin, ip, ct);
-                if (!update.ok)
-                    return Results.BadRequest(new { error = update.error!, message = update.message! });
+                if (!update.Ok)
+                    return Results.BadRequest(new { error = update.Code!, message = update.Message! });
             }
 
             // The view is built again after the update so the response shows the saved state,

@@ -83,7 +83,7 @@ public static partial class ProtocolLogEndpoints
             return Results.Ok(new
             {
                 totalLines = a.TotalLines,
-                days = a.Days.Select(d => new { day = d.Day, counts = d.Counts }),
+                days = a.Days.Select(d => new { day = d.Day, counts = d.ByCategory }),
                 topIps = a.TopIps.Select(x => new { key = x.Key, count = x.Value }),
                 topRecipients = a.TopAddresses.Select(x => new { key = x.Key, count = x.Value }),
                 topRecipientDomains = a.TopDomains.Select(x => new { key = x.Key, count = x.Value }),

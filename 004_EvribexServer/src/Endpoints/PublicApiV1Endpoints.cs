@@ -908,7 +908,7 @@ public static partial class PublicApiV1Endpoints
         c.Uid = uid;
         // The canonical vCard mapping is shared with CardDAV.
         if (CalDavAndCardDavEndpoints.ApplyContactUpsert(c, req) is { } fault)
-            return BadRequest(fault.Code, fault.Message);
+            return BadRequest(fault.code, fault.message);
         // The name check runs after the mapping, because the display name may come from fullName
         // or from given and family name.
         if (string.IsNullOrWhiteSpace(c.DisplayName)) return BadRequest("MISSING_NAME", "A name is required (fullName or givenName/familyName).");

@@ -103,7 +103,7 @@ public static (string Address, string? Name) SplitFrom(string from)
             {
                 ["sendId"] = ctx.SendId, ["batchId"] = ctx.BatchId, ["tags"] = ctx.Tags,
                 ["metadata"] = DeliveryInsightService.ParseMetadata(ctx.MetadataJson),
-                ["recipients"] = ctx.Recipients.Select(r => new { id = r.Id, address = r.Address, status = r.Status }).ToList(),
+                ["recipients"] = ctx.Recipients.Select(r => new { id = r.RecipientId, address = r.Mailbox, status = r.State }).ToList(),
             };
     }
 
