@@ -182,23 +182,12 @@ public sealed partial class BackupMxStore : IBackupMxStore
         }, ct);
 
     /// <summary>
-    /// Returns up to <paramref name="hours"/> hourly stat buckets for a domain, ascending by
+    /// Returns the newest <paramref name="hours"/> hourly stat buckets for a domain, ascending by
     /// <see cref="BackupMxHourlyStat.BucketHourUtc"/>.
     /// </summary>
     public Task<IReadOnlyList<BackupMxHourlyStat>> ListHourlyStatsAsync(
         Guid domainId, int hours = 72, CancellationToken ct = default)
-    {
-        // Values below 1 become 1 and values above 1000 become 1000. Because the order is
-        // ascending, the limit keeps the oldest buckets stored for the domain.
-        var limit = Math.Clamp(hours, 1, 1000);
-#pragma warning disable CA2100 // SQL built from internal constants
-        return QueryAsync($"SELECT {HourlyStatCols} FROM {T(HourlyStatsTable)}\n" +
-            "WHERE domain_id = @dom\n" +
-            $"ORDER BY bucket_hour_utc ASC{Limit(limit)}",
-            [("@dom", PG(domainId))],
-            MapHourlyStat, ct);
-#pragma warning restore CA2100
-    }
+        => GetHourlyStatsAsync(domainId, hours, ct);
 
     // ─── Emergency mode ───────────────────────────────────────────────────────
 

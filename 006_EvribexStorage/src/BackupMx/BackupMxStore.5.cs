@@ -4,10 +4,7 @@ using Npgsql;
 using NpgsqlTypes;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
-using Evribex.Core.BackupMx;
-using Evribex.Core.BackupMx.Operations;
 using Evribex.Core.Domain;
-using Evribex.Core.Scheduling;
 
 namespace Evribex.Storage.BackupMx;
 

@@ -8,8 +8,47 @@ namespace Evribex.Storage.BackupMx;
 
 public sealed partial class BackupMxStore : IBackupMxStore
 {
+    public Task<(int Upserted, bool SoftDeletedAny)> ApplyGraphRecipientsSnapshotAsync(
+        Guid domainId,
+        IReadOnlyList<BackupMxRecipient> graphRecipients,
+        IReadOnlyCollection<string> explicitRemovedObjectIds,
+        bool isFullSnapshot,
+        string? usersDeltaLink,
+        string? groupsDeltaLink,
+        DateTimeOffset syncedAtUtc,
+        bool forceShrink = false,
+        CancellationToken ct = default)
+    {
+        var sync = new ye
+        {
+            lrb = this,
+            ct = ct,
+            domainId = domainId,
+            graphRecipients = graphRecipients,
+            explicitRemovedObjectIds = explicitRemovedObjectIds,
+            isFullSnapshot = isFullSnapshot,
+            usersDeltaLink = usersDeltaLink,
+            groupsDeltaLink = groupsDeltaLink,
+            syncedAtUtc = syncedAtUtc,
+            forceShrink = forceShrink,
+        };
+        return WriteAsync<(int Upserted, bool SoftDeletedAny)>(async c => await sync.SyncDomainRecipientsAsync(c).ConfigureAwait(false), ct);
+    }
+
+    /// <summary>The arguments of one ApplyGraphRecipientsSnapshotAsync call, with the sync that runs on them.</summary>
     private sealed partial class ye
     {
+        public required BackupMxStore lrb;
+        public CancellationToken ct;
+        public Guid domainId;
+        public IReadOnlyList<BackupMxRecipient>? graphRecipients;
+        public IReadOnlyCollection<string>? explicitRemovedObjectIds;
+        public bool isFullSnapshot;
+        public string? usersDeltaLink;
+        public string? groupsDeltaLink;
+        public DateTimeOffset syncedAtUtc;
+        public bool forceShrink;
+
         public async Task<(int RecipientCount, bool FailSafeFrozen)> SyncDomainRecipientsAsync(DbConnection connection)
         {
             // Every read and write below runs in this transaction. Both return paths commit, and

@@ -17,7 +17,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
     public async ValueTask<IReadOnlyList<BackupMxQueueItem>> LeaseDueAsync(
         Guid domainId, DateTimeOffset now, DateTimeOffset leaseUntil, int limit, CancellationToken ct)
     {
-        return await WithConnectionAsync(async conn =>
+        return await WriteAsync(async conn =>
         {
             await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             // Initial capacity is capped at 32 so a large limit does not preallocate a large list.

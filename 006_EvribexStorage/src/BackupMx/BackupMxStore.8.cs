@@ -4,8 +4,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using NpgsqlTypes;
-using Evribex.Core.Abstractions.Relay;
-using Evribex.Security;
 
 namespace Evribex.Storage.BackupMx;
 

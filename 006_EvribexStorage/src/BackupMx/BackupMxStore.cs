@@ -315,7 +315,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
             .Select(c => prefix + c));
 
     private DbCommand Cmd(DbConnection c, DbTransaction? tx, string sql,
-        IEnumerable<(string Name, ParamSpec Spec)> ps)
+        params IEnumerable<(string Name, ParamSpec Spec)> ps)
     {
         var cmd = c.CreateCommand();
         cmd.CommandText = sql;
@@ -362,6 +362,21 @@ public sealed partial class BackupMxStore : IBackupMxStore
             cmd.Parameters.Add(p);
         }
         return cmd;
+    }
+
+    /// <summary>
+    /// Builds "@{prefix}0, @{prefix}1, ..." for an IN list and the matching Guid parameters.
+    /// </summary>
+    private string BuildGuidInClause(string prefix, IReadOnlyList<Guid> ids, out List<(string Name, ParamSpec Spec)> ps)
+    {
+        ps = new List<(string Name, ParamSpec Spec)>(ids.Count);
+        var names = new string[ids.Count];
+        for (var i = 0; i < ids.Count; i++)
+        {
+            names[i] = "@" + prefix + i.ToString(CultureInfo.InvariantCulture);
+            ps.Add((names[i], PG(ids[i])));
+        }
+        return string.Join(", ", names);
     }
 
     /// <summary>Returns true when <paramref name="sql"/> references <paramref name="paramName"/> as a whole token.</summary>
@@ -446,7 +461,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
             return await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }, ct);
 
-    private async Task<List<TItem>> QueryAsync<TItem>(
+    private async Task<IReadOnlyList<TItem>> QueryAsync<TItem>(
         string sql, IEnumerable<(string Name, ParamSpec Spec)> ps,
         Func<DbDataReader, TItem> map, CancellationToken ct)
     {

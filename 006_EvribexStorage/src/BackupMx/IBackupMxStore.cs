@@ -1,5 +1,3 @@
-using Evribex.Core.Models;
-
 namespace Evribex.Storage.BackupMx;
 
 /// <summary>
