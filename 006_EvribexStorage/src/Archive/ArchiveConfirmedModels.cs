@@ -1,4 +1,3 @@
-using Evribex.Core.Abstractions.Archive;
 using Evribex.Core.Domain;
 
 namespace Evribex.Storage.Archive;

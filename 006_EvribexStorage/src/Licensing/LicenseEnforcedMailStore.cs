@@ -630,7 +630,7 @@ public sealed class LicenseEnforcedMailStore : IMailStore, ISmtpQueueRetentionSt
             endFromUtc, startToUtc, principalIds, limit, cancellationToken);
     public Task<DavResourceItem?> GetDavItemByHrefAsync(Guid collectionId, string hrefName, CancellationToken cancellationToken = default) =>
         _inner.GetDavItemByHrefAsync(collectionId, hrefName, cancellationToken);
-    public Task<(bool Success, DavResourceItem? Item)> PutDavItemAsync(
+    public Task<(bool Succeeded, DavResourceItem? Current)> PutDavItemAsync(
         DavResourceItem item,
         string? expectedEtag = null,
         bool requireAbsent = false,

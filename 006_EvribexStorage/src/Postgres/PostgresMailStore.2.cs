@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Queue;
 using Npgsql;
 
 namespace Evribex.Storage.Postgres;
@@ -236,7 +235,7 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
             // leaves nothing changed. The name is lowercased to match the stored principal name
             // and address, and the principal's own id is passed so re-saving it does not conflict
             // with its own primary address.
-            await AssertAddressAvailableAsync(conn, tx, p.Name.ToLowerInvariant(), p.Id, addPrimaryAddress: true, ct)
+            await AssertAddressAvailableAsync(conn, tx, p.Name.ToLowerInvariant(), p.Id, checkSoftDeletedName: true, ct)
                 .ConfigureAwait(false);
         }
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Crypto;
 using Evribex.Core.Domain;
-using Evribex.Core.Security;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -404,17 +403,17 @@ VALUES (@id, @pid, @mbid, @uid, @mod, @blob, @size, @idate, @flags, @kw, @from, 
     }
 
     public Task<MailMessageMeta?> MoveMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default) =>
-        TransferOrRestoreMessagePostgresAsync(messageId, targetMailboxId, clearSoftDelete: false, ct);
+        MoveMessageToMailboxAsync(messageId, targetMailboxId, reassignOwner: false, clearSoftDelete: false, ct);
 
     public Task<MailMessageMeta?> RestoreSoftDeletedMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default) =>
-        TransferOrRestoreMessagePostgresAsync(messageId, targetMailboxId, clearSoftDelete: true, ct);
+        MoveMessageToMailboxAsync(messageId, targetMailboxId, reassignOwner: false, clearSoftDelete: true, ct);
 
     /// <summary>
     /// Transfer uses the same move path but also reassigns the message's owner to the target
     /// mailbox's principal.
     /// </summary>
     public Task<MailMessageMeta?> TransferMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default) =>
-        TransferOrRestoreMessagePostgresAsync(messageId, targetMailboxId, clearSoftDelete: false, ct, reassignOwner: true);
+        MoveMessageToMailboxAsync(messageId, targetMailboxId, reassignOwner: true, clearSoftDelete: false, ct);
 
     /// <summary>
     /// Replaces flags and keywords on a message and bumps the mailbox mod-seq. An unknown message

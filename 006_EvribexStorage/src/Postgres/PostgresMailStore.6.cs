@@ -237,6 +237,26 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
         return item with { Recipients = rcpts };
     }
 
+    public async Task<SmtpQueueItem?> GetQueueItemAsync(Guid queueItemId, CancellationToken ct = default)
+    {
+        await using var conn = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);
+        await using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT * FROM smtp_queue WHERE id = @id;";
+        cmd.Parameters.AddWithValue("id", queueItemId);
+
+        SmtpQueueItem? item = null;
+        await using (var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false))
+        {
+            if (await r.ReadAsync(ct).ConfigureAwait(false))
+                item = ReadQueueItem(r, rcpts: Array.Empty<SmtpQueueRecipient>());
+        }
+
+        if (item is null) return null;
+
+        var rcpts = await LoadQueueRecipientsAsync(conn, item.Id, ct).ConfigureAwait(false);
+        return item with { Recipients = rcpts };
+    }
+
     public async Task CompleteOrDeferQueueItemAsync(
         Guid queueItemId,
         QueueItemStatus newStatus,

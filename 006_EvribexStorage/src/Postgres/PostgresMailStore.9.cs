@@ -1,6 +1,5 @@
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Storage.Connections;
 using Npgsql;
 using NpgsqlTypes;
 using Microsoft.Extensions.Options;

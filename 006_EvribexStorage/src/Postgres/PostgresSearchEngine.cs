@@ -52,7 +52,7 @@ public sealed class PostgresSearchEngine : ISearchEngine, IAsyncDisposable
             throw new InvalidOperationException(
                 $"Storage:{nameof(StorageOptions.PostgresConnectionString)} must be configured " +
                 $"when {nameof(StorageOptions.Provider)} is " +
-                $"{nameof(StorageBackend.Postgres)}.");
+                $"{nameof(Core.Domain.StorageProviderType.Postgres)}.");
         }
 
         _dataSource = NpgsqlDataSource.Create(connectionString);

@@ -2,8 +2,6 @@ using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Smime;
-using Evribex.Core.Store;
 
 namespace Evribex.Storage.SqlServer;
 

@@ -2,7 +2,7 @@ using Microsoft.Data.SqlClient;
 
 namespace Evribex.Storage.SqlServer;
 
-public sealed partial class SqlServerMailStore : Evribex.Core.Abstractions.IMailStore, Evribex.Core.Abstractions.ISmtpQueueRetentionStore
+public sealed partial class SqlServerMailStore : Evribex.Core.Abstractions.IMailStore, ISmtpQueueRetentionStore
 {
     /// <summary>
     /// Runs on every startup and is meant to be rerunnable: each CREATE TABLE, CREATE INDEX and

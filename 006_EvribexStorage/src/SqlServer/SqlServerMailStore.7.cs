@@ -10,7 +10,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
 {
     public async Task<IReadOnlyList<MailMessageMeta>> ListMessagesByUidRangesAsync(
         Guid mailboxId,
-        IReadOnlyList<(long Min, long Max)> uidRanges,
+        IReadOnlyList<(long From, long To)> uidRanges,
         CancellationToken ct = default)
     {
         var list = new List<MailMessageMeta>();
@@ -82,7 +82,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     }
 
     public async Task<MailMessageMeta> MoveMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(messageId, targetMailboxId, clearSoftDelete: false, ct)
+        => await MoveMessageAsync(messageId, targetMailboxId, clearSoftDelete: false, reassignOwner: false, ct)
             .ConfigureAwait(false);
 
     /// <summary>
@@ -90,7 +90,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     /// mailbox.
     /// </summary>
     public async Task<MailMessageMeta> RestoreSoftDeletedMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(messageId, targetMailboxId, clearSoftDelete: true, ct)
+        => await MoveMessageAsync(messageId, targetMailboxId, clearSoftDelete: true, reassignOwner: false, ct)
             .ConfigureAwait(false);
 
     /// <summary>
@@ -98,12 +98,12 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     /// mailbox.
     /// </summary>
     public async Task<MailMessageMeta> TransferMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(
+        => await MoveMessageAsync(
                 messageId,
                 targetMailboxId,
                 clearSoftDelete: false,
-                ct,
-                reassignOwner: true)
+                reassignOwner: true,
+                ct)
             .ConfigureAwait(false);
 
     public async Task UpdateMessageFlagsAsync(

@@ -363,7 +363,7 @@ public sealed partial class SqlServerSearchEngine : ISearchEngine
     while (await r.ReadAsync(ct).ConfigureAwait(false))
       vocab.Add((r.GetString(0), r.GetInt32(1)));
 
-    return GermanSearchAnalyzer.Corrections(term, vocab, maxAlternatives: 3);
+    return GermanSearchAnalyzer.Corrections(term, vocab, max: 3);
   }
 
   private static async Task<IReadOnlyList<SearchHit>> RunSearchAsync(

@@ -266,7 +266,7 @@ public sealed partial class SqliteMailStore : IMailStore, ISmtpQueueRetentionSto
 
     public async Task<IReadOnlyList<MailMessageMeta>> ListMessagesByUidRangesAsync(
         Guid mailboxId,
-        IReadOnlyList<(long Min, long Max)> uidRanges,
+        IReadOnlyList<(long From, long To)> uidRanges,
         CancellationToken ct = default)
     {
         var list = new List<MailMessageMeta>();
@@ -322,16 +322,16 @@ public sealed partial class SqliteMailStore : IMailStore, ISmtpQueueRetentionSto
     /// Transfer reassigns the owner to the target.
     /// </summary>
     public Task<MailMessageMeta> MoveMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default) =>
-        TransferOrRestoreMessageInternalAsync(messageId, targetMailboxId, clearSoftDelete: false, ct: ct, reassignOwner: false);
+        AssignImportedMessageToMailboxAsync(messageId, targetMailboxId, clearSoftDelete: false, reassignOwner: false, ct: ct);
 
     public Task<MailMessageMeta> RestoreSoftDeletedMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default) =>
-        TransferOrRestoreMessageInternalAsync(messageId, targetMailboxId, clearSoftDelete: true, ct: ct, reassignOwner: false);
+        AssignImportedMessageToMailboxAsync(messageId, targetMailboxId, clearSoftDelete: true, reassignOwner: false, ct: ct);
 
     public Task<MailMessageMeta> TransferMessageAsync(
         Guid messageId,
         Guid targetMailboxId,
         CancellationToken ct = default) =>
-        TransferOrRestoreMessageInternalAsync(messageId, targetMailboxId, clearSoftDelete: false, ct, reassignOwner: true);
+        AssignImportedMessageToMailboxAsync(messageId, targetMailboxId, clearSoftDelete: false, reassignOwner: true, ct: ct);
 
     public async Task UpdateMessageFlagsAsync(Guid messageId, MessageFlags flags, string[] keywords, CancellationToken ct = default)
     {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Colors;
 using Evribex.Core.Domain;
 
 namespace Evribex.Storage.Sqlite;
@@ -69,7 +68,7 @@ public sealed partial class SqliteMailStore : IMailStore, ISmtpQueueRetentionSto
     /// <summary>
     /// Returns null when no smtp_queue row has this id.
     /// </summary>
-    public async Task<SmtpQueueItem?> GetSmtpQueueItemAsync(Guid queueItemId, CancellationToken ct)
+    public async Task<SmtpQueueItem?> GetQueueItemAsync(Guid queueItemId, CancellationToken ct = default)
     {
         await using var conn = await OpenAsync(ct).ConfigureAwait(false);
         await using (var cmd = conn.CreateCommand())

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using Evribex.Core.Abstractions;
-using Evribex.Core.ContentFilter;
 using Evribex.Core.Domain;
 
 namespace Evribex.Storage.Sqlite;

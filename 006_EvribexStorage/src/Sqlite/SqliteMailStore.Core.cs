@@ -1,9 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Models;
 using Evribex.Core.Domain;
-using Evribex.Core.Services;
 
 namespace Evribex.Storage.Sqlite;
 

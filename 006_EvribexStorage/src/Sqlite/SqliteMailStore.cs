@@ -2,7 +2,6 @@ using System.Data;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Addressing;
 using Evribex.Core.Domain;
 
 namespace Evribex.Storage.Sqlite;

@@ -38,7 +38,7 @@ public sealed partial class SqliteMailStore
 		try
 		{
 			await using var conn = await OpenAsync(ct).ConfigureAwait(false);
-			await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+			await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
 
 			// Acquire Mailbox ID BEFORE we delete
 			Guid? mbId = null;
@@ -159,7 +159,7 @@ public sealed partial class SqliteMailStore
 			await using var conn = await OpenAsync(ct).ConfigureAwait(false);
 			// The queue row and all its recipient rows are committed together, so a dequeuer never
 			// sees an item without its recipients.
-			await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+			await using var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
 
 			await using (var cmd = conn.CreateCommand())
 			{
