@@ -56,6 +56,15 @@ public interface ISearchEngine
 /// </summary>
 public sealed class AddressConflictException : InvalidOperationException
 {
+    public AddressConflictException(string address, Guid ownerPrincipalId, string ownerName, bool isPrimary)
+        : base($"The address '{address}' is already in use.")
+    {
+        Address = address;
+        OwnerPrincipalId = ownerPrincipalId;
+        OwnerName = ownerName;
+        IsPrimary = isPrimary;
+    }
+
     /// <summary>The address that could not be registered.</summary>
     public string Address { get; }
 

@@ -37,7 +37,7 @@ public sealed class FileSystemBlobStore : IBlobStore
     public async Task<BlobDescriptor> PutAsync(Stream emlStream, BlobWriteRequest request = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(emlStream);
-        request ??= BlobWriteRequest.Default;
+        request ??= new BlobWriteRequest();
 
         // Staging under a unique name in tmp keeps partial writes out of the content tree until
         // the hash is known.
@@ -105,30 +105,30 @@ public sealed class FileSystemBlobStore : IBlobStore
             File.Delete(tempPath);
         }
 
-        if (request.ComplianceLockMode != BlobLockMode.None)
+        if (request.LockMode != BlobLockMode.None)
         {
             // RetainUntilUtc must be set whenever a lock mode is requested; otherwise the .Value
             // access throws. This runs after the blob is in place, because ExtendRetentionAsync
             // requires an existing blob.
-            await ExtendRetentionAsync(resultSha256, request.ComplianceLockMode, request.RetainUntilUtc!.Value, cancellationToken).ConfigureAwait(false);
+            await ExtendRetentionAsync(resultSha256, request.LockMode, request.RetainUntilUtc!.Value, cancellationToken).ConfigureAwait(false);
         }
 
         // This is the size of the stored file, which may be compressed. For a deduplicated write
         // it is the size of the blob that already existed.
         var diskSize = new FileInfo(finalPath).Length;
 
-        return new BlobDescriptor(
-            Sha256Hex: resultSha256,
-            SizeRawBytes: sizeRawBytes,
-            SizeOnDiskBytes: diskSize,
-            Md5Base64: resultMd5Base64,
-            BackendType: BackendType,
-            CompressionMode: _compressionMode,
-            WasDeduplicated: wasDeduplicated,
-            LockMode: request.ComplianceLockMode,
-            RetainUntilUtc: request.RetainUntilUtc,
-            LegalHold: false,
-            FinalPath: finalPath);
+        return new BlobDescriptor
+        {
+            Sha256Hex = resultSha256,
+            SizeRawBytes = sizeRawBytes,
+            SizeStoredBytes = diskSize,
+            Md5Base64 = resultMd5Base64,
+            Backend = BackendType,
+            Compression = _compressionMode,
+            LockMode = request.LockMode,
+            RetainUntilUtc = request.RetainUntilUtc,
+            LegalHold = false,
+        };
     }
 
     public Task<Stream> OpenReadAsync(string sha256Hex, CancellationToken cancellationToken = default)

@@ -84,7 +84,7 @@ public sealed class BackgroundOcrIndexingService : BackgroundService, IOcrIndexi
                 }
                 catch (Exception ex)
                 {
-                    _exceptions.Record(ex, subsystem: "OcrWorker", operation: "ExecuteLoop");
+                    _exceptions.Record(ex, source: "OcrWorker", operation: "ExecuteLoop");
                     _logger.LogWarning(ex, "Unexpected OCR worker loop error; backing off {BackoffSec}s.", (int)backoff.TotalSeconds);
                     await Task.Delay(backoff, stoppingToken).ConfigureAwait(false);
                     // Doubles with a cap of 30s: 1, 2, 4, 8, 16, 30, 30…
@@ -207,7 +207,7 @@ public sealed class BackgroundOcrIndexingService : BackgroundService, IOcrIndexi
         }
         catch (Exception ex)
         {
-            _exceptions.Record(ex, subsystem: "OcrWorker", operation: $"ProcessJob:{job.MessageId}");
+            _exceptions.Record(ex, source: "OcrWorker", operation: $"ProcessJob:{job.MessageId}");
             _logger.LogWarning(ex, "Background OCR indexing failed for message {MessageId}.", job.MessageId);
             try
             {
@@ -217,7 +217,7 @@ public sealed class BackgroundOcrIndexingService : BackgroundService, IOcrIndexi
             }
             catch (Exception updateEx) when (updateEx is not OperationCanceledException)
             {
-                _exceptions.Record(updateEx, subsystem: "OcrWorker", operation: $"MarkFailed:{job.MessageId}");
+                _exceptions.Record(updateEx, source: "OcrWorker", operation: $"MarkFailed:{job.MessageId}");
                 _logger.LogWarning(updateEx, "Could not update OCR failure status for message {MessageId}.", job.MessageId);
             }
         }

@@ -347,7 +347,7 @@ VALUES (@id, @pid, @mbid, @uid, @mod, @blob, @size, @idate, @flags, @kw, @from, 
                     await using var cmd = conn.CreateCommand();
                     cmd.CommandText =
                         $"""
-SELECT {MessageListSql.SelectColumns}
+SELECT {MessageListSql.Columns}
 FROM dbo.messages
 WHERE {baseWhere}{extra}
 ORDER BY {order}

@@ -42,8 +42,8 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
                 // Each range gets its own numbered pair of parameters (@lo0/@hi0, @lo1/@hi1 and so
                 // on). Because of this, the values are always passed as parameters and never
                 // pasted into the SQL text.
-                cmd.Parameters.Add("@lo" + i, System.Data.SqlDbType.BigInt).Value = batch[i].Min;
-                cmd.Parameters.Add("@hi" + i, System.Data.SqlDbType.BigInt).Value = batch[i].Max;
+                cmd.Parameters.Add("@lo" + i, System.Data.SqlDbType.BigInt).Value = batch[i].From;
+                cmd.Parameters.Add("@hi" + i, System.Data.SqlDbType.BigInt).Value = batch[i].To;
             }
 
             cmd.CommandText = $"SELECT * FROM dbo.messages WHERE {predicate} ORDER BY uid";
