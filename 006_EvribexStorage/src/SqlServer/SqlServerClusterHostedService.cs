@@ -76,6 +76,7 @@ public sealed class SqlServerClusterHostedService : BackgroundService
             {
                 try
                 {
+                    await sqlCluster.InitializeAsync(stoppingToken).ConfigureAwait(false);
                     await RunTailLoopAsync(sqlCluster, stoppingToken).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
