@@ -53,7 +53,7 @@ public interface IFileStorageService
 /// <summary>
 /// Starts at 1, so a default FileSpaceKind of 0 names neither Personal nor Team.
 /// </summary>
-public enum FileSpaceKind { Personal = 1, Team = 2 }
+public enum FileSpaceKind { Personal = 1, Team = 2, Account = Personal, Shared = Team, Grant = Team }
 
 /// <summary>
 /// Rights combine bitwise: Read|Write is 3, and All is 15 (1|2|4|8).

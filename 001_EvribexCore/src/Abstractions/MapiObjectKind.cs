@@ -14,4 +14,5 @@ public enum MapiObjectKind
     MailFolder = Folder,
     AssociatedMessage = Associated,
     FaiMessage = Associated,
+    Node = Associated,
 }

@@ -12,6 +12,9 @@ public enum ShareGranteeKind
     /// <summary>The whole tenant.</summary>
     Tenant = 2,
 
+    /// <summary>Members of a group principal.</summary>
+    Group = 3,
+
     // Other names the callers use for the same grantees.
     User = Principal,
     Department = Domain,
