@@ -10,5 +10,18 @@ public enum ExternalCredentialOutcome
     Failed = 2,
     PasswordSignInDisabled = 3,
     Throttled = 4,
-    Unavailable = 5
+    Unavailable = 5,
+
+    // Other names the callers use for the same outcomes.
+    NotHandled = NotApplicable,
+    NotExternal = NotApplicable,
+    Accepted = Succeeded,
+    Verified = Succeeded,
+    Rejected = Failed,
+    ProtocolNotAllowed = PasswordSignInDisabled,
+    PasswordLoginDisabled = PasswordSignInDisabled,
+    Unsupported = PasswordSignInDisabled,
+    Locked = Throttled,
+    LockedOut = Throttled,
+    DirectoryUnavailable = Unavailable,
 }

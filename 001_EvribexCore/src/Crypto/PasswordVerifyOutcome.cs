@@ -12,4 +12,9 @@ public enum PasswordVerifyOutcome
     Invalid,
     Verified,
     Busy,
+
+    // Other names the callers use for the same outcomes.
+    Mismatch = Invalid,
+    Match = Verified,
+    Overloaded = Busy,
 }
