@@ -6,7 +6,7 @@ namespace Evribex.Core.Abstractions;
 /// NotBackupDomain means the gateway has no say over that address, while Refuse rejects the
 /// recipient.
 /// </summary>
-public enum BackupMxRecipientDecision { NotBackupDomain, Accept, Refuse }
+public enum BackupMxRecipientDecision { NotBackupDomain, Accept, Refuse, Accepted = Accept, RejectedUnknownRecipient = Refuse }
 
 /// <summary>Backup MX / store-and-forward intake gateway.</summary>
 public interface IBackupMxGateway

@@ -5,7 +5,7 @@ namespace Evribex.Core.Abstractions;
 /// <summary>
 /// Values start at 1, so a default of 0 is not a valid kind.
 /// </summary>
-public enum AuxiliaryStoreKind { Archive = 1, PublicFolders = 2 }
+public enum AuxiliaryStoreKind { Archive = 1, PublicFolders = 2, OnlineArchive = Archive }
 
 /// <summary>
 /// Generalized file storage: each user's personal space plus team spaces.

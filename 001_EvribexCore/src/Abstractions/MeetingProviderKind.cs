@@ -10,4 +10,5 @@ public enum MeetingProviderKind
     Jitsi = 2,
     BigBlueButton = 3,
     Teams = 4,
+    MicrosoftTeams = Teams,
 }
