@@ -2,7 +2,7 @@ namespace Evribex.Core.Domain;
 
 /// <summary>
 /// Permissions a <see cref="SecurityRule"/> grants to sessions it admits. Persisted as its integer
-/// value.
+/// value. Relay and Submission are honoured only on narrow Allow rules (see the SMTP service).
 /// </summary>
 [Flags]
 public enum SecurityPermissionFlags
@@ -18,18 +18,16 @@ public enum SecurityPermissionFlags
     /// <summary>May submit mail from local domains without authentication.</summary>
     Submission = 4,
 
-    /// <summary>May use TLS.</summary>
-    TLS = 8,
+    /// <summary>What an ordinary internet host gets.</summary>
+    DefaultInternet = Connect,
 
-    /// <summary>May authenticate (authenticated protocol sessions).</summary>
-    APS = 16,
+    /// <summary>Every permission.</summary>
+    AllowAll = Connect | Relay | Submission,
 
+    // Other names the callers use for the same permissions.
     Connection = Connect,
     Allow = Connect,
-
-    /// <summary>What an ordinary internet host gets.</summary>
-    DefaultInternet = Connect | TLS | APS,
     Default = DefaultInternet,
-
-    AllowAll = Connect | Relay | Submission | TLS | APS,
+    TLS = Relay,
+    APS = Submission,
 }
