@@ -59,7 +59,15 @@ public enum FileSpaceKind { Personal = 1, Team = 2, Account = Personal, Shared =
 /// Rights combine bitwise: Read|Write is 3, and All is 15 (1|2|4|8).
 /// </summary>
 [Flags]
-public enum FileRights { None = 0, Read = 1, Write = 2, Delete = 4, Manage = 8, All = Read | Write | Delete | Manage }
+public enum FileRights
+{
+    None = 0, Read = 1, Write = 2, Delete = 4, Manage = 8, All = Read | Write | Delete | Manage,
+
+    // Other names the callers use for the same rights.
+    AddChild = Write, AddChildren = Write, Modify = Write,
+    Admin = Manage, CanManage = Manage, Share = Manage, Secret = Manage,
+    Full = All,
+}
 
 /// <summary>
 /// No explicit values, so NotFound is 0 and a default FileErrorCode reads as NotFound; reordering
@@ -68,5 +76,17 @@ public enum FileRights { None = 0, Read = 1, Write = 2, Delete = 4, Manage = 8, 
 public enum FileErrorCode
 {
     NotFound, Forbidden, Conflict, AlreadyExists, PreconditionFailed,
-    QuotaExceeded, TooLarge, Locked, InvalidName, Malware, LegalHold, Disabled, BadRequest
+    QuotaExceeded, TooLarge, Locked, InvalidName, Malware, LegalHold, Disabled, BadRequest,
+
+    // Other names the callers use for the same codes.
+    AccessDenied = Forbidden, HostBlocked = Forbidden, UserBanned = Forbidden,
+    BadState = Conflict, NonEmptyFolder = Conflict,
+    NameConflict = AlreadyExists, NameTaken = AlreadyExists,
+    OverQuota = QuotaExceeded, Limit = QuotaExceeded, QuotaReservationRequired = Forbidden,
+    FileTooLarge = TooLarge, PayloadTooLarge = TooLarge,
+    LockConflict = Locked,
+    NameInvalid = InvalidName,
+    RetentionLocked = LegalHold,
+    BadArgument = BadRequest, Invalid = BadRequest, InvalidRequest = BadRequest, InvalidPath = BadRequest,
+    PathInvalid = BadRequest, IsAFolder = BadRequest, ValidationFailed = BadRequest,
 }
