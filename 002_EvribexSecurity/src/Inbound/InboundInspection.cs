@@ -26,19 +26,6 @@ public sealed record InboundInspectionContext(IPAddress? RemoteIp,
     public EmailAuthSummary? EmailAuth { get; init; }
 }
 
-/// <summary>Disposition selected by an inspector.</summary>
-public enum InboundDisposition
-{
-    /// <summary>Accept and store the message.</summary>
-    Accept,
-    /// <summary>Reject at SMTP time.</summary>
-    Reject,
-    /// <summary>Accept but mark as spam (folder level).</summary>
-    SpamRejected,
-    /// <summary>Quarantine for manual review.</summary>
-    Quarantine
-}
-
 /// <summary>The inspector's decision and annotations.</summary>
 /// <param name="Disposition">The selected inspector disposition.</param>
 /// <param name="SmtpStatusCode">SMTP reply code to send when rejecting.</param>
