@@ -643,7 +643,7 @@ public sealed class WebAuthnAndStepUpService
         {
             // consume: false reads the marker without removing it. The marker is written only
             // after this node has accepted the code.
-            var existing = await _cluster.GetEphemeralAsync(ClusterNsTotpReplay, replayKey, consume: false, ct).ConfigureAwait(false);
+            var existing = await _cluster.GetEphemeralAsync(ClusterNsTotpReplay, replayKey, consumeOnRead: false, ct).ConfigureAwait(false);
             if (existing is not null)
             {
                 return (false, "TOTP_REPLAYED", "This 2FA code was already used on another cluster node.");
@@ -693,7 +693,7 @@ public sealed class WebAuthnAndStepUpService
         }
         if (_cluster.IsClusterActive)
         {
-            var existing = await _cluster.GetEphemeralAsync(ClusterNsTotpReplay, replayKey, consume: false, ct).ConfigureAwait(false);
+            var existing = await _cluster.GetEphemeralAsync(ClusterNsTotpReplay, replayKey, consumeOnRead: false, ct).ConfigureAwait(false);
             if (existing is not null)
             {
                 return new StepUpTokenResult(false, null, null, "TOTP_REPLAYED", "This 2FA code was already used on another cluster node.");
@@ -814,7 +814,7 @@ public sealed class WebAuthnAndStepUpService
             // removes the grant there. Taking only the local copy would let the same token be used
             // once per node.
             _stepUpGrants.TryRemove(hash, out _);
-            var json = await _cluster.GetEphemeralAsync(ClusterNsStepUp, hash, consume: true, ct).ConfigureAwait(false);
+            var json = await _cluster.GetEphemeralAsync(ClusterNsStepUp, hash, consumeOnRead: true, ct).ConfigureAwait(false);
             return string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize<IssuedStepUpGrant>(json);
         }
 
@@ -875,7 +875,7 @@ public sealed class WebAuthnAndStepUpService
             // can complete on at most one node. The local copy is dropped so it cannot be consumed
             // later.
             _challenges.TryRemove(challengeId, out _);
-            var json = await _cluster.GetEphemeralAsync(ClusterNsChallenge, challengeId, consume: true, ct).ConfigureAwait(false);
+            var json = await _cluster.GetEphemeralAsync(ClusterNsChallenge, challengeId, consumeOnRead: true, ct).ConfigureAwait(false);
             return string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize<PendingChallenge>(json);
         }
 

@@ -194,8 +194,8 @@ public sealed class SpfDkimDmarcArcService
 
             try
             {
-                var status = await verifier.VerifyAsync(message, hdr, ct).ConfigureAwait(false);
-                if (status.Status == DkimSignatureStatus.Valid)
+                var valid = await verifier.VerifyAsync(message, hdr, ct).ConfigureAwait(false);
+                if (valid)
                 {
                     var candidateDomain = ExtractTagValue(hdr.Value, "d");
                     anyValidDomain ??= candidateDomain;

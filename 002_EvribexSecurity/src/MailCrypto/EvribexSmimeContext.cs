@@ -22,7 +22,7 @@ internal sealed class EvribexSmimeContext : BouncyCastleSecureMimeContext
     private readonly List<X509Certificate> _certs = [];
 
     public EvribexSmimeContext(IEnumerable<SmimeIdentity>? identities = null,
-                               IEnumerable<X509Certificate>? certificates = null)
+                               IEnumerable<X509Certificate>? extraCertificates = null)
     {
         // Null identities or certificates count as empty. Only each identity's chain goes into
         // _certs, so its own certificate is found there only if the chain holds it. Chains come
@@ -32,7 +32,7 @@ internal sealed class EvribexSmimeContext : BouncyCastleSecureMimeContext
             _keys.Add((id.Certificate, id.PrivateKey));
             _certs.AddRange(id.Chain);
         }
-        _certs.AddRange(certificates ?? []);
+        _certs.AddRange(extraCertificates ?? []);
     }
 
     /// <summary>

@@ -166,10 +166,10 @@ public sealed class MailCryptoUnwrapOptions
     public IReadOnlyList<PgpSecretKeyRing> PgpSecretRings { get; init; } = [];
 
     /// <summary>
-    /// Cached OpenPGP public key lookup by key id. Returns the ring and an optional human description
-    /// (e.g. "alice@example.org"). Null when the key is unknown.
+    /// Cached OpenPGP public key lookup by key id. Returns the ring and where the key came from
+    /// (e.g. "attached"). Null when the key is unknown.
     /// </summary>
-    public Func<long, (PgpPublicKeyRing Ring, string? Description)?> PgpPublicKeyLookup { get; init; } = _ => null;
+    public Func<long, (PgpPublicKeyRing ring, string source)?> PgpPublicKeyLookup { get; init; } = _ => null;
 
     /// <summary>Configured S/MIME trust anchors (DER certificates).</summary>
     public IReadOnlyList<byte[]> TrustedRootsDer { get; init; } = [];

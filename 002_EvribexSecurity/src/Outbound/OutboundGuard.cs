@@ -48,7 +48,7 @@ public sealed partial class OutboundGuard
         {
             // A missing or unparseable cluster value counts as zero rather than failing the send.
             return long.TryParse(await _cluster.GetEphemeralAsync(
-                HourlyClusterNamespace, hourly, ct: ct).ConfigureAwait(false),
+                HourlyClusterNamespace, hourly, cancellationToken: ct).ConfigureAwait(false),
                 out var clusterCount) ? clusterCount : 0;
         }
         RollLocalHour(now);
@@ -71,7 +71,7 @@ public sealed partial class OutboundGuard
             // later hour builds a different key, so the old one does not need to be reset.
             await _cluster.SetEphemeralAsync(HourlyClusterNamespace, hourly,
                 (currentCount + count).ToString(CultureInfo.InvariantCulture),
-                expiry: TimeSpan.FromMinutes(70), ct: ct).ConfigureAwait(false);
+                ttl: TimeSpan.FromMinutes(70), cancellationToken: ct).ConfigureAwait(false);
             return;
         }
         RollLocalHour(now);

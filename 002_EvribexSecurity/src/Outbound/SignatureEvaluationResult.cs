@@ -3,9 +3,10 @@ using System.Collections.Generic;
 namespace Evribex.Security.Outbound;
 
 /// <summary>
-/// Result of evaluating signature rules against an outbound message.
+/// Result of evaluating signature rules against an outbound message. MatchedRule and Rendered are
+/// null when no rule applies.
 /// </summary>
 public sealed record SignatureEvaluationResult(
-    SignatureRule MatchedRule,
+    SignatureRule? MatchedRule,
     IReadOnlyList<SignatureCampaign> ActiveCampaigns,
-    RenderedSignature Rendered);
+    RenderedSignature? Rendered = null);

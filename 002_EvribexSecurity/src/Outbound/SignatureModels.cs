@@ -66,9 +66,9 @@ public sealed class SignatureRule
     public string Name { get; set; } = string.Empty;
     public bool Enabled { get; set; } = true;
     public int Priority { get; set; } = 100;
-    public SignatureScopeType ScopeType { get; set; } = SignatureScopeType.AllUsers;
+    public SignatureScopeType ScopeType { get; set; } = SignatureScopeType.Global;
     public string ScopeValue { get; set; } = string.Empty;
-    public SignaturePlacementMode Placement { get; set; } = SignaturePlacementMode.Below;
+    public SignaturePlacementMode Placement { get; set; } = SignaturePlacementMode.UnderLatestReply;
     public bool ApplyToInternal { get; set; } = true;
     public bool ApplyToExternal { get; set; } = true;
     public bool ApplyToReplies { get; set; } = true;
@@ -105,7 +105,7 @@ public sealed class SignatureCampaign
     public string UtmMedium { get; set; } = string.Empty;
     public string UtmCampaign { get; set; } = string.Empty;
     public string UtmContent { get; set; } = string.Empty;
-    public SignatureScopeType TargetScopeType { get; set; } = SignatureScopeType.AllUsers;
+    public SignatureScopeType TargetScopeType { get; set; } = SignatureScopeType.Global;
     public string TargetScopeValue { get; set; } = string.Empty;
     public DateTimeOffset UpdatedUtc { get; set; } = DateTimeOffset.UtcNow;
 }
@@ -144,7 +144,7 @@ public sealed class CentralSignaturePolicy
 {
     /// <summary>Master switch for central signatures.</summary>
     public bool Enabled { get; set; }
-    public SignaturePlacementMode DefaultPlacement { get; set; } = SignaturePlacementMode.Below;
+    public SignaturePlacementMode DefaultPlacement { get; set; } = SignaturePlacementMode.UnderLatestReply;
     public string DefaultCompany { get; set; } = string.Empty;
     public string DefaultWebsite { get; set; } = string.Empty;
     public DateTimeOffset UpdatedUtc { get; set; } = DateTimeOffset.UtcNow;

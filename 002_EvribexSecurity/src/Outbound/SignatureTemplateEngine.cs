@@ -1070,12 +1070,12 @@ public static partial class SignatureTemplateEngine
     public static string InsertHtmlSignature(string html, string signatureHtml, SignaturePlacementMode placement)
     {
         var block = OutboundMimeNormalizer.NormalizeCrLf(signatureHtml.Trim());
-        if (placement == SignaturePlacementMode.BeforeReplyQuote)
+        if (placement == SignaturePlacementMode.UnderLatestReply)
         {
             var quoteIdx = FindHtmlReplyInsertionIndex(html);
             if (quoteIdx >= 0)
             {
-                // With BeforeReplyQuote the block goes right before the earliest quote marker;
+                // With UnderLatestReply the block goes right before the earliest quote marker;
                 // with no marker, or another placement, it goes before the last </body>, else at
                 // the end.
                 return html[..quoteIdx] + "\r\n" + block + "\r\n" + html[quoteIdx..];
@@ -1095,7 +1095,7 @@ public static partial class SignatureTemplateEngine
     {
         // "-- " with a trailing space is the usual plain-text signature separator.
         var block = "-- \r\n" + OutboundMimeNormalizer.NormalizeCrLf(signatureText.Trim());
-        if (placement == SignaturePlacementMode.BeforeReplyQuote)
+        if (placement == SignaturePlacementMode.UnderLatestReply)
         {
             var quoteIdx = FindPlainTextReplyInsertionIndex(text);
             if (quoteIdx >= 0)

@@ -419,26 +419,26 @@ public static partial class AttachmentSandboxAndCdrEngine
         return new AttachmentSandboxReport(
             Index: index,
             FileName: cleanName,
-            DeclaredMimeType: declaredContentType,
+            DeclaredContentType: declaredContentType,
             DetectedFileType: detectedType,
             DetectedMimeType: detectedMime,
             SizeBytes: rawBytes.Length,
-            Sha256: sha256Hex,
-            Entropy: Math.Round(entropy, 2),
+            Sha256Hex: sha256Hex,
+            ShannonEntropy: Math.Round(entropy, 2),
             Verdict: verdict,
-            TotalScoreDelta: totalScore,
-            VerdictShort: verdictShort,
-            MagicByteMismatch: magicMismatch,
-            IsEncrypted: isEncryptedArchive,
-            HasEmbeddedMacrosOrActiveContent: hasMacrosOrActive,
-            SupportsCdrDisarm: supportsCdr,
-            CloudVerdict: cloudVerdict ?? "clean",
-            ThreatFamily: threatFamily,
+            RiskScore: totalScore,
+            SummaryBadge: verdictShort,
+            MagicMismatch: magicMismatch,
+            IsEncryptedArchive: isEncryptedArchive,
+            HasMacrosOrActiveContent: hasMacrosOrActive,
+            CanDisarmCdr: supportsCdr,
+            CloudHashVerdict: cloudVerdict ?? "clean",
+            CloudMalwareFamily: threatFamily,
             Findings: findings,
             ArchiveEntries: archiveEntries.Take(50).ToList(),
             ExtractedUrls: extractedUrls.Distinct(StringComparer.OrdinalIgnoreCase).Take(30).ToList(),
             BehavioralIndicators: behavioralIndicators.Distinct(StringComparer.OrdinalIgnoreCase).Take(25).ToList(),
-            ExtractedTextPreview: extractedPreview);
+            SafeTextPreview: extractedPreview);
     }
 
     public static CdrDisarmResult DisarmAttachment(string fileName, string contentType, byte[] rawBytes)
@@ -456,11 +456,11 @@ public static partial class AttachmentSandboxAndCdrEngine
             if (TryDisarmZipOrOpenXml(rawBytes, cleanName, ext, contentType, isOfficeOpenXml, disarmedRemovedFeatures, out var cleanZip, out var cleanZipName, out var cleanZipContentType))
             {
                 return new CdrDisarmResult(
-                    DisarmedSuccessfully: disarmedRemovedFeatures.Count > 0,
-                    NewFileName: cleanZipName,
-                    NewContentType: cleanZipContentType,
-                    DisarmedRawBytes: cleanZip,
-                    RemovedFeatures: disarmedRemovedFeatures);
+                    WasModified: disarmedRemovedFeatures.Count > 0,
+                    DisarmedFileName: cleanZipName,
+                    DisarmedContentType: cleanZipContentType,
+                    DisarmedBytes: cleanZip,
+                    RemovedComponents: disarmedRemovedFeatures);
             }
         }
 
@@ -470,11 +470,11 @@ public static partial class AttachmentSandboxAndCdrEngine
             var cleanPdf = DisarmPdfBytesInPlace(rawBytes, disarmedRemovedFeatures);
             var cleanPdfName = AddDisarmedSuffix(cleanName, ".pdf");
             return new CdrDisarmResult(
-                DisarmedSuccessfully: disarmedRemovedFeatures.Count > 0,
-                NewFileName: cleanPdfName,
-                NewContentType: "application/pdf",
-                DisarmedRawBytes: cleanPdf,
-                RemovedFeatures: disarmedRemovedFeatures);
+                WasModified: disarmedRemovedFeatures.Count > 0,
+                DisarmedFileName: cleanPdfName,
+                DisarmedContentType: "application/pdf",
+                DisarmedBytes: cleanPdf,
+                RemovedComponents: disarmedRemovedFeatures);
         }
 
         // 3. HTML / SVG Remediation (Strip <script>, event handlers like onload/onerror, external <iframe>)
@@ -488,11 +488,11 @@ public static partial class AttachmentSandboxAndCdrEngine
             var cleanHtmlBytes = Encoding.UTF8.GetBytes(cdrCleanContent);
             var cleanHtmlName = AddDisarmedSuffix(Path.ChangeExtension(cleanName, ".html"), ".html");
             return new CdrDisarmResult(
-                DisarmedSuccessfully: true,
-                NewFileName: cleanHtmlName,
-                NewContentType: "text/html; charset=utf-8",
-                DisarmedRawBytes: cleanHtmlBytes,
-                RemovedFeatures: disarmedRemovedFeatures);
+                WasModified: true,
+                DisarmedFileName: cleanHtmlName,
+                DisarmedContentType: "text/html; charset=utf-8",
+                DisarmedBytes: cleanHtmlBytes,
+                RemovedComponents: disarmedRemovedFeatures);
         }
 
         // Fallback: Archive / unsupported format, return original file

@@ -4,4 +4,4 @@ namespace Evribex.Security.Spam;
 /// <summary>
 /// Carries reachability verdict; RejectReason may be null when not rejecting.
 /// </summary>
-public sealed record SenderReachabilityResult(bool RejectImmediately, string? RejectReason, IReadOnlyList<SpamRuleHit> Hits);
+public sealed record SenderReachabilityResult(bool Reject, string? RejectReason, IReadOnlyList<SpamRuleHit> Hits);

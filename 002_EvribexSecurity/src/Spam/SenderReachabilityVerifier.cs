@@ -422,7 +422,7 @@ public sealed class SenderReachabilityVerifier
         {
             var mxResponse = await _dns.QueryAsync(domain, DnsClient.QueryType.MX, DnsClient.QueryClass.IN, ct).ConfigureAwait(false);
             // Only NXDOMAIN rejects; SERVFAIL or an empty answer goes on to the MX/A checks.
-            if (mxResponse.Header.ResponseCode == DnsClient.DnsHeaderResponseCode.NameError)
+            if (mxResponse.Header.ResponseCode == DnsClient.DnsHeaderResponseCode.NotExistentDomain)
             {
                 return (Array.Empty<string>(), $"Domain '{domain}' existiert nicht (NXDOMAIN)");
             }

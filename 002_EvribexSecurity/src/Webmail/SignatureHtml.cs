@@ -22,9 +22,9 @@ public static partial class SignatureHtml
         if (string.IsNullOrWhiteSpace(html)) return string.Empty;
         // Input over MaxChars is cut, not rejected, which bounds the sanitizer's work.
         if (html.Length > MaxChars) html = html[..MaxChars];
-        // Signatures are user-authored, so we keep their inline styles (includeStyles) while removing
+        // Signatures are user-authored, so we keep their inline styles (Sanitize keeps them) while removing
         // scripts/handlers/remote resources — unlike an inbound message's HTML.
-        return HtmlMailSanitizer.Sanitize(html, includeStyles: true).SafeHtml.Trim();
+        return HtmlMailSanitizer.Sanitize(html).SafeHtml.Trim();
     }
     /// <summary>Plain-text version of a signature's HTML: drops invisible blocks, turns line breaks
     /// into newlines, strips tags and decodes entities.</summary>
