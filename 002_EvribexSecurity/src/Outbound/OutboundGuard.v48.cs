@@ -23,7 +23,7 @@ public sealed partial class OutboundGuard
         MailDomain? domain = null,
         Tenant? tenant = null,
         DateOnly? todayOverride = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken ct = default)
     {
         if (!_options.Enabled || recipientCount <= 0)
         {
@@ -56,13 +56,13 @@ public sealed partial class OutboundGuard
         var domainScope = $"domain:@{domainName}";
         var tenantScope = tenant is not null ? $"tenant:{tenant.Id:N}" : null;
 
-        await _evalLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _evalLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             // RollingWindowDays is clamped to at least 1. This ensures the load always includes at
             // least one day before today, which the baseline needs.
             var windowStart = today.AddDays(-Math.Max(1, _options.RollingWindowDays));
-            var stats = await _mailStore.GetOutboundStatsSinceAsync(windowStart, cancellationToken).ConfigureAwait(false);
+            var stats = await _mailStore.GetOutboundStatsSinceAsync(windowStart, ct).ConfigureAwait(false);
             
             var currentTodayCount = GetTodayCount(stats, today, userScope);
             var accountTodayCount = accountScope is not null ? GetTodayCount(stats, today, accountScope) : 0L;
@@ -98,7 +98,7 @@ public sealed partial class OutboundGuard
             {
                 // The lock is written with the count before this send, so the rejected recipients
                 // are not added to the account total.
-                await PersistFlagOnlyAsync(today, accountScope!, accountTodayCount, "X", isExempt, cancellationToken).ConfigureAwait(false);
+                await PersistFlagOnlyAsync(today, accountScope!, accountTodayCount, "X", isExempt, ct).ConfigureAwait(false);
                 return Reject(projAccount, null, "ACCOUNT_DAILY_LIMIT", $"Account daily recipient limit ({authenticatedPrincipal.OutboundDailyLimit}) exceeded.");
             }
 
@@ -111,7 +111,7 @@ public sealed partial class OutboundGuard
                 ? $"user:{authenticatedPrincipal.Id:N}" : null;
             if (hourlyKey is not null)
             {
-                var hourlyCount = await GetHourlyCountAsync(hourlyKey, hourlyNow, cancellationToken).ConfigureAwait(false);
+                var hourlyCount = await GetHourlyCountAsync(hourlyKey, hourlyNow, ct).ConfigureAwait(false);
                 if (hourlyCount + recipientCount > domain!.OutboundHourlyLimit)
                 {
                     var rejection = Reject(proj, null, "ACCOUNT_HOURLY_LIMIT", $"Hourly sending limit ({domain.OutboundHourlyLimit} recipients per account) reached, try again later.");
@@ -162,15 +162,15 @@ public sealed partial class OutboundGuard
                     if (_options.SpikeLockMultiplier > 1.0 && proj > baseline * _options.SpikeLockMultiplier)
                     {
                         // Persist the 'X' lock for today
-                        await PersistFlagOnlyAsync(today, userScope, currentTodayCount, "X", isExempt, cancellationToken).ConfigureAwait(false);
+                        await PersistFlagOnlyAsync(today, userScope, currentTodayCount, "X", isExempt, ct).ConfigureAwait(false);
                         if (accountScope is not null)
                         {
-                            await PersistFlagOnlyAsync(today, accountScope, accountTodayCount, "X", isExempt, cancellationToken).ConfigureAwait(false);
+                            await PersistFlagOnlyAsync(today, accountScope, accountTodayCount, "X", isExempt, ct).ConfigureAwait(false);
                         }
                         
                         if (_options.AutoLockAccountOnSpike && authenticatedPrincipal is not null)
                         {
-                            await _mailStore.UpsertPrincipalAsync(authenticatedPrincipal with { IsActive = false }, cancellationToken).ConfigureAwait(false);
+                            await _mailStore.UpsertPrincipalAsync(authenticatedPrincipal with { IsActive = false }, ct).ConfigureAwait(false);
                         }
 
                         _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "OutboundSpikeBlocked", $"Sender {sender} blocked ('X'): {proj} recipients vs {baseline:F1} rolling baseline."));
@@ -195,7 +195,7 @@ public sealed partial class OutboundGuard
                 RecipientCount = proj,
                 AlertFlag = alertFlag,
                 IsExempt = isExempt,
-            }, cancellationToken).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
 
             // Keep cascading subset counters in OutboundDailyStats (AlertFlag left empty for subsets unless locked)
             if (accountScope is not null)
@@ -207,7 +207,7 @@ public sealed partial class OutboundGuard
                     RecipientCount = projAccount,
                     AlertFlag = alertFlag == "W" ? "W" : GetTodayFlag(stats, today, accountScope),
                     IsExempt = isExempt,
-                }, cancellationToken).ConfigureAwait(false);
+                }, ct).ConfigureAwait(false);
             }
             
             // Factor new submission into the hierarchy roll-up (domain / tenant / non-exempt global)
@@ -218,7 +218,7 @@ public sealed partial class OutboundGuard
                 RecipientCount = projDomain,
                 AlertFlag = alertFlag == "W" ? "W" : GetTodayFlag(stats, today, domainScope),
                 IsExempt = domain?.IsBulkExempt == true,
-            }, cancellationToken).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
 
             if (tenantScope is not null)
             {
@@ -229,7 +229,7 @@ public sealed partial class OutboundGuard
                     RecipientCount = projTenant,
                     AlertFlag = string.Empty,
                     IsExempt = false,
-                }, cancellationToken).ConfigureAwait(false);
+                }, ct).ConfigureAwait(false);
             }
 
             // Exempt traffic never counts toward the shared server pool, matching the pool check
@@ -243,14 +243,14 @@ public sealed partial class OutboundGuard
                     RecipientCount = projServerNonExempt,
                     AlertFlag = string.Empty,
                     IsExempt = false,
-                }, cancellationToken).ConfigureAwait(false);
+                }, ct).ConfigureAwait(false);
             }
 
             // The hourly counter is updated last, and only on acceptance, so rejected sends never
             // count toward the hour.
             if (hourlyKey is not null)
             {
-                await AddHourlyAsync(hourlyKey, recipientCount, hourlyNow, cancellationToken).ConfigureAwait(false);
+                await AddHourlyAsync(hourlyKey, recipientCount, hourlyNow, ct).ConfigureAwait(false);
             }
 
             return new OutboundDecision(true, alertFlag, decisionCode, message, proj, baselineAvg, false);
