@@ -130,4 +130,49 @@ public sealed class SecurityEndToEndTests : IDisposable
         var traps = host.Get<Evribex.Security.Spam.SpamTrapService>();
         Assert.Equal(1, traps.GetReputation(IPAddress.Parse("203.0.113.9"), "offers@bulk.example").IpHits);
     }
+
+    [Fact]
+    public async Task First_contact_is_greylisted_and_a_retry_after_the_delay_is_scored_with_phishing_mail_filed_as_junk()
+    {
+        using var host = new SecurityHost(new Dictionary<string, string?>
+        {
+            ["AntiSpam:EnableGreylisting"] = "true",
+            ["AntiSpam:GreylistRetryDelaySeconds"] = "1",
+            ["AntiSpam:TagSubjectOnJunk"] = "true"
+        });
+        _dns.AddA("paypal-support.example", IPAddress.Parse("203.0.113.5"));
+        var inspector = host.Get<IInboundMailInspector>();
+
+        var message = new MimeMessage();
+        message.From.Add(new MailboxAddress("PayPal Service", "service@paypal-support.example"));
+        message.To.Add(MailboxAddress.Parse("dave@local.example"));
+        message.Subject = "Your account has been limited";
+        message.Body = new TextPart("html")
+        {
+            Text = "<html><body><p>Dear customer, verify your account within 24 hours.</p>" +
+                   "<p><a href=\"https://bit.ly/3xYzAbC\">https://www.paypal.com/signin</a></p></body></html>"
+        };
+        using var ms = new MemoryStream();
+        message.WriteTo(ms);
+        var raw = ms.ToArray();
+        InboundInspectionContext Context() => new(
+            IPAddress.Parse("203.0.113.5"), "paypal-support.example", "service@paypal-support.example", ["dave@local.example"],
+            false, "mx.local.example", MimeMessage.Load(new MemoryStream(raw)), raw);
+
+        var first = await inspector.InspectAsync(Context());
+        // The delivery pipeline answers InboundDisposition.Defer with a temporary failure.
+        Assert.Equal(InboundDisposition.Defer, first.Disposition);
+        Assert.Equal(451, first.SmtpStatusCode);
+
+        await Task.Delay(TimeSpan.FromSeconds(1.2));
+        var retryContext = Context();
+        var retry = await inspector.InspectAsync(retryContext);
+
+        Assert.Equal(InboundDisposition.Quarantine, retry.Disposition);
+        Assert.True(retry.SpamScore >= 5.0, $"score {retry.SpamScore}");
+        Assert.Equal(250, retry.SmtpStatusCode);
+        Assert.Contains(retry.PrependHeaders!, h => h.Name == "X-Spam-Flag" && h.Value == "YES");
+        Assert.Contains(retry.PrependHeaders!, h => h.Name == "X-Spam-Rules" && h.Value.Contains("BRAND_IMPERSONATION"));
+        Assert.StartsWith("[SPAM] ", retryContext.Message.Subject);
+    }
 }
