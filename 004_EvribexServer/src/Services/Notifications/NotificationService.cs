@@ -1599,7 +1599,7 @@ public sealed partial class NotificationService : BackgroundService
         if (_cluster.IsClusterActive)
         {
             var dedupe = arrived.MessageId.ToString("N");
-            var seen = await _cluster.GetEphemeralAsync("notify-vip", dedupe, touch: false, ct);
+            var seen = await _cluster.GetEphemeralAsync("notify-vip", dedupe, consumeOnRead: false, ct);
             if (seen is not null)
             {
                 return 0;

@@ -28,6 +28,9 @@ public sealed partial class WahaClient
         return req;
     }
 
+    /// <summary>The WAHA chat id of an E.164 number: its digits, then "@c.us".</summary>
+    private static string ToChatId(string e164) => new string(e164.Where(char.IsAsciiDigit).ToArray()) + "@c.us";
+
     /// <summary>Send a text to an E.164 number (the WAHA chat id is digits@c.us).</summary>
     public Task<NotificationSendResult> SendTextAsync(string toE164, string text, CancellationToken ct) =>
         ProviderHttp.GuardAsync(async () =>

@@ -121,4 +121,21 @@ public static partial class SmsText
     // Alphanumeric originator: max 11 chars, at least one letter (so it does not look like a number).
     [GeneratedRegex(@"^(?=.*[A-Za-z])[A-Za-z0-9 .\-_&]{1,11}$", RegexOptions.CultureInvariant)]
     private static partial Regex AlphaOriginatorRegex();
+
+    /// <summary>
+    /// Checks a sender id: an alphanumeric name of 1 to 11 characters with at least one letter, or a
+    /// phone number of up to 15 digits (optionally with a leading plus). Null when valid, else the reason.
+    /// </summary>
+    public static string? ValidateOriginator(string? originator)
+    {
+        var o = (originator ?? string.Empty).Trim();
+        if (o.Length == 0)
+            return "The SMS sender (originator) is missing.";
+        var digits = o.StartsWith('+') ? o[1..] : o;
+        if (digits.Length > 0 && digits.All(char.IsAsciiDigit))
+            return digits.Length <= 15 ? null : "A numeric SMS sender has at most 15 digits.";
+        return AlphaOriginatorRegex().IsMatch(o)
+            ? null
+            : "An alphanumeric SMS sender has 1 to 11 characters (letters, digits, space, . - _ &) and at least one letter.";
+    }
 }

@@ -1,5 +1,3 @@
-using Evribex.Protocols.Messaging.Telegram;
-
 namespace Evribex.Server.Services.Notifications;
 
 /// <summary>Adapts the TelegramBotClient (R66.34/40) to the notification bus.</summary>
