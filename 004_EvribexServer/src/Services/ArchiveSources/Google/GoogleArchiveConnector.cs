@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Evribex.Server.Archive;
 
 namespace Evribex.Server.Services.ArchiveSources.Google;
 
