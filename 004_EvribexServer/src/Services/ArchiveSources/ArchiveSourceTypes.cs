@@ -60,4 +60,4 @@ public sealed record ArchivedMessage(
     // Raw MIME, streamed — NEVER JSON (footgun). A factory, evaluated ONLY if the message is new:
     // EWS buys a full Message per id, so dedup-before-fetch keeps steady-state sync off the wire.
     Func<CancellationToken, Task<Stream>> OpenMime,
-    long? SizeHint);
+    long? SizeHint = null);

@@ -358,9 +358,10 @@ public sealed class JournalIngestGateway : BackgroundService, IJournalIngestGate
 
                 // CancellationToken.None ensures that cancellation does not skip recording the
                 // status once the copy has been handed to the sink.
-                await _sources.Store.UpdateMailboxSyncAsync(target.Id, new ArchivedMailboxSyncState(null, now,
-                    Status: outcome.Status == IngestStatus.Rejected ? "failed" : "ok",
-                    Error: outcome.Status == IngestStatus.Rejected ? outcome.Reason : null), CancellationToken.None).ConfigureAwait(false);
+                await _sources.Store.UpdateMailboxSyncAsync(target.Id, new ArchivedMailboxSyncState(null, now, null,
+                    LastStatus: outcome.Status == IngestStatus.Rejected ? "failed" : "ok",
+                    LastError: outcome.Status == IngestStatus.Rejected ? outcome.Reason : null,
+                    ConsecutiveFailures: 0), CancellationToken.None).ConfigureAwait(false);
             }
 
             // A run is marked failed only when no target stored the message or held a duplicate of

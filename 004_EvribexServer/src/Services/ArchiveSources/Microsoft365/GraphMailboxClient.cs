@@ -6,6 +6,13 @@ namespace Evribex.Server.Services.ArchiveSources.Microsoft365;
 /// the caller can yield instead of hammering a throttled mailbox.</summary>
 public sealed class GraphThrottledException : Exception
 {
+    public GraphThrottledException(TimeSpan retryAfter, int status)
+        : base($"Microsoft Graph is throttling (HTTP {status}); retry after {retryAfter.TotalSeconds:0} s.")
+    {
+        RetryAfter = retryAfter;
+        Status = status;
+    }
+
     public TimeSpan RetryAfter { get; }
     public int Status { get; }
 }
@@ -15,6 +22,13 @@ public sealed class GraphThrottledException : Exception
 /// '@odata.deltaLink') cursor apart from a real outage.</summary>
 public sealed class GraphRequestException : Exception
 {
+    public GraphRequestException(int status, string? code)
+        : base($"Microsoft Graph request failed (HTTP {status}{(code is null ? "" : ", " + code)}).")
+    {
+        Status = status;
+        Code = code;
+    }
+
     public int Status { get; }
     public string? Code { get; }
 
