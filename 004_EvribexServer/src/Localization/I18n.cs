@@ -12,7 +12,8 @@ namespace Evribex.Server.Localization;
 /// read from the language files <c>{code}.json</c> in <see cref="Directory"/>; a key missing from a
 /// language falls back to <see cref="UiLanguages.Fallback"/>, and a key missing there too is shown as
 /// itself. Placeholders are written <c>{name}</c> (a property of an argument object or an entry of an
-/// argument dictionary), <c>{0}</c>, <c>{1}</c> (an argument array); a single plain argument fills every placeholder.
+/// argument dictionary) or <c>{0}</c>, <c>{1}</c> (plain arguments by position; a named placeholder
+/// takes the next plain argument not yet used).
 /// </summary>
 public static partial class I18n
 {
@@ -22,7 +23,7 @@ public static partial class I18n
     public static string Directory { get; set; } = Path.Combine(AppContext.BaseDirectory, "wwwroot", "i18n");
 
     /// <summary>The text for <paramref name="key"/> in <paramref name="lang"/>, with <paramref name="args"/> filled in.</summary>
-    public static string T(string? lang, string key, object? args = null)
+    public static string T(string? lang, string key, params object?[]? args)
     {
         var code = UiLanguages.Normalize(lang) ?? UiLanguages.Fallback;
         if (!Load(code).TryGetValue(key, out var text)
@@ -30,7 +31,7 @@ public static partial class I18n
         {
             text = key;
         }
-        return args is null ? text : Fill(text, args, UiLanguages.Culture(code));
+        return args is null || args.Length == 0 ? text : Fill(text, args, UiLanguages.Culture(code));
     }
 
     private static IReadOnlyDictionary<string, string> Load(string code) => Files.GetOrAdd(code, static c =>
@@ -57,19 +58,22 @@ public static partial class I18n
         }
     }
 
-    private static string Fill(string text, object args, CultureInfo culture)
+    private static string Fill(string text, object?[] args, CultureInfo culture)
     {
-        Func<string, object?> lookup = args switch
+        Func<string, object?>? named = args is [{ } single] && single is not (string or ValueType) ? single switch
         {
-            object?[] list => name => int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var i) && i < list.Length ? list[i] : null,
             IDictionary dictionary => name => dictionary.Contains(name) ? dictionary[name] : null,
             IReadOnlyDictionary<string, object?> readOnly => name => readOnly.TryGetValue(name, out var v) ? v : null,
-            string or ValueType => _ => args,
-            _ => name => args.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(args),
-        };
+            _ => name => single.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(single),
+        } : null;
+        var next = 0;
         return Placeholder().Replace(text, m =>
         {
-            var value = lookup(m.Groups[1].Value);
+            var name = m.Groups[1].Value;
+            object? value;
+            if (named is not null) value = named(name);
+            else if (int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var i)) value = i < args.Length ? args[i] : null;
+            else value = next < args.Length ? args[next++] : null;
             return value is null ? m.Value : Convert.ToString(value, culture) ?? string.Empty;
         });
     }
