@@ -200,7 +200,7 @@ public sealed partial class AppPasswordOnboardingService : BackgroundService
                 Enabled: oauthEnabled,
                 Issuer: issuer,
                 DiscoveryUrl: issuer is null ? null : issuer + "/.well-known/openid-configuration",
-                ProtectedResourceMetadataUrl: oauthEnabled ? $"{baseUri}/.well-known/oauth-protected-resource" : null));
+                ProtectedResourceUrl: oauthEnabled ? $"{baseUri}/.well-known/oauth-protected-resource" : null));
     }
 
     /// <summary>
