@@ -2,10 +2,6 @@ using System.Xml;
 
 namespace Evribex.Protocols.Calendar;
 
-/// <summary>One event timeline inside a stored/incoming object (master or an override instance).</summary>
-public sealed record EventOccurrence(DateTimeOffset StartUtc, DateTimeOffset EndUtc, bool AllDay,
-    DateTimeOffset? RecurrenceId, ICalComponent Vevent, bool IsOverride);
-
 /// <summary>
 /// A parsed iCalendar calendar object: VCALENDAR root plus helpers for the VEVENT family —
 /// master, recurrence overrides (RECURRENCE-ID), deleted occurrences (EXDATE), RRULE

@@ -3,26 +3,6 @@ using System.Text;
 
 namespace Evribex.Protocols.Smtp;
 
-public enum DsnReturnMode
-{
-    Unspecified,
-    Full,
-    Hdrs
-}
-
-/// <summary>
-/// RFC 3461 NOTIFY keywords for a recipient.
-/// </summary>
-[Flags]
-public enum DsnNotifyFlags
-{
-    Unspecified = 0,
-    Never = 1 << 0,
-    Success = 1 << 1,
-    Failure = 1 << 2,
-    Delay = 1 << 3
-}
-
 public sealed record DsnRecipientSpec(
     DsnNotifyFlags Notify,
     string? OriginalRecipient = null);
