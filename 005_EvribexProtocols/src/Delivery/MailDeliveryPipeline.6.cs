@@ -37,7 +37,7 @@ public sealed partial class MailDeliveryPipeline
         bool ipRelayGranted,
         bool senderTrustHeadersStripped = false,
         string? dkimPreverifiedAuthenticationResults = null,
-        DsnSubmissionPolicy? dsnPolicy = null,
+        OutboundDsnPolicy? dsnPolicy = null,
         bool requireTls = false,
         CancellationToken ct = default)
     {
