@@ -21,13 +21,13 @@ public sealed partial class MailDeliveryPipeline
         Core.Abstractions.ExtractedMailContent? preExtractedStage1 = null, bool requireTls = false)
     {
         // Runs once per inbound message. Redirected copies skip the feedback-report check.
-        if (redirectDepth == 0 && awf is not null)
-            await awf.InspectInboundFeedbackReportIfEnabledAsync(string.IsNullOrWhiteSpace(envelopeTo) ? recipient.Name : envelopeTo, rawBytes, ct).ConfigureAwait(false);
+        if (redirectDepth == 0 && _reputationShield is not null)
+            await _reputationShield.InspectInboundFeedbackReportIfEnabledAsync(string.IsNullOrWhiteSpace(envelopeTo) ? recipient.Name : envelopeTo, rawBytes, ct).ConfigureAwait(false);
 
         // A public folder skips Sieve and sweep rules: the message goes into the folder the router resolves.
-        if (recipient.Type == PrincipalType.PublicFolder && awj is not null)
+        if (recipient.Type == PrincipalType.PublicFolder && _publicFolderRouter is not null)
         {
-            var publicFolder = await awj.ResolveDeliveryFolderAsync(recipient, envelopeTo, ct).ConfigureAwait(false);
+            var publicFolder = await _publicFolderRouter.ResolveDeliveryFolderAsync(recipient, envelopeTo, ct).ConfigureAwait(false);
             // When the router resolves no folder, the public folder takes the normal path below,
             // including sweep rules and Sieve.
             if (publicFolder is not null)
@@ -45,8 +45,8 @@ public sealed partial class MailDeliveryPipeline
         // The pre-extracted content is reusable only when the at-rest copy was not rewritten.
         var stStage1 = stRaw == rawBytes ? preExtractedStage1 : null;
 
-        await avv.EnsureDefaultMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
-        var mailboxes = await avv.ListMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
+        await _mailStore.EnsureDefaultMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
+        var mailboxes = await _mailStore.ListMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
         // First throws when no Inbox exists, so EnsureDefaultMailboxesAsync must run before the
         // list is read.
         var inbox = mailboxes.First(m => m.SpecialUse == SpecialUseFolder.Inbox);
@@ -56,9 +56,9 @@ public sealed partial class MailDeliveryPipeline
 
         // The sweep policy runs before any Sieve script; a personal "safe" verdict keeps a system Junk filing from applying.
         var personalSafe = false;
-        if (awh is not null)
+        if (_mailboxPolicy is not null)
         {
-            var verdict = await awh.EvaluateAsync(recipient, envelopeFrom, mime, forceJunkFolder, ct).ConfigureAwait(false);
+            var verdict = await _mailboxPolicy.EvaluateAsync(recipient, envelopeFrom, mime, forceJunkFolder, ct).ConfigureAwait(false);
             if (verdict == MailboxDeliveryVerdict.Trash)
             {
                 // When the Trash store succeeds, the message goes in already marked Seen and no
@@ -94,7 +94,7 @@ public sealed partial class MailDeliveryPipeline
         var sieveCtx = BuildSieveContext(envelopeFrom, envelopeTo, mime, rawBytes.Length, recipient);
 
         // The operator's system Sieve script runs before the recipient's own script.
-        var systemSource = awe?.GetInboundSystemSieveScript();
+        var systemSource = _transportRules?.GetInboundSystemSieveScript();
         if (!string.IsNullOrWhiteSpace(systemSource))
         {
             // A null from TryEvaluateSieveAsync is treated as an empty result, so delivery
@@ -124,7 +124,7 @@ public sealed partial class MailDeliveryPipeline
             }
         }
 
-        var script = await avv.GetActiveSieveScriptAsync(recipient.Id, ct).ConfigureAwait(false);
+        var script = await _mailStore.GetActiveSieveScriptAsync(recipient.Id, ct).ConfigureAwait(false);
         var src = script?.SieveSource;
         // A principal with vacation or forwarding but no script gets a synthesized one.
         if (string.IsNullOrWhiteSpace(src) && (recipient.VacationEnabled || !string.IsNullOrWhiteSpace(recipient.ForwardAddress)))
@@ -174,10 +174,10 @@ public sealed partial class MailDeliveryPipeline
             if (target is null)
             {
                 target = new Mailbox { PrincipalId = recipient.Id, Name = folderName };
-                await avv.UpsertMailboxAsync(target, ct).ConfigureAwait(false);
+                await _mailStore.UpsertMailboxAsync(target, ct).ConfigureAwait(false);
                 // Re-listing the mailboxes lets a later target with the same name find the mailbox
                 // just created.
-                mailboxes = await avv.ListMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
+                mailboxes = await _mailStore.ListMailboxesAsync(recipient.Id, ct).ConfigureAwait(false);
             }
             await StoreAndIndexIntoMailboxAsync(recipient, target, stMime, stRaw, stBlob, evalResult.Flags, [.. evalResult.Keywords],
                 retainUntil, ct, spamScore: spamScore, delivered: true, preExtractedStage1: await stage1Async().ConfigureAwait(false)).ConfigureAwait(false);
@@ -190,17 +190,17 @@ public sealed partial class MailDeliveryPipeline
             {
                 var inboxMeta = await StoreAndIndexIntoMailboxAsync(recipient, inbox, stMime, stRaw, stBlob, evalResult.Flags, [.. evalResult.Keywords],
                     retainUntil, ct, spamScore: spamScore, delivered: true, preExtractedStage1: await stage1Async().ConfigureAwait(false)).ConfigureAwait(false);
-                if (awh is not null)
+                if (_mailboxPolicy is not null)
                 {
                     // A failing sweep rule does not undo the inbox delivery. Cancellation still
                     // propagates.
                     try
                     {
-                        await awh.AfterInboxDeliveryAsync(recipient, inbox, inboxMeta, ct).ConfigureAwait(false);
+                        await _mailboxPolicy.AfterInboxDeliveryAsync(recipient, inbox, inboxMeta, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SweepRuleFailed", $"Sweep rule for {recipient.Name} not applied: {ex.Message}", recipient.TenantId));
+                        _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SweepRuleFailed", $"Sweep rule for {recipient.Name} not applied: {ex.Message}", recipient.TenantId));
                     }
                 }
             }
@@ -209,7 +209,7 @@ public sealed partial class MailDeliveryPipeline
         if (evalResult.RedirectAddresses.Count > 0)
         {
             if (evalResult.RedirectLimitExceeded)
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectLimit", $"Sieve script of {recipient.Name} asked for more than 4 redirects; the extra targets were ignored", recipient.TenantId));
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectLimit", $"Sieve script of {recipient.Name} asked for more than 4 redirects; the extra targets were ignored", recipient.TenantId));
 
             bool forwarded = false;
             // At or beyond MaxRuleLoops no redirect is attempted, so forwarded stays false and the
@@ -224,7 +224,7 @@ public sealed partial class MailDeliveryPipeline
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
-                    awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectFailed", $"Redirect for {recipient.Name} not completed: {ex.Message}", recipient.TenantId));
+                    _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectFailed", $"Redirect for {recipient.Name} not completed: {ex.Message}", recipient.TenantId));
                 }
             }
 
@@ -233,7 +233,7 @@ public sealed partial class MailDeliveryPipeline
             {
                 await StoreAndIndexIntoMailboxAsync(recipient, inbox, stMime, stRaw, stBlob, evalResult.Flags, [.. evalResult.Keywords],
                     retainUntil, ct, spamScore: spamScore, delivered: true, preExtractedStage1: await stage1Async().ConfigureAwait(false)).ConfigureAwait(false);
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectImplicitKeep", $"Redirect for {recipient.Name} was not completed; the message was kept in the inbox", recipient.TenantId));
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectImplicitKeep", $"Redirect for {recipient.Name} was not completed; the message was kept in the inbox", recipient.TenantId));
             }
         }
 
@@ -244,34 +244,34 @@ public sealed partial class MailDeliveryPipeline
             try
             {
                 AutoReplyContent? content = new(vac.Subject, vac.Body, null);
-                if (awi is not null)
-                    content = await awi.ShapeAsync(recipient, vac.RecipientAddress, content, vac.DaysBetweenReplies, ct).ConfigureAwait(false);
+                if (_autoReplyPolicy is not null)
+                    content = await _autoReplyPolicy.ShapeAsync(recipient, vac.RecipientAddress, content, vac.DaysBetweenReplies, ct).ConfigureAwait(false);
                 // ShapeAsync may return null, and then no reply is sent.
                 if (content is not null)
                     await SendAutoReplyAsync(recipient, vac.RecipientAddress, content, mime.MessageId, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "AutoReplyFailed", $"Auto-reply for {recipient.Name} not sent: {ex.Message}", recipient.TenantId));
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "AutoReplyFailed", $"Auto-reply for {recipient.Name} not sent: {ex.Message}", recipient.TenantId));
             }
         }
 
-        if (awg is not null)
+        if (_calendarHandler is not null)
         {
             // Meeting answers are processed at every redirect depth. Auto-decline below runs only
             // for the first delivery.
-            try { await awg.HandleDeliveredAsync(recipient, mime, ct).ConfigureAwait(false); }
+            try { await _calendarHandler.HandleDeliveredAsync(recipient, mime, ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "CalendarReplyFailed", $"Meeting answer for {recipient.Name} not applied: {ex.Message}", recipient.TenantId));
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "CalendarReplyFailed", $"Meeting answer for {recipient.Name} not applied: {ex.Message}", recipient.TenantId));
             }
         }
-        if (redirectDepth == 0 && awi is not null)
+        if (redirectDepth == 0 && _autoReplyPolicy is not null)
         {
-            try { await awi.AfterDeliveryAsync(recipient, mime, ct).ConfigureAwait(false); }
+            try { await _autoReplyPolicy.AfterDeliveryAsync(recipient, mime, ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "AutoDeclineFailed", $"Invitation for {recipient.Name} not declined: {ex.Message}", recipient.TenantId));
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "AutoDeclineFailed", $"Invitation for {recipient.Name} not declined: {ex.Message}", recipient.TenantId));
             }
         }
 

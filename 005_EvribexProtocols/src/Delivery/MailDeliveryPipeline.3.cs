@@ -42,7 +42,7 @@ public sealed partial class MailDeliveryPipeline
         {
             // Ordinal, case-sensitive prefix match; other trace lines are not published.
             if (line.StartsWith("ai :", StringComparison.Ordinal))
-                awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveAi",
+                _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveAi",
                     $"{scriptKind} {recipient.Name}: {line}", recipient.TenantId));
         }
     }
@@ -79,7 +79,7 @@ public sealed partial class MailDeliveryPipeline
         var ctx = BuildSieveContext(envelopeFrom, envelopeTo, mime, sizeBytes, recipient);
 
         // Pass 1 — System-Sieve. Global filter from the transport rules provider, if present.
-        var systemScript = awe?.GetInboundSystemSieveScript();
+        var systemScript = _transportRules?.GetInboundSystemSieveScript();
         if (!string.IsNullOrWhiteSpace(systemScript))
         {
             var sysResult = await TryEvaluateSieveAsync(systemScript, AsSystemScript(ctx), recipient, "System-Sieve", ct).ConfigureAwait(false);
@@ -97,7 +97,7 @@ public sealed partial class MailDeliveryPipeline
         }
 
         // Pass 2 — per-user Sieve.
-        var active = await avv.GetActiveSieveScriptAsync(recipient.Id, ct).ConfigureAwait(false);
+        var active = await _mailStore.GetActiveSieveScriptAsync(recipient.Id, ct).ConfigureAwait(false);
         // No active user script means no reject.
         if (string.IsNullOrWhiteSpace(active?.SieveSource)) return null;
         var userResult = await TryEvaluateSieveAsync(active.SieveSource, ctx, recipient, "Sieve", ct).ConfigureAwait(false);
@@ -115,11 +115,11 @@ public sealed partial class MailDeliveryPipeline
         // cancelled is handled like any other script failure.
         try
         {
-            return await _sieveEngine.EvaluateAsync(source, ctx, awm, ct).ConfigureAwait(false);
+            return await _sieveEngine.EvaluateAsync(source, ctx, _sieveAi, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
         {
-            awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveScriptFailed",
+            _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveScriptFailed",
                 $"{label} for {recipient.Name} failed ({ex.GetType().Name}: {ex.Message}); message delivered to the inbox (implicit keep)",
                 recipient.TenantId));
             return null;
@@ -173,11 +173,11 @@ public sealed partial class MailDeliveryPipeline
         if (external.Count == 0) return deliveredLocally;
 
         // Redirects to external addresses count against the recipient's forwarding limit.
-        var ghoOut = await awa.EvaluateAndRecordForwardAsync(recipient, external.Count,
+        var ghoOut = await _outboundGuard.EvaluateAndRecordForwardAsync(recipient, external.Count,
             ct: ct).ConfigureAwait(false);
         if (!ghoOut.Allowed)
         {
-            awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectBlocked",
+            _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectBlocked",
                 $"Redirect of {recipient.Name} to {external.Count} external address(es) blocked by the forwarding limit: {ghoOut.Message}",
                 recipient.TenantId));
             // The forwarding limit blocks all external targets together, never a subset.
@@ -190,7 +190,7 @@ public sealed partial class MailDeliveryPipeline
         // Without a recipient domain, no rewrite is possible either.
         var srsFrom = envelopeFrom == "<>" || string.IsNullOrEmpty(senderDomain)
             ? envelopeFrom
-            : awb.RewriteForward(envelopeFrom, senderDomain);
+            : _srs.RewriteForward(envelopeFrom, senderDomain);
 
         var arcBytes = rawBytes;
         if (!string.IsNullOrEmpty(senderDomain))
@@ -207,7 +207,7 @@ public sealed partial class MailDeliveryPipeline
         // existing blob is reused instead of storing a second copy.
         var outBlob = arcBytes == rawBytes
             ? blobDesc
-            : await avw.PutAsync(new MemoryStream(arcBytes, false), new() { LockMode = BlobLockMode.None }, ct)
+            : await _blobStore.PutAsync(new MemoryStream(arcBytes, false), new() { LockMode = BlobLockMode.None }, ct)
                 .ConfigureAwait(false);
 
         var newGid = await EnqueueExternalAsync(recipient.TenantId, srsFrom, external, outBlob, 0, ct)
@@ -227,16 +227,16 @@ public sealed partial class MailDeliveryPipeline
         var domainName = forwardingDomainName.Trim().TrimEnd('.').ToLowerInvariant();
         if (domainName.Length == 0) return rawBytes;
 
-        var domain = awr?.GetDomain(domainName);
+        var domain = _hotPathCache?.GetDomain(domainName);
         if (domain == null || !HasUsableArcKey(domain))
-            domain = await avv.GetDomainByNameAsync(domainName, ct).ConfigureAwait(false) ?? domain;
+            domain = await _mailStore.GetDomainByNameAsync(domainName, ct).ConfigureAwait(false) ?? domain;
         if (domain == null || !domain.IsActive) return rawBytes;
 
         // A domain without its own key signs with its primary domain. If the primary is missing or
         // inactive, the original domain is kept and ResolveArcSigningDomain then finds no key.
         if (domain.PrimaryDomainId.HasValue && !HasUsableArcKey(domain))
         {
-            var primary = await avv.GetDomainByIdAsync(domain.PrimaryDomainId.Value, ct).ConfigureAwait(false);
+            var primary = await _mailStore.GetDomainByIdAsync(domain.PrimaryDomainId.Value, ct).ConfigureAwait(false);
             if (primary != null && primary.IsActive) domain = primary;
         }
 
@@ -250,12 +250,12 @@ public sealed partial class MailDeliveryPipeline
         try
         {
             // A resolver-backed service is built when none was supplied.
-            var authService = awt ?? new SpfDkimDmarcArcService(new LiveDnsAuthResolver(null), null);
+            var authService = _emailAuth ?? new SpfDkimDmarcArcService(new LiveDnsAuthResolver(null), null);
             return authService.SealArcChain(rawBytes, signingDomain, authResults);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            awd.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "ArcSealFailed",
+            _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "ArcSealFailed",
                 $"ARC sealing for forwarded mail on {signingDomain.Name} failed ({ex.GetType().Name}: {ex.Message}); message forwarded unsealed.",
                 signingDomain.TenantId));
             // A sealing failure forwards the message unsealed; cancellation still propagates.
@@ -385,7 +385,7 @@ public sealed partial class MailDeliveryPipeline
                     string.IsNullOrWhiteSpace(envelopeTo) ? recipient.Name : envelopeTo, mime, clean, ct)
                 .ConfigureAwait(false);
 
-        awd.Publish(new MessageTraceRecordedEvent(Guid.CreateVersion7(), DateTimeOffset.UtcNow, recipient.TenantId,
+        _eventBus.Publish(new MessageTraceRecordedEvent(Guid.CreateVersion7(), DateTimeOffset.UtcNow, recipient.TenantId,
             "Inbound", "Rejected", envelopeFrom, recipient.Name,
             mime.Subject ?? string.Empty, $"<{mime.MessageId?.Trim('<', '>')}>", 0L, "Sieve", null, 550,
             bounced
@@ -412,7 +412,7 @@ public sealed partial class MailDeliveryPipeline
         {
             // A list address that no longer resolves gets no DSN, but its trace is still published
             // with a null tenant.
-            var list = await avv.GetPrincipalByAddressAsync(listRcpt, ct).ConfigureAwait(false);
+            var list = await _mailStore.GetPrincipalByAddressAsync(listRcpt, ct).ConfigureAwait(false);
             var bounced = false;
             if (canBounce && list is not null)
             {
@@ -421,7 +421,7 @@ public sealed partial class MailDeliveryPipeline
                 bounced = true;
             }
 
-            awd.Publish(new MessageTraceRecordedEvent(Guid.CreateVersion7(), DateTimeOffset.UtcNow,
+            _eventBus.Publish(new MessageTraceRecordedEvent(Guid.CreateVersion7(), DateTimeOffset.UtcNow,
                 list?.TenantId, "Inbound", "Rejected", envelopeFrom, listRcpt,
                 mime.Subject ?? string.Empty, $"<{mime.MessageId?.Trim('<', '>')}>", 0L,
                 "DistributionList", null, 550,
@@ -472,7 +472,7 @@ public sealed partial class MailDeliveryPipeline
         await dsn.WriteToAsync(ms, ct).ConfigureAwait(false);
         var raw = ms.ToArray();
         // Stored once; the same blob backs local delivery and external queueing.
-        var blob = await avw.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);
+        var blob = await _blobStore.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);
 
         var resolved = await ResolveRecipientAddressAsync(toAddr.Address, "<>", 0, ct).ConfigureAwait(false);
         foreach (var local in resolved.LocalUsers)

@@ -249,7 +249,7 @@ public sealed partial class MailDeliveryPipeline
         using var ms = new MemoryStream();
         await dsn.WriteToAsync(ms, ct).ConfigureAwait(false);
         byte[] raw = ms.ToArray();
-        var blob = await avw.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);
+        var blob = await _blobStore.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);
         var resolved = await ResolveRecipientAddressAsync(bareSender, "<>", 0, ct).ConfigureAwait(false);
         foreach (Principal local in resolved.LocalUsers)
         {

@@ -60,9 +60,9 @@ public sealed partial class MailDeliveryPipeline
         {
             var bare = MailDeliveryPipeline.ExtractBareEmail(rcptRaw);
 
-            if (_inboundParseDispatcher is not null)
+            if (_inboundParse is not null)
             {
-                var probe = _inboundParseDispatcher.MatchRecipient(bare);
+                var probe = _inboundParse.MatchRecipient(bare);
                 if (probe.Mode != InboundParseMatchMode.NoMatch)
                     inboundParseMatches.Add((bare, probe));
             }
@@ -144,7 +144,7 @@ public sealed partial class MailDeliveryPipeline
         else if (ipRelayGranted && externalRecipients.Count > 0 && envFrom != "<>")
         {
             var envDomain = MailDeliveryPipeline.GetDomainPart(envFrom);
-            var sentDomain = _hostedDomains?.GetDomain(envDomain)
+            var sentDomain = _hotPathCache?.GetDomain(envDomain)
                 ?? await _mailStore.GetDomainByNameAsync(envDomain, ct).ConfigureAwait(false);
 
             Tenant? sentTenant = null;
@@ -178,7 +178,7 @@ public sealed partial class MailDeliveryPipeline
 
         // Only external recipients whose domain is local are routed here. Headers are folded into
         // the dictionary once, on first need, and repeated fields are joined with ", ".
-        if (_splitDomainRouter is not null && externalRecipients.Count > 0)
+        if (_splitRouter is not null && externalRecipients.Count > 0)
         {
             Dictionary<string, string>? headerDictionaryForExpansion = null;
             foreach (var splitRcpt in externalRecipients.Distinct(StringComparer.OrdinalIgnoreCase))
@@ -200,7 +200,7 @@ public sealed partial class MailDeliveryPipeline
                     }
                 }
 
-                var splitDecision = _splitDomainRouter.TryResolveSplitRoute(
+                var splitDecision = _splitRouter.TryResolveSplitRoute(
                     splitRcpt,
                     headerDictionaryForExpansion);
                 if (splitDecision.LoopDetected)
@@ -244,8 +244,8 @@ public sealed partial class MailDeliveryPipeline
             var messageDomain = authenticatedSender is not null && envFrom.Contains('@')
                 ? MailDeliveryPipeline.GetDomainPart(envFrom)
                 : serverHostName;
-            mimeBodyForInspection.MessageId = (okForRelay && _outboundMessageTracker is not null)
-                ? _outboundMessageTracker.GenerateSignedMessageId(messageDomain)
+            mimeBodyForInspection.MessageId = (okForRelay && _outboundRecorder is not null)
+                ? _outboundRecorder.GenerateSignedMessageId(messageDomain)
                 : MimeUtils.GenerateMessageId(messageDomain);
         }
 
@@ -270,20 +270,20 @@ public sealed partial class MailDeliveryPipeline
                 .ToArray();
 
             // Signature and disclaimer are applied before outbound DLP.
-            if (_signatureService is not null && envFrom.Contains('@'))
+            if (_centralSignatures is not null && envFrom.Contains('@'))
             {
                 // The flag is true when anyone other than the sender receives the message.
-                await _signatureService.ApplyOutboundSignatureAsync(
+                await _centralSignatures.ApplyOutboundSignatureAsync(
                     mimeBodyForInspection,
                     envFrom,
                     outboundSubmissionRecipients.Length != 0,
                     ct).ConfigureAwait(false);
             }
 
-            if (_disclaimerService is not null && envFrom.Contains('@'))
+            if (_transportRules is not null && envFrom.Contains('@'))
             {
                 var (shouldApplyDisclaimer, disclaimerHtml, disclaimerPlain) =
-                    _disclaimerService.ResolveOutboundDisclaimer(
+                    _transportRules.ResolveOutboundDisclaimer(
                         MailDeliveryPipeline.GetDomainPart(envFrom),
                         outboundSubmissionRecipients.Length == 0);
                 if (shouldApplyDisclaimer)
@@ -294,9 +294,9 @@ public sealed partial class MailDeliveryPipeline
             OutboundMimeNormalizer.EnsureExplicitTransferEncodingsBeforeSigning(mimeBodyForInspection);
 
             // Sending only to oneself produces an empty list, so DLP is skipped.
-            if (_outboundDlp is not null && outboundSubmissionRecipients.Length > 0)
+            if (_dlpEnforcer is not null && outboundSubmissionRecipients.Length > 0)
             {
-                var outboundDlpOutcome = await _outboundDlp.EnforceOutboundAsync(
+                var outboundDlpOutcome = await _dlpEnforcer.EnforceOutboundAsync(
                     mimeBodyForInspection,
                     authenticatedSender,
                     outboundSubmissionRecipients,
@@ -331,9 +331,9 @@ public sealed partial class MailDeliveryPipeline
 
             // Records every raw envelope recipient, local ones included, under the Message-Id
             // possibly generated above.
-            if (_outboundMessageTracker is not null && envFrom != "<>")
+            if (_outboundRecorder is not null && envFrom != "<>")
             {
-                await _outboundMessageTracker.RecordOutboundRecipientsAsync(
+                await _outboundRecorder.RecordOutboundRecipientsAsync(
                     authenticatedSender?.Id,
                     envFrom,
                     rawEnvelopeRecipients,
@@ -344,7 +344,7 @@ public sealed partial class MailDeliveryPipeline
 
         // The inspector sees the modified copy, and IP-relay traffic is flagged as submission just
         // like authenticated traffic.
-        var gatekeeperVerdict = await _inspector.InspectAsync(
+        var gatekeeperVerdict = await _inboundInspector.InspectAsync(
             new InboundInspectionContext(
                 RemoteIp: remoteIp,
                 HeloHost: heloHost,
@@ -430,8 +430,8 @@ public sealed partial class MailDeliveryPipeline
         // Applies only when no deliverable recipient remains and the sender is unauthenticated.
         // The message is accepted with 250 and discarded, so the sender sees the same answer as
         // for a normal delivery.
-        if (_spamTrapRegistry is not null && resolvedLocal.Count == 0 && externalRecipients.Count == 0 &&
-            rawEnvelopeRecipients.Any(r => authenticatedSender is null && _spamTrapRegistry.IsSpamTrap(MailDeliveryPipeline.ExtractBareEmail(r))))
+        if (_spamTraps is not null && resolvedLocal.Count == 0 && externalRecipients.Count == 0 &&
+            rawEnvelopeRecipients.Any(r => authenticatedSender is null && _spamTraps.IsTrapAddress(MailDeliveryPipeline.ExtractBareEmail(r))))
         {
             _eventBus.Publish(new MessageTraceRecordedEvent(
                 Guid.CreateVersion7(),
@@ -527,12 +527,12 @@ public sealed partial class MailDeliveryPipeline
         // Runs only for traffic without relay rights. Report-only recipients are included. A
         // failure is published as an event and does not stop delivery, but cancellation still
         // propagates.
-        if (!okForRelay && _deliveryReportInspector is not null &&
+        if (!okForRelay && _inboundReports is not null &&
             (resolvedLocal.Count > 0 || reportOnlyBareRcpts.Count > 0))
         {
             try
             {
-                await _deliveryReportInspector.InspectAsync(
+                await _inboundReports.InspectAsync(
                     envFrom,
                     resolvedLocal.Select(l => l.RcptTo).Concat(reportOnlyBareRcpts).ToArray(),
                     rawBytesForStorage,
@@ -546,11 +546,11 @@ public sealed partial class MailDeliveryPipeline
 
         // A dispatch failure is only published and does not fail the message. The event carries
         // the tenant of the first match.
-        if (_inboundParseDispatcher is not null && inboundParseMatches.Count > 0)
+        if (_inboundParse is not null && inboundParseMatches.Count > 0)
         {
             try
             {
-                await _inboundParseDispatcher.DispatchInboundAsync(
+                await _inboundParse.DispatchInboundAsync(
                     inboundParseMatches,
                     remoteIp,
                     heloHost,
@@ -647,9 +647,9 @@ public sealed partial class MailDeliveryPipeline
         // The hold service applies only to inbound traffic without relay rights that has local
         // recipients.
         if (!okForRelay && gatekeeperVerdict.Disposition == InboundDisposition.Hold &&
-            deliveryRecipientsDeduped.Length != 0 && _inboundHoldService is not null)
+            deliveryRecipientsDeduped.Length != 0 && _gatekeeperHoldHandler is not null)
         {
-            var gatekeeperHold = await _inboundHoldService.HoldIncomingMessageAsync(
+            var gatekeeperHold = await _gatekeeperHoldHandler.HoldIncomingMessageAsync(
                     remoteIp,
                     heloHost,
                     serverHostName,
@@ -790,7 +790,7 @@ public sealed partial class MailDeliveryPipeline
         if (deliveryTargets.Length != 0)
         {
             spoolStream.Position = 0;
-            sharedContent = await _contentExtractor.ExtractStage1Async(spoolStream, ct).ConfigureAwait(false);
+            sharedContent = await _documentExtractor.ExtractStage1Async(spoolStream, ct).ConfigureAwait(false);
         }
 
         foreach (var (user, bareRcpt) in deliveryTargets)
@@ -936,7 +936,7 @@ public sealed partial class MailDeliveryPipeline
                         : await this._blobStore.PutAsync(new MemoryStream(blobNeededVerp, false),
                                 new BlobWriteRequest { LockMode = BlobLockMode.None }, ct)
                             .ConfigureAwait(false);
-                    var verpDomainRow = _hostedDomains?.GetDomain(verpBareDomain) ??
+                    var verpDomainRow = _hotPathCache?.GetDomain(verpBareDomain) ??
                                         await this._mailStore.GetDomainByNameAsync(verpBareDomain, ct).ConfigureAwait(false);
                     // Without a sender tenant, the tenant of the recipient's domain is used.
                     await this.EnqueueExternalAsync(

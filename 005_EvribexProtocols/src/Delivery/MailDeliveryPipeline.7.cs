@@ -35,7 +35,7 @@ public sealed partial class MailDeliveryPipeline
 
         var localPart = bare[..atIndex];
         var domainName = bare[(atIndex + 1)..];
-        var domain = _domainCache?.GetDomain(domainName);
+        var domain = _hotPathCache?.GetDomain(domainName);
         var domainFromCache = domain is not null;
         if (!domainFromCache)
             domain = await _mailStore.GetDomainByNameAsync(domainName, ct).ConfigureAwait(false);
@@ -54,7 +54,7 @@ public sealed partial class MailDeliveryPipeline
         // A bounce to a rewritten return address goes back to its original sender.
         if (localPart.StartsWith("srs0=", StringComparison.OrdinalIgnoreCase))
         {
-            if (!_senderRewriteScheme.TryReverseBounce(bare, out var originalSender))
+            if (!_srs.TryReverseBounce(bare, out var originalSender))
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     Array.Empty<string>(),
@@ -96,7 +96,7 @@ public sealed partial class MailDeliveryPipeline
         // A tagged return path is resolved by recursing on the bare handle. If that yields a
         // rejection or no local mailbox, the message is swallowed with the vacation-rejection flag
         // set and no SMTP error. Any external addresses from that inner result are dropped.
-        if (TryStripVerpTag(localPart, out var verpHandle) && (_verpTag?.IsReturnPath(bare) ?? false))
+        if (TryStripVerpTag(localPart, out var verpHandle) && (_inboundReports?.IsReturnPath(bare) ?? false))
         {
             var innerFallback = await ResolveRecipientAddressAsync($"{verpHandle}@{domainName}", envelopeFrom, depth + 1, ct).ConfigureAwait(false);
             if (innerFallback.RejectionSmtpLine is not null || innerFallback.LocalUsers.Count == 0)
@@ -110,7 +110,7 @@ public sealed partial class MailDeliveryPipeline
             return innerFallback;
         }
 
-        if (_trapAddress is not null && _trapAddress.IsTrapAddress(bare))
+        if (_spamTraps is not null && _spamTraps.IsTrapAddress(bare))
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using MimeKit;
-using Evribex.Storage.Pst;
 
 namespace Evribex.Protocols.Migration.Pst;
 

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using Evribex.Storage.Pst;
 
 namespace Evribex.Protocols.Migration.Pst;
 
