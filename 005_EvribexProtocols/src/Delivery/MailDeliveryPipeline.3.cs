@@ -495,6 +495,6 @@ public sealed partial class MailDeliveryPipeline
                 statusCode: ExtractEnhancedStatusCode(f.Reason, "5.0.0"),
                 diagnostic: f.Reason))
             .ToArray();
-        return DeliverDsnNotificationAsync(action: DsnAction.Failed, originalSender: originalSender, failedRecipients: failed, serverHostName: serverHostName, returnMode: DsnReturnMode.Headers, ct: ct);
+        return DeliverDsnNotificationAsync(action: DsnAction.Failed, originalSender: originalSender, failedRecipients: failed, serverHostName: serverHostName, returnMode: DsnReturnMode.Hdrs, ct: ct);
     }
 }

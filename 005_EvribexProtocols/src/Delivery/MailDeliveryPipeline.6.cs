@@ -39,7 +39,8 @@ public sealed partial class MailDeliveryPipeline
         string? dkimPreverifiedAuthenticationResults = null,
         OutboundDsnPolicy? dsnPolicy = null,
         bool requireTls = false,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        bool forceQuarantine = false)
     {
         // An empty, blank or "<>" envelope sender becomes the null reverse path "<>". Later steps
         // test for that exact string.
@@ -639,11 +640,10 @@ public sealed partial class MailDeliveryPipeline
                         cancellationToken: ct)
                     .ConfigureAwait(false);
                 return new InboundDeliveryOutcome(Accepted: true, SmtpCode: 250, SmtpEnhancedCode: "2.0.0",
-                    SmtpMessage: $"Queued for future release at {r:O}", ContentSha256Hex: backingFuture.Sha256Hex);
+                    SmtpMessage: $"Queued for future release at {r:O}", BlobSha256Hex: backingFuture.Sha256Hex);
             }
         }
 
-        var forceQuarantine = false;
         // The hold service applies only to inbound traffic without relay rights that has local
         // recipients.
         if (!okForRelay && gatekeeperVerdict.Disposition == InboundDisposition.Hold &&
@@ -990,6 +990,6 @@ public sealed partial class MailDeliveryPipeline
 
         // The reply shows the first 12 hex characters of the stored blob's SHA-256.
         return new InboundDeliveryOutcome(true, 250, "2.0.0",
-            "OK queued as " + descriptor.Sha256Hex.Substring(0, 12), ContentSha256Hex: descriptor.Sha256Hex);
+            "OK queued as " + descriptor.Sha256Hex.Substring(0, 12), BlobSha256Hex: descriptor.Sha256Hex);
     }
 }

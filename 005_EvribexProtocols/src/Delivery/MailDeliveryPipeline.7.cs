@@ -15,9 +15,9 @@ public sealed partial class MailDeliveryPipeline
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: null,
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: null,
+                RestrictedListTraversed: false,
+                ReportOnly: false);
 
         var bare = ExtractBareEmail(rawRecipient);
         // Splitting at the last '@' keeps any '@' inside the local part. An empty local part or
@@ -28,9 +28,9 @@ public sealed partial class MailDeliveryPipeline
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: "550 5.1.3 Bad recipient address syntax",
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: "550 5.1.3 Bad recipient address syntax",
+                RestrictedListTraversed: false,
+                ReportOnly: false);
         }
 
         var localPart = bare[..atIndex];
@@ -46,9 +46,9 @@ public sealed partial class MailDeliveryPipeline
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 new[] { bare },
-                rejectionSmtpLine: null,
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: null,
+                RestrictedListTraversed: false,
+                ReportOnly: false);
         }
 
         // A bounce to a rewritten return address goes back to its original sender.
@@ -58,24 +58,24 @@ public sealed partial class MailDeliveryPipeline
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     Array.Empty<string>(),
-                    rejectionSmtpLine: "550 5.1.0 Invalid or expired SRS bounce address",
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: false);
+                    RejectionSmtpLine: "550 5.1.0 Invalid or expired SRS bounce address",
+                    RestrictedListTraversed: false,
+                    ReportOnly: false);
 
             var originalPrincipal = await _mailStore.GetPrincipalByAddressAsync(originalSender, ct).ConfigureAwait(false);
             return originalPrincipal is not null
                 ? new ResolvedRecipientSet(
                     new[] { originalPrincipal },
                     Array.Empty<string>(),
-                    rejectionSmtpLine: null,
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: false)
+                    RejectionSmtpLine: null,
+                    RestrictedListTraversed: false,
+                    ReportOnly: false)
                 : new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     new[] { originalSender },
-                    rejectionSmtpLine: null,
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: false);
+                    RejectionSmtpLine: null,
+                    RestrictedListTraversed: false,
+                    ReportOnly: false);
         }
 
         // An alias domain resolves against its active primary domain.
@@ -94,7 +94,7 @@ public sealed partial class MailDeliveryPipeline
         }
 
         // A tagged return path is resolved by recursing on the bare handle. If that yields a
-        // rejection or no local mailbox, the message is swallowed with the vacation-rejection flag
+        // rejection or no local mailbox, the message is swallowed with the report-only flag
         // set and no SMTP error. Any external addresses from that inner result are dropped.
         if (TryStripVerpTag(localPart, out var verpHandle) && (_inboundReports?.IsReturnPath(bare) ?? false))
         {
@@ -103,9 +103,9 @@ public sealed partial class MailDeliveryPipeline
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     Array.Empty<string>(),
-                    rejectionSmtpLine: null,
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: true);
+                    RejectionSmtpLine: null,
+                    RestrictedListTraversed: false,
+                    ReportOnly: true);
 
             return innerFallback;
         }
@@ -114,18 +114,18 @@ public sealed partial class MailDeliveryPipeline
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: null,
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: null,
+                RestrictedListTraversed: false,
+                ReportOnly: false);
 
         var parseResolution = _inboundParse?.MatchRecipient(bare);
         if (parseResolution is not null && parseResolution.Mode == InboundParseMatchMode.DiscardTrap)
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: null,
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: null,
+                RestrictedListTraversed: false,
+                ReportOnly: false);
 
         var active = await _mailStore.GetPrincipalByAddressAsync(bare, ct).ConfigureAwait(false);
         if (active is null && domainFromCache)
@@ -159,33 +159,33 @@ public sealed partial class MailDeliveryPipeline
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     Array.Empty<string>(),
-                    rejectionSmtpLine: null,
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: false);
+                    RejectionSmtpLine: null,
+                    RestrictedListTraversed: false,
+                    ReportOnly: false);
 
             if (_splitRouter?.TryResolveSplitRoute(bare, null).ShouldRelayToRemote ?? false)
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     new[] { bare },
-                    rejectionSmtpLine: null,
-                    restrictedListTraversed: false,
-                    deliveredVacationRejection: false);
+                    RejectionSmtpLine: null,
+                    RestrictedListTraversed: false,
+                    ReportOnly: false);
 
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: "550 5.1.1 User unknown in local recipient table",
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: "550 5.1.1 User unknown in local recipient table",
+                RestrictedListTraversed: false,
+                ReportOnly: false);
         }
 
         if (active.Type != PrincipalType.DistributionList)
             return new ResolvedRecipientSet(
                 new[] { active },
                 Array.Empty<string>(),
-                rejectionSmtpLine: null,
-                restrictedListTraversed: false,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: null,
+                RestrictedListTraversed: false,
+                ReportOnly: false);
 
         var members = await _mailStore.ListMembersAsync(active.Id, ct).ConfigureAwait(false);
         var normSender = ExtractBareEmail(envelopeFrom);
@@ -202,9 +202,9 @@ public sealed partial class MailDeliveryPipeline
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
-                rejectionSmtpLine: DistributionListNotAuthorizedLine,
-                restrictedListTraversed: true,
-                deliveredVacationRejection: false);
+                RejectionSmtpLine: DistributionListNotAuthorizedLine,
+                RestrictedListTraversed: true,
+                ReportOnly: false);
 
         var locals = new List<Principal>();
         var externals = new List<string>();
@@ -226,8 +226,8 @@ public sealed partial class MailDeliveryPipeline
         return new ResolvedRecipientSet(
             locals.DistinctBy(u => u.Id).ToArray(),
             externals.Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
-            rejectionSmtpLine: null,
-            restrictedListTraversed: restrictedAccumulator,
-            deliveredVacationRejection: false);
+            RejectionSmtpLine: null,
+            RestrictedListTraversed: restrictedAccumulator,
+            ReportOnly: false);
     }
 }

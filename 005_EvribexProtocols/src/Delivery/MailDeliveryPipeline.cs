@@ -359,22 +359,15 @@ public sealed partial class MailDeliveryPipeline
         bool requireTls = false,
         DateTimeOffset? futureReleaseUtc = null)
     {
-        // DSN RET/ENVID and the Postfix private markers (force-TLS,
-        // future delivery time) ride the durable spool bytes, prepended
-        // before the first journal write so crash recovery redelivers
-        // with the same handling.
-        byte[] staged = ApplyOutboundQueueMarkers(rawMessageBytes, dsnPolicy, requireTls);
-        // A release time at or before now is ignored, so the message is queued without a
-        // future-release header.
-        if (futureReleaseUtc is { } futureRelease && futureRelease > DateTimeOffset.UtcNow)
-        {
-            staged = Evribex.Protocols.Smtp.OutboundFutureRelease.PrependHeader(staged, futureRelease);
-        }
-
-        return ProcessSmtpTransactionCoreAsync(remoteIp, heloHost, serverHostName, authenticatedSender, envelopeFrom,
-            rawEnvelopeRecipients,
-            staged,
-            ct, ipRelayGranted, forceQuarantine, senderTrustHeadersStripped);
+        // The delivery step stages the DSN request, the REQUIRETLS marker and the future-release
+        // time on the queued copies itself, so the message bytes go in as received.
+        var mime = MimeMessage.Load(new MemoryStream(rawMessageBytes, writable: false), ct);
+        // A release time at or before now is ignored, so the message is queued for delivery now.
+        var futureRelease = futureReleaseUtc is { } release && release > DateTimeOffset.UtcNow ? futureReleaseUtc : null;
+        return DeliverParsedInboundMessageAsync(remoteIp ?? IPAddress.None, heloHost ?? string.Empty, serverHostName,
+            envelopeFrom, rawEnvelopeRecipients, mime, rawMessageBytes, futureRelease, authenticatedSender,
+            ipRelayGranted, senderTrustHeadersStripped, dsnPolicy: dsnPolicy, requireTls: requireTls, ct: ct,
+            forceQuarantine: forceQuarantine);
     }
 
     private static byte[] ApplyOutboundQueueMarkers(

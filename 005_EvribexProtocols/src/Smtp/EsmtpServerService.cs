@@ -572,9 +572,9 @@ public sealed partial class EsmtpServerService : BackgroundService
         var sasl = new SaslServer(_authenticator);
         // SASL credentials travel only over TLS. Without TLS, a mechanism that would be offered
         // under TLS gets a 538 instead of a 504, so the client knows to start TLS first.
-        if (!sasl.IsOffered(mech, "smtp", secretsAllowed, requireTls: true))
+        if (!sasl.IsOffered(mech, "smtp", secretsAllowed, includeLogin: true))
         {
-            await sendReply(!secretsAllowed && sasl.IsOffered(mech, "smtp", secretsAllowed: true, requireTls: true)
+            await sendReply(!secretsAllowed && sasl.IsOffered(mech, "smtp", secretsAllowed: true, includeLogin: true)
                 ? "538 5.7.11 Encryption required for requested authentication mechanism"
                 : "504 5.5.4 Unrecognized authentication mechanism").ConfigureAwait(false);
             return null;
