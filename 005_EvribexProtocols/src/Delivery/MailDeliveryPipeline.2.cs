@@ -248,7 +248,7 @@ public sealed partial class MailDeliveryPipeline
                     content = await _autoReplyPolicy.ShapeAsync(recipient, vac.RecipientAddress, content, vac.DaysBetweenReplies, ct).ConfigureAwait(false);
                 // ShapeAsync may return null, and then no reply is sent.
                 if (content is not null)
-                    await SendAutoReplyAsync(recipient, vac.RecipientAddress, content, mime.MessageId, ct).ConfigureAwait(false);
+                    await DeliverAutoReplyAsync(recipient, vac.RecipientAddress, content, mime.MessageId, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -280,7 +280,7 @@ public sealed partial class MailDeliveryPipeline
         async ValueTask<Core.Abstractions.ExtractedMailContent?> stage1Async()
         {
             if (stStage1 is not null) return stStage1;
-            return await ExtractStage1Async(stRaw, ct).ConfigureAwait(false);
+            return await _documentExtractor.ExtractStage1Async(new MemoryStream(stRaw, writable: false), ct).ConfigureAwait(false);
         }
     }
 

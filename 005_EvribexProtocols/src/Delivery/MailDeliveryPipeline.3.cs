@@ -160,7 +160,7 @@ public sealed partial class MailDeliveryPipeline
                 // back to the redirecting recipient under another address.
                 if (local.Id == recipient.Id) continue;
                 await DeliverToLocalPrincipalAsync(local, envelopeFrom, fwdAddr, mime, rawBytes, blobDesc,
-                        retainUntil, skipSendAs: false, redirectDepth + 1, ct, skipFollowupFolder: false,
+                        retainUntil, forceJunkFolder: false, redirectDepth + 1, ct, sieveRejectMayBounce: true,
                         spamScore: spamScore, preExtractedStage1: preExtractedStage1, requireTls: requireTls)
                     .ConfigureAwait(false);
                 deliveredLocally = true;
@@ -174,7 +174,7 @@ public sealed partial class MailDeliveryPipeline
 
         // Redirects to external addresses count against the recipient's forwarding limit.
         var ghoOut = await _outboundGuard.EvaluateAndRecordForwardAsync(recipient, external.Count,
-            ct: ct).ConfigureAwait(false);
+            cancellationToken: ct).ConfigureAwait(false);
         if (!ghoOut.Allowed)
         {
             _eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "SieveRedirectBlocked",
@@ -477,7 +477,7 @@ public sealed partial class MailDeliveryPipeline
         var resolved = await ResolveRecipientAddressAsync(toAddr.Address, "<>", 0, ct).ConfigureAwait(false);
         foreach (var local in resolved.LocalUsers)
             await DeliverToLocalPrincipalAsync(local, "<>", toAddr.Address, dsn, raw, blob,
-                null, skipSendAs: false, MaxRuleLoops, ct, skipFollowupFolder: true).ConfigureAwait(false);
+                null, forceJunkFolder: false, MaxRuleLoops, ct, sieveRejectMayBounce: false).ConfigureAwait(false);
         if (resolved.ExternalAddresses.Count > 0)
             await EnqueueExternalAsync(rejectingRecipient.TenantId, "<>", resolved.ExternalAddresses, blob, 1, ct)
                 .ConfigureAwait(false);
@@ -492,9 +492,9 @@ public sealed partial class MailDeliveryPipeline
     {
         var failed = failedRecipients
             .Select(f => new DsnRecipientStatus(f.Email, DsnAction.Failed,
-                statusCode: ExtractEnhancedStatusCode(f.Reason, "5.0.0"),
-                diagnostic: f.Reason))
+                Status: ExtractEnhancedStatusCode(f.Reason, "5.0.0"),
+                Diagnostic: f.Reason))
             .ToArray();
-        return DeliverDsnNotificationAsync(action: DsnAction.Failed, originalSender: originalSender, failedRecipients: failed, serverHostName: serverHostName, returnMode: DsnReturnMode.Hdrs, ct: ct);
+        return DeliverDsnNotificationAsync(action: DsnAction.Failed, originalSender: originalSender, recipients: failed, serverHostName: serverHostName, returnMode: DsnReturnMode.Hdrs, ct: ct);
     }
 }

@@ -88,7 +88,7 @@ public sealed partial class MailDeliveryPipeline
         // One event is published per call, so each nested per-recipient call may publish its own.
         if (syntacticallyValid.Length < recipients.Count)
         {
-            bus.Publish(new MailServerEvent(
+            _eventBus.Publish(new MailServerEvent(
                 DateTimeOffset.UtcNow,
                 "OutboundEnvelopeRejected",
                 senderSyntacticallyValid
@@ -102,7 +102,7 @@ public sealed partial class MailDeliveryPipeline
         recipients = syntacticallyValid;
 
         // The blob reference is stored before any queue item that names it by hash.
-        await store.UpsertBlobRefAsync(blob, ct).ConfigureAwait(false);
+        await _mailStore.UpsertBlobRefAsync(blob, ct).ConfigureAwait(false);
         // Version 7 GUIDs are time-ordered, so later queue ids sort after earlier ones.
         var queueId2 = Guid.CreateVersion7();
         // The callback gets the same id and fields before the item is written. If it throws,
@@ -124,7 +124,7 @@ public sealed partial class MailDeliveryPipeline
                 ct).ConfigureAwait(false);
         }
 
-        await store.EnqueueSmtpAsync(
+        await _mailStore.EnqueueSmtpAsync(
             new SmtpQueueItem
             {
                 Id = queueId2,
@@ -136,11 +136,11 @@ public sealed partial class MailDeliveryPipeline
                 SenderAddress = senderAddress,
                 BlobSha256Hex = blob.Sha256Hex,
                 SizeBytes = blob.SizeRawBytes,
-                Recipients = recipients.Select(r => new SmtpQueueRecipient { Recipient = r }).ToArray(),
+                Recipients = recipients.Select(r => new SmtpQueueRecipient { RecipientAddress = r }).ToArray(),
             },
             ct).ConfigureAwait(false);
         // This is announced only after the store write has completed.
-        bus.Publish(new QueueChangedEvent(queueId2, status, lastError ?? $"Queued {recipients.Count} external recipient(s)"));
+        _eventBus.Publish(new QueueChangedEvent(queueId2, status, lastError ?? $"Queued {recipients.Count} external recipient(s)"));
         return queueId2;
     }
 }

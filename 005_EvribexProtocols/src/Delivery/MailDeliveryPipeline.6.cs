@@ -945,7 +945,7 @@ public sealed partial class MailDeliveryPipeline
                             verpRecipients,
                             verpDescriptorOut,
                             0,
-                            cancellationToken: ct)
+                            ct: ct)
                         .ConfigureAwait(false);
                 }
 
@@ -965,7 +965,7 @@ public sealed partial class MailDeliveryPipeline
                             unmatchedEmail,
                             unmatchedDescriptor,
                             0,
-                            cancellationToken: ct)
+                            ct: ct)
                         .ConfigureAwait(false);
                 }
             }
@@ -983,7 +983,7 @@ public sealed partial class MailDeliveryPipeline
                         recipientEmails,
                         smtpSendDescriptor,
                         0,
-                        cancellationToken: ct)
+                        ct: ct)
                     .ConfigureAwait(false);
             }
         }

@@ -16,7 +16,7 @@ namespace Evribex.Protocols.Delivery;
 
 /// <summary>
 /// Middle stage of the mail pipeline: resolves recipients, stores the blob + metadata,
-/// indexes the message and its attachments, and publishes arrival events.
+/// indexes the message and its attachments, and publishes arrival _eventBus.
 /// Also handles the auto-reply emit path (composes and delivers/enqueues a reply).
 /// </summary>
 public sealed partial class MailDeliveryPipeline
@@ -80,7 +80,7 @@ public sealed partial class MailDeliveryPipeline
 
         // Stored once before recipients are resolved. Local deliveries and the external queue
         // share this blob.
-        var blobDesc = await blobs.PutAsync(new MemoryStream(bytes), null, ct).ConfigureAwait(false);
+        var blobDesc = await _blobStore.PutAsync(new MemoryStream(bytes), null, ct).ConfigureAwait(false);
         // The reply uses the null reverse-path, so a failed reply produces no bounce back to
         // anyone.
         var resolved = await ResolveRecipientAddressAsync(recipientAddress, "<>", 0, ct).ConfigureAwait(false);
@@ -106,6 +106,27 @@ public sealed partial class MailDeliveryPipeline
             await this.EnqueueExternalAsync(responder.TenantId, "<>", resolved.ExternalAddresses, blobDesc, 1, ct).ConfigureAwait(false);
         }
     }
+
+    /// <summary>
+    /// Stores a message into a mailbox, indexes it and announces its arrival; the form the
+    /// delivery paths, imports and clients call <see cref="StoreAndNotifyAsync"/> in.
+    /// </summary>
+    public Task<MailMessageMeta> StoreAndIndexIntoMailboxAsync(
+        Principal owner,
+        Mailbox mailbox,
+        MimeMessage mime,
+        byte[] rawBytes,
+        BlobDescriptor blobDesc,
+        MessageFlags flags,
+        IReadOnlyList<string>? keywords,
+        DateTimeOffset? retainUntil,
+        CancellationToken ct,
+        DateTimeOffset? internalDateUtc = null,
+        double spamScore = 0,
+        bool delivered = false,
+        ExtractedMailContent? preExtractedStage1 = null)
+        => StoreAndNotifyAsync(owner, mailbox, rawBytes, blobDesc, mime, flags, keywords?.ToArray(), internalDateUtc,
+            spamScore, retainUntil, delivered, preExtractedStage1, ct);
 
     /// <summary>
     /// Persists message metadata, indexes the message, queues OCR when needed, and publishes
@@ -140,7 +161,7 @@ public sealed partial class MailDeliveryPipeline
         CancellationToken ct)
     {
         // The blob reference is recorded before the message row that names its hash.
-        await mailStore.UpsertBlobRefAsync(blobDesc, ct).ConfigureAwait(false);
+        await _mailStore.UpsertBlobRefAsync(blobDesc, ct).ConfigureAwait(false);
 
         // Extract attachment text unless the caller already did.
         ExtractedMailContent extracted;
@@ -152,10 +173,10 @@ public sealed partial class MailDeliveryPipeline
         {
             // A read-only view over rawBytes, used only for extraction.
             using var extractStream = new MemoryStream(rawBytes, writable: false);
-            extracted = await attachmentExtractor.ExtractStage1Async(extractStream, ct).ConfigureAwait(false);
+            extracted = await _documentExtractor.ExtractStage1Async(extractStream, ct).ConfigureAwait(false);
         }
 
-        var meta = await mailStore.AppendMessageAsync(new MailMessageMeta
+        var meta = await _mailStore.AppendMessageAsync(new MailMessageMeta
         {
             PrincipalId = owner.Id,
             MailboxId = mailbox.Id,
@@ -180,7 +201,7 @@ public sealed partial class MailDeliveryPipeline
         var attachmentText = string.Join('\n', extracted.Attachments.Select(a => a.ExtractedText)
             .Where(t => !string.IsNullOrWhiteSpace(t)));
 
-        await indexer.IndexMessageAsync(new IndexedDocument(
+        await _searchEngine.IndexMessageAsync(new IndexedDocument(
             meta.Id, owner.Id, mailbox.Id, meta.Uid, meta.InternalDateUtc, meta.SizeBytes,
             meta.FromAddress, meta.ToAddresses, meta.CcAddresses, meta.Subject,
             extracted.BodyText, filenames, attachmentText), ct).ConfigureAwait(false);
@@ -189,11 +210,11 @@ public sealed partial class MailDeliveryPipeline
         // after that row exists.
         if (extracted.HasPendingOcrAttachments)
         {
-            await ocrQueue.EnqueueAsync(new OcrIndexingJob(meta.Id, blobDesc.Sha256Hex, attachmentText), ct).ConfigureAwait(false);
+            await _ocrQueue.EnqueueAsync(new OcrIndexingJob(meta.Id, blobDesc.Sha256Hex, attachmentText), ct).ConfigureAwait(false);
         }
 
         // Published last, once the message is stored and indexed.
-        events.Publish(new MessageArrivedEvent(
+        _eventBus.Publish(new MessageArrivedEvent(
             owner.Id, mailbox.Id, meta.Id, meta.Uid, meta.Subject, meta.FromAddress,
             meta.SizeBytes, delivered));
 

@@ -590,7 +590,7 @@ public sealed partial class EsmtpServerService : BackgroundService
                     await sendReply("334 " + challenge).ConfigureAwait(false);
                     // Each challenge response is one line of at most 64 KiB.
                     return await ReadCrLfLineAsync(reader, 65536, ct).ConfigureAwait(false);
-                }, "smtp", "smtp", remoteIp, domain: null, ct).ConfigureAwait(false);
+                }, "smtp", "smtp", remoteIp, clientInfo: null, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (IsLocalFailure(ex, ct) && !IsTransportOrProtocolFailure(ex))
         {

@@ -281,15 +281,15 @@ public sealed class MtaHookClient
         {
             "accept" or "continue" => status is >= 400 and < 600
                 ? new SmtpFilterVerdict(
-                    status >= 500 ? SmtpFilterAction.Reject : SmtpFilterAction.Tempfail,
+                    status >= 500 ? SmtpFilterAction.Reject : SmtpFilterAction.TempFail,
                     status, enhanced, message, disconnect, source)
                 : new SmtpFilterVerdict(SmtpFilterAction.Continue, null, null, null, false, source),
             "reject" => new SmtpFilterVerdict(
-                status is >= 400 and < 500 ? SmtpFilterAction.Tempfail : SmtpFilterAction.Reject,
+                status is >= 400 and < 500 ? SmtpFilterAction.TempFail : SmtpFilterAction.Reject,
                 status ?? 550,
                 enhanced, message, disconnect, source),
             "tempfail" => new SmtpFilterVerdict(
-                SmtpFilterAction.Tempfail, status is >= 400 and < 500 ? status : 451,
+                SmtpFilterAction.TempFail, status is >= 400 and < 500 ? status : 451,
                 enhanced, message, disconnect, source),
             "discard" => new SmtpFilterVerdict(SmtpFilterAction.Discard, null, null, null, false, source),
             "quarantine" => new SmtpFilterVerdict(
