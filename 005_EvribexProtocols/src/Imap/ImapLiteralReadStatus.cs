@@ -17,5 +17,12 @@ namespace Evribex.Protocols.Imap
         /// </summary>
         TooBigNonSync,  // announced non-synchronizing size exceeds the cap — refused after reading
         BadSyntax,      // malformed ~{n+} non-synchronizing marker
+        /// <summary>
+        /// Refused after the bytes of a non-synchronizing literal were sent without a continuation
+        /// prompt, so they must be consumed before the refusal.
+        /// </summary>
+        BadSyntaxMinus,
+        /// <summary>A synchronizing literal larger than the command literal limit, refused before reading.</summary>
+        LiteralTooLarge,
     }
 }

@@ -1610,6 +1610,37 @@ public sealed partial class ImapServerService : BackgroundService
         return (s, string.Empty);
     }
     /// <summary>
+    /// Counts the tokens of a SEARCH program for the <see cref="MaxSearchTokens"/> bound: each atom
+    /// and each opening parenthesis is one token, while a quoted string is an argument and adds
+    /// none. A null program is refused.
+    /// </summary>
+    internal static int CountImapSearchTokens(string input)
+    {
+        if (input is null)
+            throw new InvalidOperationException("A SEARCH program is required.");
+        var count = 0;
+        var pos = 0;
+        while (pos < input.Length)
+        {
+            var c = input[pos];
+            if (char.IsWhiteSpace(c) || c == ')') { pos++; continue; }
+            if (c == '(') { count++; pos++; continue; }
+            if (c == '"')
+            {
+                // Skip the quoted argument, honouring backslash escapes.
+                pos++;
+                while (pos < input.Length && input[pos] != '"')
+                    pos += input[pos] == '\\' && pos + 1 < input.Length ? 2 : 1;
+                pos++;
+                continue;
+            }
+            count++;
+            while (pos < input.Length && !char.IsWhiteSpace(input[pos]) && input[pos] is not ('(' or ')' or '"')) pos++;
+        }
+        return count;
+    }
+
+    /// <summary>
     /// Splits on whitespace, and a quoted string becomes one token with its backslash escapes
     /// removed. Parentheses are not split off, so "(FROM" is one token. An unterminated quote runs
     /// to the end of input.
