@@ -908,6 +908,7 @@ public sealed class Pop3ServerService : BackgroundService
                                 "pop3",
                                 "pop",
                                 remoteIp,
+                                clientInfo: null,
                                 ct: ct).ConfigureAwait(false);
                             if (outcome.Failure == SaslFailure.Disconnected)
                             {
