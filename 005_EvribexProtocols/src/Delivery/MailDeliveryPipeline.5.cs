@@ -13,7 +13,6 @@ using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Core.Options;
 using Evribex.Protocols.Smtp;
 using Evribex.Security.Inbound;
 using Evribex.Security.Outbound;

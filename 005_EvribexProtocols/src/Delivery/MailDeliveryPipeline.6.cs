@@ -4,7 +4,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Smtp;
-using Evribex.Protocols.Smtp.Inbound;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Inbound;
 using Evribex.Security.Outbound;

@@ -2,14 +2,10 @@ using MimeKit;
 using Microsoft.Extensions.Options;
 using System.Net;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Compliance;
 using Evribex.Core.Crypto;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.Mime;
-using Evribex.Protocols.OoFolder;
 using Evribex.Sieve;
-using Evribex.Protocols.Dkim;
 using Evribex.Security;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Inbound;
@@ -17,9 +13,7 @@ using Evribex.Security.Outbound;
 using Evribex.Storage.Caching;
 using Evribex.Storage.Indexing;
 using Evribex.Protocols.Smtp;
-using Evribex.Protocols.Packages;
 using Evribex.Protocols.Calendar;
-using Evribex.Protocols.Tnef;
 
 namespace Evribex.Protocols.Delivery;
 

@@ -13,6 +13,12 @@ public sealed class JmapMethodException : Exception
 
     public JsonObject Extra { get; }
 
+    public JmapMethodException(string type, string description = null)
+        : base(description ?? type)
+    {
+        Type = type;
+    }
+
     public JsonObject ToJson()
     {
         // Property names stay case-sensitive so keys that differ only in case remain distinct
@@ -71,10 +77,23 @@ public sealed class JmapUploadLimitException : Exception
     public bool OverQuota { get; }
 
     public long Limit { get; }
+
+    public JmapUploadLimitException(bool overQuota, long limit, string message)
+        : base(message)
+    {
+        OverQuota = overQuota;
+        Limit = limit;
+    }
 }
         public sealed class JmapBlobTooLargeException : Exception
         {
             public long Limit { get; }
+
+            public JmapBlobTooLargeException(long limit)
+                : base($"The blob exceeds {limit} octets.")
+            {
+                Limit = limit;
+            }
         }
         /// <summary>Content of a blob: either an in-memory payload (small objects) or a stream opener
         /// (MIME parts — potentially huge), with the declared length when known. Blob callers that must
