@@ -750,7 +750,7 @@ public static class EasWbxmlCodec
             string protoVer = !string.IsNullOrWhiteSpace(headerProtocolVersion) ? headerProtocolVersion.Trim() : "14.1";
 
             return new EasParsedQuery(
-                Command: cmd.Trim(),
+                Cmd: cmd.Trim(),
                 User: plainParams.TryGetValue("User", out var u) ? (u ?? string.Empty).Trim() : string.Empty,
                 DeviceId: plainParams.TryGetValue("DeviceId", out var did) ? (did ?? "device").Trim() : "device",
                 DeviceType: plainParams.TryGetValue("DeviceType", out var dt) ? (dt ?? "ActiveSync").Trim() : "ActiveSync",
@@ -838,7 +838,7 @@ public static class EasWbxmlCodec
                                           (!string.IsNullOrWhiteSpace(headerProtocolVersion) ? headerProtocolVersion.Trim() : "14.1");
 
                     return new EasParsedQuery(
-                        Command: MapBinaryCommandCode(cmdCode),
+                        Cmd: MapBinaryCommandCode(cmdCode),
                         User: user,
                         DeviceId: string.IsNullOrEmpty(deviceId) ? "device" : deviceId,
                         DeviceType: string.IsNullOrEmpty(devType) ? "SmartPhone" : devType,

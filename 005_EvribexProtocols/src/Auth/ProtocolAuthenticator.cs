@@ -54,7 +54,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     {
         // Checked before hashing or caching, so an oversized password costs no HMAC or Argon2
         // work.
-        if (passwordPart.Length > 512) return PasswordVerifyOutcome.Mismatch;
+        if (passwordPart.Length > 512) return PasswordVerifyOutcome.Invalid;
 
         DateTimeOffset now = UtcNow();
         long nowMs = now.ToUnixTimeMilliseconds();
@@ -64,7 +64,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         // cached match at once.
         if (_verifiedPasswords.TryGetValue(principalId, out CachedAuthTag verified) && verified.ExpiresUnixMs > nowMs &&
             CryptographicOperations.FixedTimeEquals(verified.Tag, tag))
-            return PasswordVerifyOutcome.Match;
+            return PasswordVerifyOutcome.Verified;
 
         // Negative entries are keyed by the hex HMAC tag, not the password, so no plaintext is
         // held in memory.
@@ -72,23 +72,23 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         if (_negativePasswords.TryGetValue(negKey, out long negExpires))
         {
             // An expired negative entry is removed and the password is verified again.
-            if (negExpires > nowMs) return PasswordVerifyOutcome.Mismatch;
+            if (negExpires > nowMs) return PasswordVerifyOutcome.Invalid;
             _negativePasswords.TryRemove(negKey, out _);
         }
 
         PasswordVerifyOutcome match = await PasswordHasher.VerifyBoundedAsync(passwordPart, storedPhc,
             PasswordHasher.DefaultVerifyQueueWait, ct).ConfigureAwait(false);
-        if (match == PasswordVerifyOutcome.Mismatch)
+        if (match == PasswordVerifyOutcome.Invalid)
         {
             // The cache is evicted before insertion, so the count stays near the cap under a flood
             // of unique wrong passwords.
             EvictCacheIfFull(_negativePasswords, MaxNegativeCacheEntries, nowMs, static exp => exp);
             _negativePasswords[negKey] = nowMs + NegativeCacheTtlMs;
-            return PasswordVerifyOutcome.Mismatch;
+            return PasswordVerifyOutcome.Invalid;
         }
         // Any outcome besides Match or Mismatch, such as Overloaded, is returned uncached so that
         // a retry verifies again.
-        if (match != PasswordVerifyOutcome.Match) return match;
+        if (match != PasswordVerifyOutcome.Verified) return match;
 
         // Verified: memoize so the next poll within the window is free, and forget any earlier failure remembered
         // for the same tag.
@@ -96,7 +96,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         EvictCacheIfFull(_verifiedPasswords, MaxVerifiedCacheEntries, nowMs, static entry => entry.ExpiresUnixMs);
         // The tag is remembered for 5 minutes (300 000 ms) from this verification.
         _verifiedPasswords[principalId] = new CachedAuthTag(tag, nowMs + 5 * 60_000);
-        return PasswordVerifyOutcome.Match;
+        return PasswordVerifyOutcome.Verified;
     }
 
     /// <summary>
@@ -525,8 +525,8 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                 inlineTotp = secret[^6..];
             }
             PasswordVerifyOutcome outcome = await VerifyPasswordCachedAsync(principal.Id, pwPart, principal.PasswordPhc, ct).ConfigureAwait(false);
-            if (outcome == PasswordVerifyOutcome.Overloaded) return new ProtocolAuthResult(false, null, null, FailureReason: "Authentication service busy, please retry shortly.", ServerOverloaded: true);
-            if (outcome == PasswordVerifyOutcome.Match) return await AcceptPrimaryPasswordAsync(principal, requiredScope, inlineTotp, "Password", remoteIp, normalizedUser, ct).ConfigureAwait(false);
+            if (outcome == PasswordVerifyOutcome.Busy) return new ProtocolAuthResult(false, null, null, FailureReason: "Authentication service busy, please retry shortly.", IsTransientOverload: true);
+            if (outcome == PasswordVerifyOutcome.Verified) return await AcceptPrimaryPasswordAsync(principal, requiredScope, inlineTotp, "Password", remoteIp, normalizedUser, ct).ConfigureAwait(false);
         }
         // Reached also when the principal has no stored hash.
         await RecordFailedAttemptAsync(remoteIp, normalizedUser, ct, principal.Id, secret).ConfigureAwait(false);
@@ -589,7 +589,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                     return new ProtocolAuthResult(false, null, null, FailureReason: "This 2FA code was already used. Wait for the next code.");
                 if (smtpish) _policy.ReportLegacyUse("primary-password-with-mfa", principal, requiredScope, remoteIp);
                 ClearFailures(remoteIp, principal.Id);
-                return new ProtocolAuthResult(true, principal, via, MfaResolved: true);
+                return new ProtocolAuthResult(true, principal, via, SecondFactorVerified: true);
             }
             // The failure is charged to the account only when a code was actually presented.
             await RecordFailedAttemptAsync(remoteIp, normalizedUser, ct, inlineTotp is null ? null : principal.Id,
@@ -794,11 +794,11 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         // afterwards.
         switch (await externalVerifier!.VerifyPasswordAsync(principal, dirPw, scope, remoteIp, ct).ConfigureAwait(false))
         {
-            case ExternalCredentialOutcome.NotHandled:
+            case ExternalCredentialOutcome.NotApplicable:
                 return null;
-            case ExternalCredentialOutcome.Accepted:
+            case ExternalCredentialOutcome.Succeeded:
                 return await AcceptPrimaryPasswordAsync(principal, scope, inlineTotp, "Directory", remoteIp, normalizedUser, ct).ConfigureAwait(false);
-            case ExternalCredentialOutcome.ProtocolNotAllowed:
+            case ExternalCredentialOutcome.PasswordSignInDisabled:
                 await RecordFailedAttemptAsync(remoteIp, normalizedUser, ct, principal.Id, secret).ConfigureAwait(false);
                 return new ProtocolAuthResult(false, null, null,
                     FailureReason: "Password sign-in is managed by the identity provider; use an App Password.");
@@ -807,7 +807,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                 return new ProtocolAuthResult(false, null, null, FailureReason: "Too many failed attempts; try again later.");
             case ExternalCredentialOutcome.Unavailable:
                 return new ProtocolAuthResult(false, null, null, FailureReason: "Directory server unavailable.");
-            default: // Rejected
+            default: // Failed
                 await RecordFailedAttemptAsync(remoteIp, normalizedUser, ct, principal.Id, secret).ConfigureAwait(false);
                 return new ProtocolAuthResult(false, null, null, FailureReason: "Invalid username or password.");
         }

@@ -69,7 +69,7 @@ public static class CalendarStore
             StartUtc = start,
             EndUtc = end,
         };
-        var (_, result) = await store.PutDavItemAsync(item, ct: ct).ConfigureAwait(false);
+        var (_, result) = await store.PutDavItemAsync(item, cancellationToken: ct).ConfigureAwait(false);
         eventBus.Publish(new GroupwareChangedEvent(principalId, DavCollectionKind.Calendar, col.Slug));
         return result;
     }

@@ -408,10 +408,10 @@ public sealed partial class AiSieveRuleResolver : ISieveAiResolver
             : await AskModelAsync(query, message, scope, o, o.TimeoutMs, ct).ConfigureAwait(false);
 
         return new AiRuleTestResult(
-            Evaluate: query.Match(decision).Item1,
+            Matched: query.Match(decision).Item1,
             Decision: decision,
             Provider: provider,
-            Cloud: cloud,
+            IsCloud: cloud,
             SentFields: SentFields(o),
             Excerpt: excerpt,
             DurationMs: sw.ElapsedMilliseconds);
@@ -428,11 +428,11 @@ public sealed partial class AiSieveRuleResolver : ISieveAiResolver
             Reason: deny,
             Provider: tier?.Provider ?? string.Empty,
             Model: tier?.Model ?? string.Empty,
-            Cloud: tier is not null && AiSpamClassifier.IsCloud(tier),
+            IsCloud: tier is not null && AiSpamClassifier.IsCloud(tier),
             MaxBodyChars: o.MaxBodyChars,
             RedactPii: o.RedactPii,
             IncludeAttachmentNames: o.IncludeAttachmentNames,
-            DefaultMinConfidencePercent: o.DefaultMinConfidence,
+            DefaultMinConfidence: o.DefaultMinConfidence,
             TimeoutMs: o.TimeoutMs,
             SentFields: SentFields(o));
     }

@@ -127,12 +127,11 @@ public sealed partial class MailDeliveryPipeline
                 : null;
             var peekTenant = await _mailStore.GetTenantByIdAsync(authenticatedSender.TenantId, ct).ConfigureAwait(false);
             var outboundDecision = await _outboundGuard.EvaluateAndRecordAsync(
-                envelopeFrom: envFrom == "<>" ? authenticatedSender.Name : envFrom,
-                recipientCount: rawEnvelopeRecipients.Count,
-                sender: authenticatedSender,
-                senderDomain: senderPeekDomain,
-                tenant: peekTenant,
-                credentialExpiresOn: null,
+                envFrom == "<>" ? authenticatedSender.Name : envFrom,
+                rawEnvelopeRecipients.Count,
+                authenticatedSender,
+                senderPeekDomain,
+                peekTenant,
                 cancellationToken: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
@@ -152,12 +151,11 @@ public sealed partial class MailDeliveryPipeline
                 sentTenant = await _mailStore.GetTenantByIdAsync(sentDomain.TenantId, ct).ConfigureAwait(false);
 
             var outboundDecision = await _outboundGuard.EvaluateAndRecordAsync(
-                envelopeFrom: envFrom,
-                recipientCount: externalRecipients.Count,
-                sender: null,
-                senderDomain: sentDomain,
-                tenant: sentTenant,
-                credentialExpiresOn: null,
+                envFrom,
+                externalRecipients.Count,
+                null,
+                sentDomain,
+                sentTenant,
                 cancellationToken: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
@@ -349,11 +347,11 @@ public sealed partial class MailDeliveryPipeline
                 RemoteIp: remoteIp,
                 HeloHost: heloHost,
                 EnvelopeFrom: envFrom,
-                EnvelopeTo: rawEnvelopeRecipients,
-                IsSubmissionPort: okForRelay,
+                EnvelopeRecipients: rawEnvelopeRecipients,
+                IsAuthenticatedSubmission: okForRelay,
                 ServerHostName: serverHostName,
                 Message: mimeBodyForInspection,
-                RawMessage: rawMessageBytes), ct).ConfigureAwait(false);
+                RawMessageBytes: rawMessageBytes), ct).ConfigureAwait(false);
 
         if (gatekeeperVerdict.Disposition == InboundDisposition.Defer)
         {
@@ -632,11 +630,11 @@ public sealed partial class MailDeliveryPipeline
                         envFrom,
                         commaMerged,
                         backingFuture,
-                        authScheme: 0,
+                        priority: 0,
                         status: QueueItemStatus.Queued,
                         nextAttemptAtUtc: r,
-                        dispatchNote: $"FUTURERELEASE (RFC 4865): {r:yyyy-MM-dd HH:mm:ss} UTC",
-                        cancellationToken: ct)
+                        lastError: $"FUTURERELEASE (RFC 4865): {r:yyyy-MM-dd HH:mm:ss} UTC",
+                        ct: ct)
                     .ConfigureAwait(false);
                 return new InboundDeliveryOutcome(Accepted: true, SmtpCode: 250, SmtpEnhancedCode: "2.0.0",
                     SmtpMessage: $"Queued for future release at {r:O}", BlobSha256Hex: backingFuture.Sha256Hex);

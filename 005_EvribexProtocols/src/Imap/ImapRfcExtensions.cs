@@ -619,13 +619,13 @@ internal static class ImapRfcExtensions
       set.Add('i');
     }
 
-    if (permissions.HasFlag(SharePermissions.DeleteItems))
+    if (permissions.HasFlag(SharePermissions.Delete))
     {
       set.Add('t');
       set.Add('e');
     }
 
-    if (permissions.HasFlag(SharePermissions.EditItems))
+    if (permissions.HasFlag(SharePermissions.Manage))
     {
       set.Add('a');
       set.Add('k');

@@ -178,7 +178,7 @@ public sealed partial class ImapServerService : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _exceptions.Record(ex, component: "IMAP", operation: "ListenerStartup", severity: ExceptionSeverity.Critical);
+            _exceptions.Record(ex, source: "IMAP", operation: "ListenerStartup", severity: ExceptionSeverity.Critical);
             // Startup failures reach WaitUntilBoundAsync callers as an exception instead of
             // leaving them waiting. Once the result is already set, this call has no effect.
             _boundTcs.TrySetException(ex);
@@ -190,7 +190,7 @@ public sealed partial class ImapServerService : BackgroundService
             foreach (var listener in _listeners)
             {
                 try { listener.Stop(); }
-                catch (Exception ex) { _exceptions.Record(ex, component: "IMAP", operation: "ListenerStop", severity: ExceptionSeverity.Debug); }
+                catch (Exception ex) { _exceptions.Record(ex, source: "IMAP", operation: "ListenerStop", severity: ExceptionSeverity.Debug); }
             }
         }
     }
@@ -262,7 +262,7 @@ public sealed partial class ImapServerService : BackgroundService
             catch (ObjectDisposedException) { break; }
             catch (Exception ex)
             {
-                _exceptions.Record(ex, component: "IMAP", operation: "Accept", severity: ExceptionSeverity.Warning);
+                _exceptions.Record(ex, source: "IMAP", operation: "Accept", severity: ExceptionSeverity.Warning);
                 // A short back-off keeps a persistent accept error from spinning this loop at full
                 // CPU.
                 try { await Task.Delay(50, ct).ConfigureAwait(false); }
@@ -311,7 +311,7 @@ public sealed partial class ImapServerService : BackgroundService
                         .ConfigureAwait(false);
                 }
             }
-            catch (Exception ex) { _exceptions.Record(ex, component: "IMAP", operation: "ConnGuardWrite", severity: ExceptionSeverity.Debug, remoteAddress: remoteIp.ToString()); }
+            catch (Exception ex) { _exceptions.Record(ex, source: "IMAP", operation: "ConnGuardWrite", severity: ExceptionSeverity.Debug, remoteIp: remoteIp.ToString()); }
             return;
         }
 
@@ -340,11 +340,11 @@ public sealed partial class ImapServerService : BackgroundService
             // A cancellation here comes from the watchdog or a session-internal timeout, not
             // server shutdown. It is logged at Debug unless it is a peer disconnect.
             if (!IsBenignPeerDisconnect(ex))
-                _exceptions.Record(ex, component: "IMAP", operation: "Session", severity: ExceptionSeverity.Debug, remoteAddress: remoteIp.ToString());
+                _exceptions.Record(ex, source: "IMAP", operation: "Session", severity: ExceptionSeverity.Debug, remoteIp: remoteIp.ToString());
         }
         catch (Exception ex)
         {
-            _exceptions.Record(ex, component: "IMAP", operation: "Session", severity: ExceptionSeverity.Error, remoteAddress: remoteIp.ToString());
+            _exceptions.Record(ex, source: "IMAP", operation: "Session", severity: ExceptionSeverity.Error, remoteIp: remoteIp.ToString());
             _logger.LogWarning(ex, "Unhandled IMAP session error [{SessionId}]", sessionId);
         }
         finally
@@ -460,7 +460,7 @@ public sealed partial class ImapServerService : BackgroundService
         // Own folders win over shared names, so a personal folder named like a shared path shadows
         // the share.
         if (owned != null)
-            return (owned, owned.Name, true, SharePermissions.All);
+            return (owned, owned.Name, true, SharePermissionEvaluator.All);
 
         // Shared names resolve only when a share resolver is registered; otherwise they fall
         // through to not-found.

@@ -20,11 +20,11 @@ public sealed record DavCollectionAccess(Principal Owner, DavCollection Collecti
     public string Id => Collection.Id.ToString("N");
     public bool IsOwner(Principal user) => Owner.Id == user.Id;
     public bool CanRead => Rights.HasFlag(SharePermissions.Read);
-    public bool CanWrite => Rights.HasFlag(SharePermissions.WriteItems);
+    public bool CanWrite => Rights.HasFlag(SharePermissions.Write);
     /// <summary>
-    /// Write permission implies removal even without the RemoveItems flag.
+    /// Write permission implies removal even without the Delete flag.
     /// </summary>
-    public bool CanRemoveItems => Rights.HasFlag(SharePermissions.RemoveItems) || CanWrite;
+    public bool CanRemoveItems => Rights.HasFlag(SharePermissions.Delete) || CanWrite;
     public bool CanManage => Rights.HasFlag(SharePermissions.Manage);
 }
 
@@ -85,7 +85,7 @@ public static class DavJmapIndex
     {
         Dictionary<string, DavJmapObject> map = new(StringComparer.Ordinal);
         foreach (DavCollectionAccess access in collections)
-            foreach (DavResourceItem item in await store.ListDavItemsAsync(access.Collection.Id, withDeleted: false, ct).ConfigureAwait(false))
+            foreach (DavResourceItem item in await store.ListDavItemsAsync(access.Collection.Id, includeDeleted: false, ct).ConfigureAwait(false))
             {
                 if (include is not null && !include(item))
                     continue;
@@ -129,7 +129,7 @@ public static class DavJmapIndex
             long since = old.Seqs.TryGetValue(access.Collection.Id, out long s) ? s : 0;
             if (access.Collection.SyncSeq <= since)
                 continue;
-            foreach (DavResourceItem item in await store.ListDavItemsAsync(access.Collection.Id, withDeleted: true, ct).ConfigureAwait(false))
+            foreach (DavResourceItem item in await store.ListDavItemsAsync(access.Collection.Id, includeDeleted: true, ct).ConfigureAwait(false))
             {
                 if (item.SyncSeq <= since)
                     continue;

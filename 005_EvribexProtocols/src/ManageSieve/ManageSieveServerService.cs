@@ -315,7 +315,7 @@ public sealed class ManageSieveServerService : BackgroundService
                 + (_sieveAi is { ExtensionOffered: true } ? " vnd.evribex.ai" : string.Empty) + "\"\r\n");
             var caps = new SaslServer(_authenticator);
             builder.Append("\"SASL\" \"").Append(string.Join(' ',
-                caps.Mechanisms("sieve", isTls || !_opts.RequireTlsForAuth, clientCertVerified: false))).Append("\"\r\n");
+                caps.Mechanisms("sieve", isTls || !_opts.RequireTlsForAuth, includeLogin: false))).Append("\"\r\n");
             // STARTTLS is advertised only while the session is still in plaintext.
             if (!isTls) builder.Append("\"STARTTLS\"\r\n");
             builder.Append("\"VERSION\" \"1.0\"\r\n");
@@ -437,7 +437,7 @@ public sealed class ManageSieveServerService : BackgroundService
                             // When the mechanism would be offered over TLS, the client gets
                             // ENCRYPT-NEEDED so it knows to run STARTTLS, rather than being told
                             // the mechanism is unsupported.
-                            await WriteTextAsync(!allowPlain && server.IsOffered(mech, "sieve", secureChannel: true)
+                            await WriteTextAsync(!allowPlain && server.IsOffered(mech, "sieve", secretsAllowed: true)
                                 ? "NO (ENCRYPT-NEEDED) \"STARTTLS required\"\r\n"
                                 : "NO \"Unsupported SASL mechanism\"\r\n").ConfigureAwait(false);
                             break;
@@ -577,7 +577,7 @@ public sealed class ManageSieveServerService : BackgroundService
                         // resolver doesn't allow this account to upload.
                         {
                             var aiDenyReason = await SieveAiExtension.UploadDenyReasonAsync(_sieveAi, sourceText,
-                                new SieveAiScope(user.TenantId, SieveAiExtension.DomainOf(user.Name), isWebmailSession: false),
+                                new SieveAiScope(user.TenantId, SieveAiExtension.DomainOf(user.Name), IsSystemScript: false),
                                 ct).ConfigureAwait(false);
                             if (aiDenyReason is not null) { await WriteTextAsync($"NO \"{aiDenyReason.Replace('"', '\'')}\"\r\n").ConfigureAwait(false); break; }
                         }

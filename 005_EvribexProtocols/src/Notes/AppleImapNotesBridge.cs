@@ -111,7 +111,7 @@ public static partial class AppleImapNotesBridge
                 Summary = title,
                 SecondaryText = TruncatePreview(bodyText, 160),
             };
-            await mailStore.PutDavItemAsync(davItem, null, bypassEtag: false, ct).ConfigureAwait(false);
+            await mailStore.PutDavItemAsync(davItem, null, requireAbsent: false, ct).ConfigureAwait(false);
             eventBus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Notes, "default"));
         }
 
@@ -257,7 +257,7 @@ public static partial class AppleImapNotesBridge
             SecondaryText = TruncatePreview(cleanBody, 160),
         };
 
-        var putResult = await mailStore.PutDavItemAsync(davItem, null, bypassEtag: false, ct).ConfigureAwait(false);
+        var putResult = await mailStore.PutDavItemAsync(davItem, null, requireAbsent: false, ct).ConfigureAwait(false);
         var saved = putResult.Item2;
 
         // The mail copy is rewritten on every upsert, even when only the category changed. It is
@@ -321,7 +321,7 @@ public static partial class AppleImapNotesBridge
     {
         var notesBox = await EnsureNotesMailboxAsync(user.Id, mailStore, ct).ConfigureAwait(false);
         var kw = NoteUidKeywordPrefix + uid.ToLowerInvariant();
-        var existing = await mailStore.ListMessagesInMailboxAsync(notesBox.Id, includeDeleted: false, ct).ConfigureAwait(false);
+        var existing = await mailStore.ListMessagesInMailboxAsync(notesBox.Id, includeSoftDeleted: false, ct).ConfigureAwait(false);
         // Older copies are soft-deleted before the new one is appended, so only one live mail per
         // note UID stays in the Notes mailbox. An expunge event is published for each removed copy
         // so IMAP clients drop it.
@@ -377,7 +377,7 @@ public static partial class AppleImapNotesBridge
         }
 
         var kw = NoteUidKeywordPrefix + uid.ToLowerInvariant();
-        var existing = await mailStore.ListMessagesInMailboxAsync(notesBox.Id, includeDeleted: false, ct).ConfigureAwait(false);
+        var existing = await mailStore.ListMessagesInMailboxAsync(notesBox.Id, includeSoftDeleted: false, ct).ConfigureAwait(false);
         foreach (var old in existing.Where(m =>
                      m.Keywords.Any(k => k.Equals(kw, StringComparison.OrdinalIgnoreCase))))
         {

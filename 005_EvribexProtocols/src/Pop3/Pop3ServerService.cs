@@ -479,7 +479,7 @@ public sealed class Pop3ServerService : BackgroundService
     {
         Stream activeStream = client.GetStream();
         (activeStream, var effectiveIp, _) = await ProxyProtocolReader
-            .UnwrapIfTrustedAsync(activeStream, remoteIp, _clusterOptions?.Value, ct, protocol: Protocol)
+            .UnwrapIfTrustedAsync(activeStream, remoteIp, _clusterOptions?.Value, ct, protocolName: Protocol)
             .ConfigureAwait(false);
         remoteIp = effectiveIp;
         var ipText = remoteIp.ToString();
@@ -1234,7 +1234,7 @@ public sealed class Pop3ServerService : BackgroundService
                     // protocols that read the record.
                     var flags = current.Flags | MessageFlags.Deleted | (msg.Retrieved ? MessageFlags.Seen : 0);
                     await _mailStore.UpdateMessageFlagsAsync(current.Id, flags, current.Keywords, ct).ConfigureAwait(false);
-                    await _mailStore.SoftDeleteOrExpungeAsync(current.Id, expunge: false, ct).ConfigureAwait(false);
+                    await _mailStore.SoftDeleteOrExpungeAsync(current.Id, hardDelete: false, ct).ConfigureAwait(false);
                     // The published ModSeq is current.ModSeq + 1, on the assumption that the store
                     // bumps it by one per update. For example, a message read at ModSeq 41 is
                     // announced at 42.
@@ -1252,7 +1252,7 @@ public sealed class Pop3ServerService : BackgroundService
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 failed++;
-                _exceptions.Record(ex, Protocol, "Update", remoteAddress: ipText, user: user.Name);
+                _exceptions.Record(ex, Protocol, "Update", remoteIp: ipText, user: user.Name);
             }
         }
 
@@ -1285,7 +1285,7 @@ public sealed class Pop3ServerService : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _exceptions.Record(ex, Protocol, "BlobOpen", remoteAddress: ipText);
+            _exceptions.Record(ex, Protocol, "BlobOpen", remoteIp: ipText);
             blob = null;
         }
 
