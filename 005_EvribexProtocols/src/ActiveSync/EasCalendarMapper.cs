@@ -224,18 +224,18 @@ public static class EasCalendarMapper
             case "DAILY" or "WEEKLY":
                 type = "1";
                 day = DayMask(r.ByDay.Count > 0
-                    ? r.ByDay.Select(d => d.Day) : [startLocal.DayOfWeek]);
+                    ? r.ByDay.Select(d => d.day) : [startLocal.DayOfWeek]);
                 break;
-            case "MONTHLY" when r.ByDay.Count == 1 && r.ByDay[0].Nth != 0:
+            case "MONTHLY" when r.ByDay.Count == 1 && r.ByDay[0].ordinal != 0:
                 type = "3";
-                day = DayMask([r.ByDay[0].Day]);
+                day = DayMask([r.ByDay[0].day]);
                 // Negative ordinals become week 5, meaning "last". Any other negative ordinal,
                 // such as -2, also collapses to the last week.
-                week = r.ByDay[0].Nth >= 0 ? r.ByDay[0].Nth : 5;
+                week = r.ByDay[0].ordinal >= 0 ? r.ByDay[0].ordinal : 5;
                 break;
             case "MONTHLY" when r.ByDay.Count > 0 && r.BySetPos.Count == 1:
                 type = "3";
-                day = DayMask(r.ByDay.Select(d => d.Day));
+                day = DayMask(r.ByDay.Select(d => d.day));
                 week = r.BySetPos[0] is >= 0 ? r.BySetPos[0] : 5;
                 break;
             case "MONTHLY" when r.ByMonthDay.Count == 1 && r.ByMonthDay[0] == -1:
@@ -250,11 +250,11 @@ public static class EasCalendarMapper
                 dom = r.ByMonthDay.Count == 1
                     ? r.ByMonthDay[0] : startLocal.Day;
                 break;
-            case "YEARLY" when r.ByDay.Count == 1 && r.ByDay[0].Nth != 0 && r.ByMonth.Count <= 1:
+            case "YEARLY" when r.ByDay.Count == 1 && r.ByDay[0].ordinal != 0 && r.ByMonth.Count <= 1:
                 type = "6";
                 month = r.ByMonth.Count == 1 ? r.ByMonth[0] : startLocal.Month;
-                day = DayMask([r.ByDay[0].Day]);
-                week = r.ByDay[0].Nth >= 0 ? r.ByDay[0].Nth : 5;
+                day = DayMask([r.ByDay[0].day]);
+                week = r.ByDay[0].ordinal >= 0 ? r.ByDay[0].ordinal : 5;
                 break;
             case "YEARLY" when r.ByDay.Count == 0
                 && r.ByMonth.Count <= 1 && r.ByMonthDay.Count <= 1:

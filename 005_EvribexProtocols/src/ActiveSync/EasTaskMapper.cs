@@ -294,26 +294,26 @@ public static class EasTaskMapper
                 // Without BYDAY the rule recurs on the start's own weekday.
                 dayOfWeek = r.ByDay.Count == 0
                     ? DayMask([startLocal.DayOfWeek])
-                    : DayMask(r.ByDay.Select(d => d.Day));
+                    : DayMask(r.ByDay.Select(d => d.day));
                 break;
             case "DAILY":
                 type = "0";
                 break;
             // This case takes a single weekday with an ordinal. A plain weekday without one falls
             // through to later cases and usually to null.
-            case "MONTHLY" when r.ByDay.Count == 1 && r.ByDay[0].Offset != 0:
+            case "MONTHLY" when r.ByDay.Count == 1 && r.ByDay[0].ordinal != 0:
                 type = "3";
-                dayOfWeek = DayMask([r.ByDay[0].Day]);
+                dayOfWeek = DayMask([r.ByDay[0].day]);
                 // RRULE writes "last" as offset -1, and EAS WeekOfMonth 5 means last. Any other
                 // negative offset is also sent as 5.
-                weekOfMonth = r.ByDay[0].Offset > 0 ? r.ByDay[0].Offset : 5;
+                weekOfMonth = r.ByDay[0].ordinal > 0 ? r.ByDay[0].ordinal : 5;
                 break;
             case "MONTHLY" when r.ByDay.Count > 0 && r.BySetPos.Count == 1:
                 // "The second-to-last weekday of every month": a set of
                 // weekdays with one position inside it — BYDAY=MO,TU,WE,TH,FR;
                 // BYSETPOS=-2.
                 type = "3";
-                dayOfWeek = DayMask(r.ByDay.Select(d => d.Day));
+                dayOfWeek = DayMask(r.ByDay.Select(d => d.day));
                 weekOfMonth = r.BySetPos[0] > 0 ? r.BySetPos[0] : 5;
                 break;
             case "MONTHLY" when r.ByDay.Count == 0 && r.ByMonthDay.Count <= 1:
@@ -321,11 +321,11 @@ public static class EasTaskMapper
                 // A rule without BYMONTHDAY recurs on the start's own day.
                 dayOfMonth = r.ByMonthDay.Count == 1 ? r.ByMonthDay[0] : startLocal.Day;
                 break;
-            case "YEARLY" when r.ByDay.Count == 1 && r.ByDay[0].Offset != 0 && r.ByMonth.Count <= 1:
+            case "YEARLY" when r.ByDay.Count == 1 && r.ByDay[0].ordinal != 0 && r.ByMonth.Count <= 1:
                 type = "6";
                 monthOfYear = r.ByMonth.Count == 1 ? r.ByMonth[0] : startLocal.Month;
-                dayOfWeek = DayMask([r.ByDay[0].Day]);
-                weekOfMonth = r.ByDay[0].Offset > 0 ? r.ByDay[0].Offset : 5;
+                dayOfWeek = DayMask([r.ByDay[0].day]);
+                weekOfMonth = r.ByDay[0].ordinal > 0 ? r.ByDay[0].ordinal : 5;
                 break;
             case "YEARLY" when r.ByDay.Count == 0 && r.ByMonth.Count <= 1 && r.ByMonthDay.Count <= 1:
                 type = "5";

@@ -31,7 +31,7 @@ public readonly record struct ICalDateTime(DateTime Value, bool IsDate, bool IsU
                 yield return dt;
     }
 
-    public static ICalDateTime? Parse(string v, bool isDate, string? tzId)
+    public static ICalDateTime? Parse(string v, bool isDate = false, string? tzId = null)
     {
         v = v.Trim();
         if (isDate)

@@ -43,7 +43,7 @@ public static class ITipMessages
 			if (ReferenceEquals(src, master))
 			{
 				var t = cal.GetTimes(master)!.Value;
-				cal.SetTimes(ev, ri, ri + (t.end - t.start), t.wasUtc, cal.GetTzId(master));
+				cal.SetTimes(ev, ri, ri + (t.End - t.Start), t.AllDay, cal.GetTzId(master));
 			}
 			// The value type of the RECURRENCE-ID follows the series, so the attendee's client can
 			// match it to the instance it holds.

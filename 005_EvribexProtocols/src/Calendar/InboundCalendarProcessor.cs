@@ -212,9 +212,9 @@ public sealed class InboundCalendarProcessor : IInboundCalendarHandler
             var unchangedMasterTime = oldMasterTimes.HasValue && newMasterTimes.HasValue &&
                                       oldMasterTimes.Value.Start == newMasterTimes.Value.Start &&
                                       oldMasterTimes.Value.End == newMasterTimes.Value.End &&
-                                      oldMasterTimes.Value.Valid == newMasterTimes.Value.Valid;
+                                      oldMasterTimes.Value.AllDay == newMasterTimes.Value.AllDay;
             // A new incoming answer wins. If the new copy says NEEDS-ACTION, an earlier real
-            // answer is kept only when the master start, end and validity match the old ones. Any
+            // answer is kept only when the master start, end and all-day form match the old ones. Any
             // time change, or an override event, therefore asks again.
             var state = mine.PartStat != "NEEDS-ACTION" ? mine.PartStat
                 : unchangedMasterTime && existingMyEmail is not null && existingMyEmail != "NEEDS-ACTION" ? existingMyEmail

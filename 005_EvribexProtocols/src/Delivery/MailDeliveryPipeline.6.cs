@@ -218,8 +218,9 @@ public sealed partial class MailDeliveryPipeline
                         mimeBodyForInspection.MessageId,
                         rawMessageBytes.Length,
                         remoteIp.ToString(),
+                        TlsSummary: null,
                         SmtpStatusCode: 554,
-                        SmtpMessage: $"554 5.4.6 {loopReason}"));
+                        SmtpResponse: $"554 5.4.6 {loopReason}"));
                     return new InboundDeliveryOutcome(false, 554, "5.4.6", loopReason);
                 }
 
@@ -370,8 +371,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: deferCode,
-                SmtpMessage: gatekeeperVerdict.SmtpMessage,
+                SmtpResponse: gatekeeperVerdict.SmtpMessage,
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, deferCode, gatekeeperVerdict.SmtpEnhancedCode, gatekeeperVerdict.SmtpMessage);
@@ -393,8 +395,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: rejectCode,
-                SmtpMessage: gatekeeperVerdict.SmtpMessage,
+                SmtpResponse: gatekeeperVerdict.SmtpMessage,
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, rejectCode, gatekeeperVerdict.SmtpEnhancedCode, gatekeeperVerdict.SmtpMessage);
@@ -443,8 +446,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 250,
-                SmtpMessage: "Spam trap: accepted and discarded",
+                SmtpResponse: "Spam trap: accepted and discarded",
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(true, 250, "2.0.0", "OK");
@@ -580,8 +584,9 @@ public sealed partial class MailDeliveryPipeline
                     $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                     rawBytesForStorage.Length,
                     remoteIp.ToString(),
+                    TlsSummary: null,
                     SmtpStatusCode: 250,
-                    SmtpMessage: "250 2.0.0 Accepted for Inbound Parse webhook",
+                    SmtpResponse: "250 2.0.0 Accepted for Inbound Parse webhook",
                     SpamScore: gatekeeperVerdict.SpamScore,
                     AnalysisFlags: senderService?.Name));
 
@@ -673,8 +678,9 @@ public sealed partial class MailDeliveryPipeline
                     $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                     rawBytesForStorage.Length,
                     remoteIp.ToString(),
+                    TlsSummary: null,
                     SmtpStatusCode: gatekeeperHold.SmtpCode,
-                    SmtpMessage: gatekeeperHold.SmtpMessage,
+                    SmtpResponse: gatekeeperHold.SmtpMessage,
                     SpamScore: gatekeeperVerdict.SpamScore,
                     AnalysisFlags: senderService?.Name));
                 return new InboundDeliveryOutcome(gatekeeperHold.AcceptedInSmtp, gatekeeperHold.SmtpCode,
@@ -719,8 +725,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 550,
-                SmtpMessage: $"550 5.7.1 Sieve reject: {reason}",
+                SmtpResponse: $"550 5.7.1 Sieve reject: {reason}",
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, 550, "5.7.1", reason);
@@ -820,8 +827,9 @@ public sealed partial class MailDeliveryPipeline
                 $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                 rawBytesForStorage.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 250,
-                SmtpMessage: junkFlagged ? $"Delivered to Junk (score {gatekeeperVerdict.SpamScore:F1})" : "250 2.0.0 Delivered to local mailbox",
+                SmtpResponse: junkFlagged ? $"Delivered to Junk (score {gatekeeperVerdict.SpamScore:F1})" : "250 2.0.0 Delivered to local mailbox",
                 SpamScore: gatekeeperVerdict.SpamScore,
                 AnalysisFlags: senderService?.Name));
         }

@@ -189,13 +189,13 @@ public static partial class EwsCalendarMapper
             : TimeZoneInfo.ConvertTime(absolute, tz).DateTime);
         // An interval below 1 is written as 1.
         var interval = Math.Max(1, rule.Interval).ToString(CultureInfo.InvariantCulture);
-        var days = (rule.ByDay.Count > 0 ? rule.ByDay.Select(d => d.Day) : [local.DayOfWeek]).Distinct().ToList();
+        var days = (rule.ByDay.Count > 0 ? rule.ByDay.Select(d => d.day) : [local.DayOfWeek]).Distinct().ToList();
         // Sorts with Monday first: (int)d + 6 mod 7 sends Sunday (0) to 6 and Monday (1) to 0, so
         // "Sunday Monday" comes out as "Monday Sunday".
         var dayNames = string.Join(' ', days.OrderBy(d => ((int)d + 6) % 7).Select(d => d.ToString()));
         // A BYDAY ordinal wins over BYSETPOS. With neither present, FirstOrDefault on BYSETPOS
         // gives 0, which selects the absolute monthly and yearly patterns below.
-        var ordinal = rule.ByDay.FirstOrDefault(d => d.Ordinal != 0).Ordinal is { } ord and not 0
+        var ordinal = rule.ByDay.FirstOrDefault(d => d.ordinal != 0).ordinal is { } ord and not 0
             ? ord : rule.BySetPos.FirstOrDefault();
         // Month names come from the invariant culture, indexed from 0: BYMONTH 3 gives "March".
         // Without BYMONTH the month of the local start is used.

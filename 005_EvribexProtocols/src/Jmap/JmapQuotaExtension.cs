@@ -68,7 +68,7 @@ public sealed class JmapQuotaExtension
         var accountId = session.User.Id.ToString("D");
         // The account id is the user id in "D" format, the same form that BuildAsync compares
         // against.
-        session.Account(accountId, session.User.Name).Capabilities[CapQuota] = new JsonObject();
+        session.Account(accountId, session.User.Name, isPersonal: true).Capabilities[CapQuota] = new JsonObject();
         session.PrimaryAccounts[CapQuota] = accountId;
         return Task.CompletedTask;
     }

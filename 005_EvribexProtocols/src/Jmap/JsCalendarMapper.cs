@@ -438,7 +438,7 @@ public static class JsCalendarMapper
             }
             // An attendee whose address matches the organizer (ignoring case) also gets the owner
             // role.
-            if (organizerAddress is { } org && org.Mailto.Equals(a.Email, StringComparison.OrdinalIgnoreCase))
+            if (organizerAddress is { } org && org.Email.Equals(a.Email, StringComparison.OrdinalIgnoreCase))
                 roles["owner"] = true;
 
             var participant = Participant(a.Email, a.Name);
@@ -457,15 +457,15 @@ public static class JsCalendarMapper
 
         if (organizerAddress is { } organizer)
         {
-            obj["replyTo"] = new JsonObject { ["imip"] = "mailto:" + organizer.Mailto };
-            obj["organizerCalendarAddress"] = "mailto:" + organizer.Mailto;
+            obj["replyTo"] = new JsonObject { ["imip"] = "mailto:" + organizer.Email };
+            obj["organizerCalendarAddress"] = "mailto:" + organizer.Email;
 
-            string orgKey = ParticipantKey(organizer.Mailto);
+            string orgKey = ParticipantKey(organizer.Email);
             // An organizer who is not also an attendee gets an owner-only participant, which the
             // reverse mapping does not turn into an ATTENDEE.
             if (participants[orgKey] is not JsonObject)
             {
-                var entry = Participant(organizer.Mailto, organizer.Name);
+                var entry = Participant(organizer.Email, organizer.Name);
                 entry["roles"] = new JsonObject { ["owner"] = true };
                 participants[orgKey] = entry;
             }

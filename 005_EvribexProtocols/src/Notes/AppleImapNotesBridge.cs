@@ -328,7 +328,7 @@ public static partial class AppleImapNotesBridge
         foreach (var old in existing.Where(m =>
                      m.Keywords.Any(k => k.Equals(kw, StringComparison.OrdinalIgnoreCase))))
         {
-            await mailStore.SoftDeleteOrExpungeAsync(old.Id, expunge: false, ct).ConfigureAwait(false);
+            await mailStore.SoftDeleteOrExpungeAsync(old.Id, hardDelete: false, ct).ConfigureAwait(false);
             eventBus.Publish(new MessageExpungedEvent(user.Id, notesBox.Id, old.Uid, old.ModSeq));
         }
 
@@ -381,7 +381,7 @@ public static partial class AppleImapNotesBridge
         foreach (var old in existing.Where(m =>
                      m.Keywords.Any(k => k.Equals(kw, StringComparison.OrdinalIgnoreCase))))
         {
-            await mailStore.SoftDeleteOrExpungeAsync(old.Id, expunge: false, ct).ConfigureAwait(false);
+            await mailStore.SoftDeleteOrExpungeAsync(old.Id, hardDelete: false, ct).ConfigureAwait(false);
             eventBus.Publish(new MessageExpungedEvent(user.Id, notesBox.Id, old.Uid, old.ModSeq));
         }
     }

@@ -1438,11 +1438,11 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
             // are sent as they are and not re-encoded as text.
             await WriteDotStuffedDataAsync(rawMimeStream, stream, connectCts.Token).ConfigureAwait(false);
             _eventBus.Publish(new LiveProtocolTraceEvent(
-                ServerKind: "SMTP-OUT",
-                ListenerEndpoint: hop.Host,
-                SessionOrConnectionId: traceSession,
+                Protocol: "SMTP-OUT",
+                RemoteIp: hop.Host,
+                SessionId: traceSession,
                 Direction: "C:",
-                Text: "<message data> ."));
+                Line: "<message data> ."));
 
             var (doneCode, doneText, _) = await ReadTracedAsync(reader, connectCts.Token, hop.Host, traceSession).ConfigureAwait(false);
             try { await SendTracedAsync(writer, "QUIT", hop.Host, traceSession).ConfigureAwait(false); } catch { }
@@ -1463,22 +1463,22 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
         var r = await ReadSmtpResponseAsync(reader, ct).ConfigureAwait(false);
         foreach (var line in r.Lines)
             _eventBus.Publish(new LiveProtocolTraceEvent(
-                ServerKind: "SMTP-OUT",
-                ListenerEndpoint: host,
-                SessionOrConnectionId: session,
+                Protocol: "SMTP-OUT",
+                RemoteIp: host,
+                SessionId: session,
                 Direction: "S:",
-                Text: line));
+                Line: line));
         return r;
     }
 
     private Task SendTracedAsync(StreamWriter writer, string line, string host, string session)
     {
         _eventBus.Publish(new LiveProtocolTraceEvent(
-            ServerKind: "SMTP-OUT",
-            ListenerEndpoint: host,
-            SessionOrConnectionId: session,
+            Protocol: "SMTP-OUT",
+            RemoteIp: host,
+            SessionId: session,
             Direction: "C:",
-            Text: line.StartsWith("AUTH ", StringComparison.OrdinalIgnoreCase) ? "AUTH [REDACTED]" : line));
+            Line: line.StartsWith("AUTH ", StringComparison.OrdinalIgnoreCase) ? "AUTH [REDACTED]" : line));
         return writer.WriteLineAsync(line);
     }
 
