@@ -368,6 +368,178 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
     /// the default schedule is 5+15+60 minutes, so now plus 80 minutes. With no attempts left, one
     /// hour is used.
     /// </summary>
+    /// <summary>
+    /// Delivers one claimed queue item: loads its message, groups the recipients still open by
+    /// domain, stores local domains' copies directly and signs and sends the rest through the
+    /// route the sender and domain select. The item is then completed, deferred with backoff, or
+    /// failed, and recipients refused for good (or still failing after the last attempt) are
+    /// bounced to the sender.
+    /// </summary>
+    private async Task ProcessQueueItemAsync(SmtpQueueItem item, CancellationToken ct)
+    {
+        var attempt = item.Attempts + 1;
+        var maxAttempts = Math.Max(1, _opts.MaxDeliveryAttempts);
+
+        byte[] rawBytes;
+        try
+        {
+            await using var blob = await _blobStore.OpenReadAsync(item.BlobSha256Hex, ct).ConfigureAwait(false);
+            using var buffer = new MemoryStream();
+            await blob.CopyToAsync(buffer, ct).ConfigureAwait(false);
+            rawBytes = buffer.ToArray();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _exceptions.Record(ex, "OutboundMX", "LoadQueuedMessage", ExceptionSeverity.Warning);
+            await _mailStore.CompleteOrDeferQueueItemAsync(item.Id, QueueItemStatus.Failed, null,
+                "Queued message content is missing: " + ex.Message, ct).ConfigureAwait(false);
+            return;
+        }
+
+        // Recipients an operator stopped through Delivery Insight are left out of this and every
+        // later attempt.
+        IReadOnlyCollection<string> stopped = _deliverySink is null ? [] : await GetStoppedAsync(item.Id, ct).ConfigureAwait(false);
+        var open = item.Recipients
+            .Where(r => r.Status is not (QueueItemStatus.Delivered or QueueItemStatus.Failed or QueueItemStatus.Cancelled))
+            .Select(r => r.RecipientAddress)
+            .Where(r => !stopped.Contains(r, StringComparer.OrdinalIgnoreCase))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        if (open.Count == 0)
+        {
+            await ReportCancelledAsync(item, "Stopped by operator", ct).ConfigureAwait(false);
+            await _mailStore.CompleteOrDeferQueueItemAsync(item.Id, QueueItemStatus.Cancelled, null,
+                "All recipients stopped", ct).ConfigureAwait(false);
+            return;
+        }
+
+        var (traceMsgId, traceSubject) = ExtractHeaderMetaForTrace(rawBytes);
+        var senderDomainName = ExtractDomain(item.SenderAddress);
+        var senderDomain = senderDomainName.Length == 0
+            ? null
+            : _hotPathCache?.GetDomain(senderDomainName)
+              ?? await _mailStore.GetDomainByNameAsync(senderDomainName, ct).ConfigureAwait(false);
+        var signedBytes = _dkimSigner.SignIfConfigured(rawBytes, senderDomain);
+
+        var permanentFailures = new List<(string RcptAddr, string Error)>();
+        var transientErrors = new List<string>();
+        var transientRecipients = new List<(string RcptAddr, string Error)>();
+        var outcomes = new List<DeliveryRecipientOutcome>();
+        var localDeliveredDsn = new List<DsnRecipientStatus>();
+
+        foreach (var group in open.GroupBy(ExtractDomain, StringComparer.OrdinalIgnoreCase))
+        {
+            var destDomain = group.Key;
+            var rcpts = group.ToList();
+            if (destDomain.Length == 0)
+            {
+                foreach (var rcpt in rcpts)
+                {
+                    const string line = "553 5.1.3 Recipient address has no domain";
+                    permanentFailures.Add((rcpt, line));
+                    outcomes.Add(new DeliveryRecipientOutcome(rcpt, DeliveryOutcomeKind.Permanent, 553, line, null, null, "smtp"));
+                }
+                continue;
+            }
+
+            // A domain this server hosts is stored directly, unless the split router relays it.
+            var hosted = await _mailStore.GetDomainByNameAsync(destDomain, ct).ConfigureAwait(false);
+            if (hosted is not null && (_splitRouter is null || !rcpts.Any(ReachesSplitRelay)))
+            {
+                var transientBefore = transientErrors.Count;
+                await DeliverScheduledLocalDomainGroupAsync(item, item.SenderAddress, destDomain, rcpts, rawBytes,
+                    traceSubject ?? string.Empty, traceMsgId ?? string.Empty, permanentFailures, transientErrors,
+                    outcomes, null, localDeliveredDsn, ct).ConfigureAwait(false);
+                foreach (var error in transientErrors.Skip(transientBefore))
+                    transientRecipients.AddRange(rcpts.Where(r => error.Contains(r, StringComparison.OrdinalIgnoreCase)).Select(r => (r, error)));
+                continue;
+            }
+
+            var binding = _endpointSelector?.SelectBinding(item.TenantId, item.SenderAddress, destDomain, item.Id);
+            var obs = new HopObservation();
+            var domainGate = GetDomainSemaphore(destDomain);
+            await domainGate.WaitAsync(ct).ConfigureAwait(false);
+            (RemoteDeliveryStatus Status, string Text) result;
+            try
+            {
+                // Large messages also take one of the few large-transfer slots.
+                var largeGate = signedBytes.Length > LargeOutboundBlobThresholdBytes ? _largeOutboundGate : null;
+                if (largeGate is not null) await largeGate.WaitAsync(ct).ConfigureAwait(false);
+                using var largeLease = new OptionalSemaphoreLease(largeGate);
+                result = await DeliverToDomainOrSmartHostAsync(destDomain, item.SenderAddress, rcpts, signedBytes, ct,
+                    obs: obs, poolBind: binding).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _exceptions.Record(ex, "OutboundMX", "DeliverDomain", ExceptionSeverity.Warning);
+                result = (RemoteDeliveryStatus.TransientFailure, "451 4.4.0 " + ex.Message);
+            }
+            finally
+            {
+                domainGate.Release();
+            }
+
+            var traceCode = result.Text.Length >= 3 && int.TryParse(result.Text.AsSpan(0, 3), out var parsedCode)
+                ? parsedCode
+                : result.Status == RemoteDeliveryStatus.Delivered ? 250 : 451;
+            foreach (var rcpt in rcpts)
+            {
+                var outcome = BuildOutcome(rcpt, result.Status, traceCode, result.Text, obs);
+                outcomes.Add(outcome);
+                if (outcome.Kind == DeliveryOutcomeKind.Permanent)
+                    permanentFailures.Add((rcpt, outcome.Response ?? result.Text));
+                else if (outcome.Kind == DeliveryOutcomeKind.Transient)
+                {
+                    transientErrors.Add($"{rcpt}: {outcome.Response ?? result.Text}");
+                    transientRecipients.Add((rcpt, outcome.Response ?? result.Text));
+                }
+            }
+        }
+
+        // Past the last attempt, what still fails transiently fails for good.
+        var expired = transientErrors.Count > 0 && attempt >= maxAttempts;
+        if (expired)
+            permanentFailures.AddRange(transientRecipients.Select(t => (t.RcptAddr, "Delivery time expired: " + t.Error)));
+
+        QueueItemStatus finalStatus;
+        DateTimeOffset? nextAttempt = null;
+        string? lastError;
+        if (transientErrors.Count > 0 && !expired)
+        {
+            finalStatus = QueueItemStatus.Deferred;
+            nextAttempt = DateTimeOffset.UtcNow.Add(ComputeBackoff(attempt));
+            lastError = string.Join("; ", transientErrors);
+        }
+        else if (permanentFailures.Count > 0 && permanentFailures.Count >= open.Count)
+        {
+            finalStatus = QueueItemStatus.Failed;
+            lastError = string.Join("; ", permanentFailures.Select(f => $"{f.RcptAddr}: {f.Error}"));
+        }
+        else
+        {
+            finalStatus = QueueItemStatus.Delivered;
+            lastError = permanentFailures.Count > 0
+                ? string.Join("; ", permanentFailures.Select(f => $"{f.RcptAddr}: {f.Error}"))
+                : null;
+        }
+
+        await _mailStore.CompleteOrDeferQueueItemAsync(item.Id, finalStatus, nextAttempt, lastError, ct).ConfigureAwait(false);
+        await ReportAsync(new DeliveryAttemptReport(item.Id, attempt, finalStatus, nextAttempt, expired, outcomes), ct).ConfigureAwait(false);
+
+        if (permanentFailures.Count > 0)
+        {
+            try
+            {
+                await _deliveryPipeline.DeliverDsnBounceAsync(item.SenderAddress, permanentFailures, _opts.ServerHostName, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _exceptions.Record(ex, "OutboundMX", "Bounce", ExceptionSeverity.Warning);
+                _logger.LogWarning(ex, "Bounce for queue item {QueueItemId} could not be delivered.", item.Id);
+            }
+        }
+    }
+
     private DateTimeOffset EstimateRetryHorizonUtc(int currentAttempt, int maxAttempts)
     {
         var total = TimeSpan.Zero;
