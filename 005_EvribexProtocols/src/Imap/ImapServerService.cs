@@ -1612,7 +1612,8 @@ public sealed partial class ImapServerService : BackgroundService
     /// <summary>
     /// Counts the tokens of a SEARCH program for the <see cref="MaxSearchTokens"/> bound: each atom
     /// and each opening parenthesis is one token, while a quoted string is an argument and adds
-    /// none. A null program is refused.
+    /// none. An OR and its two operands count one token each, however much an operand holds,
+    /// so "OR (FROM a) (TO b)" is 3. A null program is refused.
     /// </summary>
     internal static int CountImapSearchTokens(string input)
     {
@@ -1620,24 +1621,67 @@ public sealed partial class ImapServerService : BackgroundService
             throw new InvalidOperationException("A SEARCH program is required.");
         var count = 0;
         var pos = 0;
-        while (pos < input.Length)
+        while (SkipSearchToken(input, ref pos, out var atom))
         {
-            var c = input[pos];
-            if (char.IsWhiteSpace(c) || c == ')') { pos++; continue; }
-            if (c == '(') { count++; pos++; continue; }
-            if (c == '"')
-            {
-                // Skip the quoted argument, honouring backslash escapes.
-                pos++;
-                while (pos < input.Length && input[pos] != '"')
-                    pos += input[pos] == '\\' && pos + 1 < input.Length ? 2 : 1;
-                pos++;
-                continue;
-            }
+            if (atom is null) continue;
             count++;
-            while (pos < input.Length && !char.IsWhiteSpace(input[pos]) && input[pos] is not ('(' or ')' or '"')) pos++;
+            if (atom.Equals("OR", StringComparison.OrdinalIgnoreCase))
+            {
+                // Each operand is skipped whole: a parenthesised list with its contents, or one
+                // atom.
+                for (var operand = 0; operand < 2 && SkipSearchOperand(input, ref pos); operand++)
+                    count++;
+            }
         }
         return count;
+    }
+
+    /// <summary>
+    /// Reads the next search token at <paramref name="pos"/>: an atom or "(" is returned in
+    /// <paramref name="atom"/>, while whitespace, ")" and quoted strings give null. False at the end.
+    /// </summary>
+    private static bool SkipSearchToken(string input, ref int pos, out string? atom)
+    {
+        atom = null;
+        while (pos < input.Length && char.IsWhiteSpace(input[pos])) pos++;
+        if (pos >= input.Length) return false;
+        var c = input[pos];
+        if (c == ')') { pos++; return true; }
+        if (c == '(') { pos++; atom = "("; return true; }
+        if (c == '"')
+        {
+            // Skip the quoted argument, honouring backslash escapes.
+            pos++;
+            while (pos < input.Length && input[pos] != '"')
+                pos += input[pos] == '\' && pos + 1 < input.Length ? 2 : 1;
+            pos++;
+            return true;
+        }
+        var start = pos;
+        while (pos < input.Length && !char.IsWhiteSpace(input[pos]) && input[pos] is not ('(' or ')' or '"')) pos++;
+        atom = input[start..pos];
+        return true;
+    }
+
+    /// <summary>Skips one OR operand (a parenthesised list or a single token); false at the end.</summary>
+    private static bool SkipSearchOperand(string input, ref int pos)
+    {
+        if (!SkipSearchToken(input, ref pos, out var atom)) return false;
+        if (atom != "(") return true;
+        var depth = 1;
+        while (depth > 0 && pos < input.Length)
+        {
+            var c = input[pos];
+            if (c == '"')
+            {
+                SkipSearchToken(input, ref pos, out _);
+                continue;
+            }
+            if (c == '(') depth++;
+            else if (c == ')') depth--;
+            pos++;
+        }
+        return true;
     }
 
     /// <summary>
