@@ -1653,7 +1653,7 @@ public sealed partial class ImapServerService : BackgroundService
             // Skip the quoted argument, honouring backslash escapes.
             pos++;
             while (pos < input.Length && input[pos] != '"')
-                pos += input[pos] == '\' && pos + 1 < input.Length ? 2 : 1;
+                pos += input[pos] == '\\' && pos + 1 < input.Length ? 2 : 1;
             pos++;
             return true;
         }

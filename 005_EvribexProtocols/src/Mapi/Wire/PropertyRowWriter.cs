@@ -21,18 +21,18 @@ public static class PropertyRowWriter
         ushort have = v.Value.Type;
         // Error cells pass through unchanged whatever the column type, so their code reaches the
         // wire.
-        if (have == PropType.PtypErrorCode) return v;
+        if (have == PropType.Error) return v;
 
-        if (wanted == PropType.PtypUnspecified)
+        if (wanted == PropType.Unspecified)
         {
-            if (have == PropType.PtypString8 && unicode)
-                return new PropValue(PropType.WithType(v.Value.Tag, PropType.PtypString), v.Value.Value);
-            if (have == PropType.PtypString && !unicode)
-                return new PropValue(PropType.WithType(v.Value.Tag, PropType.PtypString8), v.Value.Value);
-            if (have == PropType.PtypMultipleString8 && unicode)
-                return new PropValue(PropType.WithType(v.Value.Tag, PropType.PtypMultipleString), v.Value.Value);
-            if (have == PropType.PtypMultipleString && !unicode)
-                return new PropValue(PropType.WithType(v.Value.Tag, PropType.PtypMultipleString8), v.Value.Value);
+            if (have == PropType.String8 && unicode)
+                return new PropValue(PropType.WithType(v.Value.Tag, PropType.Unicode), v.Value.Value);
+            if (have == PropType.Unicode && !unicode)
+                return new PropValue(PropType.WithType(v.Value.Tag, PropType.String8), v.Value.Value);
+            if (have == PropType.MvString8 && unicode)
+                return new PropValue(PropType.WithType(v.Value.Tag, PropType.MvUnicode), v.Value.Value);
+            if (have == PropType.MvUnicode && !unicode)
+                return new PropValue(PropType.WithType(v.Value.Tag, PropType.MvString8), v.Value.Value);
             return v;
         }
 
@@ -61,7 +61,7 @@ public static class PropertyRowWriter
         {
             // The values list must have at least as many entries as columns.
             normalized[i] = Normalize(columns[i], values[i], unicode);
-            if (normalized[i] is null || normalized[i]!.Value.Type == PropType.PtypErrorCode)
+            if (normalized[i] is null || normalized[i]!.Value.Type == PropType.Error)
                 anyFlagged = true;
         }
 
@@ -71,13 +71,13 @@ public static class PropertyRowWriter
         {
             // Despite its name, this is true when the column leaves the type open, and only then
             // is a type written inline.
-            bool typeFixed = PropType.Of(columns[i]) == PropType.PtypUnspecified;
+            bool typeFixed = PropType.Of(columns[i]) == PropType.Unspecified;
             var v = normalized[i];
-            if (v is null || v.Value.Type == PropType.PtypErrorCode)
+            if (v is null || v.Value.Type == PropType.Error)
             {
                 // An inline type written as PtypErrorCode lets a reader with an open-typed column
                 // read the 0x0A flag next.
-                if (typeFixed) w.WriteUInt16(PropType.PtypErrorCode);
+                if (typeFixed) w.WriteUInt16(PropType.Error);
                 // Flag 0x0A: an error code follows.
                 w.WriteByte(0x0A);
                 // A null cell, which has no stored code, writes NotFound.

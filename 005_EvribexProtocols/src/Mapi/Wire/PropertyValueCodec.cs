@@ -39,34 +39,34 @@ public static class PropertyValueCodec
     {
         switch (type)
         {
-            case PropType.PtypInteger16: w.WriteInt16(Convert.ToInt16(value ?? 0)); return;
-            case PropType.PtypInteger32: w.WriteInt32(Convert.ToInt32(value ?? 0)); return;
-            case PropType.PtypFloating32: w.WriteSingle(Convert.ToSingle(value ?? 0f)); return;
-            case PropType.PtypFloating64 or PropType.PtypFloatingTime:
+            case PropType.Int16: w.WriteInt16(Convert.ToInt16(value ?? 0)); return;
+            case PropType.Int32: w.WriteInt32(Convert.ToInt32(value ?? 0)); return;
+            case PropType.Float32: w.WriteSingle(Convert.ToSingle(value ?? 0f)); return;
+            case PropType.Float64 or PropType.FloatingTime:
                 w.WriteDouble(Convert.ToDouble(value ?? 0d)); return;
-            case PropType.PtypInteger64 or PropType.PtypCurrency:
+            case PropType.Int64 or PropType.Currency:
                 w.WriteInt64(Convert.ToInt64(value ?? 0L)); return;
-            case PropType.PtypErrorCode:
+            case PropType.Error:
                 w.WriteUInt32(value is MapiErrorValue me ? me.Code : Convert.ToUInt32(value ?? 0u)); return;
-            case PropType.PtypBoolean:
+            case PropType.Boolean:
                 w.WriteByte(value is true ? (byte)1 : (byte)0); return;
-            case PropType.PtypString8:
+            case PropType.String8:
                 w.WriteString8(value as string ?? ""); return;
-            case PropType.PtypString:
+            case PropType.Unicode:
                 w.WriteUnicodeString(value as string ?? ""); return;
-            case PropType.PtypTime:
+            case PropType.Time:
                 // A non-DateTime value is taken as a ready FILETIME count and written unchanged.
                 w.WriteInt64(value is DateTime dt ? ToFileTime(dt) : Convert.ToInt64(value ?? 0L)); return;
-            case PropType.PtypGuid:
+            case PropType.Guid:
                 w.WriteGuid(value as Guid? ?? Guid.Empty); return;
             // 16-bit COUNT in ROPs; 32-bit inside RestrictionData.
-            case PropType.PtypBinary or PropType.PtypServerId:
+            case PropType.Binary or PropType.ServerId:
                 // A null or non-byte[] value writes a zero count with no payload.
                 var bin = value as byte[] ?? [];
                 WriteCount(w, bin.Length, wideCounts);
                 w.WriteBytes(bin);
                 return;
-            case PropType.PtypRestriction or PropType.PtypRuleAction:
+            case PropType.Restriction or PropType.RuleAction:
                 // Restriction and rule-action values are already encoded, so they go out verbatim
                 // with no count prefix.
                 w.WriteBytes(value as byte[] ?? []);
@@ -75,8 +75,8 @@ public static class PropertyValueCodec
 
         // This runs after the switch, so a multi-valued type is reached only when no single-valued
         // case matched it.
-        if ((type & PropType.MultiValueFlag) != 0) { WriteMulti(w, type, value, wideCounts); return; }
-        if (type == PropType.PtypUnspecified || type == PropType.PtypNull) return;
+        if ((type & PropType.MultiFlag) != 0) { WriteMulti(w, type, value, wideCounts); return; }
+        if (type == PropType.Unspecified || type == PropType.Null) return;
         throw new MapiFormatException($"Cannot serialize property type 0x{type:X4}");
     }
 
@@ -93,7 +93,7 @@ public static class PropertyValueCodec
     static void WriteMulti(MapiWriter w, ushort type, object? value, bool wideCounts)
     {
         // Strips the multi-value bit, so each element is written as its single-valued type.
-        var element = (ushort)(type & ~PropType.MultiValueFlag);
+        var element = (ushort)(type & ~PropType.MultiFlag);
         // A null or non-list value writes a count of zero.
         var items = value as System.Collections.IList ?? Array.Empty<object>();
         // A single 32-bit value count.
@@ -107,26 +107,26 @@ public static class PropertyValueCodec
     {
         switch (type)
         {
-            case PropType.PtypInteger16: return r.ReadInt16();
-            case PropType.PtypInteger32: return r.ReadInt32();
-            case PropType.PtypFloating32: return r.ReadSingle();
-            case PropType.PtypFloating64 or PropType.PtypFloatingTime: return r.ReadDouble();
-            case PropType.PtypInteger64 or PropType.PtypCurrency: return r.ReadInt64();
-            case PropType.PtypErrorCode: return new MapiErrorValue(r.ReadUInt32());
-            case PropType.PtypBoolean: return r.ReadByte() != 0;
-            case PropType.PtypString8: return r.ReadString8();
-            case PropType.PtypString: return r.ReadUnicodeString();
-            case PropType.PtypTime: return FromFileTime(r.ReadInt64());
-            case PropType.PtypGuid: return r.ReadGuid();
-            case PropType.PtypBinary or PropType.PtypServerId:
+            case PropType.Int16: return r.ReadInt16();
+            case PropType.Int32: return r.ReadInt32();
+            case PropType.Float32: return r.ReadSingle();
+            case PropType.Float64 or PropType.FloatingTime: return r.ReadDouble();
+            case PropType.Int64 or PropType.Currency: return r.ReadInt64();
+            case PropType.Error: return new MapiErrorValue(r.ReadUInt32());
+            case PropType.Boolean: return r.ReadByte() != 0;
+            case PropType.String8: return r.ReadString8();
+            case PropType.Unicode: return r.ReadUnicodeString();
+            case PropType.Time: return FromFileTime(r.ReadInt64());
+            case PropType.Guid: return r.ReadGuid();
+            case PropType.Binary or PropType.ServerId:
                 // The reader checks the count against what remains of the payload before the bytes
                 // are read.
                 return r.ReadByteArray(wideCounts ? r.ReadCount32() : r.ReadCount16());
-            case PropType.PtypNull: return null;
-            case PropType.PtypUnspecified:
+            case PropType.Null: return null;
+            case PropType.Unspecified:
                 return null;
 
-            case PropType.PtypRestriction:
+            case PropType.Restriction:
                 // The restriction is parsed to find its extent and handed on as its raw bytes.
                 int pos = r.Position;
                 // Parsing advances the reader past the whole restriction; the returned bytes span
@@ -135,7 +135,7 @@ public static class PropertyValueCodec
                 return r.Since(pos).ToArray();
             // PtypRuleAction: a count of action blocks, each carrying its own size. The blocks
             // are skipped by size and handed on as raw bytes.
-            case PropType.PtypRuleAction:
+            case PropType.RuleAction:
                 int actionsPos = r.Position;
                 // minElementSize 3 lets the reader reject a count that the remaining payload could
                 // not hold.
@@ -150,7 +150,7 @@ public static class PropertyValueCodec
                 // verbatim.
                 return r.Since(actionsPos).ToArray();
 
-            case PropType.PtypMultipleInteger16:
+            case PropType.MvInt16:
                 {
                     // The element size passed to ReadMvCount is the smallest each element can
                     // take, letting an oversized count fail before the array is allocated.
@@ -159,49 +159,49 @@ public static class PropertyValueCodec
                     for (int i = 0; i < count; i++) values[i] = r.ReadInt16();
                     return values;
                 }
-            case PropType.PtypMultipleInteger32:
+            case PropType.MvInt32:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 4);
                     var values = new int[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadInt32();
                     return values;
                 }
-            case PropType.PtypMultipleFloating32:
+            case PropType.MvFloat32:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 4);
                     var values = new float[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadSingle();
                     return values;
                 }
-            case PropType.PtypMultipleFloating64 or PropType.PtypMultipleFloatingTime:
+            case PropType.MvFloat64 or PropType.MvFloatingTime:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 8);
                     var values = new double[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadDouble();
                     return values;
                 }
-            case PropType.PtypMultipleInteger64 or PropType.PtypMultipleCurrency:
+            case PropType.MvInt64 or PropType.MvCurrency:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 8);
                     var values = new long[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadInt64();
                     return values;
                 }
-            case PropType.PtypMultipleTime:
+            case PropType.MvTime:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 8);
                     var values = new DateTime[count];
                     for (int i = 0; i < count; i++) values[i] = FromFileTime(r.ReadInt64());
                     return values;
                 }
-            case PropType.PtypMultipleGuid:
+            case PropType.MvGuid:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 16);
                     var values = new Guid[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadGuid();
                     return values;
                 }
-            case PropType.PtypMultipleString8:
+            case PropType.MvString8:
                 {
                     // An 8-bit string is at least its one-byte terminator, hence 1.
                     int count = ReadMvCount(ref r, wideCounts, 1);
@@ -209,14 +209,14 @@ public static class PropertyValueCodec
                     for (int i = 0; i < count; i++) values[i] = r.ReadString8();
                     return values;
                 }
-            case PropType.PtypMultipleString:
+            case PropType.MvUnicode:
                 {
                     int count = ReadMvCount(ref r, wideCounts, 2);
                     var values = new string[count];
                     for (int i = 0; i < count; i++) values[i] = r.ReadUnicodeString();
                     return values;
                 }
-            case PropType.PtypMultipleBinary:
+            case PropType.MvBinary:
                 {
                     // The minimum 2 is the 16-bit length prefix, even when wide counts make each
                     // prefix 4 bytes.
@@ -229,8 +229,8 @@ public static class PropertyValueCodec
         }
 
         // Multi-value instance types: read as the underlying single-valued type.
-        if ((type & MvInstanceFlag) != 0 && (type & PropType.MultiValueFlag) != 0)
-            return ReadValue(ref r, (ushort)(type & ~(MvInstanceFlag | PropType.MultiValueFlag)), wideCounts);
+        if ((type & MvInstanceFlag) != 0 && (type & PropType.MultiFlag) != 0)
+            return ReadValue(ref r, (ushort)(type & ~(MvInstanceFlag | PropType.MultiFlag)), wideCounts);
 
         // The base single-valued types that fall through are the ones the switch does not handle.
         throw new MapiFormatException($"Unsupported property type 0x{type:X4}");
@@ -267,13 +267,13 @@ public static class PropertyValueCodec
     {
         effectiveValue = value; effectiveType = storedType;
         // PtypUnspecified means any stored type is acceptable and is returned unchanged.
-        if (wantedType == PropType.PtypUnspecified || wantedType == storedType) return true;
+        if (wantedType == PropType.Unspecified || wantedType == storedType) return true;
         // Only the type changes; the value stays the same string, and the writer encodes it in the
         // new form.
         if (PropType.IsString(wantedType) && PropType.IsString(storedType)) { effectiveType = wantedType; return true; }
         // The multi-valued counterparts of the two string encodings.
-        if ((wantedType == PropType.PtypMultipleString8 && storedType == PropType.PtypMultipleString)
-            || (wantedType == PropType.PtypMultipleString && storedType == PropType.PtypMultipleString8))
+        if ((wantedType == PropType.MvString8 && storedType == PropType.MvUnicode)
+            || (wantedType == PropType.MvUnicode && storedType == PropType.MvString8))
         { effectiveType = wantedType; return true; }
         // Any other mismatch is refused, and the caller decides what to return instead.
         return false;

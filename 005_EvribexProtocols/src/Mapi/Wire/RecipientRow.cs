@@ -97,7 +97,7 @@ public static class RecipientRowCodec
         {
             // With a fixed-type column set, values have no type field inline.
             ushort type = PropType.Of(column);
-            if (type == PropType.PtypUnspecified) type = r.ReadUInt16();
+            if (type == PropType.Unspecified) type = r.ReadUInt16();
             // In a standard row (flag 0) no per-value flag exists, so every value is read as
             // present.
             byte vflag = flag == 1 ? r.ReadByte() : (byte)0;

@@ -38,9 +38,9 @@ public abstract class PstPropertyBag
         // value decodes as 3 characters.
         return v.Type switch
         {
-            PstPropType.PT_STRING8 => TrimNul(AnsiEncoding.GetString(v.Data)),
-            PstPropType.PT_UNICODE => TrimNul(System.Text.Encoding.Unicode.GetString(v.Data, 0, v.Data.Length & ~1)),
-            PstPropType.PT_BINARY => TrimNul(AnsiEncoding.GetString(v.Data)),
+            PstPropType.String8 => TrimNul(AnsiEncoding.GetString(v.Data)),
+            PstPropType.Unicode => TrimNul(System.Text.Encoding.Unicode.GetString(v.Data, 0, v.Data.Length & ~1)),
+            PstPropType.Binary => TrimNul(AnsiEncoding.GetString(v.Data)),
             _ => null
         };
     }
@@ -50,12 +50,12 @@ public abstract class PstPropertyBag
         if (!TryGetValue(id, out var v)) return null;
         return v.Type switch
         {
-            PstPropType.PT_LONG or PstPropType.PT_ERROR when v.Data.Length >= 4
+            PstPropType.Int32 or PstPropType.Error when v.Data.Length >= 4
                 => BinaryPrimitives.ReadInt32LittleEndian(v.Data),
-            PstPropType.PT_SHORT when v.Data.Length >= 2
+            PstPropType.Int16 when v.Data.Length >= 2
                 => BinaryPrimitives.ReadInt16LittleEndian(v.Data),
-            PstPropType.PT_BOOLEAN when v.Data.Length >= 1 => v.Data[0],
-            PstPropType.PT_I8 when v.Data.Length >= 8 => (int)BinaryPrimitives.ReadInt64LittleEndian(v.Data),
+            PstPropType.Boolean when v.Data.Length >= 1 => v.Data[0],
+            PstPropType.Int64 when v.Data.Length >= 8 => (int)BinaryPrimitives.ReadInt64LittleEndian(v.Data),
             _ => null
         };
     }
@@ -63,7 +63,7 @@ public abstract class PstPropertyBag
     public long? GetInt64(ushort id)
     {
         if (!TryGetValue(id, out var v)) return null;
-        if (v.Type == PstPropType.PT_I8 && v.Data.Length >= 8)
+        if (v.Type == PstPropType.Int64 && v.Data.Length >= 8)
             return BinaryPrimitives.ReadInt64LittleEndian(v.Data);
         // Types other than PT_I8 fall back to the 32-bit reading, which widens them.
         return GetInt32(id);
@@ -73,7 +73,7 @@ public abstract class PstPropertyBag
     {
         // Empty data gives null even for a boolean type.
         if (!TryGetValue(id, out var v) || v.Data.Length is 0) return null;
-        if (v.Type == PstPropType.PT_BOOLEAN) return v.Data[0] != 0;
+        if (v.Type == PstPropType.Boolean) return v.Data[0] != 0;
         // Any other numeric type counts as true when nonzero.
         return GetInt32(id) is { } i ? i != 0 : null;
     }
@@ -82,7 +82,7 @@ public abstract class PstPropertyBag
     {
         if (!TryGetValue(id, out var v) || v.Data.Length < 8) return null;
         // Only 64-bit integer and time types are read as file time; other 8-byte types give null.
-        return v.Type is PstPropType.PT_I8 or PstPropType.PT_SYSTIME
+        return v.Type is PstPropType.Int64 or PstPropType.SysTime
             ? PstEncodings.FromFileTime(BinaryPrimitives.ReadInt64LittleEndian(v.Data))
             : null;
     }
@@ -91,7 +91,7 @@ public abstract class PstPropertyBag
     {
         if (!TryGetValue(id, out var v)) return null;
         // String types return their raw encoded bytes, with no decoding or NUL trimming.
-        return v.Type is PstPropType.PT_BINARY or PstPropType.PT_STRING8 or PstPropType.PT_UNICODE or PstPropType.PT_OBJECT
+        return v.Type is PstPropType.Binary or PstPropType.String8 or PstPropType.Unicode or PstPropType.Object
             ? v.Data
             : null;
     }
@@ -100,7 +100,7 @@ public abstract class PstPropertyBag
     public IReadOnlyList<string> GetMultiString(ushort id)
     {
         if (!TryGetValue(id, out var v)) return Array.Empty<string>();
-        if (v.Type is PstPropType.PT_UNICODE or PstPropType.PT_STRING8)
+        if (v.Type is PstPropType.Unicode or PstPropType.String8)
             return [GetString(id)!];
         bool unicode = v.Type == PstPropType.PT_MV_UNICODE;
         if (!unicode && v.Type != PstPropType.PT_MV_STRING8) return Array.Empty<string>();
@@ -216,7 +216,7 @@ public sealed class PstPropertyContext : PstPropertyBag
             BinaryPrimitives.WriteUInt32LittleEndian(tmp, raw.Value);
             data = tmp[..fixedSize];
         }
-        else if (raw.Type == PstPropType.PT_OBJECT)
+        else if (raw.Type == PstPropType.Object)
         {
             data = _heap.GetHnid(raw.Value);
         }
@@ -235,7 +235,7 @@ public sealed class PstPropertyContext : PstPropertyBag
     /// <summary>Objekteigenschaft (PtypObject) als Kontextknoten (z. B. Anlagenobjekte).</summary>
     public PstNode? GetObjectNode(ushort id)
     {
-        if (!_props.TryGetValue(id, out var p) || p.Type != PstPropType.PT_OBJECT || p.Value == 0)
+        if (!_props.TryGetValue(id, out var p) || p.Type != PstPropType.Object || p.Value == 0)
             return null;
         byte[] data = _heap.GetHnid(p.Value);
         // The object's data starts with the subnode NID; shorter data means there is no object,
