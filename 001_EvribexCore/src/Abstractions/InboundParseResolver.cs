@@ -16,6 +16,15 @@ public enum InboundParseMatchMode
 
     /// <summary>Drop at the SMTP RCPT phase with a 550.</summary>
     Drop,
+
+    /// <summary>No route claims the recipient; normal delivery applies.</summary>
+    NoMatch,
+
+    /// <summary>A trap address: accepted and discarded before any recipient lookup.</summary>
+    DiscardTrap,
+
+    /// <summary>Accepted and discarded when no local recipient resolves.</summary>
+    DiscardUnknown,
 }
 
 /// <summary>

@@ -135,7 +135,7 @@ public sealed partial class MailDeliveryPipeline
                 SenderAddress = senderAddress,
                 BlobSha256Hex = blob.Sha256Hex,
                 SizeBytes = blob.SizeRawBytes,
-                Recipients = recipients.Select(r => new SmtpQueueRecipient { RecipientAddress = r }).ToArray(),
+                Recipients = recipients.Select(r => new SmtpQueueRecipient { QueueItemId = queueId2, RecipientAddress = r, OriginalAddress = r }).ToArray(),
             },
             ct).ConfigureAwait(false);
         // This is announced only after the store write has completed.

@@ -63,7 +63,7 @@ public sealed partial class MailDeliveryPipeline
             if (_inboundParse is not null)
             {
                 var probe = _inboundParse.MatchRecipient(bare);
-                if (probe.Mode != InboundParseMatchMode.NoMatch)
+                if (probe.Mode != Evribex.Core.Abstractions.InboundParseMatchMode.NoMatch)
                     inboundParseMatches.Add((bare, probe));
             }
 

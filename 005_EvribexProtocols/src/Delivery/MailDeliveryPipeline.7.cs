@@ -119,7 +119,7 @@ public sealed partial class MailDeliveryPipeline
                 ReportOnly: false);
 
         var parseResolution = _inboundParse?.MatchRecipient(bare);
-        if (parseResolution is not null && parseResolution.Mode == InboundParseMatchMode.DiscardTrap)
+        if (parseResolution is not null && parseResolution.Mode == Evribex.Core.Abstractions.InboundParseMatchMode.DiscardTrap)
             return new ResolvedRecipientSet(
                 Array.Empty<Principal>(),
                 Array.Empty<string>(),
@@ -155,7 +155,7 @@ public sealed partial class MailDeliveryPipeline
         {
             // DiscardUnknown is honoured only after the exact, plus-addressed and catch-all
             // lookups all fail. DiscardTrap, by contrast, wins before any lookup.
-            if (parseResolution is not null && parseResolution.Mode == InboundParseMatchMode.DiscardUnknown)
+            if (parseResolution is not null && parseResolution.Mode == Evribex.Core.Abstractions.InboundParseMatchMode.DiscardUnknown)
                 return new ResolvedRecipientSet(
                     Array.Empty<Principal>(),
                     Array.Empty<string>(),

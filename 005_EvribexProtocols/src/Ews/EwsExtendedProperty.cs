@@ -46,45 +46,45 @@ public static class EwsExtendedProperty
         switch (ewsType.Trim())
         {
             case "String":
-                mapiType = MapiPropertyTags.PtUnicode;
+                mapiType = PropType.Unicode;
                 return true;
             case "Integer":
-                mapiType = MapiPropertyTags.PtLong;
+                mapiType = PropType.Int32;
                 return true;
             case "Short":
-                mapiType = MapiPropertyTags.PtShort;
+                mapiType = PropType.Int16;
                 return true;
             case "Long":
-                mapiType = MapiPropertyTags.PtI8;
+                mapiType = PropType.Int64;
                 return true;
             case "Boolean":
-                mapiType = MapiPropertyTags.PtBoolean;
+                mapiType = PropType.Boolean;
                 return true;
             case "SystemTime":
-                mapiType = MapiPropertyTags.PtSystime;
+                mapiType = PropType.Time;
                 return true;
             case "Double":
-                mapiType = MapiPropertyTags.PtDouble;
+                mapiType = PropType.Float64;
                 return true;
             case "Float":
-                mapiType = MapiPropertyTags.PtFloat;
+                mapiType = PropType.Float32;
                 return true;
             case "Binary":
-                mapiType = MapiPropertyTags.PtBinary;
+                mapiType = PropType.Binary;
                 return true;
             case "CLSID":
-                mapiType = MapiPropertyTags.PtClsid;
+                mapiType = PropType.Guid;
                 return true;
             case "StringArray":
                 // Array types carry the multi-value flag OR-ed onto the element type;
                 // ParseExtendedProperty relies on that flag to read a Values list.
-                mapiType = (ushort)(MapiPropertyTags.MvMask | MapiPropertyTags.PtUnicode);
+                mapiType = (ushort)(PropType.MultiFlag | PropType.Unicode);
                 return true;
             case "IntegerArray":
-                mapiType = (ushort)(MapiPropertyTags.MvMask | MapiPropertyTags.PtLong);
+                mapiType = (ushort)(PropType.MultiFlag | PropType.Int32);
                 return true;
             case "LongArray":
-                mapiType = (ushort)(MapiPropertyTags.MvMask | MapiPropertyTags.PtI8);
+                mapiType = (ushort)(PropType.MultiFlag | PropType.Int64);
                 return true;
             default:
                 mapiType = 0;
@@ -170,7 +170,7 @@ public static class EwsExtendedProperty
         if (!TryGetMapiType(key.PropertyType, out var mapiType))
             return (null, $"Unsupported PropertyType '{key.PropertyType}'.");
 
-        if ((mapiType & MapiPropertyTags.MvMask) != 0)
+        if ((mapiType & PropType.MultiFlag) != 0)
         {
             var valuesEl = EwsXml.Child(extProp, "Values");
             // A missing Values element gives an empty list, so an array property with zero items
@@ -185,7 +185,7 @@ public static class EwsExtendedProperty
                 return (null, $"Multi-valued extended property exceeds {MaxMultiValues} items.");
 
             var totalBytes = 0;
-            if (mapiType == (MapiPropertyTags.MvMask | MapiPropertyTags.PtUnicode))
+            if (mapiType == (PropType.MultiFlag | PropType.Unicode))
             {
                 var list = new List<string>(strings.Count);
                 foreach (var s in strings)
@@ -199,7 +199,7 @@ public static class EwsExtendedProperty
                 }
                 return (new EwsExtendedPropertyValue(key, list.ToArray()), null);
             }
-            if (mapiType == (MapiPropertyTags.MvMask | MapiPropertyTags.PtLong))
+            if (mapiType == (PropType.MultiFlag | PropType.Int32))
             {
                 var list = new List<int>(strings.Count);
                 foreach (var s in strings)
@@ -212,7 +212,7 @@ public static class EwsExtendedProperty
                 }
                 return (new EwsExtendedPropertyValue(key, list.ToArray()), null);
             }
-            if (mapiType == (MapiPropertyTags.MvMask | MapiPropertyTags.PtI8))
+            if (mapiType == (PropType.MultiFlag | PropType.Int64))
             {
                 var list = new List<long>(strings.Count);
                 foreach (var s in strings)
@@ -233,27 +233,27 @@ public static class EwsExtendedProperty
         var raw = valueEl.Value;
         // Binary is exempt here because its Base64 text is about a third longer than the bytes; it
         // is checked after decoding instead.
-        if (System.Text.Encoding.UTF8.GetByteCount(raw) > MaxValueBytes && mapiType != MapiPropertyTags.PtBinary)
+        if (System.Text.Encoding.UTF8.GetByteCount(raw) > MaxValueBytes && mapiType != PropType.Binary)
             return (null, $"Extended property value exceeds {MaxValueBytes} bytes.");
 
         switch (mapiType)
         {
-            case MapiPropertyTags.PtUnicode:
+            case PropType.Unicode:
                 // String values keep their whitespace; all other types are trimmed before parsing.
                 return (new EwsExtendedPropertyValue(key, raw), null);
-            case MapiPropertyTags.PtLong:
+            case PropType.Int32:
                 if (!int.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var lv))
                     return (null, $"Invalid Integer value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, lv), null);
-            case MapiPropertyTags.PtShort:
+            case PropType.Int16:
                 if (!short.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var sv))
                     return (null, $"Invalid Short value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, sv), null);
-            case MapiPropertyTags.PtI8:
+            case PropType.Int64:
                 if (!long.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var l8))
                     return (null, $"Invalid Long value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, l8), null);
-            case MapiPropertyTags.PtBoolean:
+            case PropType.Boolean:
                 var bt = raw.Trim();
                 // Only true/false in any case, or 1/0, are accepted.
                 if (bt.Equals("true", StringComparison.OrdinalIgnoreCase) || bt == "1")
@@ -261,26 +261,26 @@ public static class EwsExtendedProperty
                 if (bt.Equals("false", StringComparison.OrdinalIgnoreCase) || bt == "0")
                     return (new EwsExtendedPropertyValue(key, false), null);
                 return (null, $"Invalid Boolean value '{raw}'.");
-            case MapiPropertyTags.PtDouble:
+            case PropType.Float64:
                 if (!double.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dv))
                     return (null, $"Invalid Double value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, dv), null);
-            case MapiPropertyTags.PtFloat:
+            case PropType.Float32:
                 if (!float.TryParse(raw.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var fv))
                     return (null, $"Invalid Float value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, fv), null);
-            case MapiPropertyTags.PtSystime:
+            case PropType.Time:
                 var st = raw.Trim();
                 var dt = EwsXml.ParseDateTime(st);
                 if (dt is null)
                     return (null, $"Invalid SystemTime value '{raw}'.");
                 // Stored as a UTC DateTime, dropping the offset.
                 return (new EwsExtendedPropertyValue(key, dt.Value.UtcDateTime), null);
-            case MapiPropertyTags.PtClsid:
+            case PropType.Guid:
                 if (!Guid.TryParse(raw.Trim(), out var g))
                     return (null, $"Invalid CLSID value '{raw}'.");
                 return (new EwsExtendedPropertyValue(key, g), null);
-            case MapiPropertyTags.PtBinary:
+            case PropType.Binary:
                 try
                 {
                     // Base64 of 4096 bytes is 5464 characters, which the earlier text check would

@@ -80,7 +80,7 @@ public sealed class PropertyBag
     public static MapiStoredProperty Encode(PropValue v)
     {
         var writer = new MapiWriter(32);
-        PropertyValueCodec.WriteValue(writer, v.Type, v.Value, unicode: true);
+        PropertyValueCodec.WriteValue(writer, v.Type, v.Value);
         return new MapiStoredProperty(v.Tag, writer.ToArray());
     }
 
@@ -94,7 +94,7 @@ public sealed class PropertyBag
         {
             var reader = new MapiReader(sp.Value);
             // Strings are always decoded as Unicode whatever the tag's type says, matching Encode.
-            var value = PropertyValueCodec.ReadValue(ref reader, PropType.Of(sp.Tag), unicode: true);
+            var value = PropertyValueCodec.ReadValue(ref reader, PropType.Of(sp.Tag));
             return new PropValue(sp.Tag, value);
         }
         catch (MapiFormatException)

@@ -11,18 +11,18 @@ public sealed record RopSetMessageStatusRequest : RopRequest
 {
     public required ulong MessageId { get; init; }
 
-    public required uint Status { get; init; }
+    public uint Status { get; init; }
 
     /// <summary>
     /// Only the bits set in Mask are taken from Status; bits outside the mask are not part of the
     /// change.
     /// </summary>
-    public required uint Mask { get; init; }
+    public uint Mask { get; init; }
 }
 
 public sealed record RopExpandRowRequest : RopRequest
 {
-    public required ushort MaxRowCount { get; init; }
+    public ushort MaxRowCount { get; init; }
 
     public required ulong CategoryId { get; init; }
 }

@@ -33,10 +33,10 @@ public static class AddressBookCodec
     public static void WriteValue(MapiWriter w, ushort type, object? value)
     {
         // Fixed-size types have no prefix byte, so null cannot be represented for them.
-        if (!HasValuePrefix(type)) { PropertyValueCodec.WriteValue(w, type, value!, unicode: true); return; }
+        if (!HasValuePrefix(type)) { PropertyValueCodec.WriteValue(w, type, value!); return; }
         if (value is null) { w.WriteByte(0x00); return; } // 0x00 = no value
         w.WriteByte(0xFF);
-        if ((type & 0x1000) == 0) { PropertyValueCodec.WriteValue(w, type, value, unicode: true); return; }
+        if ((type & 0x1000) == 0) { PropertyValueCodec.WriteValue(w, type, value); return; }
         // Multi-valued: count, then each element; string and binary elements carry their own prefix
         var elem = (ushort)(type & ~0x1000);
         // A value that is not a list is written as an empty multi-valued property rather than
@@ -49,7 +49,7 @@ public static class AddressBookCodec
             // Elements are written without a null check; each string or binary element gets 0xFF,
             // the present-value marker.
             if (stringElem) w.WriteByte(0xFF);
-            PropertyValueCodec.WriteValue(w, elem, e!, unicode: true);
+            PropertyValueCodec.WriteValue(w, elem, e!);
         }
     }
 
@@ -59,9 +59,9 @@ public static class AddressBookCodec
         if ((type & 0x2000) != 0 && (type & 0x1000) != 0)
             type = (ushort)(type & ~0x3000);
         if (!HasValuePrefix(type))
-            return PropertyValueCodec.ReadValue(ref r, type, unicode: true);
+            return PropertyValueCodec.ReadValue(ref r, type);
         if (r.ReadByte() == 0) return null; // no value
-        if ((type & 0x1000) == 0) return PropertyValueCodec.ReadValue(ref r, type, unicode: true);
+        if ((type & 0x1000) == 0) return PropertyValueCodec.ReadValue(ref r, type);
         var elem = (ushort)(type & ~0x1000);
         // The argument gives a minimum byte size per element, so a count too large for the
         // remaining bytes is refused before the list is allocated.
@@ -73,7 +73,7 @@ public static class AddressBookCodec
             // A null element is kept as a placeholder so positions in the list still match the
             // wire order.
             if (stringElem && r.ReadByte() == 0) { items.Add(null); continue; }
-            items.Add(PropertyValueCodec.ReadValue(ref r, elem, unicode: true));
+            items.Add(PropertyValueCodec.ReadValue(ref r, elem));
         }
         // String and binary arrays replace null elements with empty values so callers get a
         // non-null typed array.

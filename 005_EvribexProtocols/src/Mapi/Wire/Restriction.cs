@@ -26,7 +26,7 @@ public abstract partial record Restriction
     /// ShortBinary can only be chosen through the other overload.
     /// </summary>
     public static Restriction Parse(ref MapiReader r, bool wide = false, bool addressBookValues = false) =>
-        Parse(ref r, wide, addressBookValues ? RestrictionValueForm.AddressBook : RestrictionValueForm.General);
+        Parse(ref r, wide, addressBookValues ? RestrictionValueForm.AddressBook : RestrictionValueForm.Plain);
 
     public static Restriction Parse(ref MapiReader r, bool wide, RestrictionValueForm values)
     {

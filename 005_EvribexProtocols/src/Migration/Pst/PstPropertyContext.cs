@@ -102,8 +102,8 @@ public abstract class PstPropertyBag
         if (!TryGetValue(id, out var v)) return Array.Empty<string>();
         if (v.Type is PstPropType.Unicode or PstPropType.String8)
             return [GetString(id)!];
-        bool unicode = v.Type == PstPropType.PT_MV_UNICODE;
-        if (!unicode && v.Type != PstPropType.PT_MV_STRING8) return Array.Empty<string>();
+        bool unicode = v.Type == (PstPropType.MultiFlag | PstPropType.Unicode);
+        if (!unicode && v.Type != (PstPropType.MultiFlag | PstPropType.String8)) return Array.Empty<string>();
         var parts = SplitMulti(v.Data);
         return parts.Select(p => TrimNul(unicode
             ? System.Text.Encoding.Unicode.GetString(p, 0, p.Length & ~1)
@@ -113,7 +113,7 @@ public abstract class PstPropertyBag
     /// <summary>Mehrwertige Binärwerte (z. B. Fortschrittssätze).</summary>
     public IReadOnlyList<byte[]> GetMultiBinary(ushort id)
     {
-        if (!TryGetValue(id, out var v) || v.Type != PstPropType.PT_MV_BINARY) return Array.Empty<byte[]>();
+        if (!TryGetValue(id, out var v) || v.Type != (PstPropType.MultiFlag | PstPropType.Binary)) return Array.Empty<byte[]>();
         return SplitMulti(v.Data);
     }
 
