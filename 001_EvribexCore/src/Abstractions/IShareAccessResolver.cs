@@ -48,7 +48,7 @@ public interface IShareAccessResolver
         Principal actor,
         SendDelegation delegation,
         string channel,
-        string messageId);
+        string? messageId = null);
 
     /// <summary>
     /// Every auxiliary store available to <paramref name="actor"/> beyond its

@@ -588,7 +588,7 @@ public sealed partial class MailDeliveryPipeline
                     SmtpStatusCode: 250,
                     SmtpResponse: "250 2.0.0 Accepted for Inbound Parse webhook",
                     SpamScore: gatekeeperVerdict.SpamScore,
-                    AnalysisFlags: senderService?.Name));
+                    SenderService: senderService?.Name));
 
                 return new InboundDeliveryOutcome(true, 250, "2.0.0", "OK");
             }
@@ -682,7 +682,7 @@ public sealed partial class MailDeliveryPipeline
                     SmtpStatusCode: gatekeeperHold.SmtpCode,
                     SmtpResponse: gatekeeperHold.SmtpMessage,
                     SpamScore: gatekeeperVerdict.SpamScore,
-                    AnalysisFlags: senderService?.Name));
+                    SenderService: senderService?.Name));
                 return new InboundDeliveryOutcome(gatekeeperHold.AcceptedInSmtp, gatekeeperHold.SmtpCode,
                     gatekeeperHold.SmtpEnhancedCode, gatekeeperHold.SmtpMessage);
             }
@@ -831,7 +831,7 @@ public sealed partial class MailDeliveryPipeline
                 SmtpStatusCode: 250,
                 SmtpResponse: junkFlagged ? $"Delivered to Junk (score {gatekeeperVerdict.SpamScore:F1})" : "250 2.0.0 Delivered to local mailbox",
                 SpamScore: gatekeeperVerdict.SpamScore,
-                AnalysisFlags: senderService?.Name));
+                SenderService: senderService?.Name));
         }
 
         // Success notices are sent only for non-junk mail from a non-null, bounce-safe sender that

@@ -73,7 +73,7 @@ public sealed class SubmissionSenderPolicy(IShareAccessResolver? shareAccess, IM
 
         // 2a. Accounts: their own enabled addresses; without any, addresses in an active
         //     domain of their tenant (their own domain unless tenant admin).
-        if (p.Type == PrincipalType.Account && mailStore is not null)
+        if (p.Type == PrincipalType.User && mailStore is not null)
         {
             var owned = (await mailStore.ListAddressesAsync(p.Id, ct).ConfigureAwait(false))
                 .Where(a => a.IsEnabled).ToArray();

@@ -91,4 +91,7 @@ public sealed class Pop3Options
     /// soft-deleted-after-RETR. -1 = never purge.
     /// </summary>
     public int ExpireDays { get; set; } = -1;
+
+    /// <summary>Which folders make up the POP3 maildrop.</summary>
+    public Pop3MaildropMode MaildropMode { get; set; }
 }

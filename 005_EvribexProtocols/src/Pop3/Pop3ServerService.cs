@@ -618,9 +618,9 @@ public sealed class Pop3ServerService : BackgroundService
             if (!authRes.Succeeded || authRes.Principal == null)
             {
                 authFailures++;
-                _eventBus.Publish(new ServerAuthFailureEvent(Protocol, ipText, authRes.Principal?.Name, authRes.SafeReason));
-                var msg = authRes.SafeReason is { Length: > 0 }
-                    ? "-ERR [AUTH] " + authRes.SafeReason
+                _eventBus.Publish(new ServerAuthFailureEvent(Protocol, ipText, authRes.Principal?.Name, authRes.ClientMessage));
+                var msg = authRes.ClientMessage is { Length: > 0 }
+                    ? "-ERR [AUTH] " + authRes.ClientMessage
                     : "-ERR Authentication failed";
                 await send(msg, true).ConfigureAwait(false);
                 // After three failed attempts the connection is closed once the current reply has
