@@ -178,7 +178,7 @@ public sealed partial class ImapServerService : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _exceptions.Record(ex, component: "IMAP", operation: "ListenerStartup", severity: ExceptionSeverity.Critical);
+            _exceptions.Record(ex, source: "IMAP", operation: "ListenerStartup", severity: ExceptionSeverity.Critical);
             // Startup failures reach WaitUntilBoundAsync callers as an exception instead of
             // leaving them waiting. Once the result is already set, this call has no effect.
             _boundTcs.TrySetException(ex);
@@ -190,7 +190,7 @@ public sealed partial class ImapServerService : BackgroundService
             foreach (var listener in _listeners)
             {
                 try { listener.Stop(); }
-                catch (Exception ex) { _exceptions.Record(ex, component: "IMAP", operation: "ListenerStop", severity: ExceptionSeverity.Debug); }
+                catch (Exception ex) { _exceptions.Record(ex, source: "IMAP", operation: "ListenerStop", severity: ExceptionSeverity.Debug); }
             }
         }
     }
@@ -262,7 +262,7 @@ public sealed partial class ImapServerService : BackgroundService
             catch (ObjectDisposedException) { break; }
             catch (Exception ex)
             {
-                _exceptions.Record(ex, component: "IMAP", operation: "Accept", severity: ExceptionSeverity.Warning);
+                _exceptions.Record(ex, source: "IMAP", operation: "Accept", severity: ExceptionSeverity.Warning);
                 // A short back-off keeps a persistent accept error from spinning this loop at full
                 // CPU.
                 try { await Task.Delay(50, ct).ConfigureAwait(false); }
@@ -311,7 +311,7 @@ public sealed partial class ImapServerService : BackgroundService
                         .ConfigureAwait(false);
                 }
             }
-            catch (Exception ex) { _exceptions.Record(ex, component: "IMAP", operation: "ConnGuardWrite", severity: ExceptionSeverity.Debug, remoteAddress: remoteIp.ToString()); }
+            catch (Exception ex) { _exceptions.Record(ex, source: "IMAP", operation: "ConnGuardWrite", severity: ExceptionSeverity.Debug, remoteIp: remoteIp.ToString()); }
             return;
         }
 
@@ -340,11 +340,11 @@ public sealed partial class ImapServerService : BackgroundService
             // A cancellation here comes from the watchdog or a session-internal timeout, not
             // server shutdown. It is logged at Debug unless it is a peer disconnect.
             if (!IsBenignPeerDisconnect(ex))
-                _exceptions.Record(ex, component: "IMAP", operation: "Session", severity: ExceptionSeverity.Debug, remoteAddress: remoteIp.ToString());
+                _exceptions.Record(ex, source: "IMAP", operation: "Session", severity: ExceptionSeverity.Debug, remoteIp: remoteIp.ToString());
         }
         catch (Exception ex)
         {
-            _exceptions.Record(ex, component: "IMAP", operation: "Session", severity: ExceptionSeverity.Error, remoteAddress: remoteIp.ToString());
+            _exceptions.Record(ex, source: "IMAP", operation: "Session", severity: ExceptionSeverity.Error, remoteIp: remoteIp.ToString());
             _logger.LogWarning(ex, "Unhandled IMAP session error [{SessionId}]", sessionId);
         }
         finally
@@ -460,7 +460,7 @@ public sealed partial class ImapServerService : BackgroundService
         // Own folders win over shared names, so a personal folder named like a shared path shadows
         // the share.
         if (owned != null)
-            return (owned, owned.Name, true, SharePermissions.All);
+            return (owned, owned.Name, true, SharePermissionEvaluator.All);
 
         // Shared names resolve only when a share resolver is registered; otherwise they fall
         // through to not-found.
@@ -1609,6 +1609,81 @@ public sealed partial class ImapServerService : BackgroundService
             return (s[..spaceIdx], s[(spaceIdx + 1)..].Trim());
         return (s, string.Empty);
     }
+    /// <summary>
+    /// Counts the tokens of a SEARCH program for the <see cref="MaxSearchTokens"/> bound: each atom
+    /// and each opening parenthesis is one token, while a quoted string is an argument and adds
+    /// none. An OR and its two operands count one token each, however much an operand holds,
+    /// so "OR (FROM a) (TO b)" is 3. A null program is refused.
+    /// </summary>
+    internal static int CountImapSearchTokens(string input)
+    {
+        if (input is null)
+            throw new InvalidOperationException("A SEARCH program is required.");
+        var count = 0;
+        var pos = 0;
+        while (SkipSearchToken(input, ref pos, out var atom))
+        {
+            if (atom is null) continue;
+            count++;
+            if (atom.Equals("OR", StringComparison.OrdinalIgnoreCase))
+            {
+                // Each operand is skipped whole: a parenthesised list with its contents, or one
+                // atom.
+                for (var operand = 0; operand < 2 && SkipSearchOperand(input, ref pos); operand++)
+                    count++;
+            }
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// Reads the next search token at <paramref name="pos"/>: an atom or "(" is returned in
+    /// <paramref name="atom"/>, while whitespace, ")" and quoted strings give null. False at the end.
+    /// </summary>
+    private static bool SkipSearchToken(string input, ref int pos, out string? atom)
+    {
+        atom = null;
+        while (pos < input.Length && char.IsWhiteSpace(input[pos])) pos++;
+        if (pos >= input.Length) return false;
+        var c = input[pos];
+        if (c == ')') { pos++; return true; }
+        if (c == '(') { pos++; atom = "("; return true; }
+        if (c == '"')
+        {
+            // Skip the quoted argument, honouring backslash escapes.
+            pos++;
+            while (pos < input.Length && input[pos] != '"')
+                pos += input[pos] == '\\' && pos + 1 < input.Length ? 2 : 1;
+            pos++;
+            return true;
+        }
+        var start = pos;
+        while (pos < input.Length && !char.IsWhiteSpace(input[pos]) && input[pos] is not ('(' or ')' or '"')) pos++;
+        atom = input[start..pos];
+        return true;
+    }
+
+    /// <summary>Skips one OR operand (a parenthesised list or a single token); false at the end.</summary>
+    private static bool SkipSearchOperand(string input, ref int pos)
+    {
+        if (!SkipSearchToken(input, ref pos, out var atom)) return false;
+        if (atom != "(") return true;
+        var depth = 1;
+        while (depth > 0 && pos < input.Length)
+        {
+            var c = input[pos];
+            if (c == '"')
+            {
+                SkipSearchToken(input, ref pos, out _);
+                continue;
+            }
+            if (c == '(') depth++;
+            else if (c == ')') depth--;
+            pos++;
+        }
+        return true;
+    }
+
     /// <summary>
     /// Splits on whitespace, and a quoted string becomes one token with its backslash escapes
     /// removed. Parentheses are not split off, so "(FROM" is one token. An unterminated quote runs
