@@ -4,7 +4,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Smtp;
-using Evribex.Protocols.Smtp.Inbound;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Inbound;
 using Evribex.Security.Outbound;
@@ -37,9 +36,10 @@ public sealed partial class MailDeliveryPipeline
         bool ipRelayGranted,
         bool senderTrustHeadersStripped = false,
         string? dkimPreverifiedAuthenticationResults = null,
-        DsnSubmissionPolicy? dsnPolicy = null,
+        OutboundDsnPolicy? dsnPolicy = null,
         bool requireTls = false,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        bool forceQuarantine = false)
     {
         // An empty, blank or "<>" envelope sender becomes the null reverse path "<>". Later steps
         // test for that exact string.
@@ -60,10 +60,10 @@ public sealed partial class MailDeliveryPipeline
         {
             var bare = MailDeliveryPipeline.ExtractBareEmail(rcptRaw);
 
-            if (_inboundParseDispatcher is not null)
+            if (_inboundParse is not null)
             {
-                var probe = _inboundParseDispatcher.MatchRecipient(bare);
-                if (probe.Mode != InboundParseMatchMode.NoMatch)
+                var probe = _inboundParse.MatchRecipient(bare);
+                if (probe.Mode != Evribex.Core.Abstractions.InboundParseMatchMode.NoMatch)
                     inboundParseMatches.Add((bare, probe));
             }
 
@@ -127,12 +127,11 @@ public sealed partial class MailDeliveryPipeline
                 : null;
             var peekTenant = await _mailStore.GetTenantByIdAsync(authenticatedSender.TenantId, ct).ConfigureAwait(false);
             var outboundDecision = await _outboundGuard.EvaluateAndRecordAsync(
-                envelopeFrom: envFrom == "<>" ? authenticatedSender.Name : envFrom,
-                recipientCount: rawEnvelopeRecipients.Count,
-                sender: authenticatedSender,
-                senderDomain: senderPeekDomain,
-                tenant: peekTenant,
-                credentialExpiresOn: null,
+                envFrom == "<>" ? authenticatedSender.Name : envFrom,
+                rawEnvelopeRecipients.Count,
+                authenticatedSender,
+                senderPeekDomain,
+                peekTenant,
                 cancellationToken: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
@@ -144,7 +143,7 @@ public sealed partial class MailDeliveryPipeline
         else if (ipRelayGranted && externalRecipients.Count > 0 && envFrom != "<>")
         {
             var envDomain = MailDeliveryPipeline.GetDomainPart(envFrom);
-            var sentDomain = _hostedDomains?.GetDomain(envDomain)
+            var sentDomain = _hotPathCache?.GetDomain(envDomain)
                 ?? await _mailStore.GetDomainByNameAsync(envDomain, ct).ConfigureAwait(false);
 
             Tenant? sentTenant = null;
@@ -152,12 +151,11 @@ public sealed partial class MailDeliveryPipeline
                 sentTenant = await _mailStore.GetTenantByIdAsync(sentDomain.TenantId, ct).ConfigureAwait(false);
 
             var outboundDecision = await _outboundGuard.EvaluateAndRecordAsync(
-                envelopeFrom: envFrom,
-                recipientCount: externalRecipients.Count,
-                sender: null,
-                senderDomain: sentDomain,
-                tenant: sentTenant,
-                credentialExpiresOn: null,
+                envFrom,
+                externalRecipients.Count,
+                null,
+                sentDomain,
+                sentTenant,
                 cancellationToken: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
@@ -178,7 +176,7 @@ public sealed partial class MailDeliveryPipeline
 
         // Only external recipients whose domain is local are routed here. Headers are folded into
         // the dictionary once, on first need, and repeated fields are joined with ", ".
-        if (_splitDomainRouter is not null && externalRecipients.Count > 0)
+        if (_splitRouter is not null && externalRecipients.Count > 0)
         {
             Dictionary<string, string>? headerDictionaryForExpansion = null;
             foreach (var splitRcpt in externalRecipients.Distinct(StringComparer.OrdinalIgnoreCase))
@@ -200,7 +198,7 @@ public sealed partial class MailDeliveryPipeline
                     }
                 }
 
-                var splitDecision = _splitDomainRouter.TryResolveSplitRoute(
+                var splitDecision = _splitRouter.TryResolveSplitRoute(
                     splitRcpt,
                     headerDictionaryForExpansion);
                 if (splitDecision.LoopDetected)
@@ -220,8 +218,9 @@ public sealed partial class MailDeliveryPipeline
                         mimeBodyForInspection.MessageId,
                         rawMessageBytes.Length,
                         remoteIp.ToString(),
+                        TlsSummary: null,
                         SmtpStatusCode: 554,
-                        SmtpMessage: $"554 5.4.6 {loopReason}"));
+                        SmtpResponse: $"554 5.4.6 {loopReason}"));
                     return new InboundDeliveryOutcome(false, 554, "5.4.6", loopReason);
                 }
 
@@ -244,8 +243,8 @@ public sealed partial class MailDeliveryPipeline
             var messageDomain = authenticatedSender is not null && envFrom.Contains('@')
                 ? MailDeliveryPipeline.GetDomainPart(envFrom)
                 : serverHostName;
-            mimeBodyForInspection.MessageId = (okForRelay && _outboundMessageTracker is not null)
-                ? _outboundMessageTracker.GenerateSignedMessageId(messageDomain)
+            mimeBodyForInspection.MessageId = (okForRelay && _outboundRecorder is not null)
+                ? _outboundRecorder.GenerateSignedMessageId(messageDomain)
                 : MimeUtils.GenerateMessageId(messageDomain);
         }
 
@@ -270,20 +269,20 @@ public sealed partial class MailDeliveryPipeline
                 .ToArray();
 
             // Signature and disclaimer are applied before outbound DLP.
-            if (_signatureService is not null && envFrom.Contains('@'))
+            if (_centralSignatures is not null && envFrom.Contains('@'))
             {
                 // The flag is true when anyone other than the sender receives the message.
-                await _signatureService.ApplyOutboundSignatureAsync(
+                await _centralSignatures.ApplyOutboundSignatureAsync(
                     mimeBodyForInspection,
                     envFrom,
                     outboundSubmissionRecipients.Length != 0,
                     ct).ConfigureAwait(false);
             }
 
-            if (_disclaimerService is not null && envFrom.Contains('@'))
+            if (_transportRules is not null && envFrom.Contains('@'))
             {
                 var (shouldApplyDisclaimer, disclaimerHtml, disclaimerPlain) =
-                    _disclaimerService.ResolveOutboundDisclaimer(
+                    _transportRules.ResolveOutboundDisclaimer(
                         MailDeliveryPipeline.GetDomainPart(envFrom),
                         outboundSubmissionRecipients.Length == 0);
                 if (shouldApplyDisclaimer)
@@ -294,9 +293,9 @@ public sealed partial class MailDeliveryPipeline
             OutboundMimeNormalizer.EnsureExplicitTransferEncodingsBeforeSigning(mimeBodyForInspection);
 
             // Sending only to oneself produces an empty list, so DLP is skipped.
-            if (_outboundDlp is not null && outboundSubmissionRecipients.Length > 0)
+            if (_dlpEnforcer is not null && outboundSubmissionRecipients.Length > 0)
             {
-                var outboundDlpOutcome = await _outboundDlp.EnforceOutboundAsync(
+                var outboundDlpOutcome = await _dlpEnforcer.EnforceOutboundAsync(
                     mimeBodyForInspection,
                     authenticatedSender,
                     outboundSubmissionRecipients,
@@ -331,9 +330,9 @@ public sealed partial class MailDeliveryPipeline
 
             // Records every raw envelope recipient, local ones included, under the Message-Id
             // possibly generated above.
-            if (_outboundMessageTracker is not null && envFrom != "<>")
+            if (_outboundRecorder is not null && envFrom != "<>")
             {
-                await _outboundMessageTracker.RecordOutboundRecipientsAsync(
+                await _outboundRecorder.RecordOutboundRecipientsAsync(
                     authenticatedSender?.Id,
                     envFrom,
                     rawEnvelopeRecipients,
@@ -344,16 +343,16 @@ public sealed partial class MailDeliveryPipeline
 
         // The inspector sees the modified copy, and IP-relay traffic is flagged as submission just
         // like authenticated traffic.
-        var gatekeeperVerdict = await _inspector.InspectAsync(
+        var gatekeeperVerdict = await _inboundInspector.InspectAsync(
             new InboundInspectionContext(
                 RemoteIp: remoteIp,
                 HeloHost: heloHost,
                 EnvelopeFrom: envFrom,
-                EnvelopeTo: rawEnvelopeRecipients,
-                IsSubmissionPort: okForRelay,
+                EnvelopeRecipients: rawEnvelopeRecipients,
+                IsAuthenticatedSubmission: okForRelay,
                 ServerHostName: serverHostName,
                 Message: mimeBodyForInspection,
-                RawMessage: rawMessageBytes), ct).ConfigureAwait(false);
+                RawMessageBytes: rawMessageBytes), ct).ConfigureAwait(false);
 
         if (gatekeeperVerdict.Disposition == InboundDisposition.Defer)
         {
@@ -372,8 +371,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: deferCode,
-                SmtpMessage: gatekeeperVerdict.SmtpMessage,
+                SmtpResponse: gatekeeperVerdict.SmtpMessage,
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, deferCode, gatekeeperVerdict.SmtpEnhancedCode, gatekeeperVerdict.SmtpMessage);
@@ -395,8 +395,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: rejectCode,
-                SmtpMessage: gatekeeperVerdict.SmtpMessage,
+                SmtpResponse: gatekeeperVerdict.SmtpMessage,
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, rejectCode, gatekeeperVerdict.SmtpEnhancedCode, gatekeeperVerdict.SmtpMessage);
@@ -430,8 +431,8 @@ public sealed partial class MailDeliveryPipeline
         // Applies only when no deliverable recipient remains and the sender is unauthenticated.
         // The message is accepted with 250 and discarded, so the sender sees the same answer as
         // for a normal delivery.
-        if (_spamTrapRegistry is not null && resolvedLocal.Count == 0 && externalRecipients.Count == 0 &&
-            rawEnvelopeRecipients.Any(r => authenticatedSender is null && _spamTrapRegistry.IsSpamTrap(MailDeliveryPipeline.ExtractBareEmail(r))))
+        if (_spamTraps is not null && resolvedLocal.Count == 0 && externalRecipients.Count == 0 &&
+            rawEnvelopeRecipients.Any(r => authenticatedSender is null && _spamTraps.IsTrapAddress(MailDeliveryPipeline.ExtractBareEmail(r))))
         {
             _eventBus.Publish(new MessageTraceRecordedEvent(
                 Guid.CreateVersion7(),
@@ -445,8 +446,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 250,
-                SmtpMessage: "Spam trap: accepted and discarded",
+                SmtpResponse: "Spam trap: accepted and discarded",
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(true, 250, "2.0.0", "OK");
@@ -527,12 +529,12 @@ public sealed partial class MailDeliveryPipeline
         // Runs only for traffic without relay rights. Report-only recipients are included. A
         // failure is published as an event and does not stop delivery, but cancellation still
         // propagates.
-        if (!okForRelay && _deliveryReportInspector is not null &&
+        if (!okForRelay && _inboundReports is not null &&
             (resolvedLocal.Count > 0 || reportOnlyBareRcpts.Count > 0))
         {
             try
             {
-                await _deliveryReportInspector.InspectAsync(
+                await _inboundReports.InspectAsync(
                     envFrom,
                     resolvedLocal.Select(l => l.RcptTo).Concat(reportOnlyBareRcpts).ToArray(),
                     rawBytesForStorage,
@@ -546,11 +548,11 @@ public sealed partial class MailDeliveryPipeline
 
         // A dispatch failure is only published and does not fail the message. The event carries
         // the tenant of the first match.
-        if (_inboundParseDispatcher is not null && inboundParseMatches.Count > 0)
+        if (_inboundParse is not null && inboundParseMatches.Count > 0)
         {
             try
             {
-                await _inboundParseDispatcher.DispatchInboundAsync(
+                await _inboundParse.DispatchInboundAsync(
                     inboundParseMatches,
                     remoteIp,
                     heloHost,
@@ -582,10 +584,11 @@ public sealed partial class MailDeliveryPipeline
                     $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                     rawBytesForStorage.Length,
                     remoteIp.ToString(),
+                    TlsSummary: null,
                     SmtpStatusCode: 250,
-                    SmtpMessage: "250 2.0.0 Accepted for Inbound Parse webhook",
+                    SmtpResponse: "250 2.0.0 Accepted for Inbound Parse webhook",
                     SpamScore: gatekeeperVerdict.SpamScore,
-                    AnalysisFlags: senderService?.Name));
+                    SenderService: senderService?.Name));
 
                 return new InboundDeliveryOutcome(true, 250, "2.0.0", "OK");
             }
@@ -632,24 +635,23 @@ public sealed partial class MailDeliveryPipeline
                         envFrom,
                         commaMerged,
                         backingFuture,
-                        authScheme: 0,
+                        priority: 0,
                         status: QueueItemStatus.Queued,
                         nextAttemptAtUtc: r,
-                        dispatchNote: $"FUTURERELEASE (RFC 4865): {r:yyyy-MM-dd HH:mm:ss} UTC",
-                        cancellationToken: ct)
+                        lastError: $"FUTURERELEASE (RFC 4865): {r:yyyy-MM-dd HH:mm:ss} UTC",
+                        ct: ct)
                     .ConfigureAwait(false);
                 return new InboundDeliveryOutcome(Accepted: true, SmtpCode: 250, SmtpEnhancedCode: "2.0.0",
-                    SmtpMessage: $"Queued for future release at {r:O}", ContentSha256Hex: backingFuture.Sha256Hex);
+                    SmtpMessage: $"Queued for future release at {r:O}", BlobSha256Hex: backingFuture.Sha256Hex);
             }
         }
 
-        var forceQuarantine = false;
         // The hold service applies only to inbound traffic without relay rights that has local
         // recipients.
         if (!okForRelay && gatekeeperVerdict.Disposition == InboundDisposition.Hold &&
-            deliveryRecipientsDeduped.Length != 0 && _inboundHoldService is not null)
+            deliveryRecipientsDeduped.Length != 0 && _gatekeeperHoldHandler is not null)
         {
-            var gatekeeperHold = await _inboundHoldService.HoldIncomingMessageAsync(
+            var gatekeeperHold = await _gatekeeperHoldHandler.HoldIncomingMessageAsync(
                     remoteIp,
                     heloHost,
                     serverHostName,
@@ -676,10 +678,11 @@ public sealed partial class MailDeliveryPipeline
                     $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                     rawBytesForStorage.Length,
                     remoteIp.ToString(),
+                    TlsSummary: null,
                     SmtpStatusCode: gatekeeperHold.SmtpCode,
-                    SmtpMessage: gatekeeperHold.SmtpMessage,
+                    SmtpResponse: gatekeeperHold.SmtpMessage,
                     SpamScore: gatekeeperVerdict.SpamScore,
-                    AnalysisFlags: senderService?.Name));
+                    SenderService: senderService?.Name));
                 return new InboundDeliveryOutcome(gatekeeperHold.AcceptedInSmtp, gatekeeperHold.SmtpCode,
                     gatekeeperHold.SmtpEnhancedCode, gatekeeperHold.SmtpMessage);
             }
@@ -722,8 +725,9 @@ public sealed partial class MailDeliveryPipeline
                 mimeBodyForInspection.MessageId,
                 rawMessageBytes.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 550,
-                SmtpMessage: $"550 5.7.1 Sieve reject: {reason}",
+                SmtpResponse: $"550 5.7.1 Sieve reject: {reason}",
                 SpamScore: gatekeeperVerdict.SpamScore));
 
             return new InboundDeliveryOutcome(false, 550, "5.7.1", reason);
@@ -790,7 +794,7 @@ public sealed partial class MailDeliveryPipeline
         if (deliveryTargets.Length != 0)
         {
             spoolStream.Position = 0;
-            sharedContent = await _contentExtractor.ExtractStage1Async(spoolStream, ct).ConfigureAwait(false);
+            sharedContent = await _documentExtractor.ExtractStage1Async(spoolStream, ct).ConfigureAwait(false);
         }
 
         foreach (var (user, bareRcpt) in deliveryTargets)
@@ -823,10 +827,11 @@ public sealed partial class MailDeliveryPipeline
                 $"<{mimeBodyForInspection.MessageId?.Trim('<', '>')}>",
                 rawBytesForStorage.Length,
                 remoteIp.ToString(),
+                TlsSummary: null,
                 SmtpStatusCode: 250,
-                SmtpMessage: junkFlagged ? $"Delivered to Junk (score {gatekeeperVerdict.SpamScore:F1})" : "250 2.0.0 Delivered to local mailbox",
+                SmtpResponse: junkFlagged ? $"Delivered to Junk (score {gatekeeperVerdict.SpamScore:F1})" : "250 2.0.0 Delivered to local mailbox",
                 SpamScore: gatekeeperVerdict.SpamScore,
-                AnalysisFlags: senderService?.Name));
+                SenderService: senderService?.Name));
         }
 
         // Success notices are sent only for non-junk mail from a non-null, bounce-safe sender that
@@ -936,7 +941,7 @@ public sealed partial class MailDeliveryPipeline
                         : await this._blobStore.PutAsync(new MemoryStream(blobNeededVerp, false),
                                 new BlobWriteRequest { LockMode = BlobLockMode.None }, ct)
                             .ConfigureAwait(false);
-                    var verpDomainRow = _hostedDomains?.GetDomain(verpBareDomain) ??
+                    var verpDomainRow = _hotPathCache?.GetDomain(verpBareDomain) ??
                                         await this._mailStore.GetDomainByNameAsync(verpBareDomain, ct).ConfigureAwait(false);
                     // Without a sender tenant, the tenant of the recipient's domain is used.
                     await this.EnqueueExternalAsync(
@@ -945,7 +950,7 @@ public sealed partial class MailDeliveryPipeline
                             verpRecipients,
                             verpDescriptorOut,
                             0,
-                            cancellationToken: ct)
+                            ct: ct)
                         .ConfigureAwait(false);
                 }
 
@@ -965,7 +970,7 @@ public sealed partial class MailDeliveryPipeline
                             unmatchedEmail,
                             unmatchedDescriptor,
                             0,
-                            cancellationToken: ct)
+                            ct: ct)
                         .ConfigureAwait(false);
                 }
             }
@@ -983,13 +988,13 @@ public sealed partial class MailDeliveryPipeline
                         recipientEmails,
                         smtpSendDescriptor,
                         0,
-                        cancellationToken: ct)
+                        ct: ct)
                     .ConfigureAwait(false);
             }
         }
 
         // The reply shows the first 12 hex characters of the stored blob's SHA-256.
         return new InboundDeliveryOutcome(true, 250, "2.0.0",
-            "OK queued as " + descriptor.Sha256Hex.Substring(0, 12), ContentSha256Hex: descriptor.Sha256Hex);
+            "OK queued as " + descriptor.Sha256Hex.Substring(0, 12), BlobSha256Hex: descriptor.Sha256Hex);
     }
 }
