@@ -36,6 +36,35 @@ public static class LargeBodyGate
             || path.StartsWith("/dav", StringComparison.OrdinalIgnoreCase)
                 ? Kind.Protocol : Kind.None;
 
+    /// <summary>The outcome of <see cref="Evaluate"/> for one request body.</summary>
+    public abstract record Decision
+    {
+        /// <summary>The body fits the default limit; nothing to decide.</summary>
+        public sealed record WithinDefault : Decision;
+
+        /// <summary>An administrator's upload to a large-body route, allowed up to the admin limit.</summary>
+        public sealed record AdminAllowed(long LimitBytes) : Decision;
+
+        /// <summary>Too large for this caller and route: answered 413.</summary>
+        public sealed record Reject : Decision;
+    }
+
+    /// <summary>
+    /// Decides on a declared body size above the default limit: administrators may send a body
+    /// with POST, PUT or PATCH to a large-body route (<see cref="Classify"/>) up to the admin
+    /// limit; every other request above the default limit is rejected.
+    /// </summary>
+    public static Decision Evaluate(long contentLength, long defaultLimit, long adminLimit,
+        PathString path, string method, bool isSystemAdmin, bool isDomainAdmin)
+    {
+        if (contentLength <= defaultLimit) return new Decision.WithinDefault();
+        var carriesBody = HttpMethods.IsPost(method) || HttpMethods.IsPut(method) || HttpMethods.IsPatch(method);
+        if ((isSystemAdmin || isDomainAdmin) && carriesBody
+            && Classify(path.Value ?? string.Empty) != Kind.None && contentLength <= adminLimit)
+            return new Decision.AdminAllowed(adminLimit);
+        return new Decision.Reject();
+    }
+
     /// <summary>
     /// May a large request be answered 401 BEFORE its body is read? Only for <c>/api/*</c>, and only
     /// when the declared Content-Length is above the anonymous limit.
