@@ -325,6 +325,7 @@ namespace Evribex.Protocols.Mapi
         public const uint MessageRecipients    = 0x0E12000D; // edkmdb PR_MESSAGE_RECIPIENTS
         public const uint ExceptionReplaceTime = 0x7FF90040; // edkmdb PR_EXCEPTION_REPLACETIME
         public const uint DeferredDeliveryTime = 0x000F0040; // edkmdb PR_DEFERRED_DELIVERY_TIME
+        public const uint DeferredSendTime     = 0x3FEF0040; // edkmdb PR_DEFERRED_SEND_TIME
 
         /// <summary>
         /// The 0x001E suffix is PT_STRING8, an 8-bit string, unlike the UTF-16 0x001F tags above.

@@ -25,22 +25,22 @@ public sealed partial class RopExecutor
     {
         var subject = mime.Subject ?? string.Empty;
         var (prefix, normalized) = MapiMailbox.SplitSubject(subject);
-        p.Set(MapiIds.PropTag.MessageClass, "IPM.Note");
-        p.Set(MapiIds.PropTag.Subject, subject);
-        p.Set(MapiIds.PropTag.SubjectPrefix, prefix);
-        p.Set(MapiIds.PropTag.NormalizedSubject, normalized);
+        p.Set(PropTags.MessageClass, "IPM.Note");
+        p.Set(PropTags.Subject, subject);
+        p.Set(PropTags.SubjectPrefix, prefix);
+        p.Set(PropTags.NormalizedSubject, normalized);
         p.Set(0x0070_001F, normalized); // PidTagConversationTopic
-        p.Set(MapiIds.PropTag.MessageFlags, 1); // read
+        p.Set(PropTags.MessageFlags, 1); // read
         // MimeKit gives the id without angle brackets, so they are added back.
         if (!string.IsNullOrEmpty(mime.MessageId))
         {
-            p.Set(MapiIds.PropTag.InternetMessageId, "<" + mime.MessageId + ">");
+            p.Set(PropTags.InternetMessageId, "<" + mime.MessageId + ">");
         }
         // Without a usable Date header MimeKit leaves MinValue. Both times are then left unset.
         if (mime.Date != DateTimeOffset.MinValue)
         {
-            p.Set(MapiIds.PropTag.ClientSubmitTime, mime.Date.UtcDateTime);
-            p.Set(MapiIds.PropTag.MessageDeliveryTime, mime.Date.UtcDateTime);
+            p.Set(PropTags.ClientSubmitTime, mime.Date.UtcDateTime);
+            p.Set(PropTags.MessageDeliveryTime, mime.Date.UtcDateTime);
         }
         // Only the first From mailbox is used. Without one, no sender properties are set.
         if (mime.From.Mailboxes.FirstOrDefault() is { } from)
@@ -65,11 +65,11 @@ public sealed partial class RopExecutor
                 p.Set(searchKeyTag, MapiIds.SearchKey("SMTP", from.Address));
             }
         }
-        p.Set(MapiIds.PropTag.DisplayTo, MapiMailbox.DisplayList(mime.To.ToString()));
-        p.Set(MapiIds.PropTag.DisplayCc, MapiMailbox.DisplayList(mime.Cc.ToString()));
+        p.Set(PropTags.DisplayTo, MapiMailbox.DisplayList(mime.To.ToString()));
+        p.Set(PropTags.DisplayCc, MapiMailbox.DisplayList(mime.Cc.ToString()));
         // Low maps to 0 and High to 2. Normal and any other value map to 1.
-        p.Set(MapiIds.PropTag.Importance, mime.Importance switch { MessageImportance.Low => 0, MessageImportance.High => 2, _ => 1 });
-        p.Set(MapiIds.PropTag.HasAttachments, mime.Attachments.Any());
+        p.Set(PropTags.Importance, mime.Importance switch { MessageImportance.Low => 0, MessageImportance.High => 2, _ => 1 });
+        p.Set(PropTags.HasAttachments, mime.Attachments.Any());
     }
 
     /// <summary>Resolve an attachment's embedded message — the in-memory
@@ -109,7 +109,7 @@ public sealed partial class RopExecutor
         ApplyMimeContent(m, mime);
         m.Props.Set(0x0FFE_0003, 5); // PidTagObjectType: message
         // The size is the raw EML length, so a 2,048-byte source gives 2048.
-        m.Props.Set(MapiIds.PropTag.MessageSize, bytes.Length);
+        m.Props.Set(PropTags.MessageSize, bytes.Length);
         return m;
     }
 
@@ -188,11 +188,11 @@ public sealed partial class RopExecutor
             };
             // Creation and modification time share one timestamp.
             var now = DateTime.UtcNow;
-            msg.Props.Set(MapiIds.PropTag.MessageClass, "IPM.Note");
-            msg.Props.Set(MapiIds.PropTag.MessageFlags, 0x0008); // unsent
+            msg.Props.Set(PropTags.MessageClass, "IPM.Note");
+            msg.Props.Set(PropTags.MessageFlags, 0x0008); // unsent
             msg.Props.Set(0x3007_0040, now); // PidTagCreationTime
             msg.Props.Set(0x3008_0040, now); // PidTagLastModificationTime
-            msg.Props.Set(MapiIds.PropTag.Importance, 1);
+            msg.Props.Set(PropTags.Importance, 1);
             msg.Props.Set(0x3FFD_0003, 65001); // PidTagMessageCodepage: UTF-8
         }
         else
@@ -200,15 +200,15 @@ public sealed partial class RopExecutor
             throw new RopException(0x8004_010F, null); // MAPI_E_NOT_FOUND
         }
         // The attachment is marked embedded-message on every open, read-only included.
-        a.Props.Set(MapiIds.PropTag.AttachMethod, 5);
+        a.Props.Set(PropTags.AttachMethod, 5);
         SetOutput(r, msg, a);
         WriteHeader(w, r);
         w.WriteByte(0x00); // Reserved
         w.WriteUInt64(0);  // MessageId — embedded messages have none
         w.WriteByte(0x01); // HasNamedProperties
-        WriteTypedString(w, msg.Props.GetValue<string>(MapiIds.PropTag.SubjectPrefix));
-        WriteTypedString(w, msg.Props.GetValue<string>(MapiIds.PropTag.NormalizedSubject)
-                            ?? msg.Props.GetValue<string>(MapiIds.PropTag.Subject));
+        WriteTypedString(w, msg.Props.GetValue<string>(PropTags.SubjectPrefix));
+        WriteTypedString(w, msg.Props.GetValue<string>(PropTags.NormalizedSubject)
+                            ?? msg.Props.GetValue<string>(PropTags.Subject));
         // The count is clamped to the largest value a ushort can hold.
         w.WriteUInt16((ushort)Math.Min(msg.Recipients.Count, ushort.MaxValue));
         w.WriteUInt16((ushort)RecipientColumns.Length);
@@ -247,20 +247,20 @@ public sealed partial class RopExecutor
         // The stale source bytes are cleared. EmbeddedEmlAsync then rebuilds the EML from this
         // object.
         a.EmbeddedEml = null; // built at serialization from the object
-        var display = msg.Props.GetValue<string>(MapiIds.PropTag.Subject)
-                      ?? ((msg.Props.GetValue<string>(MapiIds.PropTag.SubjectPrefix) ?? string.Empty)
-                          + (msg.Props.GetValue<string>(MapiIds.PropTag.NormalizedSubject) ?? string.Empty));
-        a.Props.Set(MapiIds.PropTag.AttachMethod, 5);          // afEmbeddedMessage
+        var display = msg.Props.GetValue<string>(PropTags.Subject)
+                      ?? ((msg.Props.GetValue<string>(PropTags.SubjectPrefix) ?? string.Empty)
+                          + (msg.Props.GetValue<string>(PropTags.NormalizedSubject) ?? string.Empty));
+        a.Props.Set(PropTags.AttachMethod, 5);          // afEmbeddedMessage
         // An existing display name is kept. Otherwise Subject is used, then prefix plus normalized
         // subject, and "message" when both are empty.
-        a.Props.SetIfAbsent(MapiIds.PropTag.DisplayNameW, display.Length > 0 ? display : "message");
-        a.Props.Set(MapiIds.PropTag.AttachMimeTag, "message/rfc822");
+        a.Props.SetIfAbsent(PropTags.DisplayName, display.Length > 0 ? display : "message");
+        a.Props.Set(PropTags.AttachMimeTag, "message/rfc822");
         a.Dirty = true;
         var parent = a.Message;
-        parent.Props.Set(MapiIds.PropTag.HasAttachments, true);
+        parent.Props.Set(PropTags.HasAttachments, true);
         // OR-ing in 0x10 keeps the other flag bits as they were.
-        parent.Props.Set(MapiIds.PropTag.MessageFlags,
-            parent.Props.GetValue<int>(MapiIds.PropTag.MessageFlags) | 0x10); // hasAttach on the item
+        parent.Props.Set(PropTags.MessageFlags,
+            parent.Props.GetValue<int>(PropTags.MessageFlags) | 0x10); // hasAttach on the item
         parent.ChangedIds.Add(0x0E1B); // PidTagHasAttachments rides this id
         // Adding only when absent keeps repeated saves from listing the attachment twice.
         if (!parent.Attachments.Contains(a))
@@ -377,14 +377,14 @@ public sealed partial class RopExecutor
         }, ct).ConfigureAwait(false);
         var props = new List<MapiStoredProperty>
         {
-            PropertyBag.Encode(new PropValue(MapiIds.PropTag.DisplayNameW, name)),
+            PropertyBag.Encode(new PropValue(PropTags.DisplayName, name)),
         };
         // A comment is stored only when it is non-empty.
         if (r.Comment.Length > 0)
         {
-            props.Add(PropertyBag.Encode(new PropValue(MapiIds.PropTag.Comment, r.Comment)));
+            props.Add(PropertyBag.Encode(new PropValue(PropTags.Comment, r.Comment)));
         }
-        props.Add(PropertyBag.Encode(new PropValue(MapiIds.PropTag.FolderType, (int)r.FolderType)));
+        props.Add(PropertyBag.Encode(new PropValue(PropTags.FolderType, (int)r.FolderType)));
         await _mapi.SetPropertiesAsync(mailbox.Owner.Id, key, props, ct).ConfigureAwait(false);
         // The cache is invalidated before the read-back, so the new key can be found.
         mailbox.Invalidate();
@@ -436,7 +436,7 @@ public sealed partial class RopExecutor
         // These properties are removed so the folder no longer carries its native name, container
         // class and folder type.
         await _mapi.DeletePropertiesAsync(mailbox.Owner.Id, newKey,
-            [MapiIds.PropTag.DisplayNameW, MapiIds.PropTag.ContainerClass, MapiIds.PropTag.FolderType], ct).ConfigureAwait(false);
+            [PropTags.DisplayName, PropTags.ContainerClass, PropTags.FolderType], ct).ConfigureAwait(false);
         mailbox.Invalidate();
         var fresh = await mailbox.GetFolderByKeyAsync(newKey, ct).ConfigureAwait(false);
         // If the rekeyed folder cannot be read back, the original folder object is returned.

@@ -66,7 +66,7 @@ public sealed partial class RopExecutor
     {
         var queue = _services.Outbound;
         if (queue == null) return false;
-        var due = msg.Props.GetValue<DateTime>(PropertyTag.DeferredSendTime);
+        var due = msg.Props.GetValue<DateTime>(PropTags.DeferredSendTime);
         // A year at or before 1601 counts as an unset time. A due time 30 seconds away or less is
         // not held either, and false is returned.
         if (due.Year <= 1601 || due <= DateTime.UtcNow.AddSeconds(30)) return false;
@@ -78,7 +78,7 @@ public sealed partial class RopExecutor
         var mailbox = logon.Mailbox;
         // The Submit flag is set before saving so the stored copy carries it. AbortSubmitAsync
         // clears it again.
-        msg.Props.Set(PropertyTag.MessageFlags, msg.Props.GetValue<int>(PropertyTag.MessageFlags) | (int)MessageFlags.Submit);
+        msg.Props.Set(PropTags.MessageFlags, msg.Props.GetValue<int>(PropTags.MessageFlags) | (int)MessageFlags.Submit);
         var globCnt = await _mapi.AllocateGlobCntAsync(mailbox.Owner.Id, 1, ct).ConfigureAwait(false);
         await SaveMessageAsync(msg, globCnt, ct).ConfigureAwait(false);
         var entry = new MapiOutboundQueue.Entry(mailbox.Owner.Id, msg.Key, new DateTimeOffset(due, TimeSpan.Zero), prepared);
@@ -129,9 +129,9 @@ public sealed partial class RopExecutor
         var props = await _mapi.GetPropertiesAsync(mailbox.Owner.Id, key, ct).ConfigureAwait(false);
         var bag = new PropertyBag();
         bag.Overlay(props, null);
-        var flags = bag.GetValue<int>(PropertyTag.MessageFlags) & ~(int)MessageFlags.Submit;
+        var flags = bag.GetValue<int>(PropTags.MessageFlags) & ~(int)MessageFlags.Submit;
         await _mapi.SetPropertiesAsync(mailbox.Owner.Id, key,
-            [PropertyBag.Encode(new PropValue(PropertyTag.MessageFlags, flags))], ct).ConfigureAwait(false);
+            [PropertyBag.Encode(new PropValue(PropTags.MessageFlags, flags))], ct).ConfigureAwait(false);
         // The hold property is dropped so a later restore cannot queue the message again.
         await _mapi.DeletePropertiesAsync(mailbox.Owner.Id, key, [0x7DF60102u], ct).ConfigureAwait(false);
         await MapiChangeTracker.BumpAsync(_mapi, mailbox.Owner.Id, key, ct).ConfigureAwait(false);
@@ -167,8 +167,8 @@ public sealed partial class RopExecutor
         }
         WriteHeader(w, r);
         w.WriteByte(1);
-        WriteTypedString(w, msg.Props.GetValue<string>(PropertyTag.SubjectPrefix));
-        WriteTypedString(w, msg.Props.GetValue<string>(PropertyTag.NormalizedSubject) ?? msg.Props.GetValue<string>(PropertyTag.Subject));
+        WriteTypedString(w, msg.Props.GetValue<string>(PropTags.SubjectPrefix));
+        WriteTypedString(w, msg.Props.GetValue<string>(PropTags.NormalizedSubject) ?? msg.Props.GetValue<string>(PropTags.Subject));
         w.WriteUInt16((ushort)Math.Min(msg.Recipients.Count, ushort.MaxValue));
         w.WriteUInt16((ushort)RecipientColumns.Length);
         foreach (var c in RecipientColumns) w.WriteUInt32(c);
@@ -319,14 +319,14 @@ public sealed partial class RopExecutor
     private static TableRow PermissionRow(long memberId, string name, uint rights, byte[] entryId)
     {
         var p = new PropertyBag();
-        p.Set(PropertyTag.MemberId, memberId);
-        p.Set(PropertyTag.MemberName, name);
-        p.Set(PropertyTag.MemberRights, (int)rights);
-        p.Set(PropertyTag.EntryId, entryId);
-        p.Set(PropertyTag.RowType, 1);
+        p.Set(PropTags.MemberId, memberId);
+        p.Set(PropTags.MemberName, name);
+        p.Set(PropTags.MemberRights, (int)rights);
+        p.Set(PropTags.EntryId, entryId);
+        p.Set(PropTags.RowType, 1);
         // The row ID and instance key both come from the member ID. Anonymous (-1) becomes row ID
         // 0xFFFFFFFFFFFFFFFF.
-        p.Set(PropertyTag.InstanceKey, BitConverter.GetBytes(memberId));
+        p.Set(PropTags.InstanceKey, BitConverter.GetBytes(memberId));
         return new TableRow(0, (ulong)memberId, p);
     }
 }

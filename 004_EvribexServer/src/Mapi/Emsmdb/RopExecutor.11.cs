@@ -32,7 +32,7 @@ public sealed partial class RopExecutor
         {
             if (row.Flags != 0x01 && row.Flags != 0x02 && row.Flags != 0x04)
             {
-                throw new RopException(MapiError.InvalidParameter);
+                throw new RopException(MapiError.InvalidParam);
             }
         }
         if (IsFreeBusyData(folderObj.Folder))
@@ -59,7 +59,7 @@ public sealed partial class RopExecutor
         var withFreeBusy = (r.ModifyFlags & 0x02) != 0;
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, kind, resourceId, ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
         var existing = sharing.ListGrantsByOwner(owner.Id, kind).Where(GrantCoversResource).ToList();
         if ((r.ModifyFlags & 0x01) != 0)
@@ -74,10 +74,10 @@ public sealed partial class RopExecutor
         var changed = 0;
         foreach (var row in r.Rows)
         {
-            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberId).Value as long?;
+            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberId).Value as long?;
             // A missing rights value means no rights. The int-to-uint cast keeps the bit pattern,
             // so -1 becomes 0xFFFFFFFF.
-            var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberRights).Value as int? ?? 0);
+            var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberRights).Value as int? ?? 0);
             switch (row.Flags)
             {
                 // A ROW_ADD with neither a non-empty EntryId nor member id 0 grants nothing, yet
@@ -85,7 +85,7 @@ public sealed partial class RopExecutor
                 case 0x01:
                 {
                     // A named member: the EntryId names the address book entry.
-                    if (row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberEntryId).Value is byte[] entryId && entryId.Length > 0)
+                    if (row.Values.FirstOrDefault(v => v.Tag == PropTags.EntryId).Value is byte[] entryId && entryId.Length > 0)
                     {
                         // An EntryId that does not parse or map to a principal fails with
                         // NotFound. Rows before it in this request have already been applied.
@@ -106,7 +106,7 @@ public sealed partial class RopExecutor
                 case 0x02:
                     if (memberId is not { } mid)
                     {
-                        throw new RopException(MapiError.InvalidParameter);
+                        throw new RopException(MapiError.InvalidParam);
                     }
                     // A member id that resolves to no grantee is skipped without error.
                     if (MemberGrantee(mid) is { } target)
@@ -117,7 +117,7 @@ public sealed partial class RopExecutor
                 case 0x04:
                     if (memberId is not { } did)
                     {
-                        throw new RopException(MapiError.InvalidParameter);
+                        throw new RopException(MapiError.InvalidParam);
                     }
                     if (MemberGrantee(did) is { } removed)
                     {
@@ -146,7 +146,7 @@ public sealed partial class RopExecutor
         var (kind, resourceId) = MapiAccess.ResourceOf(permissionFolder) ?? (ShareResourceKind.Calendar, "default");
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, kind, resourceId, ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
 
         // FreeBusyData follows the permissions of its calendar; accepting the rows keeps
@@ -160,7 +160,7 @@ public sealed partial class RopExecutor
         // rights the owner's mapped grants already give; any difference is refused.
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, ShareResourceKind.Mailbox, "*", ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
         // Maps member id to the union of all grants for that member. Tenant grants form the
         // Default row (member 0), and grantee kinds that map to -1 are left out.
@@ -200,10 +200,10 @@ public sealed partial class RopExecutor
         var wanted = (r.ModifyFlags & 0x01) != 0 ? new Dictionary<long, SharePermissions>() : new Dictionary<long, SharePermissions>(current);
         foreach (var row in r.Rows)
         {
-            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberId).Value as long?;
+            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberId).Value as long?;
             // An EntryId is turned into a member id so it can be matched against the keys of
             // current.
-            if (row.Flags == 0x01 && row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberEntryId).Value is byte[] entryId && entryId.Length > 0)
+            if (row.Flags == 0x01 && row.Values.FirstOrDefault(v => v.Tag == PropTags.EntryId).Value is byte[] entryId && entryId.Length > 0)
             {
                 var dn = MapiIds.ParseAddressBookEntryId(entryId);
                 var principalId = dn is null ? (Guid?)null : MapiIds.PrincipalIdFromDn(dn);
@@ -219,7 +219,7 @@ public sealed partial class RopExecutor
             }
             if (memberId is not { } member)
             {
-                throw new RopException(MapiError.InvalidParameter);
+                throw new RopException(MapiError.InvalidParam);
             }
             // Member -1 is never a member of the table, so a row for it is ignored.
             if (member == -1)
@@ -232,7 +232,7 @@ public sealed partial class RopExecutor
             }
             else
             {
-                var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberRights).Value as int? ?? 0);
+                var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberRights).Value as int? ?? 0);
                 wanted[member] = MapiRights.FromMemberRights(rights);
             }
         }

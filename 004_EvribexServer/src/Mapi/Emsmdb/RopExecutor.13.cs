@@ -66,22 +66,22 @@ public sealed partial class RopExecutor
         foreach (var e in state.Rules.OrderBy(e => e.Sequence).ThenBy(e => e.Id))
         {
             var b = new PropertyBag();
-            b.Set(PropTag.RuleId, e.Id);
-            b.Set(PropTag.RuleSequence, e.Sequence);
+            b.Set(PropTags.RuleId, e.Id);
+            b.Set(PropTags.RuleSequence, e.Sequence);
             // Client-only rules are shown with the Error state bit plus a RuleError value.
-            b.Set(PropTag.RuleState, e.ClientOnly ? e.State | MapiRuleState.Error : e.State);
-            b.Set(PropTag.RuleUserFlags, e.UserFlags);
-            b.Set(PropTag.RuleLevel, e.Level);
-            b.Set(PropTag.RuleName, e.Name);
-            b.Set(PropTag.RuleProvider, e.Provider);
-            b.Set(PropTag.RuleProviderData, e.ProviderData ?? Array.Empty<byte>());
-            b.Set(PropTag.RuleCondition, e.Condition);
-            b.Set(PropTag.RuleActions, e.Actions);
+            b.Set(PropTags.RuleState, e.ClientOnly ? e.State | MapiRuleState.Error : e.State);
+            b.Set(PropTags.RuleUserFlags, e.UserFlags);
+            b.Set(PropTags.RuleLevel, e.Level);
+            b.Set(PropTags.RuleName, e.Name);
+            b.Set(PropTags.RuleProvider, e.Provider);
+            b.Set(PropTags.RuleProviderData, e.ProviderData ?? Array.Empty<byte>());
+            b.Set(PropTags.RuleCondition, e.Condition);
+            b.Set(PropTags.RuleActions, e.Actions);
             if (e.ClientOnly)
-                b.Set(PropTag.RuleError, 4);
-            b.Set(PropTag.RowType, 1);
+                b.Set(PropTags.RuleError, 4);
+            b.Set(PropTags.RowType, 1);
             // The long id as 8 bytes in machine byte order.
-            b.Set(PropTag.InstanceKey, BitConverter.GetBytes(e.Id));
+            b.Set(PropTags.InstanceKey, BitConverter.GetBytes(e.Id));
             rows.Add(new TableRow(0, (ulong)e.Id, b, 0));
         }
         Note($"rules {rows.Count} client-only {state.Rules.Count(e => e.ClientOnly)}");
@@ -92,7 +92,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var mailbox = fo.Logon.Mailbox;
-        if (fo.Folder.Special != MapiSpecialFolder.Inbox) throw new RopException(ec.Unsupported);
+        if (fo.Folder.Special != MapiSpecialFolder.Inbox) throw new RopException(MapiError.NotSupported);
         Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
         var owner = mailbox.Owner;
         // Sync first so the row ids the client sends refer to the current entries.
@@ -103,7 +103,7 @@ public sealed partial class RopExecutor
         {
             // With no RuleId in the row, id is null and no entry matches, so Modify and Remove
             // report NotFound.
-            var id = row.Values.FirstOrDefault(v => v.Tag == PropTag.RuleId).Value is long l ? l : (long?)null;
+            var id = row.Values.FirstOrDefault(v => v.Tag == PropTags.RuleId).Value is long l ? l : (long?)null;
             switch (row.Flags)
             {
                 case ModifyRowsFlags.Add:
@@ -117,15 +117,15 @@ public sealed partial class RopExecutor
                     break;
                 case ModifyRowsFlags.Modify:
                     var m = state.Rules.FirstOrDefault(x => x.Id == id)
-                            ?? throw new RopException(ec.NotFound);
+                            ?? throw new RopException(MapiError.NotFound);
                     Update(m, row.Values);
                     break;
                 case ModifyRowsFlags.Remove:
                     if (state.Rules.RemoveAll(x => x.Id == id) == 0)
-                        throw new RopException(ec.NotFound);
+                        throw new RopException(MapiError.NotFound);
                     break;
                 default:
-                    throw new RopException(ec.InvalidParam);
+                    throw new RopException(MapiError.InvalidParam);
             }
         }
         var ctx = await RuleContextAsync(mailbox, ct);
@@ -180,7 +180,7 @@ public sealed partial class RopExecutor
         // scripts are rewritten.
         if (!custom)
         {
-            var rules = _services.Rules ?? throw new RopException(ec.Unsupported);
+            var rules = _services.Rules ?? throw new RopException(MapiError.NotSupported);
             // The freshly loaded principal is preferred and the logon's owner is the fallback.
             var ch = await _mail.GetPrincipalByIdAsync(owner.Id, ct) ?? owner;
             await rules.RecompilePrincipalSieveAsync(ch, visual, ct);
@@ -195,7 +195,7 @@ public sealed partial class RopExecutor
     {
         // MessageStore PidTagOOFState: BOOL; it only toggles the principal's vacation flag,
         // the existing vacation message and dates stay as they are.
-        if (values.FirstOrDefault(v => v.Tag == PropTag.OofState).Value is not bool oof) return;
+        if (values.FirstOrDefault(v => v.Tag == PropTags.OutOfOfficeState).Value is not bool oof) return;
         var account = await _mail.GetPrincipalByIdAsync(mailbox.Owner.Id, ct);
         // An unchanged flag skips both the write and the recompilation.
         if (account is null || account.VacationEnabled == oof) return;
@@ -219,7 +219,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var mailbox = fo.Logon.Mailbox;
-        if (fo.Folder.Source != MapiFolderSource.MapiNative) throw new RopException(ec.Unsupported);
+        if (fo.Folder.Source != MapiFolderSource.MapiNative) throw new RopException(MapiError.NotSupported);
         // A criteria folder is mutated only by its owner, an admin, or a write delegate
         // (each folder carries its own effective share).
         Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
@@ -229,9 +229,9 @@ public sealed partial class RopExecutor
         // criteria untouched.
         foreach (var id in r.FolderIds)
         {
-            var f = await mailbox.GetFolderAsync(id, ct) ?? throw new RopException(ec.NotFound);
+            var f = await mailbox.GetFolderAsync(id, ct) ?? throw new RopException(MapiError.NotFound);
             // A search folder cannot search itself.
-            if (f.Key == fo.Folder.Key) throw new RopException(ec.InvalidParam);
+            if (f.Key == fo.Folder.Key) throw new RopException(MapiError.InvalidParam);
         }
         var previous = await LoadSearchCriteriaAsync(mailbox, fo.Folder, ct);
         SearchCriteria? criteria;
@@ -241,9 +241,9 @@ public sealed partial class RopExecutor
         }
         catch (MapiFormatException)
         {
-            throw new RopException(ec.InvalidParam);
+            throw new RopException(MapiError.InvalidParam);
         }
-        if (criteria is null) throw new RopException(ec.NotInitialized);
+        if (criteria is null) throw new RopException(MapiError.NotInitialized);
         // Criteria are managed state: one restriction blob, one explicit-scope blob, their
         // search flags in their own container-row property.
         await _mapi.SetPropertiesAsync(mailbox.Owner.Id, fo.Folder.Key, new[]
@@ -330,7 +330,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var criteria = await LoadSearchCriteriaAsync(fo.Logon.Mailbox, fo.Folder, ct)
-                       ?? throw new RopException(ec.NotInitialized);
+                       ?? throw new RopException(MapiError.NotInitialized);
         WriteHeader(w, r);
         // RestrictionDataSize is wire-capped at 0xFFFF; the echoed FolderIds and the
         // wire-view SearchFlags follow.

@@ -21,16 +21,16 @@ public sealed partial class RopExecutor
         TableObject table;
         switch (r.RopId)
         {
-            case RopIds.GetHierarchyTable:
+            case RopId.GetHierarchyTable:
                 {
-                    if (parent is not FolderObject ho) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not FolderObject ho) throw new RopException(MapiError.NotSupported);
                     table = new TableObject { Logon = ho.Logon, Kind = TableKind.Hierarchy, Folder = ho.Folder, Flags = r.TableFlags };
                     break;
                 }
 
-            case RopIds.GetContentsTable:
+            case RopId.GetContentsTable:
                 {
-                    if (parent is not FolderObject fo) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not FolderObject fo) throw new RopException(MapiError.NotSupported);
                     // Free/busy-only readers skip the Read check; LoadRowsAsync later reduces
                     // their rows to free/busy properties.
                     var freeBusyOnly = IsFreeBusyOnly(fo.Logon.Mailbox, fo.Folder);
@@ -55,15 +55,15 @@ public sealed partial class RopExecutor
                     break;
                 }
 
-            case RopIds.GetAttachmentTable:
+            case RopId.GetAttachmentTable:
                 {
-                    if (parent is not MessageObject mo) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not MessageObject mo) throw new RopException(MapiError.NotSupported);
                     await EnsureMessageContentAsync(mo, ct).ConfigureAwait(false);
                     table = new TableObject { Logon = mo.Logon, Kind = TableKind.Attachments, Message = mo, Flags = r.TableFlags };
                     break;
                 }
 
-            case RopIds.GetRulesTable:
+            case RopId.GetRulesTable:
                 {
                     var rulesFolder = parent as FolderObject;
                     if (rulesFolder is not null)
@@ -101,7 +101,7 @@ public sealed partial class RopExecutor
         }
 
         WriteHeader(w, r);
-        if (r.RopId is RopIds.GetHierarchyTable or RopIds.GetContentsTable)
+        if (r.RopId is RopId.GetHierarchyTable or RopId.GetContentsTable)
         {
             // Only hierarchy and contents tables reply with a row count. Loading the rows here
             // also caches them in t.Rows.
@@ -334,9 +334,9 @@ public sealed partial class RopExecutor
     /// </summary>
     private static void AddRowMarkers(PropertyBag props)
     {
-        props.Set(PropTag.RowType, 0x00000001);
+        props.Set(PropTags.RowType, 0x00000001);
         props.Set(0x30050003u, 0); // PidTagDepth
-        props.Set(PropTag.InstanceNum, 0);
+        props.Set(PropTags.InstanceNum, 0);
     }
 
     private TableObject Table(RopRequest r)
@@ -347,7 +347,7 @@ public sealed partial class RopExecutor
     private void SetColumns(RopSetColumnsRequest r, MapiWriter w)
     {
         // An empty column list is rejected.
-        var t = Table(r); if (r.Tags.Length == 0) { throw new RopException(MapiStatus.InvalidParameter); }
+        var t = Table(r); if (r.Tags.Length == 0) { throw new RopException(MapiError.InvalidParam); }
 
         t.Columns = r.Tags;
         if (_session.HierarchyTables.ContainsKey(_handles[r.InputHandleIndex]))
@@ -368,7 +368,7 @@ public sealed partial class RopExecutor
         // categorized with 3 expanded is not.
         if (r.CategorizedCount > r.Sorts.Count || r.ExpandedCount > r.CategorizedCount)
         {
-            throw new RopException(MapiStatus.InvalidParameter);
+            throw new RopException(MapiError.InvalidParam);
         }
 
         t.Sort = r.Sorts; t.CategorizedCount = r.CategorizedCount; t.ExpandedCount = r.ExpandedCount;
@@ -516,7 +516,7 @@ public sealed partial class RopExecutor
                 }
 
                 props.Set(target, multi[i]);
-                props.Set(PropTag.InstanceNum, i + 1);
+                props.Set(PropTags.InstanceNum, i + 1);
                 expanded.Add(row with { Props = props, Instance = (uint)(i + 1) });
             }
         }

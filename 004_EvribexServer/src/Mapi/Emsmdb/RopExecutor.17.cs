@@ -55,8 +55,8 @@ public sealed partial class RopExecutor
                         if (cur is not MapiRecipient r2) throw new RopException(0x80070057, null);
                         // A type outside 1 to 255 falls back to 1; for example, 0 or 300 becomes
                         // 1.
-                        int rt = r2.Props.GetValue<int>(PropTag.PR_RECIPIENT_TYPE); r2.RecipientType = rt > 0 && rt < 256 ? (byte)rt : (byte)1;
-                        if (r2.Props.Contains(PropTag.PR_ROWID)) r2.RowId = (uint)r2.Props.GetValue<int>(PropTag.PR_ROWID);
+                        int rt = r2.Props.GetValue<int>(PropTags.RecipientType); r2.RecipientType = rt > 0 && rt < 256 ? (byte)rt : (byte)1;
+                        if (r2.Props.Contains(PropTags.RowId)) r2.RowId = (uint)r2.Props.GetValue<int>(PropTags.RowId);
                         dest.Stack.RemoveAt(dest.Stack.Count - 1);
                         break;
                     }
@@ -66,7 +66,7 @@ public sealed partial class RopExecutor
                         // Post-increment: this attachment takes the current counter value and the
                         // next attachment gets one more.
                         uint number = mg.NextAttachNumber++;
-                        var att = new AttachmentObject { Logon = logon, Message = mg, AttachNumber = number, IsNew = true, Dirty = true }; att.Props.Set(PropTag.PR_ATTACH_NUM, (int)number); mg.Attachments.Add(att); mg.ChangedIds.Add(PropId.HASATTACH); dest.Stack.Add(att);
+                        var att = new AttachmentObject { Logon = logon, Message = mg, AttachNumber = number, IsNew = true, Dirty = true }; att.Props.Set(PropTags.AttachNumber, (int)number); mg.Attachments.Add(att); mg.ChangedIds.Add(PropTags.HasAttachments); dest.Stack.Add(att);
                         break;
                     }
                 case 0x400E0003: // EndAttach
@@ -111,11 +111,11 @@ public sealed partial class RopExecutor
                 case MapiRecipient r3: r3.Props.Set(v.Tag, v.Value); break;
                 // A streamed ATTACH_NUM is ignored so the number assigned at NewAttach stays, yet
                 // the attachment is still marked dirty.
-                case AttachmentObject a1: if (v.Id != PropId.ATTACH_NUM) a1.Props.Set(v.Tag, v.Value); a1.Dirty = true; break;
+                case AttachmentObject a1: if (v.Id != PropTags.AttachNumber) a1.Props.Set(v.Tag, v.Value); a1.Dirty = true; break;
                 case FolderObject f3:
                     // Name and container class are never rewritten here, and values for non-owners
                     // are dropped without an error.
-                    if (v.Id == PropId.DISPLAY_NAME || v.Id == PropId.CONTAINER_CLASS || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Owner) == 0) break;
+                    if (v.Id == PropTags.DisplayName || v.Id == PropTags.ContainerClass || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Owner) == 0) break;
                     // The folder is recorded as changed only when the update returns a result.
                     if (await f3.Logon.Mailbox.SetFolderPropertiesAsync(f3.Folder, [v], ct, false).ConfigureAwait(false) is not null) dest.ChangedFolders.TryAdd(f3.Folder.Key, f3);
                     break;

@@ -55,7 +55,7 @@ public sealed partial class RopExecutor
                 copy.Props.Set(copied.Tag, copied.Value);
             // Set after the copied properties so the new number replaces any attachment number
             // carried over from the source.
-            copy.Props.Set(PropTag.AttachNumber, (int)copy.AttachNumber); // the §2.2.5.2.2 matching key
+            copy.Props.Set(PropTags.AttachNumber, (int)copy.AttachNumber); // the §2.2.5.2.2 matching key
             to.Attachments.Add(copy);
         }
         to.NextAttachNumber = next;

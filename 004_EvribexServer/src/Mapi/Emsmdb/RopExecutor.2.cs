@@ -51,8 +51,8 @@ public sealed partial class RopExecutor
             case RopFindRowRequest rq: await FindRowAsync(rq, w, ct).ConfigureAwait(false); break;
             // Bookmark requests with any other RopId fall through to default and are recorded as
             // unsupported.
-            case RopBookmarkRequest rq when rq.RopId == RopIds.FreeBookmark: FreeBookmark(rq, w); break;
-            case RopBookmarkRequest rq when rq.RopId == RopIds.SetCollapseState: await SetCollapseStateAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopBookmarkRequest rq when rq.RopId == RopId.FreeBookmark: FreeBookmark(rq, w); break;
+            case RopBookmarkRequest rq when rq.RopId == RopId.SetCollapseState: await SetCollapseStateAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopExpandRowRequest rq: await ExpandCollapseRowAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetCollapseStateRequest rq: await GetCollapseStateAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetPropertiesSpecificRequest rq: await GetPropertiesSpecificAsync(rq, w, ct).ConfigureAwait(false); break;
@@ -68,7 +68,7 @@ public sealed partial class RopExecutor
             case RopModifyRecipientsRequest rq: ModifyRecipients(rq, w); break;
             case RopReadRecipientsRequest rq: ReadRecipients(rq, w); break;
             case RopSetMessageReadFlagRequest rq: await SetMessageReadFlagAsync(rq, w, ct).ConfigureAwait(false); break;
-            case RopMessageIdsRequest rq when rq.RopId == RopIds.SetReadFlags: await SetReadFlagsAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopMessageIdsRequest rq when rq.RopId == RopId.SetReadFlags: await SetReadFlagsAsync(rq, w, ct).ConfigureAwait(false); break;
             // Every message-id request other than SetReadFlags is handled as a delete.
             case RopMessageIdsRequest rq: await DeleteMessagesAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopMoveCopyMessagesRequest rq: await MoveCopyMessagesAsync(rq, w, ct).ConfigureAwait(false); break;
@@ -79,16 +79,16 @@ public sealed partial class RopExecutor
             case RopAttachmentIdRequest rq: DeleteAttachment(rq, w); break;
             case RopSaveChangesAttachmentRequest rq: SaveChangesAttachment(rq, w); break;
             case RopOpenEmbeddedMessageRequest rq: await OpenEmbeddedMessageAsync(rq, w, ct).ConfigureAwait(false); break;
-            case RopModifyRowsRequest rq when rq.RopId == RopIds.ModifyPermissions: await ModifyPermissionsAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopModifyRowsRequest rq when rq.RopId == RopId.ModifyPermissions: await ModifyPermissionsAsync(rq, w, ct).ConfigureAwait(false); break;
             // Every modify-rows request other than ModifyPermissions goes to the rules handler.
             case RopModifyRowsRequest rq: await ModifyRulesAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopCopyToStreamRequest rq: await CopyToStreamAsync(rq, w, ct).ConfigureAwait(false); break;
             // A creating request whose id is not CloneStream, GetTransferState or CreateAttachment
             // reaches default and is refused.
-            case RopCreatingRequest rq when rq.RopId == RopIds.CloneStream: CloneStream(rq, w); break;
+            case RopCreatingRequest rq when rq.RopId == RopId.CloneStream: CloneStream(rq, w); break;
             // The input handle is resolved as a StreamObject before the bare header is written.
             case RopRegionStreamRequest rq: Input<StreamObject>(rq); WriteHeader(w, rq); break;
-            case RopPerUserInformationRequest rq when rq.RopId == RopIds.ReadPerUserInformation: ReadPerUserInformation(rq, w); break;
+            case RopPerUserInformationRequest rq when rq.RopId == RopId.ReadPerUserInformation: ReadPerUserInformation(rq, w); break;
             // Per-user requests other than a read get only the header.
             case RopPerUserInformationRequest others: WriteHeader(w, others); break;
             case RopProgressRequest rq: Progress(rq, w); break;
@@ -101,14 +101,14 @@ public sealed partial class RopExecutor
             case RopWriteStreamRequest rq: await WriteStreamAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopSeekStreamRequest rq: SeekStream(rq, w); break;
             case RopSetStreamSizeRequest rq: SetStreamSize(rq, w); break;
-            case RopReceiveFolderRequest rq when rq.RopId == RopIds.GetReceiveFolder: await GetReceiveFolderAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopReceiveFolderRequest rq when rq.RopId == RopId.GetReceiveFolder: await GetReceiveFolderAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopReceiveFolderRequest others: WriteHeader(w, others); break;
             case RopRegisterNotificationRequest rq: RegisterNotification(rq, w); break;
             case RopSetSearchCriteriaRequest rq: await SetSearchCriteriaAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetSearchCriteriaRequest rq: await GetSearchCriteriaAsync(rq, w, ct).ConfigureAwait(false); break;
             // The response holds the header and two zero 16-bit counts, so no owning servers and
             // no cheap servers are listed.
-            case RopFolderIdRequest rq when rq.RopId == RopIds.GetOwningServers:
+            case RopFolderIdRequest rq when rq.RopId == RopId.GetOwningServers:
                 WriteHeader(w, rq);
                 w.WriteUInt16(0);
                 w.WriteUInt16(0);
@@ -119,9 +119,9 @@ public sealed partial class RopExecutor
                 w.WriteByte(0);
                 break;
             case RopObjectIdRequest rq: LongTermIdFromId(rq, w); break;
-            case RopLongTermIdRequest rq when rq.RopId == RopIds.IdFromLongTermId: IdFromLongTermId(rq, w); break;
+            case RopLongTermIdRequest rq when rq.RopId == RopId.IdFromLongTermId: IdFromLongTermId(rq, w); break;
             // This answers NotFound and is not added to Unsupported.
-            case RopLongTermIdRequest rq: throw new RopException(ErrorCode.NotFound);
+            case RopLongTermIdRequest rq: throw new RopException(MapiError.NotFound);
             // The header is followed by a single zero 16-bit value.
             case RopGuidRequest rq:
                 WriteHeader(w, rq);
@@ -148,10 +148,10 @@ public sealed partial class RopExecutor
             case RopFastTransferSourceCopyRequest rq: await FastTransferCopyAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopUploadStateStreamBeginRequest rq: UploadStateBegin(rq, w); break;
             case RopUploadStateStreamContinueRequest rq: UploadStateContinue(rq, w); break;
-            case RopSimpleRequest rq when rq.RopId == RopIds.UploadStateStreamEnd: UploadStateEnd(rq, w); break;
-            case RopCreatingRequest rq when rq.RopId == RopIds.GetTransferState: GetTransferState(rq, w); break;
+            case RopSimpleRequest rq when rq.RopId == RopId.UploadStateStreamEnd: UploadStateEnd(rq, w); break;
+            case RopCreatingRequest rq when rq.RopId == RopId.GetTransferState: GetTransferState(rq, w); break;
             // Only the header is written, so this request changes no state here.
-            case RopSimpleRequest rq when rq.RopId == RopIds.SetLocalReplicaMidsetDeleted: WriteHeader(w, rq); break;
+            case RopSimpleRequest rq when rq.RopId == RopId.SetLocalReplicaMidsetDeleted: WriteHeader(w, rq); break;
             // Simple requests not matched by an id guard above all go to SimpleAsync.
             case RopSimpleRequest rq:
                 await SimpleAsync(rq, w, ct).ConfigureAwait(false);
@@ -164,14 +164,14 @@ public sealed partial class RopExecutor
             case RopImportMessageMoveRequest rq: await ImportMessageMoveAsync(rq, w, ct).ConfigureAwait(false); break;
             // The id is recorded before the refusal, so requests that could not be decoded are
             // still counted.
-            case RopUnknown rq: Unsupported.Add(rq.RopId); throw new RopException(ErrorCode.NotSupported);
+            case RopUnknown rq: Unsupported.Add(rq.RopId); throw new RopException(MapiError.NotSupported);
             // Because the request types differ, this case can sit below RopUnknown without being
             // shadowed.
-            case RopCreatingRequest rq when rq.RopId == RopIds.CreateAttachment: CreateAttachment(rq, w); break;
+            case RopCreatingRequest rq when rq.RopId == RopId.CreateAttachment: CreateAttachment(rq, w); break;
             default:
                 // Decoded requests that no case matched are recorded the same way as unknown ones.
                 Unsupported.Add(req.RopId);
-                throw new RopException(ErrorCode.NotSupported);
+                throw new RopException(MapiError.NotSupported);
         }
     }
 }

@@ -47,7 +47,7 @@ public sealed partial class RopExecutor
             // parent with the same display name. If neither finds a folder, the call fails.
             return await mbx.GetFolderByKeyAsync(MapiMailbox.MailboxKey(created.Id), ct).ConfigureAwait(false) ??
                    (await mbx.GetChildrenAsync(parent, ct).ConfigureAwait(false)).FirstOrDefault(f => f.DisplayName == name) ??
-                   throw new RopException(ErrorCode.CallFailed);
+                   throw new RopException(MapiError.CallFailed);
         }
         // The template's DAV kind wins over the container class prefix. A null kind means a native
         // folder.
@@ -72,12 +72,12 @@ public sealed partial class RopExecutor
         var gc = await _mapi.AllocateGlobCntAsync(mbx.Owner.Id, 1, ct).ConfigureAwait(false);
         var now2 = DateTimeOffset.UtcNow;
         await _mapi.UpsertObjectAsync(new MapiObjectRecord { PrincipalId = mbx.Owner.Id, ObjectKey = key, ParentKey = parent.Key, Kind = MapiObjectKind.Folder, ChangeNumber = gc, CreatedAtUtc = now2, UpdatedAtUtc = now2 }, ct).ConfigureAwait(false);
-        var seed = new List<MapiStoredProperty> { PropertyBag.Encode(new PropValue(PropTag.DisplayName, name)) };
+        var seed = new List<MapiStoredProperty> { PropertyBag.Encode(new PropValue(PropTags.DisplayName, name)) };
         // The container class is stored only when it is non-empty.
-        if (cc.Length > 0) seed.Add(PropertyBag.Encode(new PropValue(PropTag.ContainerClass, cc)));
+        if (cc.Length > 0) seed.Add(PropertyBag.Encode(new PropValue(PropTags.ContainerClass, cc)));
         await _mapi.SetPropertiesAsync(mbx.Owner.Id, key, seed, ct).ConfigureAwait(false);
         mbx.Invalidate();
-        return await mbx.GetFolderByKeyAsync(key, ct).ConfigureAwait(false) ?? throw new RopException(ErrorCode.CallFailed);
+        return await mbx.GetFolderByKeyAsync(key, ct).ConfigureAwait(false) ?? throw new RopException(MapiError.CallFailed);
     }
 
     /// <summary>
@@ -122,12 +122,12 @@ public sealed partial class RopExecutor
             case AttachmentObject a:
                 // Any tag with the attachment data id, whatever its type, drops the deferred
                 // content.
-                if (r.Tags.Any(t => PropType.IdOf(t) == PropType.IdOf(PropTag.AttachDataBin)))
+                if (r.Tags.Any(t => PropType.IdOf(t) == PropType.IdOf(PropTags.AttachDataBinary)))
                     a.DeferredContent = null;
                 foreach (var tag in r.Tags) a.Props.Remove(tag);
                 a.Dirty = true;
                 break;
-            default: throw new RopException(ErrorCode.NotSupported);
+            default: throw new RopException(MapiError.NotSupported);
         }
         WriteHeader(w, r);
         // The property problem count is always zero.

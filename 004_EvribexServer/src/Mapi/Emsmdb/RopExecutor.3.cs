@@ -24,31 +24,31 @@ public sealed partial class RopExecutor
     {
         switch (r.RopId)
         {
-            case RopIds.GetPropertiesList:
+            case RopId.GetPropertiesList:
                 await GetPropertiesListAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.GetStatus:
-            case RopIds.Abort:
+            case RopId.GetStatus:
+            case RopId.Abort:
                 // TableStatus: always complete.
                 Input<TableObject>(r);
                 WriteHeader(w, r);
                 w.WriteByte(0x00);
                 break;
 
-            case RopIds.QueryPosition:
+            case RopId.QueryPosition:
                 await QueryPositionAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.CreateBookmark:
+            case RopId.CreateBookmark:
                 await CreateBookmarkAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.QueryColumnsAll:
+            case RopId.QueryColumnsAll:
                 await QueryColumnsAllAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.ResetTable:
+            case RopId.ResetTable:
             {
                 var t = Input<TableObject>(r);
                 // Columns, sort, restriction, cached rows and position all go back to their unset
@@ -58,25 +58,25 @@ public sealed partial class RopExecutor
                 break;
             }
 
-            case RopIds.CommitStream:
+            case RopId.CommitStream:
                 await CommitStreamAsync(Input<StreamObject>(r), ct).ConfigureAwait(false);
                 WriteHeader(w, r);
                 break;
 
-            case RopIds.GetStreamSize:
+            case RopId.GetStreamSize:
                 var st = Input<StreamObject>(r);
                 WriteHeader(w, r);
                 w.WriteUInt32((uint)st.Data.Length);
                 break;
 
-            case RopIds.GetStoreState:
+            case RopId.GetStoreState:
                 // StoreState: no search in progress.
                 Input<LogonObject>(r);
                 WriteHeader(w, r);
                 w.WriteUInt32(0u);
                 break;
 
-            case RopIds.GetAddressTypes:
+            case RopId.GetAddressTypes:
                 // AddressTypeCount, then the byte size of the null-terminated address type strings.
                 WriteHeader(w, r);
                 // This count must match the strings written below. With terminators, "SMTP" takes
@@ -90,7 +90,7 @@ public sealed partial class RopExecutor
                 w.WriteBytes(versions.WrittenSpan);
                 break;
 
-            case RopIds.GetTransportFolder:
+            case RopId.GetTransportFolder:
             {
                 // The Outbox serves as the transport folder.
                 var log = Input(r).Logon;
@@ -100,30 +100,30 @@ public sealed partial class RopExecutor
                 break;
             }
 
-            case RopIds.GetReceiveFolderTable:
+            case RopId.GetReceiveFolderTable:
                 await GetReceiveFolderTableAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.ReloadCachedInformation:
+            case RopId.ReloadCachedInformation:
                 await ReloadCachedInformationAsync(r, w, ct).ConfigureAwait(false);
                 break;
 
-            case RopIds.GetValidAttachments:
+            case RopId.GetValidAttachments:
                 GetValidAttachments(r, w);
                 break;
 
-            case RopIds.SetSpooler:
+            case RopId.SetSpooler:
                 // Only the input object is resolved; nothing else changes.
                 Input(r);
                 WriteHeader(w, r);
                 break;
 
-            case RopIds.UpdateDeferredActionMessages:
+            case RopId.UpdateDeferredActionMessages:
                 Input(r);
                 WriteHeader(w, r);
                 break;
 
-            case RopIds.RemoveAllRecipients:
+            case RopId.RemoveAllRecipients:
             {
                 var m = Input<MessageObject>(r);
                 // The flag marks the emptied list as a change and not as untouched.
@@ -216,7 +216,7 @@ public sealed partial class RopExecutor
 
             case RopGetTableRequest t:
                 // Only a contents table needs ReadAny; every other table needs no right here.
-                required = t.RopId == RopIds.GetContentsTable ? 0x01u : 0u; break;
+                required = t.RopId == RopId.GetContentsTable ? 0x01u : 0u; break;
 
             case RopSaveChangesMessageRequest:
                 required = 0x02u; break;
@@ -232,7 +232,7 @@ public sealed partial class RopExecutor
 
             case RopMessageIdsRequest ids:
                 // SetReadFlags needs no right; every other message-id ROP needs DeleteAny.
-                required = ids.RopId == RopIds.SetReadFlags ? 0u : 0x40u; break;
+                required = ids.RopId == RopId.SetReadFlags ? 0u : 0x40u; break;
 
             case RopMoveCopyMessagesRequest m:
                 // A copy only reads the source, while a move also takes the messages out of it.
@@ -290,7 +290,7 @@ public sealed partial class RopExecutor
         var log = LogonOf(Input(r));
         var inbox = (await log.Mailbox.GetSpecialAsync(MapiSpecialFolder.Inbox, ct).ConfigureAwait(false))!;
         var fid = log.Mailbox.Fid(inbox);
-        var cols = new[] { PropTags.PR_FID, PropType.WithType(0x001A001Fu, 30), PropTags.PR_LAST_MODIFICATION_TIME };
+        var cols = new[] { PropTags.FolderId, PropType.WithType(0x001A001Fu, 30), PropTags.LastModificationTime };
         WriteHeader(w, r);
         var rows = new[] { string.Empty, "IPM", "Report.IPM" };
         w.WriteUInt32((uint)rows.Length);
@@ -407,12 +407,12 @@ public sealed partial class RopExecutor
         inner.WriteTo(ms);
         var subject = inner.Subject ?? string.Empty;
         var props = new PropertyBag();
-        props.Set(PropTags.PR_ATTACH_NUM, (int)num);
-        props.Set(PropTags.PR_ATTACH_METHOD, 5); // afEmbeddedMessage
+        props.Set(PropTags.AttachNumber, (int)num);
+        props.Set(PropTags.AttachMethod, 5); // afEmbeddedMessage
         // An empty subject falls back to "message".
         props.Set(0x3001001Fu, subject.Length > 0 ? subject : "message"); // PidTagDisplayName
         props.Set(0x370E001Fu, "message/rfc822"); // PidTagAttachMimeTag
-        props.Set(PropTags.PR_ATTACH_SIZE, (int)ms.Length);
+        props.Set(PropTags.AttachSize, (int)ms.Length);
         props.Set(0x370B0003u, -1); // PidTagRenderingPosition
         props.Set(0x0FFE0003u, 7); // PidTagObjectType: attachment
         // The record key is the four bytes of the attachment number in the platform's byte order.

@@ -34,7 +34,7 @@ public sealed partial class RopExecutor
             // BestAccess is the low two bits together, so a request that asks only for read-write
             // (bit 0) without bit 1 is refused rather than downgraded.
             const uint bestAccess = 3;
-            if ((r.OpenModeFlags & bestAccess) != bestAccess) throw new RopException(EcAccessDenied, null);
+            if ((r.OpenModeFlags & bestAccess) != bestAccess) throw new RopException(MapiError.AccessDenied, null);
             // Falling back turns the open into a read-only one; the message below is then loaded
             // without write access.
             rw = false;

@@ -28,8 +28,8 @@ public sealed partial class RopExecutor
         // This is allocated before anything is listed. Every new seen set claims CNs 1 through
         // this value; CNs of items sent here are added on top.
         var watermark = await _mapi.AllocateGlobCntAsync(mailbox.Owner.Id, 1, ct).ConfigureAwait(false);
-        var given = StateSet(sync, PropType.IdSetGiven);
-        var seen = StateSet(sync, PropType.CnsetSeen);
+        var given = StateSet(sync, FxTag.MetaTagIdsetGiven);
+        var seen = StateSet(sync, FxTag.MetaTagCnsetSeen);
         bool deletions = (sync.SyncFlags & 0x2) == 0; // NoDeletions suppresses the deleted set
         if (sync.SyncType == 2) // hierarchy
         {
@@ -84,18 +84,18 @@ public sealed partial class RopExecutor
                 if (deleted.RangesOf(repl).Count > 0)
                 {
                     s.Marker(0x40130003u);
-                    s.Raw(PropType.IdSetDeleted, deleted.Serialize(false, null));
+                    s.Raw(FxTag.MetaTagIdsetDeleted, deleted.Serialize(false, null));
                 }
 
                 WriteState(s, newGiven, newSeen, null, null);
-                s.Marker(PropType.IncrSyncEnd);
+                s.Marker(FxTag.IncrSyncEnd);
             };
             return;
         }
 
         // content sync: CnsetSeen is kept per scope
-        var seenFai = StateSet(sync, PropType.CnsetSeenFai);
-        var read = StateSet(sync, PropType.CnsetRead);
+        var seenFai = StateSet(sync, FxTag.MetaTagCnsetSeenFAI);
+        var read = StateSet(sync, FxTag.MetaTagCnsetRead);
         bool wantNormal = (sync.SyncFlags & 0x20) != 0 || (sync.SyncFlags & (0x10 | 0x30)) == 0;
         bool wantFai = (sync.SyncFlags & 0x10) != 0;
         MapiFolder folder = sync.Folder;
@@ -276,11 +276,11 @@ public sealed partial class RopExecutor
             if (deletedIds.RangesOf(repl).Count > 0)
             {
                 s.Marker(0x40130003u);
-                s.Raw(PropType.IdSetDeleted, deletedIds.Serialize(false, null));
+                s.Raw(FxTag.MetaTagIdsetDeleted, deletedIds.Serialize(false, null));
             }
 
             WriteState(s, givenNow, newSeenNormal, newSeenFai, newRead);
-            s.Marker(PropType.IncrSyncEnd);
+            s.Marker(FxTag.IncrSyncEnd);
         };
     }
 
@@ -293,23 +293,23 @@ public sealed partial class RopExecutor
         MapiFolder? parent = f.ParentKey is null ? null : await mailbox.GetFolderByKeyAsync(f.ParentKey, ct).ConfigureAwait(false);
         s.Marker(0x40120003u);
         // Folders directly under the sync root get an empty parent source key.
-        s.Property(new(PropType.ParentSourceKey, parent is null || parent.Key == root.Key ? [] : mailbox.SourceKeyOf(parent.GlobCnt)));
-        s.Property(new(PropType.SourceKey, mailbox.SourceKeyOf(f.GlobCnt)));
-        s.Property(new(PropType.LastModificationTime, f.ModifiedAtUtc.UtcDateTime));
+        s.Property(new(PropTags.ParentSourceKey, parent is null || parent.Key == root.Key ? [] : mailbox.SourceKeyOf(parent.GlobCnt)));
+        s.Property(new(PropTags.SourceKey, mailbox.SourceKeyOf(f.GlobCnt)));
+        s.Property(new(PropTags.LastModificationTime, f.ModifiedAtUtc.UtcDateTime));
         // Assumes both properties are present in the folder's property bag.
-        s.Property(props.Get(PropType.ChangeKey)!.Value);
-        s.Property(props.Get(PropType.PredecessorChangeList)!.Value);
-        s.Property(new(PropType.DisplayName, f.DisplayName));
+        s.Property(props.Get(PropTags.ChangeKey)!.Value);
+        s.Property(props.Get(PropTags.PredecessorChangeList)!.Value);
+        s.Property(new(PropTags.DisplayName, f.DisplayName));
         if ((sync.ExtraFlags & 0x1) != 0)
         {
-            s.Property(new(PropType.Fid, (long)mailbox.Fid(f)));
+            s.Property(new(PropTags.FolderId, (long)mailbox.Fid(f)));
         }
 
         // The parent id is written when ExtraFlags 0x1 or SyncFlags 0x100 is set, never for a
         // folder without a parent.
         if (parent is not null && ((sync.ExtraFlags & 0x1) != 0 || (sync.SyncFlags & 0x100) != 0))
         {
-            s.Property(new(PropType.ParentFolderId, (long)mailbox.Fid(parent)));
+            s.Property(new(PropTags.ParentFolderId, (long)mailbox.Fid(parent)));
         }
 
         foreach (PropValue pv in props.All)
@@ -346,8 +346,8 @@ public sealed partial class RopExecutor
     /// <summary>Downloading a Unicode hierarchy uses the Unicode variants.</summary>
     private static PropValue Unicodify(PropValue v) => v.Type switch
     {
-        PropType.AString => new(PropType.WithType(v.Tag, PropType.String), v.Value),
-        PropType.MvAString => new(PropType.WithType(v.Tag, PropType.MvString), v.Value),
+        PropType.String8 => new(PropType.WithType(v.Tag, PropType.Unicode), v.Value),
+        PropType.MvString8 => new(PropType.WithType(v.Tag, PropType.MvUnicode), v.Value),
         _ => v,
     };
 }

@@ -35,30 +35,30 @@ public sealed partial class RopExecutor
         if (col.IsContents) throw new RopException(0x80040102);
         var mb = col.Logon.Mailbox;
         Require(mb, col.Folder, SharePermissions.ManageFolders);
-        var parentSk = r.HierarchyValues.FirstOrDefault(v => v.Tag == Mt.PidTagParentSourceKey)
+        var parentSk = r.HierarchyValues.FirstOrDefault(v => v.Tag == PropTags.ParentSourceKey)
             .Value as byte[];
-        var sk = r.HierarchyValues.FirstOrDefault(v => v.Tag == Mt.PidTagSourceKey).Value as byte[];
+        var sk = r.HierarchyValues.FirstOrDefault(v => v.Tag == PropTags.SourceKey).Value as byte[];
         // Display name is matched by property id alone, so it is found whatever string type the
         // client sent.
-        var name = (r.HierarchyValues.FirstOrDefault(v => v.Id == Mt.PidTagDisplayName >> 16).Value
+        var name = (r.HierarchyValues.FirstOrDefault(v => v.Id == PropTags.DisplayName >> 16).Value
                 as string ?? string.Empty).Trim();
         // Checked after trimming: empty names, names over 255 characters and names containing '/'
         // are refused.
         if (name.Length == 0 || name.Length > 255 || name.Contains('/'))
-            throw new RopException(RopError.InvalidParameter);
+            throw new RopException(MapiError.InvalidParam);
         var all = await mb.GetFoldersAsync(ct);
         var parent = col.Folder;
         // With no parent source key the collector's own folder is the parent.
         if (parentSk is { Length: > 0 })
         {
             var pg = GlobCntOfSourceKey(mb, parentSk)
-                ?? throw new RopException(RopError.NotFound);
+                ?? throw new RopException(MapiError.NotFound);
             parent = all.FirstOrDefault(f => f.GlobCnt == pg) ?? throw new RopException(0x80040803);
             // Moving into another parent needs ManageFolders there as well as on the collector
             // folder.
             Require(mb, parent, SharePermissions.ManageFolders);
         }
-        var globCnt = GlobCntOfSourceKey(mb, sk) ?? throw new RopException(RopError.InvalidParameter);
+        var globCnt = GlobCntOfSourceKey(mb, sk) ?? throw new RopException(MapiError.InvalidParam);
         var existing = all.FirstOrDefault(f => f.GlobCnt == globCnt);
         if (existing != null)
             Require(mb, existing, SharePermissions.ManageFolders);
@@ -74,7 +74,7 @@ public sealed partial class RopExecutor
                 throw new RopException(0x80040604);
             var key = MapiMailbox.NativeKey("mf:");
             if (!await _mapi.BindGlobCntAsync(mb.Owner.Id, globCnt, key, ct))
-                throw new RopException(RopError.InvalidParameter);
+                throw new RopException(MapiError.InvalidParam);
             var now = DateTimeOffset.UtcNow;
             await _mapi.UpsertObjectAsync(new MapiObjectRecord
             {
@@ -83,11 +83,11 @@ public sealed partial class RopExecutor
             }, ct);
             await _mapi.SetPropertiesAsync(mb.Owner.Id, key,
             [
-                PropertyBag.Encode(new PropValue(Mt.PidTagDisplayName, name))
+                PropertyBag.Encode(new PropValue(PropTags.DisplayName, name))
             ], ct);
             mb.Invalidate();
             fo.Folder = await mb.GetFolderByKeyAsync(key, ct)
-                ?? throw new RopException(RopError.CallFailed);
+                ?? throw new RopException(MapiError.CallFailed);
         }
         else if (existing.Special == MapiSpecialFolder.None
             && (existing.ParentKey != parent.Key || existing.DisplayName != name))
@@ -112,7 +112,7 @@ public sealed partial class RopExecutor
                     }, ct);
                 await _mapi.SetPropertiesAsync(mb.Owner.Id, existing.Key,
                 [
-                    PropertyBag.Encode(new PropValue(Mt.PidTagDisplayName, name))
+                    PropertyBag.Encode(new PropValue(PropTags.DisplayName, name))
                 ], ct);
             }
             mb.Invalidate();
@@ -120,7 +120,7 @@ public sealed partial class RopExecutor
         var before = existing?.ChangeNumber ?? 0L;
         // Display name was already applied. Internal tags and values of type 0x000a are never
         // written as folder properties.
-        var extra = r.Values.Where(v => v.Id != Mt.PidTagDisplayName >> 16 && !IsInternalTag(v.Tag)
+        var extra = r.Values.Where(v => v.Id != PropTags.DisplayName >> 16 && !IsInternalTag(v.Tag)
             && v.Type is not 0x000a).ToList();
         if (extra.Count > 0)
         {
@@ -134,19 +134,19 @@ public sealed partial class RopExecutor
             if (after != null)
                 fo.Folder = await MaybePromoteToImapAsync(col.Logon, after, ct);
             // Archive declarations (managed-folder policy application).
-            var arch = extra.FirstOrDefault(v => v.Id == Mt.PR_ARCHIVE_TAG >> 16);
+            var arch = extra.FirstOrDefault(v => v.Id == PropTags.ArchiveTag >> 16);
             // Tag != 0 means the property was sent. An unrecognised archive tag falls back to a
             // positive archive period, otherwise the tag is cleared.
             if (arch.Tag != 0)
             {
                 var tag = ArchiveTagOf(arch.Value) ?? ((extra.FirstOrDefault(
-                        v => v.Id == Mt.PR_ARCHIVE_PERIOD >> 16).Value is int days && days > 0)
+                        v => v.Id == PropTags.ArchivePeriod >> 16).Value is int days && days > 0)
                     ? (Guid?)MapiRetentionTags.ArchiveTagFor(days) : null);
                 await ApplyFolderArchiveTagAsync(fo, tag, ct);
             }
             else
             {
-                var per = extra.FirstOrDefault(v => v.Id == Mt.PR_ARCHIVE_PERIOD >> 16);
+                var per = extra.FirstOrDefault(v => v.Id == PropTags.ArchivePeriod >> 16);
                 // A period of zero or less clears the folder's archive tag.
                 if (per.Tag != 0 && per.Value is int d)
                     await ApplyFolderArchiveTagAsync(fo, d > 0
@@ -157,7 +157,7 @@ public sealed partial class RopExecutor
                     // The stored archive tag is removed before clearing, so the folder no longer
                     // keeps it.
                     await _mapi.DeletePropertiesAsync(mb.Owner.Id, fo.Folder.Key,
-                        [Mt.PR_ARCHIVE_TAG], ct);
+                        [PropTags.ArchiveTag], ct);
                     await ApplyFolderArchiveTagAsync(fo, null, ct);
                 }
             }
@@ -174,7 +174,7 @@ public sealed partial class RopExecutor
             // the client's own and does not send it back.
             assigned = await mb.MarkFolderChangedAsync(final, ct);
             // The synced folder's change key makes the change our own.
-        var ckh = r.HierarchyValues.FirstOrDefault(v => v.Tag == Mt.PR_CHANGE_KEY).Value as byte[];
+        var ckh = r.HierarchyValues.FirstOrDefault(v => v.Tag == PropTags.ChangeKey).Value as byte[];
             // A change key needs at least a 16-byte GUID plus one byte. Out-of-range or absent
             // keys are skipped, leaving only the server-side CN.
             if (ckh is { Length: >= 17 and <= 255 })
@@ -318,12 +318,12 @@ public sealed partial class RopExecutor
                 var props = await _mapi.GetPropertiesAsync(mb.Owner.Id, key, ct);
                 var bag = new PropertyBag();
                 bag.Overlay(props);
-                var flags = bag.GetValue<int>(Mt.PidTagMessageFlags);
+                var flags = bag.GetValue<int>(PropTags.MessageFlags);
                 // Only the read bit changes; other message flags are kept.
                 flags = read ? flags | 0x01 : flags & ~0x01;
                 await _mapi.SetPropertiesAsync(mb.Owner.Id, key,
                 [
-                    PropertyBag.Encode(new PropValue(Mt.PidTagMessageFlags, flags))
+                    PropertyBag.Encode(new PropValue(PropTags.MessageFlags, flags))
                 ], ct);
             }
         }

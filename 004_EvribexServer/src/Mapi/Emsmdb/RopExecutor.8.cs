@@ -41,26 +41,26 @@ public sealed partial class RopExecutor
     private static partial Regex CollapseSpacesRegex();
     private static void FillSmtpRecipient(PropertyBag p, string email, string name, byte type, uint rowId)
     {
-        p.Set(PropTag.RecipientType, (int)type);
-        p.Set(PropTag.EmailAddress, email);
-        p.Set(PropTag.AddressType, "SMTP");
-        p.Set(PropTag.SmtpAddress, email);
-        p.Set(PropTag.DisplayName, name);
-        p.Set(PropTag.RecipientDisplayName, name);
-        p.Set(PropTag.TransmittableDisplayName, name);
-        p.Set(PropTag.DisplayType, 0);
-        p.Set(PropTag.ObjectType, 6);
-        p.Set(PropTag.RecipientFlags, 1);
-        p.Set(PropTag.RecipientTrackStatus, 0);
+        p.Set(PropTags.RecipientType, (int)type);
+        p.Set(PropTags.EmailAddress, email);
+        p.Set(PropTags.AddressType, "SMTP");
+        p.Set(PropTags.SmtpAddress, email);
+        p.Set(PropTags.DisplayName, name);
+        p.Set(PropTags.RecipientDisplayName, name);
+        p.Set(PropTags.TransmittableDisplayName, name);
+        p.Set(PropTags.DisplayType, 0);
+        p.Set(PropTags.ObjectType, 6);
+        p.Set(PropTags.RecipientFlags, 1);
+        p.Set(PropTags.RecipientTrackStatus, 0);
         // The row id also serves as the recipient order.
-        p.Set(PropTag.RecipientOrder, (int)rowId);
-        p.Set(PropTag.RowId, (int)rowId);
+        p.Set(PropTags.RecipientOrder, (int)rowId);
+        p.Set(PropTags.RowId, (int)rowId);
 
         // The same one-off entry id is used as both the entry id and the recipient entry id.
         var oneOff = MapiIds.OneOffEntryId(name, email);
-        p.Set(PropTag.EntryId, oneOff);
-        p.Set(PropTag.RecipientEntryId, oneOff);
-        p.Set(PropTag.SearchKey, MapiIds.SearchKey("SMTP", email));
+        p.Set(PropTags.EntryId, oneOff);
+        p.Set(PropTags.RecipientEntryId, oneOff);
+        p.Set(PropTags.SearchKey, MapiIds.SearchKey("SMTP", email));
     }
     private static void WriteTypedString(MapiWriter w, string? s)
     {
@@ -90,8 +90,8 @@ public sealed partial class RopExecutor
 
         var values = RecipientColumns.Select(c => rcp.Props.Get(c)).ToArray();
         RecipientRowCodec.WriteSmtp(w,
-            rcp.Props.GetValue<string>(PropTag.SmtpAddress) ?? rcp.Props.GetValue<string>(PropTag.EmailAddress) ?? string.Empty,
-            rcp.Props.GetValue<string>(PropTag.DisplayName) ?? string.Empty,
+            rcp.Props.GetValue<string>(PropTags.SmtpAddress) ?? rcp.Props.GetValue<string>(PropTags.EmailAddress) ?? string.Empty,
+            rcp.Props.GetValue<string>(PropTags.DisplayName) ?? string.Empty,
             RecipientColumns, values);
 
         w.PatchUInt16(rowSize, (ushort)(w.Length - start));
@@ -104,7 +104,7 @@ public sealed partial class RopExecutor
         var rows = msg.Recipients.Where(x => x.RowId >= r.RowId).OrderBy(x => x.RowId).ToList();
         if (rows.Count == 0)
         {
-            throw new RopException(ErrorCodes.MapiENotFound);
+            throw new RopException(MapiError.NotFound);
         }
 
         WriteHeader(w, r);
@@ -138,7 +138,7 @@ public sealed partial class RopExecutor
         var msg = Input<MessageObject>(r);
         if (!msg.IsNew && !msg.ReadWrite)
         {
-            throw new RopException(ErrorCodes.MapiEAccessDenied);
+            throw new RopException(MapiError.AccessDenied);
         }
 
         // Any existing row with the same id is removed first, so each entry replaces its row; an
@@ -167,33 +167,33 @@ public sealed partial class RopExecutor
 
             if (rd.EntryId is { Length: > 0 } ownedEntryId)
             {
-                rcp.Props.SetIfAbsent(PropTag.EntryId, ownedEntryId);
+                rcp.Props.SetIfAbsent(PropTags.EntryId, ownedEntryId);
             }
 
-            var email = rd.EmailAddress ?? rcp.Props.GetValue<string>(PropTag.SmtpAddress);
+            var email = rd.EmailAddress ?? rcp.Props.GetValue<string>(PropTags.SmtpAddress);
             var kind = rd.AddressKind == 3 ? "SMTP" : rd.AddressKind == 1 ? "EX" : rd.AddressType;
             // An X500 DN takes precedence over any SMTP address and marks the recipient as EX.
             if (rd.X500Dn is { } dn)
             {
-                rcp.Props.Set(PropTag.EmailAddress, dn);
-                rcp.Props.Set(PropTag.AddressType, "EX");
+                rcp.Props.Set(PropTags.EmailAddress, dn);
+                rcp.Props.Set(PropTags.AddressType, "EX");
             }
             else if (email is { })
             {
-                rcp.Props.Set(PropTag.EmailAddress, email);
-                rcp.Props.Set(PropTag.AddressType, kind ?? "SMTP");
+                rcp.Props.Set(PropTags.EmailAddress, email);
+                rcp.Props.Set(PropTags.AddressType, kind ?? "SMTP");
                 if ((kind ?? "SMTP").Equals("SMTP", StringComparison.OrdinalIgnoreCase))
                 {
-                    rcp.Props.SetIfAbsent(PropTag.SmtpAddress, email);
+                    rcp.Props.SetIfAbsent(PropTags.SmtpAddress, email);
                 }
             }
             if (rd.DisplayName is { } dn2)
             {
-                rcp.Props.Set(PropTag.DisplayName, dn2);
+                rcp.Props.Set(PropTags.DisplayName, dn2);
             }
 
-            rcp.Props.Set(PropTag.RecipientType, (int)type);
-            rcp.Props.Set(PropTag.RowId, (int)rowId);
+            rcp.Props.Set(PropTags.RecipientType, (int)type);
+            rcp.Props.Set(PropTags.RowId, (int)rowId);
             msg.Recipients.Add(rcp);
         }
 
@@ -211,14 +211,14 @@ public sealed partial class RopExecutor
 
         var now = DateTime.UtcNow;
         var props = new PropertyBag();
-        props.Set(PropTag.MessageFlags, r.Associated ? 72 : 8);
-        props.Set(PropTag.CreationTime, now);
-        props.Set(PropTag.LastModificationTime, now);
-        props.Set(PropTag.Importance, 1);
-        props.Set(PropTag.Sensitivity, 0);
-        props.Set(PropTag.HasAttachments, false);
+        props.Set(PropTags.MessageFlags, r.Associated ? 72 : 8);
+        props.Set(PropTags.CreationTime, now);
+        props.Set(PropTags.LastModificationTime, now);
+        props.Set(PropTags.Importance, 1);
+        props.Set(PropTags.Sensitivity, 0);
+        props.Set(PropTags.HasAttachments, false);
         // 65001 is UTF-8.
-        props.Set(PropTag.MessageCodepage, 65001);
+        props.Set(PropTags.MessageCodepage, 65001);
 
         var msg = new MessageObject
         {
@@ -239,7 +239,7 @@ public sealed partial class RopExecutor
         var msg = Input<MessageObject>(r);
         if (!msg.IsNew && !msg.ReadWrite)
         {
-            throw new RopException(ErrorCodes.MapiEAccessDenied);
+            throw new RopException(MapiError.AccessDenied);
         }
 
         // An embedded message is written into its parent. No counter is allocated, the change sets
@@ -351,9 +351,9 @@ public sealed partial class RopExecutor
             return;
         }
 
-        var html = PropType.IdOf(PropTag.Html);
-        var rtf = PropType.IdOf(PropTag.RtfCompressed);
-        var body = PropType.IdOf(PropTag.Body);
+        var html = PropType.IdOf(PropTags.Html);
+        var rtf = PropType.IdOf(PropTags.RtfCompressed);
+        var body = PropType.IdOf(PropTags.Body);
         var htmlChanged = msg.ChangedIds.Contains(html);
         var rtfChanged = msg.ChangedIds.Contains(rtf);
         var bodyChanged = msg.ChangedIds.Contains(body);
@@ -367,12 +367,12 @@ public sealed partial class RopExecutor
         {
             if (!htmlChanged)
             {
-                msg.Props.Remove(PropTag.Html);
+                msg.Props.Remove(PropTags.Html);
             }
 
             if (!rtfChanged)
             {
-                msg.Props.Remove(PropTag.RtfCompressed);
+                msg.Props.Remove(PropTags.RtfCompressed);
             }
 
             return;
@@ -382,16 +382,16 @@ public sealed partial class RopExecutor
         // it in this same save.
         if (rtfChanged && !htmlChanged)
         {
-            msg.Props.Remove(PropTag.Html);
-            if (!msg.ChangedIds.Contains(PropType.IdOf(PropTag.RtfInSync)))
+            msg.Props.Remove(PropTags.Html);
+            if (!msg.ChangedIds.Contains(PropType.IdOf(PropTags.RtfInSync)))
             {
-                msg.Props.Set(PropTag.RtfInSync, true);
+                msg.Props.Set(PropTags.RtfInSync, true);
             }
         }
 
         if (htmlChanged && !rtfChanged)
         {
-            msg.Props.Remove(PropTag.RtfCompressed);
+            msg.Props.Remove(PropTags.RtfCompressed);
         }
 
         var changed = htmlChanged || rtfChanged;
@@ -402,7 +402,7 @@ public sealed partial class RopExecutor
         }
 
         var candidates = new PropertyBag();
-        foreach (var p in new[] {PropTag.Html, PropTag.InternetCodepage, PropTag.RtfCompressed})
+        foreach (var p in new[] {PropTags.Html, PropTags.InternetCodepage, PropTags.RtfCompressed})
         {
             if (msg.Props.Get(p) is { } v)
             {
@@ -421,20 +421,20 @@ public sealed partial class RopExecutor
         // Otherwise the existing Body stays.
         if (text == null)
         {
-            var htmlIsEmpty = htmlChanged && msg.Props.Get(PropTag.Html) is { Value: byte[] hTmpBy } && hTmpBy.Length == 0;
-            var rtfIsEmpty = rtfChanged && msg.Props.Get(PropTag.RtfCompressed) is { Value: byte[] rTmpBy } && rTmpBy.Length == 0;
-            var noRichFormat = !msg.Props.Contains(PropTag.Html) && !msg.Props.Contains(PropTag.RtfCompressed);
+            var htmlIsEmpty = htmlChanged && msg.Props.Get(PropTags.Html) is { Value: byte[] hTmpBy } && hTmpBy.Length == 0;
+            var rtfIsEmpty = rtfChanged && msg.Props.Get(PropTags.RtfCompressed) is { Value: byte[] rTmpBy } && rTmpBy.Length == 0;
+            var noRichFormat = !msg.Props.Contains(PropTags.Html) && !msg.Props.Contains(PropTags.RtfCompressed);
             if (bodyDeleted || htmlIsEmpty || rtfIsEmpty
-                || ((htmlDeleted || rtfDeleted) && noRichFormat && !msg.Props.Contains(PropTag.Body)))
+                || ((htmlDeleted || rtfDeleted) && noRichFormat && !msg.Props.Contains(PropTags.Body)))
             {
-                msg.Props.Set(PropTag.Body, string.Empty);
+                msg.Props.Set(PropTags.Body, string.Empty);
                 Note("body cleared");
             }
         }
         else
         {
-            msg.Props.Set(PropTag.Body, text);
-            Note("body from " + (msg.Props.Contains(PropTag.Html) ? "html" : "rtf"));
+            msg.Props.Set(PropTags.Body, text);
+            Note("body from " + (msg.Props.Contains(PropTags.Html) ? "html" : "rtf"));
         }
     }
 
@@ -451,20 +451,20 @@ public sealed partial class RopExecutor
             return;
         }
 
-        var presentation = PropType.IdOf(PropTag.Subject);
-        var normalized = PropType.IdOf(PropTag.NormalizedSubject);
-        var prefix = PropType.IdOf(PropTag.SubjectPrefix);
+        var presentation = PropType.IdOf(PropTags.Subject);
+        var normalized = PropType.IdOf(PropTags.NormalizedSubject);
+        var prefix = PropType.IdOf(PropTags.SubjectPrefix);
         if (msg.ChangedIds.Contains(presentation))
         {
-            var (pre, rest) = MapiMailbox.SplitSubject(msg.Props.GetValue<string>(PropTag.Subject) ?? string.Empty);
+            var (pre, rest) = MapiMailbox.SplitSubject(msg.Props.GetValue<string>(PropTags.Subject) ?? string.Empty);
             if (!msg.ChangedIds.Contains(prefix) && !msg.DeletedIds.Contains(prefix))
             {
-                msg.Props.Set(PropTag.SubjectPrefix, pre);
+                msg.Props.Set(PropTags.SubjectPrefix, pre);
             }
 
             if (!msg.ChangedIds.Contains(normalized) && !msg.DeletedIds.Contains(normalized))
             {
-                msg.Props.Set(PropTag.NormalizedSubject, rest);
+                msg.Props.Set(PropTags.NormalizedSubject, rest);
             }
 
             return;
@@ -479,18 +479,18 @@ public sealed partial class RopExecutor
             if (msg.DeletedIds.Contains(presentation))
             {
                 // Delete-only save: clear so DAV readers see an empty subject.
-                msg.Props.Set(PropTag.Subject, string.Empty);
-                msg.Props.Remove(PropTag.SubjectPrefix);
-                msg.Props.Remove(PropTag.NormalizedSubject);
+                msg.Props.Set(PropTags.Subject, string.Empty);
+                msg.Props.Remove(PropTags.SubjectPrefix);
+                msg.Props.Remove(PropTags.NormalizedSubject);
                 Note("subject cleared");
                 return;
             }
-            if (msg.Props.Contains(PropTag.Subject))
+            if (msg.Props.Contains(PropTags.Subject))
             {
                 return;
             }
-            if (!msg.Props.Contains(PropTag.NormalizedSubject)
-                && !msg.Props.Contains(PropTag.SubjectPrefix))
+            if (!msg.Props.Contains(PropTags.NormalizedSubject)
+                && !msg.Props.Contains(PropTags.SubjectPrefix))
             {
                 return;
             }
@@ -498,13 +498,13 @@ public sealed partial class RopExecutor
 
         // PidTagSubject is the concatenation of the prefix and the normalized
         // subject; a deleted part counts as empty.
-        var pre2 = msg.DeletedIds.Contains(prefix) ? string.Empty : (msg.Props.GetValue<string>(PropTag.SubjectPrefix) ?? string.Empty);
-        var rest2 = msg.DeletedIds.Contains(normalized) ? string.Empty : (msg.Props.GetValue<string>(PropTag.NormalizedSubject) ?? string.Empty);
-        msg.Props.Set(PropTag.Subject, pre2 + rest2);
-        if (!msg.ChangedIds.Contains(PropType.IdOf(PropTag.ConversationTopic)))
+        var pre2 = msg.DeletedIds.Contains(prefix) ? string.Empty : (msg.Props.GetValue<string>(PropTags.SubjectPrefix) ?? string.Empty);
+        var rest2 = msg.DeletedIds.Contains(normalized) ? string.Empty : (msg.Props.GetValue<string>(PropTags.NormalizedSubject) ?? string.Empty);
+        msg.Props.Set(PropTags.Subject, pre2 + rest2);
+        if (!msg.ChangedIds.Contains(PropType.IdOf(PropTags.ConversationTopic)))
         {
             // Keep the conversation topic aligned with the normalized subject.
-            msg.Props.Set(PropTag.ConversationTopic, rest2);
+            msg.Props.Set(PropTags.ConversationTopic, rest2);
         }
 
         Note("subject from parts");

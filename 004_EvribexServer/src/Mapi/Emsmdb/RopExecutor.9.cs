@@ -93,7 +93,7 @@ public sealed partial class RopExecutor
         // overlay the remaining (non-content) properties
         var overlay = msg.Props.All
             .Where(v => !ProtectedMessageIds.Contains(v.Id) && !ContentIds.Contains(v.Id) && v.Id < 0x8000 ? IsOverlayWorthy(v.Id) : v.Id >= 0x8000)
-            .Where(v => v.Type != PropType.PtypErrorCode && v.Type != PropType.PtypObject && !IsInternalTag(v.Tag))
+            .Where(v => v.Type != PropType.Error && v.Type != PropType.Object && !IsInternalTag(v.Tag))
             .Select(PropertyBag.Encode).ToList();
         if (overlay.Count > 0) await _mapi.SetPropertiesAsync(owner, newKey, overlay, ct).ConfigureAwait(false);
         mailbox.Invalidate();
@@ -134,12 +134,12 @@ public sealed partial class RopExecutor
         var toStore = msg.Props.All
             .Where(v => !ProtectedMessageIds.Contains(v.Id) || v.Id == 0xE07) // keep message flags
             .Where(v => v.Id is not (0xFFB or 0xFFA or 0x674D or 0xFFE or 0xFF4 or 0xFF7 or 0xE08 or 0x3008))
-            .Where(v => v.Type != PropType.PtypErrorCode && v.Type != PropType.PtypObject)
+            .Where(v => v.Type != PropType.Error && v.Type != PropType.Object)
             .Select(PropertyBag.Encode).ToList();
         // Recipients are always written as one blob, even when unchanged; an empty list encodes as
         // a bare count of 0.
         toStore.Add(new MapiStoredProperty(RecipientsBlobTag, EncodeRecipients(msg.Recipients)));
-        var deleted = msg.DeletedIds.Select(id => PropType.Tag(id, PropType.PtypUnspecified)).ToList();
+        var deleted = msg.DeletedIds.Select(id => PropType.Tag(id, PropType.Unspecified)).ToList();
         // Deletes run before sets, so a tag that is both deleted and still in the bag ends up
         // stored.
         if (deleted.Count > 0) await _mapi.DeletePropertiesAsync(owner, msg.Key, deleted, ct).ConfigureAwait(false);
@@ -161,7 +161,7 @@ public sealed partial class RopExecutor
             a.Props.Set(0x0E210003u, (int)a.AttachNumber);
             // The embedded EML tag is excluded here and is only written back from a fresh
             // serialization below.
-            var aprops = a.Props.All.Where(v => v.Type != PropType.PtypErrorCode && v.Type != PropType.PtypObject && v.Tag != EmbeddedEmlTag).Select(PropertyBag.Encode).ToList();
+            var aprops = a.Props.All.Where(v => v.Type != PropType.Error && v.Type != PropType.Object && v.Tag != EmbeddedEmlTag).Select(PropertyBag.Encode).ToList();
             if (a.IsEmbeddedMessage && await EmbeddedEmlAsync(a, ct).ConfigureAwait(false) is { } eml)
             {
                 aprops.Add(PropertyBag.Encode(new PropValue(EmbeddedEmlTag, eml)));
@@ -200,13 +200,13 @@ public sealed partial class RopExecutor
                 flagsUpdated = true;
             }
             // IMAP keywords hold the categories, so no overlay copy is kept.
-            await _mapi.DeletePropertiesAsync(owner, msg.Key!, new[] { PropType.Tag(kwId, PropType.PtypUnspecified) }, ct).ConfigureAwait(false);
+            await _mapi.DeletePropertiesAsync(owner, msg.Key!, new[] { PropType.Tag(kwId, PropType.Unspecified) }, ct).ConfigureAwait(false);
         }
         var overlay = msg.Props.All
             .Where(v => v.Id != kwId || kwId == 0)
             .Where(v => msg.ChangedIds.Contains(v.Id) && !ProtectedMessageIds.Contains(v.Id))
             .Where(v => v.Id is not (0x1000 or 0x1013) && v.Id is not 0x1009 and not 0x37 and not 0xE1D and not 0x3D)
-            .Where(v => v.Type != PropType.PtypErrorCode && v.Type != PropType.PtypObject).Select(PropertyBag.Encode).ToList();
+            .Where(v => v.Type != PropType.Error && v.Type != PropType.Object).Select(PropertyBag.Encode).ToList();
         if (overlay.Count > 0)
         {
             await _mapi.SetPropertiesAsync(owner, msg.Key!, overlay, ct).ConfigureAwait(false);
@@ -216,7 +216,7 @@ public sealed partial class RopExecutor
             // without re-reading.
             MapiChangeTracker.Apply(msg.Props, msg.Logon.Mailbox.ReplGuid, changeNo);
         }
-        var deleted = msg.DeletedIds.Where(id => id != kwId || kwId == 0).Select(id => PropType.Tag(id, PropType.PtypUnspecified)).ToList();
+        var deleted = msg.DeletedIds.Where(id => id != kwId || kwId == 0).Select(id => PropType.Tag(id, PropType.Unspecified)).ToList();
         if (deleted.Count > 0) await _mapi.DeletePropertiesAsync(owner, msg.Key!, deleted, ct).ConfigureAwait(false);
 
         // Only a value of 2 sets Flagged; any other value, or a deletion, clears it.
@@ -254,7 +254,7 @@ public sealed partial class RopExecutor
         foreach (var r in recipients)
         {
             w.WriteUInt32(r.RowId); w.WriteByte(r.RecipientType);
-            var props = r.Props.All.Where(v => v.Type != PropType.PtypErrorCode && v.Type != PropType.PtypObject).ToList();
+            var props = r.Props.All.Where(v => v.Type != PropType.Error && v.Type != PropType.Object).ToList();
             w.WriteUInt32((uint)props.Count);
             foreach (var p in props) PropertyValueCodec.WriteTagged(w, p, true);
         }

@@ -226,7 +226,7 @@ public sealed partial class RopExecutor
         string? key = MapiIds.ReplIdOf(r.MessageId) == 1
             ? await _mapi.ResolveGlobCntAsync(mailbox.Owner.Id, MapiIds.GlobCntOf(r.MessageId), ct) : null;
         if (key is null || !await IsMessageInFolderAsync(mailbox, fo.Folder, key, ct))
-            throw new RopException(MapiErrorCodes.NotFound);
+            throw new RopException(MapiError.NotFound);
         var props = await _mapi.GetPropertiesAsync(mailbox.Owner.Id, key, ct);
         var bag = new PropertyBag(); bag.Overlay(props);
         // PidTagMessageStatus
@@ -330,7 +330,7 @@ public sealed partial class RopExecutor
         var msg = Input<MessageObject>(r);
         await EnsureMessageContentAsync(msg, ct);
         var a = msg.Attachments.FirstOrDefault(x => x.AttachNumber == r.AttachmentId)
-            ?? throw new RopException(MapiErrorCodes.NotFound);
+            ?? throw new RopException(MapiError.NotFound);
         // Content is loaded before the attachment is handed out as an output object.
         a.EnsureContentLoaded();
         SetOutput(r, a, msg);
@@ -365,7 +365,7 @@ public sealed partial class RopExecutor
         var msg = Input<MessageObject>(r);
         if (!msg.IsNew && !msg.ReadWrite) throw new RopException(0x80070005u);
         if (msg.Attachments.RemoveAll(a => a.AttachNumber == r.AttachmentId) == 0)
-            throw new RopException(MapiErrorCodes.NotFound);
+            throw new RopException(MapiError.NotFound);
         msg.ChangedIds.Add((ushort)0x0E1B); // PidTagHasAttachments
         WriteHeader(w, r);
     }
@@ -381,7 +381,7 @@ public sealed partial class RopExecutor
         // Other message flags are kept. For example, 0x01 becomes 0x11.
         a.Message.Props.Set(0x0E070003u, flags | 0x10);
         // The reply uses ResponseHandleIndex and is written without WriteHeader.
-        w.WriteByte(r.RopId); w.WriteByte(r.ResponseHandleIndex); w.WriteUInt32(MapiErrorCodes.Success);
+        w.WriteByte(r.RopId); w.WriteByte(r.ResponseHandleIndex); w.WriteUInt32(MapiError.Success);
     }
 
     // --------------------------------------------------------------- streams
@@ -403,7 +403,7 @@ public sealed partial class RopExecutor
         Note($"{owner.GetType().Name.Replace("Object", "")} tag 0x{r.Tag:X8} mode 0x{r.OpenModeFlags:X2}");
         ushort type = PropType.Of(r.Tag);
         // Only binary and string properties can be opened as streams.
-        if (type != PropType.Binary && type != PropType.String && type != PropType.String8)
+        if (type != PropType.Binary && type != PropType.Unicode && type != PropType.String8)
             throw new RopException(0x80040102u);
         // OpenModeFlags: 0x01 read/write, 0x02 create.
         bool write = (r.OpenModeFlags & 0x03) != 0;
@@ -412,7 +412,7 @@ public sealed partial class RopExecutor
         {
             var props = await fo.Logon.Mailbox.GetFolderPropertiesAsync(fo.Folder, ct);
             // A missing property opens as an empty stream for writing and as NotFound for reading.
-            data = ValueBytes(props.Get(r.Tag), type) ?? (write ? [] : throw new RopException(MapiErrorCodes.NotFound));
+            data = ValueBytes(props.Get(r.Tag), type) ?? (write ? [] : throw new RopException(MapiError.NotFound));
             // Create always starts from empty, whatever value is stored.
             if ((r.OpenModeFlags & 0x02) != 0) data = [];
         }
@@ -428,7 +428,7 @@ public sealed partial class RopExecutor
             if (write && owner is MessageObject m && !m.IsNew && !m.ReadWrite)
                 throw new RopException(0x80070005u);
             data = (r.OpenModeFlags & 0x02) == 0
-                ? ValueBytes(bag.Get(r.Tag), type) ?? (write ? [] : throw new RopException(MapiErrorCodes.NotFound))
+                ? ValueBytes(bag.Get(r.Tag), type) ?? (write ? [] : throw new RopException(MapiError.NotFound))
                 : [];
         }
         var s = new StreamObject { Logon = LogonOf(owner), Owner = owner, Tag = r.Tag, Writable = write };

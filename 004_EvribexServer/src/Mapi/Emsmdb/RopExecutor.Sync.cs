@@ -58,14 +58,14 @@ public sealed partial class RopExecutor
         bool onlySpecified = (sync.SyncFlags & 0x80) != 0 && (!item.Associated || (sync.SyncFlags & 0x4000) == 0);
 
         s.Marker(0x40120003); // IncrSyncChg
-        s.Property(new(PropTag.SourceKey, mailbox.SourceKeyOf(item.GlobCnt)));
-        var modified = props.GetValue<DateTime>(PropTag.LastModificationTime);
+        s.Property(new(PropTags.SourceKey, mailbox.SourceKeyOf(item.GlobCnt)));
+        var modified = props.GetValue<DateTime>(PropTags.LastModificationTime);
         // A time in or before 1601, including default(DateTime), is replaced with the current UTC
         // time.
-        s.Property(new(PropTag.LastModificationTime, modified.Year > 1601 ? modified : DateTime.UtcNow));
+        s.Property(new(PropTags.LastModificationTime, modified.Year > 1601 ? modified : DateTime.UtcNow));
         var (changeKey, pcl) = MapiChangeTracker.ChangeInfo(props, mailbox.ReplGuid, item.Cn);
-        s.Property(new(PropTag.ChangeKey, changeKey));
-        s.Property(new(PropTag.PredecessorChangeList, pcl));
+        s.Property(new(PropTags.ChangeKey, changeKey));
+        s.Property(new(PropTags.PredecessorChangeList, pcl));
         s.Property(new(0x67AA000B, item.Associated)); // PidTagAssociated
         if ((sync.ExtraFlags & 1) != 0)
             s.Property(new(0x674A0014, (long)MapiIds.MakeId(item.GlobCnt, 1))); // PidTagMid
@@ -110,7 +110,7 @@ public sealed partial class RopExecutor
         if (!subObjects) return; // recipients/attachments stream separately for synchronization
 
         // recipient table
-        s.Property(new(FastTransferTags.StartSubObject, 0x0E12000D)); // PidTagMessageRecipients
+        s.Property(new(FxTag.StartSubObject, 0x0E12000D)); // PidTagMessageRecipients
         foreach (var rcpt in msg.Recipients)
         {
             s.Marker(0x40030003); // StartRecip
@@ -126,13 +126,13 @@ public sealed partial class RopExecutor
         }
 
         // attachments
-        s.Property(new(FastTransferTags.StartSubObject, 0x0E13000D)); // PidTagMessageAttachments
+        s.Property(new(FxTag.StartSubObject, 0x0E13000D)); // PidTagMessageAttachments
         foreach (var att in msg.Attachments)
         {
             // Content must be loaded before properties are enumerated, so stream-backed values
             // resolve to bytes.
             att.EnsureContentLoaded();
-            s.Marker(FastTransferTags.StartAttach);
+            s.Marker(FxTag.StartAttach);
             s.Property(new(0x0E210003, (int)att.AttachNumber));
             foreach (var p in att.Props.All)
             {
@@ -144,13 +144,13 @@ public sealed partial class RopExecutor
             }
             if (att.IsEmbeddedMessage && EmbeddedMessageOf(att, false) is { } em)
             {
-                s.Marker(FastTransferTags.StartEmbed);
+                s.Marker(FxTag.StartEmbed);
                 // An embedded message streams all its properties regardless of the caller's
                 // filter, but it keeps the bestBody choice.
                 WriteMessageContent(s, em, named, _ => true, bestBody, true);
-                s.Marker(FastTransferTags.EndEmbed);
+                s.Marker(FxTag.EndEmbed);
             }
-            s.Marker(FastTransferTags.EndAttach);
+            s.Marker(FxTag.EndAttach);
         }
     }
 
@@ -171,8 +171,8 @@ public sealed partial class RopExecutor
                 // Sub-object streams only when asked — Outlook asks only for the ones missing
                 // server-side (FastTransferCopyMessages' CopyFlags), and building recipient rows
                 // whose client-supplied PR_ENTRYID is unparseable breaks import.
-                bool recips = subObjects && r.Matches(PropType.IdOf(PropTag.MessageRecipients));
-                bool atts = subObjects && r.Matches(PropType.IdOf(PropTag.MessageAttachments));
+                bool recips = subObjects && r.Matches(PropType.IdOf(PropTags.MessageRecipients));
+                bool atts = subObjects && r.Matches(PropType.IdOf(FxTag.PidTagMessageAttachments));
                 // When either recipients or attachments are requested, both sub-object tables are
                 // written, because the flag enables them together.
                 WriteMessageContent(stream, m, namedOf, r.Matches, true, recips || atts);
@@ -213,10 +213,10 @@ public sealed partial class RopExecutor
     {
         var src = Input<SyncStateObject>(r);
         var repl = src.Logon.Mailbox.ReplGuid;
-        var cnset = StateSet(src, PropTag.IdsetGiven);
-        var cnsetSeen = StateSet(src, PropTag.CnsetSeen);
-        var cnsetSeenFai = StateSet(src, PropTag.CnsetSeenFai);
-        var cnsetRead = StateSet(src, PropTag.CnsetRead);
+        var cnset = StateSet(src, FxTag.MetaTagIdsetGiven);
+        var cnsetSeen = StateSet(src, FxTag.MetaTagCnsetSeen);
+        var cnsetSeenFai = StateSet(src, FxTag.MetaTagCnsetSeenFAI);
+        var cnsetRead = StateSet(src, FxTag.MetaTagCnsetRead);
         // an import collector's imports must round-trip into this state, or a sync restarted
         // from it (Outlook's index.dat state) would re-stream everything it just uploaded
         if (src is SyncCollectorObject col)
@@ -256,7 +256,7 @@ public sealed partial class RopExecutor
         var mailbox = col.Logon.Mailbox;
         Require(mailbox, col.Folder, SharePermissions.Write);
 
-        var key = r.Values.FirstOrDefault(v => v.Tag == PropTag.SourceKey).Value as byte[];
+        var key = r.Values.FirstOrDefault(v => v.Tag == PropTags.SourceKey).Value as byte[];
         var globCnt = GlobCntOfSourceKey(mailbox, key);
         bool associated = (r.ImportFlag & 0x10) != 0;
 
@@ -273,18 +273,18 @@ public sealed partial class RopExecutor
         {
             var props = new PropertyBag();
             // The associated message flag is set only when ImportFlag bit 0x10 is present.
-            props.Set(PropTag.MessageFlags, associated ? 0x40 : 0);
+            props.Set(PropTags.MessageFlags, associated ? 0x40 : 0);
             props.Set(0x30070040, DateTime.UtcNow); // PidTagCreationTime
             msg = new MessageObject { Logon = col.Logon, Folder = col.Folder, IsNew = true, Associated = associated, ReadWrite = true, Props = props, ClientGlobCnt = globCnt };
         }
         msg.ImportCollector = col;
 
-        if (r.Values.FirstOrDefault(v => v.Tag == PropTag.LastModificationTime).Value is DateTime lm)
-            msg.Props.Set(PropTag.LastModificationTime, lm);
+        if (r.Values.FirstOrDefault(v => v.Tag == PropTags.LastModificationTime).Value is DateTime lm)
+            msg.Props.Set(PropTags.LastModificationTime, lm);
         // An absent change key or predecessor change list leaves these null, which skips the
         // client-version step in NoteImportedAsync.
-        msg.ClientChangeKey = r.Values.FirstOrDefault(v => v.Tag == PropTag.ChangeKey).Value as byte[];
-        msg.ClientPcl = r.Values.FirstOrDefault(v => v.Tag == PropTag.PredecessorChangeList).Value as byte[];
+        msg.ClientChangeKey = r.Values.FirstOrDefault(v => v.Tag == PropTags.ChangeKey).Value as byte[];
+        msg.ClientPcl = r.Values.FirstOrDefault(v => v.Tag == PropTags.PredecessorChangeList).Value as byte[];
 
         SetOutput(r, msg, col);
         WriteHeader(w, r);
@@ -355,9 +355,9 @@ public sealed partial class RopExecutor
             MapiChangeTracker.Apply(msg.Props, mailbox.ReplGuid, await mailbox.MessageCnAsync(fresh, ct).ConfigureAwait(false));
             // keep the stored last-modification time, falling back to the message's internal date
             var pMid = await _mapi.GetPropertiesAsync(mailbox.Owner.Id, msg.Key, ct).ConfigureAwait(false);
-            var pd = pMid.FirstOrDefault(p => p.Tag == PropTag.LastModificationTime);
+            var pd = pMid.FirstOrDefault(p => p.Tag == PropTags.LastModificationTime);
             // A missing or undecodable stored time falls back to the message's internal date.
-            msg.Props.Set(PropTag.LastModificationTime, (pd is not null ? PropertyBag.Decode(pd) : null)?.Value is DateTime tm
+            msg.Props.Set(PropTags.LastModificationTime, (pd is not null ? PropertyBag.Decode(pd) : null)?.Value is DateTime tm
                 ? tm : fresh.InternalDateUtc.UtcDateTime);
         }
         else
@@ -370,7 +370,7 @@ public sealed partial class RopExecutor
             if (fresh is null) return;
             // A stored change number of 0 is reported as 1.
             MapiChangeTracker.Apply(msg.Props, mailbox.ReplGuid, Math.Max(fresh.ChangeNumber, 1));
-            msg.Props.Set(PropTag.LastModificationTime, fresh.UpdatedAtUtc.UtcDateTime);
+            msg.Props.Set(PropTags.LastModificationTime, fresh.UpdatedAtUtc.UtcDateTime);
         }
     }
 }

@@ -91,7 +91,7 @@ public sealed partial class RopExecutor
                 _log.LogInformation("MAPI ROP {Rop} format error for {User}: {Message}",
                     RopId.Name(req.RopId), _session.Principal.Name, ex.Message);
                 output.Truncate(mark);
-                WriteError(output, req, RopError.InvalidParameter);
+                WriteError(output, req, MapiError.InvalidParam);
             }
             catch (InvalidOperationException ex) when (ex.Message.StartsWith("Too many open objects", StringComparison.Ordinal))
             {
@@ -102,7 +102,7 @@ public sealed partial class RopExecutor
             {
                 _log.LogWarning(ex, "MAPI ROP 0x{Rop:X2} failed for {User}", req.RopId, _session.Principal.Name);
                 output.Truncate(mark);
-                WriteError(output, req, RopError.CallFailed);
+                WriteError(output, req, MapiError.CallFailed);
             }
             // Reserves 2 bytes plus 4 per handle for the handle table that follows the ROP output.
             // With 3 handles that is 14 bytes, so a 64-byte limit leaves 50 for responses.
@@ -191,17 +191,17 @@ public sealed partial class RopExecutor
     private ServerObject ObjectAt(byte index)
     {
         // An out-of-range index and a released handle both fail as NullObject.
-        if (index >= _handles.Length) throw new RopException(RopError.NullObject);
-        return _session.Get(_handles[index]) ?? throw new RopException(RopError.NullObject);
+        if (index >= _handles.Length) throw new RopException(MapiError.NullObject);
+        return _session.Get(_handles[index]) ?? throw new RopException(MapiError.NullObject);
     }
 
     private T Input<T>(RopRequest req) where T : ServerObject =>
-        Input(req) as T ?? throw new RopException(RopError.NotSupported);
+        Input(req) as T ?? throw new RopException(MapiError.NotSupported);
 
     private void SetOutput(RopRequest req, ServerObject obj, ServerObject? parent)
     {
         // Unlike input indexes, a bad output index is reported as InvalidParameter.
-        if (req.OutputHandleIndex >= _handles.Length) throw new RopException(RopError.InvalidParameter);
+        if (req.OutputHandleIndex >= _handles.Length) throw new RopException(MapiError.InvalidParam);
         var old = _handles[req.OutputHandleIndex];
         // Logon objects stay alive when their slot is overwritten, and uint.MaxValue slots are
         // skipped.
@@ -317,9 +317,9 @@ public sealed partial class RopExecutor
         // Operations 1 and 2 accept a message, attachment or folder; 3 and 4 accept only a folder.
         if (!((r.SourceOperation is 0x01 or 0x02 && obj is MessageObject or AttachmentObject or FolderObject)
             || (r.SourceOperation is 0x03 or 0x04 && obj is FolderObject)))
-            throw new RopException(RopError.InvalidParameter);
+            throw new RopException(MapiError.InvalidParam);
         // Existing messages must be open read-write; new messages pass.
-        if (obj is MessageObject { IsNew: false, ReadWrite: false }) throw new RopException(RopError.AccessDenied);
+        if (obj is MessageObject { IsNew: false, ReadWrite: false }) throw new RopException(MapiError.AccessDenied);
         // Operation 4 needs DeleteOwn on the target folder, and the others need CreateItems.
         if (obj is FolderObject tf) Require(tf.Logon.Mailbox, tf.Folder, r.SourceOperation == 0x04 ? SharePermissions.DeleteOwn : SharePermissions.CreateItems);
 

@@ -109,7 +109,7 @@ namespace Evribex.Server.Mapi.Nspi
             // MvUnicode, byte[] gives Binary, and anything else, such as the ints here, gives
             // Long. Null means the entry has no such property.
             return v is null ? null : new PropValue(PropType.Tag(id, v is string ? PropType.Unicode
-                       : v is string[] ? PropType.MvUnicode : v is byte[] ? PropType.Binary : PropType.Long), v);
+                       : v is string[] ? PropType.MvUnicode : v is byte[] ? PropType.Binary : PropType.Int32), v);
         }
 
         public static byte[] EphemeralEntryId(NspiSession s, NspiEntry e)

@@ -44,7 +44,7 @@ public static class MapiCalendarMapper {
         List<(PropertyBag Item, PropertyBag Embedded)>? exceptions = null) {
         // The message class is set even when the calendar has no master event.
         ICalComponent? e = cal.Master;
-        p.Set(PidTagProps.MessageClass, "IPM.Appointment");
+        p.Set(PropTags.MessageClass, "IPM.Appointment");
         if (e == null) {
             return;
         }
@@ -54,14 +54,14 @@ public static class MapiCalendarMapper {
 
         string display = e.GetText("SUMMARY");
         (string prefix, string remainder) = MapiMailbox.SplitSubject(display);
-        p.Set(PidTagProps.Subject, display);
-        p.Set(PidTagProps.SubjectPrefix, prefix);
-        p.Set(PidTagProps.NormalizedSubject, remainder);
-        p.Set(PidTagProps.ConversationTopic, remainder);
+        p.Set(PropTags.Subject, display);
+        p.Set(PropTags.SubjectPrefix, prefix);
+        p.Set(PropTags.NormalizedSubject, remainder);
+        p.Set(PropTags.ConversationTopic, remainder);
 
         string desc0 = e.GetText("DESCRIPTION");
         if (desc0.Length > 0) {
-            p.Set(PidTagProps.Body, desc0);
+            p.Set(PropTags.Body, desc0);
         }
 
 
@@ -88,7 +88,7 @@ public static class MapiCalendarMapper {
         SetNamed(NamedProps.AppointmentSequence, e.GetSequence());
         bool pvt = e.IsPrivate();
         SetNamed(NamedProps.Private, pvt);
-        p.Set(PidTagProps.Sensitivity, pvt ? 2 : 0);
+        p.Set(PropTags.Sensitivity, pvt ? 2 : 0);
         List<string> cats = e.GetCategories();
         if (cats.Count > 0) {
             SetNamed(NamedProps.Keywords, cats.ToArray());
@@ -146,11 +146,11 @@ public static class MapiCalendarMapper {
         if (hasAtt && org.HasValue) {
             (string oe, string on) = org.Value;
             string dn = (0 < on.Length) ? on : oe;
-            p.Set(PidTagProps.SentRepresentingName, dn);
-            p.Set(PidTagProps.SentRepresentingEmail, oe);
-            p.Set(PidTagProps.SentRepresentingAddrType, "SMTP");
-            p.Set(PidTagProps.SentRepresentingSmtpAddress, oe);
-            p.Set(PidTagProps.SentRepresentingEntryId, MapiIds.OneOffEntryId(dn, oe));
+            p.Set(PropTags.SentRepresentingName, dn);
+            p.Set(PropTags.SentRepresentingEmailAddress, oe);
+            p.Set(PropTags.SentRepresentingAddressType, "SMTP");
+            p.Set(PropTags.SentRepresentingSmtpAddress, oe);
+            p.Set(PropTags.SentRepresentingEntryId, MapiIds.OneOffEntryId(dn, oe));
             MapiRecipient rcp = new() { RowId = sn++, RecipientType = 1 /*TO*/};
             FillRecipient(rcp, oe, on, 1, organizerFlag: true, partStat: "ACCEPTED");
             recipients.Add(rcp);
@@ -239,7 +239,7 @@ public static class MapiCalendarMapper {
         }
         // The base icon is 0x400, or 0x402 with attendees, plus 1 when an RRULE parsed. A
         // recurring meeting gives 0x403.
-        p.Set(PidTagProps.IconIndex, (hasAtt ? 0x402 : 0x400) + (rule != null ? 1 : 0));
+        p.Set(PropTags.IconIndex, (hasAtt ? 0x402 : 0x400) + (rule != null ? 1 : 0));
 
         // Properties whose name does not resolve (tag 0) and null values are skipped.
         void SetNamed(NamedPropDef def, object? value) {
@@ -256,31 +256,31 @@ public static class MapiCalendarMapper {
         string masterDescription) {
         string osub = ov.GetText("SUMMARY");
         PropertyBag emb = new();
-        emb.Set(PidTagProps.AttachMethod, 5);  // afEmbeddedMessage
-        emb.Set(PidTagProps.AttachmentFlags, 2);  // afException
-        emb.Set(PidTagProps.AttachmentHidden, true);
-        emb.Set(PidTagProps.ExceptionStartTime, AttachTime(startUtc));
-        emb.Set(PidTagProps.ExceptionEndTime, AttachTime(endUtc));
-        emb.Set(PidTagProps.ExceptionReplaceTime, originalUtc.UtcDateTime);
+        emb.Set(PropTags.AttachMethod, 5);  // afEmbeddedMessage
+        emb.Set(PropTags.AttachmentFlags, 2);  // afException
+        emb.Set(PropTags.AttachmentHidden, true);
+        emb.Set(PropTags.ExceptionStartTime, AttachTime(startUtc));
+        emb.Set(PropTags.ExceptionEndTime, AttachTime(endUtc));
+        emb.Set(PropTags.ExceptionReplaceTime, originalUtc.UtcDateTime);
         // An empty subject is shown as "Untitled".
-        emb.Set(PidTagProps.DisplayName, osub.Length > 0 ? osub : "Untitled");
-        emb.Set(PidTagProps.RenderingPosition, -1);
-        emb.Set(PidTagProps.ObjectType, 7);  // attachment
-        emb.Set(PidTagProps.AttachmentLinkId, 0);
+        emb.Set(PropTags.DisplayName, osub.Length > 0 ? osub : "Untitled");
+        emb.Set(PropTags.RenderingPosition, -1);
+        emb.Set(PropTags.ObjectType, 7);  // attachment
+        emb.Set(PropTags.AttachmentLinkId, 0);
         PropertyBag m = new();
         (string subPrefix, string subRemainder) = MapiMailbox.SplitSubject(osub);
-        m.Set(PidTagProps.MessageClass, ExceptionMessageClass);
-        m.Set(PidTagProps.Subject, osub);
-        m.Set(PidTagProps.SubjectPrefix, subPrefix);
-        m.Set(PidTagProps.NormalizedSubject, subRemainder);
-        m.Set(PidTagProps.ConversationTopic, subRemainder);
-        m.Set(PidTagProps.MessageFlags, 1);
-        m.Set(PidTagProps.ObjectType, 5);  // message
+        m.Set(PropTags.MessageClass, ExceptionMessageClass);
+        m.Set(PropTags.Subject, osub);
+        m.Set(PropTags.SubjectPrefix, subPrefix);
+        m.Set(PropTags.NormalizedSubject, subRemainder);
+        m.Set(PropTags.ConversationTopic, subRemainder);
+        m.Set(PropTags.MessageFlags, 1);
+        m.Set(PropTags.ObjectType, 5);  // message
         m.Set(StartDate, startUtc.UtcDateTime);
         m.Set(EndDate, endUtc.UtcDateTime);
         string odesc = ov.GetText("DESCRIPTION");
         if (odesc.Length > 0) {
-            m.Set(PidTagProps.Body, odesc);
+            m.Set(PropTags.Body, odesc);
         }
         SetNamed(NamedProps.Location, ov.GetText("LOCATION"));
         SetNamed(NamedProps.AppointmentStartWhole, startUtc.UtcDateTime);
@@ -311,31 +311,31 @@ public static class MapiCalendarMapper {
     static void FillRecipient(MapiRecipient rcp, string email, string name, byte type, bool organizerFlag, string partStat) {
         string display = string.IsNullOrWhiteSpace(name) ? email : name;
         PropertyBag r = rcp.Props;
-        r.Set(PidTagProps.RecipientType, (int)type);
-        r.Set(PidTagProps.EmailAddress, email);
-        r.Set(PidTagProps.AddrType, "SMTP");
-        r.Set(PidTagProps.SmtpAddress, email);
-        r.Set(PidTagProps.DisplayName, display);
-        r.Set(PidTagProps.RecipientDisplayName, display);
-        r.Set(PidTagProps.TransmittableDisplayName, display);
+        r.Set(PropTags.RecipientType, (int)type);
+        r.Set(PropTags.EmailAddress, email);
+        r.Set(PropTags.AddressType, "SMTP");
+        r.Set(PropTags.SmtpAddress, email);
+        r.Set(PropTags.DisplayName, display);
+        r.Set(PropTags.RecipientDisplayName, display);
+        r.Set(PropTags.TransmittableDisplayName, display);
         // A resource (type 3) gets display type 7; everyone else gets 0.
-        r.Set(PidTagProps.DisplayType, type == 3 ? 7 : 0);
-        r.Set(PidTagProps.ObjectType, 6);  // mail user
+        r.Set(PropTags.DisplayType, type == 3 ? 7 : 0);
+        r.Set(PropTags.ObjectType, 6);  // mail user
         // The organizer row gets 3, all other rows 1.
-        r.Set(PidTagProps.RecipientFlags, organizerFlag ? 3 : 1);
+        r.Set(PropTags.RecipientFlags, organizerFlag ? 3 : 1);
         // Unlike ResponseStatus, an unknown or NEEDS-ACTION status maps to 0 here, not 5.
-        r.Set(PidTagProps.RecipientTrackStatus, partStat.ToUpperInvariant() switch {
+        r.Set(PropTags.RecipientTrackStatus, partStat.ToUpperInvariant() switch {
             "TENTATIVE" => 2,
             "ACCEPTED" => 3,
             "DECLINED" => 4,
             _ => 0
         });
-        r.Set(PidTagProps.RecipientOrder, (int)rcp.RowId);
-        r.Set(PidTagProps.RowId, (int)rcp.RowId);
+        r.Set(PropTags.RecipientOrder, (int)rcp.RowId);
+        r.Set(PropTags.RowId, (int)rcp.RowId);
         byte[] eid = MapiIds.OneOffEntryId(display, email);
-        r.Set(PidTagProps.EntryId, eid);
-        r.Set(PidTagProps.RecipientEntryId, eid);
-        r.Set(PidTagProps.SearchKey, MapiIds.SearchKey("SMTP", email));
+        r.Set(PropTags.EntryId, eid);
+        r.Set(PropTags.RecipientEntryId, eid);
+        r.Set(PropTags.SearchKey, MapiIds.SearchKey("SMTP", email));
     }
 
     // ---- MAPI → iCal apply ------------------------------------------------
@@ -345,9 +345,9 @@ public static class MapiCalendarMapper {
         CalendarObject cal, string uid, string? ownerEmail, string? ownerName, MapiNamedResolver n,
         TimeZoneInfo defaultZone, IReadOnlyList<(PropertyBag Item, PropertyBag Embedded)>? exceptionItems = null) {
         ICalComponent e = cal.EnsureMaster(uid);
-        string summary = p.Get(PidTagProps.Subject)?.Value as string ?? string.Empty;
+        string summary = p.Get(PropTags.Subject)?.Value as string ?? string.Empty;
         e.SetText("SUMMARY", summary);
-        e.SetText("DESCRIPTION", (p.Get(PidTagProps.Body)?.Value as string)?.Replace("\r\n", "\n"));
+        e.SetText("DESCRIPTION", (p.Get(PropTags.Body)?.Value as string)?.Replace("\r\n", "\n"));
         string? loc = GetNamed<string>(NamedProps.Location);
         if (loc != null) {
             e.SetText("LOCATION", loc);
@@ -375,7 +375,7 @@ public static class MapiCalendarMapper {
             e.SetShowAs(ShowAsFromBusy(bv));
         }
         // Either the named private flag or sensitivity 2 makes the event private.
-        bool pvt = GetNamed<bool>(NamedProps.Private) || p.GetValue<int>(PidTagProps.Sensitivity) == 2;
+        bool pvt = GetNamed<bool>(NamedProps.Private) || p.GetValue<int>(PropTags.Sensitivity) == 2;
         e.SetPrivate(pvt);
         uint kt = n.Tag(NamedProps.Keywords);
         if (kt != 0) {
@@ -467,7 +467,7 @@ public static class MapiCalendarMapper {
             foreach ((PropertyBag Item, PropertyBag Embedded) it in items) {
                 // The attachment's replace time is read first, then the embedded message's named
                 // replace time.
-                DateTime? exT = it.Item.Get(PidTagProps.ExceptionReplaceTime)?.Value as DateTime?
+                DateTime? exT = it.Item.Get(PropTags.ExceptionReplaceTime)?.Value as DateTime?
                     ?? (replaceTag == 0 ? null : it.Embedded.Get(replaceTag)?.Value) as DateTime?;
                 // Replace times match within one minute, the same tolerance used when pruning
                 // overrides. The first match wins.
@@ -484,10 +484,10 @@ public static class MapiCalendarMapper {
         // A null all-day flag on the exception inherits the series value.
         bool allDay = ex.AllDay ?? seriesAllDay;
         cal.SetTimes(e, new DateTimeOffset(s2, TimeSpan.Zero), new DateTimeOffset(eU2, TimeSpan.Zero), allDay, allDay ? null : tzId);
-        string subject = series.Get(PidTagProps.Subject)?.Value as string ?? master.GetText("SUMMARY");
+        string subject = series.Get(PropTags.Subject)?.Value as string ?? master.GetText("SUMMARY");
         // Subject order is the embedded message, then the blob exception, then the series subject,
         // then the master SUMMARY.
-        e.SetText("SUMMARY", (embedded?.Get(PidTagProps.Subject)?.Value as string ?? ex.Subject) ?? subject);
+        e.SetText("SUMMARY", (embedded?.Get(PropTags.Subject)?.Value as string ?? ex.Subject) ?? subject);
         string? loc = GetEmbedded<string>(NamedProps.Location) ?? ex.Location;
         if (loc != null) {
             e.SetText("LOCATION", loc);
@@ -495,7 +495,7 @@ public static class MapiCalendarMapper {
         // The description is replaced only when an embedded message was found. Otherwise the
         // override keeps its current text.
         if (embedded != null) {
-            e.SetText("DESCRIPTION", (embedded.Get(PidTagProps.Body)?.Value as string)?.Replace("\r\n", "\n"));
+            e.SetText("DESCRIPTION", (embedded.Get(PropTags.Body)?.Value as string)?.Replace("\r\n", "\n"));
         }
         uint bt = embedded != null ? n.Tag(NamedProps.BusyStatus) : 0;
         // Busy status comes from the embedded message when present, otherwise from the blob

@@ -63,7 +63,7 @@ public static class MapiDavBridge
                 // A calendar object that fails to parse still appears as an appointment, with only
                 // the message class and the summary-based subject.
                 if (o is not null) MapiCalendarMapper.ToMapi(o, item.Uid, ownerEmail, p, recipients, n, exceptions);
-                else p.Set(PropIds.MessageClass, "IPM.Appointment");
+                else p.Set(PropTags.MessageClass, "IPM.Appointment");
                 break;
             }
             case DavCollectionKind.Tasks:
@@ -76,32 +76,32 @@ public static class MapiDavBridge
 
         // A subject set by a mapper wins; otherwise the stored summary is split into prefix and
         // normalized subject.
-        if (!p.Contains(PropIds.Subject))
+        if (!p.Contains(PropTags.Subject))
         {
             (string, string) s = MapiMailbox.SplitSubject(item.Summary);
-            p.Set(PropIds.Subject, item.Summary);
-            p.Set(PropIds.SubjectPrefix, s.Item1);
-            p.Set(PropIds.NormalizedSubject, s.Item2);
+            p.Set(PropTags.Subject, item.Summary);
+            p.Set(PropTags.SubjectPrefix, s.Item1);
+            p.Set(PropTags.NormalizedSubject, s.Item2);
             p.Set(TagConversationTopic, s.Item2);
         }
         // Flag bit 0x10 is set exactly when there are attachments, in step with HasAttach.
         p.Set(TagMessageFlags, 1
             | (attachments.Count > 0 ? 0x10 : 0));
-        p.Set(PropIds.HasAttach, attachments.Count > 0);
-        p.Set(PropIds.MessageDeliveryTime, item.UpdatedAtUtc.UtcDateTime);
-        p.Set(PropIds.LastModificationTime, item.UpdatedAtUtc.UtcDateTime);
+        p.Set(PropTags.HasAttachments, attachments.Count > 0);
+        p.Set(PropTags.MessageDeliveryTime, item.UpdatedAtUtc.UtcDateTime);
+        p.Set(PropTags.LastModificationTime, item.UpdatedAtUtc.UtcDateTime);
         // The creation time also takes UpdatedAtUtc, so it moves with every save.
-        p.Set(PropIds.CreationTime, item.UpdatedAtUtc.UtcDateTime);
+        p.Set(PropTags.CreationTime, item.UpdatedAtUtc.UtcDateTime);
         p.Set(TagImportance, 1);
         // Sizes are the character count of the raw DAV text, not a byte count.
-        p.Set(PropIds.MessageSize, item.RawData.Length);
+        p.Set(PropTags.MessageSize, item.RawData.Length);
         p.Set(TagMessageSizeExtended, (long)item.RawData.Length);
         return new MapiDavContent(p, recipients, attachments) { Exceptions = exceptions };
     }
 
     private static void NoteToMapi(DavResourceItem item, PropertyBag p, MapiNamedResolver n)
     {
-        p.Set(PropIds.MessageClass, "IPM.StickyNote");
+        p.Set(PropTags.MessageClass, "IPM.StickyNote");
         // An empty stored summary falls back to the ICS SUMMARY line.
         string summary = item.Summary.Length > 0 ? item.Summary
             : AppleImapNotesBridge.ExtractIcsProp(item.RawData, "SUMMARY");
@@ -113,12 +113,12 @@ public static class MapiDavBridge
         string body = desc.Length == 0 ? summary
             : desc.StartsWith(summary, StringComparison.Ordinal) ? desc : summary + "\n" + desc;
         (string prefix, string norm) = MapiMailbox.SplitSubject(summary);
-        p.Set(PropIds.Subject, summary);
-        p.Set(PropIds.SubjectPrefix, prefix);
-        p.Set(PropIds.NormalizedSubject, norm);
+        p.Set(PropTags.Subject, summary);
+        p.Set(PropTags.SubjectPrefix, prefix);
+        p.Set(PropTags.NormalizedSubject, norm);
         p.Set(TagConversationTopic, norm);
         // Sticky-Note-Editoren erwarten CRLF.
-        p.Set(PropIds.Body, body.Replace("\n", "\r\n"));
+        p.Set(PropTags.Body, body.Replace("\n", "\r\n"));
         string cats = AppleImapNotesBridge.ExtractIcsProp(item.RawData, "CATEGORIES");
         if (cats.Length > 0)
         {
@@ -133,7 +133,7 @@ public static class MapiDavBridge
         uint sn = n.Tag(NamedProps.NoteColor);
         if (sn != 0) p.Set(sn, color);
         // The icon index follows the color as 768 plus 0..4, so yellow (3) gives 771.
-        p.Set(PropIds.IconIndex, 768 + color);
+        p.Set(PropTags.IconIndex, 768 + color);
     }
 
     /// <summary>Titel, Text, Kategorien und Farbe einer Notiz aus MAPI. Mit useSubject=false
@@ -142,12 +142,12 @@ public static class MapiDavBridge
     internal static (string Title, string Body, string[] Categories, int? NoteColor) NoteFromMapi(
         PropertyBag p, MapiNamedResolver n, bool useSubject = true)
     {
-        string body = (p.GetValue<string>(PropIds.Body) ?? string.Empty)
+        string body = (p.GetValue<string>(PropTags.Body) ?? string.Empty)
             .Replace("\r\n", "\n").TrimEnd();
         // This is the first line after CRLF is folded to LF and trailing whitespace is trimmed. It
         // is the title candidate, and it is removed from the text when stripped.
         string conform = body.Split('\n', 2)[0].Trim();
-        string? subj = useSubject ? p.GetValue<string>(PropIds.Subject) : null;
+        string? subj = useSubject ? p.GetValue<string>(PropTags.Subject) : null;
         string title = (subj is { Length: > 0 } ? subj.Trim() : conform);
         // An empty subject together with an empty body still yields a non-empty title.
         if (title.Length == 0) title = "Notiz";
@@ -196,18 +196,18 @@ public static class MapiDavBridge
 
     private static void TaskToMapi(DavResourceItem item, PropertyBag p, MapiNamedResolver n)
     {
-        p.Set(PropIds.MessageClass, "IPM.Task");
+        p.Set(PropTags.MessageClass, "IPM.Task");
         var (_, c) = EasTaskMapper.ParseOrCreate(item.RawData, item.Uid);
         string summary = c.GetText("SUMMARY");
         // When the ICS has no SUMMARY, the stored item summary is used.
         if (summary.Length == 0) summary = item.Summary;
         (string prefix, string norm) = MapiMailbox.SplitSubject(summary);
-        p.Set(PropIds.Subject, summary);
-        p.Set(PropIds.SubjectPrefix, prefix);
-        p.Set(PropIds.NormalizedSubject, norm);
+        p.Set(PropTags.Subject, summary);
+        p.Set(PropTags.SubjectPrefix, prefix);
+        p.Set(PropTags.NormalizedSubject, norm);
         p.Set(TagConversationTopic, norm);
         string desc = c.GetText("DESCRIPTION");
-        if (desc.Length > 0) p.Set(PropIds.Body, desc);
+        if (desc.Length > 0) p.Set(PropTags.Body, desc);
 
         // ICS-STATUS -> Outlook-Taskstatus.
         string status = c.GetText("STATUS").ToUpperInvariant();
@@ -238,7 +238,7 @@ public static class MapiDavBridge
         List<string> cats = CalendarEventFields.GetCategories(c);
         if (cats.Count > 0) Set(NamedProps.Keywords, cats.ToArray());
 
-        p.Set(PropIds.IconIndex, 0x00000500);
+        p.Set(PropTags.IconIndex, 0x00000500);
 
         // Skips named properties whose tag does not resolve (tag 0), as well as null values.
         void Set(NamedPropDef d, object? v)
@@ -267,11 +267,11 @@ public static class MapiDavBridge
         {
             case DavCollectionKind.Notes:
             {
-                ushort bodyId = PropType.IdOf(PropIds.Body);
+                ushort bodyId = PropType.IdOf(PropTags.Body);
                 ushort htmlId = PropType.IdOf(TagHtml);
                 ushort rtfId = PropType.IdOf(TagRtfCompressed);
-                bool subjectChanged = msg.ChangedIds.Contains(PropType.IdOf(PropIds.Subject))
-                    || msg.ChangedIds.Contains(PropType.IdOf(PropIds.NormalizedSubject));
+                bool subjectChanged = msg.ChangedIds.Contains(PropType.IdOf(PropTags.Subject))
+                    || msg.ChangedIds.Contains(PropType.IdOf(PropTags.NormalizedSubject));
                 // Deleting the body, HTML or RTF also counts as a body change, so clearing the
                 // text re-derives the title too.
                 bool bodyChanged = msg.ChangedIds.Contains(bodyId) || msg.ChangedIds.Contains(htmlId) || msg.ChangedIds.Contains(rtfId)
@@ -284,9 +284,9 @@ public static class MapiDavBridge
                 if (!useSubject)
                 {
                     (string prefix, string norm) = MapiMailbox.SplitSubject(title);
-                    msg.Props.Set(PropIds.Subject, title);
-                    msg.Props.Set(PropIds.SubjectPrefix, prefix);
-                    msg.Props.Set(PropIds.NormalizedSubject, norm);
+                    msg.Props.Set(PropTags.Subject, title);
+                    msg.Props.Set(PropTags.SubjectPrefix, prefix);
+                    msg.Props.Set(PropTags.NormalizedSubject, norm);
                     msg.Props.Set(TagConversationTopic, norm);
                 }
 
@@ -362,10 +362,10 @@ public static class MapiDavBridge
                 // are dropped.
                 List<(byte, string, string, int, bool)> recips = [.. msg.Recipients
                     .Select(r => (r.RecipientType,
-                        r.Props.GetValue<string>(PropIds.SmtpAddress) ?? r.Props.GetValue<string>(PropIds.EmailAddress) ?? string.Empty,
-                        r.Props.GetValue<string>(PropIds.DisplayName) ?? string.Empty,
-                        r.Props.GetValue<int>(PropIds.RecipientTrackStatus),
-                        (r.Props.GetValue<int>(PropIds.RecipientFlags) & 2) != 0))
+                        r.Props.GetValue<string>(PropTags.SmtpAddress) ?? r.Props.GetValue<string>(PropTags.EmailAddress) ?? string.Empty,
+                        r.Props.GetValue<string>(PropTags.DisplayName) ?? string.Empty,
+                        r.Props.GetValue<int>(PropTags.RecipientTrackStatus),
+                        (r.Props.GetValue<int>(PropTags.RecipientFlags) & 2) != 0))
                     .Where(r => r.Item2.Contains('@'))];
                 // Only attachments that carry an embedded message are passed on as series
                 // exceptions; file attachments are not passed to the mapper.
@@ -386,9 +386,9 @@ public static class MapiDavBridge
                 string calUid = existing?.Uid is { Length: > 0 } eu ? eu : uid + "@evribex";
                 string href = existing?.HrefName ?? uid + ".ics";
                 (ICalComponent root, ICalComponent c) = EasTaskMapper.ParseOrCreate(existing?.RawData, calUid);
-                string summary = msg.Props.GetValue<string>(PropIds.Subject) ?? string.Empty;
+                string summary = msg.Props.GetValue<string>(PropTags.Subject) ?? string.Empty;
                 c.SetText("SUMMARY", summary);
-                c.SetText("DESCRIPTION", msg.Props.GetValue<string>(PropIds.Body)?.Replace("\r\n", "\n"));
+                c.SetText("DESCRIPTION", msg.Props.GetValue<string>(PropTags.Body)?.Replace("\r\n", "\n"));
                 // A missing or mistyped status reads as 0, which maps to NEEDS-ACTION.
                 int mapiStatus = GetN<int>(NamedProps.TaskStatus);
                 string vStatus = mapiStatus switch
@@ -458,9 +458,9 @@ public static class MapiDavBridge
                 // new contact.
                 if (string.IsNullOrWhiteSpace(contact.Uid)) contact.Uid = existing?.Uid ?? uid;
                 List<AttachmentObjectView> atts = [.. msg.Attachments.Select(a => new AttachmentObjectView(
-                    a.Props, a.Props.GetValue<byte[]>(PropIds.AttachDataBinary) ?? [],
-                    a.Props.GetValue<string>(PropIds.AttachLongFilename),
-                    a.Props.GetValue<bool>(PropIds.AttachmentContactPhoto)))];
+                    a.Props, a.Props.GetValue<byte[]>(PropTags.AttachDataBinary) ?? [],
+                    a.Props.GetValue<string>(PropTags.AttachLongFilename),
+                    a.Props.GetValue<bool>(PropTags.AttachmentContactPhoto)))];
                 MapiContactMapper.FromMapi(msg.Props, atts, contact, n);
                 // A contact without a display name gets the full name "Kontakt".
                 if (string.IsNullOrWhiteSpace(contact.DisplayName)) contact.FullName = "Kontakt";

@@ -30,109 +30,109 @@ public static class NamedProps
     public static readonly Guid PsPublicStrings = new("00020329-0000-0000-C000-000000000046");
 
     // PSETID_APPOINTMENT (calendar)
-    public static readonly NamedPropDef BusyStatus = A(0x8205, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef Location = A(0x8208, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef AppointmentStartWhole = A(0x820D, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef AppointmentEndWhole = A(0x820E, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef AppointmentDuration = A(0x8213, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef AppointmentSubType = A(0x8215, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef AppointmentRecur = A(0x8216, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef AppointmentStateFlags = A(0x8217, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef ResponseStatus = A(0x8218, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef Recurring = A(0x8223, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef FInvited = A(0x8229, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef RecurrenceType = A(0x8231, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef RecurrencePattern = A(0x8232, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef TimeZoneStruct = A(0x8233, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef TimeZoneDescription = A(0x8234, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef ClipStart = A(0x8235, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef ClipEnd = A(0x8236, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef AppointmentSequence = A(0x8201, PropTypeRegistry.PtI4);
+    public static readonly NamedPropDef BusyStatus = A(0x8205, PropType.Int32);
+    public static readonly NamedPropDef Location = A(0x8208, PropType.Unicode);
+    public static readonly NamedPropDef AppointmentStartWhole = A(0x820D, PropType.Time);
+    public static readonly NamedPropDef AppointmentEndWhole = A(0x820E, PropType.Time);
+    public static readonly NamedPropDef AppointmentDuration = A(0x8213, PropType.Int32);
+    public static readonly NamedPropDef AppointmentSubType = A(0x8215, PropType.Boolean);
+    public static readonly NamedPropDef AppointmentRecur = A(0x8216, PropType.Binary);
+    public static readonly NamedPropDef AppointmentStateFlags = A(0x8217, PropType.Int32);
+    public static readonly NamedPropDef ResponseStatus = A(0x8218, PropType.Int32);
+    public static readonly NamedPropDef Recurring = A(0x8223, PropType.Boolean);
+    public static readonly NamedPropDef FInvited = A(0x8229, PropType.Boolean);
+    public static readonly NamedPropDef RecurrenceType = A(0x8231, PropType.Int32);
+    public static readonly NamedPropDef RecurrencePattern = A(0x8232, PropType.Unicode);
+    public static readonly NamedPropDef TimeZoneStruct = A(0x8233, PropType.Binary);
+    public static readonly NamedPropDef TimeZoneDescription = A(0x8234, PropType.Unicode);
+    public static readonly NamedPropDef ClipStart = A(0x8235, PropType.Time);
+    public static readonly NamedPropDef ClipEnd = A(0x8236, PropType.Time);
+    public static readonly NamedPropDef AppointmentSequence = A(0x8201, PropType.Int32);
     /// <summary>Time-zone definitions for the start and end display and for the recurrence.</summary>
-    public static readonly NamedPropDef TimeZoneDefinitionStartDisplay = A(0x825E, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef TimeZoneDefinitionEndDisplay = A(0x825F, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef TimeZoneDefinitionRecur = A(0x8260, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef ToAttendeesString = A(0x823B, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef CcAttendeesString = A(0x823C, PropTypeRegistry.PtUnicode);
+    public static readonly NamedPropDef TimeZoneDefinitionStartDisplay = A(0x825E, PropType.Binary);
+    public static readonly NamedPropDef TimeZoneDefinitionEndDisplay = A(0x825F, PropType.Binary);
+    public static readonly NamedPropDef TimeZoneDefinitionRecur = A(0x8260, PropType.Binary);
+    public static readonly NamedPropDef ToAttendeesString = A(0x823B, PropType.Unicode);
+    public static readonly NamedPropDef CcAttendeesString = A(0x823C, PropType.Unicode);
     /// <summary>AppointmentColor (0x8214) - the numeric colour index of an appointment.</summary>
-    public static readonly NamedPropDef AppointmentColor = A(0x8214, PropTypeRegistry.PtI4);
+    public static readonly NamedPropDef AppointmentColor = A(0x8214, PropType.Int32);
     /// <summary>AppointmentAuxiliaryFlags (0x8207).</summary>
-    public static readonly NamedPropDef AppointmentAuxiliaryFlags = A(0x8207, PropTypeRegistry.PtI4);
+    public static readonly NamedPropDef AppointmentAuxiliaryFlags = A(0x8207, PropType.Int32);
     /// <summary>ExceptionReplaceTime (0x8228) - attached to exception messages; the
     /// original start the exception replaces.</summary>
-    public static readonly NamedPropDef ExceptionReplaceTime = A(0x8228, PropTypeRegistry.PtSysTime);
+    public static readonly NamedPropDef ExceptionReplaceTime = A(0x8228, PropType.Time);
     /// <summary>FExceptionalBody (0x8206) - on an exception, whether its body differs
     /// from the master.</summary>
-    public static readonly NamedPropDef FExceptionalBody = A(0x8206, PropTypeRegistry.PtBoolean);
+    public static readonly NamedPropDef FExceptionalBody = A(0x8206, PropType.Boolean);
 
     // PSETID_Meeting (0x6ED8DA90) - meeting family.
-    public static readonly NamedPropDef IsException = M(0x0a, PropTypeRegistry.PtBoolean);
+    public static readonly NamedPropDef IsException = M(0x0a, PropType.Boolean);
     /// <summary>
     /// Meeting-set lids are small numbers, unlike the 0x8xxx lids of the other sets; the Set field
     /// keeps them apart.
     /// </summary>
-    public static readonly NamedPropDef IsRecurring = M(0x05, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef GlobalObjectId = M(0x03, PropTypeRegistry.PtBinary);
-    public static readonly NamedPropDef CleanGlobalObjectId = M(0x23, PropTypeRegistry.PtBinary);
+    public static readonly NamedPropDef IsRecurring = M(0x05, PropType.Boolean);
+    public static readonly NamedPropDef GlobalObjectId = M(0x03, PropType.Binary);
+    public static readonly NamedPropDef CleanGlobalObjectId = M(0x23, PropType.Binary);
 
     // PSETID_Common
-    public static readonly NamedPropDef ReminderDelta = C(0x8501, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef ReminderTime = C(0x8502, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef ReminderSet = C(0x8503, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef Private = C(0x8506, PropTypeRegistry.PtBoolean);
-    public static readonly NamedPropDef SideEffects = C(0x8510, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef CommonStart = C(0x8516, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef CommonEnd = C(0x8517, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef ReminderSignalTime = C(0x8560, PropTypeRegistry.PtSysTime);
+    public static readonly NamedPropDef ReminderDelta = C(0x8501, PropType.Int32);
+    public static readonly NamedPropDef ReminderTime = C(0x8502, PropType.Time);
+    public static readonly NamedPropDef ReminderSet = C(0x8503, PropType.Boolean);
+    public static readonly NamedPropDef Private = C(0x8506, PropType.Boolean);
+    public static readonly NamedPropDef SideEffects = C(0x8510, PropType.Int32);
+    public static readonly NamedPropDef CommonStart = C(0x8516, PropType.Time);
+    public static readonly NamedPropDef CommonEnd = C(0x8517, PropType.Time);
+    public static readonly NamedPropDef ReminderSignalTime = C(0x8560, PropType.Time);
 
     /// <summary>Keywords (category) - PS_PUBLIC_STRINGS string-name (lid 0, PT_MV_UNICODE).</summary>
-    public static readonly NamedPropDef Keywords = new(PsPublicStrings, 0, PropTypeRegistry.PtMvUnicode, "Keywords");
+    public static readonly NamedPropDef Keywords = new(PsPublicStrings, 0, PropType.MvUnicode, "Keywords");
 
     // PSETID_Address (contacts)
     /// <summary>0x8005 - the file-as string.</summary>
-    public static readonly NamedPropDef FileUnder = Ad(0x8005, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef FileUnderId = Ad(0x8006, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef HomeAddress = Ad(0x801A, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddress = Ad(0x801B, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef OtherAddress = Ad(0x801C, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef PostalAddressId = Ad(0x8022, PropTypeRegistry.PtI4);
+    public static readonly NamedPropDef FileUnder = Ad(0x8005, PropType.Unicode);
+    public static readonly NamedPropDef FileUnderId = Ad(0x8006, PropType.Int32);
+    public static readonly NamedPropDef HomeAddress = Ad(0x801A, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddress = Ad(0x801B, PropType.Unicode);
+    public static readonly NamedPropDef OtherAddress = Ad(0x801C, PropType.Unicode);
+    public static readonly NamedPropDef PostalAddressId = Ad(0x8022, PropType.Int32);
     /// <summary>0x8028 PT_MV_LONG - the e-mail slots in use.</summary>
     public static readonly NamedPropDef AddressBookProviderEmailList = Ad(0x8028, 0x1003);
     /// <summary>0x8029 PtI4 (bitmask) - the e-mail slots in use.</summary>
-    public static readonly NamedPropDef AddressBookProviderArrayType = Ad(0x8029, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef BusinessHomePageNamed = Ad(0x802B, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddressStreet = Ad(0x8045, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddressCity = Ad(0x8046, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddressState = Ad(0x8047, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddressPostalCode = Ad(0x8048, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef WorkAddressCountry = Ad(0x8049, PropTypeRegistry.PtUnicode);
-    public static readonly NamedPropDef InstantMessagingAddress = Ad(0x8062, PropTypeRegistry.PtUnicode);
+    public static readonly NamedPropDef AddressBookProviderArrayType = Ad(0x8029, PropType.Int32);
+    public static readonly NamedPropDef BusinessHomePageNamed = Ad(0x802B, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddressStreet = Ad(0x8045, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddressCity = Ad(0x8046, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddressState = Ad(0x8047, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddressPostalCode = Ad(0x8048, PropType.Unicode);
+    public static readonly NamedPropDef WorkAddressCountry = Ad(0x8049, PropType.Unicode);
+    public static readonly NamedPropDef InstantMessagingAddress = Ad(0x8062, PropType.Unicode);
     /// <summary>PidLidHasPicture (0x8015).</summary>
-    public static readonly NamedPropDef HasPicture = Ad(0x8015, PropTypeRegistry.PtBoolean);
+    public static readonly NamedPropDef HasPicture = Ad(0x8015, PropType.Boolean);
     /// <summary>The three e-mail slots, in order (Email1/2/3), five properties each.</summary>
     public static readonly NamedPropDef[][] Email =
     {
-        new[] { Ad(0x8080, PropTypeRegistry.PtUnicode), Ad(0x8082, PropTypeRegistry.PtUnicode),
-                Ad(0x8083, PropTypeRegistry.PtUnicode), Ad(0x8084, PropTypeRegistry.PtUnicode),
-                Ad(0x8085, PropTypeRegistry.PtBinary) },
-        new[] { Ad(0x8090, PropTypeRegistry.PtUnicode), Ad(0x8092, PropTypeRegistry.PtUnicode),
-                Ad(0x8093, PropTypeRegistry.PtUnicode), Ad(0x8094, PropTypeRegistry.PtUnicode),
-                Ad(0x8095, PropTypeRegistry.PtBinary) },
-        new[] { Ad(0x80A0, PropTypeRegistry.PtUnicode), Ad(0x80A2, PropTypeRegistry.PtUnicode),
-                Ad(0x80A3, PropTypeRegistry.PtUnicode), Ad(0x80A4, PropTypeRegistry.PtUnicode),
-                Ad(0x80A5, PropTypeRegistry.PtBinary) },
+        new[] { Ad(0x8080, PropType.Unicode), Ad(0x8082, PropType.Unicode),
+                Ad(0x8083, PropType.Unicode), Ad(0x8084, PropType.Unicode),
+                Ad(0x8085, PropType.Binary) },
+        new[] { Ad(0x8090, PropType.Unicode), Ad(0x8092, PropType.Unicode),
+                Ad(0x8093, PropType.Unicode), Ad(0x8094, PropType.Unicode),
+                Ad(0x8095, PropType.Binary) },
+        new[] { Ad(0x80A0, PropType.Unicode), Ad(0x80A2, PropType.Unicode),
+                Ad(0x80A3, PropType.Unicode), Ad(0x80A4, PropType.Unicode),
+                Ad(0x80A5, PropType.Binary) },
     };
 
     // PSETID_Task (0x00062003)
-    public static readonly NamedPropDef TaskStatus = T(0x8101, PropTypeRegistry.PtI4);
-    public static readonly NamedPropDef PercentComplete = T(0x8102, PropTypeRegistry.PtDouble);
-    public static readonly NamedPropDef TaskStartDate = T(0x8104, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef TaskDueDate = T(0x8105, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef TaskDateCompleted = T(0x810F, PropTypeRegistry.PtSysTime);
-    public static readonly NamedPropDef TaskComplete = T(0x811C, PropTypeRegistry.PtBoolean);
+    public static readonly NamedPropDef TaskStatus = T(0x8101, PropType.Int32);
+    public static readonly NamedPropDef PercentComplete = T(0x8102, PropType.Float64);
+    public static readonly NamedPropDef TaskStartDate = T(0x8104, PropType.Time);
+    public static readonly NamedPropDef TaskDueDate = T(0x8105, PropType.Time);
+    public static readonly NamedPropDef TaskDateCompleted = T(0x810F, PropType.Time);
+    public static readonly NamedPropDef TaskComplete = T(0x811C, PropType.Boolean);
 
     /// <summary>PidLidNoteColor (PSETID_Note, 0x8B00) - the colour index of a note.</summary>
-    public static readonly NamedPropDef NoteColor = new(PsetidNote, 0x8B00, PropTypeRegistry.PtI4);
+    public static readonly NamedPropDef NoteColor = new(PsetidNote, 0x8B00, PropType.Int32);
 
     /// <summary>
     /// These helpers tie a lid to its set. Using the wrong helper keeps the lid but puts it in
