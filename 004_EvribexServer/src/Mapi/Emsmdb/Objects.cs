@@ -14,7 +14,12 @@ namespace Evribex.Server.Mapi.Emsmdb;
 /// </summary>
 public sealed class RopException(uint code) : Exception("ROP failed with 0x" + code.ToString("x8"))
 {
+    /// <summary>A refusal with a reason for the log (outbound limits, DLP, send rights).</summary>
+    public RopException(uint code, string? detail) : this(code) => Detail = detail;
+
     public uint Code => code;
+
+    public string? Detail { get; }
 }
 
 public abstract class ServerObject

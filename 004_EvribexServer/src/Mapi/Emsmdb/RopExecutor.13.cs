@@ -69,7 +69,7 @@ public sealed partial class RopExecutor
             b.Set(PropTags.RuleId, e.Id);
             b.Set(PropTags.RuleSequence, e.Sequence);
             // Client-only rules are shown with the Error state bit plus a RuleError value.
-            b.Set(PropTags.RuleState, e.ClientOnly ? e.State | MapiRuleState.Error : e.State);
+            b.Set(PropTags.RuleState, e.ClientOnly ? e.State | MapiRuleMapper.StError : e.State);
             b.Set(PropTags.RuleUserFlags, e.UserFlags);
             b.Set(PropTags.RuleLevel, e.Level);
             b.Set(PropTags.RuleName, e.Name);
@@ -112,13 +112,13 @@ public sealed partial class RopExecutor
                         throw new RopException(1143u);
                     // With three rules already present, the new one gets sequence 40.
                     var e = new MapiRuleEntry { Id = state.NextId++, Sequence = (state.Rules.Count + 1) * 10 };
-                    Update(e, row.Values);
+                    ApplyRuleProps(e, row.Values);
                     state.Rules.Add(e);
                     break;
                 case ModifyRowsFlags.Modify:
                     var m = state.Rules.FirstOrDefault(x => x.Id == id)
                             ?? throw new RopException(MapiError.NotFound);
-                    Update(m, row.Values);
+                    ApplyRuleProps(m, row.Values);
                     break;
                 case ModifyRowsFlags.Remove:
                     if (state.Rules.RemoveAll(x => x.Id == id) == 0)
@@ -146,8 +146,8 @@ public sealed partial class RopExecutor
                 v = old with
                 {
                     Name = e.Name.Length > 0 ? e.Name : old.Name,
-                    Enabled = (e.State & MapiRuleState.Enabled) != 0,
-                    StopProcessingMoreRules = (e.State & MapiRuleState.OnlyWhenNoOtherRulesApply) != 0
+                    Enabled = (e.State & MapiRuleMapper.StEnabled) != 0,
+                    StopProcessingMoreRules = (e.State & MapiRuleMapper.StExitLevel) != 0
                 };
                 reason = null;
             }
