@@ -100,13 +100,13 @@ public abstract class JmapGroupwareBase(IMailStore store, IMailEventBus bus, Sha
                                && CalendarSubscriptionService.IsSubscriptionSlug(col.Slug);
 
             var perm = owner.Id == user.Id
-                ? SharePermissionEvaluator.Normalize(ShareKind, SharePermissions.All)
+                ? SharePermissionEvaluator.Normalize(ShareKind, SharePermissionEvaluator.All)
                 : await Sharing.GetEffectivePermissionsAsync(user, owner.Id, ShareKind, col.Slug, ct).ConfigureAwait(false);
             if (subscription)
             {
                 // The cap is applied after the owner branch, so even the owner gets only read
                 // rights on a subscription collection.
-                perm &= SharePermissions.MayRead | SharePermissions.MayShareRead;
+                perm &= SharePermissions.Read | SharePermissions.FreeBusy;
             }
 
             // Collections the caller has no rights on are left out. A sharer's account can

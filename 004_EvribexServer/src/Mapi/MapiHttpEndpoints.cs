@@ -8,7 +8,6 @@ using Evribex.Protocols.Mapi.Wire;
 using Evribex.Core.Events;
 using Evribex.Core.Licensing;
 using Evribex.Server.Endpoints;
-using Evribex.Server.Licensing;
 using Evribex.Server.Mapi.Emsmdb;
 using Evribex.Security.Auth;
 using Evribex.Server.Mapi.Nspi;
@@ -474,32 +473,53 @@ public static partial class MapiHttpEndpoints
 
             case "BIND":
             {
-                NspiMessages.ParseBind(body);
-                // The old context is dropped before the new session opens, so if OpenAsync fails
-                // the client is left with no NSPI context.
+                // The old context is dropped before the new session opens, so if building the
+                // directory fails the client is left with no NSPI context.
                 registry.Remove(cookie);
-                var session = await NspiSession.OpenAsync(sp.GetRequiredService<IMailStore>(), principal, ct);
+                var session = await sp.GetRequiredService<NspiDirectory>().CreateSessionAsync(principal, http, ct);
                 var context = registry.Create(MapiEndpointKind.Nspi, principal, null, session);
                 SetCookie(http, context.Cookie, path);
 
                 eventBus.Publish(new Evribex.Core.Events.LiveProtocolTraceEvent("MAPI", ip, principal.Name, "S->C", "Bind ok"));
-                await WriteResponseAsync(http, started, sw, NspiMessages.BuildBindResponse(0, session.ServerGuidString));
+                await WriteResponseAsync(http, started, sw, NspiProcessor.Bind(session));
                 return;
             }
 
             case "UNBIND":
             {
-                NspiMessages.ParseUnbind(body);
                 // This answers success whether or not the cookie named a context.
                 registry.Remove(cookie);
                 eventBus.Publish(new Evribex.Core.Events.LiveProtocolTraceEvent("MAPI", ip, principal.Name, "S->C", "Unbind ok"));
-                await WriteResponseAsync(http, started, sw, NspiMessages.BuildUnbindResponse(0, 0));
+                await WriteResponseAsync(http, started, sw, NspiProcessor.Unbind());
                 return;
             }
 
             default:
-                await FailAsync(http, RcInvalidRequestType, "Unknown request type.");
+            {
+                // Every other request runs against the context Bind opened.
+                var context = registry.Get(cookie, MapiEndpointKind.Nspi, principal.Id);
+                if (context?.Nspi is null)
+                {
+                    await FailAsync(http, RcContextNotFound, "Context not found.");
+                    return;
+                }
+                SetCookie(http, context.Cookie, path);
+                byte[] response;
+                var notes = new List<string>();
+                try
+                {
+                    response = NspiProcessor.Handle(requestType, context.Nspi, body, notes);
+                }
+                catch (MapiFormatException ex)
+                {
+                    log.LogInformation("MAPI NSPI {Type}: {Message}", requestType, ex.Message);
+                    await FailAsync(http, RcInvalidRequestType, "Unknown request type.");
+                    return;
+                }
+                Trace(http, string.Join(" ", notes));
+                await WriteResponseAsync(http, started, sw, response);
                 return;
+            }
         }
     }
 

@@ -4,7 +4,6 @@ using Evribex.Server.Localization;
 using Evribex.Server.Mapi.Emsmdb;
 using Evribex.Server.Mapi.Store;
 using Evribex.Server.Services;
-using Evribex.Storage.Repositories;
 
 namespace Evribex.Server.Mapi;
 

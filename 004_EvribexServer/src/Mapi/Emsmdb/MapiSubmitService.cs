@@ -11,7 +11,6 @@ using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Notes;
 using Evribex.Security.Outbound;
 using Evribex.Server.Endpoints;
-using Evribex.Server.Mapi.Admin;
 using Evribex.Server.Mapi.Store;
 using Evribex.Server.Services;
 using MimeKit;

@@ -1,14 +1,9 @@
 using System.Buffers.Binary;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Cloudacl;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Mime;
-using Evribex.Protocols.Mapi.Properties;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Protocols.Tnef;
-using Evribex.Server.Imap;
 using Evribex.Server.Mapi.Store;
 using Evribex.Server.Services;
 

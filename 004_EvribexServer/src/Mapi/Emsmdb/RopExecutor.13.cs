@@ -2,9 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Queries;
 using Evribex.Protocols.Delivery;
-using Evribex.Protocols.Management;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
@@ -93,7 +91,7 @@ public sealed partial class RopExecutor
         var fo = Input<FolderObject>(r);
         var mailbox = fo.Logon.Mailbox;
         if (fo.Folder.Special != MapiSpecialFolder.Inbox) throw new RopException(MapiError.NotSupported);
-        Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
+        Require(mailbox, fo.Folder, SharePermissions.Write);
         var owner = mailbox.Owner;
         // Sync first so the row ids the client sends refer to the current entries.
         var state = await SyncRuleStateAsync(mailbox, ct);
@@ -222,7 +220,7 @@ public sealed partial class RopExecutor
         if (fo.Folder.Source != MapiFolderSource.MapiNative) throw new RopException(MapiError.NotSupported);
         // A criteria folder is mutated only by its owner, an admin, or a write delegate
         // (each folder carries its own effective share).
-        Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
+        Require(mailbox, fo.Folder, SharePermissions.Write);
         // More than 1000 scope folders is too complex; an unknown folder id is not found.
         if (r.FolderIds.Length > 1000) throw new RopException(0x80040117u);
         // Every scope id is checked before anything is stored, so a bad id leaves the existing

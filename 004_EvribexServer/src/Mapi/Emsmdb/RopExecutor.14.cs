@@ -8,7 +8,6 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Mapi.Formats;
 using Evribex.Server.Mapi.Store;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -68,7 +67,7 @@ public sealed partial class RopExecutor
                     var rulesFolder = parent as FolderObject;
                     if (rulesFolder is not null)
                     {
-                        Require(rulesFolder.Logon.Mailbox, rulesFolder.Folder, SharePermissions.ManagePermissions);
+                        Require(rulesFolder.Logon.Mailbox, rulesFolder.Folder, SharePermissions.Manage);
                     }
 
                     table = new TableObject { Logon = LogonOf(parent), Kind = TableKind.Rules, Folder = rulesFolder?.Folder, Flags = r.TableFlags };

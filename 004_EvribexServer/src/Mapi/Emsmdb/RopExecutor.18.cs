@@ -43,7 +43,7 @@ public sealed partial class RopExecutor
                 attachment.Dirty = true;
                 break;
             case FolderObject folder
-                when folder.Logon.Mailbox.Access.RightsOf(folder.Folder).HasFlag(SharePermissions.Administer):
+                when folder.Logon.Mailbox.Access.RightsOf(folder.Folder).HasFlag(SharePermissions.Manage):
                 await folder.Logon.Mailbox.SetFolderPropertiesAsync(
                     folder.Folder, [new PropValue(s.Tag, value)], ct, true).ConfigureAwait(false);
                 break;

@@ -1,17 +1,7 @@
-using Evribex.Core.Database;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Folders;
-using Evribex.Protocols.Mapi.Objects;
-using Evribex.Protocols.Mapi.Rop;
 using Evribex.Protocols.Mapi.Rops;
-using Evribex.Protocols.Mapi.Security;
-using Evribex.Protocols.Mapi.Tables;
 using Evribex.Protocols.Mapi.Wire;
 using Evribex.Server.Auth;
-using Evribex.Server.Providers.Mapi;
-using Evribex.Storage.Abstractions;
-using Evribex.Storage.Abstractions.Entities;
-using Evribex.Storage.Common;
 
 namespace Evribex.Server.Mapi.Emsmdb;
 

@@ -5,19 +5,13 @@ using System.Text.Json;
 using MimeKit;
 using Evribex.Core;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Config;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Modern.Csp;
 using Evribex.Protocols.Jmap;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Compression;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Protocols.Mime;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Protocols.Smtp;
-using Evribex.Server.App;
-using Evribex.Server.Mapi.Session;
 using Evribex.Server.Mapi.Store;
 using Microsoft.Extensions.Logging;
 
@@ -96,7 +90,7 @@ public sealed partial class RopExecutor
             case FolderObject fo:
                 // Without CreateItems, nothing is deleted, but a response with zero problems is
                 // still written.
-                if (!fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.CreateItems)) break;
+                if (!fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Write)) break;
                 var oldCn = fo.Folder.ChangeNumber;
                 var newCn = await fo.Logon.Mailbox.DeleteFolderPropertiesAsync(fo.Folder, r.Tags, ct).ConfigureAwait(false);
                 // Deleting PR_ARCHIVE_TAG clears the folder's archive tag.

@@ -5,15 +5,9 @@ using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Abstractions;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.NamedProperties;
-using Evribex.Protocols.Mapi.Perf;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Extensibility;
-using Evribex.Server.Mapi.MimeBridge;
-using Evribex.Server.Mapi.Routing;
 using Evribex.Server.Mapi.Store;
-using Evribex.Server.SmtpServer;
 
 namespace Evribex.Server.Mapi.Emsmdb;
 

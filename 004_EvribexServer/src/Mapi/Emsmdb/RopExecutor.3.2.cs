@@ -2,16 +2,9 @@ using System.IO.Compression;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Codecs;
-using Evribex.Protocols.Mapi.Properties;
-using Evribex.Protocols.Mapi.Restrictions;
 using Evribex.Protocols.Mapi.Rops;
-using Evribex.Protocols.Mapi.Rpc;
 using Evribex.Protocols.Mapi.Wire;
 using Evribex.Security;
-using Evribex.Server.Mapi.Address;
-using Evribex.Server.Mapi.Content;
-using Evribex.Server.Mapi.Http;
 using Evribex.Server.Mapi.Store;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -37,7 +30,7 @@ public sealed partial class RopExecutor
 		var extra = pf.Props.Where(p => p.Id != PropTags.DisplayName && p.Id != PropTags.ContainerClass).ToList();
 		// Extra properties are always written to a new folder, but on a reused one only when the
 		// caller has Edit rights on it.
-		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Edit)))
+		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Write)))
 		{
 			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct, isNew: true).ConfigureAwait(false);
 		}

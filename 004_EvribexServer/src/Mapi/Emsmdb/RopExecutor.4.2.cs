@@ -6,11 +6,8 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Admin;
-using Evribex.Server.Mapi.Directory;
 using Evribex.Server.Mapi.Store;
 using Evribex.Storage;
-using Evribex.Storage.Models;
 using Npgsql;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -26,7 +23,7 @@ public sealed partial class RopExecutor
         ServerObject folderRef = Input(r); LogonObject lon = LogonOf(folderRef);
         MapiFolder? folder = await ResolveFolderAsync(lon, r.FolderId, ct).ConfigureAwait(false);
         bool rw = (r.OpenModeFlags & 1) != 0;
-        Require(lon.Mailbox, folder, SharePermissions.FolderVisible);
+        Require(lon.Mailbox, folder, SharePermissions.Read);
         // Read-write on another person's folder needs write rights; a BestAccess request
         // falls back to read-only instead of failing.
         if (rw && !lon.Mailbox.Access.IsOwner && !lon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Write))

@@ -1,6 +1,5 @@
 using Evribex.Core;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Abstractions.Sieve;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Imap;
 using Evribex.Protocols.Mapi;
@@ -8,7 +7,6 @@ using Evribex.Protocols.Mapi.Ics;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
 using Evribex.Server.Mapi.Store;
-using Evribex.Security.Abstractions;
 using Evribex.Sieve;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -28,8 +26,8 @@ public sealed partial class RopExecutor
         }
         var folder = await ResolveFolderAsync(source.Logon, r.FolderId, ct);
         var target2 = target.Folder;
-        Require(mb, folder, SharePermissions.DeleteOwn);
-        Require(mb, target2, SharePermissions.DeleteOwn);
+        Require(mb, folder, SharePermissions.Delete);
+        Require(mb, target2, SharePermissions.Delete);
         if (folder.Special != MapiSpecialFolder.None || folder.Source is MapiFolderSource.Special or MapiFolderSource.DavCollection)
             throw new RopException(2147942405u /*ecAccessDenied: special folder not movable*/);
         var all = await mb.GetFoldersAsync(ct);
@@ -68,7 +66,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var mb = fo.Logon.Mailbox;
-        Require(mb, fo.Folder, SharePermissions.DeleteAll);
+        Require(mb, fo.Folder, SharePermissions.Delete);
         var all = await mb.GetFoldersAsync(ct);
         var hard = r.RopId == RopId.HardDeleteMessagesAndSubfolders;
         var queue = new List<MapiFolder> { fo.Folder };
@@ -110,7 +108,7 @@ public sealed partial class RopExecutor
         // Only hierarchy (1) and contents (2) are accepted. Only contents sync needs read rights.
         if (r.SynchronizationType is < 1 or > 2) throw new RopException(2147942487u);
         if (r.SynchronizationType == SynchronizationType.Content)
-            Require(folder.Logon.Mailbox, folder.Folder, SharePermissions.ReadAny);
+            Require(folder.Logon.Mailbox, folder.Folder, SharePermissions.Read);
         var stream = new SyncDownloadObject
         {
             Logon = folder.Logon, Folder = folder.Folder, SyncType = r.SynchronizationType,

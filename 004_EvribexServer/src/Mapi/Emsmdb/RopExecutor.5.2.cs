@@ -1,17 +1,7 @@
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.CodePage;
-using Evribex.Protocols.Mapi.Message;
-using Evribex.Protocols.Mapi.Notifications;
-using Evribex.Protocols.Mapi.Rfr;
 using Evribex.Protocols.Mapi.Rops;
-using Evribex.Protocols.Mapi.Routing;
-using Evribex.Protocols.Mapi.Views;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Mapi.Foundation;
-using Evribex.Server.Mapi.Oab;
-using Evribex.Server.Mapi.Stores;
 using Evribex.Core.Abstractions;
-using IStore = Evribex.Core.Abstractions.IStore;
 using Evribex.Core.Domain;
 using Microsoft.AspNetCore.SignalR;
 using System;
@@ -23,8 +13,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Evribex.Server.Mapi.Store;
-using Evribex.Server.Mapi.Transport;
-using MapiProfile = Evribex.Server.Mapi.Foundation.Profile;
 using MapiStore = Evribex.Server.Mapi.Store;
 using MimeKit;
 
@@ -49,7 +37,7 @@ public sealed partial class RopExecutor
                     values.Select(v => PropertyBag.Encode(v)).ToList(), ct).ConfigureAwait(false);
                 await ApplyStoreOutOfOfficeAsync(logon.Mailbox, values, ct).ConfigureAwait(false);
                 break;
-            case FolderObject fo when fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Admin):
+            case FolderObject fo when fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Manage):
                 {
                     var folder = fo.Folder;
                     var oldCn = folder.ChangeNumber;

@@ -5,8 +5,6 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Mapi.Greylist;
-using Evribex.Server.Mapi.Sync;
 using Evribex.Server.Mapi.Store;
 
 namespace Evribex.Server.Mapi.Emsmdb;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Mail;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Ics;
 using Evribex.Protocols.Mapi.Rops;
