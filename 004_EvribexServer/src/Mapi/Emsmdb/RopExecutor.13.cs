@@ -163,7 +163,7 @@ public sealed partial class RopExecutor
                 // External-destination guard: an unapproved external redirect target demotes
                 // the rule to client-only exactly as a condition shape outside the MAPI subset
                 // does, and the recorded reason says why.
-                var redirects = v.Actions.Where(a => a.Type is VisualActionType.Redirect or VisualActionType.RedirectCopy).Select(a => a.Value);
+                var redirects = v.Actions.Where(a => a.Type is VisualActionType.ForwardTo or VisualActionType.ForwardCopyTo).Select(a => a.Value);
                 var unapproved = await ExternalForwardingGuard.FindUnapprovedExternalTargetsAsync(_mail, owner, redirects, ct);
                 if (unapproved.Count > 0) { v = null; reason = "external forwarding must be confirmed in the webmail with 2FA or a passkey"; }
             }

@@ -216,7 +216,7 @@ public sealed partial class RopExecutor
         {
             // The filter runs on the unexpanded rows, before instance expansion, sorting and the
             // row cap.
-            rows = rows.Where(row => Restrictions.Evaluate(search, row.Props)).ToList();
+            rows = rows.Where(row => search.Evaluate(row.Props.Get)).ToList();
         }
 
         // A multi-value instance sort key (0x3000 in the type) expands to one row per value; only the first such key counts.

@@ -321,7 +321,7 @@ public static class MapiRuleMapper
 					break;
 				}
 				case OpDelete:
-					actions.Add(new() { Type = VisualActionType.DeleteMessage });
+					actions.Add(new() { Type = VisualActionType.DiscardSilently });
 					break;
 				case OpMarkAsRead:
 					actions.Add(new() { Type = VisualActionType.MarkAsRead });
@@ -334,9 +334,9 @@ public static class MapiRuleMapper
 					catch (MapiFormatException) { return (null, "unreadable tag action"); }
 					// Only the "flagged" status value 2 maps; any other tag action is reported.
 					if (pv.Id == PropType.IdOf(0x10900003) && pv.Value is 2)   // PidTagFlagStatus: flagged
-						actions.Add(new() { Type = VisualActionType.MarkAsFlagged });
+						actions.Add(new() { Type = VisualActionType.MarkFlagged });
 					else if (ctx.KeywordsTag != 0 && pv.Id == PropType.IdOf(ctx.KeywordsTag) && pv.Value is string[] cats)
-						actions.AddRange(cats.Where(c => c.Length > 0).Select(c => new VisualRuleAction { Type = VisualActionType.ApplyCategory, Value = c }));
+						actions.AddRange(cats.Where(c => c.Length > 0).Select(c => new VisualRuleAction { Type = VisualActionType.AddTag, Value = c }));
 					else return (null, $"tag action 0x{pv.Tag:X8}");
 					break;
 				}
@@ -348,7 +348,7 @@ public static class MapiRuleMapper
 					break;
 				}
 				case OpBounce:
-					actions.Add(new() { Type = VisualActionType.RejectMessage, Value = "Message rejected by recipient rule." });
+					actions.Add(new() { Type = VisualActionType.RejectWithMessage, Value = "Message rejected by recipient rule." });
 					break;
 				default:
 					return (null, $"action {b.Type}");
@@ -443,8 +443,8 @@ public static class MapiRuleMapper
 	/// </summary>
 	private static VisualOperator OperatorOf(Restriction.Content c) => (c.FuzzyLow & (FlSubstring | FlPrefix)) switch
 	{
-		FlFullString => VisualOperator.IsExactly,
-		FlPrefix => VisualOperator.BeginsWith,
+		FlFullString => VisualOperator.Equals,
+		FlPrefix => VisualOperator.StartsWith,
 		_ => VisualOperator.Contains,
 	};
 
@@ -484,8 +484,8 @@ public static class MapiRuleMapper
 			// or size test is not represented.
 			return inner.Operator switch
 			{
-				VisualOperator.Contains => inner with { Operator = VisualOperator.DoesNotContain },
-				VisualOperator.IsExactly => inner with { Operator = VisualOperator.IsNotExactly },
+				VisualOperator.Contains => inner with { Operator = VisualOperator.NotContains },
+				VisualOperator.Equals => inner with { Operator = VisualOperator.NotEquals },
 				_ when inner.Field == VisualField.HasAttachment => inner with { Value = inner.Value == "true" ? "false" : "true" },
 				_ => null,
 			};
@@ -510,24 +510,24 @@ public static class MapiRuleMapper
 				var id = PropType.IdOf(p.Tag);
 				// PR_IMPORTANCE, RELOP_EQ
 				if (id == 0x0017 && p.RelOp == 4 && p.Value.Value is int pri && pri != 1)
-					return new() { Field = VisualField.Custom, CustomHeaderName = "Importance", Operator = VisualOperator.Contains, Value = pri == 2 ? "high" : "low" };
+					return new() { Field = VisualField.Header, CustomHeaderName = "Importance", Operator = VisualOperator.Contains, Value = pri == 2 ? "high" : "low" };
 				if (id == 0x0E08 && p.Value.Value is int or long) // PR_MESSAGE_SIZE
 				{
 					var size = Convert.ToInt64(p.Value.Value);
 					return p.RelOp switch
 					{
-						2 => new() { Field = VisualField.SizeGreaterThan, Value = size.ToString(System.Globalization.CultureInfo.InvariantCulture) },                    // RELOP_GT
-						3 => new() { Field = VisualField.SizeGreaterThan, Value = Math.Max(0, size - 1).ToString(System.Globalization.CultureInfo.InvariantCulture) },   // RELOP_GE
-						0 => new() { Field = VisualField.SizeLessThan, Value = size.ToString(System.Globalization.CultureInfo.InvariantCulture) },                       // RELOP_LT
-						1 => new() { Field = VisualField.SizeLessThan, Value = (size + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) },                 // RELOP_LE
+						2 => new() { Field = VisualField.SizeOverBytes, Value = size.ToString(System.Globalization.CultureInfo.InvariantCulture) },                    // RELOP_GT
+						3 => new() { Field = VisualField.SizeOverBytes, Value = Math.Max(0, size - 1).ToString(System.Globalization.CultureInfo.InvariantCulture) },   // RELOP_GE
+						0 => new() { Field = VisualField.SizeUnderBytes, Value = size.ToString(System.Globalization.CultureInfo.InvariantCulture) },                       // RELOP_LT
+						1 => new() { Field = VisualField.SizeUnderBytes, Value = (size + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) },                 // RELOP_LE
 						_ => null,
 					};
 				}
 				// PR_MESSAGE_TO_ME / PR_MESSAGE_CC_ME / PR_MESSAGE_RECIP_ME
 				if ((id is 0x0057 or 0x0058 or 0x0059) && p.Value.Value is true && p.RelOp == 4)
 				{
-					var f = id == 0x0057 ? VisualField.ToRecipients :
-						id == 0x0058 ? VisualField.CcRecipients : VisualField.AnyRecipientAddress;
+					var f = id == 0x0057 ? VisualField.To :
+						id == 0x0058 ? VisualField.Cc : VisualField.Recipient;
 					return new() { Field = f, Operator = VisualOperator.Contains, Value = ctx.OwnerAddress };
 				}
 				// Other property tests are accepted only as equality.
@@ -535,7 +535,7 @@ public static class MapiRuleMapper
 				var searchKey = id is 0x003B or 0x0C1D or 0x300B;
 				var text = await TextOfAsync(p.Value, searchKey, ctx).ConfigureAwait(false);
 				if (string.IsNullOrEmpty(text)) return null;
-				var op = searchKey ? VisualOperator.Contains : VisualOperator.IsExactly;
+				var op = searchKey ? VisualOperator.Contains : VisualOperator.Equals;
 				return FieldOf(id) is { } f2 ? new VisualRuleCondition { Field = f2, Operator = op, Value = text } : null;
 			}
 
@@ -551,8 +551,8 @@ public static class MapiRuleMapper
 				// The inner recipient test must map to Sender or ToRecipients (search keys land
 				// there). It is widened to AnyRecipientAddress, and IsExactly is loosened to
 				// Contains.
-				return await LeafAsync(l, ctx).ConfigureAwait(false) is { Field: VisualField.Sender or VisualField.ToRecipients } f
-					? f with { Field = VisualField.AnyRecipientAddress, Operator = f.Operator == VisualOperator.IsExactly ? VisualOperator.Contains : f.Operator }
+				return await LeafAsync(l, ctx).ConfigureAwait(false) is { Field: VisualField.From or VisualField.To } f
+					? f with { Field = VisualField.Recipient, Operator = f.Operator == VisualOperator.Equals ? VisualOperator.Contains : f.Operator }
 					: null;
 			}
 
@@ -565,10 +565,10 @@ public static class MapiRuleMapper
 	{
 		0x0037 or 0x0E1D => VisualField.Subject,
 		0x1000 => VisualField.Body,
-		0x003B or 0x0042 or 0x0065 or 0x0C1A or 0x0C1D or 0x0C1F or 0x5D01 or 0x5D02 => VisualField.Sender,
-		0x0E04 => VisualField.ToRecipients,
-		0x0E03 => VisualField.CcRecipients,
-		0x3001 or 0x3003 or 0x300B or 0x39FE => VisualField.ToRecipients,
+		0x003B or 0x0042 or 0x0065 or 0x0C1A or 0x0C1D or 0x0C1F or 0x5D01 or 0x5D02 => VisualField.From,
+		0x0E04 => VisualField.To,
+		0x0E03 => VisualField.Cc,
+		0x3001 or 0x3003 or 0x300B or 0x39FE => VisualField.To,
 		_ => null,
 	};
 
@@ -584,11 +584,11 @@ public static class MapiRuleMapper
 
 	private static Restriction LeafOf(VisualRuleCondition c)
 	{
-		var negate = c.Operator is VisualOperator.DoesNotContain or VisualOperator.IsNotExactly;
+		var negate = c.Operator is VisualOperator.NotContains or VisualOperator.NotEquals;
 		var fuzzyLow = c.Operator switch
 		{
-			VisualOperator.IsExactly or VisualOperator.IsNotExactly => FlFullString,
-			VisualOperator.BeginsWith => FlPrefix,
+			VisualOperator.Equals or VisualOperator.NotEquals => FlFullString,
+			VisualOperator.StartsWith => FlPrefix,
 			_ => FlSubstring,
 		};
 
@@ -599,18 +599,18 @@ public static class MapiRuleMapper
 		// Fields without a mapping fall back to a subject test.
 		Restriction r = c.Field switch
 		{
-			VisualField.Sender => SearchKeyContent(SenderSearchKey),
-			VisualField.ToRecipients => Content(0x0E04001F), // PR_DISPLAY_TO_W
-			VisualField.CcRecipients => Content(0x0E03001F), // PR_DISPLAY_CC_W
-			VisualField.AnyRecipientAddress => new Restriction.SubObject(0x0E12000D, SearchKeyContent(SearchKey)), // PR_MESSAGE_RECIPIENTS
+			VisualField.From => SearchKeyContent(SenderSearchKey),
+			VisualField.To => Content(0x0E04001F), // PR_DISPLAY_TO_W
+			VisualField.Cc => Content(0x0E03001F), // PR_DISPLAY_CC_W
+			VisualField.Recipient => new Restriction.SubObject(0x0E12000D, SearchKeyContent(SearchKey)), // PR_MESSAGE_RECIPIENTS
 			VisualField.Subject => Content(0x0037001F),
 			VisualField.Body => Content(0x1000001F),
-			VisualField.Custom when string.Equals(c.CustomHeaderName, "Importance", StringComparison.OrdinalIgnoreCase)
+			VisualField.Header when string.Equals(c.CustomHeaderName, "Importance", StringComparison.OrdinalIgnoreCase)
 				=> new Restriction.Property(4, 0x00170003, new(0x00170003, c.Value.Contains("high", StringComparison.OrdinalIgnoreCase) ? 2 : 0)),
-			VisualField.Custom => new Restriction.Content(FlSubstring, FlIgnoreCase, 0x007D001F, Text(0x007D001F, c.Value)), // PR_TRANSPORT_MESSAGE_HEADERS_W
-			VisualField.SizeGreaterThan
+			VisualField.Header => new Restriction.Content(FlSubstring, FlIgnoreCase, 0x007D001F, Text(0x007D001F, c.Value)), // PR_TRANSPORT_MESSAGE_HEADERS_W
+			VisualField.SizeOverBytes
 				=> new Restriction.Property(2, 0x0E080003, new(0x0E080003, (int)Math.Clamp(long.TryParse(c.Value, out var n1) ? n1 : 0, 0, int.MaxValue))),
-			VisualField.SizeLessThan
+			VisualField.SizeUnderBytes
 				=> new Restriction.Property(0, 0x0E080003, new(0x0E080003, (int)Math.Clamp(long.TryParse(c.Value, out var n2) ? n2 : 0, 0, int.MaxValue))),
 			VisualField.HasAttachment => new Restriction.Bitmask(c.Value.Equals("false", StringComparison.OrdinalIgnoreCase) ? (byte)0 : (byte)1, 0x0E070003, 0x10),
 			_ => Content(0x0037001F),
@@ -646,13 +646,13 @@ public static class MapiRuleMapper
 						actions.Add(new(a.Type == VisualActionType.MoveToFolder ? OpMove : OpCopy, 0, 0, MoveCopyData(ctx.Fid(folder))));
 					break;
 				}
-				case VisualActionType.DeleteMessage:
+				case VisualActionType.DiscardSilently:
 					actions.Add(new(OpDelete, 0, 0, []));
 					break;
 				case VisualActionType.MarkAsRead:
 					actions.Add(new(OpMarkAsRead, 0, 0, []));
 					break;
-				case VisualActionType.MarkAsFlagged:
+				case VisualActionType.MarkFlagged:
 				{
 					var w = new MapiWriter(16);
 					PropertyValueCodec.WriteTagged(w, new(0x10900003, 2));   // PidTagFlagStatus: flagged
@@ -660,7 +660,7 @@ public static class MapiRuleMapper
 					break;
 				}
 				// Without a keywords tag, categories fall through and are dropped.
-				case VisualActionType.ApplyCategory when ctx.KeywordsTag != 0:
+				case VisualActionType.AddTag when ctx.KeywordsTag != 0:
 				{
 					var w = new MapiWriter(32);
 					PropertyValueCodec.WriteTagged(w, new(ctx.KeywordsTag, new[] { a.Value }));
@@ -668,10 +668,10 @@ public static class MapiRuleMapper
 					break;
 				}
 				// RedirectTo is stored as a forward, so it reads back as ForwardTo.
-				case VisualActionType.ForwardTo or VisualActionType.RedirectTo:
+				case VisualActionType.ForwardTo or VisualActionType.ForwardCopyTo:
 					actions.Add(new(OpForward, 0, 0, ForwardData(new[] { a.Value })));
 					break;
-				case VisualActionType.RejectMessage:
+				case VisualActionType.RejectWithMessage:
 					// The bounce data is just the 4-byte bounce code.
 					actions.Add(new(OpBounce, 0, 0, BitConverter.GetBytes(BounceRejected)));
 					break;
