@@ -81,7 +81,7 @@ public static class EwsArchive
         SharingService sharing = ctx.OptionalService<SharingService>();
         // Without a SharingService the caller gets FullControl. Otherwise the rights are the
         // caller's store-wide ("*") data-store rights on the archive.
-        SharePermissions rights = sharing is null ? SharePermissionEvaluator.All
+        SharePermissions rights = sharing is null ? SharePermissions.FullControl
             : await sharing.GetEffectivePermissionsAsync(ctx.User, archive.Id,
                 ShareResourceKind.DataStore, "*", ctx.Ct);
         // Read is required to see the root. The full rights value is carried on the folder.

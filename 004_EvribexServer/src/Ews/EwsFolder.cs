@@ -46,7 +46,7 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
         if (Owner.Type == PrincipalType.Archive && archiveOwnerId is { } id && id == user.Id) return true;
         // Administrator covers every change kind, with no Delete or Write flag needed alongside
         // it.
-        if (Rights.HasFlag(SharePermissions.Manage)) return true;
+        if (Rights.HasFlag(SharePermissions.Administrator)) return true;
         // Mutate changes need the Delete right and every other change kind needs Write, so holding
         // only Delete still refuses non-Mutate changes.
         return change == EwsHierarchyChange.Mutate

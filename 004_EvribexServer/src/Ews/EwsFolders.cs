@@ -127,7 +127,7 @@ public static class EwsFolders
         {
             // the virtual ipm_subtree: the user's mail folders, calendar, contacts, …
             return owner.Id == ctx.User.Id
-                ? new EwsFolder(EwsFolderKey.Root, owner, null, null, SharePermissionEvaluator.All, "Root", "root")
+                ? new EwsFolder(EwsFolderKey.Root, owner, null, null, SharePermissions.All, "Root", "root")
                 // a shared mailbox's ipm_subtree: the owner's mail folders + shared DAV
                 : await ResolveSharedRootAsync(ctx, owner, false);
         }
@@ -185,7 +185,7 @@ public static class EwsFolders
 
     private static bool Own(EwsContext ctx, Principal owner) => owner.Id == ctx.User.Id;
     private static EwsFolder MsgRoot(Principal owner)
-        => new(EwsFolderKey.MsgRoot, owner, null, null, SharePermissionEvaluator.All, "Top of Information Store", "msgfolderroot");
+        => new(EwsFolderKey.MsgRoot, owner, null, null, SharePermissions.All, "Top of Information Store", "msgfolderroot");
 
     /// <summary>The outbox of a mailbox: full rights for the owner, otherwise the actor's
     /// mailbox-wide share rights (Read required).</summary>
@@ -193,7 +193,7 @@ public static class EwsFolders
     {
         if (Own(ctx, owner))
         {
-            return new EwsFolder(EwsFolderKey.ForOutbox(owner.Id), owner, null, null, SharePermissionEvaluator.All,
+            return new EwsFolder(EwsFolderKey.ForOutbox(owner.Id), owner, null, null, SharePermissions.All,
                 "Outbox", "outbox");
         }
         var svc = ctx.OptionalService<Evribex.Server.Services.SharingService>();
@@ -317,7 +317,7 @@ public static class EwsFolders
             case EwsFolderIdKind.Root:
                 // key.OwnerId empty = own ipm_subtree; else a shared one
                 return key.OwnerId == default || key.OwnerId == ctx.User.Id
-                    ? new EwsFolder(EwsFolderKey.Root, ctx.User, null, null, SharePermissionEvaluator.All, "Root", "root")
+                    ? new EwsFolder(EwsFolderKey.Root, ctx.User, null, null, SharePermissions.All, "Root", "root")
                     : await ResolveSharedRootAsync(ctx, await RequireSharedOwnerAsync(ctx, key.OwnerId), false);
             case EwsFolderIdKind.MsgRoot:
                 return key.OwnerId == default || key.OwnerId == ctx.User.Id
@@ -375,7 +375,7 @@ public static class EwsFolders
         // The actor's own mailbox gets full rights with no sharing lookup.
         if (mb.PrincipalId == ctx.User.Id)
         {
-            return new EwsFolder(EwsFolderKey.ForMailbox(mb.Id), ctx.User, mb, null, SharePermissionEvaluator.All,
+            return new EwsFolder(EwsFolderKey.ForMailbox(mb.Id), ctx.User, mb, null, SharePermissions.All,
                 MailboxDisplayName(mb), DistinguishedOf(mb));
         }
         var owner = await ctx.Store.GetPrincipalByIdAsync(mb.PrincipalId, ctx.Ct);
@@ -408,7 +408,7 @@ public static class EwsFolders
         if (key.OwnerId == ctx.User.Id)
         {
             owner = ctx.User;
-            rights = SharePermissionEvaluator.All;
+            rights = SharePermissions.All;
         }
         else
         {
@@ -469,7 +469,7 @@ public static class EwsFolders
             var mbParent = mb.ParentId is { } p && mailboxIds.Contains(p)
                 ? EwsFolderKey.ForMailbox(p)
                 : EwsFolderKey.MsgRoot;
-            result.Add((new EwsFolder(EwsFolderKey.ForMailbox(mb.Id), ctx.User, mb, null, SharePermissionEvaluator.All,
+            result.Add((new EwsFolder(EwsFolderKey.ForMailbox(mb.Id), ctx.User, mb, null, SharePermissions.All,
                 MailboxDisplayName(mb), DistinguishedOf(mb)), mbParent));
         }
         // The kind order here is the answer order for the actor's collections.
@@ -482,7 +482,7 @@ public static class EwsFolders
                     ? kind switch { DavCollectionKind.Calendar => "calendar", DavCollectionKind.AddressBook => "contacts", _ => "tasks" }
                     : null;
                 result.Add((new EwsFolder(EwsFolderKey.ForDav(ctx.User.Id, kind, col.Slug), ctx.User, null, col,
-                    SharePermissionEvaluator.All, col.DisplayName, distinguished), EwsFolderKey.MsgRoot));
+                    SharePermissions.All, col.DisplayName, distinguished), EwsFolderKey.MsgRoot));
             }
         }
 

@@ -154,7 +154,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         var write = p.HasFlag(SharePermissions.Write);
         return new JsonObject
         {
-            ["mayReadFreeBusy"] = p.HasFlag(SharePermissions.FreeBusy) || p.HasFlag(SharePermissions.Read),
+            ["mayReadFreeBusy"] = p.HasFlag(SharePermissions.ReadFreeBusy) || p.HasFlag(SharePermissions.Read),
             ["mayReadItems"] = p.HasFlag(SharePermissions.Read),
             ["mayWriteAll"] = write,
             ["mayWriteOwn"] = write,
@@ -168,7 +168,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
     private static SharePermissions FromRights(JsonObject r)
     {
         var p = SharePermissions.None;
-        if (JmapJson.Bool(r, "mayReadFreeBusy") == true) p |= SharePermissions.FreeBusy;
+        if (JmapJson.Bool(r, "mayReadFreeBusy") == true) p |= SharePermissions.ReadFreeBusy;
         if (JmapJson.Bool(r, "mayReadItems") == true) p |= SharePermissions.Read;
         // Either write flag grants both Write and Delete, while Rights reports Write on all four
         // write-style flags. Delete alone never round-trips.

@@ -145,7 +145,7 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
     {
         ["mayRead"] = p.HasFlag(SharePermissions.Read),
         ["mayWrite"] = p.HasFlag(SharePermissions.Write),
-        ["mayShare"] = p.HasFlag(SharePermissions.Manage),
+        ["mayShare"] = p.HasFlag(SharePermissions.Share),
         ["mayDelete"] = mayDelete,
     };
 
@@ -155,8 +155,8 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
         if (E.Bool(r, "mayRead") == true) p |= SharePermissions.Read;
         // mayWrite also grants deleting cards. There is no separate right for that in the JMAP
         // rights object.
-        if (E.Bool(r, "mayWrite") == true) p |= SharePermissions.Write | SharePermissions.Delete;
-        if (E.Bool(r, "mayShare") == true) p |= SharePermissions.Manage;
+        if (E.Bool(r, "mayWrite") == true) p |= SharePermissions.Write | SharePermissions.DeleteObject;
+        if (E.Bool(r, "mayShare") == true) p |= SharePermissions.Share;
         return p;
     }
 
@@ -374,7 +374,7 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
             var stored = await Store.GetDavCollectionBySlugAsync(ctx.User.Id, DavCollectionKind.AddressBook,
                 collection.Slug, ctx.Ct) ?? collection;
             var book = new DavCollectionAccess(ctx.User, stored,
-                SharePermissionEvaluator.Normalize(ShareKind, SharePermissionEvaluator.All));
+                SharePermissionEvaluator.Normalize(ShareKind, SharePermissions.All));
             await Prefs.UpdateAsync(ctx.User.Id, stored.Id, e =>
             {
                 e.SortOrder = E.Long(obj, "sortOrder") ?? 0;

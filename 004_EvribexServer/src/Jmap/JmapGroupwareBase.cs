@@ -100,13 +100,13 @@ public abstract class JmapGroupwareBase(IMailStore store, IMailEventBus bus, Sha
                                && CalendarSubscriptionService.IsSubscriptionSlug(col.Slug);
 
             var perm = owner.Id == user.Id
-                ? SharePermissionEvaluator.Normalize(ShareKind, SharePermissionEvaluator.All)
+                ? SharePermissionEvaluator.Normalize(ShareKind, SharePermissions.All)
                 : await Sharing.GetEffectivePermissionsAsync(user, owner.Id, ShareKind, col.Slug, ct).ConfigureAwait(false);
             if (subscription)
             {
                 // The cap is applied after the owner branch, so even the owner gets only read
                 // rights on a subscription collection.
-                perm &= SharePermissions.Read | SharePermissions.FreeBusy;
+                perm &= SharePermissions.MayRead | SharePermissions.MayShareRead;
             }
 
             // Collections the caller has no rights on are left out. A sharer's account can

@@ -23,7 +23,7 @@ public static class MapiAutodiscover
     public const string OutlookSchema = "http://schemas.microsoft.com/exchange/autodiscover/outlook/responseschema/2006a";
 
     /// <summary>The permissions a share must hold to be offered as a delegate mailbox.</summary>
-    public const SharePermissions FullAccess = SharePermissionEvaluator.All;
+    public const SharePermissions FullAccess = SharePermissions.FullAccess;
 
     /// <summary>The OWA and EWS endpoints as a <c>&lt;Protocol Type="WEB"&gt;</c> section.</summary>
     private static string WebProtocol(string owaUrl, string ewsUrl)

@@ -320,7 +320,7 @@ public sealed partial class RopExecutor
             throw new RopException(0x8007_0057, null); // E_INVALIDARG
         }
         // The permission is checked on the parent before any sibling lookup.
-        Require(mailbox, parent, SharePermissions.Manage);
+        Require(mailbox, parent, SharePermissions.CreateSubfolders);
         var siblings = await mailbox.GetChildrenAsync(parent, ct).ConfigureAwait(false);
         // Names match case-insensitively. With OpenExisting the existing folder is returned with
         // IsExistingFolder set; without it the request fails with a collision.
@@ -455,7 +455,7 @@ public sealed partial class RopExecutor
         {
             throw new RopException(0x8004_010F, null); // MAPI_E_NOT_FOUND
         }
-        Require(mailbox, folder, SharePermissions.Manage);
+        Require(mailbox, folder, SharePermissions.CreateSubfolders);
         // DAV groupware collections retire through DeleteDavCollectionAsync,
         // together with their DAV subcollections.
         if (folder.Special == MapiSpecialFolder.None && folder.Source == MapiFolderSource.DavCollection

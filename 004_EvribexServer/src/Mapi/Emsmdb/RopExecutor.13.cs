@@ -91,7 +91,7 @@ public sealed partial class RopExecutor
         var fo = Input<FolderObject>(r);
         var mailbox = fo.Logon.Mailbox;
         if (fo.Folder.Special != MapiSpecialFolder.Inbox) throw new RopException(MapiError.NotSupported);
-        Require(mailbox, fo.Folder, SharePermissions.Write);
+        Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
         var owner = mailbox.Owner;
         // Sync first so the row ids the client sends refer to the current entries.
         var state = await SyncRuleStateAsync(mailbox, ct);
@@ -220,7 +220,7 @@ public sealed partial class RopExecutor
         if (fo.Folder.Source != MapiFolderSource.MapiNative) throw new RopException(MapiError.NotSupported);
         // A criteria folder is mutated only by its owner, an admin, or a write delegate
         // (each folder carries its own effective share).
-        Require(mailbox, fo.Folder, SharePermissions.Write);
+        Require(mailbox, fo.Folder, SharePermissions.WriteProperties);
         // More than 1000 scope folders is too complex; an unknown folder id is not found.
         if (r.FolderIds.Length > 1000) throw new RopException(0x80040117u);
         // Every scope id is checked before anything is stored, so a bad id leaves the existing

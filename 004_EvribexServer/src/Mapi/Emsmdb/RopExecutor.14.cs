@@ -67,7 +67,7 @@ public sealed partial class RopExecutor
                     var rulesFolder = parent as FolderObject;
                     if (rulesFolder is not null)
                     {
-                        Require(rulesFolder.Logon.Mailbox, rulesFolder.Folder, SharePermissions.Manage);
+                        Require(rulesFolder.Logon.Mailbox, rulesFolder.Folder, SharePermissions.ManagePermissions);
                     }
 
                     table = new TableObject { Logon = LogonOf(parent), Kind = TableKind.Rules, Folder = rulesFolder?.Folder, Flags = r.TableFlags };

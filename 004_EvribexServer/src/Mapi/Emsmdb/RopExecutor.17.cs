@@ -115,7 +115,7 @@ public sealed partial class RopExecutor
                 case FolderObject f3:
                     // Name and container class are never rewritten here, and values for non-owners
                     // are dropped without an error.
-                    if (v.Id == PropTags.DisplayName || v.Id == PropTags.ContainerClass || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Manage) == 0) break;
+                    if (v.Id == PropTags.DisplayName || v.Id == PropTags.ContainerClass || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Owner) == 0) break;
                     // The folder is recorded as changed only when the update returns a result.
                     if (await f3.Logon.Mailbox.SetFolderPropertiesAsync(f3.Folder, [v], ct, false).ConfigureAwait(false) is not null) dest.ChangedFolders.TryAdd(f3.Folder.Key, f3);
                     break;

@@ -43,7 +43,7 @@ public sealed partial class RopExecutor
                 attachment.Dirty = true;
                 break;
             case FolderObject folder
-                when folder.Logon.Mailbox.Access.RightsOf(folder.Folder).HasFlag(SharePermissions.Manage):
+                when folder.Logon.Mailbox.Access.RightsOf(folder.Folder).HasFlag(SharePermissions.Administer):
                 await folder.Logon.Mailbox.SetFolderPropertiesAsync(
                     folder.Folder, [new PropValue(s.Tag, value)], ct, true).ConfigureAwait(false);
                 break;

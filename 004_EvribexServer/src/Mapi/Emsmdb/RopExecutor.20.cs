@@ -90,7 +90,7 @@ public sealed partial class RopExecutor
             case FolderObject fo:
                 // Without CreateItems, nothing is deleted, but a response with zero problems is
                 // still written.
-                if (!fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Write)) break;
+                if (!fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.CreateItems)) break;
                 var oldCn = fo.Folder.ChangeNumber;
                 var newCn = await fo.Logon.Mailbox.DeleteFolderPropertiesAsync(fo.Folder, r.Tags, ct).ConfigureAwait(false);
                 // Deleting PR_ARCHIVE_TAG clears the folder's archive tag.

@@ -30,7 +30,7 @@ public sealed partial class RopExecutor
 		var extra = pf.Props.Where(p => p.Id != PropTags.DisplayName && p.Id != PropTags.ContainerClass).ToList();
 		// Extra properties are always written to a new folder, but on a reused one only when the
 		// caller has Edit rights on it.
-		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Write)))
+		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Edit)))
 		{
 			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct, isNew: true).ConfigureAwait(false);
 		}

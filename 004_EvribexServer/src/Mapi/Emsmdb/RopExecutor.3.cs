@@ -375,7 +375,7 @@ public sealed partial class RopExecutor
         if (mailbox.Access.IsOwner || folder.Dav?.Kind != DavCollectionKind.Calendar) return false;
         var rights = mailbox.Access.RightsOf(folder);
         // ReadItems overrides ReadFreeBusy, so only a grantee with free/busy alone is reduced.
-        return !rights.HasFlag(SharePermissions.Read) && rights.HasFlag(SharePermissions.FreeBusy);
+        return !rights.HasFlag(SharePermissions.ReadItems) && rights.HasFlag(SharePermissions.ReadFreeBusy);
     }
 
     /// <summary>Strips table rows down to the properties a free/busy-only grantee may see; the subject

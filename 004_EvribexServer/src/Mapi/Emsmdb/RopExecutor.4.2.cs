@@ -23,7 +23,7 @@ public sealed partial class RopExecutor
         ServerObject folderRef = Input(r); LogonObject lon = LogonOf(folderRef);
         MapiFolder? folder = await ResolveFolderAsync(lon, r.FolderId, ct).ConfigureAwait(false);
         bool rw = (r.OpenModeFlags & 1) != 0;
-        Require(lon.Mailbox, folder, SharePermissions.Read);
+        Require(lon.Mailbox, folder, SharePermissions.FolderVisible);
         // Read-write on another person's folder needs write rights; a BestAccess request
         // falls back to read-only instead of failing.
         if (rw && !lon.Mailbox.Access.IsOwner && !lon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Write))

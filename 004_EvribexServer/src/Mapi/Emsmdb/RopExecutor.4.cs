@@ -26,8 +26,8 @@ public sealed partial class RopExecutor
         }
         var folder = await ResolveFolderAsync(source.Logon, r.FolderId, ct);
         var target2 = target.Folder;
-        Require(mb, folder, SharePermissions.Delete);
-        Require(mb, target2, SharePermissions.Delete);
+        Require(mb, folder, SharePermissions.DeleteOwn);
+        Require(mb, target2, SharePermissions.DeleteOwn);
         if (folder.Special != MapiSpecialFolder.None || folder.Source is MapiFolderSource.Special or MapiFolderSource.DavCollection)
             throw new RopException(2147942405u /*ecAccessDenied: special folder not movable*/);
         var all = await mb.GetFoldersAsync(ct);
@@ -66,7 +66,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var mb = fo.Logon.Mailbox;
-        Require(mb, fo.Folder, SharePermissions.Delete);
+        Require(mb, fo.Folder, SharePermissions.DeleteAll);
         var all = await mb.GetFoldersAsync(ct);
         var hard = r.RopId == RopId.HardDeleteMessagesAndSubfolders;
         var queue = new List<MapiFolder> { fo.Folder };
@@ -108,7 +108,7 @@ public sealed partial class RopExecutor
         // Only hierarchy (1) and contents (2) are accepted. Only contents sync needs read rights.
         if (r.SynchronizationType is < 1 or > 2) throw new RopException(2147942487u);
         if (r.SynchronizationType == SynchronizationType.Content)
-            Require(folder.Logon.Mailbox, folder.Folder, SharePermissions.Read);
+            Require(folder.Logon.Mailbox, folder.Folder, SharePermissions.ReadAny);
         var stream = new SyncDownloadObject
         {
             Logon = folder.Logon, Folder = folder.Folder, SyncType = r.SynchronizationType,

@@ -37,7 +37,7 @@ public sealed partial class RopExecutor
                     values.Select(v => PropertyBag.Encode(v)).ToList(), ct).ConfigureAwait(false);
                 await ApplyStoreOutOfOfficeAsync(logon.Mailbox, values, ct).ConfigureAwait(false);
                 break;
-            case FolderObject fo when fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Manage):
+            case FolderObject fo when fo.Logon.Mailbox.Access.RightsOf(fo.Folder).HasFlag(SharePermissions.Admin):
                 {
                     var folder = fo.Folder;
                     var oldCn = folder.ChangeNumber;

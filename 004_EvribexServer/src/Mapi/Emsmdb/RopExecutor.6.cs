@@ -26,7 +26,7 @@ public sealed partial class RopExecutor
         var col = Input<SyncCollectorObject>(r);
         if (col.IsContents) throw new RopException(0x80040102);
         var mb = col.Logon.Mailbox;
-        Require(mb, col.Folder, SharePermissions.Manage);
+        Require(mb, col.Folder, SharePermissions.ManageFolders);
         var parentSk = r.HierarchyValues.FirstOrDefault(v => v.Tag == PropTags.ParentSourceKey)
             .Value as byte[];
         var sk = r.HierarchyValues.FirstOrDefault(v => v.Tag == PropTags.SourceKey).Value as byte[];
@@ -48,12 +48,12 @@ public sealed partial class RopExecutor
             parent = all.FirstOrDefault(f => f.GlobCnt == pg) ?? throw new RopException(0x80040803);
             // Moving into another parent needs ManageFolders there as well as on the collector
             // folder.
-            Require(mb, parent, SharePermissions.Manage);
+            Require(mb, parent, SharePermissions.ManageFolders);
         }
         var globCnt = GlobCntOfSourceKey(mb, sk) ?? throw new RopException(MapiError.InvalidParam);
         var existing = all.FirstOrDefault(f => f.GlobCnt == globCnt);
         if (existing != null)
-            Require(mb, existing, SharePermissions.Manage);
+            Require(mb, existing, SharePermissions.ManageFolders);
         // One change number per call, used for a new or moved native folder.
         var cn = await _mapi.AllocateGlobCntAsync(mb.Owner.Id, 1, ct);
         var fo = new FolderObject { Logon = col.Logon, Folder = existing ?? parent };
@@ -198,7 +198,7 @@ public sealed partial class RopExecutor
         // Bit 0x01 selects folder deletes, bit 0x02 hard deletes.
         var hierarchy = (r.Flags & 0x01) != 0;
         var hard = (r.Flags & 0x02) != 0;
-        Require(mb, col.Folder, hierarchy ? SharePermissions.Manage : SharePermissions.Write);
+        Require(mb, col.Folder, hierarchy ? SharePermissions.ManageFolders : SharePermissions.Write);
         // Only multi-valued binary values carry source keys; any other value contributes nothing.
         var keys = r.Values.SelectMany(v => v.Value as byte[][] ?? []).ToList();
         // All deletions in this request share one change number.
@@ -219,7 +219,7 @@ public sealed partial class RopExecutor
                 if (root is not { Special: MapiSpecialFolder.None }
                     || root.Source == MapiFolderSource.Synthetic
                     || (root.Source == MapiFolderSource.DavCollection && root.Dav == null)) continue;
-                Require(mb, root, SharePermissions.Manage);
+                Require(mb, root, SharePermissions.ManageFolders);
                 var doomed = new List<MapiFolder> { root };
                 // Breadth-first walk over a list that grows while it is read, so the index loop
                 // picks up grandchildren too. Reversing it deletes children before their parents,
@@ -289,7 +289,7 @@ public sealed partial class RopExecutor
         var col = Input<SyncCollectorObject>(r);
         var mb = col.Logon.Mailbox;
         // Read state needs only WriteStateOnly, not full write permission.
-        Require(mb, col.Folder, SharePermissions.Write);
+        Require(mb, col.Folder, SharePermissions.WriteStateOnly);
         foreach (var (sk, read) in r.States.Take(10_000))
         {
             if (GlobCntOfSourceKey(mb, sk) is not { } globCnt) continue;

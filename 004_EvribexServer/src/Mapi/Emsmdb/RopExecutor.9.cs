@@ -368,7 +368,7 @@ public sealed partial class RopExecutor
     {
         var fo = Input<FolderObject>(r);
         var mailbox = fo.Logon.Mailbox;
-        Require(mailbox, fo.Folder, SharePermissions.Write);
+        Require(mailbox, fo.Folder, SharePermissions.FlagsWrite);
         bool clear = (r.Flag & 0x4) != 0; // ROP_CLEAR_READ_FLAG
         bool partial = false;
         IEnumerable<ulong> ids = r.MessageIds;

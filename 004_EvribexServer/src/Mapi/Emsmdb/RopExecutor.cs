@@ -321,7 +321,7 @@ public sealed partial class RopExecutor
         // Existing messages must be open read-write; new messages pass.
         if (obj is MessageObject { IsNew: false, ReadWrite: false }) throw new RopException(MapiError.AccessDenied);
         // Operation 4 needs DeleteOwn on the target folder, and the others need CreateItems.
-        if (obj is FolderObject tf) Require(tf.Logon.Mailbox, tf.Folder, r.SourceOperation == 0x04 ? SharePermissions.Delete : SharePermissions.Write);
+        if (obj is FolderObject tf) Require(tf.Logon.Mailbox, tf.Folder, r.SourceOperation == 0x04 ? SharePermissions.DeleteOwn : SharePermissions.CreateItems);
 
         var dest = new FxDestinationObject { Logon = LogonOf(obj), Target = obj, Operation = r.SourceOperation };
         // Operations 3 and 4 start with an empty stack, so content falls through to the target

@@ -3,6 +3,8 @@ using System.Linq;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Wire;
 using static Evribex.Protocols.Mapi.Wire.PropType;
+using Restriction = Evribex.Protocols.Mapi.Wire.Restriction;
+using Guid = System.Guid;
 
 namespace Evribex.Server.Mapi.Nspi
 {
@@ -38,11 +40,11 @@ namespace Evribex.Server.Mapi.Nspi
         // Restriction encodings tried in order when reading a GetMatches filter.
         static readonly (string Name, bool Wide, RestrictionValueForm Form)[] FilterEncodings =
         {
-            ("cdata32", true, RestrictionValueForm.Rgb32),
-            ("ab32", true, RestrictionValueForm.AbNull32),
-            ("cdata32b16", true, RestrictionValueForm.Rgb32BinEntryIdLen16),
-            ("cdata16", false, RestrictionValueForm.Rgb32),
-            ("ab16", false, RestrictionValueForm.AbNull32),
+            ("cdata32", true, RestrictionValueForm.Plain),
+            ("ab32", true, RestrictionValueForm.AddressBook),
+            ("cdata32b16", true, RestrictionValueForm.ShortBinary),
+            ("cdata16", false, RestrictionValueForm.Plain),
+            ("ab16", false, RestrictionValueForm.AddressBook),
         };
 
         /// <summary>

@@ -19,7 +19,7 @@ public sealed class MapiAccess
     /// are dropped.
     /// </summary>
     private const SharePermissions FolderRights =
-        SharePermissions.Manage | SharePermissions.Read | SharePermissions.Write | SharePermissions.Delete;
+        SharePermissions.Delegate | SharePermissions.Review | SharePermissions.Write | SharePermissions.Private;
 
     private readonly Func<IEnumerable<ShareGrant>>? _grants;
 
@@ -45,7 +45,7 @@ public sealed class MapiAccess
     {
         if (IsOwner)
         {
-            return SharePermissionEvaluator.Normalize(kind, SharePermissionEvaluator.All);
+            return SharePermissionEvaluator.Normalize(kind, SharePermissions.All);
         }
         // Grants are re-read through the delegate on every call, so grant changes take effect
         // without reopening the mailbox.
@@ -104,7 +104,7 @@ public sealed class MapiAccess
     {
         if (IsOwner)
         {
-            return SharePermissionEvaluator.All;
+            return SharePermissions.All;
         }
         var wide = MailboxWide & FolderRights;
         var where = ResourceOf(f);

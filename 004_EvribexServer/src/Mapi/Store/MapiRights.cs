@@ -38,12 +38,12 @@ public static class MapiRights
         uint rights = 0;
         // Review on a calendar also grants both free/busy bits. Busy matters only for calendars
         // and only without Review.
-        if (p.HasFlag(SharePermissions.Read))
+        if (p.HasFlag(SharePermissions.Review))
         {
             rights |= ReadAny | FolderVisible
                 | (calendar ? FreeBusySimple | FreeBusyDetailed : 0);
         }
-        else if (calendar && p.HasFlag(SharePermissions.FreeBusy))
+        else if (calendar && p.HasFlag(SharePermissions.Busy))
         {
             rights |= FreeBusySimple;
         }
@@ -51,11 +51,11 @@ public static class MapiRights
         {
             rights |= Create | EditOwned | EditAny;
         }
-        if (p.HasFlag(SharePermissions.Delete))
+        if (p.HasFlag(SharePermissions.Private))
         {
             rights |= DeleteOwned | DeleteAny;
         }
-        if (p.HasFlag(SharePermissions.Manage))
+        if (p.HasFlag(SharePermissions.Delegate))
         {
             rights |= CreateSubFolder | FolderOwner;
         }
@@ -78,11 +78,11 @@ public static class MapiRights
         var p = SharePermissions.None;
         if ((rights & ReadAny) != 0)
         {
-            p |= SharePermissions.Read;
+            p |= SharePermissions.Review;
         }
         else if (calendar && (rights & (FreeBusySimple | FreeBusyDetailed)) != 0)
         {
-            p |= SharePermissions.FreeBusy;
+            p |= SharePermissions.Busy;
         }
         if ((rights & (Create | EditOwned | EditAny)) != 0)
         {
@@ -90,12 +90,12 @@ public static class MapiRights
         }
         if ((rights & (DeleteOwned | DeleteAny)) != 0)
         {
-            p |= SharePermissions.Delete;
+            p |= SharePermissions.Private;
         }
         // Only FolderOwner yields Delegate; CreateSubFolder alone does not.
         if ((rights & FolderOwner) != 0)
         {
-            p |= SharePermissions.Manage;
+            p |= SharePermissions.Delegate;
         }
         return p;
     }
@@ -105,7 +105,7 @@ public static class MapiRights
     {
         int a = 0;
         // Busy counts like Review for folder access. MessageAccess ignores Busy.
-        if (p.HasFlag(SharePermissions.Read) || p.HasFlag(SharePermissions.FreeBusy))
+        if (p.HasFlag(SharePermissions.Review) || p.HasFlag(SharePermissions.Busy))
         {
             a |= 0x02;
         }
@@ -113,11 +113,11 @@ public static class MapiRights
         {
             a |= 0x01 | 0x30;
         }
-        if (p.HasFlag(SharePermissions.Delete))
+        if (p.HasFlag(SharePermissions.Private))
         {
             a |= 0x04;
         }
-        if (p.HasFlag(SharePermissions.Manage))
+        if (p.HasFlag(SharePermissions.Delegate))
         {
             a |= 0x08 | 0x01;
         }
@@ -128,7 +128,7 @@ public static class MapiRights
     public static int MessageAccess(SharePermissions p)
     {
         int a = 0;
-        if (p.HasFlag(SharePermissions.Read))
+        if (p.HasFlag(SharePermissions.Review))
         {
             a |= 0x02;
         }
