@@ -10,7 +10,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
 {
     public async Task<IReadOnlyList<MailMessageMeta>> ListMessagesByUidRangesAsync(
         Guid mailboxId,
-        IReadOnlyList<(long Min, long Max)> uidRanges,
+        IReadOnlyList<(long From, long To)> uidRanges,
         CancellationToken ct = default)
     {
         var list = new List<MailMessageMeta>();
@@ -42,8 +42,8 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
                 // Each range gets its own numbered pair of parameters (@lo0/@hi0, @lo1/@hi1 and so
                 // on). Because of this, the values are always passed as parameters and never
                 // pasted into the SQL text.
-                cmd.Parameters.Add("@lo" + i, System.Data.SqlDbType.BigInt).Value = batch[i].Min;
-                cmd.Parameters.Add("@hi" + i, System.Data.SqlDbType.BigInt).Value = batch[i].Max;
+                cmd.Parameters.Add("@lo" + i, System.Data.SqlDbType.BigInt).Value = batch[i].From;
+                cmd.Parameters.Add("@hi" + i, System.Data.SqlDbType.BigInt).Value = batch[i].To;
             }
 
             cmd.CommandText = $"SELECT * FROM dbo.messages WHERE {predicate} ORDER BY uid";
@@ -82,7 +82,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     }
 
     public async Task<MailMessageMeta> MoveMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(messageId, targetMailboxId, clearSoftDelete: false, ct)
+        => await MoveMessageAsync(messageId, targetMailboxId, clearSoftDelete: false, reassignOwner: false, ct)
             .ConfigureAwait(false);
 
     /// <summary>
@@ -90,7 +90,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     /// mailbox.
     /// </summary>
     public async Task<MailMessageMeta> RestoreSoftDeletedMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(messageId, targetMailboxId, clearSoftDelete: true, ct)
+        => await MoveMessageAsync(messageId, targetMailboxId, clearSoftDelete: true, reassignOwner: false, ct)
             .ConfigureAwait(false);
 
     /// <summary>
@@ -98,12 +98,12 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     /// mailbox.
     /// </summary>
     public async Task<MailMessageMeta> TransferMessageAsync(Guid messageId, Guid targetMailboxId, CancellationToken ct = default)
-        => await TransferOrRestoreMessageSqlServerAsync(
+        => await MoveMessageAsync(
                 messageId,
                 targetMailboxId,
                 clearSoftDelete: false,
-                ct,
-                reassignOwner: true)
+                reassignOwner: true,
+                ct)
             .ConfigureAwait(false);
 
     public async Task UpdateMessageFlagsAsync(
