@@ -353,7 +353,7 @@ public sealed partial class RopExecutor
         // is written.
         if (parent.Source == MapiFolderSource.DavCollection)
         {
-            var dav = await CreateDavFolderAsync(mailbox, parent, name, ct).ConfigureAwait(false);
+            var dav = await CreateServerFolderAsync(mailbox, parent, name, ct).ConfigureAwait(false);
             SetOutput(r, new FolderObject { Logon = logon, Folder = dav }, logon);
             _session.EventPending = true;
             WriteHeader(w, r);

@@ -20,7 +20,7 @@ public sealed partial class RopExecutor
         if (stream.Data.Position + r.Data.Length > MaxEmlBytes) throw new RopException(0x80030070u);
         stream.Data.Write(r.Data);
         stream.Dirty = true;
-        await CommitStreamAsync(stream, ct).ConfigureAwait(false);
+        await FlushStreamAsync(stream, ct).ConfigureAwait(false);
         WriteHeader(w, r);
         // 0xA3 replies with a 32-bit count; the other variants reply with a 16-bit count.
         if (r.RopId == 0xA3) w.WriteUInt32((uint)r.Data.Length); // RopWriteStreamExtended
@@ -208,7 +208,7 @@ public sealed partial class RopExecutor
         var read = from.Data.Read(buffer, 0, byteCount);
         to.Data.Write(buffer, 0, read);
         to.Dirty = true;
-        await CommitStreamAsync(to, ct).ConfigureAwait(false);
+        await FlushStreamAsync(to, ct).ConfigureAwait(false);
         WriteHeader(w, r);
         w.WriteUInt64((ulong)read);
         // Every byte read is written, so the read and written counts are equal.

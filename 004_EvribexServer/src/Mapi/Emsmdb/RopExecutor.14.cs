@@ -259,6 +259,40 @@ public sealed partial class RopExecutor
         }
 
         return rows;
+
+        // Orders two rows by the table's sort keys in turn; a multi-value instance key compares
+        // the single value its expansion stored.
+        int CompareRows(TableRow a, TableRow b)
+        {
+            foreach (var key in t.Sort)
+            {
+                var tag = (key.Tag & 0x3000u) == 0x3000u ? key.Tag & ~0x3000u : key.Tag;
+                var cmp = Restriction.CompareValues(a.Props.Get(tag)?.Value, b.Props.Get(tag)?.Value);
+                if (cmp != 0) return (key.Order & 0x01) != 0 ? -cmp : cmp;   // TABLE_SORT_DESCEND
+            }
+            return 0;
+        }
+
+        // One row per child folder of parent; a depth table walks the whole subtree, depth first.
+        async Task AddHierarchyRowsAsync(MapiMailbox mailbox, IReadOnlyList<MapiFolder> allFolders,
+            IReadOnlyDictionary<string, MapiFolder> byKey, StrongBox<int> countBudget, List<TableRow> rows,
+            MapiFolder parent, int depth, CancellationToken ct)
+        {
+            foreach (var child in allFolders.Where(f => f.ParentKey == parent.Key))
+            {
+                if (rows.Count >= MaxTableRows) return;
+                ulong fid = mailbox.Fid(child);
+                var props = await mailbox.GetFolderPropertiesAsync(child, ct).ConfigureAwait(false);
+                await ApplySearchCountsAsync(mailbox, child, props, countBudget, ct, byKey).ConfigureAwait(false);
+                props.Set(0x3005_0003, depth);          // PidTagDepth
+                props.Set(0x0FF5_0003, 1);              // PidTagRowType: leaf
+                props.Set(0x674D_0014, (long)fid);      // PidTagInstID
+                props.Set(0x674E_0003, 0);              // PidTagInstanceNum
+                rows.Add(new TableRow(fid, fid, props, 0));
+                if (t.Depth)
+                    await AddHierarchyRowsAsync(mailbox, allFolders, byKey, countBudget, rows, child, depth + 1, ct).ConfigureAwait(false);
+            }
+        }
     }
 
     private async Task<List<TableRow>> LoadContentRowsAsync(MapiMailbox mailbox, MapiFolder folder, bool associated, CancellationToken ct)

@@ -66,7 +66,7 @@ public sealed partial class RopExecutor
                         // Post-increment: this attachment takes the current counter value and the
                         // next attachment gets one more.
                         uint number = mg.NextAttachNumber++;
-                        var att = new AttachmentObject { Logon = logon, Message = mg, AttachNumber = number, IsNew = true, Dirty = true }; att.Props.Set(PropTags.AttachNumber, (int)number); mg.Attachments.Add(att); mg.ChangedIds.Add(PropTags.HasAttachments); dest.Stack.Add(att);
+                        var att = new AttachmentObject { Logon = logon, Message = mg, AttachNumber = number, IsNew = true, Dirty = true }; att.Props.Set(PropTags.AttachNumber, (int)number); mg.Attachments.Add(att); mg.ChangedIds.Add(PropType.IdOf(PropTags.HasAttachments)); dest.Stack.Add(att);
                         break;
                     }
                 case 0x400E0003: // EndAttach
@@ -90,7 +90,7 @@ public sealed partial class RopExecutor
                 case 0x400B0003: // EndFolder
                     {
                         if (cur is not FxPendingFolder pending) throw new RopException(0x80070057, null);
-                        await FxCreatePendingFolderAsync(dest, pending, ct).ConfigureAwait(false);
+                        await CreateFolderFromPendingAsync(dest, pending, ct).ConfigureAwait(false);
                         dest.Stack.RemoveAt(dest.Stack.Count - 1); dest.Completed++;
                         break;
                     }
@@ -111,11 +111,11 @@ public sealed partial class RopExecutor
                 case MapiRecipient r3: r3.Props.Set(v.Tag, v.Value); break;
                 // A streamed ATTACH_NUM is ignored so the number assigned at NewAttach stays, yet
                 // the attachment is still marked dirty.
-                case AttachmentObject a1: if (v.Id != PropTags.AttachNumber) a1.Props.Set(v.Tag, v.Value); a1.Dirty = true; break;
+                case AttachmentObject a1: if (v.Id != PropType.IdOf(PropTags.AttachNumber)) a1.Props.Set(v.Tag, v.Value); a1.Dirty = true; break;
                 case FolderObject f3:
                     // Name and container class are never rewritten here, and values for non-owners
                     // are dropped without an error.
-                    if (v.Id == PropTags.DisplayName || v.Id == PropTags.ContainerClass || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Owner) == 0) break;
+                    if (v.Id == PropType.IdOf(PropTags.DisplayName) || v.Id == PropType.IdOf(PropTags.ContainerClass) || (f3.Logon.Mailbox.Access.RightsOf(f3.Folder) & SharePermissions.Owner) == 0) break;
                     // The folder is recorded as changed only when the update returns a result.
                     if (await f3.Logon.Mailbox.SetFolderPropertiesAsync(f3.Folder, [v], ct, false).ConfigureAwait(false) is not null) dest.ChangedFolders.TryAdd(f3.Folder.Key, f3);
                     break;

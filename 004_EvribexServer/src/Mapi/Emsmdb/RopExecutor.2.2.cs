@@ -16,10 +16,9 @@ public sealed partial class RopExecutor
     /// Returns true only when a copy was stored, and false when the item cannot be loaded, breaks a
     /// storage limit, or would be moved within its own non-notes collection.
     /// </summary>
-    private async Task<bool> CopyItemToFolderAsync(
-        MapiLogon srcLogon, MapiFolderRef srcFolder,
-        MapiLogon dstLogon, MapiFolderRef dstFolder,
-        string key, CancellationToken ct)
+    private async Task<bool> CopyItemAsync(
+        LogonObject srcLogon, MapiFolder srcFolder, string key,
+        LogonObject dstLogon, MapiFolder dstFolder, CancellationToken ct)
     {
         var srcMailbox = srcLogon.Mailbox;
         var dstMailbox = dstLogon.Mailbox;
@@ -187,7 +186,7 @@ public sealed partial class RopExecutor
             ReadWrite = true,
             Associated = source.Associated,
         };
-        await CopyMessageContentAsync(source, target, null, false, true, ct).ConfigureAwait(false);
+        await CopyMessagePropertiesAsync(source, target, null, false, true, ct).ConfigureAwait(false);
         // A fresh counter in the target mailbox gives the copy its own identity apart from the
         // source.
         var newGlobCnt = await _mapi.AllocateGlobCntAsync(dstMailbox.Owner.Id, 1, ct)

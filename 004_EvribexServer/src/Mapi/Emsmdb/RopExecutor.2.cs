@@ -24,7 +24,7 @@ public sealed partial class RopExecutor
         // id and the simple requests.
         switch (req)
         {
-            case RopLogonRequest rq: await LogonAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopLogonRequest rq: await HandleLogonAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopOpenFolderRequest rq: await OpenFolderAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopCreateFolderRequest rq: await CreateFolderAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopDeleteFolderRequest rq: await DeleteFolderAsync(rq, w, ct).ConfigureAwait(false); break;
@@ -48,11 +48,11 @@ public sealed partial class RopExecutor
             case RopGetPropertiesSpecificRequest rq: await GetPropertiesSpecificAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetPropertiesAllRequest rq: await GetPropertiesAllAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopSetPropertiesRequest rq: await SetPropertiesAsync(rq, w, ct).ConfigureAwait(false); break;
-            case RopTagsRequest rq: await DeletePropertiesAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopTagsRequest rq: await ExecuteDeletePropertiesAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetPropertyIdsFromNamesRequest rq: await GetPropertyIdsFromNamesAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopGetNamesFromPropertyIdsRequest rq: await GetNamesFromPropertyIdsAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopQueryNamedPropertiesRequest rq: await QueryNamedPropertiesAsync(rq, w, ct).ConfigureAwait(false); break;
-            case RopOpenMessageRequest rq: await OpenMessageAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopOpenMessageRequest rq: await RopOpenMessageAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopCreateMessageRequest rq: await CreateMessageAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopSaveChangesMessageRequest rq: await SaveChangesMessageAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopModifyRecipientsRequest rq: ModifyRecipients(rq, w); break;
@@ -125,7 +125,7 @@ public sealed partial class RopExecutor
                 w.WriteUInt16(0);
                 w.WriteUInt16(0);
                 break;
-            case RopGetLocalReplicaIdsRequest rq: await GetLocalReplicaIdsAsync(rq, w, ct).ConfigureAwait(false); break;
+            case RopGetLocalReplicaIdsRequest rq: await HandleGetLocalReplicaIdsAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopSetMessageStatusRequest rq: await MessageStatusAsync(rq, w, ct).ConfigureAwait(false); break;
             // For CopyTo, the tag list names properties to leave out, and the request decides
             // whether subobjects are copied.

@@ -59,7 +59,7 @@ public sealed partial class RopExecutor
                 Key = parent.Key, ParentKey = parent.ParentKey, GlobCnt = parent.GlobCnt, Source = MapiFolderSource.DavCollection,
                 DisplayName = parent.DisplayName, Dav = new DavCollection { PrincipalId = mbx.Owner.Id, Kind = k, Slug = "x", DisplayName = parent.DisplayName },
             };
-            return await CreateDavFolderAsync(mbx, p, name, ct).ConfigureAwait(false);
+            return await CreateServerFolderAsync(mbx, p, name, ct).ConfigureAwait(false);
         }
         var key = MapiMailbox.NativeKey("mf:");
         // One GlobCnt is allocated and used as the new folder's change number.

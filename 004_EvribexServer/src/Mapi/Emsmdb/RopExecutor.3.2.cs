@@ -20,14 +20,14 @@ public sealed partial class RopExecutor
 		// A pending folder is created at most once; later messages or subfolders under it reuse
 		// the cached folder.
 		if (pf.Created is MapiFolder created) return created;
-		string? name = pf.Props.FirstOrDefault(p => p.Id == PropTags.DisplayName)!.Value as string ?? "Folder";
-		string? containerClassOverride = pf.Props.FirstOrDefault(p => p.Id == PropTags.ContainerClass)!.Value as string;
+		string? name = pf.Props.FirstOrDefault(p => p.Id == PropType.IdOf(PropTags.DisplayName))!.Value as string ?? "Folder";
+		string? containerClassOverride = pf.Props.FirstOrDefault(p => p.Id == PropType.IdOf(PropTags.ContainerClass))!.Value as string;
 		IReadOnlyList<MapiFolder>? kids = await dest.Logon.Mailbox.GetChildrenAsync(pf.Parent, ct).ConfigureAwait(false);
 		// A child with the same display name, compared case-insensitively, is reused instead of
 		// creating a duplicate, so repeated copies merge into one folder.
 		MapiFolder? existing = kids.FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase));
-		MapiFolder folder = existing ?? await CreateFolderLikeAsync(dest.Logon, pf.Parent, name, null, containerClassOverride, ct).ConfigureAwait(false);
-		var extra = pf.Props.Where(p => p.Id != PropTags.DisplayName && p.Id != PropTags.ContainerClass).ToList();
+		MapiFolder folder = existing ?? await CreateChildFolderAsync(dest.Logon, pf.Parent, name, null, containerClassOverride, ct).ConfigureAwait(false);
+		var extra = pf.Props.Where(p => p.Id != PropType.IdOf(PropTags.DisplayName) && p.Id != PropType.IdOf(PropTags.ContainerClass)).ToList();
 		// Extra properties are always written to a new folder, but on a reused one only when the
 		// caller has Edit rights on it.
 		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Edit)))

@@ -59,7 +59,7 @@ public sealed partial class RopExecutor
             }
 
             case RopId.CommitStream:
-                await CommitStreamAsync(Input<StreamObject>(r), ct).ConfigureAwait(false);
+                await FlushStreamAsync(Input<StreamObject>(r), ct).ConfigureAwait(false);
                 WriteHeader(w, r);
                 break;
 

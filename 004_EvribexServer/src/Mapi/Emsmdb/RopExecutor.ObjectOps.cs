@@ -241,7 +241,7 @@ public sealed partial class RopExecutor
         if (depth > 32) return false;
         // The folder is created before its items are copied, so it exists even if every item
         // fails.
-        var created = await CreateFolderLikeAsync(dstLogon, parent, name, folder, null, ct).ConfigureAwait(false);
+        var created = await CreateChildFolderAsync(dstLogon, parent, name, folder, null, ct).ConfigureAwait(false);
         var complete = true;
         foreach (var key in await ItemKeysAsync(srcLogon.Mailbox, folder, ct).ConfigureAwait(false))
             complete &= await CopyItemAsync(srcLogon, folder, key, dstLogon, created, ct).ConfigureAwait(false);
@@ -289,7 +289,7 @@ public sealed partial class RopExecutor
                 // With an include list, sub-objects are copied only when one of these two tags is
                 // listed. Otherwise the caller's flag decides.
                 var subObjects = tagsIncluded ? tags.Any(t => t is 0x0E12000D or 0x0E13000D) : wantSubObjects;
-                await CopyMessageContentAsync(fromMessage, toMessage, Wanted, noOverwrite, subObjects, ct).ConfigureAwait(false);
+                await CopyMessagePropertiesAsync(fromMessage, toMessage, Wanted, noOverwrite, subObjects, ct).ConfigureAwait(false);
                 break;
             }
             case (AttachmentObject fromAttachment, AttachmentObject toAttachment):

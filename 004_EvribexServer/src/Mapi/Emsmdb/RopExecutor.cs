@@ -338,7 +338,7 @@ public sealed partial class RopExecutor
         var dest = Input<FxDestinationObject>(r);
         try
         {
-            foreach (var e in dest.Reader.Append(r.Data)) await ApplyFxElementAsync(dest, e, ct);
+            foreach (var e in dest.Reader.Append(r.Data)) await SaveSettingAsync(dest, e, ct);
         }
         finally
         {
@@ -392,7 +392,7 @@ public sealed partial class RopExecutor
             switch (dest.Stack[i])
             {
                 case FxPendingFolder pf:
-                    return await FxCreatePendingFolderAsync(dest, pf, ct);
+                    return await CreateFolderFromPendingAsync(dest, pf, ct);
                 case FolderObject fo:
                     return fo.Folder;
             }
