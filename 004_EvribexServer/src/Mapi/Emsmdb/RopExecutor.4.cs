@@ -1,6 +1,5 @@
 using Evribex.Core;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Abstractions.Sieve;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Imap;
 using Evribex.Protocols.Mapi;
@@ -8,7 +7,6 @@ using Evribex.Protocols.Mapi.Ics;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
 using Evribex.Server.Mapi.Store;
-using Evribex.Security.Abstractions;
 using Evribex.Sieve;
 
 namespace Evribex.Server.Mapi.Emsmdb;
