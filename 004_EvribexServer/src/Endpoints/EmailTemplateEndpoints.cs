@@ -27,7 +27,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapGet("/layouts", async (int? limit, string? cursor, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", false, ct);
             // AuthorizeAsync returns a non-null failure result whenever caller is null, so the
             // null-forgiving operator holds.
             if (caller == null) return fail!;
@@ -39,7 +39,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPost("/layouts", async (EmailLayoutUpsertRequestDto req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             // Layouts are tenant-wide with no domain column. Any domain-restricted key is refused,
             // whatever domain it holds.
@@ -61,7 +61,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPut("/layouts/{idOrSlug}", async (string idOrSlug, EmailLayoutUpsertRequestDto req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             if (caller.Entry?.DomainId != null)
                 return PublicApiV1Auth.Error(StatusCodes.Status403Forbidden, "DOMAIN_RESTRICTED_KEY", "A domain-restricted API key cannot modify tenant-wide layouts.");
@@ -88,7 +88,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapDelete("/layouts/{idOrSlug}", async (string idOrSlug, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             if (caller.Entry?.DomainId != null)
                 return PublicApiV1Auth.Error(StatusCodes.Status403Forbidden, "DOMAIN_RESTRICTED_KEY", "A domain-restricted API key cannot delete tenant-wide layouts.");
@@ -106,7 +106,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapGet("", async (Guid? domainId, string? category, int? limit, string? cursor, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", false, ct);
             if (caller == null) return fail!;
             // A domain-restricted key always lists its own domain, and the domainId query
             // parameter is ignored for it. Only unrestricted keys can choose a domain scope or
@@ -119,7 +119,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPost("", async (EmailTemplateUpsertRequestDto req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             // A restricted key may omit DomainId. ToUpsertInput then fills in the key's domain, so
             // a new template is always created inside that domain.
@@ -147,7 +147,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapGet("/{idOrSlug}", async (string idOrSlug, Guid? domainId, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", false, ct);
             if (caller == null) return fail!;
             var entry = templates.FindTemplate(caller.TenantId, idOrSlug, caller.Entry?.DomainId ?? domainId);
             // A template with no domain (tenant catch-all) stays visible to a domain-restricted
@@ -160,7 +160,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPut("/{idOrSlug}", async (string idOrSlug, EmailTemplateUpsertRequestDto req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             if (caller.Entry?.DomainId is { } restrictedDomain && req.DomainId is { } reqDomain && reqDomain != restrictedDomain)
                 return PublicApiV1Auth.Error(StatusCodes.Status403Forbidden, "DOMAIN_FORBIDDEN", "This key is restricted to a single domain.");
@@ -198,7 +198,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapDelete("/{idOrSlug}", async (string idOrSlug, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             var entry = templates.FindTemplate(caller.TenantId, idOrSlug, caller.Entry?.DomainId);
             // This uses the same exact-domain rule as update. A restricted key cannot delete the
@@ -214,7 +214,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPost("/{idOrSlug}/publish", async (string idOrSlug, EmailTemplatePublishRequestDto? req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.write", false, ct);
             if (caller == null) return fail!;
             var entry = templates.FindTemplate(caller.TenantId, idOrSlug, caller.Entry?.DomainId);
             // This uses the same exact-domain rule as update. A restricted key can only publish
@@ -230,7 +230,7 @@ public static class EmailTemplateEndpoints
 
         v1.MapPost("/{idOrSlug}/render", async (string idOrSlug, EmailTemplateRenderRequestDto? req, HttpContext http, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", cancellationToken: ct);
+            var (caller, fail) = await PublicApiV1Auth.AuthorizeAsync(http, "templates.read", false, ct);
             if (caller == null) return fail!;
             var entry = templates.FindTemplate(caller.TenantId, idOrSlug, caller.Entry?.DomainId);
             // Render follows the read rule, so catch-all templates (null DomainId) can be rendered

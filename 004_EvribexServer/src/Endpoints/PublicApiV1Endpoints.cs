@@ -173,7 +173,7 @@ public static partial class PublicApiV1Endpoints
         {
             // No named scope is requested and no tenant is required, so any valid token can call
             // /me.
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, string.Empty, requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, string.Empty, requireUser: false, ct);
             return caller is null ? deny!
                 : PublicApiV1Auth.Ok(new
                 {
@@ -350,14 +350,14 @@ public static partial class PublicApiV1Endpoints
 
     /// <summary>
     /// Every handler authorizes first and returns the denial as is when caller is null. All routes
-    /// here pass requireTenant: true.
+    /// here pass requireUser: true.
     /// </summary>
     private static void MapCalendar(RouteGroupBuilder v1)
     {
         v1.MapGet("/calendars", async Task<IResult>(int? limit, string? cursor, HttpContext http,
             CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var list = await calendar.ListCalendarsAsync(caller.Actor!, ct);
             return PublicApiV1Auth.Page(list, limit, cursor);
@@ -367,7 +367,7 @@ public static partial class PublicApiV1Endpoints
             string? calendarId, bool? includeIcs, int? limit, string? cursor,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var (start, end) = Window(from, to, 31, maxDays: 800);
             List<Dictionary<string, object?>> events;
@@ -394,7 +394,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/calendar/events/{hrefName}", async Task<IResult>(string hrefName, string? calendarId,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var item = await calendar.GetItemAsync(caller.Actor!, hrefName, ct, calendarId);
             var cal = item is null ? null : CalendarObject.Parse(item.RawData);
@@ -428,7 +428,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/calendar/events/{hrefName}/ics", async Task<IResult>(string hrefName, string? calendarId,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var item = await calendar.GetItemAsync(caller.Actor!, hrefName, ct, calendarId);
             return item is null
@@ -440,7 +440,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPost("/calendar/events", async Task<IResult>(
             WebmailCalendarEventUpsertDto req, HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireUser: true, ct);
             if (caller is null) return deny!;
             if (!PublicApiV1Auth.TryIanaZone(req.TimeZone, out var zone))
                 return BadRequest("INVALID_TIME_ZONE", "timeZone must be an IANA name such as Europe/Berlin.");
@@ -456,7 +456,7 @@ public static partial class PublicApiV1Endpoints
             string hrefName, WebmailCalendarEventUpsertDto req,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireUser: true, ct);
             if (caller is null) return deny!;
             if (!PublicApiV1Auth.TryIanaZone(req.TimeZone, out var zone))
                 return BadRequest("INVALID_TIME_ZONE", "timeZone must be an IANA name such as Europe/Berlin.");
@@ -474,7 +474,7 @@ public static partial class PublicApiV1Endpoints
                 bool? notify, string? calendarId, string? language,
                 HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireUser: true, ct);
             if (caller is null) return deny!;
             // Invitations or cancellations go out only when notify is exactly true. A null time
             // zone makes Ctx use Europe/Berlin.
@@ -487,7 +487,7 @@ public static partial class PublicApiV1Endpoints
             string hrefName, ApiV1RespondRequest req,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireUser: true, ct);
             if (caller is null) return deny!;
             if (!PublicApiV1Auth.TryIanaZone(req.TimeZone, out var zone))
                 return BadRequest("INVALID_TIME_ZONE", "timeZone must be an IANA name.");
@@ -499,7 +499,7 @@ public static partial class PublicApiV1Endpoints
             string hrefName, bool? reset,
             HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.write", requireUser: true, ct);
             if (caller is null) return deny!;
             var u = await calendar.GetInviteLinkAsync(caller.Actor!, hrefName, reset == true, BaseUrl(http), ct);
             return u is null
@@ -510,7 +510,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPost("/calendar/freebusy", async Task<IResult>(
             ApiV1FreeBusyRequest req, HttpContext http, CalendarService calendar, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
             // Null and empty address lists are both rejected.
             if (req.Emails is not { Count: > 0 })
@@ -530,7 +530,7 @@ public static partial class PublicApiV1Endpoints
             DateTimeOffset? startUtc, DateTimeOffset? endUtc, string? category, int? limit, string? cursor,
             HttpContext http, IMailStore store, RoomService rooms, DirectoryService directory, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "rooms.read", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "rooms.read", requireUser: false, ct);
             if (caller is null) return deny!;
             var viewer = caller.Actor; // null for an integration key.
 
@@ -590,7 +590,7 @@ public static partial class PublicApiV1Endpoints
             async Task<IResult>(string email, DateTimeOffset? from, DateTimeOffset? to,
             HttpContext http, IMailStore store, CalendarService calendar, DirectoryService directory, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "rooms.read", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "rooms.read", requireUser: false, ct);
             if (caller is null) return deny!;
             // Addresses are trimmed and lowercased before lookup.
             var room = await store.GetPrincipalByAddressAsync(email.Trim().ToLowerInvariant(), ct);
@@ -650,7 +650,7 @@ public static partial class PublicApiV1Endpoints
     {
         v1.MapGet("/booking/profile", async Task<IResult>(HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireUser: true, ct);
             if (caller is null) return deny!;
             // A draft stands in when no profile exists. configured tells clients whether it is
             // stored or only a draft.
@@ -676,7 +676,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/booking/event-types", async Task<IResult>(int? limit, string? cursor,
             HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var p = booking.ProfileOrDraft(caller.Actor!);
             var list = p.EventTypes.Select(t => EventTypeJson(t, p, BaseUrl(http))).ToList();
@@ -686,7 +686,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPost("/booking/event-types", async Task<IResult>(
             BookingEventTypeDto req, HttpContext http, BookingService booking, DirectoryService directory, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireUser: true, ct);
             if (caller is null) return deny!;
             // A null id means create. Team visibility is evaluated before the save and passed in.
             var (created, error, message) = await booking.SaveEventTypeAsync(
@@ -700,7 +700,7 @@ public static partial class PublicApiV1Endpoints
             string id, BookingEventTypeDto req,
             HttpContext http, BookingService booking, DirectoryService directory, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireUser: true, ct);
             if (caller is null) return deny!;
             var (updated, error, message) = await booking.SaveEventTypeAsync(
                 caller.Actor!, id, req, Lang(http, null), ct,
@@ -718,7 +718,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapDelete("/booking/event-types/{id}", async Task<IResult>(
             string id, HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireUser: true, ct);
             if (caller is null) return deny!;
             return await booking.DeleteEventTypeAsync(caller.Actor!, id, ct)
                 ? PublicApiV1Auth.Ok(new { deleted = true })
@@ -729,7 +729,7 @@ public static partial class PublicApiV1Endpoints
             string id, DateTimeOffset? from, DateTimeOffset? to, string? staff,
             HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var p = booking.GetProfile(caller.Actor!.Id);
             // The id matches either the event type's Id or its slug. An unconfigured profile has
@@ -774,7 +774,7 @@ public static partial class PublicApiV1Endpoints
             string? status, DateTimeOffset? from, DateTimeOffset? to, int? limit, string? cursor,
             HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireUser: true, ct);
             if (caller is null) return deny!;
             // A booking is kept when it overlaps the window: it ends at or after from and starts
             // at or before to, so bookings that straddle an edge are included. Sorting by start,
@@ -792,7 +792,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/booking/bookings/{id}", async Task<IResult>(string id,
             HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var b = booking.GetBooking(id);
             // A booking the caller may not manage answers like a missing one.
@@ -805,7 +805,7 @@ public static partial class PublicApiV1Endpoints
             string id, ApiV1CancelBookingRequest? req,
             HttpContext http, BookingService booking, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "booking.write", requireUser: true, ct);
             if (caller is null) return deny!;
             var b = booking.GetBooking(id);
             if (b is null || !booking.CanManage(caller.Actor!, b))
@@ -944,7 +944,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/contacts", async Task<IResult>(string? q, int? limit, string? cursor,
             HttpContext http, IMailStore store, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var book = await AddressBookAsync(store, caller.Actor!, ct);
             if (book is null) return NotFound("ADDRESSBOOK_NOT_FOUND", "Address book missing.");
@@ -976,7 +976,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/contacts/{hrefName}", async Task<IResult>(string hrefName,
             HttpContext http, IMailStore store, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var book = await AddressBookAsync(store, caller.Actor!, ct);
             var item = book is null ? null : await store.GetDavItemByHrefAsync(book.Id, Uri.UnescapeDataString(hrefName), ct);
@@ -989,7 +989,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/contacts/{hrefName}/photo", async Task<IResult>(string hrefName,
             HttpContext http, IMailStore store, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.read", requireUser: true, ct);
             if (caller is null) return deny!;
             var book = await AddressBookAsync(store, caller.Actor!, ct);
             var item = book is null ? null : await store.GetDavItemByHrefAsync(book.Id, Uri.UnescapeDataString(hrefName), ct);
@@ -1003,7 +1003,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPost("/contacts", async Task<IResult>(WebmailContactUpsertDto req,
             HttpContext http, IMailStore store, IMailEventBus bus, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireUser: true, ct);
             if (caller is null) return deny!;
             // HrefName is cleared so a POST always takes the create path, whatever the body names.
             return await SaveContactAsync(caller.Actor!, req with { HrefName = null }, null, http, store, bus, ct);
@@ -1012,7 +1012,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPut("/contacts/{hrefName}", async Task<IResult>(string hrefName, WebmailContactUpsertDto req,
             HttpContext http, IMailStore store, IMailEventBus bus, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireUser: true, ct);
             if (caller is null) return deny!;
             // The route href is passed as existingHref, so a PUT on an unknown contact gets 404
             // and never creates one.
@@ -1022,7 +1022,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapDelete("/contacts/{hrefName}", async Task<IResult>(string hrefName,
             HttpContext http, IMailStore store, IMailEventBus bus, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "contacts.write", requireUser: true, ct);
             if (caller is null) return deny!;
             var book = await AddressBookAsync(store, caller.Actor!, ct);
             // A false result from the store answers 404. The change event is published only for a
@@ -1040,7 +1040,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/directory", async Task<IResult>(string? q, string? type, int? limit, string? cursor,
             HttpContext http, DirectoryService directory, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "directory.read", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "directory.read", requireUser: false, ct);
             if (caller is null) return deny!;
             // An integration key searches as itself (its tenant directory).
             var viewer = caller.Actor ?? caller.Key;
@@ -1064,7 +1064,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/sharing/grants", async Task<IResult>(string? kind, int? limit, string? cursor,
             HttpContext http, IMailStore store, SharingService sharing, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireUser: true, ct);
             if (caller is null) return deny!;
             ShareResourceKind? resourceKind = null;
             if (!string.IsNullOrWhiteSpace(kind))
@@ -1083,7 +1083,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPut("/sharing/grants", async Task<IResult>(ShareGrantUpsertDto req,
             HttpContext http, IMailStore store, SharingService sharing, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireUser: true, ct);
             if (caller is null) return deny!;
             // Always the caller's own resources: any client-supplied owner
             // is dropped, so a key cannot grant on someone else's behalf.
@@ -1094,7 +1094,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapDelete("/sharing/grants/{grantId:guid}",
             async Task<IResult>(Guid grantId, HttpContext http, SharingService sharing, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireUser: true, ct);
             if (caller is null) return deny!;
             var existing = sharing.GetGrant(grantId);
             // Grants owned by someone else answer like unknown ones.
@@ -1109,7 +1109,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/sharing/shared-with-me", async Task<IResult>(string? kind,
             HttpContext http, SharingService sharing, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireTenant: true, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "sharing.manage", requireUser: true, ct);
             if (caller is null) return deny!;
             ShareResourceKind[]? kinds;
             if (!string.IsNullOrWhiteSpace(kind))
@@ -1197,7 +1197,7 @@ public static partial class PublicApiV1Endpoints
     {
         v1.MapGet("/webhooks", async Task<IResult>(HttpContext http, WebhookService webhooks, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireUser: false, ct);
             if (caller is null) return deny!;
             // The same visibility rule as Visible: an integration key sees all of its tenant's
             // webhooks, and any other caller sees only its actor's.
@@ -1210,7 +1210,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapPost("/webhooks", async Task<IResult>(ApiV1WebhookCreateRequest req,
             HttpContext http, WebhookService webhooks, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireUser: false, ct);
             if (caller is null) return deny!;
             // The secret leaves the server exactly once -- in this response.
             // Needs an actor or an integration key.
@@ -1262,7 +1262,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapDelete("/webhooks/{id:guid}", async Task<IResult>(Guid id,
             HttpContext http, WebhookService webhooks, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireUser: false, ct);
             if (caller is null) return deny!;
             if (Visible(caller, webhooks, id) is null) return NotFound("WEBHOOK_NOT_FOUND", "No such webhook.");
             await webhooks.DeleteAsync(id, ct);
@@ -1272,7 +1272,7 @@ public static partial class PublicApiV1Endpoints
         v1.MapGet("/webhooks/{id:guid}/deliveries", async Task<IResult>(Guid id, int? limit, string? cursor,
             HttpContext http, WebhookService webhooks, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireUser: false, ct);
             if (caller is null) return deny!;
             if (Visible(caller, webhooks, id) is null) return NotFound("WEBHOOK_NOT_FOUND", "No such webhook.");
             return PublicApiV1Auth.Page(webhooks.Deliveries(id).Select(DeliveryJson).ToList(), limit, cursor);
@@ -1280,7 +1280,7 @@ public static partial class PublicApiV1Endpoints
 
         v1.MapPost("/webhooks/{id:guid}/test", async Task<IResult>(Guid id, HttpContext http, WebhookService webhooks, CancellationToken ct) =>
         {
-            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireTenant: false, ct);
+            var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "webhooks.manage", requireUser: false, ct);
             if (caller is null) return deny!;
             var sub = Visible(caller, webhooks, id);
             if (sub is null) return NotFound("WEBHOOK_NOT_FOUND", "No such webhook.");
