@@ -54,7 +54,7 @@ public static partial class AdminEndpoints
             // count covers only their own tenant.
             if (scopeTenant != null) tenants = tenants.Where(t => t.Id == scopeTenant.Value).ToList();
             var domains = await store.ListDomainsAsync(scopeTenant, ct);
-            var principals = await store.ListPrincipalsAsync(scopeTenant, ct: ct);
+            var principals = await store.ListPrincipalsAsync(scopeTenant, cancellationToken: ct);
             // The active queue is read with a cap of 200 before the tenant filter, so the queue
             // count never exceeds 200 for any admin.
             var queue = await store.ListActiveQueueAsync(200, ct);

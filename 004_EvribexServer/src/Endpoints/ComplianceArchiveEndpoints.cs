@@ -134,7 +134,7 @@ public static class ComplianceArchiveEndpoints
                 var boxes = await store.ListMailboxesAsync(principal.Id, ct);
                 foreach (var box in boxes)
                 {
-                    var msgs = await store.ListMessagesInMailboxAsync(box.Id, includeDeleted: true, ct);
+                    var msgs = await store.ListMessagesInMailboxAsync(box.Id, includeSoftDeleted: true, ct);
                     // Messages are taken in the order the store returns them, deleted ones
                     // included, until the limit is reached.
                     foreach (var meta in msgs.Take(take - results.Count))
@@ -484,7 +484,7 @@ public static class ComplianceArchiveEndpoints
 
                     foreach (var folder in boxes)
                     {
-                        var msgs = await store.ListMessagesInMailboxAsync(folder.Id, includeDeleted: true, ct);
+                        var msgs = await store.ListMessagesInMailboxAsync(folder.Id, includeSoftDeleted: true, ct);
                         // The chain links messages in ascending UID order, so sorting by Uid
                         // before verifying is required. Any other order would report a break on an
                         // intact mailbox. Deleted messages are included because they remain links
@@ -595,7 +595,7 @@ public static class ComplianceArchiveEndpoints
                 return Results.StatusCode(403);
             }
 
-            var messages = await store.ListMessagesInMailboxAsync(box.Id, includeDeleted: true, ct);
+            var messages = await store.ListMessagesInMailboxAsync(box.Id, includeSoftDeleted: true, ct);
             var ordered = messages.OrderBy(m => m.Uid).ToArray();
 
             string? ppreviousHash = null;
@@ -678,7 +678,7 @@ public static class ComplianceArchiveEndpoints
             var boxes = await store.ListMailboxesAsync(principal.Id, ct);
             foreach (var box in boxes)
             {
-                var msgs = await store.ListMessagesInMailboxAsync(box.Id, includeDeleted: true, ct);
+                var msgs = await store.ListMessagesInMailboxAsync(box.Id, includeSoftDeleted: true, ct);
                 if (msgs.Any(m => string.Equals(m.BlobSha256Hex, sha256, StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;

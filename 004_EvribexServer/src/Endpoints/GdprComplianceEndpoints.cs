@@ -210,7 +210,7 @@ public static class GdprComplianceEndpoints
             var allMessages = new List<MailMessageMeta>();
             var mailboxes = await store.ListMailboxesAsync(target.Id, ct).ConfigureAwait(false);
             foreach (var mbx in mailboxes)
-                allMessages.AddRange(await store.ListMessagesInMailboxAsync(mbx.Id, includeDeleted: true, ct: ct).ConfigureAwait(false));
+                allMessages.AddRange(await store.ListMessagesInMailboxAsync(mbx.Id, includeSoftDeleted: true, cancellationToken: ct).ConfigureAwait(false));
             allMessages.AddRange(await store.ListSoftDeletedMessagesAsync(target.Id, ct).ConfigureAwait(false));
             // The same message can show up both in a mailbox listing with includeDeleted and in
             // the soft-deleted listing. DistinctBy ensures its blob reference is decremented only
@@ -218,7 +218,7 @@ public static class GdprComplianceEndpoints
             foreach (var msg in allMessages.DistinctBy(m => m.Id))
             {
                 await searchEngine.RemoveMessageAsync(msg.Id, ct).ConfigureAwait(false);
-                await store.SoftDeleteOrExpungeAsync(msg.Id, expungeBlob: true, ct).ConfigureAwait(false);
+                await store.SoftDeleteOrExpungeAsync(msg.Id, hardDelete: true, ct).ConfigureAwait(false);
                 purgedMessages++;
                 // The blob file may only be considered for deletion once no mail message
                 // references it any more. Content shared with other recipients stays in place
@@ -250,7 +250,7 @@ public static class GdprComplianceEndpoints
 
             // 2. Remove personal WebDAV collections (contacts/calendars) outright.
             int deletedDavCollections = 0;
-            var davCols = await store.ListDavCollectionsAsync(target.Id, ct: ct).ConfigureAwait(false);
+            var davCols = await store.ListDavCollectionsAsync(target.Id, cancellationToken: ct).ConfigureAwait(false);
             foreach (var col in davCols)
             {
                 await store.DeleteDavCollectionAsync(col.Id, ct).ConfigureAwait(false);
@@ -361,7 +361,7 @@ public static class GdprComplianceEndpoints
             var isTenantScoped = !admin.IsServerAdmin();
 
             // Admin MFA coverage
-            var principals = await store.ListPrincipalsAsync(isTenantScoped ? admin.TenantId : null, ct: ct).ConfigureAwait(false);
+            var principals = await store.ListPrincipalsAsync(isTenantScoped ? admin.TenantId : null, cancellationToken: ct).ConfigureAwait(false);
             // Only active principals with admin-area access count. A passkey is the only factor
             // that counts toward coverage.
             var admins = principals.Where(p => p.IsActive && p.Role.HasAdminAreaAccess()).ToArray();
@@ -672,7 +672,7 @@ public static class GdprComplianceEndpoints
         var passkeys   = await store.ListPasskeysAsync(target.Id, ct).ConfigureAwait(false);
         var appPws     = await store.ListAppPasswordsAsync(target.Id, ct).ConfigureAwait(false);
         var mailboxes  = await store.ListMailboxesAsync(target.Id, ct).ConfigureAwait(false);
-        var davCols    = await store.ListDavCollectionsAsync(target.Id, ct: ct).ConfigureAwait(false);
+        var davCols    = await store.ListDavCollectionsAsync(target.Id, cancellationToken: ct).ConfigureAwait(false);
         var userMgmt   = mailboxMgmt.Get(target.Id);
         // Login history is limited to the most recent 250 entries for the principal's name.
         var logins     = loginActivity.GetSummary([target.Name], null, 250);
@@ -740,7 +740,7 @@ public static class GdprComplianceEndpoints
                     var safeSlug = SanitizePathPart(mbx.Name);
                     // Unlike the purge, this listing does not ask for deleted messages, so only
                     // live mail is exported.
-                    var msgs = await store.ListMessagesInMailboxAsync(mbx.Id, ct: ct).ConfigureAwait(false);
+                    var msgs = await store.ListMessagesInMailboxAsync(mbx.Id, cancellationToken: ct).ConfigureAwait(false);
                     foreach (var m in msgs)
                     {
                         await using var emlStream = await blobStore.OpenReadAsync(m.BlobSha256Hex, ct).ConfigureAwait(false);

@@ -174,7 +174,7 @@ public static class MailLabelEndpoints
         var mailboxes = await store.ListMailboxesAsync(principalId, ct);
         foreach (var mailbox in mailboxes)
         {
-            var list = await store.ListMessagesInMailboxAsync(mailbox.Id, unreadOnly: false, ct: ct);
+            var list = await store.ListMessagesInMailboxAsync(mailbox.Id, cancellationToken: ct);
             foreach (var meta in list)
             {
                 var keywords = meta.Keywords;

@@ -420,7 +420,7 @@ public static class MailboxManagementEndpoints
                 return Results.Ok(new { enabled = false, items = Array.Empty<object>() });
 
             // Only the newest 500 messages are classified.
-            var messages = await store.ListMessagesInMailboxAsync(box.Id, ct: ct);
+            var messages = await store.ListMessagesInMailboxAsync(box.Id, cancellationToken: ct);
             // Sort newest first before taking 500. In a mailbox of 1,200 messages, the 700 oldest
             // get no decision and are absent from the items.
             var recent = messages.OrderByDescending(m => m.InternalDateUtc).Take(500).ToList();

@@ -73,7 +73,7 @@ public static class PublicApiV1AdminEndpoints
             var (admin, fail) = await AdminAsync(http, auth, store, ct);
             if (admin is null) return fail!;
             // A null tenant lists principals of all tenants, which only a SuperAdmin gets.
-            var all = await store.ListPrincipalsAsync(admin.Role != AdminRole.SuperAdmin ? admin.TenantId : null, ct: ct);
+            var all = await store.ListPrincipalsAsync(admin.Role != AdminRole.SuperAdmin ? admin.TenantId : null, cancellationToken: ct);
             var list = new List<object>();
             // Only active integration keys are listed, newest first. Revoked keys stay stored but
             // are inactive.

@@ -204,7 +204,7 @@ public static class RetentionPolicyEndpoints
                     .Cast<Evribex.Core.Domain.Tenant>()
                     .ToArray();
             var domains = await store.ListDomainsAsync(scopedTenant, ct);
-            var principals = await store.ListPrincipalsAsync(scopedTenant, ct: ct);
+            var principals = await store.ListPrincipalsAsync(scopedTenant, cancellationToken: ct);
 
             // "is User or Resource" binds tighter than &&, so IsActive applies to both types.
             var accounts = principals
