@@ -30,7 +30,7 @@ public static class ResourceAccessEndpoints
         admin.MapGet("", async (Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             DirectoryService directory, RoomService rooms, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(a, tenantId, store, ct);
@@ -95,7 +95,7 @@ public static class ResourceAccessEndpoints
         admin.MapGet("/search", async (Guid? tenantId, string? q, string? purpose, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(a, tenantId, store, ct);
@@ -144,7 +144,7 @@ public static class ResourceAccessEndpoints
         admin.MapPost("/rules", async (ResourceAccessRuleDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             DirectoryService directory, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(a, req.TenantId, store, ct);
@@ -160,7 +160,7 @@ public static class ResourceAccessEndpoints
         admin.MapPut("/rules/{id:guid}", async (Guid id, ResourceAccessRuleDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             // An unknown rule id and a rule outside the admin's scope both answer 404 in the same
@@ -181,7 +181,7 @@ public static class ResourceAccessEndpoints
         admin.MapDelete("/rules/{id:guid}", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             var existing = directory.GetResourceRule(id);
@@ -198,7 +198,7 @@ public static class ResourceAccessEndpoints
         admin.MapGet("/preview", async (string account, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, DirectoryService directory, RoomService rooms, CancellationToken ct) =>
         {
-            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, required: AdminRole.TenantAdmin, ct);
+            var (a, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (fail is not null || a is null) return fail!;
 
             // The tenant comes from the resolved account, not from a query parameter, so the

@@ -32,7 +32,7 @@ public static class RoomEndpoints
             RoomService rooms, DirectoryService directory, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, requireRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
             // guard carries the denial response, so the handler only continues with an admin.
             if (guard is not null || admin is null) return guard;
 
@@ -54,7 +54,7 @@ public static class RoomEndpoints
             IClusterCoordinator cluster, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, requireRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
             if (guard is not null || admin is null) return guard;
 
             var email = (req.Email ?? string.Empty).Trim().ToLowerInvariant();
@@ -189,7 +189,7 @@ public static class RoomEndpoints
             RoomService rooms, HotPathCache hotCache, IClusterCoordinator cluster, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, requireRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
             if (guard is not null || admin is null) return guard;
 
             var p = await store.GetPrincipalByIdAsync(id, ct);
