@@ -62,7 +62,7 @@ public static partial class TransactionalSendEndpoints
 		{
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 400,
+				HttpStatus: 400,
 				ErrorCode: metaErr.Code,
 				ErrorMessage: metaErr.Message,
 				ErrorExtra: null,
@@ -72,8 +72,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: "transactional",
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		var attachResult = ParseAttachments(req.Attachments, out var attachments, out var attachErrorIndex);
@@ -81,7 +81,7 @@ public static partial class TransactionalSendEndpoints
 		{
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 400,
+				HttpStatus: 400,
 				ErrorCode: "INVALID_ATTACHMENT",
 				ErrorMessage: attachErr,
 				ErrorExtra: new Dictionary<string, object?> { ["index"] = attachErrorIndex },
@@ -91,8 +91,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: "transactional",
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		// SplitFrom separates the address from a display name. An explicit FromName overrides the
@@ -106,7 +106,7 @@ public static partial class TransactionalSendEndpoints
 		{
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 400,
+				HttpStatus: 400,
 				ErrorCode: "INVALID_FROM_NAME",
 				ErrorMessage: fromCleanError,
 				ErrorExtra: null,
@@ -116,8 +116,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: "transactional",
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		if (!string.IsNullOrWhiteSpace(req.From))
@@ -129,7 +129,7 @@ public static partial class TransactionalSendEndpoints
 			{
 				return new SingleSendExecutionOutcome(
 					Succeeded: false,
-					StatusCode: 400,
+					HttpStatus: 400,
 					ErrorCode: "INVALID_FROM",
 					ErrorMessage: "The 'from' address is not a valid email address.",
 					ErrorExtra: null,
@@ -139,8 +139,8 @@ public static partial class TransactionalSendEndpoints
 					Reservation: null,
 					Delivery: null,
 					EffectiveCategory: "transactional",
-					EffectiveStream: null,
-					Suppressed: null);
+					StreamSlug: null,
+					SuppressedRecipients: null);
 			}
 
 			fromAddress = extractedFromEmail;
@@ -151,7 +151,7 @@ public static partial class TransactionalSendEndpoints
 		{
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 400,
+				HttpStatus: 400,
 				ErrorCode: "INVALID_REPLY_TO",
 				ErrorMessage: replyToError,
 				ErrorExtra: null,
@@ -161,8 +161,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: "transactional",
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		var now = DateTimeOffset.UtcNow;
@@ -271,7 +271,7 @@ public static partial class TransactionalSendEndpoints
 			// A caller-supplied subject override replaces the template subject and is interpolated
 			// without HTML escaping.
 			resolvedSubject = !string.IsNullOrWhiteSpace(subjectOverrideAfterTemplate)
-				? InterpolateMergeVariables(subjectOverrideAfterTemplate!, req.Variables, htmlEscape: false)
+				? InterpolateMergeVariables(subjectOverrideAfterTemplate!, req.Variables, htmlEncode: false)
 				: rendered.Subject;
 			resolvedHtml = rendered.HtmlBody ?? resolvedHtml;
 			resolvedText = rendered.TextBody ?? resolvedText;
@@ -280,11 +280,11 @@ public static partial class TransactionalSendEndpoints
 		{
 			// Outside templates, only the HTML body is escaped during interpolation; the subject
 			// and text are plain text.
-			resolvedSubject = InterpolateMergeVariables(resolvedSubject, req.Variables, htmlEscape: false);
+			resolvedSubject = InterpolateMergeVariables(resolvedSubject, req.Variables, htmlEncode: false);
 			if (!string.IsNullOrEmpty(resolvedHtml))
-				resolvedHtml = InterpolateMergeVariables(resolvedHtml, req.Variables, htmlEscape: true);
+				resolvedHtml = InterpolateMergeVariables(resolvedHtml, req.Variables, htmlEncode: true);
 			if (!string.IsNullOrEmpty(resolvedText))
-				resolvedText = InterpolateMergeVariables(resolvedText, req.Variables, htmlEscape: false);
+				resolvedText = InterpolateMergeVariables(resolvedText, req.Variables, htmlEncode: false);
 		}
 
 		// Literal substitutions run last, after rendering, so their values are never
@@ -377,7 +377,7 @@ public static partial class TransactionalSendEndpoints
 		{
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 429,
+				HttpStatus: 429,
 				ErrorCode: "REPUTATION_CIRCUIT_BREAKER_TRIPPED",
 				ErrorMessage: circuitReason,
 				ErrorExtra: new Dictionary<string, object?>
@@ -391,8 +391,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: effectiveCategory,
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		// The sender hint is lower-cased. It drives suppression partitioning, tracking domain and
@@ -547,7 +547,7 @@ public static partial class TransactionalSendEndpoints
 
 				return new SingleSendExecutionOutcome(
 					Succeeded: true,
-					StatusCode: 200,
+					HttpStatus: 200,
 					ErrorCode: null,
 					ErrorMessage: null,
 					ErrorExtra: null,
@@ -557,8 +557,8 @@ public static partial class TransactionalSendEndpoints
 					Reservation: null,
 					Delivery: noopCtx,
 					EffectiveCategory: effectiveCategory,
-					EffectiveStream: resolvedStream?.Slug,
-					Suppressed: suppressedList);
+					StreamSlug: resolvedStream?.Slug,
+					SuppressedRecipients: suppressedList);
 			}
 
 			DeliverySendContext? rejectedCtx = null;
@@ -590,7 +590,7 @@ public static partial class TransactionalSendEndpoints
 
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 422,
+				HttpStatus: 422,
 				ErrorCode: "ALL_RECIPIENTS_SUPPRESSED",
 				ErrorMessage: "Alle Empfänger stehen auf der aktiven Suppression-Liste (Hard-Bounce, Spam-Beschwerde oder Abmeldung).",
 				ErrorExtra: extra,
@@ -600,8 +600,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: rejectedCtx,
 				EffectiveCategory: effectiveCategory,
-				EffectiveStream: null,
-				Suppressed: suppressedList);
+				StreamSlug: null,
+				SuppressedRecipients: suppressedList);
 		}
 
 		IReadOnlyList<string> composeTo = activeTo;
@@ -634,7 +634,7 @@ public static partial class TransactionalSendEndpoints
 			{
 				return new SingleSendExecutionOutcome(
 					Succeeded: false,
-					StatusCode: 429,
+					HttpStatus: 429,
 					ErrorCode: "MONTHLY_QUOTA_EXCEEDED",
 					ErrorMessage: $"Monthly outbound email quota exceeded ({monthly.Used}/{monthly.Limit}).",
 					ErrorExtra: new Dictionary<string, object?>
@@ -650,8 +650,8 @@ public static partial class TransactionalSendEndpoints
 					Reservation: null,
 					Delivery: null,
 					EffectiveCategory: effectiveCategory,
-					EffectiveStream: null,
-					Suppressed: null,
+					StreamSlug: null,
+					SuppressedRecipients: null,
 					RetryAfterSeconds: monthly.RetryAfterSeconds);
 			}
 		}
@@ -922,7 +922,7 @@ public static partial class TransactionalSendEndpoints
 			{
 				return new SingleSendExecutionOutcome(
 					Succeeded: false,
-					StatusCode: 422,
+					HttpStatus: 422,
 					ErrorCode: "DKIM_NOT_CONFIGURED",
 					ErrorMessage: result.ErrorMessage,
 					ErrorExtra: null,
@@ -932,8 +932,8 @@ public static partial class TransactionalSendEndpoints
 					Reservation: null,
 					Delivery: null,
 					EffectiveCategory: effectiveCategory,
-					EffectiveStream: null,
-					Suppressed: null);
+					StreamSlug: null,
+					SuppressedRecipients: null);
 			}
 
 			if (string.Equals(result.ErrorCode, "PROVIDER_QUOTA_EXCEEDED", StringComparison.Ordinal))
@@ -943,7 +943,7 @@ public static partial class TransactionalSendEndpoints
 				{
 					return new SingleSendExecutionOutcome(
 						Succeeded: false,
-						StatusCode: 429,
+						HttpStatus: 429,
 						ErrorCode: "PROVIDER_QUOTA_EXCEEDED",
 						ErrorMessage: rej.Message,
 						ErrorExtra: new Dictionary<string, object?>
@@ -967,8 +967,8 @@ public static partial class TransactionalSendEndpoints
 						Reservation: null,
 						Delivery: null,
 						EffectiveCategory: effectiveCategory,
-						EffectiveStream: null,
-						Suppressed: null,
+						StreamSlug: null,
+						SuppressedRecipients: null,
 						InjectedUnsubscribeHeaders: false,
 						RetryAfterSeconds: rej.RetryAfterSeconds,
 						rej.Category,
@@ -978,7 +978,7 @@ public static partial class TransactionalSendEndpoints
 
 			return new SingleSendExecutionOutcome(
 				Succeeded: false,
-				StatusCode: 400,
+				HttpStatus: 400,
 				ErrorCode: result.ErrorCode,
 				ErrorMessage: result.ErrorMessage,
 				ErrorExtra: null,
@@ -988,8 +988,8 @@ public static partial class TransactionalSendEndpoints
 				Reservation: null,
 				Delivery: null,
 				EffectiveCategory: effectiveCategory,
-				EffectiveStream: null,
-				Suppressed: null);
+				StreamSlug: null,
+				SuppressedRecipients: null);
 		}
 
 		// Only successful sends are cached, so failed attempts with a key can be retried.
@@ -1020,7 +1020,7 @@ public static partial class TransactionalSendEndpoints
 
 		return new SingleSendExecutionOutcome(
 			Succeeded: true,
-			StatusCode: 200,
+			HttpStatus: 200,
 			ErrorCode: null,
 			ErrorMessage: null,
 			ErrorExtra: null,
@@ -1030,8 +1030,8 @@ public static partial class TransactionalSendEndpoints
 			Reservation: reservation,
 			Delivery: delivery,
 			EffectiveCategory: reservation?.EffectiveCategory ?? effectiveCategory,
-			EffectiveStream: resolvedStream?.Slug,
-			Suppressed: suppressedList,
+			StreamSlug: resolvedStream?.Slug,
+			SuppressedRecipients: suppressedList,
 			InjectedUnsubscribeHeaders: injectedOneClickUnsub);
 	}
 }
