@@ -80,9 +80,15 @@ public static partial class CalDavAndCardDavEndpoints
     private static bool CanAccessTargetAccount(Principal requester, string account) =>
         string.Equals(requester.Name, account?.Trim(), StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Shared-calendar table, when the host registered it.</summary>
+    /// <summary>
+    /// Shared-calendar table over the calendar and sharing services, as the ActiveSync handler
+    /// builds it; null when either service is not registered.
+    /// </summary>
     private static SharedCalendarDav? SharedCalendars(HttpContext http) =>
-        http.RequestServices.GetService<SharedCalendarDav>();
+        http.RequestServices.GetService<CalendarService>() is { } calendars
+        && http.RequestServices.GetService<SharingService>() is { } sharing
+            ? new SharedCalendarDav(calendars, sharing, http.RequestServices.GetRequiredService<IMailStore>())
+            : null;
 
     /// <summary>
     /// The calendar home lists the default task and note collections under the URL slugs "tasks"
