@@ -3,6 +3,7 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Security.Auth;
 using Evribex.Server.Services;
+using InboundParseMatchMode = Evribex.Core.Domain.InboundParseMatchMode;
 
 namespace Evribex.Server.Endpoints;
 
