@@ -54,7 +54,7 @@ public sealed class AiSpamUsageStore : IAiUsageStore, IHostedService, IDisposabl
         // null _local, which is the case until Load below has run.
         _file = new DebouncedJsonFile<AiUsageSnapshot>(Path.Combine(storage.Value.DataDirectory, "spam-ai-usage.json"),
             () => _local ?? new AiUsageSnapshot(string.Empty, 0, 0, 0, 0, 0, 0, 0, null), logger, Json,
-            flushEvery: _interval);
+            delay: _interval);
         _local = _file.Load();
     }
 

@@ -188,11 +188,11 @@ public sealed partial class AppPasswordOnboardingService : BackgroundService
             Imap: new ImapConnectionParams(mailHost, 993, 143, "SSL/TLS"),
             Smtp: new SmtpConnectionParams(mailHost, 465, 587, "SSL/TLS"),
             Jmap: new JmapConnectionParams(
-                SessionUri: $"{baseUri}/.well-known/jmap",
-                ApiUri: $"{baseUri}/jmap"),
+                SessionUrl: $"{baseUri}/.well-known/jmap",
+                ApiUrl: $"{baseUri}/jmap"),
             Ews: new EwsConnectionParams(
                 Enabled: ewsEnabled,
-                ServiceUrl: $"{baseUri}/EWS/Exchange.asmx",
+                Url: $"{baseUri}/EWS/Exchange.asmx",
                 AutodiscoverUrl: $"{baseUri}/autodiscover/autodiscover.xml"),
             CalDav: new DavConnectionParams($"{baseUri}/caldav/"),
             CardDav: new DavConnectionParams($"{baseUri}/carddav/"),
@@ -583,7 +583,7 @@ public sealed partial class AppPasswordOnboardingService : BackgroundService
             null,
             AppPasswordId: ap.Id,
             Label: ap.Label,
-            Password: plain,
+            AppPassword: plain,
             Email: user.Name.ToLowerInvariant(),
             ExpiresAtUtc: ap.ExpiresAtUtc,
             Connection: connection);

@@ -3,7 +3,13 @@ using Evribex.Protocols.Booking;
 namespace Evribex.Server.Services;
 
 public sealed record BookingQuestion(string Id, string Label, bool Required = false, bool Multiline = false);
-public sealed record BookingAnswer(string Label, string Value);
+/// <summary>One answered custom question of a booking.</summary>
+public sealed record BookingAnswer
+{
+    public string QuestionId { get; init; } = string.Empty;
+    public string Label { get; init; } = string.Empty;
+    public string Value { get; init; } = string.Empty;
+}
 public sealed record BookingTeam(string Mode, List<Guid> Members);
 
 /// <summary>A bookable event type.</summary>

@@ -11,6 +11,9 @@ namespace Evribex.Server.Services;
 /// </summary>
 public sealed record BookingRecord
 {
+    /// <summary>The <see cref="Status"/> of a cancelled booking.</summary>
+    public const string StatusCancelled = "cancelled";
+
     /// <summary>Internal id; distinct from <see cref="Uid"/> (the wire identity).</summary>
     public string Id { get; init; } = string.Empty;
     /// <summary>The staff login that owns the booking.</summary>

@@ -1226,7 +1226,7 @@ public sealed class BookingService
         if (string.IsNullOrWhiteSpace(b.Uid)) return null;
         // SEQUENCE is RescheduleCount + 1, so 2 after one reschedule.
         var sb = new StringBuilder()
-            .Append("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:").Append(CalendarObject.ProductId).Append("\r\n")
+            .Append("BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:").Append(CalendarStore.ProdId).Append("\r\n")
             .Append("BEGIN:VEVENT\r\n")
             .Append("UID:").Append(ICalText.Escape(b.Uid)).Append("\r\n")
             .Append("DTSTAMP:").Append(Ut(DateTimeOffset.UtcNow)).Append("\r\n")
@@ -1361,12 +1361,12 @@ public sealed class BookingService
             {
                 icsMethod = CalendarInvitationRules.MethodCancel;
                 // The guest is listed as DECLINED in the CANCEL.
-                icsBody = ITipMessages.BuildCancel(cal, [new CalendarAttendee(b.GuestEmail, b.GuestName, "DECLINED", CalendarInvitationRules.RoleRequiredParticipant, false, "INDIVIDUAL")], null, CalendarObject.ProductId);
+                icsBody = ITipMessages.BuildCancel(cal, [new CalendarAttendee(b.GuestEmail, b.GuestName, "DECLINED", CalendarInvitationRules.RoleRequiredParticipant, false, "INDIVIDUAL")], null, CalendarStore.ProdId);
             }
             else if (kind is "confirmed" or "rescheduled")
             {
                 icsMethod = CalendarInvitationRules.MethodRequest;
-                icsBody = ITipMessages.BuildRequest(cal, CalendarObject.ProductId);
+                icsBody = ITipMessages.BuildRequest(cal, CalendarStore.ProdId);
             }
         }
         await SendAsync(host, b.GuestEmail, subject, mail.html, mail.text, icsMethod, icsBody, ct).ConfigureAwait(false);

@@ -63,9 +63,9 @@ public sealed record StartPairingResult(
 public sealed record PairingRedeemResult(
     string Status,
     string? Error,
-    Guid? AppPasswordId,
-    string? Label,
-    string? AppPassword,
-    string? Email,
-    DateTimeOffset? ExpiresAtUtc,
-    ClientConnectionParameters? Connection);
+    Guid? AppPasswordId = null,
+    string? Label = null,
+    string? AppPassword = null,
+    string? Email = null,
+    DateTimeOffset? ExpiresAtUtc = null,
+    ClientConnectionParameters? Connection = null);
