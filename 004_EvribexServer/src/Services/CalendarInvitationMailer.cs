@@ -184,7 +184,7 @@ public sealed class CalendarInvitationMailer
                     files.Count > 0 ? files : null, null, null, null, null, null, null, null, null,
                     method, ics, null, null, null, null, null),
                 saveToSent,
-                actingUiHost: null,
+                externalQuotaPlanner: null,
                 ct,
                 null,
                 null,
@@ -289,7 +289,7 @@ public sealed class CalendarInvitationMailer
         // An unrecognized language falls back to German.
         lang = UiLanguages.Normalize(lang) ?? "de";
         var ci = UiLanguages.Culture(lang);
-        var days = string.Join(", ", r.ByDay.Select(d => ci.DateTimeFormat.GetDayName(d.Day)));
+        var days = string.Join(", ", r.ByDay.Select(d => ci.DateTimeFormat.GetDayName(d.day)));
         // An interval below 1 is treated as 1.
         var every = new { n = Math.Max(1, r.Interval) };
         // Any frequency other than DAILY, WEEKLY or MONTHLY gets the yearly wording.

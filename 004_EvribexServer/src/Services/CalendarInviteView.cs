@@ -1,7 +1,5 @@
-using Evribex.Core.Identity;
 using Evribex.Protocols.Calendar;
 using Evribex.Storage;
-using Evribex.Storage.Entities;
 
 namespace Evribex.Server.Services;
 

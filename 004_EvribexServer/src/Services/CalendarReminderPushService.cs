@@ -176,7 +176,7 @@ public sealed class CalendarReminderPushService : BackgroundService
                 if (!_sent.TryAdd(dedupe, alarm.TriggerUtc)) continue; // already sent by this node
                 // Multi-node: another node may already have sent it
                 if (_cluster.IsClusterActive
-                    && await _cluster.GetEphemeralAsync(EphemeralNamespace, dedupe, lastAccessed: false, ct).ConfigureAwait(false) is not null)
+                    && await _cluster.GetEphemeralAsync(EphemeralNamespace, dedupe, consumeOnRead: false, ct).ConfigureAwait(false) is not null)
                     continue;
                 if (_cluster.IsClusterActive)
                 {

@@ -13,16 +13,16 @@ namespace Evribex.Server.Services;
 /// server-side also means an invitation can go out to attendees inside the same request.
 ///
 /// <para>A write is a read-modify-write on a whole iCalendar object and is therefore exposed
-/// to lost updates. <see cref="SaveAsync"/> checks the resource's ETag against what the caller
+/// to lost updates. <see cref="UpsertAsync"/> checks the resource's ETag against what the caller
 /// believed was there and refuses on mismatch, rather than silently overwriting someone
 /// else's change from another device.</para>
 /// </summary>
 public sealed partial class CalendarService
 {
     /// <summary>API entry point: new event, or edit when <c>req.Uid</c> exists.</summary>
-    public async Task<CalendarSaveResult> SaveAsync(
-        Principal user, CalendarRequestContext ctx,
-        SaveCalendarRequest req,
+    public async Task<CalendarSaveResult> UpsertAsync(
+        Principal user, WebmailCalendarEventUpsertDto req,
+        CalendarMailContext ctx,
         CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(req.Title))
@@ -71,7 +71,7 @@ public sealed partial class CalendarService
 
         Principal? performer = user;
         Guid ownerId = owner.Id;
-        MeetingAccess rights = access.Rights;
+        SharePermissions rights = access.Rights;
         DavItem? deleteTarget = existing
             ?? await store.GetDavItemByHrefAsync(col.Id, HrefFor(uid), ct).ConfigureAwait(false);
         if (!SharedCalendarDav.MayChange(performer, ownerId, rights, deleteTarget))
@@ -122,7 +122,7 @@ public sealed partial class CalendarService
             // counts as 20000. Example: COUNT=10 with 3 occurrences before splitAt gives the new
             // series COUNT=7.
             int done = doc.GetTimes(master)!.Value.Start is var first
-                ? doc.Expand(first, splitAt, 20000).Count(o => o.Start < splitAt) : 0;
+                ? doc.Expand(first, splitAt, 20000).Count(o => o.StartUtc < splitAt) : 0;
 
             CalendarObject second = CalendarObject.Create("-//Example Software//evribex Calendar 1.3//DE");
             // Time zone definitions are copied so the new object's TZID references still resolve.
@@ -459,7 +459,7 @@ public sealed partial class CalendarService
         if (sentByOwner && !string.IsNullOrWhiteSpace(req.MeetingProvider)
             && !string.Equals(req.MeetingProvider, "none", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(req.MeetingProvider, "teams", StringComparison.OrdinalIgnoreCase)
-            && meetings is not null && CalendarEventFields.GetTeamsUrl(master) is { Length: 0 })
+            && meetingProviders is not null && CalendarEventFields.GetTeamsUrl(master) is { Length: 0 })
         {
             MeetingProviderKind? selectedKind = null;
             // An unrecognized provider name leaves selectedKind null and is still passed on to
@@ -475,7 +475,7 @@ public sealed partial class CalendarService
             try
             {
                 (DateTimeOffset s, DateTimeOffset e, _) = doc.GetTimes(master)!.Value;
-                MeetingRoomResult room = await meetings.CreateMeetingAsync(
+                MeetingRoomResult room = await meetingProviders.CreateMeetingAsync(
                     new MeetingRoomRequest(
                         user.Id,
                         user.TenantId,
@@ -483,13 +483,13 @@ public sealed partial class CalendarService
                         string.IsNullOrWhiteSpace(user.DisplayName) ? user.Name : user.DisplayName,
                         req.Title.Trim(), s, e,
                         Language: ctx.Lang,
-                        Source: "calendar"), selectedKind, ct)
+                        ContextTag: "calendar"), selectedKind, ct)
                     .ConfigureAwait(false);
 
                 CalendarEventFields.SetTeams(master, room.JoinUrl, room.RoomId);
                 master.SetText("DESCRIPTION",
                     CalendarEventFields.WithTeamsBlock(
-                        master.GetText("DESCRIPTION"), meetings.FormatJoinBlock(room, ctx.Lang)));
+                        master.GetText("DESCRIPTION"), meetingProviders.FormatJoinBlock(room, ctx.Lang)));
                 if (master.GetText("LOCATION").Length == 0)
                     master.SetText("LOCATION", room.ProviderDisplayName);
             }
@@ -601,12 +601,12 @@ public sealed partial class CalendarService
             // Order matters: the truncated original is written first, and then the continuation is
             // stored as a new resource.
             await CalendarStore.SaveAsync(
-                store, davSync, col, owner.Id, followingTarget, followingTarget.HrefName,
+                store, eventBus, col, owner.Id, followingTarget, followingTarget.HrefName,
                 followingOriginal, ct).ConfigureAwait(false);
         }
 
         DavItem resource = await CalendarStore.SaveAsync(
-            store, davSync, col, owner.Id, existing, existing?.HrefName ?? HrefFor(uid),
+            store, eventBus, col, owner.Id, existing, existing?.HrefName ?? HrefFor(uid),
             doc, ct).ConfigureAwait(false);
 
         int attendeesMailed = 0;

@@ -61,7 +61,7 @@ public sealed partial class CalendarService
         var dto = new WebmailCalendarEventUpsertDto(
             item!.Uid, target.GetText("SUMMARY") is { Length: > 0 } sm ? sm : "-",
             req.StartUtc, req.EndUtc, null, null, allDay,
-            HrefName: hrefName, Notify: req.Notify,
+            HrefName: hrefName, SendInvitations: req.Notify,
             Scope: scope,
             RecurrenceId: req.RecurrenceId,
             Language: req.Language,
@@ -208,7 +208,7 @@ public sealed partial class CalendarService
             // SEQUENCE is raised only when the organizer changes an event that has attendees.
             if (iAmOrganizer && people.Count > 0)
                 CalendarEventFields.SetSequence(master, CalendarEventFields.GetSequence(master) + 1);
-            await CalendarStore.SaveAsync(zxr, zxs, col, calendarOwnerId, item, item.HrefName, cal, ct)
+            await CalendarStore.SaveAsync(store, eventBus, col, calendarOwnerId, item, item.HrefName, cal, ct)
                 .ConfigureAwait(false);
 
             // Even without notification the organizer releases booked resources. For "following"
@@ -218,16 +218,16 @@ public sealed partial class CalendarService
                 var resources = people.Where(a => a.IsResource).ToList();
                 if (resources.Count > 0)
                     notified = s == "occurrence"
-                        ? await zxt.SendCancelAsync(user, user.Name, cal, resources, rid, ctx, ct, null).ConfigureAwait(false)
-                        : await zxt.SendRequestAsync(user, user.Name, cal, resources, true, ctx, ct, null, null).ConfigureAwait(false);
+                        ? await mailer.SendCancelAsync(user, user.Name, cal, resources, rid, ctx, ct, null).ConfigureAwait(false)
+                        : await mailer.SendRequestAsync(user, user.Name, cal, resources, true, ctx, ct, null, null).ConfigureAwait(false);
             }
             if (notify && people.Count > 0)
             {
                 if (iAmOrganizer)
                 {
                     notified = s == "occurrence"
-                        ? await zxt.SendCancelAsync(user, user.Name, cal, people, rid, ctx, ct, null).ConfigureAwait(false)
-                        : await zxt.SendRequestAsync(user, user.Name, cal, people, true, ctx, ct, null, null).ConfigureAwait(false);
+                        ? await mailer.SendCancelAsync(user, user.Name, cal, people, rid, ctx, ct, null).ConfigureAwait(false)
+                        : await mailer.SendRequestAsync(user, user.Name, cal, people, true, ctx, ct, null, null).ConfigureAwait(false);
                 }
                 else
                 {
@@ -237,7 +237,7 @@ public sealed partial class CalendarService
                     if (mine is not null)
                     {
                         var occurrence = cal.GetOrCreateOverride(rid);
-                        notified = await zxt.SendReplyAsync(user, mine.Email, cal, occurrence, "DECLINED", null, ctx, ct, null)
+                        notified = await mailer.SendReplyAsync(user, mine.Email, cal, occurrence, "DECLINED", null, ctx, ct, null)
                             .ConfigureAwait(false) ? 1 : 0;
                     }
                 }
@@ -249,7 +249,7 @@ public sealed partial class CalendarService
         {
             var resources = CalendarEventFields.GetAttendees(master).Where(a => a.IsResource).ToList();
             if (resources.Count > 0)
-                notified = await zxt.SendCancelAsync(user, user.Name, cal, resources, null, ctx, ct, null)
+                notified = await mailer.SendCancelAsync(user, user.Name, cal, resources, null, ctx, ct, null)
                     .ConfigureAwait(false);
         }
 
@@ -260,23 +260,23 @@ public sealed partial class CalendarService
         {
             var attendees = CalendarEventFields.GetAttendees(master);
             if (iAmOrganizer && attendees.Count > 0)
-                notified = await zxt.SendCancelAsync(user, user.Name, cal, attendees, null, ctx, ct, null)
+                notified = await mailer.SendCancelAsync(user, user.Name, cal, attendees, null, ctx, ct, null)
                     .ConfigureAwait(false);
             else if (!iAmOrganizer)
             {
                 var mine = attendees.FirstOrDefault(a => me.Contains(a.Email));
                 // An attendee who already declined is not sent a second decline.
                 if (mine is not null && mine.PartStat != "DECLINED")
-                    notified = await zxt.SendReplyAsync(user, mine.Email, cal, master, "DECLINED", null, ctx, ct, null)
+                    notified = await mailer.SendReplyAsync(user, mine.Email, cal, master, "DECLINED", null, ctx, ct, null)
                         .ConfigureAwait(false) ? 1 : 0;
             }
         }
 
         // Mails go out before the delete, so they are sent even if the delete then fails. The
         // change event is published only on success.
-        var deleted = await zxr.DeleteDavItemAsync(col.Id, item.HrefName, null, ct).ConfigureAwait(false);
+        var deleted = await store.DeleteDavItemAsync(col.Id, item.HrefName, null, ct).ConfigureAwait(false);
         if (deleted)
-            zxs.Publish(new GroupwareChangedEvent(calendarOwnerId, DavCollectionKind.Calendar, col.Slug));
+            eventBus.Publish(new GroupwareChangedEvent(calendarOwnerId, DavCollectionKind.Calendar, col.Slug));
         return (deleted, notified);
     }
 
@@ -327,12 +327,12 @@ public sealed partial class CalendarService
             "DECLINED" => EventShowAs.Free,
             _ => EventShowAs.Busy,
         });
-        var saved = await CalendarStore.SaveAsync(zxr, zxs, col, user.Id, item!, item!.HrefName, cal, ct)
+        var saved = await CalendarStore.SaveAsync(store, eventBus, col, user.Id, item!, item!.HrefName, cal, ct)
             .ConfigureAwait(false);
         // The reply is sent only after saving. A failed send leaves the saved answer in place and
         // reports 0 notified.
         var replied = sendReply
-            && await zxt.SendReplyAsync(user, mine.Email, cal, target, ps, comment, ctx, ct, null).ConfigureAwait(false);
+            && await mailer.SendReplyAsync(user, mine.Email, cal, target, ps, comment, ctx, ct, null).ConfigureAwait(false);
         return new CalendarSaveResult(true, null, null, saved.HrefName, saved.Uid, saved.ETag, replied ? 1 : 0);
     }
 
@@ -362,10 +362,10 @@ public sealed partial class CalendarService
             master.Set("X-EVRIBEX-INVITE-NONCE", nonce);
             if (!CalendarEventFields.GetOrganizer(master).HasValue)
                 CalendarEventFields.SetOrganizer(master, user.Name, user.DisplayName);
-            await CalendarStore.SaveAsync(zxr, zxs, col, user.Id, item!, item!.HrefName, cal, ct)
+            await CalendarStore.SaveAsync(store, eventBus, col, user.Id, item!, item!.HrefName, cal, ct)
                 .ConfigureAwait(false);
         }
-        var token = await zxt.CreateTokenAsync(user.Id, cal.Uid, null, nonce, ct).ConfigureAwait(false);
+        var token = await mailer.CreateTokenAsync(user.Id, cal.Uid, null, nonce, ct).ConfigureAwait(false);
         return CalendarInvitationMailer.InviteUrl(baseUrl, token);
     }
 }

@@ -58,22 +58,22 @@ public sealed partial class CalendarService
             .Where(a => a.Size > 0)
             .ToList();
         return new CalendarInviteView(
-            Summary: c.GetText("SUMMARY"),
-            StartUtc: start,
-            EndUtc: end,
+            Title: c.GetText("SUMMARY"),
+            Start: start,
+            End: end,
             AllDay: allDay,
-            DisplayTz: cal.GetTzId(c) ?? "Europe/Berlin",
+            TimeZone: cal.GetTzId(c) ?? "Europe/Berlin",
             Location: c.GetText("LOCATION"),
             Description: CalendarEventFields.StripTeamsBlock(c.GetText("DESCRIPTION")),
-            OrganizerName: org?.CommonName is { Length: > 0 } orgName ? orgName : organizer.DisplayName,
+            OrganizerName: org?.Name is { Length: > 0 } orgName ? orgName : organizer.DisplayName,
             OrganizerEmail: org?.Email ?? organizer.Name,
             TeamsUrl: CalendarEventFields.GetTeamsUrl(c),
             Recurrence: CalendarInvitationMailer.DescribeRecurrence(RecurrenceRule.Parse(c.Get("RRULE")?.Value), lang),
             Attendees: myMail is null ? [] : attendees,
-            CurrentAttendee: myMail,
-            CurrentStatus: status,
-            Attachments: attachments,
-            IsCancelled: c.GetText("STATUS").Equals("CANCELLED", StringComparison.OrdinalIgnoreCase));
+            AttendeeEmail: myMail,
+            MyPartStat: status,
+            Files: attachments,
+            Cancelled: c.GetText("STATUS").Equals("CANCELLED", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>The invitation as .ics for calendar clients. PUBLISH rather than REQUEST, so that accepting
@@ -150,14 +150,14 @@ public sealed partial class CalendarService
             CalendarEventFields.SetPartStat(ov, invite.Attendee ?? email!.Trim().ToLowerInvariant(), ps);
 
         // The answer is saved before the notice is sent, so a failed notice never undoes it.
-        await CalendarStore.SaveAsync(store, events, col, organizer.Id, item, item.HrefName, cal, ct).ConfigureAwait(false);
+        await CalendarStore.SaveAsync(store, eventBus, col, organizer.Id, item, item.HrefName, cal, ct).ConfigureAwait(false);
         try
         {
             await mailer.NotifyOrganizerAsync(organizer, c.GetText("SUMMARY"), who, ps, comment, ctx, ct).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            log.LogWarning(e, "Organizer notice for {Uid} failed.", cal.Uid);
+            logger.LogWarning(e, "Organizer notice for {Uid} failed.", cal.Uid);
         }
         return (true, I18n.T(ctx.Lang, "server.calendar.answerSaved", new { verb = CalendarInvitationMailer.AnswerVerb(ps, ctx.Lang) }));
     }
@@ -261,7 +261,7 @@ public sealed partial class CalendarService
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {
-                    log.LogWarning(e, "Split-domain remote Free/Busy lookup for domain {Domain} failed; falling back to local view.", domain);
+                    logger.LogWarning(e, "Split-domain remote Free/Busy lookup for domain {Domain} failed; falling back to local view.", domain);
                 }
             }
         }

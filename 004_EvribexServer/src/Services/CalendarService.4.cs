@@ -4,7 +4,6 @@ using Evribex.Server.Localization;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Core.Util;
 
 namespace Evribex.Server.Services;
 
@@ -32,7 +31,7 @@ public sealed partial class CalendarService
         // The href is fixed per user, so each calendar holds at most one out-of-office entry and
         // every sync rewrites that same item.
         string href = $"vacation-{user.Id:N}.ics";
-        var existing = await zxr.GetDavItemByHrefAsync(col.Id, href, ct).ConfigureAwait(false);
+        var existing = await store.GetDavItemByHrefAsync(col.Id, href, ct).ConfigureAwait(false);
         // A soft-deleted item counts as absent, so it is neither deleted again nor used as the
         // base for the new entry.
         if (existing?.DeletedAtUtc != null)
@@ -45,10 +44,10 @@ public sealed partial class CalendarService
         {
             // The change event is published only when the store reports that something was
             // actually deleted.
-            bool deleted = existing != null && await zxr.DeleteDavItemAsync(col.Id, href, null, ct).ConfigureAwait(false);
+            bool deleted = existing != null && await store.DeleteDavItemAsync(col.Id, href, null, ct).ConfigureAwait(false);
             if (deleted)
             {
-                zxs.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
+                eventBus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
             }
             return;
         }
@@ -57,10 +56,10 @@ public sealed partial class CalendarService
         var master = cal.EnsureMaster(VacationUid(user));
         cal.SetTimes(master, startUtc!.Value, endUtc!.Value, false, null);
         master.SetText("SUMMARY", string.IsNullOrWhiteSpace(subject) ? I18n.T(lang, "server.calendar.outOfOffice") : subject.Trim());
-        CalendarEventFields.SetShowAs(master, EventShowAs.OOF);
+        CalendarEventFields.SetShowAs(master, EventShowAs.OutOfOffice);
         CalendarEventFields.SetCategories(master, [I18n.T(lang, "server.calendar.outOfOffice")]);
         master.Set("DTSTAMP", ICalDateTime.Utc(DateTimeOffset.UtcNow).Format());
-        await CalendarStore.SaveAsync(zxr, zxs, col, user.Id, existing, href, cal, ct).ConfigureAwait(false);
+        await CalendarStore.SaveAsync(store, eventBus, col, user.Id, existing, href, cal, ct).ConfigureAwait(false);
     }
 
     // ---- message-based meeting invitations -------------------------------
@@ -88,7 +87,7 @@ public sealed partial class CalendarService
         var inc = parsed.Item2;
         var me = await MyAddressesAsync(user, ct).ConfigureAwait(false);
         var col = await CalendarAsync(user, ct).ConfigureAwait(false);
-        var existing = await CalendarStore.FindByUidAsync(zxr, col.Id, inc.Uid, ct).ConfigureAwait(false);
+        var existing = await CalendarStore.FindByUidAsync(store, col.Id, inc.Uid, ct).ConfigureAwait(false);
         var have = existing == null ? null : CalendarObject.Parse(existing.RawData);
         var first = inc.Events.First();
         // The user's address is the first attendee in any component that matches one of their
@@ -130,19 +129,19 @@ public sealed partial class CalendarService
         {
             // Withdraw: delete the local copy.
             if (existing != null
-                && await zxr.DeleteDavItemAsync(col.Id, existing.HrefName, null, ct).ConfigureAwait(false))
+                && await store.DeleteDavItemAsync(col.Id, existing.HrefName, null, ct).ConfigureAwait(false))
             {
-                zxs.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
+                eventBus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
             }
         }
         else
         {
-            saved = await CalendarStore.SaveAsync(zxr, zxs, col, user.Id, existing,
+            saved = await CalendarStore.SaveAsync(store, eventBus, col, user.Id, existing,
                 existing?.HrefName ?? HrefFor(cal.Uid), cal, ct).ConfigureAwait(false);
         }
         // A decline still sends the reply after the local copy is gone; without a master, the
         // first incoming event is used.
-        bool replied = sendReply && await zxt.SendReplyAsync(user, myEmail, cal, cal.Master ?? first, ps, comment, ctx, ct).ConfigureAwait(false);
+        bool replied = sendReply && await mailer.SendReplyAsync(user, myEmail, cal, cal.Master ?? first, ps, comment, ctx, ct).ConfigureAwait(false);
         return new CalendarSaveResult(true, null, null, saved?.HrefName, cal.Uid, null, replied ? 1 : 0, 0, null);
     }
 
@@ -160,7 +159,7 @@ public sealed partial class CalendarService
             return false;
         }
         var col = await CalendarAsync(user, ct).ConfigureAwait(false);
-        var existing = await CalendarStore.FindByUidAsync(zxr, col.Id, itip.Item2.Uid, ct).ConfigureAwait(false);
+        var existing = await CalendarStore.FindByUidAsync(store, col.Id, itip.Item2.Uid, ct).ConfigureAwait(false);
         // A local copy without a master is left untouched.
         if (existing == null || CalendarObject.Parse(existing.RawData) is not { Master: not null } cal)
         {
@@ -187,13 +186,13 @@ public sealed partial class CalendarService
                 // message, since its RECURRENCE-ID may be in the organizer's zone.
                 cal.AddExDate(rid!.Value.ToUtc(itip.Item2.Zones));
             }
-            await CalendarStore.SaveAsync(zxr, zxs, col, user.Id, existing, existing.HrefName, cal, ct).ConfigureAwait(false);
+            await CalendarStore.SaveAsync(store, eventBus, col, user.Id, existing, existing.HrefName, cal, ct).ConfigureAwait(false);
             return true;
         }
-        bool gone = await zxr.DeleteDavItemAsync(col.Id, existing.HrefName, null, ct).ConfigureAwait(false);
+        bool gone = await store.DeleteDavItemAsync(col.Id, existing.HrefName, null, ct).ConfigureAwait(false);
         if (gone)
         {
-            zxs.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
+            eventBus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.Calendar, col.Slug));
         }
         return gone;
     }

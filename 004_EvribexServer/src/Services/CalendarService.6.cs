@@ -27,7 +27,7 @@ public sealed partial class CalendarService
         var calendar = await CalendarAsync(user, ct).ConfigureAwait(false);
         // The stored copy is looked up by UID in the user's own calendar only. A matching event in
         // a shared calendar does not count as existing.
-        var existing = await CalendarStore.FindByUidAsync(principals, calendar.Id, obj.Uid, ct).ConfigureAwait(false);
+        var existing = await CalendarStore.FindByUidAsync(store, calendar.Id, obj.Uid, ct).ConfigureAwait(false);
         var existingObj = existing == null ? null : CalendarObject.Parse(existing.RawData);
         //  My own participation status: taken from the stored copy first, else from the inbound part.
         var mine = existingObj?.Master?.GetAttendees().FirstOrDefault(a => known.Contains(a.Email));
@@ -76,10 +76,10 @@ public sealed partial class CalendarService
         {
             new { Id = CalendarIdOf(actor.Id, "default"), Name = actor.DisplayName, Address = actor.Name, Kind = "own", CanRead = true, CanWrite = true, CanManage = true },
         };
-        var grants = await shares.ListSharedWithAsync(actor, ShareResourceKind.Calendar, ct).ConfigureAwait(false);
+        var grants = await sharing.ListSharedWithAsync(actor, ShareResourceKind.Calendar, ct).ConfigureAwait(false);
         foreach (var g in grants)
         {
-            var owner = await principals.GetPrincipalByIdAsync(g.OwnerPrincipalId, ct).ConfigureAwait(false);
+            var owner = await store.GetPrincipalByIdAsync(g.OwnerPrincipalId, ct).ConfigureAwait(false);
             // A grant whose owner no longer resolves is skipped instead of failing the whole list.
             if (owner == null) continue;
             // A wildcard grant covers all of the owner's calendars, but it is listed once, as

@@ -223,7 +223,7 @@ public sealed partial class CalendarService(
             ["recurrence"] = rule is null ? null : new
             {
                 freq = rule.Freq, interval = rule.Interval,
-                byDay = rule.ByDay.Select(d => $"{(d.Nth != 0 ? d.Nth.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")}{RecurrenceRule.DayCode(d.Day)}").ToList(),
+                byDay = rule.ByDay.Select(d => $"{(d.ordinal != 0 ? d.ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")}{RecurrenceRule.DayCode(d.day)}").ToList(),
                 byMonthDay = rule.ByMonthDay, bySetPos = rule.BySetPos, byMonth = rule.ByMonth, count = rule.Count,
                 until = rule.Until?.ToUtc(cal.Zones).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                 summaryDe = CalendarInvitationMailer.DescribeRecurrence(rule, "de"),

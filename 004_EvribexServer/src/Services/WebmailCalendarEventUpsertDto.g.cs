@@ -26,7 +26,7 @@ public sealed record WebmailCalendarEventUpsertDto(
     List<CalendarAttendeeDto>? Attendees = null,
     bool SendInvitations = false,
     bool? TeamsMeeting = null,
-    List<int>? KeepAttachments = null,
+    List<bool>? KeepAttachments = null,
     List<CalendarFileDto>? AddAttachments = null,
     string? Scope = null,
     DateTimeOffset? RecurrenceId = null,
