@@ -202,13 +202,13 @@ public sealed class CentralSignatureService : BackgroundService, ICentralSignatu
             }
 
             var effectiveName = name.Length > 0 ? name : existing?.Name ?? "Unnamed Rule";
-            var effectiveScope = req.ScopeType ?? existing?.ScopeType ?? SignatureScopeType.Everyone;
+            var effectiveScope = req.ScopeType ?? existing?.ScopeType ?? SignatureScopeType.Global;
             // Everyone-scoped rules always store an empty scope value, whatever the request holds.
-            var effectiveScopeValue = effectiveScope == SignatureScopeType.Everyone
+            var effectiveScopeValue = effectiveScope == SignatureScopeType.Global
                 ? string.Empty
                 : NormalizeScopeValue(effectiveScope, req.ScopeValue ?? existing?.ScopeValue);
 
-            if (effectiveScope != SignatureScopeType.Everyone && effectiveScopeValue.Length == 0)
+            if (effectiveScope != SignatureScopeType.Global && effectiveScopeValue.Length == 0)
             {
                 error = $"ScopeValue is required for scope type '{effectiveScope}'.";
                 return state;
@@ -315,12 +315,12 @@ public sealed class CentralSignatureService : BackgroundService, ICentralSignatu
                 return state;
             }
 
-            var targetScopeType = req.TargetScopeType ?? existing?.TargetScopeType ?? SignatureScopeType.Everyone;
-            var targetScopeValue = targetScopeType == SignatureScopeType.Everyone
+            var targetScopeType = req.TargetScopeType ?? existing?.TargetScopeType ?? SignatureScopeType.Global;
+            var targetScopeValue = targetScopeType == SignatureScopeType.Global
                 ? string.Empty
                 : NormalizeScopeValue(targetScopeType, req.TargetScopeValue ?? existing?.TargetScopeValue);
 
-            if (targetScopeType != SignatureScopeType.Everyone && targetScopeValue.Length == 0)
+            if (targetScopeType != SignatureScopeType.Global && targetScopeValue.Length == 0)
             {
                 error = $"TargetScopeValue is required for scope type '{targetScopeType}'.";
                 return state;
@@ -659,7 +659,7 @@ public sealed class CentralSignatureService : BackgroundService, ICentralSignatu
                 Name = Clean(draftRule.Name, 120),
                 Enabled = draftRule.Enabled ?? true,
                 Priority = draftRule.Priority ?? 100,
-                ScopeType = draftRule.ScopeType ?? SignatureScopeType.Everyone,
+                ScopeType = draftRule.ScopeType ?? SignatureScopeType.Global,
                 ScopeValue = draftRule.ScopeValue ?? string.Empty,
                 ApplyToInternal = draftRule.ApplyToInternal ?? true,
                 ApplyToExternal = draftRule.ApplyToExternal ?? true,
@@ -800,7 +800,7 @@ public sealed class CentralSignatureService : BackgroundService, ICentralSignatu
         // Only domain-type scopes are lower-cased. Other scope values keep their case as entered.
         return scope switch
         {
-            SignatureScopeType.Domain or SignatureScopeType.SenderDomain => trimmed.ToLowerInvariant(),
+            SignatureScopeType.Domain => trimmed.ToLowerInvariant(),
             _ => trimmed,
         };
     }
