@@ -365,7 +365,7 @@ public sealed class ClusterLicenseService : IDisposable
     /// <summary>Counts currently active, non-deleted user mailbox accounts (excludes other principal types).</summary>
     public async Task<int> CountActiveUserMailboxesAsync(CancellationToken ct = default)
     {
-        var principals = await _mailStore.ListPrincipalsAsync(ct: ct).ConfigureAwait(false);
+        var principals = await _mailStore.ListPrincipalsAsync(cancellationToken: ct).ConfigureAwait(false);
         // Only active, non-deleted principals of type User count toward the cap.
         return principals.Count(p => p.Type == PrincipalType.User && p.IsActive && p.DeletedAtUtc is null);
     }

@@ -532,7 +532,7 @@ public sealed class DirectoryService : BackgroundService
             return [];
         }
         var domains = (await _store.ListDomainsAsync(tenantId, ct).ConfigureAwait(false)).ToDictionary(d => d.Id);
-        var principals = await _store.ListPrincipalsAsync(tenantId, ct: ct).ConfigureAwait(false);
+        var principals = await _store.ListPrincipalsAsync(tenantId, cancellationToken: ct).ConfigureAwait(false);
         var settings = _state.Current;
         var entries = new List<DirectoryEntry>(principals.Count);
         foreach (var p in principals)
