@@ -341,7 +341,7 @@ public sealed class MailVotingService : BackgroundService
             [PollHeader] = poll.Id
         };
         var forward = req with { HtmlBody = htmlBody, TextBody = textBody, CustomHeaders = headers, VotingOptions = null };
-        var result = await delivery.ComposeAndSendAsync(sender, forward, saveToSentItems: true, null, ct,
+        var result = await delivery.ComposeAndSendAsync(sender, forward, saveToSentFolder: true, null, ct,
             (mime, rcpt, token) => PersonalizeAsync(poll, baseUrl, mime, rcpt, token)).ConfigureAwait(false);
         if (!result.Succeeded)
         {
