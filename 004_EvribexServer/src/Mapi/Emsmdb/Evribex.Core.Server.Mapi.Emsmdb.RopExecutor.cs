@@ -229,7 +229,7 @@ public sealed partial class RopExecutor
             {
                 break;
             }
-            WriteRecipientRow(w, rc, readableOnly: false);
+            WriteRecipientRow(w, rc, false);
             count++;
         }
         w.PatchByte(countOffset, count);
@@ -552,7 +552,7 @@ public sealed partial class RopExecutor
         {
             // Messages already marked deleted are not listed. `hard` picks between soft delete and
             // expunge.
-            foreach (var m in await _mail.ListMessagesInMailboxAsync(mb.Id, includeDeleted: false, ct).ConfigureAwait(false))
+            foreach (var m in await _mail.ListMessagesInMailboxAsync(mb.Id, false, ct).ConfigureAwait(false))
             {
                 await _mail.SoftDeleteOrExpungeAsync(m.Id, hard, ct).ConfigureAwait(false);
             }

@@ -31,7 +31,7 @@ public static class MapiNotifications
     private const ushort TableChanged = 0x0001; // TABLE_CHANGED: full re-render
     private const ushort TableRowModified = 0x0005; // TABLE_ROW_MODIFIED
 
-    public static byte[] FolderModified(uint handle, byte logonId, ulong folderId, int? total, int? unread)
+    public static byte[] FolderModified(uint handle, byte logonId, ulong folderId, int? total = null, int? unread = null)
     {
         MapiWriter writer = Start(handle, logonId);
         // The count flags must match the optional u32 counts written below, in the same order

@@ -135,7 +135,7 @@ public class MapiSubmitService
                     actor.Name,
                     "Mapi.AdminSendAs",
                     bare,
-                    null,
+                    (string?)null,
                     $"{actor.Role} sent as <{bare}> over MAPI without a send as / send on behalf grant",
                     actor.TenantId);
             }
@@ -240,7 +240,7 @@ public class MapiSubmitService
 
         var (kind, provider, globCnt, _) = MapiIds.ParseEntryId(entryId);
         // Only mailbox entry ids are honoured, and public-folder entry ids are rejected.
-        if (kind != MapiIds.EntryIdKind.Mailbox || provider == Guid.Empty || provider == MapiIds.PublicFolderProviderUid)
+        if (kind != MapiIds.EntryIdKind.Folder || provider == Guid.Empty || provider == MapiIds.PublicFolderProviderUid)
             return null;
 
         // The provider GUID is taken as the owning principal's id, and the lookup is skipped when

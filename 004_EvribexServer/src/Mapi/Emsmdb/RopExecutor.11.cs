@@ -136,6 +136,39 @@ public sealed partial class RopExecutor
         Note($"permissions {kind} rows {changed}");
         _session.EventPending = true;
         WriteHeader(w, r);
+
+        bool GrantCoversResource(ShareGrant g) => SharePermissionEvaluator.CoversResource(g, kind, resourceId);
+
+        // Member 0 is the Default row (the tenant); other ids name a principal or domain that
+        // already holds a grant on this resource.
+        (ShareGranteeKind Kind, Guid Id)? MemberGrantee(long member)
+        {
+            if (member == 0) return (ShareGranteeKind.Tenant, owner.TenantId);
+            var g = existing.FirstOrDefault(x => x.GranteeKind is ShareGranteeKind.Principal or ShareGranteeKind.Domain
+                && MemberIdOf(x.GranteeId) == member);
+            return g is null ? null : (g.GranteeKind, g.GranteeId);
+        }
+
+        // Stores the member's rights as the resource's grant. Without the free/busy flag (0x02)
+        // the client sent no free/busy bits, so a calendar grant keeps the ones it had.
+        async Task GrantMemberAsync(ShareGranteeKind granteeKind, Guid granteeId, uint memberRights)
+        {
+            var permissions = MapiRights.FromMemberRights(memberRights, calendar);
+            if (calendar && !withFreeBusy)
+            {
+                var had = existing.Where(g => g.GranteeKind == granteeKind && g.GranteeId == granteeId)
+                    .Aggregate(SharePermissions.None, (acc, g) => acc | g.Permissions);
+                permissions = (permissions & ~SharePermissions.FreeBusy) | (had & SharePermissions.FreeBusy);
+            }
+            var result = await sharing.UpsertGrantAsync(new ShareGrantRequest(
+                owner.Id, kind, resourceId, granteeKind, granteeId, permissions), actor, ct).ConfigureAwait(false);
+            if (!result.Succeeded)
+            {
+                _log.LogInformation("MAPI permissions for {Owner}: grant refused ({Code}) {Message}",
+                    owner.Name, result.ErrorCode, result.ErrorMessage);
+                throw new RopException(MapiError.AccessDenied);
+            }
+        }
     }
 
     private async Task AcceptFreeBusyDataPermissionsAsync(FolderObject fo, RopModifyRowsRequest r, SharingService sharing, Principal owner, Principal actor, CancellationToken ct)
@@ -193,7 +226,7 @@ public sealed partial class RopExecutor
         }
         foreach (var member in current.Keys.ToList())
         {
-            current[member] = WithReadMemberRights(current[member]);
+            current[member] = NormalizeFolderRights(current[member]);
         }
         // With ReplaceRows the rows must restate every current member. Without it, only the rows'
         // changes are compared against what the grants already give.
@@ -233,7 +266,7 @@ public sealed partial class RopExecutor
             else
             {
                 var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberRights).Value as int? ?? 0);
-                wanted[member] = MapiRights.FromMemberRights(rights);
+                wanted[member] = MapiRights.FromMemberRights(rights, false);
             }
         }
         // Absent members compare as the default (no rights), so a zero-rights row matches no
@@ -257,8 +290,7 @@ public sealed partial class RopExecutor
                 var bag = await fo.Logon.Mailbox.GetFolderPropertiesAsync(fo.Folder, ct).ConfigureAwait(false);
                 switch (fo.Folder.Source)
                 {
-                    case MapiFolderSource.OlkUnderRoot or MapiFolderSource.BackingDefault
-                        or MapiFolderSource.Sent or MapiFolderSource.Deleted or MapiFolderSource.RootUser:
+                    case MapiFolderSource.Special or MapiFolderSource.ImapMailbox:
                     {
                         // Message objects listed under the folder are reported as its associated
                         // content count. This applies only to the listed folder sources.

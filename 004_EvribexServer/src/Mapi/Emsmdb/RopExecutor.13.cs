@@ -260,7 +260,7 @@ public sealed partial class RopExecutor
         if (frozen && (!wasFrozen || r.RestrictionData.Length > 0 || r.FolderIds.Length > 0
                        || await LoadSearchSnapshotAsync(mailbox, fo.Folder, ct) is null))
         {
-            var (snap, _, _) = await LoadSearchRowsAsync(mailbox, fo.Folder, ct, bookmark: true);
+            var (snap, _, _) = await LoadSearchRowsAsync(mailbox, fo.Folder, ct, ignoreSnapshot: true);
             await _mapi.SetPropertiesAsync(mailbox.Owner.Id, fo.Folder.Key,
                 new[] { new MapiStoredProperty(SearchSnapshotTag, EncodeRowIds(snap.Select(x => x.RowId))) }, ct);
         }
@@ -281,13 +281,13 @@ public sealed partial class RopExecutor
             if (!criteria.Stopped)
             {
                 foreach (var reg in other.Notifications.Values)
-                    if (MapiNotifications.Wants(reg, mailbox.Owner.Id, 0x80, fid))
+                    if (MapiNotifications.Wants(reg, mailbox.Owner.Id, 0x80, fid, 0))
                         other.QueueNotification(reg.Handle, $"sc/{reg.Handle}/{fid:X}", true,
                             MapiNotifications.SearchCompleted(reg.Handle, reg.LogonId, fid));
             }
             // Criteria replacement is TABLE_CHANGED — every client must visibly re-query;
             // soft events would leave Outlook displaying its pre-criteria row cache.
-            other.QueueTableChange(mailbox.Owner.Id, fo.Folder.Key, soft: false);
+            other.QueueTableChange(mailbox.Owner.Id, fo.Folder.Key);
             // Another session with pending work is flagged so the change goes out with it
             // instead of waiting for that connection's next push.
             if (other != _session && other.HasPendingWork) other.EventPending = true;
@@ -316,7 +316,7 @@ public sealed partial class RopExecutor
             _session.SearchTables[handle] = watch;
             if (!watch.SuppressOwn)
                 _session.QueueNotification(handle, $"t/{handle}", true,
-                    MapiNotifications.TableReload(handle, table.Logon.LogonId, hierarchy: false));
+                    MapiNotifications.TableReload(handle, table.Logon.LogonId, contents: true, search: table.Search));
         }
         // The current session is flagged unconditionally so its own notifications go out with this
         // response.

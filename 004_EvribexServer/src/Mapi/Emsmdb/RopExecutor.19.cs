@@ -65,7 +65,7 @@ public sealed partial class RopExecutor
     private async Task<MapiFolder> CreateServerFolderAsync(MapiMailbox mailbox, MapiFolder parent, string name, CancellationToken ct)
     {
         const int MaxChildren = 500; // per-parent fan-out bound
-        var siblings = await _mail.ListDavCollectionsAsync(mailbox.Owner.Id, ct: ct).ConfigureAwait(false);
+        var siblings = await _mail.ListDavCollectionsAsync(mailbox.Owner.Id, cancellationToken: ct).ConfigureAwait(false);
         if (siblings.Count >= MaxChildren) throw new RopException(0x477u);
         var kind = parent.Dav.Kind;
         // "Q3 Reports!" becomes "q3-reports-", which the trim turns into "q3-reports".

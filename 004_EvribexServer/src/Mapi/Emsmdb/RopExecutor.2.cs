@@ -129,17 +129,17 @@ public sealed partial class RopExecutor
             case RopSetMessageStatusRequest rq: await MessageStatusAsync(rq, w, ct).ConfigureAwait(false); break;
             // For CopyTo, the tag list names properties to leave out, and the request decides
             // whether subobjects are copied.
-            case RopCopyToRequest rq: await CopyPropertiesAsync(rq, rq.WantSubObjects, rq.CopyFlags, rq.ExcludedTags, excludeIsAllowed: false, w, ct).ConfigureAwait(false); break;
+            case RopCopyToRequest rq: await CopyPropertiesAsync(rq, rq.WantSubObjects, rq.CopyFlags, rq.ExcludedTags, tagsIncluded: false, w, ct).ConfigureAwait(false); break;
             // For CopyProperties, the tag list names the properties to copy, and subobjects are
             // never copied.
-            case RopCopyPropertiesRequest rq: await CopyPropertiesAsync(rq, wantSubObjects: false, rq.CopyFlags, rq.Tags, excludeIsAllowed: true, w, ct).ConfigureAwait(false); break;
+            case RopCopyPropertiesRequest rq: await CopyPropertiesAsync(rq, wantSubObjects: false, rq.CopyFlags, rq.Tags, tagsIncluded: true, w, ct).ConfigureAwait(false); break;
             case RopSynchronizationConfigureRequest rq: SynchronizationConfigure(rq, w); break;
             case RopFastTransferSourceGetBufferRequest rq: await FastTransferGetBufferAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopFastTransferSourceCopyRequest rq: await FastTransferCopyAsync(rq, w, ct).ConfigureAwait(false); break;
             case RopUploadStateStreamBeginRequest rq: UploadStateBegin(rq, w); break;
             case RopUploadStateStreamContinueRequest rq: UploadStateContinue(rq, w); break;
-            case RopSimpleRequest rq when rq.RopId == RopId.UploadStateStreamEnd: UploadStateEnd(rq, w); break;
-            case RopCreatingRequest rq when rq.RopId == RopId.GetTransferState: GetTransferState(rq, w); break;
+            case RopSimpleRequest rq when rq.RopId == RopId.SynchronizationUploadStateStreamEnd: UploadStateEnd(rq, w); break;
+            case RopCreatingRequest rq when rq.RopId == RopId.SynchronizationGetTransferState: GetTransferState(rq, w); break;
             // Only the header is written, so this request changes no state here.
             case RopSimpleRequest rq when rq.RopId == RopId.SetLocalReplicaMidsetDeleted: WriteHeader(w, rq); break;
             // Simple requests not matched by an id guard above all go to SimpleAsync.

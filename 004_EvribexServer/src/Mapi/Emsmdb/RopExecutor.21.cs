@@ -93,7 +93,7 @@ public sealed partial class RopExecutor
             // Folders whose Special is None are never scanned, even when inside the recorded
             // scope.
             if (folder.Special == MapiSpecialFolder.None) continue;
-            if (!mailbox.Access.IsOwner && ((mailbox.Access.RightsOf(folder) & ShareRights.ReadItems) == 0 || IsFreeBusyOnly(mailbox, folder))) continue;
+            if (!mailbox.Access.IsOwner && ((mailbox.Access.RightsOf(folder) & SharePermissions.ReadItems) == 0 || IsFreeBusyOnly(mailbox, folder))) continue;
             // Checked before loading each folder, so a folder that starts after the budget is
             // spent is never read. The true flag marks the result as incomplete rather than empty.
             if (scanned >= SearchScanBudget) return (rows, scanned, true);

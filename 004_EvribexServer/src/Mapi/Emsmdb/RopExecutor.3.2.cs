@@ -32,7 +32,7 @@ public sealed partial class RopExecutor
 		// caller has Edit rights on it.
 		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Edit)))
 		{
-			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct, isNew: true).ConfigureAwait(false);
+			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct).ConfigureAwait(false);
 		}
 		pf.Created = folder;
 		// Flags the session so pending change notifications are sent to the client.
@@ -42,15 +42,18 @@ public sealed partial class RopExecutor
 
 	private async Task HandleGetLocalReplicaIdsAsync(RopGetLocalReplicaIdsRequest r, MapiWriter w, CancellationToken ct)
 	{
-		LogonObject logon = Logon(r);
-		ulong end = (ulong)await logon.Mailbox.GetLocalIdRangeEndAsync(Evribex.Server.Mapi.Store.MapiMailbox.ReservationBatch, ct).ConfigureAwait(false);
-		// The returned value is the exclusive end of the reserved range, so the batch starts
-		// ReservationBatch ids earlier; with an end of 5000 and a batch of 1000 the client gets
-		// [4000,5000).
-		ulong start = end - Evribex.Server.Mapi.Store.MapiMailbox.ReservationBatch;
+		LogonObject logon = LogonOf(Input(r));
+		// The client's IdCount ids are reserved from the mailbox's GLOBCNT counter; the reply
+		// names the replica and the first reserved GLOBCNT, so the client gets [start,end).
+		long start = await _mapi.AllocateGlobCntAsync(logon.Mailbox.Owner.Id, (int)Math.Max(1u, r.IdCount), ct).ConfigureAwait(false);
+		long end = start + Math.Max(1u, r.IdCount);
 
-		WriteReplicaResponse(w, r, logon.Mailbox.ReplGuid, start);
-		Note($"reserved [{start},{end}) replid {MapiFolder.GlobCntReplid}");
+		WriteHeader(w, r);
+		w.WriteGuid(logon.Mailbox.ReplGuid);
+		var globCnt = new byte[6];
+		MapiIds.WriteGlobCnt(globCnt, start);
+		w.WriteBytes(globCnt);
+		Note($"reserved [{start},{end}) replid {MapiIds.MailboxReplId}");
 	}
 
 	private async Task HandleLogonAsync(RopLogonRequest r, MapiWriter w, CancellationToken ct)

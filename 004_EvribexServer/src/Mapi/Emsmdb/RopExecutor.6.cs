@@ -133,7 +133,7 @@ public sealed partial class RopExecutor
             {
                 var tag = ArchiveTagOf(arch.Value) ?? ((extra.FirstOrDefault(
                         v => v.Id == PropTags.ArchivePeriod >> 16).Value is int days && days > 0)
-                    ? (Guid?)MapiRetentionTags.ArchiveTagFor(days) : null);
+                    ? (Guid?)MapiRetentionTags.ArchiveTagFor(days, isDefault: false) : null);
                 await ApplyFolderArchiveTagAsync(fo, tag, ct);
             }
             else
@@ -142,7 +142,7 @@ public sealed partial class RopExecutor
                 // A period of zero or less clears the folder's archive tag.
                 if (per.Tag != 0 && per.Value is int d)
                     await ApplyFolderArchiveTagAsync(fo, d > 0
-                        ? MapiRetentionTags.ArchiveTagFor(d) : null, ct);
+                        ? MapiRetentionTags.ArchiveTagFor(d, isDefault: false) : null, ct);
                 else if ((extra.FirstOrDefault(v => v.Id == 0x301D) is { Tag: not 0 }
                         arf) && arf.Value is int fl && (fl & 0x10) == 0)
                 {
@@ -217,7 +217,7 @@ public sealed partial class RopExecutor
                 // Unknown, special, synthetic folders, and DAV folders without a collection, are
                 // skipped silently.
                 if (root is not { Special: MapiSpecialFolder.None }
-                    || root.Source == MapiFolderSource.Synthetic
+                    || root.Source == MapiFolderSource.Special
                     || (root.Source == MapiFolderSource.DavCollection && root.Dav == null)) continue;
                 Require(mb, root, SharePermissions.ManageFolders);
                 var doomed = new List<MapiFolder> { root };

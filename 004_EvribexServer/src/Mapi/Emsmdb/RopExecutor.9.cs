@@ -73,7 +73,7 @@ public sealed partial class RopExecutor
             await _mapi.RekeyObjectAsync(owner, msg.Key!, newKey, ct).ConfigureAwait(false);
             // Runs after the rekey, so overlay properties already follow the new key when the old
             // copy is expunged.
-            await _mail.SoftDeleteOrExpungeAsync(old.Id, expunge: true, ct).ConfigureAwait(false);
+            await _mail.SoftDeleteOrExpungeAsync(old.Id, true, ct).ConfigureAwait(false);
         }
         else if (msg.ClientGlobCnt is { } clientId &&
             await _mapi.BindGlobCntAsync(owner, clientId, newKey, ct).ConfigureAwait(false))

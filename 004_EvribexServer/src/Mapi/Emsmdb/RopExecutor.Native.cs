@@ -297,7 +297,7 @@ public sealed partial class RopExecutor
         msg.Submitted = true;
         var mailbox = msg.Logon.Mailbox;
         if (msg.ImapMeta is { } meta)
-            await _mail.SoftDeleteOrExpungeAsync(meta.Id, hard: true, ct);
+            await _mail.SoftDeleteOrExpungeAsync(meta.Id, true, ct);
         else if (msg.Key is not null)
         {
             long cn = await _mapi.AllocateGlobCntAsync(mailbox.Owner.Id, 1, ct);

@@ -144,7 +144,7 @@ public sealed partial class RopExecutor
         Require(src.Logon.Mailbox, folder, move ? SharePermissions.Read | SharePermissions.Manage : SharePermissions.Read);
         Require(dstObj.Logon.Mailbox, dstObj.Folder, SharePermissions.Manage);
         // Special and virtual folders may be copied but never moved.
-        if (move && (folder.Special != MapiSpecialFolder.None || folder.Source == MapiFolderSource.Virtual))
+        if (move && (folder.Special != MapiSpecialFolder.None || folder.Source == MapiFolderSource.Special))
             throw new RopException(0x80070005, null);
 
         // A blank new name falls back to the source folder's name, which is not trimmed.

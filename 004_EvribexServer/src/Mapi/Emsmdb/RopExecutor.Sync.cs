@@ -109,7 +109,7 @@ public sealed partial class RopExecutor
         if (!subObjects) return; // recipients/attachments stream separately for synchronization
 
         // recipient table
-        s.Property(new(FxTag.StartSubObject, 0x0E12000D)); // PidTagMessageRecipients
+        s.Property(new(FxTag.MetaTagFXDelProp, 0x0E12000D)); // PidTagMessageRecipients
         foreach (var rcpt in msg.Recipients)
         {
             s.Marker(0x40030003); // StartRecip
@@ -125,13 +125,13 @@ public sealed partial class RopExecutor
         }
 
         // attachments
-        s.Property(new(FxTag.StartSubObject, 0x0E13000D)); // PidTagMessageAttachments
+        s.Property(new(FxTag.MetaTagFXDelProp, 0x0E13000D)); // PidTagMessageAttachments
         foreach (var att in msg.Attachments)
         {
             // Content must be loaded before properties are enumerated, so stream-backed values
             // resolve to bytes.
             att.EnsureContentLoaded();
-            s.Marker(FxTag.StartAttach);
+            s.Marker(FxTag.NewAttach);
             s.Property(new(0x0E210003, (int)att.AttachNumber));
             foreach (var p in att.Props.All)
             {

@@ -116,7 +116,7 @@ public sealed partial class RopExecutor
                 var raw = ropBytes.AsSpan(req.Offset);
                 output.WriteByte(RopId.BufferTooSmall);
                 // The size offered back is MaxOutput, capped to fit 16 bits.
-                output.WriteUInt16((ushort)Math.Min(ushort.MaxValue, MaxOutput));
+                output.WriteUInt16((ushort)Math.Min((int)ushort.MaxValue, MaxOutput));
                 output.WriteBytes(raw);
                 Trace.Add($"BufferTooSmall(at {RopId.Name(req.RopId)}, limit {limit})");
                 tooSmall = true;
@@ -198,7 +198,7 @@ public sealed partial class RopExecutor
     private T Input<T>(RopRequest req) where T : ServerObject =>
         Input(req) as T ?? throw new RopException(MapiError.NotSupported);
 
-    private void SetOutput(RopRequest req, ServerObject obj, ServerObject? parent)
+    private void SetOutput(RopRequest req, ServerObject obj, ServerObject? parent = null)
     {
         // Unlike input indexes, a bad output index is reported as InvalidParameter.
         if (req.OutputHandleIndex >= _handles.Length) throw new RopException(MapiError.InvalidParam);

@@ -151,7 +151,7 @@ public sealed class MapiAccess
         {
             // Synthetic roots, the IPM subtree and non-IPM folders are always kept so the
             // hierarchy has its containers.
-            var root = f.Source == MapiFolderSource.Synthetic
+            var root = f.Source == MapiFolderSource.Special
                 && (f.Special is MapiSpecialFolder.Root or MapiSpecialFolder.IpmSubtree || f.IsNonIpm);
             if (root || RightsOf(f) != SharePermissions.None)
             {

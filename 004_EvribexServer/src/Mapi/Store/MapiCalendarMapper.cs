@@ -428,7 +428,7 @@ public static class MapiCalendarMapper {
                 2 => "TENTATIVE", 3 => "ACCEPTED", 4 => "DECLINED",
                 _ => "NEEDS-ACTION"
             }, Role: r.Type == 2 ? "OPT-PARTICIPANT" : "REQ-PARTICIPANT", Rsvp: true,
-            Cutype: r.Type == 3 ? "RESOURCE" : "INDIVIDUAL")).ToList();
+            CuType: r.Type == 3 ? "RESOURCE" : "INDIVIDUAL")).ToList();
         if (atts.Count > 0) {
             (byte Type, string Email, string Name, int PartStat, bool Organizer) organizer = recipients.FirstOrDefault(r => r.Organizer);
             if (e.GetOrganizer() == null) {

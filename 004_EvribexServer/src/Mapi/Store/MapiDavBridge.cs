@@ -336,7 +336,7 @@ public static class MapiDavBridge
                         RawData = noteBody,
                         Summary = title,
                         SecondaryText = desc.Length > 160 ? desc[..160] : desc,
-                    }, ct: ct).ConfigureAwait(false);
+                    }, cancellationToken: ct).ConfigureAwait(false);
                     // The unified branch gets the bus passed in; this branch publishes the change
                     // itself so other clients resync.
                     bus.Publish(new GroupwareChangedEvent(owner.Id, col.Kind, col.Slug));
@@ -373,7 +373,7 @@ public static class MapiDavBridge
                     .Where(a => a.Embedded is not null)
                     .Select(a => (a.Props, a.Embedded!.Props))];
                 MapiCalendarMapper.FromMapi(msg.Props, recips, cal, calUid, owner.Name, owner.DisplayName, n,
-                    DefaultZone(), exceptions: exceptions);
+                    DefaultZone(), exceptionItems: exceptions);
                 string href = existing?.HrefName ?? uid + ".ics";
                 await EnsureLimitsAsync(store, owner, col.Id, existing, cal.ToIcs().Length, ct).ConfigureAwait(false);
                 DavResourceItem r = await CalendarStore.SaveAsync(store, bus, col, owner.Id, existing, href, cal, ct).ConfigureAwait(false);
@@ -444,7 +444,7 @@ public static class MapiDavBridge
                     SecondaryText = c.GetText("DESCRIPTION"),
                     StartUtc = startUtc is { } s1 ? new DateTimeOffset(s1, TimeSpan.Zero) : null,
                     EndUtc = dueUtc is { } d1 ? new DateTimeOffset(d1, TimeSpan.Zero) : null,
-                }, ct: ct).ConfigureAwait(false);
+                }, cancellationToken: ct).ConfigureAwait(false);
                 DavResourceLimits.Record(owner.Id, body.Length - (existing?.RawData.Length ?? 0));
                 bus.Publish(new GroupwareChangedEvent(owner.Id, col.Kind, col.Slug));
                 return r;
@@ -484,7 +484,7 @@ public static class MapiDavBridge
                     RawData = vcardData,
                     Summary = contact.DisplayName,
                     SecondaryText = summaryText,
-                }, ct: ct).ConfigureAwait(false);
+                }, cancellationToken: ct).ConfigureAwait(false);
                 DavResourceLimits.Record(owner.Id, vcardData.Length - (existing?.RawData.Length ?? 0));
                 bus.Publish(new GroupwareChangedEvent(owner.Id, col.Kind, col.Slug));
                 return r;

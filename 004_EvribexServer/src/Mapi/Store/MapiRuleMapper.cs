@@ -187,8 +187,8 @@ public static class MapiRuleMapper
 			var decoded = MapiIds.ParseEntryId(eid);
 			// A full EntryID is accepted only for a folder of this mailbox or one flagged as in
 			// this store.
-			return decoded.Kind == MapiIds.EntryIdKind.Folder && (decoded.Folder == mailboxGuid || inThisStore)
-				? MapiIds.MakeId(decoded.N, 1) : null;
+			return decoded.Kind == MapiIds.EntryIdKind.Folder && (decoded.Guid == mailboxGuid || inThisStore)
+				? MapiIds.MakeId(decoded.GlobCnt, 1) : null;
 		}
 		catch (MapiFormatException) { return null; }
 	}
