@@ -122,27 +122,29 @@ public static partial class MapiHttpEndpoints
 
         // The feature switch, sign-in and licensing are all checked before any header or body is
         // looked at.
-        if (!await sp.GetRequiredService<MapiSettingsService>().IsEnabledAsync(http.User, http.RequestAborted))
+        var settings = sp.GetRequiredService<MapiSettingsService>();
+        if (!settings.GloballyEnabled)
         {
             await FailAsync(http, RcEndpointDisabled, "MAPI/HTTP is not enabled.");
             return;
         }
 
-        if (!MapiAuth.TryGetPrincipal(http.User, out var principal) || principal is null)
+        // Without valid credentials the client is challenged, so Outlook sends them.
+        var principal = await sp.GetRequiredService<MapiAuth>().AuthenticateAsync(http, http.RequestAborted);
+        if (principal is null)
         {
-            await FailAsync(http, 500, "Not signed in.");
+            MapiAuth.Challenge(http);
             return;
         }
 
-        var licensing = await sp.GetRequiredService<StaffLicensingService>()
-            .GetAccountLicensingDecisionAsync(principal, http.RequestAborted);
-        if (!licensing.Licensed)
+        if (!settings.IsEnabledFor(principal))
         {
             await FailAsync(http, RcEndpointDisabled, "MAPI/HTTP is not enabled for this account.");
             return;
         }
-        // A calendar-only account gets no mailbox access; NSPI (the address book) stays open.
-        if (kind == MapiEndpointKind.Emsmdb && licensing.CalendarOnly)
+        // With the licence required, the account must be one the Exchange-protocol licence covers.
+        if (settings.RequireLicense
+            && !await sp.GetRequiredService<IExchangeProtocolLicense>().MayUseAsync(principal, http.RequestAborted))
         {
             await FailAsync(http, RcEndpointDisabled, "MAPI/HTTP is not enabled for this account.");
             return;
@@ -611,6 +613,24 @@ public static partial class MapiHttpEndpoints
         await http.Response.Body.WriteAsync(Encoding.ASCII.GetBytes(Trailer(started, sw)), ct);
         await http.Response.Body.WriteAsync(EmsmdbMessages.BuildNotificationWaitResponse(0, 0, pending), ct);
         return pending;
+    }
+
+    /// <summary>
+    /// Reads the whole request body, at most MaxRequestBody bytes; a longer body throws
+    /// InvalidDataException whatever its Content-Length said.
+    /// </summary>
+    private static async Task<byte[]> ReadExactAsync(Stream body, CancellationToken ct)
+    {
+        using var buffer = new MemoryStream();
+        var chunk = new byte[16 * 1024];
+        int read;
+        while ((read = await body.ReadAsync(chunk, ct).ConfigureAwait(false)) > 0)
+        {
+            if (buffer.Length + read > MaxRequestBody)
+                throw new InvalidDataException($"Request body is larger than {MaxRequestBody} bytes.");
+            buffer.Write(chunk, 0, read);
+        }
+        return buffer.ToArray();
     }
 
     private static async Task FailAsync(HttpContext http, int responseCode, string message)
