@@ -508,8 +508,8 @@ public static class MapiDavBridge
         // Without a violation this returns normally; only quota and item size throw.
         switch (await DavResourceLimits.CheckPutAsync(store, owner, collectionId, existing, chars, ct).ConfigureAwait(false))
         {
-            case DavLimitViolation.Quota: throw new RopException(0x80040120);
-            case DavLimitViolation.ItemTooLarge: throw new RopException(0x80040305);
+            case DavLimitViolation.QuotaExceeded: throw new RopException(0x80040120);
+            case DavLimitViolation.ResourceTooLarge: throw new RopException(0x80040305);
         }
     }
 

@@ -31,6 +31,9 @@ public static partial class MapiRecurrence
     /// </summary>
     static uint Minutes(DateTime local) => (uint)Math.Max(0, (local - Epoch).TotalMinutes);
 
+    /// <summary>The wall-clock time a minute count since 1601-01-01 stands for.</summary>
+    static DateTime FromMinutes(uint minutes) => Epoch.AddMinutes(minutes);
+
     /// <summary>
     /// Bit i stands for DayOfWeek i. Example: Monday and Wednesday give 0b1010 = 10.
     /// </summary>

@@ -221,6 +221,30 @@ public static class MapiGlobalObjectId
     private static readonly byte[] ByteArrayId =
         { 0x04, 0, 0, 0, 0x82, 0, 0xe0, 0, 0x74, 0xc5, 0xb7, 0x10, 0x1a, 0x82, 0xe0, 0x08 };
 
+    /// <summary>
+    /// The inverse of ToUid: a UID that is a whole GOID in hex (ToUid's form for foreign ids) is
+    /// decoded back; any other UID is wrapped in the "vCal-Uid" form, with no instance date.
+    /// </summary>
+    public static byte[] FromUid(string uid)
+    {
+        if (uid.Length >= 80 && uid.Length % 2 == 0
+            && uid.StartsWith(Convert.ToHexString(ByteArrayId), StringComparison.OrdinalIgnoreCase))
+        {
+            try { return Convert.FromHexString(uid); }
+            catch (FormatException) { }
+        }
+        byte[] text = Encoding.UTF8.GetBytes(uid);
+        // "vCal-Uid", a four-byte version (1), the UID and its terminating NUL.
+        byte[] data = [.. "vCal-Uid"u8, 1, 0, 0, 0, .. text, 0];
+        var goid = new byte[40 + data.Length];
+        ByteArrayId.CopyTo(goid, 0);
+        // Bytes 16..35 (instance date, creation time, reserved) stay zero. The length is written
+        // in the machine's byte order, as ToUid reads it.
+        BitConverter.GetBytes(data.Length).CopyTo(goid, 36);
+        data.CopyTo(goid, 40);
+        return goid;
+    }
+
     public static string? ToUid(byte[]? goid)
     {
         // Anything shorter than the 40-byte header, or not starting with the class id, yields null
