@@ -3,18 +3,12 @@ using Evribex.Core.Domain;
 using Evribex.Core.Licensing;
 using Evribex.Core.Observability;
 using Evribex.Core.Observability.LogRetention;
-using Evribex.Core.Query;
 using Evribex.Security.Auth;
-using Evribex.Security.Jmap;
-using Evribex.Security.Mfa;
 using Evribex.Server.Auth;
 using Evribex.Server.Diagnostics;
-using Evribex.Server.Mail;
 using Evribex.Server.Services;
 using Evribex.Storage.Blobs;
 using Evribex.Storage.Caching;
-using Evribex.Storage.Persistence;
-using Evribex.Storage.Retention;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 using Evribex.Protocols.Imap;
@@ -60,7 +54,7 @@ public static partial class AdminEndpoints
             // count covers only their own tenant.
             if (scopeTenant != null) tenants = tenants.Where(t => t.Id == scopeTenant.Value).ToList();
             var domains = await store.ListDomainsAsync(scopeTenant, ct);
-            var principals = await store.ListPrincipalsAsync(scopeTenant, ct: ct);
+            var principals = await store.ListPrincipalsAsync(scopeTenant, cancellationToken: ct);
             // The active queue is read with a cap of 200 before the tenant filter, so the queue
             // count never exceeds 200 for any admin.
             var queue = await store.ListActiveQueueAsync(200, ct);
