@@ -170,7 +170,7 @@ public static partial class EwsEndpoints
         {
             { Kind: EwsFolderIdKind.Root } => "id:root",
             { Kind: EwsFolderIdKind.MsgFolderRoot } => "id:msgfolderroot",
-            { Kind: EwsFolderIdKind.Mail } k => "id:mail:" + k.MailboxId.ToString("N")[..8],
+            { Kind: EwsFolderIdKind.Mailbox } k => "id:mail:" + k.MailboxId.ToString("N")[..8],
             { } k => "id:" + k.DavKind.ToString().ToLowerInvariant() + ":" + k.Slug,
             null => "id:invalid",
         };

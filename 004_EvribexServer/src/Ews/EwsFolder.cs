@@ -25,7 +25,7 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
     /// <summary>The folder's Delete right, or, for a collection folder outside the public
     /// folders, holding Write.</summary>
     public bool CanDelete => Rights.HasFlag(SharePermissions.Delete)
-        || (Key.Kind == EwsFolderIdKind.Collection && Owner.Type != PrincipalType.PublicFolder
+        || (Key.Kind == EwsFolderIdKind.Dav && Owner.Type != PrincipalType.PublicFolder
             && Rights.HasFlag(SharePermissions.Write));
 
     public bool IsPublicFolder => Owner.Type == PrincipalType.PublicFolder;
@@ -57,20 +57,20 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
     /// <summary>MAPI container class of the folder.</summary>
     public string FolderClass => Key.Kind switch
     {
-        EwsFolderIdKind.Collection => Key.DavKind switch
+        EwsFolderIdKind.Dav => Key.DavKind switch
         {
             DavCollectionKind.Calendar => "IPF.Appointment",
             DavCollectionKind.AddressBook => "IPF.Contact",
             DavCollectionKind.Task => "IPF.Task",
             _ => "IPF.StickyNote",
         },
-        EwsFolderIdKind.Notes or EwsFolderIdKind.PublicNotes => "IPF.Note",
+        EwsFolderIdKind.Mailbox => "IPF.Note",
         _ => string.Empty,
     };
 
     /// <summary>The EWS folder element the folder serialises as: calendar, contact and task
     /// collections are their own elements, every other folder is a plain Folder.</summary>
-    public string ElementName => Key.Kind == EwsFolderIdKind.Collection
+    public string ElementName => Key.Kind == EwsFolderIdKind.Dav
         ? Key.DavKind switch
         {
             DavCollectionKind.Calendar => "CalendarFolder",

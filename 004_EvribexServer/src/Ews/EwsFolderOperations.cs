@@ -45,12 +45,12 @@ public static class EwsFolderOperations
         => f.Key.Kind switch
         {
             EwsFolderIdKind.Root => null,
-            EwsFolderIdKind.MsgRoot => f.Key.OwnerId == default
+            EwsFolderIdKind.MsgFolderRoot => f.Key.OwnerId == default
                 ? EwsFolderKey.Root : EwsFolderKey.ForSharedRoot(f.Key.OwnerId),
-            EwsFolderIdKind.DavGroup => f.Key.OwnerId == default
+            EwsFolderIdKind.Dav => f.Key.OwnerId == default
                 ? EwsFolderKey.MsgRoot : EwsFolderKey.ForSharedMsgRoot(f.Key.OwnerId),
-            EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.PublicRoot => null,
-            EwsFolderIdKind.ArchiveMsgRoot => EwsFolderKey.ForArchiveRoot(f.Key.OwnerId),
+            EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.PublicFoldersRoot => null,
+            EwsFolderIdKind.ArchiveMsgFolderRoot => EwsFolderKey.ForArchiveRoot(f.Key.OwnerId),
             _ => hierarchy.FirstOrDefault(h => h.F.Key == f.Key).Parent ?? EwsFolderKey.MsgRoot
         };
 
@@ -78,8 +78,8 @@ public static class EwsFolderOperations
                 // mailbox folder or a public folder. Anything else yields an empty, successful
                 // result rather than an error.
                 var sharedReadable = parent.IsOwn(ctx.User)
-                    || parent.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgRoot or EwsFolderIdKind.Mailbox
-                        or EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.ArchiveMsgRoot or EwsFolderIdKind.PublicRoot
+                    || parent.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgFolderRoot or EwsFolderIdKind.Mailbox
+                        or EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.ArchiveMsgFolderRoot or EwsFolderIdKind.PublicFoldersRoot
                     || parent.Owner.Type == PrincipalType.PublicFolders;
                 if (!sharedReadable) { messages.Add(RootFolder("FindFolder", [])); continue; }
 
@@ -168,8 +168,8 @@ public static class EwsFolderOperations
                 var scoped = await EwsArchive.HierarchyForAsync(ctx, root, own);
                 // Root kinds sync their whole scoped list. Any other folder syncs only its
                 // descendants, and the folder itself is left out.
-                if (root.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgRoot
-                    or EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.ArchiveMsgRoot or EwsFolderIdKind.PublicRoot) hierarchy = scoped;
+                if (root.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgFolderRoot
+                    or EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.ArchiveMsgFolderRoot or EwsFolderIdKind.PublicFoldersRoot) hierarchy = scoped;
                 else
                 {
                     hierarchy = [];
@@ -239,7 +239,7 @@ public static class EwsFolderOperations
                 EwsFolderKey key;
                 // Public parents are routed before the CanWrite check. CreatePublicFolderAsync
                 // applies its own tenant and role checks instead.
-                if (parent.IsPublicFolder || parent.Key.Kind == EwsFolderIdKind.PublicRoot)
+                if (parent.IsPublicFolder || parent.Key.Kind == EwsFolderIdKind.PublicFoldersRoot)
                     key = await CreatePublicFolderAsync(ctx, parent, name, cls);
                 else
                 {
@@ -271,7 +271,7 @@ public static class EwsFolderOperations
                     else
                     {
                         // Mail folders can go only below the message root or another mail folder.
-                        if (parent.Key.Kind is not (EwsFolderIdKind.MsgRoot or EwsFolderIdKind.Mailbox))
+                        if (parent.Key.Kind is not (EwsFolderIdKind.MsgFolderRoot or EwsFolderIdKind.Mailbox))
                             throw new EwsError("ErrorInvalidParentFolder", "Mail folders can only be created below mail folders.");
                         if (!EwsFolders.CanChangeHierarchy(ctx, parent, EwsHierarchyChange.Create))
                             throw EwsError.AccessDenied();
@@ -426,7 +426,7 @@ public static class EwsFolderOperations
                 // Distinguished folders, the root and the message root are refused before any
                 // permission check.
                 if (f.Distinguished is not null
-                    || f.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgRoot)
+                    || f.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgFolderRoot)
                     throw new EwsError("ErrorDeleteDistinguishedFolder", "Distinguished folders cannot be deleted.");
                 if (!f.CanDelete || !f.CanWrite || f.IsPublicFolder) throw EwsError.AccessDenied();
                 // The hierarchy right is checked only for mail folders.
@@ -493,7 +493,7 @@ public static class EwsFolderOperations
                 var f = await EwsFolders.ResolveAsync(ctx, d);
                 // The moved folder must be a mailbox, and the target must be a mail folder or the
                 // message root in the same owner's store.
-                if (f.Mailbox is not { } mb || target.Key.Kind is not (EwsFolderIdKind.MsgRoot or
+                if (f.Mailbox is not { } mb || target.Key.Kind is not (EwsFolderIdKind.MsgFolderRoot or
                     EwsFolderIdKind.Mailbox) || target.Owner.Id != f.Owner.Id)
                     throw new EwsError("ErrorMoveCopyFailed", "Only mail folders can be moved within one mailbox.");
                 if (SharedMailboxOperations.IsProtectedSystemOrMirrorMailbox(mb))

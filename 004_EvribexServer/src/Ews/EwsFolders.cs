@@ -319,7 +319,7 @@ public static class EwsFolders
                 return key.OwnerId == default || key.OwnerId == ctx.User.Id
                     ? new EwsFolder(EwsFolderKey.Root, ctx.User, null, null, SharePermissions.All, "Root", "root")
                     : await ResolveSharedRootAsync(ctx, await RequireSharedOwnerAsync(ctx, key.OwnerId), false);
-            case EwsFolderIdKind.MsgRoot:
+            case EwsFolderIdKind.MsgFolderRoot:
                 return key.OwnerId == default || key.OwnerId == ctx.User.Id
                     ? MsgRoot(ctx.User)
                     : await ResolveSharedRootAsync(ctx, await RequireSharedOwnerAsync(ctx, key.OwnerId), true);
@@ -338,13 +338,13 @@ public static class EwsFolders
                 }
                 return await ForMailboxAsync(ctx, mb);
             }
-            case EwsFolderIdKind.Archive:
-            case EwsFolderIdKind.ArchiveMailbox:
+            case EwsFolderIdKind.ArchiveRoot:
+            case EwsFolderIdKind.ArchiveMsgFolderRoot:
             {
                 var af = await EwsArchive.ResolveRootAsync(ctx, key);
                 return af;
             }
-            case EwsFolderIdKind.PublicFolders:
+            case EwsFolderIdKind.PublicFoldersRoot:
             {
                 var pf = await EwsArchive.ResolvePublicRootAsync(ctx, key.OwnerId);
                 return pf;
@@ -555,7 +555,7 @@ public static class EwsFolders
             new System.Xml.Linq.XElement(T + "CreateAssociated", EwsXml.FormatBool(f.CanWrite)),
             new System.Xml.Linq.XElement(T + "CreateContents", EwsXml.FormatBool(f.CanWrite)),
             new System.Xml.Linq.XElement(T + "CreateHierarchy",
-                EwsXml.FormatBool(f.CanWrite && f.Key.Kind is EwsFolderIdKind.MsgRoot or EwsFolderIdKind.Mailbox
+                EwsXml.FormatBool(f.CanWrite && f.Key.Kind is EwsFolderIdKind.MsgFolderRoot or EwsFolderIdKind.Mailbox
                                   && (f.IsPublicFolder || CanChangeHierarchy(ctx, f, EwsHierarchyChange.Create)))),
             new System.Xml.Linq.XElement(T + "Delete", EwsXml.FormatBool(f.CanDelete && f.Distinguished == null)),
             new System.Xml.Linq.XElement(T + "Modify", EwsXml.FormatBool(f.CanWrite)),

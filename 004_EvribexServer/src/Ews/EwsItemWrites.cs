@@ -41,11 +41,11 @@ public static class EwsItemWrites
     /// </summary>
     public static async Task<XElement> CreateItemAsync(EwsContext ctx, XElement req)
     {
-        var disposition = Attr(req, "MessageDisposition") is { Length: > 0 } d ? d : "SaveOnly";
-        var invitations = Attr(req, "SendMeetingInvitations") is { Length: > 0 } inv ? inv : "SendToNone";
-        var savedFolderRef = Child(req, "SavedItemFolderId");
+        var disposition = EwsXml.Attr(req, "MessageDisposition") is { Length: > 0 } d ? d : "SaveOnly";
+        var invitations = EwsXml.Attr(req, "SendMeetingInvitations") is { Length: > 0 } inv ? inv : "SendToNone";
+        var savedFolderRef = EwsXml.Child(req, "SavedItemFolderId");
         var messages = new List<XElement>();
-        foreach (var el in Child(req, "Items")?.Elements() ?? [])
+        foreach (var el in EwsXml.Child(req, "Items")?.Elements() ?? [])
             try
             {
                 var created = el.Name.LocalName switch
@@ -82,7 +82,7 @@ public static class EwsItemWrites
     {
         // MimeContent wins only when it is non-blank after trimming; whitespace falls back to
         // mapping the item's fields.
-        var conv = Child(message, "MimeContent");
+        var conv = EwsXml.Child(message, "MimeContent");
         if (conv is not null && conv.Value.Trim().Length > 0)
         {
             byte[] raw;
@@ -111,18 +111,18 @@ public static class EwsItemWrites
         // dropped, and a name equal to the address is left out.
         void Recipients(string name, InternetAddressList target)
         {
-            var list = Child(message, name);
+            var list = EwsXml.Child(message, name);
             if (list is null) return;
             target.Clear();
-            foreach (var m in Children(list, "Mailbox"))
+            foreach (var m in EwsXml.Children(list, "Mailbox"))
             {
-                var email = Val(m, "EmailAddress");
+                var email = EwsXml.Val(m, "EmailAddress");
                 if (email.Contains('@'))
-                    target.Add(new MailboxAddress(Val(m, "Name") is { Length: > 0 } n && n != email ? n : null, email));
+                    target.Add(new MailboxAddress(EwsXml.Val(m, "Name") is { Length: > 0 } n && n != email ? n : null, email));
             }
         }
         // A present but empty Subject element sets an empty subject.
-        if (Child(message, "Subject") is { } s) mime.Subject = s.Value;
+        if (EwsXml.Child(message, "Subject") is { } s) mime.Subject = s.Value;
         Recipients("ToRecipients", mime.To);
         Recipients("CcRecipients", mime.Cc);
         Recipients("BccRecipients", mime.Bcc);
@@ -137,7 +137,7 @@ public static class EwsItemWrites
         // A From supplied by the client is kept; SubmitAsync checks the right to use it.
         if (mime.From.Mailboxes.FirstOrDefault() is null) mime.From.Add(DefaultFrom(ctx));
         // A missing IsRead stores the message as read.
-        var isRead = Bool(message, "IsRead") ?? true;
+        var isRead = EwsXml.Bool(message, "IsRead") ?? true;
 
         if (disposition == "SaveOnly")
         {
@@ -152,12 +152,12 @@ public static class EwsItemWrites
             // Draft is set when the target is the Drafts special-use folder or IsDraft is
             // explicitly true.
             var flags = (isRead ? MessageFlags.Seen : MessageFlags.None) |
-                        (folder.Mailbox.SpecialUse == SpecialUseFolder.Drafts || Bool(message, "IsDraft") == true
+                        (folder.Mailbox.SpecialUse == SpecialUseFolder.Drafts || EwsXml.Bool(message, "IsDraft") == true
                             ? MessageFlags.Draft
                             : MessageFlags.None);
             // Validation runs before the message is stored, so rejected properties leave nothing
             // behind.
-            if (Children(message, "ExtendedProperty").Any())
+            if (EwsXml.Children(message, "ExtendedProperty").Any())
                 ValidateCreateExtendedProperties(message);
             var meta = await StoreMessageAsync(ctx, folder, mime, flags, CategoriesOf(message));
             // Extended properties are saved after the store, because their key is the new message
@@ -193,9 +193,9 @@ public static class EwsItemWrites
         if (folder.Mailbox is null)
             throw new EwsError("ErrorInvalidOperation", "Items of this type can only be saved in mail folders.");
         if (!folder.CanWrite) throw EwsError.AccessDenied();
-        if (Children(item, "ExtendedProperty").Any())
+        if (EwsXml.Children(item, "ExtendedProperty").Any())
             ValidateCreateExtendedProperties(item);
-        var flags = (Bool(item, "IsRead") ?? true ? MessageFlags.Seen : MessageFlags.None) |
+        var flags = (EwsXml.Bool(item, "IsRead") ?? true ? MessageFlags.Seen : MessageFlags.None) |
                     (folder.Mailbox.SpecialUse == SpecialUseFolder.Drafts ? MessageFlags.Draft : MessageFlags.None);
         var meta = await StoreMessageAsync(ctx, folder, mime, flags, CategoriesOf(item));
         await EwsExtendedProperties.SaveFromCreateAsync(
@@ -211,7 +211,7 @@ public static class EwsItemWrites
     static void ValidateCreateExtendedProperties(XElement item)
     {
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var node in Children(item, "ExtendedProperty"))
+        foreach (var node in EwsXml.Children(item, "ExtendedProperty"))
         {
             var (parsed, error) = EwsExtendedProperty.ParseExtendedProperty(node);
             if (parsed is null)
@@ -226,8 +226,8 @@ public static class EwsItemWrites
 
     /// <summary>EWS‑Item‑Kategorien → Server‑Kategorien (höchstens 50, je höchstens 100 Zeichen;
     /// Einträge, die mit $ oder \ beginnen, entfallen).</summary>
-    static string[] CategoriesOf(XElement item) => Child(item, "Categories") is { } cat
-        ? Children(cat, "String").Select(s => s.Value.Trim())
+    static string[] CategoriesOf(XElement item) => EwsXml.Child(item, "Categories") is { } cat
+        ? EwsXml.Children(cat, "String").Select(s => s.Value.Trim())
             .Where(s => s.Length is > 0 and <= 100 && !s.StartsWith('$') && !s.StartsWith('\\'))
             .Take(50).ToArray()
         : [];
@@ -322,12 +322,12 @@ public static class EwsItemWrites
         XElement? savedFolderRef, string invitations)
     {
         var folder = await TargetDavFolderAsync(ctx, savedFolderRef, DavCollectionKind.Calendar, "calendar");
-        if (Children(item, "ExtendedProperty").Any())
+        if (EwsXml.Children(item, "ExtendedProperty").Any())
             ValidateCreateExtendedProperties(item);
         // A UID from the request is used only when it has 1 to 255 characters; otherwise a
         // version-7 GUID with a fixed suffix is generated. Reusing an existing UID turns the
         // create into a new version of that event.
-        var uid = Val(item, "UID") is { Length: > 0 and <= 255 } u ? u : $"{Guid.CreateVersion7():N}@evribex";
+        var uid = EwsXml.Val(item, "UID") is { Length: > 0 and <= 255 } u ? u : $"{Guid.CreateVersion7():N}@evribex";
         var existing = await CalendarStore.FindByUidAsync(ctx.Store, folder.Collection!.Id, uid, ctx.Ct);
         // Protection is checked against the event with the same UID and, when there is none,
         // against whatever already sits at the href derived from the UID. Without the second
@@ -388,7 +388,7 @@ public static class EwsItemWrites
         DavCollectionKind kind, string distinguished)
     {
         var folder = await TargetDavFolderAsync(ctx, savedFolderRef, kind, distinguished);
-        if (Children(item, "ExtendedProperty").Any())
+        if (EwsXml.Children(item, "ExtendedProperty").Any())
             ValidateCreateExtendedProperties(item);
         var saved = kind == DavCollectionKind.Contacts
             ? await SaveContactAsync(ctx, folder, existing: null,
@@ -538,11 +538,11 @@ public static class EwsItemWrites
         var calendars = ctx.OptionalService<CalendarService>()
             ?? throw EwsError.NotSupported("Meeting responses");
         var target = await EwsItems.ResolveAsync(ctx,
-            Child(response, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
+            EwsXml.Child(response, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
         // Responses are allowed only in the user's own folders.
         if (!target.Folder.IsOwn(ctx.User)) throw EwsError.AccessDenied();
         // An empty body text becomes no note at all.
-        var note = Child(response, "Body") is { } bodyEl
+        var note = EwsXml.Child(response, "Body") is { } bodyEl
             ? EwsCalendarMapper.BodyText(bodyEl) is { Length: > 0 } t ? t : null : null;
         var sendReply = disposition != "SaveOnly";
         var mailCtx = await MailContextAsync(ctx, null);
@@ -599,7 +599,7 @@ public static class EwsItemWrites
     static async Task<XElement> CancelCalendarItemAsync(EwsContext ctx, XElement cancel)
     {
         var target = await EwsItems.ResolveAsync(ctx,
-            Child(cancel, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
+            EwsXml.Child(cancel, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
         if (target.Dav is null || target.Key.DavKind != DavCollectionKind.Calendar)
             throw new EwsError("ErrorInvalidReferenceItem", "Only calendar items can be cancelled.");
         // Cancellation always notifies with SendToAllAndSaveCopy, whatever the request says.
@@ -616,7 +616,7 @@ public static class EwsItemWrites
         XElement? savedFolderRef)
     {
         var target = await EwsItems.ResolveAsync(ctx,
-            Child(response, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
+            EwsXml.Child(response, "ReferenceItemId") ?? throw EwsError.Invalid("ReferenceItemId missing."));
         var meta = target.Message ?? throw new EwsError("ErrorInvalidReferenceItem",
             "Only messages can be answered or forwarded.");
         var raw = await EwsItems.ReadBlobAsync(ctx, meta.BlobSha256Hex) ?? throw EwsError.ItemNotFound();
@@ -625,7 +625,7 @@ public static class EwsItemWrites
         var mime = EwsMessageMapper.FromProperties(response, DefaultFrom(ctx));
         // Betreff und Empfänger aus dem Original, Threading wie bei EAS (EasSmartMail)
         var subjectPrefix = kind == "ForwardItem" ? "WG: " : "AW: ";
-        if (Child(response, "Subject") is null)
+        if (EwsXml.Child(response, "Subject") is null)
             mime.Subject = subjectPrefix + EwsMessageMapper.ConversationTopic(original.Subject ?? string.Empty);
         // Recipients are filled only when the client gave none, and never for forwards. Reply-To
         // is preferred over From, and reply-all adds the original To and Cc minus the user's own
@@ -642,8 +642,8 @@ public static class EwsItemWrites
         }
         EasSmartMail.ApplyThreading(mime, original);
         // Neuer Text (NewBodyContent), darunter die Originalnachricht
-        var newText = Child(response, "NewBodyContent")?.Value ?? string.Empty;
-        var htmlBody = Attr(Child(response, "NewBodyContent"), "BodyType").Equals("HTML", StringComparison.OrdinalIgnoreCase);
+        var newText = EwsXml.Child(response, "NewBodyContent")?.Value ?? string.Empty;
+        var htmlBody = EwsXml.Attr(EwsXml.Child(response, "NewBodyContent"), "BodyType").Equals("HTML", StringComparison.OrdinalIgnoreCase);
         var body = new BodyBuilder();
         // The original's plain-text part is preferred; otherwise its HTML is reduced to text.
         var orgText = original.TextBody
@@ -698,10 +698,10 @@ public static class EwsItemWrites
 
     public static async Task<XElement> UpdateItemAsync(EwsContext ctx, XElement req)
     {
-        var ck = Attr(req, "ConflictResolution") is { Length: > 0 } r ? r : "AutoResolve";
-        var invitations = Attr(req, "SendMeetingInvitationsOrCancellations") is { Length: > 0 } inv ? inv : "SendToNone";
+        var ck = EwsXml.Attr(req, "ConflictResolution") is { Length: > 0 } r ? r : "AutoResolve";
+        var invitations = EwsXml.Attr(req, "SendMeetingInvitationsOrCancellations") is { Length: > 0 } inv ? inv : "SendToNone";
         var messages = new List<XElement>();
-        foreach (var change in Child(req, "ItemChanges")?.Elements() ?? [])
+        foreach (var change in EwsXml.Child(req, "ItemChanges")?.Elements() ?? [])
             try
             {
                 var itemId = change.Elements().FirstOrDefault(e => e.Name.LocalName is "ItemId" or "OccurrenceItemId" or "RecurringMasterItemId")
@@ -711,13 +711,13 @@ public static class EwsItemWrites
                 // The change key is compared only for NeverOverwrite. A missing or unparseable
                 // ChangeKey skips the check. Messages compare against ModSeq and calendar, contact
                 // and task objects against SyncSeq.
-                if (ck == "NeverOverwrite" && Attr(itemId, "ChangeKey") is var ck2
+                if (ck == "NeverOverwrite" && EwsXml.Attr(itemId, "ChangeKey") is var ck2
                     && EwsIds.ParseChangeKey(ck2) is { } expected
                     && expected != (target.Message?.ModSeq ?? target.Dav!.SyncSeq))
                     throw new EwsError("ErrorIrresolvableConflict",
                         "The item was changed since the client read it.");
 
-                var updates = Child(change, "Updates")?.Elements().ToList() ?? [];
+                var updates = EwsXml.Child(change, "Updates")?.Elements().ToList() ?? [];
                 var savedKey = target.Message is not null
                     ? await UpdateMessageAsync(ctx, target, updates)
                     : await UpdateDavAsync(ctx, target, updates, invitations);
@@ -748,7 +748,7 @@ public static class EwsItemWrites
     /// </summary>
     static string FieldOf(XElement update) =>
         update.Elements().FirstOrDefault(e => e.Name.LocalName is "FieldURI" or "IndexedFieldURI" or "ExtendedFieldURI") is { } f
-            ? Attr(f, "FieldURI") : string.Empty;
+            ? EwsXml.Attr(f, "FieldURI") : string.Empty;
 
     // ---------- Nachricht ergänzen (neue MIME, neue ItemId/ChangeKey) ----------
 
@@ -775,7 +775,7 @@ public static class EwsItemWrites
                 case "message:IsRead":
                     // Seen is set only by IsRead=true on a set or append. IsRead=false, a missing
                     // value or a DeleteItemField clears it.
-                    flags = (Bool(value, "IsRead") == true && !delete) ? flags | MessageFlags.Seen : flags & ~MessageFlags.Seen;
+                    flags = (EwsXml.Bool(value, "IsRead") == true && !delete) ? flags | MessageFlags.Seen : flags & ~MessageFlags.Seen;
                     break;
                 case "item:Categories":
                     // Kategorien als IMAP‑Schlüsselwörter; Schlüsselwörter mit führendem $ oder \
@@ -788,7 +788,7 @@ public static class EwsItemWrites
                 case "item:Flag" or "message:Flag":
                     // Only FlagStatus "Flagged" sets \Flagged. Any other status, or deleting the
                     // field, clears it.
-                    var flagged = !delete && Val(Child(value, "Flag"), "FlagStatus") == "Flagged";
+                    var flagged = !delete && EwsXml.Val(EwsXml.Child(value, "Flag"), "FlagStatus") == "Flagged";
                     flags = flagged ? flags | MessageFlags.Flagged : flags & ~MessageFlags.Flagged;
                     break;
                 // Fields that change the content are only collected here and applied after the
@@ -827,7 +827,7 @@ public static class EwsItemWrites
                 switch (field)
                 {
                     case "item:MimeContent":
-                        if (Child(value, "MimeContent") is { } conv)
+                        if (EwsXml.Child(value, "MimeContent") is { } conv)
                         {
                             var loaded = await MimeMessage.LoadAsync(
                                 new MemoryStream(Convert.FromBase64String(conv.Value.Trim())), ctx.Ct);
@@ -836,14 +836,14 @@ public static class EwsItemWrites
                         else if (value is not null) ApplyMessageProperties(mime, value);
                         break;
                     case "item:Subject":
-                        mime.Subject = Val(value, "Subject");
+                        mime.Subject = EwsXml.Val(value, "Subject");
                         break;
                     case "item:Body":
-                        if (Child(value, "Body") is { } b) mime = ReplaceBody(mime, b);
+                        if (EwsXml.Child(value, "Body") is { } b) mime = ReplaceBody(mime, b);
                         else if (value is not null) ApplyMessageProperties(mime, value);
                         break;
                     case "item:Importance":
-                        mime.Importance = Val(value, "Importance") switch
+                        mime.Importance = EwsXml.Val(value, "Importance") switch
                         { "High" => MessageImportance.High, "Low" => MessageImportance.Low, _ => MessageImportance.Normal };
                         break;
                     default:
@@ -870,7 +870,7 @@ public static class EwsItemWrites
     static MimeMessage ReplaceBody(MimeMessage mime, XElement body)
     {
         var b = new BodyBuilder();
-        if (Attr(body, "BodyType").Equals("HTML", StringComparison.OrdinalIgnoreCase))
+        if (EwsXml.Attr(body, "BodyType").Equals("HTML", StringComparison.OrdinalIgnoreCase))
             b.HtmlBody = body.Value;
         else b.TextBody = body.Value;
         foreach (var att in EwsMessageMapper.AttachmentsOf(mime))
@@ -972,7 +972,7 @@ public static class EwsItemWrites
                             // The first child carries the FieldURI and, for indexed fields, the
                             // FieldIndex of the entry to clear.
                             var leaf = update.Elements().First();
-                            EwsContactMapper.ClearField(c, Attr(leaf, "FieldURI"),
+                            EwsContactMapper.ClearField(c, EwsXml.Attr(leaf, "FieldURI"),
                                 leaf.Attribute("FieldIndex")?.Value);
                         }
                     }
@@ -1021,10 +1021,10 @@ public static class EwsItemWrites
 
     public static async Task<XElement> DeleteItemAsync(EwsContext ctx, XElement req)
     {
-        var deleteType = Attr(req, "DeleteType") is { Length: > 0 } d ? d : "MoveToDeletedItems";
-        var cancellations = Attr(req, "SendMeetingCancellations") is { Length: > 0 } c ? c : "SendToNone";
+        var deleteType = EwsXml.Attr(req, "DeleteType") is { Length: > 0 } d ? d : "MoveToDeletedItems";
+        var cancellations = EwsXml.Attr(req, "SendMeetingCancellations") is { Length: > 0 } c ? c : "SendToNone";
         var messages = new List<XElement>();
-        foreach (var id in Child(req, "ItemIds")?.Elements() ?? [])
+        foreach (var id in EwsXml.Child(req, "ItemIds")?.Elements() ?? [])
             try
             {
                 var target = await EwsItems.ResolveAsync(ctx, id);
@@ -1122,13 +1122,13 @@ public static class EwsItemWrites
         try
         {
             target = await EwsFolders.ResolveAsync(ctx,
-                Child(req, "ToFolderId") ?? throw EwsError.Invalid("ToFolderId missing."));
+                EwsXml.Child(req, "ToFolderId") ?? throw EwsError.Invalid("ToFolderId missing."));
             if (!target.CanWrite) throw EwsError.AccessDenied();
         }
         catch (EwsError e) { return EwsSoap.Response(op, EwsSoap.FromError(op, e)); }
 
         var messages = new List<XElement>();
-        foreach (var id in Child(req, "ItemIds")?.Elements() ?? [])
+        foreach (var id in EwsXml.Child(req, "ItemIds")?.Elements() ?? [])
             try
             {
                 var item = await EwsItems.ResolveAsync(ctx, id);
@@ -1172,7 +1172,7 @@ public static class EwsItemWrites
                     // Only whole objects can be moved or copied, and only into a collection of the
                     // same kind; single occurrences are refused.
                     if (target.Collection is null || target.Key.DavKind != item.Key.DavKind
-                        || item.Key.Kind == EwsItemIdKind.DavOccurrence)
+                        || item.Key.Kind == EwsItemIdKind.Occurrence)
                         throw new EwsError("ErrorMoveCopyFailed", "The item can only be moved to a folder of the same kind.");
                     // Geschützte, freigegebene Objekte lassen sich weder verschieben noch kopieren —
                     // weder als Quelle noch als Ziel/Überschreibziel.
@@ -1260,10 +1260,10 @@ public static class EwsItemWrites
     {
         // Only the value "false" (any case) turns off the sent copy; a missing attribute means
         // save.
-        var save = !string.Equals(Attr(req, "SaveItemToFolder"), "false", StringComparison.OrdinalIgnoreCase);
-        XElement? savedFolderRef = Child(req, "SavedItemFolderId");
+        var save = !string.Equals(EwsXml.Attr(req, "SaveItemToFolder"), "false", StringComparison.OrdinalIgnoreCase);
+        XElement? savedFolderRef = EwsXml.Child(req, "SavedItemFolderId");
         var messages = new List<XElement>();
-        foreach (var id in Child(req, "ItemIds")?.Elements() ?? [])
+        foreach (var id in EwsXml.Child(req, "ItemIds")?.Elements() ?? [])
             try
             {
                 var item = await EwsItems.ResolveAsync(ctx, id);
@@ -1299,9 +1299,9 @@ public static class EwsItemWrites
     {
         // Any ReadFlag other than "false" marks the messages as read. Non-mail folders report
         // success without changing anything.
-        var read = !string.Equals(Val(req, "ReadFlag"), "false", StringComparison.OrdinalIgnoreCase);
+        var read = !string.Equals(EwsXml.Val(req, "ReadFlag"), "false", StringComparison.OrdinalIgnoreCase);
         var messages = new List<XElement>();
-        foreach (var f in Child(req, "FolderIds")?.Elements() ?? [])
+        foreach (var f in EwsXml.Child(req, "FolderIds")?.Elements() ?? [])
             try
             {
                 var folder = await EwsFolders.ResolveAsync(ctx, f);
@@ -1330,13 +1330,13 @@ public static class EwsItemWrites
     public static async Task<XElement> GetAttachmentAsync(EwsContext ctx, XElement req)
     {
         var messages = new List<XElement>();
-        foreach (var att in Child(req, "AttachmentIds")?.Elements() ?? [])
+        foreach (var att in EwsXml.Child(req, "AttachmentIds")?.Elements() ?? [])
             try
             {
                 // The response budget is checked before each attachment; ChargeResponse counts the
                 // element that is built.
                 ctx.EnsureResponseBudget();
-                var id = Attr(att, "Id");
+                var id = EwsXml.Attr(att, "Id");
                 // Ids with the "patt:" prefix name a contact photo. The rest after the 5-character
                 // prefix is an item id, encoded again for parsing.
                 if (EwsIds.DecodeRaw(id) is { } raw && raw.StartsWith("patt:", StringComparison.Ordinal))
@@ -1399,7 +1399,7 @@ public static class EwsItemWrites
       try
       {
          var item = await EwsItems.ResolveAsync(ctx,
-            Child(req, "ParentItemId") ?? throw EwsError.Invalid("ParentItemId missing."));
+            EwsXml.Child(req, "ParentItemId") ?? throw EwsError.Invalid("ParentItemId missing."));
          var meta = item.Message;
          if (meta is null || (meta.Flags & MessageFlags.Draft) == 0)
             throw new EwsError("ErrorInvalidOperation", "Attachments can only be added to drafts.");
@@ -1416,7 +1416,7 @@ public static class EwsItemWrites
          // skipping that many entries in the rebuilt list, and their ids use those indexes.
          // Example: with 2 existing parts, the first new attachment gets index 2.
          var existing = builder.Attachments.Count + builder.LinkedResources.Count;
-         foreach (var fa in Children(Child(req, "Attachments"), "FileAttachment"))
+         foreach (var fa in EwsXml.Children(EwsXml.Child(req, "Attachments"), "FileAttachment"))
          {
             // One invalid attachment aborts the whole request before anything is saved.
             if (!EwsMessageMapper.AddFileAttachment(builder, fa))
@@ -1447,10 +1447,10 @@ public static class EwsItemWrites
    public static async Task<XElement> DeleteAttachmentAsync(EwsContext ctx, XElement req)
    {
       var messages = new List<XElement>();
-      foreach (var idEl in Child(req, "AttachmentIds")?.Elements() ?? [])
+      foreach (var idEl in EwsXml.Child(req, "AttachmentIds")?.Elements() ?? [])
          try
          {
-            var key = EwsIds.ParseAttachment(Attr(idEl, "Id")) ?? throw EwsError.MalformedId();
+            var key = EwsIds.ParseAttachment(EwsXml.Attr(idEl, "Id")) ?? throw EwsError.MalformedId();
             var item = await EwsItems.ResolveKeyAsync(ctx, EwsItemKey.ForMessage(key.MessageId));
             var meta = item.Message!;
             // Missing draft state and missing write rights both produce the same InvalidOperation

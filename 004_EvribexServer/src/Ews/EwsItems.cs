@@ -127,7 +127,7 @@ public static class EwsItems
                               ?? throw EwsError.ItemNotFound();
         if (dav.DeletedAtUtc != null) throw EwsError.ItemNotFound();
         // Occurrence keys are only valid inside calendar collections.
-        if (key.Kind == EwsItemIdKind.CalendarOccurrence && key.DavKind != DavCollectionKind.Calendar)
+        if (key.Kind == EwsItemIdKind.Occurrence && key.DavKind != DavCollectionKind.Calendar)
             throw EwsError.MalformedId();
         return new EwsResolvedItem(key, parent, null, dav);
     }

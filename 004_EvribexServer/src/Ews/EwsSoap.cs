@@ -58,7 +58,7 @@ public static class EwsSoap
                     new XAttribute(XNamespace.Xmlns + "t", T.NamespaceName), body)));
 
     /// <summary>The {Op}Response wrapping the per-item {Op}ResponseMessages.</summary>
-    public static XElement Response(string operation, IEnumerable<XElement> messages) =>
+    public static XElement Response(string operation, params IEnumerable<XElement> messages) =>
         new(M + operation + "Response", new XElement(M + "ResponseMessages", messages));
 
     /// <summary>Success item ({Op}ResponseMessage ResponseClass=Success).</summary>
