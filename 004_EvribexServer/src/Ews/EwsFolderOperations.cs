@@ -551,7 +551,7 @@ public static class EwsFolderOperations
                     var items = await ctx.Store.ListDavItemsAsync(col.Id, false, ctx.Ct);
                     foreach (var it in items)
                         if (!SharedCalendarDav.IsProtectedFrom(ctx.User, f.Owner.Id, it))
-                            await ctx.Store.DeleteDavItemAsync(col.Id, it.HrefName, ct: ctx.Ct);
+                            await ctx.Store.DeleteDavItemAsync(col.Id, it.HrefName, cancellationToken: ctx.Ct);
                     // One change event is published per emptied collection, after its deletions.
                     ctx.Bus.Publish(new GroupwareChangedEvent(
                         f.Owner.Id, col.Kind, col.Slug));

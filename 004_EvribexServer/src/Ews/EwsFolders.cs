@@ -511,7 +511,7 @@ public static class EwsFolders
     {
         if (f.Mailbox is { } mb)
         {
-            var msgs = await ctx.Store.ListMessagesInMailboxAsync(mb.Id, includeDeleted: false, ctx.Ct);
+            var msgs = await ctx.Store.ListMessagesInMailboxAsync(mb.Id, false, ctx.Ct);
             // Unread means no Seen flag, and deleted messages are excluded. For example, 10
             // messages with 3 seen give (10, 7).
             return (msgs.Count, msgs.Count(m => !m.Flags.HasFlag(MessageFlags.Seen)));

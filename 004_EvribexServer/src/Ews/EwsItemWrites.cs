@@ -245,7 +245,7 @@ public static class EwsItemWrites
         if (folder.Owner.UsedBytes + bytes.Length > folder.Owner.QuotaBytes && folder.Owner.QuotaBytes > 0)
             throw new EwsError("ErrorQuotaExceeded", "The mailbox quota is exceeded.");
         // The blob is written first because the delivery pipeline takes its descriptor.
-        var descriptor = await ctx.Blobs.PutAsync(new MemoryStream(bytes), ct: ctx.Ct);
+        var descriptor = await ctx.Blobs.PutAsync(new MemoryStream(bytes), cancellationToken: ctx.Ct);
         var pipeline = ctx.Service<MailDeliveryPipeline>();
         var meta = await pipeline.StoreAndIndexIntoMailboxAsync(
             folder.Owner, folder.Mailbox!, mime, bytes, descriptor, flags, keywords, null, ctx.Ct);
@@ -472,7 +472,7 @@ public static class EwsItemWrites
             HrefName = existing?.HrefName ?? HrefStem(contact.Uid) + ".vcf", Uid = contact.Uid, ETag = "\"pending\"",
             ContentType = "text/vcard; charset=utf-8", RawData = raw, Summary = contact.DisplayName,
             SecondaryText = secondary,
-        }, ct: ctx.Ct);
+        }, cancellationToken: ctx.Ct);
         DavResourceLimits.Record(folder.Owner.Id, raw.Length - (existing?.RawData.Length ?? 0));
         ctx.Bus.Publish(new GroupwareChangedEvent(folder.Owner.Id, DavCollectionKind.Contacts, col.Slug));
         return saved;
@@ -513,7 +513,7 @@ public static class EwsItemWrites
             SecondaryText = todo.GetText("DESCRIPTION"),
             StartUtc = ICalDateTime.FromProperty(todo.Get("DTSTART"))?.ToUtc(zones),
             EndUtc = ICalDateTime.FromProperty(todo.Get("DUE"))?.ToUtc(zones),
-        }, ct: ctx.Ct);
+        }, cancellationToken: ctx.Ct);
         DavResourceLimits.Record(folder.Owner.Id, raw.Length - (existing?.RawData.Length ?? 0));
         ctx.Bus.Publish(new GroupwareChangedEvent(folder.Owner.Id, DavCollectionKind.Todos, col.Slug));
         return saved;
@@ -1058,7 +1058,7 @@ public static class EwsItemWrites
         if (deleteType == "HardDelete")
             await EwsExtendedProperties.DeleteAllAsync(
                 ctx, meta.PrincipalId, EwsExtendedProperties.ObjectKeyForMessage(meta.Id));
-        await ctx.Store.SoftDeleteOrExpungeAsync(meta.Id, purge: deleteType == "HardDelete", ctx.Ct);
+        await ctx.Store.SoftDeleteOrExpungeAsync(meta.Id, deleteType == "HardDelete", ctx.Ct);
         try { await ctx.Service<Evribex.Core.Abstractions.ISearchEngine>().RemoveMessageAsync(meta.Id, ctx.Ct); }
         catch (NotSupportedException) { }
         ctx.Bus.Publish(new MessageExpungedEvent(meta.PrincipalId, meta.MailboxId, meta.Uid, meta.ModSeq));
@@ -1101,7 +1101,7 @@ public static class EwsItemWrites
                 await MeetingNotifications.SendCancelOnDeleteAsync(calendars!, mailer!, folder.Owner, cal!, null,
                     await MailContextAsync(ctx, cal), ctx.Ct, invitingPrincipal: ctx.User);
         }
-        await ctx.Store.DeleteDavItemAsync(col.Id, dav.HrefName, ct: ctx.Ct);
+        await ctx.Store.DeleteDavItemAsync(col.Id, dav.HrefName, cancellationToken: ctx.Ct);
         ctx.Bus.Publish(new GroupwareChangedEvent(folder.Owner.Id, item.Key.DavKind, col.Slug));
     }
 
@@ -1206,7 +1206,7 @@ public static class EwsItemWrites
                             Id = Guid.CreateVersion7(), CollectionId = target.Collection.Id,
                             PrincipalId = target.Owner.Id, HrefName = href,
                             ETag = "\"pending\"", DeletedAtUtc = null,
-                        }, ct: ctx.Ct);
+                        }, cancellationToken: ctx.Ct);
                         DavResourceLimits.Record(
                             target.Owner.Id,
                             dav.RawData.Length - (atHref?.RawData.Length ?? 0));
@@ -1215,7 +1215,7 @@ public static class EwsItemWrites
                         // written.
                         if (!copy)
                         {
-                            await ctx.Store.DeleteDavItemAsync(item.Folder.Collection!.Id, dav.HrefName, ct: ctx.Ct);
+                            await ctx.Store.DeleteDavItemAsync(item.Folder.Collection!.Id, dav.HrefName, cancellationToken: ctx.Ct);
                             ctx.Bus.Publish(new GroupwareChangedEvent(item.Folder.Owner.Id, item.Key.DavKind,
                                 item.Folder.Collection!.Slug));
                         }
@@ -1308,7 +1308,7 @@ public static class EwsItemWrites
                 if (!folder.CanWrite) throw EwsError.AccessDenied();
                 if (folder.Mailbox is { } mailbox)
                 {
-                    var messagesInFolder = await ctx.Store.ListMessagesInMailboxAsync(mailbox.Id, ct: ctx.Ct);
+                    var messagesInFolder = await ctx.Store.ListMessagesInMailboxAsync(mailbox.Id, cancellationToken: ctx.Ct);
                     foreach (var m in messagesInFolder)
                     {
                         var flags = read ? m.Flags | MessageFlags.Seen : m.Flags & ~MessageFlags.Seen;

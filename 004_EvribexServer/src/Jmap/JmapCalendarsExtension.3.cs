@@ -404,7 +404,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         // Every copy is deleted, in each calendar that holds the event.
         foreach ((DavCollectionAccess access, DavResourceItem item) in obj.Copies)
         {
-            await Store.DeleteDavItemAsync(access.Collection.Id, item.HrefName, ct: ctx.Ct).ConfigureAwait(false);
+            await Store.DeleteDavItemAsync(access.Collection.Id, item.HrefName, cancellationToken: ctx.Ct).ConfigureAwait(false);
             Changed(access);
         }
         // Removed from the view, so a repeated id later in the same destroy list reports notFound.
