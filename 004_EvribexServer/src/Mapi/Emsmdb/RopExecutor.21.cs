@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
@@ -93,7 +94,7 @@ public sealed partial class RopExecutor
             // Folders whose Special is None are never scanned, even when inside the recorded
             // scope.
             if (folder.Special == MapiSpecialFolder.None) continue;
-            if (!mailbox.Access.IsOwner && ((mailbox.Access.RightsOf(folder) & ShareRights.ReadItems) == 0 || IsFreeBusyOnly(mailbox, folder))) continue;
+            if (!mailbox.Access.IsOwner && ((mailbox.Access.RightsOf(folder) & SharePermissions.ReadItems) == 0 || IsFreeBusyOnly(mailbox, folder))) continue;
             // Checked before loading each folder, so a folder that starts after the budget is
             // spent is never read. The true flag marks the result as incomplete rather than empty.
             if (scanned >= SearchScanBudget) return (rows, scanned, true);
