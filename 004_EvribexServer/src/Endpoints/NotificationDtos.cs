@@ -16,7 +16,7 @@ public sealed record UserNotifyQuietDto(bool Enabled, string? Start, string? End
 
 public sealed record UserNotifyDeviceDto(string Platform, string? Token, string? Name);
 
-public sealed record UserNotifySmsStartDto(string? Number);
+public sealed record UserNotifySmsStartDto(string? Number, string? Language = null);
 
 public sealed record UserNotifySmsConfirmDto(string? Code);
 
