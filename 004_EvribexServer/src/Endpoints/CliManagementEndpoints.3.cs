@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
 using Evribex.Core.Domain;
+using Evribex.Core.Crypto;
 using Evribex.Core.Security;
 using Evribex.Core.Security.Transport;
 using Evribex.Storage.Caching;

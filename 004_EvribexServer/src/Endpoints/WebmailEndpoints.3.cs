@@ -1,3 +1,4 @@
+using Evribex.Core.Domain;
 using Evribex.Security.Auth;
 namespace Evribex.Server.Endpoints;
 
