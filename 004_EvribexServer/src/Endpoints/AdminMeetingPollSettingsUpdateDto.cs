@@ -2,7 +2,6 @@ using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Evribex.Server.Services;
-using Evribex.Storage.Repositories;
 using Npgsql;
 
 namespace Evribex.Server.Endpoints;

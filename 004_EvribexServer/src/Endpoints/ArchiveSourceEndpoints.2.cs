@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Email;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Services.ArchiveSources;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Evribex.Protocols;
-using Evribex.Server.Infrastructure;
 using Evribex.Server.Services;
 using Evribex.Server.Services.BackupMx;
 

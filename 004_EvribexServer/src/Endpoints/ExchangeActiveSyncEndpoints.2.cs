@@ -18,7 +18,6 @@ using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Evribex.Storage.Postgres;
 using Evribex.Core.Events;
-using Evribex.Core.Storage;
 
 namespace Evribex.Server.Endpoints;
 

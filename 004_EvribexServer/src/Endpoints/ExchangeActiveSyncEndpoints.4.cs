@@ -11,7 +11,6 @@ using Evribex.Protocols.ActiveSync;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.Contacts;
 using Evribex.Protocols.Delivery;
-using Evribex.Protocols.Mime;
 using Evribex.Protocols.Notes;
 using Evribex.Security.Outbound;
 using Evribex.Server.Localization;

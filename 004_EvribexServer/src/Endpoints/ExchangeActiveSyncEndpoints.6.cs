@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
-using Evribex.Storage.Repositories;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;

@@ -59,7 +59,7 @@ public static class Pop3AdminEndpoints
                 // A blank DefaultMaildrop keeps the current mode rather than resetting it.
                 if (mode is { } mm) cur.DefaultMaildrop = mm;
                 return cur;
-            }, $"POP3 settings changed by {adminUser.Name}: enabled={req.Enabled?.ToString() ?? "config"}, ports={req.Pop3Port?.ToString() ?? "config"}/{req.Pop3sPort?.ToString() ?? "config"}, plaintext={req.AllowPlaintextAuth?.ToString() ?? "config"}", ct: ct);
+            }, $"POP3 settings changed by {adminUser.Name}: enabled={req.Enabled?.ToString() ?? "config"}, ports={req.Pop3Port?.ToString() ?? "config"}/{req.Pop3sPort?.ToString() ?? "config"}, plaintext={req.AllowPlaintextAuth?.ToString() ?? "config"}", tenantId: null, ct: ct);
             // The new settings are saved before listeners are reconciled, so the listeners are
             // rebound against the stored ports and enabled flag.
             await pop3.ReconcileListenersAsync(ct);

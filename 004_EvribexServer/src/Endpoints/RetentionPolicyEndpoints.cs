@@ -495,7 +495,7 @@ public static class RetentionPolicyEndpoints
             DomainId: dto.DomainId,
             PrincipalId: dto.PrincipalId,
             PolicyId: dto.PolicyId,
-            PreviewPolicy: preview,
+            PreviewRule: preview,
             AsOfUtc: dto.AsOfUtc,
             MaxSampleItems: dto.MaxSampleItems ?? 50,
             MaxMessagesPerRun: dto.MaxMessagesPerRun ?? 50_000,

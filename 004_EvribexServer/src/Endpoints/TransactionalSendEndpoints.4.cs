@@ -4,7 +4,6 @@ using Evribex.Core.Events;
 using Evribex.Protocols.Auth;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
-using Evribex.Server.Infrastructure;
 using Evribex.Server.Services;
 using Evribex.Storage.Caching;
 using System;
