@@ -499,7 +499,7 @@ public static class RetentionPolicyEndpoints
             AsOfUtc: dto.AsOfUtc,
             MaxSampleItems: dto.MaxSampleItems ?? 50,
             MaxMessagesPerRun: dto.MaxMessagesPerRun ?? 50_000,
-            InitiatedBy: actor.Name), null);
+            TriggeredBy: actor.Name), null);
     }
 
     /// <summary>
