@@ -728,7 +728,7 @@ public static class FormsEndpoints
             var ip = ClientIp(http);
             // The rate bucket is keyed per client address and per action. Uploads and submits are
             // counted separately: 40 uploads and 30 submits per 10 minutes.
-            if (!forms.RateOk("upload:" + ip, max: 40, window: TimeSpan.FromMinutes(10)))
+            if (!forms.RateOk("upload:" + ip, maxRequests: 40, window: TimeSpan.FromMinutes(10)))
             {
                 return Results.Json(new { error = "RATE_LIMIT", message = "Too many uploads." },
                     statusCode: StatusCodes.Status429TooManyRequests);
@@ -801,7 +801,7 @@ public static class FormsEndpoints
                                                HttpContext http, FormsService forms, CancellationToken ct) =>
         {
             var ip = ClientIp(http);
-            if (!forms.RateOk("submit:" + ip, max: 30, window: TimeSpan.FromMinutes(10)))
+            if (!forms.RateOk("submit:" + ip, maxRequests: 30, window: TimeSpan.FromMinutes(10)))
             {
                 return Results.Json(new { error = "RATE_LIMIT", message = "Too many submissions." },
                     statusCode: StatusCodes.Status429TooManyRequests);

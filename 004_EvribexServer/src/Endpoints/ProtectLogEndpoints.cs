@@ -187,7 +187,7 @@ public static class ProtectLogEndpoints
             IReadOnlyList<ConfigAuditEntry> config = rawConfig;
 
             var secAudit = http.RequestServices.GetService<SecurityAuditLogService>();
-            IReadOnlyList<SecurityAuditEntry> security = secAudit?.ListRecent(maxEntries: 500, scope: scope)
+            IReadOnlyList<SecurityAuditEntry> security = secAudit?.ListRecent(limit: 500, tenantId: scope)
                 ?? Array.Empty<SecurityAuditEntry>();
 
             var entries = Collect(config, security, scope, category, q, ok, from, to, limit ?? 200);

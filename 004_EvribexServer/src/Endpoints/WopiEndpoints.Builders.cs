@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
-using Evribex.Core.Security;
-using Evribex.Core.Storage;
 
 namespace Evribex.Server.Endpoints;
 
