@@ -232,11 +232,11 @@ public static partial class AdminEndpoints
         var needsDkimGeneration = !string.IsNullOrEmpty(domainEntity.DkimPrivateKeyPem)
             || !string.IsNullOrEmpty(domainEntity.DkimRsaPrivateKeyPem)
             || !string.IsNullOrEmpty(domainEntity.DkimEd25519PrivateKeyPem);
-        // EnsureDualDkimKeys sets dkimChanged through ref and returns an updated copy of the
+        // EnsureDualDkimKeys sets dkimChanged through out and returns an updated copy of the
         // record.
         var dkimChanged = false;
         if (req.GenerateDkimRsaKey || needsDkimGeneration)
-            domainEntity = DkimSignerService.EnsureDualDkimKeys(domainEntity, ref dkimChanged, null);
+            domainEntity = DkimSignerService.EnsureDualDkimKeys(domainEntity, out dkimChanged, null);
 
         // NetBIOS-Name über den IdentitySourceService setzen; die Validierung liegt dort.
         if (req.NetBiosName is not null)

@@ -32,7 +32,7 @@ public static class MigrationEndpoints
                 return Results.StatusCode(403);
             // The flag is true exactly when the caller passed the tenant check without being a
             // server admin.
-            var summary = await migrator.ImportHMailServerAsync(req, asPlatformImport: !p!.Role.IsServerAdmin(), ct);
+            var summary = await migrator.ImportHMailServerAsync(req, asPlatformImport: !AdminRoles.IsServerAdmin(p!.Role), ct);
             return Results.Ok(summary);
         });
 
@@ -128,7 +128,7 @@ public static class MigrationEndpoints
         {
             var (authPrincipal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             var p = authPrincipal;
-            if (p is null || !p.Role.IsServerAdmin()) return Results.StatusCode(403);
+            if (p is null || !AdminRoles.IsServerAdmin(p.Role)) return Results.StatusCode(403);
             // Bad arguments or a malformed URL from Start become 400 with the message; other
             // exceptions propagate.
             try { return Results.Ok(JobDto(migrator.Start(req, p))); }
@@ -196,7 +196,7 @@ public static class MigrationEndpoints
     {
         var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         // An unauthenticated request yields a null principal and therefore false.
-        return p is not null && p.Role.IsServerAdmin();
+        return p is not null && AdminRoles.IsServerAdmin(p.Role);
     }
 
     private static bool IsTenantOrServerAdmin(Principal? user, Guid tenantId) =>
