@@ -253,6 +253,80 @@ public static partial class EwsCalendarMapper
         return new XElement(T + "Recurrence", pattern, range);
     }
 
+    /// <summary>
+    /// Translates an EWS Recurrence (pattern and range) into an RRULE, the inverse of
+    /// <see cref="RecurrenceToEws"/>. <paramref name="local"/> is the series start in
+    /// <paramref name="tz"/>; an end date closes at the end of that day there. Null when no
+    /// known pattern is present.
+    /// </summary>
+    private static RecurrenceRule? RecurrenceFromEws(XElement recurrence, DateTime local, bool isDate, TimeZoneInfo tz)
+    {
+        var pattern = recurrence.Elements().FirstOrDefault(e => e.Name.LocalName is "DailyRecurrence" or "WeeklyRecurrence"
+            or "RelativeMonthlyRecurrence" or "AbsoluteMonthlyRecurrence" or "RelativeYearlyRecurrence" or "AbsoluteYearlyRecurrence");
+        if (pattern is null)
+        {
+            return null;
+        }
+        var rule = new RecurrenceRule
+        {
+            Interval = int.TryParse(EwsXml.Val(pattern, "Interval"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var interval)
+                && interval > 0 ? interval : 1
+        };
+        var days = ParseDays(EwsXml.Val(pattern, "DaysOfWeek"));
+        var ordinalName = EwsXml.Val(pattern, "DayOfWeekIndex");
+        var ordinal = ordinalName == "Last" ? -1 : Array.IndexOf(OrdinalNames, ordinalName) + 1;
+        var monthIndex = Array.FindIndex(MonthNames, n => n.Equals(EwsXml.Val(pattern, "Month"), StringComparison.OrdinalIgnoreCase)) + 1;
+        var monthDay = int.TryParse(EwsXml.Val(pattern, "DayOfMonth"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var md) ? md : local.Day;
+        switch (pattern.Name.LocalName)
+        {
+            case "DailyRecurrence":
+                rule.Freq = "DAILY";
+                break;
+            case "WeeklyRecurrence":
+                rule.Freq = "WEEKLY";
+                rule.ByDay = [.. (days.Count > 0 ? days : [local.DayOfWeek]).Select(d => new ValueTuple<int, DayOfWeek>(0, d))];
+                if (Enum.TryParse<DayOfWeek>(EwsXml.Val(pattern, "FirstDayOfWeek"), out var weekStart))
+                {
+                    rule.WeekStart = weekStart;
+                }
+                break;
+            case "RelativeMonthlyRecurrence":
+                rule.Freq = "MONTHLY";
+                ApplyRelative(rule, days.Count > 0 ? days : [local.DayOfWeek], ordinal);
+                break;
+            case "AbsoluteMonthlyRecurrence":
+                rule.Freq = "MONTHLY";
+                rule.ByMonthDay = [monthDay];
+                break;
+            case "RelativeYearlyRecurrence":
+                rule.Freq = "YEARLY";
+                ApplyRelative(rule, days.Count > 0 ? days : [local.DayOfWeek], ordinal);
+                rule.ByMonth = [monthIndex > 0 ? monthIndex : local.Month];
+                break;
+            default:
+                rule.Freq = "YEARLY";
+                rule.ByMonthDay = [monthDay];
+                rule.ByMonth = [monthIndex > 0 ? monthIndex : local.Month];
+                break;
+        }
+
+        if (EwsXml.Child(recurrence, "NumberedRecurrence") is { } numbered
+            && int.TryParse(EwsXml.Val(numbered, "NumberOfOccurrences"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var count) && count > 0)
+        {
+            rule.Count = count;
+        }
+        else if (EwsXml.Child(recurrence, "EndDateRecurrence") is { } ended
+            && DateTime.TryParse(EwsXml.Val(ended, "EndDate")[..Math.Min(10, EwsXml.Val(ended, "EndDate").Length)],
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var endDate))
+        {
+            rule.Until = isDate
+                ? new ICalDateTime(endDate.Date, true, false, null)
+                : new ICalDateTime(TimeZoneInfo.ConvertTimeToUtc(
+                    DateTime.SpecifyKind(endDate.Date.AddDays(1).AddSeconds(-1), DateTimeKind.Unspecified), tz), false, true, null);
+        }
+        return rule;
+    }
+
     private static string DayGroup(List<DayOfWeek> days)
     {
         var set = days.ToHashSet();
