@@ -132,7 +132,7 @@ public sealed partial class MailDeliveryPipeline
                 authenticatedSender,
                 senderPeekDomain,
                 peekTenant,
-                cancellationToken: ct).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
                 return outboundDecision.IsTemporary
@@ -156,7 +156,7 @@ public sealed partial class MailDeliveryPipeline
                 null,
                 sentDomain,
                 sentTenant,
-                cancellationToken: ct).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
             if (!outboundDecision.Allowed)
             {
                 return outboundDecision.IsTemporary
