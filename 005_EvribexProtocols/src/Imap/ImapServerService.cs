@@ -1544,10 +1544,14 @@ public sealed partial class ImapServerService : BackgroundService
         return mailboxName.Equals(pattern, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>ENVELOPE addresses need a domain, so a bare word is not read as a mailbox.</summary>
+    private static readonly MimeKit.ParserOptions EnvelopeAddressOptions = new() { AllowAddressesWithoutDomain = false };
+
     private static string FormatAddressListEnvelope(string? rawAddr)
     {
-        // Unparsable or blank input gives NIL rather than an empty list.
-        if (string.IsNullOrWhiteSpace(rawAddr) || !MimeKit.InternetAddressList.TryParse(rawAddr, out var list))
+        // Unparsable or blank input, or an address without a domain, gives NIL rather than an
+        // empty list.
+        if (string.IsNullOrWhiteSpace(rawAddr) || !MimeKit.InternetAddressList.TryParse(EnvelopeAddressOptions, rawAddr, out var list))
             return "NIL";
 
         // Only mailboxes are rendered; a list with none gives NIL.
@@ -1557,8 +1561,7 @@ public sealed partial class ImapServerService : BackgroundService
         var sb = new StringBuilder("(");
         foreach (var mb in mailboxes)
         {
-            // An address without '@', or starting with it, goes whole into the mailbox field with
-            // an empty host.
+            // An address starting with '@' goes whole into the mailbox field with an empty host.
             var atIdx = mb.Address.IndexOf('@');
             var localPart = atIdx > 0 ? mb.Address[..atIdx] : mb.Address;
             var domain = atIdx > 0 ? mb.Address[(atIdx + 1)..] : "";

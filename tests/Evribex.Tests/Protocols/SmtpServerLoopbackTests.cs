@@ -46,6 +46,8 @@ public sealed class SmtpServerFixture : IAsyncLifetime
             ["Smtp:SubmissionPort"] = "-1",
             ["Smtp:TarpitDelayMs"] = "0",
             ["Smtp:OutboundWorkerEnabled"] = "false",
+            // sender.example has no DNS here, so the sender-domain callout is off.
+            ["AntiSpam:ActiveDefense:Global:SenderReachabilityCallout"] = "false",
         }).Build();
 
         var services = new ServiceCollection();
