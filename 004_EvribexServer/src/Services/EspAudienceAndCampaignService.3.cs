@@ -374,12 +374,12 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         if (unsubscribeAllMarketing || nextUnsubTopics.Count > 0)
         {
             await _webhooks.PublishAsync(new WebhookEvent(
-                Id: WebhookService.EventId($"prefs:{inspected.TenantId:N}:{inspected.Email}:{now.UtcTicks}"),
-                Type: "audience.unsubscribed",
-                OccurredAtUtc: now,
-                TenantId: inspected.TenantId,
-                DomainIds: Array.Empty<Guid>(),
-                Data: new
+                WebhookService.EventId($"prefs:{inspected.TenantId:N}:{inspected.Email}:{now.UtcTicks}"),
+                "audience.unsubscribed",
+                now,
+                inspected.TenantId,
+                Array.Empty<Guid>(),
+                new
                 {
                     email = inspected.Email,
                     unsubscribeAll = unsubscribeAllMarketing,
