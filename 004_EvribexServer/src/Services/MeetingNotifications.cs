@@ -33,10 +33,10 @@ public static class MeetingNotifications
         if (calendars is null)
         {
             // No calendar service — fall back to exact match.
-            return organizer.Value.email.Equals(owner.Name, StringComparison.OrdinalIgnoreCase);
+            return organizer.Value.Email.Equals(owner.Name, StringComparison.OrdinalIgnoreCase);
         }
         var mine = await calendars.MyAddressesAsync(owner, ct);
-        return mine.Contains(organizer.Value.email.ToLowerInvariant());
+        return mine.Contains(organizer.Value.Email.ToLowerInvariant());
     }
 
     /// <summary>
@@ -89,8 +89,8 @@ public static class MeetingNotifications
 
         // Only the organiser mails out — else every accepting attendee's client re-fires on the
         // attendee's own PUT. Checked against any of the owner's addresses, not the exact one.
-        var organizerStamp = CalendarEventFields.GetOrganizer(master: after.Master!);
-        if (organizerStamp is not null && !mine.Contains(organizerStamp.Value.email.ToLowerInvariant()))
+        var organizerStamp = CalendarEventFields.GetOrganizer(after.Master!);
+        if (organizerStamp is not null && !mine.Contains(organizerStamp.Value.Email.ToLowerInvariant()))
         {
             return null;
         }
@@ -182,7 +182,7 @@ public static class MeetingNotifications
         {
             await mailer.SendRequestAsync(
                 owner,
-                fromEmail: owner.Name.ToLowerInvariant(),
+                fromAddress: owner.Name.ToLowerInvariant(),
                 cal,
                 plan.Requests,
                 isUpdate: plan.IsUpdate,
@@ -195,10 +195,10 @@ public static class MeetingNotifications
         {
             await mailer.SendCancelAsync(
                 owner,
-                fromEmail: owner.Name.ToLowerInvariant(),
+                fromAddress: owner.Name.ToLowerInvariant(),
                 cal,
                 plan.Cancels,
-                recurrenceId: plan.Rid,
+                recurrenceIdUtc: plan.Rid,
                 mailCtx,
                 ct,
                 actor);
@@ -227,10 +227,10 @@ public static class MeetingNotifications
         }
         await mailer.SendCancelAsync(
             owner,
-            fromEmail: owner.Name.ToLowerInvariant(),
+            fromAddress: owner.Name.ToLowerInvariant(),
             cal,
             recipients,
-            recurrenceId: rid,
+            recurrenceIdUtc: rid,
             mailCtx,
             ct,
             Delegate(owner, actingUser));

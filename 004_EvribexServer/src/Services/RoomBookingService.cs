@@ -48,12 +48,12 @@ public sealed class RoomBookingService : IResourceBookingHandler
         // Organiser must appear among the From or Sender mailboxes (lower-cased), so a message
         // cannot book on behalf of an organiser it did not come from.
         var senders = mime.From.Mailboxes.Concat(sender).Select(m => m.Address.ToLowerInvariant()).ToHashSet();
-        if (!senders.Contains(organizer.Value.Address))
+        if (!senders.Contains(organizer.Value.Email))
         {
             return;
         }
 
-        var organizerAccount = await _store.GetPrincipalByAddressAsync(organizer.Value.Address, ct).ConfigureAwait(false);
+        var organizerAccount = await _store.GetPrincipalByAddressAsync(organizer.Value.Email, ct).ConfigureAwait(false);
         if (organizerAccount is null || organizerAccount.TenantId != room.TenantId)
         {
             return;
@@ -78,7 +78,7 @@ public sealed class RoomBookingService : IResourceBookingHandler
                 // A cancel is only applied when the stored copy has the same organiser, so one
                 // organiser cannot cancel another's booking.
                 var keep = current?.Master is { } currentMaster ? CalendarEventFields.GetOrganizer(currentMaster) : null;
-                if (keep is null || keep.Value.Address != organizer.Value.Address)
+                if (keep is null || keep.Value.Email != organizer.Value.Email)
                 {
                     return;
                 }
@@ -125,7 +125,7 @@ public sealed class RoomBookingService : IResourceBookingHandler
         }
 
         var merged = CalendarStore.MergeRequest(current2, incoming);
-        var decision = await DecideAsync(room, col, merged, organizer.Value.Address, ct).ConfigureAwait(false);
+        var decision = await DecideAsync(room, col, merged, organizer.Value.Email, ct).ConfigureAwait(false);
         var accepted = decision.Accepted;
         var reason = decision.Reason;
         var partstat = accepted ? "ACCEPTED" : "DECLINED";
@@ -161,7 +161,7 @@ public sealed class RoomBookingService : IResourceBookingHandler
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _logger.LogWarning(ex, "Room {Room} could not answer {Organizer}.", room.Name, organizer.Value.Address);
+            _logger.LogWarning(ex, "Room {Room} could not answer {Organizer}.", room.Name, organizer.Value.Email);
         }
     }
 
