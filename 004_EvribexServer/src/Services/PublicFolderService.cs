@@ -588,7 +588,7 @@ public sealed class PublicFolderService : BackgroundService,
                 IReadOnlyList<MailMessageMeta> msgs =
                     await _store.ListMessagesInMailboxAsync(mb.Id, includeDeleted: false, ct).ConfigureAwait(false);
                 foreach (MailMessageMeta m in msgs)
-                    await _store.SoftDeleteOrExpungeAsync(m.Id, hard: false, ct).ConfigureAwait(false);
+                    await _store.SoftDeleteOrExpungeAsync(m.Id, hardDelete: false, ct).ConfigureAwait(false);
                 // The mailbox keeps its Id but leaves the tree under a name built from that Id.
                 // This frees its old path for a new folder of the same name.
                 await _store.UpsertMailboxAsync(mb with

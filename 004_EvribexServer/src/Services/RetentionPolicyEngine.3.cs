@@ -85,14 +85,14 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 return new SingleItemOutcome("AlreadySoftDeleted", null, false, false);
             }
 
-            await _store.SoftDeleteOrExpungeAsync(current.Id, hardExpunge: false, ct).ConfigureAwait(false);
+            await _store.SoftDeleteOrExpungeAsync(current.Id, hardDelete: false, ct).ConfigureAwait(false);
             _bus.Publish(new MessageExpungedEvent(current.PrincipalId, current.MailboxId, current.Uid, current.ModSeq));
             return new SingleItemOutcome("SoftDeleted", null, false, false);
         }
 
         if (rule.Action == RetentionAction.HardPurge)
         {
-            await _store.SoftDeleteOrExpungeAsync(current.Id, hardExpunge: true, ct).ConfigureAwait(false);
+            await _store.SoftDeleteOrExpungeAsync(current.Id, hardDelete: true, ct).ConfigureAwait(false);
 
             // If the database WORM guard retained the row, do not cascade — physical
             // blob deletion would strand a surviving mail row pointing at a missing blob.
