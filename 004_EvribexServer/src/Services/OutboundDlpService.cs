@@ -450,7 +450,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 await AppendAuditAsync(new DlpAuditEntry(
                     NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, recips, subject, channelName,
                     DlpAction.Allow, encryptionSatisfied ? "AllowedEncrypted" : "Allowed", scan.Findings,
-                    Note: encryptionSatisfied ? "Message satisfied RequireEncryption rule via S/MIME or OpenPGP." : null), ct).ConfigureAwait(false);
+                    Detail: encryptionSatisfied ? "Message satisfied RequireEncryption rule via S/MIME or OpenPGP." : null), ct).ConfigureAwait(false);
                 return new DlpEnforcementResult(true, DlpAction.Allow, false, false, scan.Findings, scan.TriggeredRuleIds,
                     null, null, null, null, null, encryptionSatisfied);
 
@@ -462,7 +462,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 await AppendAuditAsync(new DlpAuditEntry(
                     NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, recips, subject, channelName,
                     DlpAction.Warn, "Warned", scan.Findings,
-                    Note: $"Message allowed with DLP warning ({scan.Findings.Count} redacted finding(s))."), ct).ConfigureAwait(false);
+                    Detail: $"Message allowed with DLP warning ({scan.Findings.Count} redacted finding(s))."), ct).ConfigureAwait(false);
                 return new DlpEnforcementResult(true, DlpAction.Warn, false, false, scan.Findings, scan.TriggeredRuleIds,
                     null, null, null, null, null, encryptionSatisfied);
 
@@ -479,7 +479,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                     DlpAction.RequireEncryption,
                     "BlockedEncryptionRequired",
                     scan.Findings,
-                    Note: encMsg), ct).ConfigureAwait(false);
+                    Detail: encMsg), ct).ConfigureAwait(false);
 
                 // RequireEncryption is treated as a block for unprotected mail. The
                 // "BlockedEncryptionRequired" outcome is what GetStats counts under blocked.
@@ -505,7 +505,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 var blockMsg = BuildUserErrorMessage(DlpAction.Block, scan.Findings);
                 await AppendAuditAsync(new DlpAuditEntry(
                     NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, recips, subject, channelName,
-                    DlpAction.Block, "Blocked", scan.Findings, Note: blockMsg), ct).ConfigureAwait(false);
+                    DlpAction.Block, "Blocked", scan.Findings, Detail: blockMsg), ct).ConfigureAwait(false);
                 PublishServerEvent($"Smart-DLP blocked outbound mail from {senderEmail} ({scan.Findings.Count} redacted finding(s)).", sender?.TenantId);
                 return new DlpEnforcementResult(
                     Allowed: false,
@@ -539,7 +539,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             await AppendAuditAsync(new DlpAuditEntry(
                 NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
                 DlpAction.SecureShare, "BlockedSecureShareUnavailable", scan.Findings,
-                Note: "Smart-DLP erfordert Encrypted File Share, aber der SecureShare-Dienst ist nicht verfuegbar."), ct).ConfigureAwait(false);
+                Detail: "Smart-DLP erfordert Encrypted File Share, aber der SecureShare-Dienst ist nicht verfuegbar."), ct).ConfigureAwait(false);
             return new DlpEnforcementResult(false, DlpAction.SecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
                 ErrorCode: "dlp_secureshare_unavailable",
                 ErrorMessage: "Smart-DLP erfordert Encrypted File Share, aber der SecureShare-Dienst ist nicht verfuegbar.");
@@ -613,7 +613,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             var failMsg = conversion.ErrorMessage ?? "Automatische Konvertierung in Encrypted File Share fehlgeschlagen.";
             await AppendAuditAsync(new DlpAuditEntry(
                 NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-                DlpAction.SecureShare, "BlockedSecureShareFailed", scan.Findings, Note: failMsg), ct).ConfigureAwait(false);
+                DlpAction.SecureShare, "BlockedSecureShareFailed", scan.Findings, Detail: failMsg), ct).ConfigureAwait(false);
             return new DlpEnforcementResult(false, DlpAction.SecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
                 ErrorCode: "dlp_secureshare_failed", ErrorMessage: failMsg);
         }
@@ -644,7 +644,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
             DlpAction.SecureShare, "ConvertedToSecureShare", scan.Findings,
             SecureShareTransferId: conversion.TransferId,
-            Note: $"Converted {filesToProtect.Count} file(s) to Encrypted File Share transfer {conversion.TransferId}."), ct).ConfigureAwait(false);
+            Detail: $"Converted {filesToProtect.Count} file(s) to Encrypted File Share transfer {conversion.TransferId}."), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP converted outbound mail from {senderEmail} into Encrypted File Share transfer {conversion.TransferId}.", sender?.TenantId);
 
         // Allowed is true with ModifiedMime set, so the caller must send this rewritten mime
@@ -716,7 +716,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         var msg = BuildUserErrorMessage(DlpAction.QuarantineForApproval, scan.Findings) + $" (ID: {pendingId})";
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-            DlpAction.QuarantineForApproval, "QuarantinedForApproval", scan.Findings, PendingApprovalId: pendingId, Note: msg), ct).ConfigureAwait(false);
+            DlpAction.QuarantineForApproval, "QuarantinedForApproval", scan.Findings, PendingApprovalId: pendingId, Detail: msg), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP quarantined outbound mail from {senderEmail} pending approval ({pendingId}).", sender?.TenantId);
 
         return new DlpEnforcementResult(
@@ -835,8 +835,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, entry.TenantId, entry.SenderEmail, entry.ExternalRecipients, entry.Subject,
             entry.Channel, DlpAction.QuarantineForApproval, "ApprovalReleased", entry.Findings,
-            PendingApprovalId: entry.PendingId, ApproverEmail: reviewerEmail.Trim().ToLowerInvariant(),
-            Note: string.IsNullOrWhiteSpace(note) ? "Freigegeben und an Outbound-Queue uebergeben." : note.Trim()), ct).ConfigureAwait(false);
+            PendingApprovalId: entry.PendingId, ActorEmail: reviewerEmail.Trim().ToLowerInvariant(),
+            Detail: string.IsNullOrWhiteSpace(note) ? "Freigegeben und an Outbound-Queue uebergeben." : note.Trim()), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP approval {entry.PendingId} approved by {reviewerEmail}.", entry.TenantId);
         return (true, null, null, summary);
     }
@@ -888,8 +888,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, entry.TenantId, entry.SenderEmail, entry.ExternalRecipients, entry.Subject,
             entry.Channel, DlpAction.QuarantineForApproval, "ApprovalRejected", entry.Findings,
-            PendingApprovalId: entry.PendingId, ApproverEmail: reviewerEmail.Trim().ToLowerInvariant(),
-            Note: entry.ReviewNote), ct).ConfigureAwait(false);
+            PendingApprovalId: entry.PendingId, ActorEmail: reviewerEmail.Trim().ToLowerInvariant(),
+            Detail: entry.ReviewNote), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP approval {entry.PendingId} rejected by {reviewerEmail}.", entry.TenantId);
         return (true, null, null, summary);
     }

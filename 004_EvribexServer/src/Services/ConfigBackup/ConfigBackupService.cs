@@ -1619,7 +1619,7 @@ public sealed partial class ConfigBackupService
             else if (x != y)
             {
                 changes.Add(new ConfigBackupItemChange("sieve", "update", key,
-                    ChangedPaths: [.. (x!.SieveSource != y!.SieveSource ? new[] { "script" } : []), .. (x.Active != y.Active ? new[] { "active" } : [])]));
+                    Fields: [.. (x!.SieveSource != y!.SieveSource ? new[] { "script" } : []), .. (x.Active != y.Active ? new[] { "active" } : [])]));
             }
         }
 
@@ -1645,15 +1645,15 @@ public sealed partial class ConfigBackupService
             var inAfter = db.TryGetValue(key, out var y);
             if (!inBefore)
             {
-                changes.Add(new ConfigBackupItemChange(section, "create", ident, Detail: "secret"));
+                changes.Add(new ConfigBackupItemChange(section, "create", ident, Note: "secret"));
             }
             else if (!inAfter)
             {
-                changes.Add(new ConfigBackupItemChange(section, "delete", ident, Detail: "secret"));
+                changes.Add(new ConfigBackupItemChange(section, "delete", ident, Note: "secret"));
             }
             else if (x != y)
             {
-                changes.Add(new ConfigBackupItemChange(section, "update", ident, Detail: "secret"));
+                changes.Add(new ConfigBackupItemChange(section, "update", ident, Note: "secret"));
             }
         }
 
@@ -2045,7 +2045,7 @@ public sealed partial class ConfigBackupService
 
             set.Resources.Remove(r);
             result.Changes.Add(new ConfigBackupItemChange("config:" + cac.ByKind[r.Kind].Area, "skipped", r.Kind + " " + r.Name,
-                Detail: "revoked or deleted since the backup"));
+                Note: "revoked or deleted since the backup"));
         }
 
         var options = new ConfigRunOptions(Prune: req.Prune, Force: req.Force, Areas: areas, TenantScope: scope);
@@ -2090,7 +2090,7 @@ public sealed partial class ConfigBackupService
                 "config:" + cac.ByKind[ch.Kind].Area,
                 ch.Action.ToString().ToLowerInvariant(),
                 ch.Kind + " " + ch.Name,
-                ChangedPaths: ch.Fields.Select(f => f.Path).ToList()));
+                Fields: ch.Fields.Select(f => f.Path).ToList()));
         }
 
         // A real apply has already failed above on errors. A preview reports the whole plan first
@@ -2120,7 +2120,7 @@ public sealed partial class ConfigBackupService
                 // domain. The key itself is only written on a later restore, once the domain
                 // exists.
                 result.Changes.Add(new ConfigBackupItemChange("dkim", planned.Contains(ConfigFormat.KeyOf("Domain", name)) ? "create" : "skipped", name,
-                    Detail: planned.Contains(ConfigFormat.KeyOf("Domain", name)) ? "after the domain is created" : "domain does not exist"));
+                    Note: planned.Contains(ConfigFormat.KeyOf("Domain", name)) ? "after the domain is created" : "domain does not exist"));
                 continue;
             }
 
@@ -2159,7 +2159,7 @@ public sealed partial class ConfigBackupService
                 diffs.Add("mode");
             }
 
-            result.Changes.Add(new ConfigBackupItemChange("dkim", "update", name, ChangedPaths: diffs, Detail: "check the DNS records if the selectors changed"));
+            result.Changes.Add(new ConfigBackupItemChange("dkim", "update", name, Fields: diffs, Note: "check the DNS records if the selectors changed"));
             if (!dryRun)
             {
                 // A null selector or signing mode in the backup keeps the current one, but the
@@ -2202,7 +2202,7 @@ public sealed partial class ConfigBackupService
                 var accountKey = ConfigFormat.KeyOf("Account", account);
                 var create = planned.Contains(accountKey);
                 result.Changes.Add(new ConfigBackupItemChange("passwords", create ? "create" : "skipped", account,
-                    Detail: create ? "after the account is created" : "account does not exist"));
+                    Note: create ? "after the account is created" : "account does not exist"));
                 continue;
             }
 
@@ -2233,7 +2233,7 @@ public sealed partial class ConfigBackupService
                 diffs.Add("totp");
             }
 
-            result.Changes.Add(new ConfigBackupItemChange("passwords", "update", account, ChangedPaths: diffs));
+            result.Changes.Add(new ConfigBackupItemChange("passwords", "update", account, Fields: diffs));
             if (!dryRun)
             {
                 await store.UpsertPrincipalAsync(p with { PasswordPhc = target.PasswordPhc, TotpSecret = target.TotpSecret }, ct);
@@ -2255,7 +2255,7 @@ public sealed partial class ConfigBackupService
             if (p is null || p.DeletedAtUtc is not null || !IsUserType(p))
             {
                 var create = planned.Contains(ConfigFormat.KeyOf("Account", s.Account));
-                result.Changes.Add(new ConfigBackupItemChange("sieve", create ? "create" : "skipped", item, Detail: create ? "after the account is created" : "account does not exist"));
+                result.Changes.Add(new ConfigBackupItemChange("sieve", create ? "create" : "skipped", item, Note: create ? "after the account is created" : "account does not exist"));
                 continue;
             }
 
@@ -2301,7 +2301,7 @@ public sealed partial class ConfigBackupService
             if (!revokedSince && !reactivateRevoked)
             {
                 result.Changes.Add(new ConfigBackupItemChange("api-keys", "skipped", backup.Name,
-                    Detail: "revoked or deleted since the backup; set reactivateRevokedKeys to bring it back"));
+                    Note: "revoked or deleted since the backup; set reactivateRevokedKeys to bring it back"));
                 continue;
             }
 
@@ -2325,8 +2325,8 @@ public sealed partial class ConfigBackupService
             }
 
             result.Changes.Add(new ConfigBackupItemChange("api-keys",
-                live is null ? "create" : "update", backup.Name, ChangedPaths: tokens.Count > 0 ? new[] { "token" } : null,
-                Detail: revokedSince ? null : "reactivated"));
+                live is null ? "create" : "update", backup.Name, Fields: tokens.Count > 0 ? new[] { "token" } : null,
+                Note: revokedSince ? null : "reactivated"));
             if (dryRun)
             {
                 continue;
@@ -2371,7 +2371,7 @@ public sealed partial class ConfigBackupService
             }
 
             result.Changes.Add(new ConfigBackupItemChange("tls-certificates", live is null ? "create" : "update", c.DomainName,
-                Detail: $"valid until {c.NotAfterUtc:yyyy-MM-dd}"));
+                Note: $"valid until {c.NotAfterUtc:yyyy-MM-dd}"));
             if (!dryRun)
             {
                 await store.UpsertTlsCertificateAsync(c, ct);
@@ -2415,7 +2415,7 @@ public sealed partial class ConfigBackupService
                 return;
             }
 
-            result.Changes.Add(new ConfigBackupItemChange(section, current is null ? "create" : "update", rel, Detail: "applied at the next start"));
+            result.Changes.Add(new ConfigBackupItemChange(section, current is null ? "create" : "update", rel, Note: "applied at the next start"));
             staged[rel] = data;
             // The hash of the live file at staging time, or empty when it is absent, is what
             // start-up compares against. A file edited later, or created later, is then kept.
