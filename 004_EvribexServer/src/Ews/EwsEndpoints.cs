@@ -123,7 +123,7 @@ public static partial class EwsEndpoints
         // with the first body bytes.
         http.Response.StatusCode = status;
         http.Response.ContentType = "text/xml; charset=utf-8";
-        await http.Response.Body.WriteAsync(doc.ToBytes(), http.RequestAborted);
+        await http.Response.Body.WriteAsync(EwsXml.ToBytes(doc), http.RequestAborted);
     }
 
     static string Summarize(XElement response)

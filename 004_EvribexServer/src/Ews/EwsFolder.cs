@@ -47,9 +47,9 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
         // Administrator covers every change kind, with no Delete or Write flag needed alongside
         // it.
         if (Rights.HasFlag(SharePermissions.Administrator)) return true;
-        // Mutate changes need the Delete right and every other change kind needs Write, so holding
-        // only Delete still refuses non-Mutate changes.
-        return change == EwsHierarchyChange.Mutate
+        // Modify changes (rename, move, delete) need the Delete right and every other change kind
+        // needs Write, so holding only Delete still refuses a Create.
+        return change == EwsHierarchyChange.Modify
             ? Rights.HasFlag(SharePermissions.Delete)
             : Rights.HasFlag(SharePermissions.Write);
     }

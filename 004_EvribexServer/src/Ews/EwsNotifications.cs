@@ -11,6 +11,53 @@ public static class EwsNotifications
     static readonly HashSet<string> KnownEventTypes = new(StringComparer.Ordinal)
     { "NewMailEvent", "CreatedEvent", "ModifiedEvent", "DeletedEvent", "MovedEvent", "CopiedEvent", "FreeBusyChangedEvent" };
 
+    /// <summary>
+    /// Subscribe: a pull or streaming subscription on the named folders (or all of them) for the
+    /// named event types; a pull subscription answers with its starting watermark.
+    /// </summary>
+    public static async Task<XElement> SubscribeAsync(EwsContext ctx, XElement req)
+    {
+        var request = req.Elements().FirstOrDefault(e => e.Name.LocalName is "PullSubscriptionRequest"
+            or "StreamingSubscriptionRequest" or "PushSubscriptionRequest");
+        if (request is null || request.Name.LocalName == "PushSubscriptionRequest")
+            return EwsSoap.Response("Subscribe", EwsSoap.Error("Subscribe", "ErrorInvalidSubscriptionRequest",
+                "Only pull and streaming subscriptions are supported."));
+        bool streaming = request.Name.LocalName == "StreamingSubscriptionRequest";
+
+        HashSet<string>? folders = null;
+        if (EwsXml.Attr(request, "SubscribeToAllFolders") != "true")
+        {
+            folders = new HashSet<string>(StringComparer.Ordinal);
+            try
+            {
+                foreach (var folderRef in EwsXml.Child(request, "FolderIds")?.Elements() ?? [])
+                {
+                    var folder = await EwsFolders.ResolveAsync(ctx, folderRef);
+                    if (!folder.CanRead) throw EwsError.AccessDenied();
+                    folders.Add(EwsIds.FolderId(folder.Key));
+                }
+            }
+            catch (EwsError e)
+            {
+                return EwsSoap.Response("Subscribe", EwsSoap.FromError("Subscribe", e));
+            }
+        }
+        var eventTypes = new HashSet<string>(
+            EwsXml.Children(EwsXml.Child(request, "EventTypes"), "EventType").Select(e => e.Value.Trim() + "Event")
+                .Where(KnownEventTypes.Contains), StringComparer.Ordinal);
+        if (eventTypes.Count == 0)
+            return EwsSoap.Response("Subscribe", EwsSoap.Error("Subscribe", "ErrorInvalidSubscriptionRequest",
+                "No known event type was requested."));
+        // Pull subscriptions expire after their Timeout minutes (1..1440) without a GetEvents;
+        // streaming ones are kept while a connection holds them.
+        int minutes = int.TryParse(EwsXml.Val(request, "Timeout"), out var t) ? Math.Clamp(t, 1, 1440) : 30;
+        var sub = ctx.Service<EwsSubscriptionManager>().Create(ctx.User.Id, folders!, eventTypes, streaming,
+            TimeSpan.FromMinutes(minutes));
+        var content = new List<object> { new XElement(M + "SubscriptionId", sub.Id) };
+        if (!streaming) content.Add(new XElement(M + "Watermark", EwsSubscriptionManager.Watermark(sub.LastWatermark)));
+        return EwsSoap.Response("Subscribe", EwsSoap.Success("Subscribe", content.ToArray()));
+    }
+
     public static Task<XElement> UnsubscribeAsync(EwsContext ctx, XElement req)
     {
         var manager = ctx.Service<EwsSubscriptionManager>();
