@@ -7,7 +7,7 @@ namespace Evribex.Server.Ews;
 /// A folder as EWS sees it, optionally backed by a DavCollection.
 /// </summary>
 public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbox,
-    DavCollection? Collection, SharePermissions Rights, string DisplayName, string Distinguished)
+    DavCollection? Collection, SharePermissions Rights, string DisplayName, string Distinguished = "")
 {
     /// <summary>
     /// The id comes only from Key, so folders with equal keys share an id.

@@ -412,9 +412,9 @@ public static class EwsItemWrites
         long chars)
     {
         var violation = await DavResourceLimits.CheckPutAsync(ctx.Store, owner, collectionId, existing, chars, ctx.Ct);
-        // TooLarge reports the per-object limit of 16,777,216; every other violation means the
+        // ResourceTooLarge reports the per-object limit of 16,777,216; every other violation means the
         // owner's groupware storage is full.
-        if (violation == DavLimitViolation.TooLarge)
+        if (violation == DavLimitViolation.ResourceTooLarge)
             throw new EwsError("ErrorMessageSizeExceeded",
                 $"The item exceeds {16777216} octets.");
         if (violation != DavLimitViolation.None)
@@ -464,7 +464,7 @@ public static class EwsItemWrites
         // values skipped.
         var secondary = string.Join(" · ", new[] { contact.Emails.FirstOrDefault()?.Value,
             contact.Organization, contact.Phones.FirstOrDefault()?.Value }.Where(s => !string.IsNullOrEmpty(s)));
-        var raw = contact.ToVCard(existingRawData: existing?.RawData, prodId: "-//Evribex//EWS CardDAV 1.4//DE");
+        var raw = contact.ToVCard(existingRaw: existing?.RawData, prodId: "-//Evribex//EWS CardDAV 1.4//DE");
         await EnsureDavLimitsAsync(ctx, folder.Owner, col.Id, existing, raw.Length);
         var (_, saved) = await ctx.Store.PutDavItemAsync(new DavResourceItem
         {
@@ -1250,7 +1250,7 @@ public static class EwsItemWrites
         if (stored is null) return null;
         ctx.Bus.Publish(new MessageExpungedEvent(meta.PrincipalId, meta.MailboxId, meta.Uid, meta.ModSeq));
         ctx.Bus.Publish(new MessageArrivedEvent(stored.PrincipalId, stored.MailboxId, stored.Id, stored.Uid,
-            stored.Subject, stored.FromAddress, stored.SizeBytes, Seen: false));
+            stored.Subject, stored.FromAddress, stored.SizeBytes, Delivered: false));
         return stored;
     }
 

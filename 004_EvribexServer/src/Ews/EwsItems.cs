@@ -231,9 +231,9 @@ public static class EwsItems
                     try { headersOnly = await HeaderList.LoadAsync(hs, ctx.Ct); }
                     catch (FormatException) { headersOnly = null; }
             }
-            // ReadFlag is set only outside find mode.
+            // The body is included only outside find mode.
             EwsMessageShape msgShape = new(shape.IncludeMime, shape.BodyType,
-                ReadFlag: !shape.FindMode, WantHeaders: shape.Wanted == null || shape.Wanted.Contains("InternetMessageHeaders"));
+                IncludeBody: !shape.FindMode, IncludeHeaders: shape.Wanted == null || shape.Wanted.Contains("InternetMessageHeaders"));
             return ("Message", EwsMessageMapper.ToEws(meta, mime, raw, parentId, await ctx.MyAddressesAsync(), msgShape,
                 ctx.Is2013OrLater, extXml, headersOnly));
         }
@@ -257,10 +257,10 @@ public static class EwsItems
                     if (ov != null && cal.GetTimes(ov) is { } t)
                     {
                         component = ov;
-                        occurrence = new EventOccurrence(t.S, t.E, t.A, recId, ov, true);
+                        occurrence = new EventOccurrence(t.Start, t.End, t.AllDay, recId, ov, true);
                     }
                     else if (cal.GetTimes(component) is { } m)
-                        occurrence = new EventOccurrence(recId, recId + (m.E - m.S), m.A, recId, component, false);
+                        occurrence = new EventOccurrence(recId, recId + (m.End - m.Start), m.AllDay, recId, component, false);
                 }
                 // Keep the series id stable when the client opened an occurrence.
                 var seriesKey = item.Key.Master;

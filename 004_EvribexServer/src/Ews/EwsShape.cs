@@ -10,7 +10,7 @@ namespace Evribex.Server.Ews;
 public static class EwsShape
 {
     /// <summary>null = all properties; otherwise the element-name set wanted.</summary>
-    public static HashSet<string>? Wanted(XElement? shape, IEnumerable<string> defaults, IEnumerable<string> idOnly)
+    public static HashSet<string>? Wanted(XElement? shape, IEnumerable<string> defaults, params IEnumerable<string> idOnly)
     {
         var baseShape = EwsXml.Val(shape, "BaseShape");
         // AllProperties means no filtering at all, and AdditionalProperties is ignored.
