@@ -391,7 +391,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         CalendarObject? cancelCal = schedule ? CalendarObject.Parse(obj.Primary.RawData) : null;
         // The send-right check runs only when the cancellation has recipients. An event with no
         // recipients is deleted without that right.
-        if (cancelCal is not null && (await MeetingNotifications.CancelOnDeleteRecipientsAsync(agia!, view.Owner, cancelCal, ct: ctx.Ct).ConfigureAwait(false)).Count > 0)
+        if (cancelCal is not null && (await MeetingNotifications.CancelOnDeleteRecipientsAsync(_calendars, view.Owner, cancelCal, ct: ctx.Ct).ConfigureAwait(false)).Count > 0)
         {
             if (!await MaySendForOwnerAsync(view, ctx).ConfigureAwait(false))
             {
@@ -399,7 +399,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
                 // event stays on the server.
                 return SendForOwnerForbidden(view);
             }
-            await MeetingNotifications.SendCancelOnDeleteAsync(agia!, agib!, view.Owner, cancelCal, ctx: MailContext(ctx, cancelCal), ct: ctx.Ct, sender: ctx.User).ConfigureAwait(false);
+            await MeetingNotifications.SendCancelOnDeleteAsync(_calendars, _mailer, view.Owner, cancelCal, ctx: MailContext(ctx, cancelCal), ct: ctx.Ct, sender: ctx.User).ConfigureAwait(false);
         }
         // Every copy is deleted, in each calendar that holds the event.
         foreach ((DavCollectionAccess access, DavResourceItem item) in obj.Copies)

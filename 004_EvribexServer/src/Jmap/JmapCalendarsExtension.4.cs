@@ -4,10 +4,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Calendar;
-using Evribex.Protocols.Dav;
 using Evribex.Protocols.Jmap;
-using Evribex.Storage.Dav;
-using Evribex.Storage.Mail;
 
 namespace Evribex.Server.Jmap;
 

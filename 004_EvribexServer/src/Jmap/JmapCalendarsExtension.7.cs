@@ -95,11 +95,11 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         // Without attendees, neither the organizer check nor any sending happens.
         if (schedule && CalendarEventFields.GetAttendees(calendar.Master).Count > 0)
         {
-            if (!await MeetingNotifications.IsOrganizerAsync(storage, view.Owner,
+            if (!await MeetingNotifications.IsOrganizerAsync(_calendars, view.Owner,
                     calendar, ctx.Ct).ConfigureAwait(false))
                 return (null, JmapJson.SetError("forbidden",
                     "Only the organizer sends invitations for a new event.", null));
-            plan = await MeetingNotifications.PlanAsync(storage, view.Owner, null,
+            plan = await MeetingNotifications.PlanAsync(_calendars, view.Owner, null,
                 calendar, null, ctx.Ct).ConfigureAwait(false);
             // A null plan means nothing is sent, so the send-for-owner permission is checked only
             // when mail would go out.
@@ -142,7 +142,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         bool filterOverrides = JmapJson.Str(args, "recurrenceOverridesAfter") is not null
             || JmapJson.Str(args, "recurrenceOverridesBefore") is not null;
         bool reduce = JmapJson.Bool(args, "reduceParticipants").GetValueOrDefault();
-        var me = await storage.MyAddressesAsync(ctx.User, ctx.Ct).ConfigureAwait(false);
+        var me = await _calendars.MyAddressesAsync(ctx.User, ctx.Ct).ConfigureAwait(false);
 
         var list = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
         foreach (var (id, obj) in view.Events)

@@ -1,14 +1,10 @@
 using Evribex.Core.Domain;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.Jmap;
-using Evribex.Protocols.Webdav;
 using Evribex.Security;
-using Evribex.Security.Authentication;
-using Evribex.Server.Http;
 using Evribex.Server.Services;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using static Evribex.Server.Jmap.JmapGroupwareUtil;
 namespace Evribex.Server.Jmap;
 
 public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExtension {

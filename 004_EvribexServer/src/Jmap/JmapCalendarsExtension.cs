@@ -6,9 +6,7 @@ using Microsoft.Extensions.Logging;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.BusinessFeatures;
 using Evribex.Protocols.Calendar;
-using Evribex.Protocols.Dav;
 using Evribex.Protocols.Jmap;
 using Evribex.Server.Services;
 

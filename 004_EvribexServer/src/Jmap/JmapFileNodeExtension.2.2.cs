@@ -5,14 +5,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Security;
-using Evribex.Server.Auditing;
-using Evribex.Server.Http;
 using Evribex.Server.JmapState;
 using Evribex.Server.Services.Files;
-using Evribex.Server.Storage;
-using Evribex.Server.Web.Files;
 using Evribex.Storage.Abstractions;
 
 namespace Evribex.Server.Jmap;

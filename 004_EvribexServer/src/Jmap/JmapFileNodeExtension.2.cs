@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 
 namespace Evribex.Server.Jmap;

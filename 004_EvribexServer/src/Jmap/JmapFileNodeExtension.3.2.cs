@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Server.Services.Files;
 
@@ -51,7 +52,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         FileNode outNode;
         if (isFolder)
         {
-            outNode = await agif.CreateFolderAsync(Fctx(ctx), t.SpaceId, rel, ctx.Ct).ConfigureAwait(false);
+            outNode = await files.CreateFolderAsync(Fctx(ctx), t.SpaceId, rel, ctx.Ct).ConfigureAwait(false);
             // A folder's modified time is kept in metadata, while a file's goes to the store
             // through the put options.
             if (mod != null)
@@ -73,7 +74,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // given.
             _ = JmapJson.TryParseUtc(mod, out var modified);
             await using var stream = await OpenBlobStreamAsync(bc, ctx.Ct).ConfigureAwait(false);
-            (outNode, _) = await agif.PutAsync(Fctx(ctx), t.SpaceId, rel, stream,
+            (outNode, _) = await files.PutAsync(Fctx(ctx), t.SpaceId, rel, stream,
                     new FilePutOptions(mediaType, null, true, length,
                         mod == null ? null : modified), ctx.Ct).ConfigureAwait(false);
             if (JmapJson.Bool(o, "executable").GetValueOrDefault())
@@ -86,7 +87,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         if (isFolder && o["shareWith"] is JsonObject so && so.Count > 0)
             await ApplyShareWithAsync(t, outNode, so, ctx).ConfigureAwait(false);
         if (isFolder && JmapJson.Bool(o, "isSubscribed") == false)
-            await agii.UpdateAsync(ctx.User.Id, outNode.Id, static e => e.IsSubscribed = false, ctx.Ct).ConfigureAwait(false);
+            await prefs.UpdateAsync(ctx.User.Id, outNode.Id, static e => e.IsSubscribed = false, ctx.Ct).ConfigureAwait(false);
         // The node is read back from the tree, so the caller sees what it holds after the metadata
         // is written.
         return t.All[outNode.Id];
@@ -136,7 +137,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             }
             try
             {
-                await agif.DeleteAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), ctx.Ct).ConfigureAwait(false);
+                await files.DeleteAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), ctx.Ct).ConfigureAwait(false);
                 res.Destroyed.Add(id);
                 // Descendants are reported only when removeChildren is set; otherwise each one
                 // appears through its own entry in the request.
@@ -148,7 +149,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
                 var removed = descendants.Where(d => d.IsFolder).Select(d => d.Id).ToList();
                 if (node.IsFolder)
                     removed.Add(node.Id);
-                await agii.RemoveCollectionsAsync(removed, ctx.Ct).ConfigureAwait(false);
+                await prefs.RemoveCollectionsAsync(removed, ctx.Ct).ConfigureAwait(false);
             }
             catch (FileStorageException x)
             {

@@ -179,7 +179,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		var patch = values
 			.Select(kv => (new FileDeadProperty(PropNs, kv.Key, kv.Value ?? string.Empty), kv.Value == null))
 			.ToList();
-		await agif!.PatchDeadPropertiesAsync(Fctx(ctx), t.SpaceId, t.PathOf(n), patch, ctx.Ct, touch).ConfigureAwait(false);
+		await files!.PatchDeadPropertiesAsync(Fctx(ctx), t.SpaceId, t.PathOf(n), patch, ctx.Ct, touch).ConfigureAwait(false);
 		// The snapshot is updated only after the store patch returns, so a failed patch leaves it
 		// unchanged.
 		foreach (var (name, value) in values)
@@ -189,7 +189,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		}
 		// With touch, the node is re-read so the snapshot picks up what the store changed on the
 		// node itself.
-		if (touch && await agif.Store.GetNodeAsync(n.Id, ctx.Ct).ConfigureAwait(false) is { } fresh)
+		if (touch && await files.Store.GetNodeAsync(n.Id, ctx.Ct).ConfigureAwait(false) is { } fresh)
 			t.Replace(fresh);
 	}
 
@@ -204,7 +204,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		if (!Guid.TryParseExact(fileId, "N", out var nodeId) || !tree.Visible.Contains(nodeId) || tree.All[nodeId].IsFolder)
 			throw new JmapMethodException("invalidArguments", "fileNodeId is not a File of this account.");
 		var all = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
-		foreach (var v in await agif!.Store.ListVersionsAsync(nodeId, ctx.Ct).ConfigureAwait(false))
+		foreach (var v in await files!.Store.ListVersionsAsync(nodeId, ctx.Ct).ConfigureAwait(false))
 		{
 			all[v.Id.ToString("N")] = new JsonObject
 			{
@@ -229,11 +229,11 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		long? size = null;
 		var allowed = false;
 		// At most 50 nodes are checked; the first visible one supplies the served type and size.
-		foreach (var n in await agif!.Store.ListNodesByBlobAsync(owner.Account.Space.Id, sha, 50, ct).ConfigureAwait(false))
+		foreach (var n in await files!.Store.ListNodesByBlobAsync(owner.Account.Space.Id, sha, 50, ct).ConfigureAwait(false))
 			if (owner.Tree.Visible.Contains(n.Id)) { allowed = true; type = n.ContentType; size = n.Size; break; }
 		// Falls back to stored versions, so content kept only in version history stays reachable.
 		if (!allowed)
-			foreach (var v in await agif.Store.ListVersionsByBlobAsync(owner.Account.Space.Id, sha, 50, ct).ConfigureAwait(false))
+			foreach (var v in await files.Store.ListVersionsByBlobAsync(owner.Account.Space.Id, sha, 50, ct).ConfigureAwait(false))
 				if (owner.Tree.Visible.Contains(v.NodeId)) { allowed = true; type = v.ContentType; size = v.Size; break; }
 		// A blob just uploaded to another account may not be referenced by any node yet; the session's
 		// upload registry covers it.
@@ -247,8 +247,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		// This blob is returned as empty content without asking the blob store.
 		if (sha == EmptySha) return new JmapBlobContent([], type);
 		// Content missing from the store yields null, the same result as denied access.
-		if (!await agih!.ExistsAsync(sha, ct).ConfigureAwait(false)) return null;
-		return new JmapBlobContent(c => agih!.OpenReadAsync(sha, c), size, type);
+		if (!await blobs!.ExistsAsync(sha, ct).ConfigureAwait(false)) return null;
+		return new JmapBlobContent(c => blobs!.OpenReadAsync(sha, c), size, type);
 	}
 
 	public async Task<IReadOnlyList<string>> LookupBlobAsync(Principal user, string accountId, string typeName,
@@ -257,7 +257,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 		// Only FileNode lookups are answered; any other type gets an empty list.
 		if (typeName != "FileNode") return [];
 		if (await BlobOwnerAsync(user, accountId, blobId, ct).ConfigureAwait(false) is not { } owner) return [];
-		var nodes = await agif!.Store.ListNodesByBlobAsync(owner.Account.Space.Id, blobId.ToLowerInvariant(), 500, ct)
+		var nodes = await files!.Store.ListNodesByBlobAsync(owner.Account.Space.Id, blobId.ToLowerInvariant(), 500, ct)
 			.ConfigureAwait(false);
 		return nodes.Where(n => owner.Tree.Visible.Contains(n.Id)).Select(n => n.Id.ToString("N")).ToList();
 	}

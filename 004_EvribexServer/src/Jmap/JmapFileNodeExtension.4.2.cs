@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Server.Services.Files;
 

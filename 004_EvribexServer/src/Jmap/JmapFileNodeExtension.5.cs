@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Server.Services.Files;
 
@@ -79,7 +80,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // Only moves in storage when the path actually changes, so a no-op patch does no I/O.
             if (source != target)
             {
-                var (moved, _) = await fops.MoveAsync(Fctx(ctx), t.SpaceId, source, t.SpaceId, target, conflictOverwrite: false, ctx.Ct)
+                var (moved, _) = await files.MoveAsync(Fctx(ctx), t.SpaceId, source, t.SpaceId, target, conflictOverwrite: false, ctx.Ct)
                     .ConfigureAwait(false);
                 // The tree is updated and node rebound, so later steps use the moved path and id.
                 t.Replace(moved);
@@ -120,7 +121,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             {
                 // A mediaType or modified change alone rewrites the file with its own current
                 // content, so the stream must be reopened from storage.
-                body = await fops.OpenReadAsync(ctx.User, node, ct: ctx.Ct).ConfigureAwait(false);
+                body = await files.OpenReadAsync(ctx.User, node, ct: ctx.Ct).ConfigureAwait(false);
                 length = node.Size;
             }
             // A modified value that does not parse as UTC is passed on as null.
@@ -129,7 +130,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // The stream is disposed once the put finishes, also when it throws.
             await using (body)
             {
-                (replaced, _) = await fops.PutAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), body,
+                (replaced, _) = await files.PutAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), body,
                         new FilePutOptions(mt ?? "application/octet-stream", null, false, length, modified), ctx.Ct)
                     .ConfigureAwait(false);
             }

@@ -14,12 +14,6 @@ namespace Evribex.Server.Jmap;
 
 public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSource
 {
-    /// <summary>An invalid argument, caught at the route.</summary>
-    private sealed class InvalidArgsException(string message) : ArgumentException(message);
-
-    private static InvalidArgsException Invalid(string message, params string[] path)
-        => new(path.Length > 0 ? $"{message} ({JmapPointer.Build(path)})" : message);
-
     /// <summary>
     /// The exception message is the set-error type, or "serverError" when none is present.
     /// </summary>
@@ -55,7 +49,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         // Grants store the folder id in "N" form (32 hex digits, no hyphens), so matching must use
         // the same format.
         var resourceId = folder.Id.ToString("N");
-        var existing = _shareGrants.ListGrantsByOwner(ownerId, ShareResourceKind.Folder)
+        var existing = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Folder)
             .Where(g => g.ResourceId == resourceId)
             .ToList();
         // Grants the owner holds on this folder but that are absent from the request are kept in
@@ -65,7 +59,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
 
         foreach (var (granteeId, permissions) in wanted)
         {
-            var result = await _shareGrants.UpsertGrantAsync(
+            var result = await sharing.UpsertGrantAsync(
                 new ShareGrantRequest(ownerId, ShareResourceKind.Folder, resourceId, ShareGranteeKind.User, granteeId, permissions, true),
                 ctx.User, ctx.Ct).ConfigureAwait(false);
             // Upserts already applied stay saved when a later one fails.

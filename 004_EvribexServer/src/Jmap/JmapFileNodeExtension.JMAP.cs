@@ -1,3 +1,4 @@
+using Evribex.Core.Domain;
 using System.Text.Json.Nodes;
 using Evribex.Protocols.Jmap;
 
@@ -5,8 +6,6 @@ namespace Evribex.Server.Jmap;
 
 public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSource
 {
-    private sealed record ChangeSet(List<string> Created, List<string> Updated, List<string> Destroyed, bool HasMore, long NewSeq);
-
     /// <summary>
     /// Every collection starts empty and has no setter, so a request touching no items still yields
     /// six empty collections rather than nulls.
@@ -25,9 +24,4 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
     }
 
     private sealed record SetOptions(bool RemoveChildren, string OnExists);
-
-    private sealed class SetErrorException : Exception
-    {
-        public JsonObject Error { get; }
-    }
 }
