@@ -454,7 +454,7 @@ public static class HttpAuthHelper
                             string refreshed = authService.IssueSession(
                                 sessionPrincipal,
                                 grant.MfaVerified,
-                                expiresIn: stayFor,
+                                lifetime: stayFor,
                                 staySignedIn: true);
                             // This also rewrites the keyring and admin cookies, going through the
                             // non-admin branch of SetSessionCookie.

@@ -54,9 +54,9 @@ public static class ModernHttpAuth
         }
         if (IsOAuthBearer(http, header) && auth.Bearer is not null)
         {
-            var result = await auth.AuthenticateBearerAsync(header[7..].Trim(), protocol: null,
-                requestedResource: scope, remoteAddress: http.Connection.RemoteIpAddress,
-                userAgent: http.Request.Headers.UserAgent.ToString(), ct).ConfigureAwait(false);
+            var result = await auth.AuthenticateBearerAsync(header[7..].Trim(), null,
+                scope, http.Connection.RemoteIpAddress,
+                http.Request.Headers.UserAgent.ToString(), ct).ConfigureAwait(false);
             // Remembered for this request so AppendChallenges adds error="invalid_token" to the
             // Bearer challenge.
             if (!result.Succeeded) http.Items[InvalidTokenItem] = true;
@@ -94,9 +94,9 @@ public static class ModernHttpAuth
             return (null, accept.Error ?? "Kerberos ticket rejected.");
 
         var result = await auth.AuthenticateKerberosAsync(
-            accept.ClientPrincipal, protocol: null, requestedResource: scope,
-            remoteAddress: http.Connection.RemoteIpAddress,
-            userAgent: http.Request.Headers.UserAgent.ToString(), ct).ConfigureAwait(false);
+            accept.ClientPrincipal, null, scope,
+            http.Connection.RemoteIpAddress,
+            http.Request.Headers.UserAgent.ToString(), ct).ConfigureAwait(false);
         if (!result.Succeeded || result.Principal is null)
             return (null, result.FailureReason);
 
