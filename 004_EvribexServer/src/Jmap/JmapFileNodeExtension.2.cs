@@ -128,16 +128,16 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             DateTimeOffset date = default;
             // A date value that is not a string or does not parse leaves parsedDate false, so
             // every date filter with it fails.
-            bool parsedDate = sv is not null && JmapJson.TryParseUtc(sv, ref date);
+            bool parsedDate = sv is not null && JmapJson.TryParseUtc(sv, out date);
             DateTimeOffset propCreated = default, propModified = default, propAccessed = default;
             // The stored "created" property takes precedence over the node's own timestamp.
             // "modified" is read from properties only for folders. "accessed" falls back to the
             // modified time.
-            var created = JmapJson.TryParseUtc(t.Prop(n.Id, "created"), ref propCreated)
+            var created = JmapJson.TryParseUtc(t.Prop(n.Id, "created"), out propCreated)
                 ? propCreated : n.CreatedAtUtc;
-            var modified = n.IsFolder && JmapJson.TryParseUtc(t.Prop(n.Id, "modified"), ref propModified)
+            var modified = n.IsFolder && JmapJson.TryParseUtc(t.Prop(n.Id, "modified"), out propModified)
                 ? propModified : n.ModifiedAtUtc;
-            var accessed = JmapJson.TryParseUtc(t.Prop(n.Id, "accessed"), ref propAccessed)
+            var accessed = JmapJson.TryParseUtc(t.Prop(n.Id, "accessed"), out propAccessed)
                 ? propAccessed : modified;
             // All keys must pass. The "Before" tests are strict, the "After" tests are inclusive,
             // minSize is inclusive and maxSize is exclusive. Folders never satisfy size, mediaType
@@ -294,7 +294,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             DateTimeOffset? DateOf(FileNode n, Func<FileNode, string?> f)
             {
                 DateTimeOffset v = default;
-                return JmapJson.TryParseUtc(f(n), ref v) ? v : null;
+                return JmapJson.TryParseUtc(f(n), out v) ? v : null;
             }
             // A node the walk did not reach gets int.MaxValue, so it sorts after all reached
             // nodes.
@@ -482,7 +482,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         if (!o.TryGetPropertyValue(key, out var node) || node is null) return null;
         string? s = node is JsonValue jv && jv.TryGetValue<string>(out var v) ? v : null;
         DateTimeOffset d = default;
-        if (!JmapJson.TryParseUtc(s, ref d))
+        if (!JmapJson.TryParseUtc(s, out d))
         {
             throw JmapFileNodeExtension.Invalid($"{key} must be a UTCDate.", key);
         }

@@ -11,8 +11,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
     /// <summary>Settles a name clash under a parent folder: a sibling already queued for
     /// destruction in the same batch is destroyed first; otherwise the "onExists" option decides
     /// between failing, taking a numbered free name, or replacing the existing node.</summary>
-    private async Task<string> ResolveNameAsync(Tree t, Guid parentKey, Guid? self, string name,
-        HashSet<string> pendingDestroy, SetOptions opts, SetResult res, JmapCallContext ctx)
+    private async Task<string> ResolveNameAsync(Tree t, Guid parentKey, string name, Guid? self,
+        SetOptions opts, HashSet<string> pendingDestroy, SetResult res, JmapCallContext ctx)
     {
         FileNode? Sibling(string candidate) =>
             t.SiblingsOf(parentKey).FirstOrDefault(n => n.Id != self && string.Equals(n.Name, candidate, StringComparison.Ordinal));

@@ -14,7 +14,7 @@ namespace Evribex.Server.Jmap;
 public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSource
 {
     /// <inheritdoc/>
-    public async Task<IReadOnlyList<JsonObject>?> AccountObjectsAsync(
+    public async Task<IReadOnlyList<JsonObject>?> GetQuotasAsync(
         Principal user, string accountId,
         IReadOnlySet<string>? usingSet, System.Threading.CancellationToken ct)
     {
@@ -24,8 +24,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             return null;
         if (usingSet is not null && !usingSet.Contains(CapFileNode)) return [];
 
-        var limit = await Files.GetQuotaBytesAsync(acct.Space, ct).ConfigureAwait(false);
-        var usage = await Files.GetUsageAsync(acct.Space.Id, ct).ConfigureAwait(false);
+        var limit = await files.GetQuotaBytesAsync(acct.Space, ct).ConfigureAwait(false);
+        var usage = await files.GetUsageAsync(acct.Space.Id, ct).ConfigureAwait(false);
         // A zero, negative or long.MaxValue limit means no quota is reported, so an empty list is
         // returned; null is kept for an account the caller can't see.
         if (limit <= 0 || limit == long.MaxValue) return [];
@@ -46,7 +46,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
     }
 
     /// <inheritdoc/>
-    public async Task<IReadOnlyList<JmapResponse>?> DispatchAsync(
+    public async Task<IReadOnlyList<JmapResponse>> InvokeAsync(
         string method, JsonObject args, JmapCallContext ctx)
     {
         try

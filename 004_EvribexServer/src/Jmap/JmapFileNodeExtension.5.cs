@@ -80,7 +80,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // Only moves in storage when the path actually changes, so a no-op patch does no I/O.
             if (source != target)
             {
-                var (moved, _) = await files.MoveAsync(Fctx(ctx), t.SpaceId, source, t.SpaceId, target, conflictOverwrite: false, ctx.Ct)
+                var (moved, _) = await files.MoveAsync(Fctx(ctx), t.SpaceId, source, t.SpaceId, target, overwrite: false, ctx.Ct)
                     .ConfigureAwait(false);
                 // The tree is updated and node rebound, so later steps use the moved path and id.
                 t.Replace(moved);
@@ -167,7 +167,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             // A null isSubscribed counts as subscribed.
             var sub = JmapJson.Bool(prelim, "isSubscribed") ?? true;
-            await collectionPrefs.UpdateAsync(ctx.User.Id, node.Id, e => e.IsSubscribed = sub, ctx.Ct).ConfigureAwait(false);
+            await prefs.UpdateAsync(ctx.User.Id, node.Id, e => e.IsSubscribed = sub, ctx.Ct).ConfigureAwait(false);
         }
 
         // Any change refreshes the server-set "changed" value in the reply.
