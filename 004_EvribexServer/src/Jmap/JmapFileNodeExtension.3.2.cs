@@ -62,7 +62,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             var blobId = JmapJson.Str(o, "blobId")
                          ?? throw Invalid("blobId is required for a File.", ["blobId"]);
-            var bc = await ReadBlobAsync(t, blobId, ctx).ConfigureAwait(false);
+            var bc = await LoadBlobAsync(t, blobId, ctx).ConfigureAwait(false);
             var length = bc.Length.Value;
             // A given size must equal the blob length exactly.
             if (JmapJson.Long(o, "size") is { } s && s != length)

@@ -26,7 +26,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             // A sibling queued for destruction in the same batch is destroyed here, before the
             // clash is judged, so its name can be reused instead of failing or renumbering.
-            await this.DestroyAsync(t, [existingId], opts.RemoveChildren, res, ctx).ConfigureAwait(false);
+            await RunDestroy(t, [existingId], res, opts.RemoveChildren, ctx).ConfigureAwait(false);
             pendingDestroy.Remove(existingId);
             // The check runs again because a different sibling may still hold the name after the
             // destroy.

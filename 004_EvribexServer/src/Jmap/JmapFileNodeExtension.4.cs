@@ -66,7 +66,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
                 case "FileNode/copy":
                     // CopyAsync builds the whole response list itself instead of a single
                     // response.
-                    return await CopyAsync(args, ctx).ConfigureAwait(false);
+                    return await CopyAsync(ctx, args).ConfigureAwait(false);
                 case "FileNodeVersion/get":
                     return [new JmapResponse(method, await VersionsGetAsync(args, ctx).ConfigureAwait(false))];
             }

@@ -111,7 +111,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             long length;
             if (bodyChanged)
             {
-                var blob = await ReadBlobAsync(t, JmapJson.Str(prelim, "blobId")!, ctx).ConfigureAwait(false);
+                var blob = await LoadBlobAsync(t, JmapJson.Str(prelim, "blobId")!, ctx).ConfigureAwait(false);
                 length = blob.Length!.Value;
                 if (prelimDiff.ContainsKey("size") && JmapJson.Long(prelim, "size") != length)
                     throw Invalid("size does not match the blob.", "size");
