@@ -8,9 +8,7 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Security;
-using Evribex.Server.JmapState;
 using Evribex.Server.Services.Files;
-using Evribex.Storage.Abstractions;
 
 namespace Evribex.Server.Jmap;
 

@@ -212,8 +212,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         // keeps every visible node.
         var candidates = t.VisibleNodes
             .Where(n => depth is not < 1 || t.IsTopLevel(n))
-            .Where(n => JmapJson.Filter(args["filter"],
-                (cond, _) => Matches(t, n, cond)))
+            .Where(n => JmapJson.MatchFilter(args["filter"],
+                cond => Matches(t, n, cond), ct))
             .ToList();
         // A depth-first pre-order walk: each node is numbered before its children, and these
         // numbers drive the treeOrder sort.
@@ -234,19 +234,14 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             ["id"] = n.Id.ToString("N"),
         }).ToList();
-        return (objects, (pid, a, b) =>
+        return (objects, (property, a, b) =>
         {
-            // The anchor id must be a visible node. An object id that is not in byId is compared
-            // as if it were the anchor node.
-            if (!byId.TryGetValue(pid, out var node))
+            // StandardQuery passes one sort property at a time and applies its direction. Every
+            // object id names a visible node; the left one stands in for an id not in byId.
+            var ny = byId[JmapJson.Str(a, "id") ?? ""];
+            int c;
             {
-                throw new JmapMethodException("anchorNotFound");
-            }
-            var ny = node;
-            int c = 0;
-            foreach (var el in JmapJson.Comparators(args, SupportedProperties))
-            {
-                c = el.Property switch
+                c = property switch
                 {
                     "type" => NodeTypeRank(
                         byId.TryGetValue(JmapJson.Str(a, "id") ?? "", out var na) ? na : ny)
@@ -277,14 +272,10 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
                     "treeOrder" => Index(byId.TryGetValue(JmapJson.Str(a, "id") ?? "", out var na7) ? na7 : ny)
                         .CompareTo(Index(byId.TryGetValue(JmapJson.Str(b, "id") ?? "", out var nb7) ? nb7 : ny)),
                     _ => throw new JmapMethodException(
-                        "unsupportedSort", $"Unsupported sort property '{el.Property}'."),
+                        "unsupportedSort", $"Unsupported sort property '{property}'."),
                 };
-                // A descending comparator flips the sign. The first comparator that differs
-                // decides, and if all are equal the result is 0.
-                if (el.Desc) c = -c;
-                if (c != 0) return c;
             }
-            return 0;
+            return c;
 
             // Date sorts read only the stored property. A missing or unparsable date counts as
             // null and sorts before every dated node in ascending order.
