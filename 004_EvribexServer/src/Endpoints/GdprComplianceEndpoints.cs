@@ -197,7 +197,7 @@ public static class GdprComplianceEndpoints
                 return Results.Forbid();
             // wantsActive false describes the end state, an inactive principal. The lockout check
             // can then refuse a purge that would leave no usable admin.
-            var lockout = await AdminEndpoints.CheckAdminLockoutAsync(store, admin!, target, target.Role, wantsActive: false, wantsType: target.Type, ct).ConfigureAwait(false);
+            var lockout = await AdminEndpoints.CheckAdminLockoutAsync(store, admin!, target, target.Role, targetActive: false, targetType: target.Type, ct).ConfigureAwait(false);
             if (lockout is not null) return lockout;
 
             int purgedMessages = 0, deletedBlobs = 0, retainedWormBlobs = 0;

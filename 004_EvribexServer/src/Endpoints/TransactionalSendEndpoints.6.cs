@@ -969,7 +969,7 @@ public static partial class TransactionalSendEndpoints
 						EffectiveCategory: effectiveCategory,
 						StreamSlug: null,
 						SuppressedRecipients: null,
-						InjectedUnsubscribeHeaders: false,
+						OneClickUnsubscribeInjected: false,
 						RetryAfterSeconds: rej.RetryAfterSeconds,
 						rej.Category,
 						rej.ProviderId);
@@ -1032,6 +1032,6 @@ public static partial class TransactionalSendEndpoints
 			EffectiveCategory: reservation?.EffectiveCategory ?? effectiveCategory,
 			StreamSlug: resolvedStream?.Slug,
 			SuppressedRecipients: suppressedList,
-			InjectedUnsubscribeHeaders: injectedOneClickUnsub);
+			OneClickUnsubscribeInjected: injectedOneClickUnsub);
 	}
 }
