@@ -79,7 +79,7 @@ public static class ConfigAsCodeEndpoints
             return (null, null, null, denied ?? Results.Unauthorized());
 
         var (caller, authError) = await PublicApiV1Auth.AuthorizeAsync(
-            http, write ? "config.write" : "config.read", revealAllowed: false, ct);
+            http, write ? "config.write" : "config.read", requireUser: false, ct);
         if (caller == null)
             return (null, null, null, authError);
 

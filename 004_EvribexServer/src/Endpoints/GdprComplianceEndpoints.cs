@@ -241,7 +241,7 @@ public static class GdprComplianceEndpoints
                     {
                         // Another live object still references this content: leave the file in place.
                     }
-                    else if (await blobStore.DeleteAsync(msg.BlobSha256Hex, ct: ct).ConfigureAwait(false))
+                    else if (await blobStore.DeleteAsync(msg.BlobSha256Hex, cancellationToken: ct).ConfigureAwait(false))
                     {
                         deletedBlobs++;
                     }
