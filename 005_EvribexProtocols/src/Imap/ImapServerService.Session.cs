@@ -64,7 +64,7 @@ public sealed partial class ImapServerService
         }
 
         string Capabilities() =>
-            "CAPABILITY IMAP4rev1 IMAP4rev2 LITERAL+ IDLE NAMESPACE ID ENABLE UIDPLUS SPECIAL-USE LIST-EXTENDED LIST-STATUS"
+            "CAPABILITY IMAP4rev1 IMAP4rev2 LITERAL+ IDLE NAMESPACE ID ENABLE UIDPLUS MOVE ACL SPECIAL-USE LIST-EXTENDED LIST-STATUS"
             + (isTls ? string.Empty : " STARTTLS")
             + (isTls || !_opts.RequireTlsForAuth
                 ? " " + string.Join(' ', new SaslServer(_authenticator).Mechanisms("imap", true).Select(m => "AUTH=" + m))
@@ -282,7 +282,7 @@ public sealed partial class ImapServerService
                         var full = (reference ?? string.Empty) + pattern;
                         foreach (var box in folders.Where(b => MatchesImapMailboxPattern(b.Name, full)))
                         {
-                            if ((command == "LSUB" || returnOptions.ReturnSubscribed) && !box.IsSubscribed && command == "LSUB") continue;
+                            if (command == "LSUB" && !box.IsSubscribed) continue;
                             var attrs = new List<string>();
                             if (box.IsSubscribed && returnOptions.ReturnSubscribed) attrs.Add("\\Subscribed");
                             attrs.Add(folders.Any(b => b.ParentId == box.Id) ? "\\HasChildren" : "\\HasNoChildren");
@@ -365,6 +365,7 @@ public sealed partial class ImapServerService
                     await foreach (var (index, meta) in ImapSelectedMailboxIndex.StreamAsync(_mailStore, selected.Id, map,
                         ImapSelectedMailboxIndex.SpansFromIndices(indices), 500, ct).ConfigureAwait(false))
                     {
+                        if (fetchArgs.ChangedSince is { } since && meta.ModSeq <= since) continue;
                         await SendFetchResponseStreamedAsync(writer, writeLock, index, meta, fetchArgs.ItemsSpec, ct,
                             forceModSeq: fetchArgs.ChangedSince is not null).ConfigureAwait(false);
                     }
@@ -456,6 +457,197 @@ public sealed partial class ImapServerService
                     await SendAsync(done.Trim().Equals("DONE", StringComparison.OrdinalIgnoreCase)
                         ? $"{tag} OK IDLE terminated"
                         : $"{tag} BAD Expected DONE").ConfigureAwait(false);
+                    break;
+                }
+
+                case "CREATE":
+                {
+                    var name = TokenizeImapArgs(args).FirstOrDefault()?.TrimEnd('/') ?? string.Empty;
+                    if (name.Length == 0 || name.Equals("INBOX", StringComparison.OrdinalIgnoreCase)
+                        || await ResolveMailboxAsync(user!.Id, name, ct).ConfigureAwait(false) is not null)
+                    {
+                        await SendAsync($"{tag} NO [ALREADYEXISTS] Mailbox exists or name is invalid").ConfigureAwait(false);
+                        break;
+                    }
+                    var slash = name.LastIndexOf('/');
+                    var parent = slash > 0 ? await ResolveMailboxAsync(user.Id, name[..slash], ct).ConfigureAwait(false) : null;
+                    await _mailStore.UpsertMailboxAsync(new Mailbox { PrincipalId = user.Id, Name = name, ParentId = parent?.Id }, ct).ConfigureAwait(false);
+                    await SendAsync($"{tag} OK CREATE completed").ConfigureAwait(false);
+                    break;
+                }
+
+                case "SUBSCRIBE":
+                case "UNSUBSCRIBE":
+                {
+                    var box = await ResolveMailboxAsync(user!.Id, TokenizeImapArgs(args).FirstOrDefault() ?? string.Empty, ct).ConfigureAwait(false);
+                    if (box is null) { await SendAsync($"{tag} NO [NONEXISTENT] No such mailbox").ConfigureAwait(false); break; }
+                    await _mailStore.UpsertMailboxAsync(box with { IsSubscribed = command == "SUBSCRIBE" }, ct).ConfigureAwait(false);
+                    await SendAsync($"{tag} OK {command} completed").ConfigureAwait(false);
+                    break;
+                }
+
+                case "APPEND":
+                {
+                    // The message literal is left unread by the command reader (IsAppendBodyLiteralPosition),
+                    // so it is read here within the connection's literal budget.
+                    if (!ImapRfcExtensions.TryParseTrailingLiteral(args, out var braceIndex, out var size, out var nonSync))
+                    {
+                        await SendAsync($"{tag} BAD APPEND needs a message literal").ConfigureAwait(false);
+                        break;
+                    }
+                    if (size > _opts.MaxAppendBytes)
+                    {
+                        await SendAsync($"{tag} NO [TOOBIG] Message exceeds {_opts.MaxAppendBytes} bytes").ConfigureAwait(false);
+                        if (nonSync) return;
+                        break;
+                    }
+                    var appendArgs = TokenizeImapArgs(args[..braceIndex]);
+                    var (target, _, targetWritable, _) = await ResolveMailboxForAclAsync(user!, appendArgs.FirstOrDefault() ?? string.Empty, ct).ConfigureAwait(false);
+                    if (!nonSync)
+                    {
+                        if (target is null || !targetWritable)
+                        {
+                            await SendAsync($"{tag} NO [TRYCREATE] No such mailbox").ConfigureAwait(false);
+                            break;
+                        }
+                        await SendAsync("+ Ready for literal data").ConfigureAwait(false);
+                    }
+                    var raw = await EsmtpServerService.ReadExactBytesAsync(reader, (int)size, ct, _opts.MaxAppendBytes).ConfigureAwait(false);
+                    await EsmtpServerService.ReadCrLfLineAsync(reader, 64, ct).ConfigureAwait(false);
+                    if (target is null || !targetWritable)
+                    {
+                        await SendAsync($"{tag} NO [TRYCREATE] No such mailbox").ConfigureAwait(false);
+                        break;
+                    }
+                    var flagText = args[..braceIndex];
+                    var open = flagText.IndexOf('(');
+                    var close = open >= 0 ? flagText.IndexOf(')', open) : -1;
+                    var (appendFlags, appendKeywords) = open >= 0 && close > open
+                        ? ParseImapFlagList(flagText[(open + 1)..close])
+                        : (MessageFlags.None, Array.Empty<string>());
+                    MimeKit.MimeMessage mime;
+                    try
+                    {
+                        mime = await MimeKit.MimeMessage.LoadAsync(new MemoryStream(raw, writable: false), ct).ConfigureAwait(false);
+                    }
+                    catch (FormatException)
+                    {
+                        await SendAsync($"{tag} NO Message is not valid MIME").ConfigureAwait(false);
+                        break;
+                    }
+                    var blob = await _blobStore.PutAsync(new MemoryStream(raw, writable: false), null, ct).ConfigureAwait(false);
+                    var stored = await _deliveryPipeline.StoreAndIndexIntoMailboxAsync(user!, target, mime, raw, blob,
+                        appendFlags, appendKeywords, null, ct).ConfigureAwait(false);
+                    if (selected?.Id == target.Id) await RefreshMapAsync().ConfigureAwait(false);
+                    await SendAsync($"{tag} OK [APPENDUID {target.UidValidity} {stored.Uid}] APPEND completed").ConfigureAwait(false);
+                    break;
+                }
+
+                case "COPY":
+                case "MOVE":
+                {
+                    if (selected is null) { await SendAsync($"{tag} BAD No mailbox selected").ConfigureAwait(false); break; }
+                    var (set, targetName) = SplitFirstToken(args);
+                    var target = await ResolveMailboxAsync(user!.Id, TokenizeImapArgs(targetName).FirstOrDefault() ?? string.Empty, ct).ConfigureAwait(false);
+                    if (target is null) { await SendAsync($"{tag} NO [TRYCREATE] No such mailbox").ConfigureAwait(false); break; }
+                    if (command == "MOVE" && !selectedWritable) { await SendAsync($"{tag} NO [READ-ONLY] Mailbox is read-only").ConfigureAwait(false); break; }
+                    var indices = ResolveIndices(set, byUid);
+                    if (indices.Count > MaxCopyMessagesPerCommand)
+                    {
+                        await SendAsync($"{tag} NO [LIMIT] At most {MaxCopyMessagesPerCommand} messages per {command}").ConfigureAwait(false);
+                        break;
+                    }
+                    var sourceUids = new List<long>();
+                    var targetUids = new List<long>();
+                    var moved = new List<int>();
+                    await foreach (var (index, meta) in ImapSelectedMailboxIndex.StreamAsync(_mailStore, selected.Id, map,
+                        ImapSelectedMailboxIndex.SpansFromIndices(indices), 500, ct).ConfigureAwait(false))
+                    {
+                        MailMessageMeta placed;
+                        if (command == "MOVE")
+                        {
+                            placed = await _mailStore.MoveMessageAsync(meta.Id, target.Id, ct).ConfigureAwait(false);
+                            moved.Add(index);
+                        }
+                        else
+                        {
+                            await using var body = await _blobStore.OpenReadAsync(meta.BlobSha256Hex, ct).ConfigureAwait(false);
+                            using var copy = new MemoryStream();
+                            await body.CopyToAsync(copy, ct).ConfigureAwait(false);
+                            var raw = copy.ToArray();
+                            var mime = await MimeKit.MimeMessage.LoadAsync(new MemoryStream(raw, writable: false), ct).ConfigureAwait(false);
+                            var descriptor = await _mailStore.GetBlobDescriptorAsync(meta.BlobSha256Hex, ct).ConfigureAwait(false)
+                                ?? await _blobStore.PutAsync(new MemoryStream(raw, writable: false), null, ct).ConfigureAwait(false);
+                            placed = await _deliveryPipeline.StoreAndIndexIntoMailboxAsync(user, target, mime, raw, descriptor,
+                                meta.Flags, meta.Keywords, meta.RetainUntilUtc, ct, meta.InternalDateUtc, meta.SpamScore).ConfigureAwait(false);
+                        }
+                        sourceUids.Add(meta.Uid);
+                        targetUids.Add(placed.Uid);
+                    }
+                    var copyUid = sourceUids.Count > 0
+                        ? $"[COPYUID {target.UidValidity} {ImapRfcExtensions.FormatCompressedUidSet(sourceUids)} {ImapRfcExtensions.FormatCompressedUidSet(targetUids)}] "
+                        : string.Empty;
+                    if (command == "MOVE")
+                    {
+                        if (copyUid.Length > 0) await SendAsync("* OK " + copyUid.TrimEnd()).ConfigureAwait(false);
+                        // Expunge responses go highest first, so each sequence number is still valid when sent.
+                        foreach (var seq in moved.OrderByDescending(s => s))
+                            await SendAsync($"* {seq} EXPUNGE").ConfigureAwait(false);
+                        await RefreshMapAsync().ConfigureAwait(false);
+                        await SendAsync($"{tag} OK {(byUid ? "UID " : string.Empty)}MOVE completed").ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        await SendAsync($"{tag} OK {copyUid}{(byUid ? "UID " : string.Empty)}COPY completed").ConfigureAwait(false);
+                    }
+                    break;
+                }
+
+                case "MYRIGHTS":
+                {
+                    var name = TokenizeImapArgs(args).FirstOrDefault() ?? string.Empty;
+                    var (box, shownAs, _, permissions) = await ResolveMailboxForAclAsync(user!, name, ct).ConfigureAwait(false);
+                    if (box is null) { await SendAsync($"{tag} NO [NONEXISTENT] No such mailbox").ConfigureAwait(false); break; }
+                    await SendAsync($"* MYRIGHTS \"{EscapeQuoted(shownAs)}\" {ImapRfcExtensions.MapSharePermissionsToAclRights(permissions)}").ConfigureAwait(false);
+                    await SendAsync($"{tag} OK MYRIGHTS completed").ConfigureAwait(false);
+                    break;
+                }
+
+                case "GETACL":
+                case "SETACL":
+                case "DELETEACL":
+                {
+                    var aclArgs = TokenizeImapArgs(args);
+                    // ACLs are kept on the caller's own folders.
+                    var box = await ResolveMailboxAsync(user!.Id, aclArgs.FirstOrDefault() ?? string.Empty, ct).ConfigureAwait(false);
+                    if (box is null) { await SendAsync($"{tag} NO [NONEXISTENT] No such mailbox").ConfigureAwait(false); break; }
+                    var acl = ImapRfcExtensions.ParseAclJson(box.AclJson);
+                    if (command == "GETACL")
+                    {
+                        var entries = new StringBuilder($"* ACL \"{EscapeQuoted(box.Name)}\" \"{EscapeQuoted(user.Name)}\" {ImapRfcExtensions.MapSharePermissionsToAclRights(SharePermissionEvaluator.All)}");
+                        foreach (var (identifier, rights) in acl)
+                            entries.Append($" \"{EscapeQuoted(identifier)}\" {rights}");
+                        await SendAsync(entries.ToString()).ConfigureAwait(false);
+                        await SendAsync($"{tag} OK GETACL completed").ConfigureAwait(false);
+                        break;
+                    }
+                    if (aclArgs.Count < (command == "SETACL" ? 3 : 2)) { await SendAsync($"{tag} BAD Missing arguments").ConfigureAwait(false); break; }
+                    var who = aclArgs[1];
+                    if (command == "DELETEACL")
+                    {
+                        acl.Remove(who);
+                    }
+                    else
+                    {
+                        if (!ImapRfcExtensions.TryApplyAclModification(acl.GetValueOrDefault(who, string.Empty), aclArgs[2], out var newRights))
+                        {
+                            await SendAsync($"{tag} BAD Invalid rights").ConfigureAwait(false);
+                            break;
+                        }
+                        if (newRights.Length == 0) acl.Remove(who); else acl[who] = newRights;
+                    }
+                    await _mailStore.UpsertMailboxAsync(box with { AclJson = ImapRfcExtensions.SerializeAclJson(acl) }, ct).ConfigureAwait(false);
+                    await SendAsync($"{tag} OK {command} completed").ConfigureAwait(false);
                     break;
                 }
 

@@ -204,6 +204,29 @@ public sealed class ImapServerLoopbackTests(MailboxListenersFixture fixture) : I
     }
 
     [Fact]
+    public async Task AppendedMessageIsMovedToAnotherFolder()
+    {
+        await using var imap = await ImapTestClient.ConnectAsync(fixture.Port);
+        await imap.ReadLineAsync();
+        Assert.StartsWith("a1 OK", (await imap.CommandAsync($"LOGIN \"{MailboxListenersFixture.User}\" \"{MailboxListenersFixture.Password}\""))[^1]);
+        Assert.StartsWith("a2 OK", (await imap.CommandAsync("CREATE Projects"))[^1]);
+        Assert.StartsWith("a3 OK", (await imap.CommandAsync("CREATE Done"))[^1]);
+
+        const string message = "From: Alice <alice@test.example>\r\nSubject: appended\r\n\r\nDraft text.\r\n";
+        var append = await imap.CommandAsync($"APPEND Projects (\\Seen) {{{message.Length}+}}\r\n{message}");
+        Assert.StartsWith("a4 OK [APPENDUID ", append[^1]);
+
+        Assert.Contains("* 1 EXISTS", await imap.CommandAsync("SELECT Projects"));
+        var move = await imap.CommandAsync("UID MOVE 1:* Done");
+        Assert.Contains("* 1 EXPUNGE", move);
+        Assert.StartsWith("a6 OK", move[^1]);
+
+        var status = await imap.CommandAsync("STATUS Done (MESSAGES)");
+        Assert.Contains(status, l => l.StartsWith("* STATUS", StringComparison.Ordinal) && l.Contains("MESSAGES 1"));
+        Assert.Contains("* 0 EXISTS", await imap.CommandAsync("SELECT Projects"));
+    }
+
+    [Fact]
     public async Task WrongPasswordIsRefusedAndMailboxCommandsNeedLogin()
     {
         await using var imap = await ImapTestClient.ConnectAsync(fixture.Port);
