@@ -193,11 +193,9 @@ public sealed class JmapService
     {
         if (name == "Core/echo")
             return [new JmapResponse("Core/echo", args)];
-        var slash = name.IndexOf('/');
-        var typeName = slash > 0 ? name[..slash] : name;
         foreach (var extension in Extensions)
         {
-            if (!extension.Methods.TryGetValue(typeName, out var capability)) continue;
+            if (!extension.Methods.TryGetValue(name, out var capability)) continue;
             if (!ctx.Using.Contains(capability))
                 throw new JmapMethodException("unknownMethod", $"{name} needs the capability {capability} in using.");
             return await extension.InvokeAsync(name, args, ctx).ConfigureAwait(false);
