@@ -139,6 +139,13 @@ public sealed partial class ImapServerService
             if (read.Status != ImapLiteralReadStatus.Ok)
             {
                 await SendAsync($"{read.Tag ?? "*"} BAD {read.ErrorMessage ?? "Invalid literal"}").ConfigureAwait(false);
+                // A refused non-synchronizing literal's bytes are already on the wire and cannot be
+                // told apart from commands, so the session ends.
+                if (read.Status is ImapLiteralReadStatus.BadSyntaxMinus or ImapLiteralReadStatus.TooBigNonSync)
+                {
+                    await SendAsync("* BYE Literal refused").ConfigureAwait(false);
+                    return;
+                }
                 continue;
             }
 
