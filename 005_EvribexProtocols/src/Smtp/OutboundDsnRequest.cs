@@ -76,4 +76,61 @@ public static class OutboundDsnRequest
         Buffer.BlockCopy(raw, 0, result, header.Length, raw.Length);
         return result;
     }
+
+    /// <summary>
+    /// Takes the <see cref="HeaderName"/> line that <see cref="PrependHeader"/> put in front of a
+    /// queued message back off and rebuilds the DSN request from it. Without that line the policy
+    /// is null and the bytes come back unchanged.
+    /// </summary>
+    public static byte[] TakeHeader(byte[] raw, out OutboundDsnPolicy? policy)
+    {
+        policy = null;
+        var prefix = Encoding.ASCII.GetBytes(HeaderName + ": ");
+        if (raw is null || raw.Length < prefix.Length || !raw.AsSpan(0, prefix.Length).SequenceEqual(prefix))
+            return raw;
+        var lineEnd = raw.AsSpan().IndexOf("\r\n"u8);
+        if (lineEnd < 0)
+            return raw;
+        var value = Encoding.ASCII.GetString(raw, prefix.Length, lineEnd - prefix.Length);
+        var returnMode = DsnReturnMode.Unspecified;
+        string? envId = null;
+        var recipients = new List<(string Address, DsnRecipientSpec Spec)>();
+        foreach (var part in value.Split("; ", StringSplitOptions.RemoveEmptyEntries))
+        {
+            string? recipient = null;
+            var notify = DsnNotifyFlags.Unspecified;
+            string? orcpt = null;
+            foreach (var parameter in part.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (parameter.StartsWith("RCPT=", StringComparison.Ordinal))
+                    recipient = DecodeXtext(parameter[5..]);
+                else if (parameter.Equals("RET=FULL", StringComparison.OrdinalIgnoreCase))
+                    returnMode = DsnReturnMode.Full;
+                else if (parameter.Equals("RET=HDRS", StringComparison.OrdinalIgnoreCase))
+                    returnMode = DsnReturnMode.Hdrs;
+                else if (parameter.StartsWith("ENVID=", StringComparison.OrdinalIgnoreCase))
+                    envId = DecodeXtext(parameter[6..]);
+                else if (parameter.StartsWith("NOTIFY=", StringComparison.OrdinalIgnoreCase))
+                {
+                    foreach (var word in parameter[7..].Split(','))
+                        notify |= word.ToUpperInvariant() switch
+                        {
+                            "NEVER" => DsnNotifyFlags.Never,
+                            "SUCCESS" => DsnNotifyFlags.Success,
+                            "FAILURE" => DsnNotifyFlags.Failure,
+                            "DELAY" => DsnNotifyFlags.Delay,
+                            _ => DsnNotifyFlags.Unspecified,
+                        };
+                }
+                else if (parameter.StartsWith("ORCPT=", StringComparison.OrdinalIgnoreCase) && parameter.IndexOf(';') is var semi and > 6)
+                    orcpt = parameter[6..semi] + ";" + DecodeXtext(parameter[(semi + 1)..]);
+            }
+            if (recipient is not null)
+                recipients.Add((recipient, new DsnRecipientSpec(notify, orcpt)));
+        }
+        policy = new OutboundDsnPolicy { ReturnMode = returnMode, EnvId = envId };
+        foreach (var (address, spec) in recipients)
+            policy.Recipients[OutboundDsnPolicy.NormalizeBare(address)] = spec;
+        return raw[(lineEnd + 2)..];
+    }
 }

@@ -373,7 +373,7 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
     /// domain, stores local domains' copies directly and signs and sends the rest through the
     /// route the sender and domain select. The item is then completed, deferred with backoff, or
     /// failed, and recipients refused for good (or still failing after the last attempt) are
-    /// bounced to the sender.
+    /// bounced to the sender; delay, delivery and relay notices follow the submitter's DSN request.
     /// </summary>
     private async Task ProcessQueueItemAsync(SmtpQueueItem item, CancellationToken ct)
     {
@@ -413,6 +413,12 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
             return;
         }
 
+        // The spooled copy carries the submitter's REQUIRETLS and DSN requests as marker headers;
+        // they are taken off before the message goes anywhere.
+        var requireTls = OutboundSmtpExtensions.TryStripRequireTls(rawBytes, out var unmarked);
+        rawBytes = OutboundDsnRequest.TakeHeader(unmarked ?? rawBytes, out var dsnPolicy);
+        var tlsRequiredNo = OutboundSmtpExtensions.HasTlsRequiredNoHeader(rawBytes);
+
         var (traceMsgId, traceSubject) = ExtractHeaderMetaForTrace(rawBytes);
         var senderDomainName = ExtractDomain(item.SenderAddress);
         var senderDomain = senderDomainName.Length == 0
@@ -426,6 +432,7 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
         var transientRecipients = new List<(string RcptAddr, string Error)>();
         var outcomes = new List<DeliveryRecipientOutcome>();
         var localDeliveredDsn = new List<DsnRecipientStatus>();
+        var relayedDsn = new List<DsnRecipientStatus>();
 
         foreach (var group in open.GroupBy(ExtractDomain, StringComparer.OrdinalIgnoreCase))
         {
@@ -449,7 +456,7 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
                 var transientBefore = transientErrors.Count;
                 await DeliverScheduledLocalDomainGroupAsync(item, item.SenderAddress, destDomain, rcpts, rawBytes,
                     traceSubject ?? string.Empty, traceMsgId ?? string.Empty, permanentFailures, transientErrors,
-                    outcomes, null, localDeliveredDsn, ct).ConfigureAwait(false);
+                    outcomes, dsnPolicy, localDeliveredDsn, ct, requireTls).ConfigureAwait(false);
                 foreach (var error in transientErrors.Skip(transientBefore))
                     transientRecipients.AddRange(rcpts.Where(r => error.Contains(r, StringComparison.OrdinalIgnoreCase)).Select(r => (r, error)));
                 continue;
@@ -467,7 +474,7 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
                 if (largeGate is not null) await largeGate.WaitAsync(ct).ConfigureAwait(false);
                 using var largeLease = new OptionalSemaphoreLease(largeGate);
                 result = await DeliverToDomainOrSmartHostAsync(destDomain, item.SenderAddress, rcpts, signedBytes, ct,
-                    obs: obs, poolBind: binding).ConfigureAwait(false);
+                    dsnPolicy, obs, binding, requireTls, tlsRequiredNo).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -486,6 +493,11 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
             {
                 var outcome = BuildOutcome(rcpt, result.Status, traceCode, result.Text, obs);
                 outcomes.Add(outcome);
+                // RFC 3461 §4.1: a success notice asked for but not passed on to a hop without DSN
+                // support is answered here as "relayed".
+                if (outcome.Kind == DeliveryOutcomeKind.Delivered && dsnPolicy is not null && dsnPolicy.WantsSuccess(rcpt) && !obs.RemoteSupportsDsn)
+                    relayedDsn.Add(new DsnRecipientStatus(rcpt, DsnAction.Relayed, "2.0.0", outcome.Response, obs.Host,
+                        dsnPolicy.GetOriginalRecipient(rcpt)));
                 if (outcome.Kind == DeliveryOutcomeKind.Permanent)
                     permanentFailures.Add((rcpt, outcome.Response ?? result.Text));
                 else if (outcome.Kind == DeliveryOutcomeKind.Transient)
@@ -526,16 +538,38 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
         await _mailStore.CompleteOrDeferQueueItemAsync(item.Id, finalStatus, nextAttempt, lastError, ct).ConfigureAwait(false);
         await ReportAsync(new DeliveryAttemptReport(item.Id, attempt, finalStatus, nextAttempt, expired, outcomes), ct).ConfigureAwait(false);
 
-        if (permanentFailures.Count > 0)
+        // Notices go only to recipients whose NOTIFY asks for them; without a DSN request every
+        // permanent failure is bounced.
+        var failed = permanentFailures
+            .Where(f => dsnPolicy is null || dsnPolicy.WantsFailure(f.RcptAddr))
+            .Select(f => new DsnRecipientStatus(f.RcptAddr, DsnAction.Failed,
+                MailDeliveryPipeline.ExtractEnhancedStatusCode(f.Error, "5.0.0"), f.Error, null, dsnPolicy?.GetOriginalRecipient(f.RcptAddr)))
+            .ToList();
+        var delayed = finalStatus == QueueItemStatus.Deferred && dsnPolicy is not null
+            ? transientRecipients.Where(t => dsnPolicy.WantsExplicitDelay(t.RcptAddr))
+                .Select(t => new DsnRecipientStatus(t.RcptAddr, DsnAction.Delayed,
+                    MailDeliveryPipeline.ExtractEnhancedStatusCode(t.Error, "4.0.0"), t.Error, null, dsnPolicy.GetOriginalRecipient(t.RcptAddr)))
+                .ToList()
+            : [];
+        await SendDsnAsync(DsnAction.Failed, failed).ConfigureAwait(false);
+        await SendDsnAsync(DsnAction.Delayed, delayed).ConfigureAwait(false);
+        await SendDsnAsync(DsnAction.Delivered, localDeliveredDsn).ConfigureAwait(false);
+        await SendDsnAsync(DsnAction.Relayed, relayedDsn).ConfigureAwait(false);
+
+        async Task SendDsnAsync(DsnAction action, IReadOnlyList<DsnRecipientStatus> recipients)
         {
+            if (recipients.Count == 0) return;
             try
             {
-                await _deliveryPipeline.DeliverDsnBounceAsync(item.SenderAddress, permanentFailures, _opts.ServerHostName, ct).ConfigureAwait(false);
+                await _deliveryPipeline.DeliverDsnNotificationAsync(action, item.SenderAddress, recipients, _opts.ServerHostName,
+                    rawBytes, dsnPolicy?.EnvId, dsnPolicy?.ReturnMode ?? DsnReturnMode.Hdrs,
+                    action == DsnAction.Delayed ? EstimateRetryHorizonUtc(attempt, maxAttempts) : null,
+                    item.TenantId, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                _exceptions.Record(ex, "OutboundMX", "Bounce", ExceptionSeverity.Warning);
-                _logger.LogWarning(ex, "Bounce for queue item {QueueItemId} could not be delivered.", item.Id);
+                _exceptions.Record(ex, "OutboundMX", "Dsn", ExceptionSeverity.Warning);
+                _logger.LogWarning(ex, "Delivery notice for queue item {QueueItemId} could not be delivered.", item.Id);
             }
         }
     }

@@ -175,11 +175,15 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
         try { Directory.Delete(_dataDirectory, recursive: true); } catch { }
     }
 
-    private async Task<Guid> EnqueueAsync(string subject, params string[] recipients)
+    private Task<Guid> EnqueueAsync(string subject, params string[] recipients) => EnqueueAsync(subject, null, recipients);
+
+    private async Task<Guid> EnqueueAsync(string subject, OutboundDsnPolicy? dsnPolicy, params string[] recipients)
     {
         var raw = Encoding.ASCII.GetBytes(
             $"From: Alice <{Sender}>\r\nTo: {string.Join(", ", recipients)}\r\nSubject: {subject}\r\n" +
             $"Message-ID: <{Guid.NewGuid():N}@test.example>\r\n\r\nHello.\r\n");
+        // The spool form the receive pipeline gives a message whose submitter asked for DSNs.
+        if (dsnPolicy is not null) raw = OutboundDsnRequest.PrependHeader(raw, dsnPolicy);
         var blob = await _services.GetRequiredService<IBlobStore>().PutAsync(new MemoryStream(raw));
         return await _services.GetRequiredService<MailDeliveryPipeline>()
             .EnqueueExternalAsync(_alice.TenantId, Sender, recipients, blob);
@@ -228,6 +232,33 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
             await Task.Delay(200, timeout.Token);
         var bounce = (await _store.ListMessagesInMailboxAsync(inbox.Id)).Single();
         Assert.Contains("nobody@remote.example", await ReadBlobTextAsync(bounce.BlobSha256Hex));
+    }
+
+    [Fact]
+    public async Task DsnRequestDecidesTheNoticesAndStaysOffTheWire()
+    {
+        _mx.RefusedRecipients.Add("quiet@remote.example");
+        var policy = new OutboundDsnPolicy { ReturnMode = DsnReturnMode.Hdrs, EnvId = "env-42" };
+        policy.Recipients["quiet@remote.example"] = new DsnRecipientSpec(DsnNotifyFlags.Never);
+        policy.Recipients["carol@remote.example"] = new DsnRecipientSpec(DsnNotifyFlags.Success | DsnNotifyFlags.Failure);
+        var id = await EnqueueAsync("dsn", policy, "quiet@remote.example", "carol@remote.example");
+
+        var item = await WaitForFinalAsync(id);
+
+        Assert.Equal(QueueItemStatus.Delivered, item.Status);
+        var sent = _mx.Received.Single(r => r.Recipients.Contains("carol@remote.example"));
+        Assert.DoesNotContain(OutboundDsnRequest.HeaderName, sent.Data);
+        // The MX here has no DSN extension, so carol's success notice is a "relayed" one; quiet
+        // asked for no notices, so the refusal is not bounced.
+        var inbox = (await _store.ListMailboxesAsync(_alice.Id)).Single(m => m.SpecialUse == SpecialUseFolder.Inbox);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        while ((await _store.ListMessagesInMailboxAsync(inbox.Id)).Count == 0)
+            await Task.Delay(200, timeout.Token);
+        await Task.Delay(500);
+        var notice = await ReadBlobTextAsync((await _store.ListMessagesInMailboxAsync(inbox.Id)).Single().BlobSha256Hex);
+        Assert.Contains("Final-Recipient: rfc822; carol@remote.example", notice);
+        Assert.Contains("relayed", notice, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("Final-Recipient: rfc822; quiet@remote.example", notice);
     }
 
     private async Task<string> ReadBlobTextAsync(string sha)
