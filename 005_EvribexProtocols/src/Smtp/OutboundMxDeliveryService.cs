@@ -502,7 +502,7 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
                     permanentFailures.Add((rcpt, outcome.Response ?? result.Text));
                 else if (outcome.Kind == DeliveryOutcomeKind.Transient)
                 {
-                    transientErrors.Add($"{rcpt}: {outcome.Response ?? result.Text}");
+                    transientErrors.Add($"{SanitizeAddressForDiagnostic(rcpt)}: {outcome.Response ?? result.Text}");
                     transientRecipients.Add((rcpt, outcome.Response ?? result.Text));
                 }
             }
@@ -525,13 +525,13 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
         else if (permanentFailures.Count > 0 && permanentFailures.Count >= open.Count)
         {
             finalStatus = QueueItemStatus.Failed;
-            lastError = string.Join("; ", permanentFailures.Select(f => $"{f.RcptAddr}: {f.Error}"));
+            lastError = string.Join("; ", permanentFailures.Select(f => $"{SanitizeAddressForDiagnostic(f.RcptAddr)}: {f.Error}"));
         }
         else
         {
             finalStatus = QueueItemStatus.Delivered;
             lastError = permanentFailures.Count > 0
-                ? string.Join("; ", permanentFailures.Select(f => $"{f.RcptAddr}: {f.Error}"))
+                ? string.Join("; ", permanentFailures.Select(f => $"{SanitizeAddressForDiagnostic(f.RcptAddr)}: {f.Error}"))
                 : null;
         }
 
