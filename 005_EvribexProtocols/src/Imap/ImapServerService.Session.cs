@@ -64,7 +64,7 @@ public sealed partial class ImapServerService
         }
 
         string Capabilities() =>
-            "CAPABILITY IMAP4rev1 IMAP4rev2 LITERAL+ IDLE NAMESPACE ID ENABLE UIDPLUS MOVE ACL SPECIAL-USE LIST-EXTENDED LIST-STATUS"
+            "CAPABILITY IMAP4rev1 IMAP4rev2 LITERAL+ SASL-IR IDLE NAMESPACE ID ENABLE UIDPLUS MOVE ACL CONDSTORE QRESYNC SPECIAL-USE LIST-EXTENDED LIST-STATUS"
             + (isTls ? string.Empty : " STARTTLS")
             + (isTls || !_opts.RequireTlsForAuth
                 ? " " + string.Join(' ', new SaslServer(_authenticator).Mechanisms("imap", true).Select(m => "AUTH=" + m))
@@ -192,7 +192,10 @@ public sealed partial class ImapServerService
                     break;
 
                 case "ENABLE":
-                    await SendAsync("* ENABLED").ConfigureAwait(false);
+                    // Of the requested extensions, those this server implements are reported enabled.
+                    await SendAsync("* ENABLED" + string.Concat(TokenizeImapArgs(args)
+                        .Where(e => e.Equals("CONDSTORE", StringComparison.OrdinalIgnoreCase) || e.Equals("QRESYNC", StringComparison.OrdinalIgnoreCase))
+                        .Select(e => " " + e.ToUpperInvariant()))).ConfigureAwait(false);
                     await SendAsync($"{tag} OK ENABLE completed").ConfigureAwait(false);
                     break;
 
@@ -339,6 +342,24 @@ public sealed partial class ImapServerService
                     await SendAsync($"* OK [UIDVALIDITY {box.UidValidity}] UIDs valid").ConfigureAwait(false);
                     await SendAsync($"* OK [UIDNEXT {box.UidNext}] Predicted next UID").ConfigureAwait(false);
                     await SendAsync($"* OK [HIGHESTMODSEQ {box.HighestModSeq}] Highest").ConfigureAwait(false);
+                    // RFC 7162 QRESYNC: with a matching UIDVALIDITY the client learns which of its
+                    // known UIDs are gone and which messages changed since its mod-sequence.
+                    if (selectArgs.Qresync is { } qresync && qresync.UidValidity == box.UidValidity)
+                    {
+                        var present = map.Select(m => m.Uid).ToHashSet();
+                        var known = string.IsNullOrEmpty(qresync.KnownUidSet)
+                            ? []
+                            : ParseSequenceSet(qresync.KnownUidSet, box.UidNext - 1);
+                        var vanished = known.SelectMany(r => LongRange(r.lo, Math.Min(r.hi, box.UidNext - 1))).Where(u => !present.Contains(u)).ToList();
+                        if (vanished.Count > 0)
+                            await SendAsync("* VANISHED (EARLIER) " + ImapRfcExtensions.FormatCompressedUidSet(vanished)).ConfigureAwait(false);
+                        await foreach (var (index, meta) in ImapSelectedMailboxIndex.StreamAsync(_mailStore, box.Id, map,
+                            ImapSelectedMailboxIndex.SpansFromIndices(Enumerable.Range(0, map.Count).ToList()), 500, ct).ConfigureAwait(false))
+                        {
+                            if (meta.ModSeq > qresync.LastKnownModSeq)
+                                await SendFetchResponseStreamedAsync(writer, writeLock, index, meta, "FLAGS", ct, forceModSeq: true).ConfigureAwait(false);
+                        }
+                    }
                     await SendAsync(selectedWritable
                         ? "* OK [PERMANENTFLAGS (\\Answered \\Flagged \\Deleted \\Seen \\Draft \\*)] Limited"
                         : "* OK [PERMANENTFLAGS ()] Read-only").ConfigureAwait(false);
@@ -681,6 +702,13 @@ public sealed partial class ImapServerService
                     await SendAsync($"* {seq} EXPUNGE").ConfigureAwait(false);
             await RefreshMapAsync().ConfigureAwait(false);
         }
+    }
+
+    /// <summary>The UIDs lo..hi.</summary>
+    private static IEnumerable<long> LongRange(long lo, long hi)
+    {
+        for (var uid = lo; uid <= hi; uid++)
+            yield return uid;
     }
 
     /// <summary>Splits a mailbox argument (quoted or atom) from what follows it.</summary>
