@@ -1,5 +1,4 @@
 using System.Net.Mail;
-using Evribex.Protocols.Proton.Mail;
 using Evribex.Security.Outbound;
 using Evribex.Storage;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Evribex.Security;
-using Evribex.Security.Policy;
 
 namespace Evribex.Server.Services;
 

@@ -1,4 +1,3 @@
-using Evribex.Server.Data;
 
 namespace Evribex.Server.Services;
 

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Events;
-using Evribex.Protocols.Xch;
 using Evribex.Security;
 using Evribex.Storage.Delivery;
 

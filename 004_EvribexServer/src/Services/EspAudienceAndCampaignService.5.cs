@@ -4,10 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Core.Notifications;
-using Evribex.Core.Observability;
-using Evribex.Core.Security;
-using Evribex.Core.Settings;
 using Evribex.Storage;
 
 

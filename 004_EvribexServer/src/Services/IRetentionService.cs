@@ -1,10 +1,6 @@
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Mvc;
-using Evribex.Core.Models;
 using Evribex.Server.Auth;
-using Evribex.Server.Models.Auth;
-using Evribex.Server.Models.Capability;
-using Evribex.Server.Models.Directory;
 
 namespace Evribex.Server.Services;
 

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using Evribex.Server.Protocols.Messages;
 using System.Security.Claims;
 
 namespace Evribex.Server.Services;

@@ -2,7 +2,6 @@ using System.Net.Mail;
 using System.Text.Json;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Events;
-using Evribex.Core.Messages;
 
 namespace Evribex.Server.Services;
 

@@ -3,7 +3,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
-using Evribex.Protocols.Dns;
 using Evribex.Protocols.Smtp;
 
 namespace Evribex.Server.Services;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Server.Notifications;
 
 namespace Evribex.Server.Services;
 

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Evribex.Core;
 using Evribex.Core.Domain;
-using Evribex.Storage.Mail;
 
 namespace Evribex.Server.Services;
 

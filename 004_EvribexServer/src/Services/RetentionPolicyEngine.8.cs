@@ -2,8 +2,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 using Evribex.Core.Domain;
-using Evribex.Protocols.Compliance;
-using Evribex.Protocols.Gateway;
 using Evribex.Protocols.Smtp;
 using Evribex.Storage;
 

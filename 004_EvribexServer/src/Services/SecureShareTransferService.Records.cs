@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Evribex.Core.Email;
-using Evribex.Security.Encryption;
 
 namespace Evribex.Server.Services;
 

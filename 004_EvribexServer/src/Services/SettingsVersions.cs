@@ -1,5 +1,4 @@
 using Evribex.Core.Domain;
-using Evribex.Core.Services;
 using System;
 using System.Security.Cryptography;
 using System.Text;

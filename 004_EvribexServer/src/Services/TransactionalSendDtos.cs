@@ -1,4 +1,3 @@
-using Evribex.Storage.Email;
 
 namespace Evribex.Server.Services;
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Options;
-using Evribex.Server.Configuration;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

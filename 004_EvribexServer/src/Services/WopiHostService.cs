@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Evribex.Protocols.Configuration;
 using Evribex.Server.Services.Files;
 using Evribex.Storage;
 
