@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Server.Infrastructure;
 using Evribex.Storage;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -55,8 +54,8 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
         _logger = logger;
         _state = new ClusterJsonStateStore<EmailTemplateState>(
             Path.Combine(storage.Value.DataDirectory, "esp-templates.json"),
-            channel: "esp:templates:v1",
-            tag: "esptemplates",
+            "esp:templates:v1",
+            "esptemplates",
             cluster,
             logger,
             StateJson);
@@ -808,8 +807,8 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
         var (subjectRendered, subjectErr, subjectErrMsg) = MustacheTemplateEngine.Render(
             subjectTemplate ?? string.Empty,
             root,
-            htmlEscapeValues: false,
-            strict: strictVariables,
+            htmlEscape: false,
+            strictVariables: strictVariables,
             ct);
         if (subjectErr is not null)
         {
@@ -841,7 +840,7 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
         string? bodyHtml = null;
         if (!string.IsNullOrWhiteSpace(htmlTemplate))
         {
-            var (renderedHtml, htmlErr, htmlErrMsg) = MustacheTemplateEngine.Render(htmlTemplate!, root, htmlEscapeValues: true, strict: strictVariables, ct);
+            var (renderedHtml, htmlErr, htmlErrMsg) = MustacheTemplateEngine.Render(htmlTemplate!, root, htmlEscape: true, strictVariables: strictVariables, ct);
             if (htmlErr is not null)
             {
                 return new InlineRenderResult(false, string.Empty, null, null, htmlErr, htmlErrMsg);
@@ -859,7 +858,7 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
                 // The wrapper is rendered non-strict so layouts may reference variables a given
                 // send does not supply. The body was rendered already, so it goes in through the
                 // unescaped "{{{body}}}" placeholder and is not escaped a second time.
-                var (wrapped, wrapErr, wrapErrMsg) = MustacheTemplateEngine.Render(resolvedLayout.HtmlWrapper!, wrapperVariables, htmlEscapeValues: true, strict: false, ct);
+                var (wrapped, wrapErr, wrapErrMsg) = MustacheTemplateEngine.Render(resolvedLayout.HtmlWrapper!, wrapperVariables, htmlEscape: true, strictVariables: false, ct);
                 if (wrapErr is not null)
                 {
                     return new InlineRenderResult(false, string.Empty, null, null, wrapErr, wrapErrMsg);
@@ -876,7 +875,7 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
         string? bodyText = null;
         if (!string.IsNullOrWhiteSpace(textTemplate))
         {
-            var (renderedText, textErr, textErrMsg) = MustacheTemplateEngine.Render(textTemplate!, root, htmlEscapeValues: false, strict: strictVariables, ct);
+            var (renderedText, textErr, textErrMsg) = MustacheTemplateEngine.Render(textTemplate!, root, htmlEscape: false, strictVariables: strictVariables, ct);
             if (textErr is not null)
             {
                 return new InlineRenderResult(false, string.Empty, null, null, textErr, textErrMsg);
@@ -891,7 +890,7 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
                     ["body"] = renderedText ?? string.Empty,
                     ["subject"] = subject,
                 };
-                var (wrapped, wrapErr, wrapErrMsg) = MustacheTemplateEngine.Render(resolvedLayout.TextWrapper!, wrapperVariables, htmlEscapeValues: false, strict: false, ct);
+                var (wrapped, wrapErr, wrapErrMsg) = MustacheTemplateEngine.Render(resolvedLayout.TextWrapper!, wrapperVariables, htmlEscape: false, strictVariables: false, ct);
                 if (wrapErr is not null)
                 {
                     return new InlineRenderResult(false, string.Empty, null, null, wrapErr, wrapErrMsg);

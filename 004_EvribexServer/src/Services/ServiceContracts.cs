@@ -49,13 +49,13 @@ public interface IEmailTemplateRenderer
     /// Either a template id or a slug can identify the template; the id is nullable while the slug
     /// is not.
     /// </summary>
-    Task<(RenderedEmailTemplate, string, string)> RenderForSendAsync(
+    Task<(RenderedEmailTemplate? Rendered, string? ErrorCode, string? ErrorMessage)> RenderForSendAsync(
         Guid tenantId,
         Guid? domainId,
         Guid? templateId,
-        string templateSlug,
-        string locale,
-        IReadOnlyDictionary<string, object> variables,
+        string? templateSlug,
+        string? locale,
+        IReadOnlyDictionary<string, object?> variables,
         string? fallbackSubject = null,
         bool? strictVariablesOverride = null,
         CancellationToken ct = default);
