@@ -2,13 +2,12 @@ using System.Security.Cryptography;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Server.Notifications;
 
 namespace Evribex.Server.Services;
 
 public sealed partial class RetentionPolicyEngine : BackgroundService
 {
-    private sealed partial record SingleItemOutcome(
+    private sealed record SingleItemOutcome(
         string Outcome,
         string? Reason = null,
         bool BlobDeleted = false,
