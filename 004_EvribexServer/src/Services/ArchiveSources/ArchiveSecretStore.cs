@@ -1,4 +1,3 @@
-using Evribex.Security.Cryptography;
 using Evribex.Storage.Archive;
 namespace Evribex.Server.Services.ArchiveSources;
 

@@ -3,8 +3,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using MimeKit;
 using Evribex.Security;
-using Evribex.Sieve.Elements;
-using Evribex.Sieve.Parsing;
 
 namespace Evribex.Server.Services.ArchiveSources;
 

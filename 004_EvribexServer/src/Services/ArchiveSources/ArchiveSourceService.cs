@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Evribex.Security;
-using Evribex.Server.Data;
-using Evribex.Server.Domain;
 
 namespace Evribex.Server.Services.ArchiveSources;
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Pop3;
-using Evribex.Server.Options;
 using Evribex.Server.Services.Files;
 using Evribex.Server.Services.Notifications;
 using Evribex.Server.Services.Operations;

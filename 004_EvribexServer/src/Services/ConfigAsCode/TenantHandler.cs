@@ -3,11 +3,8 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evribex.Core.Domain;
-using Evribex.Core.Protocols;
 using Evribex.Server.Services;
-using Evribex.Sieve.Tooling;
 using Evribex.Storage;
-using Evribex.Storage.Metastore;
 using Microsoft.Extensions.Options;
 
 

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Security.Protocols;
 using Evribex.Security.Tls;
 using Evribex.Server.Endpoints;
 using Evribex.Server.Services.ConfigAsCode;

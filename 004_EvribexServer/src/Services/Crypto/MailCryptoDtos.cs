@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using Evribex.Protocols.Mail.Crypto.OpenPgp;
 namespace Evribex.Server.Services.Crypto {
   /// <summary>Generate (or rotate to) the account's PGP key.</summary>
   public sealed record MailCryptoPgpGenerateDto(string? Name = null, string? Email = null, int ExpiryYears = 3);

@@ -7,7 +7,6 @@ using Evribex.Core;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Server.Services.ConfigBackup;
-using Evribex.Server.Services.Retention;
 using Evribex.Storage;
 
 namespace Evribex.Server.Services.DataBackup;

@@ -11,9 +11,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Imap;
 using Evribex.Security;
-using Evribex.Sieve.Parsing;
-using Evribex.Storage.Data;
-using Evribex.Storage.DataBackup;
 
 namespace Evribex.Server.Services.DataBackup;
 

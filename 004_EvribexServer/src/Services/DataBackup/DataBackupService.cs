@@ -8,9 +8,7 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Server.Services.ConfigBackup;
-using Evribex.Server.Storage.Postgres;
 using Evribex.Storage;
-using Evribex.Storage.File;
 using Evribex.Storage.Sqlite;
 
 namespace Evribex.Server.Services.DataBackup;

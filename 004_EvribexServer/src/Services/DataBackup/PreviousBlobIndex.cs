@@ -7,9 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Core;
-using Evribex.Core.Helpers;
-using Evribex.Sieve.Cas;
-using Evribex.Storage.Compat;
 
 namespace Evribex.Server.Services.DataBackup;
 

@@ -302,7 +302,7 @@ public sealed class DnsFailoverService : BackgroundService
                     continue;
                 }
 
-                var raw = await _cluster.GetEphemeralAsync(ObservationNs, node.NodeId, preferSecondary: false, ct)
+                var raw = await _cluster.GetEphemeralAsync(ObservationNs, node.NodeId, consumeOnRead: false, ct)
                     .ConfigureAwait(false);
                 if (string.IsNullOrWhiteSpace(raw))
                 {

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Storage.Files;
-using Evribex.Storage.Server;
 
 namespace Evribex.Server.Services.Files;
 

@@ -1,7 +1,6 @@
 using Npgsql;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Server.Services.Limits;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;

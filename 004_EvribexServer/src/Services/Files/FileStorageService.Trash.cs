@@ -1,5 +1,4 @@
 using Evribex.Core.Abstractions;
-using Evribex.Server.Services.Common;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.Ldap;
 using Evribex.Storage.Caching;
 
 /// <summary>

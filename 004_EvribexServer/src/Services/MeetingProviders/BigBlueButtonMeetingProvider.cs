@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Configuration;
 
 namespace Evribex.Server.Services.MeetingProviders;
 

@@ -11,7 +11,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Server.Localization;
-using Evribex.Server.Security;
 using Evribex.Storage;
 
 namespace Evribex.Server.Services.Notifications;

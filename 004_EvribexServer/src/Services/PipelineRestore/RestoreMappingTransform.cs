@@ -6,9 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Dns;
 using Evribex.Server.Services.ConfigBackup;
-using Evribex.Storage.Abstractions;
 
 namespace Evribex.Server.Services.PipelineRestore;
 

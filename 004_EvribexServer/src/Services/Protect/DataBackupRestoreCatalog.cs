@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Domain;
 using Evribex.Server.Services.DataBackup;
-using Evribex.Server.Services.Dav;
-using Evribex.Server.Services.Pop3;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Compliance;
 using Evribex.Core.Domain;
-using Evribex.Core.Options;
 using Evribex.Server.Services.Crypto;
 using Evribex.Security;
 using Evribex.Security.MailCrypto;
