@@ -354,8 +354,8 @@ public sealed partial class DataBackupService
             foreach (var sch in settings.Schedules.Where(x => x.Enabled && x.TargetId is not null))
             {
                 var slot = LatestSlot(sch, nowUtc);
-                if (s.LastRunKeyUtc.TryGetValue(sch.Key, out var lastRun) && lastRun >= slot) continue;
-                s.LastRunKeyUtc[sch.Key] = slot;
+                if (s.LastRunKeyUtc.TryGetValue(sch.Id, out var lastRun) && lastRun >= slot) continue;
+                s.LastRunKeyUtc[sch.Id] = slot;
                 due.Add(sch);
             }
             return s;
