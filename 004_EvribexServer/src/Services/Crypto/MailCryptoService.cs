@@ -875,7 +875,7 @@ public sealed class MailCryptoService
             {
                 // A vCard entry may hold several rings; the first with a usable encryption key is
                 // taken.
-                var ring = PgpEngine.ParseKeys(vk.Data).PublicRings.FirstOrDefault(r => PgpEngine.GetEncryptionKey(r) != null);
+                var ring = PgpEngine.ParseKeys(vk.Data).Public.FirstOrDefault(r => PgpEngine.GetEncryptionKey(r) != null);
                 if (ring != null) return (ring, "vcard", null);
             }
             catch (MailCryptoException) { /* malformed key material in contact data */ }

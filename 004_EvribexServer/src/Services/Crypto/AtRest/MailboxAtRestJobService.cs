@@ -376,7 +376,7 @@ public sealed class MailboxAtRestJobService : BackgroundService
             newMeta.FromAddress, newMeta.ToAddresses, newMeta.CcAddresses, newMeta.Subject,
             string.Empty, string.Empty, string.Empty), ct).ConfigureAwait(false);
         await search.RemoveMessageAsync(meta.Id, ct).ConfigureAwait(false);
-        await store.SoftDeleteOrExpungeAsync(meta.Id, hard: true, ct).ConfigureAwait(false);
+        await store.SoftDeleteOrExpungeAsync(meta.Id, hardDelete: true, ct).ConfigureAwait(false);
         bus.Publish(new MessageExpungedEvent(p.Id, box.Id, meta.Uid, meta.ModSeq));
         var remaining = await store.DecrementBlobRefAsync(meta.BlobSha256Hex, ct).ConfigureAwait(false);
         if (remaining <= 0
@@ -384,7 +384,7 @@ public sealed class MailboxAtRestJobService : BackgroundService
             && (refGuard == null
                 || !await refGuard.IsReferencedOutsideMailAsync(meta.BlobSha256Hex, ct).ConfigureAwait(false)))
         {
-            await blobs.DeleteAsync(meta.BlobSha256Hex, hard: false, ct).ConfigureAwait(false);
+            await blobs.DeleteAsync(meta.BlobSha256Hex, bypassGovernanceRetention: false, ct).ConfigureAwait(false);
         }
         return Outcome.Encrypted;
     }
