@@ -156,11 +156,11 @@ public sealed class JitsiMeetingProvider : IMeetingProvider
         if (!cfg.JwtEnabled)
         {
             return new MeetingJoinTokenResult(
-                Kind: Kind,
+                Provider: Kind,
                 RoomName: roomName,
                 Token: string.Empty,
                 ServerUrl: baseUrl,
-                OpenUrl: $"{baseUrl}/{Uri.EscapeDataString(roomName)}{fragment}",
+                JoinUrl: $"{baseUrl}/{Uri.EscapeDataString(roomName)}{fragment}",
                 IsModerator: request.IsModerator,
                 ExpiresAtUtc: now.AddHours(4));
         }
@@ -198,11 +198,11 @@ public sealed class JitsiMeetingProvider : IMeetingProvider
         var openUrl = $"{baseUrl}/{Uri.EscapeDataString(roomName)}?jwt={Uri.EscapeDataString(jwt)}{fragment}";
 
         return new MeetingJoinTokenResult(
-            Kind: Kind,
+            Provider: Kind,
             RoomName: roomName,
             Token: jwt,
             ServerUrl: baseUrl,
-            OpenUrl: openUrl,
+            JoinUrl: openUrl,
             IsModerator: request.IsModerator,
             ExpiresAtUtc: now.AddSeconds(ttl));
     }

@@ -118,7 +118,7 @@ public sealed class MeetingProviderRegistry : IMeetingProviderRegistry
                 ? MeetingProviderKinds.ToWireId(preferredKind.Value)
                 : null;
             throw new MeetingProviderException(
-                code: "PROVIDER_NOT_AVAILABLE",
+                errorCode: "PROVIDER_NOT_AVAILABLE",
                 message: requested is null
                     ? "No video meeting provider is enabled and configured on this server."
                     : $"Meeting provider '{requested}' is not enabled or configured.",

@@ -88,18 +88,17 @@ public sealed class TeamsMeetingProviderAdapter : IMeetingProvider
                 meeting.Id,
                 string.IsNullOrWhiteSpace(meeting.MeetingCode) ? meeting.Id : meeting.MeetingCode!,
                 meeting.JoinUrl,
-                WebUrl: meeting.JoinUrl,
+                ModeratorJoinUrl: meeting.JoinUrl,
                 EmbedUrl: null,
-                WebClientUrl: "https://teams.microsoft.com",
+                ServerUrl: "https://teams.microsoft.com",
                 MeetingCode: string.IsNullOrWhiteSpace(meeting.MeetingCode) ? null : meeting.MeetingCode,
                 Passcode: string.IsNullOrWhiteSpace(meeting.Passcode) ? null : meeting.Passcode,
                 DialInNumber: string.IsNullOrWhiteSpace(meeting.DialInNumber) ? null : meeting.DialInNumber,
                 ConferenceId: string.IsNullOrWhiteSpace(meeting.ConferenceId) ? null : meeting.ConferenceId,
-                PreJoinToken: null,
-                RequiresExternalJoinToken: false,
+                AccessToken: null,
                 ExpiresAtUtc: null,
-                InviteTextDe: MicrosoftTeamsService.JoinBlock(meeting, "de"),
-                InviteTextEn: MicrosoftTeamsService.JoinBlock(meeting, "en"),
+                JoinBlockDe: MicrosoftTeamsService.JoinBlock(meeting, "de"),
+                JoinBlockEn: MicrosoftTeamsService.JoinBlock(meeting, "en"),
                 CreatedAtUtc: DateTimeOffset.UtcNow
             );
         }
@@ -121,7 +120,7 @@ public sealed class TeamsMeetingProviderAdapter : IMeetingProvider
     {
         if (!IsEnabled(tenantId))
         {
-            return Task.FromResult(new MeetingProviderHealthResult(Kind, Id, false, "Microsoft Teams provider is currently disabled.", DurationMs: 0));
+            return Task.FromResult(new MeetingProviderHealthResult(Kind, Id, false, "Microsoft Teams provider is currently disabled.", LatencyMs: 0));
         }
 
         // Health reports only enablement and whether the registration is present; no call reaches
@@ -133,7 +132,7 @@ public sealed class TeamsMeetingProviderAdapter : IMeetingProvider
                 Id,
                 false,
                 "Microsoft Entra app registration (Client ID and Client Secret) is not configured in Calendar Settings.",
-                DurationMs: 0));
+                LatencyMs: 0));
         }
 
         return Task.FromResult(new MeetingProviderHealthResult(
@@ -141,6 +140,6 @@ public sealed class TeamsMeetingProviderAdapter : IMeetingProvider
             Id,
             true,
             "Microsoft Teams Entra app registration is configured. Users can connect their M365 account in Webmail settings.",
-            DurationMs: 0));
+            LatencyMs: 0));
     }
 }

@@ -268,7 +268,7 @@ public sealed class OpsMetricsCollector : BackgroundService
     {
         var values = OpsMetricCatalog.All.ToDictionary(m => m.Key, m => GetValue(m.Key), StringComparer.Ordinal);
         var filters = SmtpFilterMetrics.Snapshot()
-            .Select(kv => new { type = kv.Key.Type, verdict = kv.Key.Verdict, count = kv.Value })
+            .Select(kv => new { type = kv.Key.Type, verdict = kv.Key.Action, count = kv.Value })
             .ToList();
         return new OpsSnapshot(
             _cluster.NodeId,
@@ -685,7 +685,7 @@ public sealed class OpsMetricsCollector : BackgroundService
         meter.CreateObservableCounter("evribex.smtp.filter.verdicts", () =>
             SmtpFilterMetrics.Snapshot().Select(kv => new Measurement<long>(kv.Value,
                 new KeyValuePair<string, object?>("type", kv.Key.Type),
-                new KeyValuePair<string, object?>("verdict", kv.Key.Verdict))),
+                new KeyValuePair<string, object?>("verdict", kv.Key.Action))),
             description: "Milter and MTA hook verdicts.");
         meter.CreateObservableCounter("evribex.smtp.filter.failures",
             () => SmtpFilterMetrics.Failures,
@@ -751,10 +751,10 @@ public sealed class OpsMetricsCollector : BackgroundService
         var filters = SmtpFilterMetrics.Snapshot();
         // The filter families are always written, even with no verdicts recorded yet.
         Head(sb, "evribex_smtp_filter_verdicts_total", "counter", "Milter and MTA hook verdicts.");
-        foreach (var kv in filters.OrderBy(kv => kv.Key.Type, StringComparer.Ordinal).ThenBy(kv => kv.Key.Verdict, StringComparer.Ordinal))
+        foreach (var kv in filters.OrderBy(kv => kv.Key.Type, StringComparer.Ordinal).ThenBy(kv => kv.Key.Action, StringComparer.Ordinal))
         {
             sb.Append("evribex_smtp_filter_verdicts_total{type=\"").Append(kv.Key.Type)
-              .Append("\",verdict=\"").Append(kv.Key.Verdict).Append("\"} ")
+              .Append("\",verdict=\"").Append(kv.Key.Action).Append("\"} ")
               .AppendLine(kv.Value.ToString(CultureInfo.InvariantCulture));
         }
         Head(sb, "evribex_smtp_filter_failures_total", "counter", "Milter and MTA hook calls that failed (timeout, unreachable, protocol error).");
