@@ -2,14 +2,10 @@ using MimeKit;
 using Microsoft.Extensions.Options;
 using System.Net;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Compliance;
 using Evribex.Core.Crypto;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.Mime;
-using Evribex.Protocols.OoFolder;
 using Evribex.Sieve;
-using Evribex.Protocols.Dkim;
 using Evribex.Security;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Inbound;
@@ -17,9 +13,7 @@ using Evribex.Security.Outbound;
 using Evribex.Storage.Caching;
 using Evribex.Storage.Indexing;
 using Evribex.Protocols.Smtp;
-using Evribex.Protocols.Packages;
 using Evribex.Protocols.Calendar;
-using Evribex.Protocols.Tnef;
 
 namespace Evribex.Protocols.Delivery;
 
@@ -341,103 +335,6 @@ public sealed partial class MailDeliveryPipeline
     }
 
     /// <summary>
-    /// Maps an inbound envelope recipient to a local mailbox via exact or wildcard
-    /// routing (plus foreign-domain aliases). Returns null when unknown locally.
-    /// </summary>
-    /// <remarks>
-    /// Handles Sender Rewriting Scheme (SRS) decapsulation first:
-    /// <c>SRS0=HHHH=TT=sender-domain=local-part</c>
-    /// decodes to the ORIGINAL <c>local-part@sender-domain</c> (both our admission
-    /// filter and the recipient match need exact local @domain), and
-    /// <c>SRS1=HHHH=forward-domain==SRS0-handle</c> unwraps one hop per call (own
-    /// forward-rewrite through a dual-MX partner) with a bounded recursion, then
-    /// decodes the remainder.
-    /// </remarks>
-    public async Task<ResolvedRecipientSet> ResolveRecipientAddressAsync(string rawRecipient, string envelopeFrom, int depth = 0, CancellationToken ct = default)
-    {
-        var trimmed = rawRecipient.Trim();
-        const string Srs0 = "SRS0=";
-        const string Srs1 = "SRS1=";
-        if (trimmed.StartsWith(Srs0, StringComparison.OrdinalIgnoreCase) ||
-            trimmed.StartsWith(Srs1, StringComparison.OrdinalIgnoreCase))
-        {
-            // The loop runs at most four rounds and stops as soon as the address no longer starts
-            // with either SRS prefix.
-            for (int round = 0; round < 4 && (trimmed.StartsWith(Srs0, StringComparison.OrdinalIgnoreCase) ||
-                                               trimmed.StartsWith(Srs1, StringComparison.OrdinalIgnoreCase)); round++)
-            {
-                if (_srs.TryDecodeGlobal(trimmed, out var spec) && spec is not null)
-                {
-                    string decoded = spec.LocalPart + "@" + spec.DomainName;
-                    bool hasActive = false;
-                    // A successful global decode ends the unwrapping. If the decoded address has
-                    // active members, that set is returned. Otherwise the decoded address goes
-                    // through this whole method again one level deeper.
-                    ResolvedRecipientSet routed = (hasActive = HasActiveMembers(await _mailStore.ResolveRecipientsAsync(decoded, envelopeFrom, ct)))
-                        ? await _mailStore.ResolveRecipientsAsync(decoded, envelopeFrom, ct)
-                        : await ResolveRecipientAddressAsync(decoded, envelopeFrom, depth + 1, ct);
-                    if (hasActive)
-                    {
-                        return routed;
-                    }
-
-                    // After a global decode without active members, the loop stops and the
-                    // still-wrapped address continues to the VERP, split-domain and fallback steps
-                    // below.
-                    break;
-                }
-
-                // Only rounds 0 to 2 may peel a local SRS layer, so at most three layers are
-                // unwrapped. The fourth round can only try a global decode.
-                if (round < 3 &&
-                    (trimmed.StartsWith("SRS0=", StringComparison.OrdinalIgnoreCase) ||
-                     trimmed.StartsWith("SRS1=", StringComparison.OrdinalIgnoreCase)) &&
-                    _srs.TryDecodeLocal(trimmed, out var local) && local is not null)
-                {
-                    trimmed = local;
-                    continue;
-                }
-
-                break;
-            }
-        }
-
-        // The tag-stripped address is tried only when a tag was actually removed. If it has no
-        // active members, resolution continues with the tagged address.
-        string? verpStripped = WithoutVerpTag(trimmed);
-        if (verpStripped is not null && !string.Equals(verpStripped, trimmed, StringComparison.Ordinal))
-        {
-            var resolved = await _mailStore.ResolveRecipientsAsync(verpStripped, envelopeFrom, ct).ConfigureAwait(false);
-            if (HasActiveMembers(resolved))
-            {
-                return resolved;
-            }
-        }
-
-        // Split-domain routing needs an '@' and is skipped for addresses still carrying an SRS
-        // prefix. Addresses are split at the first '@'.
-        if (_splitRouter is not null && trimmed.IndexOf('@') >= 0 && !trimmed.StartsWith("SRS", StringComparison.OrdinalIgnoreCase))
-        {
-            int sepIndex = trimmed.IndexOf('@');
-            string localPart = trimmed[..sepIndex];
-            string domainPart = trimmed[(sepIndex + 1)..];
-            var splitTarget = await _splitRouter.ResolveAsync(localPart, domainPart, ct).ConfigureAwait(false);
-            if (splitTarget is not null)
-            {
-                var splitRecipients = await _mailStore.ResolveRecipientsAsync(splitTarget, envelopeFrom, ct).ConfigureAwait(false);
-                if (HasActiveMembers(splitRecipients))
-                {
-                    return splitRecipients;
-                }
-            }
-        }
-
-        // The final fallback returns the store's result for the address as it stands, whatever
-        // that result holds.
-        return await _mailStore.ResolveRecipientsAsync(trimmed, envelopeFrom, ct).ConfigureAwait(false);
-    }
-
-    /// <summary>
     /// Runs a message received in an SMTP transaction through the ingestion pipeline.
     /// </summary>
     public Task<InboundDeliveryOutcome> ProcessSmtpTransactionAsync(
@@ -456,22 +353,15 @@ public sealed partial class MailDeliveryPipeline
         bool requireTls = false,
         DateTimeOffset? futureReleaseUtc = null)
     {
-        // DSN RET/ENVID and the Postfix private markers (force-TLS,
-        // future delivery time) ride the durable spool bytes, prepended
-        // before the first journal write so crash recovery redelivers
-        // with the same handling.
-        byte[] staged = ApplyOutboundQueueMarkers(rawMessageBytes, dsnPolicy, requireTls);
-        // A release time at or before now is ignored, so the message is queued without a
-        // future-release header.
-        if (futureReleaseUtc is { } futureRelease && futureRelease > DateTimeOffset.UtcNow)
-        {
-            staged = Evribex.Protocols.Smtp.OutboundFutureRelease.PrependHeader(staged, futureRelease);
-        }
-
-        return ProcessSmtpTransactionCoreAsync(remoteIp, heloHost, serverHostName, authenticatedSender, envelopeFrom,
-            rawEnvelopeRecipients,
-            staged,
-            ct, ipRelayGranted, forceQuarantine, senderTrustHeadersStripped);
+        // The delivery step stages the DSN request, the REQUIRETLS marker and the future-release
+        // time on the queued copies itself, so the message bytes go in as received.
+        var mime = MimeMessage.Load(new MemoryStream(rawMessageBytes, writable: false), ct);
+        // A release time at or before now is ignored, so the message is queued for delivery now.
+        var futureRelease = futureReleaseUtc is { } release && release > DateTimeOffset.UtcNow ? futureReleaseUtc : null;
+        return DeliverParsedInboundMessageAsync(remoteIp ?? IPAddress.None, heloHost ?? string.Empty, serverHostName,
+            envelopeFrom, rawEnvelopeRecipients, mime, rawMessageBytes, futureRelease, authenticatedSender,
+            ipRelayGranted, senderTrustHeadersStripped, dsnPolicy: dsnPolicy, requireTls: requireTls, ct: ct,
+            forceQuarantine: forceQuarantine);
     }
 
     private static byte[] ApplyOutboundQueueMarkers(
