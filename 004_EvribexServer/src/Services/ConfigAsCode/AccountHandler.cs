@@ -149,7 +149,7 @@ internal sealed class AccountHandler : IConfigKindHandler
                 issues.Add(ConfigIssue.Error($"'{email}' is an alias on '{owner.Name}', not an account primary address.", Kind, change.Name));
             else if (owner is not null && await AdminEndpoints.CheckAdminLockoutReasonAsync(
                          ctx.Store, ctx.Caller, owner, owner.Role, false, owner.Type, ctx.Ct) is { } delLock)
-                issues.Add(ConfigIssue.Error(delLock.reason, Kind, change.Name));
+                issues.Add(ConfigIssue.Error(delLock.Message, Kind, change.Name));
             return;
         }
 
@@ -183,8 +183,8 @@ internal sealed class AccountHandler : IConfigKindHandler
                     Kind, change.Name, "type"));
         }
         if (!IsEnum<AdminRole>(Str(m, "role")))
-            issues.Add(ConfigIssue.Error($"role must be one of {string.Join(", ", Enum.GetNames<AdminRole>())}.", Kind, change.Name, "role"));
-        if (Str(m, "role") is { } r && !AdminRoles.CanAssignRole(ctx.Caller, Enum<AdminRole>(r)))
+            issues.Add(ConfigIssue.Error($"role must be one of {string.Join(", ", System.Enum.GetNames<AdminRole>())}.", Kind, change.Name, "role"));
+        if (Str(m, "role") is { } r && !AdminRoles.CanAssignRole(ctx.Caller, Enum<AdminRole>(r, AdminRole.User)))
             issues.Add(ConfigIssue.Error("Only a server administrator can grant ServerAdmin or ComplianceAuditor.", Kind, change.Name, "role"));
         // A missing quotaMb passes. Only an explicit negative value is rejected.
         if (Long(m, "quotaMb") is < 0)
@@ -204,7 +204,7 @@ internal sealed class AccountHandler : IConfigKindHandler
             var role = Enum<AdminRole>(Str(m, "role"), existing.Role);
             var reason = await AdminEndpoints.CheckAdminLockoutReasonAsync(
                 ctx.Store, ctx.Caller, existing, role, Bool(m, "active") ?? true, pt, ctx.Ct);
-            if (reason is { } r0) issues.Add(ConfigIssue.Error(r0.reason, Kind, change.Name));
+            if (reason is { } r0) issues.Add(ConfigIssue.Error(r0.Message, Kind, change.Name));
         }
         foreach (var alias in Strings(m, "aliases"))
         {
@@ -261,7 +261,7 @@ internal sealed class AccountHandler : IConfigKindHandler
         // Safety net — the console's lockout rules also apply to config-as-code.
         if (owner is not null && await AdminEndpoints.CheckAdminLockoutReasonAsync(
                 ctx.Store, ctx.Caller, owner, role, active, pt, ctx.Ct) is { } lockout)
-            throw new InvalidOperationException(lockout.reason);
+            throw new InvalidOperationException(lockout.Message);
         // Unlike quota or role, out-of-office is not merged. A spec without outOfOffice disables
         // vacation and clears subject, body and dates.
         var ooo = m["outOfOffice"] as JsonObject ?? new JsonObject();
@@ -447,7 +447,7 @@ internal sealed class AccountHandler : IConfigKindHandler
         // Same lockout rules as deleting from the console.
         if (await AdminEndpoints.CheckAdminLockoutReasonAsync(
                 ctx.Store, ctx.Caller, p, p.Role, false, p.Type, ctx.Ct) is { } lockout)
-            throw new InvalidOperationException(lockout.reason);
+            throw new InvalidOperationException(lockout.Message);
         await SoftDeleteAsync(ctx, p);
     }
 

@@ -29,7 +29,7 @@ internal sealed class ApiKeyHandler : IConfigKindHandler
 
     public async Task<IReadOnlyList<ConfigResource>> ExportAsync(ConfigContext ctx)
     {
-        var principals = await ctx.Store.ListPrincipalsAsync(ct: ctx.Ct);
+        var principals = await ctx.Store.ListPrincipalsAsync(cancellationToken: ctx.Ct);
         var scopes = ctx.Find<ApiKeyScopeService>();
         var list = new List<ConfigResource>();
         // Only active API-key principals are exported; revoked keys drop out of the file.

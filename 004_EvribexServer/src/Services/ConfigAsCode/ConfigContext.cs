@@ -21,12 +21,17 @@ public sealed class ConfigContext
     public required IMailStore Store { get; init; }
     public required Principal Caller { get; init; }
     public bool Force { get; init; }
-    public CancellationToken Ct { get; init; }
+    public CancellationToken Ct { get; set; }
     public Guid? CallerKeyId { get; init; }
     public Guid? TenantScope { get; init; }
 
+    /// <summary>Log of the configuration run.</summary>
+    public Microsoft.Extensions.Logging.ILogger Logger =>
+        Services.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()?.CreateLogger("Evribex.ConfigAsCode")
+        ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+
     /// <summary>kind/id =&gt; name</summary>
-    public Dictionary<string, string> Names { get; init; }
+    public Dictionary<string, string> Names { get; set; }
         = new(StringComparer.Ordinal);
 
     /// <summary>Keys of the objects the documents name.</summary>

@@ -15,7 +15,7 @@ public sealed class ConfigResource
     /// <summary>
     /// Defaults to an empty object, so handlers can read fields without a null check.
     /// </summary>
-    public JsonObject Spec { get; init; } = [];
+    public JsonObject Spec { get; set; } = [];
 
     /// <summary>Where this came from, for error messages.</summary>
     public string? Source { get; init; }

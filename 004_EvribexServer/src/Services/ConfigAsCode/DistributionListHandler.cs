@@ -45,7 +45,7 @@ internal sealed class DistributionListHandler : IConfigKindHandler
     public async Task<IReadOnlyList<ConfigResource>> ExportAsync(ConfigContext ctx)
     {
         var dir = ctx.Find<DirectoryService>();
-        var principals = await ctx.Store.ListPrincipalsAsync(ct: ctx.Ct);
+        var principals = await ctx.Store.ListPrincipalsAsync(cancellationToken: ctx.Ct);
         var result = new List<ConfigResource>();
         // Rooms are exported under this kind as well.
         foreach (var p in principals.Where(p => p.Type is PrincipalType.DistributionList or PrincipalType.Room))
@@ -116,9 +116,9 @@ internal sealed class DistributionListHandler : IConfigKindHandler
             issues.Add(ConfigIssue.Error($"Member '{member}' is not an e-mail address.", Kind, change.Name, "members"));
         }
         var owner = await ctx.Store.GetAddressOwnerAsync(email, ctx.Ct);
-        // Only a Write is rejected when the address already has an owner; other non-delete actions
+        // Only a Create is rejected when the address already has an owner; other non-delete actions
         // may target the existing list.
-        if (change.Action == ConfigAction.Write && owner is not null)
+        if (change.Action == ConfigAction.Create && owner is not null)
         {
             issues.Add(ConfigIssue.Error($"The address already belongs to '{owner.Name}' ({owner.Type}).",
                 Kind, change.Name));

@@ -139,6 +139,19 @@ internal sealed partial class DomainHandler : IConfigKindHandler
         }
     }
 
+    /// <summary>The tenant and the domain named by aliasOf must exist or be created by the same plan.</summary>
+    public async Task ValidateAsync(ConfigContext ctx, ConfigChange change, JsonObject m, List<ConfigIssue> issues)
+    {
+        var tenant = Spec.Str(m, "tenant");
+        if (await ctx.TenantBySlugAsync(tenant) is null
+            && !ctx.Planned.Contains(ConfigFormat.KeyOf("Tenant", tenant ?? string.Empty)))
+            issues.Add(ConfigIssue.Error($"Tenant '{tenant}' does not exist.", Kind, change.Name, "tenant"));
+        if (Spec.Str(m, "aliasOf") is { Length: > 0 } alias
+            && await ctx.DomainByNameAsync(alias) is null
+            && !ctx.Planned.Contains(ConfigFormat.KeyOf("Domain", alias)))
+            issues.Add(ConfigIssue.Error($"aliasOf '{alias}' does not exist.", Kind, change.Name, "aliasOf"));
+    }
+
     public async Task ApplyAsync(ConfigContext ctx, ConfigChange change, JsonObject m)
     {
         var name = change.Name.ToLowerInvariant();
@@ -188,7 +201,7 @@ internal sealed partial class DomainHandler : IConfigKindHandler
         var keysGenerated = false;
         // Creates missing DKIM keys for the chosen mode. Private keys are never written to the
         // spec, which is why SecretFields is empty.
-        wanted = DkimSignerService.EnsureDualDkimKeys(wanted, ref keysGenerated, mode);
+        wanted = DkimSignerService.EnsureDualDkimKeys(wanted, out keysGenerated, mode);
         await ctx.Store.UpsertDomainAsync(wanted, ctx.Ct);
 
         var dir = ctx.Find<DirectoryService>();
@@ -224,7 +237,7 @@ internal sealed partial class DomainHandler : IConfigKindHandler
     {
         var d = await ctx.DomainByNameAsync(change.Name)
                 ?? throw new InvalidOperationException("Domain not found.");
-        var principals = await ctx.Store.ListPrincipalsAsync(domainId: d.Id, includeDeleted: false, ct: ctx.Ct);
+        var principals = await ctx.Store.ListPrincipalsAsync(domainId: d.Id, includeDeleted: false, cancellationToken: ctx.Ct);
         var sharing = ctx.Find<SharingService>();
         // Sharing grants are removed before either deleting or deactivating.
         if (sharing is not null) await sharing.RemoveGrantsOfDomainAsync(d.Id, ctx.Ct);

@@ -56,7 +56,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
                 ["expiresAt"] = x.Rule.ExpiresAtUtc?.ToString("O") },
         }).ToList();
 
-    public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions", sorted: false);
+    public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions");
 
     public Task ValidateAsync(ConfigContext ctx, ConfigChange change, JsonObject m, List<ConfigIssue> issues) {
         if (change.Action == ConfigAction.Delete) return Task.CompletedTask;

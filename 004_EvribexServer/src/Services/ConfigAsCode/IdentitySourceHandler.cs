@@ -46,7 +46,7 @@ internal sealed class IdentitySourceHandler : IConfigKindHandler
     private static JsonObject? Section(object? settings)
     {
         if (settings is null) return null;
-        var full = System.Text.Json.JsonSerializer.SerializeToNode(settings, JsonSettingsHandler.Json) as JsonObject ?? new JsonObject();
+        var full = System.Text.Json.JsonSerializer.SerializeToNode(settings, JsonSettingsHandler<object>.Json) as JsonObject ?? new JsonObject();
         var output = new JsonObject();
         // Ordinal key order keeps repeated exports byte-for-byte comparable.
         foreach (var (key, value) in full.OrderBy(kv => kv.Key, StringComparer.Ordinal).ToList())
@@ -121,8 +121,8 @@ internal sealed class IdentitySourceHandler : IConfigKindHandler
         {
             // Each section is deserialized only to surface type errors. The result is discarded,
             // and the reported path is relative to that section, so "$.port" becomes "port".
-            if (m["ldap"] is { } l) System.Text.Json.JsonSerializer.Deserialize<LdapSourceSettings>(l, JsonSettingsHandler.Json);
-            if (m["oidc"] is { } o) System.Text.Json.JsonSerializer.Deserialize<OidcSourceSettings>(o, JsonSettingsHandler.Json);
+            if (m["ldap"] is { } l) System.Text.Json.JsonSerializer.Deserialize<LdapSourceSettings>(l, JsonSettingsHandler<object>.Json);
+            if (m["oidc"] is { } o) System.Text.Json.JsonSerializer.Deserialize<OidcSourceSettings>(o, JsonSettingsHandler<object>.Json);
         }
         catch (System.Text.Json.JsonException ex) { issues.Add(ConfigIssue.Error("Invalid value: " + ex.Message, Kind, change.Name, ex.Path?.TrimStart('$', '.'))); }
     }
@@ -177,8 +177,8 @@ internal sealed class IdentitySourceHandler : IConfigKindHandler
             // source.
             var baseObject = current is null
                 ? new JsonObject()
-                : System.Text.Json.JsonSerializer.SerializeToNode(current, JsonSettingsHandler.Json) as JsonObject ?? new JsonObject();
-            return System.Text.Json.JsonSerializer.Deserialize<T>(ConfigDiff.Merge(baseObject, patch), JsonSettingsHandler.Json);
+                : System.Text.Json.JsonSerializer.SerializeToNode(current, JsonSettingsHandler<object>.Json) as JsonObject ?? new JsonObject();
+            return System.Text.Json.JsonSerializer.Deserialize<T>(ConfigDiff.Merge(baseObject, patch), JsonSettingsHandler<object>.Json);
         }
     }
 

@@ -66,7 +66,7 @@ internal sealed class GalRuleHandler : IConfigKindHandler
         // instead of being skipped.
         foreach (var value in new[] { Spec.Str(m, "viewer") ?? string.Empty }.Concat(Spec.Strings(m, "targets")))
         {
-            var (_, error) = await ConfigRefs.FromTextAsync(ctx, value);
+            var (_, error) = await ConfigRefs.FromTextAsync(ctx, value, allowGroup: false);
             // A reference that cannot be resolved yet is tolerated when its object is planned in
             // the same change set.
             if (error is not null && !ConfigRefs.IsPlanned(ctx, value))
@@ -85,12 +85,12 @@ internal sealed class GalRuleHandler : IConfigKindHandler
         // An update whose name has no stored id gets a fresh id and is saved as a new rule instead
         // of failing.
         var id = change.Action == ConfigAction.Create ? ctx.NewId(Kind, change.Name) : ctx.IdOf(Kind, change.Name) ?? ctx.NewId(Kind, change.Name);
-        var (viewer, viewerError) = await ConfigRefs.FromTextAsync(ctx, Spec.Str(m, "viewer") ?? string.Empty);
+        var (viewer, viewerError) = await ConfigRefs.FromTextAsync(ctx, Spec.Str(m, "viewer") ?? string.Empty, allowGroup: false);
         if (viewer is null) throw new InvalidOperationException(viewerError);
         var targets = new List<GalVisibilityRef>();
         foreach (var value in Spec.Strings(m, "targets"))
         {
-            var (target, error) = await ConfigRefs.FromTextAsync(ctx, value);
+            var (target, error) = await ConfigRefs.FromTextAsync(ctx, value, allowGroup: false);
             // ApplyAsync resolves references again, so anything that was only planned at
             // validation must exist by now, or the whole rule fails here.
             targets.Add(target ?? throw new InvalidOperationException(error));
@@ -178,7 +178,7 @@ internal sealed class ResourceRuleHandler : IConfigKindHandler
         {
             // Resource rules resolve references in resource mode, so viewers and targets are
             // parsed differently from GAL rules.
-            var (_, error) = await ConfigRefs.FromTextAsync(ctx, value, resource: true);
+            var (_, error) = await ConfigRefs.FromTextAsync(ctx, value, allowGroup: true);
             if (error is not null && !ConfigRefs.IsPlanned(ctx, value))
                 issues.Add(ConfigIssue.Error(error, Kind, change.Name));
         }
@@ -189,13 +189,13 @@ internal sealed class ResourceRuleHandler : IConfigKindHandler
         var directory = ctx.Get<DirectoryService>();
         var tenant = await ctx.TenantBySlugAsync(Spec.Str(m, "tenant")) ?? throw new InvalidOperationException("Tenant not found.");
         var id = change.Action == ConfigAction.Create ? ctx.NewId(Kind, change.Name) : ctx.IdOf(Kind, change.Name) ?? ctx.NewId(Kind, change.Name);
-        var (viewer, viewerError) = await ConfigRefs.FromTextAsync(ctx, Spec.Str(m, "viewer") ?? string.Empty, resource: true);
+        var (viewer, viewerError) = await ConfigRefs.FromTextAsync(ctx, Spec.Str(m, "viewer") ?? string.Empty, allowGroup: true);
         if (viewer is null) throw new InvalidOperationException(viewerError);
         // Resource rule targets use the same reference type as GAL rules.
         var targets = new List<GalVisibilityRef>();
         foreach (var value in Spec.Strings(m, "targets"))
         {
-            var (target, error) = await ConfigRefs.FromTextAsync(ctx, value, resource: true);
+            var (target, error) = await ConfigRefs.FromTextAsync(ctx, value, allowGroup: true);
             targets.Add(target ?? throw new InvalidOperationException(error));
         }
         await directory.SaveResourceRuleAsync(new ResourceAccessRule

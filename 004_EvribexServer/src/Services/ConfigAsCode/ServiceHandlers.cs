@@ -27,9 +27,9 @@ internal static class ServiceHandlers
                 // listed in ignoreKeys keep their stored values.
                 await ctx.Get<NotificationService>().UpdateSettingsAsync(s => JsonSettingsHandler<NotificationAdminSettings>.CopyInto(model, s), ctx.Ct);
             },
-            ignoreKeys: ["version"],
+            hidden: ["version"],
             ["verifyToken"],
-            secretTargets: new Dictionary<string, SecretTarget>
+            secrets: new Dictionary<string, SecretTarget>
             {
                 ["sms.password"] = new("notify-aspsms-password", "sms.passwordProtected"),
                 ["telegram.botToken"] = new("notify-telegram-token", "telegram.botTokenProtected"),
@@ -49,13 +49,13 @@ internal static class ServiceHandlers
             {
                 await ctx.Get<OpsAlertService>().UpdateSettingsAsync(s => JsonSettingsHandler<OpsAlertSettings>.CopyInto(model, s), ctx.Ct);
             },
-            ignoreKeys: ["seeded", "seededHaRules", "mailSenderPrincipalId"],
+            hidden: ["seeded", "seededHaRules", "mailSenderPrincipalId"],
             null,
-            secretTargets: new Dictionary<string, SecretTarget>
+            secrets: new Dictionary<string, SecretTarget>
             {
                 ["targets[].secret"] = new("ops-alert-webhook-secret", "targets[].secretProtected"),
             },
-            extraExport: async (ctx, spec) =>
+            toFile: async (ctx, spec) =>
             {
                 var id = ctx.Get<OpsAlertService>().Settings.MailSenderPrincipalId;
                 // Exports the sender only while the principal exists and is not deleted; otherwise
@@ -63,7 +63,7 @@ internal static class ServiceHandlers
                 spec["mailSender"] = (id.HasValue && await ctx.Store.GetPrincipalByIdAsync(id.Value, ctx.Ct) is { DeletedAtUtc: null } p)
                     ? p.Name.ToLowerInvariant() : null;
             },
-            resolveRefs: async (ctx, json, issues) =>
+            fromFile: async (ctx, json, issues) =>
             {
                 // The file carries the sender as an address, while the settings hold an id, so the
                 // key is matched case-insensitively and removed before the settings are read.
@@ -89,7 +89,7 @@ internal static class ServiceHandlers
             "DNS failover for HA clusters: provider, zone, records, nodes and health thresholds; the provider API token via secretRef.",
             ctx => ctx.Get<DnsFailoverService>().Settings,
             async (ctx, model) => { await ctx.Get<DnsFailoverService>().UpdateSettingsAsync(_ => model, ctx.Ct); },
-            secretTargets: new Dictionary<string, SecretTarget>
+            secrets: new Dictionary<string, SecretTarget>
             {
                 ["apiToken"] = new("dns-failover-api-token", "apiTokenProtected"),
             });
@@ -100,7 +100,7 @@ internal static class ServiceHandlers
             "POP3 server: switch, ports, plaintext policy, default maildrop, domains with POP3 off and per-account overrides (by address; null removes one).",
             ctx => ctx.Get<Pop3SettingsService>().Current,
             async (ctx, model) => await ctx.Get<Pop3SettingsService>().UpdateAsync(_ => model, "POP3 settings changed by a configuration file", null, ctx.Ct),
-            extraExport: async (ctx, spec) =>
+            toFile: async (ctx, spec) =>
             {
                 var pop = ctx.Get<Pop3SettingsService>().Current;
                 var names = new List<string>();
@@ -126,7 +126,7 @@ internal static class ServiceHandlers
                 }
                 spec["userMaildrop"] = Sorted(mode);
             },
-            resolveRefs: async (ctx, json, issues) =>
+            fromFile: async (ctx, json, issues) =>
             {
                 if (Get(json, "disabledDomains") is JsonArray domains)
                 {

@@ -131,7 +131,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
     return new ParsedName(owner, kv.Key, resource.Length == 0 ? "*" : resource, grantee);
   }
 
-  public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions", sort: false);
+  public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions");
 
   public async Task ValidateAsync(ConfigContext ctx, ConfigChange change, JsonObject m, List<ConfigIssue> issues) {
     // Deletes are matched by name only, so the name and spec are not checked.
@@ -165,7 +165,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
     // Grantee: "@domain" is a domain share, "tenant:slug" an organization share,
     // anything else an email address — resolved like a visibility grantee.
     string granteeRef = GranteeRef(parsed.Grantee);
-    string? unresolved = (await ConfigRefs.FromTextAsync(ctx, granteeRef, optional: true)).Error;
+    string? unresolved = (await ConfigRefs.FromTextAsync(ctx, granteeRef, allowGroup: false)).Error;
     // An unresolved grantee is accepted when the same file plans it.
     if (unresolved is not null && !ConfigRefs.IsPlanned(ctx, granteeRef)) {
       issues.Add(ConfigIssue.Error($"Grantee: {unresolved}", Kind, change.Name));
@@ -182,7 +182,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
     // yet.
     ParsedName parsed = Parse(change.Name) ?? throw new InvalidOperationException("Invalid share name.");
     Principal owner = await ctx.Store.GetPrincipalByAddressAsync(parsed.Owner, ctx.Ct) ?? throw new InvalidOperationException($"Owner '{parsed.Owner}' not found.");
-    (GalVisibilityRef? grantee, string? unresolved) = await ConfigRefs.FromTextAsync(ctx, GranteeRef(parsed.Grantee), optional: true);
+    (GalVisibilityRef? grantee, string? unresolved) = await ConfigRefs.FromTextAsync(ctx, GranteeRef(parsed.Grantee), allowGroup: false);
     if (grantee is null) {
       throw new InvalidOperationException(unresolved!);
     }
@@ -197,7 +197,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
     ShareGrantResult result = await ctx.Get<SharingService>().UpsertGrantAsync(new ShareGrantRequest(
       owner.Id, parsed.Kind, parsed.Resource, kind, grantee.Id,
       SharePermissionEvaluator.FromNames(Spec.Strings(m, "permissions")),
-      Spec.Bool(m, "saveSentCopyToOwner") ?? true), ct: ctx.Ct);
+      Spec.Bool(m, "saveSentCopyToOwner") ?? true), null, ctx.Ct);
 
     if (!result.Succeeded) {
       throw new InvalidOperationException(result.ErrorMessage ?? result.ErrorCode ?? "Share could not be saved.");
@@ -213,7 +213,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
         // Only the first match is removed, and nothing happens if none match. Grants with a
         // deleted owner or grantee get a null name, so they never match.
         if (string.Equals(name, change.Name, StringComparison.OrdinalIgnoreCase)) {
-          await sharing.RemoveGrantAsync(grant.Id, ct: ctx.Ct);
+          await sharing.RemoveGrantAsync(grant.Id, cancellationToken: ctx.Ct);
 
           return;
         }

@@ -27,7 +27,7 @@ internal static class TransportHandlers
         "SMTP queue, workers, retry schedule, throttling, smart host (password via secretRef), outbound TLS and inbound limits.",
         get: ctx => Convert<SmtpQueueSettingsSnapshotDto, UpdateSmtpQueueSettingsDto>(ctx.Get<SmtpQueueSettingsService>().GetSnapshot())
             with { OutboundCustomRoutes = null },
-        update: async (ctx, dto) =>
+        save: async (ctx, dto) =>
         {
             // Routes are nulled so this kind never touches the route list owned by the Route kind.
             // The clear flag is forced false so applying this kind never clears the stored smart
@@ -35,7 +35,7 @@ internal static class TransportHandlers
             var (ok, error, _) = await ctx.Get<SmtpQueueSettingsService>().UpdateAsync(dto with { OutboundCustomRoutes = null, ClearSmartHostPassword = false }, ctx.Ct);
             if (!ok) throw new InvalidOperationException(error ?? "SMTP settings rejected.");
         },
-        writeOnly: ["outboundSmartHostPassword", "clearSmartHostPassword", "outboundCustomRoutes"],
+        strip: ["outboundSmartHostPassword", "clearSmartHostPassword", "outboundCustomRoutes"],
         secrets: new()
         {
             ["smartHostPassword"] = new("", "outboundSmartHostPassword")
@@ -46,7 +46,7 @@ internal static class TransportHandlers
         "TransportRules", "transport", 70,
         "Outbound disclaimer (text and HTML), inbound system Sieve script and the auto-ban (Fail2Ban) threshold and duration.",
         get: ctx => Convert<TransportRulesSnapshotDto, UpdateTransportRulesDto>(ctx.Get<TransportRulesSettingsService>().GetSnapshot()),
-        update: async (ctx, dto) =>
+        save: async (ctx, dto) =>
         {
             var (ok, error, _) = await ctx.Get<TransportRulesSettingsService>().UpdateAsync(dto, ctx.Ct);
             if (!ok) throw new InvalidOperationException(error ?? "Transport rules rejected.");
@@ -57,9 +57,8 @@ internal static class TransportHandlers
         "SpamFilter", "security", 80,
         "SpamGuard scores, greylisting, DNSBL, allow and block lists, ClamAV antivirus and the extensions (Pyzor, spam traps, GeoIP, AI classifier; API keys via secretRef).",
         get: ctx => Convert<SpamGuardSettingsSnapshotDto, UpdateSpamGuardSettingsDto>(ctx.Get<SpamGuardSettingsService>().GetSnapshot()),
-        update: async (ctx, dto) => await ctx.Get<SpamGuardSettingsService>().UpdateSettingsAsync(dto, ctx.Ct),
-        writeOnly: null,
-        writeOnlyNested: ["secrets"], // scores and lists stay readable, the API keys are masked
+        save: async (ctx, dto) => await ctx.Get<SpamGuardSettingsService>().UpdateSettingsAsync(dto, ctx.Ct),
+        strip: ["secrets"], // scores and lists stay readable, the API keys are masked
         secrets: new()
         {
             ["aiPrimaryApiKey"] = new("", "extensions.secrets.aiPrimaryApiKey"),
@@ -72,9 +71,8 @@ internal static class TransportHandlers
         "MtaFilters", "security", 85,
         "Milters and HTTP hooks in the SMTP pipeline. Per hook: the auth header value and the HMAC secret via secretRef (hooks[].authHeaderValue, hooks[].hmacSecret).",
         get: ctx => ctx.Get<MtaFilterSettingsService>().Stored,
-        update: async (ctx, model) => await ctx.Get<MtaFilterSettingsService>().UpdateAsync(s => JsonSettingsHandler<MtaFilterSettings>.CopyInto(model, s), ctx.Ct),
-        writeOnly: null,
-        writeOnlyNested: ["authHeaderValue", "hmacSecret"],
+        save: async (ctx, model) => await ctx.Get<MtaFilterSettingsService>().UpdateAsync(s => JsonSettingsHandler<MtaFilterSettings>.CopyInto(model, s), ctx.Ct),
+        strip: ["authHeaderValue", "hmacSecret"],
         secrets: new()
         {
             ["hooks[].authHeaderValue"] = new("mta-hook-auth-header", "hooks[].authHeaderValue"),
