@@ -129,6 +129,94 @@ public sealed partial class ConfigAsCodeService
         return await PlanCoreAsync(ctx, set, options);
     }
 
+    /// <summary>
+    /// Checks the documents, reads the running configuration of the kinds involved, resolves the
+    /// secret references and computes the changes; every change is then checked by its kind.
+    /// </summary>
+    private async Task<ConfigPlan> PlanCoreAsync(ConfigContext ctx, ConfigDocumentSet set, ConfigRunOptions? options)
+    {
+        var issues = ConfigSchema.ValidateStructure(set, ByKind);
+        var tenantScope = options?.TenantScope;
+
+        // Desired objects: known kinds only, refused ones left out, each in its canonical form.
+        var desired = new List<ConfigResource>();
+        foreach (var resource in set.Resources)
+        {
+            if (!ByKind.TryGetValue(resource.Kind, out var handler))
+                continue;
+            if (tenantScope is not null && await ConfigTenantScope.CheckDesiredAsync(ctx, resource) is { } refused)
+            {
+                issues.Add(refused);
+                continue;
+            }
+            handler.Normalize(resource.Name, resource.Spec);
+            ctx.Planned.Add(resource.Key);
+            desired.Add(resource);
+        }
+
+        // The running configuration of the selected areas and of every kind the documents name.
+        var desiredKinds = desired.Select(r => r.Kind).ToHashSet(StringComparer.Ordinal);
+        var selected = HandlersFor(options?.Areas, tenantScope).ToList();
+        var handlers = selected.Concat(Handlers.Where(h => desiredKinds.Contains(h.Kind))).Distinct().ToList();
+        var current = new List<ConfigResource>();
+        foreach (var handler in handlers)
+        {
+            var exported = (IEnumerable<ConfigResource>)await handler.ExportAsync(ctx);
+            if (tenantScope is not null)
+                exported = await ConfigTenantScope.FilterAsync(ctx, exported);
+            current.AddRange(exported);
+        }
+
+        // Secret references: resolved values per object, and the ones whose stored fingerprint
+        // shows them unchanged.
+        var state = await LoadStateAsync();
+        var secrets = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+        var unchangedSecrets = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var resource in desired)
+        {
+            var handler = ByKind[resource.Kind];
+            foreach (var (path, secretRef) in ConfigDiff.ExtractSecretRefs(resource.Spec))
+            {
+                if (!ConfigSecretPaths.Declared(handler.SecretFields, path))
+                {
+                    issues.Add(ConfigIssue.Error($"'{path}' is not a secret field of {resource.Kind}.", resource.Kind, resource.Name, path, resource.Source));
+                    continue;
+                }
+                if (ConfigSecrets.RefKey(secretRef) is not { } refKey)
+                {
+                    issues.Add(ConfigIssue.Error("secretRef needs exactly one of 'env' or 'file'.", resource.Kind, resource.Name, path, resource.Source));
+                    continue;
+                }
+                var value = ConfigSecrets.Resolve(refKey, options?.SuppliedSecrets, _dataDirectory, _readEnv, out var error);
+                if (value is null)
+                {
+                    issues.Add(ConfigIssue.Error(error ?? "Secret not found.", resource.Kind, resource.Name, path, resource.Source));
+                    continue;
+                }
+                if (!secrets.TryGetValue(resource.Key, out var values))
+                    secrets[resource.Key] = values = new Dictionary<string, string>(StringComparer.Ordinal);
+                values[path] = value;
+                var stateKey = resource.Key + "#" + path;
+                if (state.Secrets.TryGetValue(stateKey, out var stored)
+                    && stored == ConfigSecrets.Fingerprint(state.KeyBytes, resource.Key, path, value))
+                    unchangedSecrets.Add(stateKey);
+            }
+        }
+
+        // Pruning covers the kinds of the selected areas, or of the areas the documents declare.
+        var pruneAreas = new HashSet<string>((options?.Areas ?? []).Concat(set.ManifestAreas), StringComparer.OrdinalIgnoreCase);
+        var pruneKinds = selected.Where(h => pruneAreas.Contains(h.Area)).Select(h => h.Kind).ToHashSet(StringComparer.Ordinal);
+        var kinds = handlers.ToDictionary(h => h.Kind, h => new ConfigKindInfo(h.Kind, h.Area, h.Order, h.Singleton, h.Deletable), StringComparer.Ordinal);
+        var plan = ConfigDiff.Compute(desired, current, kinds, pruneKinds, options?.Prune ?? false, secrets, unchangedSecrets);
+        plan.Issues.InsertRange(0, issues);
+
+        foreach (var change in plan.Changes.Where(c => c.Action != ConfigAction.Delete && c.Desired is not null))
+            await ByKind[change.Kind].ValidateAsync(ctx, change, ConfigDiff.Merge(change.Current, change.Desired!), plan.Issues);
+        if (tenantScope is not null)
+            ConfigTenantScope.CheckPlan(plan);
+        return plan;
+    }
+
     // ---------- apply ----------
 
     /// <summary>Apply the plan, with snapshot rollback when any change fails.</summary>

@@ -165,7 +165,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
     // Grantee: "@domain" is a domain share, "tenant:slug" an organization share,
     // anything else an email address — resolved like a visibility grantee.
     string granteeRef = GranteeRef(parsed.Grantee);
-    string? unresolved = (await ConfigRefs.FromTextAsync(ctx, granteeRef, allowGroup: false)).Error;
+    string? unresolved = (await ConfigRefs.FromTextAsync(ctx, granteeRef, allowGroup: false)).Problem;
     // An unresolved grantee is accepted when the same file plans it.
     if (unresolved is not null && !ConfigRefs.IsPlanned(ctx, granteeRef)) {
       issues.Add(ConfigIssue.Error($"Grantee: {unresolved}", Kind, change.Name));

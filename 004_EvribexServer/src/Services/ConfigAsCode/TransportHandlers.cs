@@ -36,7 +36,7 @@ internal static class TransportHandlers
             if (!ok) throw new InvalidOperationException(error ?? "SMTP settings rejected.");
         },
         strip: ["outboundSmartHostPassword", "clearSmartHostPassword", "outboundCustomRoutes"],
-        secrets: new()
+        secrets: new Dictionary<string, SecretTarget>()
         {
             ["smartHostPassword"] = new("", "outboundSmartHostPassword")
         });
@@ -59,7 +59,7 @@ internal static class TransportHandlers
         get: ctx => Convert<SpamGuardSettingsSnapshotDto, UpdateSpamGuardSettingsDto>(ctx.Get<SpamGuardSettingsService>().GetSnapshot()),
         save: async (ctx, dto) => await ctx.Get<SpamGuardSettingsService>().UpdateSettingsAsync(dto, ctx.Ct),
         strip: ["secrets"], // scores and lists stay readable, the API keys are masked
-        secrets: new()
+        secrets: new Dictionary<string, SecretTarget>()
         {
             ["aiPrimaryApiKey"] = new("", "extensions.secrets.aiPrimaryApiKey"),
             ["aiEscalationApiKey"] = new("", "extensions.secrets.aiEscalationApiKey"),
@@ -73,7 +73,7 @@ internal static class TransportHandlers
         get: ctx => ctx.Get<MtaFilterSettingsService>().Stored,
         save: async (ctx, model) => await ctx.Get<MtaFilterSettingsService>().UpdateAsync(s => JsonSettingsHandler<MtaFilterSettings>.CopyInto(model, s), ctx.Ct),
         strip: ["authHeaderValue", "hmacSecret"],
-        secrets: new()
+        secrets: new Dictionary<string, SecretTarget>()
         {
             ["hooks[].authHeaderValue"] = new("mta-hook-auth-header", "hooks[].authHeaderValue"),
             ["hooks[].hmacSecret"] = new("mta-hook-hmac", "hooks[].hmacSecret")

@@ -151,7 +151,7 @@ public static class OpsAlertEngine
 
     // Default set of rules, followed by the high-availability rules.
   public static List<OpsAlertRule> DefaultRules() =>
-    new()
+    new List<OpsAlertRule>
     {
       new OpsAlertRule { Name = "Queue stuck", Metric = "queue_oldest_age_minutes", Operator = ">", Threshold = 60, ForMinutes = 10, Severity = "warning" },
       new OpsAlertRule { Name = "Disk almost full", Metric = "disk_free_percent", Operator = "<", Threshold = 10, ForMinutes = 5, Severity = "critical" },
