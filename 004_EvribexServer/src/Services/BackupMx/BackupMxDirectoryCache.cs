@@ -250,7 +250,7 @@ public sealed class BackupMxDirectoryCache : BackgroundService
         {
             await _store.InitializeAsync(ct).ConfigureAwait(false);
             var nowUtc = _time.GetUtcNow();
-            var domains = await _store.ListDomainsAsync(ownerId: null, ct: ct).ConfigureAwait(false);
+            var domains = await _store.ListDomainsAsync(tenantId: null, ct: ct).ConfigureAwait(false);
 
             var nextActive = new Dictionary<string, CachedDomainDirectory>(StringComparer.OrdinalIgnoreCase);
             var nextPending = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
@@ -296,7 +296,7 @@ public sealed class BackupMxDirectoryCache : BackgroundService
                         (domain.DomainId, domain.ContinuityRequireMicrosoftIp);
                 }
 
-                var recipients = await _store.ListRecipientsAsync(domain.DomainId, includeDeleted: false, ct).ConfigureAwait(false);
+                var recipients = await _store.ListRecipientsAsync(domain.DomainId, includeExpiredSoftDeleted: false, ct).ConfigureAwait(false);
                 var allow = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var block = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var vip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -575,7 +575,7 @@ public sealed class BackupMxDirectoryCache : BackgroundService
             BackupMxRecipientDecision.RejectedUnknownRecipient,
             info.DomainId,
             ConstantRejectReply,
-            TarpitResponse: tooQuickTarpit);
+            TriggerTarpit: tooQuickTarpit);
     }
 
     public int GetInvalidRecipientCountForIp(IPAddress remoteIp)
@@ -643,7 +643,7 @@ public sealed class BackupMxDirectoryCache : BackgroundService
         try
         {
             _activeSpamDefense?.ResolveForRecipients(["postmaster@" + abuse.DomainName]);
-            _reportedReputation?.RecordSpamReport(abuse.EnvelopeFrom, abuse.Ip, isAbuse: false, messageId: null);
+            _reportedReputation?.RecordSpamReport(abuse.EnvelopeFrom, abuse.Ip, isPhishing: false, reporterIdentity: null);
             _spamTrapService?.RecordHit(abuse.Ip, abuse.EnvelopeFrom);
 
             _eventBus.Publish(new MailServerEvent(

@@ -409,7 +409,7 @@ public sealed class BackupMxEopTransport
                     probeSender = "postmaster@" + domain.DomainName;
                 }
 
-                var deliv = await session.DeliverStreamAsync(probeSender, new[] { bareRcpt }, ms, isEcho: false, ct).ConfigureAwait(false);
+                var deliv = await session.DeliverStreamAsync(probeSender, new[] { bareRcpt }, ms, isReuseAttempt: false, ct).ConfigureAwait(false);
 
                 int? deliveryCode = deliv.SmtpCode;
                 string? deliveryResp = deliv.Diagnostic;
@@ -451,7 +451,7 @@ public sealed class BackupMxEopTransport
                 string summary = $"PASS: Strict STARTTLS ({session.TlsProtocol}, {session.CipherSuite}) + SAN hostname match verified against {targetHost} ({session.ConnectedIp}) in {Math.Max(1, (int)sw.ElapsedMilliseconds)} ms.";
 
                 return new BackupMxSelfTestResult(
-                    Success: true,
+                    Ok: true,
                     TestedAtUtc: testedAt,
                     TargetHost: targetHost,
                     TargetPort: targetPort,
@@ -464,11 +464,11 @@ public sealed class BackupMxEopTransport
                     SanVerified: session.SanVerified,
                     ClientCertPresented: session.ClientCertPresented,
                     ClientCertSubject: session.ClientCertSubject,
-                    BannerText: session.BannerText,
-                    DeliveryResponseCode: 250,
-                    DeliveryResponseText: "250 STARTTLS + EHLO handshake verified",
-                    HandshakeDurationMs: Math.Max(1, (int)sw.ElapsedMilliseconds),
-                    DiagnosticSummary: summary);
+                    SmtpBanner: session.BannerText,
+                    SmtpDeliveryCode: 250,
+                    SmtpDeliveryResponse: "250 STARTTLS + EHLO handshake verified",
+                    LatencyMs: Math.Max(1, (int)sw.ElapsedMilliseconds),
+                    Summary: summary);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -477,7 +477,7 @@ public sealed class BackupMxEopTransport
             string diag = ClassifyExceptionDiagnostic(ex);
 
             return new BackupMxSelfTestResult(
-                Success: false,
+                Ok: false,
                 TestedAtUtc: testedAt,
                 TargetHost: targetHost,
                 TargetPort: targetPort,
@@ -490,11 +490,11 @@ public sealed class BackupMxEopTransport
                 SanVerified: false,
                 ClientCertPresented: false,
                 ClientCertSubject: null,
-                BannerText: null,
-                DeliveryResponseCode: ex is BackupMxSmtpHandshakeException bse ? bse.SmtpCode : null,
-                DeliveryResponseText: diag,
-                HandshakeDurationMs: Math.Max(1, (int)sw.ElapsedMilliseconds),
-                DiagnosticSummary: $"FAIL: {diag}");
+                SmtpBanner: null,
+                SmtpDeliveryCode: ex is BackupMxSmtpHandshakeException bse ? bse.SmtpCode : null,
+                SmtpDeliveryResponse: diag,
+                LatencyMs: Math.Max(1, (int)sw.ElapsedMilliseconds),
+                Summary: $"FAIL: {diag}");
         }
     }
 
@@ -720,11 +720,11 @@ public sealed class BackupMxEopTransport
             }
 
             _eventBus.Publish(new LiveProtocolTraceEvent(
-                Direction: "BACKUP-MX-OUT",
-                RemoteEndpoint: host,
+                Protocol: "BACKUP-MX-OUT",
+                RemoteIp: host,
                 SessionId: sessionId,
-                Verb: "S:",
-                RawLine: line));
+                Direction: "S:",
+                Line: line));
 
             if (line.Length >= 3 && int.TryParse(line.AsSpan(0, 3), out int parsedCode))
             {

@@ -148,19 +148,19 @@ public static class BackupMxSetupTemplates
         var requiredPermissions = isContinuityMode ? StageBContinuityGraphPermissions : StageAMinimumGraphPermissions;
 
         return new BackupMxPowerShellSetupDto(
-            Domain: domainName,
+            DomainName: domainName,
             Mode: domain.Mode,
             ConnectorName: connectorName,
-            TlsSenderCertificateName: effectiveCert,
-            ObservedPublicIp: effectiveIp,
-            IpWasAutoDetected: hasValidIp,
-            ArcSealerDomain: effectiveArc,
-            RequiredGraphPermissions: requiredPermissions,
-            AdminConsentUrl: adminConsentUrl,
-            StageA_InboundConnectorSetup: connectorSb.ToString().TrimEnd(),
-            StageB_DefenderEopSkipListing: eopSb.ToString().TrimEnd(),
-            StageC_TrustedArcSealer: arcSb.ToString().TrimEnd(),
-            ComprehensivePowerShellScript: scriptSb.ToString());
+            TlsCertificateName: effectiveCert,
+            ServerPublicIp: effectiveIp,
+            PublicIpDetected: hasValidIp,
+            ArcTrustedSealerDomain: effectiveArc,
+            MinimumGraphPermissions: requiredPermissions,
+            EntraAdminConsentUrl: adminConsentUrl,
+            InboundConnectorCommand: connectorSb.ToString().TrimEnd(),
+            EnhancedFilteringCommand: eopSb.ToString().TrimEnd(),
+            ArcTrustedSealerCommand: arcSb.ToString().TrimEnd(),
+            FullScript: scriptSb.ToString());
     }
 
     /// <summary>
@@ -281,7 +281,7 @@ public static class BackupMxSetupTemplates
                 Content: htmlBody,
                 ContentType: "text/html; charset=utf-8",
                 FileName: $"evribex-nis2-failover-proof-{domain.DomainName}-{utcStamp}.html",
-                Sha256: Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(htmlBody))));
+                Sha256Hex: Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(htmlBody))));
         }
 
         var markdownBody = BuildMarkdownReport(input, isEn, now, graphUsers, graphShared, graphGroups, graphContacts,
@@ -292,7 +292,7 @@ public static class BackupMxSetupTemplates
             Content: markdownBody,
             ContentType: "text/markdown; charset=utf-8",
             FileName: $"evribex-nis2-failover-proof-{domain.DomainName}-{utcStamp}.md",
-            Sha256: Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(markdownBody))));
+            Sha256Hex: Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(markdownBody))));
     }
 
     private static string BuildMarkdownReport(

@@ -395,3 +395,6 @@ public sealed class BackupMxTargetValidator
 
     private sealed record LocalNicCache(FrozenSet<IPAddress> Ips, long ExpiresTickCount);
 }
+
+/// <summary>A delivery or webhook target that the validator refuses (unsafe address, no usable DNS answer, no HTTPS).</summary>
+public sealed class BackupMxTargetSecurityException(string message) : Exception(message);
