@@ -386,7 +386,7 @@ public sealed class DataBackupRestoreCatalog(
             if (folder.Split('/').Any(s => s.StartsWith("__deleted_", StringComparison.OrdinalIgnoreCase))) continue;
             string messageId = Str(m, "message_id_header") ?? string.Empty;
             items.Add(new DataBackupItem(
-                "m:" + id.ToString("D"), RestoreItemKind.Message, folder,
+                "m:" + id.ToString("D"), RestoreItemKind.Mail, folder,
                 Str(m, "subject") ?? string.Empty, Str(m, "from_address"),
                 Date(m, "internal_date_utc") ?? o.Catalog.SnapshotUtc,
                 (Str(m, "blob_sha256_hex") ?? string.Empty).ToLowerInvariant(),
@@ -439,8 +439,8 @@ public sealed class DataBackupRestoreCatalog(
         {
         // Calendar and contact bytes come from the body kept in the listed item; the archive is
         // not read again.
-        if (item.Kind != RestoreItemKind.Message)
-            return item.RawData is null ? null : Encoding.UTF8.GetBytes(item.RawData);
+        if (item.Kind != RestoreItemKind.Mail)
+            return item.InlineContent is null ? null : Encoding.UTF8.GetBytes(item.InlineContent);
         // 64 is the hex length of a SHA-256 digest. Any other value is not looked up.
         if (item.Sha256.Length != 64) return null;
         await using var stream = await o.Reader.OpenBlobAsync(item.Sha256, o.Keyring, ct).ConfigureAwait(false);

@@ -97,7 +97,7 @@ public sealed class DataBackupRestoreSource : IBackupSource
         if (catalog is null || item.Backup is not { } b || item.BackupSnapshot is not { } snapshot)
             return null;
 
-        if (item.Kind == RestoreItemKind.Rfc822)
+        if (item.Kind == RestoreItemKind.Mail)
         {
             var body = await catalog.ReadItemAsync(
                 snapshot, owner.Id, b, Secret(secret), ct).ConfigureAwait(false);

@@ -134,7 +134,7 @@ public static class EvidencePayloadReader
                 .ConfigureAwait(false);
             if (principal is null) return null;
             var view = await crypto.UnwrapForReadingAsync(
-                principal, meta, mime, allowAtRestDecrypt: false, ct)
+                principal, meta, mime, harvest: false, ct)
                 .ConfigureAwait(false);
             // Anything short of a decrypted view with a body is treated as "cannot decrypt", and
             // the caller exports the stored bytes instead.

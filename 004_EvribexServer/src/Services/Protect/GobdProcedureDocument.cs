@@ -56,7 +56,7 @@ public static class GobdProcedureDocument
         // The audit window is capped at the 5000 most recent entries, so older restores do not
         // appear.
         var recent = audit is not null
-            ? await audit.RecentAsync(5000, ct: ct, tenantScope: tenantScope)
+            ? await audit.RecentAsync(5000, applyOnly: false, ct: ct, tenantScope: tenantScope)
             : Array.Empty<ConfigAuditEntry>();
         // The "data.restore." prefix catches sub-actions while the exact match covers the bare
         // action; ordinal matching keeps case significant.

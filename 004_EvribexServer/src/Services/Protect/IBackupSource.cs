@@ -73,7 +73,7 @@ public static class RestoreSourceHelpers
             DavCollectionKind.Tasks => RestoreItemKind.Task,
             DavCollectionKind.Notes => RestoreItemKind.Note,
             _ => raw.Contains("BEGIN:VTODO", StringComparison.OrdinalIgnoreCase)
-                ? RestoreItemKind.Task : RestoreItemKind.Event,
+                ? RestoreItemKind.Task : RestoreItemKind.Calendar,
         };
 
     /// <summary>

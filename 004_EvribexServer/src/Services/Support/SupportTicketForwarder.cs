@@ -366,8 +366,8 @@ public sealed class SupportTicketForwarder(
 
         var body = new SupportTicketForwardDto(
             ServerId: server.ServerId,
-            ServerTicketNumber: t.TicketNumber,
-            CreatedAtUtc: t.CreatedAtUtc,
+            TicketNumber: t.TicketNumber,
+            CreatedAt: t.CreatedAtUtc,
             App: t.App,
             Category: t.Category,
             Subject: t.Subject,
