@@ -189,6 +189,108 @@ public sealed partial class RestoreMapping
         return (errors.Count == 0 ? mapping : null, errors);
     }
 
+    /// <summary>Reads the mapping object along the schema, reporting every violation.</summary>
+    private static RestoreMapping Validate(JsonObject root, List<string> errors)
+    {
+        var m = new RestoreMapping();
+        Known(root, "mapping", errors, "apiVersion", "kind", "hostnames", "ips", "paths", "certificates", "database", "storage");
+        if (Str(root["apiVersion"]) != "evribex/v1")
+            errors.Add("apiVersion must be evribex/v1.");
+        if (Str(root["kind"]) != Kind)
+            errors.Add($"kind must be {Kind}.");
+
+        void Pairs(string key, Dictionary<string, string> target, Func<string, bool> valid, string what)
+        {
+            if (Obj(root, key, "mapping", errors) is not { } section) return;
+            foreach (var (from, node) in section)
+            {
+                var to = Str(node);
+                if (to is null || !valid(from) || !valid(to))
+                    errors.Add($"mapping.{key}.{from}: {what} expected on both sides.");
+                else
+                    target[from] = to;
+            }
+        }
+
+        Pairs("hostnames", m.Hostnames, h => HostRegex.IsMatch(h), "a host name");
+        Pairs("ips", m.Ips, ip => System.Net.IPAddress.TryParse(ip, out _), "an IP address");
+        Pairs("paths", m.Paths, p => p.Length is > 0 and <= 1024, "a path of 1 to 1024 characters");
+
+        if (Obj(root, "certificates", "mapping", errors) is { } certs)
+        {
+            Known(certs, "mapping.certificates", errors, "mode", "acme", "files");
+            var mode = Str(certs["mode"]) ?? "backup";
+            if (!CertificateModes.Contains(mode, StringComparer.Ordinal))
+                errors.Add($"mapping.certificates.mode must be one of {string.Join(", ", CertificateModes)}.");
+            m.CertificateMode = mode;
+            if (Obj(certs, "acme", "mapping.certificates", errors) is { } acme)
+            {
+                Known(acme, "mapping.certificates.acme", errors, "contactEmail", "directoryUrl");
+                m.AcmeContactEmail = Str(acme["contactEmail"]);
+                m.AcmeDirectoryUrl = Str(acme["directoryUrl"]);
+                if (m.AcmeContactEmail is { Length: > 254 })
+                    errors.Add("mapping.certificates.acme.contactEmail is longer than 254 characters.");
+                if (m.AcmeDirectoryUrl is { } url && !url.StartsWith("https://", StringComparison.Ordinal))
+                    errors.Add("mapping.certificates.acme.directoryUrl must start with https://.");
+            }
+            if (certs["files"] is JsonArray files)
+            {
+                for (var i = 0; i < files.Count; i++)
+                {
+                    if (files[i] is not JsonObject f)
+                    {
+                        errors.Add($"mapping.certificates.files[{i}] must be a mapping.");
+                        continue;
+                    }
+                    Known(f, $"mapping.certificates.files[{i}]", errors, "domain", "certificate", "privateKey");
+                    string? domain = Str(f["domain"]), certificate = Str(f["certificate"]), key = Str(f["privateKey"]);
+                    if (string.IsNullOrEmpty(domain) || domain.Length > 253 || string.IsNullOrEmpty(certificate) || string.IsNullOrEmpty(key))
+                        errors.Add($"mapping.certificates.files[{i}] needs domain, certificate and privateKey.");
+                    else
+                        m.CertificateFiles.Add(new RestoreCertificateFile(domain, certificate, key));
+                }
+            }
+            else if (certs["files"] is not null)
+                errors.Add("mapping.certificates.files must be a list.");
+            if (mode == "files" && m.CertificateFiles.Count == 0)
+                errors.Add("mapping.certificates.mode files needs at least one entry in files.");
+        }
+
+        if (Obj(root, "database", "mapping", errors) is { } db)
+        {
+            Known(db, "mapping.database", errors, "provider", "connectionStringEnv");
+            m.DatabaseProvider = Str(db["provider"]);
+            if (m.DatabaseProvider is { } provider && !Providers.Contains(provider, StringComparer.Ordinal))
+                errors.Add($"mapping.database.provider must be one of {string.Join(", ", Providers)}.");
+            m.DatabaseConnectionStringEnv = Str(db["connectionStringEnv"]);
+            if (m.DatabaseConnectionStringEnv is { } env && !EnvNameRegex.IsMatch(env))
+                errors.Add("mapping.database.connectionStringEnv must be the name of an environment variable.");
+        }
+
+        if (Obj(root, "storage", "mapping", errors) is { } storage)
+        {
+            Known(storage, "mapping.storage", errors, "blobBackend", "s3");
+            m.BlobBackend = Str(storage["blobBackend"]);
+            if (m.BlobBackend is { } backend && !BlobBackends.Contains(backend, StringComparer.Ordinal))
+                errors.Add($"mapping.storage.blobBackend must be one of {string.Join(", ", BlobBackends)}.");
+            if (Obj(storage, "s3", "mapping.storage", errors) is { } s3)
+            {
+                Known(s3, "mapping.storage.s3", errors, "endpoint", "bucket", "prefix");
+                m.S3Endpoint = Str(s3["endpoint"]);
+                m.S3Bucket = Str(s3["bucket"]);
+                m.S3Prefix = Str(s3["prefix"]);
+                if (m.S3Endpoint is { } endpoint && !(endpoint.StartsWith("https://", StringComparison.Ordinal) || endpoint.StartsWith("http://", StringComparison.Ordinal)))
+                    errors.Add("mapping.storage.s3.endpoint must be an http(s) URL.");
+                if (m.S3Bucket is { Length: < 3 or > 63 })
+                    errors.Add("mapping.storage.s3.bucket needs 3 to 63 characters.");
+                if (m.S3Prefix is { Length: > 512 })
+                    errors.Add("mapping.storage.s3.prefix is longer than 512 characters.");
+            }
+        }
+
+        return m;
+    }
+
     private static string? Str(JsonNode? n)
     {
         // Only string values are returned; numbers, booleans and nested nodes give null.

@@ -378,7 +378,7 @@ public sealed class SupportTicketForwarder(
             Language: t.Language,
             ReporterEmail: t.ReporterEmail,
             ReporterName: t.ReporterName,
-            ServerHostname: Cut(server.Hostname, 253),
+            Hostname: Cut(server.Hostname, 253),
             LicenseId: server.LicenseId,
             Tier: server.Tier,
             Mailboxes: server.Mailboxes);

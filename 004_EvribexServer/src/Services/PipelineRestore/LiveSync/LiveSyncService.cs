@@ -386,7 +386,7 @@ public sealed partial class LiveSyncService
         var audit = _services.GetService<SecurityAuditLogService>();
         // Auditing is skipped when no audit log service is registered.
         if (audit is null) return;
-        audit.Record(caller.Name, action, r.Source, null,
+        audit.Record(caller.Name, action, r.Source, (System.Net.IPAddress?)null,
             $"sync {r.SyncId}, scope {r.Scope}, {(r.Ok ? "ok" : "failed: " + r.ErrorCode)}, {r.BaseVersionId ?? "-"} -> {r.VersionId ?? "-"}, {r.BlobsCopied} blobs, {r.RowsUpserted} rows written, {r.RowsDeleted} deleted");
     }
 
