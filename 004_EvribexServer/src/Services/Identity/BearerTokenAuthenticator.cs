@@ -114,10 +114,10 @@ public sealed class BearerTokenAuthenticator : IBearerTokenAuthenticator
                 continue;
             }
 
-            // autoProvision: false — a REST-only caller never creates
+            // interactive: false — a REST-only caller never creates
             // an account.
             var (principal, failure) = await _oidc.ResolvePrincipalAsync(source,
-                result.Identity, ct, autoProvision: false).ConfigureAwait(false);
+                result.Identity, ct, interactive: false).ConfigureAwait(false);
             // A valid token for a login name this server has no account for
             // is refused.
             if (principal is null)

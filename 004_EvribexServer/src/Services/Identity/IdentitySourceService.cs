@@ -499,7 +499,7 @@ public sealed class IdentitySourceService : BackgroundService
                 var domPart = lower[(atIdx + 1)..];
                 if (localPart.Length > 0 && domPart.Length > 0)
                 {
-                    var domains = await store.ListDomainsAsync(ct: ct).ConfigureAwait(false);
+                    var domains = await store.ListDomainsAsync(cancellationToken: ct).ConfigureAwait(false);
                     var userDom = domains.FirstOrDefault(d =>
                         d.IsActive && string.Equals(d.Name, domPart, StringComparison.OrdinalIgnoreCase));
                     if (userDom is not null)
@@ -535,7 +535,7 @@ public sealed class IdentitySourceService : BackgroundService
 
             if (pol.AllowUsernameLogin && pol.AllowDomainUsernameLogin)
             {
-                var domains = (await store.ListDomainsAsync(ct: ct).ConfigureAwait(false))
+                var domains = (await store.ListDomainsAsync(cancellationToken: ct).ConfigureAwait(false))
                     .Where(d => d.IsActive).ToList();
                 var match = ResolveDomainForExchangePrefix(domPart, domains);
                 if (match is not null)
@@ -869,7 +869,7 @@ public sealed class IdentitySourceService : BackgroundService
         return _links.Current.Contacts
             .Where(c => c.TenantId == tenantId && enabled.Contains(c.SourceId))
             .Select(c => new DirectoryEntry(ContactPrincipalId(c), c.Email, c.DisplayName,
-                "contact", c.Department, c.Phone, c.Title, c.Company))
+                "contact", c.Department, c.Phone, c.Title, c.Company, null))
             .ToArray();
     }
 

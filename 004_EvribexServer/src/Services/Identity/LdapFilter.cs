@@ -196,6 +196,49 @@ public abstract partial record LdapFilter
             return result;
         }
 
+        /// <summary>
+        /// One item up to its closing parenthesis: presence (attr=*), equality, approximate (~=),
+        /// ordering (&gt;=, &lt;=), substrings (a*b*c) or an extensible match (attr:dn:rule:=value).
+        /// </summary>
+        private LdapFilter ParseItem()
+        {
+            int start = Pos;
+            while (!End && text[Pos] != ')' && text[Pos] != '(') Pos++;
+            string item = text[start..Pos];
+            int eq = item.IndexOf('=');
+            if (eq <= 0) throw new FormatException($"Invalid filter item at position {start}.");
+            string op = "=";
+            string attr = item[..eq];
+            if (attr.EndsWith('~') || attr.EndsWith('>') || attr.EndsWith('<') || attr.EndsWith(':'))
+            {
+                op = attr[^1] + "=";
+                attr = attr[..^1];
+            }
+            string raw = item[(eq + 1)..];
+            attr = attr.Trim();
+            if (op == ":=")
+            {
+                // attr[:dn][:rule] or :[dn:]rule
+                var parts = attr.Split(':');
+                string? attribute = parts[0].Length > 0 ? parts[0] : null;
+                bool dn = parts.Skip(1).Any(x => x.Equals("dn", StringComparison.OrdinalIgnoreCase));
+                string? rule = parts.Skip(1).LastOrDefault(x => !x.Equals("dn", StringComparison.OrdinalIgnoreCase) && x.Length > 0);
+                if (attribute is null && rule is null) throw new FormatException($"Invalid extensible match at position {start}.");
+                return new Extensible(attribute, rule, dn, Unescape(raw));
+            }
+            if (attr.Length == 0) throw new FormatException($"Missing attribute at position {start}.");
+            if (op == "=" && raw == "*") return new Present(attr);
+            if (op == "=" && raw.Contains('*'))
+            {
+                var pieces = raw.Split('*');
+                string? initial = pieces[0].Length > 0 ? Unescape(pieces[0]) : null;
+                string? final = pieces[^1].Length > 0 ? Unescape(pieces[^1]) : null;
+                var any = pieces[1..^1].Where(x => x.Length > 0).Select(Unescape).ToList();
+                return new Substring(attr, initial, any, final);
+            }
+            return new Compare(attr, op == "~=" ? "=" : op, Unescape(raw));
+        }
+
         private List<LdapFilter> ParseList()
         {
             var items = new List<LdapFilter>();

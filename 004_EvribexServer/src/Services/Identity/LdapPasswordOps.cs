@@ -51,7 +51,7 @@ public static class LdapPasswordOps
 
         // Order matters. The wrong-old-password checks run first, so InvalidCredentials wins over
         // policy wording. Message matches also win over the generic result codes further down.
-        if (Has("00000056") || Has("00000086") || code == ResultCode.InvalidCredentials
+        if (Has("00000056") || Has("00000086") || (int)code == 49 /* invalidCredentials */
             || Has("verify old password") || Has("old password is incorrect"))
             return new(LdapPasswordChangeException.OldPasswordWrong, "The current password is wrong.", inner);
         if (Has("0000052D") || Has("quality") || Has("history") || Has("too young") || Has("too short"))

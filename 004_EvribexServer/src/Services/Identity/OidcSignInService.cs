@@ -509,7 +509,7 @@ public sealed class OidcSignInService(
         {
             // Never auto-create from an unverified email claim.
             if (!id.EmailVerified) return (null, "EMAIL_NOT_VERIFIED");
-            var ctx = new ProvisioningContext(source.Id, "oidc", source.TenantId, source.DomainIds);
+            var ctx = new ProvisioningContext(source.Id, "oidc", source.TenantId, source.DomainIds, AdoptExistingByEmail: false);
             // The external id prefers oid over sub. Empty given-name and surname values are
             // dropped rather than stored as blanks.
             var spec = new ExternalAccountSpec(

@@ -177,11 +177,44 @@ public sealed class SdsLdapConnector : ILdapConnector
             }
         }
 
+        /// <summary>Subtree search in pages of 500; <paramref name="sizeLimit"/> 0 reads every entry.</summary>
+        public IReadOnlyList<LdapEntry> Search(string baseDn, string filter, IReadOnlyList<string> attributes, int sizeLimit = 0)
+        {
+            var results = new List<LdapEntry>();
+            var paging = new PageResultRequestControl(500);
+            try
+            {
+                while (true)
+                {
+                    var request = new SearchRequest(baseDn, filter, SearchScope.Subtree, attributes.ToArray());
+                    request.Controls.Add(paging);
+                    var response = (SearchResponse)connection.SendRequest(request);
+                    foreach (SearchResultEntry entry in response.Entries)
+                    {
+                        var values = new Dictionary<string, IReadOnlyList<byte[]>>(StringComparer.OrdinalIgnoreCase);
+                        foreach (DirectoryAttribute attribute in entry.Attributes.Values)
+                            values[attribute.Name!] = attribute.GetValues(typeof(byte[])).Cast<byte[]>().ToArray();
+                        results.Add(new LdapEntry(entry.DistinguishedName, values));
+                        if (sizeLimit > 0 && results.Count >= sizeLimit)
+                            return results;
+                    }
+                    var cookie = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
+                    if (cookie is not { Length: > 0 })
+                        return results;
+                    paging.Cookie = cookie;
+                }
+            }
+            catch (LdapException e) when (UnavailableCodes.Contains(e.ErrorCode))
+            {
+                throw new LdapUnavailableException($"{Server}: {e.Message}", e);
+            }
+        }
+
         public void ChangePassword(string userDn, string? oldPassword, string newPassword, bool activeDirectory, bool mustChangeAtNextLogon = false)
         {
             // For Active Directory, a supplied old password means a user change and none means a
             // reset. mustChangeAtNextLogon applies only to the reset.
-            var request = !activeDirectory
+            DirectoryRequest request = !activeDirectory
                 ? LdapPasswordOps.PasswordModify(userDn, oldPassword!, newPassword)
                 : oldPassword is not null
                     ? LdapPasswordOps.AdChange(userDn, oldPassword, newPassword)
