@@ -52,6 +52,119 @@ public sealed partial class ArchiveIngestSink : IArchiveIngestSink
         => IngestAsync(message, null, ct);
 
     /// <summary>
+    /// Stores one archived message: the raw MIME is read once, hashed and deduplicated per
+    /// archive mailbox (content hash or Message-ID), written as a blob under the source's lock
+    /// and retention, appended to the archive principal's folder and indexed. The journal
+    /// connector passes the envelope of the journal report along.
+    /// </summary>
+    public async Task<IngestOutcome> IngestAsync(ArchivedMessage message, string? envelopeJson, CancellationToken ct)
+    {
+        ArchivedMailboxRecord? mbx = await _archive.GetMailboxAsync(message.Mailbox.Id, ct).ConfigureAwait(false);
+        if (mbx is null)
+        {
+            return new IngestOutcome(IngestStatus.Rejected, null, "Unknown archive mailbox.");
+        }
+        ArchiveSourceRecord? source = await _archive.GetSourceAsync(mbx.SourceId, ct).ConfigureAwait(false);
+        if (source is null)
+        {
+            return await RejectAsync(mbx, "Unknown archive source.", ct).ConfigureAwait(false);
+        }
+
+        byte[] raw;
+        await using (Stream mimeStream = await message.OpenMime(ct).ConfigureAwait(false))
+        {
+            using var buffer = new MemoryStream(message.SizeHint is > 0 and < int.MaxValue ? (int)message.SizeHint.Value : 64 * 1024);
+            await mimeStream.CopyToAsync(buffer, ct).ConfigureAwait(false);
+            raw = buffer.ToArray();
+        }
+        if (raw.Length == 0)
+        {
+            return await RejectAsync(mbx, "Empty message.", ct).ConfigureAwait(false);
+        }
+
+        MimeKit.MimeMessage mime;
+        try
+        {
+            mime = await MimeKit.MimeMessage.LoadAsync(new MemoryStream(raw, writable: false), ct).ConfigureAwait(false);
+        }
+        catch (FormatException ex)
+        {
+            return await RejectAsync(mbx, "Not a MIME message: " + ex.Message, ct).ConfigureAwait(false);
+        }
+
+        string sha = Convert.ToHexStringLower(SHA256.HashData(raw));
+        string? messageIdHash = MessageIdHash(mime.MessageId);
+        DateTimeOffset now = _time.GetUtcNow();
+        ArchiveClaimResult claim = await _archive.TryClaimItemAsync(new ArchiveItemRecord
+        {
+            MailboxId = mbx.Id, Sha256 = sha, MessageIdHash = messageIdHash!, SourceId = source.Id, TenantId = mbx.TenantId,
+            ExternalMessageId = message.ExternalMessageId, EnvelopeJson = envelopeJson, ArchivedAtUtc = now,
+        }, ct).ConfigureAwait(false);
+        if (claim != ArchiveClaimResult.Claimed)
+        {
+            await _archive.AddMailboxCountsAsync(mbx.Id, 0, 1, 0, 0L, CancellationToken.None).ConfigureAwait(false);
+            return new IngestOutcome(IngestStatus.Duplicate, sha, claim.ToString());
+        }
+
+        try
+        {
+            Principal owner = await EnsurePrincipalAsync(mbx, ct).ConfigureAwait(false);
+            Guid folderId = await EnsureFolderAsync(owner.Id, message.FolderPath, ct).ConfigureAwait(false);
+            DateTimeOffset? retainUntil = source.RetentionDays is > 0 ? now.AddDays(source.RetentionDays.Value) : null;
+            BlobDescriptor blob = await _blobs.PutAsync(new MemoryStream(raw, writable: false), new BlobWriteRequest
+            {
+                LockMode = retainUntil is null ? BlobLockMode.None : source.LockMode,
+                RetainUntilUtc = retainUntil,
+                LegalHold = source.LegalHold,
+            }, ct).ConfigureAwait(false);
+            await _store.UpsertBlobRefAsync(blob, ct).ConfigureAwait(false);
+
+            ExtractedMailContent extracted = await _extractor.ExtractStage1Async(new MemoryStream(raw, writable: false), ct).ConfigureAwait(false);
+            var (flags, keywords) = MapFlags(message.Flags);
+            MailMessageMeta meta = await _store.AppendMessageAsync(new MailMessageMeta
+            {
+                PrincipalId = owner.Id,
+                MailboxId = folderId,
+                BlobSha256Hex = blob.Sha256Hex,
+                SizeBytes = raw.LongLength,
+                InternalDateUtc = message.ReceivedUtc ?? (mime.Date != default ? mime.Date : now),
+                Flags = flags,
+                Keywords = keywords,
+                FromAddress = mime.From.ToString(),
+                ToAddresses = mime.To.ToString(),
+                CcAddresses = mime.Cc.ToString(),
+                Subject = mime.Subject ?? string.Empty,
+                MessageIdHeader = string.IsNullOrEmpty(mime.MessageId) ? string.Empty : "<" + mime.MessageId.Trim('<', '>') + ">",
+                HasAttachments = extracted.Attachments.Count > 0,
+                OcrStatus = extracted.HasPendingOcrAttachments ? OcrIndexStatus.Pending : OcrIndexStatus.None,
+                RetainUntilUtc = retainUntil,
+            }, ct).ConfigureAwait(false);
+            await _archive.CompleteItemAsync(mbx.Id, sha, meta.Id, CancellationToken.None).ConfigureAwait(false);
+
+            string names = string.Join(' ', extracted.Attachments.Select(a => a.FileName));
+            string attachmentText = string.Join('\n', extracted.Attachments.Select(a => a.ExtractedText)
+                .Where(t => !string.IsNullOrWhiteSpace(t)));
+            await _search.IndexMessageAsync(new IndexedDocument(
+                meta.Id, owner.Id, folderId, meta.Uid, meta.InternalDateUtc, meta.SizeBytes,
+                meta.FromAddress, meta.ToAddresses, meta.CcAddresses, meta.Subject,
+                extracted.BodyText, names, attachmentText), ct).ConfigureAwait(false);
+            if (extracted.HasPendingOcrAttachments)
+            {
+                await _ocrQueue.EnqueueAsync(new OcrIndexingJob(meta.Id, blob.Sha256Hex, attachmentText), ct).ConfigureAwait(false);
+            }
+
+            await _archive.AddMailboxCountsAsync(mbx.Id, 1, 0, 0, raw.LongLength, CancellationToken.None).ConfigureAwait(false);
+            return new IngestOutcome(IngestStatus.Stored, sha, null);
+        }
+        catch
+        {
+            // The slot is freed so a later sync can store the message again.
+            await _archive.ReleaseItemAsync(mbx.Id, sha, CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// SHA-256 (hex, klein) über die normalisierte Message-ID ohne spitze Klammern;
     /// null bei leerer Message-ID.
     /// </summary>
