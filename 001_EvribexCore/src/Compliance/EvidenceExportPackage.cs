@@ -54,6 +54,11 @@ public static class EvidenceExportPackage
 /// <summary>One message in an evidence export manifest.</summary>
 public sealed class EvidenceManifestItem
 {
+    /// <summary>Path of the message file inside the package.</summary>
+    public string File { get; set; } = string.Empty;
+    /// <summary>SHA-256 of the exported file (the plaintext when it was decrypted).</summary>
+    public string Sha256 { get; set; } = string.Empty;
+    public long Size { get; set; }
     public Guid ArchiveId { get; set; }
     public string? StoredSha256 { get; set; }
     public long StoredSize { get; set; }

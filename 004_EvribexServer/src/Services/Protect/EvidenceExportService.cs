@@ -688,6 +688,104 @@ public sealed partial class EvidenceExportService : BackgroundService
     }
 
     /// <summary>
+    /// Builds the package of one job: every message in scope as a file, the manifest signed with
+    /// the server's evidence key, and SHA256SUMS.txt over the files and the manifest.
+    /// </summary>
+    private async Task RunAsync(EvidenceExportJob job, CancellationToken ct)
+    {
+        var started = DateTimeOffset.UtcNow;
+        lock (_lock) { job.Status = "collecting"; job.StartedUtc = started; job.NodeId = _cluster.NodeId; }
+        await SaveJobAsync(job, ct).ConfigureAwait(false);
+        string zipPath = ZipPath(job), tmpPath = zipPath + ".tmp", tempDir = Path.Combine(_dir, "tmp");
+        try
+        {
+            var items = await CollectAsync(job, ct).ConfigureAwait(false);
+            lock (_lock) { job.Status = "running"; job.Total = items.Count; }
+            await SaveJobAsync(job, ct).ConfigureAwait(false);
+            Directory.CreateDirectory(tempDir);
+
+            var seed = await _signing.SeedAsync(ct).ConfigureAwait(false);
+            var publicKey = EvidenceExportPackage.DerivePublicKey(seed);
+            var manifest = new EvidenceManifest
+            {
+                ExportId = job.Id, CreatedUtc = job.CreatedUtc, CreatedBy = job.CreatedBy, Scope = job.ScopeDescription,
+                CaseReference = job.Request.CaseReference, Host = job.Host,
+                KeyId = EvidenceExportPackage.KeyIdOf(publicKey), PublicKey = Convert.ToBase64String(publicKey),
+            };
+            var sums = new System.Text.StringBuilder();
+            await using (var file = new FileStream(tmpPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, useAsync: true))
+            using (var zip = new System.IO.Compression.ZipArchive(file, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+            {
+                int n = 0;
+                foreach (var (owner, meta) in items)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    await using var payload = await EvidencePayloadReader.LoadAsync(meta, _services, tempDir, ct, job.Request.Decrypt).ConfigureAwait(false);
+                    if (payload is null)
+                    {
+                        // The blob is gone; the message cannot be exported and counts as a mismatch.
+                        lock (_lock) { job.IntegrityMismatches++; job.Processed++; }
+                        continue;
+                    }
+                    var box = await _store.GetMailboxByIdAsync(meta.MailboxId, ct).ConfigureAwait(false);
+                    var item = BuildItem(owner, meta, await _store.GetBlobDescriptorAsync(meta.BlobSha256Hex, ct).ConfigureAwait(false), box?.Name, payload);
+                    item.File = $"messages/{++n:D6}.eml";
+                    item.Sha256 = payload.Sha256Hex;
+                    item.Size = payload.Length;
+                    var entry = zip.CreateEntry(item.File, System.IO.Compression.CompressionLevel.Optimal);
+                    await using (var target = entry.Open())
+                        await payload.Content.CopyToAsync(target, ct).ConfigureAwait(false);
+                    manifest.Items.Add(item);
+                    sums.Append(item.Sha256).Append("  ").Append(item.File).Append('\n');
+                    lock (_lock)
+                    {
+                        job.Processed++;
+                        job.Bytes += payload.Length;
+                        if (!payload.IntegrityOk) job.IntegrityMismatches++;
+                        if (payload.EncryptedAtRest && !payload.Decrypted) job.EncryptedNotDecrypted++;
+                    }
+                }
+
+                manifest.MessageCount = manifest.Items.Count;
+                var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(manifest, EvidenceExportPackage.Json);
+                var manifestSha = Convert.ToHexStringLower(SHA256.HashData(manifestBytes));
+                sums.Append(manifestSha).Append("  ").Append(EvidenceExportVerifier.ManifestFile).Append('\n');
+                await WriteEntryAsync(zip, EvidenceExportVerifier.ManifestFile, manifestBytes, ct).ConfigureAwait(false);
+                await WriteEntryAsync(zip, EvidenceExportVerifier.SignatureFile,
+                    System.Text.Encoding.ASCII.GetBytes(Convert.ToBase64String(EvidenceExportPackage.Sign(manifestBytes, seed))), ct).ConfigureAwait(false);
+                await WriteEntryAsync(zip, EvidenceExportVerifier.SumsFile, System.Text.Encoding.UTF8.GetBytes(sums.ToString()), ct).ConfigureAwait(false);
+                lock (_lock) { job.ManifestSha256 = manifestSha; job.KeyId = manifest.KeyId; }
+            }
+
+            File.Move(tmpPath, zipPath, overwrite: true);
+            var now = DateTimeOffset.UtcNow;
+            lock (_lock)
+            {
+                job.SizeBytes = new FileInfo(zipPath).Length;
+                job.Status = "completed";
+                job.CompletedUtc = now;
+                job.ExpiresUtc = now + DownloadValidity;
+            }
+            await SaveJobAsync(job, CancellationToken.None).ConfigureAwait(false);
+            _audit.Record(job.CreatedBy, "Compliance.EvidenceExport.Completed", job.Id.ToString("D"), (string?)null,
+                $"ManifestSha256={job.ManifestSha256}; Messages={job.Processed}; Mismatches={job.IntegrityMismatches}", job.ActorTenantId);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            _logger.LogWarning(ex, "Evidence export {Id} failed.", job.Id);
+            TryDelete(tmpPath);
+            lock (_lock) { job.Status = "failed"; job.Error = ex.Message; job.CompletedUtc = DateTimeOffset.UtcNow; }
+            await SaveJobAsync(job, CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+
+    private static async Task WriteEntryAsync(System.IO.Compression.ZipArchive zip, string name, byte[] content, CancellationToken ct)
+    {
+        await using var s = zip.CreateEntry(name, System.IO.Compression.CompressionLevel.Optimal).Open();
+        await s.WriteAsync(content, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Collects the messages in scope, per owner in internal-date order, up to the job's message cap.
     /// </summary>
     private async Task<List<(Principal Owner, MailMessageMeta Meta)>> CollectAsync(EvidenceExportJob job, CancellationToken ct)
