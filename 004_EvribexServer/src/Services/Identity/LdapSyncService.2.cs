@@ -177,6 +177,102 @@ public sealed partial class LdapSyncService : BackgroundService {
         finally { _runLock.Release(); }
     }
 
+    /// <summary>
+    /// One pass: reads the directory, provisions users and groups (preview when
+    /// <paramref name="apply"/> is false), marks links no longer in the directory on a full pass,
+    /// and commits links, contacts, the delta mark and a log entry in one update.
+    /// </summary>
+    private async Task<LdapSyncReport> RunCoreAsync(IdentitySource source, bool full, bool apply, string actor, CancellationToken ct) {
+        var started = DateTimeOffset.UtcNow;
+        var s = source.Ldap!;
+        var template = LdapTemplates.Get(s.Template);
+        var previous = _identity.GetSyncStatus(source.Id);
+        // A delta needs a mark from the same server; otherwise the pass reads everything.
+        var delta = full ? null : previous;
+        var pw = await _identity.GetBindPasswordAsync(source, ct).ConfigureAwait(false) ?? string.Empty;
+        DirectorySnapshot snapshot;
+        try {
+            snapshot = ReadDirectory(source, template, pw, delta, full);
+        } catch (LdapDirectoryException ex) {
+            var failed = Failed(source.Id, full, apply, ex.Message);
+            if (apply)
+                await _identity.CommitSyncAsync(source.Id, [], null, null, new IdentitySyncLogEntry {
+                    SourceId = source.Id, TenantId = source.TenantId, StartedAtUtc = started, Mode = full ? "full" : "delta",
+                    Succeeded = false, Summary = ex.Message, Actor = actor,
+                    DurationMs = (DateTimeOffset.UtcNow - started).TotalMilliseconds }, ct).ConfigureAwait(false);
+            return failed;
+        }
+
+        var ctx = new ProvisioningContext(source.Id, IdentitySourceKinds.Ldap, source.TenantId, source.DomainIds,
+            s.AdoptExistingByEmail, s.DefaultQuotaMb);
+        var items = new List<LdapSyncItem>();
+        var links = new List<PrincipalIdentityLink>();
+        int created = 0, updated = 0, disabled = 0, unchanged = 0, skipped = 0;
+        void Count(ProvisionResult r, string kind, string displayName) {
+            switch (r.Action) {
+                case "created" or "adopted": created++; break;
+                case "updated" or "enabled": updated++; break;
+                case "disabled": disabled++; break;
+                case "matched" or "unchanged": unchanged++; break;
+                default: skipped++; break;
+            }
+            if (r.Link is not null && apply) links.Add(r.Link);
+            if (items.Count < MaxReportItems && (r.IsChange || r.Action is "skipped" or "error"))
+                items.Add(new LdapSyncItem(kind, r.Action, r.Email, displayName, r.Changes, r.Message ?? string.Empty));
+        }
+
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var u in snapshot.Users) {
+            ct.ThrowIfCancellationRequested();
+            seen.Add(u.ExternalId);
+            var spec = new ExternalAccountSpec(u.ExternalId, u.PrimaryEmail ?? string.Empty, u.Aliases, u.DisplayName, !u.Disabled,
+                u.Department, u.Phone, u.Title, u.Attributes, u.LoginNames, u.Dn, u.Photo, s.SyncPhotos, u.DisabledReason);
+            Count(await _provisioner.UpsertUserAsync(ctx, spec, apply, ct).ConfigureAwait(false), "user", u.DisplayName);
+        }
+        foreach (var g in snapshot.Groups.Where(g => g.Email is not null)) {
+            ct.ThrowIfCancellationRequested();
+            seen.Add(g.ExternalId);
+            // Members come from the in-chain expansion where the directory offers it, else from the
+            // member DNs and uids of the group entry.
+            var memberDns = snapshot.InChainMembers.TryGetValue(g.Dn, out var chain) ? chain : g.MemberDns.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var byDn = snapshot.Users.Where(u => u.PrimaryEmail is not null).ToDictionary(u => u.Dn, u => u.PrimaryEmail!, StringComparer.OrdinalIgnoreCase);
+            var members = memberDns.Select(dn => byDn.GetValueOrDefault(dn))
+                .Concat(g.MemberUids.Select(uid => snapshot.EmailByUid.GetValueOrDefault(uid)))
+                .Where(e => e is not null).Select(e => e!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var spec = new ExternalGroupSpec(g.ExternalId, g.Email!, g.Aliases, g.DisplayName, members, g.Dn);
+            Count(await _provisioner.UpsertGroupAsync(ctx, spec, apply, ct).ConfigureAwait(false), "group", g.DisplayName);
+        }
+        // Only a full pass sees the whole directory, so only it can tell which links vanished.
+        if (full) {
+            foreach (var link in _identity.LinksOfSource(source.Id).Where(l => !seen.Contains(l.ExternalId))) {
+                ct.ThrowIfCancellationRequested();
+                Count(await _provisioner.MarkMissingAsync(link, s.DeletedGraceDays, apply, ct).ConfigureAwait(false), "user", link.ExternalId);
+            }
+        }
+
+        var duration = (DateTimeOffset.UtcNow - started).TotalMilliseconds;
+        if (apply) {
+            var status = previous ?? new LdapSyncStatus();
+            status.HighestUsn = snapshot.HighestUsn > 0 ? snapshot.HighestUsn : status.HighestUsn;
+            status.UsnServer = snapshot.HighestUsn > 0 ? snapshot.Server : status.UsnServer;
+            status.LastModifyTimestamp = snapshot.MaxModifyTimestamp ?? status.LastModifyTimestamp;
+            if (full) status.LastFullSyncUtc = started; else status.LastDeltaSyncUtc = started;
+            status.LastError = null;
+            await _identity.CommitSyncAsync(source.Id, links, snapshot.Contacts, status, new IdentitySyncLogEntry {
+                SourceId = source.Id, TenantId = source.TenantId, StartedAtUtc = started, Mode = full ? "full" : "delta",
+                Succeeded = true, Actor = actor, DurationMs = duration,
+                Created = created, Updated = updated, Disabled = disabled, Skipped = skipped,
+                Summary = $"{snapshot.Users.Count} users, {snapshot.Groups.Count} groups: {created} created, {updated} updated, {disabled} disabled, {skipped} skipped",
+                Messages = items.Where(i => i.Action is "skipped" or "error").Take(100).Select(i => $"{i.Email}: {i.Message}").ToList(),
+            }, ct).ConfigureAwait(false);
+            if (created + updated + disabled > 0) await _hotCache.RefreshAsync(ct).ConfigureAwait(false);
+        }
+
+        return new LdapSyncReport(source.Id, full ? "full" : "delta", apply, true, string.Empty, snapshot.Server,
+            snapshot.Users.Count, snapshot.Groups.Count, snapshot.Contacts?.Count ?? 0,
+            created, updated, disabled, unchanged, skipped, items, duration);
+    }
+
     private static LdapSyncReport Failed(Guid sourceId, bool full, bool apply, string error)
         => new(sourceId, full ? "full" : "delta", apply, false, error, null, 0, 0, 0, 0, 0, 0, 0, 0, Array.Empty<LdapSyncItem>(), 0);
 
