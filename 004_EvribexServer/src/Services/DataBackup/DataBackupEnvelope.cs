@@ -11,12 +11,16 @@ public static partial class DataBackupEnvelope
     /// match what the encryptor wrote byte for byte.
     /// </summary>
     public sealed record Header(byte Flags, byte Cipher, string DataKeyId,
-        byte[] NoncePrefix, int ChunkSize, byte[] Raw);
+        byte[] NoncePrefix, int ChunkSize, byte[] Raw)
+    {
+        /// <summary>Flag bit 0: the plaintext is gzip-compressed.</summary>
+        public bool Gzip => (Flags & FlagGzip) != 0;
+    }
 
     /// <summary>
     /// Chunked AES-GCM writer: output is the header, then one ciphertext-plus-tag block per chunk.
     /// </summary>
-    public sealed class EncryptingStream : Stream
+    public sealed partial class EncryptingStream : Stream
     {
         private readonly Stream _out;
         private readonly AesGcm _aes;
@@ -75,7 +79,7 @@ public static partial class DataBackupEnvelope
     /// <summary>
     /// Reverses EncryptingStream; it releases a chunk's plaintext only after its tag verifies.
     /// </summary>
-    public sealed class DecryptingStream : Stream
+    public sealed partial class DecryptingStream : Stream
     {
         private readonly Stream _in;
         private readonly AesGcm _aes;
