@@ -10,7 +10,7 @@ public sealed partial class AcmeRuntimeSettingsService
     /// URL, the contact a valid address, the renewal window 1 to 89 days (certificates last 90), and
     /// the challenge one the client knows.
     /// </summary>
-    private static string? Validate(AcmeOptions o)
+    internal static string? Validate(AcmeOptions o)
     {
         if (!Uri.TryCreate(o.DirectoryUrl?.Trim(), UriKind.Absolute, out var directory) || directory.Scheme != Uri.UriSchemeHttps)
             return "The ACME directory must be an absolute https URL.";
