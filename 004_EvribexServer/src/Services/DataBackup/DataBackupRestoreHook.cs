@@ -190,21 +190,21 @@ public sealed class DataBackupRestoreHook : IDataBackupRestoreHook
                 {
                     // Units completed in an earlier run of a resumed job are skipped, which is
                     // what lets an interrupted restore continue.
-                    if (job.UnitsDone.Contains(unit.id))
+                    if (job.UnitsDone.Contains(unit.Id))
                     {
-                        job.Summary.Add($"{unit.id}: done before");
+                        job.Summary.Add($"{unit.Id}: done before");
                         continue;
                     }
 
-                    job.Phase = unit.id;
+                    job.Phase = unit.Id;
                     // The phase is saved before the unit runs, so a failure or interruption
                     // reports which unit was being restored.
                     Save(job);
-                    var summary = await _restore.RestoreUnitAsync(session, unit.id, ct);
+                    var summary = await _restore.RestoreUnitAsync(session, unit.Id, ct);
                     // A unit is marked done only after it returns; a unit that was cut off is run
                     // again on resume.
-                    job.UnitsDone.Add(unit.id);
-                    job.Summary.Add($"{unit.id}: {summary}");
+                    job.UnitsDone.Add(unit.Id);
+                    job.Summary.Add($"{unit.Id}: {summary}");
                     job.RestartRequired = true;
                     Save(job);
                 }

@@ -228,7 +228,7 @@ public sealed class DataBackupServerRestore(
         }
 
         var signature = await reader.VerifyCatalogSignatureAsync(
-                catalog.Id, publicKeyBase64: null, ct)
+                catalog.Id, trustedPublicKey: null, ct)
             .ConfigureAwait(false);
         // false means the signature does not match and always refuses; null means no signature and
         // refuses unless allowUnsigned.
@@ -315,7 +315,7 @@ public sealed class DataBackupServerRestore(
             return false;
         }
         await using var content = await OpenBlobAsync(s, sha, ct).ConfigureAwait(false);
-        var descriptor = await blobs.PutAsync(content, ct: ct).ConfigureAwait(false);
+        var descriptor = await blobs.PutAsync(content, cancellationToken: ct).ConfigureAwait(false);
         if (!string.Equals(descriptor.Sha256Hex, sha, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException(

@@ -94,7 +94,7 @@ public sealed partial class DataBackupService
         if (await store.SizeAsync("evribex-backup.json", ct).ConfigureAwait(false) is null)
         {
             var marker = new DataBackupTargetMarker { CreatedUtc = Time.GetUtcNow(), CreatedBy = "evribex " + SystemUpdateService.CurrentVersion };
-            await BackupTargetStores.PutBytesAsync(store, "evribex-backup.json", JsonSerializer.SerializeToUtf8Bytes(marker, Json), confidential: false, _tmpDir, ct).ConfigureAwait(false);
+            await BackupTargetStores.PutBytesAsync(store, "evribex-backup.json", JsonSerializer.SerializeToUtf8Bytes(marker, Json), immutable: false, _tmpDir, ct).ConfigureAwait(false);
         }
         // Each installation key gets its own key file named by KeyId; an existing one is left as
         // is.
@@ -107,7 +107,7 @@ public sealed partial class DataBackupService
             };
             // The key file is stored as confidential, unlike the marker, because it carries the
             // sealed private key.
-            await BackupTargetStores.PutBytesAsync(store, DataBackupFormat.BackupKeyKey(keySettings.KeyId), JsonSerializer.SerializeToUtf8Bytes(keyFile, Json), confidential: true, _tmpDir, ct).ConfigureAwait(false);
+            await BackupTargetStores.PutBytesAsync(store, DataBackupFormat.BackupKeyKey(keySettings.KeyId), JsonSerializer.SerializeToUtf8Bytes(keyFile, Json), immutable: true, _tmpDir, ct).ConfigureAwait(false);
         }
 
         // -- data key: a fresh 256-bit key per run, sealed for the installation; never stored in plain text
@@ -126,7 +126,7 @@ public sealed partial class DataBackupService
             {
                 Id = dataKeyId, CreatedUtc = Time.GetUtcNow(), BackupKeyId = keySettings.KeyId,
                 Wrap = ConfigBackupCrypto.WrapForServerKey(dataKey, keySettings.PublicKey, keySettings.KeyId),
-            }, Json), confidential: true, _tmpDir, ct).ConfigureAwait(false);
+            }, Json), immutable: true, _tmpDir, ct).ConfigureAwait(false);
 
             var catalog = new DataBackupCatalog
             {
@@ -245,14 +245,14 @@ public sealed partial class DataBackupService
                                 // replacing the file while it is copied.
                                 await using var fs = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, useAsync: true);
                                 await fs.CopyToAsync(s, ct).ConfigureAwait(false);
-                            }, confidential: false, dataKey, dataKeyId, store, ct).ConfigureAwait(false);
+                            }, gzip: false, dataKey, dataKeyId, store, ct).ConfigureAwait(false);
                             catalog.Files.Add(new DataBackupCatalogFile { Path = table, File = file, Bytes = info.PlainSize, StoredBytes = info.StoredSize, StoredSha256 = info.StoredSha, PlainSha256 = info.PlainSha });
                         }
                     }
 
                     // -- archive
                     progress.Phase = "archive";
-                    var archiveInfo = await WriteEncryptedAsync(vp + "archive-manifest.json.gz.nxb", s => archive.WriteManifestAsync(s, versionId, Time.GetUtcNow(), ct), confidential: true, dataKey, dataKeyId, store, ct).ConfigureAwait(false);
+                    var archiveInfo = await WriteEncryptedAsync(vp + "archive-manifest.json.gz.nxb", s => archive.WriteManifestAsync(s, versionId, Time.GetUtcNow(), ct), gzip: true, dataKey, dataKeyId, store, ct).ConfigureAwait(false);
                     catalog.Archive = new DataBackupCatalogArchive
                     {
                         StoredSha256 = archiveInfo.StoredSha, PlainSha256 = archiveInfo.PlainSha,
@@ -280,7 +280,7 @@ public sealed partial class DataBackupService
                     progress.Phase = "catalog";
                     // The blob index is uploaded before the catalog, so a visible catalog always
                     // has its index.
-                    await store.PutFileAsync(vp + "blobs.ndjson.gz", indexTmp, confidential: true, ct).ConfigureAwait(false);
+                    await store.PutFileAsync(vp + "blobs.ndjson.gz", indexTmp, immutable: true, ct).ConfigureAwait(false);
                     BackupTargetStores.TryDelete(indexTmp);
                     // DataKeyIds is set only after the transfer and locking, when the set of keys
                     // in use is final.
@@ -302,14 +302,14 @@ public sealed partial class DataBackupService
                     var catalogBytes = JsonSerializer.SerializeToUtf8Bytes(catalog, Json);
                     // The signature covers exactly these serialized bytes. Changing the catalog
                     // after this point would invalidate the .sig file.
-                    await BackupTargetStores.PutBytesAsync(store, vp + "catalog.json", catalogBytes, confidential: true, _tmpDir, ct).ConfigureAwait(false);
+                    await BackupTargetStores.PutBytesAsync(store, vp + "catalog.json", catalogBytes, immutable: true, _tmpDir, ct).ConfigureAwait(false);
                     if (signingSeed is not null)
                     {
                         var sig = Evribex.Core.Compliance.EvidenceExportPackage.Sign(catalogBytes, signingSeed);
                         // The detached signature is stored as base64 ASCII text next to the
                         // catalog.
                         await BackupTargetStores.PutBytesAsync(store, vp + "catalog.json.sig",
-                            Encoding.ASCII.GetBytes(Convert.ToBase64String(sig)), confidential: true, _tmpDir, ct).ConfigureAwait(false);
+                            Encoding.ASCII.GetBytes(Convert.ToBase64String(sig)), immutable: true, _tmpDir, ct).ConfigureAwait(false);
                     }
                     lock (_catalogCache) _catalogCache[CacheKey(target.Id, versionId)] = catalog;
                     record.BlobCount = catalog.Blobs.Count;

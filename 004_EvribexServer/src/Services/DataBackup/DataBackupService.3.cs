@@ -78,7 +78,8 @@ public sealed partial class DataBackupService
                     {
                         case BlobOutcomeKind.Uploaded:
                             progress.UploadedBlobs++;
-                            catalog.Blobs.Uploaded++;
+                            catalog.Blobs.NewCount++;
+                            catalog.Blobs.NewBytes += o.Entry!.Size;
                             dataKeyIds.Add(o.Entry!.DataKeyId);
                             break;
                         case BlobOutcomeKind.Reused:
@@ -434,7 +435,7 @@ public sealed partial class DataBackupService
             }
             // The object is put only after every stream over the temp file is closed, so the store
             // sees the finished file.
-            await store.PutFileAsync(objectKey, tmp, verifyAfterWrite: true, ct);
+            await store.PutFileAsync(objectKey, tmp, immutable: true, ct);
             return new WriteResult(storedSha, storedSize, plainSha, plainSize);
         }
         finally

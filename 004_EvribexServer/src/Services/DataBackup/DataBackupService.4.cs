@@ -365,10 +365,10 @@ public sealed partial class DataBackupService
             // The target may be disabled or missing even though the slot was recorded. The
             // schedule then waits for its next slot.
             if (settings.Targets.All(t => t.Id != sch.TargetId || !t.Enabled)) continue;
-            // Started with ignoreCancel so a scheduled run is not dropped by cancellation of this
-            // loop.
+            // Started without the loop's token so a scheduled run is not dropped by cancellation of
+            // this loop.
             var r = await RunAsync(SystemActor, sch.TargetId!.Value, sch.Type, sch.Scope,
-                "schedule", sch, ct, ignoreCancel: true).ConfigureAwait(false);
+                "schedule", sch, CancellationToken.None, leaderHeld: true).ConfigureAwait(false);
             results.Add(r);
         }
         if (verifyDue)
@@ -395,20 +395,16 @@ public sealed partial class DataBackupService
         var now = Time.GetUtcNow();
         var targets = settings.Targets.Select(t =>
         {
-            // Only backup and config runs count as the last run of a target, and the newest one is
-            // taken.
-            var last = st.Runs.LastOrDefault(r => r.TargetId == t.Id && r.Kind is "backup" or "config");
+            // The newest run of the target and its newest successful one ("ok" or "warning").
+            var last = st.Runs.LastOrDefault(r => r.TargetId == t.Id);
+            var lastSuccess = st.Runs.LastOrDefault(r => r.TargetId == t.Id && r.Status is "ok" or "warning");
             var lastVerify = st.Verifications.LastOrDefault(v => v.TargetId == t.Id);
-            // The next-run time shown per target comes from its first enabled data schedule only.
-            var schedule = settings.Schedules.FirstOrDefault(s => s.Enabled && s.TargetId == t.Id && s.Type == "data");
-            return new TargetOverview(t.Id, t.Name, t.Kind, t.Enabled, t.Path, t.Bucket, t.Endpoint,
-                t.RetentionDays, t.MaxVersions, t.MaxVersionsLevel0, t.MaxVersionsLevel1,
-                t.MaxSnapshots, t.MaxDataVersions, t.ApproximateUsage, t.PreservedBytes, t.MinUploadBytes,
-                last, lastVerify, schedule is null ? null : NextSlot(schedule, now));
+            return new TargetOverview(t.Id, t.Name, t.Kind, DescribeTarget(t), last, lastSuccess, lastVerify,
+                lastSuccess?.TotalBytes, t.ObjectLockMode, t.Retention);
         }).ToList();
-        var schedules = settings.Schedules.Select(s => new ScheduleOverview(s.Key, s.Enabled, s.Type, s.Scope,
-            s.TargetId, s.Frequency, s.Minute, s.Hour, s.DayOfWeek, BackupSchedule.NextSlot(s, now),
-            st.ChainStates.TryGetValue(s.Key, out var cs) ? cs : null)).ToList();
+        var schedules = settings.Schedules.Select(s => new ScheduleOverview(s.Id, s.Name, s.Enabled, s.Frequency,
+            s.Type, s.TargetId, s.Scope.Kind, s.Enabled && s.TargetId is not null ? NextSlot(s, now) : null,
+            st.LastRunKeyUtc.TryGetValue(s.Id, out var slot) ? slot : null)).ToList();
         var cfg = _services.GetRequiredService<Evribex.Server.Services.ConfigBackup.ConfigBackupService>().GetSettings();
         return new
         {

@@ -40,7 +40,8 @@ public sealed partial class DataBackupService
     private enum BlobOutcomeKind
     {
         Known,
-        New,
+        Uploaded,
+        Reused,
         MissingAtSource,
         Corrupt,
     }

@@ -341,7 +341,7 @@ public sealed partial class DataBackupService
                         // record save, so StartAsync returns once the run shows up in the history.
                         result = await RunAsync(caller, targetId, type, scope, "manual", null, linked.Token,
                             leaderHeld: true,
-                            onStarted: run => started.TrySetResult(new DataBackupRunResult(run)));
+                            onStarted: run => started.TrySetResult(new DataBackupRunResult(run, null, null)));
                     }
                     catch (Exception e)
                     {

@@ -72,6 +72,12 @@ public sealed class DataBackupCatalogBlobs
     public string Index { get; set; } = DataBackupFormat.BlobIndexFile; public string IndexSha256 { get; set; } = string.Empty;
     public List<string> SkippedCorrupt { get; set; } = new();
     public List<string> MissingAtSource { get; set; } = new();
+    /// <summary>Blobs already on the target that this version reuses.</summary>
+    public int Reused { get; set; }
+    /// <summary>Blobs carried over from the previous version's index.</summary>
+    public int Unchanged { get; set; }
+    /// <summary>The first <see cref="DataBackupFormat.MaxPersistedBlobs"/> index entries, kept in the catalog.</summary>
+    public List<DataBackupBlobEntry> Entries { get; set; } = new();
 }
 public sealed class DataBackupCatalogArchive
 { public string File { get; set; } = DataBackupFormat.ArchiveManifestFile; public string StoredSha256 { get; set; } = string.Empty;
@@ -126,6 +132,12 @@ public static class DataBackupFormat
     public const string BackupKeyFormat = "evribex-backup-key";
     public const string DataKeyFormat = "evribex-data-backup-key";
     public const int FormatVersion = 1;
+
+    /// <summary>At most this many missing or corrupt blob hashes are listed in a catalog.</summary>
+    public const int MaxMissingIssues = 1000;
+
+    /// <summary>At most this many blob index entries are repeated in the catalog itself.</summary>
+    public const int MaxPersistedBlobs = 10000;
 
     public const string MarkerFile = "evribex-backup.json";
     public const string CatalogFile = "catalog.json";

@@ -13,6 +13,9 @@ public sealed class DataBackupProgress
     public int Done { get; set; }
     public int Total { get; set; }
     public int NewBlobs { get; set; }
+    public int UploadedBlobs { get; set; }
+    public int ReusedBlobs { get; set; }
+    public int MissingBlobs { get; set; }
 }
 
 /// <summary>A user-facing data-backup failure.</summary>
