@@ -58,6 +58,8 @@ public sealed partial class DataBackupService
         // table name -> its columns in declaration order.
         public Dictionary<string, string[]> TableColumns { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<string> BlobRefQueries { get; } = new();
+        /// <summary>Blob hashes the scoped rows refer to; the blobs table keeps only these rows.</summary>
+        public HashSet<string> ReferencedBlobs { get; } = new(StringComparer.OrdinalIgnoreCase);
         public bool BlobRefsWithoutSql { get; set; }
     }
 
