@@ -27,10 +27,10 @@ public interface IFileStorageService
     /// <summary>Create-or-replace a file. Returns (node, created).</summary>
     Task<(FileNode Node, bool Created)> PutAsync(FileRequestContext ctx, Guid spaceId, string path, Stream content, FilePutOptions? options = null, CancellationToken ct = default);
     Task<FileNode> CreateFolderAsync(FileRequestContext ctx, Guid spaceId, string path, CancellationToken ct = default);
-    /// <summary>Move/rename within or across spaces. Returns (node, deferConfirmed).</summary>
-    Task<(FileNode Node, bool DeferConfirmed)> MoveAsync(FileRequestContext ctx, Guid spaceId, string path, Guid targetSpaceId, string targetPath, bool overwrite, CancellationToken ct = default);
-    /// <summary>Copy within or across spaces. Returns (node, deferConfirmed).</summary>
-    Task<(FileNode Node, bool DeferConfirmed)> CopyAsync(FileRequestContext ctx, Guid spaceId, string path, Guid targetSpaceId, string targetPath, bool overwrite, bool recursive = true, CancellationToken ct = default);
+    /// <summary>Move/rename within or across spaces. Returns (node, created): true when the target did not exist before (201), false when it was replaced (204).</summary>
+    Task<(FileNode Node, bool Created)> MoveAsync(FileRequestContext ctx, Guid spaceId, string path, Guid targetSpaceId, string targetPath, bool overwrite, CancellationToken ct = default);
+    /// <summary>Copy within or across spaces. Returns (node, created) like MoveAsync.</summary>
+    Task<(FileNode Node, bool Created)> CopyAsync(FileRequestContext ctx, Guid spaceId, string path, Guid targetSpaceId, string targetPath, bool overwrite, bool recursive = true, CancellationToken ct = default);
     Task DeleteAsync(FileRequestContext ctx, Guid spaceId, string path, CancellationToken ct = default);
     /// <summary>
     /// Changes come back in batches of at most maxChanges, 500 unless given, counted from

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;

@@ -90,7 +90,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         {
             // Locking an unmapped path creates an empty file there, as WebDAV lock-null handling
             // expects; the parent was checked to exist above.
-            await PutAsync(ctx, spaceId, res.Path, new MemoryStream(Array.Empty<byte>(), false), new FilePutOptions(ContentType: null, SourceEtag: null, Overwrite: true, UploadLength: null, UploadFinalizationReceivedAtUtc: null), ct).ConfigureAwait(false);
+            await PutAsync(ctx, spaceId, res.Path, new MemoryStream(Array.Empty<byte>(), false), new FilePutOptions(ContentType: null), ct).ConfigureAwait(false);
             createdResource = true;
         }
         // Zero or negative requests fall back to the default, then the value is held between 1 and

@@ -1,4 +1,5 @@
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;

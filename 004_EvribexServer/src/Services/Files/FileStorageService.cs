@@ -220,7 +220,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
                 FileSpaceMemberKind.Principal => member.GranteeId == actor.Id,
                 FileSpaceMemberKind.Domain => actor.DomainId == member.GranteeId,
                 FileSpaceMemberKind.Tenant => actor.TenantId == member.GranteeId,
-                FileSpaceMemberKind.MailingList => (await _mail.ListMembersAsync(member.GranteeId, ct).ConfigureAwait(false))
+                FileSpaceMemberKind.Group => (await _mail.ListMembersAsync(member.GranteeId, ct).ConfigureAwait(false))
                     .Any(a => string.Equals(SharingService.BareAddress(a), actor.Name, StringComparison.OrdinalIgnoreCase)),
                 _ => false,
             };
