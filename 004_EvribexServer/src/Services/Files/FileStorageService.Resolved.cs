@@ -14,6 +14,18 @@ public sealed partial class FileStorageService
     {
         public bool IsRoot => Segments.Count == 0;
 
+        /// <summary>The last path segment as requested.</summary>
+        public string Name => Segments.Count > 0 ? Segments[^1] : string.Empty;
+
+        /// <summary>Lookup key of <see cref="Name"/>.</summary>
+        public string Key => Evribex.Storage.Files.FileMetadataSqlStore.FileNameKey(Name);
+
+        /// <summary>Path of the folder that holds the last segment.</summary>
+        public string ParentPath => FilePaths.Join(Segments.Take(Math.Max(0, Segments.Count - 1)));
+
+        /// <summary>The ancestors of the last segment, without the node itself.</summary>
+        public List<FileNode> ParentChain => Node is null ? Chain : Chain.Take(Math.Max(0, Chain.Count - 1)).ToList();
+
         /// <summary>The folder that holds (or would hold) the last segment exists.</summary>
         public bool ParentExists => Final;
 
