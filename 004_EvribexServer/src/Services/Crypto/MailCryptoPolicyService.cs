@@ -1,16 +1,73 @@
+using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Events;
+using Evribex.Security.MailCrypto;
 using Evribex.Storage;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 
 namespace Evribex.Server.Services.Crypto;
 
-/// <summary>
-/// The operator's crypto policy (global switches, per-domain overrides, trusted S/MIME roots) and
-/// the server-wide directory (WKD index, per-account key summaries). Both are JSON documents in
-/// <c>mail-crypto/</c> below the data directory, shared through the cluster.
-/// </summary>
+/// <summary>The admin's mail-crypto policy: global defaults, per-domain overrides and extra trusted S/MIME roots.</summary>
+public sealed class MailCryptoPolicyState
+{
+    public MailCryptoGlobalPolicy Global { get; set; } = new();
+    /// <summary>By lower-case domain name.</summary>
+    public Dictionary<string, MailCryptoDomainPolicy> Domains { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<MailCryptoTrustedRoot> TrustedRoots { get; set; } = [];
+}
+
+/// <summary>Server-wide crypto policy.</summary>
+public sealed class MailCryptoGlobalPolicy
+{
+    public bool AllowSmime { get; set; } = true;
+    public bool AllowPgp { get; set; } = true;
+    public bool RequireSignature { get; set; }
+    public bool PublishWkd { get; set; } = true;
+    public bool AllowKeyLookup { get; set; } = true;
+    public bool AllowPrivateKeyExport { get; set; } = true;
+    public string KeyserverUrl { get; set; } = "https://keys.openpgp.org";
+}
+
+/// <summary>A domain's overrides; null inherits the global value.</summary>
+public sealed class MailCryptoDomainPolicy
+{
+    public bool? AllowSmime { get; set; }
+    public bool? AllowPgp { get; set; }
+    public bool? RequireSignature { get; set; }
+    public bool? PublishWkd { get; set; }
+}
+
+/// <summary>An extra CA trusted for S/MIME signatures, DER as Base64.</summary>
+public sealed class MailCryptoTrustedRoot
+{
+    public string Sha256 { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public DateTimeOffset NotAfter { get; set; }
+    public string Der { get; set; } = string.Empty;
+    public string AddedBy { get; set; } = string.Empty;
+    public DateTimeOffset AddedUtc { get; set; } = DateTimeOffset.UtcNow;
+}
+
+/// <summary>The policy in force for one domain.</summary>
+public sealed record EffectiveMailCryptoPolicy(
+    bool AllowSmime,
+    bool AllowPgp,
+    bool RequireSignature,
+    bool PublishWkd,
+    bool AllowKeyLookup,
+    bool AllowPrivateKeyExport,
+    string KeyserverUrl);
+
+/// <summary>The published key directory (WKD entries by "domain|hash") and the per-user crypto summaries.</summary>
+public sealed class MailCryptoDirectory
+{
+    public Dictionary<string, MailCryptoWkdEntry> Wkd { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<Guid, MailCryptoUserSummary> Users { get; set; } = new();
+}
+
+/// <summary>Keeps the crypto policy and the key directory as cluster-shared JSON documents.</summary>
 public sealed class MailCryptoPolicyService
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
@@ -18,166 +75,135 @@ public sealed class MailCryptoPolicyService
     private readonly ClusterJsonStateStore<MailCryptoPolicyState> _policy;
     private readonly ClusterJsonStateStore<MailCryptoDirectory> _directory;
 
-    public MailCryptoPolicyService(IOptions<StorageOptions> storage, IClusterCoordinator cluster,
-        ILogger<MailCryptoPolicyService> logger)
+    public MailCryptoPolicyService(IClusterCoordinator cluster, IOptions<StorageOptions> storage, ILogger<MailCryptoPolicyService> logger)
     {
-        var dir = Path.Combine(storage.Value.DataDirectory, "mail-crypto");
         _policy = new ClusterJsonStateStore<MailCryptoPolicyState>(
-            Path.Combine(dir, "policy.json"), "mailcrypto_policy_v1", "mailcrypto-policy", cluster, logger, Json);
+            Path.Combine(storage.Value.DataDirectory, "mail-crypto-policy.json"),
+            "mail_crypto_policy_v1", "mail-crypto-policy", cluster, logger, Json);
         _directory = new ClusterJsonStateStore<MailCryptoDirectory>(
-            Path.Combine(dir, "directory.json"), "mailcrypto_directory_v1", "mailcrypto-directory", cluster, logger, Json,
-            indented: false);
+            Path.Combine(storage.Value.DataDirectory, "mail-crypto-directory.json"),
+            "mail_crypto_directory_v1", "mail-crypto-directory", cluster, logger, Json);
     }
 
     public MailCryptoPolicyState Current => _policy.Current;
-
     public MailCryptoDirectory Directory => _directory.Current;
 
-    /// <summary>The global policy with the domain's overrides applied; a null domain gets the global policy.</summary>
-    public EffectiveMailCryptoPolicy Effective(string? domain)
-    {
-        var state = Current;
-        var g = state.Global;
-        var effective = new EffectiveMailCryptoPolicy
-        {
-            AllowSmime = g.AllowSmime,
-            AllowPgp = g.AllowPgp,
-            RequireSignature = g.RequireSignature,
-            PublishWkd = g.PublishWkd,
-            AllowKeyLookup = g.AllowKeyLookup,
-            AllowPrivateKeyExport = g.AllowPrivateKeyExport,
-            KeyserverUrl = g.KeyserverUrl,
-        };
-        if (!string.IsNullOrWhiteSpace(domain)
-            && state.Domains.TryGetValue(domain.Trim().ToLowerInvariant(), out var d))
-        {
-            effective.AllowSmime = d.AllowSmime ?? effective.AllowSmime;
-            effective.AllowPgp = d.AllowPgp ?? effective.AllowPgp;
-            effective.RequireSignature = d.RequireSignature ?? effective.RequireSignature;
-            effective.PublishWkd = d.PublishWkd ?? effective.PublishWkd;
-        }
-
-        return effective;
-    }
-
-    /// <summary>DER bytes of the admin's trusted S/MIME roots.</summary>
-    public IReadOnlyList<byte[]> TrustedRootsDer()
-        => Current.TrustedRoots.Select(r => Convert.FromBase64String(r.Der)).ToList();
-
-    public Task<MailCryptoPolicyState> UpdatePolicyAsync(Func<MailCryptoPolicyState, MailCryptoPolicyState> change,
-        CancellationToken ct)
+    public Task<MailCryptoPolicyState> UpdatePolicyAsync(Func<MailCryptoPolicyState, MailCryptoPolicyState> change, CancellationToken ct)
         => _policy.UpdateAsync(change, ct);
 
-    public Task<MailCryptoDirectory> UpdateDirectoryAsync(Func<MailCryptoDirectory, MailCryptoDirectory> change,
-        CancellationToken ct)
+    public Task<MailCryptoDirectory> UpdateDirectoryAsync(Func<MailCryptoDirectory, MailCryptoDirectory> change, CancellationToken ct)
         => _directory.UpdateAsync(change, ct);
 
-    /// <summary>Loads the shared copies and then follows other nodes' changes until stopped.</summary>
-    public async Task RunClusterSyncAsync(IMailEventBus bus, CancellationToken ct)
+    /// <summary>The global policy with the domain's overrides applied; an unknown or null domain gets the global policy.</summary>
+    public EffectiveMailCryptoPolicy Effective(string? domain)
+    {
+        var s = _policy.Current;
+        var g = s.Global;
+        MailCryptoDomainPolicy? d = null;
+        if (!string.IsNullOrWhiteSpace(domain)) s.Domains.TryGetValue(domain.Trim().ToLowerInvariant(), out d);
+        return new EffectiveMailCryptoPolicy(
+            d?.AllowSmime ?? g.AllowSmime,
+            d?.AllowPgp ?? g.AllowPgp,
+            d?.RequireSignature ?? g.RequireSignature,
+            d?.PublishWkd ?? g.PublishWkd,
+            g.AllowKeyLookup,
+            g.AllowPrivateKeyExport,
+            string.IsNullOrWhiteSpace(g.KeyserverUrl) ? "https://keys.openpgp.org" : g.KeyserverUrl);
+    }
+
+    /// <summary>The admin-added trusted roots, DER.</summary>
+    public IReadOnlyList<byte[]> TrustedRootsDer()
+    {
+        var list = new List<byte[]>();
+        foreach (var r in _policy.Current.TrustedRoots)
+        {
+            try { list.Add(Convert.FromBase64String(r.Der)); }
+            catch (FormatException) { }
+        }
+        return list;
+    }
+
+    /// <summary>Loads both documents from the cluster and follows their changes until <paramref name="ct"/> ends.</summary>
+    public async Task RunAsync(IMailEventBus eventBus, CancellationToken ct)
     {
         await _policy.InitializeFromClusterAsync(ct).ConfigureAwait(false);
         await _directory.InitializeFromClusterAsync(ct).ConfigureAwait(false);
-        await Task.WhenAll(_policy.ListenAsync(bus, ct), _directory.ListenAsync(bus, ct)).ConfigureAwait(false);
+        await Task.WhenAll(_policy.ListenAsync(eventBus, ct), _directory.ListenAsync(eventBus, ct)).ConfigureAwait(false);
     }
 }
 
 /// <summary>
-/// Finds a correspondent's OpenPGP key on the internet: the Web Key Directory of the address's
-/// domain (advanced, then direct method), then the configured keyserver (VKS interface).
+/// Finds a correspondent's OpenPGP key on the internet: Web Key Directory (advanced, then direct
+/// method), then the configured keyserver's VKS interface. Only keys that carry the address are
+/// accepted.
 /// </summary>
-public sealed class MailCryptoKeyDiscovery
+public sealed class MailCryptoKeyDiscovery(IHttpClientFactory httpFactory, ILogger<MailCryptoKeyDiscovery> logger)
 {
-    private readonly IHttpClientFactory _http;
-    private readonly ILogger<MailCryptoKeyDiscovery> _logger;
+    public const string HttpClientName = "mail-crypto-discovery";
+    private const int MaxKeyBytes = 512 * 1024;
 
-    public MailCryptoKeyDiscovery(IHttpClientFactory http, ILogger<MailCryptoKeyDiscovery> logger)
-    {
-        _http = http;
-        _logger = logger;
-    }
-
-    public async Task<(Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKeyRing Ring, string Source)?> LookupPgpAsync(
-        string address, string? keyserverUrl, CancellationToken ct)
+    /// <summary>The key ring and where it came from ("wkd" or "keyserver"), or null when none was found.</summary>
+    public async Task<(PgpPublicKeyRing Ring, string Source)?> LookupPgpAsync(string address, string? keyserverUrl, CancellationToken ct)
     {
         var at = address.LastIndexOf('@');
         if (at <= 0 || at == address.Length - 1) return null;
         var local = address[..at];
         var domain = address[(at + 1)..].ToLowerInvariant();
-        var hash = Evribex.Security.MailCrypto.PgpEngine.WkdHash(local);
-        var l = Uri.EscapeDataString(local);
-
-        var candidates = new List<(string Url, string Source)>
+        var hash = PgpEngine.WkdHash(local);
+        var encodedLocal = Uri.EscapeDataString(local);
+        foreach (var url in new[]
         {
-            ($"https://openpgpkey.{domain}/.well-known/openpgpkey/{domain}/hu/{hash}?l={l}", "wkd"),
-            ($"https://{domain}/.well-known/openpgpkey/hu/{hash}?l={l}", "wkd"),
-        };
-        if (!string.IsNullOrWhiteSpace(keyserverUrl))
+            $"https://openpgpkey.{domain}/.well-known/openpgpkey/{domain}/hu/{hash}?l={encodedLocal}",
+            $"https://{domain}/.well-known/openpgpkey/hu/{hash}?l={encodedLocal}",
+        })
         {
-            candidates.Add(($"{keyserverUrl.TrimEnd('/')}/vks/v1/by-email/{Uri.EscapeDataString(address)}", "keyserver"));
+            var ring = await FetchAsync(url, address, ct).ConfigureAwait(false);
+            if (ring is not null) return (ring, "wkd");
         }
-
-        var client = _http.CreateClient(nameof(MailCryptoKeyDiscovery));
-        foreach (var (url, source) in candidates)
+        if (!string.IsNullOrWhiteSpace(keyserverUrl)
+            && Uri.TryCreate(keyserverUrl.Trim().TrimEnd('/') + "/vks/v1/by-email/" + Uri.EscapeDataString(address), UriKind.Absolute, out var vks)
+            && vks.Scheme == Uri.UriSchemeHttps)
         {
-            try
-            {
-                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                timeout.CancelAfter(TimeSpan.FromSeconds(10));
-                using var resp = await client.GetAsync(url, timeout.Token).ConfigureAwait(false);
-                if (!resp.IsSuccessStatusCode) continue;
-                var data = await resp.Content.ReadAsByteArrayAsync(timeout.Token).ConfigureAwait(false);
-                if (data.Length == 0) continue;
-                var (rings, _) = Evribex.Security.MailCrypto.PgpEngine.ParseKeys(data);
-                // Only a ring that names the address counts; a directory may answer with other keys.
-                var ring = rings.FirstOrDefault(r => Evribex.Security.MailCrypto.PgpEngine.HasEmail(r, address));
-                if (ring != null) return (ring, source);
-            }
-            catch (Exception ex) when (ex is HttpRequestException or Evribex.Security.MailCrypto.MailCryptoException
-                                           or IOException
-                                           or OperationCanceledException && !ct.IsCancellationRequested)
-            {
-                _logger.LogDebug(ex, "OpenPGP key lookup at {Url} failed.", url);
-            }
+            var ring = await FetchAsync(vks.AbsoluteUri, address, ct).ConfigureAwait(false);
+            if (ring is not null) return (ring, "keyserver");
         }
-
         return null;
+    }
+
+    private async Task<PgpPublicKeyRing?> FetchAsync(string url, string address, CancellationToken ct)
+    {
+        try
+        {
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            cts.CancelAfter(TimeSpan.FromSeconds(10));
+            using var resp = await httpFactory.CreateClient(HttpClientName).GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+            if (resp.StatusCode != HttpStatusCode.OK) return null;
+            if (resp.Content.Headers.ContentLength > MaxKeyBytes) return null;
+            var data = await resp.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
+            if (data.Length == 0 || data.Length > MaxKeyBytes) return null;
+            var (rings, _) = PgpEngine.ParseKeys(data);
+            return rings.FirstOrDefault(r => PgpEngine.HasEmail(r, address));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or PgpException or MailCryptoException)
+        {
+            if (ct.IsCancellationRequested) throw;
+            logger.LogDebug(ex, "OpenPGP key lookup at {Url} failed.", url);
+            return null;
+        }
     }
 }
 
-/// <summary>
-/// Keeps the crypto documents in step across the cluster: loads the shared policy and directory
-/// and drops cached key documents that another node changed.
-/// </summary>
-public sealed class MailCryptoBackgroundService : BackgroundService
+/// <summary>Loads the crypto policy and key directory for this node and keeps them in step with the cluster.</summary>
+public sealed class MailCryptoBackgroundService(MailCryptoPolicyService policy, IMailEventBus eventBus) : BackgroundService
 {
-    private readonly MailCryptoPolicyService _policy;
-    private readonly MailCryptoKeyStore _keys;
-    private readonly IMailEventBus _bus;
-    private readonly ILogger<MailCryptoBackgroundService> _logger;
-
-    public MailCryptoBackgroundService(MailCryptoPolicyService policy, MailCryptoKeyStore keys, IMailEventBus bus,
-        ILogger<MailCryptoBackgroundService> logger)
-    {
-        _policy = policy;
-        _keys = keys;
-        _bus = bus;
-        _logger = logger;
-    }
-
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         try
         {
-            await Task.WhenAll(
-                _policy.RunClusterSyncAsync(_bus, stoppingToken),
-                _keys.ListenForClusterChangesAsync(_bus, stoppingToken)).ConfigureAwait(false);
+            await policy.RunAsync(eventBus, stoppingToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Mail crypto cluster sync stopped.");
         }
     }
 }
