@@ -13,8 +13,8 @@ public sealed record ConfigBackupItemChange(
     string Section,
     string Action,
     string Item,
-    IReadOnlyList<string>? ChangedPaths = null,
-    string? Detail = null);
+    IReadOnlyList<string>? Fields = null,
+    string? Note = null);
 
 /// <summary>Outcome of a configuration restore (or its dry run).</summary>
 public sealed class ConfigBackupRestoreResult
