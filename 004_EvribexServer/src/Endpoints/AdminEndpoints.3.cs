@@ -8,12 +8,8 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Diagnostics;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
-using Evribex.Protocols.Smtp.CommandDispatch;
-using Evribex.Protocols.Smtp.OutboundRelay;
-using Evribex.Protocols.WebClient;
 using Evribex.Security;
 using Evribex.Security.Auth;
-using Evribex.Security.Dkim;
 using Evribex.Security.Tls;
 using Evribex.Server.Services;
 using Microsoft.AspNetCore.Http.HttpResults;
@@ -27,7 +23,7 @@ namespace Evribex.Server.Endpoints;
 
 public static partial class AdminEndpoints
 {
-    public static WebApplication MapAdminEndpoints(this WebApplication app)
+    public static IEndpointRouteBuilder MapAdminEventTraceEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapGet("/v1/admin/events/trace", async (int? limit, HttpContext http, IMailStore store, WebAuthnMfa auth, AdminEventTraceBuffer traceBuffer, CancellationToken ct) =>
         {

@@ -3,16 +3,13 @@ using Microsoft.AspNetCore.Http;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Security.Auth;
-using Evribex.Security.Entra;
-using Evribex.Server.DTOs;
-using Evribex.Server.Endpoints.Ops;
 using Evribex.Server.Services;
 
 namespace Evribex.Server.Endpoints;
 
 public static partial class AdminEndpoints
 {
-    public static void MapAdminEndpoints(this WebApplication app)
+    public static void MapAdminUserAndDomainOverviewEndpoints(this IEndpointRouteBuilder app)
     {
         var r = app.MapGroup("/api/admin")
            .WithTags("Admin")

@@ -4,15 +4,13 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Mvc;
 
 using Evribex.Core.Abstractions;
-using Evribex.Core.Mail;
 using Evribex.Security.Auth;
-using Evribex.Security.Security;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Operations;
 
 namespace Evribex.Server.Endpoints;
 
-internal static partial class AdminEndpoints
+public static partial class AdminEndpoints
 {
     /// <summary>
     /// Maps the operations-alert admin routes onto the group and returns the same group so calls

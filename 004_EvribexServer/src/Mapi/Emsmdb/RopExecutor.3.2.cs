@@ -2,16 +2,9 @@ using System.IO.Compression;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Codecs;
-using Evribex.Protocols.Mapi.Properties;
-using Evribex.Protocols.Mapi.Restrictions;
 using Evribex.Protocols.Mapi.Rops;
-using Evribex.Protocols.Mapi.Rpc;
 using Evribex.Protocols.Mapi.Wire;
 using Evribex.Security;
-using Evribex.Server.Mapi.Address;
-using Evribex.Server.Mapi.Content;
-using Evribex.Server.Mapi.Http;
 using Evribex.Server.Mapi.Store;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -27,19 +20,19 @@ public sealed partial class RopExecutor
 		// A pending folder is created at most once; later messages or subfolders under it reuse
 		// the cached folder.
 		if (pf.Created is MapiFolder created) return created;
-		string? name = pf.Props.FirstOrDefault(p => p.Id == MapiProperties.PidTagDisplayName)!.Value as string ?? "Folder";
-		string? containerClassOverride = pf.Props.FirstOrDefault(p => p.Id == MapiProperties.PidTagContainerClass)!.Value as string;
+		string? name = pf.Props.FirstOrDefault(p => p.Id == PropType.IdOf(PropTags.DisplayName))!.Value as string ?? "Folder";
+		string? containerClassOverride = pf.Props.FirstOrDefault(p => p.Id == PropType.IdOf(PropTags.ContainerClass))!.Value as string;
 		IReadOnlyList<MapiFolder>? kids = await dest.Logon.Mailbox.GetChildrenAsync(pf.Parent, ct).ConfigureAwait(false);
 		// A child with the same display name, compared case-insensitively, is reused instead of
 		// creating a duplicate, so repeated copies merge into one folder.
 		MapiFolder? existing = kids.FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase));
-		MapiFolder folder = existing ?? await CreateFolderLikeAsync(dest.Logon, pf.Parent, name, null, containerClassOverride, ct).ConfigureAwait(false);
-		var extra = pf.Props.Where(p => p.Id != MapiProperties.PidTagDisplayName && p.Id != MapiProperties.PidTagContainerClass).ToList();
+		MapiFolder folder = existing ?? await CreateChildFolderAsync(dest.Logon, pf.Parent, name, null, containerClassOverride, ct).ConfigureAwait(false);
+		var extra = pf.Props.Where(p => p.Id != PropType.IdOf(PropTags.DisplayName) && p.Id != PropType.IdOf(PropTags.ContainerClass)).ToList();
 		// Extra properties are always written to a new folder, but on a reused one only when the
 		// caller has Edit rights on it.
 		if (extra.Count > 0 && (existing is null || dest.Logon.Mailbox.Access.RightsOf(folder).HasFlag(SharePermissions.Edit)))
 		{
-			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct, isNew: true).ConfigureAwait(false);
+			await dest.Logon.Mailbox.SetFolderPropertiesAsync(folder, extra, ct).ConfigureAwait(false);
 		}
 		pf.Created = folder;
 		// Flags the session so pending change notifications are sent to the client.
@@ -49,15 +42,18 @@ public sealed partial class RopExecutor
 
 	private async Task HandleGetLocalReplicaIdsAsync(RopGetLocalReplicaIdsRequest r, MapiWriter w, CancellationToken ct)
 	{
-		LogonObject logon = Logon(r);
-		ulong end = (ulong)await logon.Mailbox.GetLocalIdRangeEndAsync(Evribex.Server.Mapi.Store.MapiMailbox.ReservationBatch, ct).ConfigureAwait(false);
-		// The returned value is the exclusive end of the reserved range, so the batch starts
-		// ReservationBatch ids earlier; with an end of 5000 and a batch of 1000 the client gets
-		// [4000,5000).
-		ulong start = end - Evribex.Server.Mapi.Store.MapiMailbox.ReservationBatch;
+		LogonObject logon = LogonOf(Input(r));
+		// The client's IdCount ids are reserved from the mailbox's GLOBCNT counter; the reply
+		// names the replica and the first reserved GLOBCNT, so the client gets [start,end).
+		long start = await _mapi.AllocateGlobCntAsync(logon.Mailbox.Owner.Id, (int)Math.Max(1u, r.IdCount), ct).ConfigureAwait(false);
+		long end = start + Math.Max(1u, r.IdCount);
 
-		WriteReplicaResponse(w, r, logon.Mailbox.ReplGuid, start);
-		Note($"reserved [{start},{end}) replid {MapiFolder.GlobCntReplid}");
+		WriteHeader(w, r);
+		w.WriteGuid(logon.Mailbox.ReplGuid);
+		var globCnt = new byte[6];
+		MapiIds.WriteGlobCnt(globCnt, start);
+		w.WriteBytes(globCnt);
+		Note($"reserved [{start},{end}) replid {MapiIds.MailboxReplId}");
 	}
 
 	private async Task HandleLogonAsync(RopLogonRequest r, MapiWriter w, CancellationToken ct)
