@@ -10,7 +10,6 @@ using Evribex.Core;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Auth;
-using Evribex.Protocols.Send;
 using Evribex.Storage.Caching;
 using Evribex.Server.Localization;
 using Evribex.Security.Auth;
@@ -190,6 +189,7 @@ public static partial class TransactionalSendEndpoints
     public static void MapTransactionalSendEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapEspStreamsAndPoolsAdminEndpoints();
+        app.MapGroup("/api/v1").MapTransactionalSendEndpoints(new HttpContextAccessor());
 
         app.MapPost("/api/v1/send", async (
             TransactionalSendRequestDto body,

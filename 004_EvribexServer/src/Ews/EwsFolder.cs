@@ -7,7 +7,7 @@ namespace Evribex.Server.Ews;
 /// A folder as EWS sees it, optionally backed by a DavCollection.
 /// </summary>
 public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbox,
-    DavCollection? Collection, SharePermissions Rights, string DisplayName, string Distinguished)
+    DavCollection? Collection, SharePermissions Rights, string DisplayName, string Distinguished = "")
 {
     /// <summary>
     /// The id comes only from Key, so folders with equal keys share an id.
@@ -25,7 +25,7 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
     /// <summary>The folder's Delete right, or, for a collection folder outside the public
     /// folders, holding Write.</summary>
     public bool CanDelete => Rights.HasFlag(SharePermissions.Delete)
-        || (Key.Kind == EwsFolderIdKind.Collection && Owner.Type != PrincipalType.PublicFolder
+        || (Key.Kind == EwsFolderIdKind.Dav && Owner.Type != PrincipalType.PublicFolder
             && Rights.HasFlag(SharePermissions.Write));
 
     public bool IsPublicFolder => Owner.Type == PrincipalType.PublicFolder;
@@ -47,9 +47,9 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
         // Administrator covers every change kind, with no Delete or Write flag needed alongside
         // it.
         if (Rights.HasFlag(SharePermissions.Administrator)) return true;
-        // Mutate changes need the Delete right and every other change kind needs Write, so holding
-        // only Delete still refuses non-Mutate changes.
-        return change == EwsHierarchyChange.Mutate
+        // Modify changes (rename, move, delete) need the Delete right and every other change kind
+        // needs Write, so holding only Delete still refuses a Create.
+        return change == EwsHierarchyChange.Modify
             ? Rights.HasFlag(SharePermissions.Delete)
             : Rights.HasFlag(SharePermissions.Write);
     }
@@ -57,20 +57,20 @@ public sealed record EwsFolder(EwsFolderKey Key, Principal Owner, Mailbox Mailbo
     /// <summary>MAPI container class of the folder.</summary>
     public string FolderClass => Key.Kind switch
     {
-        EwsFolderIdKind.Collection => Key.DavKind switch
+        EwsFolderIdKind.Dav => Key.DavKind switch
         {
             DavCollectionKind.Calendar => "IPF.Appointment",
             DavCollectionKind.AddressBook => "IPF.Contact",
             DavCollectionKind.Task => "IPF.Task",
             _ => "IPF.StickyNote",
         },
-        EwsFolderIdKind.Notes or EwsFolderIdKind.PublicNotes => "IPF.Note",
+        EwsFolderIdKind.Mailbox => "IPF.Note",
         _ => string.Empty,
     };
 
     /// <summary>The EWS folder element the folder serialises as: calendar, contact and task
     /// collections are their own elements, every other folder is a plain Folder.</summary>
-    public string ElementName => Key.Kind == EwsFolderIdKind.Collection
+    public string ElementName => Key.Kind == EwsFolderIdKind.Dav
         ? Key.DavKind switch
         {
             DavCollectionKind.Calendar => "CalendarFolder",

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 
 namespace Evribex.Server.Jmap;
@@ -127,16 +128,16 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             DateTimeOffset date = default;
             // A date value that is not a string or does not parse leaves parsedDate false, so
             // every date filter with it fails.
-            bool parsedDate = sv is not null && JmapJson.TryParseUtc(sv, ref date);
+            bool parsedDate = sv is not null && JmapJson.TryParseUtc(sv, out date);
             DateTimeOffset propCreated = default, propModified = default, propAccessed = default;
             // The stored "created" property takes precedence over the node's own timestamp.
             // "modified" is read from properties only for folders. "accessed" falls back to the
             // modified time.
-            var created = JmapJson.TryParseUtc(t.Prop(n.Id, "created"), ref propCreated)
+            var created = JmapJson.TryParseUtc(t.Prop(n.Id, "created"), out propCreated)
                 ? propCreated : n.CreatedAtUtc;
-            var modified = n.IsFolder && JmapJson.TryParseUtc(t.Prop(n.Id, "modified"), ref propModified)
+            var modified = n.IsFolder && JmapJson.TryParseUtc(t.Prop(n.Id, "modified"), out propModified)
                 ? propModified : n.ModifiedAtUtc;
-            var accessed = JmapJson.TryParseUtc(t.Prop(n.Id, "accessed"), ref propAccessed)
+            var accessed = JmapJson.TryParseUtc(t.Prop(n.Id, "accessed"), out propAccessed)
                 ? propAccessed : modified;
             // All keys must pass. The "Before" tests are strict, the "After" tests are inclusive,
             // minSize is inclusive and maxSize is exclusive. Folders never satisfy size, mediaType
@@ -211,8 +212,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         // keeps every visible node.
         var candidates = t.VisibleNodes
             .Where(n => depth is not < 1 || t.IsTopLevel(n))
-            .Where(n => JmapJson.Filter(args["filter"],
-                (cond, _) => Matches(t, n, cond)))
+            .Where(n => JmapJson.MatchFilter(args["filter"],
+                cond => Matches(t, n, cond), ct))
             .ToList();
         // A depth-first pre-order walk: each node is numbered before its children, and these
         // numbers drive the treeOrder sort.
@@ -233,19 +234,14 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             ["id"] = n.Id.ToString("N"),
         }).ToList();
-        return (objects, (pid, a, b) =>
+        return (objects, (property, a, b) =>
         {
-            // The anchor id must be a visible node. An object id that is not in byId is compared
-            // as if it were the anchor node.
-            if (!byId.TryGetValue(pid, out var node))
+            // StandardQuery passes one sort property at a time and applies its direction. Every
+            // object id names a visible node; the left one stands in for an id not in byId.
+            var ny = byId[JmapJson.Str(a, "id") ?? ""];
+            int c;
             {
-                throw new JmapMethodException("anchorNotFound");
-            }
-            var ny = node;
-            int c = 0;
-            foreach (var el in JmapJson.Comparators(args, SupportedProperties))
-            {
-                c = el.Property switch
+                c = property switch
                 {
                     "type" => NodeTypeRank(
                         byId.TryGetValue(JmapJson.Str(a, "id") ?? "", out var na) ? na : ny)
@@ -276,14 +272,10 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
                     "treeOrder" => Index(byId.TryGetValue(JmapJson.Str(a, "id") ?? "", out var na7) ? na7 : ny)
                         .CompareTo(Index(byId.TryGetValue(JmapJson.Str(b, "id") ?? "", out var nb7) ? nb7 : ny)),
                     _ => throw new JmapMethodException(
-                        "unsupportedSort", $"Unsupported sort property '{el.Property}'."),
+                        "unsupportedSort", $"Unsupported sort property '{property}'."),
                 };
-                // A descending comparator flips the sign. The first comparator that differs
-                // decides, and if all are equal the result is 0.
-                if (el.Desc) c = -c;
-                if (c != 0) return c;
             }
-            return 0;
+            return c;
 
             // Date sorts read only the stored property. A missing or unparsable date counts as
             // null and sorts before every dated node in ascending order.
@@ -293,7 +285,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             DateTimeOffset? DateOf(FileNode n, Func<FileNode, string?> f)
             {
                 DateTimeOffset v = default;
-                return JmapJson.TryParseUtc(f(n), ref v) ? v : null;
+                return JmapJson.TryParseUtc(f(n), out v) ? v : null;
             }
             // A node the walk did not reach gets int.MaxValue, so it sorts after all reached
             // nodes.
@@ -481,7 +473,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         if (!o.TryGetPropertyValue(key, out var node) || node is null) return null;
         string? s = node is JsonValue jv && jv.TryGetValue<string>(out var v) ? v : null;
         DateTimeOffset d = default;
-        if (!JmapJson.TryParseUtc(s, ref d))
+        if (!JmapJson.TryParseUtc(s, out d))
         {
             throw JmapFileNodeExtension.Invalid($"{key} must be a UTCDate.", key);
         }

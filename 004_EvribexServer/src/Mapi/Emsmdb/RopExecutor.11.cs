@@ -32,7 +32,7 @@ public sealed partial class RopExecutor
         {
             if (row.Flags != 0x01 && row.Flags != 0x02 && row.Flags != 0x04)
             {
-                throw new RopException(MapiError.InvalidParameter);
+                throw new RopException(MapiError.InvalidParam);
             }
         }
         if (IsFreeBusyData(folderObj.Folder))
@@ -59,7 +59,7 @@ public sealed partial class RopExecutor
         var withFreeBusy = (r.ModifyFlags & 0x02) != 0;
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, kind, resourceId, ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
         var existing = sharing.ListGrantsByOwner(owner.Id, kind).Where(GrantCoversResource).ToList();
         if ((r.ModifyFlags & 0x01) != 0)
@@ -74,10 +74,10 @@ public sealed partial class RopExecutor
         var changed = 0;
         foreach (var row in r.Rows)
         {
-            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberId).Value as long?;
+            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberId).Value as long?;
             // A missing rights value means no rights. The int-to-uint cast keeps the bit pattern,
             // so -1 becomes 0xFFFFFFFF.
-            var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberRights).Value as int? ?? 0);
+            var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberRights).Value as int? ?? 0);
             switch (row.Flags)
             {
                 // A ROW_ADD with neither a non-empty EntryId nor member id 0 grants nothing, yet
@@ -85,7 +85,7 @@ public sealed partial class RopExecutor
                 case 0x01:
                 {
                     // A named member: the EntryId names the address book entry.
-                    if (row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberEntryId).Value is byte[] entryId && entryId.Length > 0)
+                    if (row.Values.FirstOrDefault(v => v.Tag == PropTags.EntryId).Value is byte[] entryId && entryId.Length > 0)
                     {
                         // An EntryId that does not parse or map to a principal fails with
                         // NotFound. Rows before it in this request have already been applied.
@@ -106,7 +106,7 @@ public sealed partial class RopExecutor
                 case 0x02:
                     if (memberId is not { } mid)
                     {
-                        throw new RopException(MapiError.InvalidParameter);
+                        throw new RopException(MapiError.InvalidParam);
                     }
                     // A member id that resolves to no grantee is skipped without error.
                     if (MemberGrantee(mid) is { } target)
@@ -117,7 +117,7 @@ public sealed partial class RopExecutor
                 case 0x04:
                     if (memberId is not { } did)
                     {
-                        throw new RopException(MapiError.InvalidParameter);
+                        throw new RopException(MapiError.InvalidParam);
                     }
                     if (MemberGrantee(did) is { } removed)
                     {
@@ -136,6 +136,39 @@ public sealed partial class RopExecutor
         Note($"permissions {kind} rows {changed}");
         _session.EventPending = true;
         WriteHeader(w, r);
+
+        bool GrantCoversResource(ShareGrant g) => SharePermissionEvaluator.CoversResource(g, kind, resourceId);
+
+        // Member 0 is the Default row (the tenant); other ids name a principal or domain that
+        // already holds a grant on this resource.
+        (ShareGranteeKind Kind, Guid Id)? MemberGrantee(long member)
+        {
+            if (member == 0) return (ShareGranteeKind.Tenant, owner.TenantId);
+            var g = existing.FirstOrDefault(x => x.GranteeKind is ShareGranteeKind.Principal or ShareGranteeKind.Domain
+                && MemberIdOf(x.GranteeId) == member);
+            return g is null ? null : (g.GranteeKind, g.GranteeId);
+        }
+
+        // Stores the member's rights as the resource's grant. Without the free/busy flag (0x02)
+        // the client sent no free/busy bits, so a calendar grant keeps the ones it had.
+        async Task GrantMemberAsync(ShareGranteeKind granteeKind, Guid granteeId, uint memberRights)
+        {
+            var permissions = MapiRights.FromMemberRights(memberRights, calendar);
+            if (calendar && !withFreeBusy)
+            {
+                var had = existing.Where(g => g.GranteeKind == granteeKind && g.GranteeId == granteeId)
+                    .Aggregate(SharePermissions.None, (acc, g) => acc | g.Permissions);
+                permissions = (permissions & ~SharePermissions.FreeBusy) | (had & SharePermissions.FreeBusy);
+            }
+            var result = await sharing.UpsertGrantAsync(new ShareGrantRequest(
+                owner.Id, kind, resourceId, granteeKind, granteeId, permissions), actor, ct).ConfigureAwait(false);
+            if (!result.Succeeded)
+            {
+                _log.LogInformation("MAPI permissions for {Owner}: grant refused ({Code}) {Message}",
+                    owner.Name, result.ErrorCode, result.ErrorMessage);
+                throw new RopException(MapiError.AccessDenied);
+            }
+        }
     }
 
     private async Task AcceptFreeBusyDataPermissionsAsync(FolderObject fo, RopModifyRowsRequest r, SharingService sharing, Principal owner, Principal actor, CancellationToken ct)
@@ -146,7 +179,7 @@ public sealed partial class RopExecutor
         var (kind, resourceId) = MapiAccess.ResourceOf(permissionFolder) ?? (ShareResourceKind.Calendar, "default");
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, kind, resourceId, ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
 
         // FreeBusyData follows the permissions of its calendar; accepting the rows keeps
@@ -160,7 +193,7 @@ public sealed partial class RopExecutor
         // rights the owner's mapped grants already give; any difference is refused.
         if (!await sharing.CanManageGrantsAsync(actor, owner.Id, ShareResourceKind.Mailbox, "*", ct).ConfigureAwait(false))
         {
-            throw new RopException(MapiError.NoAccess);
+            throw new RopException(MapiError.AccessDenied);
         }
         // Maps member id to the union of all grants for that member. Tenant grants form the
         // Default row (member 0), and grantee kinds that map to -1 are left out.
@@ -193,17 +226,17 @@ public sealed partial class RopExecutor
         }
         foreach (var member in current.Keys.ToList())
         {
-            current[member] = WithReadMemberRights(current[member]);
+            current[member] = NormalizeFolderRights(current[member]);
         }
         // With ReplaceRows the rows must restate every current member. Without it, only the rows'
         // changes are compared against what the grants already give.
         var wanted = (r.ModifyFlags & 0x01) != 0 ? new Dictionary<long, SharePermissions>() : new Dictionary<long, SharePermissions>(current);
         foreach (var row in r.Rows)
         {
-            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberId).Value as long?;
+            var memberId = row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberId).Value as long?;
             // An EntryId is turned into a member id so it can be matched against the keys of
             // current.
-            if (row.Flags == 0x01 && row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberEntryId).Value is byte[] entryId && entryId.Length > 0)
+            if (row.Flags == 0x01 && row.Values.FirstOrDefault(v => v.Tag == PropTags.EntryId).Value is byte[] entryId && entryId.Length > 0)
             {
                 var dn = MapiIds.ParseAddressBookEntryId(entryId);
                 var principalId = dn is null ? (Guid?)null : MapiIds.PrincipalIdFromDn(dn);
@@ -219,7 +252,7 @@ public sealed partial class RopExecutor
             }
             if (memberId is not { } member)
             {
-                throw new RopException(MapiError.InvalidParameter);
+                throw new RopException(MapiError.InvalidParam);
             }
             // Member -1 is never a member of the table, so a row for it is ignored.
             if (member == -1)
@@ -232,8 +265,8 @@ public sealed partial class RopExecutor
             }
             else
             {
-                var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropertyTags.PidTagMemberRights).Value as int? ?? 0);
-                wanted[member] = MapiRights.FromMemberRights(rights);
+                var rights = (uint)(row.Values.FirstOrDefault(v => v.Tag == PropTags.MemberRights).Value as int? ?? 0);
+                wanted[member] = MapiRights.FromMemberRights(rights, false);
             }
         }
         // Absent members compare as the default (no rights), so a zero-rights row matches no
@@ -257,8 +290,7 @@ public sealed partial class RopExecutor
                 var bag = await fo.Logon.Mailbox.GetFolderPropertiesAsync(fo.Folder, ct).ConfigureAwait(false);
                 switch (fo.Folder.Source)
                 {
-                    case MapiFolderSource.OlkUnderRoot or MapiFolderSource.BackingDefault
-                        or MapiFolderSource.Sent or MapiFolderSource.Deleted or MapiFolderSource.RootUser:
+                    case MapiFolderSource.Special or MapiFolderSource.ImapMailbox:
                     {
                         // Message objects listed under the folder are reported as its associated
                         // content count. This applies only to the listed folder sources.

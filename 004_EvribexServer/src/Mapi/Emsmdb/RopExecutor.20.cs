@@ -5,19 +5,13 @@ using System.Text.Json;
 using MimeKit;
 using Evribex.Core;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Config;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Modern.Csp;
 using Evribex.Protocols.Jmap;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Mapi.Compression;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Protocols.Mime;
 using Microsoft.Extensions.DependencyInjection;
 using Evribex.Protocols.Smtp;
-using Evribex.Server.App;
-using Evribex.Server.Mapi.Session;
 using Evribex.Server.Mapi.Store;
 using Microsoft.Extensions.Logging;
 
@@ -47,7 +41,7 @@ public sealed partial class RopExecutor
             // parent with the same display name. If neither finds a folder, the call fails.
             return await mbx.GetFolderByKeyAsync(MapiMailbox.MailboxKey(created.Id), ct).ConfigureAwait(false) ??
                    (await mbx.GetChildrenAsync(parent, ct).ConfigureAwait(false)).FirstOrDefault(f => f.DisplayName == name) ??
-                   throw new RopException(ErrorCode.CallFailed);
+                   throw new RopException(MapiError.CallFailed);
         }
         // The template's DAV kind wins over the container class prefix. A null kind means a native
         // folder.
@@ -65,19 +59,19 @@ public sealed partial class RopExecutor
                 Key = parent.Key, ParentKey = parent.ParentKey, GlobCnt = parent.GlobCnt, Source = MapiFolderSource.DavCollection,
                 DisplayName = parent.DisplayName, Dav = new DavCollection { PrincipalId = mbx.Owner.Id, Kind = k, Slug = "x", DisplayName = parent.DisplayName },
             };
-            return await CreateDavFolderAsync(mbx, p, name, ct).ConfigureAwait(false);
+            return await CreateServerFolderAsync(mbx, p, name, ct).ConfigureAwait(false);
         }
         var key = MapiMailbox.NativeKey("mf:");
         // One GlobCnt is allocated and used as the new folder's change number.
         var gc = await _mapi.AllocateGlobCntAsync(mbx.Owner.Id, 1, ct).ConfigureAwait(false);
         var now2 = DateTimeOffset.UtcNow;
         await _mapi.UpsertObjectAsync(new MapiObjectRecord { PrincipalId = mbx.Owner.Id, ObjectKey = key, ParentKey = parent.Key, Kind = MapiObjectKind.Folder, ChangeNumber = gc, CreatedAtUtc = now2, UpdatedAtUtc = now2 }, ct).ConfigureAwait(false);
-        var seed = new List<MapiStoredProperty> { PropertyBag.Encode(new PropValue(PropTag.DisplayName, name)) };
+        var seed = new List<MapiStoredProperty> { PropertyBag.Encode(new PropValue(PropTags.DisplayName, name)) };
         // The container class is stored only when it is non-empty.
-        if (cc.Length > 0) seed.Add(PropertyBag.Encode(new PropValue(PropTag.ContainerClass, cc)));
+        if (cc.Length > 0) seed.Add(PropertyBag.Encode(new PropValue(PropTags.ContainerClass, cc)));
         await _mapi.SetPropertiesAsync(mbx.Owner.Id, key, seed, ct).ConfigureAwait(false);
         mbx.Invalidate();
-        return await mbx.GetFolderByKeyAsync(key, ct).ConfigureAwait(false) ?? throw new RopException(ErrorCode.CallFailed);
+        return await mbx.GetFolderByKeyAsync(key, ct).ConfigureAwait(false) ?? throw new RopException(MapiError.CallFailed);
     }
 
     /// <summary>
@@ -122,12 +116,12 @@ public sealed partial class RopExecutor
             case AttachmentObject a:
                 // Any tag with the attachment data id, whatever its type, drops the deferred
                 // content.
-                if (r.Tags.Any(t => PropType.IdOf(t) == PropType.IdOf(PropTag.AttachDataBin)))
+                if (r.Tags.Any(t => PropType.IdOf(t) == PropType.IdOf(PropTags.AttachDataBinary)))
                     a.DeferredContent = null;
                 foreach (var tag in r.Tags) a.Props.Remove(tag);
                 a.Dirty = true;
                 break;
-            default: throw new RopException(ErrorCode.NotSupported);
+            default: throw new RopException(MapiError.NotSupported);
         }
         WriteHeader(w, r);
         // The property problem count is always zero.

@@ -6,11 +6,8 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Admin;
-using Evribex.Server.Mapi.Directory;
 using Evribex.Server.Mapi.Store;
 using Evribex.Storage;
-using Evribex.Storage.Models;
 using Npgsql;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -34,7 +31,7 @@ public sealed partial class RopExecutor
             // BestAccess is the low two bits together, so a request that asks only for read-write
             // (bit 0) without bit 1 is refused rather than downgraded.
             const uint bestAccess = 3;
-            if ((r.OpenModeFlags & bestAccess) != bestAccess) throw new RopException(EcAccessDenied, null);
+            if ((r.OpenModeFlags & bestAccess) != bestAccess) throw new RopException(MapiError.AccessDenied, null);
             // Falling back turns the open into a read-only one; the message below is then loaded
             // without write access.
             rw = false;
