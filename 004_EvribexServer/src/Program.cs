@@ -9,9 +9,7 @@ using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Core.Licensing;
 using Evribex.Security;
-using Evribex.Core.Utilities;
 using Evribex.Protocols;
-using Evribex.Protocols.Abstractions;
 using Evribex.Protocols.Auth;
 using Evribex.Protocols.Delivery;
 using Evribex.Protocols.Calendar;
@@ -47,7 +45,6 @@ using Evribex.Server.Services.Files;
 using Evribex.Server.Services.Identity;
 using Evribex.Server.Hubs;
 using Evribex.Server.Auth;
-using Evribex.Core.Auth;
 using Evribex.Server.Ews;
 using Evribex.Server.Jmap;
 using Evribex.Server.Mapi;
@@ -664,7 +661,7 @@ public class Program
         builder.Services.AddSingleton<Evribex.Storage.Support.SupportTicketStore>(sp =>
             Evribex.Storage.Support.SupportTicketStore.Create(
                 sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<StorageOptions>>(),
-                dataSource: () => sp.GetRequiredService<Npgsql.NpgsqlDataSource>()));
+                postgres: () => sp.GetRequiredService<Npgsql.NpgsqlDataSource>()));
         builder.Services.AddHttpClient("evribex-support-tickets", c =>
             c.Timeout = TimeSpan.FromSeconds(30));
         builder.Services.AddSingleton<SupportTicketForwarder>();
