@@ -571,5 +571,5 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
 
         /// <summary>Recent run summaries (newest first).</summary>
         public List<RetentionRunRecord> RunHistory { get; set; } = [];
-    
+    }
 }
