@@ -8,9 +8,7 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Server.Services.ConfigBackup;
-using Evribex.Server.Storage.Postgres;
 using Evribex.Storage;
-using Evribex.Storage.File;
 using Evribex.Storage.Sqlite;
 
 namespace Evribex.Server.Services.DataBackup;
@@ -343,7 +341,7 @@ public sealed partial class DataBackupService
                         // record save, so StartAsync returns once the run shows up in the history.
                         result = await RunAsync(caller, targetId, type, scope, "manual", null, linked.Token,
                             leaderHeld: true,
-                            onStarted: run => started.TrySetResult(new DataBackupRunResult(run)));
+                            onStarted: run => started.TrySetResult(new DataBackupRunResult(run, null, null)));
                     }
                     catch (Exception e)
                     {
