@@ -92,7 +92,7 @@ public static class AuthAndSecurityEndpoints
                 var authService = http.RequestServices.GetService<ProtocolAuthenticator>();
                 if (authService is not null)
                 {
-                    await authService.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, attempted, ct, password: req.Password);
+                    await authService.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, attempted, ct, secret: req.Password);
                 }
 
                 // The principal may be non-null here (found but inactive or deleted), so its id is
@@ -122,7 +122,7 @@ public static class AuthAndSecurityEndpoints
             if (authenticator is not null && authenticator.IsAccountLocked(principal.Id, http.Connection.RemoteIpAddress))
             {
                 var attempted = principal.Name;
-                await authenticator.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, attempted, ct, password: req.Password);
+                await authenticator.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, attempted, ct, secret: req.Password);
                 eventBus.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", "Password", false, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString(), "TOO_MANY_ATTEMPTS"));
                 http.Response.Headers.RetryAfter = "60";
                 return Results.Json(new { error = "TOO_MANY_ATTEMPTS", message = "Too many failed attempts. Please wait a few minutes." }, statusCode: 429);
@@ -174,7 +174,7 @@ public static class AuthAndSecurityEndpoints
                 if (authenticator2 is not null)
                 {
                     // Fail2ban-like failure tracking
-                    await authenticator2.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, password: req.Password);
+                    await authenticator2.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, secret: req.Password);
                 }
 
                 eventBus.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "AuthFailed", $"Failed Web login for {principal.Name}.", principal.TenantId));
@@ -200,7 +200,7 @@ public static class AuthAndSecurityEndpoints
                     if (authenticator3 is not null)
                     {
                         // Track wrong TOTP codes separately
-                        await authenticator3.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, password: $"totp:{req.TotpCode}");
+                        await authenticator3.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, secret: $"totp:{req.TotpCode}");
                     }
 
                     eventBus.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", "Password+TOTP", false, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString(), totpErrMsg ?? "Invalid 2FA code."));
@@ -798,7 +798,7 @@ public static class AuthAndSecurityEndpoints
                 var authenticator = http.RequestServices.GetService<ProtocolAuthenticator>();
                 if (authenticator is not null)
                 {
-                    await authenticator.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, password: req.Password);
+                    await authenticator.RecordWebAuthFailureAsync(http.Connection.RemoteIpAddress, principal.Name, ct, principal.Id, secret: req.Password);
                 }
                 eventBus.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", "StepUpPassword", false, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString(), "Invalid password."));
                 return Results.Json(new { error = "INVALID_PASSWORD", message = "The password is not correct." }, statusCode: 403);

@@ -262,7 +262,7 @@ public static class DataBackupEndpoints
                 return Error(400, "INVALID_VERSION", "Invalid version id.");
             try
             {
-                var record = await svc.VerifyAsync(admin, b.TargetId, b.VersionId, b.Passphrase, cancellationToken: ct,
+                var record = await svc.VerifyAsync(admin, b.TargetId, b.VersionId, b.Passphrase, automatic: false, ct: ct,
                     sampleSize: b.SampleSize is { } n ? Math.Clamp(n, 1, 100_000) : null);
                 // The verify result comes from a passphrase-based check, so responses must not be
                 // stored by caches.
