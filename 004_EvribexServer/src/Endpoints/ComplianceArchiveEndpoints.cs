@@ -155,8 +155,8 @@ public static class ComplianceArchiveEndpoints
                 action: "Compliance.Search",
                 target: $"q={q ?? "-"},principal={principalId}" + (string.IsNullOrWhiteSpace(domain) ? string.Empty : $",domain={domain.Trim()}") +
                     ((archiveSourceId.HasValue || archivedMailboxId.HasValue) ? $",archiveSource={archiveSourceId},archivedMailbox={archivedMailboxId}" : string.Empty),
-                sourceIp: http.Connection.RemoteIpAddress,
-                details: $"Hits={results.Count}",
+                remoteIp: http.Connection.RemoteIpAddress,
+                detail: $"Hits={results.Count}",
                 tenantId: user.TenantId);
 
             return Results.Ok(new { total = results.Count, results });
@@ -241,8 +241,8 @@ public static class ComplianceArchiveEndpoints
                 actor: user.Name,
                 action: "Compliance.RawExport",
                 target: meta.Id.ToString("D"),
-                sourceIp: http.Connection.RemoteIpAddress,
-                details: $"Mailbox={meta.MailboxId}; Sha256={payload.Sha256Hex}; StoredSha256={payload.StoredSha256Hex}; Integrity={(payload.IntegrityOk ? "ok" : "mismatch")}" +
+                remoteIp: http.Connection.RemoteIpAddress,
+                detail: $"Mailbox={meta.MailboxId}; Sha256={payload.Sha256Hex}; StoredSha256={payload.StoredSha256Hex}; Integrity={(payload.IntegrityOk ? "ok" : "mismatch")}" +
                     (payload.Decrypted ? "; Decrypted=yes (at-rest encryption removed on request)"
                         : wantDecrypted ? "; Decrypted=no (requested, not possible)" : string.Empty),
                 tenantId: user.TenantId);
@@ -289,8 +289,8 @@ public static class ComplianceArchiveEndpoints
                 actor: auditor.Name,
                 action: "Compliance.LegalHold",
                 target: cleanHash,
-                sourceIp: http.Connection.RemoteIpAddress,
-                details: $"Enabled={req.Enabled}",
+                remoteIp: http.Connection.RemoteIpAddress,
+                detail: $"Enabled={req.Enabled}",
                 tenantId: auditor.TenantId);
 
             return Results.Ok(new { sha256 = cleanHash, enabled = req.Enabled });
@@ -547,8 +547,8 @@ public static class ComplianceArchiveEndpoints
                         actor: auditor.Name,
                         action: "Compliance.VerifyChain",
                         target: targetOwner.Name,
-                        sourceIp: http.Connection.RemoteIpAddress,
-                        details: $"Folders={boxes.Count}, Chained={totalChained}, Valid={allValid}",
+                        remoteIp: http.Connection.RemoteIpAddress,
+                        detail: $"Folders={boxes.Count}, Chained={totalChained}, Valid={allValid}",
                         tenantId: auditor.TenantId);
 
                     return Results.Ok(new

@@ -725,7 +725,7 @@ public static class GdprComplianceEndpoints
                     var folder = col.Kind == DavCollectionKind.AddressBook ? "contacts" : "calendars";
                     var ext = col.Kind == DavCollectionKind.AddressBook ? ".vcf" : ".ics";
                     var safeSlug = SanitizePathPart(col.Slug);
-                    var items = await store.ListDavItemsAsync(col.Id, ct: ct).ConfigureAwait(false);
+                    var items = await store.ListDavItemsAsync(col.Id, cancellationToken: ct).ConfigureAwait(false);
                     foreach (var item in items)
                     {
                         var safeName = SanitizePathPart(Path.GetFileNameWithoutExtension(item.HrefName));

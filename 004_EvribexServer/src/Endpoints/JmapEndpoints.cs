@@ -81,7 +81,7 @@ public static class JmapEndpoints
             {
                 exceptionRecorder.Record(ex, "JMAP", "RpcBodyMaxBytes",
                     Evribex.Core.Diagnostics.ExceptionSeverity.Warning,
-                    remote: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
+                    remoteIp: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
                 return LimitProblem(new JmapRequestLimitException("maxSizeRequest",
                     $"The request exceeds {10000000L} octets."));
             }
@@ -89,7 +89,7 @@ public static class JmapEndpoints
             {
                 exceptionRecorder.Record(ex, "JMAP", "RpcParseJson",
                     Evribex.Core.Diagnostics.ExceptionSeverity.Info,
-                    remote: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
+                    remoteIp: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
                 return Results.BadRequest(new { type = "urn:ietf:params:jmap:error:notJSON" });
             }
             // Valid JSON that is not an object, such as an array, a number or the literal null, is
@@ -155,7 +155,7 @@ public static class JmapEndpoints
             {
                 exceptionRecorder.Record(ex, "JMAP", "UploadMaxBytes",
                     Evribex.Core.Diagnostics.ExceptionSeverity.Warning,
-                    remote: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
+                    remoteIp: http.Connection.RemoteIpAddress?.ToString(), user: user.Name);
                 // The quota case returns 507 and the size case returns 413, both as problem+json.
                 return ex.OverQuota
                     // 507 - the account's storage quota is exceeded.
@@ -563,7 +563,7 @@ public static class JmapEndpoints
             {
                 exceptionRecorder?.Record(ex, "JMAP", "BasicAuthDecode",
                     Evribex.Core.Diagnostics.ExceptionSeverity.Info,
-                    remote: http.Connection.RemoteIpAddress?.ToString());
+                    remoteIp: http.Connection.RemoteIpAddress?.ToString());
                 return null;
             }
         }
