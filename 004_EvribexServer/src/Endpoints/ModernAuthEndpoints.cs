@@ -736,10 +736,10 @@ public static class ModernAuthEndpoints
                 return err!;
             // Grants outside the admin's tenant answer 404, exactly like unknown ids, so their
             // existence is not revealed.
-            var grant = oauth.Grants().FirstOrDefault(x => x.Id == id);
+            var grant = oauth.Grants(null).FirstOrDefault(x => x.Id == id);
             if (grant is null || (admin.Role != AdminRole.ServerAdmin && grant.TenantId != admin.TenantId))
                 return Results.NotFound();
-            await oauth.RevokeGrantAsync(id, ct: ct);
+            await oauth.RevokeGrantAsync(id, null, ct);
             events.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "OAuthGrantRevoked",
                 $"{admin.Name} revoked the OAuth grant of {grant.PrincipalName} ({grant.ClientName}).",
                 TenantId: grant.TenantId));
