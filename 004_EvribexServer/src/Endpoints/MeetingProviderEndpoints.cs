@@ -38,7 +38,7 @@ public static class MeetingProviderEndpoints
                 admin.Role == AdminRole.ServerAdmin,
                 calendarSettings.TeamsConfigured,
                 defaultKind);
-            var providers = registry.ListProviders(admin.TenantId, includeDisabled: false);
+            var providers = registry.ListProviders(admin.TenantId, onlyAvailable: true);
             return Results.Ok(new { settings = view, providers });
         });
 
@@ -91,7 +91,7 @@ public static class MeetingProviderEndpoints
                 admin.Role == AdminRole.ServerAdmin,
                 calendarSettings.TeamsConfigured,
                 defaultKind);
-            var providers = registry.ListProviders(admin.TenantId, includeDisabled: false);
+            var providers = registry.ListProviders(admin.TenantId, onlyAvailable: true);
             return Results.Ok(new { ok = true, settings = view, providers });
         });
 
@@ -127,7 +127,7 @@ public static class MeetingProviderEndpoints
             var (viewer, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (viewer is null) return Results.Unauthorized();
             // Users also see disabled providers, while the admin list leaves them out.
-            var providers = registry.ListProviders(viewer.TenantId, includeDisabled: true);
+            var providers = registry.ListProviders(viewer.TenantId, onlyAvailable: false);
             var defaultKind = registry.GetDefaultProviderKind(viewer.TenantId);
             return Results.Ok(new
             {
