@@ -53,7 +53,7 @@ public static class PstImportEndpoints
         {
             var admin = await AdminAsync(http, auth, store, ct);
             if (admin is null) return Results.StatusCode(403);
-            return Guard(() => Results.Ok(UploadDto(svc.CreateUpload(admin, dto.FileName, dto.Size, webmail: false))));
+            return Guard(() => Results.Ok(UploadDto(svc.CreateUpload(admin, dto.FileName, dto.Size, forWebmail: false))));
         });
         adminPst.MapGet("/uploads/{id:guid}", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, PstImportService svc, CancellationToken ct) =>
@@ -113,7 +113,7 @@ public static class PstImportEndpoints
 
             return await GuardAsync(async () =>
             {
-                var job = await svc.StartAsync(req, admin, target, webmail: false, ct);
+                var job = await svc.StartAsync(req, admin, target, fromWebmail: false, ct);
                 return Results.Ok(JobDto(job, full: true));
             });
         });
@@ -181,7 +181,7 @@ public static class PstImportEndpoints
         {
             var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (p is null) return Results.Unauthorized();
-            return Guard(() => Results.Ok(UploadDto(svc.CreateUpload(p, dto.FileName, dto.Size, webmail: true))));
+            return Guard(() => Results.Ok(UploadDto(svc.CreateUpload(p, dto.FileName, dto.Size, forWebmail: true))));
         });
         wmPst.MapGet("/uploads/{id:guid}", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, PstImportService svc, CancellationToken ct) =>
@@ -232,7 +232,7 @@ public static class PstImportEndpoints
 
             return await GuardAsync(async () =>
             {
-                var job = await svc.StartAsync(own, p, p, webmail: true, ct);
+                var job = await svc.StartAsync(own, p, p, fromWebmail: true, ct);
                 return Results.Ok(JobDto(job, full: true));
             });
         });
