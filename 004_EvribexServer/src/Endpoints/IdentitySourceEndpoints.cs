@@ -372,7 +372,7 @@ public static class IdentitySourceEndpoints
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(admin, tenantId, store, ct);
             if (tenant is null) return Results.NotFound();
             // At most 200 entries are returned, optionally filtered to one source.
-            return Results.Ok(new { entries = identity.ListLog(tenant.Id, sourceId, limit: 200) });
+            return Results.Ok(new { entries = identity.ListLog(tenant.Id, sourceId, take: 200) });
         });
 
         // ---------------------------------------------------------------- identity desk

@@ -464,10 +464,10 @@ public static class OutboundDlpEndpoints
             }
             var scope = admin.Role != AdminRole.SiteAdmin ? (Guid?)admin.TenantId : null;
             var entries = dlp.ListAudit(
-                tenantScope: scope,
+                tenantId: scope,
                 limit: limit ?? 150,
-                action: action,
-                searchText: q);
+                actionFilter: action,
+                query: q);
             return Results.Ok(new { entries, total = entries.Count });
         });
     }

@@ -35,7 +35,7 @@ public static class SessionEndpoints
             if (user is null || grant is null) return Results.Unauthorized();
             // Revocation is scoped to the caller's principal id. A false result, whatever its
             // cause, yields 404.
-            var ok = sessions.RevokeById(id, callerPrincipalId: user.Id);
+            var ok = sessions.RevokeById(id, principalId: user.Id, tenantId: null);
             return ok ? Results.Ok(new { ok = true }) : Results.NotFound();
         });
 
@@ -120,7 +120,7 @@ public static class SessionEndpoints
                 var scopedTenant = caller.Role == AdminRole.ServerAdmin ? (Guid?)null : caller.TenantId;
                 // The tenant scope limits which sessions a tenant admin can revoke. Server admins
                 // pass null and are not limited.
-                var ok = sessions.RevokeById(id, callerTenantId: scopedTenant);
+                var ok = sessions.RevokeById(id, principalId: null, tenantId: scopedTenant);
                 return ok ? Results.Ok(new { ok = true }) : Results.NotFound();
             });
 
