@@ -122,7 +122,7 @@ public static partial class FileStorageEndpoints
                 if (feature is not null && !feature.IsReadOnly)
                     feature.MaxRequestBodySize = pol.MaxUploadBytes + (1L << 20); // kleines Polster
                 var (node, created) = await files.PutAsync(Ctx(http, actor), space, path, http.Request.Body,
-                    new FilePutOptions(http.Request.ContentType, null, Create: overwrite == 0, http.Request.ContentLength), http.RequestAborted);
+                    new FilePutOptions(http.Request.ContentType, null, IfNoneMatchAny: overwrite == 0, DeclaredLength: http.Request.ContentLength), http.RequestAborted);
                 return Results.Ok(new { item = ItemDto(node), created });
             }));
 

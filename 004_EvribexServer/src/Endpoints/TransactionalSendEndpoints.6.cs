@@ -526,7 +526,7 @@ public static partial class TransactionalSendEndpoints
 					effectiveCategory,
 					(req.To ?? Array.Empty<string>()).Concat(req.Cc ?? Array.Empty<string>()).Concat(req.Bcc ?? Array.Empty<string>()));
 
-				await insight.CompleteSendAsync(noopCtx, suppressedList.Select(s => s.Email), null, ct, perRecipientReasons: appSuppressedReasons)
+				await insight.CompleteSendAsync(noopCtx, suppressedList.Select(s => s.Email), null, ct, suppressedReasons: appSuppressedReasons)
 					.ConfigureAwait(false);
 
 				if (idemKey is not null)
@@ -582,7 +582,7 @@ public static partial class TransactionalSendEndpoints
 					senderHint,
 					effectiveCategory,
 					(req.To ?? Array.Empty<string>()).Concat(req.Cc ?? Array.Empty<string>()).Concat(req.Bcc ?? Array.Empty<string>()));
-				await insight.CompleteSendAsync(rejectedCtx, suppressedList.Select(s => s.Email), null, ct, perRecipientReasons: appSuppressedReasons)
+				await insight.CompleteSendAsync(rejectedCtx, suppressedList.Select(s => s.Email), null, ct, suppressedReasons: appSuppressedReasons)
 					.ConfigureAwait(false);
 				foreach (var kv in DeliveryFields(rejectedCtx))
 					extra[kv.Key] = kv.Value;
@@ -1015,7 +1015,7 @@ public static partial class TransactionalSendEndpoints
 				result.MessageIdHeader,
 				ct,
 				result.RecipientOutcomes,
-				perRecipientReasons: appSuppressedReasons)
+				suppressedReasons: appSuppressedReasons)
 			.ConfigureAwait(false);
 
 		return new SingleSendExecutionOutcome(

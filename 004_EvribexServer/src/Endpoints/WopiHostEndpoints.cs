@@ -359,7 +359,7 @@ public static partial class WopiHostEndpoints
             try
             {
                 var ctx = new FileRequestContext(auth.Actor, "WOPI",
-                    ipAddress: http.Connection.RemoteIpAddress?.ToString());
+                    ClientIp: http.Connection.RemoteIpAddress?.ToString());
                 // Kein expectedETag: der Host entscheidet anhand des X-WOPI-Lock (Nextcloud-Semantik).
                 put = await files.PutAsync(ctx, spaceId, path, http.Request.Body,
                     new FilePutOptions(null, null, false, http.Request.ContentLength), ct);
@@ -486,7 +486,7 @@ public static partial class WopiHostEndpoints
         await http.Request.Body.CopyToAsync(ms, ct);
 
         var ctx = new FileRequestContext(auth.Actor, "WOPI",
-            ipAddress: http.Connection.RemoteIpAddress?.ToString());
+            ClientIp: http.Connection.RemoteIpAddress?.ToString());
 
         FileNode? created = null;
 
@@ -501,7 +501,7 @@ public static partial class WopiHostEndpoints
                 try
                 {
                     var (createdNode, _) = await files.PutAsync(ctx, spaceId, candidatePath, ms,
-                        new FilePutOptions(IfNoneMatchAll: true, ExpectedSize: ms.Length), ct);
+                        new FilePutOptions(IfNoneMatchAny: true, DeclaredLength: ms.Length), ct);
                     created = createdNode;
                     break;
                 }
@@ -524,7 +524,7 @@ public static partial class WopiHostEndpoints
             try
             {
                 var (createdNode, _) = await files.PutAsync(ctx, spaceId, targetPath, ms,
-                    new FilePutOptions(IfNoneMatchAll: !overwrite, ExpectedSize: ms.Length), ct);
+                    new FilePutOptions(IfNoneMatchAny: !overwrite, DeclaredLength: ms.Length), ct);
                 created = createdNode;
             }
             catch (FileStorageException ex) when (ex.Code is FileErrorCode.Conflict or FileErrorCode.Locked)
@@ -769,7 +769,7 @@ public static partial class WopiHostEndpoints
                 try
                 {
                     personalSpace = await files.GetPersonalSpaceAsync(actor, ct);
-                    var ctx = new FileRequestContext(actor, "WOPI", ipAddress: http.Connection.RemoteIpAddress?.ToString());
+                    var ctx = new FileRequestContext(actor, "WOPI", ClientIp: http.Connection.RemoteIpAddress?.ToString());
                     var targetFolder = SavedAttachmentsFolder;
                     try
                     {
@@ -789,8 +789,8 @@ public static partial class WopiHostEndpoints
                         try
                         {
                             var (createdNode, _) = await files.PutAsync(ctx, personalSpace.Id, candidatePath,
-                                ms, new FilePutOptions(att.ContentType, IfNoneMatchAll: true,
-                                    ExpectedSize: att.Bytes.Length), ct);
+                                ms, new FilePutOptions(att.ContentType, IfNoneMatchAny: true,
+                                    DeclaredLength: att.Bytes.Length), ct);
                             created = createdNode;
                             break;
                         }
