@@ -35,7 +35,7 @@ public static class DeliveryInterventionEndpoints
             if (send is null) return PublicApiV1Auth.Error(404, "SEND_NOT_FOUND", "No such send.");
             // Only OPEN rows (scheduled/queued/deferred) are touched; rows
             // already in a terminal state are left as they are.
-            var rows = await svc.Store.ListRecipientsAsync(sendId: sendId, tenantFilter: c.Filter,
+            var rows = await svc.Store.ListRecipientsAsync(sendId: sendId, batchId: null, filter: c.Filter,
                 states: OpenStates, limit: MaxRecipientsPerAction, ct: ct);
             return await RunAsync(http, act, c, action, rows, $"send {sendId}", ct);
         });
@@ -59,8 +59,8 @@ public static class DeliveryInterventionEndpoints
             if (count == 0) return PublicApiV1Auth.Error(404, "BATCH_NOT_FOUND", "No such batch.");
             // Only OPEN rows (scheduled/queued/deferred); a fully-finished
             // batch yields no rows to act on.
-            var rows = await svc.Store.ListRecipientsAsync(sendId: null, channelBatchId: id,
-                tenantFilter: c.Filter, states: OpenStates,
+            var rows = await svc.Store.ListRecipientsAsync(sendId: null, batchId: id,
+                filter: c.Filter, states: OpenStates,
                 limit: MaxRecipientsPerAction, ct: ct);
             return await RunAsync(http, act, c, action, rows, $"batch {id}", ct);
         });

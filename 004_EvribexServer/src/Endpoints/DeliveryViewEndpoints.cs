@@ -112,7 +112,7 @@ public static class DeliveryViewEndpoints
             // so limit=0 gives 1 and limit=500 gives 100.
             var take = Math.Clamp(limit ?? 25, 1, MaxPage);
             var (items, total) = await svc.Store.ListSendsAsync(
-                view.Caller.Filter, from, to: null, Tag(tag), state, Clean(batchId), skip, take, ct);
+                view.Caller.Filter, from, until: null, Tag(tag), state, Clean(batchId), skip, take, ct);
             // States are counted only for the sends on this page, not for everything that matched.
             var counts = await svc.Store.CountStatesAsync(
                 items.Select(x => x.SendId).ToList(), ct);
