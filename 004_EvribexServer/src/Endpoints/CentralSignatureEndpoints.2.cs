@@ -394,7 +394,7 @@ public static class CentralSignatureEndpoints
 
             var result = await svc.RenderPreviewAsync(
                 ruleId: req.RuleId,
-                senderEmail: sampleEmail,
+                sampleSenderEmail: sampleEmail,
                 isReply: req.IsReply,
                 isExternal: req.IsExternal,
                 ct: ct,

@@ -182,7 +182,7 @@ public static class DeliveryViewEndpoints
             try
             {
                 await DeliveryInsightEndpoints.StreamAsync(http, svc, bus, cluster,
-                    view.Caller, Clean(batchId), null, lastEventId, ct, visibleWindow: view.Window);
+                    view.Caller, Clean(batchId), null, lastEventId, ct, window: view.Window);
             }
             catch (OperationCanceledException)
             {
