@@ -116,7 +116,7 @@ public static class SupportTicketEndpoints
 
             // Null scope means all tenants; only server admins get it, everyone else sees their
             // own tenant.
-            Guid? tenantScope = p.IsServerAdmin() ? null : p.TenantId;
+            Guid? tenantScope = AdminRoles.IsServerAdmin(p) ? null : p.TenantId;
             // Without a limit the list returns at most 100 rows; the store decides how it treats
             // other values.
             var rows = await ticketStore.ListAdminAsync(tenantScope, state, limit ?? 100, ct);
@@ -146,7 +146,7 @@ public static class SupportTicketEndpoints
             if (!p.Role.IsTenantOrServerAdmin()) return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
             http.Response.Headers.CacheControl = "no-store";
 
-            Guid? tenantScope = p.IsServerAdmin() ? null : p.TenantId;
+            Guid? tenantScope = AdminRoles.IsServerAdmin(p) ? null : p.TenantId;
             // Scope the ticket check too, so a tenant admin probing a foreign id learns
             // nothing beyond "not found" and cannot requeue another tenant's report.
             var existing = await ticketStore.GetAsync(ticketId, ct);

@@ -1494,9 +1494,9 @@ public static partial class WebmailEndpoints
 
             // Leaving a draft must NOT flip an unread draft to read: restore the stored flags
             // when the client asks for it.
-            if (markAsUnread == false && resultDto.MessageMetadataId.HasValue)
+            if (markAsUnread == false && resultDto.DraftMessageId.HasValue)
             {
-                var original = await store.GetMessageByIdAsync(resultDto.MessageMetadataId.Value, ct);
+                var original = await store.GetMessageByIdAsync(resultDto.DraftMessageId.Value, ct);
                 if (original is not null)
                     await store.UpdateMessageFlagsAsync(original.Id, original.Flags, original.Keywords, ct);
             }
