@@ -7,10 +7,11 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Crypto;
 using Evribex.Core.Licensing;
+using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
+using Evribex.Storage.Caching;
 using Evribex.Server.Services.Identity;
-using Evribex.Server.Hosting;
 
 namespace Evribex.Server.Endpoints;
 
@@ -21,9 +22,9 @@ public static partial class AdminEndpoints
     /// visibility on the target's address and domain, and refuses newly granted roles
     /// without business features as well as mailboxes the license does not cover.
     /// </summary>
-    public static async Task<IResult> UpsertPrincipal(HttpContext http, MailAuthService auth, IMailStore store,
-        UpsertPrincipalRequest req, LicenseService licenseSvc,
-        HotRuleEngine hotCache, ClusterCoordinator cluster,
+    public static async Task<IResult> UpsertPrincipal(HttpContext http, WebAuthnAndStepUpService auth, IMailStore store,
+        UpsertPrincipalRequest req, ClusterLicenseService licenseSvc,
+        HotPathCache hotCache, IClusterCoordinator cluster,
         CancellationToken ct)
     {
         var (actor, guard) = await RequireAdminAsync(http, auth, store, AdminRole.ProviderAdmin, ct);
