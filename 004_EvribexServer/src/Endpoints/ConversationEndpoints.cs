@@ -500,11 +500,11 @@ public static class ConversationEndpoints
                 return new Resolved(null, anchor, found, mb, trash?.Id);
         }
 
-        var messages = await store.ListMessagesInMailboxAsync(mb.Id, includeAttachmentMetadata: false, ct);
+        var messages = await store.ListMessagesInMailboxAsync(mb.Id, cancellationToken: ct);
         var all = new List<MailMessageMeta>(messages);
         if (companion is not null)
         {
-            var other = await store.ListMessagesInMailboxAsync(companion.Id, includeAttachmentMetadata: false, ct);
+            var other = await store.ListMessagesInMailboxAsync(companion.Id, cancellationToken: ct);
             // Messages in the companion that are flagged Deleted are left out. Those in the scoped
             // folder are not filtered.
             all.AddRange(other.Where(m => (m.Flags & MessageFlags.Deleted) == 0));
@@ -515,7 +515,7 @@ public static class ConversationEndpoints
             // Trash messages whose id is already in the list are skipped, so one message is never
             // threaded twice. Flagged-deleted messages of the folder itself are kept.
             var known = all.Select(m => m.Id).ToHashSet();
-            var trashed = await store.ListMessagesInMailboxAsync(trash.Id, includeAttachmentMetadata: false, ct);
+            var trashed = await store.ListMessagesInMailboxAsync(trash.Id, cancellationToken: ct);
             all.AddRange(trashed.Where(m => !known.Contains(m.Id)));
         }
 
@@ -623,7 +623,7 @@ public static class ConversationEndpoints
     {
         // With nothing to merge, the folder listing is threaded directly without being copied into
         // a new list.
-        var messages = await store.ListMessagesInMailboxAsync(mb.Id, includeAttachmentMetadata: false, ct);
+        var messages = await store.ListMessagesInMailboxAsync(mb.Id, cancellationToken: ct);
         if (companion is null && trash is null)
             return await threading.BuildAsync(messages, ct);
 
@@ -632,14 +632,14 @@ public static class ConversationEndpoints
         {
             // Tombstoned companion rows would otherwise glue unrelated
             // threads together and feed stale subjects back to the caller.
-            var other = await store.ListMessagesInMailboxAsync(companion.Id, includeAttachmentMetadata: false, ct);
+            var other = await store.ListMessagesInMailboxAsync(companion.Id, cancellationToken: ct);
             all.AddRange(other.Where(m => (m.Flags & MessageFlags.Deleted) == 0));
         }
 
         if (trash is not null)
         {
             var known = all.Select(m => m.Id).ToHashSet();
-            var trashed = await store.ListMessagesInMailboxAsync(trash.Id, includeAttachmentMetadata: false, ct);
+            var trashed = await store.ListMessagesInMailboxAsync(trash.Id, cancellationToken: ct);
             all.AddRange(trashed.Where(m => !known.Contains(m.Id)));
         }
 
