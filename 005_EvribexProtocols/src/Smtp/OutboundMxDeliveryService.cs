@@ -377,7 +377,8 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
     /// </summary>
     private async Task ProcessQueueItemAsync(SmtpQueueItem item, CancellationToken ct)
     {
-        var attempt = item.Attempts + 1;
+        // The store counts the attempt when it leases the item, so Attempts already includes this one.
+        var attempt = Math.Max(1, item.Attempts);
         var maxAttempts = Math.Max(1, _opts.MaxDeliveryAttempts);
 
         byte[] rawBytes;

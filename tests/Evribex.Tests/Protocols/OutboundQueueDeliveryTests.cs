@@ -18,7 +18,7 @@ namespace Evribex.Tests.Protocols;
 /// <summary>
 /// A receiving MX on loopback for the outbound queue to deliver to: it answers each command with
 /// a fixed reply and keeps what it was sent. Recipients named in <see cref="RefusedRecipients"/>
-/// get a 550.
+/// get a 550, those in <see cref="DeferredRecipients"/> a 451.
 /// </summary>
 internal sealed class TestMx : IAsyncDisposable
 {
@@ -34,6 +34,7 @@ internal sealed class TestMx : IAsyncDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
     public HashSet<string> RefusedRecipients { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> DeferredRecipients { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<(string MailFrom, List<string> Recipients, string Data)> Received { get; } = [];
     public TaskCompletionSource FirstMessage { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -79,6 +80,10 @@ internal sealed class TestMx : IAsyncDisposable
                     if (RefusedRecipients.Contains(rcpt))
                     {
                         await writer.WriteLineAsync("550 5.1.1 No such user here");
+                    }
+                    else if (DeferredRecipients.Contains(rcpt))
+                    {
+                        await writer.WriteLineAsync("451 4.2.1 Mailbox busy, try later");
                     }
                     else
                     {
@@ -141,7 +146,7 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
             ["Smtp:OutboundSmartPort"] = _mx.Port.ToString(),
             ["Smtp:OutboundSmartHostTlsMode"] = "None",
             ["Smtp:EnableOutboundMtaStsAndDane"] = "false",
-            ["Smtp:MaxDeliveryAttempts"] = "1",
+            ["Smtp:MaxDeliveryAttempts"] = "2",
         }).Build();
 
         var services = new ServiceCollection();
@@ -232,6 +237,23 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
             await Task.Delay(200, timeout.Token);
         var bounce = (await _store.ListMessagesInMailboxAsync(inbox.Id)).Single();
         Assert.Contains("nobody@remote.example", await ReadBlobTextAsync(bounce.BlobSha256Hex));
+    }
+
+    [Fact]
+    public async Task TemporaryRefusalDefersTheItemWithBackoffAndNoBounce()
+    {
+        _mx.DeferredRecipients.Add("later@remote.example");
+        var before = DateTimeOffset.UtcNow;
+        var id = await EnqueueAsync("deferred", "later@remote.example");
+
+        var item = await WaitForFinalAsync(id);
+
+        Assert.Equal(QueueItemStatus.Deferred, item.Status);
+        Assert.Contains("451", item.LastError);
+        // First retry after the first step of the default schedule (1 minute).
+        Assert.True(item.NextAttemptAtUtc >= before.AddSeconds(55), item.NextAttemptAtUtc.ToString("O"));
+        var inbox = (await _store.ListMailboxesAsync(_alice.Id)).Single(m => m.SpecialUse == SpecialUseFolder.Inbox);
+        Assert.Empty(await _store.ListMessagesInMailboxAsync(inbox.Id));
     }
 
     [Fact]
