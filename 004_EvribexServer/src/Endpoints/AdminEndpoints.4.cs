@@ -3,18 +3,12 @@ using Evribex.Core.Domain;
 using Evribex.Core.Licensing;
 using Evribex.Core.Observability;
 using Evribex.Core.Observability.LogRetention;
-using Evribex.Core.Query;
 using Evribex.Security.Auth;
-using Evribex.Security.Jmap;
-using Evribex.Security.Mfa;
 using Evribex.Server.Auth;
 using Evribex.Server.Diagnostics;
-using Evribex.Server.Mail;
 using Evribex.Server.Services;
 using Evribex.Storage.Blobs;
 using Evribex.Storage.Caching;
-using Evribex.Storage.Persistence;
-using Evribex.Storage.Retention;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 using Evribex.Protocols.Imap;
@@ -30,7 +24,7 @@ public static partial class AdminEndpoints
     /// Registers the admin routes. Every handler calls RequireAdminAsync first, with the role that
     /// action needs, and returns its error result unchanged.
     /// </summary>
-    public static void MapAdminEndpoints(this WebApplication app, IConfiguration configuration)
+    public static void MapAdminEndpoints(this IEndpointRouteBuilder app, IConfiguration configuration)
     {
         // Overview for the dashboard. Tenant-scoped admins get counts and outbound stats narrowed
         // to their tenant, while server-wide fields are the same for every admin.
@@ -60,7 +54,7 @@ public static partial class AdminEndpoints
             // count covers only their own tenant.
             if (scopeTenant != null) tenants = tenants.Where(t => t.Id == scopeTenant.Value).ToList();
             var domains = await store.ListDomainsAsync(scopeTenant, ct);
-            var principals = await store.ListPrincipalsAsync(scopeTenant, ct: ct);
+            var principals = await store.ListPrincipalsAsync(scopeTenant, cancellationToken: ct);
             // The active queue is read with a cap of 200 before the tenant filter, so the queue
             // count never exceeds 200 for any admin.
             var queue = await store.ListActiveQueueAsync(200, ct);

@@ -1,10 +1,7 @@
 using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Evribex.Core.Cache;
-using Evribex.Protocols.Connections;
 using Evribex.Server.Services;
-using Evribex.Storage.Repositories;
 using Npgsql;
 
 namespace Evribex.Server.Endpoints;

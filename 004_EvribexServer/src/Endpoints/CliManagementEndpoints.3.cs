@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
 using Evribex.Core.Domain;
+using Evribex.Core.Crypto;
 using Evribex.Core.Security;
 using Evribex.Core.Security.Transport;
 using Evribex.Storage.Caching;
@@ -10,12 +11,9 @@ using Evribex.Core.Configuration;
 using Evribex.Core.Abstractions;
 using Evribex.Security;
 using Evribex.Security.Auth;
-using Evribex.Protocols.Sieve;
 using Evribex.Server.Endpoints;
 using Evribex.Server.Services;
-using Evribex.Server.Sieve;
 using Evribex.Server.Infrastructure;
-using Evribex.Storage.Providers.Relational;
 
 namespace Evribex.Server.Endpoints;
 

@@ -10,21 +10,14 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Authorization;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Jobs;
 using Evribex.Protocols.ActiveSync;
-using Evribex.Protocols.Autodiscover;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.Notes;
-using Evribex.Core.Mime;
 using Evribex.Protocols.Mapi;
-using Evribex.Protocols.Notifications;
-using Evribex.Protocols.Tasks;
 using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Evribex.Storage.Postgres;
-using Evribex.Server.Settings;
 using Evribex.Core.Events;
-using Evribex.Core.Storage;
 
 namespace Evribex.Server.Endpoints;
 
@@ -119,9 +112,9 @@ public static partial class ExchangeActiveSyncEndpoints
             bool isDav = !isVirtualFolder && TryResolveDavKind(collectionId, out _, out _);
             if (collectionId.StartsWith("mbx:", StringComparison.OrdinalIgnoreCase))
             {
-                respCol = await SyncMailboxCollectionAsync(user, collectionId, sinceModSeq, filterType,
-                    itemBudget, getChanges, bodyPrefs, colMimeSupport, easVersion, reqCol,
-                    store, blobStore, eventBus, ct, budget);
+                respCol = await SyncCollectionAsync(reqCol, collectionId, sinceModSeq, filterType,
+                    itemBudget, getChanges, bodyPrefs, colMimeSupport, easVersion, user,
+                    store, blobStore, eventBus, budget, ct);
             }
             else if (collectionId.StartsWith("cal:", StringComparison.OrdinalIgnoreCase))
             {

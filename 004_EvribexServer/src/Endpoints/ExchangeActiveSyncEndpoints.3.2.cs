@@ -11,6 +11,8 @@ using Evribex.Core.Diagnostics;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.ActiveSync;
+using Evribex.Protocols.Delivery;
+using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Security.Outbound;
 using Evribex.Server.Localization;
@@ -31,11 +33,11 @@ public static partial class ExchangeActiveSyncEndpoints
         IMailStore store,
         IBlobStore blobStore,
         ISearchEngine searchEngine,
-        IEventBus eventBus,
-        AuthService auth,
+        IMailEventBus eventBus,
+        WebAuthnAndStepUpService auth,
         OutboundGuard outboundGuard,
-        OutboundDeliveryPipeline deliveryPipeline,
-        ComposeService composeService,
+        MailDeliveryPipeline deliveryPipeline,
+        LocalMailDeliveryAndComposeService composeService,
         IExceptionRecorder exceptionRecorder,
         ILogger logger,
         CancellationToken ct)
@@ -50,7 +52,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
         // Auth first — an unauthenticated flow (scanner probes, bad OPTIONS) must
         // get a clean 401, not trigger provisioning/mailbox job enqueues.
-        (Principal? principal, string? errorMessage) = await AuthenticateEasPrincipalAsync(http, store, auth, ct);
+        (Principal? principal, string? errorMessage) = await AuthenticateAsync(http, auth, store, ct);
 
         if (principal is null)
         {
@@ -103,7 +105,7 @@ public static partial class ExchangeActiveSyncEndpoints
         Dictionary<string, string> query = http.Request.Query.ToDictionary(
             static k => k.Key, static v => v.Value.ToString(), StringComparer.OrdinalIgnoreCase);
         string? protocolHeader = http.Request.Headers["MS-ASProtocolVersion"].FirstOrDefault();
-        EasRequestQuery de = EasWbxmlCodec.ParseHttpQuery(http.Request.QueryString.Value, query, protocolHeader);
+        EasParsedQuery de = EasWbxmlCodec.ParseHttpQuery(http.Request.QueryString.Value, query, protocolHeader);
         int versionInt = ParseEasVersionInt(de.ProtocolVersion);
 
         // The item state store is null when StorageOptions is not registered. This context is set
@@ -322,7 +324,7 @@ public static partial class ExchangeActiveSyncEndpoints
                 {
                     // A Provision from a device in a wipe state is answered here and returns
                     // early. It never reaches the normal HandleProvision in the switch below.
-                    XDocument wipeResponse = await HandleProvisionWipeAsync(principal, deviceRecord, request, devices, ct);
+                    XDocument wipeResponse = await HandleRemoteWipeProvisionAsync(principal, request, deviceRecord, devices, ct);
                     logger.LogWarning(
                         "EAS Provision remote wipe for {User} Dev={DeviceType}/{DeviceId}: {State}",
                         principal.Name, de.DeviceType, de.DeviceId,
@@ -344,15 +346,15 @@ public static partial class ExchangeActiveSyncEndpoints
                 "foldercreate" => await HandleFolderCreateAsync(principal, request, store, ct),
                 "folderupdate" => await HandleFolderUpdateAsync(principal, request, store, ct),
                 "folderdelete" => await HandleFolderDeleteAsync(principal, request, store, services.GetService(typeof(IMapiStore)) as IMapiStore, ct),
-                "sync" => await HandleSyncWithEmptyBodyCacheAsync(principal, deviceId, requestBytes.Length == 0, request, versionInt, store, blobStore, eventBus, ct),
+                "sync" => await HandleSyncAsync(principal, request, requestBytes.Length == 0, deviceId, versionInt, store, blobStore, eventBus, ct),
                 "getitemestimate" => await HandleGetItemEstimateAsync(principal, request, versionInt, store, ct),
                 "moveitems" => await HandleMoveItemsAsync(principal, request, store, ct),
                 "itemoperations" => await HandleItemOperationsAsync(principal, request, versionInt, store, blobStore, ct),
-                "search" => await HandleSearchAsync(principal, request, store, searchEngine, ct, services.GetService(typeof(DirectoryService)) as DirectoryService),
-                "resolverecipients" => await HandleResolveRecipientsAsync(principal, request, store, ct, services.GetService(typeof(DirectoryService)) as DirectoryService),
-                "meetingresponse" => await HandleMeetingResponseAsync(principal, request, versionInt, store, blobStore, ct),
+                "search" => await BuildSearchResponseAsync(request, services.GetService(typeof(DirectoryService)) as DirectoryService, principal, ct, searchEngine, store),
+                "resolverecipients" => await BuildResolveRecipientsResponseAsync(request, services.GetService(typeof(DirectoryService)) as DirectoryService, principal, ct, store),
+                "meetingresponse" => await ModifyMeetingResponseAsync(request, versionInt, store, principal, blobStore, ct),
                 "validatecert" => HandleValidateCert(request),
-                "ping" => await HandlePingAsync(principal, deviceId, request, eventBus, ct),
+                "ping" => await HandlePingAsync(principal, request, deviceId, eventBus, ct),
                 _ => new XDocument(new XElement(EasWbxmlCodec.NsAirSync + "Sync", new XElement(EasWbxmlCodec.NsAirSync + "Status", "1")))
             };
 

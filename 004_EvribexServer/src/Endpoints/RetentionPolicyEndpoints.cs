@@ -204,7 +204,7 @@ public static class RetentionPolicyEndpoints
                     .Cast<Evribex.Core.Domain.Tenant>()
                     .ToArray();
             var domains = await store.ListDomainsAsync(scopedTenant, ct);
-            var principals = await store.ListPrincipalsAsync(scopedTenant, ct: ct);
+            var principals = await store.ListPrincipalsAsync(scopedTenant, cancellationToken: ct);
 
             // "is User or Resource" binds tighter than &&, so IsActive applies to both types.
             var accounts = principals
@@ -495,11 +495,11 @@ public static class RetentionPolicyEndpoints
             DomainId: dto.DomainId,
             PrincipalId: dto.PrincipalId,
             PolicyId: dto.PolicyId,
-            PreviewPolicy: preview,
+            PreviewRule: preview,
             AsOfUtc: dto.AsOfUtc,
             MaxSampleItems: dto.MaxSampleItems ?? 50,
             MaxMessagesPerRun: dto.MaxMessagesPerRun ?? 50_000,
-            InitiatedBy: actor.Name), null);
+            TriggeredBy: actor.Name), null);
     }
 
     /// <summary>

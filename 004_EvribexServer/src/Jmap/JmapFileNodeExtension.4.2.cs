@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Protocols.Jmap;
 using Evribex.Server.Services.Files;
 
@@ -10,8 +11,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
     /// <summary>Settles a name clash under a parent folder: a sibling already queued for
     /// destruction in the same batch is destroyed first; otherwise the "onExists" option decides
     /// between failing, taking a numbered free name, or replacing the existing node.</summary>
-    private async Task<string> ResolveNameAsync(Tree t, Guid parentKey, Guid? self, string name,
-        HashSet<string> pendingDestroy, SetOptions opts, SetResult res, JmapCallContext ctx)
+    private async Task<string> ResolveNameAsync(Tree t, Guid parentKey, string name, Guid? self,
+        SetOptions opts, HashSet<string> pendingDestroy, SetResult res, JmapCallContext ctx)
     {
         FileNode? Sibling(string candidate) =>
             t.SiblingsOf(parentKey).FirstOrDefault(n => n.Id != self && string.Equals(n.Name, candidate, StringComparison.Ordinal));
@@ -25,7 +26,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             // A sibling queued for destruction in the same batch is destroyed here, before the
             // clash is judged, so its name can be reused instead of failing or renumbering.
-            await this.DestroyAsync(t, [existingId], opts.RemoveChildren, res, ctx).ConfigureAwait(false);
+            await RunDestroy(t, [existingId], res, opts.RemoveChildren, ctx).ConfigureAwait(false);
             pendingDestroy.Remove(existingId);
             // The check runs again because a different sibling may still hold the name after the
             // destroy.

@@ -8,7 +8,6 @@ using Evribex.Core.Domain;
 using Evribex.Protocols.Mapi;
 using Evribex.Protocols.Mapi.Rops;
 using Evribex.Protocols.Mapi.Wire;
-using Evribex.Server.Mapi.Formats;
 using Evribex.Server.Mapi.Store;
 
 namespace Evribex.Server.Mapi.Emsmdb;
@@ -21,16 +20,16 @@ public sealed partial class RopExecutor
         TableObject table;
         switch (r.RopId)
         {
-            case RopIds.GetHierarchyTable:
+            case RopId.GetHierarchyTable:
                 {
-                    if (parent is not FolderObject ho) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not FolderObject ho) throw new RopException(MapiError.NotSupported);
                     table = new TableObject { Logon = ho.Logon, Kind = TableKind.Hierarchy, Folder = ho.Folder, Flags = r.TableFlags };
                     break;
                 }
 
-            case RopIds.GetContentsTable:
+            case RopId.GetContentsTable:
                 {
-                    if (parent is not FolderObject fo) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not FolderObject fo) throw new RopException(MapiError.NotSupported);
                     // Free/busy-only readers skip the Read check; LoadRowsAsync later reduces
                     // their rows to free/busy properties.
                     var freeBusyOnly = IsFreeBusyOnly(fo.Logon.Mailbox, fo.Folder);
@@ -55,15 +54,15 @@ public sealed partial class RopExecutor
                     break;
                 }
 
-            case RopIds.GetAttachmentTable:
+            case RopId.GetAttachmentTable:
                 {
-                    if (parent is not MessageObject mo) throw new RopException(MapiStatus.NotSupported);
+                    if (parent is not MessageObject mo) throw new RopException(MapiError.NotSupported);
                     await EnsureMessageContentAsync(mo, ct).ConfigureAwait(false);
                     table = new TableObject { Logon = mo.Logon, Kind = TableKind.Attachments, Message = mo, Flags = r.TableFlags };
                     break;
                 }
 
-            case RopIds.GetRulesTable:
+            case RopId.GetRulesTable:
                 {
                     var rulesFolder = parent as FolderObject;
                     if (rulesFolder is not null)
@@ -101,7 +100,7 @@ public sealed partial class RopExecutor
         }
 
         WriteHeader(w, r);
-        if (r.RopId is RopIds.GetHierarchyTable or RopIds.GetContentsTable)
+        if (r.RopId is RopId.GetHierarchyTable or RopId.GetContentsTable)
         {
             // Only hierarchy and contents tables reply with a row count. Loading the rows here
             // also caches them in t.Rows.
@@ -217,7 +216,7 @@ public sealed partial class RopExecutor
         {
             // The filter runs on the unexpanded rows, before instance expansion, sorting and the
             // row cap.
-            rows = rows.Where(row => Restrictions.Evaluate(search, row.Props)).ToList();
+            rows = rows.Where(row => search.Evaluate(row.Props.Get)).ToList();
         }
 
         // A multi-value instance sort key (0x3000 in the type) expands to one row per value; only the first such key counts.
@@ -260,6 +259,40 @@ public sealed partial class RopExecutor
         }
 
         return rows;
+
+        // Orders two rows by the table's sort keys in turn; a multi-value instance key compares
+        // the single value its expansion stored.
+        int CompareRows(TableRow a, TableRow b)
+        {
+            foreach (var key in t.Sort)
+            {
+                var tag = (key.Tag & 0x3000u) == 0x3000u ? key.Tag & ~0x3000u : key.Tag;
+                var cmp = Restriction.CompareValues(a.Props.Get(tag)?.Value, b.Props.Get(tag)?.Value);
+                if (cmp != 0) return (key.Order & 0x01) != 0 ? -cmp : cmp;   // TABLE_SORT_DESCEND
+            }
+            return 0;
+        }
+
+        // One row per child folder of parent; a depth table walks the whole subtree, depth first.
+        async Task AddHierarchyRowsAsync(MapiMailbox mailbox, IReadOnlyList<MapiFolder> allFolders,
+            IReadOnlyDictionary<string, MapiFolder> byKey, StrongBox<int> countBudget, List<TableRow> rows,
+            MapiFolder parent, int depth, CancellationToken ct)
+        {
+            foreach (var child in allFolders.Where(f => f.ParentKey == parent.Key))
+            {
+                if (rows.Count >= MaxTableRows) return;
+                ulong fid = mailbox.Fid(child);
+                var props = await mailbox.GetFolderPropertiesAsync(child, ct).ConfigureAwait(false);
+                await ApplySearchCountsAsync(mailbox, child, props, countBudget, ct, byKey).ConfigureAwait(false);
+                props.Set(0x3005_0003, depth);          // PidTagDepth
+                props.Set(0x0FF5_0003, 1);              // PidTagRowType: leaf
+                props.Set(0x674D_0014, (long)fid);      // PidTagInstID
+                props.Set(0x674E_0003, 0);              // PidTagInstanceNum
+                rows.Add(new TableRow(fid, fid, props, 0));
+                if (t.Depth)
+                    await AddHierarchyRowsAsync(mailbox, allFolders, byKey, countBudget, rows, child, depth + 1, ct).ConfigureAwait(false);
+            }
+        }
     }
 
     private async Task<List<TableRow>> LoadContentRowsAsync(MapiMailbox mailbox, MapiFolder folder, bool associated, CancellationToken ct)
@@ -334,9 +367,9 @@ public sealed partial class RopExecutor
     /// </summary>
     private static void AddRowMarkers(PropertyBag props)
     {
-        props.Set(PropTag.RowType, 0x00000001);
+        props.Set(PropTags.RowType, 0x00000001);
         props.Set(0x30050003u, 0); // PidTagDepth
-        props.Set(PropTag.InstanceNum, 0);
+        props.Set(PropTags.InstanceNum, 0);
     }
 
     private TableObject Table(RopRequest r)
@@ -347,7 +380,7 @@ public sealed partial class RopExecutor
     private void SetColumns(RopSetColumnsRequest r, MapiWriter w)
     {
         // An empty column list is rejected.
-        var t = Table(r); if (r.Tags.Length == 0) { throw new RopException(MapiStatus.InvalidParameter); }
+        var t = Table(r); if (r.Tags.Length == 0) { throw new RopException(MapiError.InvalidParam); }
 
         t.Columns = r.Tags;
         if (_session.HierarchyTables.ContainsKey(_handles[r.InputHandleIndex]))
@@ -368,7 +401,7 @@ public sealed partial class RopExecutor
         // categorized with 3 expanded is not.
         if (r.CategorizedCount > r.Sorts.Count || r.ExpandedCount > r.CategorizedCount)
         {
-            throw new RopException(MapiStatus.InvalidParameter);
+            throw new RopException(MapiError.InvalidParam);
         }
 
         t.Sort = r.Sorts; t.CategorizedCount = r.CategorizedCount; t.ExpandedCount = r.ExpandedCount;
@@ -516,7 +549,7 @@ public sealed partial class RopExecutor
                 }
 
                 props.Set(target, multi[i]);
-                props.Set(PropTag.InstanceNum, i + 1);
+                props.Set(PropTags.InstanceNum, i + 1);
                 expanded.Add(row with { Props = props, Instance = (uint)(i + 1) });
             }
         }

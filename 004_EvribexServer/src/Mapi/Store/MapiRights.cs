@@ -136,7 +136,7 @@ public static class MapiRights
         {
             a |= 0x01;
         }
-        if (p.HasFlag(SharePermissions.Private))
+        if (p.HasFlag(SharePermissions.Delete))
         {
             a |= 0x04;
         }

@@ -58,6 +58,8 @@ public sealed partial class DataBackupService
         // table name -> its columns in declaration order.
         public Dictionary<string, string[]> TableColumns { get; } = new(StringComparer.OrdinalIgnoreCase);
         public List<string> BlobRefQueries { get; } = new();
+        /// <summary>Blob hashes the scoped rows refer to; the blobs table keeps only these rows.</summary>
+        public HashSet<string> ReferencedBlobs { get; } = new(StringComparer.OrdinalIgnoreCase);
         public bool BlobRefsWithoutSql { get; set; }
     }
 
@@ -66,18 +68,6 @@ public sealed partial class DataBackupService
     sealed class BlobCorruptException : Exception;
 
     sealed record WriteResult(string StoredSha, long StoredSize, string PlainSha, long PlainSize);
-
-    public sealed partial record TargetOverview(
-        Guid Id,
-        string Name,
-        string Kind,
-        string Location,
-        DataBackupRunRecord? LastRun,
-        DataBackupRunRecord? LastSuccess,
-        DataBackupVerifyRecord? LastVerification,
-        long? StorageBytes,
-        BlobLockMode ObjectLockMode,
-        DataBackupRetention Retention);
 
     /// <summary>
     /// Builds a row filter: the value in column col must be text and in set. Rows whose cell gives

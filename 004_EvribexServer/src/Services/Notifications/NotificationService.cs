@@ -11,7 +11,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Server.Localization;
-using Evribex.Server.Security;
 using Evribex.Storage;
 
 namespace Evribex.Server.Services.Notifications;
@@ -1599,7 +1598,7 @@ public sealed partial class NotificationService : BackgroundService
         if (_cluster.IsClusterActive)
         {
             var dedupe = arrived.MessageId.ToString("N");
-            var seen = await _cluster.GetEphemeralAsync("notify-vip", dedupe, touch: false, ct);
+            var seen = await _cluster.GetEphemeralAsync("notify-vip", dedupe, consumeOnRead: false, ct);
             if (seen is not null)
             {
                 return 0;
