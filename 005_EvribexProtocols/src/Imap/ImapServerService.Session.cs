@@ -150,14 +150,13 @@ public sealed partial class ImapServerService
             }
 
             var line = read.CommandLine;
-            _eventBus.Publish(new LiveProtocolTraceEvent(Protocol, ipText, sessionId, "C:",
-                line.StartsWith("LOGIN", StringComparison.OrdinalIgnoreCase) || line.Contains(" LOGIN ", StringComparison.OrdinalIgnoreCase)
-                    ? line[..Math.Min(line.Length, line.IndexOf("LOGIN", StringComparison.OrdinalIgnoreCase) + 5)] + " ***"
-                    : line));
             var (tag, rest) = SplitFirstToken(line);
-            if (tag.Length == 0) continue;
             var (command, args) = SplitFirstToken(rest);
             command = command.ToUpperInvariant();
+            // Credentials (LOGIN arguments, a SASL initial response) never reach the trace.
+            _eventBus.Publish(new LiveProtocolTraceEvent(Protocol, ipText, sessionId, "C:",
+                command is "LOGIN" or "AUTHENTICATE" ? $"{tag} {command} ***" : line));
+            if (tag.Length == 0) continue;
             var byUid = false;
             if (command == "UID")
             {
