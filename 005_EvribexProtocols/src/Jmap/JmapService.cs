@@ -112,10 +112,17 @@ public sealed class JmapService
             ["uploadUrl"] = $"{baseUrl}/jmap/upload/{{accountId}}/",
             ["eventSourceUrl"] = $"{baseUrl}/jmap/events?types={{types}}&closeafter={{closeafter}}&ping={{ping}}"
         };
-        result["state"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            System.Text.Encoding.UTF8.GetBytes(accounts.ToJsonString() + primary.ToJsonString())))[..16];
+        result["state"] = SessionState(user);
         return result;
     }
+
+    /// <summary>
+    /// The session's state string, the same in the session resource and in every response's
+    /// sessionState: it changes with the user and the installed capabilities.
+    /// </summary>
+    private string SessionState(Principal user) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(
+            user.Id.ToString("D") + "|" + string.Join(",", Extensions.SelectMany(e => e.Capabilities)))))[..16].ToLowerInvariant();
 
     /// <summary>
     /// Runs the method calls of one request in order. A method error answers that call with an
@@ -177,7 +184,7 @@ public sealed class JmapService
         var response = new JsonObject
         {
             ["methodResponses"] = responses,
-            ["sessionState"] = "0"
+            ["sessionState"] = SessionState(user)
         };
         if (request["createdIds"] is not null)
         {

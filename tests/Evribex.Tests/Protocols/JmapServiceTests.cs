@@ -96,5 +96,8 @@ public sealed class JmapServiceTests : IAsyncLifetime
         Assert.Equal("error", (string?)responses[2]![0]);
         Assert.Equal("unknownMethod", (string?)responses[2]![1]!["type"]);
         Assert.Equal("c3", (string?)responses[2]![2]);
+        // The same state as the session resource, so a client does not refetch the session.
+        var session = await _jmap.BuildSessionResourceAsync(_alice, "https://mail.test.example", CancellationToken.None);
+        Assert.Equal((string?)session["state"], (string?)response["sessionState"]);
     }
 }
