@@ -57,7 +57,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
 
         // Sperre prüfen (bei neuer Datei wird dies mitgeteilt)
         await EnsureUnlockedAsync(ctx, resolved.Space.Id, resolved.Path,
-            isFolder: false, createsNew: resolved.Node is null, ct).ConfigureAwait(false);
+            write: true, depth: false, ct).ConfigureAwait(false);
 
         // Größen- und Quotenprüfung (bekannte Länge vorab; der geschriebene Stream ist ebenfalls begrenzt)
         if (options.DeclaredLength is { } dl && dl > policy.MaxUploadBytes)
