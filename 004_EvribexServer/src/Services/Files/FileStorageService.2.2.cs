@@ -13,8 +13,8 @@ namespace Evribex.Server.Services.Files;
 public sealed partial class FileStorageService : BackgroundService, IFileStorageService
 {
     public async Task<(FileNode Node, bool Created)> PutAsync(
-        Guid spaceId, FileRequestContext ctx, string path, Stream content,
-        FilePutOptions? options, CancellationToken ct)
+        FileRequestContext ctx, Guid spaceId, string path, Stream content,
+        FilePutOptions? options = null, CancellationToken ct = default)
     {
         // A missing options object behaves like one with no preconditions and no declared length.
         options ??= new FilePutOptions();

@@ -6,7 +6,7 @@ namespace Evribex.Server.Services.Files;
 
 public sealed partial class FileStorageService
 {
-    public async Task<FileNode> RestoreAsync(Guid spaceId, Guid trashId, FileRequestContext ctx, CancellationToken ct)
+    public async Task<FileNode> RestoreFromTrashAsync(FileRequestContext ctx, Guid spaceId, Guid trashId, CancellationToken ct = default)
     {
         var space = await _store.GetSpaceAsync(spaceId, ct).ConfigureAwait(false)
             ?? throw new FileStorageException(FileErrorCode.NotFound, "Der Dateibereich wurde nicht gefunden.");

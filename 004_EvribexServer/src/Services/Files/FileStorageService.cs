@@ -392,7 +392,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         var rights = await RightsForChainAsync(actor, r.Space, r.Chain, ct).ConfigureAwait(false);
         Require(rights, FileRights.Read, "Kein Lesezugriff auf diesen Ordner.");
         // Trashed children are left out.
-        var kids = await _store.ListChildrenAsync(r.Node.Id, deleted: false, ct).ConfigureAwait(false);
+        var kids = await _store.ListChildrenAsync(r.Node.Id, includeDeleted: false, ct).ConfigureAwait(false);
         // Child paths are built from the resolved canonical parent path.
         return kids.Select(c => c with { Path = FilePaths.Combine(r.Path, c.Name) }).ToList();
     }
