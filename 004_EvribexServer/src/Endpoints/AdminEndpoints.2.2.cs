@@ -2,13 +2,12 @@ using Microsoft.AspNetCore.Mvc;
 
 using Evribex.Core.Abstractions;
 using Evribex.Security.Auth;
-using Evribex.Security.Security;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Operations;
 
 namespace Evribex.Server.Endpoints;
 
-internal static partial class AdminEndpoints
+public static partial class AdminEndpoints
 {
     /// <summary>
     /// Maps the routes that read and replace the blocked-hash and DNS blocklist lists.

@@ -4,24 +4,18 @@ using Microsoft.Extensions.FileProviders;
 using Evribex.Core.Domain;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Events;
-using Evribex.Core.Request;
-using Evribex.Core.Repute;
 using Evribex.Security.Auth;
-using Evribex.Security.Audit;
-using Evribex.Security.Admin;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Tls;
 using Evribex.Security.Transport;
 using Evribex.Server.Hosting;
 using Evribex.Server.Services;
-using Evribex.Storage.Blob;
 using Evribex.Storage.Caching;
-using Evribex.Storage.Quarantine;
 using Microsoft.Extensions.FileSystemGlobbing.Abstractions;
 namespace Evribex.Server.Endpoints;
 public static partial class AdminEndpoints
 {
-public static void Register(WebApplication app)
+public static void MapAdminTlsCertificateAndDomainListEndpoints(this IEndpointRouteBuilder app)
 {
 app.MapPost("/api/admin/tls/cert/delete", async (
         string domainName,

@@ -1,17 +1,13 @@
 using System.Net.Http;
-using Evribex.Core.Domain.Collaboration;
 using Evribex.Protocols.Smtp;
 using Evribex.Protocols.Imap;
 using Evribex.Protocols.Calendar;
 using Evribex.Protocols.ActiveSync;
-using Evribex.Protocols.ContactsCard;
 using Evribex.Server.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
-using Evribex.Core.Domain.Accounts;
-using Evribex.Storage.Repositories;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -26,8 +22,8 @@ namespace Evribex.Server.Endpoints;
 public static partial class ExchangeActiveSyncEndpoints
 {
     private static readonly TimeSpan DeviceStateTtl = TimeSpan.FromDays(7);
-    private static readonly EasDeviceStateCache<XDocument> LastSyncRequestByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
-    private static readonly EasDeviceStateCache<int> LastPingHeartbeatByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<XDocument> LastSyncRequestByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<int> LastPingHeartbeatByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
     /// <summary>
     /// When the host zone is plain UTC with no daylight saving, task times fall back to
     /// Europe/Berlin; any other host zone is used as is.
@@ -39,9 +35,9 @@ public static partial class ExchangeActiveSyncEndpoints
     // Per-request context for the current EAS request.
     private static readonly AsyncLocal<EasRequestContext?> CurrentEas = new();
     // Last cursor issued per (device, folder); bounded + TTL.
-    private static readonly EasDeviceStateCache<long> IssuedCursorByDeviceFolder = new(maxDevices: 50000, maxEntriesPerDevice: 8192, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<long> IssuedCursorByDeviceFolder = new(maxEntries: 50000, maxPerOwner: 8192, ttl: DeviceStateTtl);
     // Folder sets remembered from the last Ping per device.
-    private static readonly EasDeviceStateCache<string[]> LastPingFoldersByDevice = new(maxDevices: 4096, maxEntriesPerDevice: 16, ttl: DeviceStateTtl);
+    private static readonly EasDeviceStateCache<string[]> LastPingFoldersByDevice = new(maxEntries: 4096, maxPerOwner: 16, ttl: DeviceStateTtl);
     // Account-level shared calendars. AsyncLocal so async request continuations see the value.
     private static readonly AsyncLocal<SharedCalendarDav?> CurrentSharedCalendars = new();
     private sealed class EasResponseBudget(int items, long chars)
@@ -58,7 +54,7 @@ public static partial class ExchangeActiveSyncEndpoints
         public void Charge(XElement item)
         {
             ItemsLeft--;
-            CharsLeft -= EstimateChars(item);
+            CharsLeft -= Evribex.Server.Ews.EwsLimits.EstimateChars(item);
         }
 
         public void ChargeChars(long chars) => CharsLeft -= chars;
@@ -77,7 +73,10 @@ public static partial class ExchangeActiveSyncEndpoints
         public T? Service<T>() where T : class => Http.RequestServices.GetService(typeof(T)) as T;
     }
 
-    private sealed record EasBodyPreference(int Type, int? TruncationSize, bool AllOrNone, int? PreviewMaxChars);
+    private sealed record EasBodyPreference(int Type, int? TruncationSize, bool AllOrNone, int? PreviewMaxChars)
+    {
+        public bool MimeTruncationExplicit { get; init; }
+    }
     private sealed record EasFolderDescriptor(string ServerId, string ParentId, string DisplayName, string TypeCode);
     /// <summary>
     /// Strips a whole run of reply/forward prefixes, each optionally with a bracketed count: "Re:

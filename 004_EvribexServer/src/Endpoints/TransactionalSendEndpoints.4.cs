@@ -1,12 +1,9 @@
 using Evribex.Core.Abstractions;
-using Evribex.Core.Abstractions.Patterns;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Auth;
-using Evribex.Protocols.Submission;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
-using Evribex.Server.Infrastructure;
 using Evribex.Server.Services;
 using Evribex.Storage.Caching;
 using System;
@@ -21,27 +18,6 @@ namespace Evribex.Server.Endpoints;
 /// </summary>
 public static partial class TransactionalSendEndpoints
 {
-    // S∞ type-safe orchestrator result of single-recipient transactional send execution.
-    // Contains either success payload (Result + Reservation) or denial payload (HTTP status + error code + message).
-    internal sealed record SingleSendExecutionOutcome(
-        bool Succeeded,
-        int HttpStatus = 0,
-        string? ErrorCode = null,
-        string? ErrorMessage = null,
-        IReadOnlyDictionary<string, object?>? ErrorExtra = null,
-        bool IdempotentReplay = false,
-        bool SkippedAllSuppressed = false,
-        ComposeMailResultDto? Result = null,
-        TransactionalQuotaReservationResult? Reservation = null,
-        DeliverySendContext? Delivery = null,
-        string EffectiveCategory = "transactional",
-        string? StreamSlug = null,
-        IReadOnlyList<SuppressionEntryDto>? SuppressedRecipients = null,
-        bool OneClickUnsubscribeInjected = false,
-        int? RetryAfterSeconds = null,
-        string? RateLimitCategory = null,
-        string? RateLimitProvider = null);
-
     /// <summary>
     /// S∞ request-tier context passed across a bulk transactional request.
     /// Allows pre-resolving server-wide and application-specific identities once per HTTP call.
