@@ -8,11 +8,8 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Protocols.Smtp;
-using Evribex.Protocols.Smtp.Policy;
-using Evribex.Protocols.Smtp.Spam;
 using Evribex.Server.Endpoints;
 using Evribex.Storage.Delivery;
-using Evribex.Storage.Queue;
 
 namespace Evribex.Server.Services;
 

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting;
-using Evribex.Server.Autopilot;
 using Evribex.Storage.Delivery;
 using Evribex.Core.Abstractions;
 using Evribex.Server.Endpoints;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Smtp;
-using Evribex.Security.Policies;
 using Evribex.Server.Services.Crypto;
 using System;
 using System.Collections.Generic;

@@ -4,9 +4,6 @@ using System.Text.Json;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Security;
-using Evribex.Server.Configuration;
-using Evribex.Server.Contracts;
-using Evribex.Storage.Control;
 using Evribex.Storage.Delivery;
 
 namespace Evribex.Server.Services;

@@ -1,6 +1,4 @@
 using Evribex.Core.Domain;
-using Evribex.Server.Models;
-using Evribex.Storage.Esp;
 
 namespace Evribex.Server.Services;
 

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Evribex.Protocols;
-using Evribex.Protocols.Connect;
 
 namespace Evribex.Server.Services;
 

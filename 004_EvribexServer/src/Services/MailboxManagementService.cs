@@ -1,11 +1,5 @@
 using Microsoft.Extensions.Options;
 using Evribex.Core.Abstractions;
-using Evribex.Core.Options;
-using Evribex.Core.Utilities;
-using Evribex.Protocols.Mime.MimeKit;
-using Evribex.Security.Cryptography;
-using Evribex.Security.Dns;
-using Evribex.Server.Logging;
 using Evribex.Storage;
 
 namespace Evribex.Server.Services;

@@ -8,10 +8,7 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Events;
 using Evribex.Security.Outbound;
-using Evribex.Security.Protocols;
-using Evribex.Server.Security;
 using Evribex.Storage;
-using Evribex.Storage.Models;
 using Microsoft.Extensions.Options;
 
 namespace Evribex.Server.Services;

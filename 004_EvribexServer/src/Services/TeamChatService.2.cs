@@ -4,9 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Primitives;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Server.Api;
 using Evribex.Server.Hubs;
-using Evribex.Server.Validation;
 
 namespace Evribex.Server.Services;
 

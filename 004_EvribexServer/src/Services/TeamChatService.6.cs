@@ -7,9 +7,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Domain;
-using Evribex.Core.Slots;
-using Evribex.Core.Storage;
-using Evribex.Server.Chat;
 using Evribex.Server.Hubs;
 
 namespace Evribex.Server.Services;

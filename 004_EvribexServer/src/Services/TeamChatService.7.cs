@@ -4,7 +4,6 @@ using Microsoft.Extensions.Hosting;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Server.Hubs;
-using Evribex.Storage.Documents;
 
 namespace Evribex.Server.Services;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Evribex.Core.Domain;
 using Evribex.Security;
-using Evribex.Server.Security;
 using Evribex.Storage;
 using Microsoft.AspNetCore.StaticFiles;
 

@@ -17,7 +17,6 @@ using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Security;
-using Evribex.Server.Models;
 
 namespace Evribex.Server.Services;
 

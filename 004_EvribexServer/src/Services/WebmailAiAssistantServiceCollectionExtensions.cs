@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Events;
-using Evribex.Core.Messages;
 using Evribex.Security.Spam;
 using Evribex.Storage;
 using Microsoft.Extensions.Options;
