@@ -23,8 +23,8 @@ public static class LicenseFeatureRoutes
         ["/api/admin/microsoft-cloud", "/api/admin/coexistence", "/api/admin/migrate/exchange"];
 
     private static readonly string[] BusinessPrefixes =
-        ["/api/admin/esp", "/api/esp", "/api/v1/audiences", "/api/v1/campaigns", "/api/v1/topics",
-         "/api/admin/transactional-send", "/api/admin/protect/backups"];
+        ["/api/admin/esp", "/api/v1/audiences", "/api/v1/campaigns", "/api/v1/topics",
+         "/api/admin/transactional-send"];
 
     /// <summary>The gate for <paramref name="path"/>; the method is not needed by the current rules.</summary>
     public static LicenseGateKind Classify(string? path, string? method)
