@@ -40,7 +40,7 @@ public sealed partial class JmapCalendarsExtension
         if (removed.Any(r => !r.Item1.CanRemoveItems))
             return JmapJson.SetError("forbidden", "No permission to remove the event from a calendar.");
         // A private event of another user may not be changed.
-        if (obj.Copies.Any(r => r.Item1.IsForeign && IsPrivate(r.Item2)))
+        if (obj.Copies.Any(r => SharedCalendarDav.IsProtectedFrom(ctx.User, r.Item1.Owner.Id, r.Item2)))
             return JmapJson.SetError("forbidden", "Private events of others cannot be changed.");
 
         // The metadata and iCalendar text are built once and shared by every copy.
@@ -53,7 +53,7 @@ public sealed partial class JmapCalendarsExtension
             var limit = await DavResourceLimits.CheckPutAsync(Store, c.Owner, c.Collection.Id,
                 obj.Copies.FirstOrDefault(x => x.Item1.Id == c.Id).Item2,
                 ics.Length, ctx.Ct).ConfigureAwait(false);
-            if (limit == DavLimitViolation.TooBig)
+            if (limit == DavLimitViolation.ResourceTooLarge)
                 return JmapJson.SetError("tooLarge", "The event exceeds 16777216 octets.");
             if (limit != DavLimitViolation.None)
                 return JmapJson.SetError("overQuota", "The calendar storage of the account is full.");
@@ -81,8 +81,8 @@ public sealed partial class JmapCalendarsExtension
             };
             // On a conflict the event is stored once more at a freshly generated href, so no event is lost.
             var saved = await Store.PutDavItemAsync(item, null, existing is null, ctx.Ct).ConfigureAwait(false);
-            if (saved.Conflict && (await Store.PutDavItemAsync(item with { HrefName = Guid.CreateVersion7().ToString("N") + ".ics" },
-                    null, true, ctx.Ct).ConfigureAwait(false)).Conflict)
+            if (!saved.Succeeded && !(await Store.PutDavItemAsync(item with { HrefName = Guid.CreateVersion7().ToString("N") + ".ics" },
+                    null, true, ctx.Ct).ConfigureAwait(false)).Succeeded)
                 return JmapJson.SetError("serverFail", "Could not store the event.");
             // Quota is charged only with the growth: a 3000-octet event replacing a 2000-octet
             // copy records +1000, and a new copy records its full length.

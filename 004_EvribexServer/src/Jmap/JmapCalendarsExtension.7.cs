@@ -110,11 +110,10 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
 
         // Saving comes before sending, so invitations go out only for an event that was stored; a
         // failed save sends nothing.
-        var error = await SaveAsync(view, obj, calendar,
-            js["calendarIds"] as JsonObject, ctx).ConfigureAwait(false);
+        var error = await SetAsync(ctx, js["calendarIds"] as JsonObject, view, obj, calendar).ConfigureAwait(false);
         if (error is not null) return (null, error);
         if (plan is not null)
-            await MeetingNotifications.SendAsync(itip, view.Owner, calendar, plan,
+            await MeetingNotifications.SendAsync(_mailer, view.Owner, calendar, plan,
                 MailContext(ctx, calendar), ctx.Ct, ctx.User).ConfigureAwait(false);
 
         var created = new JsonObject { ["id"] = id, ["isOrigin"] = true };

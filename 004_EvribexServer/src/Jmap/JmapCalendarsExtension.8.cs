@@ -27,8 +27,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         var entry = view.Events[baseId];
         // A private copy owned by anyone else blocks the edit, even when the caller reaches the
         // event through another calendar.
-        if (entry.Copies.Any(t => t.Access == DavCollectionAccess.Private
-            && !string.Equals(t.Resource.Owner, ctx.User.Id, StringComparison.OrdinalIgnoreCase)))
+        if (entry.Copies.Any(t => SharedCalendarDav.IsProtectedFrom(ctx.User, t.Access.Owner.Id, t.Item)))
             return JmapJson.SetError("forbidden", "Private events of others cannot be changed.");
         var before = EventJson(view, ctx.User, entry);
         var beforeCal = CalendarObject.Parse(entry.Primary.RawData);
@@ -76,14 +75,14 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         MeetingMailPlan? plan = null;
         (string Email, string PartStat, ICalComponent Evt)? response = null;
         if (schedule && beforeCal is not null) {
-            if (await MeetingNotifications.IsOrganizerAsync(directory,
+            if (await MeetingNotifications.IsOrganizerAsync(_calendars,
                     view.Owner, after, ctx.Ct).ConfigureAwait(false))
-                plan = await MeetingNotifications.PlanAsync(directory, view.Owner, beforeCal, after, single, ctx.Ct).ConfigureAwait(false);
+                plan = await MeetingNotifications.PlanAsync(_calendars, view.Owner, beforeCal, after, single, ctx.Ct).ConfigureAwait(false);
             else {
                 var evt = single is { } d0 ? after.FindOverride(d0) ?? after.Master : after.Master;
                 var oldEvt = single is { } d1 ? beforeCal.FindOverride(d1) ?? beforeCal.Master : beforeCal.Master;
                 foreach (var a in CalendarEventFields.GetAttendees(evt)
-                    .Where(a => a.Email == ctx.User.CalendarEmail)) {
+                    .Where(a => view.OwnerAddresses.Contains(a.Email.ToLowerInvariant()))) {
                     var old = oldEvt is null ? null : CalendarEventFields.GetAttendees(oldEvt).FirstOrDefault(x => x.Email == a.Email)?.PartStat;
                     // A reply goes out only when the caller's own participation status changed to
                     // an answer. If several attendee entries carry the caller's email, the last
@@ -99,17 +98,17 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
             if (!await MaySendForOwnerAsync(view, ctx).ConfigureAwait(false))
                 return SendForOwnerForbidden(view);
         }
-        var invalidSave = await SaveAsync(view, entry, after, calendarIds, ctx).ConfigureAwait(false);
+        var invalidSave = await SetAsync(ctx, calendarIds, view, entry, after).ConfigureAwait(false);
         if (invalidSave is not null)
             return invalidSave;
         if (plan is not null)
-            await MeetingNotifications.SendAsync(meetings,
+            await MeetingNotifications.SendAsync(_mailer,
                    view.Owner, after, plan, MailContext(ctx, after), ctx.Ct, ctx.User).ConfigureAwait(false);
         if (response is { } r)
             // After the save: the organizer may sit in the same owned calendar.
-            await meetings.SendReplyAsync(view.Owner, r.Email, after, r.Evt, r.PartStat,
-                mail: MailContext(ctx, after), ct: ctx.Ct,
-                delegate_: ctx.User.Id == view.Owner.Id ? null : ctx.User).ConfigureAwait(false);
+            await _mailer.SendReplyAsync(view.Owner, r.Email, after, r.Evt, r.PartStat, null,
+                MailContext(ctx, after), ctx.Ct,
+                ctx.User.Id == view.Owner.Id ? null : ctx.User).ConfigureAwait(false);
         return null;
     }
 }

@@ -58,15 +58,6 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
     /// <inheritdoc />
     public IReadOnlyCollection<string> BlobTypeNames { get; }
 
-    /// <inheritdoc />
-    public async Task ContributeAccountsAsync(JmapSessionBuilder session, CancellationToken ct)
-    {
-        foreach (var member in await GroupwareAccountsAsync(session.User, ct).ConfigureAwait(false))
-            session.Account(member.Account.Id, member.Account.Id == session.User.Id, new Dictionary<string, JsonNode?>
-            {
-                [CapCalendars] = new JsonObject(),
-            });
-    }
 
     private static bool IsEvent(DavResourceItem item)
     {
@@ -228,7 +219,7 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         js["isDraft"] ??= false;
         // isOrigin — true without an organizer or when the organizer is one of the account's own addresses.
         var org = cal.Master is not null ? CalendarEventFields.GetOrganizer(cal.Master) : null;
-        js["isOrigin"] = org is null || view.OwnerAddresses.Contains(org.Value.Address);
+        js["isOrigin"] = org is null || view.OwnerAddresses.Contains(org.Value.Email);
         return js;
     }
 
@@ -281,18 +272,12 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
     /// <summary>ParticipantIdentity entries: the principal's login name (default) plus each enabled, unmasked address.</summary>
     private async Task<List<(string, JsonObject)>> IdentitiesAsync(Principal user, CancellationToken ct)
     {
-        var list = new List<(string, JsonObject)>();
-        void add(string email, bool primary)
-        {
-            list.Add((JmapIdCodec.Encode(email),
-                new JsonObject { ["@type"] = "ParticipantIdentity", ["name"] = email, ["email"] = email, ["isDefault"] = primary }));
-        }
-
+        var list = new List<(string Id, JsonObject Json)>();
         // The login name always comes first and is the only default identity.
-        add(user.Name, true);
+        AddIdentity(user.Name, true, list, user);
         foreach (var a in await Store.ListAddressesAsync(user.Id, ct).ConfigureAwait(false))
             if (a.IsEnabled && !a.IsMasked && !a.Address.Equals(user.Name, StringComparison.OrdinalIgnoreCase))
-                add(a.Address, false);
+                AddIdentity(a.Address, false, list, user);
         return list;
     }
 

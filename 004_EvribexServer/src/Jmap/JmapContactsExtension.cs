@@ -56,12 +56,12 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
     public async Task ContributeAccountsAsync(JmapSessionBuilder session, CancellationToken ct)
     {
         var accountId = AccountIdOf(session.User);
-        session.Account(accountId, session.User.Name, primary: true).Capabilities[CapContacts] = new JsonObject
+        session.Account(accountId, session.User.Name, isPersonal: true).Capabilities[CapContacts] = new JsonObject
         {
             ["maxAddressBooksPerCard"] = null,
             ["mayCreateAddressBook"] = true,
         };
-        session.Account(accountId, session.User.Name, primary: true).Capabilities[CapParse] = new JsonObject();
+        session.Account(accountId, session.User.Name, isPersonal: true).Capabilities[CapParse] = new JsonObject();
         session.PrimaryAccounts[CapContacts] = accountId;
         session.PrimaryAccounts[CapParse] = accountId;
         // Each account that shares address books with the user becomes a non-primary account. It
@@ -69,7 +69,7 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
         // includes Write.
         foreach (var (owner, perms) in await SharingOwnersAsync(session.User, ct))
         {
-            var account = session.Account(AccountIdOf(owner), owner.Name, primary: false);
+            var account = session.Account(AccountIdOf(owner), owner.Name, isPersonal: false);
             if (perms.HasFlag(SharePermissions.Write))
                 account.IsReadOnly = false;
             account.Capabilities[CapContacts] = new JsonObject
@@ -596,7 +596,7 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
             }
             // All copies are deleted together, so the caller needs remove rights in every book
             // that holds one.
-            if (obj.Copies.Any(c => !c.Copy.CanRemoveItems))
+            if (obj.Copies.Any(c => !c.Access.CanRemoveItems))
             {
                 notDestroyed[id] = E.SetError("forbidden", "No permission to delete this card.");
                 continue;
@@ -643,8 +643,8 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
         }
         // Books the card is in now but not in the new addressBookIds lose their copy. This needs
         // remove rights there, while adding a copy needs only write rights.
-        var removals = obj.Copies.Where(c => !targets.Contains(c.Copy.Id)).ToList();
-        if (removals.Any(r => !r.Copy.CanRemoveItems))
+        var removals = obj.Copies.Where(c => !targets.Contains(c.Access.Id)).ToList();
+        if (removals.Any(r => !r.Access.CanRemoveItems))
             return E.SetError("forbidden", "No permission to remove the card from an address book.");
         // Keyed case-insensitively, like the blob ids in OpenBlobAsync. A blob named by several
         // media entries is read once and counted once against the budget.
@@ -701,15 +701,15 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
         foreach (var b in destinations)
         {
             var violation = await DavResourceLimits.CheckPutAsync(Store, b.Owner, b.Collection.Id,
-                obj.Copies.FirstOrDefault(c => c.Copy.Id == b.Id).Item, vcard.Length, ctx.Ct);
-            if (violation == DavLimitViolation.ObjectTooLarge)
+                obj.Copies.FirstOrDefault(c => c.Access.Id == b.Id).Item, vcard.Length, ctx.Ct);
+            if (violation == DavLimitViolation.ResourceTooLarge)
                 return E.SetError("tooLarge", "The card exceeds 16777216 octets.");
             if (violation != DavLimitViolation.None)
                 return E.SetError("overQuota", "The contact storage of the account is full.");
         }
         foreach (var b in destinations)
         {
-            var existing = obj.Copies.FirstOrDefault(c => c.Copy.Id == b.Id).Item;
+            var existing = obj.Copies.FirstOrDefault(c => c.Access.Id == b.Id).Item;
             // A copy that already exists keeps its href. A new copy gets one derived from the UID.
             var href = existing?.HrefName ?? DavJmapIndex.HrefFor(obj.Uid, ".vcf");
             var item = new DavResourceItem
@@ -725,15 +725,15 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
                 Summary = parsed.DisplayName,
                 SecondaryText = secondary,
             };
-            var (conflict, _) = await Store.PutDavItemAsync(item, null, existing == null, ctx.Ct);
+            var (stored, _) = await Store.PutDavItemAsync(item, null, existing == null, ctx.Ct);
             // On conflict the item is retried once under a random href. A second conflict fails
             // this card with serverFail.
-            if (conflict)
+            if (!stored)
             {
                 // A href already in use by a different UID: suffix it.
                 item = item with { HrefName = Guid.CreateVersion7().ToString("N") + ".vcf" };
                 var (again, _) = await Store.PutDavItemAsync(item, null, true, ctx.Ct);
-                if (again)
+                if (!again)
                     return E.SetError("serverFail", "Could not store the card.");
             }
             // Only the size change is recorded. Replacing a 2,000-byte vCard with a 3,000-byte one
@@ -1042,7 +1042,7 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
                     var v = (node as JsonValue)?.TryGetValue<string>(out var s) == true ? s! : "";
                     var ok = key switch
                     {
-                        "inAddressBook" => o.Copies.Any(cp => cp.Copy.Id == v),
+                        "inAddressBook" => o.Copies.Any(cp => cp.Access.Id == v),
                         "uid" => string.Equals(E.Str(card, "uid"), v, StringComparison.Ordinal),
                         "hasMember" => (card["members"] as JsonObject)?.ContainsKey(v) == true,
                         "kind" => (E.Str(card, "kind") ?? "individual") == v,

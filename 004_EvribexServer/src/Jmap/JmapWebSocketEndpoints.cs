@@ -75,7 +75,7 @@ public static class JmapWebSocketEndpoints
         var services = http.RequestServices;
         // Mirrors MapJmapApi: the session cookie is not a capability, so a ride on it must come
         // from our own pages. Bearer / Basic fall through to the authenticator below.
-        if (HttpAuthHelper.UsesSessionCookieWithoutExplicitCredentials(http) && !HttpAuthHelper.IsStrictSameOriginRequest(http))
+        if (HttpAuthHelper.UsesSessionCookieWithoutExplicitCredentials(http) && !HttpAuthHelper.IsStrictSameOriginRequest(http, requireOriginOrPreflight: true))
         {
             http.Response.StatusCode = StatusCodes.Status403Forbidden;
             return;
@@ -188,8 +188,8 @@ public static class JmapWebSocketEndpoints
                     continue;
                 }
 
-                var type = msg?.Str("@type");
-                var requestId = msg?.Str("id");
+                var type = (msg is null ? null : JmapJson.Str(msg, "@type"));
+                var requestId = (msg is null ? null : JmapJson.Str(msg, "id"));
                 switch (type)
                 {
                     case "Request":
@@ -228,7 +228,7 @@ public static class JmapWebSocketEndpoints
                         }
                         // msg is non-null here because its "@type" matched.
                         var types = JmapJson.IdList(msg!["dataTypes"])?.ToHashSet(StringComparer.Ordinal);
-                        var pushState = msg?.Str("pushState");
+                        var pushState = (msg is null ? null : JmapJson.Str(msg, "pushState"));
                         // Linked to the request token, so closing the connection also stops the
                         // loop.
                         push = CancellationTokenSource.CreateLinkedTokenSource(ct);
