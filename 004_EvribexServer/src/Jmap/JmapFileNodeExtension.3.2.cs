@@ -74,7 +74,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // given.
             _ = JmapJson.TryParseUtc(mod, out var modified);
             await using var stream = await OpenBlobStreamAsync(bc, ctx.Ct).ConfigureAwait(false);
-            (outNode, _) = await files.PutAsync(Fctx(ctx), t.SpaceId, rel, stream,
+            (outNode, _) = await FileApi.PutAsync(Fctx(ctx), t.SpaceId, rel, stream,
                     new FilePutOptions(mediaType, null, true, length,
                         mod == null ? null : modified), ctx.Ct).ConfigureAwait(false);
             if (JmapJson.Bool(o, "executable").GetValueOrDefault())

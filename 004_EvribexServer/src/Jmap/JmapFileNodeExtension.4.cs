@@ -24,8 +24,8 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             return null;
         if (usingSet is not null && !usingSet.Contains(CapFileNode)) return [];
 
-        var limit = await files.GetQuotaBytesAsync(acct.Space, ct).ConfigureAwait(false);
-        var usage = await files.GetUsageAsync(acct.Space.Id, ct).ConfigureAwait(false);
+        var limit = await QuotaBytesAsync(acct.Space, ct).ConfigureAwait(false);
+        var usage = await FileApi.GetUsageAsync(acct.Space.Id, ct).ConfigureAwait(false);
         // A zero, negative or long.MaxValue limit means no quota is reported, so an empty list is
         // returned; null is kept for an account the caller can't see.
         if (limit <= 0 || limit == long.MaxValue) return [];
@@ -120,5 +120,17 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         {
             throw new SetErrorException(JmapJson.SetError("tooLarge", e.Message, new JsonArray("blobId")));
         }
+    }
+
+    /// <summary>The byte quota of a space: for a personal space the owner's effective file
+    /// policy, for a team space the quota stored on the space. 0 means none.</summary>
+    private async Task<long> QuotaBytesAsync(FileSpace space, CancellationToken ct)
+    {
+        if (space.Kind == FileSpaceKind.Personal && space.OwnerPrincipalId is { } ownerId)
+        {
+            var owner = await store.GetPrincipalByIdAsync(ownerId, ct).ConfigureAwait(false);
+            return owner is null ? 0 : files.Policy.GetEffective(owner.Name).QuotaBytes;
+        }
+        return space.QuotaBytes;
     }
 }

@@ -121,7 +121,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             {
                 // A mediaType or modified change alone rewrites the file with its own current
                 // content, so the stream must be reopened from storage.
-                body = await files.OpenReadAsync(ctx.User, node, ct: ctx.Ct).ConfigureAwait(false);
+                body = await FileApi.OpenReadAsync(ctx.User, node, ct: ctx.Ct).ConfigureAwait(false);
                 length = node.Size;
             }
             // A modified value that does not parse as UTC is passed on as null.
@@ -130,7 +130,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
             // The stream is disposed once the put finishes, also when it throws.
             await using (body)
             {
-                (replaced, _) = await files.PutAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), body,
+                (replaced, _) = await FileApi.PutAsync(Fctx(ctx), t.SpaceId, t.PathOf(node), body,
                         new FilePutOptions(mt ?? "application/octet-stream", null, false, length, modified), ctx.Ct)
                     .ConfigureAwait(false);
             }
