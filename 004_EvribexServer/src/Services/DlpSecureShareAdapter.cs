@@ -205,7 +205,7 @@ internal sealed class ServiceProviderDlpApprovalDispatcher : IDlpApprovalDispatc
         _logger = logger;
     }
 
-    public async Task<(bool Success, string? ErrorCode)> ReleaseApprovedMessageAsync(
+    public async Task<(bool Ok, string? Error)> ReleaseApprovedMessageAsync(
         DlpPendingApproval approval,
         byte[] decryptedMimeBytes,
         CancellationToken ct = default)

@@ -10,10 +10,10 @@ public interface IChatPushSink
 public interface IDlpApprovalDispatcher
 {
     /// <summary>
-    /// Receives the MIME bytes already decrypted; the tuple result is unnamed, so check
-    /// implementations for its meaning.
+    /// Receives the MIME bytes already decrypted; returns whether the message was handed on, and
+    /// the error when not.
     /// </summary>
-    Task<(bool, string)> ReleaseApprovedMessageAsync(DlpPendingApproval approval, byte[] decryptedMimeBytes, CancellationToken ct = default);
+    Task<(bool Ok, string? Error)> ReleaseApprovedMessageAsync(DlpPendingApproval approval, byte[] decryptedMimeBytes, CancellationToken ct = default);
 
     Task NotifySenderRejectedAsync(DlpPendingApproval approval, string rejectedBy, string reason, CancellationToken ct = default);
 }
