@@ -458,7 +458,7 @@ public sealed partial class TeamChatService : BackgroundService
             }
             if (_mobilePush is not null && _mobilePush.HasDevices(principalId))
             {
-                await _mobilePush.PublishEventAsync(principalId, kind, title, body, url, cancellationToken: ct)
+                await _mobilePush.PublishEventAsync(principalId, kind, title, body, url, ct: ct)
                     .ConfigureAwait(false);
             }
         }
