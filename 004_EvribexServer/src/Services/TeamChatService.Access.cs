@@ -1,0 +1,66 @@
+using Evribex.Core.Domain;
+
+namespace Evribex.Server.Services;
+
+/// <summary>Who may see, join, post to and moderate a channel, read from the current chat document.</summary>
+public sealed partial class TeamChatService
+{
+    /// <summary>Whether <paramref name="principal"/> may receive the channel's live traffic: a member, or anyone of the tenant for a public channel.</summary>
+    public bool CanJoinSignalRChannelGroup(Principal principal, Guid channelId)
+    {
+        if (!GetEffectiveSettings(principal.TenantId).Enabled) return false;
+        return _state.Current.Channels.TryGetValue(channelId, out var ch)
+               && ch.TenantId == principal.TenantId
+               && CanViewChannel(ch, principal.Id);
+    }
+
+    /// <summary>Whether <paramref name="principal"/> may post: a member of a channel that is not archived.</summary>
+    public bool CanPostToChannel(Principal principal, Guid channelId)
+    {
+        if (!GetEffectiveSettings(principal.TenantId).Enabled) return false;
+        return _state.Current.Channels.TryGetValue(channelId, out var ch)
+               && ch.TenantId == principal.TenantId
+               && !ch.IsArchived
+               && IsMember(ch, principal.Id);
+    }
+
+    /// <summary>Whether <paramref name="principal"/> moderates the channel's calls: a channel owner or admin, or a tenant moderator.</summary>
+    public bool IsChannelModerator(Principal principal, Guid channelId)
+    {
+        var doc = _state.Current;
+        return doc.Channels.TryGetValue(channelId, out var ch)
+               && ch.TenantId == principal.TenantId
+               && (IsChannelAdministrator(ch, principal) || IsTenantModerator(doc, principal, ch.TenantId));
+    }
+
+    /// <summary>The room name of the channel's running call, or null when none.</summary>
+    public string? GetActiveCallRoomName(Guid channelId)
+        => _state.Current.Channels.TryGetValue(channelId, out var ch) ? ch.ActiveCall?.RoomName : null;
+
+    /// <summary>The channels <paramref name="principal"/> is a member of.</summary>
+    public IReadOnlyList<Guid> GetMemberChannelIds(Principal principal)
+        => _state.Current.Channels.Values
+            .Where(ch => ch.TenantId == principal.TenantId && IsMember(ch, principal.Id))
+            .Select(ch => ch.Id)
+            .ToArray();
+
+    /// <summary>Unread messages over all channels <paramref name="principal"/> is a member of.</summary>
+    public int GetTotalUnreadCount(Principal principal)
+    {
+        var doc = _state.Current;
+        return doc.Channels.Values
+            .Where(ch => ch.TenantId == principal.TenantId && !ch.IsArchived && IsMember(ch, principal.Id))
+            .Sum(ch => ComputeUnreadCount(doc, ch.Id, principal.Id));
+    }
+
+    /// <summary>An owner or admin of the channel, or a server admin (host admins within their tenant).</summary>
+    private static bool IsChannelAdministrator(ChatChannelState ch, Principal actor) => CanManageChannel(ch, actor);
+
+    /// <summary>A super admin, or a host admin of the channel's tenant.</summary>
+    private static bool IsTenantModerator(TeamChatStoreDocument doc, Principal actor, Guid tenantId)
+    {
+        _ = doc;
+        return actor.Role == AdminRole.SuperAdmin
+               || (actor.Role == AdminRole.HostAdmin && actor.TenantId == tenantId);
+    }
+}
