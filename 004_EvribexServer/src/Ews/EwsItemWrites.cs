@@ -359,7 +359,7 @@ public static class EwsItemWrites
         MeetingMailPlan? plan = invitations == "SendToNone" ? null
             : ctx.OptionalService<CalendarService>() is { } calendars
                 ? await MeetingNotifications.PlanAsync(calendars, folder.Owner, oldCal, cal,
-                    ct: ctx.Ct) : null;
+                    null, ctx.Ct) : null;
         // An existing event keeps its href; a new one is stored at the href derived from its UID.
         var saved = await SaveCalendarWithinLimitsAsync(
             ctx,
@@ -375,7 +375,7 @@ public static class EwsItemWrites
         // CalendarInvitationMailer, nothing is sent and no error is raised.
         if (plan is not null && ctx.OptionalService<CalendarInvitationMailer>() is { } mailer)
             await MeetingNotifications.SendAsync(mailer, folder.Owner, cal, plan, await MailContextAsync(ctx, cal),
-                ctx.Ct, invitingPrincipal: ctx.User);
+                ctx.Ct, actingUser: ctx.User);
 
         var itemKey = EwsItemKey.ForDav(folder.Owner.Id, DavCollectionKind.Calendar, folder.Collection.Slug,
             saved.HrefName);
@@ -958,7 +958,7 @@ public static class EwsItemWrites
                     cal);
                 if (plan is not null && ctx.OptionalService<CalendarInvitationMailer>() is { } mailer)
                     await MeetingNotifications.SendAsync(mailer, folder.Owner, cal, plan,
-                        await MailContextAsync(ctx, cal), ctx.Ct, invitingPrincipal: ctx.User);
+                        await MailContextAsync(ctx, cal), ctx.Ct, actingUser: ctx.User);
                 return item.Key; // Slug/HrefName unverändert
             case DavCollectionKind.Contacts:
                 await SaveContactAsync(ctx, folder, dav, c =>
@@ -1092,14 +1092,14 @@ public static class EwsItemWrites
                 await CalendarStore.SaveAsync(ctx.Store, ctx.Bus, col, folder.Owner.Id, dav, dav.HrefName, cal, ctx.Ct);
                 if (notify)
                     await MeetingNotifications.SendCancelOnDeleteAsync(calendars!, mailer!, folder.Owner,
-                        before, rid, await MailContextAsync(ctx, before), ctx.Ct, invitingPrincipal: ctx.User);
+                        before, rid, await MailContextAsync(ctx, before), ctx.Ct, actingUser: ctx.User);
                 return;
             }
             // For a whole event, the cancellation is sent before the resource is deleted, because
             // it is built from the event data.
             if (notify)
                 await MeetingNotifications.SendCancelOnDeleteAsync(calendars!, mailer!, folder.Owner, cal!, null,
-                    await MailContextAsync(ctx, cal), ctx.Ct, invitingPrincipal: ctx.User);
+                    await MailContextAsync(ctx, cal), ctx.Ct, actingUser: ctx.User);
         }
         await ctx.Store.DeleteDavItemAsync(col.Id, dav.HrefName, cancellationToken: ctx.Ct);
         ctx.Bus.Publish(new GroupwareChangedEvent(folder.Owner.Id, item.Key.DavKind, col.Slug));
