@@ -13,6 +13,51 @@ public static class EwsTaskMapper {
     public static ICalComponent? Todo(ICalComponent? root) =>
         root?.Children.FirstOrDefault(c => c.Name == "VTODO");
 
+    /// <summary>
+    /// Builds the child elements of an EWS <c>Task</c> from a <c>VTODO</c>, in schema order: the
+    /// item part (ids, class, subject, sensitivity, body, categories, importance, times), then
+    /// the task part (complete date, due date, completeness, percentage, start date, status).
+    /// The reverse of <see cref="ApplyFromEws"/>.
+    /// </summary>
+    public static List<XElement> ToEws(ICalComponent todo, string itemId, string changeKey, string parentFolderId,
+        DateTimeOffset lastModifiedUtc) {
+        var list = new List<XElement>();
+        var status = todo.GetText("STATUS").ToUpperInvariant();
+        var completed = Date("COMPLETED");
+        var done = status == "COMPLETED" || completed is not null;
+        var percent = int.TryParse(todo.GetText("PERCENT-COMPLETE"), System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture, out var p) ? Math.Clamp(p, 0, 100) : done ? 100 : 0;
+        var priority = int.TryParse(todo.GetText("PRIORITY"), out var prio) ? prio : 0;
+        var created = Date("CREATED") ?? lastModifiedUtc;
+
+        list.Add(new XElement(T + "ItemId", new XAttribute("Id", itemId), new XAttribute("ChangeKey", changeKey)));
+        list.Add(new XElement(T + "ParentFolderId", new XAttribute("Id", parentFolderId)));
+        list.Add(new XElement(T + "ItemClass", "IPM.Task"));
+        list.Add(new XElement(T + "Subject", EwsXml.Sanitize(todo.GetText("SUMMARY"))));
+        list.Add(new XElement(T + "Sensitivity", todo.IsPrivate() ? "Private" : "Normal"));
+        list.Add(new XElement(T + "Body", new XAttribute("BodyType", "Text"), EwsXml.Sanitize(todo.GetText("DESCRIPTION"))));
+        list.Add(new XElement(T + "DateTimeReceived", EwsXml.FormatDateTime(created)));
+        list.Add(new XElement(T + "Categories", todo.GetCategories().Select(c => new XElement(T + "String", EwsXml.Sanitize(c)))));
+        // PRIORITY 1-4 is high, 6-9 low, 0/5/none normal (as ApplyFromEws writes 1 and 9).
+        list.Add(new XElement(T + "Importance", priority is >= 1 and <= 4 ? "High" : priority >= 6 ? "Low" : "Normal"));
+        list.Add(new XElement(T + "DateTimeCreated", EwsXml.FormatDateTime(created)));
+        list.Add(new XElement(T + "HasAttachments", "false"));
+        list.Add(new XElement(T + "LastModifiedTime", EwsXml.FormatDateTime(lastModifiedUtc)));
+        if (completed is { } c)
+            list.Add(new XElement(T + "CompleteDate", EwsXml.FormatDateTime(c)));
+        if (Date("DUE") is { } due)
+            list.Add(new XElement(T + "DueDate", EwsXml.FormatDateTime(due)));
+        list.Add(new XElement(T + "IsComplete", EwsXml.FormatBool(done)));
+        list.Add(new XElement(T + "PercentComplete", percent.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        if (Date("DTSTART") is { } start)
+            list.Add(new XElement(T + "StartDate", EwsXml.FormatDateTime(start)));
+        list.Add(new XElement(T + "Status", done ? "Completed" : status == "IN-PROCESS" ? "InProgress" : "NotStarted"));
+        return list;
+
+        DateTimeOffset? Date(string prop) =>
+            ICalDateTime.FromProperty(todo.Get(prop)) is { } d ? d.ToUtc(_ => TimeZoneInfo.Utc) : null;
+    }
+
     /// <summary>Copies a <c>Task</c> element's supported properties onto a <c>VTODO</c> component.</summary>
     /// <remarks>
     /// Mapping: <c>Subject</c> -> SUMMARY, <c>Body</c> -> DESCRIPTION, <c>Categories</c> -> CATEGORIES,
