@@ -10,10 +10,10 @@ public interface IChatPushSink
 public interface IDlpApprovalDispatcher
 {
     /// <summary>
-    /// Receives the MIME bytes already decrypted; the tuple result is unnamed, so check
-    /// implementations for its meaning.
+    /// Receives the MIME bytes already decrypted; returns whether the message was handed on, and
+    /// the error when not.
     /// </summary>
-    Task<(bool, string)> ReleaseApprovedMessageAsync(DlpPendingApproval approval, byte[] decryptedMimeBytes, CancellationToken ct = default);
+    Task<(bool Ok, string? Error)> ReleaseApprovedMessageAsync(DlpPendingApproval approval, byte[] decryptedMimeBytes, CancellationToken ct = default);
 
     Task NotifySenderRejectedAsync(DlpPendingApproval approval, string rejectedBy, string reason, CancellationToken ct = default);
 }
@@ -49,13 +49,13 @@ public interface IEmailTemplateRenderer
     /// Either a template id or a slug can identify the template; the id is nullable while the slug
     /// is not.
     /// </summary>
-    Task<(RenderedEmailTemplate, string, string)> RenderForSendAsync(
+    Task<(RenderedEmailTemplate? Rendered, string? ErrorCode, string? ErrorMessage)> RenderForSendAsync(
         Guid tenantId,
         Guid? domainId,
         Guid? templateId,
-        string templateSlug,
-        string locale,
-        IReadOnlyDictionary<string, object> variables,
+        string? templateSlug,
+        string? locale,
+        IReadOnlyDictionary<string, object?> variables,
         string? fallbackSubject = null,
         bool? strictVariablesOverride = null,
         CancellationToken ct = default);

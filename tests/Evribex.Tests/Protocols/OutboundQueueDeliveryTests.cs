@@ -18,7 +18,7 @@ namespace Evribex.Tests.Protocols;
 /// <summary>
 /// A receiving MX on loopback for the outbound queue to deliver to: it answers each command with
 /// a fixed reply and keeps what it was sent. Recipients named in <see cref="RefusedRecipients"/>
-/// get a 550.
+/// get a 550, those in <see cref="DeferredRecipients"/> a 451.
 /// </summary>
 internal sealed class TestMx : IAsyncDisposable
 {
@@ -34,6 +34,7 @@ internal sealed class TestMx : IAsyncDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
     public HashSet<string> RefusedRecipients { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> DeferredRecipients { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<(string MailFrom, List<string> Recipients, string Data)> Received { get; } = [];
     public TaskCompletionSource FirstMessage { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -79,6 +80,10 @@ internal sealed class TestMx : IAsyncDisposable
                     if (RefusedRecipients.Contains(rcpt))
                     {
                         await writer.WriteLineAsync("550 5.1.1 No such user here");
+                    }
+                    else if (DeferredRecipients.Contains(rcpt))
+                    {
+                        await writer.WriteLineAsync("451 4.2.1 Mailbox busy, try later");
                     }
                     else
                     {
@@ -141,7 +146,7 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
             ["Smtp:OutboundSmartPort"] = _mx.Port.ToString(),
             ["Smtp:OutboundSmartHostTlsMode"] = "None",
             ["Smtp:EnableOutboundMtaStsAndDane"] = "false",
-            ["Smtp:MaxDeliveryAttempts"] = "1",
+            ["Smtp:MaxDeliveryAttempts"] = "2",
         }).Build();
 
         var services = new ServiceCollection();
@@ -175,11 +180,15 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
         try { Directory.Delete(_dataDirectory, recursive: true); } catch { }
     }
 
-    private async Task<Guid> EnqueueAsync(string subject, params string[] recipients)
+    private Task<Guid> EnqueueAsync(string subject, params string[] recipients) => EnqueueAsync(subject, null, recipients);
+
+    private async Task<Guid> EnqueueAsync(string subject, OutboundDsnPolicy? dsnPolicy, params string[] recipients)
     {
         var raw = Encoding.ASCII.GetBytes(
             $"From: Alice <{Sender}>\r\nTo: {string.Join(", ", recipients)}\r\nSubject: {subject}\r\n" +
             $"Message-ID: <{Guid.NewGuid():N}@test.example>\r\n\r\nHello.\r\n");
+        // The spool form the receive pipeline gives a message whose submitter asked for DSNs.
+        if (dsnPolicy is not null) raw = OutboundDsnRequest.PrependHeader(raw, dsnPolicy);
         var blob = await _services.GetRequiredService<IBlobStore>().PutAsync(new MemoryStream(raw));
         return await _services.GetRequiredService<MailDeliveryPipeline>()
             .EnqueueExternalAsync(_alice.TenantId, Sender, recipients, blob);
@@ -228,6 +237,50 @@ public sealed class OutboundQueueDeliveryTests : IAsyncLifetime
             await Task.Delay(200, timeout.Token);
         var bounce = (await _store.ListMessagesInMailboxAsync(inbox.Id)).Single();
         Assert.Contains("nobody@remote.example", await ReadBlobTextAsync(bounce.BlobSha256Hex));
+    }
+
+    [Fact]
+    public async Task TemporaryRefusalDefersTheItemWithBackoffAndNoBounce()
+    {
+        _mx.DeferredRecipients.Add("later@remote.example");
+        var before = DateTimeOffset.UtcNow;
+        var id = await EnqueueAsync("deferred", "later@remote.example");
+
+        var item = await WaitForFinalAsync(id);
+
+        Assert.Equal(QueueItemStatus.Deferred, item.Status);
+        Assert.Contains("451", item.LastError);
+        // First retry after the first step of the default schedule (1 minute).
+        Assert.True(item.NextAttemptAtUtc >= before.AddSeconds(55), item.NextAttemptAtUtc.ToString("O"));
+        var inbox = (await _store.ListMailboxesAsync(_alice.Id)).Single(m => m.SpecialUse == SpecialUseFolder.Inbox);
+        Assert.Empty(await _store.ListMessagesInMailboxAsync(inbox.Id));
+    }
+
+    [Fact]
+    public async Task DsnRequestDecidesTheNoticesAndStaysOffTheWire()
+    {
+        _mx.RefusedRecipients.Add("quiet@remote.example");
+        var policy = new OutboundDsnPolicy { ReturnMode = DsnReturnMode.Hdrs, EnvId = "env-42" };
+        policy.Recipients["quiet@remote.example"] = new DsnRecipientSpec(DsnNotifyFlags.Never);
+        policy.Recipients["carol@remote.example"] = new DsnRecipientSpec(DsnNotifyFlags.Success | DsnNotifyFlags.Failure);
+        var id = await EnqueueAsync("dsn", policy, "quiet@remote.example", "carol@remote.example");
+
+        var item = await WaitForFinalAsync(id);
+
+        Assert.Equal(QueueItemStatus.Delivered, item.Status);
+        var sent = _mx.Received.Single(r => r.Recipients.Contains("carol@remote.example"));
+        Assert.DoesNotContain(OutboundDsnRequest.HeaderName, sent.Data);
+        // The MX here has no DSN extension, so carol's success notice is a "relayed" one; quiet
+        // asked for no notices, so the refusal is not bounced.
+        var inbox = (await _store.ListMailboxesAsync(_alice.Id)).Single(m => m.SpecialUse == SpecialUseFolder.Inbox);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        while ((await _store.ListMessagesInMailboxAsync(inbox.Id)).Count == 0)
+            await Task.Delay(200, timeout.Token);
+        await Task.Delay(500);
+        var notice = await ReadBlobTextAsync((await _store.ListMessagesInMailboxAsync(inbox.Id)).Single().BlobSha256Hex);
+        Assert.Contains("Final-Recipient: rfc822; carol@remote.example", notice);
+        Assert.Contains("relayed", notice, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("Final-Recipient: rfc822; quiet@remote.example", notice);
     }
 
     private async Task<string> ReadBlobTextAsync(string sha)

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;
@@ -12,8 +13,8 @@ namespace Evribex.Server.Services.Files;
 public sealed partial class FileStorageService : BackgroundService, IFileStorageService
 {
     public async Task<(FileNode Node, bool Created)> PutAsync(
-        Guid spaceId, FileRequestContext ctx, string path, Stream content,
-        FilePutOptions? options, CancellationToken ct)
+        FileRequestContext ctx, Guid spaceId, string path, Stream content,
+        FilePutOptions? options = null, CancellationToken ct = default)
     {
         // A missing options object behaves like one with no preconditions and no declared length.
         options ??= new FilePutOptions();
@@ -56,7 +57,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
 
         // Sperre prüfen (bei neuer Datei wird dies mitgeteilt)
         await EnsureUnlockedAsync(ctx, resolved.Space.Id, resolved.Path,
-            isFolder: false, createsNew: resolved.Node is null, ct).ConfigureAwait(false);
+            write: true, depth: false, ct).ConfigureAwait(false);
 
         // Größen- und Quotenprüfung (bekannte Länge vorab; der geschriebene Stream ist ebenfalls begrenzt)
         if (options.DeclaredLength is { } dl && dl > policy.MaxUploadBytes)

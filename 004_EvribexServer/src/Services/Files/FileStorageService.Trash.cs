@@ -1,12 +1,12 @@
 using Evribex.Core.Abstractions;
-using Evribex.Server.Services.Common;
+using Evribex.Core.Domain;
 using Evribex.Storage.Files;
 
 namespace Evribex.Server.Services.Files;
 
 public sealed partial class FileStorageService
 {
-    public async Task<FileNode> RestoreAsync(Guid spaceId, Guid trashId, FileRequestContext ctx, CancellationToken ct)
+    public async Task<FileNode> RestoreFromTrashAsync(FileRequestContext ctx, Guid spaceId, Guid trashId, CancellationToken ct = default)
     {
         var space = await _store.GetSpaceAsync(spaceId, ct).ConfigureAwait(false)
             ?? throw new FileStorageException(FileErrorCode.NotFound, "Der Dateibereich wurde nicht gefunden.");

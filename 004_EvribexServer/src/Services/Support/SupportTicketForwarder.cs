@@ -366,8 +366,8 @@ public sealed class SupportTicketForwarder(
 
         var body = new SupportTicketForwardDto(
             ServerId: server.ServerId,
-            ServerTicketNumber: t.TicketNumber,
-            CreatedAtUtc: t.CreatedAtUtc,
+            TicketNumber: t.TicketNumber,
+            CreatedAt: t.CreatedAtUtc,
             App: t.App,
             Category: t.Category,
             Subject: t.Subject,
@@ -378,7 +378,7 @@ public sealed class SupportTicketForwarder(
             Language: t.Language,
             ReporterEmail: t.ReporterEmail,
             ReporterName: t.ReporterName,
-            ServerHostname: Cut(server.Hostname, 253),
+            Hostname: Cut(server.Hostname, 253),
             LicenseId: server.LicenseId,
             Tier: server.Tier,
             Mailboxes: server.Mailboxes);
