@@ -544,16 +544,17 @@ public sealed partial class JmapCalendarsExtension
         return json;
     }
 
-    /// <summary>The queryChanges answer: added are the created and updated events, removed the
-    /// updated and destroyed ones. Expanded queries list instance ids, which the change log
-    /// does not track, so they cannot be calculated.</summary>
-    private static (IReadOnlyCollection<string> Added, IReadOnlyCollection<string> Removed)? QueryChangesFor(
+    /// <summary>The changes queryChanges places: created and updated events are re-placed at their
+    /// current index (StandardQueryChanges also lists them as removed), destroyed ones removed.
+    /// Expanded queries list instance ids, which the change log does not track, so they cannot
+    /// be calculated.</summary>
+    private static (IReadOnlyCollection<string> Created, IReadOnlyCollection<string> Destroyed)? QueryChangesFor(
         string since, IReadOnlyList<string>? ids,
         (List<string> Created, List<string> Updated, List<string> Destroyed)? changes, bool expand)
     {
         if (expand || changes is not { } c)
             return null;
-        return ([.. c.Created, .. c.Updated], [.. c.Updated, .. c.Destroyed]);
+        return ([.. c.Created, .. c.Updated], c.Destroyed);
     }
 
     /// <summary>One filter condition against an event (or one of its occurrences).</summary>
