@@ -1,8 +1,6 @@
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Core.Licensing;
-using Evribex.Core.Observability;
-using Evribex.Core.Observability.LogRetention;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Diagnostics;

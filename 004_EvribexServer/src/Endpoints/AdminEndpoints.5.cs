@@ -8,7 +8,6 @@ using Evribex.Security.Auth;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Tls;
 using Evribex.Security.Transport;
-using Evribex.Server.Hosting;
 using Evribex.Server.Services;
 using Evribex.Storage.Caching;
 using Microsoft.Extensions.FileSystemGlobbing.Abstractions;

@@ -5,15 +5,12 @@ using System.Security.Cryptography.X509Certificates;
 using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Messages;
 using Evribex.Protocols;
 using Evribex.Security.Auth;
 using Evribex.Security.Tls;
 using Evribex.Server.Auth;
-using Evribex.Server.Security;
 using Evribex.Server.Services.Identity;
 using Evribex.Server.Services;
-using Evribex.Storage.Abstractions;
 using Evribex.Storage.Caching;
 
 namespace Evribex.Server.Endpoints;

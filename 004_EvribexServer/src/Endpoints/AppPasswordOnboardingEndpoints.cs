@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 using Evribex.Core.Abstractions;
 using Evribex.Server.Auth;
-using Evribex.Server.Configuration;
 using Evribex.Server.Hubs;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Identity;

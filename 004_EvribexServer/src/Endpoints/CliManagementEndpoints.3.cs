@@ -4,16 +4,12 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
 using Evribex.Core.Domain;
 using Evribex.Core.Crypto;
-using Evribex.Core.Security;
-using Evribex.Core.Security.Transport;
 using Evribex.Storage.Caching;
-using Evribex.Core.Configuration;
 using Evribex.Core.Abstractions;
 using Evribex.Security;
 using Evribex.Security.Auth;
 using Evribex.Server.Endpoints;
 using Evribex.Server.Services;
-using Evribex.Server.Infrastructure;
 
 namespace Evribex.Server.Endpoints;
 

@@ -9,7 +9,6 @@ using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Auth;
 using Evribex.Protocols.Delivery;
-using Evribex.Server.Security;
 using Evribex.Server.Services;
 using Evribex.Storage.Delivery;
 

@@ -1076,7 +1076,7 @@ public static partial class FileStorageEndpoints
         return list;
     }
 
-    private static async Task CollectFilesAsync(FileStorageService files, Principal actor, Guid space, Evribex.Core.Abstractions.FileNode node, List<Evribex.Core.Abstractions.FileNode> into, CancellationToken ct)
+    private static async Task CollectFilesAsync(FileStorageService files, Principal actor, Guid space, Evribex.Core.Domain.FileNode node, List<Evribex.Core.Domain.FileNode> into, CancellationToken ct)
     {
         // Folders are flattened into their files; folder nodes themselves are never added.
         if (!node.IsFolder) { into.Add(node); return; }

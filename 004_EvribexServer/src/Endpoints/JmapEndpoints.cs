@@ -10,7 +10,6 @@ using Evribex.Protocols.Jmap;
 using Evribex.Protocols.Smtp;
 using Evribex.Security.Auth;
 using Evribex.Security.Webmail;
-using Evribex.Server.Infrastructure;
 using Evribex.Server.Jmap;
 using Evribex.Server.Services;
 

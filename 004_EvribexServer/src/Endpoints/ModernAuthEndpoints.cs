@@ -7,7 +7,6 @@ using Evribex.Core.Events;
 using Evribex.Security.Auth;
 using Evribex.Server.Auth;
 using Evribex.Server.Localization;
-using Evribex.Server.Models;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Identity;
 

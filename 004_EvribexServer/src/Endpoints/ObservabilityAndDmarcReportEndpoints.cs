@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Diagnostics;
 using Evribex.Security.Auth;
-using Evribex.Security.Policy;
 using Evribex.Server.Services;
 using Evribex.Storage.Caching;
 using Evribex.Security.Spam;

@@ -5,7 +5,6 @@ using Evribex.Core.Domain;
 using Evribex.Security.Auth;
 using System.Security.Cryptography;
 using Evribex.Server.Auth;
-using Evribex.Server.Security;
 using Evribex.Server.Services;
 using Evribex.Server.Services.Support;
 using Evribex.Storage.Support;

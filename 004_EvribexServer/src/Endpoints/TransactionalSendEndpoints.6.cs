@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc;
 using MimeKit;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Protocols.Dns;
 using Evribex.Protocols.Delivery;
 using Evribex.Protocols.Smtp;
 using Evribex.Server.Services;

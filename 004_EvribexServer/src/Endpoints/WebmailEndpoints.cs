@@ -7,7 +7,6 @@ using Microsoft.Extensions.Options;
 using MimeKit;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Smtp;
-using Evribex.Server.Infrastructure;
 using Evribex.Server.Services;
 using Evribex.Storage;
 using Npgsql;
