@@ -420,49 +420,4 @@ public sealed partial class DataBackupService
     }
 
     public long LastRunDatabaseRowsRead { get; private set; }
-
-    private static string ScopeSql(DatabaseSnapshot db, string table, string[] columns,
-                                   ResolvedScope scope, int maxInlineIds)
-    {
-        string? Col(string table, string column)
-            => table.Equals("tenants", StringComparison.OrdinalIgnoreCase) && column.Equals("Id", StringComparison.OrdinalIgnoreCase)
-                ? "id" : columns.FirstOrDefault(c => c.Equals(column, StringComparison.OrdinalIgnoreCase));
-        string? c;
-        switch (table.ToLowerInvariant())
-        {
-            case "tenants":
-                if ((c = Col(table, "id")) is null) return null;
-                return Clause(c, scope.Tenants);
-            case "domains":
-                if ((c = Col(table, "id")) is null) return null;
-                return Clause(c, scope.Domains);
-            case "principals":
-                if ((c = Col(table, "id")) is null) return null;
-                // For a domain scope with more principals than fit inline, principals are filtered
-                // by their domain column when that column exists.
-                if (scope.Scope.Kind == "domains" && scope.Principals.Count > maxInlineIds
-                    && Col(table, "domain_id") is { } dc) return Clause(dc, scope.Domains);
-                return Clause(c, scope.Principals);
-            case "file_spaces": return Scoped(Col(table, "owner_principal_id"), scope.AccessibleFileSpaceSql);
-            case "blobs":
-                if (!scope.BlobRefsWithoutSql && Col(table, "sha256_hex") is { } sha)
-                    return scope.BlobRefQueries.Count == 0 ? "1 = 0"
-                        : string.Join(" OR ", scope.BlobRefQueries.Select(q => sha
-                            + " IN (" + q.Replace("{c}", Qi(sha)) + ")"));
-                return null;
-        }
-        // Tables outside the named cases are scoped by the first matching column in this order. A
-        // table with none of these columns returns null.
-        if (Col(table, "space_id") is { } s) return Scoped(s, scope.FileSpaceFilterSql);
-        if (Col(table, "node_id") is { } msg) return Scoped(msg, scope.MessageFilterSql);
-        if (Col(table, "principal_id") is { } p) return Scoped(p, scope.AccessibleFileSpaceSql);
-        if (Col(table, "list_principal_id") is { } lp) return Scoped(lp, scope.AccessibleFileSpaceSql);
-        return null;
-
-        static string Clause(string column, StringCollector<Guid> ids)
-            => $"{Qi(column)} IN (SELECT id FROM _scope)";
-        string Scoped(string fileSpaceColumn, Func<string, string?> filter)
-            => $"{Qi(fileSpaceColumn)} IN (SELECT {{FS}} FROM _scope)".Replace("{FS}", "id")
-               + " AND " + ParseFilter(filter(fileSpaceColumn)!);
-    }
 }

@@ -15,6 +15,14 @@ public sealed partial class FileStorageService
     {
         if (node.IsFolder)
             throw new FileStorageException(FileErrorCode.IsAFolder, "Ein Ordner hat keinen Inhalt.");
+        // Eingebundenes externes Laufwerk: Inhalt über die Einbindung, mit den Rechten der Bereichsmitglieder.
+        if (_externalMounts is not null && _externalMounts.TryGetMount(node.SpaceId, out var extMount))
+        {
+            var kSpace = await _store.GetSpaceAsync(node.SpaceId, ct).ConfigureAwait(false)
+                ?? throw new FileStorageException(FileErrorCode.NotFound, "Der Dateibereich wurde nicht gefunden.");
+            Require(await TeamRightsAsync(actor, kSpace, ct).ConfigureAwait(false), FileRights.Read, "Kein Lesezugriff auf diese Datei.");
+            return await _externalMounts.OpenReadAsync(extMount, actor, node.Path, ct).ConfigureAwait(false);
+        }
         var space = await _store.GetSpaceAsync(node.SpaceId, ct).ConfigureAwait(false)
             ?? throw new FileStorageException(FileErrorCode.NotFound, "Der Dateibereich wurde nicht gefunden.");
         var current = await _store.GetNodeAsync(node.Id, ct).ConfigureAwait(false);
