@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Smtp;
-using Evribex.Security.Policies;
 using Evribex.Server.Services.Crypto;
 using System;
 using System.Collections.Generic;
@@ -206,7 +205,7 @@ internal sealed class ServiceProviderDlpApprovalDispatcher : IDlpApprovalDispatc
         _logger = logger;
     }
 
-    public async Task<(bool Success, string? ErrorCode)> ReleaseApprovedMessageAsync(
+    public async Task<(bool Ok, string? Error)> ReleaseApprovedMessageAsync(
         DlpPendingApproval approval,
         byte[] decryptedMimeBytes,
         CancellationToken ct = default)
