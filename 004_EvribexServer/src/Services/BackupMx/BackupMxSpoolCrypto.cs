@@ -1,0 +1,63 @@
+using System.Security.Cryptography;
+using Microsoft.Extensions.Logging;
+
+namespace Evribex.Server.Services.BackupMx;
+
+/// <summary>
+/// Encryption at rest of the Backup-MX outage spool: each held message is one file, sealed with
+/// AES-256-GCM under a key derived from the server keyring, so a copied spool directory reveals
+/// no mail. File layout: "EVXS1" magic, 12-byte nonce, 16-byte tag, ciphertext.
+/// </summary>
+public sealed class BackupMxSpoolCrypto
+{
+    private const string KeyPurpose = "backupmx:spool";
+    private static readonly byte[] Magic = "EVXS1"u8.ToArray();
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
+
+    private readonly ServerSecretKeyring _keyring;
+    private readonly ILogger<BackupMxSpoolCrypto> _logger;
+
+    public BackupMxSpoolCrypto(ServerSecretKeyring keyring, ILogger<BackupMxSpoolCrypto> logger)
+    {
+        _keyring = keyring;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Decrypts a spool file into memory. Throws CryptographicException when the file was altered,
+    /// is not a spool file, or its plaintext does not match the hash recorded at intake.
+    /// </summary>
+    public async Task<Stream> OpenDecryptedAsync(string encryptedBlobPath, string plainSha256Hex, CancellationToken ct = default)
+    {
+        var data = await File.ReadAllBytesAsync(encryptedBlobPath, ct).ConfigureAwait(false);
+        var header = Magic.Length + NonceSize + TagSize;
+        if (data.Length < header || !data.AsSpan(0, Magic.Length).SequenceEqual(Magic))
+            throw new CryptographicException("Not a Backup-MX spool file.");
+        var key = await _keyring.DeriveKeyAsync(KeyPurpose, ct).ConfigureAwait(false);
+        var plain = new byte[data.Length - header];
+        using (var aes = new AesGcm(key, TagSize))
+        {
+            aes.Decrypt(data.AsSpan(Magic.Length, NonceSize), data.AsSpan(header),
+                data.AsSpan(Magic.Length + NonceSize, TagSize), plain);
+        }
+        if (!string.IsNullOrEmpty(plainSha256Hex)
+            && !string.Equals(Convert.ToHexStringLower(SHA256.HashData(plain)), plainSha256Hex, StringComparison.OrdinalIgnoreCase))
+            throw new CryptographicException("Backup-MX spool file does not match its recorded hash.");
+        return new MemoryStream(plain, writable: false);
+    }
+
+    /// <summary>Removes a spool file; a missing file is fine, other failures are only logged.</summary>
+    public void DeleteSpoolBlob(string? encryptedBlobPath)
+    {
+        if (string.IsNullOrWhiteSpace(encryptedBlobPath)) return;
+        try
+        {
+            File.Delete(encryptedBlobPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning("Backup-MX spool file {Path} could not be deleted: {Error}", encryptedBlobPath, ex.Message);
+        }
+    }
+}
