@@ -24,6 +24,25 @@ public sealed class BackupMxSpoolCrypto
         _logger = logger;
     }
 
+    /// <summary>Seals a message into a new spool file under <paramref name="directory"/>; returns its path.</summary>
+    public async Task<string> WriteEncryptedAsync(string directory, ReadOnlyMemory<byte> plain, CancellationToken ct = default)
+    {
+        Directory.CreateDirectory(directory);
+        var key = await _keyring.DeriveKeyAsync(KeyPurpose, ct).ConfigureAwait(false);
+        var output = new byte[Magic.Length + NonceSize + TagSize + plain.Length];
+        Magic.CopyTo(output, 0);
+        var nonce = output.AsSpan(Magic.Length, NonceSize);
+        RandomNumberGenerator.Fill(nonce);
+        using (var aes = new AesGcm(key, TagSize))
+        {
+            aes.Encrypt(nonce, plain.Span, output.AsSpan(Magic.Length + NonceSize + TagSize),
+                output.AsSpan(Magic.Length + NonceSize, TagSize));
+        }
+        var path = Path.Combine(directory, Guid.CreateVersion7().ToString("N") + ".evxs");
+        await File.WriteAllBytesAsync(path, output, ct).ConfigureAwait(false);
+        return path;
+    }
+
     /// <summary>
     /// Decrypts a spool file into memory. Throws CryptographicException when the file was altered,
     /// is not a spool file, or its plaintext does not match the hash recorded at intake.
