@@ -768,8 +768,8 @@ public static class ConversationEndpoints
             To: meta.ToAddresses,
             Cc: meta.CcAddresses,
             Subject: meta.Subject,
-            Received: meta.InternalDateUtc,
-            Body: body,
+            DateUtc: meta.InternalDateUtc,
+            BodyText: body,
             Attachments: attachments
         );
     }
