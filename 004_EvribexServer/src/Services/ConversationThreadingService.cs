@@ -12,149 +12,128 @@ namespace Evribex.Server.Services;
 public sealed record ConversationGroup(string ConversationId, IReadOnlyList<MailMessageMeta> Messages);
 
 /// <summary>
-/// Groups messages into conversations. Messages are linked through their Message-ID, In-Reply-To
-/// and References headers (read once per stored blob and kept); a reply whose headers link to no
-/// listed message joins the conversation with the same subject without reply prefixes.
+/// Groups messages into conversations for the webmail's conversation view and the AI assistant:
+/// messages are joined through Message-ID, In-Reply-To and References (read from the stored
+/// message headers), and a reply without usable references joins the conversation whose
+/// subject it answers. Conversations come newest first.
 /// </summary>
-public sealed partial class ConversationThreadingService
+public sealed class ConversationThreadingService(IBlobStore blobs)
 {
-    private const int HeaderCacheLimit = 50_000;
+    private const int MaxCachedHeaders = 50_000;
 
-    private readonly IBlobStore _blobs;
-    private readonly ILogger<ConversationThreadingService> _logger;
-    private readonly ConcurrentDictionary<string, ThreadHeaders> _headers = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Strips a whole run of reply/forward prefixes, each optionally with a bracketed count: "Re:
+    /// AW[2]: Fwd: Hello" becomes "Hello".
+    /// </summary>
+    private static readonly Regex ReplyPrefixes = new(
+        "^\\s*(?:(?:re|aw|fwd|fw|wg)\\s*(?:\\[\\d+\\])?\\s*:\\s*)+",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private sealed record ThreadHeaders(string? InReplyTo, IReadOnlyList<string> References);
+    // Threading headers per stored content (the blob hash), so a folder is parsed once.
+    private readonly ConcurrentDictionary<string, (string? InReplyTo, string[] References)> _headers = new(StringComparer.Ordinal);
 
-    public ConversationThreadingService(IBlobStore blobs, ILogger<ConversationThreadingService> logger)
-    {
-        _blobs = blobs;
-        _logger = logger;
-    }
+    /// <summary>The subject without its reply/forward prefixes, trimmed.</summary>
+    public static string StripReplyPrefixes(string? subject) =>
+        ReplyPrefixes.Replace(subject ?? string.Empty, string.Empty).Trim();
 
-    /// <summary>The subject without leading reply and forward prefixes (Re:, AW:, Fwd:, WG:, …) and list tags.</summary>
-    public static string StripReplyPrefixes(string? subject)
-    {
-        var s = (subject ?? string.Empty).Trim();
-        while (true)
-        {
-            var m = ReplyPrefix().Match(s);
-            if (!m.Success || m.Length == 0) break;
-            s = s[m.Length..].TrimStart();
-        }
-        return s;
-    }
-
-    [GeneratedRegex(@"^(?:(?:re|aw|antw|fw|fwd|wg|tr|sv|vs|rif|r)(?:\[\d+\])?\s*:|\[[^\]]{1,40}\])\s*", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex ReplyPrefix();
-
-    /// <summary>Every input message lands in exactly one group; groups come newest activity first.</summary>
+    /// <summary>Every input message lands in exactly one conversation.</summary>
     public async Task<IReadOnlyList<ConversationGroup>> BuildAsync(IReadOnlyList<MailMessageMeta> messages, CancellationToken ct)
     {
         var parent = new Dictionary<Guid, Guid>();
         Guid Find(Guid x)
         {
-            while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; }
+            while (parent[x] != x) x = parent[x] = parent[parent[x]];
             return x;
         }
         void Union(Guid a, Guid b)
         {
-            var ra = Find(a); var rb = Find(b);
+            var ra = Find(a);
+            var rb = Find(b);
             if (ra != rb) parent[ra] = rb;
         }
+        foreach (var m in messages) parent[m.Id] = m.Id;
 
         var byMessageId = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
         foreach (var m in messages)
         {
-            parent[m.Id] = m.Id;
             var mid = NormalizeId(m.MessageIdHeader);
-            if (mid is null) continue;
-            // Copies of one message (sent and received, or in two folders) share a conversation.
-            if (byMessageId.TryGetValue(mid, out var same)) Union(m.Id, same);
+            if (mid.Length == 0) continue;
+            if (byMessageId.TryGetValue(mid, out var other)) Union(m.Id, other);
             else byMessageId[mid] = m.Id;
         }
 
         var linked = new HashSet<Guid>();
         foreach (var m in messages)
         {
-            var headers = await GetHeadersAsync(m, ct).ConfigureAwait(false);
-            foreach (var reference in headers.References.Append(headers.InReplyTo))
+            var (inReplyTo, references) = await HeadersAsync(m, ct).ConfigureAwait(false);
+            foreach (var id in references.Append(inReplyTo ?? string.Empty))
             {
-                var id = NormalizeId(reference);
-                if (id is not null && byMessageId.TryGetValue(id, out var other) && other != m.Id)
+                if (id.Length > 0 && byMessageId.TryGetValue(id, out var target) && target != m.Id)
                 {
-                    Union(m.Id, other);
+                    Union(m.Id, target);
                     linked.Add(m.Id);
                 }
             }
         }
 
-        // Replies whose headers reach no listed message join by subject.
-        var bySubject = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-        foreach (var m in messages.OrderBy(m => m.InternalDateUtc))
+        // A reply that found no referenced message joins the earliest message with its base
+        // subject, so clients that drop References still thread.
+        var firstBySubject = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        foreach (var m in messages.OrderBy(x => x.InternalDateUtc))
         {
-            var baseSubject = StripReplyPrefixes(m.Subject);
-            if (baseSubject.Length == 0) continue;
-            var isReply = !string.Equals(baseSubject, (m.Subject ?? string.Empty).Trim(), StringComparison.Ordinal);
-            if (bySubject.TryGetValue(baseSubject, out var first))
-            {
-                if (isReply && !linked.Contains(m.Id)) Union(m.Id, first);
-            }
-            else
-            {
-                bySubject[baseSubject] = m.Id;
-            }
+            var subject = m.Subject ?? string.Empty;
+            var stripped = StripReplyPrefixes(subject);
+            if (stripped.Length == 0) continue;
+            bool isReply = stripped.Length != subject.Trim().Length;
+            if (isReply && !linked.Contains(m.Id) && firstBySubject.TryGetValue(stripped, out var root))
+                Union(m.Id, root);
+            firstBySubject.TryAdd(stripped, m.Id);
         }
 
         return messages
             .GroupBy(m => Find(m.Id))
             .Select(g =>
             {
-                var ordered = g.OrderBy(m => m.InternalDateUtc).ThenBy(m => m.Id).ToArray();
-                return new ConversationGroup(ConversationIdFor(ordered[0]), ordered);
+                var ordered = g.OrderBy(m => m.InternalDateUtc).ThenBy(m => m.Id).ToList();
+                return new ConversationGroup(ConversationIdOf(ordered[0]), ordered);
             })
             .OrderByDescending(g => g.Messages[^1].InternalDateUtc)
-            .ToArray();
+            .ToList();
     }
 
-    private async Task<ThreadHeaders> GetHeadersAsync(MailMessageMeta m, CancellationToken ct)
+    private async Task<(string? InReplyTo, string[] References)> HeadersAsync(MailMessageMeta m, CancellationToken ct)
     {
-        if (string.IsNullOrEmpty(m.BlobSha256Hex)) return new ThreadHeaders(null, []);
-        if (_headers.TryGetValue(m.BlobSha256Hex, out var known)) return known;
-        ThreadHeaders headers;
+        if (string.IsNullOrEmpty(m.BlobSha256Hex)) return (null, []);
+        if (_headers.TryGetValue(m.BlobSha256Hex, out var cached)) return cached;
+        (string? InReplyTo, string[] References) result = (null, []);
         try
         {
-            await using var stream = await _blobs.OpenReadAsync(m.BlobSha256Hex, ct).ConfigureAwait(false);
-            var list = await HeaderList.LoadAsync(stream, ct).ConfigureAwait(false);
-            var references = list[HeaderId.References] is { } refs
-                ? MimeKit.Utils.MimeUtils.EnumerateReferences(refs).ToArray()
-                : Array.Empty<string>();
-            var inReplyTo = list[HeaderId.InReplyTo] is { } irt
-                ? MimeKit.Utils.MimeUtils.EnumerateReferences(irt).FirstOrDefault()
-                : null;
-            headers = new ThreadHeaders(inReplyTo, references);
+            await using var stream = await blobs.OpenReadAsync(m.BlobSha256Hex, ct).ConfigureAwait(false);
+            var headers = await HeaderList.LoadAsync(stream, ct).ConfigureAwait(false);
+            var inReplyTo = NormalizeId(headers[HeaderId.InReplyTo]);
+            var references = (headers[HeaderId.References] ?? string.Empty)
+                .Split([' ', '\t', '\r', '\n', ','], StringSplitOptions.RemoveEmptyEntries)
+                .Select(NormalizeId)
+                .Where(s => s.Length > 0)
+                .ToArray();
+            result = (inReplyTo.Length == 0 ? null : inReplyTo, references);
         }
-        catch (Exception ex) when (ex is IOException or FormatException or ParseException or FileNotFoundException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or FormatException or FileNotFoundException or InvalidOperationException)
         {
-            _logger.LogDebug(ex, "Thread headers of {Blob} unreadable.", m.BlobSha256Hex);
-            headers = new ThreadHeaders(null, []);
+            // An unreadable copy threads by Message-ID and subject only.
         }
-        if (_headers.Count >= HeaderCacheLimit) _headers.Clear();
-        _headers[m.BlobSha256Hex] = headers;
-        return headers;
+        if (_headers.Count >= MaxCachedHeaders) _headers.Clear();
+        _headers[m.BlobSha256Hex] = result;
+        return result;
     }
 
-    private static string? NormalizeId(string? raw)
-    {
-        if (string.IsNullOrWhiteSpace(raw)) return null;
-        var s = raw.Trim().Trim('<', '>').Trim();
-        return s.Length == 0 ? null : s;
-    }
+    private static string NormalizeId(string? raw) => (raw ?? string.Empty).Trim().Trim('<', '>').Trim();
 
-    /// <summary>A stable id from the first message's Message-ID (its store id when it has none).</summary>
-    private static string ConversationIdFor(MailMessageMeta first)
+    /// <summary>16 hex digits of SHA-256 over the first message's Message-ID (or its store id when it has none).</summary>
+    private static string ConversationIdOf(MailMessageMeta first)
     {
-        var seed = NormalizeId(first.MessageIdHeader) ?? first.Id.ToString("N");
-        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(seed.ToLowerInvariant())))[..24];
+        var key = NormalizeId(first.MessageIdHeader);
+        if (key.Length == 0) key = first.Id.ToString("N");
+        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16];
     }
 }
