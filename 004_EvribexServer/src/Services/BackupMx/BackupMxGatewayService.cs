@@ -1,10 +1,8 @@
 using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using MimeKit;
 using Evribex.Core.Abstractions;
-using Evribex.Storage;
 using Evribex.Storage.BackupMx;
 
 namespace Evribex.Server.Services.BackupMx;
@@ -21,19 +19,19 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
     private readonly IBackupMxStore _store;
     private readonly BackupMxSpoolCrypto _spoolCrypto;
     private readonly BackupMxDrainWorker _drainWorker;
-    private readonly string _spoolRoot;
+    private readonly BackupMxContinuityService? _continuity;
     private readonly TimeProvider _time;
     private readonly ILogger<BackupMxGatewayService> _logger;
 
     public BackupMxGatewayService(BackupMxDirectoryCache directory, IBackupMxStore store, BackupMxSpoolCrypto spoolCrypto,
-        BackupMxDrainWorker drainWorker, IOptions<StorageOptions> storage, ILogger<BackupMxGatewayService> logger,
-        TimeProvider? timeProvider = null)
+        BackupMxDrainWorker drainWorker, ILogger<BackupMxGatewayService> logger,
+        BackupMxContinuityService? continuity = null, TimeProvider? timeProvider = null)
     {
+        _continuity = continuity;
         _directory = directory;
         _store = store;
         _spoolCrypto = spoolCrypto;
         _drainWorker = drainWorker;
-        _spoolRoot = Path.Combine(storage.Value.DataDirectory, "backupmx-spool");
         _time = timeProvider ?? TimeProvider.System;
         _logger = logger;
     }
@@ -56,6 +54,20 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
             raw = buffer.ToArray();
         }
 
+        // A journal report from Microsoft 365 (continuity) goes into the shadow mailboxes, not to
+        // the queue towards Microsoft 365.
+        var journal = request.Recipients
+            .Where(r => BackupMxContinuityService.TryExtractJournalToken(BackupMxDirectoryCache.NormalizeBareAddress(r), out _)).ToList();
+        if (journal.Count > 0)
+        {
+            if (_continuity is null)
+                return new BackupMxIngestResult(451, "4.3.0", "Continuity journal intake is not available, try again later");
+            await _continuity.DeliverJournalAsync(domain.DomainId, raw, cancellationToken).ConfigureAwait(false);
+            if (journal.Count == request.Recipients.Count)
+                return new BackupMxIngestResult(250, "2.0.0", $"Journal report filed for {domain.DomainName}");
+            request = request with { Recipients = request.Recipients.Except(journal).ToList() };
+        }
+
         // Only the header block is read, for the queue listing and the alerts.
         HeaderList headers;
         try
@@ -73,8 +85,7 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
         string spoolPath;
         try
         {
-            spoolPath = await _spoolCrypto.WriteEncryptedAsync(Path.Combine(_spoolRoot, domain.DomainId.ToString("N")), raw, cancellationToken)
-                .ConfigureAwait(false);
+            spoolPath = await _spoolCrypto.WriteEncryptedAsync(domain.DomainId, raw, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -167,7 +167,7 @@ public sealed class BackupMxGraphSyncService : BackgroundService
                 return await FailAsync(domain, "The app registration's secret or certificate is missing.", nowUtc, ct).ConfigureAwait(false);
 
             using var http = _httpFactory.CreateClient("evribex-backup-mx-graph");
-            var graphBase = (_options.GraphBaseUrlOverride?.ToString() ?? "https://graph.microsoft.com/v1.0/").TrimEnd('/');
+            var graphBase = GraphBase;
             var token = await AcquireTokenAsync(http, domain, credentials, graphBase, ct).ConfigureAwait(false);
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
@@ -256,6 +256,31 @@ public sealed class BackupMxGraphSyncService : BackgroundService
                                        or InvalidOperationException or FormatException or TaskCanceledException)
         {
             return await FailAsync(domain, ex.Message, nowUtc, ct).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>The Graph API base (v1.0) without a trailing slash.</summary>
+    public string GraphBase => (_options.GraphBaseUrlOverride?.ToString() ?? "https://graph.microsoft.com/v1.0/").TrimEnd('/');
+
+    /// <summary>
+    /// An HttpClient signed in to the domain's Microsoft 365 tenant with its app registration.
+    /// Throws InvalidOperationException when no credentials are stored.
+    /// </summary>
+    public async Task<HttpClient> CreateGraphClientAsync(BackupMxDomain domain, CancellationToken ct)
+    {
+        var credentials = (domain.SecretSourceId is { } secretId ? await LoadCredentialsAsync(secretId, ct).ConfigureAwait(false) : null)
+            ?? throw new InvalidOperationException("The app registration's secret or certificate is missing.");
+        var http = _httpFactory.CreateClient("evribex-backup-mx-graph");
+        try
+        {
+            var token = await AcquireTokenAsync(http, domain, credentials, GraphBase, ct).ConfigureAwait(false);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return http;
+        }
+        catch
+        {
+            http.Dispose();
+            throw;
         }
     }
 

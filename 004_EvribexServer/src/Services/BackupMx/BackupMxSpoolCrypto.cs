@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using Evribex.Storage;
 
 namespace Evribex.Server.Services.BackupMx;
 
@@ -16,17 +18,37 @@ public sealed class BackupMxSpoolCrypto
     private const int TagSize = 16;
 
     private readonly ServerSecretKeyring _keyring;
+    private readonly string _spoolRoot;
     private readonly ILogger<BackupMxSpoolCrypto> _logger;
 
-    public BackupMxSpoolCrypto(ServerSecretKeyring keyring, ILogger<BackupMxSpoolCrypto> logger)
+    public BackupMxSpoolCrypto(ServerSecretKeyring keyring, IOptions<StorageOptions> storage, ILogger<BackupMxSpoolCrypto> logger)
     {
         _keyring = keyring;
+        _spoolRoot = Path.Combine(storage.Value.DataDirectory, "backupmx-spool");
         _logger = logger;
     }
 
-    /// <summary>Seals a message into a new spool file under <paramref name="directory"/>; returns its path.</summary>
-    public async Task<string> WriteEncryptedAsync(string directory, ReadOnlyMemory<byte> plain, CancellationToken ct = default)
+    /// <summary>One spool directory per protected domain.</summary>
+    private string DomainSpoolDirectory(Guid domainId) => Path.Combine(_spoolRoot, domainId.ToString("N"));
+
+    /// <summary>Removes every held message of a domain (when the domain is deleted).</summary>
+    public void DeleteDomainSpoolDirectory(Guid domainId)
     {
+        var dir = DomainSpoolDirectory(domainId);
+        try
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning("Backup-MX spool directory {Path} could not be deleted: {Error}", dir, ex.Message);
+        }
+    }
+
+    /// <summary>Seals a message into a new spool file of the domain; returns its path.</summary>
+    public async Task<string> WriteEncryptedAsync(Guid domainId, ReadOnlyMemory<byte> plain, CancellationToken ct = default)
+    {
+        var directory = DomainSpoolDirectory(domainId);
         Directory.CreateDirectory(directory);
         var key = await _keyring.DeriveKeyAsync(KeyPurpose, ct).ConfigureAwait(false);
         var output = new byte[Magic.Length + NonceSize + TagSize + plain.Length];
