@@ -37,9 +37,9 @@ public sealed class AdminTelemetryHub : Hub
         }
 
         var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(ctx, _authService, _mailStore, Context.ConnectionAborted);
-        // Only Admin and SuperAdmin roles may connect. Everyone else, and unauthenticated callers,
-        // are aborted.
-        if (principal is null || principal.Role is not (AdminRole.Admin or AdminRole.SuperAdmin))
+        // Only tenant admins and server admins may connect. Everyone else, and unauthenticated
+        // callers, are aborted.
+        if (principal is null || principal.Role is not (AdminRole.TenantAdmin or AdminRole.ServerAdmin))
         {
             Context.Abort();
             return;
@@ -47,9 +47,9 @@ public sealed class AdminTelemetryHub : Hub
 
         // Every admin connection joins "admins".
         await Groups.AddToGroupAsync(Context.ConnectionId, AdminsGroup, Context.ConnectionAborted);
-        // SuperAdmins also join "server-admins" and no tenant group. Admins join only their own
-        // tenant's group.
-        if (principal.Role is AdminRole.SuperAdmin)
+        // Server admins also join "server-admins" and no tenant group. Tenant admins join only
+        // their own tenant's group.
+        if (principal.Role is AdminRole.ServerAdmin)
         {
             await Groups.AddToGroupAsync(Context.ConnectionId, ServerAdminsGroup, Context.ConnectionAborted);
         }
