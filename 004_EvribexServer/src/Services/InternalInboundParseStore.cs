@@ -1,4 +1,4 @@
-using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 
 namespace Evribex.Server.Services;
 
@@ -17,7 +17,7 @@ public sealed class InboundParseRoute
     public string DomainName { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string RecipientPattern { get; set; } = string.Empty;
-    public InboundParseMatchMode Mode { get; set; } = InboundParseMatchMode.Exact;
+    public InboundParseMatchMode Mode { get; set; } = InboundParseMatchMode.WebhookOnly;
     public string WebhookUrl { get; set; } = string.Empty;
     public string SecretProtected { get; set; } = string.Empty;
     /// <summary>

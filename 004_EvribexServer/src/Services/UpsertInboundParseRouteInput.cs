@@ -1,4 +1,4 @@
-using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 
 namespace Evribex.Server.Services;
 
