@@ -116,9 +116,9 @@ public static class ComplianceArchiveEndpoints
                 if (!string.IsNullOrWhiteSpace(q) || !string.IsNullOrWhiteSpace(from) || !string.IsNullOrWhiteSpace(to))
                 {
                     var hits = await searchEngine.SearchAsync(new SearchQuery(
-                        PrincipalId: principal.Id, MailboxId: null, QueryText: q,
-                        FromAddress: from, ToAddress: to, Subject: null, FolderName: null,
-                        DateFromUtc: null, DateToUtc: null, MinSize: null, MaxSize: null,
+                        PrincipalId: principal.Id, MailboxId: null, Text: q,
+                        From: from, To: to, Subject: null,
+                        SinceUtc: null, BeforeUtc: null, MinSizeBytes: null, MaxSizeBytes: null,
                         Limit: take - results.Count, Offset: 0), ct);
                     foreach (var hit in hits)
                     {

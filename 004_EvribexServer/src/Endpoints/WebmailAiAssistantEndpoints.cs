@@ -386,11 +386,11 @@ public static class WebmailAiAssistantEndpoints
             var hits = await search.SearchAsync(new SearchQuery(
                 PrincipalId: searchOwner,
                 MailboxId: mailboxScope,
-                QueryText: queryText,
-                FromAddress: plan.FromHint,
-                SubjectHint: plan.SubjectHint,
-                SentAfterUtc: plan.DateFromUtc?.ToUniversalTime(),
-                SentBeforeUtc: plan.DateToUtc?.ToUniversalTime(),
+                Text: queryText,
+                From: plan.FromHint,
+                Subject: plan.SubjectHint,
+                SinceUtc: plan.DateFromUtc?.ToUniversalTime(),
+                BeforeUtc: plan.DateToUtc?.ToUniversalTime(),
                 Limit: plan.HasAttachment is null ? Math.Max(maxResults * 2, 100) : 400,
                 Offset: 0), ct);
 
