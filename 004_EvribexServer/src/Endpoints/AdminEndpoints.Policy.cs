@@ -77,8 +77,8 @@ public static partial class AdminEndpoints
             if (guardResult is not null) return guardResult;
 
             // Nur-Permit-Ausnahmen dürfen relayen, und nur für einen LAN-nahen Bereich (/16 bzw. /48 oder enger).
-            if ((rule.Permissions & (SecurityRulePermissions.AdditionalRelayForLocal |
-                                     SecurityRulePermissions.AdditionalRelayForAuth)) != 0)
+            if ((rule.Permissions & (SecurityPermissionFlags.Submission |
+                                     SecurityPermissionFlags.Relay)) != 0)
             {
                 if (rule.Action != SecurityAction.Allow)
                 {

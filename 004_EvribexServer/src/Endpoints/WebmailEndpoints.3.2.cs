@@ -16,14 +16,14 @@ public static partial class WebmailEndpoints
 {
     public static async Task<IResult> Attachment(Guid messageId, int index, string? cdr, HttpContext http, IMailStore store, IBlobStore blobStore, WebAuthnAndStepUpService auth, SharingService sharing, ActiveSpamDefenseRuntimeService activeDefense, CancellationToken ct)
     {
-        var authResult = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct); if (authResult.Principal is null) return Results.Unauthorized();
+        var authResult = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct); if (authResult.Item1 is null) return Results.Unauthorized();
         var m = await store.GetMessageByIdAsync(messageId, ct); if (m is null) return Results.NotFound();
-        var ownerDeny = await MailboxAccessGuard.DenyAsync(sharing, store, authResult.Principal, m.PrincipalId, m.MailboxId, SharePermissions.Read, ct); if (ownerDeny is { }) return ownerDeny;
+        var ownerDeny = await MailboxAccessGuard.DenyAsync(sharing, store, authResult.Item1, m.PrincipalId, m.MailboxId, SharePermissions.Read, ct); if (ownerDeny is { }) return ownerDeny;
         await using var blob = await blobStore.OpenReadAsync(m.BlobSha256Hex, ct);
         if (blob is null) return Results.NotFound();
         var msg = await MimeMessage.LoadAsync(blob, ct);
         var alreadyAtRest = MailboxAtRestEncryptor.IsAlreadyEncrypted(msg);
-        await Evribex.Server.Services.Crypto.MailCryptoReadHook.UnwrapAsync(http, authResult.Principal, m, msg, ct, true);
+        await Evribex.Server.Services.Crypto.MailCryptoReadHook.UnwrapAsync(http, authResult.Item1, m, msg, ct, true);
         // The decision uses the at-rest flag captured before unwrapping, or a no-store header the
         // unwrap hook may have set; either way the decrypted content must not be cached, so the
         // ETag path below is skipped.
@@ -45,7 +45,7 @@ public static partial class WebmailEndpoints
         // Out-of-range index, non-leaf parts and parts without content all return 404, never 500.
         if (index < 0 || index >= atts.Count || atts[index] is not MimePart part || part.Content is null) return Results.NotFound();
         var fileName = part.ContentDisposition?.FileName ?? part.ContentType.Name ?? $"attachment-{index}.bin";
-        var policy = activeDefense.ResolveForAccount(authResult.Principal);
+        var policy = activeDefense.ResolveForAccount(authResult.Item1);
         // Only "1", "true" or "yes" (case-insensitive) count as an explicit request; a null or
         // other value leaves the decision to account policy.
         var explicitDisarm = cdr is "1" || string.Equals(cdr, "true", StringComparison.OrdinalIgnoreCase) || string.Equals(cdr, "yes", StringComparison.OrdinalIgnoreCase);
@@ -97,9 +97,9 @@ public static partial class WebmailEndpoints
 
     public static async Task<IResult> SendDraft(Guid draftId, bool? force, ComposeMailRequestDto? req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, LocalMailDeliveryAndComposeService delivery, CancellationToken ct)
     {
-        var authResult = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct); if (authResult.Principal is null) return Results.Unauthorized();
+        var authResult = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct); if (authResult.Item1 is null) return Results.Unauthorized();
         // A missing force flag counts as false.
-        var result = await delivery.SendDraftAsync(draftId, authResult.Principal, force == true, ct, http.TraceIdentifier);
+        var result = await delivery.SendDraftAsync(draftId, authResult.Item1, force == true, ct, http.TraceIdentifier);
         return result.Ok ? Results.Ok(result) : Results.BadRequest(result);
     }
 }

@@ -46,9 +46,9 @@ public static class WebmailMessageListEndpoints
             CancellationToken ct) =>
         {
             var auth2 = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (auth2.Principal is null)
+            if (auth2.Item1 is null)
                 return Results.Unauthorized();
-            var p = auth2.Principal;
+            var p = auth2.Item1;
 
             // A null or blank action becomes empty and fails the BulkActions check, so it gets the
             // same 400 as an unknown action.
