@@ -442,9 +442,7 @@ public static partial class BackupMxEndpoints
             if (txtRecords.Any(t => string.Equals(t.Trim(), expectedValue, StringComparison.Ordinal) || t.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(tok => string.Equals(tok, expectedValue, StringComparison.Ordinal))))
             {
                 // A TXT match wins and returns at once, so the MX check runs only when TXT fails.
-                domain.VerifiedAtUtc = DateTimeOffset.UtcNow;
-                domain.VerificationMethod = "dns_txt";
-                domain.UpdatedAtUtc = DateTimeOffset.UtcNow;
+                domain = domain with { VerifiedAtUtc = DateTimeOffset.UtcNow, VerificationMethod = "dns_txt", UpdatedAtUtc = DateTimeOffset.UtcNow };
                 await backupStore.UpsertDomainAsync(domain, ct);
                 
                 if (string.Equals(domain.Mode, "continuity", StringComparison.OrdinalIgnoreCase))
@@ -476,9 +474,7 @@ public static partial class BackupMxEndpoints
 
             if (mxMatch)
             {
-                domain.VerifiedAtUtc = DateTimeOffset.UtcNow;
-                domain.VerificationMethod = "dns_mx";
-                domain.UpdatedAtUtc = DateTimeOffset.UtcNow;
+                domain = domain with { VerifiedAtUtc = DateTimeOffset.UtcNow, VerificationMethod = "dns_mx", UpdatedAtUtc = DateTimeOffset.UtcNow };
                 await backupStore.UpsertDomainAsync(domain, ct);
                 
                 if (string.Equals(domain.Mode, "continuity", StringComparison.OrdinalIgnoreCase))
@@ -1146,6 +1142,80 @@ public static partial class BackupMxEndpoints
             !string.IsNullOrWhiteSpace(e) &&
             e.Trim().EndsWith("@" + domain.DomainName, StringComparison.OrdinalIgnoreCase));
     }
+
+    /// <summary>
+    /// Domain as the admin surface shows it: settings, verification with the expected TXT value
+    /// and MX host, health, sync state, queue figures and the drain worker's live numbers. The
+    /// alert webhook secret stays out; only whether one is set is shown.
+    /// </summary>
+    private static object ProjectDomain(BackupMxDomain d, string serverHost, BackupMxQueueSummary queue, BackupMxDrainRuntimeSnapshot runtime) => new
+    {
+        domainId = d.DomainId,
+        tenantId = d.TenantId,
+        domainName = d.DomainName,
+        mode = d.Mode,
+        enabled = d.Enabled,
+        verified = d.VerifiedAtUtc is not null,
+        verifiedAtUtc = d.VerifiedAtUtc,
+        verificationMethod = d.VerificationMethod,
+        verificationTxt = $"evribex-backup-mx={d.VerificationToken}",
+        expectedMxHost = serverHost,
+        targetHost = d.TargetHost,
+        targetPort = d.TargetPort,
+        allowCustomTargetHost = d.AllowCustomTargetHost,
+        m365Cloud = d.M365Cloud,
+        entraTenantId = d.EntraTenantId,
+        graphClientId = d.GraphClientId,
+        credentialType = d.CredentialType,
+        secretSourceId = d.SecretSourceId,
+        certificateThumbprint = d.CertificateThumbprint,
+        allowPlusAddressing = d.AllowPlusAddressing,
+        holdDays = d.HoldDays,
+        drainRatePerMin = d.DrainRatePerMin,
+        maxConcurrentConnections = d.MaxConcurrentConnections,
+        vipAddresses = d.VipAddresses,
+        alertEmails = d.AlertEmails,
+        alertWebhookUrl = d.AlertWebhookUrl,
+        hasAlertWebhookSecret = !string.IsNullOrEmpty(d.AlertWebhookSecretProtected),
+        circuitState = d.CircuitState,
+        circuitChangedAtUtc = d.CircuitChangedAtUtc,
+        consecutiveFailures = d.ConsecutiveFailures,
+        lastEopError = d.LastEopError,
+        lastCanaryAtUtc = d.LastCanaryAtUtc,
+        lastSelfTestAtUtc = d.LastSelfTestAtUtc,
+        lastSelfTestOk = d.LastSelfTestOk,
+        lastSelfTestSummary = d.LastSelfTestSummary,
+        lastSyncAtUtc = d.LastSyncAtUtc,
+        lastSyncOk = d.LastSyncOk,
+        lastSyncError = d.LastSyncError,
+        syncFrozen = d.SyncFrozen,
+        recipientCount = d.RecipientCount,
+        continuityEmergencyActive = d.ContinuityEmergencyActive,
+        continuityEmergencyActivatedAtUtc = d.ContinuityEmergencyActivatedAtUtc,
+        continuityAutoActivateMinutes = d.ContinuityAutoActivateMinutes,
+        shadowRetentionDays = d.ShadowRetentionDays,
+        continuityRequireMicrosoftIp = d.ContinuityRequireMicrosoftIp,
+        continuityDkimSelector = d.ContinuityDkimSelector,
+        createdAtUtc = d.CreatedAtUtc,
+        updatedAtUtc = d.UpdatedAtUtc,
+        queue = new
+        {
+            pendingCount = queue.PendingCount,
+            vipPendingCount = queue.VipPendingCount,
+            deferredCount = queue.DeferredCount,
+            deliveredLast24hCount = queue.DeliveredLast24hCount,
+            rejectedEopLast24hCount = queue.RejectedEopLast24hCount,
+            pendingBytes = queue.PendingBytes,
+            oldestPendingAgeSeconds = queue.OldestPendingAgeSeconds,
+        },
+        drain = new
+        {
+            currentRatePerMin = runtime.CurrentRatePerMin,
+            allowedConnections = runtime.AllowedConnections,
+            activeConnections = runtime.ActiveConnections,
+            nextCanaryAtUtc = runtime.NextCanaryAtUtc,
+        },
+    };
 
     private static object ProjectQueueItem(BackupMxQueueItem q) => new
     {

@@ -174,14 +174,17 @@ public static class EmailTrackingAndDomainsEndpoints
             var mdomain = new MailDomain { Id = Guid.CreateVersion7(), TenantId = c.TenantId, Name = name, IsActive = allowed, PostmasterAddress = postmaster };
             // Clamp the per-domain daily cap and generate both DKIM keypairs in dual mode
             // so the DNS record bundle is complete.
-            mdomain.OutboundDailyLimit = Math.Clamp(req.OutboundDailyLimit <= 0 ? 5000 : req.OutboundDailyLimit, 10, 1_000_000);
-            mdomain.DkimSigningMode = "dual";
+            mdomain = mdomain with
+            {
+                OutboundDailyLimit = Math.Clamp(req.OutboundDailyLimit <= 0 ? 5000 : req.OutboundDailyLimit, 10, 1_000_000),
+                DkimSigningMode = "dual",
+            };
             mdomain = DkimSignerService.EnsureDualDkimKeys(mdomain, out generatedDomainDkimKeys, "dual");
 
             // The domain is stored before tracking settings are applied, so
             // UpdateDomainTrackingAsync works against a persisted domain.
             await store.UpsertDomainAsync(mdomain, ct);
-            if (trimmedHost != null || req.TrackOpens.HasValue || req.TrackClicks.HasValue)
+            if (trimmedHost != null || req.TrackOpens.HasValue || req.TrackClicks is not null)
             {
                 await trackingSvc.UpdateDomainTrackingAsync(mdomain, req.TrackOpens, false, req.TrackClicks, false, trimmedHost, false, ct);
             }
