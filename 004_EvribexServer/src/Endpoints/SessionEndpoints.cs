@@ -25,7 +25,7 @@ public static class SessionEndpoints
             return Results.Ok(new
             {
                 policy = sessions.Policy,
-                sessions = sessions.List(principalId: user.Id, currentRawToken: HttpAuthHelper.ExtractRawToken(http))
+                sessions = sessions.List(principalId: user.Id, tenantId: null, currentRawToken: HttpAuthHelper.ExtractRawToken(http))
             });
         });
 
@@ -89,7 +89,7 @@ public static class SessionEndpoints
                 // A null tenant means no tenant filter, which lets server admins list every
                 // tenant's sessions.
                 var scopedTenant = caller.Role == AdminRole.ServerAdmin ? (Guid?)null : caller.TenantId;
-                var list = sessions.List(tenantId: scopedTenant, currentRawToken: HttpAuthHelper.ExtractRawToken(http));
+                var list = sessions.List(principalId: null, tenantId: scopedTenant, currentRawToken: HttpAuthHelper.ExtractRawToken(http));
                 // Resolve a human-readable name for each authenticated session, one lookup per distinct principal.
                 var names = new Dictionary<Guid, string>();
                 // Distinct ids mean one store lookup per principal rather than per session. A
