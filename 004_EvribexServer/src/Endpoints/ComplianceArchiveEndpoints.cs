@@ -73,7 +73,7 @@ public static class ComplianceArchiveEndpoints
             {
                 // Inactive principals are included, so mail of deactivated accounts remains
                 // searchable.
-                targets = (await store.ListPrincipalsAsync(scopedTenant, null, includeInactive: true, ct)).ToList();
+                targets = (await store.ListPrincipalsAsync(scopedTenant, null, includeDeleted: false, ct)).ToList();
             }
 
             if (!string.IsNullOrWhiteSpace(domain))
@@ -391,7 +391,7 @@ public static class ComplianceArchiveEndpoints
                 ? tenants.Where(t => t.Id == scopedTenant.Value).ToList()
                 : tenants.ToList();
             var domains = await store.ListDomainsAsync(scopedTenant, ct);
-            var allPrincipals = await store.ListPrincipalsAsync(scopedTenant, null, includeInactive: false, ct);
+            var allPrincipals = await store.ListPrincipalsAsync(scopedTenant, null, includeDeleted: false, ct);
             // Only active principals with the Auditor role are listed, sorted with the default
             // string comparer.
             var auditors = allPrincipals
@@ -669,7 +669,7 @@ public static class ComplianceArchiveEndpoints
             return true;
         }
 
-        var principals = await store.ListPrincipalsAsync(user.TenantId, null, includeInactive: true, ct);
+        var principals = await store.ListPrincipalsAsync(user.TenantId, null, includeDeleted: false, ct);
         foreach (var principal in principals)
         {
             // The tenant is checked again per principal, so the scope rule holds no matter what

@@ -181,7 +181,7 @@ public static class GalVisibilityEndpoints
                 rules.Add(await RuleViewAsync(r, lookup, ct));
             }
             // Katalog: die Einträge des Verzeichnisses im Mandanten.
-            var entries = await directory.SearchAsync(tenant.Id, null, 5000, ct);
+            var entries = await directory.SearchAsync(subject, null, 5000, ct: ct);
             var others = entries
                 .Select(e => new { email = e.Email, name = e.Name, type = e.Type, domainId = e.DomainId })
                 .ToList();

@@ -148,7 +148,7 @@ public static class UnblockEndpoints
         var domain = parts.Length >= 2 ? parts[^2] + "." + parts[^1] : serverHost;
         var pm = await store.GetPrincipalByAddressAsync("postmaster@" + domain, ct);
         if (pm is { IsActive: true, Type: PrincipalType.Admin }) return pm;
-        var all = await store.ListPrincipalsAsync(null, null, includeInactive: false, ct);
+        var all = await store.ListPrincipalsAsync(null, null, includeDeleted: false, ct);
         // The fallback also requires the Admin role. A null result makes the submit endpoint
         // answer 503.
         return all.FirstOrDefault(x => x.IsActive && x.Type == PrincipalType.Admin && x.Role == AdminRole.Admin);

@@ -316,13 +316,13 @@ public static class UserSettingsEndpoints
             if (p is null) return Results.Unauthorized();
             // Only active, non-deleted lists and shared mailboxes of the caller's tenant are
             // included.
-            var lists = (await store.ListPrincipalsAsync(p.TenantId, ct))
+            var lists = (await store.ListPrincipalsAsync(p.TenantId, cancellationToken: ct))
                 .Where(x => IsList(x) && x.IsActive && x.DeletedAtUtc is null)
                 .Select(x => new { Principal = x, Settings = settings.GetGroup(x.Id) });
             var mine = await MyAddressesAsync(p, store, ct);
             // isMember and memberCount come from a directory search capped at 500 entries. A list
             // not among the returned entries shows isMember false and memberCount 0.
-            var entries = await directory.SearchAsync(query: "", kinds: new[] { "list", "sharedmailbox" }, take: 500, tenantId: p.TenantId, ct: ct);
+            var entries = await directory.SearchAsync(p, "", 500, new[] { "list", "shared" }, ct);
             var members = entries.ToDictionary(e => e.PrincipalId);
             var rows = lists.Select(l =>
             {
