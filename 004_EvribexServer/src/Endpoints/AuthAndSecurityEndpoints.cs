@@ -265,7 +265,7 @@ public static class AuthAndSecurityEndpoints
             }
 
             // The second argument is true only when a TOTP code was checked above.
-            var token = authSvc.IssueSession(updated, hasTotp, lifetime: lifetime, stayActive: stayActive);
+            var token = authSvc.IssueSession(updated, hasTotp, lifetime: lifetime, staySignedIn: stayActive);
             HttpAuthHelper.SetSessionCookie(http, token, null);
             var localUsername = identitySources?.GetLocalUsername(updated.Id);
             return Results.Ok(new
@@ -316,7 +316,7 @@ public static class AuthAndSecurityEndpoints
                 }
 
                 // A passkey assertion counts as the second factor for this session.
-                var token = authSvc.IssueSession(updated, true, lifetime: lifetime, stayActive: stayActive);
+                var token = authSvc.IssueSession(updated, true, lifetime: lifetime, staySignedIn: stayActive);
                 HttpAuthHelper.SetSessionCookie(http, token, null);
                 var mfa = await authSvc.GetMfaStatusAsync(updated, ct);
                 var localUsername = http.RequestServices.GetService<IdentitySourceService>()?.GetLocalUsername(updated.Id);
@@ -410,7 +410,7 @@ public static class AuthAndSecurityEndpoints
                     validTokens.Contains(mv.Trim(), StringComparer.Ordinal)
                     ? mv.Trim()
                     : validTokens.FirstOrDefault();
-                HttpAuthHelper.WriteKeyringCookies(http, preferred, validTokens, writeDefaultAdminCookie: true);
+                HttpAuthHelper.WriteKeyringCookies(http, preferred, validTokens, preserveExistingAdminCookie: true);
             }
 
             // An admin session is reported only if the admin cookie names a token that survived
@@ -490,13 +490,13 @@ public static class AuthAndSecurityEndpoints
                     ? mailVal!.Trim()
                     : targetEntry.RawToken;
 
-                HttpAuthHelper.WriteKeyringCookies(http, currentAdminKey, orderedTokens, adminScopeToken: targetEntry.RawToken, writeDefaultAdminCookie: false);
+                HttpAuthHelper.WriteKeyringCookies(http, currentAdminKey, orderedTokens, activeAdminToken: targetEntry.RawToken, preserveExistingAdminCookie: false);
             }
             else
             {
                 // On the mail scope, the target becomes the mail session, and the default admin
                 // cookie is written alongside it.
-                HttpAuthHelper.WriteKeyringCookies(http, targetEntry.RawToken, orderedTokens, adminScopeToken: null, writeDefaultAdminCookie: true);
+                HttpAuthHelper.WriteKeyringCookies(http, targetEntry.RawToken, orderedTokens, activeAdminToken: null, preserveExistingAdminCookie: true);
             }
 
             var mfa = await authSvc.GetMfaStatusAsync(principal, ct);
@@ -901,7 +901,7 @@ public static class AuthAndSecurityEndpoints
             }
 
             // A fresh session is issued after the change, marked as second-factor verified.
-            var newSession = authSvc.IssueSession(updated!, true, lifetime: lifetime, stayActive: stayActive);
+            var newSession = authSvc.IssueSession(updated!, true, lifetime: lifetime, staySignedIn: stayActive);
             HttpAuthHelper.SetSessionCookie(http, newSession, null);
             return Results.Ok(new { ok = true, message = errorMessage, sessionToken = newSession });
         });
@@ -1050,7 +1050,7 @@ public static class AuthAndSecurityEndpoints
             : remaining.FirstOrDefault(x => string.Equals(x.Token, effectiveScopeToken, StringComparison.Ordinal)).Grant?.PrincipalId;
         var nextPrincipal = nextPrincipalId is null ? null : await mailStore.GetPrincipalByIdAsync(nextPrincipalId.Value, ct);
 
-        HttpAuthHelper.WriteKeyringCookies(http, nextMailToken, remaining.Select(x => x.Token), nextAdminToken, writeDefaultAdminCookie: false);
+        HttpAuthHelper.WriteKeyringCookies(http, nextMailToken, remaining.Select(x => x.Token), nextAdminToken, preserveExistingAdminCookie: false);
 
         return Results.Ok(new
         {

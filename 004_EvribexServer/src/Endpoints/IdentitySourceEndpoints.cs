@@ -886,7 +886,7 @@ public static class IdentitySourceEndpoints
 
                 // enrollIfAllowed lets the resolver create an account. When it returns null, its
                 // reason becomes the sso_error code, with NO_ACCOUNT as the fallback.
-                var (principal, reason) = await oidc.ResolvePrincipalAsync(source, validation.Identity, ct, enrollIfAllowed: true);
+                var (principal, reason) = await oidc.ResolvePrincipalAsync(source, validation.Identity, ct, interactive: true);
                 if (principal is null)
                 {
                     // No principal exists yet, so the failed login is recorded under the token's

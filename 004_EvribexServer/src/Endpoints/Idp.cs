@@ -69,7 +69,7 @@ public static class ScimAndOidcEndpoints
                     try { validated = await oidc.ValidateIdTokenAsync(source, req.IdTokenJwt, null, ct); }
                     catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException) { continue; }
                     if (!validated.Succeeded || validated.Identity is null) continue;
-                    (user, _) = await oidc.ResolvePrincipalAsync(source, validated.Identity, ct, autoProvision: true);
+                    (user, _) = await oidc.ResolvePrincipalAsync(source, validated.Identity, ct, interactive: true);
                     break;
                 }
                 if (user is null) return Results.Unauthorized();
@@ -79,7 +79,7 @@ public static class ScimAndOidcEndpoints
                 return Results.Unauthorized();
             }
 
-            var sid = auth.IssueSession(user, remember: true, idleTimeoutOverride: null, ipLocked: false);
+            var sid = auth.IssueSession(user, mfaVerified: false, staySignedIn: true);
             HttpAuthHelper.SetSessionCookie(http, sid, null);
             return Results.Ok(new { sid, user = new { id = user.Id, name = user.Name, displayName = user.DisplayName, role = user.Role.ToString() } });
         });
