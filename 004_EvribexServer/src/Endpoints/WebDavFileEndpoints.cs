@@ -1214,7 +1214,7 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
             var depth = ParseDepth(http, int.MaxValue);
             if (depth is null || depth == 1)
                 throw new FileStorageException(FileErrorCode.InvalidRequest, "Depth muss 0 oder infinity sein.");
-            (l, created) = await req.Files.LockAsync(req.Ctx, loc.Space!.Id, loc.Path, exclusive, depth == int.MaxValue, owner, timeout, req.Ct).ConfigureAwait(false);
+            (l, created) = await req.Files.LockAsync(req.Ctx, loc.Space!.Id, loc.Path, owner, depth == int.MaxValue, exclusive, timeout, req.Ct).ConfigureAwait(false);
             // the Lock-Token header is sent only for a new lock. A refresh returns the lock only
             // in the body.
             http.Response.Headers["Lock-Token"] = "<" + l.Token + ">";

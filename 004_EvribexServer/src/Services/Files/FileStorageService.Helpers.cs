@@ -41,7 +41,7 @@ public sealed partial class FileStorageService
     }
 
     /// <summary>If-Match: "*" or a listed entity tag (weak or strong, quoted or not) equal to <paramref name="etag"/>.</summary>
-    private static bool EtagMatches(string? ifMatch, string etag)
+    internal static bool EtagMatches(string? ifMatch, string etag)
     {
         if (string.IsNullOrWhiteSpace(ifMatch)) return true;
         static string Bare(string t) => t.Trim().StartsWith("W/", StringComparison.Ordinal) ? t.Trim()[2..].Trim('"') : t.Trim().Trim('"');
