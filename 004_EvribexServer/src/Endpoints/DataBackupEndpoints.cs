@@ -131,7 +131,7 @@ public static class DataBackupEndpoints
             // Content rules are left to SaveSchedulesAsync.
             var body = await ReadAsync<List<DataBackupSchedule>>(http, ct);
             if (body is null) return Error(400, "INVALID_REQUEST", "Give the schedule list as a JSON array.");
-            var saveError = await svc.SaveSchedulesAsync(admin, body, ct);
+            var saveError = await svc.SaveSchedulesAsync(body, admin, ct);
             return saveError is null
                 ? Results.Json(new { ok = true, schedules = svc.Settings.Schedules }, Json)
                 : Error(400, "INVALID_SCHEDULE", saveError);
