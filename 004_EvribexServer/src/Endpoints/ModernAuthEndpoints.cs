@@ -328,7 +328,7 @@ public static class ModernAuthEndpoints
             {
                 OAuthAuthorizationServer.AuthorizationCodeGrantType =>
                     await oauth.RedeemCodeAsync(client, form["code"], form["redirect_uri"], form["code_verifier"], ct),
-                OAuthAuthorizationServer.RefreshGrantType =>
+                OAuthAuthorizationServer.RefreshTokenGrantType =>
                     await oauth.RefreshAsync(client, form["refresh_token"], form["scope"], ct),
                 OAuthAuthorizationServer.DeviceGrantType when oauth.Settings.AllowDeviceFlow =>
                     await oauth.PollDeviceAsync(client, form["device_code"], ct),
@@ -644,7 +644,7 @@ public static class ModernAuthEndpoints
             // A payload without grant types defaults to code plus refresh. An explicit empty list
             // or any unknown value is rejected.
             var grantTypes = (req.GrantTypes ?? ["authorization_code", "refresh_token"]).Distinct().ToList();
-            string[] allowedGrants = [OAuthAuthorizationServer.AuthorizationCodeGrantType, OAuthAuthorizationServer.RefreshGrantType,
+            string[] allowedGrants = [OAuthAuthorizationServer.AuthorizationCodeGrantType, OAuthAuthorizationServer.RefreshTokenGrantType,
                 OAuthAuthorizationServer.DeviceGrantType];
             if (grantTypes.Count == 0 || grantTypes.Any(x => !allowedGrants.Contains(x)))
                 return Results.BadRequest(new { error = "INVALID_CLIENT", message = "Unknown grant type." });
@@ -999,9 +999,9 @@ public static class ModernAuthEndpoints
 
     private static string ScopeText(string lang, string scope) => scope switch
     {
-        OAuthAuthorizationServer.MailScope => I18n.T(lang, "server.oauth.scopeMail"),
-        OAuthAuthorizationServer.OfflineAccessScope => I18n.T(lang, "server.oauth.scopeOffline"),
-        OAuthAuthorizationServer.OpenIdScope or "email" or "profile" => I18n.T(lang, "server.oauth.scopeProfile"),
+        "mail" => I18n.T(lang, "server.oauth.scopeMail"),
+        "offline_access" => I18n.T(lang, "server.oauth.scopeOffline"),
+        "openid" or "email" or "profile" => I18n.T(lang, "server.oauth.scopeProfile"),
         _ => I18n.T(lang, "server.oauth.scopeOther", new { scope = scope.ToUpperInvariant() }),
     };
 
