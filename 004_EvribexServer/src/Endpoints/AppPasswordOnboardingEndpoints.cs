@@ -99,9 +99,8 @@ public static class AppPasswordOnboardingEndpoints
                 }),
                 stepUp = new
                 {
-                    totpEnrolled = mfa.TotpEnrolled,
-                    passkeyEnrolled = mfa.PasskeyEnrolled,
-                    recoveryCodesRemaining = mfa.RecoveryCodesRemaining,
+                    totpEnrolled = mfa.HasTotp,
+                    passkeyEnrolled = mfa.PasskeyCount > 0,
                     passwordAvailable = pwdReauth,
                     methods = AuthAndSecurityEndpoints.FactorStepUpMethods(mfa, pwdReauth),
                 },

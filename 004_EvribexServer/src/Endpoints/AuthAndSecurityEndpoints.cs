@@ -221,7 +221,7 @@ public static class AuthAndSecurityEndpoints
             // signing in on the mail scope falls through to the user-policy branch below.
             if (activePolicy is not null && activePolicy.RequireAdminMfa && isAdminCapable && isAdminScope)
             {
-                if (!mfaState.FactorsAvailable)
+                if (!mfaState.HasMfa)
                 {
                     // Enrollment happens in the webmail settings.
                     return Results.Json(new { error = "MFA_ENROLLMENT_REQUIRED", message = "Für Administratoren und Prüfer ist Multi-Faktor-Authentifizierung (NIS2 Art. 21) aktiviert. Bitte melden Sie sich im Webmail (/mail/) an und richten Sie unter Einstellungen -> Sicherheit zuerst 2FA (TOTP) oder einen Passkey ein." }, statusCode: 403);
@@ -779,7 +779,7 @@ public static class AuthAndSecurityEndpoints
             var mfa = await authSvc.GetMfaStatusAsync(principal, ct);
             // Accounts with a second factor must confirm with that factor, so a password cannot
             // downgrade the step-up.
-            if (mfa.FactorsAvailable)
+            if (mfa.HasMfa)
             {
                 return Results.BadRequest(new { error = "MFA_STEP_UP_REQUIRED", message = "This account has 2FA or a passkey: confirm with that factor instead of the password." });
             }
