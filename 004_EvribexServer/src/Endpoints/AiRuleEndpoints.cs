@@ -69,7 +69,7 @@ public static class AiRuleEndpoints
             // shared mailbox is therefore tested as the reader would see it.
             var ctx = MailDeliveryPipeline.BuildSieveContext(from, p.Name, mime, buf.Length, p);
 
-            var result = await ai.TestAsync(query, ctx, thisRequestMayBlock: false, ct);
+            var result = await ai.TestAsync(query, ctx, adminTest: false, ct);
             return Results.Ok(ToJson(result));
         });
 
@@ -109,7 +109,7 @@ public static class AiRuleEndpoints
                 HasAttachments = req.AttachmentNames is { Count: > 0 },
             };
 
-            var result = await ai.TestAsync(query, ctx, thisRequestMayBlock: true, ct);
+            var result = await ai.TestAsync(query, ctx, adminTest: true, ct);
             return Results.Ok(ToJson(result));
         });
     }
@@ -129,7 +129,7 @@ public static class AiRuleEndpoints
         // A null list counts as empty. Disabled rules never block saving, even with an AI
         // condition.
         var hasAi = (rules ?? Array.Empty<VisualRule>()).Any(r => r.Enabled
-            && r.Conditions.Any(c => c.Field == VisualField.AiCheck));
+            && r.Conditions.Any(c => c.Field == VisualField.Ai));
         if (!hasAi) return null;
 
         // The resolver is looked up optionally, so a server without it gets a readable reason

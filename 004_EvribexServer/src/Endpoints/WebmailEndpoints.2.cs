@@ -1814,7 +1814,7 @@ public static partial class WebmailEndpoints
             // Redirect targets outside the tenant need a fresh step-up confirmation.
             var redirectTargets = (req.Rules ?? Array.Empty<VisualRule>())
                 .SelectMany(r => r.Actions ?? Array.Empty<VisualRuleAction>())
-                .Where(a => (a.Type is VisualActionType.Redirect or VisualActionType.RedirectCopy)
+                .Where(a => (a.Type is VisualActionType.ForwardTo or VisualActionType.ForwardCopyTo)
                     && !string.IsNullOrWhiteSpace(a.Value))
                 .Select(a => a.Value);
             var unapproved = await ExternalForwardingGuard.FindUnapprovedExternalTargetsAsync(store, p, redirectTargets, ct);
