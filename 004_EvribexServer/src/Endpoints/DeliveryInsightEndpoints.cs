@@ -285,13 +285,13 @@ public static class DeliveryInsightEndpoints
                 // traffic tied to their own principal id.
                 var filter = principal.Role switch
                 {
-                    AdminRole.OrganizationOwner => DeliveryAccessFilter.All,
-                    AdminRole.Admin => new DeliveryAccessFilter(principal.TenantId, null, null),
+                    AdminRole.ServerAdmin => DeliveryAccessFilter.All,
+                    AdminRole.TenantAdmin => new DeliveryAccessFilter(principal.TenantId, null, null),
                     _ => new DeliveryAccessFilter(principal.TenantId, principal.Id, null),
                 };
-                var isAdmin = principal.Role is AdminRole.OrganizationOwner or AdminRole.Admin;
+                var isAdmin = principal.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin;
                 caller = new DeliveryCaller(filter, "p:" + principal.Id.ToString("N"),
-                    principal.Name, principal.Id, principal.TenantId, IsAdmin: isAdmin);
+                    principal.Name, principal.Id, principal.TenantId, Admin: isAdmin);
             }
         }
 
@@ -308,7 +308,7 @@ public static class DeliveryInsightEndpoints
             if (c.IsTenantIntegration)
             {
                 caller = new DeliveryCaller(new DeliveryAccessFilter(c.TenantId, c.Actor?.Id, c.Key.Id), "k:" + c.Key.Id.ToString("N"),
-                    "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, IsAdmin: false, IntegrationId: c.Key.Id);
+                    "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, Admin: false, KeyId: c.Key.Id);
             }
             else
             {
@@ -317,9 +317,9 @@ public static class DeliveryInsightEndpoints
                 var userId = c.Entry?.UserId;
                 caller = userId is { } u
                     ? new DeliveryCaller(new DeliveryAccessFilter(c.TenantId, u, null), "k:" + c.Key.Id.ToString("N"),
-                        "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, IsAdmin: false, IntegrationId: c.Key.Id)
+                        "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, Admin: false, KeyId: c.Key.Id)
                     : new DeliveryCaller(new DeliveryAccessFilter(c.TenantId, null, c.Key.Id), "k:" + c.Key.Id.ToString("N"),
-                        "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, IsAdmin: false, IntegrationId: c.Key.Id);
+                        "apikey:" + c.Key.Id.ToString("N"), c.Key.Id, c.TenantId, Admin: false, KeyId: c.Key.Id);
             }
         }
 
