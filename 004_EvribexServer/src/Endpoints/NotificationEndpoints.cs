@@ -233,11 +233,13 @@ public static partial class NotificationEndpoints
             // them.
             foreach (var e in notify.State.Audit.AsEnumerable().Reverse().Take(take))
             {
-                if (!names.TryGetValue(e.PrincipalId, out var who))
+                // Entries without a principal (system sends) show an empty user.
+                var who = string.Empty;
+                if (e.PrincipalId is { } pid && !names.TryGetValue(pid, out who))
                 {
-                    var u = await store.GetPrincipalByIdAsync(e.PrincipalId, ct);
+                    var u = await store.GetPrincipalByIdAsync(pid, ct);
                     who = u?.Name ?? string.Empty;
-                    names[e.PrincipalId] = who;
+                    names[pid] = who;
                 }
                 rows.Add(new
                 {
@@ -298,7 +300,7 @@ public static partial class NotificationEndpoints
         {
             var (user, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (user is null) return Results.Unauthorized();
-            var result = await notify.StartSmsVerificationAsync(user, req.Number ?? string.Empty, req.Language, ct);
+            var result = await notify.StartSmsVerificationAsync(user, req.Number ?? string.Empty, ct);
             return result.Ok ? Results.Ok(new { ok = true }) : ToResult(result);
         });
 
