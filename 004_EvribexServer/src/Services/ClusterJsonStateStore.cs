@@ -96,7 +96,7 @@ internal sealed class ClusterJsonStateStore<T> where T : class, new()
             IAsyncDisposable? lease;
             try
             {
-                lease = await _cluster.TryAcquireLockAsync(DocumentLockId, ct).ConfigureAwait(false);
+                lease = await _cluster.TryAcquireLeaderLockAsync(DocumentLockId, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

@@ -115,7 +115,7 @@ public sealed class KnownSignInIpPersistenceService : BackgroundService
             // import saw only the local file.
             _auth.ImportKnownIps(_state.Current.Accounts);
             await _state.ListenAsync(_eventBus, stoppingToken,
-                onChanged: () => _auth.ImportKnownIps(_state.Current.Accounts)).ConfigureAwait(false);
+                onReloaded: () => _auth.ImportKnownIps(_state.Current.Accounts)).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
     }

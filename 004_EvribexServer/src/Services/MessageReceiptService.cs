@@ -167,7 +167,7 @@ public sealed class MessageReceiptService
             // Submit through the normal outbound path; a refused send leaves the message unhandled.
             var status = await MailSubmission.SubmitAsync(user, mdn, ownAddress, null, _store, _blobs, _guard, _deliveryPipeline, _events, _transportRules, "ReadReceipt", ct).ConfigureAwait(false);
             // A refused submission skips MarkHandledAsync, so a later request can try again.
-            if (status != MailSubmitStatus.Ok) return new ReadReceiptResult("blocked", receiptTo);
+            if (status != MailSubmitStatus.Sent) return new ReadReceiptResult("blocked", receiptTo);
 
             await MarkHandledAsync(meta, ct).ConfigureAwait(false);
             return new ReadReceiptResult("sent", receiptTo);

@@ -137,11 +137,11 @@ public sealed class PostmasterTelemetryService : BackgroundService
         var path = Path.Combine(storageOptions.Value.DataDirectory, "postmaster-telemetry.json");
         _state = new ClusterJsonStateStore<PostmasterTelemetryState>(
             path,
-            replicationKey: "postmaster_telemetry_v1",
-            auditEntityType: "postmaster-telemetry",
-            cluster: cluster,
-            logger: logger,
-            jsonOptions: StateJson);
+            "postmaster_telemetry_v1",
+            "postmaster-telemetry",
+            cluster,
+            logger,
+            StateJson);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)

@@ -820,7 +820,7 @@ public sealed class PstImportService
             job.Error = ex is PstImportException ? ex.Message : "Interner Fehler: " + ex.Message;
             job.AddError(job.Error);
             _logger.LogWarning(ex, "PST import job {Job} failed", job.Id);
-            _exceptions.Record(ex, "Migration", "PST:" + job.TargetAddress, ExceptionSeverity.Error, account: job.TargetAddress);
+            _exceptions.Record(ex, "Migration", "PST:" + job.TargetAddress, ExceptionSeverity.Error, user: job.TargetAddress);
         }
         finally
         {
@@ -1465,7 +1465,7 @@ public sealed class PstImportService
                 StartUtc = isCard ? null : AppleImapNotesBridge.ParseIcsTime(AppleImapNotesBridge.ExtractIcsProp(raw, "DTSTART")),
                 EndUtc = isCard ? null : AppleImapNotesBridge.ParseIcsTime(AppleImapNotesBridge.ExtractIcsProp(raw, "DTEND")),
             };
-            await _svc._store.PutDavItemAsync(item, ct: _ct).ConfigureAwait(false);
+            await _svc._store.PutDavItemAsync(item, cancellationToken: _ct).ConfigureAwait(false);
             return true;
         }
 

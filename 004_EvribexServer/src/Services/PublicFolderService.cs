@@ -586,7 +586,7 @@ public sealed class PublicFolderService : BackgroundService,
                 // unique hidden name outside the tree so its path is free
                 // for reuse.
                 IReadOnlyList<MailMessageMeta> msgs =
-                    await _store.ListMessagesInMailboxAsync(mb.Id, includeDeleted: false, ct).ConfigureAwait(false);
+                    await _store.ListMessagesInMailboxAsync(mb.Id, includeSoftDeleted: false, ct).ConfigureAwait(false);
                 foreach (MailMessageMeta m in msgs)
                     await _store.SoftDeleteOrExpungeAsync(m.Id, hardDelete: false, ct).ConfigureAwait(false);
                 // The mailbox keeps its Id but leaves the tree under a name built from that Id.

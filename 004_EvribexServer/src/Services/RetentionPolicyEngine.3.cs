@@ -176,7 +176,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                             // Retention is not enforced again at the storage layer because the
                             // descriptor was just checked. A write-once store can still refuse
                             // with ObjectRetentionViolationException, which is caught below.
-                            blobDeleted = await _blobs.DeleteAsync(current.BlobSha256Hex, enforceRetention: false, ct).ConfigureAwait(false);
+                            blobDeleted = await _blobs.DeleteAsync(current.BlobSha256Hex, bypassGovernanceRetention: true, ct).ConfigureAwait(false);
                         }
                         catch (ObjectRetentionViolationException ex)
                         {

@@ -161,7 +161,7 @@ public sealed class SearchReindexService : IHostedService
             foreach (var box in mailboxes)
             {
                 // activeOnly is false so that messages which are not active are indexed too.
-                var metas = await store.ListMessagesInMailboxAsync(box.Id, activeOnly: false, ct).ConfigureAwait(false);
+                var metas = await store.ListMessagesInMailboxAsync(box.Id, includeSoftDeleted: true, ct).ConfigureAwait(false);
                 foreach (var meta in metas)
                 {
                     // Cancellation is checked once per message; a cancelled rebuild returns no

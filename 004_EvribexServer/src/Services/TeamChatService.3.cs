@@ -443,7 +443,7 @@ public sealed partial class TeamChatService : BackgroundService
                 actor.Name,
                 "TeamChat.ModeratorDeleteMessage",
                 deleted.Id.ToString("D"),
-                null,
+                (System.Net.IPAddress?)null,
                 $"Channel={channel.Name} ({channel.Id}), Author={deleted.AuthorEmail}",
                 channel.TenantId);
         }

@@ -319,7 +319,7 @@ public sealed partial class TeamChatService : BackgroundService
 
                             pState.LastSeenAtUtc = now;
                             return doc;
-                        }).ConfigureAwait(false);
+                        }, CancellationToken.None).ConfigureAwait(false);
                     }
                     finally
                     {

@@ -237,7 +237,7 @@ public sealed partial class TeamChatService
         {
             return TeamChatResult<ChatWebhookCreatedDto>.Fail(errStatus == 0 ? 403 : errStatus, errCode ?? "ERROR", errMsg ?? "Webhook creation failed.");
         }
-        _audit?.Record(actor.Name, "TeamChat.WebhookCreated", channelId.ToString("D"), null, $"Webhook={created.Name} ({created.Id})");
+        _audit?.Record(actor.Name, "TeamChat.WebhookCreated", channelId.ToString("D"), (System.Net.IPAddress?)null, $"Webhook={created.Name} ({created.Id})");
         return TeamChatResult<ChatWebhookCreatedDto>.Ok(new ChatWebhookCreatedDto(ToWebhookView(created), token, "/api/chat-webhooks/" + token));
     }
 
@@ -279,7 +279,7 @@ public sealed partial class TeamChatService
         {
             return TeamChatResult<bool>.Fail(errStatus, errCode ?? "ERROR", errMsg ?? "Delete failed.");
         }
-        _audit?.Record(actor.Name, "TeamChat.WebhookRevoked", channelId.ToString("D"), null, $"WebhookId={webhookId}");
+        _audit?.Record(actor.Name, "TeamChat.WebhookRevoked", channelId.ToString("D"), (System.Net.IPAddress?)null, $"WebhookId={webhookId}");
         return TeamChatResult<bool>.Ok(true);
     }
 

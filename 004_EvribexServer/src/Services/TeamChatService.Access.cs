@@ -53,6 +53,35 @@ public sealed partial class TeamChatService
             .Sum(ch => ComputeUnreadCount(doc, ch.Id, principal.Id));
     }
 
+    /// <summary>
+    /// Whether <paramref name="actor"/> sees the channel: members always; others only a public
+    /// channel, and (unless the tenant's visibility mode is "tenant") only when someone in the
+    /// channel is among the users the actor can see.
+    /// </summary>
+    private async Task<bool> CanViewChannelAsync(ChatChannelState ch, Principal actor, HashSet<Guid>? visibleUserIds, CancellationToken ct)
+    {
+        if (ch.TenantId != actor.TenantId) return false;
+        if (IsMember(ch, actor.Id)) return true;
+        if (ch.Kind != ChatChannelKinds.Public) return false;
+        if (GetEffectiveSettings(actor.TenantId).MemberVisibility == TeamChatVisibilityModes.Tenant) return true;
+        visibleUserIds ??= await GetVisibleUserIdsAsync(actor, ct).ConfigureAwait(false);
+        return visibleUserIds.Contains(ch.CreatedByPrincipalId) || ch.Members.Any(m => visibleUserIds.Contains(m.PrincipalId));
+    }
+
+    /// <summary>
+    /// The active users of the actor's tenant the actor can see: the whole tenant, or in "domain"
+    /// mode only those of the actor's own domain.
+    /// </summary>
+    private async Task<HashSet<Guid>> GetVisibleUserIdsAsync(Principal actor, CancellationToken ct)
+    {
+        var sameDomainOnly = GetEffectiveSettings(actor.TenantId).MemberVisibility == TeamChatVisibilityModes.Domain;
+        var principals = await _store.ListPrincipalsAsync(actor.TenantId, cancellationToken: ct).ConfigureAwait(false);
+        return principals
+            .Where(p => p.IsActive && p.DeletedAtUtc is null && (!sameDomainOnly || p.DomainId == actor.DomainId))
+            .Select(p => p.Id)
+            .ToHashSet();
+    }
+
     /// <summary>An owner or admin of the channel, or a server admin (host admins within their tenant).</summary>
     private static bool IsChannelAdministrator(ChatChannelState ch, Principal actor) => CanManageChannel(ch, actor);
 
