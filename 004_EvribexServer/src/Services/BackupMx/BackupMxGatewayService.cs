@@ -1,8 +1,12 @@
 using System.Net;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using MimeKit;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
+using Evribex.Protocols.Smtp;
+using Evribex.Security.EmailAuth;
 using Evribex.Storage.BackupMx;
 
 namespace Evribex.Server.Services.BackupMx;
@@ -20,13 +24,19 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
     private readonly BackupMxSpoolCrypto _spoolCrypto;
     private readonly BackupMxDrainWorker _drainWorker;
     private readonly BackupMxContinuityService? _continuity;
+    private readonly IMailStore _mailStore;
+    private readonly BackupMxOptions _options;
+    private readonly SmtpOptions _smtp;
     private readonly TimeProvider _time;
     private readonly ILogger<BackupMxGatewayService> _logger;
 
     public BackupMxGatewayService(BackupMxDirectoryCache directory, IBackupMxStore store, BackupMxSpoolCrypto spoolCrypto,
-        BackupMxDrainWorker drainWorker, ILogger<BackupMxGatewayService> logger,
-        BackupMxContinuityService? continuity = null, TimeProvider? timeProvider = null)
+        BackupMxDrainWorker drainWorker, IMailStore mailStore, IOptions<BackupMxOptions> options, IOptions<SmtpOptions> smtp,
+        ILogger<BackupMxGatewayService> logger, BackupMxContinuityService? continuity = null, TimeProvider? timeProvider = null)
     {
+        _mailStore = mailStore;
+        _options = options.Value;
+        _smtp = smtp.Value;
         _continuity = continuity;
         _directory = directory;
         _store = store;
@@ -34,6 +44,57 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
         _drainWorker = drainWorker;
         _time = timeProvider ?? TimeProvider.System;
         _logger = logger;
+    }
+
+    /// <summary>
+    /// The mail domain whose DKIM key seals (ARC) what this backup MX hands to Microsoft 365, and
+    /// that the tenant's setup script names as trusted ARC sealer: the configured ARC signing
+    /// domain, else the tenant's domain matching this server's host name, else the tenant's first
+    /// domain with a key. Null when none has a key.
+    /// </summary>
+    public async Task<MailDomain?> ResolveArcSigningDomainAsync(Guid tenantId, string? serverHostName, CancellationToken ct)
+    {
+        if (!string.IsNullOrWhiteSpace(_options.ArcSigningDomain)
+            && await _mailStore.GetDomainByNameAsync(_options.ArcSigningDomain.Trim(), ct).ConfigureAwait(false) is { } configured)
+            return configured;
+        var host = (serverHostName ?? string.Empty).Trim().TrimEnd('.').ToLowerInvariant();
+        var keyed = (await _mailStore.ListDomainsAsync(tenantId, ct).ConfigureAwait(false))
+            .Where(d => d.IsActive && (!string.IsNullOrWhiteSpace(d.DkimPrivateKeyPem) || !string.IsNullOrWhiteSpace(d.DkimRsaPrivateKeyPem)))
+            .ToList();
+        return keyed.FirstOrDefault(d => host == d.Name.ToLowerInvariant() || host.EndsWith("." + d.Name.ToLowerInvariant(), StringComparison.Ordinal))
+            ?? keyed.FirstOrDefault();
+    }
+
+    /// <summary>
+    /// A small test message from this backup MX to a recipient of the domain, ARC-sealed like the
+    /// messages it drains, for the failover self-test.
+    /// </summary>
+    public async Task<byte[]> BuildSignedSelfTestMimeAsync(BackupMxDomain domain, string recipient, CancellationToken ct)
+    {
+        var host = string.IsNullOrWhiteSpace(_smtp.EffectiveHeloHostname) ? "localhost" : _smtp.EffectiveHeloHostname.Trim().TrimEnd('.');
+        var nowUtc = _time.GetUtcNow();
+        var message = new MimeMessage
+        {
+            Subject = $"evribex Backup-MX self-test for {domain.DomainName}",
+            Date = nowUtc,
+            MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId(host),
+            Body = new TextPart("plain")
+            {
+                Text = $"This message was sent by the evribex backup MX ({host}) at {nowUtc:u} to test the failover path to Microsoft 365 for {domain.DomainName}. It needs no action.",
+            },
+        };
+        message.From.Add(new MailboxAddress("evribex Backup-MX", "postmaster@" + host));
+        message.To.Add(MailboxAddress.Parse(recipient));
+        byte[] raw;
+        using (var buffer = new MemoryStream())
+        {
+            await message.WriteToAsync(buffer, ct).ConfigureAwait(false);
+            raw = buffer.ToArray();
+        }
+        var arcDomain = await ResolveArcSigningDomainAsync(domain.TenantId, host, ct).ConfigureAwait(false);
+        if (arcDomain is null) return raw;
+        var sealer = new SpfDkimDmarcArcService(new LiveDnsAuthResolver());
+        return sealer.SealArcChain(raw, arcDomain, host + "; none");
     }
 
     public BackupMxRecipientCheck CheckRecipient(string address, IPAddress? remoteIp, bool isTls, string? envelopeFrom)
