@@ -36,6 +36,9 @@ public sealed partial class OAuthAuthorizationServer : BackgroundService
     public const string ThunderbirdClientId = "thunderbird";
     public const string MailCraftClientId = "mailcraft";
     public const string CliClientId = "evribex-cli";
+    public const string MailScope = "mail";
+    public const string OfflineAccessScope = "offline_access";
+    public const string OpenIdScope = "openid";
 
     private const string KeyPurpose = "oauth-signing-key";
     private const string AccessTokenType = "at+jwt";
