@@ -21,7 +21,7 @@ namespace Evribex.Server.Endpoints
             IHttpContextAccessor ctxAccessor)
         {
             v1.MapPost(
-                  "/mail/send",
+                  "/send",
                   async (
                       TransactionalSendRequestDto req,
                       HttpContext http,
@@ -98,7 +98,7 @@ namespace Evribex.Server.Endpoints
                           {
                               var bv = DeliveryInsightValidation.Validate(req.BatchId!, null, null, out batchId, out _, out _);
                               if (bv is { } err)
-                                  return PublicApiV1Auth.Error(400, err.Error, err.Detail);
+                                  return PublicApiV1Auth.Error(400, err.Code, err.Message);
                           }
                           else
                           {

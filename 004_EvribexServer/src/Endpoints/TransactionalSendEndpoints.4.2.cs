@@ -16,7 +16,7 @@ public static partial class TransactionalSendEndpoints
         TransactionalSendPolicyService txPolicy,
         HotPathCache hotCache, IClusterCoordinator cluster)
     {
-        var principal = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
+        var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         if (principal is null || (principal.Role != AdminRole.ServerAdmin && principal.Role != AdminRole.TenantAdmin))
             return Results.StatusCode(StatusCodes.Status403Forbidden);
 
@@ -180,7 +180,7 @@ public static partial class TransactionalSendEndpoints
             var es = http.RequestServices.GetService<EspStreamsAndIpPoolService>();
             if (es is not null)
             {
-                var intended = req.OutboundMonthlyLimit.Value;
+                long intended = req.OutboundMonthlyLimit.Value;
 
                 // Enforce plan-based monthly send cap unless ServerAdmin
                 if (principal.Role != AdminRole.ServerAdmin)
@@ -192,7 +192,7 @@ public static partial class TransactionalSendEndpoints
                         intended = planMonth.Value;
                 }
 
-                await es.SetApiKeyMonthlyQuotaAsync(apiPrincipal.Id, tenantId, intended, warnThresholdPercent: 80, ct);
+                await es.SetApiKeyMonthlyQuotaAsync(apiPrincipal.Id, tenantId, intended, warnAtPercent: 80, ct);
                 effectiveMonthlyQuotaLimit = intended;
             }
         }

@@ -461,7 +461,7 @@ public static partial class TransactionalSendEndpoints
 				activeBcc = activeBcc.Where(r => !appListed.ContainsKey(MailDeliveryPipeline.ExtractBareEmail((r ?? string.Empty).Trim()).ToLowerInvariant())).ToList();
 
 				suppressedList = suppressedList
-					.Concat(appListed.Values.Select(s => new SuppressionEntryDto(s.Address, "App:" + s.Reason, s.Diagnostic ?? string.Empty, null, s.CreatedAtUtc, s.ExpiresAtUtc)))
+					.Concat(appListed.Values.Select(s => new SuppressionEntryDto(s.Address, "App:" + s.Reason, s.Diagnostic ?? string.Empty, null, s.CreatedAtUtc, s.ExpiresAtUtc, 0)))
 					.ToList();
 				appSuppressedReasons = appListed.Values.ToDictionary(
 					s => s.Address,
@@ -498,7 +498,7 @@ public static partial class TransactionalSendEndpoints
 						? $"Unsubscribed from topic '{req.TopicId}'"
 						: "Unsubscribed from marketing topic";
 					suppressedList = suppressedList
-						.Append(new SuppressionEntryDto(unsub, "TopicUnsubscribed", topicLabel, null, now, null))
+						.Append(new SuppressionEntryDto(unsub, "TopicUnsubscribed", topicLabel, null, now, null, 0))
 						.ToList();
 					appSuppressedReasons[unsub] = $"Not sent: {topicLabel}.";
 				}
@@ -837,8 +837,8 @@ public static partial class TransactionalSendEndpoints
 				wantDeliveryReceipt ? true : null,
 				null,
 				req.ReplyTo),
-			principalRecipientsOnly: senderPrincipal.Type == PrincipalType.Account,
-			qualifyExternalBeforeCompose: async (externalRecipients, token) =>
+			saveToSentFolder: senderPrincipal.Type == PrincipalType.Account,
+			externalQuotaPlanner: async (externalRecipients, token) =>
 			{
 				// DKIM and provider quota checks apply only to external recipients, inside the
 				// compose callback.
@@ -899,8 +899,8 @@ public static partial class TransactionalSendEndpoints
 				return (true, null, null, reservation.Batches);
 			},
 			cancellationToken: ct,
-			trackingPersonalizer: trackingPersonalizer,
-			queueExtraHook: (reg, token) =>
+			externalPersonalizer: trackingPersonalizer,
+			onBeforeEnqueue: (reg, token) =>
 			{
 				espStreams?.RegisterQueueItemStream(
 					reg.QueueItemId,
@@ -909,7 +909,7 @@ public static partial class TransactionalSendEndpoints
 					senderPrincipal.TenantId);
 				return insight.RegisterQueueItemAsync(delivery, reg, token);
 			},
-			verpEnvelopeSenderFactory: verpSenderFactory);
+			envelopeSenderFor: verpSenderFactory);
 
 		if (!result.Succeeded)
 		{

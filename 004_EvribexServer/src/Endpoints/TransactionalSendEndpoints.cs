@@ -220,7 +220,7 @@ public static (string Address, string? Name) SplitFrom(string from)
                         {
                             return (null, null, null, PublicApiV1Auth.Error(403, "INSUFFICIENT_SCOPE", "This token lacks the scope \"mail.send\".", new Dictionary<string, object?> { ["requiredScope"] = "mail.send" }));
                         }
-                        var tokKey = await mailStore.GetPrincipalByIdAsync(tok.Value.PrincipalId, ct).ConfigureAwait(false);
+                        var tokKey = await mailStore.GetPrincipalByIdAsync(tok.Value.KeyId, ct).ConfigureAwait(false);
                         // The v1 token inherits its API key's IP allowlist, so a minted
                         // token can't be used from outside the key's allowed ranges.
                         if (tokKey is { Type: PrincipalType.PlanOnly, IsActive: true, DeletedAtUtc: null } &&
@@ -353,7 +353,7 @@ public static (string Address, string? Name) SplitFrom(string from)
         {
             DefaultApiKeySenderResolved = resolvedKeySender,
             DefaultApiKeySenderHint = defaultKeySender,
-            ReputationSnapshot = reputationShield.GetSnapshot(ignoreCache: false),
+            ReputationSnapshot = reputationShield.GetSnapshot(),
             PreloadedAppSuppressions = preloadedAppSuppressions,
         };
     }
