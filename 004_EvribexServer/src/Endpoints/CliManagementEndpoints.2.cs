@@ -160,15 +160,9 @@ public static partial class CliManagementEndpoints
             }
 
             var canonicalType = CanonicalType(type, out _);
-            // With throwOnError false, a failure comes back in the tuple, and its status and code
-            // are passed straight to the client below.
-            var (success, errStatus, errCode, errMessage, modified) = await UpsertOrPatchObjectAsync(
-                isCreate: false,
-                canonicalType,
-                null,
-                idOrName,
-                body,
-                caller!,
+            // A failure comes back in the tuple, and its status and code are passed straight to the
+            // client below.
+            var (success, errStatus, errCode, errMessage, modified) = await HandleObjectAsync(
                 store,
                 hotCache,
                 cluster,
@@ -178,9 +172,15 @@ public static partial class CliManagementEndpoints
                 txSvc,
                 repSvc,
                 netSvc,
-                false,
-                ct,
-                throwOnError: false);
+                caller!,
+                canonicalType,
+                idOrName,
+                body,
+                null,
+                isCreate: false,
+                dryRun: false,
+                allowUpsertCreate: false,
+                ct);
 
             if (!success)
             {
@@ -211,8 +211,8 @@ public static partial class CliManagementEndpoints
             }
 
             var canonicalType = CanonicalType(type, out _);
-            // SharingService is resolved optionally, so DeleteObjectAsync may receive null here.
-            var (success, errorStatus, errorMessage) = await DeleteObjectAsync(canonicalType, idOrName, caller!, store, hotCache, cluster, smtpSvc, false, ct, http.RequestServices.GetService<Evribex.Server.Services.SharingService>());
+            // SharingService is resolved optionally, so DryRunOrExecuteDeleteAsync may receive null here.
+            var (success, errorStatus, errorMessage) = await DryRunOrExecuteDeleteAsync(caller!, canonicalType, idOrName, false, store, smtpSvc, http.RequestServices.GetService<Evribex.Server.Services.SharingService>(), hotCache, cluster, ct);
             if (!success)
             {
                 return Results.Json(new { error = "DELETE_FAILED", message = errorMessage }, statusCode: errorStatus);
@@ -640,31 +640,24 @@ public static partial class CliManagementEndpoints
 
                     if (opType == "delete" || opType == "destroy")
                     {
-                        var (success, _, errorMessage) = await DeleteObjectAsync(canonicalType, key, caller!, store, hotCache, cluster, smtpSvc, isDryRun, ct, http.RequestServices.GetService<Evribex.Server.Services.SharingService>());
+                        var (success, _, errorMessage) = await DryRunOrExecuteDeleteAsync(caller!, canonicalType, key, isDryRun, store, smtpSvc, http.RequestServices.GetService<Evribex.Server.Services.SharingService>(), hotCache, cluster, ct);
                         if (success)
                         {
                             deletedCount++;
-                            // Result indexes are 1-based positions in the plan.
-                            results.Add(new { index = i + 1, op = "delete", type = canonicalType, key, status = isDryRun ? "dry-run-delete" : "deleted" });
+                            // Result lines are 1-based positions in the plan.
+                            results.Add(new { line = i + 1, op = "delete", type = canonicalType, key, status = isDryRun ? "dry-run-delete" : "deleted" });
                         }
                         else
                         {
                             errors++;
-                            results.Add(new { index = i + 1, op = "delete", type = canonicalType, key, status = "error", message = errorMessage });
+                            results.Add(new { line = i + 1, op = "delete", type = canonicalType, key, status = "error", error = errorMessage });
                         }
                     }
                     else
                     {
-                        // Unlike the PATCH route, this passes throwOnError: true. No catch
-                        // encloses the loop, so an exception here ends the request without a
-                        // summary, after the earlier operations have already run.
-                        var (success, _, _, errMsg, _) = await UpsertOrPatchObjectAsync(
-                            isCreate: false,
-                            canonicalType,
-                            variant,
-                            key,
-                            fields,
-                            caller!,
+                        // An upsert creates the object when it is missing, so a replayed snapshot
+                        // builds each object after the lines it names.
+                        var (success, _, _, errMsg, _) = await HandleObjectAsync(
                             store,
                             hotCache,
                             cluster,
@@ -674,19 +667,25 @@ public static partial class CliManagementEndpoints
                             txSvc,
                             repSvc,
                             netSvc,
-                            isDryRun,
-                            ct,
-                            throwOnError: true);
+                            caller!,
+                            canonicalType,
+                            key,
+                            fields,
+                            variant,
+                            isCreate: false,
+                            dryRun: isDryRun,
+                            allowUpsertCreate: true,
+                            ct);
 
                         if (success)
                         {
                             applied++;
-                            results.Add(new { index = i + 1, op = "upsert", type = canonicalType, key, status = isDryRun ? "dry-run-ok" : "applied" });
+                            results.Add(new { line = i + 1, op = "upsert", type = canonicalType, key, status = isDryRun ? "dry-run-ok" : "applied" });
                         }
                         else
                         {
                             errors++;
-                            results.Add(new { index = i + 1, op = "upsert", type = canonicalType, key, status = "error", message = errMsg });
+                            results.Add(new { line = i + 1, op = "upsert", type = canonicalType, key, status = "error", error = errMsg });
                         }
                     }
                 }
@@ -699,10 +698,10 @@ public static partial class CliManagementEndpoints
                     ok = errors == 0,
                     dryRun = isDryRun,
                     totalOperations = operations.Count,
-                    applied,
-                    deleted = deletedCount,
-                    errors,
-                    summary = results
+                    appliedCount = applied,
+                    deletedCount,
+                    errorCount = errors,
+                    results
                 }, CompactJson, statusCode: errors == 0 ? 200 : 422);
             }
             finally

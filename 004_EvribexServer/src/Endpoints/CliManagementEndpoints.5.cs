@@ -308,5 +308,5 @@ public static partial class CliManagementEndpoints {
     /// stable for the life of the process. With this mode, an exception thrown by the factory is
     /// cached and rethrown on every later read.
     /// </summary>
-    private static readonly Lazy<(string json, string hash)> CachedSchema = new(BuildSchemaPayload);
+    private static readonly Lazy<(string json, string Version)> CachedSchema = new(BuildSchemaPayload);
 }
