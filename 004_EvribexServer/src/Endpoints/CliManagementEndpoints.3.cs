@@ -320,7 +320,7 @@ public static partial class CliManagementEndpoints
                 return JsonSerializer.SerializeToNode(txSvc.GetSnapshot(null), CompactJson)?.AsObject();
             case "ReputationShield":
                 return JsonSerializer.SerializeToNode(
-                    repSvc.GetSnapshot(revealEmails: caller.Role == AdminRole.Admin), CompactJson)?.AsObject();
+                    repSvc.GetSnapshot(caller.Role == AdminRole.Admin), CompactJson)?.AsObject();
             case "Server":
                 var lic = await licenseSvc.GetSnapshotAsync(ct);
                 var queue = await store.ListActiveQueueAsync(200, ct);

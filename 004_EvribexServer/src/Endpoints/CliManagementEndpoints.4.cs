@@ -350,13 +350,12 @@ public static partial class CliManagementEndpoints
             // is too low.
             return (null, Results.Unauthorized());
         }
-        // Roles are ranked User < DomainAdmin < TenantAdmin, and a higher role passes a lower
-        // minimum. An undefined caller role never passes these three tiers. Any other minRole
-        // needs an exact match.
+        // Roles are ranked User < TenantAdmin (DomainAdmin is the same role), and a higher role
+        // passes a lower minimum. An undefined caller role never passes these tiers. Any other
+        // minRole needs an exact match.
         bool permitted = minRole switch
         {
-            AdminRole.TenantAdmin => AdminRoles.IsDefined(p.Role) && p.Role is not (AdminRole.User or AdminRole.DomainAdmin),
-            AdminRole.DomainAdmin => AdminRoles.IsDefined(p.Role) && p.Role is not AdminRole.User,
+            AdminRole.TenantAdmin => AdminRoles.IsDefined(p.Role) && p.Role is not AdminRole.User,
             AdminRole.User => AdminRoles.IsDefined(p.Role),
             _ => p.Role == minRole
         };

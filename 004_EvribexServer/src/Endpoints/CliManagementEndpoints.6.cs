@@ -31,7 +31,7 @@ public static partial class CliManagementEndpoints
                 // domain name, ignoring case.
                 var target  = Guid.TryParse(key, out var did)
                     ? domains.FirstOrDefault(d => d.Id == did)
-                    : domains.FirstOrDefault(d => d.DomainName.Equals(key, StringComparison.OrdinalIgnoreCase));
+                    : domains.FirstOrDefault(d => d.Name.Equals(key, StringComparison.OrdinalIgnoreCase));
                 if (target is null) return (false, 404, $"Domain '{key}' not found.");
                 if (dryRun) return (true, 200, null);
                 // The domain is marked inactive, not removed from the store.
@@ -102,10 +102,9 @@ public static partial class CliManagementEndpoints
                 // ToList makes a working copy, so the live snapshot is unchanged until UpdateAsync
                 // succeeds.
                 var routes     = smtpSvc.GetSnapshot().OutboundCustomRoutes.ToList();
-                // Every route whose Id or Domain matches is removed, so one domain key can drop
-                // several routes.
-                var removed    = routes.RemoveAll(r => string.Equals(r.Id.ToString(), key, StringComparison.OrdinalIgnoreCase)
-                                                   || string.Equals(r.Domain, key, StringComparison.OrdinalIgnoreCase));
+                // Every route whose Domain matches is removed, so one domain key can drop several
+                // routes.
+                var removed    = routes.RemoveAll(r => string.Equals(r.Domain, key, StringComparison.OrdinalIgnoreCase));
                 if (removed == 0) return (false, 404, $"Route '{key}' not found.");
                 if (dryRun) return (true, 200, null);
 

@@ -229,7 +229,7 @@ public static partial class CliManagementEndpoints
                 // domain with keys. EnsureDualDkimKeys may return another instance, so
                 // domainWithKeys, not domain, is the one persisted and returned.
                 var keysGenerated = false;
-                var domainWithKeys = DkimSignerService.EnsureDualDkimKeys(domain, ref keysGenerated, mode);
+                var domainWithKeys = DkimSignerService.EnsureDualDkimKeys(domain, out keysGenerated, mode);
 
                 if (!dryRun)
                 {
@@ -744,11 +744,11 @@ public static partial class CliManagementEndpoints
                     return (false, 400, "INVALID_DOMAIN",
                         "A valid destination 'domain' (e.g. partner.example) is required.", null);
 
-                // Routes live inside the SMTP queue settings, keyed by SenderDomain and matched
+                // Routes live inside the SMTP queue settings, keyed by Domain and matched
                 // case-insensitively.
                 var current = smtpSvc.GetSnapshot();
                 var list = current.OutboundCustomRoutes.ToList();
-                var idx = list.FindIndex(x => x.SenderDomain.Equals(dom, StringComparison.OrdinalIgnoreCase));
+                var idx = list.FindIndex(x => x.Domain.Equals(dom, StringComparison.OrdinalIgnoreCase));
                 if (isCreate && idx >= 0)
                     return (false, 409, "ALREADY_EXISTS", $"Route for '{dom}' already exists.", null);
                 if (!isCreate && !allowUpsertCreate && idx < 0)
@@ -798,7 +798,7 @@ public static partial class CliManagementEndpoints
                         return (false, 400, "INVALID_ROUTE", routeError, null);
                     // The row is read back so the response shows what the service stored, falling
                     // back to the built route.
-                    route = next.OutboundCustomRoutes.FirstOrDefault(x => x.SenderDomain.Equals(dom,
+                    route = next.OutboundCustomRoutes.FirstOrDefault(x => x.Domain.Equals(dom,
                         StringComparison.OrdinalIgnoreCase)) ?? route;
                     return (true, isCreate ? 201 : 200, null, null,
                         JsonSerializer.SerializeToNode(route, CompactJson)?.AsObject());

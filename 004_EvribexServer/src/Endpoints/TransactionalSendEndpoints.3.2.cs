@@ -161,10 +161,10 @@ namespace Evribex.Server.Endpoints
                                       created = true,
                                       sendId = outcome.Delivery?.SendId,
                                       messageIdHeader = outcome.Result?.MessageIdHeader,
-                                      to = first?.Email
+                                      to = first?.Mailbox
                                           ?? MailDeliveryPipeline.ExtractBareEmail(p.To ?? string.Empty),
-                                      broadcastId = first?.BroadcastId,
-                                      status = first?.Status ?? (outcome.SkippedAllSuppressed ? "suppressed" : "queued"),
+                                      broadcastId = first?.RecipientId,
+                                      status = first?.State ?? (outcome.SkippedAllSuppressed ? "suppressed" : "queued"),
                                       skippedAllSuppressed = outcome.SkippedAllSuppressed
                                   });
                               }

@@ -898,7 +898,7 @@ public static partial class TransactionalSendEndpoints
 
 				return (true, null, null, reservation.Batches);
 			},
-			cancellationToken: ct,
+			ct: ct,
 			externalPersonalizer: trackingPersonalizer,
 			onBeforeEnqueue: (reg, token) =>
 			{
