@@ -18,7 +18,8 @@ public static partial class CliManagementEndpoints
     /// <summary>
     /// Registers every route under /api/admin/cli. The schema, list, get and DNS routes pass
     /// AdminRole.TenantAdmin to RequireCallerAsync. Patch, delete, snapshot and apply pass
-    /// AdminRole.ComplianceAdmin. The two create routes hand everything, including the caller
+    /// AdminRole.ServerAdmin (ComplianceAdmin is the read-only auditor role here). The two create
+    /// routes hand everything, including the caller
     /// check, to HandleCreateObjectAsync.
     /// </summary>
     public static void MapCliManagementEndpoints(this IEndpointRouteBuilder app)
@@ -153,7 +154,7 @@ public static partial class CliManagementEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ComplianceAdmin, ct);
+            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authError is not null || caller is null)
             {
                 return authError!;
@@ -204,7 +205,7 @@ public static partial class CliManagementEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ComplianceAdmin, ct);
+            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authError is not null || caller is null)
             {
                 return authError!;
@@ -264,7 +265,7 @@ public static partial class CliManagementEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ComplianceAdmin, ct);
+            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authError is not null || caller is null)
             {
                 return authError!;
@@ -593,7 +594,7 @@ public static partial class CliManagementEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ComplianceAdmin, ct);
+            var (caller, authError) = await RequireCallerAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authError is not null || caller is null)
             {
                 return authError!;
