@@ -336,7 +336,7 @@ public static partial class ScimEndpoints
             if (ctx is null) { return Err(400, "The domain of " + email + " is not hosted for this tenant or source.", "invalidValue"); }
             var spec = new ExternalGroupSpec(externalId, email, [], displayName, members);
             // holder?.Id lets a deleted holder of the address be adopted, as for users.
-            var r = await svc.Provisioner.UpsertGroupAsync(ctx, spec, overwriteLocal: true, ct, holder?.Id);
+            var r = await svc.Provisioner.UpsertGroupAsync(ctx, spec, apply: true, ct, holder?.Id);
             if (r.Principal is null || r.Link is null || r.Action is "skipped" or "conflict")
             {
                 return Err(409, r.Message ?? "Group could not be created.", "uniqueness");
@@ -552,8 +552,8 @@ public static partial class ScimEndpoints
         }
 
         var store = sp.GetRequiredService<IMailStore>();
-        var session = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, sp.GetRequiredService<WebAuthnAndStepUpService>(), store, ct);
-        if (session.Principal is { Role: AdminRole.ServerAdmin or AdminRole.DomainAdmin } a)
+        var (sessionPrincipal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, sp.GetRequiredService<WebAuthnAndStepUpService>(), store, ct);
+        if (sessionPrincipal is { Role: AdminRole.ServerAdmin or AdminRole.DomainAdmin } a)
         {
             return new ScimCaller(a, a.TenantId, a.Role == AdminRole.ServerAdmin, null);
         }
@@ -639,7 +639,7 @@ public static partial class ScimEndpoints
         var tenant = caller.AllTenants ? domain.TenantId : caller.TenantId;
         return domain.TenantId != tenant ? null : new ProvisioningContext(
             caller.ProvisioningSourceId, caller.Kind, tenant,
-            caller.Source?.DomainIds ?? new List<Guid>(), OverwriteLocal: true, LicenseMaxBytes: 5120);
+            caller.Source?.DomainIds ?? new List<Guid>(), AdoptExistingByEmail: true, DefaultQuotaMb: 5120);
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ public static partial class ScimEndpoints
             return Err(400, "The domain of " + spec.PrimaryEmail + " is not hosted for this tenant or source.", "invalidValue");
         }
 
-        var r = await svc.Provisioner.UpsertUserAsync(ctx, spec, overwriteLocal: true, ct, principalId);
+        var r = await svc.Provisioner.UpsertUserAsync(ctx, spec, apply: true, ct, principalId);
         // A licence skip maps to 402, and every other skip or conflict maps to 409. The licence
         // test relies on the message prefix "License".
         if (r.Action == "skipped" && (r.Message?.StartsWith("License", StringComparison.Ordinal) ?? false))
@@ -962,7 +962,7 @@ public static partial class ScimEndpoints
         var ctx = await ContextForAsync(svc, caller, g.Name, ct);
         if (ctx is null) { return Err(400, "The domain of " + g.Name + " is not hosted for this tenant or source.", "invalidValue"); }
         var spec = new ExternalGroupSpec(externalId, g.Name, [], displayName.Length > 0 ? displayName : g.Name, members);
-        var r = await svc.Provisioner.UpsertGroupAsync(ctx, spec, overwriteLocal: true, ct, g.Id);
+        var r = await svc.Provisioner.UpsertGroupAsync(ctx, spec, apply: true, ct, g.Id);
         if (r.Principal is null || r.Link is null || r.Action is "skipped" or "conflict")
         {
             return Err(409, r.Message ?? "Group could not be saved.", "uniqueness");

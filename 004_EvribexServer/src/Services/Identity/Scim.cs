@@ -65,7 +65,7 @@ public static class Scim
     }
 
     /// <summary>Reads an attribute the same way <see cref="Set"/> writes it (whatever casing is on file).</summary>
-    public static JsonNode? Get(JsonObject obj, string name)
+    public static JsonNode? Get(this JsonObject obj, string name)
     {
         string? key = KeyOf(obj, name);
         return key is null ? null : obj[key];
