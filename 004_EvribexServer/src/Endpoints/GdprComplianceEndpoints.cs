@@ -120,7 +120,7 @@ public static class GdprComplianceEndpoints
         {
             // The self-export always targets the authenticated principal. No id is taken from the
             // request, so a user can only export their own data.
-            var (subject, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (subject, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (subject is null) return Results.Unauthorized();
 
             // The export is audited before the archive is built, so attempts rejected with 429 are
@@ -351,7 +351,7 @@ public static class GdprComplianceEndpoints
         {
             // This endpoint checks roles inline instead of through RequireAdminAsync and admits
             // all three admin tiers.
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (admin.Role is not (AdminRole.ReadOnlyAdmin or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -454,7 +454,7 @@ public static class GdprComplianceEndpoints
         {
             // Only tenant and server admins may start a scrub, and read-only admins are rejected
             // with 403.
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (admin.Role is not (AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -492,7 +492,7 @@ public static class GdprComplianceEndpoints
             SecurityAuditLogService audit,
             CancellationToken ct) =>
         {
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (admin.Role is not (AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -520,7 +520,7 @@ public static class GdprComplianceEndpoints
             SecurityAuditLogService audit,
             CancellationToken ct) =>
         {
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (admin.Role is not (AdminRole.ReadOnlyAdmin or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -550,7 +550,7 @@ public static class GdprComplianceEndpoints
             Nis2ComplianceService nis2,
             CancellationToken ct) =>
         {
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (!admin.IsServerAdmin())
                 return TenantScopeGuard.ServerAdminOnly("BSI-Vorfallsdossiers erstellen und abrufen");
@@ -568,7 +568,7 @@ public static class GdprComplianceEndpoints
             Nis2ComplianceService nis2,
             CancellationToken ct) =>
         {
-            var (admin, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct).ConfigureAwait(false);
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
             if (!admin.IsServerAdmin())
                 return TenantScopeGuard.ServerAdminOnly("BSI-Vorfallsdossiers erstellen und abrufen");

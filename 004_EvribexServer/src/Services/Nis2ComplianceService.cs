@@ -17,7 +17,7 @@ namespace Evribex.Server.Services;
 /// running build and the Art. 21 evidence report. The state is kept in the data directory and, on
 /// a cluster, as a shared value.
 /// </summary>
-public sealed class Nis2ComplianceService
+public sealed partial class Nis2ComplianceService
 {
     private const string ClusterKvKey = "nis2-governance:v1";
     private const string ClusterInvalidateScope = "nis2-governance";
