@@ -122,7 +122,7 @@ public sealed partial class AdminTlsAndDnsAdvisorService
         var dnsToken = dnsCts.Token;
 
         var dnsMode = SharedDnsLookup.IsCustomConfigured ? "custom" : "system";
-        var recursiveResolvers = SharedDnsLookup.GetEffectiveResolvers(includeFallbackIfMissing: true);
+        var recursiveResolvers = SharedDnsLookup.GetEffectiveResolvers(includePublicFallback: true);
         var resolverText = recursiveResolvers
             .Select(SharedDnsLookup.FormatEndpoint)
             .ToArray();

@@ -97,13 +97,13 @@ public sealed partial class ReputationShieldService : IReputationShield, IHosted
     /// internal-allowed clients have separate policies (no TCP connect to loopback when blocked).
     /// </summary>
     private static readonly Lazy<HttpClient> ExternalWebhookHttpClient = new(
-        () => new HttpClient(WebhookService.CreateHandler(internalTarget: false))
+        () => new HttpClient(WebhookService.CreateHandler(allowPrivate: false))
         {
             Timeout = Timeout.InfiniteTimeSpan
         });
 
     private static readonly Lazy<HttpClient> InternalAllowedWebhookHttpClient = new(
-        () => new HttpClient(WebhookService.CreateHandler(internalTarget: true))
+        () => new HttpClient(WebhookService.CreateHandler(allowPrivate: true))
         {
             Timeout = Timeout.InfiniteTimeSpan
         });

@@ -568,7 +568,7 @@ public sealed partial class TeamChatService : BackgroundService
         // An "open" filter includes both Open and InReview reports. "all", an empty filter or an
         // unrecognised status applies no status filter.
         if (statusNormalized == "open")
-            query = query.Where(r => r.Status == ChatReportStatuses.Open || r.Status == ChatReportStatuses.InReview);
+            query = query.Where(r => r.Status == ChatReportStatuses.Open || r.Status == ChatReportStatuses.UnderReview);
         else if (statusNormalized.Length > 0 && statusNormalized != "all" && ChatReportStatuses.TryNormalize(statusNormalized, out var norm))
             query = query.Where(r => r.Status == norm);
         // At most 500 reports are returned, newest first.

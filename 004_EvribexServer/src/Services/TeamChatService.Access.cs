@@ -82,6 +82,47 @@ public sealed partial class TeamChatService
             .ToHashSet();
     }
 
+    /// <summary>Whether <paramref name="target"/> is among the users <paramref name="actor"/> can see.</summary>
+    private async Task<bool> CanSeeUserAsync(Principal actor, Principal target, CancellationToken ct)
+        => target.Id == actor.Id || (await GetVisibleUserIdsAsync(actor, ct).ConfigureAwait(false)).Contains(target.Id);
+
+    /// <summary>The channel as the actor sees it; 404 when it is not in the actor's tenant or not visible to them.</summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> GetChannelDetailAsync(Principal actor, Guid channelId, CancellationToken ct)
+    {
+        if (!GetEffectiveSettings(actor.TenantId).Enabled)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "CHAT_DISABLED", "Team-Chat is disabled.");
+        var doc = _state.Current;
+        if (!doc.Channels.TryGetValue(channelId, out var ch) || ch.TenantId != actor.TenantId
+            || !await CanViewChannelAsync(ch, actor, null, ct).ConfigureAwait(false))
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(404, "CHANNEL_NOT_FOUND", "Channel not found.");
+        return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(doc, ch, actor));
+    }
+
+    /// <summary>The channel summary after a change the actor just made (members and public channels only).</summary>
+    private TeamChatResult<ChatChannelSummaryDto> GetChannelDetail(Principal actor, Guid channelId)
+    {
+        var doc = _state.Current;
+        return doc.Channels.TryGetValue(channelId, out var ch) && ch.TenantId == actor.TenantId && CanViewChannel(ch, actor.Id)
+            ? TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(doc, ch, actor))
+            : TeamChatResult<ChatChannelSummaryDto>.Fail(404, "CHANNEL_NOT_FOUND", "Channel not found.");
+    }
+
+    /// <summary>Whether the compliance hold of the channel's tenant policy covers the message.</summary>
+    private static bool IsMessageUnderLegalHold(ChatChannelState channel, ChatMessageState message, TeamChatSettingsDto cfg)
+    {
+        _ = channel; _ = message;
+        return cfg.ComplianceHoldEnabled;
+    }
+
+    /// <summary>Whether the tenant's chat policy has the compliance hold switched on.</summary>
+    private bool IsTenantUnderAnyLegalHold(Guid tenantId) => GetEffectiveSettings(tenantId).ComplianceHoldEnabled;
+
+    /// <summary>Whether a report on the message is still open or under review.</summary>
+    private static bool HasOpenReportForMessage(TeamChatStoreDocument doc, Guid messageId)
+        => doc.Reports is { } reports
+           && reports.Values.Any(r => r.MessageId == messageId
+                                      && r.Status is ChatReportStatuses.Open or ChatReportStatuses.UnderReview);
+
     /// <summary>An owner or admin of the channel, or a server admin (host admins within their tenant).</summary>
     private static bool IsChannelAdministrator(ChatChannelState ch, Principal actor) => CanManageChannel(ch, actor);
 
