@@ -436,9 +436,9 @@ public sealed partial class AdminTlsAndDnsAdvisorService
                 ResolvedIps: resolvedIps,
                 ResolvedCname: liveCname,
                 PointsToMailServer: pointsToServer,
-                TlsCertificateExplicitForHost: hasExplicitCert,
-                TlsCertificateRealCrt: certIsReal,
-                TlsCertificateExpiresAt: certExpiry));
+                TlsCovered: hasExplicitCert,
+                TlsTrustedCa: certIsReal,
+                TlsValidUntilUtc: certExpiry));
         }
 
         var recommendedSans = subdomainChecks.Where(s => s.DefaultSelected).Select(s => s.Host).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -783,13 +783,13 @@ public sealed partial class AdminTlsAndDnsAdvisorService
         var liveDescription = !string.IsNullOrEmpty(s.ResolvedCname) ? $"CNAME {s.ResolvedCname}" : (s.ResolvedIps.Count > 0 ? $"A {string.Join(", ", s.ResolvedIps)}" : null);
         records.Add(new TlsDnsAdvisorRecordDto(
             Category: category,
-            RecordType: s.RecordType,
-            RecordHost: s.Host,
-            RecordValue: s.RecordValue,
+            Type: s.RecordType,
+            Host: s.Host,
+            Value: s.RecordValue,
             PurposeKey: purposeKey,
             Required: required,
-            DnsStatus: status,
-            LiveDnsValue: liveDescription));
+            LiveStatus: status,
+            LiveValue: liveDescription));
     }
 
     private static TlsDnsAdvisorRecordDto BuildSrvRecord(string srvName, string expectedVal, string serverHost, int expectedPort, string purposeKey, IReadOnlyList<string> liveSrv, bool runLiveDns)
