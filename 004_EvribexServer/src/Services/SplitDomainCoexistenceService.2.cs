@@ -575,22 +575,22 @@ public sealed partial class SplitDomainCoexistenceService : BackgroundService, I
             if (principal is { IsActive: true, DeletedAtUtc: null })
             {
                 return new SplitRouteSimulationResult(
-                    DecisionAction: "DeliverLocal",
-                    Recipient: bare,
-                    Domain: cleanDomain,
-                    IsLocalMailbox: true,
-                    LocalPrincipalKind: string.IsNullOrWhiteSpace(principal.DisplayName) ? principal.Name : principal.DisplayName,
+                    Outcome: "DeliverLocal",
+                    RecipientEmail: bare,
+                    DomainName: cleanDomain,
+                    DeliveredLocally: true,
+                    LocalPrincipalDisplayName: string.IsNullOrWhiteSpace(principal.DisplayName) ? principal.Name : principal.DisplayName,
                     ShouldRelayToRemote: false,
                     LoopDetected: false,
                     RemoteHost: null,
                     RemotePort: 0,
                     TlsMode: cfg?.RemoteRelayTlsMode ?? CoexistenceRelayTlsMode.StartTlsRequired,
-                    IsUsernameProvided: false,
+                    HasRelayAuth: false,
                     LoopHeaderName: loopHeader,
                     ObservedHopCount: observedHops,
                     MaxHopCount: maxHops,
                     NextHopValue: null,
-                    ProjectedSmtpResponse: "250 2.0.0 Delivered to local evribex mailbox",
+                    SmtpPreview: "250 2.0.0 Delivered to local evribex mailbox",
                     Reason: $"Mailbox '{bare}' exists locally in evribex ({principal.DisplayName}); delivered locally without relaying.");
             }
         }
