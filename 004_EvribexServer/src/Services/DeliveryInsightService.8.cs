@@ -65,7 +65,7 @@ public sealed partial class DeliveryInsightService
                     BounceClass = bounceClass, Diagnostic = Truncate(diagnostic, 500),
                     SendId = r.SendId, RecipientId = r.RecipientId, CreatedAtUtc = now,
                     ExpiresAtUtc = days > 0 ? now.AddDays(days) : null,
-                }, manual: false, ct: ct).ConfigureAwait(false);
+                }, replace: false, ct: ct).ConfigureAwait(false);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -164,7 +164,7 @@ public static partial class DeliveryReportParser
             if (semi is >= 0 and < 12) diag = diag[(semi + 1)..].Trim();
             int? code = BounceClassifier.ExtractCode(diag);
             var (category, hard) = BounceClassifier.Classify(code, enhanced,
-                diag.Length > 0 ? diag : enhanced, isFailureAction: action == "failed");
+                diag.Length > 0 ? diag : enhanced, permanentDefault: action == "failed");
             // A delayed action is re-classified as a non-failure and forced soft, so a throttle
             // notice never marks the recipient as a hard bounce.
             if (action == "delayed")
@@ -176,12 +176,12 @@ public static partial class DeliveryReportParser
             recipients.Add(new ParsedReportRecipient(
                 Address: final,
                 Action: action,
-                EnhancedStatus: enhanced,
-                DiagnosticCode: code,
+                Status: enhanced,
+                SmtpCode: code,
                 Diagnostic: Truncate(diag.Length > 0 ? diag : (enhanced ?? action), 1000),
-                Category: category,
-                IsHardFailure: hard,
-                OriginalRecipient: orig != null && orig != final ? orig : null));
+                BounceClass: category,
+                Permanent: hard,
+                OriginalAddress: orig != null && orig != final ? orig : null));
         }
         // A DSN report carries no feedback type, reporter or raw address list; those slots exist
         // for ARF and free-text reports.
@@ -282,7 +282,7 @@ public static partial class DeliveryReportParser
         // SMTP reply code.
         int? code = BounceClassifier.ExtractCode(flat.Replace(address, " ", StringComparison.OrdinalIgnoreCase));
         string? status = BounceClassifier.ExtractStatus(flat);
-        var (category, hard) = BounceClassifier.Classify(code, status, flat, isFailureAction: true);
+        var (category, hard) = BounceClassifier.Classify(code, status, flat, permanentDefault: true);
         return new ParsedReportRecipient(address, "failed", status, code, Truncate(Regex.Replace(flat, @"\s+", " ").Trim(), 1000), category, hard, null);
     }
 

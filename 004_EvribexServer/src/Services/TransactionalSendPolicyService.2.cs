@@ -832,7 +832,7 @@ public sealed partial class TransactionalSendPolicyService : IDisposable
             {
                 var bypass = cleanRecipients.Length == 0
                     ? Array.Empty<TransactionalEnqueueBatch>()
-                    : new[] { new TransactionalEnqueueBatch(cleanRecipients, claimPriority, QueueItemStatus.Pending, now) };
+                    : new[] { new TransactionalEnqueueBatch(cleanRecipients, claimPriority, QueueItemStatus.Pending, now, string.Empty) };
                 return new TransactionalQuotaReservationResult(
                     true,
                     category.Slug,
@@ -994,11 +994,11 @@ public sealed partial class TransactionalSendPolicyService : IDisposable
                                 domainKey,
                                 dailyExceeded ? "daily" : "hourly",
                                 Used: usedCount,
-                                Limit: limitCount,
-                                CategoryLimit: categoryLimitCount,
-                                WarmingApplied: _state.WarmingEnabled && !category.BypassWarming,
+                                EffectiveLimit: limitCount,
+                                TargetLimit: categoryLimitCount,
+                                WarmingEnabled: _state.WarmingEnabled && !category.BypassWarming,
                                 WarmingDay: winDay,
-                                WarmingEffectivePercent: winPct,
+                                WarmingPercent: winPct,
                                 RetryAfterSeconds: retryAfterSeconds,
                                 Message:
                                     $"API-Kontingent für '{firstRecipient.ProviderLabel}' in Kategorie '{category.Slug}' ausgeschöpft "
@@ -1097,11 +1097,11 @@ public sealed partial class TransactionalSendPolicyService : IDisposable
                         domainKey,
                         "hourly",
                         Used: nowCatWarmedHourly,
-                        Limit: nowCatWarmedHourly,
-                        CategoryLimit: nowCatHourlyCap,
-                        WarmingApplied: _state.WarmingEnabled && !category.BypassWarming,
+                        EffectiveLimit: nowCatWarmedHourly,
+                        TargetLimit: nowCatHourlyCap,
+                        WarmingEnabled: _state.WarmingEnabled && !category.BypassWarming,
                         WarmingDay: nowWarmingDay,
-                        WarmingEffectivePercent: nowWarmingPct,
+                        WarmingPercent: nowWarmingPct,
                         RetryAfterSeconds: 3600,
                         Message: $"API-Kontingent für '{firstRecipient.ProviderLabel}' in Kategorie '{category.Slug}' erreicht.");
 
@@ -1177,7 +1177,8 @@ public sealed partial class TransactionalSendPolicyService : IDisposable
                     immediateRecipients,
                     claimPriority,
                     QueueItemStatus.Pending,
-                    now));
+                    now,
+                    string.Empty));
             }
 
             // Deferred: split per scheduled minute so each batch is released when its
