@@ -651,13 +651,13 @@ public sealed class SpamGuardSettingsService
 
         var inspectionContext = new InboundInspectionContext(
             RemoteIp: remoteIp,
-            Domain: domain,
-            MailFrom: mailFrom,
-            Recipients: new[] { recipient },
-            ImplicitTls: false,
-            ReceivingServerHostName: _networkSvc.CurrentServerHostName,
-            Mime: mime,
-            RawMimeBytes: rawBytes);
+            HeloHost: domain,
+            EnvelopeFrom: mailFrom,
+            EnvelopeRecipients: new[] { recipient },
+            IsAuthenticatedSubmission: false,
+            ServerHostName: _networkSvc.CurrentServerHostName,
+            Message: mime,
+            RawMessageBytes: rawBytes);
 
         // dryRun keeps the analysis from acting on the sample as if it were real mail.
         var breakdown = await _inspector.AnalyzeDetailedAsync(inspectionContext, dryRun: true, ct).ConfigureAwait(false);
