@@ -354,6 +354,37 @@ public sealed class MailCryptoService
         return (new { pgp = PgpJson(saved) }, null, null);
     }
 
+    /// <summary>
+    /// Imports one of the account's own OpenPGP keys (the secret key, armored or binary), unlocked
+    /// with its passphrase. At least one of its addresses must belong to the mailbox.
+    /// </summary>
+    public async Task<(object? Result, string? Error, string? Problem)> ImportPgpAsync(Principal p, MailCryptoPgpImportDto dto, CancellationToken ct)
+    {
+        if (!PolicyFor(p).AllowPgp) return (null, "PGP_DISABLED", "OpenPGP ist für diese Domain vom Administrator deaktiviert.");
+        if (string.IsNullOrWhiteSpace(dto.Armored)) return (null, "INVALID_KEY", "Kein Schlüssel angegeben.");
+        if (Encoding.UTF8.GetByteCount(dto.Armored) > MaxPgpImportBytes)
+            return (null, "TOO_LARGE", $"Der Schlüssel ist größer als {MaxPgpImportBytes / 1024} KB.");
+        PgpSecretKeyRing ring;
+        try
+        {
+            var (_, secretRings) = PgpEngine.ParseKeys(Encoding.UTF8.GetBytes(dto.Armored));
+            if (secretRings.Count == 0)
+                return (null, "NO_SECRET_KEY", "Das ist nur ein öffentlicher Schlüssel. Für ein eigenes Schlüsselpaar bitte den privaten Schlüssel importieren.");
+            ring = PgpEngine.Unlock(secretRings[0], dto.Passphrase);
+        }
+        catch (MailCryptoException ex)
+        {
+            return (null, ex.Code == "PGP_WRONG_PASSPHRASE" ? "WRONG_PASSPHRASE" : "INVALID_KEY", ex.Message);
+        }
+        var own = await OwnAddressesAsync(p, ct).ConfigureAwait(false);
+        var info = PgpEngine.Describe(PgpEngine.ToPublic(ring));
+        if (!info.Emails.Any(e => own.Contains(Norm(e))))
+            return (null, "ADDRESS_NOT_OWNED", "Keine Adresse dieses Schlüssels gehört zu deinem Postfach.");
+        var saved = await AddPgpAsync(p, ring, generated: false, ct).ConfigureAwait(false);
+        _logger.LogInformation("OpenPGP key {Fingerprint} imported for {Account}.", saved.Fingerprint, p.Name);
+        return (new { pgp = PgpJson(saved) }, null, null);
+    }
+
     private async Task<StoredPgpKey> AddPgpAsync(Principal p, PgpSecretKeyRing ring, bool generated, CancellationToken ct)
     {
         var pub = PgpEngine.ToPublic(ring);
