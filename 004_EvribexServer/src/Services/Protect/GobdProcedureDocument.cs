@@ -28,6 +28,95 @@ public static class GobdProcedureDocument
         DataBackupDocumentationInfo? DataBackup,
         bool DataBackupInstalled);
 
+    /// <summary>
+    /// The procedure document as Markdown, in German or English: organisation and system, mail
+    /// domains with their retention, configuration and data backup, restore procedure and the
+    /// restores on record, evidence exports, and the auditors.
+    /// </summary>
+    public static string Build(bool english, string organization, string version, DateTimeOffset now, Principal auditor,
+        string metadataStoreKind, string blobStorageKind, IReadOnlyList<MailDomain> domains, IReadOnlyList<string> auditors,
+        ProtectFacts facts)
+    {
+        string T(string de, string en) => english ? en : de;
+        string D(DateTimeOffset? t) => t is { } v ? v.UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture) : "-";
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine(T("# GoBD-Verfahrensdokumentation: Datensicherung und Aufbewahrung", "# GoBD procedural documentation: data protection and retention"));
+        sb.AppendLine();
+        sb.AppendLine($"- {T("Unternehmen", "Organisation")}: {organization}");
+        sb.AppendLine($"- {T("Erstellt", "Generated")}: {D(now)} {T("durch", "by")} {auditor.Name}");
+        sb.AppendLine($"- evribex {T("Version", "version")}: {version}");
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 1. Systemumgebung", "## 1. System environment"));
+        sb.AppendLine($"- {T("Metadatenspeicher", "Metadata store")}: {metadataStoreKind}");
+        sb.AppendLine($"- {T("Nachrichtenspeicher (Blobs)", "Message storage (blobs)")}: {blobStorageKind}");
+        sb.AppendLine($"- {T("Maildomains", "Mail domains")}: {domains.Count}");
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 2. Aufbewahrung und Unveränderbarkeit", "## 2. Retention and immutability"));
+        if (domains.Count == 0) sb.AppendLine(T("Keine Maildomains eingerichtet.", "No mail domains configured."));
+        foreach (var d in domains.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            var retention = d.RetentionDays > 0
+                ? T($"{d.RetentionDays} Tage, Sperrmodus {d.RetentionLockMode}", $"{d.RetentionDays} days, lock mode {d.RetentionLockMode}")
+                : T("keine Aufbewahrungsfrist gesetzt", "no retention period set");
+            sb.AppendLine($"- {d.Name}: {retention}");
+        }
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 3. Sicherung der Konfiguration", "## 3. Configuration backup"));
+        var cfg = facts.ConfigSettings;
+        sb.AppendLine($"- {T("Schlüssel eingerichtet", "Key configured")}: {(cfg.KeyConfigured ? T("ja", "yes") : T("nein", "no"))}"
+            + (cfg.KeyId is null ? string.Empty : $" ({cfg.KeyId}, {D(cfg.KeyCreatedUtc)})"));
+        sb.AppendLine($"- {T("Aufbewahrt", "Kept")}: {T($"die letzten {cfg.KeepLast} Stände, tägliche Stände {cfg.KeepDailyDays} Tage", $"the last {cfg.KeepLast} versions, daily versions for {cfg.KeepDailyDays} days")}");
+        sb.AppendLine($"- {T("Automatisch nach Änderungen", "Automatic after changes")}: {(cfg.AutoAfterChanges ? T($"ja, nach {cfg.DebounceMinutes} Minuten Ruhe", $"yes, after {cfg.DebounceMinutes} quiet minutes") : T("nein", "no"))}");
+        sb.AppendLine($"- {T("Automatisch vor Updates", "Automatic before updates")}: {(cfg.AutoBeforeUpdate ? T("ja", "yes") : T("nein", "no"))}");
+        sb.AppendLine($"- {T("Gespeicherte Stände", "Stored versions")}: {facts.ConfigVersions.Count}"
+            + (facts.ConfigVersions.Count == 0 ? string.Empty : $", {T("neuester", "newest")} {D(facts.ConfigVersions.Max(v => v.CreatedUtc))}"));
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 4. Datensicherung", "## 4. Data backup"));
+        if (facts.DataBackup is not { } data || !facts.DataBackupInstalled)
+        {
+            sb.AppendLine(T("Die Datensicherung ist auf dieser Installation nicht eingerichtet.", "Data backup is not set up on this installation."));
+        }
+        else
+        {
+            sb.AppendLine($"- {T("Zeitpläne", "Schedules")}: {(data.Schedules.Count == 0 ? "-" : string.Join("; ", data.Schedules))}");
+            sb.AppendLine($"- {T("Ziele", "Targets")}: {(data.Targets.Count == 0 ? "-" : string.Join("; ", data.Targets))}");
+            sb.AppendLine($"- {T("Aufbewahrung", "Retention")}: {data.Retention}");
+            sb.AppendLine($"- {T("Verschlüsselung", "Encryption")}: {data.Encryption}");
+            sb.AppendLine($"- {T("Prüfung", "Verification")}: {data.Verification}");
+            sb.AppendLine($"- {T("Letzte Sicherung", "Last backup")}: {D(data.LastBackupUtc)}; {T("letzte Prüfung", "last verification")}: {D(data.LastVerificationUtc)}");
+        }
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 5. Wiederherstellung", "## 5. Restore"));
+        sb.AppendLine(T("Wiederherstellungen führen nur Administratoren aus; vor jeder echten Wiederherstellung der Konfiguration wird ein Sicherungsstand des aktuellen Zustands angelegt. Jede Wiederherstellung wird im Prüfprotokoll festgehalten.",
+            "Only administrators restore; before every real configuration restore a safety version of the current state is taken. Every restore is recorded in the audit log."));
+        sb.AppendLine($"- {T("Berechtigte", "Authorised")}: {(facts.RestoreAdmins.Count == 0 ? "-" : string.Join(", ", facts.RestoreAdmins))}");
+        sb.AppendLine($"- {T("Wiederherstellungen von Postfächern", "Mailbox restores")}: {facts.MailboxRestoreEvents}");
+        if (facts.RestoreEvents.Count > 0)
+        {
+            sb.AppendLine();
+            sb.AppendLine($"| {T("Zeit", "Time")} | {T("Durch", "By")} | {T("Vorgang", "Action")} | {T("Ziel", "Target")} | {T("Ergebnis", "Result")} |");
+            sb.AppendLine("|---|---|---|---|---|");
+            foreach (var e in facts.RestoreEvents.OrderByDescending(e => e.AtUtc).Take(50))
+                sb.AppendLine($"| {D(e.AtUtc)} | {e.Actor} | {e.Action} | {e.Target.Replace("|", "\\|")} | {(e.Ok ? "ok" : T("fehlgeschlagen", "failed"))} |");
+        }
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 6. Nachweise", "## 6. Evidence"));
+        sb.AppendLine($"- {T("Signaturschlüssel der Nachweispakete", "Evidence package signing key")}: {facts.EvidenceKeyId ?? "-"}");
+        sb.AppendLine($"- {T("Abgeschlossene Nachweisexporte", "Completed evidence exports")}: {facts.EvidenceExportsCompleted}, {T("zuletzt", "last")} {D(facts.LastEvidenceExportUtc)}");
+        sb.AppendLine();
+
+        sb.AppendLine(T("## 7. Prüfer", "## 7. Auditors"));
+        sb.AppendLine(auditors.Count == 0 ? T("Keine Prüferkonten eingerichtet.", "No auditor accounts configured.")
+            : string.Join(Environment.NewLine, auditors.Select(a => "- " + a)));
+        return sb.ToString();
+    }
+
     /// <summary>Collects the live facts for one installation (tenant-scoped where applicable).</summary>
     public static async Task<ProtectFacts> CollectAsync(
         IServiceProvider services, Principal viewer, Guid? tenantScope,
