@@ -362,8 +362,14 @@ public sealed class MailboxRestoreService : BackgroundService
                 using var stream = new MemoryStream(bytes, writable: false);
                 blob = await _blobs.PutAsync(stream, null, ct).ConfigureAwait(false);
             }
-            if (blob is null) return false;
             var box = await TargetMailboxAsync(target, item, targetFolder, ct).ConfigureAwait(false);
+            // A soft-deleted message of the same mailbox is undeleted in place rather than copied.
+            if (item.Mail is { DeletedAtUtc: not null } deleted && deleted.PrincipalId == target.Id)
+            {
+                await _store.RestoreSoftDeletedMessageAsync(deleted.Id, box.Id, ct).ConfigureAwait(false);
+                return true;
+            }
+            if (blob is null) return false;
             await _store.UpsertBlobRefAsync(blob, ct).ConfigureAwait(false);
             await _store.AppendMessageAsync(new MailMessageMeta
             {
