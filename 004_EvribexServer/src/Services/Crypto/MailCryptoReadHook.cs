@@ -14,10 +14,10 @@ namespace Evribex.Server.Services.Crypto;
 public static class MailCryptoReadHook
 {
     /// <summary>
-    /// Unwraps <paramref name="mime"/> for <paramref name="reader"/>. Sender keys are collected
-    /// only on a first read; a read of the owner's own copy after sending
-    /// (<paramref name="ownerObservedPostSend"/>) collects nothing. Null when no crypto service
-    /// runs or the message carries no protection.
+    /// Unwraps <paramref name="mime"/> for <paramref name="reader"/>. The sender's keys are
+    /// collected as the crypto service allows, except when the owner looks at a copy after sending
+    /// it (<paramref name="ownerObservedPostSend"/>). Null when no crypto service runs or the
+    /// message carries no protection.
     /// </summary>
     public static async Task<MailCryptoReadResult?> UnwrapAsync(HttpContext http, Principal reader, MailMessageMeta meta, MimeMessage mime,
         CancellationToken ct, bool ownerObservedPostSend = false)
