@@ -841,7 +841,7 @@ public class Program
         });
 
         app.UseRateLimiter();
-        app.UseLicenseGates();
+        LicenseFeatureGate.UseLicenseGates(app);
 
         var contentTypeProvider = new FileExtensionContentTypeProvider();
         // Register the PWA-manifest MIME mapping explicitly.

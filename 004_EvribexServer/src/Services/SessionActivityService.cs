@@ -90,6 +90,12 @@ public sealed class SessionActivityService
 
     public SessionPolicyDto Policy => _policy;
 
+    /// <summary>Request-body limit for every caller: the Kestrel transport limit.</summary>
+    public long MaxRequestBodyBytes => LargeBodyGate.AuthenticatedLimit;
+
+    /// <summary>Limit an administrator's upload to a large-body route may reach (restore packages).</summary>
+    public long AdminLargeRequestBodyBytes => 256L * 1024 * 1024;
+
     private static SessionPolicyDto NormalizePolicy(SessionPolicyDto p)
     {
         // E-Mail-Login bleibt aktiv, solange kein Benutzername-Login erlaubt ist — sonst Aussperrung.
