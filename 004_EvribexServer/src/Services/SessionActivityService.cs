@@ -91,7 +91,7 @@ public sealed class SessionActivityService
     public SessionPolicyDto Policy => _policy;
 
     /// <summary>Request-body limit for every caller: the Kestrel transport limit.</summary>
-    public long MaxRequestBodyBytes => LargeBodyGate.AuthenticatedLimit;
+    public long MaxRequestBodyBytes => Evribex.Server.Auth.LargeBodyGate.AuthenticatedLimit;
 
     /// <summary>Limit an administrator's upload to a large-body route may reach (restore packages).</summary>
     public long AdminLargeRequestBodyBytes => 256L * 1024 * 1024;
