@@ -1,5 +1,0 @@
-namespace Evribex.Server.Services;
-
-public sealed class MailboxRestoreService
-{
-}
