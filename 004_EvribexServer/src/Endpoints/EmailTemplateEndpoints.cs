@@ -129,7 +129,7 @@ public static class EmailTemplateEndpoints
             // forceId is null, so any Id in the request body reaches the service unchanged through
             // req.Id.
             var input = ToUpsertInput(req, forceId: null, defaultDomainId: caller.Entry?.DomainId);
-            var (entry, code, error) = await templates.UpsertTemplateAsync(caller.TenantId, input, actorTag: $"apikey:{caller.Key.Id:N}", ct);
+            var (entry, code, error) = await templates.UpsertTemplateAsync(caller.TenantId, input, actor: $"apikey:{caller.Key.Id:N}", ct);
             if (entry == null)
             {
                 // Create adds 404 for a referenced domain or layout that does not exist. Update
@@ -187,7 +187,7 @@ public static class EmailTemplateEndpoints
             // When no subject or body fields are sent, the stored locale bodies are passed through
             // as fallback. A metadata-only PUT therefore does not wipe the content.
             var input = ToUpsertInput(mergedReq, forceId: existing.Id, defaultDomainId: caller.Entry?.DomainId ?? existing.DomainId, fallbackLocales: existing.Locales);
-            var (entry, code, error) = await templates.UpsertTemplateAsync(caller.TenantId, input, actorTag: $"apikey:{caller.Key.Id:N}", ct);
+            var (entry, code, error) = await templates.UpsertTemplateAsync(caller.TenantId, input, actor: $"apikey:{caller.Key.Id:N}", ct);
             if (entry == null)
             {
                 var status = code is "TEMPLATE_SLUG_EXISTS" or "TEMPLATE_ID_CONFLICT" ? StatusCodes.Status409Conflict : StatusCodes.Status400BadRequest;
@@ -223,7 +223,7 @@ public static class EmailTemplateEndpoints
                 return PublicApiV1Auth.Error(StatusCodes.Status404NotFound, "TEMPLATE_NOT_FOUND", "No such email template.");
             // This publishes by the resolved id for the same reason as delete: the domain check
             // above applies to this exact entry.
-            var (result, code, error) = await templates.PublishTemplateAsync(caller.TenantId, entry.Id.ToString("D"), actorTag: $"apikey:{caller.Key.Id:N}", req?.Comment, ct);
+            var (result, code, error) = await templates.PublishTemplateAsync(caller.TenantId, entry.Id.ToString("D"), actor: $"apikey:{caller.Key.Id:N}", req?.Comment, ct);
             if (result == null) return PublicApiV1Auth.Error(StatusCodes.Status400BadRequest, code ?? "PUBLISH_FAILED", error ?? "Could not publish template.");
             return PublicApiV1Auth.Ok(TemplateDetailJson(result));
         });
@@ -240,8 +240,8 @@ public static class EmailTemplateEndpoints
             var vars = ToObjectDictionary(req?.Variables);
             var (rendered, code, error) = templates.RenderStoredTemplate(caller.TenantId, caller.Entry?.DomainId, entry.Id,
                 locale: req?.Locale, variables: vars, fallbackSubject: req?.FallbackSubject,
-                strictVariables: req?.StrictVariables, useDraft: req?.UseDraft ?? (entry.PublishedVersion == 0), version: req?.Version,
-                cancellationToken: ct);
+                strictVariablesOverride: req?.StrictVariables, useDraft: req?.UseDraft ?? (entry.PublishedVersion == 0), requestedVersion: req?.Version,
+                ct: ct);
             if (rendered == null)
             {
                 // An unresolved variable under strict mode returns 422, because the request itself
@@ -289,7 +289,7 @@ public static class EmailTemplateEndpoints
             // Preserve existing locale bodies for plain draft saves.
             var existing = forceId is { } existingId ? templates.FindTemplate(tenantId, existingId.ToString("D")) : null;
             var input = ToUpsertInput(req, forceId: req.Id, defaultDomainId: req.DomainId, fallbackLocales: existing?.Locales);
-            var (entry, code, error) = await templates.UpsertTemplateAsync(tenantId, input, actorTag: principal!.Name, ct);
+            var (entry, code, error) = await templates.UpsertTemplateAsync(tenantId, input, actor: principal!.Name, ct);
             return entry == null
                 ? Results.BadRequest(new { success = false, code = code ?? "INVALID_REQUEST", message = error ?? "Invalid template." })
                 : Results.Ok(new { success = true, template = TemplateDetailJson(entry) });
@@ -301,7 +301,7 @@ public static class EmailTemplateEndpoints
             if (deny != null || principal == null) return deny!;
             // The body is optional here, so a missing body publishes in the admin's own tenant.
             var tenantId = AdminRoles.IsServerAdmin(principal!) && req?.TenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
-            var (entry, code, error) = await templates.PublishTemplateAsync(tenantId, id.ToString("D"), actorTag: principal!.Name, req?.Comment, ct);
+            var (entry, code, error) = await templates.PublishTemplateAsync(tenantId, id.ToString("D"), actor: principal!.Name, req?.Comment, ct);
             if (entry == null)
                 return code == "TEMPLATE_NOT_FOUND" ? Results.NotFound(new { success = false, code, message = error }) : Results.BadRequest(new { success = false, code = code ?? "PUBLISH_FAILED", message = error });
             return Results.Ok(new { success = true, template = TemplateDetailJson(entry) });
@@ -389,7 +389,7 @@ public static class EmailTemplateEndpoints
             Subject: req.Subject,
             HtmlBody: req.HtmlBody ?? req.Html,
             TextBody: req.TextBody ?? req.Text,
-            Publish: req.Publish,
+            PublishImmediately: req.Publish,
             PublishComment: req.PublishComment);
     }
 
