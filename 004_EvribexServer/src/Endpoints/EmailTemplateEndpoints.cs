@@ -238,7 +238,7 @@ public static class EmailTemplateEndpoints
             if (entry == null || (caller.Entry?.DomainId is { } keyDomain && entry.DomainId is { } d && d != keyDomain))
                 return PublicApiV1Auth.Error(StatusCodes.Status404NotFound, "TEMPLATE_NOT_FOUND", "No such email template.");
             var vars = ToObjectDictionary(req?.Variables);
-            var (rendered, code, error) = templates.RenderStoredTemplate(caller.TenantId, caller.Entry?.DomainId, entry.Id,
+            var (rendered, code, error) = templates.RenderStoredTemplate(caller.TenantId, caller.Entry?.DomainId, entry.Id, templateSlug: null,
                 locale: req?.Locale, variables: vars, fallbackSubject: req?.FallbackSubject,
                 strictVariablesOverride: req?.StrictVariables, useDraft: req?.UseDraft ?? (entry.PublishedVersion == 0), requestedVersion: req?.Version,
                 ct: ct);

@@ -358,7 +358,7 @@ public static class GdprComplianceEndpoints
 
             // Non-server admins only see aggregates for their own tenant; the
             // incident dossiers are server-global and stay hidden from them.
-            var isTenantScoped = !admin.IsServerAdmin();
+            var isTenantScoped = !AdminRoles.IsServerAdmin(admin);
 
             // Admin MFA coverage
             var principals = await store.ListPrincipalsAsync(isTenantScoped ? admin.TenantId : null, cancellationToken: ct).ConfigureAwait(false);
@@ -552,7 +552,7 @@ public static class GdprComplianceEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
-            if (!admin.IsServerAdmin())
+            if (!AdminRoles.IsServerAdmin(admin))
                 return TenantScopeGuard.ServerAdminOnly("BSI-Vorfallsdossiers erstellen und abrufen");
             var dossier = await nis2.CreateBsiIncidentDossierAsync(req, admin.Name, http.Connection.RemoteIpAddress, ct).ConfigureAwait(false);
             return Results.Ok(new { dossier, markdown = Nis2ComplianceService.RenderBsiDossierMarkdown(dossier) });
@@ -570,7 +570,7 @@ public static class GdprComplianceEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
-            if (!admin.IsServerAdmin())
+            if (!AdminRoles.IsServerAdmin(admin))
                 return TenantScopeGuard.ServerAdminOnly("BSI-Vorfallsdossiers erstellen und abrufen");
 
             var dossier = nis2.GetIncidentDossier(id);

@@ -59,7 +59,7 @@ public static class PublicApiV1AdminEndpoints
             return Results.Ok(new
             {
                 scopes = ApiScopes.Catalog.Select(s => new { s.Name, s.Area, s.Available, s.DescriptionDe, s.DescriptionEn }),
-                events = WebhookService.EventCatalog.Select(e => new { e.Name, e.Area, e.DescriptionDe, e.DescriptionEn }),
+                events = WebhookService.EventCatalog.Select(e => new { Name = e.Event, Area = e.Module, DescriptionDe = e.De, DescriptionEn = e.En }),
                 openApi = baseUrl + "/api/v1/openapi.json",
                 tokenEndpoint = baseUrl + "/api/v1/oauth/token",
                 apiBase = baseUrl + "/api/v1",

@@ -161,10 +161,10 @@ public static partial class PublicApiV1Endpoints
             // Webhook event types with their required read scopes.
             webhookEvents = WebhookService.EventCatalog.Select(e => new
             {
-                type = e.Type,
-                description = e.DescriptionDe,
-                descriptionEn = e.DescriptionEn,
-                requiresScopes = e.RequiredScopes
+                type = e.Event,
+                description = e.De,
+                descriptionEn = e.En,
+                requiresScopes = WebhookService.ScopesForEvent(e.Event)
             })
         }));
 
@@ -359,7 +359,7 @@ public static partial class PublicApiV1Endpoints
         {
             var (caller, deny) = await PublicApiV1Auth.AuthorizeAsync(http, "calendar.read", requireUser: true, ct);
             if (caller is null) return deny!;
-            var list = await calendar.ListCalendarsAsync(caller.Actor!, ct);
+            var list = await calendar.ListForAsync(caller.Actor!, ct);
             return PublicApiV1Auth.Page(list, limit, cursor);
         });
 
@@ -408,7 +408,7 @@ public static partial class PublicApiV1Endpoints
             // The DTO describes the series master, with its own times, not a single occurrence.
             var dto = calendar.ToDto(item, cal!, new EventOccurrence(times.Start, times.End, times.AllDay, null, master, false), mine);
             // Without calendarId, the caller's own calendar id is reported.
-            dto["calendarId"] = calendarId ?? CalendarService.CalendarIdOf(caller.Actor!.Id);
+            dto["calendarId"] = calendarId ?? CalendarService.CalendarIdOf(caller.Actor!.Id, "default");
             // Overrides whose times cannot be resolved are dropped. Recurrence ids are converted
             // to UTC with the object's own time zones.
             dto["exceptions"] = cal!.Overrides.Select(o => cal.GetTimes(o) is { } ot
@@ -745,7 +745,7 @@ public static partial class PublicApiV1Endpoints
             // so past slots of the current day are not offered. The default is 14 days and the
             // maximum 42.
             var (start, end) = Window(from ?? DateTimeOffset.UtcNow, to, 14, maxDays: 42);
-            var slots = await booking.AvailabilityAsync(ctx, start, end, string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), ct: ct);
+            var slots = await booking.AvailabilityAsync(ctx, start, end, string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), null, null, null, ct: ct);
             return PublicApiV1Auth.Ok(new
             {
                 eventTypeId = t.Id,
@@ -1088,7 +1088,7 @@ public static partial class PublicApiV1Endpoints
             // Always the caller's own resources: any client-supplied owner
             // is dropped, so a key cannot grant on someone else's behalf.
             return await SharingEndpoints.UpsertAsync(req with { OwnerId = null }, caller.Actor!.Id,
-                caller.Actor!, store, sharing, isAdmin: false, ct);
+                caller.Actor!, store, sharing, isAdminPath: false, ct);
         });
 
         v1.MapDelete("/sharing/grants/{grantId:guid}",
@@ -1241,12 +1241,12 @@ public static partial class PublicApiV1Endpoints
                 req.Url,
                 events,
                 req.Description,
-                apiKeyId: caller.Key.Id,
-                ownerTag: $"apikey:{caller.Key.Id:N}",
+                keyId: caller.Key.Id,
+                createdBy: $"apikey:{caller.Key.Id:N}",
                 ct: ct,
-                // Integration keys are logged as the acting key.
-                logActorId: caller.IsTenantIntegration ? caller.Key.Id : null,
-                batchSeconds: req.BatchSeconds);
+                // An integration key gets the delivery events of the mail sent with it.
+                deliveryKeyId: caller.IsTenantIntegration ? caller.Key.Id : null,
+                batchSecondsRequested: req.BatchSeconds);
             if (created is null) return BadRequest("INVALID_WEBHOOK", error ?? "Invalid webhook.");
             // The anonymous view is round-tripped through JSON into a dictionary, so the one-time
             // secret and the signature hint can be added as members.
@@ -1288,9 +1288,9 @@ public static partial class PublicApiV1Endpoints
             var ev = new WebhookEvent("evt_" + Guid.CreateVersion7().ToString("N")[..24],
                 "webhook.test", DateTimeOffset.UtcNow, sub.TenantId, sub.PrincipalId.HasValue
                     ? [sub.PrincipalId.Value] : [], new { message = "Test event from evribex", webhookId = sub.Id });
-            // onlyWebhookId restricts fan-out to this subscription, so a test never reaches other
+            // onlyWebhook restricts fan-out to this subscription, so a test never reaches other
             // webhooks subscribed to webhook.test.
-            await webhooks.PublishAsync(ev, ct, onlyWebhookId: sub.Id);
+            await webhooks.PublishAsync(ev, ct, onlyWebhook: sub.Id);
             // 202 means the event is only queued; the outcome shows up later under /deliveries.
             return PublicApiV1Auth.Ok(new { queued = true, eventId = ev.Id }, 202);
         });

@@ -413,7 +413,7 @@ public static class PublicApiV1OpenApi
                 ("granteeType", "string", "user, domain or tenant."), ("grantee", "string", "Address or domain."), ("permissions", "string[]", "freeBusy, read, write, delete, sendOnBehalf, sendAs, manage; empty removes.")),
 
             ["WebhookCreate"] = Obj(("url", "string", "https target."),
-                ("events", "string[]", string.Join(", ", WebhookService.EventCatalog.Select(e => e.Name)) + " or * (delivery events are not covered by * and must be listed)"),
+                ("events", "string[]", string.Join(", ", WebhookService.EventCatalog.Select(e => e.Event)) + " or * (delivery events are not covered by * and must be listed)"),
                 ("description", "string", ""),
                 ("batchSeconds", "integer", "Delivery events only: 0 one POST per event, 1-60 one POST per webhook every N seconds whose body is a JSON array of events (header X-Evribex-Event: delivery.batch, max. 500 events). Default 10 when only delivery events are subscribed, otherwise 0.")),
             ["Webhook"] = Obj(("id", "string", ""), ("url", "string", ""), ("events", "string[]", ""), ("enabled", "boolean", ""), ("batchSeconds", "integer", ""), ("secret", "string", "Only in the create response.")),

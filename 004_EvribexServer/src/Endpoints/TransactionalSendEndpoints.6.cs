@@ -886,9 +886,9 @@ public static partial class TransactionalSendEndpoints
 						externalRecipients,
 						categoryInput,
 						senderPrincipal.Id,
-						overflowOverride: overflowOverride,
-						scheduledUtc: null,
-						cancellationToken: token)
+						overflowModeOverride: overflowOverride,
+						nowOverride: null,
+						ct: token)
 					.ConfigureAwait(false);
 
 				if (!reservation.Allowed)
