@@ -563,6 +563,20 @@ public sealed partial class EmailTrackingAndDomainsService : BackgroundService, 
         return -1;
     }
 
+    /// <summary>
+    /// Only absolute http(s) links are rewritten; mailto:, tel:, in-page anchors and relative
+    /// links stay as they are.
+    /// </summary>
+    private static bool ShouldTrackUrl(string href, out Uri? parsed)
+    {
+        parsed = null;
+        if (string.IsNullOrWhiteSpace(href)) return false;
+        if (!Uri.TryCreate(href, UriKind.Absolute, out var uri)) return false;
+        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return false;
+        parsed = uri;
+        return true;
+    }
+
     /// <summary> <c>data-no-track</c> or <c>mc:disable-tracking</c> anywhere in the tag opts the link out of tracking </summary>
     private static bool HasNoTrackAttribute(string anchorTag)
     {
