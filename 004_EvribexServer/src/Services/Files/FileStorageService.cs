@@ -74,6 +74,13 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
     public FileStoragePolicyService Policy => _policy;
     public ExternalStorageMountService? ExternalMounts => _externalMounts;
 
+    /// <summary>The file tables are created (if missing) before the server takes requests.</summary>
+    public override async Task StartAsync(CancellationToken cancellationToken)
+    {
+        await _store.InitializeAsync(cancellationToken).ConfigureAwait(false);
+        await base.StartAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         try
