@@ -71,11 +71,11 @@ public static class ConfigBackupEndpoints
                 settings = SettingsJson(svc.GetSettings()),
                 pending = pending == null ? null : new
                 {
-                    type = pending.Value.Type,
-                    dueUtc = pending.Value.DueUtc,
-                    reason = pending.Value.Reason,
-                    items = pending.Value.Items,
-                    lastAttemptUtc = pending.Value.LastAttemptUtc,
+                    backupId = pending.Value.BackupId,
+                    stagedUtc = pending.Value.StagedUtc,
+                    stagedBy = pending.Value.StagedBy,
+                    files = pending.Value.Files,
+                    expiresUtc = pending.Value.ExpiresUtc,
                 },
                 sections = new[] { "dkim", "passwords", "sieve", "tls-certificates", "api-keys", "server-files", "licence" }
                     .Where(s => scope == null || ConfigBackupSections.TenantSections.Contains(s)),
@@ -292,8 +292,8 @@ public static class ConfigBackupEndpoints
             var p = svc.Pending();
             return Results.Json(new { pending = p == null ? null : new
             {
-                type = p.Value.Type, dueUtc = p.Value.DueUtc, reason = p.Value.Reason,
-                items = p.Value.Items, lastAttemptUtc = p.Value.LastAttemptUtc,
+                backupId = p.Value.BackupId, stagedUtc = p.Value.StagedUtc, stagedBy = p.Value.StagedBy,
+                files = p.Value.Files, expiresUtc = p.Value.ExpiresUtc,
             } }, Json, statusCode: 200);
         });
 
