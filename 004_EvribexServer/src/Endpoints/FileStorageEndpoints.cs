@@ -333,7 +333,7 @@ public static partial class FileStorageEndpoints
                 {
                     var r = await sharing.UpsertGrantAsync(new ShareGrantRequest(
                         OwnerPrincipalId: ownerId, Kind: ShareResourceKind.FileNode, ResourceId: resourceId,
-                        GranteeKind: kind, GranteeId: gid, Permissions: perm, IncludeSubtree: true), actor, http.RequestAborted);
+                        GranteeKind: kind, GranteeId: gid, Permissions: perm), actor, http.RequestAborted);
                     if (!r.Succeeded)
                         return Results.BadRequest(new { error = r.ErrorCode, message = r.ErrorMessage });
                 }
@@ -764,7 +764,7 @@ public static partial class FileStorageEndpoints
                     var u = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(who), ct);
                     if (u is null || u.TenantId != tenantId)
                         return Results.BadRequest(new { error = "GRANTEE_NOT_FOUND", message = $"Benutzer {who} nicht gefunden." });
-                    members.Add(new FileSpaceMember(spaceId, FileSpaceMemberKind.User, u.Id, rights));
+                    members.Add(new FileSpaceMember(spaceId, FileSpaceMemberKind.Principal, u.Id, rights));
                     break;
                 case "domain":
                     var domain = await store.GetDomainByNameAsync(who.TrimStart('@'), ct);
@@ -848,7 +848,7 @@ public static partial class FileStorageEndpoints
             string kind, name, display;
             switch (m.Kind)
             {
-                case FileSpaceMemberKind.User:
+                case FileSpaceMemberKind.Principal:
                 case FileSpaceMemberKind.Group:
                     var p = await store.GetPrincipalByIdAsync(m.GranteeId, ct);
                     kind = m.Kind == FileSpaceMemberKind.Group ? "group" : "user";
