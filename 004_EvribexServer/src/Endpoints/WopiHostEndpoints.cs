@@ -355,7 +355,7 @@ public static partial class WopiHostEndpoints
             if (maxFeature is { IsReadOnly: false })
                 maxFeature.MaxRequestBodySize = policy.MaxUploadBytes + 1048576L;
 
-            FilePutResult put;
+            (FileNode Node, bool Created) put;
             try
             {
                 var ctx = new FileRequestContext(auth.Actor, "WOPI",
