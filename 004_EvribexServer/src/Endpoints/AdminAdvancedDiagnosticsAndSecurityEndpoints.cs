@@ -1170,13 +1170,13 @@ api.MapGet("/integrations/overview", async (
         AdminRole minRole,
         CancellationToken ct)
     {
-        var (principal, _) = await http.GetAuthenticatedPrincipalAsync(auth, store, ct);
+        var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         if (principal is null)
         {
             return (null, Results.Unauthorized());
         }
 
-        if (!principal.Role.MeetsAdminRequirement(minRole))
+        if (!AdminRoles.MeetsAdminRequirement(principal.Role, minRole))
         {
             return (null, Results.Json(new { code = "FORBIDDEN", message = $"Requires {minRole} privileges." }, statusCode: StatusCodes.Status403Forbidden));
         }

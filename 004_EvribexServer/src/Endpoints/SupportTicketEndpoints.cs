@@ -110,7 +110,7 @@ public static class SupportTicketEndpoints
             if (p == null) return Results.Unauthorized();
             // Listing needs only admin-area access, while retry below needs the stricter tenant or
             // server admin role.
-            if (!p.Role.HasAdminAreaAccess()) return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
+            if (!AdminRoles.HasAdminAreaAccess(p.Role)) return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
             http.Response.Headers.CacheControl = "no-store";
 
             // Null scope means all tenants; only server admins get it, everyone else sees their
@@ -142,7 +142,7 @@ public static class SupportTicketEndpoints
         {
             var p = await RequireInteractiveUserAsync(http, store, auth, ct);
             if (p == null) return Results.Unauthorized();
-            if (!p.Role.IsTenantOrServerAdmin()) return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
+            if (!AdminRoles.IsTenantOrServerAdmin(p.Role)) return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
             http.Response.Headers.CacheControl = "no-store";
 
             Guid? tenantScope = AdminRoles.IsServerAdmin(p) ? null : p.TenantId;
@@ -199,7 +199,7 @@ public static class SupportTicketEndpoints
 
     /// <summary>The product identity to file the report under, derived from the URL context.</summary>
     private static string AppOf(HttpContext http, Principal p)
-        => HttpAuthHelper.IsAdminScopedRequest(http) && p.Role.HasAdminAreaAccess()
+        => HttpAuthHelper.IsAdminScopedRequest(http) && AdminRoles.HasAdminAreaAccess(p.Role)
             ? "admin"
             : "webmail";
 
