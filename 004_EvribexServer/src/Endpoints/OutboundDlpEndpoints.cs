@@ -92,7 +92,7 @@ public static class OutboundDlpEndpoints
             // draft with no external recipients always reports false here.
             var result = dlp.CheckDraft(input,
                 hasExternalRecipients: externalRecipients.Count > 0,
-                externalRecipientAddresses: externalRecipients,
+                externalRecipients: externalRecipients,
                 alreadyEncrypted: req.IsEncrypted);
 
             return Results.Ok(result);
