@@ -427,11 +427,11 @@ public static partial class EspCompatEndpoints
         // outside that window, or past the cap, do not affect last_event.
         var events = await insight.Store.ListEventsAsync(
             filter,
-            since: 0,
-            from: send.CreatedAtUtc.AddMinutes(-5),
-            to: null,
-            eventType: null,
-            messageId: null,
+            afterSeq: 0,
+            since: send.CreatedAtUtc.AddMinutes(-5),
+            until: null,
+            batchId: null,
+            tag: null,
             sendId: id,
             limit: 50,
             ct).ConfigureAwait(false);

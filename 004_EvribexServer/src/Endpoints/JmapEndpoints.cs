@@ -74,7 +74,7 @@ public static class JmapEndpoints
                 await using var boundedBody = new Evribex.Core.Diagnostics.MaxBytesReadStream(
                     http.Request.Body, 10000000L);
                 parsed = await JsonNode.ParseAsync(boundedBody,
-                    options: new JsonDocumentOptions { MaxDepth = 32 }, cancellationToken: ct);
+                    documentOptions: new JsonDocumentOptions { MaxDepth = 32 }, cancellationToken: ct);
             }
             catch (InvalidDataException ex)
             {

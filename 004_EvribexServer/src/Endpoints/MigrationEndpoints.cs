@@ -32,7 +32,7 @@ public static class MigrationEndpoints
                 return Results.StatusCode(403);
             // The flag is true exactly when the caller passed the tenant check without being a
             // server admin.
-            var summary = await migrator.ImportHMailServerAsync(req, asPlatformImport: !AdminRoles.IsServerAdmin(p!.Role), ct);
+            var summary = await migrator.ImportHMailServerAsync(req, tenantScoped: !AdminRoles.IsServerAdmin(p!.Role), ct);
             return Results.Ok(summary);
         });
 
