@@ -169,10 +169,10 @@ public static class MeetingProviderEndpoints
             {
                 var room = await registry.CreateMeetingAsync(
                     new MeetingRoomRequest(
-                        UserId: viewer.Id,
+                        OrganizerPrincipalId: viewer.Id,
                         TenantId: viewer.TenantId,
-                        Username: viewer.Name.ToLowerInvariant(),
-                        DisplayName: SharingService.DisplayNameOf(viewer),
+                        OrganizerEmail: viewer.Name.ToLowerInvariant(),
+                        OrganizerName: SharingService.DisplayNameOf(viewer),
                         Subject: string.IsNullOrWhiteSpace(req.Subject) ? "evribex Meeting" : req.Subject.Trim(),
                         StartUtc: start,
                         EndUtc: end,
@@ -287,10 +287,10 @@ public static class MeetingProviderEndpoints
                 var token = await registry.MintJoinTokenAsync(
                     new MeetingJoinTokenRequest(
                         provider,
-                        UserId: viewer.Id,
+                        PrincipalId: viewer.Id,
                         TenantId: viewer.TenantId,
-                        Username: viewer.Name.ToLowerInvariant(),
-                        DisplayName: SharingService.DisplayNameOf(viewer),
+                        ParticipantIdentity: viewer.Name.ToLowerInvariant(),
+                        ParticipantName: SharingService.DisplayNameOf(viewer),
                         RoomName: room,
                         IsModerator: isModerator,
                         TtlSeconds: req.TtlSeconds),
