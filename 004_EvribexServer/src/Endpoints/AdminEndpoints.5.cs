@@ -137,7 +137,7 @@ app.MapGet("/api/domains", async (HttpContext http, IMailStore store, ServerNetw
         // Policies are fetched concurrently, one per domain. ToDictionary throws if two listed
         // domains share an Id.
         var stsByDomain = (await Task.WhenAll(
-            resolvedDomains.Select(async d => (d.Id, Policy: await stsPolicy.GetResolvedPolicyAsync(d.Id, ct)))))
+            resolvedDomains.Select(async d => (d.Id, Policy: await stsPolicy.ResolveAsync(d, ct)))))
             .ToDictionary(x => x.Id, x => x.Policy);
         var identitySources = http.RequestServices.GetService<Evribex.Server.Services.Identity.IdentitySourceService>();
         var domainDtos = resolvedDomains.Select(d => new

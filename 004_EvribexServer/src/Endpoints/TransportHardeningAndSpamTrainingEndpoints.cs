@@ -40,7 +40,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             string policy;
             if (matchedDomain is not null)
             {
-                EffectiveMtaStsPolicyDto effective = await stsPolicy.ResolveAsync(matchedDomain, ct);
+                MtaStsResolvedPolicy effective = await stsPolicy.ResolveAsync(matchedDomain, ct);
                 policy = effective.PolicyText;
             }
             else
@@ -53,7 +53,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
     IReadOnlyList<string> prodSeeds = await nodeHelo.GetClusterHeloHostNamesAsync(ct);
     IReadOnlyList<string> mxList = MtaStsPolicyService.BuildAutomaticMxList(managedHosts, serverHost, prodSeeds);
     // max_age 604800 seconds is 7 days.
-    policy = MtaStsAndDaneValidator.BuildMtaStsPolicyText("enforce", mxList, maxAge: 604_800);
+    policy = MtaStsAndDaneValidator.BuildMtaStsPolicyText("enforce", mxList, maxAgeSeconds: 604_800);
             }
             // The HTTP cache lifetime of 300 seconds is separate from the policy's own max_age.
             http.Response.Headers["Cache-Control"] = "public, max-age=300";
