@@ -240,7 +240,7 @@ public static class IdentitySourceEndpoints
                 var oidc = http.RequestServices.GetRequiredService<OidcSignInService>();
                 // forceRefresh bypasses any cached discovery document, so the test shows the
                 // provider's current state.
-                var cfg = await oidc.GetConfigurationAsync(source.Oidc!, forceRefresh: true, ct);
+                var cfg = await oidc.GetConfigurationAsync(source.Oidc!, refresh: true, ct);
                 var warnings = new List<string>();
                 // A "{tenantid}" placeholder in the issuer means a multi-tenant authority.
                 // Warnings do not fail the test.
@@ -464,7 +464,7 @@ public static class IdentitySourceEndpoints
             if (action is "delete" or "shared")
             {
                 var guard = await AdminEndpoints.CheckAdminLockoutAsync(
-                    store, admin, principal, principal.Role, disabled: false, subjectType: principal.Type, ct);
+                    store, admin, principal, principal.Role, targetActive: false, targetType: principal.Type, ct);
                 if (guard is not null) return guard;
             }
 
