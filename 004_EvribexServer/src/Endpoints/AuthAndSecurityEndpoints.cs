@@ -244,7 +244,7 @@ public static class AuthAndSecurityEndpoints
             http.RequestServices.GetService<ProtocolAuthenticator>()?.ClearWebAuthFailures(http.Connection.RemoteIpAddress, principal.Id);
 
             var updated = principal with { LastLogonAtUtc = DateTimeOffset.UtcNow };
-            eventBus.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", hasTotp ? "Password+TOTP" : "Password", true, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString()));
+            eventBus.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", hasTotp ? "Password+TOTP" : "Password", true, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString(), null));
             await mailStore.UpsertPrincipalAsync(updated, ct);
             await mailStore.EnsureDefaultMailboxesAsync(updated.Id, ct);
 
@@ -296,7 +296,7 @@ public static class AuthAndSecurityEndpoints
                     return Results.Json(new { error = "LICENSE_CEILING_EXCEEDED", message = "Mailbox exceeds licensed pool ceiling. Activate license in /admin/." }, statusCode: 402);
                 }
 
-                http.RequestServices.GetRequiredService<MailEventBus>().Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", "Passkey", true, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString()));
+                http.RequestServices.GetRequiredService<MailEventBus>().Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId, principal.Name, "web", "Passkey", true, http.Connection.RemoteIpAddress?.ToString(), http.Request.Headers.UserAgent.ToString(), null));
 
                 var updated = principal with { LastLogonAtUtc = DateTimeOffset.UtcNow };
                 await mailStore.UpsertPrincipalAsync(updated, ct);

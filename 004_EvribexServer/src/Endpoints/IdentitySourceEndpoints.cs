@@ -904,7 +904,7 @@ public static class IdentitySourceEndpoints
                 await store.UpsertPrincipalAsync(updated, ct);
                 await store.EnsureDefaultMailboxesAsync(updated.Id, ct);
                 events.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId,
-                    principal.Name, "web", "SSO", true, ip, ua));
+                    principal.Name, "web", "SSO", true, ip, ua, null));
                 var activity = http.RequestServices.GetService<SessionActivityService>();
                 bool isApp = ua.Contains("evribex-app/", StringComparison.OrdinalIgnoreCase);
                 // A long session is requested for the app user agent, or when "stay=1" appears
