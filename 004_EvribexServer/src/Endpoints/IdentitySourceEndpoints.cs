@@ -915,7 +915,7 @@ public static class IdentitySourceEndpoints
                 var (lifetime, sliding) = activity is null
                     ? (TimeSpan.FromHours(12), false)
                     : activity.ResolveSessionLifetime(keepSignedIn, back.StartsWith("/admin", StringComparison.OrdinalIgnoreCase));
-                var sessionId = auth.IssueSession(updated, oidcVerified: true, lifetime, sliding);
+                var sessionId = auth.IssueSession(updated, true, lifetime, sliding);
                 HttpAuthHelper.SetSessionCookie(http, sessionId);
                 return Navigate(back);
             });

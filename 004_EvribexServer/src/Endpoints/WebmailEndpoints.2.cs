@@ -1514,7 +1514,7 @@ public static partial class WebmailEndpoints
             // Drafts can be deleted only by their owner; anyone else gets 404.
             if (meta is null || meta.PrincipalId != p.Id) return Results.NotFound();
 
-            await store.SoftDeleteOrExpungeAsync(draftId, ct: ct);
+            await store.SoftDeleteOrExpungeAsync(draftId, hardDelete: false, ct);
 
             // A cancelled reply to a protected message leaves the original's read state as it was.
             if (markAsUnread == false
