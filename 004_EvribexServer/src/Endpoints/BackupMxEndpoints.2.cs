@@ -912,11 +912,11 @@ public static partial class BackupMxEndpoints
                 TenantName: tenant?.Name ?? "Organization",
                 ServerHostName: serverHost,
                 ServerVersion: Evribex.Server.Services.SystemUpdateService.CurrentVersion,
-                ArcSigningDomainName: arcDomain?.Name ?? serverHost,
-                Recipients: recipients,
-                Queue: qSummary,
-                Hourly: hourly,
-                NowUtc: nowUtc);
+                ArcSealerDomain: arcDomain?.Name ?? serverHost,
+                ActiveRecipients: recipients,
+                QueueSummary: qSummary,
+                Stats72h: hourly,
+                GeneratedAtUtc: nowUtc);
 
             var gen = BackupMxSetupTemplates.GenerateNis2Report(reportInput, format, lang);
             // The hash header lets the exported report be checked later for changes.
@@ -944,9 +944,9 @@ public static partial class BackupMxEndpoints
 
             var setup = BackupMxSetupTemplates.BuildPowerShellSetup(
                 domain: domain,
-                ehloHost: ehloHost,
-                publicIp: publicIp,
-                arcDomainName: arcDomain?.Name ?? ehloHost);
+                tlsCertificateName: ehloHost,
+                observedPublicIp: publicIp,
+                arcSealerDomain: arcDomain?.Name ?? ehloHost);
 
             // format=ps1 returns the plain script as a download. Any other value returns the JSON
             // setup object.
