@@ -70,16 +70,19 @@ public static class UnblockEndpoints
             // The intro key is HTML, so its text goes in unencoded and each argument is encoded on
             // its own. The other keys are plain text and are encoded whole.
             await compose.ComposeAndSendAsync(sender, new ComposeMailRequestDto(
+                FromAddress: sender.Name,
                 To: [email],
+                Cc: [],
+                Bcc: [],
                 Subject: Localization.I18n.T(lang, "server.unblock.mailSubject", ip),
-                Body: $"<p>{Localization.I18n.T(lang, "server.unblock.mailIntroHtml",
+                HtmlBody: $"<p>{Localization.I18n.T(lang, "server.unblock.mailIntroHtml",
                                    "<strong>" + System.Net.WebUtility.HtmlEncode(ip.ToString()) + "</strong>",
                                    System.Net.WebUtility.HtmlEncode(ptr ?? ""),
                                    System.Net.WebUtility.HtmlEncode(host))}</p>\r\n"
                      + $"<p>{System.Net.WebUtility.HtmlEncode(Localization.I18n.T(lang, "server.unblock.mailConfirm"))}</p>\r\n"
                      + $"<p><a href=\"{System.Net.WebUtility.HtmlEncode(link)}\">{System.Net.WebUtility.HtmlEncode(link)}</a></p>\r\n"
                      + $"<p>{System.Net.WebUtility.HtmlEncode(Localization.I18n.T(lang, "server.unblock.mailOutro"))}</p>",
-                BodyText: Localization.I18n.T(lang, "server.unblock.mailText", ip, host, link),
+                TextBody: Localization.I18n.T(lang, "server.unblock.mailText", ip, host, link),
                 FromDisplayName: "evribex Security"),
                 ct: ct);
             return Results.Ok(new { ok = true, message = Localization.I18n.T(lang, "server.unblock.mailSent", email), checks });
