@@ -58,7 +58,7 @@ public static class MailboxRestoreEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MailboxRestoreService restore, CancellationToken ct) =>
         {
-            var dto = new RestoreBrowseDto(source, account, pointId, asOfUtc, folder, q, kind, limit, offset);
+            var dto = new RestoreBrowseDto(source, account, pointId, asOfUtc, folder, q, kind, limit, offset, null);
             return await BrowseAsync(dto, http, store, auth, restore, ct);
         });
 
