@@ -643,4 +643,32 @@ public static partial class NotificationEndpoints
         address = c.Address,
         linkedAtUtc = c.LinkedAtUtc
     };
+    /// <summary>
+    /// Rejects what the settings cannot hold: a Telegram mode other than polling/webhook, a
+    /// WhatsApp provider other than cloud/waha, a Signal or WAHA address that is no absolute
+    /// http(s) URL, and negative counts or limits. Null fields are not checked (they keep the
+    /// stored value).
+    /// </summary>
+    private static (string Error, string Message)? Validate(AdminNotifySettingsDto req)
+    {
+        static bool IsHttpUrl(string? u) => string.IsNullOrWhiteSpace(u)
+            || (Uri.TryCreate(u.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps));
+        if (req.Telegram?.Mode is { } mode && mode is not ("polling" or "webhook"))
+            return ("INVALID_TELEGRAM_MODE", "Telegram mode must be 'polling' or 'webhook'.");
+        if (req.WhatsApp?.Provider is { } provider && provider is not ("cloud" or "waha"))
+            return ("INVALID_WHATSAPP_PROVIDER", "WhatsApp provider must be 'cloud' or 'waha'.");
+        if (!IsHttpUrl(req.Signal?.BaseUrl))
+            return ("INVALID_SIGNAL_URL", "The Signal base URL must be an absolute http(s) URL.");
+        if (!IsHttpUrl(req.WhatsApp?.WahaUrl))
+            return ("INVALID_WAHA_URL", "The WAHA URL must be an absolute http(s) URL.");
+        int?[] counts =
+        [
+            req.Sms?.TenantMonthlyLimit, req.Sms?.MaxSegments,
+            req.Limits?.PerUserPerHour, req.Limits?.PerUserPerDay, req.Limits?.PerTenantPerHour,
+            req.Limits?.PerTenantPerDay, req.Limits?.VerificationsPerHour,
+        ];
+        if (counts.Any(c => c is < 0))
+            return ("INVALID_LIMIT", "Counts and limits must not be negative.");
+        return null;
+    }
 }
