@@ -672,7 +672,7 @@ public static partial class BackupMxEndpoints
                     DisplayName = string.IsNullOrWhiteSpace(candidate.DisplayName) ? existing?.DisplayName : candidate.DisplayName!.Trim(),
                     Source = effectiveSource,
                     IsVip = candidate.IsVip,
-                    RefreshedAtUtc = nowUtc,
+                    LastSeenAtUtc = nowUtc,
                     SoftDeletedUntilUtc = null
                 });
                 upsertedCount++;
@@ -683,7 +683,8 @@ public static partial class BackupMxEndpoints
             // before this batch.
             var licenseState = await graphSync.EvaluateLicenseQuotaAsync(domainId, ct);
 
-            await backupStore.UpsertRecipientsBulkAsync(validToUpsert, ct);
+            foreach (var recipient in validToUpsert)
+                await backupStore.UpsertManualRecipientAsync(recipient, ct);
 
             var recipientsAfter = await backupStore.ListRecipientsAsync(domainId, false, ct);
             var activeCount = recipientsAfter.Count(r => r.Source != "manual_block" && (r.SoftDeletedUntilUtc == null || r.SoftDeletedUntilUtc.Value > nowUtc));
