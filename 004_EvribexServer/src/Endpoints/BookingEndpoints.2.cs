@@ -490,7 +490,7 @@ public static class BookingEndpoints
             if (ctx is null) return Results.NotFound();
             var (f, t) = Window(from, to);
             var slots = await booking.AvailabilityAsync(ctx, f, t,
-                string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), ct: ct);
+                string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), onlyHost: null, ignoreUid: null, ignoreBookingId: null, ct: ct);
             return Results.Ok(SlotsJson(slots, ctx, f, t));
         });
 
