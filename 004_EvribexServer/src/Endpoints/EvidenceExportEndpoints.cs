@@ -35,7 +35,7 @@ public static class EvidenceExportEndpoints
             if (user is null) return Results.Unauthorized();
             if (!EvidenceExportService.MayExport(user)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             // Views are built one at a time because each may mint a download token asynchronously.
-            var jobs = exports.ListFor(user);
+            var jobs = exports.List(user);
             var list = new List<object>(jobs.Count);
             foreach (var j in jobs)
                 list.Add(await ViewAsync(j, exports, ct));
