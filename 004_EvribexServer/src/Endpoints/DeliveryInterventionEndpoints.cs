@@ -171,7 +171,7 @@ public static class DeliveryInterventionEndpoints
                         ? null : req.Note.Trim()[..Math.Min(req.Note.Trim().Length, 200)],
                     CreatedAtUtc = now,
                     ExpiresAtUtc = req.ExpiresAtUtc?.ToUniversalTime()
-                }, fromManual: true, ct: ct);
+                }, replace: true, ct: ct);
                 if (wasNew) added++;
             }
             // One audit entry covers the whole request and records the deduplicated count, not
@@ -211,7 +211,18 @@ public static class DeliveryInterventionEndpoints
         string target, CancellationToken ct)
     {
         IReadOnlyList<DeliveryActionItem> items;
-        items = await act.ExecuteAsync(rows, action, c.Actor, http.Connection.RemoteIpAddress?.ToString(), ct);
+        var ip = http.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
+        switch (action)
+        {
+            case "cancel":
+                items = await act.CancelAsync(rows, c.Actor, ip, target, ct);
+                break;
+            case "retry":
+                items = await act.RetryAsync(rows, c.Actor, ip, target, ct);
+                break;
+            default:
+                return PublicApiV1Auth.Error(400, "UNKNOWN_ACTION", "action must be 'cancel', 'retry' or 'redirect'.");
+        }
         return PublicApiV1Auth.Ok(new
         {
             action,
