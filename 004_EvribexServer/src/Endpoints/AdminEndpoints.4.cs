@@ -198,7 +198,7 @@ public static partial class AdminEndpoints
             var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
             if (authErr is not null) return authErr;
             // Returns this run's result directly instead of reading LastResult.
-            var result = await guard.CheckAsync(force: true, ct);
+            var result = await guard.CheckAsync(ensureBucket: true, ct);
             return Results.Ok(result);
         });
 

@@ -266,7 +266,7 @@ public static partial class AdminEndpoints
         {
             var guard = http.RequestServices.GetService<S3BucketGuardService>();
             if (guard is not null && guard.IsS3Backend)
-                _ = Task.Run(() => guard.CheckAndNotifyAsync());
+                _ = Task.Run(() => RunBucketCheckAsync(guard));
         }
 
         // All DKIM private keys are removed from the copy sent back, so they are never included in
