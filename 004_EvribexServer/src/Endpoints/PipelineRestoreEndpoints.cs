@@ -115,7 +115,7 @@ public static class PipelineRestoreEndpoints
         var g = app.MapGroup("/api/v1/deploy");
 
         // The schema is served without authorization so tooling can fetch it before a key exists.
-        g.MapGet("/mapping-schema", () => Results.Text(RestoreMappingSchema.Json,
+        g.MapGet("/mapping-schema", () => Results.Text(RestoreMapping.SchemaJson,
             "application/schema+json; charset=utf-8"));
 
         g.MapGet("/restore/runs", async (HttpContext http, PipelineRestoreService svc, CancellationToken ct) =>
