@@ -935,7 +935,7 @@ public sealed partial class WopiHostService : BackgroundService
                 AppCount: 0,
                 ActionCount: 0,
                 Extensions: Array.Empty<string>(),
-                ByApp: Array.Empty<WopiDiscoveryAppSummary>());
+                Apps: Array.Empty<WopiDiscoveryAppSummary>());
         }
 
         try
@@ -967,7 +967,7 @@ public sealed partial class WopiHostService : BackgroundService
                     AppCount: 0,
                     ActionCount: 0,
                     Extensions: Array.Empty<string>(),
-                    ByApp: Array.Empty<WopiDiscoveryAppSummary>());
+                    Apps: Array.Empty<WopiDiscoveryAppSummary>());
             }
 
             return new WopiDiscoveryTestResult(
@@ -979,7 +979,7 @@ public sealed partial class WopiHostService : BackgroundService
                 AppCount: byApp.Length,
                 ActionCount: doc.Actions.Count,
                 Extensions: doc.Extensions.ToArray(),
-                ByApp: byApp);
+                Apps: byApp);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -994,7 +994,7 @@ public sealed partial class WopiHostService : BackgroundService
                 AppCount: 0,
                 ActionCount: 0,
                 Extensions: Array.Empty<string>(),
-                ByApp: Array.Empty<WopiDiscoveryAppSummary>());
+                Apps: Array.Empty<WopiDiscoveryAppSummary>());
         }
     }
 
