@@ -21,7 +21,7 @@ namespace Evribex.Server.Endpoints
             IHttpContextAccessor ctxAccessor)
         {
             v1.MapPost(
-                  "/mail/send",
+                  "/send",
                   async (
                       TransactionalSendRequestDto req,
                       HttpContext http,
@@ -98,7 +98,7 @@ namespace Evribex.Server.Endpoints
                           {
                               var bv = DeliveryInsightValidation.Validate(req.BatchId!, null, null, out batchId, out _, out _);
                               if (bv is { } err)
-                                  return PublicApiV1Auth.Error(400, err.Error, err.Detail);
+                                  return PublicApiV1Auth.Error(400, err.Code, err.Message);
                           }
                           else
                           {
@@ -161,10 +161,10 @@ namespace Evribex.Server.Endpoints
                                       created = true,
                                       sendId = outcome.Delivery?.SendId,
                                       messageIdHeader = outcome.Result?.MessageIdHeader,
-                                      to = first?.Email
+                                      to = first?.Mailbox
                                           ?? MailDeliveryPipeline.ExtractBareEmail(p.To ?? string.Empty),
-                                      broadcastId = first?.BroadcastId,
-                                      status = first?.Status ?? (outcome.SkippedAllSuppressed ? "suppressed" : "queued"),
+                                      broadcastId = first?.RecipientId,
+                                      status = first?.State ?? (outcome.SkippedAllSuppressed ? "suppressed" : "queued"),
                                       skippedAllSuppressed = outcome.SkippedAllSuppressed
                                   });
                               }
