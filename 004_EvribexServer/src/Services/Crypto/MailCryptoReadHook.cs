@@ -1,23 +1,26 @@
-using Evribex.Core.Domain;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
+using Evribex.Core.Domain;
 using Evribex.Security.MailCrypto;
 
 namespace Evribex.Server.Services.Crypto;
 
 /// <summary>
-/// Read-path hook of the mail views: opens an S/MIME or OpenPGP payload in place for the reader
-/// through <see cref="MailCryptoService"/> and marks a decrypted answer as not cacheable.
+/// The one step every read path (webmail, conversations, attachments, AI assistant, WOPI) takes
+/// before it shows a message: S/MIME, OpenPGP and at-rest encrypted content is opened for the
+/// reader in place, and a decrypted answer is marked no-store so no cache keeps the plaintext.
 /// </summary>
 public static class MailCryptoReadHook
 {
     /// <summary>
-    /// Returns null when the message carries no crypto content or the crypto service is not
-    /// registered. <paramref name="ownerObservedPostSend"/> marks a repeated look at a message
-    /// already shown (export, preview, office viewer); such reads collect no sender keys.
+    /// Unwraps <paramref name="mime"/> for <paramref name="reader"/>. The sender's keys are
+    /// collected as the crypto service allows, except when the owner looks at a copy after sending
+    /// it (<paramref name="ownerObservedPostSend"/>). Null when no crypto service runs or the
+    /// message carries no protection.
     /// </summary>
-    public static async Task<MailCryptoReadResult?> UnwrapAsync(
-        HttpContext http, Principal reader, MailMessageMeta meta, MimeMessage mime, CancellationToken ct,
-        bool ownerObservedPostSend = false)
+    public static async Task<MailCryptoReadResult?> UnwrapAsync(HttpContext http, Principal reader, MailMessageMeta meta, MimeMessage mime,
+        CancellationToken ct, bool ownerObservedPostSend = false)
     {
         var crypto = http.RequestServices.GetService<MailCryptoService>();
         if (crypto is null) return null;
