@@ -364,7 +364,7 @@ public static class GdprComplianceEndpoints
             var principals = await store.ListPrincipalsAsync(isTenantScoped ? admin.TenantId : null, cancellationToken: ct).ConfigureAwait(false);
             // Only active principals with admin-area access count. A passkey is the only factor
             // that counts toward coverage.
-            var admins = principals.Where(p => p.IsActive && p.Role.HasAdminAreaAccess()).ToArray();
+            var admins = principals.Where(p => p.IsActive && AdminRoles.HasAdminAreaAccess(p.Role)).ToArray();
             int adminsWithMfa = 0;
             foreach (var a in admins)
             {
