@@ -240,7 +240,7 @@ public static class IdentitySourceEndpoints
                 var oidc = http.RequestServices.GetRequiredService<OidcSignInService>();
                 // forceRefresh bypasses any cached discovery document, so the test shows the
                 // provider's current state.
-                var cfg = await oidc.GetConfigurationAsync(source.Oidc!, forceRefresh: true, ct);
+                var cfg = await oidc.GetConfigurationAsync(source.Oidc!, refresh: true, ct);
                 var warnings = new List<string>();
                 // A "{tenantid}" placeholder in the issuer means a multi-tenant authority.
                 // Warnings do not fail the test.
@@ -464,7 +464,7 @@ public static class IdentitySourceEndpoints
             if (action is "delete" or "shared")
             {
                 var guard = await AdminEndpoints.CheckAdminLockoutAsync(
-                    store, admin, principal, principal.Role, disabled: false, subjectType: principal.Type, ct);
+                    store, admin, principal, principal.Role, targetActive: false, targetType: principal.Type, ct);
                 if (guard is not null) return guard;
             }
 
@@ -904,7 +904,7 @@ public static class IdentitySourceEndpoints
                 await store.UpsertPrincipalAsync(updated, ct);
                 await store.EnsureDefaultMailboxesAsync(updated.Id, ct);
                 events.Publish(new LoginActivityEvent(DateTimeOffset.UtcNow, principal.Id, principal.TenantId,
-                    principal.Name, "web", "SSO", true, ip, ua));
+                    principal.Name, "web", "SSO", true, ip, ua, null));
                 var activity = http.RequestServices.GetService<SessionActivityService>();
                 bool isApp = ua.Contains("evribex-app/", StringComparison.OrdinalIgnoreCase);
                 // A long session is requested for the app user agent, or when "stay=1" appears
@@ -915,7 +915,7 @@ public static class IdentitySourceEndpoints
                 var (lifetime, sliding) = activity is null
                     ? (TimeSpan.FromHours(12), false)
                     : activity.ResolveSessionLifetime(keepSignedIn, back.StartsWith("/admin", StringComparison.OrdinalIgnoreCase));
-                var sessionId = auth.IssueSession(updated, oidcVerified: true, lifetime, sliding);
+                var sessionId = auth.IssueSession(updated, true, lifetime, sliding);
                 HttpAuthHelper.SetSessionCookie(http, sessionId);
                 return Navigate(back);
             });
