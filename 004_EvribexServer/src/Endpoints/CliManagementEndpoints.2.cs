@@ -249,7 +249,18 @@ public static partial class CliManagementEndpoints
                 return Results.Text(response.ZoneFileText, "text/plain; charset=utf-8");
             }
 
-            return Results.Json(response, CompactJson);
+            // The CLI's table reads "records" (category, recordType, host, status,
+            // recommendedValue); the advisor holds them as DnsRecords (Type, LiveStatus, Value).
+            var json = JsonSerializer.SerializeToNode(response, CompactJson)!.AsObject();
+            json["records"] = new JsonArray(response.DnsRecords.Select(r => (JsonNode)new JsonObject
+            {
+                ["category"] = r.Category,
+                ["recordType"] = r.Type,
+                ["host"] = r.Host,
+                ["status"] = r.LiveStatus,
+                ["recommendedValue"] = r.Value
+            }).ToArray());
+            return Results.Json(json, CompactJson);
         });
 
         group.MapGet("/snapshot", async (
