@@ -19,17 +19,17 @@ public sealed partial class AutoReplyService : IAutoReplyPolicy
     private readonly IMailStore _store;
     private readonly AutoReplyLedger _ledger;
     private readonly WebmailUserSettingsService _settings;
-    private readonly CalendarService _calendar;
+    private readonly IServiceProvider _services;
     private readonly MailboxManagementService _mailboxes;
     private readonly ILogger<AutoReplyService> _logger;
 
     public AutoReplyService(IMailStore store, AutoReplyLedger ledger, WebmailUserSettingsService settings,
-        CalendarService calendar, MailboxManagementService mailboxes, ILogger<AutoReplyService> logger)
+        IServiceProvider services, MailboxManagementService mailboxes, ILogger<AutoReplyService> logger)
     {
         _store = store;
         _ledger = ledger;
         _settings = settings;
-        _calendar = calendar;
+        _services = services;
         _mailboxes = mailboxes;
         _logger = logger;
     }
@@ -100,7 +100,7 @@ public sealed partial class AutoReplyService : IAutoReplyPolicy
         // Only meetings that overlap the absence period are declined.
         if (times.End <= start || times.Start >= end) return;
 
-        var result = await _calendar.AnswerMessageInviteAsync(recipient, mime, "DECLINED",
+        var result = await Calendar.AnswerMessageInviteAsync(recipient, mime, "DECLINED",
             string.IsNullOrWhiteSpace(extras.DeclineComment) ? null : extras.DeclineComment,
             sendReply: true, MailContextFor(recipient), ct).ConfigureAwait(false);
         if (!result.Ok)
@@ -122,7 +122,7 @@ public sealed partial class AutoReplyService : IAutoReplyPolicy
         var extras = _settings.GetAutoReply(user.Id);
         var comment = string.IsNullOrWhiteSpace(extras.DeclineComment) ? null : extras.DeclineComment;
         var decoupled = 0;
-        var events = await _calendar.ListAsync(user, startUtc, endUtc, ct).ConfigureAwait(false);
+        var events = await Calendar.ListAsync(user, startUtc, endUtc, ct).ConfigureAwait(false);
         foreach (var ev in events)
         {
             // Only meetings: events with attendees. Private appointments stay.
@@ -135,13 +135,13 @@ public sealed partial class AutoReplyService : IAutoReplyPolicy
             {
                 if (ev.GetValueOrDefault("isOrganizer") is true)
                 {
-                    var (deleted, _) = await _calendar.DeleteAsync(user, href, recurring ? "occurrence" : null,
+                    var (deleted, _) = await Calendar.DeleteAsync(user, href, recurring ? "occurrence" : null,
                         recurrenceId, notify: true, context, ct).ConfigureAwait(false);
                     if (deleted && recurring && recurrenceId is not null) decoupled++;
                 }
                 else if (!string.Equals(ev.GetValueOrDefault("myPartStat") as string, "DECLINED", StringComparison.OrdinalIgnoreCase))
                 {
-                    var answered = await _calendar.RespondAsync(user, href, "DECLINED", comment,
+                    var answered = await Calendar.RespondAsync(user, href, "DECLINED", comment,
                         recurring ? recurrenceId : null, sendReply: true, context, ct).ConfigureAwait(false);
                     if (answered.Ok && recurring && recurrenceId is not null) decoupled++;
                 }
@@ -194,6 +194,9 @@ public sealed partial class AutoReplyService : IAutoReplyPolicy
         var domain = await _store.GetDomainByNameAsync(sender[(at + 1)..], ct).ConfigureAwait(false);
         return domain is not null && domain.TenantId == responder.TenantId;
     }
+
+    // Resolved at use: the calendar service reaches the delivery pipeline, which holds this policy.
+    private CalendarService Calendar => _services.GetRequiredService<CalendarService>();
 
     private CalendarMailContext MailContextFor(Principal user)
     {
