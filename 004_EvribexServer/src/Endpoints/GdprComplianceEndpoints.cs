@@ -369,7 +369,7 @@ public static class GdprComplianceEndpoints
             foreach (var a in admins)
             {
                 var mfa = await auth.GetMfaStatusAsync(a, ct).ConfigureAwait(false);
-                if (mfa.PasskeyConfigured) adminsWithMfa++;
+                if (mfa.PasskeyCount > 0) adminsWithMfa++;
             }
 
             var auditVerification = auditLog.VerifyChain();
