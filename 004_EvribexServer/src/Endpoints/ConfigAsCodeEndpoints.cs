@@ -290,8 +290,8 @@ public static class ConfigAsCodeEndpoints
         Areas: req.Areas is { Count: > 0 }
             ? req.Areas.Select(a => a.Trim().ToLowerInvariant()).ToList()
             : null,
-        Secrets: req.Secrets,
-        KeyId: keyId,
+        SuppliedSecrets: req.Secrets,
+        CallerKeyId: keyId,
         TenantScope: tenantScope);
 
     /// <summary>Reads either YAML (<c>Content-Type: application/yaml</c>) or a
