@@ -190,7 +190,7 @@ public static class BookingEndpoints
             {
                 t.Id, t.Slug, t.Title, t.Description, t.LocationKind, t.LocationValue,
                 t.DurationMinutes, t.BufferBeforeMinutes, t.BufferAfterMinutes,
-                t.MinimumNoticeMinutes, t.HorizonDays, t.QuestionsJson, t.Questions, t.Enabled, t.Hidden, t.ShowOnDomainPage,
+                MinimumNoticeMinutes = t.MinNoticeMinutes, t.HorizonDays, t.Questions, t.Enabled, t.Hidden, t.ShowOnDomainPage,
                 team = t.Team is null ? null : new
                 {
                     t.Team.Mode,
