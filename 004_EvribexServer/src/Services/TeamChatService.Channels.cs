@@ -24,4 +24,70 @@ public sealed partial class TeamChatService
         }
         return TeamChatResult<IReadOnlyList<ChatChannelSummaryDto>>.Ok(list);
     }
+
+    /// <summary>
+    /// One-to-one DM with a colleague (by id or address), reusing the existing room of the pair
+    /// (DirectKey); several targets go to the group-DM path.
+    /// </summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> CreateOrGetDirectMessageAsync(Principal actor, CreateDirectMessageRequest req, CancellationToken ct)
+    {
+        if (req.TargetPrincipalIds is { Count: > 0 })
+            return await CreateGroupDirectMessageAsync(actor, req.TargetPrincipalIds, req.Title, ct).ConfigureAwait(false);
+        TeamChatSettingsDto settings = GetEffectiveSettings(actor.TenantId);
+        if (!settings.Enabled) return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "CHAT_DISABLED", "Team-Chat is disabled.");
+        if (!settings.AllowDirectMessages) return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "DM_DISABLED", "Direct messages are disabled by policy.");
+
+        Guid targetId = req.TargetPrincipalId ?? Guid.Empty;
+        if (targetId == Guid.Empty && !string.IsNullOrWhiteSpace(req.TargetEmail))
+        {
+            Principal? byAddress = await _store.GetPrincipalByAddressAsync(req.TargetEmail.Trim(), ct).ConfigureAwait(false);
+            targetId = byAddress?.Id ?? Guid.Empty;
+        }
+        if (targetId == Guid.Empty || targetId == actor.Id)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "NO_RECIPIENTS", "Select at least one colleague.");
+
+        TeamChatResult<List<Principal>> resolved = await ResolveVisiblePrincipalsAsync(actor, new List<Guid> { targetId }, ct).ConfigureAwait(false);
+        Principal? target = resolved.Succeeded ? resolved.Value?.FirstOrDefault(p => p.Id == targetId) : null;
+        if (target is null)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(resolved.Succeeded ? 404 : resolved.StatusCode, resolved.ErrorCode ?? "USER_NOT_FOUND", resolved.ErrorMessage ?? "Recipient not found.");
+
+        string directKey = actor.Id.CompareTo(target.Id) < 0 ? $"{actor.Id}:{target.Id}" : $"{target.Id}:{actor.Id}";
+        DateTimeOffset now = _utcNow();
+        ChatChannelState? dm = null;
+        bool created = false;
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                dm = doc.Channels.Values.FirstOrDefault(c => c.TenantId == actor.TenantId && c.Kind == ChatChannelKinds.DirectMessage && c.DirectKey == directKey);
+                if (dm is not null) return doc;
+                dm = new ChatChannelState
+                {
+                    Id = Guid.CreateVersion7(),
+                    TenantId = actor.TenantId,
+                    Kind = ChatChannelKinds.DirectMessage,
+                    Name = SharingService.DisplayNameOf(target),
+                    Description = string.Empty,
+                    DirectKey = directKey,
+                    CreatedByPrincipalId = actor.Id,
+                    CreatedAtUtc = now,
+                    UpdatedAtUtc = now,
+                    Members = new List<ChatChannelMember> { MakeMember(actor, "member", now), MakeMember(target, "member", now) },
+                };
+                doc.Channels[dm.Id] = dm;
+                doc.MessagesByChannel[dm.Id] = new List<ChatMessageState>();
+                created = true;
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+
+        if (dm is null) return TeamChatResult<ChatChannelSummaryDto>.Fail(404, "ERROR", "Could not open direct message.");
+        if (created) await BroadcastChannelUpdatedAsync(dm, "dm_created", ct).ConfigureAwait(false);
+        return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, dm, actor));
+    }
 }
