@@ -90,4 +90,30 @@ public sealed partial class TeamChatService
         if (created) await BroadcastChannelUpdatedAsync(dm, "dm_created", ct).ConfigureAwait(false);
         return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, dm, actor));
     }
+
+    /// <summary>Whether the member directory can be used: only while team chat is enabled for the tenant.</summary>
+    public (bool Available, string? Reason) GetDirectoryAvailability(Principal actor) =>
+        GetEffectiveSettings(actor.TenantId).Enabled ? (true, null) : (false, "CHAT_DISABLED");
+
+    /// <summary>
+    /// Colleagues visible to the actor (per the tenant's member visibility), filtered by name or
+    /// address, with their presence; at most <paramref name="limit"/> (1..200).
+    /// </summary>
+    public async Task<IReadOnlyList<ChatDirectoryMemberDto>> ListTenantMembersAsync(Principal actor, string? query, int limit, CancellationToken ct)
+    {
+        if (!GetEffectiveSettings(actor.TenantId).Enabled) return Array.Empty<ChatDirectoryMemberDto>();
+        HashSet<Guid> visible = await GetVisibleUserIdsAsync(actor, ct).ConfigureAwait(false);
+        IReadOnlyList<Principal> principals = await _store.ListPrincipalsAsync(actor.TenantId, cancellationToken: ct).ConfigureAwait(false);
+        string q = (query ?? string.Empty).Trim();
+        TeamChatStoreDocument doc = _state.Current;
+        return principals
+            .Where(p => visible.Contains(p.Id))
+            .Where(p => q.Length == 0
+                || p.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+                || (p.DisplayName ?? string.Empty).Contains(q, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(p => SharingService.DisplayNameOf(p), StringComparer.OrdinalIgnoreCase)
+            .Take(Math.Clamp(limit, 1, 200))
+            .Select(p => new ChatDirectoryMemberDto(p.Id, p.Name, SharingService.DisplayNameOf(p), p.Type.ToString(), GetPresenceView(doc, p.Id)))
+            .ToList();
+    }
 }
