@@ -267,6 +267,57 @@ public sealed partial class LoginActivityService : BackgroundService
         cmd.ExecuteNonQuery();
     }
 
+    /// <summary>
+    /// One attempt: folded into the latest row of the same account, protocol, method, outcome,
+    /// address, client and reason when that row's last attempt lies within the merge window;
+    /// otherwise a new row.
+    /// </summary>
+    private void Persist(LoginActivityEvent e)
+    {
+        long ms = e.TimestampUtc.ToUnixTimeMilliseconds();
+        string account = e.Account.Trim().ToLowerInvariant();
+        string protocol = (e.Protocol ?? string.Empty).Trim().ToLowerInvariant();
+        string? clientInfo = NormalizeClientInfo(e.ClientInfo);
+        using var conn = OpenConnection();
+        using (var upd = conn.CreateCommand())
+        {
+            upd.CommandText = """
+                UPDATE login_activity SET cnt = cnt + 1, last_ms = MAX(last_ms, $ms)
+                WHERE id = (SELECT id FROM login_activity
+                            WHERE account = $account AND protocol = $protocol AND success = $success
+                              AND IFNULL(method,'') = IFNULL($method,'') AND IFNULL(remote_ip,'') = IFNULL($ip,'')
+                              AND IFNULL(client_info,'') = IFNULL($client,'') AND IFNULL(failure_reason,'') = IFNULL($reason,'')
+                              AND last_ms >= $since
+                            ORDER BY last_ms DESC LIMIT 1);
+                """;
+            BindEvent(upd);
+            upd.Parameters.AddWithValue("$since", ms - (long)MergeWindow.TotalMilliseconds);
+            if (upd.ExecuteNonQuery() > 0) return;
+        }
+        using var ins = conn.CreateCommand();
+        ins.CommandText = """
+            INSERT INTO login_activity (first_ms, last_ms, cnt, principal_id, tenant_id, account, domain, protocol, method, success, remote_ip, client_info, failure_reason)
+            VALUES ($ms, $ms, 1, $pid, $tid, $account, $domain, $protocol, $method, $success, $ip, $client, $reason);
+            """;
+        BindEvent(ins);
+        ins.Parameters.AddWithValue("$pid", (object?)e.PrincipalId?.ToString() ?? DBNull.Value);
+        ins.Parameters.AddWithValue("$tid", (object?)e.TenantId?.ToString() ?? DBNull.Value);
+        ins.Parameters.AddWithValue("$domain", DomainOf(account));
+        ins.ExecuteNonQuery();
+
+        void BindEvent(SqliteCommand c)
+        {
+            c.Parameters.AddWithValue("$ms", ms);
+            c.Parameters.AddWithValue("$account", account);
+            c.Parameters.AddWithValue("$protocol", protocol);
+            c.Parameters.AddWithValue("$success", e.Success ? 1 : 0);
+            c.Parameters.AddWithValue("$method", (object?)e.Method ?? DBNull.Value);
+            c.Parameters.AddWithValue("$ip", string.IsNullOrWhiteSpace(e.RemoteIp) ? DBNull.Value : e.RemoteIp.Trim());
+            c.Parameters.AddWithValue("$client", (object?)clientInfo ?? DBNull.Value);
+            c.Parameters.AddWithValue("$reason", (object?)e.FailureReason ?? DBNull.Value);
+        }
+    }
+
     /// <summary>Matches the 15-minute background poll cadence (IMAP IDLE, CalDAV/CardDAV sync),
     /// small enough to keep the aggregation tiny and the log readable.</summary>
     private static readonly TimeSpan MergeWindow = TimeSpan.FromMinutes(15);
