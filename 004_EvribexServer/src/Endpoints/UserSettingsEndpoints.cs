@@ -318,25 +318,26 @@ public static class UserSettingsEndpoints
             // included.
             var lists = (await store.ListPrincipalsAsync(p.TenantId, cancellationToken: ct))
                 .Where(x => IsList(x) && x.IsActive && x.DeletedAtUtc is null)
-                .Select(x => new { Principal = x, Settings = settings.GetGroup(x.Id) });
+                .Select(x => new { Principal = x, Settings = settings.GetGroup(x.Id) })
+                .ToList();
             var mine = await MyAddressesAsync(p, store, ct);
-            // isMember and memberCount come from a directory search capped at 500 entries. A list
-            // not among the returned entries shows isMember false and memberCount 0.
-            var entries = await directory.SearchAsync(p, "", 500, new[] { "list", "shared" }, ct);
-            var members = entries.ToDictionary(e => e.PrincipalId);
+            // isMember and memberCount come from each list's stored member roster (addresses).
+            var rosters = new Dictionary<Guid, IReadOnlyList<string>>();
+            foreach (var l in lists)
+                rosters[l.Principal.Id] = await store.ListMembersAsync(l.Principal.Id, ct);
             var rows = lists.Select(l =>
             {
-                var entry = members.GetValueOrDefault(l.Principal.Id);
+                var roster = rosters[l.Principal.Id];
                 // Ownership holds if any of the caller's lowercased addresses appears in Owners,
                 // compared ordinally.
                 var isOwner = l.Settings.Owners.Any(mine.Contains);
-                var isMember = entry?.IsMember ?? false;
+                var isMember = roster.Any(a => mine.Contains(a.Trim().ToLowerInvariant()));
                 return new
                 {
                     id = l.Principal.Id,
                     address = l.Principal.Name,
                     displayName = string.IsNullOrWhiteSpace(l.Principal.DisplayName) ? l.Principal.Name : l.Principal.DisplayName,
-                    memberCount = entry?.MemberCount ?? 0,
+                    memberCount = roster.Count,
                     selfJoin = l.Settings.AllowSelfJoin,
                     isMember,
                     isOwner,
