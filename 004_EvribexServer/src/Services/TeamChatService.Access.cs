@@ -115,7 +115,7 @@ public sealed partial class TeamChatService
     }
 
     /// <summary>Whether the tenant's chat policy has the compliance hold switched on.</summary>
-    private bool IsTenantUnderAnyLegalHold(Guid tenantId) => GetEffectiveSettings(tenantId).ComplianceHoldEnabled;
+    public bool IsTenantUnderAnyLegalHold(Guid tenantId) => GetEffectiveSettings(tenantId).ComplianceHoldEnabled;
 
     /// <summary>Whether a report on the message is still open or under review.</summary>
     private static bool HasOpenReportForMessage(TeamChatStoreDocument doc, Guid messageId)

@@ -116,4 +116,104 @@ public sealed partial class TeamChatService
             .Select(p => new ChatDirectoryMemberDto(p.Id, p.Name, SharingService.DisplayNameOf(p), p.Type.ToString(), GetPresenceView(doc, p.Id)))
             .ToList();
     }
+
+    /// <summary>
+    /// New public or private channel owned by the actor, with the requested visible colleagues as
+    /// members; an optional mail context links the room to an email conversation.
+    /// </summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> CreateChannelAsync(Principal actor, CreateChannelRequest req, CancellationToken ct)
+    {
+        TeamChatSettingsDto settings = GetEffectiveSettings(actor.TenantId);
+        if (!settings.Enabled) return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "CHAT_DISABLED", "Team-Chat is disabled.");
+        if (req.IsPrivate && !settings.AllowPrivateChannels)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "PRIVATE_CHANNELS_DISABLED", "Private channels are disabled by policy.");
+        string name = NormalizeChannelName(req.Name);
+        if (name.Length == 0) return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "INVALID_NAME", "Channel name is required.");
+
+        TeamChatResult<List<Principal>> resolved = await ResolveVisiblePrincipalsAsync(actor, req.MemberPrincipalIds ?? new List<Guid>(), ct).ConfigureAwait(false);
+        if (!resolved.Succeeded)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(resolved.StatusCode, resolved.ErrorCode ?? "PRINCIPAL_NOT_VISIBLE", resolved.ErrorMessage ?? "Member not visible.");
+
+        DateTimeOffset now = _utcNow();
+        var members = new List<ChatChannelMember> { MakeMember(actor, "owner", now) };
+        members.AddRange((resolved.Value ?? new List<Principal>()).Where(p => p.Id != actor.Id).Select(p => MakeMember(p, "member", now)));
+        var channel = new ChatChannelState
+        {
+            Id = Guid.CreateVersion7(),
+            TenantId = actor.TenantId,
+            DomainId = actor.DomainId,
+            Kind = req.IsPrivate ? ChatChannelKinds.Private : ChatChannelKinds.Public,
+            Name = name,
+            Description = (req.Description ?? string.Empty).Trim(),
+            CreatedByPrincipalId = actor.Id,
+            CreatedAtUtc = now,
+            UpdatedAtUtc = now,
+            LinkedEmail = req.LinkedEmail,
+            Members = members,
+        };
+
+        bool limitReached = false;
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                if (doc.Channels.Values.Count(c => c.TenantId == actor.TenantId) >= settings.MaxChannelsPerTenant)
+                {
+                    limitReached = true;
+                    return doc;
+                }
+                doc.Channels[channel.Id] = channel;
+                doc.MessagesByChannel[channel.Id] = new List<ChatMessageState>();
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+
+        if (limitReached)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "CHANNEL_LIMIT", "The channel limit for this tenant is reached.");
+        await BroadcastChannelUpdatedAsync(channel, "channel_created", ct).ConfigureAwait(false);
+        return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, channel, actor));
+    }
+
+    /// <summary>
+    /// "Start chat here" from a mail: reuses an accessible channel already linked to the
+    /// conversation (unless ReuseExisting is false), else creates one with the mail context and
+    /// posts the optional first message.
+    /// </summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> StartChatFromEmailAsync(Principal actor, StartChatFromEmailRequest req, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(req.LinkedConversationId) && string.IsNullOrWhiteSpace(req.LinkedMessageId))
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "NO_EMAIL_CONTEXT", "A conversation or message id is required.");
+        if (req.ReuseExisting)
+        {
+            ChatChannelState? existing = FindAccessibleLinkedChannels(_state.Current, actor, req.LinkedConversationId, req.LinkedMessageId).FirstOrDefault();
+            if (existing is not null)
+                return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, existing, actor));
+        }
+        string name = string.IsNullOrWhiteSpace(req.ChannelName) ? (req.LinkedSubject ?? string.Empty) : req.ChannelName;
+        if (NormalizeChannelName(name).Length == 0) name = "Mail";
+        TeamChatResult<ChatChannelSummaryDto> created = await CreateChannelAsync(actor, new CreateChannelRequest
+        {
+            Name = name,
+            Description = string.Empty,
+            IsPrivate = req.IsPrivate,
+            MemberPrincipalIds = req.MemberPrincipalIds ?? new List<Guid>(),
+            LinkedEmail = new ChatLinkedEmailContext
+            {
+                LinkedConversationId = req.LinkedConversationId,
+                LinkedMessageId = req.LinkedMessageId,
+                LinkedMailboxId = req.LinkedMailboxId,
+                LinkedSubject = req.LinkedSubject,
+                LinkedFromAddress = req.LinkedFromAddress,
+                LinkedAtUtc = _utcNow(),
+            },
+        }, ct).ConfigureAwait(false);
+        if (created.Succeeded && created.Value is not null && !string.IsNullOrWhiteSpace(req.InitialMessage))
+            await SendMessageAsync(actor, created.Value.Id, new SendChatMessageRequest { Body = req.InitialMessage }, ct).ConfigureAwait(false);
+        return created;
+    }
 }
