@@ -216,4 +216,66 @@ public sealed partial class TeamChatService
             await SendMessageAsync(actor, created.Value.Id, new SendChatMessageRequest { Body = req.InitialMessage }, ct).ConfigureAwait(false);
         return created;
     }
+
+    /// <summary>Admin screen: global settings, the admin's tenant override, the effective result and the tenant's counts.</summary>
+    public TeamChatAdminSettingsViewDto GetAdminSettingsView(Principal admin)
+    {
+        TeamChatStoreDocument doc = _state.Current;
+        TeamChatSettingsDto global = (doc.GlobalSettings ?? new TeamChatSettingsDto()).Normalized();
+        TeamChatTenantOverrideDto tenantOverride = doc.TenantOverrides is not null && doc.TenantOverrides.TryGetValue(admin.TenantId, out TeamChatTenantOverrideDto? o) && o is not null
+            ? o
+            : new TeamChatTenantOverrideDto();
+        List<ChatChannelState> channels = doc.Channels.Values.Where(c => c.TenantId == admin.TenantId).ToList();
+        List<ChatMessageState> messages = channels.SelectMany(c => doc.MessagesByChannel.TryGetValue(c.Id, out List<ChatMessageState>? m) ? m : new List<ChatMessageState>()).ToList();
+        List<ChatMessageReport> reports = (doc.Reports?.Values ?? Enumerable.Empty<ChatMessageReport>()).Where(r => r.TenantId == admin.TenantId).ToList();
+        var stats = new TeamChatAdminStatsDto(
+            channels.Count(c => c.Kind == ChatChannelKinds.Public),
+            channels.Count(c => c.Kind == ChatChannelKinds.Private),
+            channels.Count(c => c.Kind == ChatChannelKinds.DirectMessage || c.Kind == ChatChannelKinds.GroupDm),
+            messages.Count,
+            channels.SelectMany(c => c.Members).Select(m => m.PrincipalId).Distinct().Count(),
+            reports.Count(r => r.Status == ChatReportStatuses.Open),
+            reports.Count,
+            messages.Sum(m => m.Revisions.Count),
+            IsTenantUnderAnyLegalHold(admin.TenantId));
+        return new TeamChatAdminSettingsViewDto(global, tenantOverride, GetEffectiveSettings(admin.TenantId), admin.Role == AdminRole.SuperAdmin, stats);
+    }
+
+    public async Task SaveGlobalSettingsAsync(TeamChatSettingsDto settings, Principal admin, string remoteIp, CancellationToken ct)
+    {
+        TeamChatSettingsDto normalized = settings.Normalized();
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                doc.GlobalSettings = normalized;
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+        _logger.LogInformation("Team chat global settings changed by {Admin} from {Ip}.", admin.Name, remoteIp);
+    }
+
+    public async Task SaveTenantOverrideAsync(Guid tenantId, TeamChatTenantOverrideDto tenantOverride, Principal admin, string remoteIp, CancellationToken ct)
+    {
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                doc.TenantOverrides ??= new Dictionary<Guid, TeamChatTenantOverrideDto>();
+                doc.TenantOverrides[tenantId] = tenantOverride;
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+        _logger.LogInformation("Team chat settings of tenant {Tenant} changed by {Admin} from {Ip}.", tenantId, admin.Name, remoteIp);
+    }
 }
