@@ -520,11 +520,11 @@ public sealed partial class TeamChatService : BackgroundService
                     AuthorName = msg.AuthorName,
                     Category = category,
                     Reason = reason,
-                    CapturedMessageBody = msg.Body,
-                    CapturedMessageSha256 = msg.Revisions.Count > 0 ? msg.Revisions[^1].Sha256Hex : string.Empty,
+                    CapturedBody = msg.Body,
+                    EvidenceSha256Hex = msg.Revisions.Count > 0 ? msg.Revisions[^1].Sha256Hex : string.Empty,
                     CapturedAttachmentNames = msg.Attachments.Select(a => a.FileName).ToList(),
                     CapturedWasDeleted = msg.IsDeleted,
-                    CreatedAtUtc = now,
+                    ReportedAtUtc = now,
                     Status = ChatReportStatuses.Open
                 };
                 doc.Reports ??= new Dictionary<Guid, ChatMessageReport>();
@@ -572,7 +572,7 @@ public sealed partial class TeamChatService : BackgroundService
         else if (statusNormalized.Length > 0 && statusNormalized != "all" && ChatReportStatuses.TryNormalize(statusNormalized, out var norm))
             query = query.Where(r => r.Status == norm);
         // At most 500 reports are returned, newest first.
-        return query.OrderByDescending(r => r.CreatedAtUtc).Take(500).ToArray();
+        return query.OrderByDescending(r => r.ReportedAtUtc).Take(500).ToArray();
     }
 
     public async Task<TeamChatResult<ChatMessageReport>> ReviewReportAsync(

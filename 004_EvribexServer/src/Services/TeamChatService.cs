@@ -391,6 +391,7 @@ public sealed class ChatMessageReport
     public string? CapturedOriginalBody { get; set; }
     public bool CapturedWasEdited { get; set; }
     public bool CapturedWasDeleted { get; set; }
+    public List<string> CapturedAttachmentNames { get; set; } = new();
     public List<ChatMessageRevision> CapturedRevisions { get; set; } = new();
     public List<ChatReportContextSnippet> ContextMessages { get; set; } = new();
     /// <summary>
