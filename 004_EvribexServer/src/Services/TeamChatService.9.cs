@@ -29,8 +29,8 @@ public sealed partial class TeamChatService : BackgroundService
     /// never creates a room.
     /// </summary>
     public async Task<TeamChatResult<ChatStartMeetingResultDto>> StartChannelMeetingAsync(
-        Guid channelId,
         Principal actor,
+        Guid channelId,
         StartChannelMeetingRequest request,
         CancellationToken ct)
     {
