@@ -190,7 +190,7 @@ public static class BookingEndpoints
             {
                 t.Id, t.Slug, t.Title, t.Description, t.LocationKind, t.LocationValue,
                 t.DurationMinutes, t.BufferBeforeMinutes, t.BufferAfterMinutes,
-                t.MinimumNoticeMinutes, t.HorizonDays, t.QuestionsJson, t.Questions, t.Enabled, t.Hidden, t.ShowOnDomainPage,
+                MinimumNoticeMinutes = t.MinNoticeMinutes, t.HorizonDays, t.Questions, t.Enabled, t.Hidden, t.ShowOnDomainPage,
                 team = t.Team is null ? null : new
                 {
                     t.Team.Mode,
@@ -490,7 +490,7 @@ public static class BookingEndpoints
             if (ctx is null) return Results.NotFound();
             var (f, t) = Window(from, to);
             var slots = await booking.AvailabilityAsync(ctx, f, t,
-                string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), ct: ct);
+                string.IsNullOrWhiteSpace(staff) ? null : staff.Trim(), onlyHost: null, ignoreUid: null, ignoreBookingId: null, ct: ct);
             return Results.Ok(SlotsJson(slots, ctx, f, t));
         });
 

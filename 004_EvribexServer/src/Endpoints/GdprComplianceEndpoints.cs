@@ -364,12 +364,12 @@ public static class GdprComplianceEndpoints
             var principals = await store.ListPrincipalsAsync(isTenantScoped ? admin.TenantId : null, cancellationToken: ct).ConfigureAwait(false);
             // Only active principals with admin-area access count. A passkey is the only factor
             // that counts toward coverage.
-            var admins = principals.Where(p => p.IsActive && p.Role.HasAdminAreaAccess()).ToArray();
+            var admins = principals.Where(p => p.IsActive && AdminRoles.HasAdminAreaAccess(p.Role)).ToArray();
             int adminsWithMfa = 0;
             foreach (var a in admins)
             {
                 var mfa = await auth.GetMfaStatusAsync(a, ct).ConfigureAwait(false);
-                if (mfa.PasskeyConfigured) adminsWithMfa++;
+                if (mfa.PasskeyCount > 0) adminsWithMfa++;
             }
 
             var auditVerification = auditLog.VerifyChain();
