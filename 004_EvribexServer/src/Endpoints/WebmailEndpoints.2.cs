@@ -309,9 +309,7 @@ public static partial class WebmailEndpoints
                 if (hardLimit <= 0) return TypedResults.BadRequest(new { Error = "limit must be > 0" });
                 if (hardOffset < 0) return TypedResults.BadRequest(new { Error = "offset must be >= 0" });
 
-                // The pane and query filters below run on the page the store returns, not on the
-                // whole folder.
-                var messages = (await store.ListMessagesInMailboxAsync(mailboxId, hardLimit, hardOffset, ct)).ToArray();
+                var messages = (await store.ListMessagesInMailboxAsync(mailboxId, false, ct)).ToArray();
                 // small focused indexes: a <=256-message IN-list seek instead of the folder scan.
                 const int SmallPaneMax = 256;
                 if (string.Equals(pane, "tasks", StringComparison.OrdinalIgnoreCase))
