@@ -315,11 +315,10 @@ public static partial class WebmailEndpoints
                 if (string.Equals(pane, "tasks", StringComparison.OrdinalIgnoreCase))
                 {
                     // Task candidates are plain messages whose subject carries the JSON fragment
-                    // "@type":"Task" (compared case-insensitively). Items already typed as tasks,
-                    // notes, Apple calendar or JMAP tasks are excluded before the service narrows
-                    // the list.
+                    // "@type":"Task" (compared case-insensitively). Notes are excluded before the
+                    // service narrows the list.
                     var source = messages
-                        .Where(m => !m.IsTask && !m.AppleCalendarManaged && !m.JmapTask && !m.IsNote)
+                        .Where(m => !IsNoteMessage(m))
                         .Where(m => m.Subject.Contains("\"@type\":\"Task\"", StringComparison.OrdinalIgnoreCase))
                         .Select(m => m.Id)
                         .ToArray();
@@ -331,7 +330,7 @@ public static partial class WebmailEndpoints
                 }
                 else if (string.Equals(pane, "notes", StringComparison.OrdinalIgnoreCase))
                 {
-                    var source = messages.Where(m => m.IsNote).Select(m => m.Id).ToArray();
+                    var source = messages.Where(IsNoteMessage).Select(m => m.Id).ToArray();
                     var ids = (source.Length > 0 && source.Length <= SmallPaneMax
                             ? await mgmt.FilterNoteMessagesAsync(p.Id, source, ct)
                             : Array.Empty<Guid>())

@@ -94,4 +94,8 @@ public static partial class WebmailEndpoints
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<(string UserId, int Uid, bool Attachments, bool ExcludedDupes, bool Sandbox), CachedAttachmentMeta> AttachmentMetaCache = new();
 
     private sealed record CachedAttachmentMeta(long SizeBytes, string Sha256Hex, Evribex.Security.Spam.AttachmentSandboxReport? SandboxReport, string? ZugferdXml, Services.PostmasterInlineReportDto? PostmasterReport = null);
+
+    /// <summary>An Apple Notes message: the IMAP notes bridge tags each one with a "$noteuid:" keyword.</summary>
+    private static bool IsNoteMessage(Evribex.Core.Domain.MailMessageMeta m)
+        => m.Keywords.Any(k => k.StartsWith(Evribex.Protocols.Notes.AppleImapNotesBridge.NoteUidKeywordPrefix, StringComparison.OrdinalIgnoreCase));
 }
