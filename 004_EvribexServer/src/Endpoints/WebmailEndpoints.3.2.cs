@@ -99,7 +99,7 @@ public static partial class WebmailEndpoints
     {
         var authResult = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct); if (authResult.Item1 is null) return Results.Unauthorized();
         // A missing force flag counts as false.
-        var result = await delivery.SendDraftAsync(draftId, authResult.Item1, force == true, ct, http.TraceIdentifier);
-        return result.Ok ? Results.Ok(result) : Results.BadRequest(result);
+        var result = await delivery.SendDraftAsync(draftId, authResult.Item1, force == true, ct);
+        return result.Succeeded ? Results.Ok(result) : Results.BadRequest(result);
     }
 }
