@@ -116,4 +116,166 @@ public sealed partial class TeamChatService
             .Select(p => new ChatDirectoryMemberDto(p.Id, p.Name, SharingService.DisplayNameOf(p), p.Type.ToString(), GetPresenceView(doc, p.Id)))
             .ToList();
     }
+
+    /// <summary>
+    /// New public or private channel owned by the actor, with the requested visible colleagues as
+    /// members; an optional mail context links the room to an email conversation.
+    /// </summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> CreateChannelAsync(Principal actor, CreateChannelRequest req, CancellationToken ct)
+    {
+        TeamChatSettingsDto settings = GetEffectiveSettings(actor.TenantId);
+        if (!settings.Enabled) return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "CHAT_DISABLED", "Team-Chat is disabled.");
+        if (req.IsPrivate && !settings.AllowPrivateChannels)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(403, "PRIVATE_CHANNELS_DISABLED", "Private channels are disabled by policy.");
+        string name = NormalizeChannelName(req.Name);
+        if (name.Length == 0) return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "INVALID_NAME", "Channel name is required.");
+
+        TeamChatResult<List<Principal>> resolved = await ResolveVisiblePrincipalsAsync(actor, req.MemberPrincipalIds ?? new List<Guid>(), ct).ConfigureAwait(false);
+        if (!resolved.Succeeded)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(resolved.StatusCode, resolved.ErrorCode ?? "PRINCIPAL_NOT_VISIBLE", resolved.ErrorMessage ?? "Member not visible.");
+
+        DateTimeOffset now = _utcNow();
+        var members = new List<ChatChannelMember> { MakeMember(actor, "owner", now) };
+        members.AddRange((resolved.Value ?? new List<Principal>()).Where(p => p.Id != actor.Id).Select(p => MakeMember(p, "member", now)));
+        var channel = new ChatChannelState
+        {
+            Id = Guid.CreateVersion7(),
+            TenantId = actor.TenantId,
+            DomainId = actor.DomainId,
+            Kind = req.IsPrivate ? ChatChannelKinds.Private : ChatChannelKinds.Public,
+            Name = name,
+            Description = (req.Description ?? string.Empty).Trim(),
+            CreatedByPrincipalId = actor.Id,
+            CreatedAtUtc = now,
+            UpdatedAtUtc = now,
+            LinkedEmail = req.LinkedEmail,
+            Members = members,
+        };
+
+        bool limitReached = false;
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                if (doc.Channels.Values.Count(c => c.TenantId == actor.TenantId) >= settings.MaxChannelsPerTenant)
+                {
+                    limitReached = true;
+                    return doc;
+                }
+                doc.Channels[channel.Id] = channel;
+                doc.MessagesByChannel[channel.Id] = new List<ChatMessageState>();
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+
+        if (limitReached)
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "CHANNEL_LIMIT", "The channel limit for this tenant is reached.");
+        await BroadcastChannelUpdatedAsync(channel, "channel_created", ct).ConfigureAwait(false);
+        return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, channel, actor));
+    }
+
+    /// <summary>
+    /// "Start chat here" from a mail: reuses an accessible channel already linked to the
+    /// conversation (unless ReuseExisting is false), else creates one with the mail context and
+    /// posts the optional first message.
+    /// </summary>
+    public async Task<TeamChatResult<ChatChannelSummaryDto>> StartChatFromEmailAsync(Principal actor, StartChatFromEmailRequest req, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(req.LinkedConversationId) && string.IsNullOrWhiteSpace(req.LinkedMessageId))
+            return TeamChatResult<ChatChannelSummaryDto>.Fail(400, "NO_EMAIL_CONTEXT", "A conversation or message id is required.");
+        if (req.ReuseExisting)
+        {
+            ChatChannelState? existing = FindAccessibleLinkedChannels(_state.Current, actor, req.LinkedConversationId, req.LinkedMessageId).FirstOrDefault();
+            if (existing is not null)
+                return TeamChatResult<ChatChannelSummaryDto>.Ok(BuildChannelSummary(_state.Current, existing, actor));
+        }
+        string name = string.IsNullOrWhiteSpace(req.ChannelName) ? (req.LinkedSubject ?? string.Empty) : req.ChannelName;
+        if (NormalizeChannelName(name).Length == 0) name = "Mail";
+        TeamChatResult<ChatChannelSummaryDto> created = await CreateChannelAsync(actor, new CreateChannelRequest
+        {
+            Name = name,
+            Description = string.Empty,
+            IsPrivate = req.IsPrivate,
+            MemberPrincipalIds = req.MemberPrincipalIds ?? new List<Guid>(),
+            LinkedEmail = new ChatLinkedEmailContext
+            {
+                LinkedConversationId = req.LinkedConversationId,
+                LinkedMessageId = req.LinkedMessageId,
+                LinkedMailboxId = req.LinkedMailboxId,
+                LinkedSubject = req.LinkedSubject,
+                LinkedFromAddress = req.LinkedFromAddress,
+                LinkedAtUtc = _utcNow(),
+            },
+        }, ct).ConfigureAwait(false);
+        if (created.Succeeded && created.Value is not null && !string.IsNullOrWhiteSpace(req.InitialMessage))
+            await SendMessageAsync(actor, created.Value.Id, new SendChatMessageRequest { Body = req.InitialMessage }, ct).ConfigureAwait(false);
+        return created;
+    }
+
+    /// <summary>Admin screen: global settings, the admin's tenant override, the effective result and the tenant's counts.</summary>
+    public TeamChatAdminSettingsViewDto GetAdminSettingsView(Principal admin)
+    {
+        TeamChatStoreDocument doc = _state.Current;
+        TeamChatSettingsDto global = (doc.GlobalSettings ?? new TeamChatSettingsDto()).Normalized();
+        TeamChatTenantOverrideDto tenantOverride = doc.TenantOverrides is not null && doc.TenantOverrides.TryGetValue(admin.TenantId, out TeamChatTenantOverrideDto? o) && o is not null
+            ? o
+            : new TeamChatTenantOverrideDto();
+        List<ChatChannelState> channels = doc.Channels.Values.Where(c => c.TenantId == admin.TenantId).ToList();
+        List<ChatMessageState> messages = channels.SelectMany(c => doc.MessagesByChannel.TryGetValue(c.Id, out List<ChatMessageState>? m) ? m : new List<ChatMessageState>()).ToList();
+        List<ChatMessageReport> reports = (doc.Reports?.Values ?? Enumerable.Empty<ChatMessageReport>()).Where(r => r.TenantId == admin.TenantId).ToList();
+        var stats = new TeamChatAdminStatsDto(
+            channels.Count(c => c.Kind == ChatChannelKinds.Public),
+            channels.Count(c => c.Kind == ChatChannelKinds.Private),
+            channels.Count(c => c.Kind == ChatChannelKinds.DirectMessage || c.Kind == ChatChannelKinds.GroupDm),
+            messages.Count,
+            channels.SelectMany(c => c.Members).Select(m => m.PrincipalId).Distinct().Count(),
+            reports.Count(r => r.Status == ChatReportStatuses.Open),
+            reports.Count,
+            messages.Sum(m => m.Revisions.Count),
+            IsTenantUnderAnyLegalHold(admin.TenantId));
+        return new TeamChatAdminSettingsViewDto(global, tenantOverride, GetEffectiveSettings(admin.TenantId), admin.Role == AdminRole.SuperAdmin, stats);
+    }
+
+    public async Task SaveGlobalSettingsAsync(TeamChatSettingsDto settings, Principal admin, string remoteIp, CancellationToken ct)
+    {
+        TeamChatSettingsDto normalized = settings.Normalized();
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                doc.GlobalSettings = normalized;
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+        _logger.LogInformation("Team chat global settings changed by {Admin} from {Ip}.", admin.Name, remoteIp);
+    }
+
+    public async Task SaveTenantOverrideAsync(Guid tenantId, TeamChatTenantOverrideDto tenantOverride, Principal admin, string remoteIp, CancellationToken ct)
+    {
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _state.UpdateAsync(doc =>
+            {
+                doc.TenantOverrides ??= new Dictionary<Guid, TeamChatTenantOverrideDto>();
+                doc.TenantOverrides[tenantId] = tenantOverride;
+                return doc;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+        _logger.LogInformation("Team chat settings of tenant {Tenant} changed by {Admin} from {Ip}.", tenantId, admin.Name, remoteIp);
+    }
 }
