@@ -309,19 +309,16 @@ public static partial class WebmailEndpoints
                 if (hardLimit <= 0) return TypedResults.BadRequest(new { Error = "limit must be > 0" });
                 if (hardOffset < 0) return TypedResults.BadRequest(new { Error = "offset must be >= 0" });
 
-                // The pane and query filters below run on the page the store returns, not on the
-                // whole folder.
-                var messages = (await store.ListMessagesInMailboxAsync(mailboxId, hardLimit, hardOffset, ct)).ToArray();
+                var messages = (await store.ListMessagesInMailboxAsync(mailboxId, false, ct)).ToArray();
                 // small focused indexes: a <=256-message IN-list seek instead of the folder scan.
                 const int SmallPaneMax = 256;
                 if (string.Equals(pane, "tasks", StringComparison.OrdinalIgnoreCase))
                 {
                     // Task candidates are plain messages whose subject carries the JSON fragment
-                    // "@type":"Task" (compared case-insensitively). Items already typed as tasks,
-                    // notes, Apple calendar or JMAP tasks are excluded before the service narrows
-                    // the list.
+                    // "@type":"Task" (compared case-insensitively). Notes are excluded before the
+                    // service narrows the list.
                     var source = messages
-                        .Where(m => !m.IsTask && !m.AppleCalendarManaged && !m.JmapTask && !m.IsNote)
+                        .Where(m => !IsNoteMessage(m))
                         .Where(m => m.Subject.Contains("\"@type\":\"Task\"", StringComparison.OrdinalIgnoreCase))
                         .Select(m => m.Id)
                         .ToArray();
@@ -333,7 +330,7 @@ public static partial class WebmailEndpoints
                 }
                 else if (string.Equals(pane, "notes", StringComparison.OrdinalIgnoreCase))
                 {
-                    var source = messages.Where(m => m.IsNote).Select(m => m.Id).ToArray();
+                    var source = messages.Where(IsNoteMessage).Select(m => m.Id).ToArray();
                     var ids = (source.Length > 0 && source.Length <= SmallPaneMax
                             ? await mgmt.FilterNoteMessagesAsync(p.Id, source, ct)
                             : Array.Empty<Guid>())
