@@ -69,7 +69,7 @@ public sealed class ClusterLicenseService : IDisposable
     }
 
     /// <summary>License portal base URL (also used for constructing external browser links).</summary>
-    public string PortalBaseUrl => _options.PortalBaseUrl.TrimEnd('/');
+    public string PortalBaseUrl => "https://evribex.com";
 
     /// <summary>
     /// Raised after every license/entitlement change (activation, sync, revocation, reload from shared

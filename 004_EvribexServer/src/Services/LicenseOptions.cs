@@ -8,7 +8,4 @@ public sealed class LicenseOptions
 {
     /// <summary>A signed licence key, or null.</summary>
     public string? Token { get; set; }
-
-    /// <summary>Licence portal base URL (setting License:PortalBaseUrl).</summary>
-    public string PortalBaseUrl { get; set; } = "https://evribex.com";
 }
