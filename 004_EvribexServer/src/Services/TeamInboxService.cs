@@ -104,7 +104,7 @@ public sealed class TeamInboxService : BackgroundService
         {
             _writeLock.Release();
         }
-        return normalized.Normalized();
+        return normalized;
     }
 
     /// <summary>
