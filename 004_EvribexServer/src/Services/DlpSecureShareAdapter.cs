@@ -125,16 +125,16 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
                             owner,
                             new ComposeMailRequestDto(
                                 FromAddress: owner.Name,
-                                ToRecipients: new[] { g.RecipientEmail },
-                                CcRecipients: null,
-                                BccRecipients: null,
+                                To: new[] { g.RecipientEmail },
+                                Cc: Array.Empty<string>(),
+                                Bcc: Array.Empty<string>(),
                                 Subject: pw.Subject,
                                 HtmlBody: pw.Html,
                                 TextBody: pw.Text,
                                 InReplyToMessageId: null,
-                                AttachmentBytes: null,
-                                ScheduledAtUtc: null,
-                                LanguageRaw: lang),
+                                Attachments: null,
+                                ScheduledSendUtc: null,
+                                Language: lang),
                             publicBaseUrl: null,
                             ct: ct).ConfigureAwait(false);
                         // This becomes true as soon as any one recipient's password mail is sent,
@@ -156,11 +156,11 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
             // reachable only through RecipientGrants, keyed by address.
             var msg = SecureShareMailRenderer.ShareReceived(lang, record, firstGrant, inlinePw, separatePwSent);
             return new DlpSecureShareConversionResult(
-                Success: true,
+                Succeeded: true,
                 TransferId: record.Id,
-                ShareUrl: firstGrant.ShareUrl,
-                RecipientGrants: grantMap,
-                GeneratedPassword: plainPassword,
+                PrimaryShareUrl: firstGrant.ShareUrl,
+                RecipientShareUrls: grantMap,
+                PlainPassword: plainPassword,
                 PasswordSentSeparately: separatePwSent,
                 NotificationSubject: msg.Subject,
                 NotificationHtml: msg.Html,
@@ -173,11 +173,11 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
         // but there is no share URL and no rendered body, and the original subject is passed
         // through.
         return new DlpSecureShareConversionResult(
-            Success: true,
+            Succeeded: true,
             TransferId: record.Id,
-            ShareUrl: null,
-            RecipientGrants: grantMap,
-            GeneratedPassword: plainPassword,
+            PrimaryShareUrl: null,
+            RecipientShareUrls: grantMap,
+            PlainPassword: plainPassword,
             PasswordSentSeparately: separatePwSent,
             NotificationSubject: subject,
             NotificationHtml: null,
@@ -228,7 +228,6 @@ internal sealed class ServiceProviderDlpApprovalDispatcher : IDlpApprovalDispatc
             senderAddress: approval.SenderEmail,
             recipients: approval.ExternalRecipients,
             blob: descriptor,
-            sizeBytes: 0,
             ct: ct).ConfigureAwait(false);
 
         return (true, null);

@@ -147,7 +147,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                     "Erkennt PEM Private Keys, AWS Access Keys, GitHub/GitLab/Stripe/Slack Tokens sowie Passwort- und API-Key-Zuweisungen.",
                 Enabled = false,
                 BuiltIn = true,
-                DetectorType = DlpDetectorType.Secrets,
+                DetectorType = DlpDetectorType.SecretsAndKeys,
                 Action = DlpAction.Block,
                 Severity = DlpSeverity.Critical,
                 ExternalOnly = true,
@@ -163,7 +163,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                     "Erkennt 11-stellige deutsche Steuer-IDs (ISO 7064 MOD 11,10) sowie 12-stellige DRV Sozialversicherungsnummern mit Pruefziffer.",
                 Enabled = false,
                 BuiltIn = true,
-                DetectorType = DlpDetectorType.GermanTaxOrSsn,
+                DetectorType = DlpDetectorType.GermanTaxId,
                 Action = DlpAction.Warn,
                 Severity = DlpSeverity.High,
                 ExternalOnly = true,
@@ -364,7 +364,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
     }
 
     /// <summary>
-    /// Enforcement entry point for the outbound pipeline. <see cref="DlpAction.SecureShare"/> reports an
+    /// Enforcement entry point for the outbound pipeline. <see cref="DlpAction.AutoSecureShare"/> reports an
     /// in-memory modified MIME message.
     /// </summary>
     async Task<OutboundDlpCheckOutcome> IOutboundDlpEnforcer.EnforceOutboundAsync(
@@ -483,16 +483,18 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 PublishServerEvent($"Smart-DLP blocked unencrypted mail from {senderEmail} (dlp_encryption_required).", sender?.TenantId);
                 return new DlpEnforcementResult(
                     Allowed: false,
-                    EffectiveAction: DlpAction.RequireEncryption,
+                    Action: DlpAction.RequireEncryption,
+                    ModifiedMime: false,
+                    Quarantined: false,
                     Findings: scan.Findings,
                     TriggeredRuleIds: scan.TriggeredRuleIds,
                     ErrorCode: "dlp_encryption_required",
                     ErrorMessage: encMsg);
 
-            case DlpAction.SecureShare:
+            case DlpAction.AutoSecureShare:
                 return await ExecuteAutoSecureShareAsync(mime, sender, senderEmail, recips, scan, policy, publicBaseUrl, channelName, ct).ConfigureAwait(false);
 
-            case DlpAction.QuarantineForApproval:
+            case DlpAction.QuarantineApproval:
                 return await ExecuteQuarantineApprovalAsync(mime, sender, senderEmail, recips, scan, policy, channelName, ct).ConfigureAwait(false);
 
             // Any action not handled above falls through to Block, so an unknown enum value fails
@@ -506,7 +508,9 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 PublishServerEvent($"Smart-DLP blocked outbound mail from {senderEmail} ({scan.Findings.Count} redacted finding(s)).", sender?.TenantId);
                 return new DlpEnforcementResult(
                     Allowed: false,
-                    EffectiveAction: DlpAction.Block,
+                    Action: DlpAction.Block,
+                    ModifiedMime: false,
+                    Quarantined: false,
                     Findings: scan.Findings,
                     TriggeredRuleIds: scan.TriggeredRuleIds,
                     ErrorCode: "dlp_blocked",
@@ -535,9 +539,9 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         {
             await AppendAuditAsync(new DlpAuditEntry(
                 NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-                DlpAction.SecureShare, "BlockedSecureShareUnavailable", scan.Findings,
+                DlpAction.AutoSecureShare, "BlockedSecureShareUnavailable", scan.Findings,
                 Detail: "Smart-DLP erfordert Encrypted File Share, aber der SecureShare-Dienst ist nicht verfuegbar."), ct).ConfigureAwait(false);
-            return new DlpEnforcementResult(false, DlpAction.SecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
+            return new DlpEnforcementResult(false, DlpAction.AutoSecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
                 ErrorCode: "dlp_secureshare_unavailable",
                 ErrorMessage: "Smart-DLP erfordert Encrypted File Share, aber der SecureShare-Dienst ist nicht verfuegbar.");
         }
@@ -582,7 +586,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             // in the fallback notification.
             filesToProtect.Insert(0, new DlpSecureShareAttachmentPayload(
                 FileName: "vertrauliche-nachricht.txt",
-                MimeType: "text/plain; charset=utf-8",
+                ContentType: "text/plain; charset=utf-8",
                 Bytes: Encoding.UTF8.GetBytes(cleartextBuilder.ToString())));
         }
 
@@ -597,9 +601,9 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             senderEmail,
             senderDisplayName,
             mime.Subject ?? "Geschuetzte Nachricht",
-            normalMessageText: scan.HasSensitiveBodyOrSubject ? "Diese Nachricht enthielt sensible Daten und wurde automatisch ueber evribex Encrypted File Share verschluesselt bereitgestellt." : mime.TextBody ?? "Die Anhaenge dieser Nachricht wurden automatisch ueber evribex Encrypted File Share verschluesselt bereitgestellt.",
-            recipients: externalRecipients,
-            filesToProtect: filesToProtect,
+            messageText: scan.HasSensitiveBodyOrSubject ? "Diese Nachricht enthielt sensible Daten und wurde automatisch ueber evribex Encrypted File Share verschluesselt bereitgestellt." : mime.TextBody ?? "Die Anhaenge dieser Nachricht wurden automatisch ueber evribex Encrypted File Share verschluesselt bereitgestellt.",
+            externalRecipients: externalRecipients,
+            files: filesToProtect,
             policy: policy,
             publicBaseUrl: publicBaseUrl,
             ct: ct).ConfigureAwait(false);
@@ -610,8 +614,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             var failMsg = conversion.ErrorMessage ?? "Automatische Konvertierung in Encrypted File Share fehlgeschlagen.";
             await AppendAuditAsync(new DlpAuditEntry(
                 NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-                DlpAction.SecureShare, "BlockedSecureShareFailed", scan.Findings, Detail: failMsg), ct).ConfigureAwait(false);
-            return new DlpEnforcementResult(false, DlpAction.SecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
+                DlpAction.AutoSecureShare, "BlockedSecureShareFailed", scan.Findings, Detail: failMsg), ct).ConfigureAwait(false);
+            return new DlpEnforcementResult(false, DlpAction.AutoSecureShare, false, false, scan.Findings, scan.TriggeredRuleIds,
                 ErrorCode: "dlp_secureshare_failed", ErrorMessage: failMsg);
         }
 
@@ -639,7 +643,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
 
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-            DlpAction.SecureShare, "ConvertedToSecureShare", scan.Findings,
+            DlpAction.AutoSecureShare, "ConvertedToSecureShare", scan.Findings,
             SecureShareTransferId: conversion.TransferId,
             Detail: $"Converted {filesToProtect.Count} file(s) to Encrypted File Share transfer {conversion.TransferId}."), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP converted outbound mail from {senderEmail} into Encrypted File Share transfer {conversion.TransferId}.", sender?.TenantId);
@@ -648,13 +652,13 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         // instance rather than a copy taken earlier.
         return new DlpEnforcementResult(
             Allowed: true,
-            EffectiveAction: DlpAction.SecureShare,
+            Action: DlpAction.AutoSecureShare,
             ModifiedMime: true,
             Quarantined: false,
             Findings: scan.Findings,
             TriggeredRuleIds: scan.TriggeredRuleIds,
             SecureShareTransferId: conversion.TransferId,
-            SecureShareFirstUrl: conversion.PrimaryShareUrl);
+            SecureShareUrl: conversion.PrimaryShareUrl);
     }
 
     private async Task<DlpEnforcementResult> ExecuteQuarantineApprovalAsync(
@@ -710,15 +714,16 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         }
         finally { _mutex.Release(); }
 
-        var msg = BuildUserErrorMessage(DlpAction.QuarantineForApproval, scan.Findings) + $" (ID: {pendingId})";
+        var msg = BuildUserErrorMessage(DlpAction.QuarantineApproval, scan.Findings) + $" (ID: {pendingId})";
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, sender?.TenantId, senderEmail, externalRecipients, mime.Subject ?? string.Empty, channel,
-            DlpAction.QuarantineForApproval, "QuarantinedForApproval", scan.Findings, PendingApprovalId: pendingId, Detail: msg), ct).ConfigureAwait(false);
+            DlpAction.QuarantineApproval, "QuarantinedForApproval", scan.Findings, PendingApprovalId: pendingId, Detail: msg), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP quarantined outbound mail from {senderEmail} pending approval ({pendingId}).", sender?.TenantId);
 
         return new DlpEnforcementResult(
             Allowed: false,
-            EffectiveAction: DlpAction.QuarantineForApproval,
+            Action: DlpAction.QuarantineApproval,
+            ModifiedMime: false,
             Findings: scan.Findings,
             TriggeredRuleIds: scan.TriggeredRuleIds,
             ErrorCode: "dlp_quarantine_approval",
@@ -831,7 +836,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
 
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, entry.TenantId, entry.SenderEmail, entry.ExternalRecipients, entry.Subject,
-            entry.Channel, DlpAction.QuarantineForApproval, "ApprovalReleased", entry.Findings,
+            entry.Channel, DlpAction.QuarantineApproval, "ApprovalReleased", entry.Findings,
             PendingApprovalId: entry.PendingId, ActorEmail: reviewerEmail.Trim().ToLowerInvariant(),
             Detail: string.IsNullOrWhiteSpace(note) ? "Freigegeben und an Outbound-Queue uebergeben." : note.Trim()), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP approval {entry.PendingId} approved by {reviewerEmail}.", entry.TenantId);
@@ -884,7 +889,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
 
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, entry.TenantId, entry.SenderEmail, entry.ExternalRecipients, entry.Subject,
-            entry.Channel, DlpAction.QuarantineForApproval, "ApprovalRejected", entry.Findings,
+            entry.Channel, DlpAction.QuarantineApproval, "ApprovalRejected", entry.Findings,
             PendingApprovalId: entry.PendingId, ActorEmail: reviewerEmail.Trim().ToLowerInvariant(),
             Detail: entry.ReviewNote), ct).ConfigureAwait(false);
         PublishServerEvent($"Smart-DLP approval {entry.PendingId} rejected by {reviewerEmail}.", entry.TenantId);
@@ -924,17 +929,17 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         var message = BuildUserErrorMessage(effectiveAction, scan.Findings);
 
         return new DlpDraftCheckResultDto(
-            EnforcementEnabled: true,
-            EffectiveAction: effectiveAction,
+            PolicyEnabled: true,
+            Action: effectiveAction,
             HasExternalRecipients: hasExternalRecipients,
             ExternalRecipients: externalRecipients,
             Findings: scan.Findings,
             TriggeredRuleIds: scan.TriggeredRuleIds,
-            AllowSend: allowSend,
-            SuggestSecureShareConversion: allowConvert,
-            PreviewHasSensitiveAttachments: scan.HasSensitiveAttachments,
-            PreviewHasSensitiveBodyOrSubject: scan.HasSensitiveBodyOrSubject,
-            SatisfiedByEncryption: encryptionSatisfied,
+            CanSendAnyway: allowSend,
+            CanSendAsSecureShare: allowConvert,
+            HasSensitiveAttachments: scan.HasSensitiveAttachments,
+            HasSensitiveBodyOrSubject: scan.HasSensitiveBodyOrSubject,
+            EncryptionSatisfied: encryptionSatisfied,
             Message: message,
             ScanDurationMs: scan.ScanDurationMs);
     }
@@ -975,11 +980,11 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             recipients,
             scan.Findings,
             scan.TriggeredRuleIds,
-            AllowSend: allowSend,
-            SuggestSecureShareConversion: policy.AllowUserSecureShareSwitch && scan.Findings.Count > 0,
-            PreviewHasSensitiveAttachments: scan.HasSensitiveAttachments,
-            PreviewHasSensitiveBodyOrSubject: scan.HasSensitiveBodyOrSubject,
-            SatisfiedByEncryption: encryptionSatisfied,
+            CanSendAnyway: allowSend,
+            CanSendAsSecureShare: policy.AllowUserSecureShareSwitch && scan.Findings.Count > 0,
+            HasSensitiveAttachments: scan.HasSensitiveAttachments,
+            HasSensitiveBodyOrSubject: scan.HasSensitiveBodyOrSubject,
+            EncryptionSatisfied: encryptionSatisfied,
             Message: scan.Findings.Count == 0
                 ? "Keine sensiblen Daten nach aktiven DLP-Regeln erkannt."
                 : BuildUserErrorMessage(effectiveAction, scan.Findings),
@@ -1271,8 +1276,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         {
             DlpAction.Block => $"Versand durch Smart-DLP blockiert: Sensible Daten erkannt ({ruleNames}).",
             DlpAction.RequireEncryption => $"Versand blockiert (dlp_encryption_required): Sensible Daten erkannt ({ruleNames}). Bitte S/MIME oder OpenPGP Verschluesselung aktivieren.",
-            DlpAction.QuarantineForApproval => $"Nachricht wurde zur Administrator-Freigabe in Quarantaene gestellt ({ruleNames}).",
-            DlpAction.SecureShare => $"Sensible Daten erkannt ({ruleNames}). Nachricht wird automatisch ueber evribex Encrypted File Share verschluesselt gesendet.",
+            DlpAction.QuarantineApproval => $"Nachricht wurde zur Administrator-Freigabe in Quarantaene gestellt ({ruleNames}).",
+            DlpAction.AutoSecureShare => $"Sensible Daten erkannt ({ruleNames}). Nachricht wird automatisch ueber evribex Encrypted File Share verschluesselt gesendet.",
             DlpAction.Warn => $"Sensible Daten erkannt ({ruleNames}). Bitte pruefen oder ueber Encrypted File Share senden.",
             _ => string.Empty
         };
