@@ -509,7 +509,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
                 outsideTenantRecipients,
                 cryptoPlan?.Encrypt == true || OutboundDlpScanner.IsMessageProtected(mime),
                 ct,
-                deliveryChannel: "Webmail / HTTP API").ConfigureAwait(false);
+                channel: "Webmail / HTTP API").ConfigureAwait(false);
             if (!dlpResult.Allowed)
             {
                 // "Q" marks a quarantined message and "X" an outright block, and both reach the
@@ -610,7 +610,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
             var existingDraft = await _mailStore.GetMessageByIdAsync(draftIdToReplace, ct).ConfigureAwait(false);
             if (existingDraft is not null && existingDraft.PrincipalId == senderPrincipal.Id)
             {
-                await _mailStore.SoftDeleteOrExpungeAsync(existingDraft.Id, expungePermanently: true, ct).ConfigureAwait(false);
+                await _mailStore.SoftDeleteOrExpungeAsync(existingDraft.Id, hardDelete: true, ct).ConfigureAwait(false);
             }
         }
 
@@ -739,7 +739,8 @@ public sealed partial class LocalMailDeliveryAndComposeService
                     queueBlob,
                     nextAttemptAtUtc: scheduledSend,
                     priority: externalPriority,
-                    queueNote: $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC",
+                    status: QueueItemStatus.Pending,
+                    lastError: $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC",
                     ct: ct,
                     onBeforeEnqueue: onBeforeEnqueue,
                     envelopeSenderFor: envelopeSenderFor).ConfigureAwait(false);
@@ -828,7 +829,8 @@ public sealed partial class LocalMailDeliveryAndComposeService
                     queueBlob,
                     nextAttemptAtUtc: scheduledSend,
                     priority: externalPriority,
-                    queueNote: scheduledSend is not null
+                    status: QueueItemStatus.Pending,
+                    lastError: scheduledSend is not null
                         ? $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC"
                         : null,
                     ct: ct,
@@ -869,7 +871,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
                             nextAttemptAtUtc: batchNextAttemptUtc,
                             priority: batch.Priority != 0 ? batch.Priority : externalPriority,
                             status: batch.Status,
-                            queueNote: scheduledSend is not null
+                            lastError: scheduledSend is not null
                                 ? $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC"
                                 : batch.QueueNote,
                             ct: ct,
@@ -887,7 +889,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
                         nextAttemptAtUtc: batchNextAttemptUtc,
                         priority: batch.Priority != 0 ? batch.Priority : externalPriority,
                         status: batch.Status,
-                        queueNote: scheduledSend is not null
+                        lastError: scheduledSend is not null
                             ? $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC"
                             : batch.QueueNote,
                         ct: ct,
@@ -906,7 +908,8 @@ public sealed partial class LocalMailDeliveryAndComposeService
                 blob,
                 priority: externalPriority,
                 nextAttemptAtUtc: scheduledSend,
-                queueNote: scheduledSend is not null
+                status: QueueItemStatus.Pending,
+                lastError: scheduledSend is not null
                     ? $"Geplanter Versand: {scheduledSend.Value:yyyy-MM-dd HH:mm} UTC"
                     : null,
                 ct: ct,
@@ -937,8 +940,39 @@ public sealed partial class LocalMailDeliveryAndComposeService
             true,
             $"<{mime.MessageId}>",
             outboundDecision.AlertFlag,
-            ScheduledFor: scheduledSend,
-            RecipientResults: perRecipientOutcomes);
+            ScheduledSendUtc: scheduledSend,
+            RecipientOutcomes: perRecipientOutcomes);
+    }
+
+    /// <summary>
+    /// Parses the Reply-To entries (bare or "Name &lt;address&gt;"). Returns an error text for the
+    /// first entry that is not one mailbox; no entries yield a null list.
+    /// </summary>
+    public static string? ParseReplyTo(IReadOnlyList<string>? input, out List<MailboxAddress>? replyTo)
+    {
+        replyTo = null;
+        if (input is null) return null;
+        foreach (var raw in input)
+        {
+            if (string.IsNullOrWhiteSpace(raw)) continue;
+            if (!TryValidateFromAddress(raw, out _) || !MailboxAddress.TryParse(raw.Trim(), out var mailbox))
+            {
+                return $"'{raw.Trim()}' is not a valid reply-to email address.";
+            }
+            (replyTo ??= new List<MailboxAddress>()).Add(mailbox);
+        }
+        return null;
+    }
+
+    /// <summary>A From value (bare or "Name &lt;address&gt;") that parses as one mailbox with a local part and a domain.</summary>
+    private static bool TryValidateFromAddress(string raw, out string email)
+    {
+        email = string.Empty;
+        if (!MailboxAddress.TryParse(raw.Trim(), out var mailbox)) return false;
+        var at = mailbox.Address.LastIndexOf('@');
+        if (at <= 0 || at == mailbox.Address.Length - 1) return false;
+        email = mailbox.Address;
+        return true;
     }
 
     // ---- Drafts ------------------------------------------------------------
@@ -1098,7 +1132,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
             var existingDraft = await _mailStore.GetMessageByIdAsync(draftIdToReplace.Value, ct).ConfigureAwait(false);
             if (existingDraft is not null && existingDraft.PrincipalId == ownerPrincipal.Id)
             {
-                await _mailStore.SoftDeleteOrExpungeAsync(existingDraft.Id, expungePermanently: true, ct).ConfigureAwait(false);
+                await _mailStore.SoftDeleteOrExpungeAsync(existingDraft.Id, hardDelete: true, ct).ConfigureAwait(false);
             }
         }
 
