@@ -58,7 +58,7 @@ public static class MailSubmission
         foreach (var rcpt in rcpts)
         {
             var resolved = await deliveryPipeline.ResolveRecipientAddressAsync(
-                rcpt, envelopeFrom, policyDepth: 0, ct);
+                rcpt, envelopeFrom, depth: 0, ct);
             resolvedRecipients.Add((rcpt, resolved.LocalUsers.ToList()));
             // One address can resolve to several local users and several external addresses;
             // duplicates are removed only when queuing.
@@ -80,7 +80,7 @@ public static class MailSubmission
                 .ConfigureAwait(false);
 
         ExchangeActiveSyncEndpoints.ApplyEasOutboundPolicy(
-            mime, transportRules, envelopeFrom, isInternalBulkEmail: policyExternalRecipients.Length == 0);
+            mime, transportRules, envelopeFrom, allRecipientsInternal: policyExternalRecipients.Length == 0);
 
         if (dlpService != null && policyExternalRecipients.Length > 0)
         {
@@ -113,7 +113,7 @@ public static class MailSubmission
             foreach (var target in principals)
             {
                 await deliveryPipeline.DeliverToLocalPrincipalAsync(
-                    target, envelopeFrom, rcpt, mime, finalMimeBytes, blobDesc, ct: ct);
+                    target, envelopeFrom, rcpt, mime, finalMimeBytes, blobDesc, retainUntil: null, ct: ct);
             }
         }
 

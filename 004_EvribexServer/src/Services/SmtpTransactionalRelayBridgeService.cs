@@ -185,7 +185,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
         // The first pass splits recipients into those that remain sendable and those on the
         // suppression list.
         var partitioned = _reputationShield.PartitionApiRecipientsIfEnabled(senderHint, rcptValues, null, null);
-        var rcpts = partitioned.External.ToList();
+        var rcpts = partitioned.AllowedTo.ToList();
         var suppressed = partitioned.Suppressed;
         // The suppressed set is case-insensitive because later passes add both bare and reported
         // addresses.
@@ -262,7 +262,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
             // the delivery insight.
             var allSuppressedDelivery = _insight.BeginSend(authenticatedSender.TenantId,
                 ownerUserId, mailboxScope, batchId, tags, metaJson, senderHint, effectiveCategory, rcptValues);
-            await _insight.CompleteSendAsync(allSuppressedDelivery, suppressedSet, null, ct, rejected: rejected).ConfigureAwait(false);
+            await _insight.CompleteSendAsync(allSuppressedDelivery, suppressedSet, null, ct, suppressedReasons: rejected).ConfigureAwait(false);
             // When every recipient is suppressed the configured behavior decides
             // between a no-op 250 and a 550 5.7.1.
             var allSuppressed = _reputationShield.GetSnapshot(false).AllSuppressedBehavior;
@@ -625,7 +625,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
         // Brackets are trimmed and added again, so the journal always has exactly one pair.
         var messageIdForJournal = $"<{mime.MessageId.Trim('<', '>')}>";
         await _insight.CompleteSendAsync(delivery, suppressedSet, messageIdForJournal, ct,
-            perRecipient: perRecipient, rejected: rejected).ConfigureAwait(false);
+            outcomes: perRecipient, suppressedReasons: rejected).ConfigureAwait(false);
 
         // Remember the correspondents of this send.
         if (corr is not null)
