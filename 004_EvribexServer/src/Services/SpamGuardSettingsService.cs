@@ -206,18 +206,18 @@ public sealed class SpamGuardSettingsService
     {
         var ai = _opts.AiClassifier;
         var status = new SpamExtensionsStatusDto(
-            AiPrimaryConfigured: !string.IsNullOrEmpty(ai.Primary.ApiKeyProtected),
-            AiEscalationConfigured: !string.IsNullOrEmpty(ai.Escalation.ApiKeyProtected),
-            AiPrimaryCloud: AiSpamClassifier.IsCloud(ai.Primary.Normalized()),
-            AiEscalationCloud: AiSpamClassifier.IsCloud(ai.Escalation.Normalized()),
+            AiPrimaryHasApiKey: !string.IsNullOrEmpty(ai.Primary.ApiKeyProtected),
+            AiEscalationHasApiKey: !string.IsNullOrEmpty(ai.Escalation.ApiKeyProtected),
+            AiPrimaryIsCloud: AiSpamClassifier.IsCloud(ai.Primary.Normalized()),
+            AiEscalationIsCloud: AiSpamClassifier.IsCloud(ai.Escalation.Normalized()),
             AiUsage: _ext?.Ai?.GetUsage(),
-            MaxMindConfigured: !string.IsNullOrEmpty(_opts.GeoIp.MaxMindLicenseKeyProtected),
-            GeoIpStatus: _ext?.GeoIp.GetStatus(),
-            SpamTrapStats: _ext?.Traps.GetStats(),
+            GeoIpHasMaxMindLicenseKey: !string.IsNullOrEmpty(_opts.GeoIp.MaxMindLicenseKeyProtected),
+            GeoIpDatabase: _ext?.GeoIp.GetStatus(),
+            Traps: _ext?.Traps.GetStats(),
             PyzorCacheEntries: _ext?.Pyzor.CacheEntries ?? 0,
             PyzorQueries: _ext?.Pyzor.Queries ?? 0,
             PyzorFailures: _ext?.Pyzor.Failures ?? 0,
-            AiRuleCacheEntries: _aiRules?.CachedAnswers ?? 0);
+            AiRulesCachedAnswers: _aiRules?.CachedAnswers ?? 0);
 
         // AiRules falls back to defaults so the snapshot never carries null.
         return new SpamExtensionsSnapshotDto(_opts.Pyzor, _opts.SpamTraps, _opts.GeoIp,
@@ -334,9 +334,9 @@ public sealed class SpamGuardSettingsService
         ClamAvPort: _opts.ClamAvPort,
         TrainedSpamCount: _classifier.TrainedSpamCount,
         TrainedHamCount: _classifier.TrainedHamCount,
-        GrayTrackedEntries: _greylist.TrackedTripletCount,
+        TrackedGreylistTriplets: _greylist.TrackedTripletCount,
         TrustedRelayCidrs: _opts.TrustedRelayCidrs ?? Array.Empty<string>(),
-        SpamExtensions: BuildExtensionsSnapshot(),
+        Extensions: BuildExtensionsSnapshot(),
         EnablePhishingHeuristics: _opts.EnablePhishingHeuristics,
         PhishingBrandScore: _opts.PhishingBrandScore,
         SuspiciousLinkHostSuffixes: _opts.SuspiciousLinkHostSuffixes ?? Array.Empty<string>(),
@@ -344,7 +344,7 @@ public sealed class SpamGuardSettingsService
         UrlDnsblHitScore: _opts.UrlDnsblHitScore,
         EnableDomainAgeCheck: _opts.EnableDomainAgeCheck,
         EnableReverseDnsCheck: _opts.EnableReverseDnsCheck,
-        SenderReputationReportedCount: _ext?.ReportedReputation?.GetStats(),
+        ReportedReputation: _ext?.ReportedReputation?.GetStats(),
         ActiveDefense: (_opts.ActiveDefense ?? new ActiveSpamDefenseOptions()).Normalized(),
         Antivirus: (_opts.Antivirus ?? new MultiEngineAntivirusOptions()).Normalized(),
         CustomSenderServices: _opts.CustomSenderServices ?? Array.Empty<string>());
