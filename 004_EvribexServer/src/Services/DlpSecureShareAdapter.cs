@@ -135,7 +135,6 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
                                 Attachments: null,
                                 ScheduledSendUtc: null,
                                 Language: lang),
-                            publicBaseUrl: null,
                             ct: ct).ConfigureAwait(false);
                         // This becomes true as soon as any one recipient's password mail is sent,
                         // even if the sends to other recipients fail.

@@ -279,7 +279,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
         var perRecipient = new Dictionary<string, ComposeRecipientOutcome>(StringComparer.OrdinalIgnoreCase);
         foreach (var rcpt in rcpts)
         {
-            var resolved = await _deliveryPipeline.ResolveRecipientAddressAsync(rcpt, senderHint, ct: ct).ConfigureAwait(false);
+            var resolved = await _deliveryPipeline.ResolveRecipientAddressAsync(rcpt, senderHint, depth: 0, ct: ct).ConfigureAwait(false);
             perRcpt.Add((rcpt, resolved.LocalUsers));
             externalAddresses.AddRange(resolved.ExternalAddresses);
             // Priority of classification: any local user makes it local, else any external
