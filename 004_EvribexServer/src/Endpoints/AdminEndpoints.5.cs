@@ -47,8 +47,8 @@ app.MapPost("/api/admin/tls/cert/delete", async (
         // counts whether or not it has expired. When no mail hostname is set, the check is false
         // and no warning is given.
         var isOnlyMailHostCert = mailHost.Length > 0
-            && CoversHost(cert, mailHost)
-            && !certs.Any(c => c != cert && CoversHost(c, mailHost)
+            && CertificateCoversHost(cert, mailHost)
+            && !certs.Any(c => c != cert && CertificateCoversHost(c, mailHost)
                                && c.NotAfterUtc > DateTimeOffset.UtcNow);
         // A missing or false confirmMailHost gets a 409 with no deletion. Only an explicit true
         // lets the request remove the last valid mail-host certificate.
@@ -145,26 +145,10 @@ app.MapGet("/api/domains", async (HttpContext http, IMailStore store, ServerNetw
             d.Id,
             d.Name,
             d.PrimaryDomainId,
-            spfRecord = EmailAuthService.BuildSpfRecord(d.Name, d.SpfAllowedIps, d.SpfStrict),
-            dkimSelector = EmailAuthService.DkimSelector,
-            dkimRsaTxt = EmailAuthService.BuildDkimTxt(d.DkimRsaPublicKeyPem, EmailAuthService.DkimRsaKeyType),
-            dkimEd25519Txt = EmailAuthService.BuildDkimTxt(d.DkimEd25519PublicKeyPem, EmailAuthService.DkimEd25519KeyType),
-            serverDnsChallengeOpenUntil = d.ServerDnsChallengeOpenUntilUtc,
-            d.UserSignupMode,
-            d.SelfServiceEnabled,
-            d.AdminSignupMode,
-            d.AdminOnboardingToken,
-            d.AdminOnboardingTokenExpiresAtUtc,
-            d.InboundMailMode,
-            d.OutboundMailMode,
-            d.BlockInboundExternal,
-            inboundRecipientCacheMaxEntries = d.InboundRecipientCacheMaxEntries,
-            d.DkimSeverity,
-            d.DkimIndependent,
+            dkimSelector = d.DkimSelector,
             d.BimiEnabled,
             serverHostName = serverHost,
             // MTA-STS (RFC 8461) + SMTP-DANE (TLSA RFC 6698 §2.2).
-            d.MtaStsEnabled,
             d.MtaStsMode,
             tlsRptRecord = (string?)null,
             mtaStsPolicyUrl = (string?)null,
@@ -173,23 +157,13 @@ app.MapGet("/api/domains", async (HttpContext http, IMailStore store, ServerNetw
             stsMaxAge = stsByDomain.TryGetValue(d.Id, out var sa) ? (int?)sa.MaxAgeSeconds : null,
             stsMode = stsByDomain.TryGetValue(d.Id, out var sm) ? sm.Mode : string.Empty,
             stsMx = stsByDomain.TryGetValue(d.Id, out var sx) ? (IReadOnlyList<string>)sx.MxPatterns : null,
-            stsWindowReason = stsByDomain.TryGetValue(d.Id, out var sw) ? sw.Reason : null,
-            stsToNormal = stsByDomain.TryGetValue(d.Id, out var sn) ? sn.ToNormal : DateTime.MinValue,
-            daneEnabled = d.DaneEnabled,
-            daneTlsaUsage = d.DaneTlsaUsage,
-            daneTlsaSelector = d.DaneTlsaSelector,
-            daneTlsaMatchingType = d.DaneTlsaMatchingType,
             daneCertIsTrustedCa,
             daneTlsaDnsName,
             daneTlsaDnsValue,
             daneSpkiSha256Hex,
             d.RetentionDays,
-            d.QuotaBytesPerMailbox,
-            d.QuotaBytesPerDomain,
-            d.BlobLockMode,
-            d.BlobLockedUntil,
-            d.BlobLockDaysPerMessage,
-            d.BlobLockSetAt
+            d.QuotaBytes,
+            d.RetentionLockMode,
         });
         return Results.Ok(domainDtos);
     });
