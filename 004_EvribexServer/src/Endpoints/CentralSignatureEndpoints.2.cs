@@ -483,13 +483,13 @@ public static class CentralSignatureEndpoints
         var value = (scopeValue ?? string.Empty).Trim();
         switch (scopeType)
         {
-            case SignatureScopeType.Company:
+            case SignatureScopeType.Global:
                 return false;
             case SignatureScopeType.Domain:
                 if (value.Length == 0) return false;
                 var domain = await store.GetDomainByNameAsync(value.ToLowerInvariant(), ct);
                 return domain is not null && domain.TenantId == admin.TenantId;
-            case SignatureScopeType.User:
+            case SignatureScopeType.Account:
                 if (value.Length == 0) return false;
                 return await IsAccountInTenantAsync(admin, value.ToLowerInvariant(), store, ct);
             case SignatureScopeType.Group:
@@ -503,7 +503,7 @@ public static class CentralSignatureEndpoints
                     (string.Equals(p.Name, value, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(p.DisplayName, value, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(p.Id.ToString("D"), value, StringComparison.OrdinalIgnoreCase)));
-            case SignatureScopeType.Organisation:
+            case SignatureScopeType.Department:
                 return value.Length > 0;
             default:
                 return false;
@@ -520,7 +520,7 @@ public static class CentralSignatureEndpoints
         var visible = new List<SignatureRule>(rules.Count);
         foreach (var r in rules)
         {
-            var scoped = r.ScopeType == SignatureScopeType.Company;
+            var scoped = r.ScopeType == SignatureScopeType.Global;
             if (!scoped)
                 scoped = await CanManageScopeAsync(admin, r.ScopeType, r.ScopeValue, store, ct);
             if (scoped) visible.Add(r);
@@ -538,7 +538,7 @@ public static class CentralSignatureEndpoints
         var visible = new List<SignatureCampaign>(campaigns.Count);
         foreach (var c in campaigns)
         {
-            var scoped = c.TargetScopeType == SignatureScopeType.Company;
+            var scoped = c.TargetScopeType == SignatureScopeType.Global;
             if (!scoped)
                 scoped = await CanManageScopeAsync(
                     admin, c.TargetScopeType, c.TargetScopeValue, store, ct);
