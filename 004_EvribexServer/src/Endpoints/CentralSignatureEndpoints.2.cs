@@ -497,7 +497,7 @@ public static class CentralSignatureEndpoints
                 // Organisational Unit / Group principal in the caller's tenant.
                 if (value.Length == 0) return false;
                 var tenantPrincipals = await store.ListPrincipalsAsync(
-                    tenantId: admin.TenantId, domainId: null, includeUsers: false, ct);
+                    tenantId: admin.TenantId, domainId: null, includeDeleted: false, ct);
                 return tenantPrincipals.Any(p =>
                     (p.Type == PrincipalType.OrganisationalUnit || p.Type == PrincipalType.Group) &&
                     (string.Equals(p.Name, value, StringComparison.OrdinalIgnoreCase) ||
