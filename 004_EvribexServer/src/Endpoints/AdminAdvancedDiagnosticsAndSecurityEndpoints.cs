@@ -863,21 +863,19 @@ api.MapPost("/tracking-center/quarantine/action", async (
                 Id: Guid.CreateVersion7(),
                 TimestampUtc: DateTimeOffset.UtcNow,
                 TenantId: owner.TenantId,
-                Direction: Evribex.Core.Domain.MessageTraceDirection.Inbound.ToString(),
-                Status: Evribex.Core.Domain.MessageTraceStatus.Delivered.ToString(),
+                Direction: "Inbound",
+                Status: "Delivered",
                 Sender: bareSender.Length > 0 ? bareSender : meta.FromAddress,
                 Recipient: owner.Name,
                 Subject: meta.Subject,
                 MessageIdHeader: meta.MessageIdHeader,
                 SizeBytes: meta.SizeBytes,
-                SmtpSession: "quarantine-release",
                 RemoteHostOrIp: null,
-                SmtpResponseCode: 250,
+                TlsSummary: null,
+                SmtpStatusCode: 250,
                 SmtpResponse: $"Released from Spam Quarantine to INBOX by {adminUser.Name}",
                 SpamScore: null,
-                AvInfectedCount: null,
-                RuleSummary: null
-            ));
+                SenderService: "quarantine-release"
 
             audit.Record(adminUser.Name, "QuarantineCenterRelease", meta.Id.ToString("D"), http.Connection.RemoteIpAddress, $"Source=Junk, Mailbox={owner.Name}, Sender={bareSender}, Whitelist={act == "release_whitelist"}");
             return Results.Ok(new { ok = true, action = act, sender = bareSender, mailbox = owner.Name });
@@ -885,7 +883,7 @@ api.MapPost("/tracking-center/quarantine/action", async (
         else if (act == "delete" || act == "delete_blocklist")
         {
             // Hard delete message
-            await store.SoftDeleteOrExpungeAsync(meta.Id, expungePermanently: true, ct);
+            await store.SoftDeleteOrExpungeAsync(meta.Id, hardDelete: true, ct);
 
             // Blocklist sender if requested
             if (act == "delete_blocklist" && bareSender.Contains('@'))
