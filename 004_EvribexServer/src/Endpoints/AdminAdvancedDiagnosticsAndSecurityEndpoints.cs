@@ -876,6 +876,7 @@ api.MapPost("/tracking-center/quarantine/action", async (
                 SmtpResponse: $"Released from Spam Quarantine to INBOX by {adminUser.Name}",
                 SpamScore: null,
                 SenderService: "quarantine-release"
+            ));
 
             audit.Record(adminUser.Name, "QuarantineCenterRelease", meta.Id.ToString("D"), http.Connection.RemoteIpAddress, $"Source=Junk, Mailbox={owner.Name}, Sender={bareSender}, Whitelist={act == "release_whitelist"}");
             return Results.Ok(new { ok = true, action = act, sender = bareSender, mailbox = owner.Name });
