@@ -355,7 +355,7 @@ public static class EspAudienceEndpoints
             var (sum, code, msg) = await svc.ImportContactsCsvAsync(aud, csv, status ?? "subscribed", ct);
             return sum is null
                 ? PublicApiV1Auth.Error(400, code ?? "CSV_IMPORT_FAILED", msg ?? "Invalid CSV.")
-                : PublicApiV1Auth.Ok(new { imported = sum.Imported, updated = sum.Updated, skipped = sum.Skipped, totalContacts = sum.TotalContacts });
+                : PublicApiV1Auth.Ok(new { imported = sum.Imported, updated = sum.Updated, skipped = sum.Skipped, totalContacts = sum.Total });
         }).DisableAntiforgery();
 
         audiences.MapGet("/{id:guid}/export", async (Guid id, string? status, string? tag, HttpContext http, EspAudienceAndCampaignService svc, CancellationToken ct) =>
@@ -368,7 +368,7 @@ public static class EspAudienceEndpoints
             // The CSV is written straight to the response stream. The file name uses the "N" Guid
             // format, which is 32 hex digits without hyphens.
             return Results.Stream(
-                stream => svc.WriteContactsCsvAsync(aud, stream, status, tag, ct),
+                stream => svc.ExportAudienceCsvAsync(aud, status!, tag!, stream, ct),
                 "text/csv; charset=utf-8",
                 $"audience-{aud.Id:N}.csv");
         });
@@ -658,7 +658,7 @@ public static class EspAudienceEndpoints
             var (sum, code, msg) = await svc.ImportContactsCsvAsync(aud, csv, status ?? "subscribed", ct);
             return sum is null
                 ? Results.BadRequest(new { ok = false, code = code ?? "CSV_IMPORT_FAILED", error = msg })
-                : Results.Ok(new { ok = true, imported = sum.Imported, updated = sum.Updated, skipped = sum.Skipped, totalContacts = sum.TotalContacts });
+                : Results.Ok(new { ok = true, imported = sum.Imported, updated = sum.Updated, skipped = sum.Skipped, totalContacts = sum.Total });
         }).DisableAntiforgery();
 
         g.MapGet("/audiences/{id:guid}/export", async (Guid id, Guid? tenantId, string? status, string? tag, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
@@ -669,7 +669,7 @@ public static class EspAudienceEndpoints
             var aud = svc.GetAudience(tid, id);
             if (aud is null) return Results.NotFound(new { ok = false, code = "AUDIENCE_NOT_FOUND", error = "Audience not found." });
             return Results.Stream(
-                stream => svc.WriteContactsCsvAsync(aud, stream, status, tag, ct),
+                stream => svc.ExportAudienceCsvAsync(aud, status!, tag!, stream, ct),
                 "text/csv; charset=utf-8",
                 $"audience-{aud.Id:N}.csv");
         });

@@ -28,7 +28,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
     {
         // All matching contacts are loaded up front because the header needs the full set of
         // attribute keys before any row is written.
-        var rows = await QueryContactsAsync(audience, status, tag, cursorCreatedAt: null, cursorEmail: null, ct)
+        var rows = await QueryContactsAsync(audience, status, tag, ct: ct)
             .ConfigureAwait(false);
 
         // Custom attribute columns are the union of keys across all exported contacts,
@@ -223,20 +223,19 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                             // only Status and UpdatedAt differ from the previous record.
                             contacts[emailKey] = new AudienceContact
                             {
-                                AudienceId = contact.AudienceId,
-                                TenantId = contact.TenantId,
-                                WorkspaceId = contact.WorkspaceId,
+                                Id = contact.Id,
                                 Email = contact.Email,
                                 FirstName = contact.FirstName,
                                 LastName = contact.LastName,
                                 Locale = contact.Locale,
-                                Timezone = contact.Timezone,
                                 Status = newStatus,
                                 Tags = contact.Tags,
                                 Attributes = contact.Attributes,
+                                UnsubscribedAtUtc = contact.UnsubscribedAtUtc,
+                                UnsubscribedTopics = contact.UnsubscribedTopics,
                                 ConsentProof = contact.ConsentProof,
-                                CreatedAt = contact.CreatedAt,
-                                UpdatedAt = now,
+                                CreatedAtUtc = contact.CreatedAtUtc,
+                                UpdatedAtUtc = now,
                             };
                             changed = true;
                         }

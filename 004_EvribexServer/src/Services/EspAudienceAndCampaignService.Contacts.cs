@@ -300,7 +300,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         CancellationToken ct = default)
     {
         using var ms = new MemoryStream();
-        await WriteContactsCsvAsync(audience, ms, status, tag, ct).ConfigureAwait(false);
+        await ExportAudienceCsvAsync(audience, status!, tag!, ms, ct).ConfigureAwait(false);
         // GetBuffer avoids copying the stream, and the stream length bounds the read, since the
         // buffer can be larger than the data written.
         return Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
