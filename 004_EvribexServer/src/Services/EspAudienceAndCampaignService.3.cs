@@ -256,14 +256,14 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         // recipient with no entry shows as subscribed to everything.
         if (_fastTopicIndex.TryGetValue((tenantId, email), out var fast))
         {
-            all = fast.Unsubscribed;
-            foreach (var v in fast.Topics)
+            all = fast.MarketingUnsubscribed;
+            foreach (var v in fast.TopicIds)
             {
                 unsub.Add(v);
             }
         }
 
-        return new PreferencesInspectionResult(true, tenantId, email, senderDomain, sendId, all, topics, unsub, null);
+        return new PreferencesInspectionResult(true, tenantId, email, senderDomain, sendId?.ToString("N"), all, topics, unsub, null);
     }
 
     /// <summary>
@@ -360,7 +360,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 await _reputationShield.ProcessOneClickUnsubscribeAsync(token, inspected.Email, remoteIp?.ToString(), ct).ConfigureAwait(false);
             }
 
-            if (inspected.SendId is Guid sendId && sendId != Guid.Empty)
+            if (Guid.TryParse(inspected.SendId, out var sendId) && sendId != Guid.Empty)
             {
                 await _insight.RecordUnsubscribeAsync(sendId, inspected.Email, ct).ConfigureAwait(false);
             }

@@ -208,7 +208,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 // Hand the intervention a stable per-campaign reference so every
                 // per-recipient cancel from one 'Stop campaign' click can be grouped
                 // without reconstructing the set from timestamps.
-                var outcomes = await _interventions.CancelAsync(recipients, actor, remoteIp, reference: $"campaign:{campaignId:D}", ct).ConfigureAwait(false);
+                var outcomes = await _interventions.CancelAsync(recipients, actor, remoteIp, target: $"campaign:{campaignId:D}", ct).ConfigureAwait(false);
                 stoppedCount = outcomes.Count(a => a.Applied);
             }
         }
@@ -252,7 +252,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         {
             // The finally block always frees the slot, even when the dispatch throws, so the
             // campaign can be relaunched.
-            try { await RunCampaignDispatchAsync(tenantId, campaignId, cts.Token).ConfigureAwait(false); }
+            try { await DispatchCampaignAsync(tenantId, campaignId, cts.Token).ConfigureAwait(false); }
             finally { _runningCampaigns.TryRemove(key, out _); }
         });
     }
@@ -330,29 +330,17 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 _smtpOpts.Value.ServerHostName ?? "localhost",
                 ct).ConfigureAwait(false);
             var composeRes = await compose.ComposeAndSendAsync(sysPrincipal, new ComposeMailRequestDto(
-                From: item.FromAddress,
+                FromAddress: item.FromAddress ?? string.Empty,
                 To: new[] { item.ToEmail },
-                Cc: null, Bcc: null,
+                Cc: Array.Empty<string>(), Bcc: Array.Empty<string>(),
                 Subject: item.Subject,
                 HtmlBody: trackedHtmlFallback,
                 TextBody: item.TextBody,
-                RootCorrelationId: null,
                 Attachments: null,
-                SuppressionCoolDownDays: null,
-                StreamSlug: null,
-                JsonTemplateVariables: null,
                 FromDisplayName: item.FromName,
-                Tags: null,
-                ScheduledSendAt: null,
-                ClientMessageKey: null,
-                InReplyTo: null,
-                CryptoConfig: null,
-                ForceSubmit: null,
-                ForceTransport: null,
-                References: null,
                 ReplyTo: item.ReplyTo
-            ), throwOnRecipientCap: false, auditAction: null, cancellationToken: ct,
-            queueRegistration: (reg, token) => _insight.RegisterQueueItemAsync(delivery, reg, token)).ConfigureAwait(false);
+            ), ct: ct,
+            onBeforeEnqueue: (reg, token) => _insight.RegisterQueueItemAsync(delivery, reg, token)).ConfigureAwait(false);
             // On failure, CompleteSendAsync is not called, so the delivery started by BeginSend is
             // not completed here.
             if (!composeRes.Succeeded)
