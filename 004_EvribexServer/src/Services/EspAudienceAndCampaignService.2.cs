@@ -122,9 +122,9 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         {
             try
             {
-                await foreach (var mailEvent in _eventBus.Subscribe(stoppingToken).ConfigureAwait(false))
+                await foreach (var mailEvent in _eventBus.SubscribeAsync(ct: stoppingToken).ConfigureAwait(false))
                 {
-                    if (mailEvent is DeliveryAttemptEvent)
+                    if (mailEvent is DeliveryEventsAppendedEvent)
                     {
                         // Release can throw once the semaphore has been disposed during shutdown.
                         // Such errors are ignored so the pump can end quietly.
@@ -143,7 +143,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 // first. So scheduled campaigns are still dispatched when no deliveries happen.
                 // Several signals that build up between passes are handled one per pass.
                 await syncSignal.WaitAsync(TimeSpan.FromSeconds(10), stoppingToken).ConfigureAwait(false);
-                await SyncDeliveryOutcomesToAudiencesAsync(stoppingToken).ConfigureAwait(false);
+                await SyncFeedbackProviderEventsIntoContactStatusAsync(stoppingToken).ConfigureAwait(false);
                 await DispatchDueScheduledCampaignsAsync(stoppingToken).ConfigureAwait(false);
             }
         }
