@@ -230,7 +230,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             TenantId = r.TenantId, ScopeId = scope, Address = r.Address, Reason = reason,
             BounceClass = bounceClass, Diagnostic = diagnostic, SendId = r.SendId,
             RecipientId = r.RecipientId, CreatedAtUtc = now, ExpiresAtUtc = expires,
-        }, force: true, ct).ConfigureAwait(false);
+        }, replace: true, ct).ConfigureAwait(false);
     }
 
     /// <summary>Counts a request against <paramref name="key"/>'s per-minute budget; returns

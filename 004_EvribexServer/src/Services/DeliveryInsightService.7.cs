@@ -61,7 +61,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
         {
             // Prefer the instance from the send's list so the ReferenceEquals duplicate check and
             // rowsByAddress refer to the same object being mutated.
-            var tokenMatched = rowsOfSend.FirstOrDefault(r => r.Id == tokenRow.Id);
+            var tokenMatched = rowsOfSend.FirstOrDefault(r => r.RecipientId == tokenRow.RecipientId);
             tokenRow = tokenMatched ?? tokenRow;
         }
         var recipientsToJudge = report.Recipients;
@@ -75,7 +75,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             // address is not among the candidates, the token's row alone is judged.
             if (tokenRow is not null && !named.Contains(tokenRow.Address, StringComparer.OrdinalIgnoreCase))
                 named = new List<string> { tokenRow.Address };
-            recipientsToJudge = named.Select(a => new ParsedReportRecipient { Address = a, Action = ReportActions.Unverified }).ToList();
+            recipientsToJudge = named.Select(a => new ParsedReportRecipient(a, "failed", null, null, null, null, false)).ToList();
         }
 
         var now = DateTimeOffset.UtcNow;
