@@ -124,7 +124,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
                 {
                     // A missing SMTP code is taken as 550, so the suppression is treated as
                     // permanent.
-                    await AutoSuppressAsync(row, row.BounceClass, (row.SmtpCode ?? 550) >= 500, row.LastResponse, ct).ConfigureAwait(false);
+                    await WriteSuppressionIfHardBounceAsync(row, row.BounceClass, (row.SmtpCode ?? 550) >= 500, row.LastResponse, ct).ConfigureAwait(false);
                 }
             }
             finally { ctx.Gate.Release(); }
@@ -302,12 +302,12 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
         if (changed.Count == 0) return;
         // All changed rows belong to one queue item, so the first row's send supplies the tags and
         // metadata for the whole batch.
-        var info = await SendInfoAsync(changed[0].SendId, cancellationToken).ConfigureAwait(false);
-        await WriteAsync(new DeliveryWriteBatch(null, [], changed, changed.Select(r => Event(r, info.Tags)).ToList()), info.Tags, info.Metadata, info.MessageId, cancellationToken).ConfigureAwait(false);
+        var info = await ResolveSendInfoAsync(changed[0].SendId, cancellationToken).ConfigureAwait(false);
+        await WriteAsync(new DeliveryWriteBatch(null, [], changed, changed.Select(r => Event(r, info.Tags)).ToList()), info.Tags, info.MetadataJson, info.MessageId, cancellationToken).ConfigureAwait(false);
         // Bounced recipients go to automatic suppression; a missing SMTP code counts as permanent.
         foreach (var r in changed.Where(x => x.State == "bounced" && x.BounceClass is not null))
         {
-            await AutoSuppressAsync(r, r.BounceClass!, (r.SmtpCode ?? 550) >= 500, r.LastResponse, cancellationToken).ConfigureAwait(false);
+            await WriteSuppressionIfHardBounceAsync(r, r.BounceClass!, (r.SmtpCode ?? 550) >= 500, r.LastResponse, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -36,7 +36,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             .Concat(created.Select(r => (r, IsCreate: true))).ToList();
         foreach (var g in all.GroupBy(x => x.r.SendId))
         {
-            var info = await SendInfoAsync(g.Key, ct).ConfigureAwait(false);
+            var info = await ResolveSendInfoAsync(g.Key, ct).ConfigureAwait(false);
             // The event type comes from typeOf when it is given. These events are marked
             // reconciled.
             var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), reconciled: true))
@@ -176,7 +176,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             // reported under.
             if (row is null || row.SendId != sendId) return false;
             var now = DateTimeOffset.UtcNow;
-            var (tags, metadata, messageId) = await SendInfoAsync(sendId, ct).ConfigureAwait(false);
+            var (tags, metadata, messageId) = await ResolveSendInfoAsync(sendId, ct).ConfigureAwait(false);
             var type = isClick ? "delivery.clicked" : "delivery.opened";
             var data = JsonSerializer.SerializeToNode(RecipientSnapshot(row), PublicApiV1Auth.Json) as JsonObject
                 ?? new JsonObject();

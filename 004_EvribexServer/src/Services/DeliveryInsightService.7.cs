@@ -139,7 +139,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             await WriteChangesAsync(attributable.Select(a => a.Row).ToList(), Array.Empty<DeliveryRecipientRecord>(), null, ct).ConfigureAwait(false);
         }
         foreach (var (row, rcpt) in attributable)
-            await AutoSuppressAsync(row, rcpt.BounceClass, rcpt.Permanent, rcpt.Diagnostic, ct).ConfigureAwait(false);
+            await WriteSuppressionIfHardBounceAsync(row, rcpt.BounceClass, rcpt.Permanent, rcpt.Diagnostic, ct).ConfigureAwait(false);
         return attributable.Count;
     }
 }

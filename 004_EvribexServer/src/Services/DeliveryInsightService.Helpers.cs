@@ -1,3 +1,5 @@
+using Evribex.Storage.Delivery;
+
 namespace Evribex.Server.Services;
 
 public sealed partial class DeliveryInsightService
@@ -6,4 +8,17 @@ public sealed partial class DeliveryInsightService
     private static bool ReportNamesAddress(ParsedReportRecipient rcpt, string address) =>
         string.Equals(rcpt.Address, address, StringComparison.OrdinalIgnoreCase)
         || (rcpt.OriginalAddress is not null && string.Equals(rcpt.OriginalAddress, address, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The earliest next attempt among <paramref name="groups"/>; null when none is due.</summary>
+    private static (DateTimeOffset? NextDue, int Count) GroupInfo(IEnumerable<DeliveryBatchGroup> groups)
+    {
+        DateTimeOffset? next = null;
+        var count = 0;
+        foreach (var g in groups)
+        {
+            count += g.Count;
+            if (g.NextAttemptAtUtc is { } at && (next is null || at < next)) next = at;
+        }
+        return (next, count);
+    }
 }
