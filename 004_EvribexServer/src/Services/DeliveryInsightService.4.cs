@@ -44,7 +44,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             // Created rows go in the batch's first recipient list, changed rows in the second.
             await WriteAsync(new DeliveryWriteBatch(null,
                 g.Where(x => x.IsCreate).Select(x => x.r).ToList(),
-                g.Where(x => !x.IsCreate).Select(x => x.r).ToList(), events), info.Tags, info.Metadata, info.MessageId, ct)
+                g.Where(x => !x.IsCreate).Select(x => x.r).ToList(), events), info.Tags, info.MetadataJson, info.MessageId, ct)
                 .ConfigureAwait(false);
         }
         // Tracking runs only after every batch has been written.
