@@ -142,7 +142,10 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
         // past MaxTrackedItems — an instance meeting the cap tracks as many as it has rather than
         // betting the whole queue fits in memory.
         await LoadTrackedItemsAsync(stoppingToken).ConfigureAwait(false);
-        _bus.Subscribe(OnLocalEvent);
+        var busPump = Task.Run(async () =>
+        {
+            await foreach (var e in _bus.SubscribeAsync(ct: stoppingToken).ConfigureAwait(false)) OnLocalEvent(e);
+        }, CancellationToken.None);
         var fanout = RunWebhookFanOutAsync(stoppingToken);
         while (!stoppingToken.IsCancellationRequested)
         {
@@ -211,10 +214,10 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             catch (Exception ex) { _logger.LogWarning(ex, "Delivery retention failed."); }
 
             // A cancellation here throws out of the loop instead of breaking. In that case the
-            // Unsubscribe and Observe calls below do not run.
+            // Observe calls below do not run.
             await Task.Delay(TimeSpan.FromMinutes(10), stoppingToken).ConfigureAwait(false);
         }
-        _bus.Unsubscribe(OnLocalEvent);
+        busPump.Observe();
         fanout.Observe();
     }
 
