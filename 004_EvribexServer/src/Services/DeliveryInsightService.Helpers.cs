@@ -21,4 +21,7 @@ public sealed partial class DeliveryInsightService
         }
         return (next, count);
     }
+
+    /// <summary>Whether <paramref name="address"/> carries a verified return path tag of this server.</summary>
+    public bool IsReturnPath(string address) => ParseVerpRecipient(_verpKey, address) is not null;
 }
