@@ -39,7 +39,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             var info = await ResolveSendInfoAsync(g.Key, ct).ConfigureAwait(false);
             // The event type comes from typeOf when it is given. These events are marked
             // reconciled.
-            var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), reconciled: true))
+            var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), unique: true))
                 .ToList();
             // Created rows go in the batch's first recipient list, changed rows in the second.
             await WriteAsync(new DeliveryWriteBatch(null,
