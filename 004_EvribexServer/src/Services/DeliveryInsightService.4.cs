@@ -37,8 +37,8 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
         foreach (var g in all.GroupBy(x => x.r.SendId))
         {
             var info = await ResolveSendInfoAsync(g.Key, ct).ConfigureAwait(false);
-            // The event type comes from typeOf when it is given. These events are marked
-            // reconciled.
+            // The event type comes from typeOf when it is given. These events are unique, keyed by
+            // the row's update time.
             var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), unique: true))
                 .ToList();
             // Created rows go in the batch's first recipient list, changed rows in the second.
