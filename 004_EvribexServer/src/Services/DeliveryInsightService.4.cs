@@ -36,15 +36,15 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             .Concat(created.Select(r => (r, IsCreate: true))).ToList();
         foreach (var g in all.GroupBy(x => x.r.SendId))
         {
-            var info = await SendInfoAsync(g.Key, ct).ConfigureAwait(false);
-            // The event type comes from typeOf when it is given. These events are marked
-            // reconciled.
-            var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), reconciled: true))
+            var info = await ResolveSendInfoAsync(g.Key, ct).ConfigureAwait(false);
+            // The event type comes from typeOf when it is given. These events are unique, keyed by
+            // the row's update time.
+            var events = g.Select(x => Event(x.r, info.Tags, typeOf?.Invoke(x.r), unique: true))
                 .ToList();
             // Created rows go in the batch's first recipient list, changed rows in the second.
             await WriteAsync(new DeliveryWriteBatch(null,
                 g.Where(x => x.IsCreate).Select(x => x.r).ToList(),
-                g.Where(x => !x.IsCreate).Select(x => x.r).ToList(), events), info.Tags, info.Metadata, info.MessageId, ct)
+                g.Where(x => !x.IsCreate).Select(x => x.r).ToList(), events), info.Tags, info.MetadataJson, info.MessageId, ct)
                 .ConfigureAwait(false);
         }
         // Tracking runs only after every batch has been written.
@@ -176,7 +176,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             // reported under.
             if (row is null || row.SendId != sendId) return false;
             var now = DateTimeOffset.UtcNow;
-            var (tags, metadata, messageId) = await SendInfoAsync(sendId, ct).ConfigureAwait(false);
+            var (tags, metadata, messageId) = await ResolveSendInfoAsync(sendId, ct).ConfigureAwait(false);
             var type = isClick ? "delivery.clicked" : "delivery.opened";
             var data = JsonSerializer.SerializeToNode(RecipientSnapshot(row), PublicApiV1Auth.Json) as JsonObject
                 ?? new JsonObject();
@@ -230,7 +230,7 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
             TenantId = r.TenantId, ScopeId = scope, Address = r.Address, Reason = reason,
             BounceClass = bounceClass, Diagnostic = diagnostic, SendId = r.SendId,
             RecipientId = r.RecipientId, CreatedAtUtc = now, ExpiresAtUtc = expires,
-        }, force: true, ct).ConfigureAwait(false);
+        }, replace: true, ct).ConfigureAwait(false);
     }
 
     /// <summary>Counts a request against <paramref name="key"/>'s per-minute budget; returns
