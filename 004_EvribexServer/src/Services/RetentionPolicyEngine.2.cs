@@ -580,11 +580,11 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     updatedBatch = current;
                 }
 
-                s.Runs ??= [];
-                s.Runs.Add(runRecord);
+                s.RunHistory ??= [];
+                s.RunHistory.Add(runRecord);
                 // Only the newest 200 run records are kept in insertion order. At 201 records the
                 // oldest one is dropped.
-                s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
+                s.RunHistory.RemoveRange(0, Math.Max(0, s.RunHistory.Count - 200));
                 if (proofHash != null)
                 {
                     s.HardPurgeProofs ??= [];
@@ -995,8 +995,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             : null;
         await _state.UpdateAsync(s =>
         {
-            s.Runs ??= [];
-            s.Runs.Add(new RetentionRunRecord
+            s.RunHistory ??= [];
+            s.RunHistory.Add(new RetentionRunRecord
             {
                 RunId = Guid.CreateVersion7(),
                 TenantId = request.TenantId,
@@ -1021,14 +1021,14 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 ReclaimedBytes = reclaimedBytes,
                 GdprProofHashSha256 = proofHash
             });
-            s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
+            s.RunHistory.RemoveRange(0, Math.Max(0, s.RunHistory.Count - 200));
             if (proofHash != null)
             {
                 s.HardPurgeProofs ??= [];
                 s.HardPurgeProofs.Add(new GdprHardPurgeProof
                 {
                     Id = Guid.CreateVersion7(),
-                    RunId = s.Runs[^1].RunId,
+                    RunId = s.RunHistory[^1].RunId,
                     TenantId = request.TenantId,
                     PolicyId = Guid.Empty,
                     ProofHashSha256 = proofHash,

@@ -25,7 +25,6 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         var state = _state.Current;
         var principalContext = await BuildPrincipalContextAsync(user, state, ct).ConfigureAwait(false);
         var mailboxes = (await _store.ListMailboxesAsync(user.Id, ct).ConfigureAwait(false))
-            .Where(static mailbox => !mailbox.Deleted)
             .OrderBy(static mailbox => mailbox.SortOrder)
             .ThenBy(static mailbox => mailbox.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
