@@ -394,7 +394,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
         }
 
-        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        if (pending.Status != RetentionDispositionStatus.Pending)
         {
             return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
         }
@@ -421,7 +421,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 return RetentionOpResult<RetentionDispositionBatch>.Fail(404, "NOT_FOUND", "Disposition batch not found.");
             }
 
-            if (batch.Status != RetentionDispositionStatus.PendingApproval)
+            if (batch.Status != RetentionDispositionStatus.Pending)
             {
                 return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {batch.Status}.");
             }
@@ -564,7 +564,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 // The status is checked again inside the atomic update. If it is no longer
                 // pending, the batch is left as it is, though the run record and proof are still
                 // appended.
-                if (current != null && current.Status == RetentionDispositionStatus.PendingApproval)
+                if (current != null && current.Status == RetentionDispositionStatus.Pending)
                 {
                     current.Status = finalStatus;
                     current.ReviewedBy = actor.Name;
@@ -648,7 +648,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
         }
 
-        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        if (pending.Status != RetentionDispositionStatus.Pending)
         {
             return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
         }
@@ -663,7 +663,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             var batch = s.Dispositions.FirstOrDefault(d => d.Id == batchId);
             // This repeats the pending check atomically, so a concurrent approval or rejection
             // wins and this call returns the 409 below.
-            if (batch != null && batch.Status == RetentionDispositionStatus.PendingApproval)
+            if (batch != null && batch.Status == RetentionDispositionStatus.Pending)
             {
                 batch.Status = RetentionDispositionStatus.Rejected;
                 batch.ReviewedBy = actor.Name;
@@ -949,7 +949,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     PurgeOnlyFunctionalMailbox = policy.PurgeOnlyFunctionalMailbox,
                     CreatedAtUtc = _time.GetUtcNow(),
                     CreatedBy = request.CreatedBy,
-                    Status = RetentionDispositionStatus.PendingApproval,
+                    Status = RetentionDispositionStatus.Pending,
                     HumanReason = policy.Action == RetentionAction.SoftDelete ? "Past soft-delete retention"
                         : policy.Action == RetentionAction.MoveToOnlineArchive ? "Past online-archive retention"
                         : "Past hard-delete retention",

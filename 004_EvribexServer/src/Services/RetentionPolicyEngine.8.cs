@@ -25,8 +25,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         var state = _state.Current;
         var principalContext = await BuildPrincipalContextAsync(user, state, ct).ConfigureAwait(false);
         var mailboxes = (await _store.ListMailboxesAsync(user.Id, ct).ConfigureAwait(false))
-            .OrderBy(static mailbox => mailbox.SortOrder)
-            .ThenBy(static mailbox => mailbox.Name, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(static mailbox => mailbox.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Covers only non-deleted folders, so path building and inheritance below never walk
         // through a deleted folder.
