@@ -16,7 +16,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
     /// and the user's archive retention days, legal hold and archive-mailbox flag repeated on every
     /// entry.
     /// </summary>
-    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> ListFolderPoliciesAsync(Principal user, CancellationToken ct)
+    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> GetEffectiveFolderPoliciesAsync(Principal user, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(user);
         // Default folders are created before listing so a user who has none yet still gets rows
