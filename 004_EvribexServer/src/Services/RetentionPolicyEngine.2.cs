@@ -176,95 +176,10 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         return RetentionOpResult<EffectiveFolderRetentionPolicy>.Success(folder);
     }
 
-    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> GetEffectiveFolderPoliciesAsync(
-        Principal user,
-        CancellationToken ct = default)
-    {
-        await EnsureState().ConfigureAwait(false);
-        var state = _state.Current;
-        // If several enabled default-folder policies exist, the most recently updated one wins,
-        // and Id breaks ties so the choice is deterministic.
-        var defaults = state.Policies
-            .Where(p => p.Enabled
-                && p.TenantId == user.TenantId
-                && p.Scope == RetentionScopeKind.DefaultFolder
-                && p.Action is RetentionAction.SoftDelete or RetentionAction.MoveToOnlineArchive)
-            .OrderByDescending(p => p.Updated)
-            .ThenBy(p => p.Id)
-            .FirstOrDefault();
-        // ToDictionary throws on a duplicate MailboxId, so the one-row-per-folder rule kept by
-        // SetUserFolderTagAsync must hold here.
-        var assignments = (state.FolderTags ?? [])
-            .Where(a => a.TenantId == user.TenantId && a.PrincipalId == user.Id)
-            .ToDictionary(a => a.MailboxId);
-        var boxes = await _store.ListMailboxesAsync(user.Id, ct).ConfigureAwait(false);
-        return boxes
-            .Where(b => b.Kind != MailboxKind.Archive)
-            .Select(b =>
-            {
-                var role = InferSystemRole(b);
-                // Specific system-folder policy wins over an enabled tenant-wide default folder policy.
-                var policy = state.Policies
-                    .Where(p => p.Enabled
-                        && p.TenantId == user.TenantId
-                        && p.Scope == RetentionScopeKind.SystemFolder
-                        && string.Equals(p.SystemFolderRole, role, StringComparison.OrdinalIgnoreCase)
-                        && p.Action is RetentionAction.SoftDelete or RetentionAction.MoveToOnlineArchive)
-                    .OrderByDescending(p => p.Updated)
-                    .ThenBy(p => p.Id)
-                    .FirstOrDefault()
-                    ?? defaults;
-                var hasAssignment = assignments.TryGetValue(b.Id, out var assignment);
-                // Precedence runs folder row first, then tenant policy, then "none". With no row
-                // and no policy the action reads as Delete with 365 days.
-                var source = hasAssignment
-                    ? "folder"
-                    : policy == null ? "none" : "tenant-policy";
-                var action = source == "folder"
-                    ? assignment!.Action
-                    : policy?.Action ?? RetentionAction.Delete;
-                var days = source == "folder"
-                    ? assignment!.RetentionDays ?? 365
-                    : policy?.RetentionDays ?? 365;
-                var explicitPolicyId = source == "folder" ? assignment!.PolicyId : policy?.Id;
-                // A folder counts as managed only when its policy id still resolves to a stored
-                // policy. Ad-hoc folder rows have no policy id and are never managed.
-                var managed = explicitPolicyId != null
-                    ? GetPolicy(explicitPolicyId.Value) != null
-                    : false;
-                // Example: a folder row with SoftDelete and 30 days stored as "soft-delete:30"
-                // shows that key. A tenant policy without a tag id shows "policy:" plus its id.
-                var key = source == "folder" && !string.IsNullOrWhiteSpace(assignment!.TagKey)
-                    ? assignment.TagKey!
-                    : source == "tenant-policy"
-                        ? (!string.IsNullOrWhiteSpace(policy!.RetentionTagId)
-                            ? policy.RetentionTagId!
-                            : $"policy:{policy.Id:N}")
-                        : action == RetentionAction.NeverDelete ? "never-delete"
-                        : action == RetentionAction.NeverArchive ? "never-archive"
-                        : action == RetentionAction.SoftDelete ? $"soft-delete:{days}"
-                        : action == RetentionAction.MoveToOnlineArchive ? $"archive:{days}"
-                        : "inherit";
-                return new EffectiveFolderRetentionPolicy(
-                    b.Id,
-                    b.Name,
-                    role,
-                    key,
-                    action,
-                    days,
-                    source,
-                    managed,
-                    explicitPolicyId);
-            })
-            .OrderBy(f => f.Role)
-            .ThenBy(f => f.FolderName, StringComparer.OrdinalIgnoreCase)
-            .ToArray();
-    }
-
     public Task<RetentionEvaluationReport> SimulateAsync(
         RetentionRunRequest request,
         CancellationToken ct = default)
-        => EvaluateCoreAsync(request, dryRun: true, remoteIp: null, ct);
+        => RunAsync(request, dryRun: true, remoteIp: null, ct);
 
     public async Task<RetentionEvaluationReport> RunNowAsync(
         RetentionRunRequest request,
@@ -288,7 +203,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 throw new InvalidOperationException("Another cluster node currently holds the retention policy leader lock.");
             }
 
-            return await EvaluateCoreAsync(request, dryRun: false, remoteIp, ct).ConfigureAwait(false);
+            return await RunAsync(request, dryRun: false, remoteIp, ct).ConfigureAwait(false);
         }
         finally
         {
@@ -341,7 +256,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 return null;
             }
 
-            var report = await EvaluateCoreAsync(new RetentionRunRequest(
+            var report = await RunAsync(new RetentionRunRequest(
                 null,
                 null,
                 null,
@@ -394,7 +309,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
         }
 
-        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        if (pending.Status != RetentionDispositionStatus.Pending)
         {
             return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
         }
@@ -421,7 +336,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 return RetentionOpResult<RetentionDispositionBatch>.Fail(404, "NOT_FOUND", "Disposition batch not found.");
             }
 
-            if (batch.Status != RetentionDispositionStatus.PendingApproval)
+            if (batch.Status != RetentionDispositionStatus.Pending)
             {
                 return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {batch.Status}.");
             }
@@ -564,7 +479,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 // The status is checked again inside the atomic update. If it is no longer
                 // pending, the batch is left as it is, though the run record and proof are still
                 // appended.
-                if (current != null && current.Status == RetentionDispositionStatus.PendingApproval)
+                if (current != null && current.Status == RetentionDispositionStatus.Pending)
                 {
                     current.Status = finalStatus;
                     current.ReviewedBy = actor.Name;
@@ -580,11 +495,11 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     updatedBatch = current;
                 }
 
-                s.Runs ??= [];
-                s.Runs.Add(runRecord);
+                s.RunHistory ??= [];
+                s.RunHistory.Add(runRecord);
                 // Only the newest 200 run records are kept in insertion order. At 201 records the
                 // oldest one is dropped.
-                s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
+                s.RunHistory.RemoveRange(0, Math.Max(0, s.RunHistory.Count - 200));
                 if (proofHash != null)
                 {
                     s.HardPurgeProofs ??= [];
@@ -648,7 +563,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             return RetentionOpResult<RetentionDispositionBatch>.Fail(403, "FORBIDDEN", "Disposition batch belongs to another tenant.");
         }
 
-        if (pending.Status != RetentionDispositionStatus.PendingApproval)
+        if (pending.Status != RetentionDispositionStatus.Pending)
         {
             return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
         }
@@ -663,7 +578,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             var batch = s.Dispositions.FirstOrDefault(d => d.Id == batchId);
             // This repeats the pending check atomically, so a concurrent approval or rejection
             // wins and this call returns the 409 below.
-            if (batch != null && batch.Status == RetentionDispositionStatus.PendingApproval)
+            if (batch != null && batch.Status == RetentionDispositionStatus.Pending)
             {
                 batch.Status = RetentionDispositionStatus.Rejected;
                 batch.ReviewedBy = actor.Name;
@@ -689,379 +604,6 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         RecordAudit(actor.Name, "Retention.DispositionRejected", batchId.ToString("D"), remoteIp,
             $"policy={updated.PolicyId:N}; items={updated.ItemCount}; note={Sanitize(cleanNote, 120)}", updated.TenantId);
         return RetentionOpResult<RetentionDispositionBatch>.Success(updated);
-    }
-
-    private async Task<RetentionEvaluationReport> EvaluateCoreAsync(
-        RetentionRunRequest request,
-        bool dryRun,
-        string? remoteIp,
-        CancellationToken ct)
-    {
-        await EnsureState().ConfigureAwait(false);
-        var state = _state.Current;
-        var asOf = request.AsOfUtc ?? _time.GetUtcNow();
-        var startedAt = _time.GetUtcNow();
-        // The per-policy page size is always between 1 and 500.
-        var limit = Math.Clamp(request.LimitPerPolicy, 1, 500);
-        // A one-off inline rule uses Guid.Empty as its id, which later marks its batch and
-        // blocked-item filtering.
-        var policies = (request.IsOneOffPolicyRun
-                ? [new RetentionPolicyRule
-                {
-                    Id = Guid.Empty,
-                    TenantId = request.TenantId,
-                    PrincipalId = request.PrincipalId,
-                    MailboxId = request.MailboxId,
-                    Scope = RetentionScopeKind.ExplicitMailbox,
-                    Action = request.InlinePolicy!.Action,
-                    RetentionDays = request.InlinePolicy.RetentionDays,
-                    ExcludeFromGoBdArchive = request.InlinePolicy.ExcludeFromGoBdArchive,
-                    PurgeOnlyFunctionalMailbox = request.InlinePolicy.PurgeOnlyFunctionalMailbox
-                }]
-                : state.Policies.Where(p => p.Enabled))
-            .OrderBy(p => p.Execution == RetentionExecutionMode.ProtectedNextStartup ? 0 : 1)
-            .ThenBy(p => p.Id)
-            .ToArray();
-
-        var moveCount = 0;
-        var softCount = 0;
-        var hardCount = 0;
-        var blockedHold = 0;
-        var blockedWorm = 0;
-        var skippedArchive = 0;
-        var skippedErr = 0;
-        var blobsDeleted = 0;
-        var blobsKept = 0;
-        long reclaimedBytes = 0;
-        var mailboxesEvaluated = 0;
-        var messagesEvaluated = 0;
-        var dispositionItems = new List<(Guid PolicyId, RetentionDispositionItem Item)>();
-
-        foreach (var policy in policies)
-        {
-            ct.ThrowIfCancellationRequested();
-            var principals = await ResolvePrincipalsAsync(policy, ct).ConfigureAwait(false);
-            foreach (var principal in principals)
-            {
-                var context = await BuildPrincipalContextAsync(principal, state, ct).ConfigureAwait(false);
-                if (context == null)
-                {
-                    continue;
-                }
-
-                var mailboxes = await ResolveMailboxesAsync(policy, context, ct).ConfigureAwait(false);
-                foreach (var mailbox in mailboxes)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    mailboxesEvaluated++;
-                    // A default-folder policy fans out over every mailbox of the principal. Any
-                    // other scope evaluates only the resolved mailbox.
-                    var descriptors = policy.Scope == RetentionScopeKind.DefaultFolder
-                        ? await _store.ListMailboxesAsync(context.PrincipalId, ct).ConfigureAwait(false)
-                        : [mailbox];
-                    foreach (var messageMailbox in descriptors)
-                    {
-                        // Users may switch between materially different cleanup rules per folder. A policy still
-                        // supplies tenant defaults, but a folder row is authoritative for that exact folder.
-                        var policyForMailbox = ApplyFolderTagOverride(policy, context, messageMailbox, state);
-                        // A null result means the folder's own row excludes it from this policy,
-                        // so none of its messages are read.
-                        if (policyForMailbox == null)
-                        {
-                            continue;
-                        }
-
-                        var messages = await _store.ListMessagesByIds(
-                                context.PrincipalId,
-                                messageMailbox.Id,
-                                Array.Empty<Guid>(),
-                                request.Offset,
-                                limit,
-                                ct)
-                            .ConfigureAwait(false);
-                        foreach (var message in messages)
-                        {
-                            // The cutoff is exclusive, so a message received exactly at
-                            // ReceivedBeforeUtc is skipped.
-                            if (request.ReceivedBeforeUtc is { } receivedBefore &&
-                                message.ReceivedAtUtc >= receivedBefore)
-                            {
-                                continue;
-                            }
-
-                            // Messages still being ingested are counted as WORM-blocked and never
-                            // reach the age check.
-                            if (!IsIngestionComplete(message, context))
-                            {
-                                blockedWorm++;
-                                continue;
-                            }
-
-                            var anchor = GetRetentionAnchor(message);
-                            var defaultFolderPolicy = IsDefaultFolderPolicyCandidate(
-                                policyForMailbox,
-                                messageMailbox,
-                                state,
-                                context);
-                            // Default-folder policies never act on messages younger than 100 days.
-                            // A 30-day rule acts at 100 days, while a 365-day rule stays at 365.
-                            var effectiveDays = defaultFolderPolicy
-                                ? Math.Max(100, policyForMailbox.RetentionDays)
-                                : policyForMailbox.RetentionDays;
-                            // NeverDelete skips the age check, so every ingested message in scope
-                            // is counted as evaluated.
-                            if (policyForMailbox.Action != RetentionAction.NeverDelete &&
-                                anchor.AddDays(effectiveDays) > asOf)
-                            {
-                                continue;
-                            }
-
-                            messagesEvaluated++;
-                            string outcomeName;
-                            var outcomeBlobDeleted = false;
-                            var outcomeBlobKeptByRef = false;
-                            // Dry runs still add to the counters and disposition items below,
-                            // using the outcome the action would produce.
-                            if (dryRun)
-                            {
-                                // A simulation only reports what the policy would do and never touches messages.
-                                outcomeName = SimulatedOutcome(policyForMailbox.Action);
-                            }
-                            else
-                            {
-                                var executedOutcome = await ExecuteSingleItemAsync(
-                                        context,
-                                        message,
-                                        policyForMailbox,
-                                        asOf,
-                                        ct)
-                                    .ConfigureAwait(false);
-                                outcomeName = executedOutcome.Outcome;
-                                outcomeBlobDeleted = executedOutcome.BlobDeleted;
-                                outcomeBlobKeptByRef = executedOutcome.BlobKeptByRef;
-                            }
-
-                            switch (outcomeName)
-                            {
-                                case "HardPurged":
-                                    hardCount++;
-                                    reclaimedBytes += message.SizeBytes;
-                                    if (outcomeBlobDeleted)
-                                    {
-                                        blobsDeleted++;
-                                    }
-
-                                    if (outcomeBlobKeptByRef)
-                                    {
-                                        blobsKept++;
-                                    }
-
-                                    break;
-                                case "SoftDeleted":
-                                    softCount++;
-                                    reclaimedBytes += message.SizeBytes;
-                                    break;
-                                case "Archived":
-                                    moveCount++;
-                                    break;
-                                case "BlockedByLegalHold":
-                                    blockedHold++;
-                                    break;
-                                case "BlockedByWormRetention":
-                                    blockedWorm++;
-                                    break;
-                                case "SkippedArchiveMailbox":
-                                    skippedArchive++;
-                                    break;
-                                default:
-                                    // The "Simulated" outcome for actions without a simulated
-                                    // result lands here as well.
-                                    skippedErr++;
-                                    break;
-                            }
-
-                            // Collect a disposition item for action-bearing policies.
-                            if (policyForMailbox.Action != RetentionAction.NeverDelete &&
-                                policyForMailbox.Action != RetentionAction.NeverArchive)
-                            {
-                                var humanReason = ResolveHumanReason(outcomeName, policyForMailbox.Action);
-                                dispositionItems.Add((policy.Id, new RetentionDispositionItem
-                                {
-                                    MessageId = message.Id,
-                                    PrincipalId = message.PrincipalId,
-                                    MailboxId = message.MailboxId,
-                                    Mailbox = messageMailbox.Name,
-                                    Subject = message.Subject,
-                                    From = message.From,
-                                    ReceivedAtUtc = message.ReceivedAtUtc,
-                                    AgeDays = Math.Max(0, (int)(asOf - anchor).TotalDays),
-                                    StorageStage = message.StorageStage,
-                                    SizeBytes = message.SizeBytes,
-                                    BlobSha256Hex = message.BlobSha256Hex,
-                                    PerItemOutcome = outcomeName,
-                                    HumanReason = humanReason
-                                }));
-                            }
-                        }
-                    }
-                }
-            }
-        }
-
-        // Persist one disposition batch per policy that collected items.
-        if (dispositionItems.Count > 0)
-        {
-            var batches = new List<RetentionDispositionBatch>();
-            var grouped = dispositionItems
-                .GroupBy(i => i.PolicyId)
-                .ToDictionary(g => g.Key, g => g.Select(i => i.Item).ToList());
-            // Batches follow the sorted policy order, so protected policies are written first.
-            foreach (var policy in policies)
-            {
-                if (!grouped.TryGetValue(policy.Id, out var items))
-                {
-                    continue;
-                }
-
-                // Only the inline one-off run drops blocked items. Stored policies keep them in
-                // the batch for review.
-                items.RemoveAll(i => policy.Id == Guid.Empty && (i.PerItemOutcome == "BlockedByLegalHold" || i.PerItemOutcome == "BlockedByWormRetention"));
-
-                if (!items.Any())
-                {
-                    continue;
-                }
-                // Each batch holds at most MaxMessagesPerRun items, taken in collection order.
-                if (items.Count > request.MaxMessagesPerRun)
-                {
-                    items = items.Take(request.MaxMessagesPerRun).ToList();
-                }
-
-                batches.Add(new RetentionDispositionBatch
-                {
-                    Id = Guid.CreateVersion7(),
-                    TenantId = request.TenantId ?? policy.TenantId,
-                    PolicyId = policy.Id,
-                    PolicyName = policy.Name,
-                    Action = policy.Action,
-                    RetentionDays = policy.RetentionDays,
-                    ExcludeFromGoBdArchive = policy.ExcludeFromGoBdArchive,
-                    PurgeOnlyFunctionalMailbox = policy.PurgeOnlyFunctionalMailbox,
-                    CreatedAtUtc = _time.GetUtcNow(),
-                    CreatedBy = request.CreatedBy,
-                    Status = RetentionDispositionStatus.PendingApproval,
-                    HumanReason = policy.Action == RetentionAction.SoftDelete ? "Past soft-delete retention"
-                        : policy.Action == RetentionAction.MoveToOnlineArchive ? "Past online-archive retention"
-                        : "Past hard-delete retention",
-                    LegalBasis = policy.ExcludeFromGoBdArchive ? "Policy excludes archive movement" : "Retention policy requires disposition",
-                    Items = items
-                });
-            }
-
-            if (batches.Count > 0)
-            {
-                await _state.UpdateAsync(s =>
-                {
-                    s.Dispositions ??= [];
-                    s.Dispositions.AddRange(batches);
-                    // The newest 200 batches by creation time are kept, and older ones, pending or
-                    // not, are dropped.
-                    s.Dispositions = s.Dispositions
-                        .OrderByDescending(b => b.CreatedAtUtc)
-                        .Take(200)
-                        .ToList();
-                    return s;
-                }, ct).ConfigureAwait(false);
-            }
-        }
-
-        var completedAt = _time.GetUtcNow();
-        var report = new RetentionEvaluationReport(
-            mailboxesEvaluated,
-            messagesEvaluated,
-            moveCount,
-            softCount,
-            hardCount,
-            blockedHold,
-            blockedWorm,
-            skippedArchive,
-            skippedErr,
-            blobsDeleted,
-            blobsKept,
-            reclaimedBytes);
-        // A proof is computed only for live runs that hard-purged at least one message.
-        var proofHash = !dryRun && hardCount > 0
-            ? ComputeGdprProofHash(report)
-            : null;
-        await _state.UpdateAsync(s =>
-        {
-            s.Runs ??= [];
-            s.Runs.Add(new RetentionRunRecord
-            {
-                RunId = Guid.CreateVersion7(),
-                TenantId = request.TenantId,
-                PolicyId = request.InlinePolicy == null && request.PolicyId == null
-                    ? null
-                    : request.PolicyId ?? Guid.Empty,
-                TriggeredBy = request.CreatedBy,
-                StartedAtUtc = startedAt,
-                CompletedAtUtc = completedAt,
-                EvaluatedAsOfUtc = asOf,
-                MailboxesEvaluated = mailboxesEvaluated,
-                MessagesEvaluated = messagesEvaluated,
-                MoveToArchiveCount = moveCount,
-                SoftDeleteCount = softCount,
-                HardPurgeCount = hardCount,
-                BlockedByLegalHold = blockedHold,
-                BlockedByWormRetention = blockedWorm,
-                SkippedArchiveMailbox = skippedArchive,
-                SkippedProtectedOrError = skippedErr,
-                BlobsPhysicallyDeleted = blobsDeleted,
-                BlobsKeptByReference = blobsKept,
-                ReclaimedBytes = reclaimedBytes,
-                GdprProofHashSha256 = proofHash
-            });
-            s.Runs.RemoveRange(0, Math.Max(0, s.Runs.Count - 200));
-            if (proofHash != null)
-            {
-                s.HardPurgeProofs ??= [];
-                s.HardPurgeProofs.Add(new GdprHardPurgeProof
-                {
-                    Id = Guid.CreateVersion7(),
-                    RunId = s.Runs[^1].RunId,
-                    TenantId = request.TenantId,
-                    PolicyId = Guid.Empty,
-                    ProofHashSha256 = proofHash,
-                    PhysicalDeletionCount = hardCount,
-                    ReclaimedBytes = reclaimedBytes,
-                    BlobsPhysicallyDeleted = blobsDeleted,
-                    ExecutedAtUtc = completedAt
-                });
-                s.HardPurgeProofs.RemoveRange(0, Math.Max(0, s.HardPurgeProofs.Count - 200));
-            }
-
-            return s;
-        }, ct).ConfigureAwait(false);
-
-        RecordAudit(
-            request.CreatedBy,
-            dryRun ? "Retention.Simulation" : "Retention.Run",
-            "-",
-            remoteIp,
-            $"mailboxes={mailboxesEvaluated}; messages={messagesEvaluated}; move={moveCount}; soft={softCount}; hard={hardCount}; holds={blockedHold}; worm={blockedWorm}; bytes={reclaimedBytes}; control={request.IsOneOffPolicyRun}",
-            request.TenantId);
-        if (hardCount > 0 && proofHash != null)
-        {
-            RecordAudit(
-                request.CreatedBy,
-                "Retention.GdprHardPurgeProof",
-                "-",
-                remoteIp,
-                $"count={hardCount}; bytes={reclaimedBytes}; blobsDeleted={blobsDeleted}; proofSha256={proofHash}",
-                request.TenantId);
-        }
-
-        return report;
     }
 
     /// <summary>

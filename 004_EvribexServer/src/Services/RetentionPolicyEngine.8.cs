@@ -16,7 +16,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
     /// and the user's archive retention days, legal hold and archive-mailbox flag repeated on every
     /// entry.
     /// </summary>
-    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> ListFolderPoliciesAsync(Principal user, CancellationToken ct)
+    public async Task<IReadOnlyList<EffectiveFolderRetentionPolicy>> GetEffectiveFolderPoliciesAsync(Principal user, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(user);
         // Default folders are created before listing so a user who has none yet still gets rows
@@ -25,9 +25,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         var state = _state.Current;
         var principalContext = await BuildPrincipalContextAsync(user, state, ct).ConfigureAwait(false);
         var mailboxes = (await _store.ListMailboxesAsync(user.Id, ct).ConfigureAwait(false))
-            .Where(static mailbox => !mailbox.Deleted)
-            .OrderBy(static mailbox => mailbox.SortOrder)
-            .ThenBy(static mailbox => mailbox.Name, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(static mailbox => mailbox.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Covers only non-deleted folders, so path building and inheritance below never walk
         // through a deleted folder.
