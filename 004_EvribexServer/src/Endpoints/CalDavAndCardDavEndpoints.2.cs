@@ -336,24 +336,7 @@ public static partial class CalDavAndCardDavEndpoints
                 // A conflict is raised only for an existing, live item whose ETag differs. If
                 // nothing is found, the handler goes on to the deletes and usually ends in 404.
                 if (existing is not null && existing.DeletedAtUtc is null && !string.Equals(existing.ETag, ifMatch, StringComparison.Ordinal))
-                {
-                    ParsedNoteItem server = AppleImapNotesBridge.ParseVJournal(existing);
-                    return Results.Json(new
-                    {
-                        error = "NOTE_CONFLICT",
-                        message = "The note was changed on another device.",
-                        server = new
-                        {
-                            hrefName = server.HrefName,
-                            uid = server.Uid,
-                            etag = server.ETag,
-                            title = server.Title,
-                            body = server.Body,
-                            category = server.Category,
-                            updatedAtUtc = server.UpdatedAtUtc
-                        }
-                    }, statusCode: StatusCodes.Status409Conflict);
-                }
+                    return NoteConflict(existing);
             }
 
             // The UID is read before the deletions below, so copies in the main calendar that

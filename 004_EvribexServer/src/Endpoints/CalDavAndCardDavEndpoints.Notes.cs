@@ -29,28 +29,32 @@ public static partial class CalDavAndCardDavEndpoints
             if (existing is null || existing.DeletedAtUtc is not null)
                 existing = await FindInMainCalendarAsync(store, user.Id, req.HrefName, "VJOURNAL", ct);
             if (existing is not null && existing.DeletedAtUtc is null && !string.Equals(existing.ETag, req.IfMatch, StringComparison.Ordinal))
-            {
-                ParsedNoteItem server = AppleImapNotesBridge.ParseVJournal(existing);
-                return Results.Json(new
-                {
-                    error = "NOTE_CONFLICT",
-                    message = "The note was changed on another device.",
-                    server = new
-                    {
-                        hrefName = server.HrefName,
-                        uid = server.Uid,
-                        etag = server.ETag,
-                        title = server.Title,
-                        body = server.Body,
-                        category = server.Category,
-                        updatedAtUtc = server.UpdatedAtUtc
-                    }
-                }, statusCode: StatusCodes.Status409Conflict);
-            }
+                return NoteConflict(existing);
         }
 
         DavResourceItem saved = await AppleImapNotesBridge.UpsertUnifiedNoteAsync(user, req.Uid, req.Title, req.Body, req.Category,
             store, blobStore, eventBus, ct, req.HrefName);
         return Results.Ok(new { href = saved.HrefName, uid = saved.Uid, etag = saved.ETag });
+    }
+
+    /// <summary>The 409 answer for a note changed on another device, carrying the server's copy.</summary>
+    private static IResult NoteConflict(DavResourceItem existing)
+    {
+        ParsedNoteItem server = AppleImapNotesBridge.ParseVJournal(existing);
+        return Results.Json(new
+        {
+            error = "NOTE_CONFLICT",
+            message = "The note was changed on another device.",
+            server = new
+            {
+                hrefName = server.HrefName,
+                uid = server.Uid,
+                etag = server.ETag,
+                title = server.Title,
+                body = server.Body,
+                category = server.Category,
+                updatedAtUtc = server.UpdatedAtUtc
+            }
+        }, statusCode: StatusCodes.Status409Conflict);
     }
 }
