@@ -174,6 +174,13 @@ public class Program
 
         /* SignalR is the realtime channel for mailbox/admin/chat UI state;
          * incoming hub messages are capped at 64 KiB. */
+        /* Handlers sign callers in through their session (HttpAuthHelper); the scheme answers
+         * Results.Forbid() with 403 and a challenge with 401. */
+        builder.Services.AddAuthentication(SessionStatusAuthenticationHandler.SchemeName)
+            .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, SessionStatusAuthenticationHandler>(
+                SessionStatusAuthenticationHandler.SchemeName, null);
+        builder.Services.AddAuthorization();
+
         builder.Services.AddSignalR(hubOpts =>
         {
             hubOpts.MaximumReceiveMessageSize = 64 * 1024;
@@ -841,6 +848,8 @@ public class Program
         });
 
         app.UseRateLimiter();
+        app.UseAuthentication();
+        app.UseAuthorization();
         LicenseFeatureGate.UseLicenseGates(app);
 
         var contentTypeProvider = new FileExtensionContentTypeProvider();

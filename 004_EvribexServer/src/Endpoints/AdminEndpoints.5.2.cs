@@ -11,9 +11,10 @@ public static partial class AdminEndpoints
 {
     public static void MapAdminUserAndDomainOverviewEndpoints(this IEndpointRouteBuilder app)
     {
+        // Like the other admin groups, each handler checks the caller's admin session itself
+        // (RequireAdminAsync); the host's scheme signs no caller in for an authorization policy.
         var r = app.MapGroup("/api/admin")
-           .WithTags("Admin")
-           .RequireAuthorization();
+           .WithTags("Admin");
 
         // --------------------------------------------------------------------
         // Per-user 360° diagnostic view. Aggregates everything an admin might

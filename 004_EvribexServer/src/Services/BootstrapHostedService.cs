@@ -16,19 +16,22 @@ public sealed class BootstrapHostedService : IHostedService
     private readonly IClusterCoordinator _cluster;
     private readonly StorageOptions _storage;
     private readonly ILogger<BootstrapHostedService> _logger;
+    private readonly ConfigBackup.FirstRunSetupService? _firstRun;
 
     public BootstrapHostedService(
         IMailStore store,
         IClusterCoordinator cluster,
         Microsoft.Extensions.Options.IOptions<StorageOptions> storage,
         ILogger<BootstrapHostedService> logger,
-        ISearchEngine? search = null)
+        ISearchEngine? search = null,
+        ConfigBackup.FirstRunSetupService? firstRun = null)
     {
         _store = store;
         _cluster = cluster;
         _storage = storage.Value;
         _logger = logger;
         _search = search;
+        _firstRun = firstRun;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
@@ -37,6 +40,11 @@ public sealed class BootstrapHostedService : IHostedService
         if (_search is not null)
             await _search.InitializeSchemaAsync(cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("Storage schema ready ({Provider}).", _store.ProviderType);
+
+        // A fresh installation (no state record, a store without data of its own) opens the
+        // first-run setup and writes its one-time token.
+        if (_firstRun is not null && await ConfigBackup.FirstRunSetupService.IsPristineAsync(_store, cancellationToken).ConfigureAwait(false))
+            _firstRun.OnFreshInstall();
 
         try
         {
