@@ -39,7 +39,7 @@ public static class TeamChatEndpoints
             var settings = chat.GetEffectiveSettings(principal.TenantId);
             // Without a registered meeting provider registry, the status reports an empty provider
             // list and a null default instead of failing.
-            var providers = meetings?.ListProviders(principal.TenantId, includeDetails: true)
+            var providers = meetings?.ListProviders(principal.TenantId)
                 ?? Array.Empty<MeetingProviderInfo>();
             var defaultKind = meetings?.GetDefaultProviderKind(principal.TenantId);
             var (directoryOk, directoryReason) = chat.GetDirectoryAvailability(principal);

@@ -225,8 +225,7 @@ namespace Evribex.Server.Endpoints
                       return ToHttpResult(http, result);
                   }
               )
-              .RequireRateLimiting("transactional-send")
-              .RequireConcurrencyLimit();
+              .RequireRateLimiting("transactional-send");
 
             v1.MapPost(
                   "/mail/isp-cooldowns/clear",

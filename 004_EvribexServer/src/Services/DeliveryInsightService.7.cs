@@ -6,7 +6,7 @@ namespace Evribex.Server.Services;
 
 public sealed partial class DeliveryInsightService : BackgroundService, IDeliveryOutcomeSink
 {
-    private async Task<int> ApplyReportAsync(
+    internal async Task<int> ApplyReportAsync(
         ParsedDeliveryReport report, InboundReportContext context, IReadOnlyList<string> envelopeRecipients, CancellationToken ct)
     {
         if (report.Kind == "arf")

@@ -144,7 +144,7 @@ public sealed class DeliveryReportInbox(
                 context = new InboundReportContext(tenantIds, reporter);
             }
 
-            var applied = await insight.ApplyInboundReportAsync(report, envelopeRecipients, cancellationToken, context).ConfigureAwait(false);
+            var applied = await insight.ApplyReportAsync(report, context!, envelopeRecipients, cancellationToken).ConfigureAwait(false);
             if (applied > 0)
             {
                 logger.LogInformation("Delivery Insight applied a {Kind} report to {Count} recipient(s).", report.Kind, applied);

@@ -311,6 +311,120 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
     #region Subscribe / Double Opt-In
 
     /// <summary>
+    /// Starts a double opt-in: the address is kept as a pending_doi contact and receives a signed
+    /// confirmation link (built-in mail, or the tenant template named by <paramref name="templateSlug"/>).
+    /// A contact already subscribed with consent proof is left as it is; one already pending gets
+    /// a new mail only when <paramref name="resend"/> is set.
+    /// </summary>
+    public async Task<(bool Ok, string? Status, Guid? ContactId, string? ErrorCode, string? ErrorMessage)> SubscribeWithDoubleOptInAsync(
+        EspAudience audience,
+        string email,
+        string? firstName,
+        string? lastName,
+        string? locale,
+        IReadOnlyList<string>? tags,
+        IReadOnlyDictionary<string, string>? attributes,
+        string? sourceHint,
+        string? fromAddress,
+        string? fromName,
+        string? redirectUrl,
+        string? templateSlug,
+        bool resend,
+        CancellationToken ct = default)
+    {
+        var cleanEmail = NormalizeEmail(email);
+        if (!IsValidEmail(cleanEmail))
+            return (false, null, null, "INVALID_EMAIL", $"'{email}' is not a valid email address.");
+        var (from, senderName, senderError) = await ResolveTenantSenderAsync(audience.TenantId, fromAddress, ct).ConfigureAwait(false);
+        if (from is null)
+            return (false, null, null, "INVALID_SENDER", senderError);
+
+        var book = await GetLoadedBookAsync(audience.Id, audience.TenantId, ct).ConfigureAwait(false);
+        string? existingStatus = null;
+        Guid? existingId = null;
+        bool hasProof = false;
+        await book.Lock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (book.ByEmail.TryGetValue(cleanEmail, out var c))
+            {
+                existingStatus = c.Status;
+                existingId = c.Id;
+                hasProof = c.ConsentProof is not null;
+            }
+        }
+        finally
+        {
+            book.Lock.Release();
+        }
+        if (existingStatus == "subscribed" && hasProof)
+            return (true, "subscribed", existingId, null, null);
+        if (existingStatus == "pending_doi" && !resend)
+            return (true, "pending_doi", existingId, null, null);
+
+        var (contact, upsertCode, upsertMessage) = await UpsertContactAsync(
+            audience, cleanEmail, firstName, lastName, locale, "pending_doi", tags, attributes, ct: ct).ConfigureAwait(false);
+        if (contact is null)
+            return (false, null, null, upsertCode, upsertMessage);
+
+        var senderDomain = AdminRoles.DomainOf(from);
+        var now = DateTimeOffset.UtcNow;
+        var payload = new DoiTokenPayload(
+            t: audience.TenantId,
+            a: audience.Id,
+            e: contact.Email,
+            l: contact.Locale,
+            d: senderDomain,
+            exp: now.Add(DoiTokenLifetime).ToUnixTimeSeconds(),
+            src: string.IsNullOrWhiteSpace(sourceHint) ? "api" : Truncate(sourceHint.Trim(), 64),
+            tpl: string.IsNullOrWhiteSpace(templateSlug) ? "built-in" : templateSlug.Trim(),
+            r: string.IsNullOrWhiteSpace(redirectUrl) ? null : redirectUrl.Trim(),
+            iat: now);
+        var token = await _keyring.SignAsync(DoiTokenPurpose, JsonSerializer.SerializeToUtf8Bytes(payload, CompactJson), ct).ConfigureAwait(false);
+        var publicHost = _tracking.GetTrackingDomain(audience.TenantId, senderDomain) ?? _tracking.CurrentServerHostName;
+        var confirmUrl = $"https://{publicHost}/api/v1/audiences/confirm/{Uri.EscapeDataString(token)}";
+
+        string subject, html;
+        string? text;
+        if (!string.IsNullOrWhiteSpace(templateSlug))
+        {
+            var variables = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["email"] = contact.Email,
+                ["firstName"] = contact.FirstName ?? string.Empty,
+                ["lastName"] = contact.LastName ?? string.Empty,
+                ["locale"] = contact.Locale,
+                ["audienceName"] = audience.Name,
+                ["confirmUrl"] = confirmUrl,
+            };
+            var (rendered, renderCode, renderMessage) = await _templates.RenderForSendAsync(
+                audience.TenantId, null, null, templateSlug.Trim(), contact.Locale, variables, null, false, ct).ConfigureAwait(false);
+            if (rendered is null)
+                return (false, "pending_doi", contact.Id, renderCode ?? "DOI_TEMPLATE_FAILED", renderMessage ?? "The confirmation template could not be rendered.");
+            (subject, html, text) = (rendered.Subject, rendered.HtmlBody, rendered.TextBody);
+        }
+        else
+        {
+            (subject, html, text) = BuildBuiltInDoiEmail(contact.Locale, audience.Name, senderDomain, confirmUrl, contact.FirstName);
+        }
+
+        var outcome = await DispatchInternalMailAsync(new InternalEspSendItem(
+            audience.TenantId,
+            from,
+            string.IsNullOrWhiteSpace(fromName) ? senderName : fromName.Trim(),
+            contact.Email,
+            string.Join(' ', new[] { contact.FirstName, contact.LastName }.Where(n => !string.IsNullOrWhiteSpace(n))),
+            subject,
+            html,
+            text,
+            Category: "transactional",
+            TrackOpens: false), ct).ConfigureAwait(false);
+        if (!outcome.Succeeded)
+            return (false, "pending_doi", contact.Id, outcome.ErrorCode ?? "DOI_SEND_FAILED", outcome.ErrorMessage);
+        return (true, "pending_doi", contact.Id, null, null);
+    }
+
+    /// <summary>
     /// Returns non-sensitive metadata about a DOI token (for the frontend confirmation page
     /// to display confirmation details before confirming).
     /// </summary>

@@ -1291,6 +1291,36 @@ public sealed partial class ReputationShieldService : IReputationShield, IHosted
         return Base64UrlEncode(json) + "." + Base64UrlEncode(mac);
     }
 
+    /// <summary>
+    /// Checks a token made by <see cref="CreateUnsubscribeToken"/>: the MAC must match the payload
+    /// under the policy secret and the token must be younger than <see cref="UnsubscribeTokenLifetime"/>.
+    /// </summary>
+    public bool TryInspectUnsubscribeToken(string? token, out UnsubscribeTokenPayload? payload)
+    {
+        payload = null;
+        var parts = (token ?? string.Empty).Trim().Split('.');
+        if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0)
+            return false;
+        try
+        {
+            var json = Base64UrlDecode(parts[0]);
+            var mac = Base64UrlDecode(parts[1]);
+            var expected = HMACSHA256.HashData(Convert.FromHexString(_policy.UnsubscribeHmacSecretHex), json);
+            if (!CryptographicOperations.FixedTimeEquals(mac, expected))
+                return false;
+            var inspected = JsonSerializer.Deserialize<UnsubscribeTokenPayload>(json, WebhookJsonOpts);
+            if (inspected is null ||
+                DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(inspected.IssuedAtUnixSeconds) > UnsubscribeTokenLifetime)
+                return false;
+            payload = inspected;
+            return true;
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or ArgumentException)
+        {
+            return false;
+        }
+    }
+
     public async Task<(bool Ok, string? TargetEmail, string? Error)> ProcessOneClickUnsubscribeAsync(
         string token,
         string? submittedEmail = null,

@@ -23,6 +23,8 @@ public sealed class RetentionPolicyRule
     public Guid? ScopeId { get; set; }
     public Guid? PrincipalId { get; set; }
     public string? ScopeTarget { get; set; }
+    /// <summary>Principal type the rule is limited to; null, empty or "*" covers every type.</summary>
+    public string? ScopePrincipalType { get; set; }
     public string? FolderFilter { get; set; }
     public RetentionAction Action { get; set; } = RetentionAction.MoveToOnlineArchive;
     /// <summary>
@@ -195,6 +197,20 @@ public sealed record RetentionSampleItem(
     DateTimeOffset? RetainUntilUtc);
 
 /// <summary>Persisted retention run log row.</summary>
+/// <summary>Proof of one approved hard-purge disposition: hash over the purged entries and what was freed.</summary>
+public sealed class GdprHardPurgeProof
+{
+    public Guid Id { get; set; } = Guid.CreateVersion7();
+    public Guid RunId { get; set; }
+    public Guid TenantId { get; set; }
+    public Guid PolicyId { get; set; }
+    public string ProofHashSha256 { get; set; } = string.Empty;
+    public int PhysicalDeletionCount { get; set; }
+    public long ReclaimedBytes { get; set; }
+    public int BlobsPhysicallyDeleted { get; set; }
+    public DateTimeOffset ExecutedAtUtc { get; set; }
+}
+
 public sealed class RetentionRunRecord
 {
     public Guid RunId { get; set; } = Guid.CreateVersion7();

@@ -571,5 +571,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
 
         /// <summary>Recent run summaries (newest first).</summary>
         public List<RetentionRunRecord> RunHistory { get; set; } = [];
+
+        /// <summary>Proofs of approved hard-purge dispositions (newest last, at most 200).</summary>
+        public List<GdprHardPurgeProof> HardPurgeProofs { get; set; } = [];
     }
 }

@@ -99,7 +99,7 @@ public sealed partial class TeamChatService : BackgroundService
 
         // Live and archived hits from every matching channel are gathered first, then sorted
         // newest first. The limit therefore applies to the combined result, not per channel.
-        return hits.OrderByDescending(h => h.TimestampUtc).Take(limit).ToArray();
+        return hits.OrderByDescending(h => h.CreatedAtUtc).Take(limit).ToArray();
 
         void AppendComplianceHits(ChatChannelState channel, List<ChatMessageState> source, bool isArchived)
         {
@@ -131,24 +131,26 @@ public sealed partial class TeamChatService : BackgroundService
                 }
 
                 hits.Add(new ChatComplianceMessageDto(
-                    channel.TenantId,
+                    m.Id,
                     channel.Id,
                     channel.Name,
-                    m.Id,
+                    channel.Kind,
+                    channel.TenantId,
                     m.AuthorPrincipalId,
                     m.AuthorEmail,
                     m.AuthorName,
+                    m.Body,
                     (m.OriginalBody ?? m.Body),
-                    m.Revisions.OrderBy(r => r.Version).Select(r => new ChatMessageRevisionDto(r.Version, r.Action, r.Body, r.AttachmentNames, r.ActorPrincipalId, r.ActorEmail, r.ActorName, r.TimestampUtc, r.Sha256Hex)).ToArray(),
-                    m.CreatedAtUtc,
-                    m.State.ToString().ToLowerInvariant(),
+                    m.OriginalSha256Hex,
                     m.IsDeleted,
-                    m.IsPinned,
-                    m.PinnedAtUtc,
-                    m.PinnedByPrincipalId,
-                    m.Attachments.Select(a => new ChatAttachmentDto(a.AttachmentId, a.FileName, a.SizeBytes)).ToArray(),
-                    reportCount: openReportCounts.TryGetValue(m.Id, out var rc) ? rc : 0,
-                    isArchived: isArchived));
+                    m.DeletedAtUtc,
+                    m.DeletedByPrincipalId,
+                    m.EditedAtUtc,
+                    m.CreatedAtUtc,
+                    isArchived,
+                    IsTenantUnderAnyLegalHold(channel.TenantId),
+                    openReportCounts.TryGetValue(m.Id, out var rc) ? rc : 0,
+                    m.Revisions.OrderBy(r => r.Version).ToArray()));
             }
         }
     }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
 using Evribex.Server.Endpoints;
 using Evribex.Storage;
@@ -16,46 +17,57 @@ public sealed class TransactionalDispatchService : ITransactionalDispatchService
     public TransactionalDispatchService(IServiceProvider services) => _services = services;
 
     /// <summary>
-    /// Adapts one internal item to the single-send request. Headers travel as CustomTagsJson, not
-    /// as Headers, and list, segment and preview text are always left null. Only a Success result
-    /// yields Accepted = true.
+    /// Adapts one internal item to the single-send request, sent as a system principal of the
+    /// item's tenant. Only a succeeded outcome yields Succeeded = true.
     /// </summary>
     public async Task<InternalEspSendOutcome> DispatchSystemOrCampaignMailAsync(
         InternalEspSendItem item, CancellationToken ct = default)
     {
         // Deliverability system mail and all user-triggered mail go through the general
         // transactional path (single-send does advanced readiness checks + quota handling).
-        var result = await TransactionalSendEndpoints.ExecuteSingleSendAsync(
+        var mailStore = _services.GetRequiredService<IMailStore>();
+        var domain = await mailStore.GetDomainByNameAsync(AdminRoles.DomainOf(item.FromAddress), ct).ConfigureAwait(false);
+        var sysPrincipal = new Principal
+        {
+            Id = Guid.CreateVersion7(),
+            TenantId = item.TenantId,
+            DomainId = domain?.Id,
+            Type = PrincipalType.SmtpClient,
+            Role = AdminRole.None,
+            Name = item.FromAddress,
+            DisplayName = item.FromName ?? "evribex ESP",
+            OutboundDailyLimit = 100_000,
+            IsBulkExempt = true,
+        };
+        var result = await TransactionalSendEndpoints.ExecuteSingleUnitAsync(
             _services,
-            new TransactionalSendEndpoints.SingleMailMessageRequest(
+            sysPrincipal,
+            null,
+            null,
+            new TransactionalSendRequestDto(
+                From: item.FromAddress ?? string.Empty,
+                To: new[] { item.ToEmail },
                 Subject: item.Subject,
-                HtmlBody: item.HtmlBody,
-                From: item.From,
+                Html: item.HtmlBody,
+                Text: item.TextBody,
+                Category: item.Category,
+                BatchId: item.BatchId,
+                Tags: item.Tags,
+                Metadata: item.Metadata,
+                FromName: item.FromName,
                 ReplyTo: item.ReplyTo,
-                PreviewText: null,
-                Headers: null,
-                CustomTagsJson: item.Headers,
-                List: null,
-                Segment: null),
+                ScheduledAtUtc: item.ScheduledAtUtc,
+                Stream: item.StreamSlug,
+                TrackOpens: item.TrackOpens,
+                TrackClicks: item.TrackClicks,
+                TopicId: item.TopicId),
+            null,
             ct).ConfigureAwait(false);
 
-        // Any outcome type not matched here becomes a plain rejection with "send_failed", so a new
-        // outcome added to the single-send path never counts as accepted until it gets its own
-        // arm. A Failure without an SMTP response falls back to the same text.
-        return result switch
-        {
-            TransactionalSendEndpoints.SingleSendExecutionOutcome.Success s =>
-                new InternalEspSendOutcome(Accepted: true,
-                    SmtpResponse: $"type=MESSAGE,to={s.Accepted},delivery_id={s.DeliveryAttemptId},uid={s.Uid}"),
-            TransactionalSendEndpoints.SingleSendExecutionOutcome.ValidationFailure v =>
-                new InternalEspSendOutcome(Accepted: false, SmtpResponse: $"invalid_recipient: {v.Message}"),
-            TransactionalSendEndpoints.SingleSendExecutionOutcome.QuotaBlocked q =>
-                new InternalEspSendOutcome(Accepted: false, SmtpResponse: $"quota_blocked: {q.Message}"),
-            TransactionalSendEndpoints.SingleSendExecutionOutcome.RouteUnavailable r =>
-                new InternalEspSendOutcome(Accepted: false, SmtpResponse: $"no_route: {r.Provider}"),
-            TransactionalSendEndpoints.SingleSendExecutionOutcome.Failure f =>
-                new InternalEspSendOutcome(Accepted: false, SmtpResponse: f.SmtpResponse ?? "send_failed"),
-            _ => new InternalEspSendOutcome(Accepted: false, SmtpResponse: "send_failed")
-        };
+        // A failure without an error code falls back to "send_failed".
+        if (!result.Succeeded)
+            return new InternalEspSendOutcome(false, null, null, null, result.ErrorCode ?? "send_failed", result.ErrorMessage);
+        Guid? recipientId = result.Delivery is { } delivery && delivery.RecipientIds.TryGetValue(item.ToEmail, out var rid) ? rid : null;
+        return new InternalEspSendOutcome(true, result.Delivery?.SendId, recipientId, result.Result?.MessageIdHeader);
     }
 }

@@ -363,7 +363,10 @@ public sealed class VerifyingReadStream(Stream inner, string expectedSha256) : S
     public override int Read(Span<byte> buffer) => Check(buffer, inner.Read(buffer));
 
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        => Check(buffer.Span, await inner.ReadAsync(buffer, cancellationToken).ConfigureAwait(false));
+    {
+        var n = await inner.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+        return Check(buffer.Span, n);
+    }
 
     public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();

@@ -784,8 +784,9 @@ public sealed partial class NotificationService : BackgroundService
         var check = match.Groups[3].Value.ToUpperInvariant();
         // The check characters are verified before the state is touched, so text that only looks
         // like a code causes no write. FixedTimeEquals returns false on any length difference.
+        var expectedCheck = await LinkCheckAsync(random, ct);
         if (!CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.ASCII.GetBytes(check), System.Text.Encoding.ASCII.GetBytes(await LinkCheckAsync(random, ct))))
+                System.Text.Encoding.ASCII.GetBytes(check), System.Text.Encoding.ASCII.GetBytes(expectedCheck)))
         {
             return null;
         }
