@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
+using Evribex.Core.Domain;
 using Evribex.Protocols;
 
 namespace Evribex.Server.Services;
@@ -413,7 +414,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
             from,
             string.IsNullOrWhiteSpace(fromName) ? senderName : fromName.Trim(),
             contact.Email,
-            string.Join(' ', new[] { contact.FirstName, contact.LastName }.Where(n => !string.IsNullOrWhiteSpace(n))),
+            string.Join(' ', new[] { contact.FirstName, contact.LastName }.Where(n => !string.IsNullOrWhiteSpace(n))) is { Length: > 0 } toName ? toName : null,
             subject,
             html,
             text,
