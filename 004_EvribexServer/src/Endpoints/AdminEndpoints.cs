@@ -49,8 +49,6 @@ public static partial class AdminEndpoints
         group.MapPolicyEndpoints();
         group.MapQueueEndpoints();
         group.MapTlsEndpoints();
-        group.MapMtaFilterEndpoints();
-        group.MapAlertSettingsEndpoints();
 
         app.MapAdminEventTraceEndpoints();
         app.MapAdminEndpoints(app.ServiceProvider.GetRequiredService<IConfiguration>());

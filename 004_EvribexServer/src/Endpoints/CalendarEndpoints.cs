@@ -38,7 +38,7 @@ public static class CalendarEndpoints
             // before touching any service.
             var (user, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (user is null) { return Results.Unauthorized(); }
-            var list = await calendar.ListCalendarsAsync(user, ct);
+            var list = await calendar.ListForAsync(user, ct);
             return Results.Ok(new { calendars = list });
         });
 

@@ -268,8 +268,8 @@ public static class ConfigAsCodeEndpoints
             var (caller, _, scope, error) = await AuthorizeAsync(http, write: false, ct);
             if (caller == null) return error!;
             // The limit defaults to 20 and is clamped to 1..500, so 0 becomes 1 and 1000 becomes
-            // 500. Entries are limited to the caller's own unless all=true.
-            var entries = await audit.RecentAsync(Math.Clamp(limit ?? 20, 1, 500), onlyOwn: !(all ?? false), ct, scope);
+            // 500. Only config.apply entries are listed unless all=true.
+            var entries = await audit.RecentAsync(Math.Clamp(limit ?? 20, 1, 500), applyOnly: !(all ?? false), ct, scope);
             return Results.Json(new { entries }, Json);
         });
     }

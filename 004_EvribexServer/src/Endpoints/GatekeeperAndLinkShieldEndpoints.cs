@@ -37,7 +37,7 @@ public static class GatekeeperAndLinkShieldEndpoints
             if (claims is null)
             {
                 var m = activeDefense.Classifier.Classify(http);
-                await audit.AppendAsync("Gatekeeper.VerifyDenied", http.Connection.RemoteIpAddress?.ToString(), failReason ?? "bad", ct);
+                audit.Record("anonymous", "Gatekeeper.VerifyDenied", "gatekeeper", http.Connection.RemoteIpAddress?.ToString(), failReason ?? "bad");
                 return TypedResults.Json(new { allow = false, kind = failReason ?? "invalid_token", reason = failReason, activeDefense = new { m.ThreatKind, m.Rung, m.AdaptiveAutoSafeModeRecommended } }, statusCode: StatusCodes.Status403Forbidden);
             }
             var kind = req?.MutationKind?.Trim();
@@ -52,7 +52,7 @@ public static class GatekeeperAndLinkShieldEndpoints
             {
                 return TypedResults.Json(new { allow = false, kind = "totp_required", mode = NxchSecurityModes.Normalize(claims.Mode) }, statusCode: StatusCodes.Status403Forbidden);
             }
-            await audit.AppendAsync("Gatekeeper.VerifyOk", http.Connection.RemoteIpAddress?.ToString(), NxchSecurityModes.Normalize(claims.Mode), ct);
+            audit.Record(claims.UserId, "Gatekeeper.VerifyOk", claims.TargetId ?? "gatekeeper", http.Connection.RemoteIpAddress?.ToString(), NxchSecurityModes.Normalize(claims.Mode));
             return TypedResults.Ok(new
             {
                 allow = true,

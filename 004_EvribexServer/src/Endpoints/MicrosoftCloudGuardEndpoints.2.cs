@@ -182,9 +182,9 @@ public static class MicrosoftCloudGuardEndpoints
                 }),
             accounts = visible.Take(500).Select(r => new
             {
-                Account = r.Account, Domain = r.Domain, ResetU = r.ResetU, FirstSeenU = r.FirstSeenUtc,
+                Account = r.Account, Domain = r.Domain, FirstSeenU = r.FirstSeenUtc,
                 LastSeenU = r.LastSeenUtc, Count = r.Count, FailedCount = r.FailedCount, BlockedCount = r.BlockedCount,
-                Protocol = r.Protocol, IpBlock = r.IpBlock,
+                Protocol = r.Protocol, LastIp = r.LastIp,
                 Busiest = true
             })
         };

@@ -264,6 +264,10 @@ public static class OperationsEndpoints
             {
                 return Results.BadRequest(new { code = "OPS_ALERT_INVALID", message = error });
             }
+            if (await RequireStepUpAsync(http, auth, admin, ct) is { } stepUp)
+            {
+                return stepUp;
+            }
             // Secrets are protected before the update and keyed by their index in the request. The
             // Select index inside the update matches that key.
             var secrets = new Dictionary<int, string>();
@@ -336,6 +340,11 @@ public static class OperationsEndpoints
             {
                 return deny!;
             }
+            // A test delivers to the configured targets, so it takes the same step-up as a save.
+            if (await RequireStepUpAsync(http, auth, admin, ct) is { } stepUp)
+            {
+                return stepUp;
+            }
             var result = await alerts.SendTestAsync(req.RuleId, req.TargetId, ct);
             return result == null
                 ? Results.NotFound(new { code = "OPS_ALERT_NOT_FOUND", message = "Rule or target not found." })
@@ -380,6 +389,10 @@ public static class OperationsEndpoints
             if (error != null)
             {
                 return Results.BadRequest(new { code = "MTA_FILTER_INVALID", message = error });
+            }
+            if (await RequireStepUpAsync(http, auth, admin, ct) is { } stepUp)
+            {
+                return stepUp;
             }
             // Secrets are protected asynchronously per hook first, then applied
             // inside the synchronous settings update.
@@ -486,6 +499,14 @@ public static class OperationsEndpoints
             return Results.Ok(report);
         });
     }
+
+    /// <summary>
+    /// Step-up re-authentication for the writes here (alert settings and test sends, MTA filters):
+    /// null when the X-Evribex-Step-Up token checks out, else the refusal. It runs before anything
+    /// is stored or sent.
+    /// </summary>
+    private static Task<IResult?> RequireStepUpAsync(HttpContext http, WebAuthnAndStepUpService auth, Principal admin, CancellationToken ct) =>
+        AuthAndSecurityEndpoints.RequireFactorStepUpAsync(http, auth, admin, http.Request.Headers["X-Evribex-Step-Up"].ToString(), ct);
 
     private static object SnapshotPayload(OpsMetricsCollector metrics, OpsAlertService alerts)
     {

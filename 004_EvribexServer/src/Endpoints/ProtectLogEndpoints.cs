@@ -182,7 +182,7 @@ public static class ProtectLogEndpoints
             // Config reads up to 5000 rows and security reads 500 before filtering, so an older
             // match in either source can fall outside the window and never show up.
             var rawConfig = configAudit is not null
-                ? await configAudit.RecentAsync(5000, includeUnknownOk: false, ct: ct, tenantScope: scope)
+                ? await configAudit.RecentAsync(5000, applyOnly: false, ct: ct, tenantScope: scope)
                 : Array.Empty<ConfigAuditEntry>();
             IReadOnlyList<ConfigAuditEntry> config = rawConfig;
 

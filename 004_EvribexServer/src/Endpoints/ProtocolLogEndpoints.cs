@@ -18,6 +18,8 @@ namespace Evribex.Server.Endpoints;
 // Mail protocol-log settings, viewing and analysis, admins only. The full log
 // files are the transcript of every mail session, so everything here takes an
 // admin: lines, settings and download alike.
+// The delisting-report route (GET /api/admin/protocol-log/delisting-report) is not mapped: its
+// handler exists nowhere in this program, and nothing here tells what such a report holds.
 public static partial class ProtocolLogEndpoints
 {
     /// <summary>
@@ -38,7 +40,7 @@ public static partial class ProtocolLogEndpoints
             {
                 settings = log.GetSettings(),
                 categories = ProtocolLogService.CategoryInfo.Select(c =>
-                    new { key = c.Key, label = c.Value.Label, group = c.Value.Group }),
+                    new { key = c.Key, label = c.Value.Label, labelEn = c.Value.LabelEn }),
                 files = log.ListFiles()
             });
         });
@@ -110,8 +112,6 @@ public static partial class ProtocolLogEndpoints
             return Results.File(stream, "text/plain; charset=utf-8",
                 Path.GetFileName(full), enableRangeProcessing: false);
         });
-
-        g.MapGet("/delisting-report", DelistingReportAsync);
     }
 
     /// <summary>

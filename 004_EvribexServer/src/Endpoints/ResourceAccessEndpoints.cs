@@ -203,8 +203,8 @@ public static class ResourceAccessEndpoints
 
             // The tenant comes from the resolved account, not from a query parameter, so the
             // preview always runs in the account's own tenant.
-            var p = await GalVisibilityEndpoints.ResolveAccountAsync(account, a, store, ct);
-            if (p is null) return Results.NotFound();
+            var p = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(account), ct);
+            if (p is null || p.DeletedAtUtc.HasValue) return Results.NotFound();
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(a, p.TenantId, store, ct);
             if (tenant is null) return Results.NotFound();
 
@@ -212,7 +212,7 @@ public static class ResourceAccessEndpoints
             var resources = all.Where(r => r.TenantId == tenant.Id).ToList();
 
             var allRules = directory.ListResourceRules(tenant.Id);
-            var decisions = await directory.CheckResourceAccessRangeAsync(p, resources, default, ct);
+            var decisions = await directory.EvaluateResourcesAsync(p, resources, ct);
             // The union of rule ids that produced any decision, so the preview lists only rules
             // that affected at least one resource.
             var ruleIds = decisions.Values.SelectMany(d => d.RuleIds).ToHashSet();
@@ -220,7 +220,7 @@ public static class ResourceAccessEndpoints
             var domainNames = domains.ToDictionary(d => d.Id, d => d.Name);
             // This is the account's address book. inAddressBook then shows per resource whether it
             // also appears there.
-            var inAddressBook = (await directory.AddressBookSetAsync(p, default, ct)).Select(e => e.PrincipalId).ToHashSet();
+            var inAddressBook = (await directory.ListAsync(p, ct)).Select(e => e.PrincipalId).ToHashSet();
 
             var lookup = new GalVisibilityEndpoints.RefLookup(store, tenant);
             var rules = new List<object>();

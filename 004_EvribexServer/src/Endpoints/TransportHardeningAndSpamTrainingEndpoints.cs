@@ -265,7 +265,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             if (bare.Contains('@'))
             {
                 await activeDefense.AddKnownCorrespondentAsync(user.Id, bare, ct);
-                reportedReputation.RecordHamReport(bare, campaign: null, reporter: user.Id);
+                reportedReputation.RecordHamReport(bare, fingerprint: null, reporterMailboxId: user.Id);
             }
 
             IReadOnlyList<Mailbox> boxes = await store.ListMailboxesAsync(user.Id, ct);

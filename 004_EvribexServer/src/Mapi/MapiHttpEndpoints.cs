@@ -11,6 +11,7 @@ using Evribex.Server.Endpoints;
 using Evribex.Server.Mapi.Emsmdb;
 using Evribex.Security.Auth;
 using Evribex.Server.Mapi.Nspi;
+using Evribex.Server.Services;
 
 namespace Evribex.Server.Mapi;
 

@@ -37,6 +37,12 @@ public sealed partial class TeamChatService
     public string? GetActiveCallRoomName(Guid channelId)
         => _state.Current.Channels.TryGetValue(channelId, out var ch) ? ch.ActiveCall?.RoomName : null;
 
+    /// <summary>The channel whose running call uses the room <paramref name="roomName"/>, or null when none does.</summary>
+    public ChatChannelState? TryFindChannelByActiveCallRoom(string roomName)
+        => string.IsNullOrEmpty(roomName)
+            ? null
+            : _state.Current.Channels.Values.FirstOrDefault(ch => string.Equals(ch.ActiveCall?.RoomName, roomName, StringComparison.Ordinal));
+
     /// <summary>The channels <paramref name="principal"/> is a member of.</summary>
     public IReadOnlyList<Guid> GetMemberChannelIds(Principal principal)
         => _state.Current.Channels.Values
