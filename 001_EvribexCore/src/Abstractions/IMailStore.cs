@@ -376,6 +376,31 @@ public interface IMailStore
         System.Guid messageId, bool hardDelete,
         System.Threading.CancellationToken cancellationToken = default);
 
+    // ---- Message read: delivery log, technical evidence, authentication state ----
+
+    /// <summary>Appends one entry to the message delivery log.</summary>
+    System.Threading.Tasks.Task InsertDeliveryLogAsync(
+        MessageDeliveryLogEntry entry, System.Threading.CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The store's own random salt for protecting evidence records; created once on first use and
+    /// the same value afterwards.
+    /// </summary>
+    byte[] GetEncryptionSalt();
+
+    /// <summary>
+    /// Records the protected technical evidence of a message once; an existing record is kept.
+    /// True when a record for the message is stored afterwards.
+    /// </summary>
+    System.Threading.Tasks.Task<bool> TrySetMailTechnicalEvidenceAsync(
+        System.Guid principalId, System.Guid messageId, string protectedEvidenceJson,
+        int calculatedTechnicalRisk, System.Threading.CancellationToken ct = default);
+
+    /// <summary>Stores (or replaces) the signature state last seen for a message.</summary>
+    System.Threading.Tasks.Task SetMessageAuthenticationStateAsync(
+        System.Guid principalId, System.Guid messageId, bool signatureValid, bool isSigned, bool signerUnknown,
+        System.Threading.CancellationToken ct = default);
+
     // ---- SMTP queue --------------------------------------------------------
 
     System.Threading.Tasks.Task EnqueueSmtpAsync(

@@ -8,7 +8,7 @@ using System;
 /// many mailboxes with no copies.  Per-mailbox UID + flags + indexed bytes are
 /// here.
 /// </summary>
-public sealed record MailMessageMeta
+public sealed partial record MailMessageMeta
 {
     /// <summary>
     /// Version 7 GUIDs begin with a timestamp, so message ids sort roughly by creation time; this

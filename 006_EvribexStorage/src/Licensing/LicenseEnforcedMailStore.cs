@@ -501,6 +501,12 @@ public sealed class LicenseEnforcedMailStore : IMailStore, ISmtpQueueRetentionSt
     public Task UpdateMessageOcrStatusAsync(Guid messageId, OcrIndexStatus status, CancellationToken cancellationToken = default) => _inner.UpdateMessageOcrStatusAsync(messageId, status, cancellationToken);
     public Task SoftDeleteOrExpungeAsync(Guid messageId, bool hardDelete, CancellationToken cancellationToken = default) => _inner.SoftDeleteOrExpungeAsync(messageId, hardDelete, cancellationToken);
 
+    // Message read: delivery log, technical evidence, authentication state
+    public Task InsertDeliveryLogAsync(MessageDeliveryLogEntry entry, CancellationToken cancellationToken = default) => _inner.InsertDeliveryLogAsync(entry, cancellationToken);
+    public byte[] GetEncryptionSalt() => _inner.GetEncryptionSalt();
+    public Task<bool> TrySetMailTechnicalEvidenceAsync(Guid principalId, Guid messageId, string protectedEvidenceJson, int calculatedTechnicalRisk, CancellationToken ct = default) => _inner.TrySetMailTechnicalEvidenceAsync(principalId, messageId, protectedEvidenceJson, calculatedTechnicalRisk, ct);
+    public Task SetMessageAuthenticationStateAsync(Guid principalId, Guid messageId, bool signatureValid, bool isSigned, bool signerUnknown, CancellationToken ct = default) => _inner.SetMessageAuthenticationStateAsync(principalId, messageId, signatureValid, isSigned, signerUnknown, ct);
+
     // Queue
     public Task EnqueueSmtpAsync(SmtpQueueItem item, CancellationToken cancellationToken = default) => _inner.EnqueueSmtpAsync(item, cancellationToken);
     public Task<SmtpQueueItem?> DequeueNextSmtpAsync(TimeSpan lockDuration, CancellationToken cancellationToken = default) => _inner.DequeueNextSmtpAsync(lockDuration, cancellationToken);

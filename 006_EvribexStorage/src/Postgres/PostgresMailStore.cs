@@ -368,6 +368,43 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
                 PRIMARY KEY (list_principal_id, member_address)
             );
 
+            CREATE TABLE IF NOT EXISTS message_delivery_log (
+                id UUID PRIMARY KEY,
+                principal_id UUID NOT NULL,
+                mailbox_id UUID NOT NULL,
+                message_id UUID NOT NULL,
+                smtp_transaction_id TEXT NULL,
+                smtp_session_id TEXT NULL,
+                event_type INT NOT NULL,
+                client_ip TEXT NULL,
+                mailbox_folder_name TEXT NULL,
+                event_metadata_json TEXT NOT NULL,
+                created_at_utc TIMESTAMPTZ NOT NULL
+            );
+            CREATE INDEX IF NOT EXISTS idx_message_delivery_log_message ON message_delivery_log(message_id, created_at_utc);
+
+            CREATE TABLE IF NOT EXISTS message_technical_evidence (
+                message_id UUID PRIMARY KEY,
+                principal_id UUID NOT NULL,
+                protected_evidence_json TEXT NOT NULL,
+                calculated_technical_risk INT NOT NULL,
+                created_at_utc TIMESTAMPTZ NOT NULL
+            );
+
+            CREATE TABLE IF NOT EXISTS message_authentication_state (
+                message_id UUID PRIMARY KEY,
+                principal_id UUID NOT NULL,
+                signature_valid BOOLEAN NOT NULL,
+                is_signed BOOLEAN NOT NULL,
+                signer_unknown BOOLEAN NOT NULL,
+                updated_at_utc TIMESTAMPTZ NOT NULL
+            );
+
+            CREATE TABLE IF NOT EXISTS store_secrets (
+                name TEXT PRIMARY KEY,
+                value BYTEA NOT NULL
+            );
+
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS bimi_enabled BOOLEAN NOT NULL DEFAULT FALSE;
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS bimi_selector TEXT NOT NULL DEFAULT 'default';
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS bimi_logo_url TEXT NULL;

@@ -430,6 +430,55 @@ BEGIN
     );
 END;
 
+IF OBJECT_ID(N'dbo.message_delivery_log', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.message_delivery_log (
+        id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+        principal_id UNIQUEIDENTIFIER NOT NULL,
+        mailbox_id UNIQUEIDENTIFIER NOT NULL,
+        message_id UNIQUEIDENTIFIER NOT NULL,
+        smtp_transaction_id NVARCHAR(256) NULL,
+        smtp_session_id NVARCHAR(256) NULL,
+        event_type INT NOT NULL,
+        client_ip NVARCHAR(64) NULL,
+        mailbox_folder_name NVARCHAR(512) NULL,
+        event_metadata_json NVARCHAR(MAX) NOT NULL,
+        created_at_utc DATETIMEOFFSET NOT NULL
+    );
+    CREATE INDEX idx_message_delivery_log_message ON dbo.message_delivery_log(message_id, created_at_utc);
+END;
+
+IF OBJECT_ID(N'dbo.message_technical_evidence', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.message_technical_evidence (
+        message_id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+        principal_id UNIQUEIDENTIFIER NOT NULL,
+        protected_evidence_json NVARCHAR(MAX) NOT NULL,
+        calculated_technical_risk INT NOT NULL,
+        created_at_utc DATETIMEOFFSET NOT NULL
+    );
+END;
+
+IF OBJECT_ID(N'dbo.message_authentication_state', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.message_authentication_state (
+        message_id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+        principal_id UNIQUEIDENTIFIER NOT NULL,
+        signature_valid BIT NOT NULL,
+        is_signed BIT NOT NULL,
+        signer_unknown BIT NOT NULL,
+        updated_at_utc DATETIMEOFFSET NOT NULL
+    );
+END;
+
+IF OBJECT_ID(N'dbo.store_secrets', N'U') IS NULL
+BEGIN
+    CREATE TABLE dbo.store_secrets (
+        name NVARCHAR(128) NOT NULL PRIMARY KEY,
+        value VARBINARY(256) NOT NULL
+    );
+END;
+
 IF COL_LENGTH(N'dbo.domains', N'bimi_enabled') IS NULL
     ALTER TABLE dbo.domains ADD bimi_enabled BIT NOT NULL CONSTRAINT DF_domains_bimi_enabled_mig DEFAULT(0);
 IF COL_LENGTH(N'dbo.domains', N'bimi_selector') IS NULL

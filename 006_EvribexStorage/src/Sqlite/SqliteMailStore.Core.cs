@@ -368,6 +368,43 @@ CREATE TABLE IF NOT EXISTS principal_members (
     list_principal_id TEXT NOT NULL REFERENCES principals(id) ON DELETE CASCADE,
     member_address TEXT NOT NULL COLLATE NOCASE,
     PRIMARY KEY (list_principal_id, member_address)
+);
+
+CREATE TABLE IF NOT EXISTS message_delivery_log (
+    id TEXT PRIMARY KEY,
+    principal_id TEXT NOT NULL,
+    mailbox_id TEXT NOT NULL,
+    message_id TEXT NOT NULL,
+    smtp_transaction_id TEXT NULL,
+    smtp_session_id TEXT NULL,
+    event_type INTEGER NOT NULL,
+    client_ip TEXT NULL,
+    mailbox_folder_name TEXT NULL,
+    event_metadata_json TEXT NOT NULL,
+    created_at_utc TEXT NOT NULL
+);
+CREATE INDEX IF NOT EXISTS idx_message_delivery_log_message ON message_delivery_log(message_id, created_at_utc);
+
+CREATE TABLE IF NOT EXISTS message_technical_evidence (
+    message_id TEXT PRIMARY KEY,
+    principal_id TEXT NOT NULL,
+    protected_evidence_json TEXT NOT NULL,
+    calculated_technical_risk INTEGER NOT NULL,
+    created_at_utc TEXT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS message_authentication_state (
+    message_id TEXT PRIMARY KEY,
+    principal_id TEXT NOT NULL,
+    signature_valid INTEGER NOT NULL,
+    is_signed INTEGER NOT NULL,
+    signer_unknown INTEGER NOT NULL,
+    updated_at_utc TEXT NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS store_secrets (
+    name TEXT PRIMARY KEY,
+    value BLOB NOT NULL
 );";
 
             // The whole schema runs as one multi-statement command. Every statement uses IF NOT
