@@ -39,7 +39,7 @@ public sealed partial class MailDeliveryPipeline
     private readonly IMailboxDeliveryPolicy? _mailboxPolicy;
     private readonly IAutoReplyPolicy? _autoReplyPolicy;
     private readonly IPublicFolderDeliveryRouter? _publicFolderRouter;
-    private readonly Security.Spam.ISpamTrapRegistry? _spamTraps;
+    private readonly Evribex.Security.Spam.ISpamTrapRegistry? _spamTraps;
     private readonly IMailboxAtRestEncryption? _atRestEncryption;
     private readonly ISieveAiResolver? _sieveAi;
     private readonly IGatekeeperHoldHandler? _gatekeeperHoldHandler;
@@ -191,7 +191,7 @@ public sealed partial class MailDeliveryPipeline
         IMailboxDeliveryPolicy? mailboxPolicy = null,
         IAutoReplyPolicy? autoReplyPolicy = null,
         IPublicFolderDeliveryRouter? publicFolderRouter = null,
-        Security.Spam.ISpamTrapRegistry? spamTraps = null,
+        Evribex.Security.Spam.ISpamTrapRegistry? spamTraps = null,
         IMailboxAtRestEncryption? atRestEncryption = null,
         Evribex.Sieve.ISieveAiResolver? sieveAi = null,
         IGatekeeperHoldHandler? gatekeeperHoldHandler = null,

@@ -73,6 +73,15 @@ public sealed class SmtpOptions
     public int MaxInvalidCommands { get; set; } = 5;
 
     public bool AddDeliveredToHeader { get; set; } = true;
+
+    /// <summary>Whether the webmail decrypts PGP/MIME messages live with the unlocked master key.</summary>
+    public bool EnableEncryption { get; set; }
+
+    /// <summary>The decryption policy the webmail reports for messages it reads.</summary>
+    public string DecryptionPolicy { get; set; } = "DecryptAndDelete";
+
+    /// <summary>Whether the webmail verifies S/MIME signatures of messages it reads.</summary>
+    public bool EnableSignatureVerification { get; set; } = true;
     public int RuleLoopLimit { get; set; } = 5;
 
     // ── Abuse protection ─────────────────────────────────────────────────────

@@ -62,6 +62,18 @@ public sealed class HotPathCache
 
     public IReadOnlyList<MailDomain> GetAllActiveDomains() => _snapshot.Domains.Values.ToList();
 
+    /// <summary>Hex of the unlocked user master key; null while the master is locked.</summary>
+    public string? UserMasterHex { get; set; }
+
+    /// <summary>Hex of the master password hash; null while no master password is set.</summary>
+    public string? MasterPasswordHashHex { get; set; }
+
+    /// <summary>True once the user master key is unlocked (held in <see cref="UserMasterHex"/>).</summary>
+    public bool IsMasterUnlocked => !string.IsNullOrEmpty(UserMasterHex);
+
+    /// <summary>Whether the webmail opens messages in the headers-only read mode.</summary>
+    public bool UserInboxReadModeHeaders { get; set; }
+
     /// <summary>
     /// The first rule by ascending priority whose network contains the address and that has not
     /// expired, or null when none matches.
