@@ -447,7 +447,7 @@ public static partial class WebmailEndpoints
             // PGP/MIME decryption (RFC 3156): if the envelope is multipart/encrypted and our master key exists,
             // decrypt it live and serve the inner clear-text representation transparently.
             if (mime.Body is MimeKit.Cryptography.MultipartEncrypted encrypted &&
-                encrypted.ProtocolString == "application/pgp-encrypted" &&
+                encrypted.ContentType.Parameters["protocol"] == "application/pgp-encrypted" &&
                 hotCache is not null && hotCache.IsMasterUnlocked &&
                 smtpOptions is not null && smtpOptions.Value.EnableEncryption)
             {
@@ -471,7 +471,7 @@ public static partial class WebmailEndpoints
             // Per-message display sandbox: no sender allow-list. Inline images arrive only after an
             // explicit click or Return-Path AEAD approval; external/tracking URLs stay inert.
             var effectiveBody = SenderTrustView.ToHtmlSnippet(
-                SanitizeForSandbox.Clean(string.Join("\n<!-- part -->\n\n", mime.BodyParts.Select(p => p.ToString() ?? string.Empty))),
+                Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(string.Join("\n<!-- part -->\n\n", mime.BodyParts.Select(p => p.ToString() ?? string.Empty))).SafeHtml,
                 meta.FromAddress);
             bool senderTrusted = trusted.IsTrusted(p.Id, meta.FromAddress);
             // One-click trust arrives only after meta has been loaded for the authenticated principal and campaign scope.
@@ -803,13 +803,13 @@ public static partial class WebmailEndpoints
                 updatedMeta.NoteChecklistHex,
                 updatedMeta.NoteCreatedUtc,
                 updatedMeta.NoteModifiedUtc,
-                Rfc822MessageId = updatedMeta.Rfc822MessageId,
+                Rfc822MessageId = updatedMeta.MessageIdHeader,
                 updatedMeta.SmtpHeloOrEhloName,
                 updatedMeta.SmtpEnvelopeSender,
                 updatedMeta.SmtpPeerAddress,
                 updatedMeta.DecodedBodySha256Hex,
                 updatedMeta.AuthenticationBodySha256Hex,
-                updatedMeta.RawSourceSha256,
+                RawSourceSha256 = updatedMeta.BlobSha256Hex,
                 updatedMeta.DkimDomain,
                 updatedMeta.DkimSelector,
                 updatedMeta.SpfDomain,
@@ -847,7 +847,7 @@ public static partial class WebmailEndpoints
                     category = effectiveCategory,
                     summaryOnly = I18n.T(language, "ui.preview.summaryOnly")
                 },
-                LinkProtection = MailLinkProtection.Protect(bodyHtml)
+                LinkProtection = Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(bodyHtml).PhishingWarnings
             });
         });
 

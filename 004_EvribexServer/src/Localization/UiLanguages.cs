@@ -62,6 +62,17 @@ public static class UiLanguages
     public const string Fallback = "en";
 
     /// <summary>
+    /// <paramref name="translated"/> unless it is empty or the bare key that I18n.T answers for a
+    /// missing entry (no whitespace, dotted); then <paramref name="fallback"/>.
+    /// </summary>
+    public static string ValueOrFallback(string? language, string? translated, string fallback)
+    {
+        if (string.IsNullOrWhiteSpace(translated)) return fallback;
+        var looksLikeKey = translated.Contains('.') && !translated.Any(char.IsWhiteSpace);
+        return looksLikeKey ? fallback : translated;
+    }
+
+    /// <summary>
     /// Normalises any spelling of a language tag to one of the supported
     /// codes, or returns null when it does not resolve to one we ship.
     /// Accepts case differences, underscores, and regional variants:
