@@ -5,44 +5,38 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using MimeKit;
-using Evribex.Core.Configuration;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Domain;
-using Evribex.Core.Forensics;
-using Evribex.Core.Logging;
+using Evribex.Core.Events;
+using Evribex.Protocols.Smtp;
 using Evribex.Security.Auth;
 using Evribex.Security.EmailAuth;
-using Evribex.Security.Extensions;
-using Evribex.Security.Forensics;
 using Evribex.Security.MailCrypto;
-using Evribex.Security.Managed;
 using Evribex.Security.Spam;
 using Evribex.Security.Webmail;
 using Evribex.Server.Auth;
-using Evribex.Server.Endpoints.Contracts;
 using Evribex.Server.Services;
-using Evribex.Server.Services.MailAccess;
 using Evribex.Server.Services.Crypto;
 using Microsoft.Extensions.Options;
-using Evribex.Storage.Encrypted;
 using Evribex.Storage.Indexing;
+using Evribex.Storage.Caching;
 
 namespace Evribex.Server.Endpoints;
 
 public static partial class WebmailEndpoints
 {
-    public static void MapWebmailMessageEndpoints(this WebApplication app)
+    public static void MapWebmailMessageEndpoints(this IEndpointRouteBuilder app)
     {
 		app.MapGet("/api/mail/messages/{messageId:guid}", async (
             HttpContext http, Guid messageId, bool? allowRemoteImages, bool? includeAttachmentData,
-            Evribex.Server.Auth.HttpAuthenticator auth, MailStoreService store, BlobStore blobStore,
-            TrustedSenderImageProfileService trustedImages, IOptions<SmtpOptions> smtpOpts,
-            ActiveDefenseRootPasswordAndTripwireService activeDefense,
+            WebAuthnAndStepUpService auth, IMailStore store, IBlobStore blobStore,
+            TrustedImageSendersService trustedImages, IOptions<SmtpOptions> smtpOpts,
+            ActiveSpamDefenseRuntimeService activeDefense,
             Evribex.Server.Services.SharingService sharing,
-            Evribex.Core.Forensics.IServerEventBus eventBus,
-            Evribex.Storage.StorageKeyRing keyring,
-            Evribex.Server.Services.SenderDomainHotCache hotCache,
-            Evribex.Server.Services.WebmailReadingPreferenceService readingPrefs,
-            Evribex.Server.Services.Calendar.CalendarManagementService calendar,
+            IMailEventBus eventBus,
+            HotPathCache hotCache,
+            WebmailReadingPreferencesService readingPrefs,
+            CalendarService calendar,
             CancellationToken ct) =>
         {
             var (principal, grant) = await Evribex.Server.Auth.HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
@@ -211,8 +205,7 @@ public static partial class WebmailEndpoints
                     {
                         sandbox = await AttachmentSandboxAndCdrEngine.InspectAttachmentAsync(
                             index, fileName, mimeType, raw, mentionsPassword,
-                            includeRawBlockBase64: false, ct: ct,
-                            deepMacroAndPdfInspection: active.AttachmentDeepMacroAndPdfInspection);
+                            enableDeepInspection: active.AttachmentDeepMacroAndPdfInspection, ct: ct);
                     }
                     if (anlageCacheTauglich)
                         WebmailEndpoints.StoreAttachmentMeta(anlageSchluessel,
@@ -285,7 +278,7 @@ public static partial class WebmailEndpoints
             // A failed SPF/DKIM/DMARC result skips the correspondent lookup, so a forged From
             // cannot inherit known-sender status.
             if (!knownSender && !trust.AuthFailed && fromAddr.Length > 0 &&
-                await activeDefense.IsKnownCorrespondentAsync(new { principal.Name }, fromAddr, fromDomainOnly, ct))
+                await activeDefense.IsKnownCorrespondentAsync(new[] { principal.Name }, fromAddr, fromDomainOnly, ct))
             {
                 knownSender = true;
             }
@@ -327,17 +320,10 @@ public static partial class WebmailEndpoints
                     return (image.ContentType.MimeType, target.ToArray());
                 },
                 8 * 1024 * 1024);
+            // bouncerApplied reports to the client whether the links it receives point at the
+            // link shield. This program has no link-shield rewriter and maps no shield route, so
+            // the links stay as the sanitizer left them.
             var bouncerApplied = false;
-            // Link rewriting is skipped for any sender already trusted by one of the three
-            // signals, and for archived views. bouncerApplied reports to the client whether the
-            // links it receives point at the shield.
-            if (defense.TimeOfClickLinkShield && !archivedView && !knownSender && !trustedSender
-                && !gatekeeperVerified && safeHtml.Length > 0)
-            {
-                safeHtml = await GatekeeperAndLinkShieldEndpoints.RewriteLinksForShieldAsync(
-                    safeHtml, meta.Id, keyring, ct);
-                bouncerApplied = true;
-            }
 
             return Results.Ok(new
             {

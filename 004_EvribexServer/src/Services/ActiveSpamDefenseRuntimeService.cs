@@ -19,6 +19,7 @@ namespace Evribex.Server.Services;
 public static class ServerSpamDefenseRules
 {
     public const string TrackingPixelsAndOversizedRemoteImages = "TrackingPixelsAndOversizedRemoteImages";
+    public const string AttachmentDetonation = "AttachmentDetonation";
 }
 
 /// <summary>Result of a campaign sweep through one mailbox.</summary>

@@ -72,20 +72,19 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
 
         // 4) Build request DTO using DLP policy defaults
         var createRequest = new CreateSecureShareRequestDto(
-            DirectionRaw: "Outbound",
+            Mode: "Outbound",
             Subject: string.IsNullOrWhiteSpace(subject) ? "Geschuetzte Nachricht" : subject,
             MessageText: messageText,
             Recipients: externalRecipients,
-            PasswordPlain: policy.AutoSecureShareRequirePassword ? null : string.Empty,
+            Password: policy.AutoSecureShareRequirePassword ? null : string.Empty,
             ExpiryDays: Math.Clamp(policy.AutoSecureShareExpiryDays, 1, 90),
-            DownloadLimit: 0,
-            RequireRecipientAuth: true,
-            RequireApproval: true,
-            EmailSendLink: false,
-            EmailSendPassword: policy.AutoSecureShareSendSeparatePasswordMail,
+            MaxDownloadsPerRecipient: 0,
+            NotifyOnOpen: false,
+            NotifyOnDownload: false,
+            NotifyOnUpload: false,
+            SendSeparatePasswordMail: policy.AutoSecureShareSendSeparatePasswordMail,
             Files: fileInputs,
-            IncludePasswordInMail: policy.AutoSecureShareIncludePasswordInMail,
-            AttachPdfProof: true);
+            IncludePasswordInMail: policy.AutoSecureShareIncludePasswordInMail);
 
         // 5) Create the encrypted transfer via shared pipeline
         var (success, errorCode, errorMessage, record, plainPassword) = await secureShare.CreateTransferAsync(
