@@ -87,12 +87,14 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
             IncludePasswordInMail: policy.AutoSecureShareIncludePasswordInMail);
 
         // 5) Create the encrypted transfer via shared pipeline
-        var (success, errorCode, errorMessage, record, plainPassword) = await secureShare.CreateTransferAsync(
+        var (success, errorCode, errorMessage, record, _) = await secureShare.CreateTransferAsync(
             owner, createRequest, baseUrl, "dlp-auto", ct).ConfigureAwait(false);
 
         if (!success || record is null)
             return new DlpSecureShareConversionResult(false, null, null, null, null, false, null, null, null,
                 errorCode ?? "SECURESHARE_FAILED", errorMessage ?? "Encrypted File Share creation failed.");
+        // The share service keeps the password it generated on the record (its fifth result is a warning).
+        var plainPassword = record.GeneratedPasswordHint;
 
         // This is null when the created record has no recipients, which selects the fallback
         // result at the end.
