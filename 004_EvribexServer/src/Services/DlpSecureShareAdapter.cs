@@ -72,28 +72,29 @@ internal sealed class ServiceProviderSecureShareDlpAdapter : IDlpSecureShareAdap
 
         // 4) Build request DTO using DLP policy defaults
         var createRequest = new CreateSecureShareRequestDto(
-            DirectionRaw: "Outbound",
+            Mode: "Outbound",
             Subject: string.IsNullOrWhiteSpace(subject) ? "Geschuetzte Nachricht" : subject,
             MessageText: messageText,
             Recipients: externalRecipients,
-            PasswordPlain: policy.AutoSecureShareRequirePassword ? null : string.Empty,
+            Password: policy.AutoSecureShareRequirePassword ? null : string.Empty,
             ExpiryDays: Math.Clamp(policy.AutoSecureShareExpiryDays, 1, 90),
-            DownloadLimit: 0,
-            RequireRecipientAuth: true,
-            RequireApproval: true,
-            EmailSendLink: false,
-            EmailSendPassword: policy.AutoSecureShareSendSeparatePasswordMail,
+            MaxDownloadsPerRecipient: 0,
+            NotifyOnOpen: false,
+            NotifyOnDownload: false,
+            NotifyOnUpload: false,
+            SendSeparatePasswordMail: policy.AutoSecureShareSendSeparatePasswordMail,
             Files: fileInputs,
-            IncludePasswordInMail: policy.AutoSecureShareIncludePasswordInMail,
-            AttachPdfProof: true);
+            IncludePasswordInMail: policy.AutoSecureShareIncludePasswordInMail);
 
         // 5) Create the encrypted transfer via shared pipeline
-        var (success, errorCode, errorMessage, record, plainPassword) = await secureShare.CreateTransferAsync(
+        var (success, errorCode, errorMessage, record, _) = await secureShare.CreateTransferAsync(
             owner, createRequest, baseUrl, "dlp-auto", ct).ConfigureAwait(false);
 
         if (!success || record is null)
             return new DlpSecureShareConversionResult(false, null, null, null, null, false, null, null, null,
                 errorCode ?? "SECURESHARE_FAILED", errorMessage ?? "Encrypted File Share creation failed.");
+        // The share service keeps the password it generated on the record (its fifth result is a warning).
+        var plainPassword = record.GeneratedPasswordHint;
 
         // This is null when the created record has no recipients, which selects the fallback
         // result at the end.
