@@ -97,7 +97,7 @@ public static partial class EvribexCliRunner
                         }
 
                         var rows = new List<string[]>();
-                        var versions = json["versions"] as JsonArray ?? new JsonArray();
+                        var versions = json["backups"] as JsonArray ?? new JsonArray();
                         // At most opts.Limit rows are shown, 100 when unset; entries that are not
                         // JSON objects are skipped.
                         foreach (var version in System.Linq.Enumerable.Take(versions.OfType<JsonObject>(), opts.Limit ?? 100))
@@ -160,7 +160,7 @@ public static partial class EvribexCliRunner
 
                     // Optional fields are left out of the body entirely instead of being sent as
                     // false or empty, and an empty --sections list or --domain is treated as
-                    // absent.
+                    // absent. dryRun is always sent.
                     JsonObject RestoreBody(bool dryRun)
                     {
                         var body = new JsonObject();
@@ -179,9 +179,13 @@ public static partial class EvribexCliRunner
                             body["prune"] = true;
                         }
 
-                        if (dryRun)
+                        // The server takes a missing dryRun as a preview, so the apply sends
+                        // false.
+                        body["dryRun"] = dryRun;
+
+                        if (passphrase != null)
                         {
-                            body["dryRun"] = true;
+                            body["passphrase"] = passphrase;
                         }
 
                         return body;
@@ -264,7 +268,7 @@ public static partial class EvribexCliRunner
                     }
                     if (apply["ok"]?.GetValue<bool>() != true)
                     {
-                        await stderr.WriteLineAsync(Colorize("Restore failed: " + (apply["message"]?.GetValue<string>() ?? "unknown error"), "1;31", opts.UseColor));
+                        await stderr.WriteLineAsync(Colorize("Restore failed: " + (apply["error"]?.GetValue<string>() ?? "unknown error"), "1;31", opts.UseColor));
                         return 1;
                     }
                     await stdout.WriteLineAsync(Colorize("Restore complete.", "1;32", opts.UseColor)

@@ -34,7 +34,7 @@ public static partial class EvribexCliRunner
         // Resolve the target name → id from the configuration (it lives in the config document).
         var (cfgCode, cfg, _) = await CallApiAsync(HttpMethod.Get, api, null);
         if (cfg == null || cfgCode >= 400) return 1;
-        var targets = (cfg["targetsConfig"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
+        var targets = (cfg["targets"] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
         // Without --target the first configured target is used. Otherwise the name is matched
         // case-insensitively.
         var target = string.IsNullOrWhiteSpace(opts.Target)
@@ -154,7 +154,7 @@ public static partial class EvribexCliRunner
 
                 var (code, run, text) = await CallApiAsync(HttpMethod.Post, api + "/verify", request);
                 if (run == null || code >= 400) return 1;
-                var verified = run["verification"] as JsonObject;
+                var verified = run["result"] as JsonObject;
 
                 if (opts.JsonOutput)
                     await stdout.WriteLineAsync(text);
@@ -273,7 +273,7 @@ public static partial class EvribexCliRunner
                 var text = await response.Content.ReadAsStringAsync(ct);
                 if (opts.JsonOutput) { await stdout.WriteLineAsync(text); return 0; }
                 var rows = new List<string[]>();
-                foreach (var e in (JsonNode.Parse(text)?["items"] as JsonArray)?.OfType<JsonObject>() ?? [])
+                foreach (var e in (JsonNode.Parse(text)?["entries"] as JsonArray)?.OfType<JsonObject>() ?? [])
                     rows.Add(new[]
                     {
                         e["atUtc"]?.GetValue<string>() ?? "-",
