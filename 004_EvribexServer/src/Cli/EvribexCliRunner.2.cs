@@ -301,7 +301,7 @@ public static partial class EvribexCliRunner
         // all on stderr.
         if (r["ok"]?.GetValue<bool>() != true)
         {
-            string? message = r["error"]?.GetValue<string>();
+            string? message = (r["error"] ?? r["message"])?.GetValue<string>();
             if (message is not null)
             {
                 await stderr.WriteLineAsync(Colorize("error: ", "1;31", color) + message);

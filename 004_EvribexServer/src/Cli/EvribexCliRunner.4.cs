@@ -315,14 +315,14 @@ public static partial class EvribexCliRunner
                                 using (putResp)
                                 {
                                     string errBody = await putResp.Content.ReadAsStringAsync(ct);
-                                    // A 409 carrying "received" means the server holds a different
-                                    // byte count than this offset. The loop jumps to the server's
-                                    // count. A 409 without it falls through to the error exit.
+                                    // A 409 carrying "expectedOffset" means the server holds a
+                                    // different byte count than this offset. The loop jumps to the
+                                    // server's count. A 409 without it falls through to the error exit.
                                     if ((int)putResp.StatusCode == 409)
                                     {
-                                        if (System.Text.Json.Nodes.JsonNode.Parse(errBody) is System.Text.Json.Nodes.JsonObject errObj && errObj["received"] is not null)
+                                        if (System.Text.Json.Nodes.JsonNode.Parse(errBody) is System.Text.Json.Nodes.JsonObject errObj && errObj["expectedOffset"] is not null)
                                         {
-                                            offset = errObj["received"]!.GetValue<long>();
+                                            offset = errObj["expectedOffset"]!.GetValue<long>();
                                             continue;
                                         }
                                     }

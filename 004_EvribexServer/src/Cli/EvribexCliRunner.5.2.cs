@@ -168,7 +168,7 @@ public static partial class EvribexCliRunner
 
             if (result["ok"]?.GetValue<bool>() != true || applyStatus >= 400)
             {
-                await stderr.WriteLineAsync(Colorize("Restore failed: " + (result["message"]?.GetValue<string>() ?? "unknown error"),
+                await stderr.WriteLineAsync(Colorize("Restore failed: " + ((result["error"] ?? result["message"])?.GetValue<string>() ?? "unknown error"),
                     "1;31", opts.UseColor));
                 return 1;
             }
@@ -269,7 +269,7 @@ public static partial class EvribexCliRunner
         (_, var finished) = await SendAsync(finish);
         // "service" and "supervisor" mean the server restarts itself. Any other value, or no
         // answer, leaves the restart to the user.
-        var restart = finished?["restart"]?.GetValue<string>() ?? "none";
+        var restart = finished?["restarting"]?.GetValue<string>() ?? "none";
         if (opts.JsonOutput)
         {
             // In JSON mode this is the apply result, or the placeholder when the config step was

@@ -106,7 +106,7 @@ public static partial class EvribexCliRunner
         if (plan["ok"]?.GetValue<bool>() != true)
         {
             // --force only ever overrides a plan that failed with PLAN_HAS_ISSUES.
-            if (!(opts.Force && plan["error"]?.GetValue<string>() == "PLAN_HAS_ISSUES"))
+            if (!(opts.Force && plan["errorCode"]?.GetValue<string>() == "PLAN_HAS_ISSUES"))
                 return 1;
         }
 
@@ -172,8 +172,8 @@ public static partial class EvribexCliRunner
         if (!ok)
         {
             await stderr.WriteLineAsync(Colorize(
-                $"Restore failed: {(result["error"]?.GetValue<string>() is { } c ? c + " " : string.Empty)}"
-                + (result["message"]?.GetValue<string>() ?? "see above"), "1;31", opts.UseColor));
+                $"Restore failed: {(result["errorCode"]?.GetValue<string>() is { } c ? c + " " : string.Empty)}"
+                + (result["error"]?.GetValue<string>() ?? "see above"), "1;31", opts.UseColor));
             return 1;
         }
 
@@ -197,6 +197,14 @@ public static partial class EvribexCliRunner
             ["passphrase"] = passphrase,
             ["dryRun"] = dryRun,
             ["force"] = opts.Force,
+            ["withCredentials"] = opts.WithCredentials,
+            ["restart"] = opts.Restart,
+            ["dataVersion"] = opts.DataVersion,
+            ["dataFrom"] = opts.InlineJsonData,
+            ["allowUnsigned"] = opts.AllowUnsigned,
+            ["hashSample"] = opts.HashSample,
+            ["testMail"] = opts.TestMail,
+            ["dnsInstructions"] = opts.DnsInstructions,
         };
 
         async Task<(int Code, JsonObject? Body, string Raw)> CallRestoreAsync(JsonObject body)
@@ -211,8 +219,8 @@ public static partial class EvribexCliRunner
             if (!response.IsSuccessStatusCode)
             {
                 await stderr.WriteLineAsync(Colorize(
-                    $"{node?["error"]?.GetValue<string>() ?? "HTTP " + (int)response.StatusCode}: "
-                    + (node?["message"]?.GetValue<string>() ?? raw), "1;31", opts.UseColor));
+                    $"{node?["errorCode"]?.GetValue<string>() ?? "HTTP " + (int)response.StatusCode}: "
+                    + (node?["error"]?.GetValue<string>() ?? raw), "1;31", opts.UseColor));
                 // A null body tells both callers to stop. The error is already on stderr.
                 return ((int)response.StatusCode, null, raw);
             }
@@ -258,7 +266,7 @@ public static partial class EvribexCliRunner
             await stderr.WriteLineAsync(Colorize("issue: ", "1;31", color) + v.GetValue<string>());
         // The server message is shown only when "ok" is not true.
         if (r["ok"]?.GetValue<bool>() != true)
-            if (r["message"]?.GetValue<string>() is { } message)
+            if (r["error"]?.GetValue<string>() is { } message)
                 await stderr.WriteLineAsync(Colorize("error: ", "1;31", color) + message);
     }
 
