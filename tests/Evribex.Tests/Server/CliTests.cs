@@ -1,0 +1,316 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Evribex.Core.Abstractions;
+using Evribex.Core.Crypto;
+using Evribex.Core.Domain;
+using Evribex.Server.Cli;
+using Evribex.Storage;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Evribex.Tests.Server;
+
+/// <summary>
+/// The built server program run the way its operator runs it: its own process, HTTP and the mail
+/// listeners on free loopback ports, a data folder of its own. Settings are given on the command
+/// line, which outranks appsettings.json.
+/// </summary>
+internal static class ServerProgram
+{
+    public static string AssemblyPath => typeof(EvribexCliRunner).Assembly.Location;
+
+    public static ProcessStartInfo StartInfo(IEnumerable<string> args)
+    {
+        var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
+        var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
+        {
+            WorkingDirectory = Path.GetDirectoryName(AssemblyPath)!,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        info.ArgumentList.Add(AssemblyPath);
+        foreach (var a in args) info.ArgumentList.Add(a);
+        return info;
+    }
+
+    /// <summary>Runs the program to its end with the given stdin.</summary>
+    public static async Task<(int ExitCode, string Stdout, string Stderr)> RunAsync(string stdin, params string[] args)
+    {
+        using var process = Process.Start(StartInfo(args))!;
+        await process.StandardInput.WriteAsync(stdin);
+        process.StandardInput.Close();
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await process.WaitForExitAsync(timeout.Token);
+        return (process.ExitCode, await stdout, await stderr);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+/// <summary>
+/// One running server for the CLI tests, with an administrator account (the CLI authenticates as
+/// it with HTTP Basic, EVRIBEX_USER / EVRIBEX_PASSWORD) and the domain cli.test created through the
+/// CLI.
+/// </summary>
+public sealed class CliServerFixture : IAsyncLifetime
+{
+    public const string AdminName = "admin";
+    public const string AdminPassword = "Cli-Test-Passw0rd!";
+    public const string Domain = "cli.test";
+
+    private Process? _server;
+    private readonly System.Text.StringBuilder _serverLog = new();
+
+    public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
+    public string BaseUrl { get; private set; } = string.Empty;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(DataDirectory);
+        BaseUrl = "http://127.0.0.1:" + ServerProgram.FreePort();
+        _server = Process.Start(ServerProgram.StartInfo(new[]
+        {
+            "--urls=" + BaseUrl,
+            "--Storage:Provider=Sqlite",
+            "--Storage:DataDirectory=" + DataDirectory,
+            "--Smtp:BindAddress=127.0.0.1",
+            "--Smtp:MxPort=" + ServerProgram.FreePort(),
+            "--Smtp:SubmissionPort=" + ServerProgram.FreePort(),
+            "--Smtp:SmtpsPort=-1",
+            "--Imap:BindAddress=127.0.0.1",
+            "--Imap:ImapPort=" + ServerProgram.FreePort(),
+            "--Imap:ImapsPort=-1",
+            "--Pop3:BindAddress=127.0.0.1",
+            "--Pop3:Pop3Port=" + ServerProgram.FreePort(),
+            "--Pop3:Pop3sPort=-1",
+            "--ManageSieve:BindAddress=127.0.0.1",
+            "--ManageSieve:Port=" + ServerProgram.FreePort(),
+        }))!;
+        _server.OutputDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
+        _server.ErrorDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
+        _server.BeginOutputReadLine();
+        _server.BeginErrorReadLine();
+
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        var deadline = DateTime.UtcNow.AddSeconds(120);
+        while (true)
+        {
+            if (_server.HasExited)
+                throw new InvalidOperationException("The server exited with " + _server.ExitCode + ":\n" + ServerLog);
+            try
+            {
+                using var ready = await http.GetAsync(BaseUrl + "/health/ready");
+                if (ready.StatusCode == HttpStatusCode.OK) break;
+            }
+            catch (HttpRequestException) { }
+            catch (TaskCanceledException) { }
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException("/health/ready did not answer 200:\n" + ServerLog);
+            await Task.Delay(500);
+        }
+
+        await SeedAdministratorAsync();
+        var (code, _, err) = await RunCliAsync("create", "Domain", "name=" + Domain);
+        if (code != 0) throw new InvalidOperationException("create Domain failed: " + err + "\n" + ServerLog);
+    }
+
+    /// <summary>
+    /// The administrator the CLI signs in as, written through the program's own storage services
+    /// into the server's data folder.
+    /// </summary>
+    private async Task SeedAdministratorAsync()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Storage:Provider"] = "Sqlite",
+            ["Storage:DataDirectory"] = DataDirectory,
+        }).Build();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddEvribexStorage(configuration);
+        await using var provider = services.BuildServiceProvider();
+        var store = provider.GetRequiredService<IMailStore>();
+        var tenant = new Tenant { Slug = "default", Name = "Default" };
+        await store.UpsertTenantAsync(tenant);
+        await store.UpsertPrincipalAsync(new Principal
+        {
+            TenantId = tenant.Id,
+            Name = AdminName,
+            DisplayName = "Administrator",
+            Role = AdminRole.ServerAdmin,
+            PasswordPhc = PasswordHasher.Hash(AdminPassword),
+        });
+    }
+
+    public string ServerLog
+    {
+        get { lock (_serverLog) return _serverLog.ToString(); }
+    }
+
+    /// <summary>The CLI's own entry, as Program.Main calls it, signed in as the administrator.</summary>
+    public async Task<(int ExitCode, string Stdout, string Stderr)> RunCliAsync(params string[] args)
+    {
+        var stdout = new StringWriter();
+        var stderr = new StringWriter();
+        var env = new Dictionary<string, string>
+        {
+            ["EVRIBEX_URL"] = BaseUrl,
+            ["EVRIBEX_USER"] = AdminName,
+            ["EVRIBEX_PASSWORD"] = AdminPassword,
+            ["NO_COLOR"] = "1",
+        };
+        var code = await EvribexCliRunner.RunAsync(args, stdout, stderr, envOverrides: env,
+            cacheRootOverride: Path.Combine(DataDirectory, "cli-cache"), stdinOverride: new StringReader(string.Empty));
+        return (code, stdout.ToString(), stderr.ToString());
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_server is { HasExited: false })
+        {
+            _server.Kill(entireProcessTree: true);
+            await _server.WaitForExitAsync();
+        }
+        _server?.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(DataDirectory, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+public sealed class CliTests : IClassFixture<CliServerFixture>
+{
+    private readonly CliServerFixture _server;
+
+    public CliTests(CliServerFixture server) => _server = server;
+
+    [Fact]
+    public async Task HashPasswordStdin_PrintsPhcHashOfThePassword()
+    {
+        var (code, stdout, _) = await ServerProgram.RunAsync("Correct-Horse-9\n", "--hash-password-stdin");
+
+        Assert.Equal(0, code);
+        var hash = stdout.Trim();
+        Assert.True(PasswordHasher.IsValidPhcHash(hash), hash);
+        Assert.True(PasswordHasher.Verify("Correct-Horse-9", hash));
+    }
+
+    [Fact]
+    public async Task HashPasswordStdin_EmptyLine_Exits2WithoutHash()
+    {
+        var (code, stdout, stderr) = await ServerProgram.RunAsync("\n", "--hash-password-stdin");
+
+        Assert.Equal(2, code);
+        Assert.Equal(string.Empty, stdout);
+        Assert.Contains("non-empty password", stderr);
+    }
+
+    [Fact]
+    public async Task Cli_WrongUsage_PrintsUsageLine_Exits2()
+    {
+        var (code, _, stderr) = await ServerProgram.RunAsync(string.Empty, "cli", "get");
+
+        Assert.Equal(2, code);
+        Assert.Contains("Usage: evribex-cli get <Type> [IdOrName]", stderr);
+    }
+
+    [Fact]
+    public async Task Cli_Create_CreatesMailboxAccount_AndPrintsIt()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync(
+            "create", "Account", "email=anna@" + CliServerFixture.Domain, "password=Anna-Passw0rd-1", "displayName=Anna");
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("Created Account", stdout);
+        Assert.Contains("anna@" + CliServerFixture.Domain, stdout);
+        var (listed, rows, _) = await _server.RunCliAsync("query", "Account", "--json");
+        Assert.Equal(0, listed);
+        Assert.Contains("\"email\":\"anna@" + CliServerFixture.Domain + "\"", rows);
+    }
+
+    [Fact]
+    public async Task Cli_Get_PrintsDomainCard()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync("get", "Domain", CliServerFixture.Domain);
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("Domain · " + CliServerFixture.Domain, stdout);
+        Assert.Contains("postmasterAddress", stdout);
+    }
+
+    [Fact]
+    public async Task Cli_Get_UnknownObject_Exits1WithServerMessage()
+    {
+        var (code, _, stderr) = await _server.RunCliAsync("get", "Domain", "missing.test");
+
+        Assert.Equal(1, code);
+        Assert.Contains("HTTP 404", stderr);
+    }
+
+    [Fact]
+    public async Task Cli_Dns_PrintsRecordTable_AndBindZone()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync("dns", CliServerFixture.Domain);
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("RECOMMENDED VALUE", stdout);
+        Assert.Contains("_dmarc." + CliServerFixture.Domain, stdout);
+
+        var (bindCode, zone, _) = await _server.RunCliAsync("dns", CliServerFixture.Domain, "--bind");
+        Assert.Equal(0, bindCode);
+        Assert.Contains("$ORIGIN " + CliServerFixture.Domain + ".", zone);
+    }
+
+    [Fact]
+    public async Task Cli_ConfigExport_PrintsYamlWithTheDomain()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync("config", "export");
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("apiVersion: evribex/v1", stdout);
+        Assert.Contains("kind: Domain", stdout);
+        Assert.Contains("name: " + CliServerFixture.Domain, stdout);
+    }
+
+    [Fact]
+    public async Task Cli_ConfigBackupThenList_ListsTheNewBackup()
+    {
+        var (code, created, stderr) = await _server.RunCliAsync("config", "backup", "--label", "cli-test");
+        Assert.True(code == 0, stderr);
+        var id = created.Trim().Split(' ')[1];
+
+        var (listed, table, _) = await _server.RunCliAsync("config", "list");
+        Assert.Equal(0, listed);
+        Assert.Contains(id, table);
+        Assert.Contains("cli-test", table);
+    }
+
+    [Fact]
+    public async Task Cli_ConfigApply_ShowsInHistory()
+    {
+        var file = Path.Combine(_server.DataDirectory, "history-domain.yaml");
+        await File.WriteAllTextAsync(file,
+            "apiVersion: evribex/v1\nkind: Domain\nmetadata:\n  name: history.test\nspec:\n  tenant: default\n  active: true\n");
+
+        var (applied, _, stderr) = await _server.RunCliAsync("config", "apply", "-f", file, "--yes");
+        Assert.True(applied == 0, stderr);
+
+        var (code, table, _) = await _server.RunCliAsync("config", "history");
+        Assert.Equal(0, code);
+        Assert.Contains(CliServerFixture.AdminName, table);
+        Assert.Contains("ok", table);
+    }
+}
