@@ -342,7 +342,7 @@ public static partial class EvribexCliRunner
         stdout.WriteLine("command again after an interruption and it continues; blobs already present (same SHA-256) are skipped.");
         stdout.WriteLine();
         stdout.WriteLine("Sources: ./backup.zip (uploaded), /path/on/server (--server-path; a .zip or a directory with config/*.zip and/or a data");
-        stdout.WriteLine("         backup), config-backup:<id>, s3://bucket/key.zip or s3://bucket/prefix/, https://host/package.zip (server reads");
+        stdout.WriteLine("         backup), config:<id>, s3://bucket/key.zip or s3://bucket/prefix/, https://host/package.zip (server reads");
         stdout.WriteLine("         the bearer secret from EVRIBEX_RESTORE_BEARER and sends it only to EVRIBEX_RESTORE_BEARER_HOST); SMB/UNC");
         stdout.WriteLine("         paths only when they are a configured backup target");
         stdout.WriteLine();

@@ -51,10 +51,10 @@ public static partial class EvribexCliRunner
             mapping = await File.ReadAllTextAsync(opts.MapFile, ct);
         }
 
-        // Any scheme-like value, config-backup: or upload: counts as already on the server. It is
+        // Any scheme-like value, config: or upload: counts as already on the server. It is
         // never looked up locally or uploaded.
         var isRemote = source.Contains("://", StringComparison.Ordinal)
-            || source.StartsWith("config-backup:", StringComparison.OrdinalIgnoreCase)
+            || source.StartsWith("config:", StringComparison.OrdinalIgnoreCase)
             || source.StartsWith("upload:", StringComparison.OrdinalIgnoreCase);
 
         // A local file the server cannot see -> upload it first; the server
@@ -81,7 +81,7 @@ public static partial class EvribexCliRunner
         else if (!isRemote && !opts.ServerPath && !Path.IsPathFullyQualified(source))
         {
             await stderr.WriteLineAsync(
-                $"Source '{source}' not found here. Give a local .zip, an absolute path on the server with --server-path, config-backup:<id>, s3://... or https://...");
+                $"Source '{source}' not found here. Give a local .zip, an absolute path on the server with --server-path, config:<id>, s3://... or https://...");
             return 2;
         }
 
