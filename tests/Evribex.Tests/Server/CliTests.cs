@@ -313,4 +313,34 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
         Assert.Contains(CliServerFixture.AdminName, table);
         Assert.Contains("ok", table);
     }
+
+    [Fact]
+    public async Task Cli_ConfigRestore_WithYes_AppliesTheBackup()
+    {
+        var (code, created, stderr) = await _server.RunCliAsync("config", "backup", "--label", "before-change");
+        Assert.True(code == 0, stderr);
+        var id = created.Trim().Split(' ')[1];
+        var (updated, _, _) = await _server.RunCliAsync("update", "SmtpQueue", "maxDeliveryAttempts=11");
+        Assert.Equal(0, updated);
+
+        var (restored, stdout, restoreErr) = await _server.RunCliAsync("config", "restore", id, "--sections", "config:transport", "--yes");
+
+        Assert.True(restored == 0, restoreErr);
+        Assert.Contains("Restore complete.", stdout);
+        var (_, card, _) = await _server.RunCliAsync("get", "SmtpQueue", "--json");
+        Assert.DoesNotContain("\"maxDeliveryAttempts\":11", card);
+    }
+
+    [Fact]
+    public async Task Cli_DeployDryRun_FromStoredConfigVersion_PlansTheConfiguration()
+    {
+        var (code, created, stderr) = await _server.RunCliAsync("config", "backup", "--label", "deploy-source");
+        Assert.True(code == 0, stderr);
+        var id = created.Trim().Split(' ')[1];
+
+        var (planned, stdout, planErr) = await _server.RunCliAsync("deploy", "--restore", "config:" + id, "--scope", "config", "--dry-run");
+
+        Assert.True(planned == 0, planErr + stdout);
+        Assert.Contains("planned", stdout);
+    }
 }
