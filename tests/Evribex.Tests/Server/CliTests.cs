@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Crypto;
 using Evribex.Core.Domain;
@@ -49,15 +48,6 @@ internal static class ServerProgram
         await process.WaitForExitAsync(timeout.Token);
         return (process.ExitCode, await stdout, await stderr);
     }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }
 
 /// <summary>
@@ -71,6 +61,7 @@ public sealed class CliServerFixture : IAsyncLifetime
     public const string AdminPassword = "Cli-Test-Passw0rd!";
     public const string Domain = "cli.test";
 
+    private static readonly System.Text.RegularExpressions.Regex Listening = new(@"Now listening on: (http://127\.0\.0\.1:\d+)");
     private Process? _server;
     private readonly System.Text.StringBuilder _serverLog = new();
 
@@ -80,46 +71,43 @@ public sealed class CliServerFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(DataDirectory);
-        BaseUrl = "http://127.0.0.1:" + ServerProgram.FreePort();
         _server = Process.Start(ServerProgram.StartInfo(new[]
         {
-            "--urls=" + BaseUrl,
+            "--urls=http://127.0.0.1:0",
             "--Storage:Provider=Sqlite",
             "--Storage:DataDirectory=" + DataDirectory,
             "--Smtp:BindAddress=127.0.0.1",
-            "--Smtp:MxPort=" + ServerProgram.FreePort(),
-            "--Smtp:SubmissionPort=" + ServerProgram.FreePort(),
+            "--Smtp:MxPort=0",
+            "--Smtp:SubmissionPort=0",
             "--Smtp:SmtpsPort=-1",
             "--Imap:BindAddress=127.0.0.1",
-            "--Imap:ImapPort=" + ServerProgram.FreePort(),
+            "--Imap:ImapPort=0",
             "--Imap:ImapsPort=-1",
             "--Pop3:BindAddress=127.0.0.1",
-            "--Pop3:Pop3Port=" + ServerProgram.FreePort(),
+            "--Pop3:Pop3Port=0",
             "--Pop3:Pop3sPort=-1",
             "--ManageSieve:BindAddress=127.0.0.1",
-            "--ManageSieve:Port=" + ServerProgram.FreePort(),
+            "--ManageSieve:Port=0",
+            // The update check goes to this machine, where nothing answers.
+            "--Updates:PortalUrl=http://127.0.0.1:9",
         }))!;
-        _server.OutputDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
+        var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _server.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data is null) { listening.TrySetException(new InvalidOperationException("The server exited:\n" + ServerLog)); return; }
+            lock (_serverLog) _serverLog.AppendLine(e.Data);
+            if (Listening.Match(e.Data) is { Success: true } m) listening.TrySetResult(m.Groups[1].Value);
+        };
         _server.ErrorDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
         _server.BeginOutputReadLine();
         _server.BeginErrorReadLine();
+        BaseUrl = await listening.Task.WaitAsync(TimeSpan.FromSeconds(120));
 
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-        var deadline = DateTime.UtcNow.AddSeconds(120);
-        while (true)
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        using (var ready = await http.GetAsync(BaseUrl + "/health/ready"))
         {
-            if (_server.HasExited)
-                throw new InvalidOperationException("The server exited with " + _server.ExitCode + ":\n" + ServerLog);
-            try
-            {
-                using var ready = await http.GetAsync(BaseUrl + "/health/ready");
-                if (ready.StatusCode == HttpStatusCode.OK) break;
-            }
-            catch (HttpRequestException) { }
-            catch (TaskCanceledException) { }
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("/health/ready did not answer 200:\n" + ServerLog);
-            await Task.Delay(500);
+            if (ready.StatusCode != HttpStatusCode.OK)
+                throw new InvalidOperationException("/health/ready answered " + (int)ready.StatusCode + ":\n" + ServerLog);
         }
 
         await SeedAdministratorAsync();
