@@ -260,6 +260,17 @@ public class Program
                         PermitLimit = 600, Window = TimeSpan.FromSeconds(10), QueueLimit = 0
                     });
             });
+            // Named policies of the sending API routes (RequireRateLimiting): per IP and minute,
+            // loopback exempt like the global limiter.
+            foreach (var (policy, permitsPerMinute) in new[] { ("transactional-send", 600), ("account-write", 60) })
+                limiter.AddPolicy(policy, httpContext =>
+                    httpContext.Connection.RemoteIpAddress is not { } remote || IPAddress.IsLoopback(remote)
+                        ? System.Threading.RateLimiting.RateLimitPartition.GetNoLimiter("loopback")
+                        : System.Threading.RateLimiting.RateLimitPartition.GetFixedWindowLimiter($"{policy}:{remote}", _ =>
+                            new System.Threading.RateLimiting.FixedWindowRateLimiterOptions
+                            {
+                                PermitLimit = permitsPerMinute, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
+                            }));
         });
 
         builder.Services.AddEvribexStorage(builder.Configuration);
@@ -622,8 +633,9 @@ public class Program
         builder.Services.AddSingleton<OutboundDlpService>();
         builder.Services.AddSingleton<IOutboundDlpEnforcer>(sp => sp.GetRequiredService<OutboundDlpService>());
 
-        /* File storage plane. */
+        /* File storage plane; the file API and WebDAV share one request limiter. */
         builder.Services.AddEvribexFileStorage();
+        builder.Services.AddSingleton<FileRequestRateLimiter>();
 
         /* WOPI host — online editing of files. */
         builder.Services.AddHttpClient("WopiDiscovery", c => c.Timeout = TimeSpan.FromSeconds(15));
