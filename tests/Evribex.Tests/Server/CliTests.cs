@@ -51,31 +51,40 @@ internal static class ServerProgram
 }
 
 /// <summary>
-/// One running server for the CLI tests, with an administrator account (the CLI authenticates as
-/// it with HTTP Basic, EVRIBEX_USER / EVRIBEX_PASSWORD) and the domain cli.test created through the
-/// CLI.
+/// The server program started by a test: HTTP and the mail listeners on loopback ports the
+/// system picks, a data folder of its own, the update check pointed at this machine.
 /// </summary>
-public sealed class CliServerFixture : IAsyncLifetime
+public sealed class CliServer : IAsyncDisposable
 {
-    public const string AdminName = "admin";
-    public const string AdminPassword = "Cli-Test-Passw0rd!";
-    public const string Domain = "cli.test";
-
     private static readonly System.Text.RegularExpressions.Regex Listening = new(@"Now listening on: (http://127\.0\.0\.1:\d+)");
-    private Process? _server;
-    private readonly System.Text.StringBuilder _serverLog = new();
+    private readonly Process _process;
+    private readonly System.Text.StringBuilder _log;
 
-    public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
-    public string BaseUrl { get; private set; } = string.Empty;
+    public string DataDirectory { get; }
+    public string BaseUrl { get; }
 
-    public async Task InitializeAsync()
+    private CliServer(Process process, System.Text.StringBuilder log, string dataDirectory, string baseUrl)
     {
-        Directory.CreateDirectory(DataDirectory);
-        _server = Process.Start(ServerProgram.StartInfo(new[]
+        _process = process;
+        _log = log;
+        DataDirectory = dataDirectory;
+        BaseUrl = baseUrl;
+    }
+
+    public string Log
+    {
+        get { lock (_log) return _log.ToString(); }
+    }
+
+    public static async Task<CliServer> StartAsync()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        var process = Process.Start(ServerProgram.StartInfo(new[]
         {
             "--urls=http://127.0.0.1:0",
             "--Storage:Provider=Sqlite",
-            "--Storage:DataDirectory=" + DataDirectory,
+            "--Storage:DataDirectory=" + data,
             "--Smtp:BindAddress=127.0.0.1",
             "--Smtp:MxPort=0",
             "--Smtp:SubmissionPort=0",
@@ -91,28 +100,88 @@ public sealed class CliServerFixture : IAsyncLifetime
             // The update check goes to this machine, where nothing answers.
             "--Updates:PortalUrl=http://127.0.0.1:9",
         }))!;
+        var log = new System.Text.StringBuilder();
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _server.OutputDataReceived += (_, e) =>
+        process.OutputDataReceived += (_, e) =>
         {
-            if (e.Data is null) { listening.TrySetException(new InvalidOperationException("The server exited:\n" + ServerLog)); return; }
-            lock (_serverLog) _serverLog.AppendLine(e.Data);
+            if (e.Data is null) { lock (log) listening.TrySetException(new InvalidOperationException("The server exited:\n" + log)); return; }
+            lock (log) log.AppendLine(e.Data);
             if (Listening.Match(e.Data) is { Success: true } m) listening.TrySetResult(m.Groups[1].Value);
         };
-        _server.ErrorDataReceived += (_, e) => { lock (_serverLog) _serverLog.AppendLine(e.Data); };
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
-        BaseUrl = await listening.Task.WaitAsync(TimeSpan.FromSeconds(120));
-
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        using (var ready = await http.GetAsync(BaseUrl + "/health/ready"))
+        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        CliServer server;
+        try
         {
-            if (ready.StatusCode != HttpStatusCode.OK)
-                throw new InvalidOperationException("/health/ready answered " + (int)ready.StatusCode + ":\n" + ServerLog);
+            server = new CliServer(process, log, data, await listening.Task.WaitAsync(TimeSpan.FromSeconds(120)));
+        }
+        catch
+        {
+            process.Kill(entireProcessTree: true);
+            throw;
         }
 
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        using var ready = await http.GetAsync(server.BaseUrl + "/health/ready");
+        if (ready.StatusCode != HttpStatusCode.OK)
+        {
+            await server.DisposeAsync();
+            throw new InvalidOperationException("/health/ready answered " + (int)ready.StatusCode + ":\n" + server.Log);
+        }
+        return server;
+    }
+
+    /// <summary>
+    /// The CLI's own entry, as Program.Main calls it, against this server; signed in as the given
+    /// account (HTTP Basic through EVRIBEX_USER / EVRIBEX_PASSWORD) when one is given.
+    /// </summary>
+    public async Task<(int ExitCode, string Stdout, string Stderr)> RunCliAsync(
+        string? user, string? password, IReadOnlyDictionary<string, string>? extraEnvironment, params string[] args)
+    {
+        var stdout = new StringWriter();
+        var stderr = new StringWriter();
+        var env = new Dictionary<string, string> { ["EVRIBEX_URL"] = BaseUrl, ["NO_COLOR"] = "1" };
+        if (user is not null) env["EVRIBEX_USER"] = user;
+        if (password is not null) env["EVRIBEX_PASSWORD"] = password;
+        foreach (var (key, value) in extraEnvironment ?? new Dictionary<string, string>()) env[key] = value;
+        var code = await EvribexCliRunner.RunAsync(args, stdout, stderr, envOverrides: env,
+            cacheRootOverride: Path.Combine(DataDirectory, "cli-cache"), stdinOverride: new StringReader(string.Empty));
+        return (code, stdout.ToString(), stderr.ToString());
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+        }
+        _process.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(DataDirectory, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+/// <summary>
+/// One running server for the CLI tests, with an administrator account (the install's initial
+/// account) and the domain cli.test created through the CLI.
+/// </summary>
+public sealed class CliServerFixture : IAsyncLifetime
+{
+    public const string Domain = "cli.test";
+    public const string AdminName = "admin@" + Domain;
+    public const string AdminPassword = "Cli-Test-Passw0rd!";
+
+    public CliServer Server { get; private set; } = null!;
+    public string DataDirectory => Server.DataDirectory;
+
+    public async Task InitializeAsync()
+    {
+        Server = await CliServer.StartAsync();
         await SeedAdministratorAsync();
         var (code, _, err) = await RunCliAsync("create", "Domain", "name=" + Domain);
-        if (code != 0) throw new InvalidOperationException("create Domain failed: " + err + "\n" + ServerLog);
+        if (code != 0) throw new InvalidOperationException("create Domain failed: " + err + "\n" + Server.Log);
     }
 
     /// <summary>
@@ -144,39 +213,11 @@ public sealed class CliServerFixture : IAsyncLifetime
         });
     }
 
-    public string ServerLog
-    {
-        get { lock (_serverLog) return _serverLog.ToString(); }
-    }
+    /// <summary>The CLI signed in as the administrator.</summary>
+    public Task<(int ExitCode, string Stdout, string Stderr)> RunCliAsync(params string[] args)
+        => Server.RunCliAsync(AdminName, AdminPassword, null, args);
 
-    /// <summary>The CLI's own entry, as Program.Main calls it, signed in as the administrator.</summary>
-    public async Task<(int ExitCode, string Stdout, string Stderr)> RunCliAsync(params string[] args)
-    {
-        var stdout = new StringWriter();
-        var stderr = new StringWriter();
-        var env = new Dictionary<string, string>
-        {
-            ["EVRIBEX_URL"] = BaseUrl,
-            ["EVRIBEX_USER"] = AdminName,
-            ["EVRIBEX_PASSWORD"] = AdminPassword,
-            ["NO_COLOR"] = "1",
-        };
-        var code = await EvribexCliRunner.RunAsync(args, stdout, stderr, envOverrides: env,
-            cacheRootOverride: Path.Combine(DataDirectory, "cli-cache"), stdinOverride: new StringReader(string.Empty));
-        return (code, stdout.ToString(), stderr.ToString());
-    }
-
-    public async Task DisposeAsync()
-    {
-        if (_server is { HasExited: false })
-        {
-            _server.Kill(entireProcessTree: true);
-            await _server.WaitForExitAsync();
-        }
-        _server?.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(DataDirectory, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
+    public async Task DisposeAsync() => await Server.DisposeAsync();
 }
 
 public sealed class CliTests : IClassFixture<CliServerFixture>
@@ -330,5 +371,27 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
 
         Assert.True(planned == 0, planErr + stdout);
         Assert.Contains("planned", stdout);
+    }
+
+    [Fact]
+    public async Task Cli_SetupRestore_RestoresABackupOntoAFreshServer()
+    {
+        var passphrase = new Dictionary<string, string> { ["CLI_TEST_PASSPHRASE"] = "Correct-Horse-Battery-Staple-42" };
+        var package = Path.Combine(_server.DataDirectory, "setup-source.zip");
+        var (code, _, stderr) = await _server.Server.RunCliAsync(CliServerFixture.AdminName, CliServerFixture.AdminPassword, passphrase,
+            "config", "backup", "--passphrase-env", "CLI_TEST_PASSPHRASE", "-o", package);
+        Assert.True(code == 0, stderr);
+
+        await using var fresh = await CliServer.StartAsync();
+        var token = (await File.ReadAllTextAsync(Path.Combine(fresh.DataDirectory, "first-run", "setup-token.txt"))).Trim();
+        var (restored, stdout, restoreErr) = await fresh.RunCliAsync(null, null,
+            new Dictionary<string, string>(passphrase) { ["EVRIBEX_SETUP_TOKEN"] = token },
+            "setup", "restore", "--config", package, "--passphrase-env", "CLI_TEST_PASSPHRASE", "--yes");
+
+        Assert.True(restored == 0, restoreErr + stdout + fresh.Log);
+        Assert.Contains("Configuration restored.", stdout);
+        var (signedIn, accounts, _) = await fresh.RunCliAsync(CliServerFixture.AdminName, CliServerFixture.AdminPassword, null, "query", "Account");
+        Assert.Equal(0, signedIn);
+        Assert.Contains(CliServerFixture.AdminName, accounts);
     }
 }
