@@ -394,4 +394,43 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
         Assert.Equal(0, signedIn);
         Assert.Contains(CliServerFixture.AdminName, accounts);
     }
+
+    [Fact]
+    public async Task Cli_Update_ChangesTheDomain()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync("update", "Domain", CliServerFixture.Domain, "retentionDays=30");
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("Updated Domain · " + CliServerFixture.Domain, stdout);
+        var (_, card, _) = await _server.RunCliAsync("get", "Domain", CliServerFixture.Domain, "--json");
+        Assert.Contains("\"retentionDays\":30", card);
+    }
+
+    [Fact]
+    public async Task Cli_Delete_DeactivatesTheDomain()
+    {
+        var (created, _, createErr) = await _server.RunCliAsync("create", "Domain", "name=gone.test");
+        Assert.True(created == 0, createErr);
+
+        var (code, stdout, stderr) = await _server.RunCliAsync("delete", "Domain", "gone.test");
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("Deleted Domain 'gone.test'.", stdout);
+        var (_, card, _) = await _server.RunCliAsync("get", "Domain", "gone.test", "--json");
+        Assert.DoesNotContain("\"isActive\":true", card);
+    }
+
+    [Fact]
+    public async Task Cli_SnapshotThenApplyDryRun_ReplaysTheDomains()
+    {
+        var file = Path.Combine(_server.DataDirectory, "snapshot.ndjson");
+        var (code, _, stderr) = await _server.RunCliAsync("snapshot", "Domain", "-o", file);
+        Assert.True(code == 0, stderr);
+
+        var (applied, stdout, applyErr) = await _server.RunCliAsync("apply", "--file", file, "--dry-run");
+
+        Assert.True(applied == 0, applyErr + stdout);
+        Assert.Contains("Domain '" + CliServerFixture.Domain + "'", stdout);
+        Assert.Contains("Dry-run complete", stdout);
+    }
 }
