@@ -228,12 +228,12 @@ public static class FirstRunSetupEndpoints
             // BadHttpRequestException while the body is read is reported as 413.
             try
             {
-                var (packagePath, manifest, kinds) =
+                var (id, manifest, kinds) =
                     await setup.UploadAsync(http.Request.Body, ct);
                 return Results.Json(new
                 {
                     ok = true,
-                    packagePath,
+                    id,
                     createdUtc = manifest.CreatedUtc,
                     createdBy = manifest.CreatedBy,
                     serverVersion = manifest.ServerVersion,

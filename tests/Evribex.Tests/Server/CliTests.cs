@@ -389,6 +389,7 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
             "setup", "restore", "--config", package, "--passphrase-env", "CLI_TEST_PASSPHRASE", "--yes");
 
         Assert.True(restored == 0, restoreErr + stdout + fresh.Log);
+        Assert.Matches(@"Backup \d{8}T\d{6}Z-[0-9a-f]+ from ", stdout);
         Assert.Contains("Configuration restored.", stdout);
         var (signedIn, accounts, _) = await fresh.RunCliAsync(CliServerFixture.AdminName, CliServerFixture.AdminPassword, null, "query", "Account");
         Assert.Equal(0, signedIn);
