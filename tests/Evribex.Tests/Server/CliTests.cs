@@ -434,4 +434,52 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
         Assert.Contains("Domain '" + CliServerFixture.Domain + "'", stdout);
         Assert.Contains("Dry-run complete", stdout);
     }
+
+    [Fact]
+    public async Task Cli_Backup_ListsTheTarget_AndRunIsRefusedInCommunityMode()
+    {
+        // A backup directory may not lie inside the server's data folder.
+        var target = Directory.CreateTempSubdirectory("evribex-cli-backup-").FullName;
+        using (var http = new HttpClient())
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, _server.Server.BaseUrl + "/api/admin/protect/backups/targets")
+            {
+                Content = System.Net.Http.Json.JsonContent.Create(new { name = "local", kind = "directory", path = target }),
+            };
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
+            using var created = await http.SendAsync(request);
+            Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        }
+
+        var (code, stdout, stderr) = await _server.RunCliAsync("backup", "list", "--target", "local");
+        Assert.True(code == 0, stderr);
+        Assert.Contains("Target local", stdout);
+
+        var (run, _, runErr) = await _server.RunCliAsync("backup", "run", "--target", "local");
+        Assert.Equal(1, run);
+        Assert.Contains("HTTP 403", runErr);
+        Directory.Delete(target, recursive: true);
+    }
+
+    [Fact]
+    public async Task Cli_RestoreJobs_ListsTheJobTable()
+    {
+        var (code, stdout, stderr) = await _server.RunCliAsync("restore", "jobs");
+
+        Assert.True(code == 0, stderr);
+        Assert.Contains("STATUS", stdout);
+    }
+
+    [Fact]
+    public async Task Cli_ImportPst_UploadsTheFile_AndReportsWhatTheServerRefuses()
+    {
+        var file = Path.Combine(_server.DataDirectory, "not-a.pst");
+        await File.WriteAllBytesAsync(file, new byte[4096]);
+
+        var (code, _, stderr) = await _server.RunCliAsync("import", "pst", "--account", CliServerFixture.AdminName, "--file", file);
+
+        Assert.Equal(1, code);
+        Assert.Contains("PST_NOT_A_PST", stderr);
+    }
 }
