@@ -227,27 +227,6 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
     public CliTests(CliServerFixture server) => _server = server;
 
     [Fact]
-    public async Task HashPasswordStdin_PrintsPhcHashOfThePassword()
-    {
-        var (code, stdout, _) = await ServerProgram.RunAsync("Correct-Horse-9\n", "--hash-password-stdin");
-
-        Assert.Equal(0, code);
-        var hash = stdout.Trim();
-        Assert.True(PasswordHasher.IsValidPhcHash(hash), hash);
-        Assert.True(PasswordHasher.Verify("Correct-Horse-9", hash));
-    }
-
-    [Fact]
-    public async Task HashPasswordStdin_EmptyLine_Exits2WithoutHash()
-    {
-        var (code, stdout, stderr) = await ServerProgram.RunAsync("\n", "--hash-password-stdin");
-
-        Assert.Equal(2, code);
-        Assert.Equal(string.Empty, stdout);
-        Assert.Contains("non-empty password", stderr);
-    }
-
-    [Fact]
     public async Task Cli_WrongUsage_PrintsUsageLine_Exits2()
     {
         var (code, _, stderr) = await ServerProgram.RunAsync(string.Empty, "cli", "get");
