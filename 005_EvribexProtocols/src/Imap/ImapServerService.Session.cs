@@ -299,7 +299,7 @@ public sealed partial class ImapServerService
                             if (!string.IsNullOrEmpty(special)) attrs.Add(special);
                             await SendAsync($"* {command} ({string.Join(' ', attrs)}) \"/\" \"{EscapeQuoted(box.Name)}\"").ConfigureAwait(false);
                             if (returnOptions.StatusItems.Count > 0)
-                                await SendAsync("* STATUS " + ImapRfcExtensions.FormatStatusLine($"\"{EscapeQuoted(box.Name)}\"", box, returnOptions.StatusItems))
+                                await SendAsync(ImapRfcExtensions.FormatStatusLine(box.Name, box, returnOptions.StatusItems))
                                     .ConfigureAwait(false);
                         }
                         if (_shareAccess != null)
@@ -316,7 +316,7 @@ public sealed partial class ImapServerService
                     var (box, shownAs, _, _) = await ResolveMailboxForAclAsync(user!, nameToken, ct).ConfigureAwait(false);
                     if (box is null) { await SendAsync($"{tag} NO [NONEXISTENT] No such mailbox").ConfigureAwait(false); break; }
                     var items = ImapRfcExtensions.ParseStatusItems(itemsRaw);
-                    await SendAsync("* STATUS " + ImapRfcExtensions.FormatStatusLine($"\"{EscapeQuoted(shownAs)}\"", box, items)).ConfigureAwait(false);
+                    await SendAsync(ImapRfcExtensions.FormatStatusLine(shownAs, box, items)).ConfigureAwait(false);
                     await SendAsync($"{tag} OK STATUS completed").ConfigureAwait(false);
                     break;
                 }
