@@ -471,7 +471,7 @@ public static partial class WebmailEndpoints
             // Per-message display sandbox: no sender allow-list. Inline images arrive only after an
             // explicit click or Return-Path AEAD approval; external/tracking URLs stay inert.
             var effectiveBody = SenderTrustView.ToHtmlSnippet(
-                Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(string.Join("\n<!-- part -->\n\n", mime.BodyParts.Select(p => p.ToString() ?? string.Empty))).SafeHtml,
+                Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(string.Join("\n<!-- part -->\n\n", mime.BodyParts.Select(p => (p as TextPart)?.Text ?? string.Empty))).SafeHtml,
                 meta.FromAddress);
             bool senderTrusted = trusted.IsTrusted(p.Id, meta.FromAddress);
             // One-click trust arrives only after meta has been loaded for the authenticated principal and campaign scope.
