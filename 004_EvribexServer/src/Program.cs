@@ -260,6 +260,12 @@ public class Program
                         PermitLimit = 600, Window = TimeSpan.FromSeconds(10), QueueLimit = 0
                     });
             });
+            // Named policies of the transactional send routes: the same per-IP partition, loopback exempt.
+            foreach (var policyName in new[] { "transactional-send", "account-write" })
+                limiter.AddPolicy(policyName, httpContext => httpContext.Connection.RemoteIpAddress is not { } remote || IPAddress.IsLoopback(remote)
+                    ? System.Threading.RateLimiting.RateLimitPartition.GetNoLimiter("loopback")
+                    : System.Threading.RateLimiting.RateLimitPartition.GetFixedWindowLimiter($"{policyName}:{(remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote)}", _ =>
+                        new System.Threading.RateLimiting.FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1), QueueLimit = 0 }));
         });
 
         builder.Services.AddEvribexStorage(builder.Configuration);

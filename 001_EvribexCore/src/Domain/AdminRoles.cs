@@ -56,6 +56,7 @@ public static class AdminRoles
         AdminRole.User           => role == AdminRole.User || role == AdminRole.TenantAdmin || role == AdminRole.ServerAdmin,
         AdminRole.TenantAdmin    => role == AdminRole.TenantAdmin || role == AdminRole.ServerAdmin,
         AdminRole.ServerAdmin    => role == AdminRole.ServerAdmin,
+        AdminRole.ComplianceAuditor => HasAdminAreaAccess(role),
         _                        => false,
     };
 
