@@ -1,0 +1,163 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Evribex.Tests.Server;
+
+/// <summary>
+/// The admin API (/api/admin and the admin groups beside it) and the sending APIs, called over HTTP
+/// on the running program as the server administrator of <see cref="CliServerFixture"/> (HTTP Basic)
+/// and as a mailbox user it creates (session cookie).
+/// </summary>
+public sealed class AdminJobTests : IClassFixture<CliServerFixture>
+{
+    private readonly CliServerFixture _server;
+    private readonly HttpClient _admin;
+
+    public AdminJobTests(CliServerFixture server)
+    {
+        _server = server;
+        _admin = new HttpClient { BaseAddress = new Uri(server.BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
+        _admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
+    }
+
+    // One read route of each admin group Program.cs maps.
+    [Theory]
+    [InlineData("/api/admin/overview")]                  // domains, principals, aliases (admin core)
+    [InlineData("/api/admin/security-rules")]            // policy
+    [InlineData("/api/admin/delivery-queue")]            // queue
+    [InlineData("/api/admin/tls")]                       // TLS certificates
+    [InlineData("/api/admin/modules")]                   // server modules
+    [InlineData("/api/admin/protocol-log/settings")]     // protocol logs
+    [InlineData("/api/admin/pop3/settings")]             // POP3 admin
+    [InlineData("/api/admin/ops/snapshot")]              // operations
+    [InlineData("/api/admin/reports/postmaster")]        // observability and reports
+    [InlineData("/api/admin/cluster-dag/topology")]      // cluster / DAG
+    [InlineData("/api/admin/dns-failover")]              // DNS failover
+    [InlineData("/api/admin/backup-mx/domains")]         // backup MX
+    [InlineData("/api/admin/phishing-reports")]          // transport hardening and spam training
+    [InlineData("/api/admin/compliance/overview")]       // GDPR
+    [InlineData("/api/i18n/config")]                     // i18n
+    [InlineData("/api/admin/message-trace")]             // advanced diagnostics
+    [InlineData("/api/v1/config/areas")]                 // config as code
+    [InlineData("/api/admin/forms/overview")]            // forms (admin side)
+    [InlineData("/api/admin/signatures/policy")]         // central signatures
+    public async Task AdminGroup_ReadRoute_Answers200(string path)
+    {
+        using var response = await _admin.GetAsync(path);
+
+        Assert.True(response.StatusCode == HttpStatusCode.OK, path + " -> " + (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+    }
+
+    // Routes gated on a read-only minimum role refused every caller, a server admin included.
+    [Theory]
+    [InlineData("/api/domains")]
+    [InlineData("/admin/status")]
+    [InlineData("/api/admin/crypto/policy")]
+    public async Task ReadOnlyGatedRoute_AdmitsServerAdmin(string path)
+    {
+        using var response = await _admin.GetAsync(path);
+
+        Assert.True(response.StatusCode == HttpStatusCode.OK, path + " -> " + (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Admin_CreatesDomainMailboxAndAlias_AliasSignsIn()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("alias.test");
+        var principalId = await CreateMailboxAsync(tenantId, domainId, "dora@alias.test", "Dora-Passw0rd-5");
+
+        using var alias = await _admin.PostAsJsonAsync($"/api/admin/principals/{principalId}/aliases", new { address = "dorothea@alias.test" });
+        Assert.Equal(HttpStatusCode.OK, alias.StatusCode);
+
+        var detail = await _admin.GetFromJsonAsync<JsonElement>($"/api/admin/principals/{principalId}");
+        Assert.Contains(detail.GetProperty("addresses").EnumerateArray(), a => a.GetProperty("address").GetString() == "dorothea@alias.test");
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        using var login = await client.PostAsJsonAsync("/api/auth/login", new { email = "dorothea@alias.test", password = "Dora-Passw0rd-5" });
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+    }
+
+    [Fact]
+    public async Task Admin_PolicySecurityRule_IsStoredAndListed()
+    {
+        using var saved = await _admin.PostAsJsonAsync("/api/admin/security-rules",
+            new { name = "deny-doc-net", cidrNetwork = "198.51.100.0/24", action = "Deny", permissions = "None", priority = 5, comment = "test" });
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+
+        var rules = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/security-rules");
+        Assert.Contains(rules.EnumerateArray(), r => r.GetProperty("name").GetString() == "deny-doc-net" && r.GetProperty("action").GetString() == "Deny");
+    }
+
+    // The send route names the "transactional-send" rate-limit policy; without it registered the
+    // request threw before reaching the handler.
+    [Fact]
+    public async Task TransactionalSend_SignedInMailbox_IsAccepted()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("send.test");
+        await CreateMailboxAsync(tenantId, domainId, "sam@send.test", "Sam-Passw0rd-42");
+        var session = await LoginAsync("sam@send.test", "Sam-Passw0rd-42");
+
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/send")
+        {
+            Content = JsonContent.Create(new { from = "sam@send.test", to = new[] { "rita@example.net" }, subject = "Hello", text = "Hello Rita" }),
+        };
+        request.Headers.Add("Cookie", "evribex_session=" + session);
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        using var response = await client.SendAsync(request);
+
+        Assert.True((int)response.StatusCode is >= 200 and < 300, (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+
+        // The delivery view of the sending account lists the send.
+        using var view = new HttpRequestMessage(HttpMethod.Get, "/api/mail/delivery/sends");
+        view.Headers.Add("Cookie", "evribex_session=" + session);
+        using var sends = await client.SendAsync(view);
+        Assert.Equal(HttpStatusCode.OK, sends.StatusCode);
+        Assert.Equal(1, (await sends.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("total").GetInt32());
+    }
+
+    [Fact]
+    public async Task PublicApiV1_AdminMintedKey_AuthenticatesMe()
+    {
+        var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
+        var tenantId = tenants[0].GetProperty("id").GetString()!;
+        using var created = await _admin.PostAsJsonAsync("/api/admin/api-keys",
+            new { tenantId, senderAddress = "noreply@" + CliServerFixture.Domain, label = "integration", role = "User" });
+        Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        var token = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var me = await client.GetFromJsonAsync<JsonElement>("/api/v1/me");
+        Assert.Equal("integration", me.GetProperty("data").GetProperty("apiKeyName").GetString());
+    }
+
+    private async Task<(string DomainId, string TenantId)> CreateDomainAsync(string name)
+    {
+        var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
+        var tenantId = tenants[0].GetProperty("id").GetString()!;
+        using var response = await _admin.PostAsJsonAsync("/api/admin/domains", new { tenantId, name, postmasterAddress = "postmaster@" + name });
+        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+        var domain = await response.Content.ReadFromJsonAsync<JsonElement>();
+        return (domain.GetProperty("id").GetString()!, tenantId);
+    }
+
+    private async Task<string> CreateMailboxAsync(string tenantId, string domainId, string email, string password)
+    {
+        using var response = await _admin.PostAsJsonAsync("/api/admin/principals",
+            new { tenantId, domainId, email, displayName = email, initialPassword = password, role = "User" });
+        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+    }
+
+    private async Task<string> LoginAsync(string email, string password)
+    {
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        using var response = await client.PostAsJsonAsync("/api/auth/login", new { email, password });
+        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString()!;
+    }
+}
