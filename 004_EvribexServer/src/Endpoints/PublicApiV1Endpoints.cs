@@ -916,7 +916,7 @@ public static partial class PublicApiV1Endpoints
         // A blank If-Match becomes null and the write is unconditional. Otherwise the store
         // compares it with the stored ETag.
         var ifMatch = http.Request.Headers.IfMatch.FirstOrDefault();
-        var (conflict, stored) = await store.PutDavItemAsync(new DavResourceItem
+        var (succeeded, stored) = await store.PutDavItemAsync(new DavResourceItem
         {
             Id = existing?.Id ?? Guid.CreateVersion7(),
             CollectionId = book.Id,
@@ -930,9 +930,9 @@ public static partial class PublicApiV1Endpoints
             SecondaryText = string.Join(" · ", new[] { c.Emails.FirstOrDefault()?.Value, c.Organization, c.Phones.FirstOrDefault()?.Value }
                 .Where(s => !string.IsNullOrEmpty(s)).Select(s => s!))
         }, string.IsNullOrWhiteSpace(ifMatch) ? null : ifMatch, false, ct);
-        // A conflict or a missing stored item means the If-Match precondition failed, answered as
-        // 412.
-        if (conflict || stored is null) return PublicApiV1Auth.Error(412, "ETAG_MISMATCH", "The contact was changed in the meantime (If-Match).");
+        // A failed write or a missing stored item means the If-Match precondition failed, answered
+        // as 412.
+        if (!succeeded || stored is null) return PublicApiV1Auth.Error(412, "ETAG_MISMATCH", "The contact was changed in the meantime (If-Match).");
 
         // The change event is published only after a successful write.
         bus.Publish(new GroupwareChangedEvent(user.Id, DavCollectionKind.AddressBook, "default"));

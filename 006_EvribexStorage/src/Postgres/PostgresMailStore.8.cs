@@ -12,6 +12,13 @@ namespace Evribex.Storage.Postgres;
 
 public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionStore, IAsyncDisposable
 {
+    /// <summary>The store's DAV write path: the conditional upsert below, its conflict flag read as failure.</summary>
+    public async Task<(bool Succeeded, DavResourceItem? Current)> PutDavItemAsync(DavResourceItem item, string? expectedEtag = null, bool requireAbsent = false, CancellationToken cancellationToken = default)
+    {
+        var (conflict, updated) = await UpsertDavItemMetaAsync(item, requireAbsent, expectedEtag, cancellationToken).ConfigureAwait(false);
+        return (!conflict, updated);
+    }
+
     public async Task<(bool Conflict, DavResourceItem? Updated)> UpsertDavItemMetaAsync(DavResourceItem item, bool requireAbsent, string? expectedEtag, CancellationToken ct)
     {
         await using var connection = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);

@@ -9,6 +9,13 @@ namespace Evribex.Storage.SqlServer;
 
 public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetentionStore
 {
+    /// <summary>The store's DAV write path: the save below, whose first flag is true when a precondition failed.</summary>
+    async Task<(bool Succeeded, DavResourceItem? Current)> IMailStore.PutDavItemAsync(DavResourceItem item, string? expectedEtag, bool requireAbsent, CancellationToken cancellationToken)
+    {
+        var (preconditionFailed, saved) = await PutDavItemAsync(item, requireAbsent, expectedEtag, cancellationToken).ConfigureAwait(false);
+        return (!preconditionFailed, saved);
+    }
+
     /// <summary>
     /// Saves a DAV item inside one transaction. Preconditions: requireAbsent fails if a live row
     /// exists; an expected ETag of "*" needs a live row; any other ETag must match the live row's

@@ -14,6 +14,13 @@ namespace Evribex.Storage.Sqlite;
 /// </summary>
 public sealed partial class SqliteMailStore : IMailStore, ISmtpQueueRetentionStore
 {
+    /// <summary>The store's DAV write path: the conditional upsert below, its conflict flag read as failure.</summary>
+    public async Task<(bool Succeeded, DavResourceItem? Current)> PutDavItemAsync(DavResourceItem item, string? expectedEtag = null, bool requireAbsent = false, CancellationToken cancellationToken = default)
+    {
+        var (conflict, row) = await TryUpsertDavResourceAsync(item, requireAbsent, expectedEtag, cancellationToken).ConfigureAwait(false);
+        return (!conflict, row);
+    }
+
     /// <summary>
     /// Conditional upsert of one DAV item keyed by (collection, trimmed href). Returns (true, null)
     /// when a precondition fails, else (false, saved row) with a fresh ETag and sync sequence.

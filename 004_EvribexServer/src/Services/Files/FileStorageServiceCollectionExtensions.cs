@@ -29,6 +29,8 @@ public static class FileStorageServiceCollectionExtensions
         services.TryAddSingleton<FileStorageService>();
         services.TryAddSingleton<IFileStorageService>(sp => sp.GetRequiredService<FileStorageService>());
         services.AddHostedService(sp => sp.GetRequiredService<FileStorageService>());
+        // The per-principal request limit the file API and WebDAV share.
+        services.TryAddSingleton<Evribex.Server.Endpoints.FileRequestRateLimiter>();
         // Blob sweeps keep blobs that a file still references.
         services.TryAddSingleton<IBlobReferenceGuard, FileBlobReferenceGuard>();
         return services;
