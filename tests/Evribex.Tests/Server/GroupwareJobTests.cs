@@ -121,12 +121,12 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
 
         var response = await user.PostJsonAsync("/jmap", new
         {
-            @using = new[] { "urn:ietf:params:jmap:core" },
-            methodCalls = new object[] { new object[] { "Core/echo", new { hello = "jmap" }, "c0" } },
+            @using = new[] { "urn:ietf:params:jmap:core", "urn:ietf:params:jmap:calendars" },
+            methodCalls = new object[] { new object[] { "Calendar/get", new { accountId }, "c0" } },
         });
         var call = response.GetProperty("methodResponses")[0];
-        Assert.Equal("Core/echo", call[0].GetString());
-        Assert.Equal("jmap", call[1].GetProperty("hello").GetString());
+        Assert.Equal("Calendar/get", call[0].GetString());
+        Assert.True(call[1].GetProperty("list")[0].GetProperty("isDefault").GetBoolean());
     }
 
     [Fact]
