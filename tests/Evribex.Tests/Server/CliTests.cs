@@ -175,6 +175,8 @@ public sealed class CliServerFixture : IAsyncLifetime
 
     public CliServer Server { get; private set; } = null!;
     public string DataDirectory => Server.DataDirectory;
+    public string BaseUrl => Server.BaseUrl;
+    public string ServerLog => Server.Log;
 
     public async Task InitializeAsync()
     {
