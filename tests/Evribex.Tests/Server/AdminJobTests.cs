@@ -20,7 +20,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
     public AdminJobTests(CliServerFixture server)
     {
         _server = server;
-        _admin = new HttpClient { BaseAddress = new Uri(server.Server.BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
+        _admin = new HttpClient { BaseAddress = new Uri(server.BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
         _admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
             Convert.ToBase64String(Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
     }
@@ -76,7 +76,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
 
         var detail = await _admin.GetFromJsonAsync<JsonElement>($"/api/admin/principals/{principalId}");
         Assert.Contains(detail.GetProperty("addresses").EnumerateArray(), a => a.GetProperty("address").GetString() == "dorothea@alias.test");
-        using var client = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
         using var login = await client.PostAsJsonAsync("/api/auth/login", new { email = "dorothea@alias.test", password = "Dora-Passw0rd-5" });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
     }
@@ -106,7 +106,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
             Content = JsonContent.Create(new { from = "sam@send.test", to = new[] { "rita@example.net" }, subject = "Hello", text = "Hello Rita" }),
         };
         request.Headers.Add("Cookie", "evribex_session=" + session);
-        using var client = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
         using var response = await client.SendAsync(request);
 
         Assert.True((int)response.StatusCode is >= 200 and < 300, (int)response.StatusCode + " " + await response.Content.ReadAsStringAsync());
@@ -129,7 +129,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
         var token = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
 
-        using var client = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var me = await client.GetFromJsonAsync<JsonElement>("/api/v1/me");
         Assert.Equal("integration", me.GetProperty("data").GetProperty("apiKeyName").GetString());
@@ -155,7 +155,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
 
     private async Task<string> LoginAsync(string email, string password)
     {
-        using var client = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
         using var response = await client.PostAsJsonAsync("/api/auth/login", new { email, password });
         Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString()!;
