@@ -461,4 +461,31 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
         Assert.Equal(1, code);
         Assert.Contains("PST_NOT_A_PST", stderr);
     }
+
+    [Fact]
+    public async Task Cli_ExportVerify_ChecksTheServersSignedEvidencePackage()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
+        using var started = await http.PostAsync("/api/compliance/exports",
+            System.Net.Http.Json.JsonContent.Create(new { scope = "mailbox", account = CliServerFixture.AdminName }));
+        Assert.Equal(HttpStatusCode.Accepted, started.StatusCode);
+        var id = (await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<System.Text.Json.JsonElement>(started.Content)).GetProperty("id").GetString();
+        for (var i = 0; i < 60; i++)
+        {
+            var job = await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/" + id);
+            if (job.GetProperty("status").GetString() != "queued" && job.GetProperty("status").GetString() != "running") break;
+            await Task.Delay(500);
+        }
+        var package = Path.Combine(_server.DataDirectory, "evidence.zip");
+        await File.WriteAllBytesAsync(package, await http.GetByteArrayAsync("/api/compliance/exports/" + id + "/download"));
+        var key = (await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/public-key"))
+            .GetProperty("publicKeyBase64").GetString()!;
+
+        var (code, stdout, stderr) = await _server.RunCliAsync("export", "verify", package, "--public-key", key);
+
+        Assert.True(code == 0, stderr + stdout);
+        Assert.Contains("RESULT: VALID", stdout);
+    }
 }
