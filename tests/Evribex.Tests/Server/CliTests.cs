@@ -12,9 +12,8 @@ using Xunit;
 namespace Evribex.Tests.Server;
 
 /// <summary>
-/// The built server program run the way its operator runs it: its own process, HTTP and the mail
-/// listeners on free loopback ports, a data folder of its own. Settings are given on the command
-/// line, which outranks appsettings.json.
+/// The built server program run the way its operator runs it, in its own process from its build
+/// output. Settings are given on the command line, which outranks appsettings.json.
 /// </summary>
 internal static class ServerProgram
 {
