@@ -303,6 +303,7 @@ public static partial class EvribexCliRunner
         JsonObject BackupBody() => new JsonObject
         {
             ["passphrase"] = passphrase,
+            ["prune"] = opts.Prune,
             ["allowUnsigned"] = opts.AllowUnsigned
         };
 
