@@ -473,12 +473,14 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
             System.Net.Http.Json.JsonContent.Create(new { scope = "mailbox", account = CliServerFixture.AdminName }));
         Assert.Equal(HttpStatusCode.Accepted, started.StatusCode);
         var id = (await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<System.Text.Json.JsonElement>(started.Content)).GetProperty("id").GetString();
-        for (var i = 0; i < 60; i++)
+        string? status = null;
+        for (var i = 0; i < 120 && status is not ("completed" or "failed"); i++)
         {
+            if (i > 0) await Task.Delay(500);
             var job = await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/" + id);
-            if (job.GetProperty("status").GetString() != "queued" && job.GetProperty("status").GetString() != "running") break;
-            await Task.Delay(500);
+            status = job.GetProperty("status").GetString();
         }
+        Assert.Equal("completed", status);
         var package = Path.Combine(_server.DataDirectory, "evidence.zip");
         await File.WriteAllBytesAsync(package, await http.GetByteArrayAsync("/api/compliance/exports/" + id + "/download"));
         var key = (await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/public-key"))
