@@ -176,9 +176,11 @@ public class Program
          * incoming hub messages are capped at 64 KiB. */
         /* Handlers sign callers in through their session (HttpAuthHelper); the scheme answers
          * Results.Forbid() with 403 and a challenge with 401. */
-        builder.Services.AddAuthentication(SessionStatusAuthenticationHandler.SchemeName)
-            .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, SessionStatusAuthenticationHandler>(
-                SessionStatusAuthenticationHandler.SchemeName, null);
+        builder.Services.AddAuthenticationCore(auth =>
+        {
+            auth.DefaultScheme = SessionStatusAuthenticationHandler.SchemeName;
+            auth.AddScheme<SessionStatusAuthenticationHandler>(SessionStatusAuthenticationHandler.SchemeName, null);
+        });
         builder.Services.AddAuthorization();
 
         builder.Services.AddSignalR(hubOpts =>

@@ -11,8 +11,8 @@ namespace Evribex.Server.Auth;
 /// with 403.
 /// </summary>
 public sealed class SessionStatusAuthenticationHandler(
-    IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
-    : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
+    IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger)
+    : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, UrlEncoder.Default)
 {
     public const string SchemeName = "EvribexSession";
 
