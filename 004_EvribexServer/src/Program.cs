@@ -262,17 +262,12 @@ public class Program
                         PermitLimit = 600, Window = TimeSpan.FromSeconds(10), QueueLimit = 0
                     });
             });
-            // Named policies of the sending API routes (RequireRateLimiting): per IP and minute,
-            // loopback exempt like the global limiter.
-            foreach (var (policy, permitsPerMinute) in new[] { ("transactional-send", 600), ("account-write", 60) })
-                limiter.AddPolicy(policy, httpContext =>
-                    httpContext.Connection.RemoteIpAddress is not { } remote || IPAddress.IsLoopback(remote)
-                        ? System.Threading.RateLimiting.RateLimitPartition.GetNoLimiter("loopback")
-                        : System.Threading.RateLimiting.RateLimitPartition.GetFixedWindowLimiter($"{policy}:{remote}", _ =>
-                            new System.Threading.RateLimiting.FixedWindowRateLimiterOptions
-                            {
-                                PermitLimit = permitsPerMinute, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
-                            }));
+            // Named policies of the transactional send routes: the same per-IP partition, loopback exempt.
+            foreach (var policyName in new[] { "transactional-send", "account-write" })
+                limiter.AddPolicy(policyName, httpContext => httpContext.Connection.RemoteIpAddress is not { } remote || IPAddress.IsLoopback(remote)
+                    ? System.Threading.RateLimiting.RateLimitPartition.GetNoLimiter("loopback")
+                    : System.Threading.RateLimiting.RateLimitPartition.GetFixedWindowLimiter($"{policyName}:{(remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote)}", _ =>
+                        new System.Threading.RateLimiting.FixedWindowRateLimiterOptions { PermitLimit = 60, Window = TimeSpan.FromMinutes(1), QueueLimit = 0 }));
         });
 
         builder.Services.AddEvribexStorage(builder.Configuration);
