@@ -5,8 +5,12 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Crypto;
-using Microsoft.Data.Sqlite;
+using Evribex.Core.Domain;
+using Evribex.Storage;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Evribex.Tests.Server;
@@ -33,15 +37,11 @@ public sealed class ServerHostTests
             Assert.Equal(HttpStatusCode.OK, ready.StatusCode);
             Assert.Equal("ready", (await ready.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetString());
 
-            await a.SeedInitialAccountAsync("admin@localhost", AdminPassword);
-            var (session, tenantId) = await a.LoginAsync("admin@localhost", AdminPassword);
+            await a.SeedInitialAccountAsync(AdminEmail, AdminPassword);
+            var (session, tenantId) = await a.LoginAsync(AdminEmail, AdminPassword);
             var domain = await a.PostJsonAsync("/api/admin/domains", session,
                 new { tenantId, name = "example.test", postmasterAddress = "postmaster@example.test" });
             Assert.Equal(HttpStatusCode.OK, domain.StatusCode);
-            await a.MoveInitialAccountAsync("admin@localhost", AdminEmail,
-                (await domain.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!);
-
-            (session, _) = await a.LoginAsync(AdminEmail, AdminPassword);
             var created = await a.PostJsonAsync("/api/v1/config/backups", session,
                 new { label = "first", passphrase = BackupPassphrase });
             Assert.Equal(HttpStatusCode.OK, created.StatusCode);
@@ -214,47 +214,33 @@ public sealed class ServerHostTests
             return (json.GetProperty("sessionToken").GetString()!, json.GetProperty("user").GetProperty("tenantId").GetString()!);
         }
 
-        private SqliteConnection Open()
+        /// <summary>
+        /// The install's initial account, a server administrator with a password, written through
+        /// the program's own storage services into the server's data folder.
+        /// </summary>
+        public async Task SeedInitialAccountAsync(string name, string password)
         {
-            var connection = new SqliteConnection($"Data Source={Path.Combine(DataDirectory, "evribex.db")}");
-            connection.Open();
-            return connection;
-        }
-
-        /// <summary>The install's initial account: a tenant and a server administrator with a password.</summary>
-        public async Task SeedInitialAccountAsync(string address, string password)
-        {
-            await using var connection = Open();
-            await using var command = connection.CreateCommand();
-            command.CommandText = """
-                INSERT INTO tenants (id, slug, name, is_active, max_domains, max_principals, quota_bytes, default_lock_mode, default_retention_days, outbound_daily_limit, created_at_utc)
-                VALUES ($tenant, 'default', 'Default', 1, 0, 0, 0, 0, 0, 0, $now);
-                INSERT INTO principals (id, tenant_id, type, role, name, display_name, password_phc, is_active, quota_bytes, used_bytes, outbound_daily_limit, is_bulk_exempt, forward_keep_original, vacation_enabled, vacation_subject, vacation_body, list_mode, created_at_utc)
-                VALUES ($principal, $tenant, 0, 3, $address, 'Administrator', $phc, 1, 0, 0, 0, 0, 0, 0, '', '', 0, $now);
-                INSERT INTO principal_addresses (address, principal_id, tenant_id, is_primary, is_masked, description, is_enabled, created_at_utc)
-                VALUES ($address, $principal, $tenant, 1, 0, '', 1, $now);
-                """;
-            command.Parameters.AddWithValue("$tenant", Guid.NewGuid().ToString());
-            command.Parameters.AddWithValue("$principal", Guid.NewGuid().ToString());
-            command.Parameters.AddWithValue("$address", address);
-            command.Parameters.AddWithValue("$phc", PasswordHasher.Hash(password));
-            command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-            await command.ExecuteNonQueryAsync();
-        }
-
-        /// <summary>Puts the initial account under its address in a domain the admin API created.</summary>
-        public async Task MoveInitialAccountAsync(string from, string to, string domainId)
-        {
-            await using var connection = Open();
-            await using var command = connection.CreateCommand();
-            command.CommandText = """
-                UPDATE principals SET name = $to, domain_id = $domain WHERE name = $from;
-                UPDATE principal_addresses SET address = $to WHERE address = $from;
-                """;
-            command.Parameters.AddWithValue("$from", from);
-            command.Parameters.AddWithValue("$to", to);
-            command.Parameters.AddWithValue("$domain", domainId);
-            await command.ExecuteNonQueryAsync();
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Storage:Provider"] = "Sqlite",
+                ["Storage:DataDirectory"] = DataDirectory,
+            }).Build();
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddEvribexStorage(configuration);
+            await using var provider = services.BuildServiceProvider();
+            var store = provider.GetRequiredService<IMailStore>();
+            var tenant = new Tenant { Slug = "default", Name = "Default" };
+            await store.UpsertTenantAsync(tenant);
+            await store.UpsertPrincipalAsync(new Principal
+            {
+                TenantId = tenant.Id,
+                Name = name,
+                DisplayName = "Administrator",
+                Role = AdminRole.ServerAdmin,
+                PasswordPhc = PasswordHasher.Hash(password),
+            });
         }
 
         public async ValueTask DisposeAsync()
