@@ -630,9 +630,8 @@ public class Program
         builder.Services.AddSingleton<OutboundDlpService>();
         builder.Services.AddSingleton<IOutboundDlpEnforcer>(sp => sp.GetRequiredService<OutboundDlpService>());
 
-        /* File storage plane; the file API and WebDAV share one request limiter. */
+        /* File storage plane. */
         builder.Services.AddEvribexFileStorage();
-        builder.Services.AddSingleton<FileRequestRateLimiter>();
 
         /* WOPI host — online editing of files. */
         builder.Services.AddHttpClient("WopiDiscovery", c => c.Timeout = TimeSpan.FromSeconds(15));
