@@ -974,7 +974,7 @@ public class Program
                 var stores = ctx.RequestServices.GetRequiredService<IMailStore>();
                 var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(
                     ctx, webAuthn, stores, ctx.RequestAborted);
-                if (principal is null or { Role: not (AdminRole.SystemAdmin or AdminRole.DomainAdmin) })
+                if (principal is null or { Role: not (AdminRole.ServerAdmin or AdminRole.TenantAdmin) })
                 {
                     ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     return;

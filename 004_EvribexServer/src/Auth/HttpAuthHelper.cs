@@ -704,9 +704,9 @@ public static class HttpAuthHelper
             // Admin API keys bypass browser scope (property-wide automation). Do NOT require
             // X-Evribex-Scope here — that header is omitted on /api/v1/* calls and would
             // incorrectly force legacy-credential mode.
-            CredentialArea.Admin => principal.Role is AdminRole.ServiceDeskAgent or AdminRole.PropertyAdministrator or AdminRole.PropertyAdministratorWithoutReadOnly,
-            CredentialArea.AdminAutomation => principal.Role is AdminRole.ServiceDeskAgent or
-                AdminRole.PropertyAdministrator,
+            CredentialArea.Admin => principal.Role is AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ServerAdmin,
+            CredentialArea.AdminAutomation => principal.Role is AdminRole.ServerAdmin or
+                AdminRole.ServerAdmin,
             _ => false,
         });
         if (exactScope)

@@ -31,7 +31,7 @@ api.MapPost("/diagnostics/delivery-test", async (
     OutboundDeliveryDiagnosticsService diagnostics,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     // A blank target is rejected before the service validation, which receives the server-admin
@@ -65,7 +65,7 @@ api.MapGet("/spamguard/settings", async (
     SpamGuardSettingsService spamGuard,
     CancellationToken ct) =>
 {
-    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     return fail ?? Results.Ok(spamGuard.GetSnapshot());
 });
 
@@ -122,7 +122,7 @@ api.MapPost("/spamguard/analyze", async (
     SpamGuardSettingsService spamGuard,
     CancellationToken ct) =>
 {
-    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     var result = await spamGuard.AnalyzeSampleAsync(req, ct);
@@ -243,7 +243,7 @@ api.MapGet("/message-trace", async (
     MessageTraceService traceService,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     // Server admins can view global log, tenant admins only view their own tenant's traces
@@ -266,7 +266,7 @@ api.MapGet("/message-trace/export.csv", async (
     MessageTraceService traceService,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     var effectiveTenantId = caller!.Role == AdminRole.ServerAdmin ? tenantId : caller.TenantId;
@@ -288,7 +288,7 @@ api.MapGet("/message-trace/{id:guid}/logs", async (
     ActiveSpamDefenseRuntimeService activeDefense,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     var effectiveTenantId = caller!.Role == AdminRole.ServerAdmin ? (Guid?)null : caller.TenantId;
@@ -472,7 +472,7 @@ api.MapGet("/tracking-center/quarantine", async (
     MessageTraceService traceService,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null) return fail;
 
     var effectiveTenantId = caller!.Role == AdminRole.ServerAdmin ? (Guid?)null : caller.TenantId;
@@ -602,7 +602,7 @@ api.MapGet("/tracking-center/quarantine/preview", async (
     ActiveSpamDefenseRuntimeService activeDefense,
     CancellationToken ct) =>
 {
-    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null || adminUser is null) return fail;
 
     var src = (source ?? string.Empty).Trim().ToLowerInvariant();
@@ -715,7 +715,7 @@ api.MapPost("/tracking-center/quarantine/action", async (
     SecurityAuditLogService audit,
     CancellationToken ct) =>
 {
-    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null || adminUser is null) return fail;
 
     var src = (req.Source ?? string.Empty).Trim().ToLowerInvariant();
@@ -911,7 +911,7 @@ api.MapPost("/tracking-center/quarantine/action", async (
 
 api.MapGet("/transport-rules", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, TransportRulesSettingsService transportRules, CancellationToken ct) =>
 {
-    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (_, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     return fail ?? Results.Ok(transportRules.GetSnapshot());
 });
 
@@ -975,7 +975,7 @@ api.MapGet("/api-keys", async (
 Evribex.Server.Services.TransactionalSendPolicyService txPolicy,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null || caller is null) return fail;
 
     // A tenant admin's tenantId query parameter is ignored and replaced by their own tenant.
@@ -1025,7 +1025,7 @@ api.MapDelete("/api-keys/{id:guid}", async (
 Evribex.Server.Services.TransactionalSendPolicyService txPolicy,
     CancellationToken ct) =>
 {
-    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (adminUser, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null || adminUser is null) return fail;
 
     var existing = await store.GetPrincipalByIdAsync(id, ct);
@@ -1089,7 +1089,7 @@ api.MapGet("/integrations/overview", async (
     TransportRulesSettingsService transportRules,
     CancellationToken ct) =>
 {
-    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.Admin, ct);
+    var (caller, fail) = await RequireRoleAsync(http, auth, store, AdminRole.ServerAdmin, ct);
     if (fail is not null || caller is null) return fail;
 
     // The base URL mirrors the scheme and host of the incoming request as ASP.NET Core sees them,

@@ -22,7 +22,7 @@ public static partial class AdminEndpoints
     {
         // DomainAdmin suffices to read licence state; every licence-changing endpoint below
         // requires GlobalAdmin.
-        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -66,7 +66,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> SetBusinessDemoAsync(LicenseBusinessDemoDto req, HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -78,7 +78,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> RequestLicenseTrialAsync(LicenseTrialRequestDto req, HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -112,7 +112,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> GetLicenseQuoteAsync(string email, int? mailboxes, HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -133,7 +133,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> StartLicenseOrderAsync(StartLicenseOrderAdminDto req, HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -156,7 +156,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> ActivateLicenseTokenAsync(ActivateLicenseTokenDto req, HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -170,7 +170,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> SyncLicenseAsync(HttpContext http, IMailStore store, ClusterLicenseService licenseSvc, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -182,13 +182,13 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> ListTenantsAsync(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         return denied ?? Results.Ok(await store.ListTenantsAsync(ct));
     }
 
     internal static async Task<IResult> UpsertTenantAsync(Tenant tenant, HttpContext http, IMailStore store, HotPathCache hotCache, IClusterCoordinator cluster, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+        var (_, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -242,7 +242,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> UpdateMtaStsSettingsAsync(Guid id, UpdateMtaStsSettingsDto req, HttpContext http, IMailStore store, HotPathCache hotCache, IClusterCoordinator cluster, MtaStsPolicyService stsPolicy, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (denied is not null)
         {
             return denied;
@@ -322,7 +322,7 @@ public static partial class AdminEndpoints
 
     internal static async Task<IResult> DeleteDomainAsync(Guid id, HttpContext http, IMailStore store, HotPathCache hotCache, IClusterCoordinator cluster, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (adminUser, denied) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (denied is not null)
         {
             return denied;

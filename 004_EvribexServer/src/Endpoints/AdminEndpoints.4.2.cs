@@ -15,7 +15,7 @@ public static partial class AdminEndpoints
     internal static async Task<IResult> RenameDomain(Guid id, RenameDomainDto req, HttpContext http, IMailStore store,
         DomainRenameService renamer, HotPathCache hotCache, IClusterCoordinator cluster, IMailEventBus eventBus, WebAuthnAndStepUpService auth, CancellationToken ct)
     {
-        var (adminUser, deny) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (adminUser, deny) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (deny is not null) return deny;
         var domain = await store.GetDomainByIdAsync(id, ct);
         if (domain is null) return Results.NotFound();
@@ -55,7 +55,7 @@ public static partial class AdminEndpoints
     internal static async Task<IResult> ListPrincipals(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
         Guid? domainId, CancellationToken ct)
     {
-        var (admin, deny) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (admin, deny) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (deny is not null) return deny;
         // Server admins pass a null tenant and see every tenant; any other admin is limited to
         // their own tenant, and the optional domainId narrows the list further.
@@ -89,7 +89,7 @@ public static partial class AdminEndpoints
     internal static async Task<IResult> GetGeoIpLookup(string ips, HttpContext http, IMailStore store,
         WebAuthnAndStepUpService auth, GeoIpService geo, CancellationToken ct)
     {
-        var (_, deny) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (_, deny) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (deny is not null) return deny;
 
         var result = new Dictionary<string, GeoIpCountryDto>();

@@ -41,7 +41,7 @@ public static partial class AdminEndpoints
         {
             // adminUser is dereferenced below without a null check, so this handler relies on a
             // user being returned whenever authErr is null.
-            var (adminUser, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Readonly, ct);
+            var (adminUser, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (authErr is not null) return authErr;
 
             // Tenant-scoped admins must only see their own tenant's counts and audit trail.
@@ -121,7 +121,7 @@ public static partial class AdminEndpoints
 
         app.MapGet("/admin/network/overview-status", async (HttpContext http, IMailStore store, ServerNetworkDiagnosticsService networkSvc, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Readonly, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (authErr is not null) return authErr;
 
             // no-store keeps browsers and proxies from serving a stale network snapshot.
@@ -132,7 +132,7 @@ public static partial class AdminEndpoints
 
         app.MapGet("/admin/network/dns-resolvers", async (HttpContext http, IMailStore store, ServerNetworkDiagnosticsService networkSvc, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Readonly, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (authErr is not null) return authErr;
 
             http.Response.Headers.CacheControl = "no-store, no-cache, must-revalidate";
@@ -145,7 +145,7 @@ public static partial class AdminEndpoints
             ServerNetworkDiagnosticsService networkSvc, WebAuthnAndStepUpService auth,
             SecurityAuditLogService audit, CancellationToken ct) =>
         {
-            var (adminUser, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (adminUser, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             var (ok, error, settings) = await networkSvc.UpdateDnsServersAsync(req.DnsServers, ct);
@@ -168,7 +168,7 @@ public static partial class AdminEndpoints
             ServerNetworkDiagnosticsService networkSvc, WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             var (ok, error, normalizedHostName) = await networkSvc.UpdateServerHostNameAsync(req.ServerHostName, ct);
@@ -183,7 +183,7 @@ public static partial class AdminEndpoints
             HttpContext http, IMailStore store,
             S3BucketGuardService guard, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
             // Before any check has run, this placeholder is returned with DateTimeOffset.MinValue
             // as its timestamp, which marks the result as never run.
@@ -195,7 +195,7 @@ public static partial class AdminEndpoints
             HttpContext http, IMailStore store,
             S3BucketGuardService guard, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
             // Returns this run's result directly instead of reading LastResult.
             var result = await guard.CheckAsync(ensureBucket: true, ct);
@@ -204,7 +204,7 @@ public static partial class AdminEndpoints
 
         app.MapGet("/admin/network/cluster-nodes", async (HttpContext http, IMailStore store, ClusterNodeHeloService nodeHelo, IClusterCoordinator cluster, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Readonly, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (authErr is not null) return authErr;
 
             var isActive = cluster.IsClusterActive;
@@ -222,7 +222,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             var (ok, error) = await nodeHelo.UpdateNodeHeloAsync(nodeId, req.HeloHostName, ct);
@@ -239,7 +239,7 @@ public static partial class AdminEndpoints
             CancellationToken ct) =>
         {
             // Although this is a POST, the Readonly role is enough to run it.
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Readonly, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (authErr is not null) return authErr;
 
             var diagnostics = await networkSvc.RunDiagnosticsAsync(ct);
@@ -254,7 +254,7 @@ public static partial class AdminEndpoints
             bool? force,
             CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             // A missing force query parameter is treated as false.
@@ -269,7 +269,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             var result = await updateSvc.TriggerSelfUpdateAsync(ct);
@@ -288,7 +288,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             var status = await updateSvc.UpdateAutoUpdateSettingsAsync(req.AutoUpdateEnabled, req.ScheduleMode, req.MaintenanceHourLocal, ct);
@@ -297,7 +297,7 @@ public static partial class AdminEndpoints
 
         app.MapGet("/admin/cluster/nodes", async (HttpContext http, IMailStore store, IClusterCoordinator cluster, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.Global, ct);
+            var (_, authErr) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (authErr is not null) return authErr;
 
             // activePeerCount here is the number of listed nodes, not cluster.ActivePeerCount as

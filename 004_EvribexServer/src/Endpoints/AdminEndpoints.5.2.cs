@@ -47,7 +47,7 @@ public static partial class AdminEndpoints
             if (u is null || u.DeletedAtUtc is not null) return Results.NotFound();
             // The principal is loaded before the tenant check, so an id in another tenant answers
             // 403 rather than 404, while an unknown or soft-deleted id answers 404 to any admin.
-            if (adminUser.Role != AdminRole.SuperAdmin && u.TenantId != adminUser.TenantId)
+            if (adminUser.Role != AdminRole.ServerAdmin && u.TenantId != adminUser.TenantId)
                 return Results.Forbid();
 
             var addresses = await store.ListAddressesAsync(u.Id, ct);
@@ -146,7 +146,7 @@ public static partial class AdminEndpoints
             if (d is null) return Results.NotFound();
             // Same tenant rule as the user overview: a domain outside the caller's tenant is 403
             // unless the caller is SuperAdmin.
-            if (adminUser.Role != AdminRole.SuperAdmin && d.TenantId != adminUser.TenantId)
+            if (adminUser.Role != AdminRole.ServerAdmin && d.TenantId != adminUser.TenantId)
                 return Results.Forbid();
 
             var dn = d.Name.ToLowerInvariant();

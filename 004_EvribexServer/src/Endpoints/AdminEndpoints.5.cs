@@ -28,7 +28,7 @@ app.MapPost("/api/admin/tls/cert/delete", async (
         WebAuthnAndStepUpService auth,
         CancellationToken ct) =>
     {
-        var (adminUser, failure) = await RequireAdminAsync(http, auth, store, AdminRole.PlatformSuperAdmin, ct);
+        var (adminUser, failure) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (failure is not null) return failure;
         // Trailing dots are stripped, so "Mail.Example.com." and "mail.example.com" name the same
         // certificate.
@@ -82,7 +82,7 @@ app.MapPost("/api/admin/tls/cert/delete", async (
     });
 app.MapGet("/api/domains", async (HttpContext http, IMailStore store, ServerNetworkDiagnosticsService networkSvc, DynamicSniCertificateSelector sniSelector, HotPathCache hotCache, MtaStsPolicyService stsPolicy, WebAuthnAndStepUpService auth, CancellationToken ct) =>
     {
-        var (user, failure) = await RequireAdminAsync(http, auth, store, AdminRole.ReadOnlyFleetView, ct);
+        var (user, failure) = await RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
         if (failure is not null) return failure;
 
         var serverHost = networkSvc.CurrentServerHostName;
@@ -97,7 +97,7 @@ app.MapGet("/api/domains", async (HttpContext http, IMailStore store, ServerNetw
 
         // A platform super admin passes a null tenant and sees every domain. Other roles see only
         // their own tenant's domains.
-        Guid? tenant = user.Role == AdminRole.PlatformSuperAdmin ? null : user.TenantId;
+        Guid? tenant = user.Role == AdminRole.ServerAdmin ? null : user.TenantId;
         var domains = await store.ListDomainsAsync(tenant, ct);
         // Primary domains that carry DKIM material but lack an RSA or an Ed25519 key get the
         // missing keys minted and persisted here.

@@ -24,7 +24,7 @@ public static partial class AdminEndpoints
     /// <remarks>
     /// ## Ablauf
     /// 1. **Autorisierung** – Es wird geprüft, ob die aufrufende Sitzung Administrator-Rechte hat
-    ///    (<see cref="AdminRole.Admin"/>) und das Zielkonto bearbeiten darf. Für Nicht-Server-Admins
+    ///    (<see cref="AdminRole.ServerAdmin"/>) und das Zielkonto bearbeiten darf. Für Nicht-Server-Admins
     ///    muss die Adresse im eigenen Tenant liegen.
     /// 2. **Validierung** – Die gewünschte Adresse wird normalisiert (Trim, Kleinschreibung) und auf
     ///    gültiges Format geprüft. Adressen mit Alias-Domainnamen werden abgelehnt, ebenso Adressen,
@@ -59,7 +59,7 @@ public static partial class AdminEndpoints
         SetPrimaryAddressAdminDto req,
         CancellationToken ct)
     {
-        var (principal, denied) = await RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+        var (principal, denied) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (denied is not null) return denied;
 
         var target = await store.GetPrincipalByIdAsync(id, ct);

@@ -27,7 +27,7 @@ public static partial class AdminEndpoints
         HotPathCache hotCache, IClusterCoordinator cluster,
         CancellationToken ct)
     {
-        var (actor, guard) = await RequireAdminAsync(http, auth, store, AdminRole.ProviderAdmin, ct);
+        var (actor, guard) = await RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (guard is not null) return guard;
 
         var email = (req.Email ?? string.Empty).Trim().ToLowerInvariant();
@@ -92,7 +92,7 @@ public static partial class AdminEndpoints
         }
 
         // License guard: newly granting a business role requires business features.
-        if ((req.Role == AdminRole.ProviderAdmin || req.Role == AdminRole.ComplianceAuditor)
+        if ((req.Role == AdminRole.ServerAdmin || req.Role == AdminRole.ComplianceAuditor)
             && target?.Role != req.Role
             && !await http.RequestServices.GetRequiredService<LicenseFeatureGate>().BusinessFeaturesAvailableAsync(ct))
         {

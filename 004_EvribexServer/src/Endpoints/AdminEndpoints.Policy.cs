@@ -23,7 +23,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
 
             var target = await store.GetPrincipalByIdAsync(id, ct);
@@ -147,7 +147,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
 
             // A missing day count defaults to 14, and values are clamped to 1..90. For example,
@@ -207,7 +207,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
 
             // A null scope key becomes an empty string, which then goes through the same

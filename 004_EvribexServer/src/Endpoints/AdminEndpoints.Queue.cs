@@ -16,7 +16,7 @@ public static partial class AdminEndpoints
             WebAuthnAndStepUpService auth,
             CancellationToken ct) =>
         {
-            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
 
             // At most 200 jobs are fetched. The tenant filter runs after that limit, so a

@@ -49,7 +49,7 @@ public static partial class AdminEndpoints
             AdminTlsAndDnsAdvisorService advisor,
             CancellationToken ct) =>
         {
-            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
 
             // A null scope lets the advisor see every tenant. Any other role is limited to its own
@@ -67,7 +67,7 @@ public static partial class AdminEndpoints
         // server hostname can be either.
         group.MapGet("/tls/webmail-hostnames", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, WebmailHostnameRegistry webmailHosts, CancellationToken ct) =>
         {
-            var (_, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (_, guardResult) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardResult is not null) return guardResult;
             return Results.Ok(new { hosts = webmailHosts.GetAll() });
         })

@@ -22,7 +22,7 @@ public static partial class AdminEndpoints
     {
         // Callers without the domain-admin role are stopped here. Everything below relies on who
         // being non-null once deny is null.
-        var (who, deny) = await RequireAdminAsync(http, auth, store, AdminRole.Domain, ct);
+        var (who, deny) = await RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         if (deny is not null) return deny;
 
         MailDomain? existing = null;
@@ -201,11 +201,11 @@ public static partial class AdminEndpoints
         // 26,214,400 bytes and QuotaGb 0 gives 1,073,741,824 bytes.
         var domainEntity = (existing ?? new MailDomain
         {
-            TenantId = who!.Role == AdminRole.Server ? req.TenantId : who.TenantId,
+            TenantId = who!.Role == AdminRole.ServerAdmin ? req.TenantId : who.TenantId,
             Name = normalizedDomain
         }) with
         {
-            TenantId = who!.Role == AdminRole.Server ? req.TenantId : who.TenantId,
+            TenantId = who!.Role == AdminRole.ServerAdmin ? req.TenantId : who.TenantId,
             Name = normalizedDomain,
             IsActive = req.IsActive ?? existing?.IsActive ?? true,
             PrimaryDomainId = req.PrimaryDomainId == existing?.Id ? null : req.PrimaryDomainId,

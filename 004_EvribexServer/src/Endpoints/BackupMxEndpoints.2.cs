@@ -27,7 +27,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains", async (Guid? tenantId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDrainWorker drainWorker, BackupMxGraphSyncService graphSync, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             // RequireAdminAsync returns either an admin or a deny result. deny is non-null
             // whenever admin is null, which the null-forgiving operator relies on.
             if (admin == null) return deny!;
@@ -71,7 +71,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/discover-mx", async (BackupMxDiscoverRequest req, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, IDnsAuthResolver dnsResolver, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             // The host is normalised before validation so that case and stray characters do not
@@ -133,7 +133,7 @@ public static partial class BackupMxEndpoints
             BackupMxContinuityService continuitySvc, BackupMxTargetValidator targetValidator, BackupMxDrainWorker drainWorker,
             ServerSecretKeyring keyring, ServerNetworkDiagnosticsService networkSvc, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             await backupStore.InitializeAsync(ct);
@@ -400,7 +400,7 @@ public static partial class BackupMxEndpoints
 
         g.MapDelete("/domains/{domainId:guid}", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDirectoryCache directoryCache, BackupMxSpoolCrypto spoolCrypto, BackupMxGraphSyncService graphSync, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -425,7 +425,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/verify-dns", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, IDnsAuthResolver dnsResolver, BackupMxDirectoryCache directoryCache, BackupMxContinuityService continuitySvc, BackupMxDrainWorker drainWorker, ServerNetworkDiagnosticsService networkSvc, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -518,7 +518,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/sync-graph", async (Guid domainId, bool? forceFullSync, bool? forceShrink, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxGraphSyncService graphSync, BackupMxDrainWorker drainWorker, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -573,7 +573,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains/{domainId:guid}/recipients", async (Guid domainId, string? source, string? q, bool? vipOnly, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -631,7 +631,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/recipients", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDirectoryCache directoryCache, BackupMxGraphSyncService graphSync, BackupMxContinuityService continuitySvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -714,7 +714,7 @@ public static partial class BackupMxEndpoints
 
         g.MapDelete("/domains/{domainId:guid}/recipients", async (Guid domainId, string? address, string? email, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDirectoryCache directoryCache, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -764,7 +764,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains/{domainId:guid}/stats", async (Guid domainId, int? hours, string? queueStatus, int? queueLimit, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDirectoryCache directoryCache, BackupMxDrainWorker drainWorker, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -797,7 +797,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/drain-now", async (Guid domainId, Guid? queueId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDrainWorker drainWorker, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -828,7 +828,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/self-test", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, Services.BackupMx.BackupMxEopTransport transport, BackupMxGatewayService gatewayService, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -892,7 +892,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains/{domainId:guid}/nis2-report", async (Guid domainId, string? format, string? lang, bool? inline, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxDirectoryCache directoryCache, BackupMxGatewayService gatewayService, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -931,7 +931,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains/{domainId:guid}/powershell-setup", async (Guid domainId, string? format, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, Services.BackupMx.BackupMxEopTransport transport, BackupMxGatewayService gatewayService, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -962,7 +962,7 @@ public static partial class BackupMxEndpoints
 
         g.MapGet("/domains/{domainId:guid}/continuity", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxContinuityService continuitySvc, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -975,7 +975,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/continuity/emergency", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxContinuityService continuitySvc, ServerNetworkDiagnosticsService networkSvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -1000,7 +1000,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/continuity/sync-outbox", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxContinuityService continuitySvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -1023,7 +1023,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/continuity/purge-shadow", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxContinuityService continuitySvc, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);
@@ -1041,7 +1041,7 @@ public static partial class BackupMxEndpoints
 
         g.MapPost("/domains/{domainId:guid}/continuity/emergency-password", async (Guid domainId, HttpContext http, IMailStore mailStore, IBackupMxStore backupStore, WebAuthnAndStepUpService auth, BackupMxContinuityService continuitySvc, IMailEventBus eventBus, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.ServerAdmin, ct);
             if (admin == null) return deny!;
 
             var domain = await backupStore.GetDomainByIdAsync(domainId, ct);

@@ -250,7 +250,7 @@ public static class BookingEndpoints
 
         group.MapGet("/settings", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             // When the caller lacks the role, RequireAdminAsync's refusal result is returned
             // unchanged.
             if (admin is null || denied is not null) return denied!;
@@ -267,14 +267,14 @@ public static class BookingEndpoints
             foreach (var (key, over) in cfg.Accounts)
                 if (await InTenantAsync(admin, "account", key, store, ct)) accounts[key] = over;
             return Results.Ok(new { global = cfg.Global, domains, accounts,
-                global_admin = admin.Role == AdminRole.PostmasterRoot, locationKinds = BookingPolicy.AllLocationKinds,
+                global_admin = admin.Role == AdminRole.ServerAdmin, locationKinds = BookingPolicy.AllLocationKinds,
                 holidayRegions = BookingHolidays.Regions });
         });
 
         group.MapPut("/settings/global", async (BookingPolicy req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.PostmasterRoot, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (admin is null || denied is not null) return denied!;
             // An empty default time zone is accepted. Only a non-empty unknown zone is rejected.
             if (req.DefaultTimeZone.Length > 0 && BookingSettingsService.CleanZone(req.DefaultTimeZone) is null)
@@ -286,7 +286,7 @@ public static class BookingEndpoints
         group.MapPut("/settings/{scope}/{key}", async (string scope, string key, BookingPolicyOverride req,
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (admin is null || denied is not null) return denied!;
             var sc = scope.ToLowerInvariant();
             // The key is trimmed and lowercased so the same domain or mailbox always maps to one
@@ -311,7 +311,7 @@ public static class BookingEndpoints
         group.MapDelete("/settings/{scope}/{key}", async (string scope, string key, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (admin is null || denied is not null) return denied!;
             var sc = scope.ToLowerInvariant();
             var k = Uri.UnescapeDataString(key).Trim().ToLowerInvariant();
@@ -329,7 +329,7 @@ public static class BookingEndpoints
         group.MapGet("/effective", async (string scope, string key, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (admin is null || denied is not null) return denied!;
             // A missing key becomes empty, and any scope other than "domain" is treated as a
             // mailbox.
@@ -343,7 +343,7 @@ public static class BookingEndpoints
         group.MapGet("/pages", async (HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, BookingService booking, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (admin is null || denied is not null) return denied!;
             var now = DateTimeOffset.UtcNow;
             // Bookings are read once. Each page then scans them twice, so the cost grows with
@@ -357,7 +357,7 @@ public static class BookingEndpoints
                 // Profiles whose principal no longer exists are left out.
                 if (person is null) continue;
                 // Non-root admins see only pages of principals in their own tenant.
-                if (admin.Role != AdminRole.PostmasterRoot && person.TenantId != admin.TenantId) continue;
+                if (admin.Role != AdminRole.ServerAdmin && person.TenantId != admin.TenantId) continue;
                 pages.Add(new
                 {
                     email = person.Name, displayName = p.DisplayName, slug = p.Slug, enabled = p.Enabled,
@@ -378,7 +378,7 @@ public static class BookingEndpoints
     {
         // PostmasterRoot may act on any key, even one matching no domain or mailbox. For everyone
         // else, an unknown domain or mailbox is never in tenant.
-        if (admin.Role == AdminRole.PostmasterRoot) return true;
+        if (admin.Role == AdminRole.ServerAdmin) return true;
         if (scope == "domain")
         {
             var d = await store.GetDomainByNameAsync(key, ct);

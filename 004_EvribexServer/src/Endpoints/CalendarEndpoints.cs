@@ -319,7 +319,7 @@ public static class CalendarEndpoints
 
         app.MapGet("/api/admin/shared-calendars", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             // A server admin passes a null tenant and sees every tenant. Other admins see only
             // their own tenant.
@@ -347,7 +347,7 @@ public static class CalendarEndpoints
 
         app.MapPost("/api/admin/shared-calendars", async (AdminSharedCalendarDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             if (string.IsNullOrWhiteSpace(req.Name)) { return Results.BadRequest(new { error = "MISSING_NAME", message = "Bitte einen Namen angeben." }); }
             // Shared calendars are always created in the acting admin's own domain and tenant.
@@ -374,7 +374,7 @@ public static class CalendarEndpoints
 
         app.MapDelete("/api/admin/shared-calendars/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             var p = await store.GetPrincipalByIdAsync(id, ct);
             if (p is null || p.Type != PrincipalType.CalendarResource) { return Results.NotFound(); }
@@ -390,7 +390,7 @@ public static class CalendarEndpoints
 
         app.MapPut("/api/admin/shared-calendars/{id:guid}/access", async (Guid id, AdminCalendarAccessDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             var p = await store.GetPrincipalByIdAsync(id, ct);
             if (p is null || p.Type != PrincipalType.CalendarResource) { return Results.NotFound(); }

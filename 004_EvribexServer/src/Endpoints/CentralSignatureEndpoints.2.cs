@@ -44,7 +44,7 @@ public static class CentralSignatureEndpoints
             return Results.Ok(new
             {
                 policy,
-                isSuperAdmin     = adminUser.Role == AdminRole.SuperAdmin,
+                isSuperAdmin     = adminUser.Role == AdminRole.ServerAdmin,
                 counts = new
                 {
                     teamCount        = rules.Count,
@@ -64,7 +64,7 @@ public static class CentralSignatureEndpoints
             CancellationToken ct) =>
         {
             var (adminUser, err) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, AdminRole.SuperAdmin, ct);
+                http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || adminUser is null) return err!;
 
             var saved = await svc.UpdatePolicyAsync(req, ct);
@@ -81,7 +81,7 @@ public static class CentralSignatureEndpoints
             if (err is not null || adminUser is null) return err!;
 
             var rules = await FilterRulesForAdminAsync(adminUser, svc.ListRules(), store, ct);
-            return Results.Ok(new { rules, isSuperAdmin = adminUser.Role == AdminRole.SuperAdmin });
+            return Results.Ok(new { rules, isSuperAdmin = adminUser.Role == AdminRole.ServerAdmin });
         });
 
         admin.MapPost("/rules", async (SignatureRuleUpsertDto req,
@@ -193,7 +193,7 @@ public static class CentralSignatureEndpoints
                 c.UpdatedUtc,
                 status = ComputeCampaignStatus(c, now),
             });
-            return Results.Ok(new { campaigns=result, isSuperAdmin=adminUser.Role == AdminRole.SuperAdmin });
+            return Results.Ok(new { campaigns=result, isSuperAdmin=adminUser.Role == AdminRole.ServerAdmin });
         });
 
         admin.MapPost("/campaigns", async (SignatureCampaignUpsertDto req,
@@ -384,7 +384,7 @@ public static class CentralSignatureEndpoints
             var sampleEmail = string.IsNullOrWhiteSpace(req.SampleSenderEmail)
                 ? adminUser.Name
                 : req.SampleSenderEmail.Trim().ToLowerInvariant();
-            if (adminUser.Role != AdminRole.SuperAdmin)
+            if (adminUser.Role != AdminRole.ServerAdmin)
             {
                 var p = await store.GetPrincipalByAddressAsync(sampleEmail, ct);
                 if (p is not null && p.TenantId != adminUser.TenantId)
@@ -459,7 +459,7 @@ public static class CentralSignatureEndpoints
         IMailStore store,
         CancellationToken ct)
     {
-        if (admin.Role == AdminRole.SuperAdmin) return true;
+        if (admin.Role == AdminRole.ServerAdmin) return true;
         var sender = await store.GetPrincipalByAddressAsync(email, ct);
         if (sender is not null) return sender.TenantId == admin.TenantId;
         var at = email.LastIndexOf('@');
@@ -478,7 +478,7 @@ public static class CentralSignatureEndpoints
         IMailStore store,
         CancellationToken ct)
     {
-        if (admin.Role == AdminRole.SuperAdmin) return true;
+        if (admin.Role == AdminRole.ServerAdmin) return true;
 
         var value = (scopeValue ?? string.Empty).Trim();
         switch (scopeType)
@@ -516,7 +516,7 @@ public static class CentralSignatureEndpoints
         IMailStore store,
         CancellationToken ct)
     {
-        if (admin.Role == AdminRole.SuperAdmin) return rules;
+        if (admin.Role == AdminRole.ServerAdmin) return rules;
         var visible = new List<SignatureRule>(rules.Count);
         foreach (var r in rules)
         {
@@ -534,7 +534,7 @@ public static class CentralSignatureEndpoints
         IMailStore store,
         CancellationToken ct)
     {
-        if (admin.Role == AdminRole.SuperAdmin) return campaigns;
+        if (admin.Role == AdminRole.ServerAdmin) return campaigns;
         var visible = new List<SignatureCampaign>(campaigns.Count);
         foreach (var c in campaigns)
         {

@@ -28,7 +28,7 @@ public static partial class CliManagementEndpoints
         WebAuthnAndStepUpService auth,
         CancellationToken ct)
     {
-        var (caller, errorResult) = await RequireCallerAsync(http, auth, store, AdminRole.Operator, ct);
+        var (caller, errorResult) = await RequireCallerAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         if (errorResult is not null || caller is null) return errorResult!;
 
         var canonical = CanonicalType(type, out var parsed);
@@ -117,7 +117,7 @@ public static partial class CliManagementEndpoints
         ServerNetworkDiagnosticsService netSvc,
         CancellationToken ct)
     {
-        var tenantScope = caller.Role != AdminRole.Admin ? caller.TenantId : null as Guid?;
+        var tenantScope = caller.Role != AdminRole.ServerAdmin ? caller.TenantId : null as Guid?;
         var results = new List<JsonObject>();
 
         switch (canonical)
@@ -242,7 +242,7 @@ public static partial class CliManagementEndpoints
         ServerNetworkDiagnosticsService netSvc,
         CancellationToken ct)
     {
-        var tenantScope = caller.Role != AdminRole.Admin ? caller.TenantId : null as Guid?;
+        var tenantScope = caller.Role != AdminRole.ServerAdmin ? caller.TenantId : null as Guid?;
         var key = idOrName.Trim();
 
         switch (canonical)
@@ -320,7 +320,7 @@ public static partial class CliManagementEndpoints
                 return JsonSerializer.SerializeToNode(txSvc.GetSnapshot(null), CompactJson)?.AsObject();
             case "ReputationShield":
                 return JsonSerializer.SerializeToNode(
-                    repSvc.GetSnapshot(caller.Role == AdminRole.Admin), CompactJson)?.AsObject();
+                    repSvc.GetSnapshot(caller.Role == AdminRole.ServerAdmin), CompactJson)?.AsObject();
             case "Server":
                 var lic = await licenseSvc.GetSnapshotAsync(ct);
                 var queue = await store.ListActiveQueueAsync(200, ct);

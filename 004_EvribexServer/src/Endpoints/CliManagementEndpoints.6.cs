@@ -19,7 +19,7 @@ public static partial class CliManagementEndpoints
     {
         // Server admins get a null scope, so lookups span all tenants; every other role is limited
         // to its own tenant.
-        var tenantId = caller.Role == AdminRole.Server ? (Guid?)null : caller.TenantId;
+        var tenantId = caller.Role == AdminRole.ServerAdmin ? (Guid?)null : caller.TenantId;
         var key = idOrName.Trim();
 
         switch (canonical)
@@ -96,7 +96,7 @@ public static partial class CliManagementEndpoints
 
             case "Route":
             {
-                if (caller.Role != AdminRole.Server)
+                if (caller.Role != AdminRole.ServerAdmin)
                     return (false, 403, "Managing outbound routes requires ServerAdmin privileges.");
 
                 // ToList makes a working copy, so the live snapshot is unchanged until UpdateAsync

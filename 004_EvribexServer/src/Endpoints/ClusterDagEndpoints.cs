@@ -43,7 +43,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var topo = await dag.GetTopologyAsync(ct).ConfigureAwait(false);
@@ -58,7 +58,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             // The route value is unescaped and trimmed before the length check, so the 1 to 128
@@ -88,7 +88,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var targetNode = Uri.UnescapeDataString(nodeId ?? string.Empty).Trim();
@@ -106,7 +106,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var body = await TryReadOptionalJsonAsync<FailoverDrillRequestDto>(http, ct).ConfigureAwait(false);
@@ -122,7 +122,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
             // With no limit given, 25 drills are listed; range handling of the value is left to
             // the service.
@@ -138,7 +138,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var drillId = Uri.UnescapeDataString(id ?? string.Empty).Trim();
@@ -169,7 +169,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             return Results.Ok(dag.GetPeerBlobStatus());
@@ -182,7 +182,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var result = await dag.ReconcilePeerBlobsAsync(admin.Name, http.Connection.RemoteIpAddress, ct).ConfigureAwait(false);
@@ -196,7 +196,7 @@ public static class ClusterDagEndpoints
             ClusterDagService dag,
             CancellationToken ct) =>
         {
-            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct).ConfigureAwait(false);
+            var (_, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (err is not null) return err;
 
             var guide = await dag.GetKmuGuidedSetupAsync(ct).ConfigureAwait(false);

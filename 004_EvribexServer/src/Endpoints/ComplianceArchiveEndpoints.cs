@@ -40,7 +40,7 @@ public static class ComplianceArchiveEndpoints
             // and 500 becomes 200.
             var take = Math.Clamp(limit ?? 50, 1, 200);
             // A null tenant means no tenant filter: only the server owner sees every tenant.
-            Guid? scopedTenant = user.Role == AdminRole.ServerOwner ? null : user.TenantId;
+            Guid? scopedTenant = user.Role == AdminRole.ServerAdmin ? null : user.TenantId;
 
             // Live archive source: resolve the queried principal(s) from the
             // source's own database - the full history, online without restore.
@@ -180,7 +180,7 @@ public static class ComplianceArchiveEndpoints
 
             // The owner's tenant is checked before the payload is loaded. That way no message of
             // another tenant is ever read or decrypted for a non-owner.
-            if (user.Role != AdminRole.ServerOwner)
+            if (user.Role != AdminRole.ServerAdmin)
             {
                 var owner = await store.GetPrincipalByIdAsync(meta.PrincipalId, ct);
                 if (owner is null || owner.TenantId != user.TenantId)
@@ -385,7 +385,7 @@ public static class ComplianceArchiveEndpoints
             // language.
             var english = string.Equals(lang?.Trim(), "en", StringComparison.OrdinalIgnoreCase);
 
-            Guid? scopedTenant = auditor.Role == AdminRole.ServerOwner ? null : auditor.TenantId;
+            Guid? scopedTenant = auditor.Role == AdminRole.ServerAdmin ? null : auditor.TenantId;
             var tenants = await store.ListTenantsAsync(ct);
             var activeTenants = scopedTenant.HasValue
                 ? tenants.Where(t => t.Id == scopedTenant.Value).ToList()
@@ -395,7 +395,7 @@ public static class ComplianceArchiveEndpoints
             // Only active principals with the Auditor role are listed, sorted with the default
             // string comparer.
             var auditors = allPrincipals
-                .Where(p => p.Role == AdminRole.Auditor)
+                .Where(p => p.Role == AdminRole.ComplianceAuditor)
                 .Select(p => p.Name).OrderBy(n => n).ToArray();
 
             // An explicit companyName wins. Otherwise the first tenant in scope is used, then a
@@ -471,7 +471,7 @@ public static class ComplianceArchiveEndpoints
                         return Results.NotFound();
                     }
 
-                    if (auditor.Role != AdminRole.ServerOwner && targetOwner.TenantId != auditor.TenantId)
+                    if (auditor.Role != AdminRole.ServerAdmin && targetOwner.TenantId != auditor.TenantId)
                     {
                         return Results.StatusCode(403);
                     }
@@ -590,7 +590,7 @@ public static class ComplianceArchiveEndpoints
                 return Results.NotFound();
             }
 
-            if (auditor.Role != AdminRole.ServerOwner && owner.TenantId != auditor.TenantId)
+            if (auditor.Role != AdminRole.ServerAdmin && owner.TenantId != auditor.TenantId)
             {
                 return Results.StatusCode(403);
             }
@@ -654,7 +654,7 @@ public static class ComplianceArchiveEndpoints
     /// answered with 403, not 401.
     /// </summary>
     private static bool IsComplianceAuthorized(Principal? user)
-        => user is not null && user.Role is AdminRole.Admin or AdminRole.ServerOwner or AdminRole.Auditor;
+        => user is not null && user.Role is AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor;
 
     /// <summary>
     /// A blob counts as in scope if any message of the caller's tenant references it, including
@@ -664,7 +664,7 @@ public static class ComplianceArchiveEndpoints
     private static async Task<bool> IsBlobInScopeAsync(
         IMailStore store, Principal user, string sha256, CancellationToken ct)
     {
-        if (user.Role == AdminRole.ServerOwner)
+        if (user.Role == AdminRole.ServerAdmin)
         {
             return true;
         }

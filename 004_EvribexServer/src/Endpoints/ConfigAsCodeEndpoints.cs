@@ -61,7 +61,7 @@ public static class ConfigAsCodeEndpoints
         if (admin != null)
         {
             // Every role other than SuperAdmin is confined to its own tenant; null means unscoped.
-            var tenant = admin.Role != AdminRole.SuperAdmin ? (Guid?)admin.TenantId : null;
+            var tenant = admin.Role != AdminRole.ServerAdmin ? (Guid?)admin.TenantId : null;
             // An admin principal that is itself an API key also reports its id, which later makes
             // the apply client default to "api".
             var keyId = admin.Type == PrincipalType.ApiKey ? (Guid?)admin.Id : null;
@@ -99,14 +99,14 @@ public static class ConfigAsCodeEndpoints
         if (creator == null || creator.Role != AdminRole.TenantAdmin || !creator.IsActive
             || creator.DeletedAtUtc != null)
         {
-            if (creator != null && creator.Role == AdminRole.SuperAdmin && creator.IsActive
+            if (creator != null && creator.Role == AdminRole.ServerAdmin && creator.IsActive
                 && creator.DeletedAtUtc == null)
             {
                 // The with expression builds a modified copy of the key principal, so caller.Key
                 // keeps its own role and name.
                 var superPrincipal = caller.Key with
                 {
-                    Role = AdminRole.SuperAdmin,
+                    Role = AdminRole.ServerAdmin,
                     Name = caller.Key.DisplayName + " (API key of " + creator.Name + ")"
                 };
                 // Keys created by a super administrator get no tenant scope, so they act across

@@ -58,7 +58,7 @@ public static class DataBackupEndpoints
         var (admin, error) = await AdminEndpoints.RequireAdminAsync(http,
             http.RequestServices.GetRequiredService<WebAuthnAndStepUpService>(),
             http.RequestServices.GetRequiredService<IMailStore>(),
-            AdminRole.SuperAdmin, ct);
+            AdminRole.ServerAdmin, ct);
         if (admin is null) return (null, error);
         // The SuperAdmin check alone does not exclude scoped administrators. This extra capability
         // check keeps domain- or board-scoped admins out even when they pass the shared seam.

@@ -20,7 +20,7 @@ public static class DnsFailoverEndpoints
         group.MapGet("", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             DnsFailoverService svc, IClusterCoordinator cluster, CancellationToken ct) =>
         {
-            var (_, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SuperAdmin, ct);
+            var (_, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (failure is not null) return failure;
             return Results.Ok(new
             {
@@ -36,7 +36,7 @@ public static class DnsFailoverEndpoints
         group.MapPut("", async (UpdateDnsFailoverDto req, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, DnsFailoverService svc, IMailEventBus bus, CancellationToken ct) =>
         {
-            var (admin, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SuperAdmin, ct);
+            var (admin, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (failure is not null) return failure;
 
             var error = Validate(req, svc.Settings, out var zone, out var names, out var nodes);
@@ -87,7 +87,7 @@ public static class DnsFailoverEndpoints
         group.MapPost("/test", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             DnsFailoverService svc, CancellationToken ct) =>
         {
-            var (_, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SuperAdmin, ct);
+            var (_, failure) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (failure is not null) return failure;
 
             var s = svc.Settings;

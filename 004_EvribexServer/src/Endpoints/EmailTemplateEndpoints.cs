@@ -261,7 +261,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapGet("/templates", async (Guid? tenantId, Guid? domainId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             // Only server admins may choose another tenant. A missing or Guid.Empty tenantId falls
             // back to the admin's own tenant, and other admins are always pinned to their own
@@ -278,7 +278,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapPost("/templates", async (EmailTemplateUpsertRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             // This is the same tenant rule as the list endpoint, taken from the body. Guid.Empty
             // is treated as "not given".
@@ -297,7 +297,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapPost("/templates/{id:guid}/publish", async (Guid id, EmailTemplatePublishRequestDto? req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             // The body is optional here, so a missing body publishes in the admin's own tenant.
             var tenantId = AdminRoles.IsServerAdmin(principal!) && req?.TenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
@@ -309,7 +309,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapDelete("/templates/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             var scopeTenant = AdminRoles.IsServerAdmin(principal!) && tenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
             var ok = await templates.DeleteTemplateAsync(scopeTenant, id.ToString("D"), ct);
@@ -318,7 +318,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapPost("/templates/preview", async (EmailTemplatePreviewRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             var tenantId = AdminRoles.IsServerAdmin(principal!) && req.TenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
             var variables = ToObjectDictionary(req.Variables);
@@ -333,7 +333,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapPost("/layouts", async (EmailLayoutUpsertRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             var tenantId = AdminRoles.IsServerAdmin(principal!) && req.TenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
             var (layout, code, error) = await templates.UpsertLayoutAsync(tenantId, new UpsertEmailLayoutInput(
@@ -346,7 +346,7 @@ public static class EmailTemplateEndpoints
 
         admin.MapDelete("/layouts/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EmailTemplateService templates, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || principal == null) return deny!;
             var scopeTenant = AdminRoles.IsServerAdmin(principal!) && tenantId is { } t && t != Guid.Empty ? t : principal!.TenantId;
             var ok = await templates.DeleteLayoutAsync(scopeTenant, id.ToString("D"), ct);

@@ -565,7 +565,7 @@ public static class EspAudienceEndpoints
         });
 
         // ------------------------------------------------------------------
-        // Admin dashboard (cookie session, gated on AdminRole.Operator).
+        // Admin dashboard (cookie session, gated on AdminRole.ServerAdmin).
         // ------------------------------------------------------------------
         var g = app.MapGroup("/api/admin/esp");
 
@@ -573,7 +573,7 @@ public static class EspAudienceEndpoints
         {
             // Every admin route needs a session with at least the Operator role. The tenant then
             // comes from ResolveTenant, never from the request alone.
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             return Results.Ok(new
@@ -587,7 +587,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/audiences", async (EspAudienceUpsertDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, req.TenantId);
             // Admins may supply their own id for a new audience. A clash is reported as 409.
@@ -599,7 +599,7 @@ public static class EspAudienceEndpoints
 
         g.MapDelete("/audiences/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             return await svc.DeleteAudienceAsync(tid, id, ct)
@@ -609,7 +609,7 @@ public static class EspAudienceEndpoints
 
         g.MapGet("/audiences/{id:guid}/contacts", async (Guid id, Guid? tenantId, string? status, string? tag, string? attribute, string? q, int? limit, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -623,7 +623,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/audiences/{id:guid}/contacts", async (Guid id, Guid? tenantId, EspContactUpsertDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -636,7 +636,7 @@ public static class EspAudienceEndpoints
 
         g.MapDelete("/audiences/{id:guid}/contacts/{email}", async (Guid id, string email, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -648,7 +648,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/audiences/{id:guid}/import", async (Guid id, Guid? tenantId, string? defaultStatus, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -663,7 +663,7 @@ public static class EspAudienceEndpoints
 
         g.MapGet("/audiences/{id:guid}/export", async (Guid id, Guid? tenantId, string? status, string? tag, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -676,7 +676,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/audiences/{id:guid}/subscribe", async (Guid id, Guid? tenantId, EspDoiSubscribeRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var aud = svc.GetAudience(tid, id);
@@ -692,7 +692,7 @@ public static class EspAudienceEndpoints
         // Topics
         g.MapGet("/topics", async (Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             return Results.Ok(new { ok = true, tenantId = tid, topics = svc.ListTopics(tid).Select(TopicJson).ToList() });
@@ -700,7 +700,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/topics", async (EspTopicUpsertDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, req.TenantId);
             var (topic, code, msg) = await svc.UpsertTopicAsync(tid, req.Id, req.Slug, string.IsNullOrWhiteSpace(req.NameDe) ? req.Name ?? string.Empty : req.NameDe, req.NameEn ?? req.Name, req.DescriptionDe ?? req.Description, req.DescriptionEn ?? req.Description, req.IsDefault ?? true, ct);
@@ -713,7 +713,7 @@ public static class EspAudienceEndpoints
 
         g.MapDelete("/topics/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             // The "D" format (hyphenated) is used because DeleteTopicAsync takes an id-or-slug
@@ -726,7 +726,7 @@ public static class EspAudienceEndpoints
         // Campaigns
         g.MapGet("/campaigns", async (Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             return Results.Ok(new { ok = true, tenantId = tid, campaigns = svc.ListCampaigns(tid).Select(c => CampaignJson(c)).ToList() });
@@ -734,7 +734,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/campaigns", async (EspCampaignUpsertDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, req.TenantId);
             // An existing campaign is looked up only for a non-empty id. An unknown id leaves
@@ -750,7 +750,7 @@ public static class EspAudienceEndpoints
 
         g.MapGet("/campaigns/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, DeliveryInsightService insight, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             var cmp = svc.GetCampaign(tid, id);
@@ -761,7 +761,7 @@ public static class EspAudienceEndpoints
 
         g.MapDelete("/campaigns/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             return await svc.DeleteCampaignAsync(tid, id, ct)
@@ -771,7 +771,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/campaigns/{id:guid}/send", async (Guid id, EspCampaignSendRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             // The tenant override is read from the body, because this route has no tenantId query
             // parameter.
@@ -785,7 +785,7 @@ public static class EspAudienceEndpoints
 
         g.MapPost("/campaigns/{id:guid}/cancel", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EspAudienceAndCampaignService svc, CancellationToken ct) =>
         {
-            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null || principal is null) return deny!;
             var tid = ResolveTenant(principal, tenantId);
             // The admin's name is recorded as the actor who cancelled.

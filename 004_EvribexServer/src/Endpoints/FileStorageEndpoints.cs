@@ -477,7 +477,7 @@ public static partial class FileStorageEndpoints
 
         group.MapPut("/settings", async (HttpContext http, UpdateFileStorageSettingsDto req, IMailStore store, WebAuthnAndStepUpService auth, FileStoragePolicyService policy, CancellationToken ct) =>
         {
-            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SystemAdmin, ct);
+            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             await policy.UpdateSettingsAsync(req, ct);
             return Results.Ok(SettingsDto(policy, null));
@@ -513,7 +513,7 @@ public static partial class FileStorageEndpoints
             if (deny is not null) return deny;
             // This relies on RequireAdminAsync returning an admin whenever deny is null. A null
             // tenant lists the spaces of all tenants.
-            Guid? tenant = admin!.Role == AdminRole.SystemAdmin ? null : admin.TenantId;
+            Guid? tenant = admin!.Role == AdminRole.ServerAdmin ? null : admin.TenantId;
             var spaces = await files.Store.ListSpacesAsync(tenant, ct: ct);
             var usage = await files.Store.ListUsageAsync(ct);
             var rows = new List<object>();
@@ -547,7 +547,7 @@ public static partial class FileStorageEndpoints
         {
             var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
-            Guid? tenant = admin!.Role == AdminRole.SystemAdmin ? null : admin.TenantId;
+            Guid? tenant = admin!.Role == AdminRole.ServerAdmin ? null : admin.TenantId;
             var list = new List<object>();
             foreach (var s in await files.Store.ListSpacesAsync(tenant, FileSpaceKind.Team, ct))
             {
@@ -563,7 +563,7 @@ public static partial class FileStorageEndpoints
             var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             // Systemadmin: Organisation per TenantId wählbar (leer = eigene)
-            var tenantId = admin!.Role == AdminRole.SystemAdmin && req.TenantId is { } t && t != Guid.Empty
+            var tenantId = admin!.Role == AdminRole.ServerAdmin && req.TenantId is { } t && t != Guid.Empty
                 ? t : admin.TenantId;
             try
             {
@@ -581,7 +581,7 @@ public static partial class FileStorageEndpoints
             var space = await files.Store.GetSpaceAsync(id, ct);
             // A team folder of another tenant returns 404 just like a missing one, so the response
             // does not tell the two apart.
-            if (space is null || space.Kind != FileSpaceKind.Team || (admin!.Role != AdminRole.SystemAdmin && space.TenantId != admin.TenantId))
+            if (space is null || space.Kind != FileSpaceKind.Team || (admin!.Role != AdminRole.ServerAdmin && space.TenantId != admin.TenantId))
                 return Results.NotFound();
             try
             {
@@ -606,7 +606,7 @@ public static partial class FileStorageEndpoints
             var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var space = await files.Store.GetSpaceAsync(id, ct);
-            if (space is null || space.Kind != FileSpaceKind.Team || (admin!.Role != AdminRole.SystemAdmin && space.TenantId != admin.TenantId))
+            if (space is null || space.Kind != FileSpaceKind.Team || (admin!.Role != AdminRole.ServerAdmin && space.TenantId != admin.TenantId))
                 return Results.NotFound();
             try { await files.DeleteTeamSpaceAsync(space, force == 1, ct); return Results.NoContent(); }
             catch (FileStorageException ex) { return Error(ex); }
@@ -619,7 +619,7 @@ public static partial class FileStorageEndpoints
             var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             if (files.ExternalMounts is null) return Results.Ok(new { mounts = Array.Empty<object>() });
-            Guid? tenant = admin!.Role == AdminRole.SystemAdmin ? null : admin.TenantId;
+            Guid? tenant = admin!.Role == AdminRole.ServerAdmin ? null : admin.TenantId;
             var list = new List<object>();
             foreach (var m in files.ExternalMounts.ListMounts(tenant))
                 list.Add(await ExternalMountDtoAsync(store, files, m, ct));
@@ -631,7 +631,7 @@ public static partial class FileStorageEndpoints
             var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             if (files.ExternalMounts is null) return Results.BadRequest(new { error = "NOT_AVAILABLE", message = "Externe Speicher sind nicht initialisiert." });
-            var tenantId = admin!.Role == AdminRole.SystemAdmin && req.TenantId is { } t && t != Guid.Empty
+            var tenantId = admin!.Role == AdminRole.ServerAdmin && req.TenantId is { } t && t != Guid.Empty
                 ? t : admin.TenantId;
             try
             {
@@ -655,7 +655,7 @@ public static partial class FileStorageEndpoints
                 return Results.NotFound();
             if (!files.ExternalMounts.TryGetMount(id, out var existing))
                 return Results.NotFound();
-            if (admin!.Role != AdminRole.SystemAdmin && existing.TenantId != admin.TenantId)
+            if (admin!.Role != AdminRole.ServerAdmin && existing.TenantId != admin.TenantId)
                 return Results.NotFound();
             try
             {
@@ -677,7 +677,7 @@ public static partial class FileStorageEndpoints
             if (deny is not null) return deny;
             if (files.ExternalMounts is null || !files.ExternalMounts.TryGetMount(id, out var existing))
                 return Results.NotFound();
-            if (admin!.Role != AdminRole.SystemAdmin && existing.TenantId != admin.TenantId)
+            if (admin!.Role != AdminRole.ServerAdmin && existing.TenantId != admin.TenantId)
                 return Results.NotFound();
             try
             {
@@ -799,7 +799,7 @@ public static partial class FileStorageEndpoints
     private static async Task<HashSet<string>?> AllowedDomainsForAdminAsync(Principal admin, IMailStore store, CancellationToken ct)
     {
         // Null means no domain restriction. Callers must treat null as "all", not as "none".
-        if (admin.Role == AdminRole.SystemAdmin) return null;
+        if (admin.Role == AdminRole.ServerAdmin) return null;
         var domains = await store.ListDomainsAsync(admin.TenantId, ct);
         // The set ignores case, so lookups with mixed-case keys still match.
         return domains.Select(d => d.Name.ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);

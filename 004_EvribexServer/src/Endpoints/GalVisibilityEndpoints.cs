@@ -19,7 +19,7 @@ public static class GalVisibilityEndpoints
         g.MapGet("", async (Guid? tenantId, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             // Requires at least DomainAdmin. On refusal the denial result is returned as it is.
             if (deny is not null || admin is null) return deny!;
             var tenant = await ScopeTenantAsync(admin, tenantId, store, ct);
@@ -27,7 +27,7 @@ public static class GalVisibilityEndpoints
             List<object> tenants;
             // System admins can switch between all tenants, sorted by name. Other admins only see
             // their own.
-            if (admin.Role == AdminRole.SystemAdmin)
+            if (admin.Role == AdminRole.ServerAdmin)
                 tenants = (await store.ListTenantsAsync(ct))
                     .OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase)
                     .Select(t => (object)new { id = t.Id, name = t.Name }).ToList();
@@ -49,7 +49,7 @@ public static class GalVisibilityEndpoints
             return Results.Ok(new
             {
                 tenantId = tenant.Id, tenantName = tenant.Name,
-                isSystemAdmin = admin.Role == AdminRole.SystemAdmin,
+                isSystemAdmin = admin.Role == AdminRole.ServerAdmin,
                 tenants,
                 galVisible = directory.IsTenantGalEnabled(tenant.Id),
                 roomListsFilter = "none",
@@ -62,7 +62,7 @@ public static class GalVisibilityEndpoints
         g.MapGet("/search", async (Guid? tenantId, string? q, string? purpose,
                 HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             var tenant = await ScopeTenantAsync(admin, tenantId, store, ct);
             if (tenant is null) return Results.NotFound();
@@ -112,7 +112,7 @@ public static class GalVisibilityEndpoints
         g.MapPost("/rules", async (GalVisibilityRuleDto req, HttpContext http,
                 IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             var tenant = await ScopeTenantAsync(admin, req.TenantId, store, ct);
             if (tenant is null) return Results.NotFound();
@@ -128,7 +128,7 @@ public static class GalVisibilityEndpoints
         g.MapPut("/rules/{id:guid}", async (Guid id, GalVisibilityRuleDto req, HttpContext http,
                 IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             var existing = directory.GetRule(id);
             Tenant? tenant = null;
@@ -147,7 +147,7 @@ public static class GalVisibilityEndpoints
         g.MapDelete("/rules/{id:guid}", async (Guid id, HttpContext http,
                 IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             var existing = directory.GetRule(id);
             // Same scope check as for changes: a rule in a foreign tenant answers 404, like a
@@ -162,7 +162,7 @@ public static class GalVisibilityEndpoints
         g.MapGet("/preview", async (string? account, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             var subject = await store.GetPrincipalByAddressAsync(
                 SharingService.BareAddress(account ?? string.Empty), ct);
@@ -190,7 +190,7 @@ public static class GalVisibilityEndpoints
             {
                 account = new { id = subject.Id, email = subject.Name, displayName = SharingService.DisplayNameOf(subject) },
                 tenantId = tenant.Id, tenantName = tenant.Name,
-                isSystemAdmin = admin.Role == AdminRole.SystemAdmin,
+                isSystemAdmin = admin.Role == AdminRole.ServerAdmin,
                 rules, others
             });
         });
@@ -206,7 +206,7 @@ public static class GalVisibilityEndpoints
         var id = requested ?? admin.TenantId;
         // Only system admins may pick another tenant. For anyone else a foreign id yields null,
         // which every caller answers with 404, the same as for a tenant that does not exist.
-        if (admin.Role != AdminRole.SystemAdmin && id != admin.TenantId) return null;
+        if (admin.Role != AdminRole.ServerAdmin && id != admin.TenantId) return null;
         return await store.GetTenantByIdAsync(id, ct);
     }
 

@@ -148,7 +148,7 @@ public static class GdprComplianceEndpoints
         {
             // ReadOnlyAdmin is the minimum tier, and CanManagePrincipal then limits it to
             // principals the admin may manage.
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ReadOnlyAdmin, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct).ConfigureAwait(false);
             if (denied is not null) return denied;
             var target = await store.GetPrincipalByIdAsync(id, ct).ConfigureAwait(false);
             if (target is null) return Results.NotFound();
@@ -353,7 +353,7 @@ public static class GdprComplianceEndpoints
             // all three admin tiers.
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
-            if (admin.Role is not (AdminRole.ReadOnlyAdmin or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
+            if (admin.Role is not (AdminRole.ComplianceAuditor or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             // Non-server admins only see aggregates for their own tenant; the
@@ -522,7 +522,7 @@ public static class GdprComplianceEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct).ConfigureAwait(false);
             if (admin is null) return Results.Unauthorized();
-            if (admin.Role is not (AdminRole.ReadOnlyAdmin or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
+            if (admin.Role is not (AdminRole.ComplianceAuditor or AdminRole.TenantAdmin or AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var markdown = await nis2.GenerateNis2EvidenceMarkdownAsync(ct).ConfigureAwait(false);

@@ -115,7 +115,7 @@ public static class IdentitySourceEndpoints
         g.MapGet("", async (Guid? tenantId, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, IdentitySourceService identity, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(admin, tenantId, store, ct);
             if (tenant is null) return Results.NotFound();
@@ -174,7 +174,7 @@ public static class IdentitySourceEndpoints
         g.MapPost("/sources", async (IdentitySourceDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, IdentitySourceService identity, MailEventBus events, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             // An id that is sent but unknown is NotFound rather than creating a new source.
             var existing = req.Id is { } id ? identity.GetSource(id) : null;
@@ -367,7 +367,7 @@ public static class IdentitySourceEndpoints
         g.MapGet("/log", async (Guid? tenantId, Guid? sourceId, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, IdentitySourceService identity, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var tenant = await GalVisibilityEndpoints.ScopeTenantAsync(admin, tenantId, store, ct);
             if (tenant is null) return Results.NotFound();
@@ -380,7 +380,7 @@ public static class IdentitySourceEndpoints
         g.MapGet("/links", async (Guid? tenantId, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, IdentitySourceService identity, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             // Tenant scope: selected tenant (server admin) or own (domain admin).
             Guid? tenantFilter = admin.Role == AdminRole.ServerAdmin && tenantId is null ? null : (tenantId ?? admin.TenantId);
@@ -424,7 +424,7 @@ public static class IdentitySourceEndpoints
         g.MapGet("/principals/{id:guid}", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, IdentitySourceService identity, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var p = await store.GetPrincipalByIdAsync(id, ct);
             if (p is null || (admin.Role != AdminRole.ServerAdmin && p.TenantId != admin.TenantId)) return Results.NotFound();
@@ -444,7 +444,7 @@ public static class IdentitySourceEndpoints
             WebAuthnAndStepUpService auth, IdentitySourceService identity, HotPathCache hotCache,
             Evribex.Core.Abstractions.IClusterCoordinator cluster, DirectoryService directory, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var principal = await store.GetPrincipalByIdAsync(id, ct);
             if (principal is null || (admin.Role != AdminRole.ServerAdmin && principal.TenantId != admin.TenantId))
@@ -552,7 +552,7 @@ public static class IdentitySourceEndpoints
         g.MapPost("/principals/{id:guid}/unlock", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var principal = await store.GetPrincipalByIdAsync(id, ct);
             if (principal is null || (admin.Role != AdminRole.ServerAdmin && principal.TenantId != admin.TenantId))
@@ -569,7 +569,7 @@ public static class IdentitySourceEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, IdentitySourceService identity,
             MailEventBus events, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied!;
             var domain = await store.GetDomainByIdAsync(domainId, ct);
             if (domain is null || (admin.Role != AdminRole.ServerAdmin && domain.TenantId != admin.TenantId))
@@ -597,7 +597,7 @@ public static class IdentitySourceEndpoints
     private static async Task<(Principal? Admin, IdentitySource? Source, Microsoft.AspNetCore.Http.IResult? Denied)> RequireSourceAsync(
         HttpContext http, Guid id, IMailStore store, WebAuthnAndStepUpService auth, IdentitySourceService identity, CancellationToken ct)
     {
-        var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+        var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         // When the admin check denies, no source is looked up at all.
         if (denied is not null || admin is null) return (null, null, denied!);
         var source = identity.GetSource(id);

@@ -142,7 +142,7 @@ public static class InboundParseEndpoints
         ga.MapGet("", async (Guid? tenantId, Guid? domainId, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, InboundParseService inbound, CancellationToken ct) =>
         {
-            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SupportStaff, ct);
+            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null || admin is null) return fail!;
             // Only server admins may act on another tenant; for everyone else, and for a missing
             // or empty tenantId, the admin's own tenant is used. The same rule repeats in each
@@ -155,7 +155,7 @@ public static class InboundParseEndpoints
         ga.MapPost("", async (InboundParseRouteUpsertDto req, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, InboundParseService inbound, CancellationToken ct) =>
         {
-            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SupportStaff, ct);
+            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null || admin is null) return fail!;
             var tenantId = AdminRoles.IsServerAdmin(admin) && req.TenantId is Guid t && t != Guid.Empty ? t : admin.TenantId;
             // An existing route is looked up only to fill omitted fields, so one admin POST serves
@@ -187,7 +187,7 @@ public static class InboundParseEndpoints
         ga.MapDelete("/{id:guid}", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, InboundParseService inbound, CancellationToken ct) =>
         {
-            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SupportStaff, ct);
+            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null || admin is null) return fail!;
             var useTenant = AdminRoles.IsServerAdmin(admin) && tenantId is Guid t && t != Guid.Empty ? t : admin.TenantId;
             // Admin delete skips the GetRoute pre-check and relies on the delete result alone for
@@ -200,7 +200,7 @@ public static class InboundParseEndpoints
         ga.MapGet("/{id:guid}/deliveries", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, InboundParseService inbound, CancellationToken ct) =>
         {
-            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SupportStaff, ct);
+            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null || admin is null) return fail!;
             var useTenant = AdminRoles.IsServerAdmin(admin) && tenantId is Guid t && t != Guid.Empty ? t : admin.TenantId;
             var r = inbound.GetRoute(useTenant, id);
@@ -212,7 +212,7 @@ public static class InboundParseEndpoints
         ga.MapPost("/{id:guid}/test", async (Guid id, Guid? tenantId, HttpContext http, IMailStore store,
                 WebAuthnAndStepUpService auth, InboundParseService inbound, CancellationToken ct) =>
         {
-            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SupportStaff, ct);
+            var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null || admin is null) return fail!;
             var useTenant = AdminRoles.IsServerAdmin(admin) && tenantId is Guid t && t != Guid.Empty ? t : admin.TenantId;
             if (inbound.GetRoute(useTenant, id) is null)

@@ -356,7 +356,7 @@ public static class JmapEndpoints
             IMailStore store, IConfiguration config, CancellationToken ct) =>
         {
             var (_, denied) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, AdminRole.SecurityAdmin, ct);
+                http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
             var settings = http.RequestServices.GetService<JmapCorsSettingsService>();
             if (settings is not null)
@@ -406,7 +406,7 @@ public static class JmapEndpoints
             WebAuthnAndStepUpService auth, IMailStore store, CancellationToken ct) =>
         {
             var (admin, denied) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, AdminRole.SecurityAdmin, ct);
+                http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
             var settings = http.RequestServices.GetService<JmapCorsSettingsService>();
             // Updating needs the settings service; without it the answer is 503 and nothing is

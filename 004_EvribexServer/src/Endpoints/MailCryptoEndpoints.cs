@@ -314,7 +314,7 @@ public static class MailCryptoEndpoints
         g.MapGet("/policy", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
                                     MailCryptoService crypto, CancellationToken ct) =>
         {
-            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Viewer, ct);
+            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             // When an error result is returned, admin may still be set, so the error is checked
             // first.
             if (errRes is not null || admin is null) return errRes;
@@ -322,7 +322,7 @@ public static class MailCryptoEndpoints
             HashSet<string>? onlyDomains;
             // A null filter means every domain row is shown. Other admin roles see only the rows
             // for their own tenant's domains.
-            if (admin.Role == AdminRole.Server) onlyDomains = null;
+            if (admin.Role == AdminRole.ServerAdmin) onlyDomains = null;
             else
             {
                 var own = await store.ListDomainsAsync(admin.TenantId, ct);
@@ -337,7 +337,7 @@ public static class MailCryptoEndpoints
         {
             // The global policy and the keyserver are left to server admins. Viewer or tenant
             // admins get the error result instead.
-            var (_, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Server, ct);
+            var (_, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (errRes is not null) return errRes;
             // Der Keyserver wird vom Server selbst abgerufen und muss daher eine https-Adresse sein.
             var ks = req.KeyserverUrl;
@@ -374,7 +374,7 @@ public static class MailCryptoEndpoints
                                                      IMailStore store, WebAuthnAndStepUpService auth,
                                                      MailCryptoService crypto, CancellationToken ct) =>
         {
-            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Viewer, ct);
+            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (errRes is not null || admin is null) return errRes;
             // Domain keys are stored trimmed and lowercase. PolicyJson relies on this when it
             // filters by the tenant's lowercased domain names.
@@ -382,7 +382,7 @@ public static class MailCryptoEndpoints
             // Domain-Admins dürfen die Regeln NUR der Domains ihres eigenen Mandanten ändern (sonst 403).
             var md = await store.GetDomainByNameAsync(d, ct);
             if (md is null) return Fail("UNKNOWN_DOMAIN", "Diese Domain ist auf dem Server nicht angelegt.", 404);
-            if (admin.Role != AdminRole.Server && md.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && md.TenantId != admin.TenantId)
                 return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
             var state = await crypto.Policy.UpdatePolicyAsync(s =>
             {
@@ -401,7 +401,7 @@ public static class MailCryptoEndpoints
                 return s;
             }, ct);
             HashSet<string>? onlyDomains = null;
-            if (admin.Role != AdminRole.Server)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 var own = await store.ListDomainsAsync(admin.TenantId, ct);
                 onlyDomains = own.Select(x => x.Name.ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -413,17 +413,17 @@ public static class MailCryptoEndpoints
                                                         WebAuthnAndStepUpService auth, MailCryptoService crypto,
                                                         CancellationToken ct) =>
         {
-            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Viewer, ct);
+            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (errRes is not null || admin is null) return errRes;
             var d = domain.Trim().ToLowerInvariant();
             // When the domain is no longer known to the server, no tenant check applies and any
             // admin who passes the Viewer check can remove the row.
             var mdd = await store.GetDomainByNameAsync(d, ct);
-            if (mdd is not null && admin.Role != AdminRole.Server && mdd.TenantId != admin.TenantId)
+            if (mdd is not null && admin.Role != AdminRole.ServerAdmin && mdd.TenantId != admin.TenantId)
                 return Results.Json(new { error = "FORBIDDEN" }, statusCode: 403);
             var state = await crypto.Policy.UpdatePolicyAsync(s => { s.Domains.Remove(d); return s; }, ct);
             HashSet<string>? onlyDomains = null;
-            if (admin.Role != AdminRole.Server)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 var own = await store.ListDomainsAsync(admin.TenantId, ct);
                 onlyDomains = own.Select(x => x.Name.ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -435,7 +435,7 @@ public static class MailCryptoEndpoints
                                             WebAuthnAndStepUpService auth, MailCryptoService crypto,
                                             CancellationToken ct) =>
         {
-            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Server, ct);
+            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (errRes is not null)return errRes;
             IReadOnlyList<Org.BouncyCastle.X509.X509Certificate> certs;
             try
@@ -486,7 +486,7 @@ public static class MailCryptoEndpoints
                                                        WebAuthnAndStepUpService auth, MailCryptoService crypto,
                                                        CancellationToken ct) =>
         {
-            var (_, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Server, ct);
+            var (_, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (errRes is not null) return errRes;
             var state = await crypto.Policy.UpdatePolicyAsync(s =>
             {
@@ -502,7 +502,7 @@ public static class MailCryptoEndpoints
         g.MapGet("/users", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
                                    MailCryptoService crypto, CancellationToken ct) =>
         {
-            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Viewer, ct);
+            var (admin, errRes) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (errRes is not null) return errRes;
             return Results.Ok(await crypto.AdminUsersAsync(admin!, ct));
         });

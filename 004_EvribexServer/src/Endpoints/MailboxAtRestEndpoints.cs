@@ -161,7 +161,7 @@ public static class MailboxAtRestEndpoints
         group.MapPut("/policy", async (AtRestAdminPolicyDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, MailboxAtRestService atRest, CancellationToken ct) =>
         {
-            (_, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            (_, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (fail is not null)
                 return fail;
 
@@ -190,7 +190,7 @@ public static class MailboxAtRestEndpoints
                 return Fail("UNKNOWN_DOMAIN", "Diese Domain ist auf dem Server nicht angelegt.", 404);
             // A tenant admin may only set policy for domains of their own tenant. A global admin
             // may set it for any domain.
-            if (admin.Role != AdminRole.GlobalAdmin && found.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && found.TenantId != admin.TenantId)
                 return Fail("FORBIDDEN", null, 403);
 
             await atRest.UpdateAsync(state =>
@@ -212,7 +212,7 @@ public static class MailboxAtRestEndpoints
                 return fail;
             // The tenant check runs before the existence lookup. A tenant admin gets 403 for any
             // foreign tenant id, whether or not that tenant exists.
-            if (admin.Role != AdminRole.GlobalAdmin && tenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && tenantId != admin.TenantId)
                 return Fail("FORBIDDEN", null, 403);
             if (await store.GetTenantByIdAsync(tenantId, ct) is null)
                 return Fail("UNKNOWN_TENANT", "Diesen Mandanten gibt es nicht.", 404);
@@ -252,7 +252,7 @@ public static class MailboxAtRestEndpoints
                 return Results.NotFound();
             // Account ids are checked against the caller's tenant only after the lookup, so an
             // unknown id answers 404 for every admin.
-            if (admin.Role != AdminRole.GlobalAdmin && account.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && account.TenantId != admin.TenantId)
                 return Fail("FORBIDDEN", null, 403);
             // A missing AllowDespiteArchiving counts as false. An archiving exception is refused
             // with 409 before anything is written unless AcknowledgeWarning is set.
@@ -273,7 +273,7 @@ public static class MailboxAtRestEndpoints
     {
         // A global admin sees the whole policy. Any other admin sees only their own tenant and its
         // domains.
-        if (admin.Role == AdminRole.GlobalAdmin)
+        if (admin.Role == AdminRole.ServerAdmin)
             return atRest.PolicyJson(null, null);
         IReadOnlyList<MailDomain> own = await store.ListDomainsAsync(admin.TenantId, ct);
         // The set holds lowercased names and also compares case-insensitively, matching the

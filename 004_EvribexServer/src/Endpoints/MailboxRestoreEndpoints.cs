@@ -157,7 +157,7 @@ public static class MailboxRestoreEndpoints
             return Results.Ok(new
             {
                 settings = policy.Settings,
-                canEdit = user.Role == AdminRole.SuperAdmin,
+                canEdit = user.Role == AdminRole.ServerAdmin,
                 domains = domains.Select(d => new
                 {
                     name = d.Name,
@@ -175,7 +175,7 @@ public static class MailboxRestoreEndpoints
             if (user == null) return Results.Unauthorized();
             // Changing server-wide policy needs SuperAdmin. MayRestore is not enough here,
             // although it is enough to read the policy or to set a domain override.
-            if (user.Role != AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (user.Role != AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             var s = await policy.UpdateSettingsAsync(dto.SelfServiceEnabled, dto.SelfServiceDays,
                 dto.RecoverableItemsDays, ct);
@@ -369,7 +369,7 @@ public static class MailboxRestoreEndpoints
         IMailStore store, CancellationToken ct)
     {
         var all = await store.ListDomainsAsync(
-            user.Role == AdminRole.SuperAdmin ? null : user.TenantId, ct);
+            user.Role == AdminRole.ServerAdmin ? null : user.TenantId, ct);
         // Only primary domains are listed (no PrimaryDomainId), and only those the caller can
         // manage. A super admin passes a null tenant and so sees every tenant's domains.
         return all.Where(d => d.PrimaryDomainId == null

@@ -302,7 +302,7 @@ public static class MeetingPollEndpoints
 
         g.MapGet("/settings", async (string? domain, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, MeetingPollService polls, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             // When the admin check fails, the ready-made denial result is returned as is.
             if (denied is not null || admin is null) return denied;
 
@@ -363,7 +363,7 @@ public static class MeetingPollEndpoints
             MeetingPollService polls,
             CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (denied is not null || admin is null) return denied;
 
             // An empty scope is inferred. A domain name means domain. A tenant id, or a caller who

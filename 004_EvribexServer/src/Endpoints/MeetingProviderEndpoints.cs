@@ -27,7 +27,7 @@ public static class MeetingProviderEndpoints
             CalendarSettingsService calendarSettings,
             CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             // RequireAdminAsync is expected to return either a deny result or an admin; this line
             // only keeps the compiler's null analysis satisfied.
@@ -52,7 +52,7 @@ public static class MeetingProviderEndpoints
             CalendarSettingsService calendarSettings,
             CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             if (admin is null) return deny!;
 

@@ -24,7 +24,7 @@ public static class MicrosoftCloudGuardEndpoints
         {
             // Viewing the snapshot needs a full admin. The records shown are then narrowed to the
             // caller's tenant by ScopeAsync.
-            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.FullAdmin, ct);
+            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
 
             var view = await BuildViewAsync(adminUser!, store, guard, ct);
@@ -35,7 +35,7 @@ public static class MicrosoftCloudGuardEndpoints
         group.MapGet("/summary", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MicrosoftCloudAccessService guard, CancellationToken ct) =>
         {
-            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.FullAdmin, ct);
+            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
 
             var (_, visible) = await ScopeAsync(adminUser!, store, guard, ct);
@@ -55,7 +55,7 @@ public static class MicrosoftCloudGuardEndpoints
         {
             // Changing the server-wide policy needs a platform admin, since it affects every
             // tenant.
-            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.PlatformAdmin, ct);
+            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
 
             // Copy the old flags into locals before updating. The comparison below then uses the
@@ -89,13 +89,13 @@ public static class MicrosoftCloudGuardEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, MicrosoftCloudAccessService guard,
             SecurityAuditLogService audit, CancellationToken ct) =>
         {
-            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.FullAdmin, ct);
+            var (adminUser, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null) return denied;
 
             var domain = await store.GetDomainByIdAsync(domainId, ct);
             // An unknown domain and another tenant's domain both return NotFound. The caller
             // cannot tell whether a foreign domain id exists.
-            if (domain is null || (adminUser!.Role != AdminRole.PlatformAdmin && domain.TenantId != adminUser.TenantId))
+            if (domain is null || (adminUser!.Role != AdminRole.ServerAdmin && domain.TenantId != adminUser.TenantId))
                 return Results.NotFound();
 
             // Read the previous override before the update so the audit entry can show what it
@@ -135,7 +135,7 @@ public static class MicrosoftCloudGuardEndpoints
         Principal adminUser, IMailStore store, MicrosoftCloudAccessService guard, CancellationToken ct)
     {
         // A null scope lists domains of every tenant. Only platform admins get that.
-        var tenantScope = adminUser.Role == AdminRole.PlatformAdmin ? (Guid?)null : adminUser.TenantId;
+        var tenantScope = adminUser.Role == AdminRole.ServerAdmin ? (Guid?)null : adminUser.TenantId;
         var domains = await store.ListDomainsAsync(tenantScope, ct);
         var all = guard.Snapshot().ToList();
 
@@ -167,7 +167,7 @@ public static class MicrosoftCloudGuardEndpoints
 
         return new
         {
-            isPlatform = adminUser.Role == AdminRole.PlatformAdmin,
+            isPlatform = adminUser.Role == AdminRole.ServerAdmin,
             blockByDefault = s.BlockByDefault,
             reverseDnsEnabled = s.ReverseDnsEnabled,
             ranges = new { version = guard.Ranges.Version, entries = guard.Ranges.EntryCount, source = guard.RangesSource },

@@ -28,7 +28,7 @@ public static class MigrationEndpoints
             if (!IsTenantOrServerAdmin(p, req.TenantId)) return Results.StatusCode(403);
             // Reading a legacy data directory touches the host's own filesystem, so only the
             // super-admin may set the path, even for a tenant it can otherwise act on.
-            if (!string.IsNullOrWhiteSpace(req.LegacyDataDirectoryPath) && p!.Role != AdminRole.SuperAdmin)
+            if (!string.IsNullOrWhiteSpace(req.LegacyDataDirectoryPath) && p!.Role != AdminRole.ServerAdmin)
                 return Results.StatusCode(403);
             // The flag is true exactly when the caller passed the tenant check without being a
             // server admin.
@@ -42,7 +42,7 @@ public static class MigrationEndpoints
 
             // A super-admin skips both tenant checks below and may target any principal and any
             // host.
-            if (admin is null || (admin.Role != AdminRole.SuperAdmin && admin.Role != AdminRole.TenantAdmin))
+            if (admin is null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.TenantAdmin))
                 return Results.StatusCode(403);
 
             // The target is looked up before the tenant comparison, so an unknown id gives 404 to

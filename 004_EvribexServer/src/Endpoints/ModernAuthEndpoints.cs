@@ -591,7 +591,7 @@ public static class ModernAuthEndpoints
         g.MapGet("", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, IdentitySourceService identity, OAuthAuthorizationServer oauth, CancellationToken ct) =>
         {
             // Support admins may read these settings. Every change below requires a server admin.
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Support, ct);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || admin is null)
                 return err!;
             var baseUrl = await PublicBaseUrlGuard.ResolveAsync(http, store, ct);
@@ -713,7 +713,7 @@ public static class ModernAuthEndpoints
         g.MapGet("/oauth/grants", async (Guid? principalId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OAuthAuthorizationServer oauth, CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Support, ct);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || admin is null)
                 return err!;
             // GrantsOf is not limited by tenant. For anyone who is not a server admin, the Where
@@ -730,7 +730,7 @@ public static class ModernAuthEndpoints
         g.MapDelete("/oauth/grants/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OAuthAuthorizationServer oauth, MailEventBus events, CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Support, ct);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || admin is null)
                 return err!;
             // Grants outside the admin's tenant answer 404, exactly like unknown ids, so their
@@ -855,7 +855,7 @@ public static class ModernAuthEndpoints
         g.MapPost("/principals/{id:guid}/directory-password", async (Guid id, DirectoryPasswordResetDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, DirectoryPasswordService directory, CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Support, ct);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || admin is null)
                 return err!;
             var target = await store.GetPrincipalByIdAsync(id, ct);
@@ -875,7 +875,7 @@ public static class ModernAuthEndpoints
         g.MapGet("/principals/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             DirectoryPasswordService directory, OAuthAuthorizationServer oauth, CancellationToken ct) =>
         {
-            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Support, ct);
+            var (admin, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null || admin is null)
                 return err!;
             var target = await store.GetPrincipalByIdAsync(id, ct);

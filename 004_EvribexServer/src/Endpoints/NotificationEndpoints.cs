@@ -30,7 +30,7 @@ public static partial class NotificationEndpoints
         // ── admin: policy, providers and the per-tenant audit trail ──────────────────────────────
         app.MapGet("/api/admin/notifications", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
             return Results.Ok(await AdminViewAsync(http, store, notify, ct));
         });
@@ -38,7 +38,7 @@ public static partial class NotificationEndpoints
         app.MapPut("/api/admin/notifications", async (
             AdminNotifySettingsDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             // Validation runs before any secret is sealed or any setting is written, so a rejected
@@ -142,7 +142,7 @@ public static partial class NotificationEndpoints
             AdminNotifyTestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             // A missing channel is passed on as an empty string, and SendAdminTestAsync decides
@@ -155,7 +155,7 @@ public static partial class NotificationEndpoints
         app.MapPost("/api/admin/notifications/sms/credits", async (
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             var sender = await notify.CreateSmsSenderAsync(ct);
@@ -174,7 +174,7 @@ public static partial class NotificationEndpoints
         app.MapPost("/api/admin/notifications/telegram/setup", async (
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             // The webhook URL handed to Telegram is derived from the resolved public base URL, the
@@ -190,7 +190,7 @@ public static partial class NotificationEndpoints
         app.MapPost("/api/admin/notifications/{channel}/check", async (
             string channel, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             // Channel names match exactly and case-sensitively; "Signal" falls through to
@@ -217,7 +217,7 @@ public static partial class NotificationEndpoints
         app.MapGet("/api/admin/notifications/audit", async (
             int? limit, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, NotificationService notify, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.OrgAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null || admin is null) return deny!;
 
             // Defaults to 200 entries and is clamped to 1..2000, so limit=0 gives 1 and limit=5000

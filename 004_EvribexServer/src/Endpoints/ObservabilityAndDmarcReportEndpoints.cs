@@ -38,7 +38,7 @@ public static class ObservabilityAndDmarcReportEndpoints
                 var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
                 if (admin is null) return Results.Unauthorized();
                 // 401 means no usable credentials; 403 means signed in but not SuperAdmin.
-                if (admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+                if (admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
             }
 
             var queue = await store.ListActiveQueueAsync(500, ct);
@@ -111,7 +111,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             // An absent or unrecognised minSeverity is treated as no filter, not as an error.
             ExceptionSeverity? parsedMin = Enum.TryParse<ExceptionSeverity>(minSeverity, ignoreCase: true, out var sev) ? sev : null;
@@ -166,7 +166,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             WebAuthnAndStepUpService auth, IExceptionRecorder exceptionRecorder, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             exceptionRecorder.ClearRecent();
             return Results.Ok(new { ok = true });
@@ -176,7 +176,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             IMailStore store, WebAuthnAndStepUpService auth, StructuredLogStore logStore, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             LogLevel? parsedMin = Enum.TryParse<LogLevel>(minLevel, ignoreCase: true, out var lvl) ? lvl : null;
             // Falls back to the standard OTEL environment variable names when the app-specific
@@ -201,7 +201,7 @@ public static class ObservabilityAndDmarcReportEndpoints
         app.MapDelete("/api/admin/logs", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, StructuredLogStore logStore, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             logStore.ClearRing();
             return Results.Ok(new { ok = true });
@@ -213,7 +213,7 @@ public static class ObservabilityAndDmarcReportEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Report analysis is open to both Admin and SuperAdmin.
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.Admin or Evribex.Core.Domain.AdminRole.SuperAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             try
             {
@@ -240,7 +240,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             WebAuthnAndStepUpService auth, IExceptionRecorder exceptionRecorder, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.Admin or Evribex.Core.Domain.AdminRole.SuperAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             try
             {
@@ -265,10 +265,10 @@ public static class ObservabilityAndDmarcReportEndpoints
             PostmasterTelemetryService postmaster, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.Admin or Evribex.Core.Domain.AdminRole.SuperAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             // SuperAdmin sees all tenants (null); an Admin is limited to their own tenant.
-            Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.SuperAdmin ? null : admin.TenantId;
+            Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.ServerAdmin ? null : admin.TenantId;
             // Defaults to 30 days when days is omitted.
             var payload = await postmaster.GetDashboardSummaryAsync(tenant, domain, days ?? 30, ct);
             return Results.Ok(payload);
@@ -280,7 +280,7 @@ public static class ObservabilityAndDmarcReportEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Changing settings is restricted to SuperAdmin, unlike viewing the dashboard.
-            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.SuperAdmin) return Results.StatusCode(403);
+            if (admin is null || admin.Role != Evribex.Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(403);
 
             var stored = await postmaster.UpdateSettingsAsync(settings, ct);
             return Results.Ok(new { ok = true, settings = stored });
@@ -291,11 +291,11 @@ public static class ObservabilityAndDmarcReportEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.Admin or Evribex.Core.Domain.AdminRole.SuperAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
-            Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.SuperAdmin ? null : admin.TenantId;
+            Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.ServerAdmin ? null : admin.TenantId;
             var (stored, moved, deleted) = await postmaster.ScanMailboxesAsync(tenant, 400,
-                applyHygiene == true && admin.Role == Evribex.Core.Domain.AdminRole.SuperAdmin, ct);
+                applyHygiene == true && admin.Role == Evribex.Core.Domain.AdminRole.ServerAdmin, ct);
             return Results.Ok(new { ok = true, reportsStored = stored, movedToArchive = moved, deleted });
         });
     }

@@ -120,7 +120,7 @@ public static class OnlineArchiveEndpoints
 
         admin.MapGet("/users/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, OnlineArchiveService archive, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
 
             var user = await ScopedUserAsync(store, adminUser!, id, ct);
@@ -130,7 +130,7 @@ public static class OnlineArchiveEndpoints
 
         admin.MapPut("/users/{id:guid}", async (Guid id, AdminUserArchiveDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, OnlineArchiveService archive, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
 
             var user = await ScopedUserAsync(store, adminUser!, id, ct);
@@ -164,7 +164,7 @@ public static class OnlineArchiveEndpoints
         // Richtlinie jetzt ausführen (z. B. nach Senken des Alters).
         admin.MapPost("/users/{id:guid}/run-policy", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, OnlineArchiveService archive, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
 
             var user = await ScopedUserAsync(store, adminUser!, id, ct);
@@ -180,13 +180,13 @@ public static class OnlineArchiveEndpoints
         // Standardwerte je Mandant/Domain.
         admin.MapGet("/defaults", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, OnlineArchiveService archive, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
 
             // Non-platform admins see only their own tenant's domains and tenant. If that tenant
             // is not found, the tenant list is empty.
-            var domains = await store.ListDomainsAsync(adminUser!.Role == AdminRole.PlatformAdmin ? null : adminUser.TenantId, ct);
-            var tenants = adminUser.Role == AdminRole.PlatformAdmin
+            var domains = await store.ListDomainsAsync(adminUser!.Role == AdminRole.ServerAdmin ? null : adminUser.TenantId, ct);
+            var tenants = adminUser.Role == AdminRole.ServerAdmin
                 ? await store.ListTenantsAsync(ct)
                 : await store.GetTenantByIdAsync(adminUser.TenantId, ct) is { } own ? [own] : (IReadOnlyList<Tenant>)[];
 
@@ -215,7 +215,7 @@ public static class OnlineArchiveEndpoints
 
         admin.MapPut("/defaults", async (AdminArchiveDefaultsDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, OnlineArchiveService archive, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Operator, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
 
             // The scope is trimmed and lower-cased; null becomes empty and falls through to
@@ -228,7 +228,7 @@ public static class OnlineArchiveEndpoints
             else return Results.BadRequest(new { error = "INVALID_SCOPE", message = "Bereich muss tenant oder domain sein." });
 
             // Another tenant's scope answers 404 instead of 403, like ScopedUserAsync.
-            if (adminUser!.Role != AdminRole.PlatformAdmin && ownerTenantId != adminUser.TenantId)
+            if (adminUser!.Role != AdminRole.ServerAdmin && ownerTenantId != adminUser.TenantId)
                 return Results.NotFound();
 
             if (req.QuotaBytes is < 0 || req.AgeDays is < 1 or > 36500)
@@ -298,7 +298,7 @@ public static class OnlineArchiveEndpoints
         if (user is null || user.DeletedAtUtc.HasValue || user.Type != PrincipalType.User) return null;
         // A user from another tenant returns null, so callers answer 404 rather than revealing the
         // account.
-        return adminUser.Role == AdminRole.PlatformAdmin || user.TenantId == adminUser.TenantId ? user : null;
+        return adminUser.Role == AdminRole.ServerAdmin || user.TenantId == adminUser.TenantId ? user : null;
     }
 
     private static async Task<object> AdminViewAsync(IMailStore store, OnlineArchiveService archive, Principal user, CancellationToken ct)

@@ -43,7 +43,7 @@ public static class OperationsEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsMetricsCollector metrics, OpsAlertService alerts, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -55,7 +55,7 @@ public static class OperationsEndpoints
             int? minutes, int? step, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsMetricsCollector metrics, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -91,7 +91,7 @@ public static class OperationsEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsMetricsCollector metrics, OpsAlertService alerts, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -132,7 +132,7 @@ public static class OperationsEndpoints
                 return deny!;
             }
             // Admins below global scope only see events of their own tenant.
-            var tenantId = admin.Role == AdminRole.GlobalAdmin ? null : (Guid?)admin.TenantId;
+            var tenantId = admin.Role == AdminRole.ServerAdmin ? null : (Guid?)admin.TenantId;
             if (!TryEnterStream(admin.Id))
             {
                 return Results.Json(new { code = "TOO_MANY_STREAMS", message = "Too many open telemetry streams." }, statusCode: StatusCodes.Status429TooManyRequests);
@@ -242,7 +242,7 @@ public static class OperationsEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsAlertService alerts, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -254,7 +254,7 @@ public static class OperationsEndpoints
             AdminAlertSettingsDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsAlertService alerts, ServerSecretKeyring keyring, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -335,7 +335,7 @@ public static class OperationsEndpoints
             AdminAlertTestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsAlertService alerts, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -355,7 +355,7 @@ public static class OperationsEndpoints
             int? limit, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             OpsAlertService alerts, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -368,7 +368,7 @@ public static class OperationsEndpoints
             HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MtaFilterSettingsService filters, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -380,7 +380,7 @@ public static class OperationsEndpoints
             AdminMtaFiltersDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MtaFilterSettingsService filters, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;
@@ -473,7 +473,7 @@ public static class OperationsEndpoints
             AdminMtaFilterTestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MtaFilterSettingsService filters, SmtpFilterPipeline pipeline, IOptions<SmtpOptions> smtp, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny != null || admin == null)
             {
                 return deny!;

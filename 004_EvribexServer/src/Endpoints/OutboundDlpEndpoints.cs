@@ -122,8 +122,8 @@ public static class OutboundDlpEndpoints
             return Results.Ok(new
             {
                 policy,
-                stats = dlp.GetStats(admin.Role != AdminRole.SiteAdmin ? admin.TenantId : null),
-                isServerAdmin = admin.Role == AdminRole.SiteAdmin
+                stats = dlp.GetStats(admin.Role != AdminRole.ServerAdmin ? admin.TenantId : null),
+                isServerAdmin = admin.Role == AdminRole.ServerAdmin
             });
         });
 
@@ -137,7 +137,7 @@ public static class OutboundDlpEndpoints
         {
             // Changing the policy affects every tenant, so this route demands the site-admin role,
             // not tenant-admin.
-            var (admin, result) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SiteAdmin, ct);
+            var (admin, result) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (result is not null || admin is null)
             {
                 return result;
@@ -167,7 +167,7 @@ public static class OutboundDlpEndpoints
             }
 
             var all = dlp.ListRules();
-            if (admin.Role != AdminRole.SiteAdmin)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 var visible = new List<DlpRule>();
                 foreach (var r in all)
@@ -186,7 +186,7 @@ public static class OutboundDlpEndpoints
             return Results.Ok(new
             {
                 rules = all,
-                isServerAdmin = admin.Role == AdminRole.SiteAdmin
+                isServerAdmin = admin.Role == AdminRole.ServerAdmin
             });
         });
 
@@ -206,7 +206,7 @@ public static class OutboundDlpEndpoints
 
             // Tenant admins may only create rules scoped to one of their own domains; an empty
             // scope would make the rule global.
-            if (admin.Role != AdminRole.SiteAdmin)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 if (string.IsNullOrWhiteSpace(req.DomainScope))
                 {
@@ -249,7 +249,7 @@ public static class OutboundDlpEndpoints
                 return Results.NotFound(new { error = "NOT_FOUND", message = "DLP rule not found." });
             }
 
-            if (admin.Role != AdminRole.SiteAdmin)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 // Both the current and the requested scope must belong to the tenant, which stops
                 // a tenant admin from taking over a global or foreign rule and from moving an
@@ -295,7 +295,7 @@ public static class OutboundDlpEndpoints
                 return Results.NotFound(new { error = "NOT_FOUND", message = "DLP rule not found." });
             }
 
-            if (admin.Role != AdminRole.SiteAdmin)
+            if (admin.Role != AdminRole.ServerAdmin)
             {
                 // Only the stored scope matters for deletion; global rules can be removed by site
                 // admins alone.
@@ -377,7 +377,7 @@ public static class OutboundDlpEndpoints
             }
             // A null scope means all tenants and is used only for site admins; every other admin
             // is pinned to their own tenant.
-            var scope = admin.Role != AdminRole.SiteAdmin ? (Guid?)admin.TenantId : null;
+            var scope = admin.Role != AdminRole.ServerAdmin ? (Guid?)admin.TenantId : null;
             var list = dlp.ListApprovals(scope, status);
             // The pending count is always fetched separately, so it stays correct when the listed
             // status filter is something else.
@@ -400,7 +400,7 @@ public static class OutboundDlpEndpoints
                 return result;
             }
 
-            var scope = admin.Role != AdminRole.SiteAdmin ? (Guid?)admin.TenantId : null;
+            var scope = admin.Role != AdminRole.ServerAdmin ? (Guid?)admin.TenantId : null;
             // The note falls back to the reason for approvals, and the reason to the note for
             // rejections. The tenant scope is passed into the service, which reports FORBIDDEN for
             // items outside it, mapped to 403.
@@ -432,7 +432,7 @@ public static class OutboundDlpEndpoints
                 return result;
             }
 
-            var scope = admin.Role != AdminRole.SiteAdmin ? (Guid?)admin.TenantId : null;
+            var scope = admin.Role != AdminRole.ServerAdmin ? (Guid?)admin.TenantId : null;
             var (ok, code, message, summary) = await dlp.RejectAsync(id, admin.Name, body?.Reason ?? body?.Note, scope, ct);
             if (!ok)
             {
@@ -462,7 +462,7 @@ public static class OutboundDlpEndpoints
             {
                 return result;
             }
-            var scope = admin.Role != AdminRole.SiteAdmin ? (Guid?)admin.TenantId : null;
+            var scope = admin.Role != AdminRole.ServerAdmin ? (Guid?)admin.TenantId : null;
             var entries = dlp.ListAudit(
                 tenantId: scope,
                 limit: limit ?? 150,
@@ -478,7 +478,7 @@ public static class OutboundDlpEndpoints
         Evribex.Core.Abstractions.IMailStore store,
         CancellationToken ct)
     {
-        if (admin.Role == AdminRole.SiteAdmin)
+        if (admin.Role == AdminRole.ServerAdmin)
         {
             return true;
         }

@@ -88,19 +88,19 @@ public static class PipelineRestoreEndpoints
             // A key stays valid only while its creator is still an active, undeleted
             // administrator, so demoting or deleting the creator revokes every deploy key they
             // made without touching the keys themselves.
-            if (creator is null || creator.Role != AdminRole.Administrator || !creator.IsActive || creator.DeletedAtUtc != null)
+            if (creator is null || creator.Role != AdminRole.ServerAdmin || !creator.IsActive || creator.DeletedAtUtc != null)
                 return (null, true, Error(403, "CREATOR_NOT_SERVER_ADMIN",
                     "The key must have been created by a server administrator who still is one."));
 
             // Nach außen: dieselbe Administrator-Pauschale wie bei der WebAuthn-Sitzung —
             // DB-Backup/Konfigurations-Verteilung sind Administratoraktionen.
             return (v1key.Key with
-                { Role = AdminRole.Administrator, Name = $"{v1key.Key.DisplayName} (API key of {creator.Name})" },
+                { Role = AdminRole.ServerAdmin, Name = $"{v1key.Key.DisplayName} (API key of {creator.Name})" },
                 true, null);
         }
 
         var webAuthn = http.RequestServices.GetRequiredService<WebAuthnAndStepUpService>();
-        var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, webAuthn, store, AdminRole.Administrator, ct);
+        var (principal, deny) = await AdminEndpoints.RequireAdminAsync(http, webAuthn, store, AdminRole.ServerAdmin, ct);
         if (principal is null) return (null, false, deny);
         // A key that reached the admin check without the key markers above is rejected here, so
         // keys can only ever enter through the scoped tenant-key branch.

@@ -23,7 +23,7 @@ public static class Pop3AdminEndpoints
         g.MapGet("/settings", async (HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, Pop3SettingsService settings, Pop3ServerService pop3, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             return Results.Ok(await BuildViewAsync(adminUser, store, settings, pop3, ct));
         });
@@ -31,7 +31,7 @@ public static class Pop3AdminEndpoints
         g.MapPut("/settings", async (Pop3GlobalSettingsDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, Pop3SettingsService settings, Pop3ServerService pop3, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.SuperAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             if (req.Pop3Port is { } p1 && p1 is < -1 or > 65535)
                 return Results.BadRequest(new { error = "INVALID_PORT", message = "POP3 port must be -1 (off) or 1-65535." });
@@ -71,12 +71,12 @@ public static class Pop3AdminEndpoints
         g.MapPut("/domains/{domainId:guid}", async (Guid domainId, Pop3DomainToggleDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, Pop3SettingsService settings, Pop3ServerService pop3, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             var domain = await store.GetDomainByIdAsync(domainId, ct);
             // Missing domains and domains of another tenant get the same 404, so a tenant Admin
             // cannot tell whether a foreign domain exists.
-            if (domain is null || (adminUser.Role != AdminRole.SuperAdmin && domain.TenantId != adminUser.TenantId))
+            if (domain is null || (adminUser.Role != AdminRole.ServerAdmin && domain.TenantId != adminUser.TenantId))
                 return Results.NotFound();
             await settings.UpdateAsync(cur =>
             {
@@ -91,13 +91,13 @@ public static class Pop3AdminEndpoints
         g.MapPut("/users", async (Pop3UserOverrideDto req, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, Pop3SettingsService settings, Pop3ServerService pop3, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             var principal = string.IsNullOrWhiteSpace(req.Account) ? null
                 : await store.GetPrincipalByAddressAsync(req.Account.Trim().ToLowerInvariant(), ct);
             // The same 404 covers missing accounts and accounts of another tenant, so an Admin
             // cannot probe other tenants' addresses.
-            if (principal is null || (adminUser.Role != AdminRole.SuperAdmin && principal.TenantId != adminUser.TenantId))
+            if (principal is null || (adminUser.Role != AdminRole.ServerAdmin && principal.TenantId != adminUser.TenantId))
                 return Results.NotFound(new { error = "ACCOUNT_NOT_FOUND" });
             Pop3MaildropMode? mode = null;
             if (!string.IsNullOrWhiteSpace(req.Maildrop))
@@ -125,7 +125,7 @@ public static class Pop3AdminEndpoints
     {
         var cur = settings.Current;
         // A tenant Admin sees only their own tenant; a SuperAdmin passes no tenant scope.
-        var tenantScope = adminUser.Role != AdminRole.SuperAdmin ? adminUser.TenantId : (Guid?)null;
+        var tenantScope = adminUser.Role != AdminRole.ServerAdmin ? adminUser.TenantId : (Guid?)null;
         var domains = await store.ListDomainsAsync(tenantScope, ct);
         // Only accounts with an override in either map are listed; Distinct keeps an account with
         // both overrides to one entry.
@@ -148,7 +148,7 @@ public static class Pop3AdminEndpoints
         }
         return new
         {
-            superAdmin = adminUser.Role == AdminRole.SuperAdmin,
+            superAdmin = adminUser.Role == AdminRole.ServerAdmin,
             effectiveEnabled = pop3.EffectiveEnabled,
             overrideEnabled = cur.Enabled,
             effectivePop3Port = pop3.EffectivePop3Port,

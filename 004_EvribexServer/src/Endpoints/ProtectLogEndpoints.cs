@@ -172,7 +172,7 @@ public static class ProtectLogEndpoints
 
             // Un-owned PlatformAdmin sees every tenant's record; a
             // tenant-tied account is scoped to its own tenant only.
-            Guid? scope = principal.Role == AdminRole.PlatformAdmin
+            Guid? scope = principal.Role == AdminRole.ServerAdmin
                 ? null
                 : principal.TenantId;
 

@@ -124,6 +124,6 @@ public static partial class ProtocolLogEndpoints
         var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         if (principal is null) return Results.Unauthorized();
 
-        return principal.Role == AdminRole.Admin ? null : Results.StatusCode(403);
+        return principal.Role == AdminRole.ServerAdmin ? null : Results.StatusCode(403);
     }
 }

@@ -32,8 +32,8 @@ public static class PstImportEndpoints
             {
                 settings = svc.Settings,
                 maxUpload = 8 * 1024 * 1024,
-                serverPathAllowed = admin.Role == AdminRole.Global,
-                canManageSettings = admin.Role == AdminRole.Global
+                serverPathAllowed = admin.Role == AdminRole.ServerAdmin,
+                canManageSettings = admin.Role == AdminRole.ServerAdmin
             });
         });
         adminPst.MapPut("/settings", async (PstImportSettingsDto dto, HttpContext http, IMailStore store,
@@ -43,7 +43,7 @@ public static class PstImportEndpoints
             if (admin is null) return Results.StatusCode(403);
             // The first check rejects non-admins. This one reserves settings changes for global
             // admins, although tenant admins may read them.
-            if (admin.Role != AdminRole.Global) return Results.StatusCode(403);
+            if (admin.Role != AdminRole.ServerAdmin) return Results.StatusCode(403);
             return Results.Ok(new { settings = svc.UpdateSettings(dto) });
         });
 
@@ -91,7 +91,7 @@ public static class PstImportEndpoints
             var admin = await AdminAsync(http, auth, store, ct);
             if (admin is null) return Results.StatusCode(403);
             // Server-Pfad nur für den globalen Admin.
-            if (!string.IsNullOrWhiteSpace(req.ServerPath) && admin.Role != AdminRole.Global)
+            if (!string.IsNullOrWhiteSpace(req.ServerPath) && admin.Role != AdminRole.ServerAdmin)
                 return Results.StatusCode(403);
 
             // TargetPrincipalId wins over TargetAccount. The address is trimmed and lower-cased
@@ -106,7 +106,7 @@ public static class PstImportEndpoints
                 return Results.BadRequest(new { code = "PST_TARGET_NOT_FOUND", message = "Zielkonto nicht gefunden." });
             // A tenant admin may only import into mailboxes of their own tenant. A global admin
             // has no tenant limit.
-            if (admin.Role == AdminRole.Tenant && target.TenantId != admin.TenantId)
+            if (admin.Role == AdminRole.TenantAdmin && target.TenantId != admin.TenantId)
                 return Results.StatusCode(403);
             if (target.Type != PrincipalType.Mailbox)
                 return Results.BadRequest(new { code = "PST_TARGET_INVALID", message = "Ziel muss ein Postfach sein." });
@@ -154,7 +154,7 @@ public static class PstImportEndpoints
             if (job is null || !CanSee(admin, job)) return Results.NotFound();
             // A tenant admin may see a server-path job in their tenant, but only a global admin
             // may resume it, matching the rule for starting one.
-            if (job.Source == "server" && admin.Role != AdminRole.Global) return Results.StatusCode(403);
+            if (job.Source == "server" && admin.Role != AdminRole.ServerAdmin) return Results.StatusCode(403);
             return Guard(() => Results.Ok(JobDto(svc.Resume(id), full: true)));
         });
 
@@ -287,7 +287,7 @@ public static class PstImportEndpoints
         var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         // Only Global and Tenant roles count as admins. An unauthenticated caller and a plain
         // mailbox user both get null, so admin routes answer 403 rather than 401.
-        return p?.Role is AdminRole.Global or AdminRole.Tenant ? p : null;
+        return p?.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin ? p : null;
     }
 
     /// <summary>
@@ -295,7 +295,7 @@ public static class PstImportEndpoints
     /// webmail self-service jobs, plus any job they started themselves.
     /// </summary>
     private static bool CanSee(Principal admin, PstImportJob j) =>
-        admin.Role == AdminRole.Global ||
+        admin.Role == AdminRole.ServerAdmin ||
         (j.TargetTenantId == admin.TenantId && j.Source != "webmail") ||
         j.StartedById == admin.Id;
 

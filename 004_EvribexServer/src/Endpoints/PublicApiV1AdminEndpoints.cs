@@ -14,7 +14,7 @@ public static class PublicApiV1AdminEndpoints
 {
     private static async Task<(Principal? admin, IResult? fail)> AdminAsync(HttpContext http, WebAuthnAndStepUpService auth, IMailStore store, CancellationToken ct)
     {
-        var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+        var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
         // Falls neither a principal nor an error comes back, the caller still gets a 401, so
         // callers may return `fail!` whenever `admin` is null.
         if (fail is not null || admin is null) return (null, fail ?? Results.Unauthorized());
@@ -28,7 +28,7 @@ public static class PublicApiV1AdminEndpoints
     /// <summary>
     /// A SuperAdmin passes for every tenant; any other admin only for their own.
     /// </summary>
-    private static bool InScope(Principal admin, Guid tenantId) => admin.Role == AdminRole.SuperAdmin || admin.TenantId == tenantId;
+    private static bool InScope(Principal admin, Guid tenantId) => admin.Role == AdminRole.ServerAdmin || admin.TenantId == tenantId;
 
     /// <summary>Prüft, ob die Absenderadresse einer Integration (Zugriffsbeschränkung: Domains) zur Mandantendomain gehört. Gibt null bei Erfolg, sonst die Fehlermeldung.</summary>
     internal static async Task<string?> CheckSenderAsync(IMailStore store, Principal admin, Guid tenantId, string? sender, CancellationToken ct)
@@ -42,7 +42,7 @@ public static class PublicApiV1AdminEndpoints
         if (domain is null) return "Die Domain der Absenderadresse ist auf diesem Server nicht angelegt.";
         // A SuperAdmin may use any domain registered on the server; other admins only domains of
         // the given tenant.
-        return admin.Role != AdminRole.SuperAdmin && domain.TenantId != tenantId ? "Die Domain der Absenderadresse gehört nicht zu diesem Mandanten." : null;
+        return admin.Role != AdminRole.ServerAdmin && domain.TenantId != tenantId ? "Die Domain der Absenderadresse gehört nicht zu diesem Mandanten." : null;
     }
 
     public static void Map(IEndpointRouteBuilder app)
@@ -73,7 +73,7 @@ public static class PublicApiV1AdminEndpoints
             var (admin, fail) = await AdminAsync(http, auth, store, ct);
             if (admin is null) return fail!;
             // A null tenant lists principals of all tenants, which only a SuperAdmin gets.
-            var all = await store.ListPrincipalsAsync(admin.Role != AdminRole.SuperAdmin ? admin.TenantId : null, cancellationToken: ct);
+            var all = await store.ListPrincipalsAsync(admin.Role != AdminRole.ServerAdmin ? admin.TenantId : null, cancellationToken: ct);
             var list = new List<object>();
             // Only active integration keys are listed, newest first. Revoked keys stay stored but
             // are inactive.
@@ -110,7 +110,7 @@ public static class PublicApiV1AdminEndpoints
             var key = await store.GetPrincipalByIdAsync(id, ct);
             // Keys outside the admin's tenant, and SuperAdmin keys seen by a non-SuperAdmin, get
             // the same 404 as unknown ids, so the response does not show whether they exist.
-            if (key is null || key.Type != PrincipalType.Integration || !InScope(admin, key.TenantId) || (admin.Role != AdminRole.SuperAdmin && key.Role == AdminRole.SuperAdmin))
+            if (key is null || key.Type != PrincipalType.Integration || !InScope(admin, key.TenantId) || (admin.Role != AdminRole.ServerAdmin && key.Role == AdminRole.ServerAdmin))
                 return Results.NotFound(new { error = "KEY_NOT_FOUND", message = "Schlüssel nicht gefunden." });
             // Addresses and app passwords are removed first, then the principal is kept as an
             // inactive, deleted record with its password hash cleared.
@@ -167,7 +167,7 @@ public static class PublicApiV1AdminEndpoints
             if (admin is null) return fail!;
             // Only a SuperAdmin can pick another tenant, and only with a non-empty id. Everyone
             // else always creates in their own tenant.
-            var tenantId = admin.Role == AdminRole.SuperAdmin && req.TenantId is { } t && t != Guid.Empty ? t : admin.TenantId;
+            var tenantId = admin.Role == AdminRole.ServerAdmin && req.TenantId is { } t && t != Guid.Empty ? t : admin.TenantId;
             Guid? principalId = null;
             if (!string.IsNullOrWhiteSpace(req.UserEmail))
             {

@@ -170,7 +170,7 @@ public static class PublicApiV1Auth
     internal static bool MayActFor(ApiKeyScopeEntry entry, Principal target) => target.Role switch
     {
         AdminRole.None => true,
-        AdminRole.SystemAdmin => false,
+        AdminRole.ServerAdmin => false,
         _ => entry.AllowPrivilegedActAs,
     };
 

@@ -123,11 +123,11 @@ public static class PublicFolderEndpoints
         admin.MapGet("", async (Guid? tenantId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
                                 PublicFolderService pf, CancellationToken ct) =>
         {
-            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             // Only a SystemAdmin can target another tenant through the query string. For every
             // other admin, tenantId is ignored and their own tenant is used.
-            var tid = p!.Role == AdminRole.SystemAdmin && tenantId.HasValue ? tenantId.Value : p.TenantId;
+            var tid = p!.Role == AdminRole.ServerAdmin && tenantId.HasValue ? tenantId.Value : p.TenantId;
             var list = new List<object>();
             foreach (var f in pf.ListFolders(tid))
             {
@@ -147,11 +147,11 @@ public static class PublicFolderEndpoints
         admin.MapPost("", async (PublicFolderCreateDto req, Guid? tenantId, HttpContext http, IMailStore store,
                                    WebAuthnAndStepUpService auth, PublicFolderService pf, CancellationToken ct) =>
         {
-            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             // Same tenant rule as the list endpoint: the query tenantId counts only for a
             // SystemAdmin.
-            var tid = p!.Role == AdminRole.SystemAdmin && tenantId.HasValue ? tenantId.Value : p.TenantId;
+            var tid = p!.Role == AdminRole.ServerAdmin && tenantId.HasValue ? tenantId.Value : p.TenantId;
             // A missing or unparseable default role falls back to Reviewer here, while the update
             // endpoint rejects an unknown grant role.
             var role = PublicFolderEndpoints.ParseRole(req.DefaultRole) ?? PublicFolderRole.Reviewer;
@@ -162,12 +162,12 @@ public static class PublicFolderEndpoints
         admin.MapPut("/{id:guid}", async (Guid id, PublicFolderUpdateDto req, HttpContext http, IMailStore store,
                                             WebAuthnAndStepUpService auth, PublicFolderService pf, CancellationToken ct) =>
         {
-            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             var folder = pf.GetFolder(id);
             // A folder in another tenant gets the same 404 as a missing folder, unless the caller
             // is a SystemAdmin.
-            if (folder is null || (p!.Role != AdminRole.SystemAdmin && folder.TenantId != p.TenantId)) return Results.NotFound();
+            if (folder is null || (p!.Role != AdminRole.ServerAdmin && folder.TenantId != p.TenantId)) return Results.NotFound();
             List<PublicFolderPermission>? perms = null;
             // perms stays null when the request has no permissions. An empty array gives an empty
             // list, which is passed on as such.
@@ -197,11 +197,11 @@ public static class PublicFolderEndpoints
         admin.MapDelete("/{id:guid}", async (Guid id, HttpContext http, IMailStore store,
                                                WebAuthnAndStepUpService auth, PublicFolderService pf, CancellationToken ct) =>
         {
-            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (p, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             var folder = pf.GetFolder(id);
             // Same tenant check as the update endpoint, done before anything is deleted.
-            if (folder is null || (p!.Role != AdminRole.SystemAdmin && folder.TenantId != p.TenantId)) return Results.NotFound();
+            if (folder is null || (p!.Role != AdminRole.ServerAdmin && folder.TenantId != p.TenantId)) return Results.NotFound();
             var r = await pf.DeleteAsync(id, ct);
             return r.Ok ? Results.Ok(new { deleted = true }) : Results.BadRequest(new ErrorDto(r.Error!, r.Message));
         });

@@ -38,7 +38,7 @@ public static class ResourceAccessEndpoints
 
             // A super admin gets every tenant sorted by name. Everyone else gets only the scoped
             // tenant.
-            var tenants = a.Role == AdminRole.SuperAdmin
+            var tenants = a.Role == AdminRole.ServerAdmin
                 ? (await store.ListTenantsAsync(ct)).OrderBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase)
                     .Select(t => new { id = t.Id, name = t.Name }).ToList()
                 : new[] { new { id = tenant.Id, name = tenant.Name } }.ToList();
@@ -62,7 +62,7 @@ public static class ResourceAccessEndpoints
             {
                 tenantId = tenant.Id,
                 tenantName = tenant.Name,
-                isSuperAdmin = a.Role == AdminRole.SuperAdmin,
+                isSuperAdmin = a.Role == AdminRole.ServerAdmin,
                 tenants,
                 mode = "legacy",
                 categories = RoomEndpoints.Categories,

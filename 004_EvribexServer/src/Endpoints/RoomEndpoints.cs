@@ -32,14 +32,14 @@ public static class RoomEndpoints
             RoomService rooms, DirectoryService directory, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             // guard carries the denial response, so the handler only continues with an admin.
             if (guard is not null || admin is null) return guard;
 
             // A SuperAdmin passes null and sees the resources of all tenants, while everyone else
             // sees only their own tenant.
             var list = await rooms.ListAsync(
-                admin.Role == AdminRole.SuperAdmin ? null : admin.TenantId, ct);
+                admin.Role == AdminRole.ServerAdmin ? null : admin.TenantId, ct);
 
             return Results.Ok(new
             {
@@ -54,7 +54,7 @@ public static class RoomEndpoints
             IClusterCoordinator cluster, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (guard is not null || admin is null) return guard;
 
             var email = (req.Email ?? string.Empty).Trim().ToLowerInvariant();
@@ -77,7 +77,7 @@ public static class RoomEndpoints
             if (domain is null)
                 return Results.BadRequest(new { errorCode = "UNKNOWN_DOMAIN",
                     message = "Die Domain der Adresse ist auf diesem Server nicht angelegt." });
-            if (admin.Role != AdminRole.SuperAdmin && domain.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && domain.TenantId != admin.TenantId)
                 return Results.Forbid();
 
             var aliasError = await AdminEndpoints.CheckAliasDomainAddressAsync(store, email, ct);
@@ -113,7 +113,7 @@ public static class RoomEndpoints
             }
             // This is checked apart from the domain, because an admin may own the target domain
             // while the edited record belongs to another tenant.
-            if (current is not null && admin.Role != AdminRole.SuperAdmin &&
+            if (current is not null && admin.Role != AdminRole.ServerAdmin &&
                 current.TenantId != admin.TenantId) return Results.Forbid();
 
             // A new resource takes its tenant from the address's domain, while an edited one keeps
@@ -189,13 +189,13 @@ public static class RoomEndpoints
             RoomService rooms, HotPathCache hotCache, IClusterCoordinator cluster, CancellationToken ct) =>
         {
             var (admin, guard) = await AdminEndpoints.RequireAdminAsync(
-                http, auth, store, minRole: AdminRole.DomainAdmin, ct);
+                http, auth, store, minRole: AdminRole.TenantAdmin, ct);
             if (guard is not null || admin is null) return guard;
 
             var p = await store.GetPrincipalByIdAsync(id, ct);
             // Ids of non-resource accounts also get 404, so this route cannot delete users.
             if (p is null || !RoomService.IsResource(p)) return Results.NotFound();
-            if (admin.Role != AdminRole.SuperAdmin && p.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && p.TenantId != admin.TenantId)
                 return Results.Forbid();
 
             // This is a soft delete: the record and its addresses stay but are disabled. The

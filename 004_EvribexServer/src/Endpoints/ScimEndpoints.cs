@@ -544,7 +544,7 @@ public static partial class ScimEndpoints
                 {
                     TenantId = source.TenantId,
                     Name = "scim:" + source.Name,
-                    Role = AdminRole.DomainAdmin,
+                    Role = AdminRole.TenantAdmin,
                     DisplayName = source.Name
                 };
                 return new ScimCaller(actor, source.TenantId, false, source);
@@ -553,7 +553,7 @@ public static partial class ScimEndpoints
 
         var store = sp.GetRequiredService<IMailStore>();
         var (sessionPrincipal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, sp.GetRequiredService<WebAuthnAndStepUpService>(), store, ct);
-        if (sessionPrincipal is { Role: AdminRole.ServerAdmin or AdminRole.DomainAdmin } a)
+        if (sessionPrincipal is { Role: AdminRole.ServerAdmin or AdminRole.TenantAdmin } a)
         {
             return new ScimCaller(a, a.TenantId, a.Role == AdminRole.ServerAdmin, null);
         }
@@ -573,7 +573,7 @@ public static partial class ScimEndpoints
                         decoded[..colon], decoded[(colon + 1)..], "SCIM", http.Connection.RemoteIpAddress, ct);
                     // Valid credentials of a non-admin account fall through to null and give 401,
                     // not 403.
-                    if (result?.Succeeded == true && result.Principal is { Role: AdminRole.ServerAdmin or AdminRole.DomainAdmin } admin)
+                    if (result?.Succeeded == true && result.Principal is { Role: AdminRole.ServerAdmin or AdminRole.TenantAdmin } admin)
                     {
                         return new ScimCaller(admin, admin.TenantId, admin.Role == AdminRole.ServerAdmin, null);
                     }

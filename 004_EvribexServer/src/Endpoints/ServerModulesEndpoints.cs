@@ -109,8 +109,8 @@ public static class ServerModulesEndpoints
                 return Results.Unauthorized();
             // ComplianceAdmin may read the matrix but not write it; the PUT handler admits only
             // SuperAdmin and TenantAdmin.
-            if (principal.Role is not (AdminRole.SuperAdmin or AdminRole.TenantAdmin
-                or AdminRole.ComplianceAdmin))
+            if (principal.Role is not (AdminRole.ServerAdmin or AdminRole.TenantAdmin
+                or AdminRole.ComplianceAuditor))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             // GetAdminView receives the principal, so what the view contains can depend on the
             // caller's role and tenant.
@@ -130,7 +130,7 @@ public static class ServerModulesEndpoints
             var (actor, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (actor == null)
                 return Results.Unauthorized();
-            if (actor.Role is not (AdminRole.SuperAdmin or AdminRole.TenantAdmin))
+            if (actor.Role is not (AdminRole.ServerAdmin or AdminRole.TenantAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             // "-" stands in for the audit address when the connection carries no remote IP.

@@ -297,7 +297,7 @@ public static class SharingEndpoints
         admin.MapGet("/principals/{id:guid}/sharing", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -335,7 +335,7 @@ public static class SharingEndpoints
         admin.MapPut("/principals/{id:guid}/sharing", async (Guid id, ShareGrantUpsertDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -355,7 +355,7 @@ public static class SharingEndpoints
         admin.MapDelete("/sharing/grants/{grantId:guid}", async (Guid grantId, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, SharingService sharing, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -364,7 +364,7 @@ public static class SharingEndpoints
             var grant = sharing.GetGrant(grantId);
             // A SystemAdmin may delete grants in any tenant. Other administrators may only delete
             // grants in their own tenant. No per-resource management check applies on this path.
-            if (grant is null || (adminUser.Role != AdminRole.SystemAdmin && grant.TenantId != adminUser.TenantId))
+            if (grant is null || (adminUser.Role != AdminRole.ServerAdmin && grant.TenantId != adminUser.TenantId))
             {
                 return Results.NotFound();
             }
@@ -379,7 +379,7 @@ public static class SharingEndpoints
         admin.MapGet("/principals/{id:guid}/directory-profile", async (Guid id, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -407,7 +407,7 @@ public static class SharingEndpoints
         admin.MapPut("/principals/{id:guid}/directory-profile", async (Guid id, DirectoryProfileDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -445,7 +445,7 @@ public static class SharingEndpoints
         admin.MapGet("/directory/settings", async (Guid? domainId, Guid? tenantId, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -467,7 +467,7 @@ public static class SharingEndpoints
                 resolvedTenant = domain.TenantId;
             }
 
-            if (adminUser.Role != AdminRole.SystemAdmin && resolvedTenant != adminUser.TenantId)
+            if (adminUser.Role != AdminRole.ServerAdmin && resolvedTenant != adminUser.TenantId)
             {
                 return Results.NotFound();
             }
@@ -485,7 +485,7 @@ public static class SharingEndpoints
         admin.MapPut("/directory/tenants/{tenantId:guid}", async (Guid tenantId, DirectoryToggleDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -493,7 +493,7 @@ public static class SharingEndpoints
 
             // The scope check runs before the lookup, so a foreign tenant and a missing tenant
             // both answer 404.
-            if (adminUser.Role != AdminRole.SystemAdmin && tenantId != adminUser.TenantId)
+            if (adminUser.Role != AdminRole.ServerAdmin && tenantId != adminUser.TenantId)
             {
                 return Results.NotFound();
             }
@@ -511,7 +511,7 @@ public static class SharingEndpoints
         admin.MapPut("/directory/domains/{domainId:guid}", async (Guid domainId, DirectoryToggleDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, DirectoryService directory, CancellationToken ct) =>
         {
-            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            (Principal? adminUser, IResult? fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (fail is not null || adminUser is null)
             {
                 return fail ?? Results.Unauthorized();
@@ -519,7 +519,7 @@ public static class SharingEndpoints
 
             var domain = await store.GetDomainByIdAsync(domainId, ct);
             // A missing domain and a domain outside the caller's tenant are answered alike.
-            if (domain is null || (adminUser.Role != AdminRole.SystemAdmin && domain.TenantId != adminUser.TenantId))
+            if (domain is null || (adminUser.Role != AdminRole.ServerAdmin && domain.TenantId != adminUser.TenantId))
             {
                 return Results.NotFound();
             }
@@ -555,7 +555,7 @@ public static class SharingEndpoints
         // Deleted owners and owners in another tenant both return 404. Only a SystemAdmin may act
         // across tenants.
         if (owner is null || owner.DeletedAtUtc is not null ||
-            (actor.Role != AdminRole.SystemAdmin && owner.TenantId != actor.TenantId))
+            (actor.Role != AdminRole.ServerAdmin && owner.TenantId != actor.TenantId))
         {
             return Results.NotFound();
         }
@@ -563,8 +563,8 @@ public static class SharingEndpoints
         // A DomainAdmin counts here only inside the owner's tenant. A SystemAdmin counts in every
         // tenant.
         var isOwnerOrAdmin = actor.Id == owner.Id ||
-                             actor.Role == AdminRole.SystemAdmin ||
-                             (actor.Role == AdminRole.DomainAdmin && actor.TenantId == owner.TenantId);
+                             actor.Role == AdminRole.ServerAdmin ||
+                             (actor.Role == AdminRole.TenantAdmin && actor.TenantId == owner.TenantId);
         // The admin path skips this check. Its caller already passed RequireAdminAsync and the
         // scoped owner lookup in LoadScopedPrincipalAsync.
         if (!isAdminPath && !await sharing.CanManageGrantsAsync(actor, owner.Id, kind, resourceId, ct))
@@ -675,7 +675,7 @@ public static class SharingEndpoints
         }
 
         // Principals in foreign tenants are hidden as if they did not exist.
-        return adminUser.Role == AdminRole.SystemAdmin || found.TenantId == adminUser.TenantId ? found : null;
+        return adminUser.Role == AdminRole.ServerAdmin || found.TenantId == adminUser.TenantId ? found : null;
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapGet("/domains", async (Guid? tenantId, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var isServerAdmin = AdminRoles.IsServerAdmin(admin);
@@ -68,7 +68,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapGet("/domains/{domain}", async (string domain, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -103,7 +103,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPut("/domains/{domain}", async (string domain, SplitDomainUpsertHttpDto req, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -251,7 +251,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapDelete("/domains/{domain}", async (string domain, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -277,7 +277,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPost("/domains/{domain}/preflight", async (string domain, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -304,7 +304,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPost("/domains/{domain}/test-route", async (string domain, SplitDomainTestRouteHttpDto req, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -370,7 +370,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPost("/domains/{domain}/test-freebusy", async (string domain, SplitDomainTestFreeBusyHttpDto req, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -411,7 +411,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPost("/domains/{domain}/cutover", async (string domain, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));
@@ -443,7 +443,7 @@ public static class SplitDomainCoexistenceEndpoints
 
         g.MapPost("/domains/{domain}/rollback", async (string domain, HttpContext http, IMailStore mailStore, WebAuthnAndStepUpService auth, SplitDomainCoexistenceService coexistence, CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.OrgAdmin, ct);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, mailStore, AdminRole.TenantAdmin, ct);
             if (admin is null) return denied!;
 
             var cleanDomain = SplitDomainCoexistenceService.NormalizeDomain(Uri.UnescapeDataString(domain));

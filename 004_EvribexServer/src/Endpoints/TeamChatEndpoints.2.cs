@@ -556,7 +556,7 @@ public static class TeamChatEndpoints
             // Everything past this point needs SuperAdmin, including the second tenant-override
             // save, which uses the caller's own TenantId rather than any tenant named in the
             // request.
-            if (admin.Role != AdminRole.SuperAdmin)
+            if (admin.Role != AdminRole.ServerAdmin)
                 return TenantScopeGuard.ServerAdminOnly("globale Team-Chat-Einstellungen ändern");
             // Global settings are saved before the tenant override, so when both are sent and the
             // second save throws, the global change is already stored.
@@ -575,14 +575,14 @@ public static class TeamChatEndpoints
             // Only a SuperAdmin may pick a tenant through the query string, and may leave it null;
             // every other role is pinned to its own TenantId and the tenantId parameter is
             // ignored.
-            var scopedTenant = admin.Role == AdminRole.SuperAdmin ? tenantId : admin.TenantId;
+            var scopedTenant = admin.Role == AdminRole.ServerAdmin ? tenantId : admin.TenantId;
             var reports = chat.ListReportsForCompliance(admin, status, scopedTenant);
             var stats = chat.GetAdminSettingsView(admin).Stats;
             return Results.Ok(new
             {
                 reports,
                 stats,
-                canReview = admin.Role is AdminRole.TenantAdmin or AdminRole.SuperAdmin,
+                canReview = admin.Role is AdminRole.TenantAdmin or AdminRole.ServerAdmin,
                 underLegalHold = chat.IsTenantUnderAnyLegalHold(scopedTenant ?? admin.TenantId),
             });
         });
@@ -625,7 +625,7 @@ public static class TeamChatEndpoints
                     Query = q,
                     AuthorEmail = author,
                     ChannelId = channelId,
-                    TenantId = auditor.Role == AdminRole.SuperAdmin ? tenantId : auditor.TenantId,
+                    TenantId = auditor.Role == AdminRole.ServerAdmin ? tenantId : auditor.TenantId,
                     IncludeDeleted = includeDeleted ?? true,
                     FromUtc = fromUtc,
                     ToUtc = toUtc,
@@ -664,7 +664,7 @@ public static class TeamChatEndpoints
                     Query = q,
                     AuthorEmail = author,
                     ChannelId = channelId,
-                    TenantId = auditor.Role == AdminRole.SuperAdmin ? tenantId : auditor.TenantId,
+                    TenantId = auditor.Role == AdminRole.ServerAdmin ? tenantId : auditor.TenantId,
                     IncludeDeleted = includeDeleted ?? true,
                     FromUtc = fromUtc,
                     ToUtc = toUtc,
@@ -709,7 +709,7 @@ public static class TeamChatEndpoints
         var (sessionPrincipal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         if (sessionPrincipal is null)
             return (null, Results.Unauthorized());
-        if (sessionPrincipal.Role is not AdminRole.TenantAdmin and not AdminRole.SuperAdmin and not AdminRole.ComplianceAuditor)
+        if (sessionPrincipal.Role is not AdminRole.TenantAdmin and not AdminRole.ServerAdmin and not AdminRole.ComplianceAuditor)
             return (null, Results.Json(new { error = "FORBIDDEN", message = "Compliance auditor or administrator privileges required." }, statusCode: 403));
         return (sessionPrincipal, null);
     }

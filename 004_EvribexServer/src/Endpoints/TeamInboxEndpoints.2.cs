@@ -222,7 +222,7 @@ public static class TeamInboxEndpoints
             TeamInboxService teamInbox,
             CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ReadOnly, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct).ConfigureAwait(false);
             // When admin is null but denied is also null this returns null as the result; callers
             // rely on RequireAdminAsync always supplying one of the two.
             if (denied is not null || admin is null)
@@ -230,7 +230,7 @@ public static class TeamInboxEndpoints
             return Results.Ok(new
             {
                 policy = teamInbox.GetPolicy(),
-                canManagePolicy = admin.Role == AdminRole.GlobalAdmin
+                canManagePolicy = admin.Role == AdminRole.ServerAdmin
             });
         });
 
@@ -244,7 +244,7 @@ public static class TeamInboxEndpoints
         {
             // Changing the policy requires GlobalAdmin, unlike the other admin routes, which
             // accept ReadOnly.
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.GlobalAdmin, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct).ConfigureAwait(false);
             if (denied is not null || admin is null)
                 return denied;
             var saved = await teamInbox.SavePolicyAsync(req, ct).ConfigureAwait(false);
@@ -259,7 +259,7 @@ public static class TeamInboxEndpoints
             TeamInboxService teamInbox,
             CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ReadOnly, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct).ConfigureAwait(false);
             if (denied is not null || admin is null)
                 return denied;
             var detail = await teamInbox.GetAdminMailboxConfigAsync(admin, principalId, ct).ConfigureAwait(false);
@@ -277,10 +277,10 @@ public static class TeamInboxEndpoints
         {
             // Any admin role passes this gate so a read-only admin is refused with a 403 and a
             // specific message below, rather than the generic denial from RequireAdminAsync.
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ReadOnly, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct).ConfigureAwait(false);
             if (denied is not null || admin is null)
                 return denied;
-            if (admin.Role == AdminRole.ReadOnly)
+            if (admin.Role == AdminRole.ComplianceAuditor)
                 return ErrorResult(StatusCodes.Status403Forbidden, "FORBIDDEN", "Read-only administrators cannot change mailbox configuration.");
 
             // The target is loaded and checked before saving so that deleted principals, and
@@ -288,7 +288,7 @@ public static class TeamInboxEndpoints
             // (404) and cannot be configured.
             var target = await store.GetPrincipalByIdAsync(principalId, ct).ConfigureAwait(false);
             if (target is null || target.DeletedAtUtc.HasValue
-                || (admin.Role != AdminRole.GlobalAdmin && target.TenantId != admin.TenantId))
+                || (admin.Role != AdminRole.ServerAdmin && target.TenantId != admin.TenantId))
             {
                 return Results.NotFound(new { code = "MAILBOX_NOT_FOUND", message = "Mailbox not found." });
             }
@@ -310,7 +310,7 @@ public static class TeamInboxEndpoints
             TeamInboxService teamInbox,
             CancellationToken ct) =>
         {
-            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ReadOnly, ct).ConfigureAwait(false);
+            var (admin, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct).ConfigureAwait(false);
             if (denied is not null || admin is null)
                 return denied;
             var overview = await teamInbox.GetAdminOverviewAsync(admin, ct).ConfigureAwait(false);

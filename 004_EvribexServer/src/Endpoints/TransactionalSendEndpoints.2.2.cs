@@ -24,7 +24,7 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> CancelQueueItemAsync(Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, IMailEventBus eventBus, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.Admin && admin.Role != AdminRole.SuperAdmin))
+            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin))
             {
                 return Results.StatusCode(403);
             }
@@ -48,7 +48,7 @@ public static partial class TransactionalSendEndpoints
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Clearing the whole queue is limited to SuperAdmin, unlike cancelling a single item,
             // which Admin may also do.
-            if (admin == null || admin.Role != AdminRole.SuperAdmin)
+            if (admin == null || admin.Role != AdminRole.ServerAdmin)
             {
                 return Results.StatusCode(403);
             }
@@ -72,7 +72,7 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> GetSmtpSettingsAsync(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, SmtpQueueSettingsService smtpSettings, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.Admin && admin.Role != AdminRole.SuperAdmin))
+            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin))
             {
                 return Results.StatusCode(403);
             }
@@ -84,7 +84,7 @@ public static partial class TransactionalSendEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Reading SMTP settings needs Admin or SuperAdmin, but changing them needs SuperAdmin.
-            if (admin == null || admin.Role != AdminRole.SuperAdmin)
+            if (admin == null || admin.Role != AdminRole.ServerAdmin)
             {
                 return Results.StatusCode(403);
             }
@@ -99,7 +99,7 @@ public static partial class TransactionalSendEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Viewer may read the transactional policy but not change it.
-            if (admin == null || (admin.Role != AdminRole.Admin && admin.Role != AdminRole.SuperAdmin && admin.Role != AdminRole.Viewer))
+            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
             {
                 return Results.StatusCode(403);
             }
@@ -305,14 +305,14 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> GetReputationShieldAsync(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ReputationShieldService reputationShield, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.Admin && admin.Role != AdminRole.SuperAdmin && admin.Role != AdminRole.Viewer))
+            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
             {
                 return Results.StatusCode(403);
             }
 
             // Only SuperAdmin gets the full snapshot; other roles get the view the service gives
             // when this flag is false.
-            return Results.Ok(reputationShield.GetSnapshot(admin.Role == AdminRole.SuperAdmin));
+            return Results.Ok(reputationShield.GetSnapshot(admin.Role == AdminRole.ServerAdmin));
         }
 
         internal async Task<IResult> UpdateReputationShieldAsync(UpdateReputationShieldDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ReputationShieldService reputationShield, CancellationToken ct)
@@ -329,7 +329,7 @@ public static partial class TransactionalSendEndpoints
 
             // Server admins may update the policy, and the SuperAdmin flag lets the service decide
             // which fields each may change.
-            var (ok, error, snapshot) = await reputationShield.UpdatePolicyAsync(req, admin.Role == AdminRole.SuperAdmin, ct);
+            var (ok, error, snapshot) = await reputationShield.UpdatePolicyAsync(req, admin.Role == AdminRole.ServerAdmin, ct);
             return ok
                 ? Results.Ok(snapshot)
                 : Results.BadRequest(new { error = "INVALID_REPUTATION_POLICY", message = error });
@@ -347,7 +347,7 @@ public static partial class TransactionalSendEndpoints
                 return TenantScopeGuard.ServerAdminOnly(null);
             }
 
-            var snapshot = await reputationShield.ApplyPresetAsync(req.Preset, admin.Role == AdminRole.SuperAdmin, ct);
+            var snapshot = await reputationShield.ApplyPresetAsync(req.Preset, admin.Role == AdminRole.ServerAdmin, ct);
             return Results.Ok(snapshot);
         }
 
@@ -365,7 +365,7 @@ public static partial class TransactionalSendEndpoints
 
             // ResetRollingStats lets the caller choose whether rolling statistics are cleared
             // along with the unlock.
-            var snapshot = await reputationShield.UnlockCircuitBreakerAsync(req.ResetRollingStats, admin.Role == AdminRole.SuperAdmin, ct);
+            var snapshot = await reputationShield.UnlockCircuitBreakerAsync(req.ResetRollingStats, admin.Role == AdminRole.ServerAdmin, ct);
             return Results.Ok(snapshot);
         }
     }

@@ -243,7 +243,7 @@ namespace Evribex.Server.Endpoints
                       {
                           ok = true,
                           cleared,
-                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.RootAdmin)
+                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.ServerAdmin)
                       });
                   }
               )
@@ -265,7 +265,7 @@ namespace Evribex.Server.Endpoints
                       var (sp, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
                       // Listing suppressions is open only to RootAdmin and DevOps, not to every
                       // server admin as the write routes are.
-                      if (sp is null || (sp.Role != AdminRole.RootAdmin && sp.Role != AdminRole.DevOps))
+                      if (sp is null || (sp.Role != AdminRole.ServerAdmin && sp.Role != AdminRole.ServerAdmin))
                           return Results.StatusCode(StatusCodes.Status403Forbidden);
                       // When no limit is given, up to 250 rows are returned.
                       var rows = reputationShield.ListSuppressions(q, reason, limit ?? 250);
@@ -289,7 +289,7 @@ namespace Evribex.Server.Endpoints
                           ok = true,
                           inserted,
                           suppressions = reputationShield.ListSuppressions(null, null, 250),
-                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.RootAdmin)
+                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.ServerAdmin)
                       });
                   }
               )
@@ -312,7 +312,7 @@ namespace Evribex.Server.Endpoints
                       return Results.Ok(new
                       {
                           removed,
-                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.RootAdmin)
+                          reputation = reputationShield.GetSnapshot(admin.Role == AdminRole.ServerAdmin)
                       });
                   }
               )
@@ -326,7 +326,7 @@ namespace Evribex.Server.Endpoints
                       var (subj, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
                       // The outbound DNSBL check is open to RootAdmin and TenantAdmin only; DevOps
                       // is refused here.
-                      if (subj is null || (subj.Role != AdminRole.TenantAdmin && subj.Role != AdminRole.RootAdmin))
+                      if (subj is null || (subj.Role != AdminRole.TenantAdmin && subj.Role != AdminRole.ServerAdmin))
                           return Results.StatusCode(StatusCodes.Status403Forbidden);
                       try
                       {
@@ -350,7 +350,7 @@ namespace Evribex.Server.Endpoints
                       var (subj, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
                       // Only RootAdmin may send a test webhook, which is why the snapshot below
                       // always asks for the root-admin view.
-                      if (subj is null || subj.Role != AdminRole.RootAdmin)
+                      if (subj is null || subj.Role != AdminRole.ServerAdmin)
                           return Results.StatusCode(StatusCodes.Status403Forbidden);
                       try
                       {

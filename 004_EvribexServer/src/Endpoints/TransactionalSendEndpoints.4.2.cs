@@ -40,7 +40,7 @@ public static partial class TransactionalSendEndpoints
 
         // M-17: A transactional (SendOnly) key must be bound to exactly one mail
         // address – its sender. We fail closed: no usable sender, no key.
-        if (req.Role == AdminRole.SendOnly &&
+        if (req.Role == AdminRole.User &&
             (string.IsNullOrWhiteSpace(req.SenderAddress) || !req.SenderAddress.Contains('@')))
         {
             return Results.BadRequest(new { error = "INVALID_SENDER", message = "Für einen Sende-API-Schlüssel bitte eine gültige Absenderadresse angeben." });
@@ -112,7 +112,7 @@ public static partial class TransactionalSendEndpoints
         var hash = Evribex.Core.Crypto.SecretTokenHasher.HashToken(rawKey);
 
         var label = string.IsNullOrWhiteSpace(req.Label)
-            ? (req.Role == AdminRole.SendOnly ? "Transactional Send API Key" : "CLI & Management API Key")
+            ? (req.Role == AdminRole.User ? "Transactional Send API Key" : "CLI & Management API Key")
             : req.Label.Trim();
 
         // Blank and null entries are dropped and duplicates collapse case-insensitively; an empty

@@ -178,7 +178,7 @@ public static partial class TransactionalSendEndpoints
             // routes go through RequireTransactionalSenderAsync, which throws instead.
             var (principal, _) = await Evribex.Server.Auth.HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (principal is null
-                || (principal.Role != AdminRole.Admin && principal.Role != AdminRole.Transactional))
+                || (principal.Role != AdminRole.ServerAdmin && principal.Role != AdminRole.User))
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -247,7 +247,7 @@ public static partial class TransactionalSendEndpoints
         CancellationToken ct)
     {
         var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-        if (principal is null || (principal.Role != AdminRole.Admin && principal.Role != AdminRole.Transactional))
+        if (principal is null || (principal.Role != AdminRole.ServerAdmin && principal.Role != AdminRole.User))
             throw new UnauthorizedAccessException();
         return principal;
     }

@@ -298,7 +298,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             (Principal? admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (admin is null) return Results.Unauthorized();
             // Only platform owners may read reports: no principal gives 401, any other role 403.
-            if (admin.Role != Core.Domain.AdminRole.PlatformOwner) return Results.StatusCode(StatusCodes.Status403Forbidden);
+            if (admin.Role != Core.Domain.AdminRole.ServerAdmin) return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var recent = phishingReports.List();
             var total = recent.Count;
@@ -358,7 +358,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
         {
             (Principal? admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // A missing principal also gets 403 here, not 401.
-            if (admin is null || (admin.Role != AdminRole.PlatformOwner && admin.Role != AdminRole.TenantOwner))
+            if (admin is null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.TenantAdmin))
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -368,7 +368,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
                 return Results.NotFound();
             }
             // Tenant-Owner nur für eigene Domains; Platform-Owner darf alles.
-            if (admin.Role != AdminRole.PlatformOwner && existing.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && existing.TenantId != admin.TenantId)
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -481,7 +481,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             CancellationToken ct) =>
         {
             (Principal? admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || (admin.Role != AdminRole.PlatformOwner && admin.Role != AdminRole.TenantOwner))
+            if (admin is null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.TenantAdmin))
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -490,7 +490,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             {
                 return Results.NotFound();
             }
-            if (admin.Role != AdminRole.PlatformOwner && existing.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && existing.TenantId != admin.TenantId)
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -560,7 +560,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             CancellationToken ct) =>
         {
             (Principal? admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || (admin.Role != AdminRole.PlatformOwner && admin.Role != AdminRole.TenantOwner))
+            if (admin is null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.TenantAdmin))
             {
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             }
@@ -569,7 +569,7 @@ public static partial class TransportHardeningAndSpamTrainingEndpoints
             {
                 return Results.NotFound();
             }
-            if (admin.Role != AdminRole.PlatformOwner && domain.TenantId != admin.TenantId)
+            if (admin.Role != AdminRole.ServerAdmin && domain.TenantId != admin.TenantId)
             {
                 return Results.Forbid();
             }

@@ -112,7 +112,7 @@ public static class UnblockEndpoints
             // check and the role check itself.
             var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (p is null) return Results.Unauthorized();
-            if (p.Role != AdminRole.Admin) return Results.StatusCode(403);
+            if (p.Role != AdminRole.ServerAdmin) return Results.StatusCode(403);
             // The items are capped at 200, but pending counts all open requests, so it can exceed
             // the number of items listed.
             return Results.Ok(new { pending = svc.PendingCount, items = svc.List().Take(200) });
@@ -126,7 +126,7 @@ public static class UnblockEndpoints
             {
                 var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
                 if (p is null) return Results.Unauthorized();
-                if (p.Role != AdminRole.Admin) return Results.StatusCode(403);
+                if (p.Role != AdminRole.ServerAdmin) return Results.StatusCode(403);
                 // A null result means the id is unknown or the request was already decided, so
                 // deciding twice fails rather than overwriting.
                 var rec = await svc.DecideAsync(id, approve, p.Name, req?.Note, ct);
@@ -154,7 +154,7 @@ public static class UnblockEndpoints
         var all = await store.ListPrincipalsAsync(null, null, includeDeleted: false, ct);
         // The fallback also requires the Admin role. A null result makes the submit endpoint
         // answer 503.
-        return all.FirstOrDefault(x => x.IsActive && x.Type == PrincipalType.Admin && x.Role == AdminRole.Admin);
+        return all.FirstOrDefault(x => x.IsActive && x.Type == PrincipalType.Admin && x.Role == AdminRole.ServerAdmin);
     }
 
     // --- tiny server-rendered pages ---

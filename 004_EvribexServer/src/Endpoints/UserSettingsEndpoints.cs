@@ -478,16 +478,16 @@ public static class UserSettingsEndpoints
         {
             // DomainAdmin is the minimum role. Anyone below GlobalAdmin only reaches their own
             // tenant, and other tenants return 404.
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
-            if (admin!.Role != AdminRole.GlobalAdmin && tenantId != admin.TenantId) return Results.NotFound();
+            if (admin!.Role != AdminRole.ServerAdmin && tenantId != admin.TenantId) return Results.NotFound();
             return Results.Ok(new { tenantId, policy = settings.GetProfilePolicy(tenantId) });
         });
         admin.MapPut("/directory/tenants/{tenantId:guid}/profile-policy", async (Guid tenantId, ProfilePolicyDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, WebmailUserSettingsService settings, CancellationToken ct) =>
         {
-            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (admin, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
-            if (admin!.Role != AdminRole.GlobalAdmin && tenantId != admin.TenantId) return Results.NotFound();
+            if (admin!.Role != AdminRole.ServerAdmin && tenantId != admin.TenantId) return Results.NotFound();
             var tenant = await store.GetTenantByIdAsync(tenantId, ct);
             if (tenant is null) return Results.NotFound();
             // The policy must be one of ProfilePolicies. A null Policy is checked as an empty
@@ -500,19 +500,19 @@ public static class UserSettingsEndpoints
 
         admin.MapGet("/principals/{id:guid}/group-settings", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, WebmailUserSettingsService settings, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var list = await store.GetPrincipalByIdAsync(id, ct);
-            if (list is null || !IsList(list) || (adminUser!.Role != AdminRole.GlobalAdmin && list.TenantId != adminUser.TenantId)) return Results.NotFound();
+            if (list is null || !IsList(list) || (adminUser!.Role != AdminRole.ServerAdmin && list.TenantId != adminUser.TenantId)) return Results.NotFound();
             var own = settings.GetGroup(list.Id);
             return Results.Ok(new { id = list.Id, allowSelfJoin = own.AllowSelfJoin, owners = own.Owners });
         });
         admin.MapPut("/principals/{id:guid}/group-settings", async (Guid id, GroupSettingsAdminDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, WebmailUserSettingsService settings, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var list = await store.GetPrincipalByIdAsync(id, ct);
-            if (list is null || !IsList(list) || (adminUser!.Role != AdminRole.GlobalAdmin && list.TenantId != adminUser.TenantId)) return Results.NotFound();
+            if (list is null || !IsList(list) || (adminUser!.Role != AdminRole.ServerAdmin && list.TenantId != adminUser.TenantId)) return Results.NotFound();
             // Every owner must resolve by normalized address to a User in the list's tenant. The
             // first miss aborts with 400 before anything is saved.
             foreach (var owner in req.Owners ?? Array.Empty<string>())
@@ -529,27 +529,27 @@ public static class UserSettingsEndpoints
 
         admin.MapGet("/principals/{id:guid}/devices", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EasDeviceRegistry devices, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var target = await store.GetPrincipalByIdAsync(id, ct);
-            if (target is null || (adminUser!.Role != AdminRole.GlobalAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
+            if (target is null || (adminUser!.Role != AdminRole.ServerAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
             return Results.Ok(devices.List(target.Id).Select(DeviceView));
         });
         admin.MapPost("/principals/{id:guid}/devices/{deviceId}/wipe", async (Guid id, string deviceId, DeviceWipeDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EasDeviceRegistry devices, IMailEventBus bus, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var target = await store.GetPrincipalByIdAsync(id, ct);
-            if (target is null || (adminUser!.Role != AdminRole.GlobalAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
+            if (target is null || (adminUser!.Role != AdminRole.ServerAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
             // The admin is recorded as the actor, and the event carries the target's tenant.
             return await WipeAsync(devices, target.Id, deviceId, req.AccountOnly, adminUser.Name, bus, target.TenantId, ct);
         });
         admin.MapDelete("/principals/{id:guid}/devices/{deviceId}", async (Guid id, string deviceId, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, EasDeviceRegistry devices, CancellationToken ct) =>
         {
-            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.DomainAdmin, ct);
+            var (adminUser, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (deny is not null) return deny;
             var target = await store.GetPrincipalByIdAsync(id, ct);
-            if (target is null || (adminUser!.Role != AdminRole.GlobalAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
+            if (target is null || (adminUser!.Role != AdminRole.ServerAdmin && target.TenantId != adminUser.TenantId)) return Results.NotFound();
             return await devices.RemoveAsync(target.Id, deviceId, ct) ? Results.Ok(new { removed = true }) : Results.NotFound();
         });
     }

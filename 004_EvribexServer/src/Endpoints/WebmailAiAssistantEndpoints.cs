@@ -528,7 +528,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -596,7 +596,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -637,7 +637,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -656,7 +656,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -676,7 +676,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -694,7 +694,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;
@@ -747,7 +747,7 @@ public static class WebmailAiAssistantEndpoints
             WebmailAiAssistantService ai,
             CancellationToken ct) =>
         {
-            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Admin, ct);
+            var (actor, denied) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (denied is not null || actor is null)
             {
                 return denied;

@@ -986,7 +986,7 @@ public static partial class WopiHostEndpoints
             WopiHostService wopi,
             CancellationToken ct) =>
         {
-            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Viewer, ct);
+            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ComplianceAuditor, ct);
             if (deny is not null) return deny;
             return Results.Ok(AdminSettingsPayload(wopi));
         });
@@ -999,7 +999,7 @@ public static partial class WopiHostEndpoints
             WopiHostService wopi,
             CancellationToken ct) =>
         {
-            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Administrator, ct);
+            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             try
             {
@@ -1020,7 +1020,7 @@ public static partial class WopiHostEndpoints
             WopiHostService wopi,
             CancellationToken ct) =>
         {
-            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Administrator, ct);
+            var (_, deny) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (deny is not null) return deny;
             var result = await wopi.TestDiscoveryAsync(req?.WopiClientUrl, req?.SkipTlsVerify, ct);
             return Results.Ok(new

@@ -74,11 +74,11 @@ public static partial class MapiHttpEndpoints
         admin.MapGet("/settings", async (HttpContext http, IMailStore store, WebAuthnAndStepUpService auth,
             MapiSettingsService settings, CancellationToken ct) =>
         {
-            var (adminUser, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Owner, ct);
+            var (adminUser, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             // A SuperAdmin passes null and sees every domain, while other admins see only their
             // tenant's.
-            var domains = await store.ListDomainsAsync(adminUser.Role == AdminRole.SuperAdmin ? null : adminUser.TenantId, ct);
+            var domains = await store.ListDomainsAsync(adminUser.Role == AdminRole.ServerAdmin ? null : adminUser.TenantId, ct);
             return Results.Ok(new
             {
                 globallyEnabled = settings.GloballyEnabled,
@@ -94,12 +94,12 @@ public static partial class MapiHttpEndpoints
         admin.MapPut("/domains/{domainId:guid}", async (Guid domainId, MapiDomainToggleDto req, HttpContext http,
             IMailStore store, WebAuthnAndStepUpService auth, MapiSettingsService settings, CancellationToken ct) =>
         {
-            var (adminUser, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.Owner, ct);
+            var (adminUser, err) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.ServerAdmin, ct);
             if (err is not null) return err;
             var domain = await store.GetDomainByIdAsync(domainId, ct);
             // Another tenant's domain answers NotFound just like a missing one. Only a SuperAdmin
             // can toggle a domain outside its own tenant.
-            if (domain is null || (adminUser.Role != AdminRole.SuperAdmin && domain.TenantId != adminUser.TenantId))
+            if (domain is null || (adminUser.Role != AdminRole.ServerAdmin && domain.TenantId != adminUser.TenantId))
                 return Results.NotFound();
             await settings.SetDomainEnabledAsync(domain, req.Enabled, ct);
             return Results.Ok(new { domainId, enabled = req.Enabled });

@@ -31,7 +31,7 @@ public static class EspStreamsAndPoolsAdminEndpoints
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // A null principal fails this pattern too, so unauthenticated callers get 403 rather
             // than 401.
-            if (admin is not { Role: AdminRole.Owner or AdminRole.PrimaryAdmin or AdminRole.Admin })
+            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ServerAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var snapshot = await espSvc.GetAdminSnapshotAsync(admin, store, ct);
@@ -42,7 +42,7 @@ public static class EspStreamsAndPoolsAdminEndpoints
             IMailStore store, WebAuthnAndStepUpService auth, EspStreamsAndIpPoolService espSvc, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is not { Role: AdminRole.Owner or AdminRole.PrimaryAdmin })
+            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var (ok, code, message) = await espSvc.UpdateStreamsAsync(admin, req, ct, store);
@@ -92,7 +92,7 @@ public static class EspStreamsAndPoolsAdminEndpoints
             EspStreamsAndIpPoolService espSvc, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is not { Role: AdminRole.Owner or AdminRole.PrimaryAdmin })
+            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             // Here the service chooses the HTTP status itself, so the endpoint forwards it

@@ -209,7 +209,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
             // is active. Delegation stays null in both cases, so no Sender header is added.
             if (!isOwnAddress && delegation is null)
             {
-                var isAdmin = senderPrincipal.Role == AdminRole.SuperAdmin;
+                var isAdmin = senderPrincipal.Role == AdminRole.ServerAdmin;
                 if (!isAdmin && senderPrincipal.Role == AdminRole.TenantAdmin && candidate.Contains('@'))
                 {
                     var domainName = candidate.Substring(candidate.LastIndexOf('@') + 1);
@@ -1002,7 +1002,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
             // Drafts do not run TryValidateFromAddress and do not check API-key owner addresses.
             // An unauthorised From falls back to the owner's name instead of failing.
             var candidate = req.FromAddress.Trim().ToLowerInvariant();
-            var isOwnAddress = candidate.Equals(ownerPrincipal.Name, StringComparison.OrdinalIgnoreCase) || ownerPrincipal.Role == AdminRole.SuperAdmin;
+            var isOwnAddress = candidate.Equals(ownerPrincipal.Name, StringComparison.OrdinalIgnoreCase) || ownerPrincipal.Role == AdminRole.ServerAdmin;
             if (!isOwnAddress && ownerPrincipal.Role == AdminRole.TenantAdmin && candidate.Contains('@'))
             {
                 var domainName = candidate.Substring(candidate.LastIndexOf('@') + 1);

@@ -433,7 +433,7 @@ public sealed class PostmasterTelemetryService : BackgroundService
         }
         var principals = await _mailStore.ListPrincipalsAsync(tenantId, null, false, ct).ConfigureAwait(false);
         // Admins are added regardless of which hosted addresses they own.
-        foreach (var admin in principals.Where(static p => p.Type == PrincipalType.User && p.Role is AdminRole.GlobalAdmin or AdminRole.TenantAdmin))
+        foreach (var admin in principals.Where(static p => p.Type == PrincipalType.User && p.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin))
         {
             principalsToScan[admin.Id] = admin;
         }
@@ -609,7 +609,7 @@ public sealed class PostmasterTelemetryService : BackgroundService
                             principal.IsActive &&
                             principal.DeletedAtUtc is null &&
                             principal.TenantId == domObj.TenantId &&
-                            principal.Role is AdminRole.GlobalAdmin or AdminRole.TenantAdmin)
+                            principal.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin)
                         {
                             isReportRecipient = true;
                         }

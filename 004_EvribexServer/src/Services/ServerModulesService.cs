@@ -304,12 +304,12 @@ public sealed class ServerModulesService : BackgroundService
         snapshot.TenantOverrides.TryGetValue(admin.TenantId, out TenantModulesOverrideDto? tntOv);
         // A SysAdmin sees the global effective view; any other admin sees the view for their own
         // tenant, overrides included.
-        EffectiveServerModulesDto effective = GetEffective(admin.Role == AdminRole.SysAdmin ? null : admin.TenantId);
+        EffectiveServerModulesDto effective = GetEffective(admin.Role == AdminRole.ServerAdmin ? null : admin.TenantId);
         return new ServerModulesAdminViewDto
         {
             Global = global,
             Preset = effective.Preset,
-            CanEditGlobal = admin.Role == AdminRole.SysAdmin,
+            CanEditGlobal = admin.Role == AdminRole.ServerAdmin,
             IsPureMailMode = effective.IsPureMailMode,
             TenantOverride = tntOv,
             Effective = effective,

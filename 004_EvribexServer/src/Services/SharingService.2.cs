@@ -276,10 +276,10 @@ public sealed partial class SharingService : BackgroundService, IShareAccessReso
 
         // A server administrator may manage grants for any owner, with no owner lookup and no
         // tenant check.
-        if (actor.Role == AdminRole.Administrator)
+        if (actor.Role == AdminRole.ServerAdmin)
             return true;
 
-        if (actor.Role == AdminRole.GlobalAdministrator)
+        if (actor.Role == AdminRole.ServerAdmin)
         {
             // A global administrator is allowed only when the owner is found in the same tenant.
             // Otherwise the Manage check below still applies.

@@ -14,7 +14,7 @@ public sealed partial class TeamChatService : BackgroundService
     {
         var hits = ExecuteComplianceQueryCore(actor, query);
         // A super admin without a tenant filter is audited against their own tenant.
-        var auditTenant = actor.Role == AdminRole.SuperAdmin ? query.TenantId ?? actor.TenantId : actor.TenantId;
+        var auditTenant = actor.Role == AdminRole.ServerAdmin ? query.TenantId ?? actor.TenantId : actor.TenantId;
         _audit?.Record(actor.Name, "TeamChat.ComplianceEDiscoverySearch", auditTenant.ToString("D"), remoteIp,
             $"Query='{Clip(query.Query ?? string.Empty, 80)}', Author='{Clip(query.AuthorEmail ?? string.Empty, 80)}', IncludeDeleted={query.IncludeDeleted}, Hits={hits.Count}",
             auditTenant);
@@ -25,7 +25,7 @@ public sealed partial class TeamChatService : BackgroundService
     {
         // The cast gives both branches the type Guid?. A null scope means a super admin asked for
         // all tenants.
-        var tenantScope = actor.Role == AdminRole.SuperAdmin ? query.TenantId : (System.Guid?)actor.TenantId;
+        var tenantScope = actor.Role == AdminRole.ServerAdmin ? query.TenantId : (System.Guid?)actor.TenantId;
         var messages = ExecuteComplianceQueryCore(actor, query);
         var reports = ListReportsForCompliance(actor, "all", tenantScope);
         var generatedAtUtc = _utcNow();
@@ -58,7 +58,7 @@ public sealed partial class TeamChatService : BackgroundService
     private IReadOnlyList<ChatComplianceMessageDto> ExecuteComplianceQueryCore(Principal actor, ChatEDiscoveryQuery query)
     {
         var doc = _state.Current;
-        var tenantScope = actor.Role == AdminRole.SuperAdmin ? query.TenantId : actor.TenantId;
+        var tenantScope = actor.Role == AdminRole.ServerAdmin ? query.TenantId : actor.TenantId;
         var qText = (query.Query ?? string.Empty).Trim();
         var authorFilter = (query.AuthorEmail ?? string.Empty).Trim();
         // Zero or negative falls back to 200, and the result is clamped to 1..1000. For example, 0

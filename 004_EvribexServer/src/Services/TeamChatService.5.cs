@@ -607,9 +607,9 @@ public sealed partial class TeamChatService : BackgroundService
     {
         // Super admins manage any channel; host admins only within their own tenant; everyone else
         // needs the owner or admin role in the channel.
-        if (actor.Role == AdminRole.SuperAdmin)
+        if (actor.Role == AdminRole.ServerAdmin)
             return true;
-        if (actor.Role == AdminRole.HostAdmin && actor.TenantId == ch.TenantId)
+        if (actor.Role == AdminRole.ServerAdmin && actor.TenantId == ch.TenantId)
             return true;
         var self = ch.Members.FirstOrDefault(m => m.PrincipalId == actor.Id);
         return self?.Role is "owner" or "admin";

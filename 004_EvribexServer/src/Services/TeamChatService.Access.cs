@@ -136,7 +136,7 @@ public sealed partial class TeamChatService
     private static bool IsTenantModerator(TeamChatStoreDocument doc, Principal actor, Guid tenantId)
     {
         _ = doc;
-        return actor.Role == AdminRole.SuperAdmin
-               || (actor.Role == AdminRole.HostAdmin && actor.TenantId == tenantId);
+        return actor.Role == AdminRole.ServerAdmin
+               || (actor.Role == AdminRole.ServerAdmin && actor.TenantId == tenantId);
     }
 }

@@ -238,7 +238,7 @@ public sealed partial class TeamChatService
             reports.Count,
             messages.Sum(m => m.Revisions.Count),
             IsTenantUnderAnyLegalHold(admin.TenantId));
-        return new TeamChatAdminSettingsViewDto(global, tenantOverride, GetEffectiveSettings(admin.TenantId), admin.Role == AdminRole.SuperAdmin, stats);
+        return new TeamChatAdminSettingsViewDto(global, tenantOverride, GetEffectiveSettings(admin.TenantId), admin.Role == AdminRole.ServerAdmin, stats);
     }
 
     public async Task SaveGlobalSettingsAsync(TeamChatSettingsDto settings, Principal admin, string remoteIp, CancellationToken ct)

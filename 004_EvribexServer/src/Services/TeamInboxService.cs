@@ -570,7 +570,7 @@ public sealed class TeamInboxService : BackgroundService
     {
         var target = await _store.GetPrincipalByIdAsync(principalId, ct).ConfigureAwait(false);
         if (target is null || target.DeletedAtUtc.HasValue
-            || (admin.Role != AdminRole.GlobalAdmin && target.TenantId != admin.TenantId))
+            || (admin.Role != AdminRole.ServerAdmin && target.TenantId != admin.TenantId))
         {
             return TeamInboxResult<TeamInboxAdminMailboxItemDto>.Fail(StatusCodes.Status404NotFound, "MAILBOX_NOT_FOUND", "Mailbox not found.");
         }
@@ -584,7 +584,7 @@ public sealed class TeamInboxService : BackgroundService
     /// </summary>
     public async Task<TeamInboxAdminOverviewDto> GetAdminOverviewAsync(Principal admin, CancellationToken ct)
     {
-        Guid? tenantScope = admin.Role == AdminRole.GlobalAdmin ? null : admin.TenantId;
+        Guid? tenantScope = admin.Role == AdminRole.ServerAdmin ? null : admin.TenantId;
         var principals = await _store.ListPrincipalsAsync(tenantScope, null, includeDeleted: false, ct).ConfigureAwait(false);
         var configs = _state.Current.MailboxConfigs;
 
@@ -637,7 +637,7 @@ public sealed class TeamInboxService : BackgroundService
 
         return new TeamInboxAdminOverviewDto(
             GetPolicy(),
-            admin.Role == AdminRole.GlobalAdmin,
+            admin.Role == AdminRole.ServerAdmin,
             kpis,
             items.OrderBy(i => i.DisplayName, StringComparer.OrdinalIgnoreCase).ToArray(),
             candidates.OrderBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase).ToArray());
@@ -710,7 +710,7 @@ public sealed class TeamInboxService : BackgroundService
     private async Task<MailboxAccess> ResolveAccessAsync(Principal viewer, Principal mailbox, CancellationToken ct)
     {
         var members = await ListMembersAsync(mailbox, ct).ConfigureAwait(false);
-        bool isAdmin = viewer.Role == AdminRole.GlobalAdmin
+        bool isAdmin = viewer.Role == AdminRole.ServerAdmin
                        || (viewer.Role == AdminRole.TenantAdmin && viewer.TenantId == mailbox.TenantId);
         var self = members.FirstOrDefault(m => m.PrincipalId == viewer.Id);
         bool canRead = self is not null;

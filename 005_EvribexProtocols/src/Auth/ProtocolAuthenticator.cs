@@ -655,12 +655,12 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         if (!normalizedUser.Contains('@')) return false;
 
         // Instance admins reach everything.
-        if (keyPrincipal.Role == AdminRole.Admin) return true;
+        if (keyPrincipal.Role == AdminRole.ServerAdmin) return true;
         System.Collections.Generic.IReadOnlyList<Evribex.Core.Domain.PrincipalAddress> grants = await mailStore.ListAddressesAsync(keyPrincipal.Id, ct).ConfigureAwait(false);
         Evribex.Core.Domain.PrincipalAddress[] owned = [.. grants.Where(static a => a.IsEnabled)];
         if (owned.Any(a => a.Address.Equals(normalizedUser, StringComparison.OrdinalIgnoreCase))) return true;
         // A non-domain-admin key with enabled addresses may use only those addresses.
-        if (owned.Length > 0 && keyPrincipal.Role != AdminRole.DomainAdmin) return false;
+        if (owned.Length > 0 && keyPrincipal.Role != AdminRole.TenantAdmin) return false;
 
         int at = normalizedUser.LastIndexOf('@');
         // Rejects names like "@x" or "x@", which have no local part or no domain.
@@ -668,7 +668,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         string domain = normalizedUser[(at + 1)..];
         MailDomain? d = hotCache.GetDomain(domain) ?? await mailStore.GetDomainByNameAsync(domain, ct).ConfigureAwait(false);
         if (d is null || !d.IsActive || d.TenantId != keyPrincipal.TenantId) return false;
-        if (keyPrincipal.Role == AdminRole.DomainAdmin) return true;
+        if (keyPrincipal.Role == AdminRole.TenantAdmin) return true;
         // A key without a domain may use any active domain of its tenant.
         return keyPrincipal.DomainId is null || d.Id == keyPrincipal.DomainId;
     }

@@ -69,7 +69,7 @@ public sealed class SubmissionSenderPolicy(IShareAccessResolver? shareAccess, IM
 
         // The system admin check sits after the delegation lookup so that a grant held by an admin
         // is still returned and recorded rather than hidden behind Own.
-        if (p.Role == AdminRole.SystemAdmin) return SenderAuthorization.Own;
+        if (p.Role == AdminRole.ServerAdmin) return SenderAuthorization.Own;
 
         // 2a. Accounts: their own enabled addresses; without any, addresses in an active
         //     domain of their tenant (their own domain unless tenant admin).

@@ -332,7 +332,7 @@ public sealed class LicenseEnforcedMailStore : IMailStore, ISmtpQueueRetentionSt
     [MethodImpl(MethodImplOptions.NoInlining)]
     public async Task<bool> IsPrincipalWithinLicenseCeilingAsync(Principal principal, CancellationToken cancellationToken = default)
     {
-        if (principal.Type != PrincipalType.User || principal.Role == AdminRole.SuperAdmin)
+        if (principal.Type != PrincipalType.User || principal.Role == AdminRole.ServerAdmin)
         {
             return true;
         }
@@ -360,7 +360,7 @@ public sealed class LicenseEnforcedMailStore : IMailStore, ISmtpQueueRetentionSt
                 // admins first. The Id tie-break makes the chosen set stable across rebuilds and
                 // across nodes.
                 permitted = principals
-                    .OrderBy(p => p.Role == AdminRole.SuperAdmin ? 0 : 1)
+                    .OrderBy(p => p.Role == AdminRole.ServerAdmin ? 0 : 1)
                     .ThenBy(p => p.CreatedAtUtc)
                     .ThenBy(p => p.Id)
                     .Take(historicalCeiling)

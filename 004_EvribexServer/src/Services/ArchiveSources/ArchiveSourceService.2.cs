@@ -155,7 +155,7 @@ public sealed class ArchiveSourceService(
             return ArchiveResult<ArchiveSourceRecord>.Fail(400, "INVALID_KIND", "Kind must be Journal, Imap, Microsoft365 or Google.");
         // Only a platform admin may name another tenant, and an empty Guid counts as not naming
         // one. Every other actor always creates in their own tenant, whatever the request says.
-        var tenant = actor.Role == AdminRole.PlatformAdmin && req.TenantId is { } t && t != Guid.Empty
+        var tenant = actor.Role == AdminRole.ServerAdmin && req.TenantId is { } t && t != Guid.Empty
             ? t : actor.TenantId;
         if (!AdminRoles.CanActOnTenant(actor, tenant))
             return ArchiveResult<ArchiveSourceRecord>.Fail(403, "FORBIDDEN", "The source belongs to another tenant.");
@@ -340,7 +340,7 @@ public sealed class ArchiveSourceService(
                 return Fail("INVALID_JOURNAL_ADDRESS", "The journal address is not a valid e-mail address.");
             // A tenant admin may only use a journal address on a domain owned by his own tenant; platform
             // admins may use any host.
-            if (actor.Role != AdminRole.PlatformAdmin)
+            if (actor.Role != AdminRole.ServerAdmin)
             {
                 // The last '@' separates the host even when the local part contains another '@'.
                 // Without an '@' past position 0 the host is empty, and the ownership check then
@@ -458,7 +458,7 @@ public sealed class ArchiveSourceService(
     }
 
     public Task<List<ArchiveSourceRecord>> ListForAsync(Principal actor, Guid? tenantFilter, CancellationToken ct) =>
-        store.ListSourcesAsync(actor.Role == AdminRole.PlatformAdmin ? tenantFilter : actor.TenantId, null, ct);
+        store.ListSourcesAsync(actor.Role == AdminRole.ServerAdmin ? tenantFilter : actor.TenantId, null, ct);
 
     /// <summary>Creates or updates the archived mailbox of a source for an external id. A new mailbox is only
     /// enabled while the licence allowance has room; otherwise it is stored disabled with a licence status.

@@ -251,7 +251,7 @@ public sealed partial class ConfigBackupService
     private static partial Regex SecretNameRegex();
 
     public static readonly Principal SystemActor =
-        new() { TenantId = Guid.Empty, Name = "system", Role = AdminRole.GlobalAdmin, DisplayName = "System" };
+        new() { TenantId = Guid.Empty, Name = "system", Role = AdminRole.ServerAdmin, DisplayName = "System" };
 
     internal static readonly string[] StateFiles =
     {
@@ -339,7 +339,7 @@ public sealed partial class ConfigBackupService
 
     private static bool IsUserType(Principal p) => p.Type is PrincipalType.User or PrincipalType.RoomResource or PrincipalType.EquipmentResource;
 
-    private static bool IsPrivileged(Principal p) => p.Role is AdminRole.TenantAdmin or AdminRole.GlobalAdmin;
+    private static bool IsPrivileged(Principal p) => p.Role is AdminRole.TenantAdmin or AdminRole.ServerAdmin;
 
     internal sealed class Package
     {
@@ -442,7 +442,7 @@ public sealed partial class ConfigBackupService
                 // In a tenant backup only user-type accounts reach this point. A domain admin's
                 // hash is kept only for the caller's own account; tenant and global admins were
                 // already skipped above. TOTP seeds are never put in the server-only bundle.
-                if (!string.IsNullOrEmpty(p.PasswordPhc) && (p.Role != AdminRole.DomainAdmin || p.Id == caller.Id))
+                if (!string.IsNullOrEmpty(p.PasswordPhc) && (p.Role != AdminRole.TenantAdmin || p.Id == caller.Id))
                 {
                     serverOnly.Passwords[account] = new AccountCredential(p.PasswordPhc, null);
                 }

@@ -72,7 +72,7 @@ public sealed class FirstRunSetupService
     {
         TenantId = Guid.Empty,
         Name = "setup-wizard",
-        Role = AdminRole.BackupOperator,
+        Role = AdminRole.ServerAdmin,
         DisplayName = "First-run setup"
     };
 
@@ -439,7 +439,7 @@ public sealed class FirstRunSetupService
     private void OnSessionIssued(Principal p)
     {
         // Only these two roles close the wizard. Any other role's sign-in leaves it open.
-        if (p.Role is not (AdminRole.MailAdmin or AdminRole.BackupOperator))
+        if (p.Role is not (AdminRole.ServerAdmin or AdminRole.ServerAdmin))
         {
             return;
         }

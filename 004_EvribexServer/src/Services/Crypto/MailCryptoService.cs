@@ -1419,7 +1419,7 @@ public sealed class MailCryptoService
     public async Task<object> AdminUsersAsync(Principal admin, CancellationToken ct)
     {
         // Super admins see every tenant; other admins see only their own.
-        Guid? tenant = admin.Role == AdminRole.SuperAdmin ? null : admin.TenantId;
+        Guid? tenant = admin.Role == AdminRole.ServerAdmin ? null : admin.TenantId;
         var principals = await _store.ListPrincipalsAsync(tenant, null, includeDeleted: false, ct).ConfigureAwait(false);
         // canSend below counts keys regardless of expiry.
         var dir = _policy.Directory.Users;

@@ -91,7 +91,7 @@ public sealed class IdentityCredentialVerifier : IExternalCredentialVerifier
         }
 
         // A principal Evribex knows nothing else about can always be authenticated locally.
-        if (link == null && principal.Role == AdminRole.Postmaster)
+        if (link == null && principal.Role == AdminRole.ServerAdmin)
             return ExternalCredentialOutcome.NotApplicable;
 
         var policy = identity.GetDomainPolicy(principal.DomainId);
@@ -118,7 +118,7 @@ public sealed class IdentityCredentialVerifier : IExternalCredentialVerifier
 
         // Directory accounts use OAuth or nothing, everywhere. Local postmaster accounts with no
         // directory identity can still fall back to the local password.
-        return identity.GetLink(principal.Id) == null && principal.Role == AdminRole.Postmaster;
+        return identity.GetLink(principal.Id) == null && principal.Role == AdminRole.ServerAdmin;
     }
 
     public bool IsEmailLoginAllowed(Principal principal)

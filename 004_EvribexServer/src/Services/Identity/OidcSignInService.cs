@@ -436,7 +436,7 @@ public sealed class OidcSignInService(
             // Mappings with a blank value or an unparseable role are ignored, and so are those
             // that name SystemAdmin.
             if (string.IsNullOrWhiteSpace(m.Value) || !AdminRoles.TryParse(m.Role, out var role)
-                || role == AdminRole.SystemAdmin) continue;
+                || role == AdminRole.ServerAdmin) continue;
             // When a mapping names no claim, it reads the "roles" claim.
             var values = ClaimValues(payload, string.IsNullOrWhiteSpace(m.Claim) ? "roles" : m.Claim);
             // "Highest" relies on the AdminRole enum ordering through the > comparison. Values are
@@ -498,7 +498,7 @@ public sealed class OidcSignInService(
                 var link = identity.GetLink(existing.Id);
                 // This uses the same break-glass definition as the role-mapping step below: a
                 // SystemAdmin with no source link.
-                if (link is null && existing.Role == AdminRole.SystemAdmin) return (null, "BREAK_GLASS_LOCAL_ONLY");
+                if (link is null && existing.Role == AdminRole.ServerAdmin) return (null, "BREAK_GLASS_LOCAL_ONLY");
                 if (link is not null && link.Kind == "oidc" && link.SourceId != source.Id)
                     return (null, "ACCOUNT_OTHER_SOURCE");
                 principal = existing;
@@ -549,8 +549,8 @@ public sealed class OidcSignInService(
         {
             var mapped = MapRole(o.RoleMappings, id.Payload).GetValueOrDefault();
             // Role mapping never changes a break-glass administrator or an Owner.
-            var isBreakGlass = identity.GetLink(principal.Id) is null && principal.Role == AdminRole.SystemAdmin;
-            if (!isBreakGlass && mapped != principal.Role && principal.Role != AdminRole.Owner)
+            var isBreakGlass = identity.GetLink(principal.Id) is null && principal.Role == AdminRole.ServerAdmin;
+            if (!isBreakGlass && mapped != principal.Role && principal.Role != AdminRole.ServerAdmin)
             {
                 logger.LogInformation("SSO role mapping: {User} {Old} -> {New} ({Source}).",
                     principal.Name, principal.Role, mapped, source.Name);

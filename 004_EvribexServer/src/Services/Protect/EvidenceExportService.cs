@@ -198,10 +198,10 @@ public sealed partial class EvidenceExportService : BackgroundService
     /// (see <see cref="EvidenceExportRequest.Decrypt"/>).
     /// </summary>
     public static bool MayExport(Principal? p) => p is not null
-        && (p.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin or AdminRole.TenantAuditor);
+        && (p.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin or AdminRole.ComplianceAuditor);
 
     public static bool MayDecrypt(Principal? p) => p is not null
-        && (p.Role is AdminRole.ServerAdmin or AdminRole.TenantAuditor);
+        && (p.Role is AdminRole.ServerAdmin or AdminRole.ComplianceAuditor);
 
     /// <summary>
     /// A job with no scope tenant, as created by a server administrator, is visible only to server

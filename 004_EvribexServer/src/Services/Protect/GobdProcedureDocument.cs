@@ -176,8 +176,8 @@ public static class GobdProcedureDocument
         var admins = principals
             .Where(p => p.Type == PrincipalType.Human
                         && (tenantScope is not null
-                             ? p.Role is AdminRole.Admin or AdminRole.TenantAdmin
-                             : p.Role == AdminRole.Admin))
+                             ? p.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin
+                             : p.Role == AdminRole.ServerAdmin))
             .Select(p => p.Name)
             .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)
             .ToList();

@@ -640,7 +640,7 @@ public sealed class MailboxAtRestService : IMailboxAtRestEncryption, IDisposable
     {
         // A super admin sees all tenants; any other admin only their own.
         var all = await _store.ListPrincipalsAsync(
-            admin.Role != AdminRole.SuperAdmin ? admin.TenantId : null, null, false, ct);
+            admin.Role != AdminRole.ServerAdmin ? admin.TenantId : null, null, false, ct);
         var s = _state.Current;
         var rows = new List<object>();
         // Only user accounts that are not deleted are listed, sorted by name ignoring case.
