@@ -12,9 +12,8 @@ using Xunit;
 namespace Evribex.Tests.Server;
 
 /// <summary>
-/// The built server program run the way its operator runs it: its own process, HTTP and the mail
-/// listeners on free loopback ports, a data folder of its own. Settings are given on the command
-/// line, which outranks appsettings.json.
+/// The built server program run the way its operator runs it, in its own process from its build
+/// output. Settings are given on the command line, which outranks appsettings.json.
 /// </summary>
 internal static class ServerProgram
 {
@@ -462,5 +461,34 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
 
         Assert.Equal(1, code);
         Assert.Contains("PST_NOT_A_PST", stderr);
+    }
+
+    [Fact]
+    public async Task Cli_ExportVerify_ChecksTheServersSignedEvidencePackage()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_server.Server.BaseUrl) };
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
+        using var started = await http.PostAsync("/api/compliance/exports",
+            System.Net.Http.Json.JsonContent.Create(new { scope = "mailbox", account = CliServerFixture.AdminName }));
+        Assert.Equal(HttpStatusCode.Accepted, started.StatusCode);
+        var id = (await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<System.Text.Json.JsonElement>(started.Content)).GetProperty("id").GetString();
+        string? status = null;
+        for (var i = 0; i < 120 && status is not ("completed" or "failed"); i++)
+        {
+            if (i > 0) await Task.Delay(500);
+            var job = await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/" + id);
+            status = job.GetProperty("status").GetString();
+        }
+        Assert.Equal("completed", status);
+        var package = Path.Combine(_server.DataDirectory, "evidence.zip");
+        await File.WriteAllBytesAsync(package, await http.GetByteArrayAsync("/api/compliance/exports/" + id + "/download"));
+        var key = (await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<System.Text.Json.JsonElement>(http, "/api/compliance/exports/public-key"))
+            .GetProperty("publicKeyBase64").GetString()!;
+
+        var (code, stdout, stderr) = await _server.RunCliAsync("export", "verify", package, "--public-key", key);
+
+        Assert.True(code == 0, stderr + stdout);
+        Assert.Contains("RESULT: VALID", stdout);
     }
 }
