@@ -132,6 +132,35 @@ public sealed class CliServer : IAsyncDisposable
     }
 
     /// <summary>
+    /// An administrator (the install's initial account), written through the program's own storage
+    /// services into the server's data folder.
+    /// </summary>
+    public async Task SeedAdministratorAsync(string name, string password)
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Storage:Provider"] = "Sqlite",
+            ["Storage:DataDirectory"] = DataDirectory,
+        }).Build();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IConfiguration>(configuration);
+        services.AddEvribexStorage(configuration);
+        await using var provider = services.BuildServiceProvider();
+        var store = provider.GetRequiredService<IMailStore>();
+        var tenant = new Tenant { Slug = "default", Name = "Default" };
+        await store.UpsertTenantAsync(tenant);
+        await store.UpsertPrincipalAsync(new Principal
+        {
+            TenantId = tenant.Id,
+            Name = name,
+            DisplayName = "Administrator",
+            Role = AdminRole.ServerAdmin,
+            PasswordPhc = PasswordHasher.Hash(password),
+        });
+    }
+
+    /// <summary>
     /// The CLI's own entry, as Program.Main calls it, against this server; signed in as the given
     /// account (HTTP Basic through EVRIBEX_USER / EVRIBEX_PASSWORD) when one is given.
     /// </summary>
@@ -180,38 +209,9 @@ public sealed class CliServerFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Server = await CliServer.StartAsync();
-        await SeedAdministratorAsync();
+        await Server.SeedAdministratorAsync(AdminName, AdminPassword);
         var (code, _, err) = await RunCliAsync("create", "Domain", "name=" + Domain);
         if (code != 0) throw new InvalidOperationException("create Domain failed: " + err + "\n" + Server.Log);
-    }
-
-    /// <summary>
-    /// The administrator the CLI signs in as, written through the program's own storage services
-    /// into the server's data folder.
-    /// </summary>
-    private async Task SeedAdministratorAsync()
-    {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Storage:Provider"] = "Sqlite",
-            ["Storage:DataDirectory"] = DataDirectory,
-        }).Build();
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddEvribexStorage(configuration);
-        await using var provider = services.BuildServiceProvider();
-        var store = provider.GetRequiredService<IMailStore>();
-        var tenant = new Tenant { Slug = "default", Name = "Default" };
-        await store.UpsertTenantAsync(tenant);
-        await store.UpsertPrincipalAsync(new Principal
-        {
-            TenantId = tenant.Id,
-            Name = AdminName,
-            DisplayName = "Administrator",
-            Role = AdminRole.ServerAdmin,
-            PasswordPhc = PasswordHasher.Hash(AdminPassword),
-        });
     }
 
     /// <summary>The CLI signed in as the administrator.</summary>
