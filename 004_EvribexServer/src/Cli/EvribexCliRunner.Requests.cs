@@ -61,11 +61,32 @@ public static partial class EvribexCliRunner
     /// errors (422) or a stale plan (409) with a JSON body the caller shows itself, so only a
     /// body that is not a JSON object is reported here.
     /// </summary>
-    private static async Task<(int Status, JsonObject? Json, string Raw)> PostConfigAsync(
+    private static Task<(int Status, JsonObject? Json, string Raw)> PostConfigAsync(
         HttpClient client, string api, string action, JsonObject body, CliParsedOptions opts,
         TextWriter stderr, CancellationToken ct)
+        => PostJsonAsync(client, api + "/" + action, body, opts, stderr, ct);
+
+    /// <summary>
+    /// Posts a deploy request. The live-sync endpoints answer failures with a JSON result that
+    /// carries errorCode, so the body is returned whatever the status.
+    /// </summary>
+    private static async Task<(int Status, JsonObject? Body)> PostDeployJsonAsync(
+        HttpClient client, string url, JsonObject body, CliParsedOptions opts, TextWriter stderr, CancellationToken ct)
     {
-        using var request = BuildRequest(HttpMethod.Post, api + "/" + action, opts);
+        var (status, json, _) = await PostJsonAsync(client, url, body, opts, stderr, ct);
+        return (status, json);
+    }
+
+    /// <summary>
+    /// Posts a JSON body and reads the answer as a JSON object whatever the status (the config and
+    /// deploy routes carry their error codes in it); only a body that is not a JSON object is
+    /// reported here and gives null.
+    /// </summary>
+    private static async Task<(int Status, JsonObject? Json, string Raw)> PostJsonAsync(
+        HttpClient client, string url, JsonObject body, CliParsedOptions opts,
+        TextWriter stderr, CancellationToken ct)
+    {
+        using var request = BuildRequest(HttpMethod.Post, url, opts);
         request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         using var response = await SendAsync(client, request, opts, stderr, ct);
         var raw = await response.Content.ReadAsStringAsync(ct);
@@ -142,25 +163,6 @@ public static partial class EvribexCliRunner
         ["passphrase"] = passphrase,
         ["allowUnsigned"] = opts.AllowUnsigned
     };
-
-    /// <summary>
-    /// Posts a deploy request. The live-sync endpoints answer failures with a JSON result that
-    /// carries errorCode, so the body is returned whatever the status; only a body that is not a
-    /// JSON object is reported here and gives null.
-    /// </summary>
-    private static async Task<(int Status, JsonObject? Body)> PostDeployJsonAsync(
-        HttpClient client, string url, JsonObject body, CliParsedOptions opts, TextWriter stderr, CancellationToken ct)
-    {
-        using var request = BuildRequest(HttpMethod.Post, url, opts);
-        request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
-        using var response = await SendAsync(client, request, opts, stderr, ct);
-        var raw = await response.Content.ReadAsStringAsync(ct);
-        JsonObject? json = null;
-        try { json = JsonNode.Parse(raw) as JsonObject; } catch (JsonException) { }
-        if (json is null)
-            await WriteHttpErrorAsync(response, stderr, ct);
-        return ((int)response.StatusCode, json);
-    }
 
     /// <summary>Waits for the next pass; false when the run was cancelled meanwhile.</summary>
     private static async Task<bool> DelayUntilNextPassAsync(TimeSpan delay, TextWriter stdout, CliParsedOptions opts, CancellationToken ct)
