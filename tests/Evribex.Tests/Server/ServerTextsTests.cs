@@ -1,0 +1,17 @@
+using Evribex.Server.Services;
+using MimeKit;
+using Xunit;
+
+namespace Evribex.Tests.Server;
+
+/// <summary>The server texts come from the fallback language file in the build output (wwwroot/i18n/en.json).</summary>
+public sealed class ServerTextsTests
+{
+    [Fact]
+    public void DeliveryReport_Subject_IsTheEnglishText_WithTheOriginalSubjectFilledIn()
+    {
+        var original = new MimeMessage { Subject = "Quarterly figures" };
+        var report = MessageReceiptBuilder.BuildDeliveryReport("mx.example.test", "alice@example.test", original, ["bob@example.test"], "en");
+        Assert.Equal("Delivered: Quarterly figures", report.Subject);
+    }
+}
