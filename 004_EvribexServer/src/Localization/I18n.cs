@@ -67,6 +67,13 @@ public static partial class I18n
             _ => name => single.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(single),
         } : null;
         var next = 0;
+        // "{status, select, ACCEPTED {Accepted} other {Answered}}" picks the option named by the value, else "other".
+        text = Select().Replace(text, m =>
+        {
+            var value = Convert.ToString(named?.Invoke(m.Groups[1].Value), culture);
+            var options = m.Groups[2].Captures.Select((c, i) => (Name: c.Value, Text: m.Groups[3].Captures[i].Value)).ToList();
+            return options.FirstOrDefault(o => o.Name == value).Text ?? options.FirstOrDefault(o => o.Name == "other").Text ?? value ?? string.Empty;
+        });
         return Placeholder().Replace(text, m =>
         {
             var name = m.Groups[1].Value;
@@ -80,4 +87,7 @@ public static partial class I18n
 
     [GeneratedRegex(@"\{(\w+)\}", RegexOptions.CultureInvariant)]
     private static partial Regex Placeholder();
+
+    [GeneratedRegex(@"\{(\w+),\s*select,(?:\s*(\w+)\s*\{([^{}]*)\})+\s*\}", RegexOptions.CultureInvariant)]
+    private static partial Regex Select();
 }

@@ -14,4 +14,11 @@ public sealed class ServerTextsTests
         var report = MessageReceiptBuilder.BuildDeliveryReport("mx.example.test", "alice@example.test", original, ["bob@example.test"], "en");
         Assert.Equal("Delivered: Quarterly figures", report.Subject);
     }
+
+    [Fact]
+    public void InvitationAnswer_IsTheWordForThePartStat_AndOtherForAnUnknownOne()
+    {
+        Assert.Equal("Accepted", CalendarInvitationMailer.AnswerVerb("accepted", "en"));
+        Assert.Equal("Answered", CalendarInvitationMailer.AnswerVerb("NEEDS-ACTION", "en"));
+    }
 }
