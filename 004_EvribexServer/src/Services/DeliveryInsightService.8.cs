@@ -76,6 +76,39 @@ public sealed partial class DeliveryInsightService
         }
     }
 
+    /// <summary>The event log position the suppression promotion has read up to; -1 before its first pass.</summary>
+    private long _policySeq = -1;
+
+    /// <summary>
+    /// The sweep's suppression promotion: every bounce recorded since the previous pass goes through the
+    /// same promotion as when it was recorded (<see cref="WriteSuppressionIfHardBounceAsync"/>), so a
+    /// suppression whose write failed then, or a policy bounce that has since become repeated, is added.
+    /// The first pass starts at the head of the log: earlier bounces were promoted when recorded.
+    /// </summary>
+    private async Task ApplyPolicySuppressionsAsync(CancellationToken ct)
+    {
+        if (_policySeq < 0)
+        {
+            _policySeq = await _store.GetMaxEventSeqAsync(ct).ConfigureAwait(false);
+            return;
+        }
+        IReadOnlyList<DeliveryEventRecord> events;
+        do
+        {
+            events = await _store.ListEventsAsync(DeliveryAccessFilter.All, _policySeq, DateTimeOffset.UtcNow - Retention,
+                null, null, null, null, 500, ct).ConfigureAwait(false);
+            foreach (var e in events)
+            {
+                _policySeq = e.Seq;
+                if (e.Type != "delivery.bounced" || e.RecipientId is not { } id) continue;
+                var row = await _store.GetRecipientAsync(id, DeliveryAccessFilter.All, ct).ConfigureAwait(false);
+                if (row is { State: "bounced", BounceClass: { } bounceClass })
+                    await WriteSuppressionIfHardBounceAsync(row, bounceClass, (row.SmtpCode ?? 550) >= 500, row.LastResponse, ct).ConfigureAwait(false);
+            }
+        }
+        while (events.Count == 500);
+    }
+
     private async Task<(IReadOnlyList<string> Tags, string? MetadataJson, string? MessageId)> ResolveSendInfoAsync(
         Guid sendId, CancellationToken ct)
     {

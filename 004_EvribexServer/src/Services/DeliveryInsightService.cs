@@ -149,19 +149,65 @@ public sealed partial class DeliveryInsightService : BackgroundService, IDeliver
         var fanout = RunWebhookFanOutAsync(stoppingToken);
         while (!stoppingToken.IsCancellationRequested)
         {
-            // Cancellations, in the loop — before the retention sweep, so the stream reads
+            try { await _store.AggregateAsync(stoppingToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Delivery Insight aggregation failed."); }
+
+            // Cancellations, in the loop — after mark-sent and before the sweep, so the stream reads
             // attempt, sending, cancelled rather than the reverse.
             while (_cancelled.Reader.TryRead(out var cancelledId))
             {
                 await RecordCancelledAsync(cancelledId, stoppingToken).ConfigureAwait(false);
             }
 
-            // Statistics are computed on read (AggregateStatsAsync) and policy suppressions are
-            // written per bounce (WriteSuppressionIfHardBounceAsync), so the sweep only has the
-            // retention purge left: events, recipients and sends older than the retention window.
+            // Automation: detect potentially fraudulent sending and pause the offending provider for
+            // all tenants until an administrator releases it (§19.9.7). Runs after aggregation so the
+            // latest window is in view, and before the sweep so a fresh pause is respected at once.
             try
             {
-                int raw = await _store.PurgeAsync(DateTimeOffset.UtcNow - _retention, stoppingToken).ConfigureAwait(false);
+                foreach (var (provider, reason) in await _store.PauseProvidersBreachingAsync(stoppingToken).ConfigureAwait(false))
+                {
+                    _logger.LogWarning("Provider pool '{Provider}' paused by delivery monitoring: {Reason}", provider, reason);
+                }
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Provider sending monitor failed."); }
+
+            try { await ApplyPolicySuppressionsAsync(stoppingToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Delivery suppression promotion failed."); }
+
+            // Promote completed work before expiring attempts, so a restart does not wait for the
+            // attempt deadline — which the outcome notification has already stopped feeding.
+            try
+            {
+                var promoted = await _store.PromoteResolvedAttemptsAsync(stoppingToken).ConfigureAwait(false);
+                if (promoted > 0) _logger.LogDebug("Delivery sweep promoted {Rows} completed attempt rows.", promoted);
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Delivery resolve sweep failed."); }
+
+            // Expired attempts, next to the resolve sweep: the attempt rows, the per-recipient state
+            // above, the dashboard counters and the event stream must all restart together or the
+            // backlog is never seen as stuck while the event stream insists nothing happened.
+            try
+            {
+                var expired = await _store.ExpireStaleAttemptsAsync(stoppingToken).ConfigureAwait(false);
+                if (expired.Recipients > 0) _logger.LogDebug(
+                    "Delivery sweep expired {Attempts} attempts and requeued {Recipients} recipients.",
+                    expired.Attempts, expired.Recipients);
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Delivery attempt-expiry sweep failed."); }
+
+            try { await _store.ExpireStreamsAsync(DateTimeOffset.UtcNow - _streamWindow, 500, stoppingToken).ConfigureAwait(false); }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex) { _logger.LogWarning(ex, "Delivery stream expiry failed."); }
+
+            try
+            {
+                int raw = await _store.RetainRecipientsAsync(DateTimeOffset.UtcNow - _retention,
+                    TimeSpan.FromDays(30), 5000, stoppingToken).ConfigureAwait(false);
                 if (raw > 0) _logger.LogInformation("Delivery retention removed {Rows} outcome rows.", raw);
             }
             catch (OperationCanceledException) { break; }

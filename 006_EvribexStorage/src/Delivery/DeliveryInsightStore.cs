@@ -4,7 +4,9 @@ using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
@@ -711,6 +713,279 @@ public sealed class DeliveryInsightStore
         }
 
         return total;
+    }
+
+    #endregion
+
+    #region Sweep (the insight loop's passes)
+
+    private static readonly string[] OpenStates = ["scheduled", "queued", "deferred"];
+
+    // The provider monitor uses the limits the reputation circuit breaker names: at least 50 attempted
+    // recipients in the last 24 hours, more than 5% hard bounces or more than 0.2% complaints.
+    private const int MonitorMinSample = 50;
+    private const double MonitorMaxHardBouncePercent = 5.0;
+    private const double MonitorMaxComplaintPercent = 0.2;
+
+    /// <summary>The suppression reason of a provider pool pause. The pause is an instance-wide entry
+    /// (tenant and scope <see cref="Guid.Empty"/>, the provider as its address) without expiry, kept until
+    /// an administrator removes it.</summary>
+    public const string ProviderPauseReason = "provider_pause";
+
+    /// <summary>Fills each send's recipient counter, the figure the statistics add up, from its recipient
+    /// rows (redirect copies not counted). Sends without recipient rows keep theirs. Returns the sends changed.</summary>
+    public Task<int> AggregateAsync(CancellationToken ct = default)
+    {
+        var count = $"(SELECT COUNT(*) FROM {T("delivery_recipients")} r WHERE r.send_id = {T("delivery_sends")}.send_id AND r.redirect_of_id IS NULL)";
+        return ExecuteWriteAsync(
+            $"UPDATE {T("delivery_sends")} SET recipient_count = {count} WHERE recipient_count <> {count} " +
+            $"AND EXISTS (SELECT 1 FROM {T("delivery_recipients")} r WHERE r.send_id = {T("delivery_sends")}.send_id)",
+            Array.Empty<(string, object?)>(), ct);
+    }
+
+    /// <summary>Pauses every provider pool whose last 24 hours breach the monitor's limits, for all tenants,
+    /// and returns the pools paused by this call with the reason; a pool already paused is not repeated.</summary>
+    public async Task<IReadOnlyList<(string Provider, string Reason)>> PauseProvidersBreachingAsync(CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var breaching = new List<(string Provider, string Reason)>();
+        await using (var c = await OpenAsync(ct).ConfigureAwait(false))
+        await using (var cmd = Cmd(c, null,
+            "SELECT r.provider AS prov, COUNT(*) AS n, " +
+            "COALESCE(SUM(CASE WHEN r.state = 'bounced' AND r.bounce_class = 'mailbox_unknown' THEN 1 ELSE 0 END), 0) AS hard, " +
+            "COALESCE(SUM(CASE WHEN cp.recipient_id IS NULL THEN 0 ELSE 1 END), 0) AS compl " +
+            $"FROM {T("delivery_recipients")} r LEFT JOIN (SELECT DISTINCT recipient_id FROM {T("delivery_events")} " +
+            "WHERE type = 'delivery.complained' AND created_at_utc >= @since) cp ON cp.recipient_id = r.recipient_id " +
+            "WHERE r.updated_at_utc >= @since AND r.state IN ('delivered', 'bounced', 'deferred', 'expired') GROUP BY r.provider",
+            new[] { ("@since", P(now.AddHours(-24))) }))
+        await using (var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false))
+        {
+            while (await r.ReadAsync(ct).ConfigureAwait(false))
+            {
+                var n = Convert.ToInt64(r["n"], CultureInfo.InvariantCulture);
+                var hard = Convert.ToInt64(r["hard"], CultureInfo.InvariantCulture) * 100.0 / n;
+                var complaints = Convert.ToInt64(r["compl"], CultureInfo.InvariantCulture) * 100.0 / n;
+                if (n >= MonitorMinSample && (hard > MonitorMaxHardBouncePercent || complaints > MonitorMaxComplaintPercent))
+                {
+                    breaching.Add((Convert.ToString(r["prov"], CultureInfo.InvariantCulture) ?? string.Empty, string.Create(CultureInfo.InvariantCulture,
+                        $"{hard:F2}% hard bounces (limit {MonitorMaxHardBouncePercent}%), {complaints:F2}% complaints (limit {MonitorMaxComplaintPercent}%) of {n} recipients in 24 hours")));
+                }
+            }
+        }
+
+        var paused = new List<(string Provider, string Reason)>();
+        foreach (var (provider, reason) in breaching)
+        {
+            if (await UpsertSuppressionAsync(new DeliverySuppressionRecord
+                {
+                    TenantId = Guid.Empty, ScopeId = Guid.Empty, Address = provider, Reason = ProviderPauseReason,
+                    Diagnostic = reason, CreatedAtUtc = now,
+                }, replace: false, ct).ConfigureAwait(false))
+            {
+                paused.Add((provider, reason));
+            }
+        }
+
+        return paused;
+    }
+
+    /// <summary>Open rows of a queue item whose last attempt left none of its rows open: the item is done,
+    /// and those rows, which that attempt did not name, take its outcome (delivered when it delivered any).
+    /// Returns the rows moved.</summary>
+    public async Task<int> PromoteResolvedAttemptsAsync(CancellationToken ct = default)
+    {
+        var rows = await ReadSweepRowsAsync(
+            $"r.queue_item_id IN (SELECT o.queue_item_id FROM {T("delivery_recipients")} o WHERE o.state IN ('scheduled', 'queued', 'deferred')) " +
+            $"AND r.queue_item_id IN (SELECT d.queue_item_id FROM {T("delivery_recipients")} d WHERE d.last_attempt_at_utc IS NOT NULL " +
+            "AND d.state IN ('delivered', 'bounced', 'suppressed', 'expired', 'cancelled'))",
+            "r.queue_item_id", Array.Empty<(string, object?)>(), ct).ConfigureAwait(false);
+        // A full read may have cut the last item short, so that item waits for the next pass.
+        var items = rows.GroupBy(x => x.Row.QueueItemId).ToList();
+        if (rows.Count == PurgeBatchSize) items.RemoveAt(items.Count - 1);
+        var now = DateTimeOffset.UtcNow;
+        var resolved = new List<(DeliveryRecipientRecord Row, DateTimeOffset Read, IReadOnlyList<string> Tags)>();
+        foreach (var item in items)
+        {
+            var latest = item.Max(x => x.Row.LastAttemptAtUtc);
+            var last = item.Select(x => x.Row).Where(r => r.LastAttemptAtUtc == latest).ToList();
+            if (latest is null || last.Any(r => OpenStates.Contains(r.State)))
+            {
+                continue;
+            }
+
+            var final = last.Any(r => r.State == "delivered") ? "delivered" : last[0].State;
+            foreach (var x in item.Where(x => OpenStates.Contains(x.Row.State)))
+            {
+                x.Row.State = final;
+                x.Row.NextAttemptAtUtc = null;
+                x.Row.UpdatedAtUtc = now;
+                resolved.Add(x);
+            }
+        }
+
+        return await WriteSweepAsync(resolved, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>Scheduled and deferred rows whose next attempt is past due: the attempt they waited for is
+    /// over, and they are queued again, due now. Returns the attempts (queue items) and recipients requeued.</summary>
+    public async Task<(int Attempts, int Recipients)> ExpireStaleAttemptsAsync(CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var rows = await ReadSweepRowsAsync("r.state IN ('scheduled', 'deferred') AND r.next_attempt_at_utc < @now",
+            "r.next_attempt_at_utc", new[] { ("@now", P(now)) }, ct).ConfigureAwait(false);
+        foreach (var (row, _, _) in rows)
+        {
+            row.State = "queued";
+            row.NextAttemptAtUtc = now;
+            row.UpdatedAtUtc = now;
+        }
+
+        var written = await WriteSweepAsync(rows, ct).ConfigureAwait(false);
+        return (rows.Where(x => x.Row.UpdatedAtUtc == now).Select(x => x.Row.QueueItemId ?? x.Row.RecipientId).Distinct().Count(), written);
+    }
+
+    /// <summary>Drops at most <paramref name="limit"/> queue-progress events (<c>delivery.queued</c>), which
+    /// only the live stream replays, created before <paramref name="before"/>.</summary>
+    public Task<int> ExpireStreamsAsync(DateTimeOffset before, int limit, CancellationToken ct = default) =>
+        DeleteBoundedAsync("delivery_events", "seq", "type = 'delivery.queued' AND created_at_utc < @b",
+            new[] { ("@b", P(before)) }, limit, ct);
+
+    /// <summary>Retention, at most <paramref name="limit"/> rows per table and pass: events created before
+    /// <paramref name="before"/>; recipients created before it once final, open ones only
+    /// <paramref name="openGrace"/> later; then sends before it that have no recipient left.</summary>
+    public async Task<int> RetainRecipientsAsync(DateTimeOffset before, TimeSpan openGrace, int limit, CancellationToken ct = default)
+    {
+        var total = await DeleteBoundedAsync("delivery_events", "seq", "created_at_utc < @b",
+            new[] { ("@b", P(before)) }, limit, ct).ConfigureAwait(false);
+        total += await DeleteBoundedAsync("delivery_recipients", "recipient_id",
+            "(created_at_utc < @g OR (created_at_utc < @b AND state NOT IN ('scheduled', 'queued', 'deferred')))",
+            new[] { ("@b", P(before)), ("@g", P(before - openGrace)) }, limit, ct).ConfigureAwait(false);
+        total += await DeleteBoundedAsync("delivery_sends", "send_id",
+            $"created_at_utc < @b AND NOT EXISTS (SELECT 1 FROM {T("delivery_recipients")} r WHERE r.send_id = {T("delivery_sends")}.send_id)",
+            new[] { ("@b", P(before)) }, limit, ct).ConfigureAwait(false);
+        return total;
+    }
+
+    private async Task<List<(DeliveryRecipientRecord Row, DateTimeOffset Read, IReadOnlyList<string> Tags)>> ReadSweepRowsAsync(
+        string where, string orderBy, IEnumerable<(string, object?)> ps, CancellationToken ct)
+    {
+        var top = _dialect == StorageProviderType.SqlServer ? $"TOP ({PurgeBatchSize}) " : string.Empty;
+        var lim = _dialect == StorageProviderType.SqlServer ? string.Empty : $" LIMIT {PurgeBatchSize}";
+        await using var c = await OpenAsync(ct).ConfigureAwait(false);
+        await using var cmd = Cmd(c, null,
+            $"SELECT {top}r.*, s.tags AS s_tags FROM {T("delivery_recipients")} r LEFT JOIN {T("delivery_sends")} s ON s.send_id = r.send_id WHERE {where} ORDER BY {orderBy}{lim}",
+            ps);
+        await using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        var list = new List<(DeliveryRecipientRecord, DateTimeOffset, IReadOnlyList<string>)>();
+        while (await r.ReadAsync(ct).ConfigureAwait(false))
+        {
+            var row = ReadRecipient(r);
+            list.Add((row, row.UpdatedAtUtc, TagsFromColumn(ReadStrN(r["s_tags"]))));
+        }
+
+        return list;
+    }
+
+    /// <summary>Writes each row's new state with its event in one transaction. A row another writer
+    /// changed since it was read (its update time moved) is left as that writer put it. Returns the rows written.</summary>
+    private async Task<int> WriteSweepAsync(
+        IReadOnlyList<(DeliveryRecipientRecord Row, DateTimeOffset Read, IReadOnlyList<string> Tags)> rows, CancellationToken ct)
+    {
+        if (rows.Count == 0)
+        {
+            return 0;
+        }
+
+        if (_sqliteWrite is not null)
+        {
+            await _sqliteWrite.WaitAsync(ct).ConfigureAwait(false);
+        }
+
+        try
+        {
+            var written = 0;
+            await using var c = await _open(ct).ConfigureAwait(false);
+            await using var tx = await c.BeginTransactionAsync(ct).ConfigureAwait(false);
+            foreach (var (r, read, tags) in rows)
+            {
+                await using (var up = Cmd(c, tx,
+                    $"UPDATE {T("delivery_recipients")} SET state = @s, next_attempt_at_utc = @na, throttle_reason = NULL, updated_at_utc = @u WHERE recipient_id = @id AND updated_at_utc = @read",
+                    new[] { ("@s", (object)r.State), ("@na", P(r.NextAttemptAtUtc)), ("@u", P(r.UpdatedAtUtc)), ("@id", P(r.RecipientId)), ("@read", P(read)) }))
+                {
+                    if (await up.ExecuteNonQueryAsync(ct).ConfigureAwait(false) == 0)
+                    {
+                        r.UpdatedAtUtc = read;
+                        continue;
+                    }
+                }
+
+                r.ThrottleReason = null;
+                var key = $"{r.RecipientId:N}|{r.State}|{r.Attempts}|{r.NextAttemptAtUtc?.ToUnixTimeSeconds()}";
+                var data = JsonSerializer.Serialize(new
+                {
+                    sendId = r.SendId, recipientId = r.RecipientId, batchId = r.BatchId, address = r.Address, state = r.State,
+                    attempts = r.Attempts, lastAttemptAt = r.LastAttemptAtUtc, nextAttemptAt = r.NextAttemptAtUtc, smtpCode = r.SmtpCode,
+                    lastResponse = r.LastResponse, targetMx = r.TargetMx, tls = r.Tls, throttleReason = r.ThrottleReason,
+                    bounceClass = r.BounceClass, redirectOfId = r.RedirectOfId, redirectedToId = r.RedirectedToId, provider = r.Provider,
+                });
+                await using var ev = Cmd(c, tx,
+                    "INSERT INTO " + T("delivery_events") + " (event_id, tenant_id, owner_principal_id, api_key_id, send_id, recipient_id, batch_id, tags, type, state, created_at_utc, data_json) " +
+                    "VALUES (@a, @b, @c, @d, @e, @f, @g, @h, @i, @j, @k, @l)",
+                    new[]
+                    {
+                        ("@a", (object)("evt_" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..24])),
+                        ("@b", P(r.TenantId)), ("@c", P(r.OwnerPrincipalId)), ("@d", P(r.ApiKeyId)), ("@e", P(r.SendId)), ("@f", P(r.RecipientId)),
+                        ("@g", r.BatchId), ("@h", TagsToColumn(tags)), ("@i", r.State == "scheduled" ? "delivery.queued" : "delivery." + r.State),
+                        ("@j", r.State), ("@k", P(r.UpdatedAtUtc)), ("@l", data),
+                    });
+                await ev.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+                written++;
+            }
+
+            await tx.CommitAsync(ct).ConfigureAwait(false);
+            return written;
+        }
+        finally
+        {
+            _sqliteWrite?.Release();
+        }
+    }
+
+    /// <summary>Deletes at most <paramref name="limit"/> rows of <paramref name="table"/> matching
+    /// <paramref name="where"/>, the way <see cref="PurgeAsync"/> deletes one batch.</summary>
+    private Task<int> DeleteBoundedAsync(string table, string key, string where, IEnumerable<(string, object?)> ps, int limit, CancellationToken ct)
+    {
+        var sql = _dialect switch
+        {
+            StorageProviderType.PostgreSql => $"WITH doomed AS (SELECT {key} FROM {table} WHERE {where} LIMIT {limit}) DELETE FROM {table} USING doomed WHERE {table}.{key} = doomed.{key}",
+            StorageProviderType.SqlServer => $"WITH doomed AS (SELECT TOP ({limit}) {key} FROM dbo.{table} WHERE {where}) DELETE FROM doomed",
+            _ => $"DELETE FROM {table} WHERE {key} IN (SELECT {key} FROM {table} WHERE {where} LIMIT {limit})",
+        };
+        return ExecuteWriteAsync(sql, ps, ct);
+    }
+
+    private async Task<int> ExecuteWriteAsync(string sql, IEnumerable<(string, object?)> ps, CancellationToken ct)
+    {
+        if (!_initialized)
+        {
+            await InitializeAsync(ct).ConfigureAwait(false);
+        }
+
+        if (_sqliteWrite is not null)
+        {
+            await _sqliteWrite.WaitAsync(ct).ConfigureAwait(false);
+        }
+
+        try
+        {
+            await using var c = await _open(ct).ConfigureAwait(false);
+            await using var cmd = Cmd(c, null, sql, ps);
+            return await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _sqliteWrite?.Release();
+        }
     }
 
     #endregion
