@@ -75,10 +75,12 @@ public sealed class CliServer : IAsyncDisposable
         get { lock (_log) return _log.ToString(); }
     }
 
-    public static async Task<CliServer> StartAsync()
+    /// <param name="seed">Writes into the data folder before the program starts.</param>
+    public static async Task<CliServer> StartAsync(Func<string, Task>? seed = null)
     {
         var data = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
+        if (seed is not null) await seed(data);
         var process = Process.Start(ServerProgram.StartInfo(new[]
         {
             "--urls=http://127.0.0.1:0",
