@@ -50,7 +50,7 @@ public enum PrincipalType
     Account = User,
     Mailbox = User,
     MailboxUser = User,
-    MailboxPrincipal = User,
+    MailboxPrincipal = SharedMailbox,
     Human = User,
     Individual = User,
     Employee = User,
