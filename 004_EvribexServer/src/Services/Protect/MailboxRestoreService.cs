@@ -228,7 +228,7 @@ public sealed class MailboxRestoreService : BackgroundService
         };
         _jobs[job.Id] = job;
         await _queue.Writer.WriteAsync(job, ct).ConfigureAwait(false);
-        _audit?.Record(caller.Name, "Protect.MailboxRestore", plan.Owner.Name, remoteIp,
+        _audit?.Record(caller.Name, "Protect.Restore", plan.Owner.Name, remoteIp,
             $"Job {job.Id}: {job.Description} -> {plan.Target.Name} ({plan.TargetMode}{(plan.TargetFolder is null ? string.Empty : ", " + plan.TargetFolder)})",
             plan.Owner.TenantId);
         return (job, fail);
