@@ -693,7 +693,7 @@ public sealed class ArchiveSourceService(
 
     /// <summary>The archived mailbox behind an archive principal, or null for any other principal.</summary>
     public async Task<ArchivedMailboxRecord?> MailboxOfPrincipalAsync(Principal p, CancellationToken ct) =>
-        p.Type == PrincipalType.User && p.Name.StartsWith("xarchive-", StringComparison.Ordinal)
+        p.Type == PrincipalType.Service && p.Name.StartsWith("xarchive-", StringComparison.Ordinal)
             ? await store.GetMailboxByPrincipalAsync(p.Id, ct).ConfigureAwait(false)
             : null;
 
