@@ -77,12 +77,14 @@ public enum FileErrorCode
 {
     NotFound, Forbidden, Conflict, AlreadyExists, PreconditionFailed,
     QuotaExceeded, TooLarge, Locked, InvalidName, Malware, LegalHold, Disabled, BadRequest,
+    // Codes of their own (also 403), so that Forbidden keeps its own wire name.
+    UserBanned, HostBlocked, QuotaReservationRequired,
 
     // Other names the callers use for the same codes.
-    AccessDenied = Forbidden, HostBlocked = Forbidden, UserBanned = Forbidden,
+    AccessDenied = Forbidden,
     BadState = Conflict, NonEmptyFolder = Conflict,
     NameConflict = AlreadyExists, NameTaken = AlreadyExists,
-    OverQuota = QuotaExceeded, Limit = QuotaExceeded, QuotaReservationRequired = Forbidden,
+    OverQuota = QuotaExceeded, Limit = QuotaExceeded,
     FileTooLarge = TooLarge, PayloadTooLarge = TooLarge,
     LockConflict = Locked,
     NameInvalid = InvalidName,
