@@ -695,17 +695,16 @@ public static class HttpAuthHelper
         // app password or user credential on this path is never an exact scope.
         var strictApiKey = principal.Type == PrincipalType.ApiKey &&
             string.Equals(result.AuthenticatedVia, "ApiKey", StringComparison.Ordinal);
-        // Admin accepts three roles, while AdminAutomation (/scim, /metrics) excludes
-        // PropertyAdministratorWithoutReadOnly. AccountSecurity and Other are never an exact
-        // scope.
+        // Admin accepts the three admin-area roles, while AdminAutomation (/scim, /metrics) excludes
+        // the read-only ComplianceAuditor. AccountSecurity and Other are never an exact scope.
         var exactScope = strictApiKey && (area switch
         {
             CredentialArea.ApiV1 => true,
             // Admin API keys bypass browser scope (property-wide automation). Do NOT require
             // X-Evribex-Scope here — that header is omitted on /api/v1/* calls and would
             // incorrectly force legacy-credential mode.
-            CredentialArea.Admin => principal.Role is AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ServerAdmin,
-            CredentialArea.AdminAutomation => principal.Role is AdminRole.ServerAdmin or
+            CredentialArea.Admin => principal.Role is AdminRole.TenantAdmin or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor,
+            CredentialArea.AdminAutomation => principal.Role is AdminRole.TenantAdmin or
                 AdminRole.ServerAdmin,
             _ => false,
         });

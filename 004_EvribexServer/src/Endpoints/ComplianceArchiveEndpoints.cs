@@ -654,7 +654,7 @@ public static class ComplianceArchiveEndpoints
     /// answered with 403, not 401.
     /// </summary>
     private static bool IsComplianceAuthorized(Principal? user)
-        => user is not null && user.Role is AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor;
+        => user is not null && user.Role is AdminRole.TenantAdmin or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor;
 
     /// <summary>
     /// A blob counts as in scope if any message of the caller's tenant references it, including

@@ -213,7 +213,7 @@ public static class ObservabilityAndDmarcReportEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Report analysis is open to both Admin and SuperAdmin.
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.TenantAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             try
             {
@@ -240,7 +240,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             WebAuthnAndStepUpService auth, IExceptionRecorder exceptionRecorder, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.TenantAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             try
             {
@@ -265,7 +265,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             PostmasterTelemetryService postmaster, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.TenantAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             // SuperAdmin sees all tenants (null); an Admin is limited to their own tenant.
             Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.ServerAdmin ? null : admin.TenantId;
@@ -291,7 +291,7 @@ public static class ObservabilityAndDmarcReportEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.ServerAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
+            if (admin is null || admin.Role is not (Evribex.Core.Domain.AdminRole.TenantAdmin or Evribex.Core.Domain.AdminRole.ServerAdmin)) return Results.StatusCode(403);
 
             Guid? tenant = admin.Role == Evribex.Core.Domain.AdminRole.ServerAdmin ? null : admin.TenantId;
             var (stored, moved, deleted) = await postmaster.ScanMailboxesAsync(tenant, 400,

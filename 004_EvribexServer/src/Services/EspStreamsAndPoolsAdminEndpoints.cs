@@ -24,14 +24,14 @@ public static class EspStreamsAndPoolsAdminEndpoints
             return;
         s_mapped.Add(app, new object());
 
-        // Read access covers Owner, PrimaryAdmin and Admin; every write route below is narrower.
+        // Read access covers server and tenant admins; every write route below is narrower.
         app.MapGet("/api/admin/esp/streams-pools", async (HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, EspStreamsAndIpPoolService espSvc, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // A null principal fails this pattern too, so unauthenticated callers get 403 rather
             // than 401.
-            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin or AdminRole.ServerAdmin })
+            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.TenantAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var snapshot = await espSvc.GetAdminSnapshotAsync(admin, store, ct);
@@ -42,7 +42,7 @@ public static class EspStreamsAndPoolsAdminEndpoints
             IMailStore store, WebAuthnAndStepUpService auth, EspStreamsAndIpPoolService espSvc, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin })
+            if (admin is not { Role: AdminRole.ServerAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             var (ok, code, message) = await espSvc.UpdateStreamsAsync(admin, req, ct, store);
@@ -92,7 +92,7 @@ public static class EspStreamsAndPoolsAdminEndpoints
             EspStreamsAndIpPoolService espSvc, CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin is not { Role: AdminRole.ServerAdmin or AdminRole.ServerAdmin })
+            if (admin is not { Role: AdminRole.ServerAdmin })
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             // Here the service chooses the HTTP status itself, so the endpoint forwards it

@@ -137,6 +137,6 @@ public sealed partial class TeamChatService
     {
         _ = doc;
         return actor.Role == AdminRole.ServerAdmin
-               || (actor.Role == AdminRole.ServerAdmin && actor.TenantId == tenantId);
+               || (actor.Role == AdminRole.TenantAdmin && actor.TenantId == tenantId);
     }
 }

@@ -439,7 +439,7 @@ public sealed class FirstRunSetupService
     private void OnSessionIssued(Principal p)
     {
         // Only these two roles close the wizard. Any other role's sign-in leaves it open.
-        if (p.Role is not (AdminRole.ServerAdmin or AdminRole.ServerAdmin))
+        if (p.Role is not (AdminRole.TenantAdmin or AdminRole.ServerAdmin))
         {
             return;
         }
