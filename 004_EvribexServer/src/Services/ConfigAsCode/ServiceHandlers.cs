@@ -137,7 +137,8 @@ internal static class ServiceHandlers
                         if (!Guid.TryParse(v, out _))
                         {
                             if (await ctx.DomainByNameAsync(v) is { } d) ids.Add(d.Id.ToString());
-                            else issues.Add(ConfigIssue.Error($"Domain '{v}' does not exist.", field: "disabledDomains"));
+                            // A domain the same file creates is resolved when the file is applied.
+                            else if (!ctx.Planned.Contains(ConfigFormat.KeyOf("Domain", v))) issues.Add(ConfigIssue.Error($"Domain '{v}' does not exist.", field: "disabledDomains"));
                         }
                     }
                     // Replaces the names with ids under the same key.
@@ -163,7 +164,7 @@ internal static class ServiceHandlers
                 {
                     // Addresses are looked up in lower case.
                     var p = await ctx.Store.GetPrincipalByAddressAsync(address.ToLowerInvariant(), ctx.Ct);
-                    if (p is null) issues.Add(ConfigIssue.Error($"Account '{address}' does not exist.", field: "userAccess"));
+                    if (p is null && !ctx.Planned.Contains(ConfigFormat.KeyOf("Account", address.ToLowerInvariant()))) issues.Add(ConfigIssue.Error($"Account '{address}' does not exist.", field: "userAccess"));
                     return p?.Id;
                 }
             });
