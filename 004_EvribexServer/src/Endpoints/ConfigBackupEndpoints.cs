@@ -149,7 +149,7 @@ public static class ConfigBackupEndpoints
             var path = svc.FileFor(id, scope);
             return path == null
                 ? Error(404, "NOT_FOUND", "Backup not found.")
-                : Results.File(path, "application/zip", "evribex-config-" + id + ".zip");
+                : Results.File(Path.GetFullPath(path), "application/zip", "evribex-config-" + id + ".zip");
         });
 
         // Sicherung importieren (Datei als Roh-Body).
