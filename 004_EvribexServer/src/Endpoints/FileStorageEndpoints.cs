@@ -455,7 +455,7 @@ public static partial class FileStorageEndpoints
                     transferId = transfer.Id,
                     url = links.FirstOrDefault()?.url,
                     recipientLinks = links,
-                    password,
+                    password = string.IsNullOrWhiteSpace(req.Password) ? transfer.GeneratedPasswordHint : req.Password,
                     expiresAtUtc = transfer.ExpiresAtUtc,
                 });
             }));
