@@ -1471,20 +1471,22 @@ public static partial class WebmailEndpoints
         });
 
         // POST /drafts         -> save as draft into Drafts folder without SMTP post enqueue
-        group.MapPost("/drafts", async (ComposeMailRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, LocalMailDeliveryAndComposeService delivery, CancellationToken ct) =>
+        group.MapPost("/drafts", async (ComposeMailRequestDto req, bool? force, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, LocalMailDeliveryAndComposeService delivery, CancellationToken ct) =>
         {
             var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (p is null) return Results.Unauthorized();
+            if (await DraftGoneAsync(store, p, req.DraftMessageIdToReplace, force, ct) is { } gone) return gone;
 
             var result = await delivery.SaveDraftAsync(p, req, req.DraftMessageIdToReplace, ct);
             return result.Succeeded ? Results.Ok(result) : Results.BadRequest(result);
         });
 
         // PUT /drafts/{draftId}
-        group.MapPut("/drafts/{draftId:guid}", async (Guid draftId, bool? markAsUnread, ComposeMailRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, LocalMailDeliveryAndComposeService delivery, CancellationToken ct) =>
+        group.MapPut("/drafts/{draftId:guid}", async (Guid draftId, bool? markAsUnread, bool? force, ComposeMailRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, LocalMailDeliveryAndComposeService delivery, CancellationToken ct) =>
         {
             var (p, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (p is null) return Results.Unauthorized();
+            if (await DraftGoneAsync(store, p, draftId, force, ct) is { } gone) return gone;
 
             var resultDto = await delivery.SaveDraftAsync(p, req, draftId, ct);
             if (!resultDto.Succeeded) return Results.BadRequest(resultDto);

@@ -50,4 +50,21 @@ public static partial class WebmailEndpoints
             return Results.Ok(new { removed = true });
         });
     }
+
+    /// <summary>
+    /// The save routes' guard: unless force is true, a save is refused with 409 DRAFT_GONE when the
+    /// draft no longer exists, belongs to someone else, is soft-deleted, or has left the Drafts
+    /// folder, so an edit cannot resurrect a draft that was sent or removed on another device.
+    /// </summary>
+    private static async Task<IResult?> DraftGoneAsync(IMailStore store, Principal user, Guid? draftId, bool? force, CancellationToken ct)
+    {
+        if (force == true || draftId is not { } id) return null;
+        MailMessageMeta? prev = await store.GetMessageByIdAsync(id, ct);
+        Mailbox? dMb = prev is null ? null : await store.GetMailboxByIdAsync(prev.MailboxId, ct);
+        if (prev is not null && prev.PrincipalId == user.Id && prev.DeletedAtUtc is null && dMb is { SpecialUse: SpecialUseFolder.Drafts })
+            return null;
+        return Results.Json(
+            new { error = "DRAFT_GONE", message = "The draft was changed, sent or deleted on another device." },
+            statusCode: 409);
+    }
 }
