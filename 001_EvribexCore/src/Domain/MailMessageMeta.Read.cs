@@ -78,6 +78,10 @@ public sealed partial record MailMessageMeta
 
     // ---- Task ----
     public bool IsTask { get; init; }
+    /// <summary>A task the CalDAV/Apple calendar client keeps as a message.</summary>
+    public bool AppleCalendarManaged { get; init; }
+    /// <summary>A task a JMAP client keeps as a message.</summary>
+    public bool JmapTask { get; init; }
     public DateTimeOffset? DueDate { get; init; }
     public string? TaskStatus { get; init; }
     public int? TaskPriority { get; init; }

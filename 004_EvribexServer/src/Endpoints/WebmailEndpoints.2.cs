@@ -315,10 +315,11 @@ public static partial class WebmailEndpoints
                 if (string.Equals(pane, "tasks", StringComparison.OrdinalIgnoreCase))
                 {
                     // Task candidates are plain messages whose subject carries the JSON fragment
-                    // "@type":"Task" (compared case-insensitively). Notes are excluded before the
-                    // service narrows the list.
+                    // "@type":"Task" (compared case-insensitively). Items already typed as tasks,
+                    // notes, Apple calendar or JMAP tasks are excluded before the service narrows
+                    // the list.
                     var source = messages
-                        .Where(m => !IsNoteMessage(m))
+                        .Where(m => !m.IsTask && !m.AppleCalendarManaged && !m.JmapTask && !IsNoteMessage(m))
                         .Where(m => m.Subject.Contains("\"@type\":\"Task\"", StringComparison.OrdinalIgnoreCase))
                         .Select(m => m.Id)
                         .ToArray();
