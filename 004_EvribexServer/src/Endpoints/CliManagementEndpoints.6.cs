@@ -102,9 +102,10 @@ public static partial class CliManagementEndpoints
                 // ToList makes a working copy, so the live snapshot is unchanged until UpdateAsync
                 // succeeds.
                 var routes     = smtpSvc.GetSnapshot().OutboundCustomRoutes.ToList();
-                // Every route whose Domain matches is removed, so one domain key can drop several
-                // routes.
-                var removed    = routes.RemoveAll(r => string.Equals(r.Domain, key, StringComparison.OrdinalIgnoreCase));
+                // Every route whose Id or Domain matches is removed, so one domain key can drop
+                // several routes.
+                var removed    = routes.RemoveAll(r => string.Equals(r.Id.ToString(), key, StringComparison.OrdinalIgnoreCase)
+                                                   || string.Equals(r.Domain, key, StringComparison.OrdinalIgnoreCase));
                 if (removed == 0) return (false, 404, $"Route '{key}' not found.");
                 if (dryRun) return (true, 200, null);
 

@@ -16,4 +16,5 @@ public sealed record SmtpCustomRouteDto(
     bool Enabled = true,
     IReadOnlyList<string>? SenderDomains = null,
     int Priority = 100,
-    bool BypassSmartHost = false);
+    bool BypassSmartHost = false,
+    Guid Id = default);

@@ -238,7 +238,8 @@ public sealed class SmtpQueueSettingsService
                 r.Enabled,
                 r.SenderDomains ?? new List<string>(),
                 r.Priority,
-                r.BypassSmartHost))
+                r.BypassSmartHost,
+                r.Id))
             .ToArray();
 
         return new SmtpQueueSettingsSnapshotDto(
@@ -406,6 +407,7 @@ public sealed class SmtpQueueSettingsService
 
                     routes.Add(new SmtpCustomRouteOption
                     {
+                        Id = r.Id != Guid.Empty ? r.Id : prev?.Id ?? Guid.NewGuid(),
                         Domain = domain,
                         TargetHost = cleanTargetHost,
                         TargetPort = r.TargetPort is >= 1 and <= 65535 ? r.TargetPort : 25,
@@ -565,6 +567,7 @@ public sealed class SmtpQueueSettingsService
     /// </summary>
     private static SmtpCustomRouteOption CloneRoute(SmtpCustomRouteOption r, string? password) => new()
     {
+        Id = r.Id,
         Domain = r.Domain,
         TargetHost = r.TargetHost,
         TargetPort = r.TargetPort,

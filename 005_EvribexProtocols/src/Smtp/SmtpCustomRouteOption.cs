@@ -9,6 +9,9 @@ namespace Evribex.Protocols.Smtp;
 /// </summary>
 public sealed class SmtpCustomRouteOption
 {
+    /// <summary>Stable id of the route, so one route can be named (and deleted) apart from its domain.</summary>
+    public Guid Id { get; set; } = Guid.NewGuid();
+
     /// <summary>Destination domain pattern; <c>*</c> wildcards are allowed.</summary>
     public string Domain { get; set; } = string.Empty;
 
