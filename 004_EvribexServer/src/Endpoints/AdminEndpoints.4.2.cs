@@ -120,7 +120,7 @@ public static partial class AdminEndpoints
         // The queue count is capped by this 500-item limit, so "queueDueNow" never exceeds 500.
         var queue = await store.ListActiveQueueAsync(500, ct);
 
-        var loginActivity = logins.GetSummary(null, null, 30, serverWide: true);
+        var loginActivity = logins.GetSummary(null, null, 30, activeOnly: true);
         var now = DateTimeOffset.UtcNow;
 
         var activeDomains = domains.Count(d => d.IsActive);

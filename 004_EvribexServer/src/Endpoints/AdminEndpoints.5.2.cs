@@ -70,7 +70,7 @@ public static partial class AdminEndpoints
             var userKey = $"user:{u.Name.ToLowerInvariant()}";
 
             var rules = await store.ListSecurityRulesAsync(ct);
-            var logActivity = logins.GetSummary(addressList, null, 25);
+            var logActivity = logins.GetSummary(addressList, null, 25, includeDeviceSignature: false);
             var failedIps = logActivity.TopFailedIps.Select(static x => x.Ip).ToHashSet();
 
             var ev = new {

@@ -322,8 +322,10 @@ public sealed partial class LoginActivityService : BackgroundService
     /// small enough to keep the aggregation tiny and the log readable.</summary>
     private static readonly TimeSpan MergeWindow = TimeSpan.FromMinutes(15);
 
+    /// <param name="activeOnly">Only activity of the last 30 days; with no accounts and no domain it covers the whole server.</param>
+    /// <param name="includeDeviceSignature">False leaves the client signature (user agent / device) out of the rows.</param>
     public LoginActivitySummaryDto GetSummary(IReadOnlyCollection<string> accounts, string domain, int recentLimit = 25,
-        bool serverWide = false)
+        bool serverWide = false, bool activeOnly = false, bool includeDeviceSignature = true)
     {
         var empty = new LoginActivitySummaryDto(0, 0, 0, 0,
             Array.Empty<LoginActivityItemDto>(), Array.Empty<LoginActivityItemDto>(), Array.Empty<(string, int)>());
@@ -332,6 +334,7 @@ public sealed partial class LoginActivityService : BackgroundService
         var names = (accounts ?? Array.Empty<string>())
             .Select(a => a.Trim().ToLowerInvariant()).Where(a => a.Length > 0).Distinct().ToList();
         var dom = (domain ?? string.Empty).Trim().ToLowerInvariant();
+        serverWide |= activeOnly && names.Count == 0 && dom.Length == 0;
         // With no accounts, no domain and no server-wide flag, return nothing rather than the
         // whole table.
         if (!serverWide && names.Count == 0 && dom.Length == 0) return empty;
@@ -344,8 +347,11 @@ public sealed partial class LoginActivityService : BackgroundService
             : names.Count > 0
                 ? "account IN (" + string.Join(",", names.Select((_, i) => "$a" + i)) + ")"
                 : "domain = $dom";
+        long day30 = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
+        if (activeOnly) filter += " AND last_ms >= $active";
         void Bind(SqliteCommand c)
         {
+            if (activeOnly) c.Parameters.AddWithValue("$active", day30);
             if (serverWide) return;
             if (names.Count > 0)
                 for (var i = 0; i < names.Count; i++) c.Parameters.AddWithValue("$a" + i, names[i]);
@@ -354,7 +360,6 @@ public sealed partial class LoginActivityService : BackgroundService
         }
 
         long day1 = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeMilliseconds();
-        long day30 = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
         int successes30 = 0, failures1d = 0, failures30d = 0, distinctIps30 = 0;
 
         using (var cmd = conn.CreateCommand())
@@ -411,6 +416,8 @@ public sealed partial class LoginActivityService : BackgroundService
             while (r.Read()) ips.Add((r.GetString(0), r.GetInt32(1)));
         }
 
+        if (!includeDeviceSignature)
+            (recent, sessions) = (recent.Select(i => i with { ClientInfo = null }).ToList(), sessions.Select(i => i with { ClientInfo = null }).ToList());
         return new LoginActivitySummaryDto(successes30, failures1d, failures30d, distinctIps30, recent, sessions, ips);
     }
 
