@@ -300,7 +300,7 @@ public static partial class NotificationEndpoints
         {
             var (user, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             if (user is null) return Results.Unauthorized();
-            var result = await notify.StartSmsVerificationAsync(user, req.Number ?? string.Empty, ct);
+            var result = await notify.StartSmsVerificationAsync(user, req.Number ?? string.Empty, req.Language, ct);
             return result.Ok ? Results.Ok(new { ok = true }) : ToResult(result);
         });
 

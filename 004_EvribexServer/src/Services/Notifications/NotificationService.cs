@@ -522,7 +522,7 @@ public sealed partial class NotificationService : BackgroundService
         return Convert.ToHexString(HMACSHA256.HashData(key, System.Text.Encoding.UTF8.GetBytes($"{principalId:N}|{number}|{code}")));
     }
 
-    public async Task<NotifyResult> StartSmsVerificationAsync(Principal user, string input, CancellationToken ct)
+    public async Task<NotifyResult> StartSmsVerificationAsync(Principal user, string input, string? language, CancellationToken ct)
     {
         if (!IsChannelAvailable(NotificationChannels.Sms))
         {
@@ -565,7 +565,8 @@ public sealed partial class NotificationService : BackgroundService
             u.Sms.PendingAttempts = 0;
             return s;
         }, ct);
-        var language = Prefs(user.Id)?.Language ?? "de";
+        // The language the request names, else the user's notification language.
+        language = Localization.UiLanguages.Normalize(language) ?? Prefs(user.Id)?.Language ?? "de";
         var text = Localization.I18n.T(language, "server.notification.verificationCode", code);
         var sms = await CreateSmsSenderAsync(ct);
         // CreateSmsSenderAsync returns NullSmsSender.Instance rather than null, so the
