@@ -29,6 +29,8 @@ public sealed record ShareGrant
     public SharePermissions Permissions { get; init; } = SharePermissions.None;
     /// <summary>Mailbox "send as": also save the owner's copy in their Sent Items.</summary>
     public bool SaveSentCopyToOwner { get; init; } = true;
+    /// <summary>A folder grant also covers the folders below it; false limits it to the folder itself.</summary>
+    public bool IncludeSubtree { get; init; } = true;
     public Guid? CreatedByPrincipalId { get; init; }
     public DateTimeOffset CreatedAtUtc { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset UpdatedAtUtc { get; init; } = DateTimeOffset.UtcNow;

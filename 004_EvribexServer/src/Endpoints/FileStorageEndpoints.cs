@@ -333,7 +333,7 @@ public static partial class FileStorageEndpoints
                 {
                     var r = await sharing.UpsertGrantAsync(new ShareGrantRequest(
                         OwnerPrincipalId: ownerId, Kind: ShareResourceKind.FileNode, ResourceId: resourceId,
-                        GranteeKind: kind, GranteeId: gid, Permissions: perm), actor, http.RequestAborted);
+                        GranteeKind: kind, GranteeId: gid, Permissions: perm, IncludeSubtree: true), actor, http.RequestAborted);
                     if (!r.Succeeded)
                         return Results.BadRequest(new { error = r.ErrorCode, message = r.ErrorMessage });
                 }

@@ -380,6 +380,7 @@ public sealed partial class SharingService : BackgroundService, IShareAccessReso
                 GranteeId = request.GranteeId,
                 Permissions = permissions,
                 SaveSentCopyToOwner = request.SaveSentCopyToOwner,
+                IncludeSubtree = request.IncludeSubtree,
                 CreatedByPrincipalId = existing?.CreatedByPrincipalId ?? actingPrincipal?.Id,
                 CreatedAtUtc = existing?.CreatedAtUtc ?? DateTimeOffset.UtcNow,
                 UpdatedAtUtc = DateTimeOffset.UtcNow

@@ -192,10 +192,11 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
             // owner.
             if (grant.TenantId != actor.TenantId || !SharePermissionEvaluator.MatchesActor(grant, actorRef)) continue;
             // A grant applies to the whole owner's area ("*") or to a folder anywhere in the
-            // chain, compared as an "N"-format id ignoring case. File nodes in the chain never
-            // match.
+            // chain (without IncludeSubtree only the nearest folder), compared as an "N"-format id
+            // ignoring case. File nodes in the chain never match.
             if (grant.ResourceId == "*"
-                || chain.Any(n => n.IsFolder && string.Equals(n.Id.ToString("N"), grant.ResourceId, StringComparison.OrdinalIgnoreCase)))
+                || (grant.IncludeSubtree ? chain : chain.Where(n => n.IsFolder).TakeLast(1))
+                    .Any(n => n.IsFolder && string.Equals(n.Id.ToString("N"), grant.ResourceId, StringComparison.OrdinalIgnoreCase)))
             {
                 perms |= grant.Permissions;
             }
