@@ -432,6 +432,10 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
     private static AudienceContact CloneContact(AudienceContact c) => new()
     {
         Id = c.Id,
+        AudienceId = c.AudienceId,
+        TenantId = c.TenantId,
+        WorkspaceId = c.WorkspaceId,
+        Timezone = c.Timezone,
         Email = c.Email,
         FirstName = c.FirstName,
         LastName = c.LastName,

@@ -223,11 +223,15 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                             // only Status and UpdatedAt differ from the previous record.
                             contacts[emailKey] = new AudienceContact
                             {
+                                AudienceId = contact.AudienceId,
+                                TenantId = contact.TenantId,
+                                WorkspaceId = contact.WorkspaceId,
                                 Id = contact.Id,
                                 Email = contact.Email,
                                 FirstName = contact.FirstName,
                                 LastName = contact.LastName,
                                 Locale = contact.Locale,
+                                Timezone = contact.Timezone,
                                 Status = newStatus,
                                 Tags = contact.Tags,
                                 Attributes = contact.Attributes,

@@ -105,6 +105,8 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 existing = new AudienceContact
                 {
                     Id = Guid.CreateVersion7(),
+                    AudienceId = audience.Id,
+                    TenantId = audience.TenantId,
                     Email = cleanEmail,
                     Locale = audience.DefaultLocale,
                     Status = AudienceContactStatuses.Normalize(status, "subscribed"),
@@ -240,6 +242,8 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                     contact = new AudienceContact
                     {
                         Id = Guid.CreateVersion7(),
+                        AudienceId = audience.Id,
+                        TenantId = audience.TenantId,
                         Email = emailRaw,
                         Locale = audience.DefaultLocale,
                         Status = normDefaultStatus,
