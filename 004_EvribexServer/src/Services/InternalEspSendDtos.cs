@@ -23,7 +23,8 @@ public sealed record InternalEspSendItem(
     bool? TrackOpens = null,
     string? TrackClicks = null,
     DateTimeOffset? ScheduledAtUtc = null,
-    IReadOnlyList<string>? ReplyTo = null);
+    IReadOnlyList<string>? ReplyTo = null,
+    IReadOnlyDictionary<string, string>? Headers = null);
 
 /// <summary>
 /// Result of a single send. The id fields may be null when Succeeded is false, with ErrorCode and

@@ -60,7 +60,8 @@ public sealed class TransactionalDispatchService : ITransactionalDispatchService
                 Stream: item.StreamSlug,
                 TrackOpens: item.TrackOpens,
                 TrackClicks: item.TrackClicks,
-                TopicId: item.TopicId),
+                TopicId: item.TopicId,
+                Headers: item.Headers),
             null,
             ct).ConfigureAwait(false);
 
