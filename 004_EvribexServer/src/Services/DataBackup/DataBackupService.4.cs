@@ -399,8 +399,10 @@ public sealed partial class DataBackupService
             var last = st.Runs.LastOrDefault(r => r.TargetId == t.Id);
             var lastSuccess = st.Runs.LastOrDefault(r => r.TargetId == t.Id && r.Status is "ok" or "warning");
             var lastVerify = st.Verifications.LastOrDefault(v => v.TargetId == t.Id);
+            // The next run shown per target is the earliest next slot of its enabled schedules.
+            var next = settings.Schedules.Where(s => s.Enabled && s.TargetId == t.Id).Select(s => (DateTimeOffset?)NextSlot(s, now)).Min();
             return new TargetOverview(t.Id, t.Name, t.Kind, DescribeTarget(t), last, lastSuccess, lastVerify,
-                lastSuccess?.TotalBytes, t.ObjectLockMode, t.Retention);
+                lastSuccess?.TotalBytes, t.ObjectLockMode, t.Retention, t.Enabled, t.Enabled ? next : null);
         }).ToList();
         var schedules = settings.Schedules.Select(s => new ScheduleOverview(s.Id, s.Name, s.Enabled, s.Frequency,
             s.Type, s.TargetId, s.Scope.Kind, s.Enabled && s.TargetId is not null ? NextSlot(s, now) : null,

@@ -12,7 +12,8 @@ public sealed partial class DataBackupService
         Guid Id, string Name, string Kind, string? Location,
         DataBackupRunRecord? LastRun, DataBackupRunRecord? LastSuccess,
         DataBackupVerifyRecord? LastVerification, long? StorageBytes,
-        BlobLockMode ObjectLockMode, DataBackupRetention Retention);
+        BlobLockMode ObjectLockMode, DataBackupRetention Retention,
+        bool Enabled = true, DateTimeOffset? NextRunUtc = null);
 
     /// <summary>
     /// Summary of one backup schedule; TargetId and the run slots may be null.
