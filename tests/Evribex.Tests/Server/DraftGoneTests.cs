@@ -1,0 +1,42 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace Evribex.Tests.Server;
+
+/// <summary>Saving a draft that was sent meanwhile answers 409 DRAFT_GONE; force=true saves it anyway.</summary>
+public sealed class DraftGoneTests : IClassFixture<CliServerFixture>
+{
+    private const string Password = "Draft-User-Passw0rd!9";
+    private readonly CliServerFixture _server;
+    private readonly WebJobTests _web;
+
+    public DraftGoneTests(CliServerFixture server) => (_server, _web) = (server, new WebJobTests(server));
+
+    [Fact]
+    public async Task SaveDraft_AfterItWasSent_Is409_AndForceSaves()
+    {
+        var boxes = await _web.CreateMailboxesAsync("drafts", ("erin", Password), ("frank", Password));
+        var session = await _web.LoginAsync(boxes[0], Password);
+        object Draft(string subject, string? replaces) => new
+        {
+            fromAddress = boxes[0], to = new[] { boxes[1] }, cc = Array.Empty<string>(), bcc = Array.Empty<string>(),
+            subject, textBody = subject, draftMessageIdToReplace = replaces,
+        };
+        var id = (await _web.SendAsync(HttpMethod.Post, "/api/mail/drafts", session, Draft("First", null))).GetProperty("draftMessageId").GetString();
+        await _web.SendAsync(HttpMethod.Post, "/api/mail/send", session, Draft("First", id));
+
+        using var http = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        async Task<HttpResponseMessage> SaveAsync(string query)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/mail/drafts" + query) { Content = JsonContent.Create(Draft("Edited", id)) };
+            request.Headers.Add("Cookie", "evribex_session=" + session);
+            return await http.SendAsync(request);
+        }
+        var gone = await SaveAsync(string.Empty);
+        Assert.Equal(HttpStatusCode.Conflict, gone.StatusCode);
+        Assert.Equal("DRAFT_GONE", (await gone.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await SaveAsync("?force=true")).StatusCode);
+    }
+}
