@@ -521,7 +521,7 @@ public sealed partial class MailDeliveryPipeline
 
         await using var spoolStream = new SmtpSpoolStream(1048576);
 
-        await mimeBodyForInspection.WriteToAsync(spoolStream, ct).ConfigureAwait(false);
+        await mimeBodyForInspection.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, spoolStream, ct).ConfigureAwait(false);
         // These bytes include every header added above; the same spool stream is rewound later for
         // the blob and content extraction.
         var rawBytesForStorage = await spoolStream.ToByteArrayAsync(ct).ConfigureAwait(false);
