@@ -2,6 +2,7 @@ using System.IO.Pipelines;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Evribex.Core.Abstractions;
 using Evribex.Core.Diagnostics;
 using Evribex.Core.Domain;
 using Evribex.Protocols.Auth;
@@ -20,7 +21,8 @@ public sealed partial class EsmtpServerService
     /// One ESMTP session: greeting, EHLO/HELO, STARTTLS, AUTH, MAIL/RCPT/DATA (and BDAT) transactions,
     /// RSET, NOOP, VRFY and QUIT. A completed message is handed to the delivery pipeline, whose
     /// outcome is the reply to the end of data. Submission ports accept mail only after AUTH; on
-    /// the MX port an unauthenticated client may only address local domains.
+    /// the MX port an unauthenticated client may only address local domains, journal addresses and
+    /// backup-MX domains; those two gateways take the mail of their recipients.
     /// </summary>
     private async Task RunEsmtpSessionAsync(TcpClient client, IPAddress remoteIp, string sessionId,
         SmtpEndpointMode mode, CancellationToken ct)
@@ -73,6 +75,9 @@ public sealed partial class EsmtpServerService
             string? mailFrom = null;
             var recipients = new List<string>();
             var recipientDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Recipients taken by the journal gateway (by source) and the backup-MX gateway (by domain).
+            var journalRecipients = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+            var backupRecipients = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
             OutboundDsnPolicy? dsnPolicy = null;
             var dsnReturn = DsnReturnMode.Unspecified;
             string? dsnEnvId = null;
@@ -86,6 +91,8 @@ public sealed partial class EsmtpServerService
                 mailFrom = null;
                 recipients.Clear();
                 recipientDomains.Clear();
+                journalRecipients.Clear();
+                backupRecipients.Clear();
                 dsnPolicy = null;
                 dsnReturn = DsnReturnMode.Unspecified;
                 dsnEnvId = null;
@@ -314,20 +321,33 @@ public sealed partial class EsmtpServerService
                                 break;
                             }
                             var isLocal = await _deliveryPipeline.IsLocalDomainAsync(domain, ct).ConfigureAwait(false);
-                            if (!isLocal && authenticated is null)
+                            var rejection = isLocal
+                                ? (await _deliveryPipeline.ResolveRecipientAddressAsync(to, mailFrom, 0, ct).ConfigureAwait(false)).RejectionSmtpLine
+                                : null;
+                            // A recipient that is no local mailbox may be a journal address or in a backup-MX domain.
+                            var journal = JournalRecipientCheck.NotJournal;
+                            var backup = BackupMxRecipientCheck.NotBackupDomain;
+                            if (!isLocal || rejection is not null)
+                            {
+                                journal = _journalGateway?.CheckRecipient(to, remoteIp, isTls, mailFrom) ?? journal;
+                                if (journal.Decision == JournalRecipientDecision.NotJournal)
+                                    backup = _backupMxGateway?.CheckRecipient(to, remoteIp, isTls, mailFrom) ?? backup;
+                            }
+                            if (journal.Decision == JournalRecipientDecision.Reject || backup.Decision == BackupMxRecipientDecision.Refuse)
+                            {
+                                await Reply(journal.ReplyLine ?? backup.ReplyLine ?? "550 5.1.1 User unknown").ConfigureAwait(false);
+                                break;
+                            }
+                            var viaGateway = journal.Decision == JournalRecipientDecision.Accept || backup.Decision == BackupMxRecipientDecision.Accept;
+                            if (!viaGateway && !isLocal && authenticated is null)
                             {
                                 await Reply("554 5.7.1 Relay access denied").ConfigureAwait(false);
                                 break;
                             }
-                            if (isLocal)
+                            if (!viaGateway && rejection is not null)
                             {
-                                var resolved = await _deliveryPipeline.ResolveRecipientAddressAsync(to, mailFrom, 0, ct)
-                                    .ConfigureAwait(false);
-                                if (resolved.RejectionSmtpLine is not null)
-                                {
-                                    await Reply(resolved.RejectionSmtpLine).ConfigureAwait(false);
-                                    break;
-                                }
+                                await Reply(rejection).ConfigureAwait(false);
+                                break;
                             }
                             if (filters is not null)
                             {
@@ -369,6 +389,8 @@ public sealed partial class EsmtpServerService
                             }
                             recipients.Add(to);
                             recipientDomains.Add(domain);
+                            if (journal.Decision == JournalRecipientDecision.Accept) journalRecipients[to] = journal.SourceId;
+                            else if (backup.Decision == BackupMxRecipientDecision.Accept) backupRecipients[to] = backup.DomainId;
                             await Reply("250 2.1.5 Recipient OK").ConfigureAwait(false);
                             break;
                         }
@@ -510,10 +532,27 @@ public sealed partial class EsmtpServerService
                         quarantine = filtered.Quarantine;
                     }
 
+                    // Journal recipients go to the journal gateway, backup-MX recipients to theirs (one
+                    // ingest per domain), the rest through the delivery pipeline. The first failure is the reply.
+                    string? reply = null;
+                    string Merge(string line) => reply = reply is null || reply[0] == '2' ? line : reply;
+                    foreach (var rcpt in deliverRecipients.Where(journalRecipients.ContainsKey))
+                        Merge((await _journalGateway!.IngestAsync(new JournalIngestRequest(journalRecipients[rcpt], remoteIp, helo, isTls,
+                            envelopeFrom, rcpt, message), ct).ConfigureAwait(false)).ReplyLine);
+                    foreach (var group in deliverRecipients.Where(backupRecipients.ContainsKey).GroupBy(r => backupRecipients[r]))
+                    {
+                        using var raw = new MemoryStream(message, writable: false);
+                        Merge((await _backupMxGateway!.IngestAsync(new BackupMxIngestRequest(group.Key, remoteIp, helo ?? string.Empty,
+                            _opts.ServerHostName, isTls, envelopeFrom, group.ToList(), raw), ct).ConfigureAwait(false)).ReplyLine);
+                    }
+                    var pipelineRecipients = deliverRecipients
+                        .Where(r => !journalRecipients.ContainsKey(r) && !backupRecipients.ContainsKey(r)).ToList();
+                    if (reply is not null && pipelineRecipients.Count == 0) return reply;
+
                     var outcome = await _deliveryPipeline.ProcessSmtpTransactionAsync(
-                        remoteIp, helo, _opts.ServerHostName, authenticated, envelopeFrom, deliverRecipients, message, ct,
+                        remoteIp, helo, _opts.ServerHostName, authenticated, envelopeFrom, pipelineRecipients, message, ct,
                         forceQuarantine: quarantine, dsnPolicy: dsnPolicy, requireTls: requireTls).ConfigureAwait(false);
-                    return $"{outcome.SmtpCode} {outcome.SmtpEnhancedCode} {outcome.SmtpMessage}";
+                    return Merge($"{outcome.SmtpCode} {outcome.SmtpEnhancedCode} {outcome.SmtpMessage}");
                 }
                 catch (Exception ex) when (IsLocalFailure(ex, ct) && !IsTransportOrProtocolFailure(ex))
                 {
