@@ -749,6 +749,16 @@ public class Program
                 .GetRequiredService<ApiKeyScopeService>()
                 .AllowsMailSend;
 
+        /* The server secret keyring opens its master once the host (and a cluster backplane) runs: the
+         * webmail's live PGP/MIME decryption, certificate checks and technical evidence use keys derived from it. */
+        app.Lifetime.ApplicationStarted.Register(() =>
+        {
+            var keyring = app.Services.GetRequiredService<ServerSecretKeyring>();
+            var hot = app.Services.GetRequiredService<HotPathCache>();
+            hot.UserMasterHex = Convert.ToHexString(keyring.DeriveKeyAsync("user-master").GetAwaiter().GetResult());
+            hot.MasterPasswordHashHex = Convert.ToHexString(keyring.DeriveKeyAsync("master-password-hash").GetAwaiter().GetResult());
+        });
+
         /* Resolve the message trace, login activity and secure share services early. */
         _ = app.Services.GetRequiredService<MessageTraceService>();
         _ = app.Services.GetRequiredService<LoginActivityService>();

@@ -463,6 +463,10 @@ public static partial class WebmailEndpoints
                 }
             }
 
+            // As on every read path, S/MIME, OpenPGP and at-rest content is opened for the reader with
+            // the mailbox's own keys.
+            var cryptoState = await Evribex.Server.Services.Crypto.MailCryptoReadHook.UnwrapAsync(http, p, meta, mime, ct);
+
             // The bodies are read after the decryption step, so they show the clear text whenever
             // decryption succeeded.
             var bodyHtml = mime.HtmlBody;
@@ -634,6 +638,14 @@ public static partial class WebmailEndpoints
                 appliedDecryptPolicy = canVerifyLocalCertificates && certificateDirectoryAvailable
                     ? "DecryptAndDelete"
                     : "MasterPasswordNotRequiredForCertificates";
+            }
+            // A signature the read hook checked (OpenPGP, or S/MIME with the mailbox's keys) counts
+            // when the certificate directory found none.
+            if (!isSigned && cryptoState?.Signatures.FirstOrDefault() is { } signature)
+            {
+                isSigned = true;
+                signerEmail = signature.SignerEmail;
+                signerIsValid = signature.Status == "valid";
             }
 
             Dictionary<string, string>? headers = null;
