@@ -23,7 +23,7 @@ namespace Evribex.Tests.Server;
 /// </summary>
 public sealed class MailJobTests : IClassFixture<CliServerFixture>
 {
-    private const string Password = "Mail-Jobs-Passw0rd-1";
+    internal const string Password = "Mail-Jobs-Passw0rd-1";
     private readonly CliServerFixture _server;
 
     public MailJobTests(CliServerFixture server) => _server = server;
@@ -132,7 +132,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
     }
 
     /// <summary>A mailbox in the fixture's domain, created through the CLI.</summary>
-    private async Task<string> CreateMailboxAsync(string name)
+    internal async Task<string> CreateMailboxAsync(string name)
     {
         var address = name + "@" + CliServerFixture.Domain;
         var (code, _, stderr) = await _server.RunCliAsync("create", "Account", "email=" + address, "password=" + Password, "displayName=" + name);
@@ -141,7 +141,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
     }
 
     /// <summary>The listener port the program logged at start.</summary>
-    private int Port(string pattern)
+    internal int Port(string pattern)
     {
         for (var i = 0; i < 100; i++)
         {
@@ -155,18 +155,19 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
     {
         var message = new MimeMessage();
         message.From.Add(MailboxAddress.Parse(from));
-        message.To.Add(MailboxAddress.Parse(to));
+        message.To.AddRange(InternetAddressList.Parse(to));
         message.Subject = subject;
         message.Body = new TextPart("plain") { Text = "Body of " + subject + "." };
         return message;
     }
 
     /// <summary>
-    /// Sends a message from an outside sender to the MX port. The sender's domain check asks the
-    /// DNS servers set by the administrator; they point at a port on this machine where nothing
-    /// answers, which the check treats as a resolver failure and lets pass.
+    /// Sends a message from an outside sender to the MX port, to one address or a comma-separated
+    /// list. The sender's domain check asks the DNS servers set by the administrator; they point at
+    /// a port on this machine where nothing answers, which the check treats as a resolver failure
+    /// and lets pass.
     /// </summary>
-    private async Task SendToMxAsync(string to, string subject)
+    internal async Task SendToMxAsync(string to, string subject)
     {
         using (var http = AdminHttp())
         {
@@ -183,7 +184,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         await smtp.DisconnectAsync(true);
     }
 
-    private async Task<ImapClient> ConnectImapAsync(string user)
+    internal async Task<ImapClient> ConnectImapAsync(string user)
     {
         var imap = new ImapClient { ServerCertificateValidationCallback = AcceptAnyCertificate, CheckCertificateRevocation = false };
         await imap.ConnectAsync("127.0.0.1", Port(@"IMAP:(\d+)"), SecureSocketOptions.StartTls);
@@ -191,7 +192,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         return imap;
     }
 
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
+    internal static async Task WaitForAsync(Func<Task<bool>> condition)
     {
         for (var i = 0; i < 50 && !await condition(); i++) await Task.Delay(200);
         Assert.True(await condition());

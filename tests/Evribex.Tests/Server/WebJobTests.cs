@@ -99,7 +99,7 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
     /// A domain named <paramref name="prefix"/>.webjobs.test and one mailbox per (local part,
     /// password), created by the administrator through the admin API; answers the addresses.
     /// </summary>
-    private async Task<string[]> CreateMailboxesAsync(string prefix, params (string Local, string Password)[] boxes)
+    internal async Task<string[]> CreateMailboxesAsync(string prefix, params (string Local, string Password)[] boxes)
     {
         var name = prefix + ".webjobs.test";
         var tenants = await AdminAsync(HttpMethod.Get, "/api/admin/tenants");
@@ -118,7 +118,7 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
         return addresses.ToArray();
     }
 
-    private async Task<JsonElement> AdminAsync(HttpMethod method, string path, object? body = null)
+    internal async Task<JsonElement> AdminAsync(HttpMethod method, string path, object? body = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
@@ -129,14 +129,14 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    private async Task<string> LoginAsync(string email, string password)
+    internal async Task<string> LoginAsync(string email, string password)
     {
         var response = await _http.PostAsJsonAsync("/api/auth/login", new { email, password });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString()!;
     }
 
-    private async Task<JsonElement> SendAsync(HttpMethod method, string path, string session, object? body = null)
+    internal async Task<JsonElement> SendAsync(HttpMethod method, string path, string session, object? body = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
         request.Headers.Add("Cookie", "evribex_session=" + session);
@@ -146,7 +146,7 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
         return JsonDocument.Parse(text).RootElement.Clone();
     }
 
-    private async Task<string> FolderAsync(string session, string specialUse)
+    internal async Task<string> FolderAsync(string session, string specialUse)
     {
         var folders = await SendAsync(HttpMethod.Get, "/api/mail/folders", session);
         return folders.EnumerateArray().First(f => f.GetProperty("specialUse").GetString() == specialUse).GetProperty("id").GetString()!;
