@@ -118,7 +118,7 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
         return addresses.ToArray();
     }
 
-    private async Task<JsonElement> AdminAsync(HttpMethod method, string path, object? body = null)
+    internal async Task<JsonElement> AdminAsync(HttpMethod method, string path, object? body = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
