@@ -1,6 +1,9 @@
 using System.Buffers;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Globalization;
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
@@ -27,6 +30,8 @@ public sealed class PeerReplicatedBlobStore : IBlobStore
     private readonly Lazy<HttpClient> _http;
     private readonly Channel<(BlobDescriptor Blob, int Attempt)> _queue;
     private int _pumpStarted;
+    private long _replicatedOut, _receivedIn, _failoverHydrations, _failures;
+    private readonly ConcurrentDictionary<string, PeerBlobEndpointStatus> _peerStatus = new(StringComparer.Ordinal);
 
     public PeerReplicatedBlobStore(
         IBlobStore inner,
@@ -83,23 +88,115 @@ public sealed class PeerReplicatedBlobStore : IBlobStore
         var sha = sha256Hex.Trim().ToLowerInvariant();
         foreach (var peer in Peers)
         {
+            if (!await PullFromPeerAsync(peer, sha, cancellationToken).ConfigureAwait(false)) continue;
+            Interlocked.Increment(ref _failoverHydrations);
+            return await _inner.OpenReadAsync(sha, cancellationToken).ConfigureAwait(false);
+        }
+        return null!;
+    }
+
+    /// <summary>Fetches one blob from <paramref name="peer"/> into the local store; false when the peer lacks it or fails.</summary>
+    private async Task<bool> PullFromPeerAsync(string peer, string sha, CancellationToken ct)
+    {
+        try
+        {
+            var path = $"{PeerBlobAuth.InternalRoutePrefix}/{sha}";
+            using var req = new HttpRequestMessage(HttpMethod.Get, peer + path);
+            Sign(req, path, sha);
+            using var resp = await _http.Value.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            if (resp.StatusCode == HttpStatusCode.NotFound || !resp.IsSuccessStatusCode) return false;
+            await using var body = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            await PutFromPeerAsync(sha, body, new BlobWriteRequest(), ct).ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Fetching blob {Sha} from peer {Peer} failed.", sha, peer);
+            return false;
+        }
+    }
+
+    /// <summary>What this store has done since start, with each configured peer as last checked.</summary>
+    public PeerBlobSyncStatus GetStatus(DateTimeOffset? lastReconcileUtc)
+    {
+        var peers = Peers.Select(p => _peerStatus.TryGetValue(p, out var s) ? s
+            : new PeerBlobEndpointStatus(p, false, null, 0, 0, 0, null, null, null)).ToList();
+        return new PeerBlobSyncStatus(true, "peer", _cluster.NodeId, ListLocalBlobHashes(100_000).Count, _queue.Reader.Count,
+            Interlocked.Read(ref _replicatedOut), Interlocked.Read(ref _receivedIn), Interlocked.Read(ref _failoverHydrations),
+            Interlocked.Read(ref _failures),
+            peers.All(p => p.Reachable && p.MissingOnPeerCount == 0 && p.MissingLocallyCount == 0), lastReconcileUtc, peers);
+    }
+
+    /// <summary>
+    /// Compares this node's blob listing with each peer's manifest, pushes what the peer lacks and
+    /// pulls what this node lacks.
+    /// </summary>
+    public async Task<PeerBlobReconcileResult> ReconcileAsync(CancellationToken ct)
+    {
+        var sw = Stopwatch.StartNew();
+        int pushed = 0, pulled = 0, failed = 0;
+        var allReachable = true;
+        foreach (var peer in Peers)
+        {
+            var started = Stopwatch.GetTimestamp();
+            PeerBlobManifestDto manifest;
             try
             {
-                var path = $"{PeerBlobAuth.InternalRoutePrefix}/{sha}";
+                const string path = PeerBlobAuth.InternalRoutePrefix + "/manifest";
                 using var req = new HttpRequestMessage(HttpMethod.Get, peer + path);
-                Sign(req, path, sha);
-                using var resp = await _http.Value.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
-                if (resp.StatusCode == HttpStatusCode.NotFound || !resp.IsSuccessStatusCode) continue;
-                await using var body = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-                await PutFromPeerAsync(sha, body, new BlobWriteRequest(), cancellationToken).ConfigureAwait(false);
-                return await _inner.OpenReadAsync(sha, cancellationToken).ConfigureAwait(false);
+                Sign(req, path, "-");
+                using var resp = await _http.Value.SendAsync(req, ct).ConfigureAwait(false);
+                resp.EnsureSuccessStatusCode();
+                manifest = await resp.Content.ReadFromJsonAsync<PeerBlobManifestDto>(ct).ConfigureAwait(false)
+                           ?? throw new InvalidDataException("Empty manifest.");
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                _logger.LogWarning(ex, "Peer blob read failover from {Peer} failed for {Sha}.", peer, sha);
+                allReachable = false;
+                MarkPeer(peer, ex.Message);
+                continue;
             }
+            var latencyMs = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
+            var local = ListLocalBlobHashes(100_000);
+            var remote = new HashSet<string>(manifest.Hashes, StringComparer.OrdinalIgnoreCase);
+            var localSet = new HashSet<string>(local, StringComparer.OrdinalIgnoreCase);
+            int peerPushed = 0, peerPulled = 0;
+            var missingOnPeer = local.Where(h => !remote.Contains(h)).ToList();
+            var missingLocally = remote.Where(h => !localSet.Contains(h)).Select(h => h.ToLowerInvariant()).ToList();
+            foreach (var sha in missingOnPeer)
+            {
+                try
+                {
+                    await PushToPeerAsync(peer, sha, new BlobDescriptor { Sha256Hex = sha, Md5Base64 = string.Empty }, ct).ConfigureAwait(false);
+                    peerPushed++;
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogWarning(ex, "Pushing blob {Sha} to peer {Peer} failed.", sha, peer);
+                }
+            }
+            foreach (var sha in missingLocally)
+                if (await PullFromPeerAsync(peer, sha, ct).ConfigureAwait(false)) peerPulled++;
+            var peerFailed = missingOnPeer.Count - peerPushed + missingLocally.Count - peerPulled;
+            Interlocked.Add(ref _failures, peerFailed);
+            (pushed, pulled, failed) = (pushed + peerPushed, pulled + peerPulled, failed + peerFailed);
+            var now = DateTimeOffset.UtcNow;
+            _peerStatus[peer] = new PeerBlobEndpointStatus(peer, true, latencyMs, manifest.Hashes.Count + peerPushed,
+                missingOnPeer.Count - peerPushed, missingLocally.Count - peerPulled, now,
+                peerFailed == 0 ? now : _peerStatus.GetValueOrDefault(peer)?.LastSuccessfulSyncUtc, null);
         }
-        return null!;
+        var status = GetStatus(DateTimeOffset.UtcNow);
+        return new PeerBlobReconcileResult(DateTimeOffset.UtcNow, sw.ElapsedMilliseconds, status.LocalBlobCount,
+            pushed, pulled, failed, allReachable, status.AllPeersInSync, status.Peers);
+    }
+
+    /// <summary>Records the outcome of the last call to <paramref name="peer"/>; null error means it answered.</summary>
+    private void MarkPeer(string peer, string? error)
+    {
+        var now = DateTimeOffset.UtcNow;
+        _peerStatus.AddOrUpdate(peer,
+            p => new PeerBlobEndpointStatus(p, error is null, null, 0, 0, 0, now, null, error),
+            (_, s) => s with { Reachable = error is null, LastCheckedUtc = now, LastError = error });
     }
 
     public Task<bool> ExistsAsync(string sha256Hex, CancellationToken cancellationToken = default)
@@ -154,7 +251,9 @@ public sealed class PeerReplicatedBlobStore : IBlobStore
 
             await using var verified = new FileStream(tempPath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
             // The local store is written directly: a blob received from a peer is not sent on again.
-            return await _inner.PutAsync(verified, request, cancellationToken).ConfigureAwait(false);
+            var stored = await _inner.PutAsync(verified, request, cancellationToken).ConfigureAwait(false);
+            Interlocked.Increment(ref _receivedIn);
+            return stored;
         }
         finally
         {
@@ -173,9 +272,12 @@ public sealed class PeerReplicatedBlobStore : IBlobStore
             try
             {
                 await PushToPeerAsync(peer, sha, blob, ct).ConfigureAwait(false);
+                MarkPeer(peer, null);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                Interlocked.Increment(ref _failures);
+                MarkPeer(peer, ex.Message);
                 failures.Add($"{peer}: {ex.Message}");
             }
         }
@@ -207,6 +309,7 @@ public sealed class PeerReplicatedBlobStore : IBlobStore
         using var resp = await _http.Value.SendAsync(put, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode)
             throw new PeerBlobReplicationException($"Peer answered HTTP {(int)resp.StatusCode}.");
+        Interlocked.Increment(ref _replicatedOut);
     }
 
     private void Sign(HttpRequestMessage request, string path, string sha)
