@@ -1,6 +1,9 @@
+using System.Formats.Tar;
+using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -47,9 +50,9 @@ public sealed record SelfUpdateStartResult(bool Started, string Message, SystemU
 
 /// <summary>
 /// Reads the signed release manifest from the update portal, compares it with the running version
-/// and reports what the admin can do. This build does not replace its own binaries: every
-/// deployment is updated with its manual command (package manager, container image or installer),
-/// which the status names.
+/// and reports what the admin can do. A program that runs from its own folder replaces its files
+/// with the release's and stops, so that its service manager starts the new version; a package,
+/// container or installer deployment is updated with the manual command the status names.
 /// </summary>
 public sealed class SystemUpdateService
 {
@@ -64,7 +67,11 @@ public sealed class SystemUpdateService
     private readonly SystemUpdateOptions _options;
     private readonly IHostEnvironment? _environment;
     private readonly UpdatePortalTlsDiagnostics? _tlsDiagnostics;
+    private readonly IHostApplicationLifetime _lifetime;
+    private readonly IClusterCoordinator? _cluster;
+    private readonly IMailEventBus? _bus;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private int _applying;
     private SystemUpdateStatusSnapshot? _cached;
     private AutoUpdateSettings _auto;
 
@@ -79,7 +86,9 @@ public sealed class SystemUpdateService
         IHostEnvironment? environment = null,
         UpdatePortalTlsDiagnostics? tlsDiagnostics = null)
     {
-        _ = lifetime; _ = cluster; _ = bus;
+        _lifetime = lifetime;
+        _cluster = cluster;
+        _bus = bus;
         _http = http;
         _logger = logger;
         _options = updateOptions?.Value ?? new SystemUpdateOptions();
@@ -91,6 +100,9 @@ public sealed class SystemUpdateService
 
     /// <summary>Runs before an update is applied (a configuration snapshot), given the target version.</summary>
     public Func<string, CancellationToken, Task<string?>>? BeforeApplyHook { get; init; }
+
+    /// <summary>How often the portal is asked (Updates:CheckIntervalMinutes, at least five minutes).</summary>
+    public TimeSpan CheckInterval => TimeSpan.FromMinutes(Math.Max(5, _options.CheckIntervalMinutes));
 
     /// <summary>The running version (the assembly's informational version without build metadata).</summary>
     public static string CurrentVersion { get; } = ReadCurrentVersion();
@@ -106,7 +118,7 @@ public sealed class SystemUpdateService
     public async Task<SystemUpdateStatusSnapshot> GetStatusAsync(bool force = false, CancellationToken ct = default)
     {
         if (!force && _cached is { CheckedAtUtc: { } at } cached
-            && DateTimeOffset.UtcNow - at < TimeSpan.FromMinutes(Math.Max(5, _options.CheckIntervalMinutes)))
+            && DateTimeOffset.UtcNow - at < CheckInterval)
             return WithAuto(cached);
 
         await _gate.WaitAsync(ct).ConfigureAwait(false);
@@ -121,14 +133,78 @@ public sealed class SystemUpdateService
         }
     }
 
-    /// <summary>Refuses with the manual command: this build does not replace its own binaries.</summary>
+    /// <summary>
+    /// Downloads the release file for this runtime, checks its SHA-256 (and the manifest signature
+    /// where a release key is set), runs <see cref="BeforeApplyHook"/>, puts the new files in place
+    /// of the program's and stops the host. Other deployments get their manual command.
+    /// </summary>
     public async Task<SelfUpdateStartResult> TriggerSelfUpdateAsync(CancellationToken ct)
     {
         var status = await GetStatusAsync(force: true, ct).ConfigureAwait(false);
         if (!status.UpdateAvailable)
             return new SelfUpdateStartResult(false, "Es ist kein neueres Release verfügbar.", status);
-        return new SelfUpdateStartResult(false,
-            "Diese Installation wird nicht an Ort und Stelle aktualisiert. Bitte ausführen: " + status.ManualUpdateCommand, status);
+        if (!status.CanSelfUpdateInPlace)
+            return new SelfUpdateStartResult(false,
+                "Diese Installation wird nicht an Ort und Stelle aktualisiert. Bitte ausführen: " + status.ManualUpdateCommand, status);
+        if (status.SignatureStatus == "Invalid" || (!string.IsNullOrWhiteSpace(_options.ReleasePublicKeyBase64) && status.SignatureStatus != "Verified"))
+            return new SelfUpdateStartResult(false, "Die Signatur des Release-Manifests ist nicht gültig: " + status.SignatureError, status);
+        if (status.PlatformAsset is not { } asset)
+            return new SelfUpdateStartResult(false, $"Das Release enthält keine Datei für {status.RuntimeRid}.", status);
+        if (Interlocked.Exchange(ref _applying, 1) != 0)
+            return new SelfUpdateStartResult(false, "Ein Update wird bereits eingespielt.", status);
+
+        var appDir = AppContext.BaseDirectory;
+        var staging = Path.Combine(appDir, ".update-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Directory.CreateDirectory(staging);
+            var download = Path.Combine(staging, Path.GetFileName(asset.FileName));
+            var url = new Uri(new Uri(_options.PortalUrl.TrimEnd('/') + "/"), asset.Url);
+            await using (var body = await _http.GetStreamAsync(url, ct).ConfigureAwait(false))
+            await using (var file = File.Create(download))
+                await body.CopyToAsync(file, ct).ConfigureAwait(false);
+            string sha;
+            await using (var file = File.OpenRead(download))
+                sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(file, ct).ConfigureAwait(false));
+            if (!string.Equals(sha, asset.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                return new SelfUpdateStartResult(false, $"Die SHA-256 der Datei {asset.FileName} stimmt nicht: erwartet {asset.Sha256}, erhalten {sha}.", status);
+
+            var files = Path.Combine(staging, "files");
+            if (asset.FileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                ZipFile.ExtractToDirectory(download, files);
+            else
+            {
+                Directory.CreateDirectory(files);
+                await using var gz = new GZipStream(File.OpenRead(download), CompressionMode.Decompress);
+                await TarFile.ExtractToDirectoryAsync(gz, files, overwriteFiles: true, ct).ConfigureAwait(false);
+            }
+
+            var snapshot = BeforeApplyHook is null ? null : await BeforeApplyHook(status.LatestVersion, ct).ConfigureAwait(false);
+            // Each file is moved over the old one: the running process keeps the files it has open.
+            foreach (var source in Directory.EnumerateFiles(files, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(appDir, Path.GetRelativePath(files, source));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Move(source, target, overwrite: true);
+            }
+
+            var message = $"Version {status.LatestVersion} ist eingespielt (Konfigurationssicherung: {snapshot ?? "keine"}); der Dienst startet neu.";
+            _logger.LogWarning("Self-update to {Version} applied; stopping so the service manager starts the new version.", status.LatestVersion);
+            _bus?.Publish(new MailServerEvent(DateTimeOffset.UtcNow, "Update",
+                $"Node {_cluster?.NodeId} updates from {CurrentVersion} to {status.LatestVersion} and restarts."));
+            _lifetime.StopApplication();
+            return new SelfUpdateStartResult(true, message, status with { Phase = "Restarting", TargetVersion = status.LatestVersion, StatusMessage = message });
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException && !ct.IsCancellationRequested)
+        {
+            _logger.LogWarning(ex, "Self-update to {Version} failed.", status.LatestVersion);
+            return new SelfUpdateStartResult(false, "Das Update ist fehlgeschlagen: " + ex.Message, status with { LastError = ex.Message });
+        }
+        finally
+        {
+            try { Directory.Delete(staging, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            Interlocked.Exchange(ref _applying, 0);
+        }
     }
 
     /// <summary>Stores the automatic-update preferences (values left null stay as they are).</summary>
@@ -149,7 +225,7 @@ public sealed class SystemUpdateService
     private async Task<SystemUpdateStatusSnapshot> CheckPortalAsync(CancellationToken ct)
     {
         var rid = RuntimeInformation.RuntimeIdentifier;
-        var (kind, label, manual) = DescribeDeployment();
+        var (kind, label, manual, inPlace) = DescribeDeployment();
         var manifestUrl = _options.PortalUrl.TrimEnd('/') + "/updates/" + Uri.EscapeDataString(_options.Channel) + "/manifest.json";
         _tlsDiagnostics?.Clear();
         try
@@ -163,7 +239,7 @@ public sealed class SystemUpdateService
             var available = IsNewer(manifest.Version, CurrentVersion);
             return new SystemUpdateStatusSnapshot(
                 CurrentVersion, manifest.Version, available, true, DateTimeOffset.UtcNow, manifest.PublishedAtUtc,
-                rid, kind, label, false, manual, manifest.ChangelogUrl ?? string.Empty,
+                rid, kind, label, inPlace, manual, manifest.ChangelogUrl ?? string.Empty,
                 manifest.SummaryDe ?? string.Empty, manifest.HighlightsDe ?? [],
                 file is null ? null : new ReleaseAssetDto(file.RuntimeRid, file.FileName, file.Url, file.Sha256, file.SizeBytes),
                 available ? "UpdateAvailable" : "UpToDate", 0,
@@ -178,7 +254,7 @@ public sealed class SystemUpdateService
             _logger.LogInformation("Update portal check failed: {Error}", error);
             return new SystemUpdateStatusSnapshot(
                 CurrentVersion, CurrentVersion, false, false, DateTimeOffset.UtcNow, null,
-                rid, kind, label, false, manual, string.Empty, string.Empty, [], null,
+                rid, kind, label, inPlace, manual, string.Empty, string.Empty, [], null,
                 "PortalUnreachable", 0, "Das Update-Portal ist nicht erreichbar.", null, error);
         }
     }
@@ -209,15 +285,19 @@ public sealed class SystemUpdateService
         }
     }
 
-    private (string Kind, string LabelDe, string ManualCommand) DescribeDeployment()
+    /// <summary>The deployment kind, its manual command and whether the program runs from its own folder (InPlace).</summary>
+    private (string Kind, string LabelDe, string ManualCommand, bool InPlace) DescribeDeployment()
     {
-        if (File.Exists("/.dockerenv") || Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true")
-            return ("Container", "Container", "docker compose pull && docker compose up -d");
+        // The .NET container images set this variable: the program lives in the image.
+        if (Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true")
+            return ("Container", "Container", "docker compose pull && docker compose up -d", false);
         if (OperatingSystem.IsWindows())
-            return ("WindowsService", "Windows-Dienst", "Installationsprogramm der neuen Version ausführen");
+            return ("WindowsService", "Windows-Dienst", "Installationsprogramm der neuen Version ausführen", false);
+        // Under /usr the package manager owns the program's files; elsewhere they are the program's own.
+        var ownFolder = !AppContext.BaseDirectory.StartsWith("/usr/", StringComparison.Ordinal);
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("INVOCATION_ID")))
-            return ("Systemd", "systemd-Dienst", "apt-get update && apt-get install --only-upgrade evribex");
-        return ("Manual", _environment?.EnvironmentName ?? "Manuell", "Neues Release herunterladen und den Dienst neu starten");
+            return ("Systemd", "systemd-Dienst", "apt-get update && apt-get install --only-upgrade evribex", ownFolder);
+        return ("Manual", _environment?.EnvironmentName ?? "Manuell", "Neues Release herunterladen und den Dienst neu starten", ownFolder);
     }
 
     private SystemUpdateStatusSnapshot WithAuto(SystemUpdateStatusSnapshot s)
@@ -268,7 +348,10 @@ public sealed class SystemUpdateService
     }
 }
 
-/// <summary>Checks the update portal on the configured interval, so the admin status stays current.</summary>
+/// <summary>
+/// Checks the update portal every Updates:CheckIntervalMinutes and, with automatic updates on,
+/// applies a new release at once or in the saved maintenance hour (server local time).
+/// </summary>
 public sealed class SystemAutoUpdateHostedService(SystemUpdateService updates, ILogger<SystemAutoUpdateHostedService> logger) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -276,21 +359,37 @@ public sealed class SystemAutoUpdateHostedService(SystemUpdateService updates, I
         try
         {
             await Task.Delay(TimeSpan.FromMinutes(2), stoppingToken).ConfigureAwait(false);
-            using var timer = new PeriodicTimer(TimeSpan.FromHours(6));
-            do
+            while (true)
             {
+                var wait = updates.CheckInterval;
                 try
                 {
                     var status = await updates.GetStatusAsync(force: true, stoppingToken).ConfigureAwait(false);
                     if (status.UpdateAvailable)
                         logger.LogInformation("Update available: {Latest} (running {Current}).", status.LatestVersion, status.CurrentVersion);
+                    if (status.UpdateAvailable && status.AutoUpdateEnabled && status.CanSelfUpdateInPlace)
+                    {
+                        var now = DateTime.Now;
+                        if (status.AutoUpdateScheduleMode == "Immediate" || now.Hour == status.AutoUpdateMaintenanceHour)
+                        {
+                            var result = await updates.TriggerSelfUpdateAsync(stoppingToken).ConfigureAwait(false);
+                            logger.LogInformation("Automatic update: {Message}", result.Message);
+                        }
+                        else
+                        {
+                            // The next check falls no later than the start of the maintenance hour.
+                            var untilWindow = now.Date.AddHours(status.AutoUpdateMaintenanceHour) - now;
+                            if (untilWindow <= TimeSpan.Zero) untilWindow += TimeSpan.FromDays(1);
+                            if (untilWindow < wait) wait = untilWindow;
+                        }
+                    }
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     logger.LogDebug(ex, "Update check failed.");
                 }
+                await Task.Delay(wait, stoppingToken).ConfigureAwait(false);
             }
-            while (await timer.WaitForNextTickAsync(stoppingToken).ConfigureAwait(false));
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
