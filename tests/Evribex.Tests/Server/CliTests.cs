@@ -75,7 +75,8 @@ public sealed class CliServer : IAsyncDisposable
         get { lock (_log) return _log.ToString(); }
     }
 
-    public static async Task<CliServer> StartAsync()
+    /// <summary>Starts the server; <paramref name="extraArgs"/> come last and so outrank the settings above.</summary>
+    public static async Task<CliServer> StartAsync(params string[] extraArgs)
     {
         var data = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
@@ -98,7 +99,7 @@ public sealed class CliServer : IAsyncDisposable
             "--ManageSieve:Port=0",
             // The update check goes to this machine, where nothing answers.
             "--Updates:PortalUrl=http://127.0.0.1:9",
-        }))!;
+        }.Concat(extraArgs)))!;
         var log = new System.Text.StringBuilder();
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         process.OutputDataReceived += (_, e) =>
