@@ -75,8 +75,12 @@ public sealed class CliServer : IAsyncDisposable
         get { lock (_log) return _log.ToString(); }
     }
 
+    /// <summary>Starts the server; <paramref name="extraArgs"/> come last and so outrank the settings above.</summary>
+    public static Task<CliServer> StartAsync(params string[] extraArgs) => StartAsync(null, extraArgs);
+
     /// <param name="seed">Writes into the data folder before the program starts.</param>
-    public static async Task<CliServer> StartAsync(Func<string, Task>? seed = null)
+    /// <param name="extraArgs">Settings that come last and so outrank the ones above.</param>
+    public static async Task<CliServer> StartAsync(Func<string, Task>? seed, params string[] extraArgs)
     {
         var data = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
@@ -100,7 +104,7 @@ public sealed class CliServer : IAsyncDisposable
             "--ManageSieve:Port=0",
             // The update check goes to this machine, where nothing answers.
             "--Updates:PortalUrl=http://127.0.0.1:9",
-        }))!;
+        }.Concat(extraArgs)))!;
         var log = new System.Text.StringBuilder();
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         process.OutputDataReceived += (_, e) =>
