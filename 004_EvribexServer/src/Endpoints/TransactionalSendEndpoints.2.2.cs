@@ -35,11 +35,16 @@ public static partial class TransactionalSendEndpoints
             {
                 return Results.NotFound(new { error = "QUEUE_ITEM_NOT_FOUND", message = "Queue item is no longer active." });
             }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
+            }
 
             // The store records the cancellation before the event is published, so listeners see a
             // state that is already saved.
             await store.CompleteOrDeferQueueItemAsync(id, QueueItemStatus.Cancelled, null, "Cancelled by " + admin.Name, ct);
             eventBus.Publish(new QueueChangedEvent(id, QueueItemStatus.Cancelled, "Removed from queue by " + admin.Name));
+            LogStepUpUsage(http, admin, "transactional:delete-queue", $"entrySwept={id}");
             return Results.Ok(new { ok = true });
         }
 
@@ -51,6 +56,10 @@ public static partial class TransactionalSendEndpoints
             if (admin == null || admin.Role != AdminRole.ServerAdmin)
             {
                 return Results.StatusCode(403);
+            }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
             }
 
             // Only up to MaxBatchTotalSendUnits active items are listed, so a larger queue is
@@ -65,6 +74,7 @@ public static partial class TransactionalSendEndpoints
                 eventBus.Publish(new QueueChangedEvent(item.Id, QueueItemStatus.Cancelled, "Queue cleared by " + admin.Name));
                 cleared++;
             }
+            LogStepUpUsage(http, admin, "transactional:clear-queue", $"removed={cleared}");
 
             return Results.Ok(new { ok = true, cleared });
         }
@@ -122,8 +132,17 @@ public static partial class TransactionalSendEndpoints
             {
                 return TenantScopeGuard.ServerAdminOnly(null);
             }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
+            }
 
             var (ok, error, snapshot) = await txPolicy.UpdatePolicyAsync(req, ct);
+            // A saved change goes to the security audit log with who made it and from where.
+            if (ok)
+            {
+                http.RequestServices.GetService<SecurityAuditLogService>()?.Record(admin.Name, "transactional:policy-update", "PolicyMetadata:rate", http.Connection.RemoteIpAddress, null, admin.TenantId);
+            }
             return ok
                 ? Results.Ok(snapshot)
                 : Results.BadRequest(new { error = "INVALID_TRANSACTIONAL_POLICY", message = error });
@@ -140,8 +159,13 @@ public static partial class TransactionalSendEndpoints
             {
                 return TenantScopeGuard.ServerAdminOnly(null);
             }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
+            }
 
             var snapshot = await txPolicy.ApplyPresetAsync(req.Preset, ct);
+            LogStepUpUsage(http, admin, "transactional:preset", $"preset={req.Preset}");
             return Results.Ok(snapshot);
         }
 
@@ -156,9 +180,14 @@ public static partial class TransactionalSendEndpoints
             {
                 return TenantScopeGuard.ServerAdminOnly(null);
             }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
+            }
 
             // The key given selects which provider or bucket counters are reset.
             var snapshot = await txPolicy.ResetCountersAsync(req.ProviderOrBucketKey, ct);
+            LogStepUpUsage(http, admin, "transactional:reset-counters", $"key={req.ProviderOrBucketKey}");
             return Results.Ok(snapshot);
         }
 

@@ -213,6 +213,19 @@ public static partial class TransactionalSendEndpoints
     }
 
     /// <summary>
+    /// The security step-up of the admin writes here: the one-time X-Evribex-Step-Up token that
+    /// POST /api/auth/step-up/* issues, checked and consumed by
+    /// <see cref="AuthAndSecurityEndpoints.RequireFactorStepUpAsync"/>. Null when it checks out,
+    /// else the refusal; it runs before anything is changed.
+    /// </summary>
+    private static Task<IResult?> RequireSecuritySensitiveStepUpAsync(HttpContext http, WebAuthnAndStepUpService auth, Principal admin, CancellationToken ct) =>
+        AuthAndSecurityEndpoints.RequireFactorStepUpAsync(http, auth, admin, http.Request.Headers["X-Evribex-Step-Up"].ToString(), ct);
+
+    /// <summary>Writes the use of a passed step-up, with what it allowed, to the security audit log.</summary>
+    private static void LogStepUpUsage(HttpContext http, Principal admin, string action, string detail) =>
+        http.RequestServices.GetService<SecurityAuditLogService>()?.Record(admin.Name, action, "step-up", http.Connection.RemoteIpAddress, detail, admin.TenantId);
+
+    /// <summary>
     /// Whether the active queue item with the given id belongs to the tenant.
     /// </summary>
     private static async Task<bool> IsQueueItemOfTenantAsync(IMailStore store, Guid id, Guid tenantId, CancellationToken ct)

@@ -19,6 +19,8 @@ public static partial class TransactionalSendEndpoints
         var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
         if (principal is null || (principal.Role != AdminRole.ServerAdmin && principal.Role != AdminRole.TenantAdmin))
             return Results.StatusCode(StatusCodes.Status403Forbidden);
+        if (await RequireSecuritySensitiveStepUpAsync(http, auth, principal, ct) is { } stepUpDenied)
+            return stepUpDenied;
 
         // Only a ServerAdmin may target another tenant; an empty TenantId in the request, or any
         // TenantAdmin request, falls back to the caller's own tenant.
@@ -200,6 +202,7 @@ public static partial class TransactionalSendEndpoints
         // The local hot cache is rebuilt first, and other nodes are told to drop theirs only when
         // clustering is active, so the new key and sender address become usable across the
         // cluster.
+        LogStepUpUsage(http, principal, "key:create", $"apiKeyId={keyId}");
         await hotCache.RefreshAsync(ct);
         if (cluster.IsClusterActive) await cluster.BroadcastInvalidationAsync("hotcache", ct);
 
