@@ -19,6 +19,17 @@ public interface IBlobStore
     Task<bool> DeleteAsync(string sha256Hex, bool bypassGovernanceRetention = false, CancellationToken cancellationToken = default);
 }
 
+public static class BlobStoreExtensions
+{
+    /// <summary>Reads a whole blob as UTF-8 text; a blob the store no longer has throws <see cref="FileNotFoundException"/>.</summary>
+    public static async Task<string> ReadTextAsync(this IBlobStore blobs, string sha256Hex, CancellationToken cancellationToken = default)
+    {
+        await using var stream = await blobs.OpenReadAsync(sha256Hex, cancellationToken).ConfigureAwait(false)
+            ?? throw new FileNotFoundException("Blob not found.", sha256Hex);
+        using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
+        return await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+    }
+}
 
 public interface IDocumentExtractor
 {

@@ -13,6 +13,7 @@ using Evribex.Protocols.Auth;
 using Evribex.Storage.Caching;
 using Evribex.Server.Localization;
 using Evribex.Security.Auth;
+using Evribex.Server.Auth;
 using Evribex.Server.Services;
 using Microsoft.AspNetCore.Routing;
 using Evribex.Protocols.Smtp;
@@ -187,9 +188,8 @@ public static partial class TransactionalSendEndpoints
     }
 
     /// <remarks>
-    /// POST /api/v1/send is the v1 group's send route. The queue retry, retry-all and raw-message
-    /// routes are not mapped: their handler layer (step-up enforcement service, queue compose read,
-    /// queue retry reset, per-item MX retry, queue-updated event, blob text read) exists nowhere here.
+    /// POST /api/v1/send is the v1 group's send route. A queue retry makes the item due now and
+    /// publishes the queue change that wakes the outbound delivery worker, which delivers it.
     /// </remarks>
     public static void MapTransactionalSendEndpoints(this IEndpointRouteBuilder app)
     {
@@ -204,6 +204,119 @@ public static partial class TransactionalSendEndpoints
         var handlers = new Handlers();
         app.MapDelete("/api/admin/queue/{id:guid}", handlers.CancelQueueItemAsync);
         app.MapDelete("/api/admin/queue", handlers.ClearQueueAsync);
+
+        app.MapPost("/api/admin/queue/{id:guid}/retry", async (
+            Guid id,
+            HttpContext http,
+            IMailStore store,
+            WebAuthnAndStepUpService stepUp,
+            IMailEventBus events,
+            CancellationToken ct) =>
+        {
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
+            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+
+            if (await RequireSecuritySensitiveStepUpAsync(http, stepUp, admin, ct).ConfigureAwait(false) is { } apiStepUp) return apiStepUp;
+            if (!AdminRoles.IsServerAdmin(admin) && !await IsQueueItemOfTenantAsync(store, id, admin.TenantId, ct).ConfigureAwait(false))
+                return Results.NotFound();
+
+            var ok = await ResetQueueItemForRetryAsync(store, id, ct).ConfigureAwait(false);
+            if (!ok) return Results.NotFound();
+            LogStepUpUsage(http, admin, "transactional:retry", $"queueId={id}");
+            // The queue change wakes the delivery worker, which picks the now-due item up.
+            events.Publish(new QueueChangedEvent(id, QueueItemStatus.Queued, "Retry requested by " + admin.Name));
+            return Results.Ok();
+        });
+
+        app.MapPost("/api/admin/queue/retry-all", async (
+            HttpContext http,
+            IMailStore store,
+            WebAuthnAndStepUpService stepUp,
+            IMailEventBus events,
+            CancellationToken ct) =>
+        {
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
+            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+
+            if (await RequireSecuritySensitiveStepUpAsync(http, stepUp, admin, ct).ConfigureAwait(false) is { } apiStepUp) return apiStepUp;
+            var activeQueue = await store.ListActiveQueueAsync(5000, ct).ConfigureAwait(false);
+            var items = activeQueue.Where(q => AdminRoles.IsServerAdmin(admin) || q.TenantId == admin.TenantId).ToList();
+            var count = 0;
+            foreach (var item in items)
+            {
+                var ok = await ResetQueueItemForRetryAsync(store, item.Id, ct).ConfigureAwait(false);
+                if (!ok) continue;
+                count++;
+                events.Publish(new QueueChangedEvent(item.Id, QueueItemStatus.Queued, "Retry requested by " + admin.Name));
+            }
+
+            LogStepUpUsage(http, admin, "transactional:retry-all", $"count={count}");
+            return Results.Json(new { retriedHint = count });
+        });
+
+        app.MapGet("/api/admin/queue/{id:guid}/raw", async (
+            Guid id,
+            bool? attachments,
+            HttpContext http,
+            IMailStore store,
+            IBlobStore blobs,
+            WebAuthnAndStepUpService stepUp,
+            CancellationToken ct) =>
+        {
+            var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
+            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+
+            if (!AdminRoles.IsServerAdmin(admin) && !await IsQueueItemOfTenantAsync(store, id, admin.TenantId, ct).ConfigureAwait(false))
+                return Results.NotFound();
+
+            var q = await store.GetQueueItemAsync(id, ct).ConfigureAwait(false);
+            if (q is null) return Results.NotFound();
+            string text;
+            try
+            {
+                text = await blobs.ReadTextAsync(q.BlobSha256Hex, ct).ConfigureAwait(false);
+            }
+            catch (FileNotFoundException)
+            {
+                // Blob was compacted/pruned — return 404 rather than a raw 500.
+                return Results.NotFound("Queue blob not found.");
+            }
+            var result = Results.Text(text, "message/rfc822");
+
+            // Strip large attachment bodies unless the caller explicitly asks for them. The raw stream often
+            // carries Content-Disposition: attachment for PNG / binary parts with huge base64 — that forces
+            // saved-file downloads and looks like an error in the queue UI. Scripts that need the full MIME
+            // can call with ?attachments=true.
+            var includeAtt = attachments == true;
+            var mimeBytes = Encoding.UTF8.GetBytes(text);
+            var msg = MimeKit.MimeMessage.Load(new MemoryStream(mimeBytes));
+            var hadAttachments = msg.Attachments.Any();
+            if (!includeAtt && hadAttachments)
+            {
+                foreach (var att in msg.Attachments)
+                {
+                    if (att is not MimeKit.MimePart part || part.Content is null) continue;
+                    try
+                    {
+                        part.Content = new MimeKit.MimeContent(new MemoryStream());
+                    }
+                    catch { /* best effort; MIME serialization may still yield headers and body structure */ }
+                }
+
+                using var strippedMem = new MemoryStream();
+                await msg.WriteToAsync(strippedMem, ct).ConfigureAwait(false);
+                result = Results.File(
+                    strippedMem.ToArray(),
+                    "message/rfc822",
+                    $"queue-{id:N}.eml",
+                    enableRangeProcessing: false);
+            }
+
+            return result;
+        });
         app.MapGet("/api/admin/smtp-settings", handlers.GetSmtpSettingsAsync);
         app.MapPut("/api/admin/smtp-settings", handlers.UpdateSmtpSettingsAsync);
         app.MapGet("/api/admin/transactional-send/policy", handlers.GetTransactionalPolicyAsync);
@@ -224,6 +337,18 @@ public static partial class TransactionalSendEndpoints
     /// <summary>Writes the use of a passed step-up, with what it allowed, to the security audit log.</summary>
     private static void LogStepUpUsage(HttpContext http, Principal admin, string action, string detail) =>
         http.RequestServices.GetService<SecurityAuditLogService>()?.Record(admin.Name, action, "step-up", http.Connection.RemoteIpAddress, detail, admin.TenantId);
+
+    /// <summary>
+    /// Makes an active queue item due now for another attempt (status Queued, lease and last error
+    /// cleared). False when the item is no longer active.
+    /// </summary>
+    private static async Task<bool> ResetQueueItemForRetryAsync(IMailStore store, Guid id, CancellationToken ct)
+    {
+        var item = await store.GetQueueItemAsync(id, ct).ConfigureAwait(false);
+        if (item is null || item.Status is not (QueueItemStatus.Queued or QueueItemStatus.Deferred)) return false;
+        await store.CompleteOrDeferQueueItemAsync(id, QueueItemStatus.Queued, DateTimeOffset.UtcNow, null, ct).ConfigureAwait(false);
+        return true;
+    }
 
     /// <summary>
     /// Whether the active queue item with the given id belongs to the tenant.
