@@ -94,6 +94,22 @@ public sealed class AntiSpamAndAvOptions
     /// <summary>Link-host suffixes treated as phishing-typical hosts.</summary>
     public string[] SuspiciousLinkHostSuffixes { get; set; } = Array.Empty<string>();
 
+    /// <summary>
+    /// Link-shield analysis also asks the outside link reputation services below; each is asked only
+    /// when both its address and its API key are set, else the analysis answers from the local checks.
+    /// </summary>
+    public bool ConsiderLinkShieldProviders { get; set; }
+
+    /// <summary>VirusTotal URL-report address (v3 "urls" collection, e.g. https://www.virustotal.com/api/v3/urls/); empty asks nothing.</summary>
+    public string VirusTotalUrlReportEndpoint { get; set; } = string.Empty;
+
+    public string VirusTotalApiKey { get; set; } = string.Empty;
+
+    /// <summary>Safe Browsing threat-match address (v4 threatMatches:batchFind, e.g. https://safebrowsing.googleapis.com/v4/threatMatches:batchFind); empty asks nothing.</summary>
+    public string GoogleSafeBrowsingEndpoint { get; set; } = string.Empty;
+
+    public string GoogleSafeBrowsingApiKey { get; set; } = string.Empty;
+
     /// <summary>Enables the reverse-DNS check (off by default).</summary>
     public bool EnableReverseDnsCheck { get; set; }
     /// <summary>
