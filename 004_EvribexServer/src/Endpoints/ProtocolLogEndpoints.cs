@@ -18,8 +18,6 @@ namespace Evribex.Server.Endpoints;
 // Mail protocol-log settings, viewing and analysis, admins only. The full log
 // files are the transcript of every mail session, so everything here takes an
 // admin: lines, settings and download alike.
-// The delisting-report route (GET /api/admin/protocol-log/delisting-report) is not mapped: its
-// handler exists nowhere in this program, and nothing here tells what such a report holds.
 public static partial class ProtocolLogEndpoints
 {
     /// <summary>
@@ -111,6 +109,36 @@ public static partial class ProtocolLogEndpoints
             // takes over the stream and disposes it once the response is written.
             return Results.File(stream, "text/plain; charset=utf-8",
                 Path.GetFileName(full), enableRangeProcessing: false);
+        });
+
+        g.MapGet("/delisting-report", DelistingReportAsync);
+    }
+
+    /// <summary>
+    /// What a blocklist operator asks for before delisting the server: the outbound side of the
+    /// protocol log (SMTP dialogues with remote servers and delivery results) over the chosen days,
+    /// per day, per receiving provider, the replies received and the delivery outcomes, with the
+    /// bounces and rejections that a listing shows up in.
+    /// </summary>
+    private static async Task<IResult> DelistingReportAsync(string? from, string? to, HttpContext http,
+        WebAuthnAndStepUpService auth, IMailStore store, ProtocolLogService log, CancellationToken ct)
+    {
+        var denied = await RequireAdminAsync(http, auth, store, ct);
+        if (denied is not null) return denied;
+
+        var (_, f, t) = ParseFilter(null, from, to);
+        var a = log.Analyze(new[] { "smtp-out", "delivery" }, f, t, null);
+        return Results.Ok(new
+        {
+            from = f.ToString("yyyy-MM-dd"),
+            to = t.ToString("yyyy-MM-dd"),
+            outboundLines = a.TotalLines,
+            days = a.Days.Select(d => new { day = d.Day, counts = d.ByCategory }),
+            upstreams = a.TopProviders.Select(x => new { key = x.Key, count = x.Value }),
+            recipientDomains = a.TopDomains.Select(x => new { key = x.Key, count = x.Value }),
+            replyCodes = a.SmtpReplyCodes,
+            deliveryStatus = a.DeliveryStatus,
+            bouncedOrRejected = a.DeliveryStatus.GetValueOrDefault("Bounced") + a.DeliveryStatus.GetValueOrDefault("Rejected")
         });
     }
 
