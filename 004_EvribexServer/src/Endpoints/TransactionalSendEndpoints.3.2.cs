@@ -225,7 +225,8 @@ namespace Evribex.Server.Endpoints
                       return ToHttpResult(http, result);
                   }
               )
-              .RequireRateLimiting("transactional-send");
+              .RequireRateLimiting("transactional-send")
+              .RequireConcurrencyLimit();
 
             v1.MapPost(
                   "/mail/isp-cooldowns/clear",
