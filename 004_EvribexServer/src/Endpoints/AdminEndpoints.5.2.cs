@@ -11,10 +11,11 @@ public static partial class AdminEndpoints
 {
     public static void MapAdminUserAndDomainOverviewEndpoints(this IEndpointRouteBuilder app)
     {
-        // Like the other admin groups, each handler checks the caller's admin session itself
-        // (RequireAdminAsync); the host's scheme signs no caller in for an authorization policy.
+        // The host's scheme signs the session's principal in, so an anonymous call is refused with
+        // 401 before any handler runs; each handler still checks the admin role (RequireAdminAsync).
         var r = app.MapGroup("/api/admin")
-           .WithTags("Admin");
+           .WithTags("Admin")
+           .RequireAuthorization();
 
         // --------------------------------------------------------------------
         // Per-user 360° diagnostic view. Aggregates everything an admin might
