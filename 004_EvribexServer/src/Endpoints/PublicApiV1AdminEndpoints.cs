@@ -103,6 +103,81 @@ public static class PublicApiV1AdminEndpoints
             return Results.Ok(new { items = list });
         });
 
+        // Creates an integration key the way POST /api/admin/api-keys creates a key (a hidden key
+        // principal with one app password, an optional sender address), with its scopes, mode, bound
+        // user and allowed origins stored through ApiKeyScopeService. The token is shown only here.
+        g.MapPost("/keys", async (AdminIntegrationKeyCreateDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ApiKeyScopeService scopes, HotPathCache hotCache, IClusterCoordinator cluster, CancellationToken ct) =>
+        {
+            var (admin, fail) = await AdminAsync(http, auth, store, ct);
+            if (admin is null) return fail!;
+            if (await AuthAndSecurityEndpoints.RequireFactorStepUpAsync(http, auth, admin, http.Request.Headers["X-Evribex-Step-Up"].ToString(), ct) is { } stepUpDenied)
+                return stepUpDenied;
+            var mode = (req.Mode ?? "user").Trim().ToLowerInvariant();
+            if (mode is not ("machine" or "user" or "tenant"))
+                return Results.BadRequest(new { error = "INVALID_MODE", message = "Mode is machine, user or tenant." });
+            var wanted = ApiScopes.Normalize(req.Scopes ?? new(), out var unknown);
+            if (unknown.Count > 0 || wanted.Count == 0)
+                return Results.BadRequest(new { error = "INVALID_SCOPES", message = unknown.Count > 0 ? $"Unknown scopes: {string.Join(", ", unknown)}." : "A key needs at least one scope.", unknown });
+            var tenantId = admin.Role == AdminRole.ServerAdmin && req.TenantId is { } t && t != Guid.Empty ? t : admin.TenantId;
+            Principal? user = null;
+            if (mode == "user")
+            {
+                user = string.IsNullOrWhiteSpace(req.UserEmail) ? null : await store.GetPrincipalByAddressAsync(req.UserEmail.Trim().ToLowerInvariant(), ct);
+                // A user from another tenant gets the same 404 as an unknown address.
+                if (user is null || user.TenantId != tenantId) return Results.NotFound(new { error = "USER_NOT_FOUND", message = "Benutzer nicht gefunden." });
+            }
+            var senderError = await CheckSenderAsync(store, admin, tenantId, req.SenderAddress, ct);
+            if (senderError is not null) return Results.BadRequest(new { error = "INVALID_SENDER", message = senderError });
+            var domain = req.DomainId is { } did ? await store.GetDomainByIdAsync(did, ct) : null;
+            if (req.DomainId is not null && (domain is null || domain.TenantId != tenantId))
+                return Results.NotFound(new { error = "DOMAIN_NOT_FOUND", message = "Domain nicht gefunden." });
+            var addr = string.IsNullOrWhiteSpace(req.SenderAddress) ? null : req.SenderAddress.Trim().ToLowerInvariant();
+            if (addr is not null && await store.GetAddressOwnerAsync(addr, ct) is { } owner)
+                return Results.Conflict(new { error = "SENDER_IN_USE", message = $"Die Absenderadresse '{addr}' ist bereits dem Konto '{owner.Name}' zugeordnet." });
+
+            var keyId = Guid.CreateVersion7();
+            var rawKey = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20));
+            var label = string.IsNullOrWhiteSpace(req.Label) ? "Integration key" : req.Label.Trim();
+            var synthDomain = addr?.Split('@').Last() ?? domain?.Name.ToLowerInvariant() ?? "cli.local";
+            var allowed = (req.AllowedCidrs ?? new()).Select(c => c?.Trim() ?? string.Empty).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            var expires = req.ExpiresInDays is int d && d > 0 ? DateTimeOffset.UtcNow.AddDays(Math.Min(d, 3650)) : (DateTimeOffset?)null;
+            await store.UpsertPrincipalAsync(new Principal
+            {
+                Id = keyId,
+                TenantId = tenantId,
+                DomainId = req.DomainId,
+                Type = PrincipalType.Integration,
+                Name = $"apikey-{keyId:N}@{synthDomain}",
+                DisplayName = label,
+                PasswordPhc = null,
+                IsBulkExempt = true,
+            }, ct);
+            await store.InsertAppPasswordAsync(new AppPassword
+            {
+                PrincipalId = keyId,
+                Label = label,
+                TokenHashHex = Evribex.Core.Crypto.SecretTokenHasher.HashToken(rawKey),
+                AllowedCidrs = allowed,
+                ExpiresAtUtc = expires,
+            }, ct);
+            if (addr is not null)
+                await store.UpsertAddressAsync(new PrincipalAddress { Address = addr, PrincipalId = keyId, TenantId = tenantId, IsPrimary = false, Description = label }, ct);
+            await scopes.SetAsync(new ApiKeyScopeEntry
+            {
+                KeyId = keyId,
+                Mode = mode,
+                DomainId = mode == "tenant" ? req.DomainId : null,
+                UserId = user?.Id,
+                AllowPrivilegedActAs = req.AllowPrivilegedActAs,
+                Scopes = wanted,
+                AllowedOrigins = req.AllowedOrigins ?? new(),
+                CreatedBy = admin.Name,
+            }, ct);
+            await hotCache.RefreshAsync(ct);
+            if (cluster.IsClusterActive) await cluster.BroadcastInvalidationAsync("hotcache", ct);
+            return Results.Ok(new { id = keyId, token = $"smk_{keyId:N}_{rawKey}", name = label, tenantId, mode, scopes = wanted, userId = user?.Id, senderAddress = addr, allowedIps = allowed, expiresAt = expires });
+        });
+
         g.MapDelete("/keys/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ApiKeyScopeService scopes, WebhookService webhooks, HotPathCache hotCache, IClusterCoordinator cluster, CancellationToken ct) =>
         {
             var (admin, fail) = await AdminAsync(http, auth, store, ct);

@@ -169,7 +169,7 @@ public static class PublicApiV1Auth
     /// <summary>Ordinary users are always actable, system admins never; other admins only when the key allows privileged act-as.</summary>
     internal static bool MayActFor(ApiKeyScopeEntry entry, Principal target) => target.Role switch
     {
-        AdminRole.None => true,
+        AdminRole.None or AdminRole.User => true,
         AdminRole.ServerAdmin => false,
         _ => entry.AllowPrivilegedActAs,
     };
