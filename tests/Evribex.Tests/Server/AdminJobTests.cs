@@ -124,8 +124,10 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
     {
         var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
         var tenantId = tenants[0].GetProperty("id").GetString()!;
-        using var created = await _admin.PostAsJsonAsync("/api/admin/api-keys",
-            new { tenantId, senderAddress = "noreply@" + CliServerFixture.Domain, label = "integration", role = "User" });
+        // Minting a key is a security-sensitive write: it takes the signed-in admin's step-up token.
+        using var session = await AdminApi.ClientAsync(_server);
+        using var created = await session.SendAsync(await AdminApi.WithStepUpAsync(session, _server, HttpMethod.Post, "/api/admin/api-keys",
+            new { tenantId, senderAddress = "noreply@" + CliServerFixture.Domain, label = "integration", role = "User" }));
         Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
         var token = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
 
