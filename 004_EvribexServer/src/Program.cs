@@ -763,6 +763,10 @@ public class Program
         _ = app.Services.GetRequiredService<MessageTraceService>();
         _ = app.Services.GetRequiredService<LoginActivityService>();
         _ = app.Services.GetRequiredService<SecureShareService>();
+        /* The link-shield analysis outcome goes to the security audit log. */
+        var securityAudit = app.Services.GetRequiredService<SecurityAuditLogService>();
+        app.Services.GetRequiredService<WebAuthnAndStepUpService>().LinkShieldAnalyzed += (url, verdict) =>
+            securityAudit.Record("anonymous", "LinkShield.Analyzed", "link-shield", "-", url + " " + verdict);
 
         /* Untrusted-proxy advisory: reports forwarded headers that arrive on a
          * connection from a proxy that is not trusted. */

@@ -6,6 +6,9 @@ using System.Text.Json.Serialization;
 using Evribex.Core.Abstractions;
 using Evribex.Core.Crypto;
 using Evribex.Core.Domain;
+using Evribex.Security.Forensics;
+using Evribex.Security.Security;
+using Evribex.Security.Spam;
 
 namespace Evribex.Security.Auth;
 
@@ -863,6 +866,26 @@ public sealed class WebAuthnAndStepUpService
         }
 
         return list.Count;
+    }
+
+    /// <summary>
+    /// Raised with (url, verdict) when a link-shield analysis has judged a link, so the host can
+    /// write the outcome to its security audit log.
+    /// </summary>
+    public event Action<string, string>? LinkShieldAnalyzed;
+
+    /// <summary>
+    /// Records the outcome of one link-shield analysis (GET /api/link-shield/analyze): the phishing
+    /// risk and its reasons, the GeoIP answer for a bare IP host, the outside services' verdicts
+    /// when they were asked, the access tier and the masked resident id, as one line for the host.
+    /// </summary>
+    public Task LinkShieldHeuristicsAsync(string url, ActiveSpamDefenseMatrixResult? matrix, GenericPhishingUrlAnalysis phishing, SpamGeoIpAnalysisResult? ipGeo, string? virusTotal, string? safeBrowsing, string? ipTier, CancellationToken ct = default)
+    {
+        var verdict = $"risk={phishing.Risk}; reasons={string.Join(" ", phishing.Reasons)}; geo={ipGeo?.Country ?? "-"}/{ipGeo?.Asn?.ToString() ?? "-"}; "
+            + $"virusTotal={virusTotal ?? "-"}; safeBrowsing={safeBrowsing ?? "-"}; tier={ipTier ?? "-"}; resident={matrix?.MaskedResidentId ?? "-"}";
+        // As with SessionIssued, a failing subscriber cannot fail the analysis.
+        try { LinkShieldAnalyzed?.Invoke(url, verdict); } catch { }
+        return Task.CompletedTask;
     }
 
     // Challenges are consume-once: removed on the first attempt to use them, so the same

@@ -68,3 +68,6 @@ public sealed class GeoIpSpamOptions
 
 /// <summary>Per-GeoIP lookup result, combining both databases.</summary>
 public sealed record GeoAsnInfo(string? Country, long? Asn, string? AsnOrganization);
+
+/// <summary>What the GeoIP databases know of one address, as the link-shield analysis reports it.</summary>
+public sealed record SpamGeoIpAnalysisResult(string? Country, long? Asn, string? AsnOrganization);

@@ -89,6 +89,10 @@ public sealed class SpamGeoIpDatabase : IDisposable
 		}
 	}
 
+	/// <summary>Country/ASN of <see cref="Lookup"/> for the link-shield analysis, or <c>null</c>.</summary>
+	public SpamGeoIpAnalysisResult? TryAnalyze(IPAddress ip)
+		=> this.Lookup(ip) is { } g ? new SpamGeoIpAnalysisResult(g.Country, g.Asn, g.AsnOrganization) : null;
+
 	/// <summary>Liefert Land/ASN zur Quell-IP (<see cref="GeoAsnInfo"/>) — oder <c>null</c>, wenn keine
 	/// Datenbank fuer diese Adresse Daten bereithaelt.</summary>
 	public GeoAsnInfo? Lookup(IPAddress ip)

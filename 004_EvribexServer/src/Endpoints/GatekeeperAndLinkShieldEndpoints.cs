@@ -70,7 +70,7 @@ public static class GatekeeperAndLinkShieldEndpoints
             });
         });
 
-        endpoints.MapGet("/api/link-shield/analyze", async Task<IResult> (string u, Guid m, string sig, HttpContext http, SecurityAuditLogService audit, ServerSecretKeyring keyring, SpamGeoIpDatabase geoIp, IOptions<AntiSpamAndAvOptions> spamOpts, UserLanguageService languages, CancellationToken ct) =>
+        endpoints.MapGet("/api/link-shield/analyze", async Task<IResult> (string u, Guid m, string sig, HttpContext http, SecurityAuditLogService audit, WebAuthnAndStepUpService auth, ServerSecretKeyring keyring, SpamGeoIpDatabase geoIp, IOptions<AntiSpamAndAvOptions> spamOpts, UserLanguageService languages, CancellationToken ct) =>
         {
             _ = languages;
             var url = (u ?? string.Empty).Trim();
@@ -85,9 +85,9 @@ public static class GatekeeperAndLinkShieldEndpoints
                 return TypedResults.Json(new { safe = false, reason = "Invalid or expired analysis signature." }, statusCode: StatusCodes.Status403Forbidden);
             }
             var phish = GenericPhishingDetectionModule.TryAnalyzeHttpUrl(url);
-            GeoAsnInfo? ipGeo = null;
+            SpamGeoIpAnalysisResult? ipGeo = null;
             if (System.Net.IPEndPoint.TryParse(url.AsSpan(), out var hostIp))
-                ipGeo = geoIp.Lookup(hostIp.Address);
+                ipGeo = geoIp.TryAnalyze(hostIp.Address);
             string? gsb = null, vt = null;
             // The outside services are asked only at the addresses the settings give.
             if (sec.ConsiderLinkShieldProviders && !string.IsNullOrWhiteSpace(sec.VirusTotalApiKey) && !string.IsNullOrWhiteSpace(sec.VirusTotalUrlReportEndpoint))
@@ -144,6 +144,7 @@ public static class GatekeeperAndLinkShieldEndpoints
                 ipTier = TrafficImmuneAccessTier.L5_TitaniumDdosCongestion;
             }
 
+            await auth.LinkShieldHeuristicsAsync(url, matrix, phish, ipGeo, vt, gsb, ipTier, ct);
             return TypedResults.Ok(new
             {
                 safe = phish.Risk < NexSocPhishingRiskLevel.High,
@@ -151,8 +152,7 @@ public static class GatekeeperAndLinkShieldEndpoints
                 ipGeo,
                 virusTotalStatus = vt,
                 safeBrowsingStatus = gsb,
-                matrix,
-                ipTier
+                matrix
             });
         });
     }

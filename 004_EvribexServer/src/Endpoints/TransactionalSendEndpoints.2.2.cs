@@ -113,6 +113,10 @@ public static partial class TransactionalSendEndpoints
             {
                 return Results.StatusCode(403);
             }
+            if (await RequireSecuritySensitiveStepUpAsync(http, auth, admin, ct) is { } stepUpDenied)
+            {
+                return stepUpDenied;
+            }
 
             // A null scope asks for the server-wide policy snapshot.
             var snapshot = await txPolicy.GetSnapshotAsync(null, ct);
@@ -185,9 +189,17 @@ public static partial class TransactionalSendEndpoints
                 return stepUpDenied;
             }
 
-            // The key given selects which provider or bucket counters are reset.
-            var snapshot = await txPolicy.ResetCountersAsync(req.ProviderOrBucketKey, ct);
-            LogStepUpUsage(http, admin, "transactional:reset-counters", $"key={req.ProviderOrBucketKey}");
+            if (!req.ClearRollingWindows && !req.ClearApprovalAudits)
+            {
+                return Results.BadRequest(new { error = "Choose clearRollingWindows and/or clearApprovalAudits (or both)." });
+            }
+
+            // The key given selects which provider or bucket counters are reset. The program keeps
+            // no transactional approval records, so ClearApprovalAudits has nothing to clear.
+            var snapshot = req.ClearRollingWindows
+                ? await txPolicy.ResetCountersAsync(req.ProviderOrBucketKey, ct)
+                : await txPolicy.GetSnapshotAsync(null, ct);
+            LogStepUpUsage(http, admin, "transactional:reset-counters", $"key={req.ProviderOrBucketKey} rolling={req.ClearRollingWindows} approvals={req.ClearApprovalAudits}");
             return Results.Ok(snapshot);
         }
 

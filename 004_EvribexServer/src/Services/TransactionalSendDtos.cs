@@ -20,7 +20,11 @@ public sealed record UpdateTransactionalSendPolicyDto(
 /// </summary>
 public sealed record ApplyTransactionalPresetRequestDto(string Preset = "warming_28d");
 
-public sealed record ResetTransactionalCountersRequestDto(string? ProviderOrBucketKey = null);
+/// <summary>
+/// ClearRollingWindows resets the send counters (all, or those of ProviderOrBucketKey);
+/// ClearApprovalAudits clears the transactional approval records. At least one must be set.
+/// </summary>
+public sealed record ResetTransactionalCountersRequestDto(string? ProviderOrBucketKey = null, bool ClearRollingWindows = false, bool ClearApprovalAudits = false);
 
 /// <summary>
 /// One row per provider, bucket and category, pairing queued counts with hourly and daily usage.
