@@ -24,7 +24,7 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> CancelQueueItemAsync(Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, IMailEventBus eventBus, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin))
+            if (admin == null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin))
             {
                 return Results.StatusCode(403);
             }
@@ -82,7 +82,7 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> GetSmtpSettingsAsync(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, SmtpQueueSettingsService smtpSettings, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin))
+            if (admin == null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin))
             {
                 return Results.StatusCode(403);
             }
@@ -109,7 +109,7 @@ public static partial class TransactionalSendEndpoints
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
             // Viewer may read the transactional policy but not change it.
-            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
+            if (admin == null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
             {
                 return Results.StatusCode(403);
             }
@@ -346,7 +346,7 @@ public static partial class TransactionalSendEndpoints
         internal async Task<IResult> GetReputationShieldAsync(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ReputationShieldService reputationShield, CancellationToken ct)
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-            if (admin == null || (admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
+            if (admin == null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin && admin.Role != AdminRole.ComplianceAuditor))
             {
                 return Results.StatusCode(403);
             }

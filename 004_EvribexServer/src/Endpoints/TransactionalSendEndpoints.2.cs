@@ -214,7 +214,7 @@ public static partial class TransactionalSendEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
-            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+            if (admin is null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             if (await RequireSecuritySensitiveStepUpAsync(http, stepUp, admin, ct).ConfigureAwait(false) is { } apiStepUp) return apiStepUp;
@@ -237,7 +237,7 @@ public static partial class TransactionalSendEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
-            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+            if (admin is null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             if (await RequireSecuritySensitiveStepUpAsync(http, stepUp, admin, ct).ConfigureAwait(false) is { } apiStepUp) return apiStepUp;
@@ -266,7 +266,7 @@ public static partial class TransactionalSendEndpoints
             CancellationToken ct) =>
         {
             var (admin, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, stepUp, store, ct).ConfigureAwait(false);
-            if (admin is null || admin.Role != AdminRole.ServerAdmin)
+            if (admin is null || (admin.Role != AdminRole.TenantAdmin && admin.Role != AdminRole.ServerAdmin))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             if (!AdminRoles.IsServerAdmin(admin) && !await IsQueueItemOfTenantAsync(store, id, admin.TenantId, ct).ConfigureAwait(false))

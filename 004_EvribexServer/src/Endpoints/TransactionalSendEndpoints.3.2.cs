@@ -264,9 +264,8 @@ namespace Evribex.Server.Endpoints
                       CancellationToken ct) =>
                   {
                       var (sp, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, auth, store, ct);
-                      // Listing suppressions is open only to RootAdmin and DevOps, not to every
-                      // server admin as the write routes are.
-                      if (sp is null || (sp.Role != AdminRole.ServerAdmin && sp.Role != AdminRole.ServerAdmin))
+                      // Listing suppressions is open only to server admins.
+                      if (sp is null || sp.Role != AdminRole.ServerAdmin)
                           return Results.StatusCode(StatusCodes.Status403Forbidden);
                       // When no limit is given, up to 250 rows are returned.
                       var rows = reputationShield.ListSuppressions(q, reason, limit ?? 250);

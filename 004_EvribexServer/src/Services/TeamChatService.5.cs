@@ -609,7 +609,7 @@ public sealed partial class TeamChatService : BackgroundService
         // needs the owner or admin role in the channel.
         if (actor.Role == AdminRole.ServerAdmin)
             return true;
-        if (actor.Role == AdminRole.ServerAdmin && actor.TenantId == ch.TenantId)
+        if (actor.Role == AdminRole.TenantAdmin && actor.TenantId == ch.TenantId)
             return true;
         var self = ch.Members.FirstOrDefault(m => m.PrincipalId == actor.Id);
         return self?.Role is "owner" or "admin";
