@@ -67,7 +67,7 @@ public static partial class AdminEndpoints
         // Resources, aliases and shared mailboxes are left out, so this list contains only the
         // remaining principal types.
         return Results.Ok(items
-            .Where(u => u.Type != PrincipalType.Resource
+            .Where(u => u.Type != PrincipalType.Room
                      && u.Type != PrincipalType.Alias
                      && u.Type != PrincipalType.SharedMailbox)
             .Select(u => new
@@ -125,7 +125,7 @@ public static partial class AdminEndpoints
 
         var activeDomains = domains.Count(d => d.IsActive);
         var activeUsers = users.Count(p => p.IsActive);
-        var groups = principals.Count(p => p.Type == PrincipalType.Group);
+        var groups = principals.Count(p => p.Type == PrincipalType.DistributionList);
         var totalUsedBytes = users.Sum(p => p.UsedBytes);
         var totalQuotaBytes = users.Sum(p => p.QuotaBytes);
         // Counts users whose last logon is missing or older than 30 days, so the "neverLoggedIn"

@@ -36,7 +36,7 @@ public static partial class AdminEndpoints
         var addresses = await store.ListAddressesAsync(u.Id, ct);
         // Members are loaded only for lists, and folders and the filter script only for users.
         // Other types get empty collections and an empty script.
-        IReadOnlyList<string> members = u.Type == PrincipalType.List
+        IReadOnlyList<string> members = u.Type == PrincipalType.DistributionList
             ? await store.ListMembersAsync(u.Id, ct)
             : Array.Empty<string>();
         var appPws = await store.ListAppPasswordsAsync(u.Id, ct);

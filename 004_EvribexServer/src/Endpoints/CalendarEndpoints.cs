@@ -325,7 +325,7 @@ public static class CalendarEndpoints
             // their own tenant.
             var all = await store.ListPrincipalsAsync(admin.Role == AdminRole.ServerAdmin ? null : admin.TenantId, null, false, ct);
             var result = new List<object>();
-            foreach (var p in all.Where(ai => ai.Type == PrincipalType.CalendarResource && ai.DeletedAtUtc is null))
+            foreach (var p in all.Where(ai => ai.Type == PrincipalType.Room && ai.DeletedAtUtc is null))
             {
                 var grants = new List<object>();
                 foreach (var grant in sharing.ListGrantsByOwner(p.Id, ShareResourceKind.Calendar))
@@ -361,7 +361,7 @@ public static class CalendarEndpoints
             var p = new Principal
             {
                 TenantId = domain.TenantId, DomainId = domain.Id,
-                Type = PrincipalType.CalendarResource,
+                Type = PrincipalType.Room,
                 Name = $"calendar-{slug}-{Guid.NewGuid().ToString("N")[..6]}@{domain.Name}",
                 DisplayName = req.Name.Trim(), Role = AdminRole.User, IsActive = true,
             };
@@ -377,7 +377,7 @@ public static class CalendarEndpoints
             var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             var p = await store.GetPrincipalByIdAsync(id, ct);
-            if (p is null || p.Type != PrincipalType.CalendarResource) { return Results.NotFound(); }
+            if (p is null || p.Type != PrincipalType.Room) { return Results.NotFound(); }
             // Non-server admins may act only on calendars in their own tenant.
             if (admin.Role != AdminRole.ServerAdmin && p.TenantId != admin.TenantId) { return Results.Forbid(); }
             // Grants are removed before the soft delete, so no grant survives on a deactivated
@@ -393,7 +393,7 @@ public static class CalendarEndpoints
             var (admin, guardError) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
             if (guardError is not null || admin is null) { return guardError; }
             var p = await store.GetPrincipalByIdAsync(id, ct);
-            if (p is null || p.Type != PrincipalType.CalendarResource) { return Results.NotFound(); }
+            if (p is null || p.Type != PrincipalType.Room) { return Results.NotFound(); }
             if (admin.Role != AdminRole.ServerAdmin && p.TenantId != admin.TenantId) { return Results.Forbid(); }
             // A "tenant" grant always targets the calendar's own tenant. Any other GranteeType is
             // treated as a mailbox address. Domain and address lookups are trimmed and

@@ -499,7 +499,7 @@ public static class CentralSignatureEndpoints
                 var tenantPrincipals = await store.ListPrincipalsAsync(
                     tenantId: admin.TenantId, domainId: null, includeDeleted: false, ct);
                 return tenantPrincipals.Any(p =>
-                    (p.Type == PrincipalType.OrganisationalUnit || p.Type == PrincipalType.Group) &&
+                    p.Type == PrincipalType.DistributionList &&
                     (string.Equals(p.Name, value, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(p.DisplayName, value, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(p.Id.ToString("D"), value, StringComparison.OrdinalIgnoreCase)));

@@ -380,9 +380,9 @@ public static partial class CliManagementEndpoints
             {
                 // Only User and List principals are exported. Principals of any other type produce
                 // no Account or Alias lines.
-                foreach (var p in principals.Where(db => db.Type == PrincipalType.User || db.Type == PrincipalType.List))
+                foreach (var p in principals.Where(db => db.Type == PrincipalType.User || db.Type == PrincipalType.DistributionList))
                 {
-                    var tName = p.Type == PrincipalType.List ? "List" : "User";
+                    var tName = p.Type == PrincipalType.DistributionList ? "List" : "User";
                     var fields = new JsonObject
                     {
                         ["@type"] = tName,
@@ -400,7 +400,7 @@ public static partial class CliManagementEndpoints
                         ["vacationSubject"] = p.VacationSubject
                     };
 
-                    if (p.Type == PrincipalType.List)
+                    if (p.Type == PrincipalType.DistributionList)
                     {
                         // This makes one ListMembersAsync call per list.
                         var memberList = await store.ListMembersAsync(p.Id, ct);
@@ -425,7 +425,7 @@ public static partial class CliManagementEndpoints
 
             if (ShouldAppendType("Alias"))
             {
-                foreach (var p in principals.Where(d => d.Type == PrincipalType.User || d.Type == PrincipalType.List))
+                foreach (var p in principals.Where(d => d.Type == PrincipalType.User || d.Type == PrincipalType.DistributionList))
                 {
                     var pAddrs = await store.ListAddressesAsync(p.Id, ct);
                     // Primary addresses are skipped because the account line already carries them

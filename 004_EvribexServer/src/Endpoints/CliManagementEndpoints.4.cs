@@ -152,7 +152,7 @@ public static partial class CliManagementEndpoints
         JsonObject json = new()
         {
             ["id"] = p.Id.ToString(),
-            ["@type"] = p.Type == PrincipalType.List ? "List" : "User",
+            ["@type"] = p.Type == PrincipalType.DistributionList ? "List" : "User",
             ["tenantId"] = p.TenantId.ToString(),
             ["domainId"] = p.DomainId?.ToString(),
             ["email"] = p.Name,

@@ -327,14 +327,14 @@ public static partial class CliManagementEndpoints
 
                 // jamesctl @type: "list" or "group" makes a list, anything else a user.
                 var type = (variant ?? GetStr(fields, "@type") ?? GetStr(fields, "type")
-                            ?? (existing?.Type == PrincipalType.List ? "List" : "User"))
+                            ?? (existing?.Type == PrincipalType.DistributionList ? "List" : "User"))
                     .Trim();
                 // Only "list" or "group", in any case, makes a list. Every other value, including
                 // an unknown one, makes an individual.
                 var pType = type.Equals("list", StringComparison.OrdinalIgnoreCase)
                             || type.Equals("group", StringComparison.OrdinalIgnoreCase)
-                    ? PrincipalType.List
-                    : PrincipalType.Individual;
+                    ? PrincipalType.DistributionList
+                    : PrincipalType.User;
 
                 // When no role field is sent, the stored role is kept, and a new account defaults
                 // to User. Role assignment is checked even when the role is unchanged.
@@ -377,7 +377,7 @@ public static partial class CliManagementEndpoints
                 // A new individual without credentials gets the hash of 16 random bytes (32 hex
                 // chars) that is never returned, so no one can log in until a password is set.
                 // Lists may stay without a hash.
-                if (pType == PrincipalType.Individual && existing is null
+                if (pType == PrincipalType.User && existing is null
                     && string.IsNullOrWhiteSpace(pwhash))
                     pwhash = PasswordHasher.Hash(
                         Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)));
@@ -446,7 +446,7 @@ public static partial class CliManagementEndpoints
                     }, ct);
                     // Only individuals get default mailboxes. A list's members are replaced only
                     // when "members" was sent.
-                    if (pType == PrincipalType.Individual)
+                    if (pType == PrincipalType.User)
                         await store.EnsureDefaultMailboxesAsync(principal.Id, ct);
                     else if (members is not null)
                         await store.SetListMembersAsync(principal.Id, members, ct);

@@ -279,7 +279,7 @@ public static class DeliveryInsightEndpoints
             var store = http.RequestServices.GetRequiredService<IMailStore>();
             var dashboardAuth = http.RequestServices.GetRequiredService<WebAuthnAndStepUpService>();
             var (principal, _) = await HttpAuthHelper.GetAuthenticatedPrincipalAsync(http, dashboardAuth, store, ct);
-            if (principal is not null && principal.Type != PrincipalType.PublicApiKey)
+            if (principal is not null && principal.Type != PrincipalType.ApiKey)
             {
                 // Owners see every tenant, admins their whole tenant, and any other role only
                 // traffic tied to their own principal id.

@@ -56,7 +56,7 @@ public static class DeliveryViewEndpoints
         if (principal is null) return (null, Results.Unauthorized());
         // A key is turned away even when it is valid, because the reply lists recipient addresses
         // and this view serves sessions only.
-        if (principal.Type == PrincipalType.ApiClient)
+        if (principal.Type == PrincipalType.ApiKey)
         {
             return (null, Results.Json(new
             {
@@ -210,7 +210,7 @@ public static class DeliveryViewEndpoints
         var (admin, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
         // A failed check with no result of its own still answers 401, never a null result.
         if (fail is not null || admin is null) return (null, fail ?? Results.Unauthorized());
-        if (admin.Type == PrincipalType.ApiClient)
+        if (admin.Type == PrincipalType.ApiKey)
         {
             // Keys have their own read API; this page needs a session.
             return (null, Results.Json(new
@@ -465,7 +465,7 @@ public static class DeliveryViewEndpoints
             // A missing principal is cached as null as well, so an unknown id costs one lookup per
             // request, not one per row.
             return _cache[g] = p is null ? null
-                : p.Type == PrincipalType.ApiClient
+                : p.Type == PrincipalType.ApiKey
                     ? (string.IsNullOrWhiteSpace(p.DisplayName) ? p.Name : p.DisplayName)
                     : p.Name; // the sender's mailbox address
         }

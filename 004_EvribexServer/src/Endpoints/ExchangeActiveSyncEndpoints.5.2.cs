@@ -57,8 +57,8 @@ public static partial class ExchangeActiveSyncEndpoints
                 if (ldapPrincipal is {IsActive: true, DeletedAtUtc: null}
                     && ldapPrincipal.TenantId == user.TenantId
                     && ldapPrincipal.Type is (PrincipalType.User
-                        or PrincipalType.RoomMailbox
-                        or PrincipalType.EquipmentMailbox)
+                        or PrincipalType.Room
+                        or PrincipalType.Equipment)
                     && !(RoomService.IsResource(ldapPrincipal)
                          && directory != null
                          && (await directory.EvaluateResourceAsync(user, ldapPrincipal, ct) is {IsLegacy: false} d

@@ -307,7 +307,7 @@ public static partial class FileStorageEndpoints
                         break;
                     case "group":
                         var g = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(who), http.RequestAborted);
-                        if (g is null || g.TenantId != owner.TenantId || (g.Type != PrincipalType.Group && g.Type != PrincipalType.Role))
+                        if (g is null || g.TenantId != owner.TenantId || g.Type != PrincipalType.DistributionList)
                             throw new FileStorageException(FileErrorCode.InvalidRequest, "Diese Gruppe wurde in der Organisation nicht gefunden.");
                         // A group is expanded into one user grant per current member of the same
                         // tenant, skipping the owner. Members who join the group later get no
@@ -778,7 +778,7 @@ public static partial class FileStorageEndpoints
                     break;
                 case "group":
                     var g = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(who), ct);
-                    if (g is null || g.TenantId != tenantId || (g.Type != PrincipalType.Group && g.Type != PrincipalType.Role))
+                    if (g is null || g.TenantId != tenantId || g.Type != PrincipalType.DistributionList)
                         return Results.BadRequest(new { error = "GRANTEE_NOT_FOUND", message = $"Gruppe {who} nicht gefunden." });
                     // Unlike folder shares, a group stays a single group member and is not
                     // expanded into users.

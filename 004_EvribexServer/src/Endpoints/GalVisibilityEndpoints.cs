@@ -214,16 +214,16 @@ public static class GalVisibilityEndpoints
     // auch Verteilerlisten, Räume und Ressourcen erlaubt.
     private static bool IsAllowedAccount(Principal p, bool asViewer) => asViewer
         ? p.Type is PrincipalType.User or PrincipalType.ApiKey
-        : p.Type is PrincipalType.User or PrincipalType.List or PrincipalType.RoomList
+        : p.Type is PrincipalType.User or PrincipalType.DistributionList
             or PrincipalType.Room or PrincipalType.Equipment;
 
     /// <summary>
-    /// List and RoomList both show as "list". Other types fall back to the lowercase enum name.
+    /// A distribution list shows as "list". Other types fall back to the lowercase enum name.
     /// </summary>
     internal static string AccountKind(Principal p) => p.Type switch
     {
         PrincipalType.User => "user",
-        PrincipalType.List or PrincipalType.RoomList => "list",
+        PrincipalType.DistributionList => "list",
         PrincipalType.Room => "room",
         PrincipalType.Equipment => "equipment",
         PrincipalType.ApiKey => "apikey",

@@ -380,7 +380,7 @@ public static class GdprComplianceEndpoints
 
             // Per-user compliance status roster (accounts only).
             var userStatus = principals
-                .Where(p => p.Type == PrincipalType.Account)
+                .Where(p => p.Type == PrincipalType.User)
                 .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
                 .Take(500)
                 .Select(p => new { p.Id, p.Name, p.DisplayName })

@@ -203,7 +203,7 @@ public static class MailEndpoints
 
 				// Only Domain, Mailbox and ApiKey captures may compose. Any other type, or none at
 				// all, gets 403.
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -260,7 +260,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -312,7 +312,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -362,7 +362,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -412,7 +412,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -461,7 +461,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -498,7 +498,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -534,7 +534,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -566,7 +566,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -600,7 +600,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -643,7 +643,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -683,7 +683,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -732,7 +732,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -774,7 +774,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -814,7 +814,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -856,7 +856,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -901,7 +901,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -946,7 +946,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -992,7 +992,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -1037,7 +1037,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -1091,7 +1091,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -1138,7 +1138,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",
@@ -1190,7 +1190,7 @@ public static class MailEndpoints
 			{
 				var captured = principalCtx.GetCapturedMailboxPrincipal();
 
-				if (captured is not (PrincipalType.Domain or PrincipalType.Mailbox or PrincipalType.ApiKey))
+				if (captured is not (PrincipalType.Domain or PrincipalType.User or PrincipalType.ApiKey))
 				{
 					return ApiErrors.Forbidden(
 						"FORBIDDEN_MAIL_SEND",

@@ -937,7 +937,7 @@ public static class ModernAuthEndpoints
         var principal = await store.GetPrincipalByIdAsync(grant.PrincipalId, ct);
         // Inactive, deleted and mailbox-type principals are treated as having no session at all.
         if (principal is null || !principal.IsActive || principal.DeletedAtUtc is not null ||
-            principal.Type == PrincipalType.MailboxPrincipal)
+            principal.Type == PrincipalType.SharedMailbox)
             return (null, null);
         // When session activity tracking is registered, a false Touch ends the session here as
         // well. When it is not registered, the session is not checked against it.

@@ -108,7 +108,7 @@ public static class PstImportEndpoints
             // has no tenant limit.
             if (admin.Role == AdminRole.TenantAdmin && target.TenantId != admin.TenantId)
                 return Results.StatusCode(403);
-            if (target.Type != PrincipalType.Mailbox)
+            if (target.Type != PrincipalType.User)
                 return Results.BadRequest(new { code = "PST_TARGET_INVALID", message = "Ziel muss ein Postfach sein." });
 
             return await GuardAsync(async () =>

@@ -20,7 +20,7 @@ public static class PublicApiV1AdminEndpoints
         if (fail is not null || admin is null) return (null, fail ?? Results.Unauthorized());
         // Integration principals are refused with 403 even when their role is Admin, so an API key
         // cannot manage keys or webhooks.
-        if (admin.Type == PrincipalType.Integration)
+        if (admin.Type == PrincipalType.ApiKey)
             return (null, Results.Json(new { error = "SESSION_REQUIRED", message = "Integrationen verwaltet nur ein angemeldeter Administrator." }, statusCode: StatusCodes.Status403Forbidden));
         return (admin, null);
     }
@@ -77,7 +77,7 @@ public static class PublicApiV1AdminEndpoints
             var list = new List<object>();
             // Only active integration keys are listed, newest first. Revoked keys stay stored but
             // are inactive.
-            foreach (var k in all.Where(p => p.Type == PrincipalType.Integration && p.IsActive).OrderByDescending(p => p.CreatedAtUtc))
+            foreach (var k in all.Where(p => p.Type == PrincipalType.ApiKey && p.IsActive).OrderByDescending(p => p.CreatedAtUtc))
             {
                 var entry = scopes.Get(k.Id);
                 // Only the first app password of a key supplies its IP list and expiry.
@@ -146,7 +146,7 @@ public static class PublicApiV1AdminEndpoints
                 Id = keyId,
                 TenantId = tenantId,
                 DomainId = req.DomainId,
-                Type = PrincipalType.Integration,
+                Type = PrincipalType.ApiKey,
                 Name = $"apikey-{keyId:N}@{synthDomain}",
                 DisplayName = label,
                 PasswordPhc = null,
@@ -185,7 +185,7 @@ public static class PublicApiV1AdminEndpoints
             var key = await store.GetPrincipalByIdAsync(id, ct);
             // Keys outside the admin's tenant, and SuperAdmin keys seen by a non-SuperAdmin, get
             // the same 404 as unknown ids, so the response does not show whether they exist.
-            if (key is null || key.Type != PrincipalType.Integration || !InScope(admin, key.TenantId) || (admin.Role != AdminRole.ServerAdmin && key.Role == AdminRole.ServerAdmin))
+            if (key is null || key.Type != PrincipalType.ApiKey || !InScope(admin, key.TenantId) || (admin.Role != AdminRole.ServerAdmin && key.Role == AdminRole.ServerAdmin))
                 return Results.NotFound(new { error = "KEY_NOT_FOUND", message = "Schlüssel nicht gefunden." });
             // Addresses and app passwords are removed first, then the principal is kept as an
             // inactive, deleted record with its password hash cleared.

@@ -63,7 +63,7 @@ public static class PublicApiV1Auth
             var tok = await scopes.ReadAccessTokenAsync(token, ct).ConfigureAwait(false);
             if (tok is null) return (null, Unauthorized("INVALID_TOKEN", "Access token is invalid or expired."));
             key = await store.GetPrincipalByIdAsync(tok.Value.Item1, ct).ConfigureAwait(false);
-            if (key is null || key.Type != PrincipalType.AppPassword || !key.IsActive || key.DeletedAtUtc is not null)
+            if (key is null || key.Type != PrincipalType.ApiKey || !key.IsActive || key.DeletedAtUtc is not null)
                 return (null, Unauthorized("INVALID_TOKEN", "The API key of this token was revoked."));
             var keys = await store.ListAppPasswordsAsync(key.Id, ct).ConfigureAwait(false);
             // the key's expiry and IP restrictions also apply to its tokens
@@ -86,7 +86,7 @@ public static class PublicApiV1Auth
                 return (null, Unauthorized("UNAUTHORIZED", "API key (Authorization: Bearer smk_...) or OAuth access token required."));
             var auth = http.RequestServices.GetRequiredService<ProtocolAuthenticator>();
             var result = await auth.AuthenticateApiKeyAsync(candidate, http.Connection.RemoteIpAddress, ct).ConfigureAwait(false);
-            if (!result.Succeeded || result.Principal is null || result.Principal.Type != PrincipalType.AppPassword
+            if (!result.Succeeded || result.Principal is null || result.Principal.Type != PrincipalType.ApiKey
                 || !result.Principal.IsActive || result.Principal.DeletedAtUtc is not null)
                 return (null, Unauthorized("INVALID_API_KEY", result.FailureReason ?? "Invalid API key."));
             key = result.Principal;
@@ -156,7 +156,7 @@ public static class PublicApiV1Auth
         Principal? user = actAs.Contains('@') ? await store.GetPrincipalByAddressAsync(actAs, ct).ConfigureAwait(false) : null;
         // Every reason for rejection returns the same 404, so a missing user cannot be told apart
         // from a user in another tenant or domain.
-        if (user is null || user.Type != PrincipalType.MailboxUser || !user.IsActive
+        if (user is null || user.Type != PrincipalType.User || !user.IsActive
             || user.DeletedAtUtc is not null || user.TenantId != key.TenantId
             || (entry.DomainId is { } dom && user.DomainId != dom))
             return (null, Error(404, "USER_NOT_FOUND", "No such user in the tenant of this key."));

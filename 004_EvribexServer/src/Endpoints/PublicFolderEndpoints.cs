@@ -184,7 +184,7 @@ public static class PublicFolderEndpoints
                     // One unknown, cross-tenant or wrongly typed grantee rejects the whole
                     // request. UpdateAsync is never reached, so no grants are changed.
                     if (grantee is null || grantee.TenantId != folder.TenantId ||
-                        grantee.Type is not (PrincipalType.User or PrincipalType.Group or PrincipalType.SharedMailbox))
+                        grantee.Type is not (PrincipalType.User or PrincipalType.DistributionList or PrincipalType.SharedMailbox))
                         return Results.BadRequest(new ErrorDto("UNKNOWN_GRANTEE", $"Unbekannter Benutzer oder Gruppe: {d.Grantee}"));
                     var pr = PublicFolderEndpoints.ParseRole(d.Role);
                     if (pr is null) return Results.BadRequest(new ErrorDto("INVALID_ROLE", $"Unbekannte Rolle: {d.Role}"));

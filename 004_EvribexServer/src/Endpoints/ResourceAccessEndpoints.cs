@@ -262,7 +262,7 @@ public static class ResourceAccessEndpoints
     /// <summary>
     /// Distribution lists count as groups.
     /// </summary>
-    private static bool IsGroup(Principal p) => p.Type is PrincipalType.Group or PrincipalType.Distribution;
+    private static bool IsGroup(Principal p) => p.Type is PrincipalType.DistributionList;
 
     /// <summary>Prüft die Eingabe und legt die Regel (neu) an oder ändert sie.</summary>
     private static async Task<IResult> SaveAsync(Guid id, Tenant tenant, ResourceAccessRuleDto req, Principal admin,

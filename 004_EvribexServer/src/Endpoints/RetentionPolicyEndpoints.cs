@@ -208,7 +208,7 @@ public static class RetentionPolicyEndpoints
 
             // "is User or Resource" binds tighter than &&, so IsActive applies to both types.
             var accounts = principals
-                .Where(p => p.IsActive && p.Type is PrincipalType.User or PrincipalType.Resource)
+                .Where(p => p.IsActive && p.Type is PrincipalType.User or PrincipalType.Room)
                 .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(p => new { id = p.Id, tenantId = p.TenantId, name = p.Name, displayName = p.DisplayName, type = p.Type.ToString() })
                 .ToArray();

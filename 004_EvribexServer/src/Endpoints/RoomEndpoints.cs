@@ -13,7 +13,7 @@ namespace Evribex.Server.Endpoints;
 /// Ressourcen-Verwaltung (Räume, Beamer, Fahrzeuge, …).
 ///
 /// Eine Ressource IST technisch ein Konto — ohne Login, ohne Passwort
-/// ([PrincipalType.Room] / [PrincipalType.Resource]), braucht aber wie jedes
+/// ([PrincipalType.Room]), braucht aber wie jedes
 /// Konto eine E-Mail-Adresse: DAS ist das „Postfach" der Ressource, an das man
 /// eine Einladung schickt, und darin landen die Reservierungs-Mails.
 ///
@@ -66,8 +66,8 @@ public static class RoomEndpoints
             if (string.IsNullOrWhiteSpace(req.DisplayName))
                 return Results.BadRequest(new { errorCode = "MISSING_NAME",
                     message = "Bitte einen Namen angeben." });
-            // The match is case-sensitive, and a null or unknown category is rejected. Only "room"
-            // becomes PrincipalType.Room, every other category becomes PrincipalType.Resource.
+            // The match is case-sensitive, and a null or unknown category is rejected. Every category
+            // becomes PrincipalType.Room; the category itself is kept in the settings.
             if (!Categories.Contains(req.Category))
                 return Results.BadRequest(new { errorCode = "INVALID_CATEGORY",
                     message = "Kategorie: room, projector, vehicle oder equipment." });
@@ -128,7 +128,7 @@ public static class RoomEndpoints
             var room = principal with
             {
                 DomainId = domain.Id,
-                Type = req.Category == "room" ? PrincipalType.Room : PrincipalType.Resource,
+                Type = PrincipalType.Room,
                 Name = email,
                 DisplayName = req.DisplayName.Trim(),
                 PasswordPhc = null,

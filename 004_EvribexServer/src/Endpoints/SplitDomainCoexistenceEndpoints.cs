@@ -684,7 +684,7 @@ public static class SplitDomainCoexistenceEndpoints
                 // Only users, room mailboxes and equipment mailboxes count; other principal types
                 // and inactive or soft-deleted ones are skipped, so the local count can be lower
                 // than the number of principals listed.
-                if (p.Type is PrincipalType.User or PrincipalType.RoomMailbox or PrincipalType.EquipmentMailbox)
+                if (p.Type is PrincipalType.User or PrincipalType.Room or PrincipalType.Equipment)
                 {
                     localCount++;
                     localSet.Add(p.Name.Trim().ToLowerInvariant());

@@ -837,7 +837,7 @@ public static partial class TransactionalSendEndpoints
 				wantDeliveryReceipt ? true : null,
 				null,
 				req.ReplyTo),
-			saveToSentFolder: senderPrincipal.Type == PrincipalType.Account,
+			saveToSentFolder: senderPrincipal.Type == PrincipalType.User,
 			externalQuotaPlanner: async (externalRecipients, token) =>
 			{
 				// DKIM and provider quota checks apply only to external recipients, inside the

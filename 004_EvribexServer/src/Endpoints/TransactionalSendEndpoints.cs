@@ -223,7 +223,7 @@ public static (string Address, string? Name) SplitFrom(string from)
                         var tokKey = await mailStore.GetPrincipalByIdAsync(tok.Value.KeyId, ct).ConfigureAwait(false);
                         // The v1 token inherits its API key's IP allowlist, so a minted
                         // token can't be used from outside the key's allowed ranges.
-                        if (tokKey is { Type: PrincipalType.PlanOnly, IsActive: true, DeletedAtUtc: null } &&
+                        if (tokKey is { Type: PrincipalType.ApiKey, IsActive: true, DeletedAtUtc: null } &&
                             (await mailStore.ListAppPasswordsAsync(tokKey.Id, ct).ConfigureAwait(false)) is { Count: > 0 } tokKeys &&
                             !tokKeys.All(p => p.ExpiresAtUtc is { } kexp && kexp <= DateTimeOffset.UtcNow) &&
                             tokKeys.Any(p => ApiKeyScopeService.CidrAllows(http.Connection.RemoteIpAddress, p.AllowedCidrs)))
@@ -247,14 +247,14 @@ public static (string Address, string? Name) SplitFrom(string from)
             return (null, null, null, Results.Unauthorized());
         }
         // A per-key-scoped key (v0.2.0 "API key scopes") must hold mail.send too.
-        if (senderPrincipal.Type == PrincipalType.PlanOnly && apiScopes is not null && !apiScopes.AllowsMailSend(senderPrincipal.Id))
+        if (senderPrincipal.Type == PrincipalType.ApiKey && apiScopes is not null && !apiScopes.AllowsMailSend(senderPrincipal.Id))
         {
             return (null, null, null, PublicApiV1Auth.Error(403, "INSUFFICIENT_SCOPE", "This key lacks the scope \"mail.send\".", new Dictionary<string, object?> { ["requiredScope"] = "mail.send" }));
         }
         // v0.2.0 tenant mode: a plan-only key/token is not a mailbox, so it is not the
         // owner; the key itself is kept as the send's key id.
-        var ownerId = senderPrincipal.Type != PrincipalType.PlanOnly ? senderPrincipal.Id : (Guid?)null;
-        var sendKeyId = senderPrincipal.Type == PrincipalType.PlanOnly ? senderPrincipal.Id : (Guid?)null;
+        var ownerId = senderPrincipal.Type != PrincipalType.ApiKey ? senderPrincipal.Id : (Guid?)null;
+        var sendKeyId = senderPrincipal.Type == PrincipalType.ApiKey ? senderPrincipal.Id : (Guid?)null;
         // v0.2.0 "act as user": a key that isn't in tenant mode charges its own user; a
         // tenant-mode key may name the user being acted for via X-Evribex-Act-As, which
         // the shared resolver confirms. The key stays the send's key id (audit).
@@ -287,7 +287,7 @@ public static (string Address, string? Name) SplitFrom(string from)
                             : null;
                         // Same tenant but inactive, deleted or not a mailbox also takes the
                         // warning path, not an error.
-                        if (resolved is not null && (resolved.TenantId != senderPrincipal.TenantId || (resolved is { Type: PrincipalType.Mailbox, IsActive: true, DeletedAtUtc: null } && !PublicApiV1Auth.MayActFor(keyEntry, resolved))))
+                        if (resolved is not null && (resolved.TenantId != senderPrincipal.TenantId || (resolved is { Type: PrincipalType.User, IsActive: true, DeletedAtUtc: null } && !PublicApiV1Auth.MayActFor(keyEntry, resolved))))
                         {
                             return (null, null, null, actErr);
                         }
@@ -316,7 +316,7 @@ public static (string Address, string? Name) SplitFrom(string from)
         string? defaultKeySender = null;
         // Only plan-only principals whose name starts with "apikey-" (any case) get a default
         // sender. It is the first enabled address in list order, lowercased.
-        if (senderPrincipal.Type == PrincipalType.PlanOnly && senderPrincipal.Name.StartsWith("apikey-", StringComparison.OrdinalIgnoreCase))
+        if (senderPrincipal.Type == PrincipalType.ApiKey && senderPrincipal.Name.StartsWith("apikey-", StringComparison.OrdinalIgnoreCase))
         {
             var addrs = await mailStore.ListAddressesAsync(senderPrincipal.Id, ct).ConfigureAwait(false);
             var active = addrs.Where(a => a.IsEnabled).ToArray();

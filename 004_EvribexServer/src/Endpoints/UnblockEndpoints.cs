@@ -150,11 +150,11 @@ public static class UnblockEndpoints
         // "example.org". A host with no dot is used as it is.
         var domain = parts.Length >= 2 ? parts[^2] + "." + parts[^1] : serverHost;
         var pm = await store.GetPrincipalByAddressAsync("postmaster@" + domain, ct);
-        if (pm is { IsActive: true, Type: PrincipalType.Admin }) return pm;
+        if (pm is { IsActive: true, Type: PrincipalType.User }) return pm;
         var all = await store.ListPrincipalsAsync(null, null, includeDeleted: false, ct);
         // The fallback also requires the Admin role. A null result makes the submit endpoint
         // answer 503.
-        return all.FirstOrDefault(x => x.IsActive && x.Type == PrincipalType.Admin && x.Role == AdminRole.ServerAdmin);
+        return all.FirstOrDefault(x => x.IsActive && x.Type == PrincipalType.User && x.Role == AdminRole.ServerAdmin);
     }
 
     // --- tiny server-rendered pages ---

@@ -75,7 +75,7 @@ public static class UserSettingsEndpoints
             .Append(p.Name.ToLowerInvariant()).ToHashSet(StringComparer.Ordinal);
     }
 
-    private static bool IsList(Principal p) => p.Type is PrincipalType.List or PrincipalType.SharedMailbox;
+    private static bool IsList(Principal p) => p.Type is PrincipalType.DistributionList or PrincipalType.SharedMailbox;
 
     /// <summary>
     /// A null request field means the field was not sent, so it is never a change. Both sides are

@@ -105,7 +105,7 @@ public static partial class WebmailEndpoints
                         return Results.NotFound();
                     // Group principals hold public folders, which are managed through separate
                     // endpoints.
-                    if (owner.Type == PrincipalType.Group)
+                    if (owner.Type == PrincipalType.DistributionList)
                         return Results.Json(new { Error = "FORBIDDEN", Message = "Public folders are managed via /api/mail/public-folders or /api/admin/public-folders." }, statusCode: StatusCodes.Status403Forbidden);
                     // For a nested create, Write is checked on the parent folder itself.
                     var deniedParent = await MailboxAccessGuard.DenyAsync(sharing, store, p, parent.PrincipalId, parent.Id,
@@ -125,7 +125,7 @@ public static partial class WebmailEndpoints
                 var owner = await store.GetPrincipalByIdAsync(folderOwner, ct);
                 if (owner is null || owner.DeletedAtUtc is not null || owner.TenantId != p.TenantId)
                     return Results.NotFound();
-                if (owner.Type == PrincipalType.Group)
+                if (owner.Type == PrincipalType.DistributionList)
                     return Results.Json(new { Error = "FORBIDDEN", Message = "Public folders are managed via /api/mail/public-folders or /api/admin/public-folders." }, statusCode: StatusCodes.Status403Forbidden);
                 // Root-level create in someone else's mailbox needs write access on the MAILBOX
                 // resource. (Nested creates already passed the same check above via the parent.)
@@ -165,7 +165,7 @@ public static partial class WebmailEndpoints
                 var owner = await store.GetPrincipalByIdAsync(existing.PrincipalId, ct);
                 if (owner is null || owner.DeletedAtUtc is not null || owner.TenantId != p.TenantId)
                     return Results.NotFound();
-                if (owner.Type == PrincipalType.Group)
+                if (owner.Type == PrincipalType.DistributionList)
                     return Results.Json(new { Error = "FORBIDDEN", Message = "Public folders cannot be renamed or moved here." }, statusCode: StatusCodes.Status403Forbidden);
             }
             // The guard runs for every folder, own or shared.
@@ -255,7 +255,7 @@ public static partial class WebmailEndpoints
                 var owner = await store.GetPrincipalByIdAsync(existing.PrincipalId, ct);
                 if (owner is null || owner.DeletedAtUtc is not null || owner.TenantId != p.TenantId)
                     return Results.NotFound();
-                if (owner.Type == PrincipalType.Group)
+                if (owner.Type == PrincipalType.DistributionList)
                     return Results.Json(new { Error = "FORBIDDEN", Message = "Public folders cannot be deleted here." }, statusCode: StatusCodes.Status403Forbidden);
             }
             // Deleting needs Write and Delete on the folder, for the owner as well.

@@ -120,7 +120,7 @@ public static class EwsArchive
     /// (<paramref name="own"/>) or shared hierarchy.</summary>
     public static async Task<List<(EwsFolder Folder, EwsFolderKey Parent)>> HierarchyForAsync(
         EwsContext ctx, EwsFolder f, List<(EwsFolder, EwsFolderKey)> own) =>
-        f.Owner.Type == PrincipalType.Public ? await ListPublicHierarchyAsync(ctx, f.Owner)
+        f.Owner.Type == PrincipalType.PublicFolder ? await ListPublicHierarchyAsync(ctx, f.Owner)
         : f.Owner.Type == PrincipalType.Archive ? await ListArchiveHierarchyAsync(ctx, f.Owner, f.Rights)
         : !f.IsOwn(ctx.User) ? await EwsFolders.ListSharedHierarchyAsync(ctx, f.Owner)
         : own;
@@ -141,7 +141,7 @@ public static class EwsArchive
         Principal store = await ctx.Store.GetPrincipalByIdAsync(sid, ctx.Ct);
         // The tenant check also applies to an explicit store id, so another tenant's store looks
         // the same as a missing one.
-        if (store is not { Type: PrincipalType.Public } || store.TenantId != ctx.User.TenantId)
+        if (store is not { Type: PrincipalType.PublicFolder } || store.TenantId != ctx.User.TenantId)
             throw EwsError.FolderNotFound();
         return new EwsFolder(EwsFolderKey.ForPublicRoot(store.Id), store, null, null,
             SharePermissions.Read, "Public Folders", "publicfoldersroot");

@@ -80,7 +80,7 @@ public static class EwsFolderOperations
                 var sharedReadable = parent.IsOwn(ctx.User)
                     || parent.Key.Kind is EwsFolderIdKind.Root or EwsFolderIdKind.MsgFolderRoot or EwsFolderIdKind.Mailbox
                         or EwsFolderIdKind.ArchiveRoot or EwsFolderIdKind.ArchiveMsgFolderRoot or EwsFolderIdKind.PublicFoldersRoot
-                    || parent.Owner.Type == PrincipalType.PublicFolders;
+                    || parent.Owner.Type == PrincipalType.PublicFolder;
                 if (!sharedReadable) { messages.Add(RootFolder("FindFolder", [])); continue; }
 
                 var found = new List<(EwsFolder, EwsFolderKey?)>();
@@ -451,7 +451,7 @@ public static class EwsFolderOperations
                         throw new EwsError("ErrorDeleteDistinguishedFolder",
                             "Outlook's synchronization folders cannot be deleted.");
                     // A folder of the signed-in user's own archive may be retired without a subtree check.
-                    var ownedArchive = f.Owner.Type == PrincipalType.Online
+                    var ownedArchive = f.Owner.Type == PrincipalType.Archive
                         && ctx.OptionalService<OnlineArchiveService>() is { } archives
                         && archives.OwnerIdOf(f.Owner.Id) is { } archiveOwner
                         && archiveOwner == ctx.User.Id;

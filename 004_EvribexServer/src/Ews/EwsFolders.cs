@@ -18,7 +18,7 @@ public static class EwsFolders
     {
         // The archive owner is looked up only for personal owners. It stays null when the archive
         // service is not registered.
-        System.Guid? archOwner = f.Owner.Type == PrincipalType.Personal
+        System.Guid? archOwner = f.Owner.Type == PrincipalType.User
             ? ctx.OptionalService<Evribex.Server.Services.OnlineArchiveService>()?.OwnerIdOf(f.Owner.Id)
             : null;
         return f.CanChangeHierarchy(ctx.User, change, archOwner);

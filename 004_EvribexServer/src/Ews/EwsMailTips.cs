@@ -221,7 +221,7 @@ public static class EwsMailTips
         if (target is not { IsActive: true } ||
             target.DeletedAtUtc is not null ||
             target.TenantId != ctx.User.TenantId ||
-            target.Type is PrincipalType.PublicFolder or PrincipalType.MailPublicFolder or PrincipalType.Contact)
+            target.Type is PrincipalType.PublicFolder or PrincipalType.Contact)
         {
             if (requested.HasFlag(Tips.InvalidRecipient))
                 result.Add(new XElement(T + "InvalidRecipient", "true"));
@@ -252,7 +252,7 @@ public static class EwsMailTips
         var target = await ctx.Store.GetPrincipalByIdAsync(id, ctx.Ct);
         if (target is { IsActive: true, DeletedAtUtc: null } active
             && active.TenantId == ctx.User.TenantId
-            && active.Type is not (PrincipalType.PublicFolder or PrincipalType.MailPublicFolder or PrincipalType.Contact))
+            && active.Type is not (PrincipalType.PublicFolder or PrincipalType.Contact))
         {
             var domain = active.DomainId is { } domainId
                 ? await ctx.Store.GetDomainByIdAsync(domainId, ctx.Ct)
@@ -326,7 +326,7 @@ public static class EwsMailTips
         IReadOnlySet<string> myAddresses, MailDomain? myDomain, long globalMax)
     {
         var result = new List<XElement>();
-        var isList = target.Type is PrincipalType.Group or PrincipalType.DistributionList;
+        var isList = target.Type is PrincipalType.DistributionList;
 
         if (requested.HasFlag(Tips.OutOfOffice))
             result.Add(await OutOfOfficeAsync(ctx, target, internalSender: true, myAddresses)
@@ -567,7 +567,7 @@ public static class EwsMailTips
                 if (expandableLocal && --state.LookupsLeft < 0) return null;
                 if (expandableLocal
                     && (nested = await ctx.Store.GetPrincipalByAddressAsync(key, ctx.Ct)) is
-                        { Type: PrincipalType.Group or PrincipalType.DistributionList }
+                        { Type: PrincipalType.DistributionList }
                     && nested.TenantId == list.TenantId)
                 {
                     // seenLists stops a list that contains itself, directly or through other

@@ -74,9 +74,9 @@ public sealed partial class JmapPrincipalsExtension(IMailStore store, SharingSer
                 || p.TenantId != user.TenantId) return;
             var type = p.Type switch
             {
-                PrincipalType.Resource => "location",
+                PrincipalType.Room => "location",
                 PrincipalType.Equipment => "resource",
-                PrincipalType.MailingList or PrincipalType.TeamsList => "group",
+                PrincipalType.DistributionList => "group",
                 PrincipalType.User => "individual",
                 _ => "other"
             };

@@ -400,7 +400,7 @@ public sealed partial class CalendarService
                         && RoomService.IsResource(found)
                     )
                     {
-                        cuType = found.Type == PrincipalType.Location
+                        cuType = found.Type == PrincipalType.Room
                             ? "ROOM"
                             : "RESOURCE";
                     }

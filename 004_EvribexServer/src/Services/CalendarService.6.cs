@@ -87,8 +87,8 @@ public sealed partial class CalendarService
             var resourceId = g.ResourceId == "*" ? "default" : g.ResourceId;
             var kind = owner.Type switch
             {
-                PrincipalType.Resource or PrincipalType.GlobalResource => "resource",
-                PrincipalType.Global => "global",
+                PrincipalType.Room => "resource",
+                PrincipalType.SharedMailbox => "global",
                 _ => "user",
             };
             // CanManage is also true for a ReadWrite grant, so write access alone enables manage

@@ -550,7 +550,7 @@ public sealed class CentralSignatureService : BackgroundService, ICentralSignatu
 
         foreach (var group in principals)
         {
-            if (!group.IsActive || group.DeletedAtUtc.HasValue || (group.Type != PrincipalType.Group && group.Type != PrincipalType.GroupAccount))
+            if (!group.IsActive || group.DeletedAtUtc.HasValue || group.Type != PrincipalType.DistributionList)
             {
                 continue;
             }

@@ -546,7 +546,7 @@ public sealed class DirectoryService : BackgroundService
             var kind = p.Type switch
             {
                 PrincipalType.User => "user",
-                PrincipalType.DistributionGroup or PrincipalType.SecurityGroup => "list",
+                PrincipalType.DistributionList => "list",
                 PrincipalType.Room => "room",
                 PrincipalType.Equipment => "equipment",
                 _ => (string?)null,

@@ -253,7 +253,7 @@ internal sealed class ServiceProviderDlpApprovalDispatcher : IDlpApprovalDispatc
 
             // Only active, non-deleted internal users get a notice. For anyone else the method
             // returns without doing anything.
-            if (sender is null || sender.Type != PrincipalType.InternalUser || !sender.IsActive || sender.DeletedAtUtc is not null)
+            if (sender is null || sender.Type != PrincipalType.User || !sender.IsActive || sender.DeletedAtUtc is not null)
                 return;
 
             // Compose a short notice into the sender's INBOX

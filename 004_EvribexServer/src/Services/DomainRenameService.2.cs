@@ -146,7 +146,7 @@ public sealed partial class DomainRenameService
             }
 
             // Only lists and groups carry members that may end in the old domain.
-            if (principal.Type is PrincipalType.DistributionList or PrincipalType.Group)
+            if (principal.Type is PrincipalType.DistributionList)
             {
                 var members = await _store.ListMembersAsync(principal.Id, ct).ConfigureAwait(false);
                 // The member list is rewritten only when at least one entry moves. The counter

@@ -307,7 +307,7 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
                 Id = Guid.CreateVersion7(),
                 TenantId = item.TenantId,
                 DomainId = domain?.Id,
-                Type = PrincipalType.SmtpClient,
+                Type = PrincipalType.ApiKey,
                 Role = AdminRole.None,
                 Name = item.FromAddress,
                 DisplayName = item.FromName ?? "evribex ESP",

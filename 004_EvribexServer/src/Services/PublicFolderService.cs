@@ -177,7 +177,7 @@ public sealed class PublicFolderService : BackgroundService,
             Principal store = new()
             {
                 TenantId = tenantId,
-                Type = PrincipalType.Shared,
+                Type = PrincipalType.SharedMailbox,
                 Role = AdminRole.None,
                 Name = $"publicfolders-{tenantId:N}",
                 DisplayName = ImapPrefix + (tenant is null ? string.Empty : " - " + tenant.Name),
@@ -228,7 +228,7 @@ public sealed class PublicFolderService : BackgroundService,
                 // listing for groups. ListVisibleAsync repeats this for every folder of the
                 // tenant.
                 Principal? grp = await _store.GetPrincipalByIdAsync(ace.PrincipalId, ct).ConfigureAwait(false);
-                if (grp is { Type: PrincipalType.Group or PrincipalType.DistributionGroup })
+                if (grp is { Type: PrincipalType.DistributionList })
                 {
                     IReadOnlyList<string> members = await _store.ListMembersAsync(grp.Id, ct).ConfigureAwait(false);
                     // Membership is matched by principal name, ignoring case, not by Id.

@@ -60,7 +60,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             // Inactive or deleted groups are skipped, so membership in them never feeds
             // group-scoped rules.
             if (!g.IsActive || g.DeletedAtUtc is { }) continue;
-            if (g.Type is not (PrincipalType.Group or PrincipalType.DistributionList)) continue;
+            if (g.Type is not (PrincipalType.DistributionList)) continue;
             var members = await _store.ListMembersAsync(g.Id, ct).ConfigureAwait(false);
             // Member entries are reduced to a bare lower-cased address before matching, so a
             // display-name form of an address still matches the principal's addresses or aliases.
@@ -213,7 +213,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
     }
 
     private bool IsArchiveMailboxPrincipal(Principal p) =>
-        p.Type == PrincipalType.ArchiveModelMailbox
+        p.Type == PrincipalType.Archive
         || (_onlineArchive?.Manages(p.Id) ?? false);
 
     private async Task<List<Principal>> LoadCandidatePrincipalsAsync(
@@ -235,7 +235,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         return principals
             .Where(p => !p.DeletedAtUtc.HasValue &&
                         (p.Type == PrincipalType.User ||
-                         p.Type == PrincipalType.ArchiveModelMailbox))
+                         p.Type == PrincipalType.Archive))
             .ToList();
     }
 

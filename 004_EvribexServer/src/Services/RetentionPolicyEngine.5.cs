@@ -210,7 +210,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 }
                 // This check only runs when the target is given by id; an address target is not
                 // checked for the archive-mailbox type.
-                if (principal.Type == PrincipalType.ArchiveMailbox && dto.Action is RetentionAction.SoftDelete or RetentionAction.HardPurge)
+                if (principal.Type == PrincipalType.Archive && dto.Action is RetentionAction.SoftDelete or RetentionAction.HardPurge)
                 {
                     return RetentionOpResult<bool>.Fail(StatusCodes.Status400BadRequest, "ARCHIVE_MAILBOX_PROTECTED", "Destructive rules cannot target an ArchiveMailbox.");
                 }

@@ -10,7 +10,7 @@ namespace Evribex.Server.Services;
 
 /// <summary>
 /// Bookable rooms, equipment and devices. Stored as ordinary <see cref="Principal"/>s whose
-/// <see cref="PrincipalType"/> is <see cref="PrincipalType.Resource"/> (rooms) or
+/// <see cref="PrincipalType"/> is <see cref="PrincipalType.Room"/> (rooms) or
 /// <see cref="PrincipalType.Equipment"/> (devices/equipment).
 /// Extra booking configuration (capacity, equipment, auto-accept, booking window) is kept in
 /// <c>rooms.json</c>, shared across the cluster.
@@ -89,7 +89,7 @@ public sealed class RoomService : BackgroundService
     }
 
     /// <summary>True for the pseudo-principal kinds that represent bookable rooms/equipment.</summary>
-    public static bool IsResource(Principal p) => p.Type is PrincipalType.Resource or PrincipalType.Equipment;
+    public static bool IsResource(Principal p) => p.Type is PrincipalType.Room or PrincipalType.Equipment;
 
     /// <summary>
     /// An unknown id yields a fresh default instance that is not stored, so changes made to it are
@@ -105,8 +105,8 @@ public sealed class RoomService : BackgroundService
         {
             return settings.Category;
         }
-        // Without stored settings, Resource maps to "room" and every other type to "equipment".
-        return p.Type == PrincipalType.Resource ? "room" : "equipment";
+        // Without stored settings, Room maps to "room" and every other type to "equipment".
+        return p.Type == PrincipalType.Room ? "room" : "equipment";
     }
 
     public async Task<IReadOnlyList<Principal>> ListAsync(Guid? tenantId, CancellationToken ct)

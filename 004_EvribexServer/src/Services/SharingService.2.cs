@@ -317,11 +317,11 @@ public sealed partial class SharingService : BackgroundService, IShareAccessReso
 
         // Lists and groups are eligible only as Mailbox. They may only carry SendAs and
         // SendOnBehalf, which the check below enforces.
-        bool sendDelegation = owner.Type is PrincipalType.List or PrincipalType.Group;
+        bool sendDelegation = owner.Type is PrincipalType.DistributionList;
         bool eligibleOwner = request.Kind switch
         {
-            ShareResourceKind.Mailbox => owner.Type is PrincipalType.User or PrincipalType.Shared or PrincipalType.Room || sendDelegation,
-            ShareResourceKind.Calendar => owner.Type is PrincipalType.User or PrincipalType.Shared or PrincipalType.Room or PrincipalType.Equipment,
+            ShareResourceKind.Mailbox => owner.Type is PrincipalType.User or PrincipalType.SharedMailbox or PrincipalType.Room || sendDelegation,
+            ShareResourceKind.Calendar => owner.Type is PrincipalType.User or PrincipalType.SharedMailbox or PrincipalType.Room or PrincipalType.Equipment,
             _ => owner.Type == PrincipalType.User
         };
         if (!eligibleOwner)

@@ -1278,7 +1278,7 @@ public sealed partial class SplitDomainCoexistenceService : BackgroundService, I
             {
                 // Only active, undeleted users, service accounts and aliases count as local
                 // mailboxes. Their Name is used as the address.
-                if (p.IsActive && p.DeletedAtUtc is null && p.Type is PrincipalType.User or PrincipalType.ServiceAccount or PrincipalType.Alias)
+                if (p.IsActive && p.DeletedAtUtc is null && p.Type is PrincipalType.User or PrincipalType.Service or PrincipalType.Alias)
                 {
                     localMailboxCount++;
                     localAddresses.Add(p.Name.Trim().ToLowerInvariant());
@@ -1507,7 +1507,7 @@ public sealed partial class SplitDomainCoexistenceService : BackgroundService, I
         }
 
         var principals = await _mailStore.ListPrincipalsAsync(localDomain.TenantId, localDomain.Id, includeDeleted: false, ct).ConfigureAwait(false);
-        var localCount = principals.Count(p => p.IsActive && p.DeletedAtUtc is null && (p.Type is PrincipalType.User or PrincipalType.ServiceAccount or PrincipalType.Alias));
+        var localCount = principals.Count(p => p.IsActive && p.DeletedAtUtc is null && (p.Type is PrincipalType.User or PrincipalType.Service or PrincipalType.Alias));
         // This set covers every active principal type, while the count above covers only users,
         // service accounts and aliases.
         var localSet = principals.Where(p => p.IsActive && p.DeletedAtUtc is null).Select(p => p.Name.Trim().ToLowerInvariant()).ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -32,7 +32,7 @@ public sealed class TransactionalDispatchService : ITransactionalDispatchService
             Id = Guid.CreateVersion7(),
             TenantId = item.TenantId,
             DomainId = domain?.Id,
-            Type = PrincipalType.SmtpClient,
+            Type = PrincipalType.ApiKey,
             Role = AdminRole.None,
             Name = item.FromAddress,
             DisplayName = item.FromName ?? "evribex ESP",

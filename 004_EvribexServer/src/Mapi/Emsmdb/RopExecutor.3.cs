@@ -144,7 +144,7 @@ public sealed partial class RopExecutor
         var pf = _services.PublicFolders ?? throw new RopException(0x80040111u); // MAPI_E_LOGON_FAILED
         var user = await _mail.GetPrincipalByIdAsync(_session.Principal.Id, ct).ConfigureAwait(false) ?? throw new RopException(1003u); // ecUnknownUser
         // Only mailbox principals may open the public store.
-        if (user.Type != PrincipalType.Mailbox) throw new RopException(0x80040111u);
+        if (user.Type != PrincipalType.User) throw new RopException(0x80040111u);
 
         var store = await pf.EnsureStoreAsync(user.TenantId, ct).ConfigureAwait(false);
         var visible = await pf.ListVisibleAsync(user, ct).ConfigureAwait(false);
@@ -344,7 +344,7 @@ public sealed partial class RopExecutor
         // The owner must exist, not be deleted, share the actor's tenant, and not be a group or
         // distribution list.
         if (owner is null || owner.DeletedAtUtc is not null || owner.TenantId != actor.TenantId
-            || owner.Type is PrincipalType.Group or PrincipalType.DistributionList)
+            || owner.Type is PrincipalType.DistributionList)
             throw new RopException(0x80040111u);
         var access = MapiAccess.ForDelegate(actor, owner, () => sharing.ListGrantsByOwner(owner.Id));
         // A missing grant gives the same error as an unusable owner.

@@ -337,7 +337,7 @@ public sealed partial class ConfigBackupService
         _ => false,
     };
 
-    private static bool IsUserType(Principal p) => p.Type is PrincipalType.User or PrincipalType.RoomResource or PrincipalType.EquipmentResource;
+    private static bool IsUserType(Principal p) => p.Type is PrincipalType.User or PrincipalType.Room or PrincipalType.Equipment;
 
     private static bool IsPrivileged(Principal p) => p.Role is AdminRole.TenantAdmin or AdminRole.ServerAdmin;
 

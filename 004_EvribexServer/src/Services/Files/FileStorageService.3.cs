@@ -12,7 +12,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         var myEffective = _policy.GetEffective(actor.Name);
         List<FileSpaceAccess> spaces = [];
         // Only employees with an enabled policy get a personal area.
-        if (myEffective.Enabled && actor.Type == PrincipalType.Employee)
+        if (myEffective.Enabled && actor.Type == PrincipalType.User)
         {
             var personal = await GetPersonalSpaceAsync(actor, ct).ConfigureAwait(false);
             spaces.Add(new FileSpaceAccess(personal, FileRights.Read | FileRights.Write | FileRights.Manage | FileRights.Share, "/", "Meine Dateien", actor.Name.ToLowerInvariant(), false));

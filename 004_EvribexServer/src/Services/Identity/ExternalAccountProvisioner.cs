@@ -346,7 +346,7 @@ public sealed class ExternalAccountProvisioner
                 // Take-over needs a list or room list in this tenant whose primary name is the
                 // address, and that is unlinked or linked to this same source and ID. The ID match
                 // here is case-sensitive.
-                if ((owner.Type is PrincipalType.MailingList or PrincipalType.RoomList)
+                if ((owner.Type is PrincipalType.DistributionList)
                     && owner.TenantId == ctx.TenantId
                     && owner.Name.Equals(email, StringComparison.OrdinalIgnoreCase)
                     && (ownerLink is null
@@ -384,7 +384,7 @@ public sealed class ExternalAccountProvisioner
         {
             var created = new Principal
             {
-                TenantId = ctx.TenantId, DomainId = domain.Id, Type = PrincipalType.MailingList, Name = email,
+                TenantId = ctx.TenantId, DomainId = domain.Id, Type = PrincipalType.DistributionList, Name = email,
                 DisplayName = spec.DisplayName,
             };
             link.PrincipalId = created.Id;

@@ -958,7 +958,7 @@ public sealed class IdentitySourceService : BackgroundService
         // pure SCIM links use it without "password". This matches ApplyAdminGuard, which lets the
         // admin password through only for SCIM links.
         string[] fields = managed
-            ? p.Type is PrincipalType.Group or PrincipalType.DistributionGroup
+            ? p.Type is PrincipalType.DistributionList
                 ? ManagedFields.Group
                 : kind == "ldap"
                     ? ManagedFields.Ldap

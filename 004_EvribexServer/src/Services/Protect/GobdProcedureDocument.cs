@@ -174,7 +174,7 @@ public static class GobdProcedureDocument
         // Tenant-scoped documents also list tenant admins; the installation-wide document lists
         // only full admins, always human accounts.
         var admins = principals
-            .Where(p => p.Type == PrincipalType.Human
+            .Where(p => p.Type == PrincipalType.User
                         && (tenantScope is not null
                              ? p.Role is AdminRole.ServerAdmin or AdminRole.TenantAdmin
                              : p.Role == AdminRole.ServerAdmin))
