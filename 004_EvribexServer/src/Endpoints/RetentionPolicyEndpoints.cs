@@ -206,7 +206,7 @@ public static class RetentionPolicyEndpoints
             var domains = await store.ListDomainsAsync(scopedTenant, ct);
             var principals = await store.ListPrincipalsAsync(scopedTenant, cancellationToken: ct);
 
-            // "is User or Resource" binds tighter than &&, so IsActive applies to both types.
+            // "is User or Room" binds tighter than &&, so IsActive applies to both types.
             var accounts = principals
                 .Where(p => p.IsActive && p.Type is PrincipalType.User or PrincipalType.Room)
                 .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase)

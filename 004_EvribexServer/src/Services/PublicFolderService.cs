@@ -177,7 +177,7 @@ public sealed class PublicFolderService : BackgroundService,
             Principal store = new()
             {
                 TenantId = tenantId,
-                Type = PrincipalType.SharedMailbox,
+                Type = PrincipalType.PublicFolder,
                 Role = AdminRole.None,
                 Name = $"publicfolders-{tenantId:N}",
                 DisplayName = ImapPrefix + (tenant is null ? string.Empty : " - " + tenant.Name),
