@@ -206,9 +206,9 @@ public static class RetentionPolicyEndpoints
             var domains = await store.ListDomainsAsync(scopedTenant, ct);
             var principals = await store.ListPrincipalsAsync(scopedTenant, cancellationToken: ct);
 
-            // "is User or Resource" binds tighter than &&, so IsActive applies to both types.
+            // "is User or Room" binds tighter than &&, so IsActive applies to both types.
             var accounts = principals
-                .Where(p => p.IsActive && p.Type is PrincipalType.User or PrincipalType.Resource)
+                .Where(p => p.IsActive && p.Type is PrincipalType.User or PrincipalType.Room)
                 .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(p => new { id = p.Id, tenantId = p.TenantId, name = p.Name, displayName = p.DisplayName, type = p.Type.ToString() })
                 .ToArray();
