@@ -487,7 +487,8 @@ public sealed partial class OutboundMxDeliveryService : BackgroundService
                 domainGate.Release();
             }
 
-            var traceCode = result.Text.Length >= 3 && int.TryParse(result.Text.AsSpan(0, 3), out var parsedCode)
+            // A reply code is three digits followed by a space, a dash or the end ("127.0.0.1:9 -> ..." has none).
+            var traceCode = result.Text.Length >= 3 && (result.Text.Length == 3 || result.Text[3] is ' ' or '-') && int.TryParse(result.Text.AsSpan(0, 3), out var parsedCode)
                 ? parsedCode
                 : result.Status == RemoteDeliveryStatus.Delivered ? 250 : 451;
             foreach (var rcpt in rcpts)
