@@ -6,10 +6,10 @@ namespace Evribex.Server.Services;
 /// <summary>
 /// Startup work that must be done before the store is used: runs the mail store's and the search
 /// engine's schema migrations (idempotent, once at startup), then the once-per-deployment
-/// primary-address repair. Runs in <see cref="StartAsync"/>, so the host counts as started only
-/// after the schema is in place.
+/// primary-address repair. Runs in <see cref="StartingAsync"/>, which the host awaits for every
+/// service before any StartAsync (the services start concurrently), so no worker meets a missing table.
 /// </summary>
-public sealed class BootstrapHostedService : IHostedService
+public sealed class BootstrapHostedService : IHostedLifecycleService
 {
     private readonly IMailStore _store;
     private readonly ISearchEngine? _search;
@@ -34,7 +34,7 @@ public sealed class BootstrapHostedService : IHostedService
         _firstRun = firstRun;
     }
 
-    public async Task StartAsync(CancellationToken cancellationToken)
+    public async Task StartingAsync(CancellationToken cancellationToken)
     {
         await _store.InitializeSchemaAsync(cancellationToken).ConfigureAwait(false);
         if (_search is not null)
@@ -60,5 +60,9 @@ public sealed class BootstrapHostedService : IHostedService
         }
     }
 
+    public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task StartedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task StoppingAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task StoppedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
