@@ -79,16 +79,4 @@ public enum FileErrorCode
     QuotaExceeded, TooLarge, Locked, InvalidName, Malware, LegalHold, Disabled, BadRequest,
     // Codes of their own (also 403), so that Forbidden keeps its own wire name.
     UserBanned, HostBlocked, QuotaReservationRequired,
-
-    // Other names the callers use for the same codes.
-    AccessDenied = Forbidden,
-    BadState = Conflict, NonEmptyFolder = Conflict,
-    NameConflict = AlreadyExists, NameTaken = AlreadyExists,
-    OverQuota = QuotaExceeded, Limit = QuotaExceeded,
-    FileTooLarge = TooLarge, PayloadTooLarge = TooLarge,
-    LockConflict = Locked,
-    NameInvalid = InvalidName,
-    RetentionLocked = LegalHold,
-    BadArgument = BadRequest, Invalid = BadRequest, InvalidRequest = BadRequest, InvalidPath = BadRequest,
-    PathInvalid = BadRequest, IsAFolder = BadRequest, ValidationFailed = BadRequest,
 }

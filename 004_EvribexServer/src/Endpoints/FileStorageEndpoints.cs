@@ -131,7 +131,7 @@ public static partial class FileStorageEndpoints
             {
                 var node = await files.GetNodeAsync(actor, space, path, http.RequestAborted)
                     ?? throw new FileStorageException(FileErrorCode.NotFound, "Die Datei wurde nicht gefunden.");
-                if (node.IsFolder) throw new FileStorageException(FileErrorCode.InvalidPath, "Ordner können nicht direkt heruntergeladen werden.");
+                if (node.IsFolder) throw new FileStorageException(FileErrorCode.BadRequest, "Ordner können nicht direkt heruntergeladen werden.");
                 // This flag is true unless inline=1 is given, so a missing inline parameter
                 // behaves like any value other than 1.
                 await FileDownload.SendAsync(http, files, actor, node, version, inline != 1, false);
@@ -225,7 +225,7 @@ public static partial class FileStorageEndpoints
             => Run(http, async (actor, files) =>
             {
                 // Restore requires a trash id. Purge below passes a missing TrashId on unchanged.
-                var tid = req.TrashId ?? throw new FileStorageException(FileErrorCode.InvalidRequest, "trashId fehlt.");
+                var tid = req.TrashId ?? throw new FileStorageException(FileErrorCode.BadRequest, "trashId fehlt.");
                 var node = await files.RestoreFromTrashAsync(Ctx(http, actor), req.Space, tid, http.RequestAborted);
                 return Results.Ok(new { item = ItemDto(node) });
             }));
@@ -292,13 +292,13 @@ public static partial class FileStorageEndpoints
                     case "user":
                         var u = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(who), http.RequestAborted);
                         if (u is null || u.TenantId != owner.TenantId || u.Type != PrincipalType.User)
-                            throw new FileStorageException(FileErrorCode.InvalidRequest, "Dieser Benutzer wurde in der Organisation nicht gefunden.");
+                            throw new FileStorageException(FileErrorCode.BadRequest, "Dieser Benutzer wurde in der Organisation nicht gefunden.");
                         targets.Add((ShareGranteeKind.User, u.Id));
                         break;
                     case "domain":
                         var domain = await store.GetDomainByNameAsync(who.TrimStart('@'), http.RequestAborted);
                         if (domain is null || domain.TenantId != owner.TenantId)
-                            throw new FileStorageException(FileErrorCode.InvalidRequest, "Diese Domain gehört nicht zur Organisation.");
+                            throw new FileStorageException(FileErrorCode.BadRequest, "Diese Domain gehört nicht zur Organisation.");
                         targets.Add((ShareGranteeKind.Domain, domain.Id));
                         break;
                     case "tenant":
@@ -308,7 +308,7 @@ public static partial class FileStorageEndpoints
                     case "group":
                         var g = await store.GetPrincipalByAddressAsync(SharingService.BareAddress(who), http.RequestAborted);
                         if (g is null || g.TenantId != owner.TenantId || g.Type != PrincipalType.DistributionList)
-                            throw new FileStorageException(FileErrorCode.InvalidRequest, "Diese Gruppe wurde in der Organisation nicht gefunden.");
+                            throw new FileStorageException(FileErrorCode.BadRequest, "Diese Gruppe wurde in der Organisation nicht gefunden.");
                         // A group is expanded into one user grant per current member of the same
                         // tenant, skipping the owner. Members who join the group later get no
                         // grant until the folder is shared with the group again.
@@ -321,10 +321,10 @@ public static partial class FileStorageEndpoints
                         // Only the group case can reach this with an empty list. The other cases
                         // either add a target or throw.
                         if (targets.Count == 0)
-                            throw new FileStorageException(FileErrorCode.InvalidRequest, "Die Gruppe hat keine Mitglieder in der Organisation.");
+                            throw new FileStorageException(FileErrorCode.BadRequest, "Die Gruppe hat keine Mitglieder in der Organisation.");
                         break;
                     default:
-                        throw new FileStorageException(FileErrorCode.InvalidRequest, "Unbekannter Empfängertyp (user, domain, tenant, group).");
+                        throw new FileStorageException(FileErrorCode.BadRequest, "Unbekannter Empfängertyp (user, domain, tenant, group).");
                 }
 
                 // Distinct removes duplicate kind/id pairs. Grants written before a failing upsert
@@ -365,7 +365,7 @@ public static partial class FileStorageEndpoints
             {
                 var distinctPaths = (req.Paths ?? []).Distinct().Take(200).ToList();
                 if (distinctPaths.Count == 0)
-                    throw new FileStorageException(FileErrorCode.InvalidRequest, "Keine Dateien ausgewählt.");
+                    throw new FileStorageException(FileErrorCode.BadRequest, "Keine Dateien ausgewählt.");
                 // Recipients are reduced to bare addresses. Entries without '@' are dropped
                 // silently and duplicates collapse.
                 var recipients = (req.Recipients ?? [])
@@ -413,7 +413,7 @@ public static partial class FileStorageEndpoints
                     await CollectFilesAsync(files, actor, req.Space, node, collected, http.RequestAborted);
                 }
                 if (collected.Count == 0)
-                    throw new FileStorageException(FileErrorCode.InvalidRequest, "Keine Dateien ausgewählt.");
+                    throw new FileStorageException(FileErrorCode.BadRequest, "Keine Dateien ausgewählt.");
                 // The total is checked before any content is read, which bounds the memory used by
                 // the loop below. For example, MaxTotalSizeMb = 100 gives 104,857,600 bytes.
                 if (collected.Sum(n => n.Size) > maxTotal)
@@ -1025,7 +1025,7 @@ public static partial class FileStorageEndpoints
         // Only personal spaces with an owner can be shared this way. Team spaces get their members
         // through the admin endpoints.
         if (space.Kind != FileSpaceKind.Personal || space.OwnerPrincipalId is not { } ownerId)
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Teamordner werden in der Administration freigegeben.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Teamordner werden in der Administration freigegeben.");
         // Freigeben verlangt das Recht "Verwalten".
         var rights = await files.GetRightsAsync(actor, spaceId, path ?? "/", http.RequestAborted);
         if (!rights.HasFlag(FileRights.Admin))
@@ -1033,7 +1033,7 @@ public static partial class FileStorageEndpoints
         var node = await files.GetNodeAsync(actor, spaceId, path ?? "/", http.RequestAborted)
             ?? throw new FileStorageException(FileErrorCode.NotFound, "Der Ordner wurde nicht gefunden.");
         if (!node.IsFolder)
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Nur Ordner können freigegeben werden; für Dateien gibt es den Link.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Nur Ordner können freigegeben werden; für Dateien gibt es den Link.");
         // The space root node carries the space id. Root shares are stored under "*" and subfolder
         // shares under the node id in "N" format. The listing filters compare these
         // case-insensitively.

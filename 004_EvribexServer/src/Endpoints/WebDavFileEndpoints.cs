@@ -267,7 +267,7 @@ public static partial class WebDavFileEndpoints
         // after unescaping and split one URL segment into several path levels, so it is rejected.
         var segs = rawSegments.Select(s => Uri.UnescapeDataString(s)).ToList();
         if (segs.Any(s => s.Contains('/') || s.Contains('\\')))
-            throw new FileStorageException(FileErrorCode.ValidationFailed, "Kodierte Schrägstriche (%2F, %5C) sind in Pfaden nicht erlaubt.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Kodierte Schrägstriche (%2F, %5C) sind in Pfaden nicht erlaubt.");
 
         var login = req.Actor.Name.ToLowerInvariant();
         if (segs.Count == 0)
@@ -335,7 +335,7 @@ public static partial class WebDavFileEndpoints
             // an unknown address gives owner null. Its Id then differs from the actor's, so it is
             // refused the same way as another account's name.
             if (owner?.Id != req.Actor.Id)
-                throw new FileStorageException(FileErrorCode.AccessDenied, "Kein Zugriff auf die Dateien eines anderen Kontos. Geteilte Ordner liegen unter /dav/files/shared/.");
+                throw new FileStorageException(FileErrorCode.Forbidden, "Kein Zugriff auf die Dateien eines anderen Kontos. Geteilte Ordner liegen unter /dav/files/shared/.");
         }
         var personal = await req.Files.GetPersonalSpaceAsync(req.Actor, req.Ct).ConfigureAwait(false);
         // the href prefix keeps the segment the client sent, so replies stay under the alias or
@@ -382,7 +382,7 @@ public static partial class WebDavFileEndpoints
     {
         var dest = req.Http.Request.Headers["Destination"].FirstOrDefault();
         if (string.IsNullOrWhiteSpace(dest))
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Destination-Header fehlt.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Destination-Header fehlt.");
         string path;
         // for an absolute URI the scheme must be http or https, and the host is ignored. A
         // relative destination must start with '/'. Any query is dropped in both cases.
@@ -397,7 +397,7 @@ public static partial class WebDavFileEndpoints
         }
         else
         {
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger Destination-Header.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger Destination-Header.");
         }
         var pathBase = req.Http.Request.PathBase.Value ?? string.Empty;
         if (pathBase.Length > 0 && path.StartsWith(pathBase, StringComparison.OrdinalIgnoreCase))
@@ -405,7 +405,7 @@ public static partial class WebDavFileEndpoints
         // anything outside the file prefix is refused, so COPY or MOVE can only target this
         // storage.
         if (!path.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
-            throw new FileStorageException(FileErrorCode.AccessDenied, "Das Ziel liegt außerhalb der Dateiablage.");
+            throw new FileStorageException(FileErrorCode.Forbidden, "Das Ziel liegt außerhalb der Dateiablage.");
         return await MapAsync(req, path[Prefix.Length..].Split('/', StringSplitOptions.RemoveEmptyEntries))
             .ConfigureAwait(false);
     }
@@ -578,7 +578,7 @@ public static partial class WebDavFileEndpoints
     {
         var depth = ParseDepth(req.Http, 1);
         if (depth is null)
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger Depth-Header.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger Depth-Header.");
         // infinite depth is refused with a 403 body instead of walking the whole tree.
         if (depth == int.MaxValue)
         {
@@ -889,7 +889,7 @@ public static partial class WebDavFileEndpoints
     {
         var depth = ParseDepth(req.Http, 1);
         if (depth is null)
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger Depth-Header.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger Depth-Header.");
         if (depth == int.MaxValue)
         {
             await WriteXmlAsync(req.Http, StatusCodes.Status403Forbidden,
@@ -973,7 +973,7 @@ WebUtility.HtmlEncode(I18n.T(BrowserLanguage(req.Http), "common.files")) +
     {
         var doc = await ReadXmlBodyAsync(req.Http).ConfigureAwait(false);
         if (doc?.Root is null || doc.Root.Name != D + "propertyupdate")
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "propertyupdate erwartet.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "propertyupdate erwartet.");
         var node = await req.Files.GetNodeAsync(req.Actor, loc.Space!.Id, loc.Path, req.Ct).ConfigureAwait(false)
                    ?? throw new FileStorageException(FileErrorCode.NotFound, "Nicht gefunden.");
 
@@ -1195,7 +1195,7 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
         {
             // leerer body: bestehende sperre verlängern — rfc 4918 section 9.10.2.
             var token = req.SubmittedTokens.FirstOrDefault()
-                ?? throw new FileStorageException(FileErrorCode.InvalidRequest, "Für die Verlängerung einer Sperre fehlt das Token im If-Header.");
+                ?? throw new FileStorageException(FileErrorCode.BadRequest, "Für die Verlängerung einer Sperre fehlt das Token im If-Header.");
             // the token comes only from the If header, as the first non-negated token across all
             // lists. A LOCK without a body and without If fails here.
             l = await req.Files.RefreshLockAsync(req.Ctx, loc.Space!.Id, loc.Path, token, timeout, req.Ct).ConfigureAwait(false);
@@ -1203,17 +1203,17 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
         else
         {
             if (body.Root.Name != D + "lockinfo")
-                throw new FileStorageException(FileErrorCode.InvalidRequest, "lockinfo erwartet.");
+                throw new FileStorageException(FileErrorCode.BadRequest, "lockinfo erwartet.");
             // the scope is exclusive unless <D:shared> is present, and a missing lockscope is also
             // treated as exclusive.
             var exclusive = body.Root.Element(D + "lockscope")?.Element(D + "shared") is null;
             if (body.Root.Element(D + "locktype")?.Element(D + "write") is null)
-                throw new FileStorageException(FileErrorCode.InvalidRequest, "Nur Schreibsperren werden unterstützt.");
+                throw new FileStorageException(FileErrorCode.BadRequest, "Nur Schreibsperren werden unterstützt.");
             var owner = body.Root.Element(D + "owner")?.ToString(SaveOptions.DisableFormatting);
             // depth defaults to infinity, and 1 is not allowed for locks.
             var depth = ParseDepth(http, int.MaxValue);
             if (depth is null || depth == 1)
-                throw new FileStorageException(FileErrorCode.InvalidRequest, "Depth muss 0 oder infinity sein.");
+                throw new FileStorageException(FileErrorCode.BadRequest, "Depth muss 0 oder infinity sein.");
             (l, created) = await req.Files.LockAsync(req.Ctx, loc.Space!.Id, loc.Path, owner, depth == int.MaxValue, exclusive, timeout, req.Ct).ConfigureAwait(false);
             // the Lock-Token header is sent only for a new lock. A refresh returns the lock only
             // in the body.
@@ -1233,7 +1233,7 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
         // an empty result is refused.
         var token = header.Trim(['<', '>', ' ']);
         if (token.Length == 0)
-            throw new FileStorageException(FileErrorCode.InvalidRequest, "Lock-Token-Header fehlt.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Lock-Token-Header fehlt.");
         try
         {
             await req.Files.UnlockAsync(req.Ctx, loc.Space!.Id, loc.Path, token, req.Ct).ConfigureAwait(false);
@@ -1333,13 +1333,13 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
     public static int StatusOf(FileErrorCode code) => code switch
     {
         FileErrorCode.NotFound => StatusCodes.Status404NotFound,
-        FileErrorCode.AccessDenied or FileErrorCode.QuotaReservationRequired or FileErrorCode.UserBanned
+        FileErrorCode.Forbidden or FileErrorCode.QuotaReservationRequired or FileErrorCode.UserBanned
             or FileErrorCode.HostBlocked => StatusCodes.Status403Forbidden,
         FileErrorCode.Conflict => StatusCodes.Status409Conflict,
         FileErrorCode.AlreadyExists or FileErrorCode.PreconditionFailed => StatusCodes.Status412PreconditionFailed,
         FileErrorCode.QuotaExceeded => StatusCodes.Status507InsufficientStorage,
         FileErrorCode.TooLarge => StatusCodes.Status413PayloadTooLarge,
-        FileErrorCode.LockConflict => StatusCodes.Status423Locked,
+        FileErrorCode.Locked => StatusCodes.Status423Locked,
         _ => StatusCodes.Status400BadRequest,
     };
 
@@ -1354,7 +1354,7 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
                     new XElement(D + "quota-not-exceeded"))).ConfigureAwait(false);
             return;
         }
-        if (ex.Code == FileErrorCode.LockConflict)
+        if (ex.Code == FileErrorCode.Locked)
         {
             // the href names the request path as the resource whose lock token was missing.
             await WriteXmlAsync(http, status,
@@ -1387,15 +1387,15 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
                 if (c == '<')
                 {
                     var end = header.IndexOf('>', i + 1);
-                    if (end < 0) throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                    if (end < 0) throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                     resourceTag = header[(i + 1)..end];
                     i = end + 1;
                     continue;
                 }
                 if (c != '(')
-                    throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                    throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                 var close = header.IndexOf(')', i + 1);
-                if (close < 0) throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                if (close < 0) throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                 var list = new IfList(resourceTag, new List<IfCondition>());
                 var inner = header[(i + 1)..close];
                 var j = 0;
@@ -1412,7 +1412,7 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
                     if (inner[j] == '<')
                     {
                         var end = inner.IndexOf('>', j + 1);
-                        if (end < 0) throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                        if (end < 0) throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                         var token = inner[(j + 1)..end];
                         list.Conditions.Add(new IfCondition(negate, true, token));
                         // only tokens that are not negated count as presented. "Not <t>" asserts
@@ -1425,13 +1425,13 @@ WebUtility.HtmlEncode(node.Name.Length == 0 ? I18n.T(BrowserLanguage(req.Http), 
                     if (inner[j] == '[')
                     {
                         var end = inner.IndexOf(']', j + 1);
-                        if (end < 0) throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                        if (end < 0) throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                         list.Conditions.Add(new IfCondition(negate, false, inner[(j + 1)..end]));
                         negate = false;
                         j = end + 1;
                         continue;
                     }
-                    throw new FileStorageException(FileErrorCode.InvalidRequest, "Ungültiger If-Header.");
+                    throw new FileStorageException(FileErrorCode.BadRequest, "Ungültiger If-Header.");
                 }
                 // a list with no conditions is dropped rather than counted as always true.
                 if (list.Conditions.Count > 0) result.Lists.Add(list);

@@ -355,13 +355,12 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
     private static JsonObject ErrorOf(FileStorageException ex) => ex.Code switch
     {
         FileErrorCode.NotFound => JmapJson.SetError("notFound", ex.Message),
-        FileErrorCode.OverQuota => JmapJson.SetError("overQuota", ex.Message),
-        FileErrorCode.FileTooLarge => JmapJson.SetError("tooLarge", ex.Message),
-        FileErrorCode.NameTaken => JmapJson.SetError(
+        FileErrorCode.QuotaExceeded => JmapJson.SetError("overQuota", ex.Message),
+        FileErrorCode.TooLarge => JmapJson.SetError("tooLarge", ex.Message),
+        FileErrorCode.AlreadyExists => JmapJson.SetError(
             "invalidProperties", ex.Message, ["name"]),
-        FileErrorCode.NameInvalid or FileErrorCode.BadArgument or
-            FileErrorCode.IsAFolder => JmapJson.SetError("invalidProperties", ex.Message),
-        FileErrorCode.NonEmptyFolder => JmapJson.SetError("alreadyExists", ex.Message),
+        FileErrorCode.InvalidName or FileErrorCode.BadRequest => JmapJson.SetError("invalidProperties", ex.Message),
+        FileErrorCode.Conflict => JmapJson.SetError("alreadyExists", ex.Message),
         _ => JmapJson.SetError("forbidden", ex.Message),
     };
 

@@ -133,7 +133,7 @@ public sealed class ExternalStorageMountService : BackgroundService
         var space = new FileSpace { Id = Guid.CreateVersion7(), TenantId = tenantId, Kind = FileSpaceKind.Team, Name = name };
         var mount = await BuildAsync(space.Id, tenantId, dto, existing: null, tenantAdminSelfScope, ct).ConfigureAwait(false);
         if (!await _store.TryInsertSpaceAsync(space, FileMetadataSqlStore.FileNameKey(name), ct).ConfigureAwait(false))
-            throw new FileStorageException(FileErrorCode.NameConflict, "Ein Teamordner mit diesem Namen existiert bereits.");
+            throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Teamordner mit diesem Namen existiert bereits.");
         try
         {
             await _state.UpdateAsync(s =>
@@ -160,7 +160,7 @@ public sealed class ExternalStorageMountService : BackgroundService
         var space = await _store.GetSpaceAsync(spaceId, ct).ConfigureAwait(false);
         if (space is not null && !string.Equals(space.Name, name, StringComparison.Ordinal)
             && !await _store.UpdateSpaceAsync(spaceId, name, FileMetadataSqlStore.FileNameKey(name), space.QuotaBytes, ct).ConfigureAwait(false))
-            throw new FileStorageException(FileErrorCode.NameConflict, "Ein Teamordner mit diesem Namen existiert bereits.");
+            throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Teamordner mit diesem Namen existiert bereits.");
         await _state.UpdateAsync(s =>
         {
             s.Mounts = (s.Mounts ?? []).Select(m => m.SpaceId == spaceId ? mount : m).ToList();
@@ -186,11 +186,11 @@ public sealed class ExternalStorageMountService : BackgroundService
         ExternalStorageMount? existing, bool tenantAdminSelfScope, CancellationToken ct)
     {
         if (!Enum.TryParse<ExternalStorageProviderKind>(dto.Provider, ignoreCase: true, out var provider) || !Enum.IsDefined(provider))
-            throw new FileStorageException(FileErrorCode.Invalid, $"Unbekannter Anbieter '{dto.Provider}'.");
+            throw new FileStorageException(FileErrorCode.BadRequest, $"Unbekannter Anbieter '{dto.Provider}'.");
         var transport = DefaultTransport(provider);
         if (!string.IsNullOrWhiteSpace(dto.Transport)
             && (!Enum.TryParse(dto.Transport, ignoreCase: true, out transport) || !Enum.IsDefined(transport)))
-            throw new FileStorageException(FileErrorCode.Invalid, $"Unbekannte Verbindungsart '{dto.Transport}'.");
+            throw new FileStorageException(FileErrorCode.BadRequest, $"Unbekannte Verbindungsart '{dto.Transport}'.");
         if (tenantAdminSelfScope && transport == ExternalStorageTransport.FileSystem)
             throw new FileStorageException(FileErrorCode.Forbidden, "Lokale Pfade des Servers kann nur die Serververwaltung einbinden.");
         // A blank secret on update keeps the stored one.
@@ -314,7 +314,7 @@ public sealed class ExternalStorageMountService : BackgroundService
             ExternalStorageTransport.WebDav => new WebDavExternalStorageClient(mount, secret),
             ExternalStorageTransport.S3 => new S3ExternalStorageClient(mount, secret),
             ExternalStorageTransport.MicrosoftGraph => new GraphExternalStorageClient(mount, secret),
-            _ => throw new FileStorageException(FileErrorCode.Invalid, "Unbekannte Verbindungsart."),
+            _ => throw new FileStorageException(FileErrorCode.BadRequest, "Unbekannte Verbindungsart."),
         };
     }
 
@@ -364,7 +364,7 @@ public sealed class ExternalStorageMountService : BackgroundService
     {
         EnsureUsable(mount, write: false);
         var segs = FilePaths.Split(path);
-        if (segs.Count == 0) throw new FileStorageException(FileErrorCode.IsAFolder, "Ein Ordner hat keinen Inhalt.");
+        if (segs.Count == 0) throw new FileStorageException(FileErrorCode.BadRequest, "Ein Ordner hat keinen Inhalt.");
         var client = await ClientAsync(mount, ct).ConfigureAwait(false);
         try
         {
@@ -408,7 +408,7 @@ public sealed class ExternalStorageMountService : BackgroundService
         return await RunAsync(mount, async c =>
         {
             if (await c.StatAsync(segs, ct).ConfigureAwait(false) is not null)
-                throw new FileStorageException(FileErrorCode.NameConflict, "Ein Element mit diesem Namen existiert bereits.");
+                throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Element mit diesem Namen existiert bereits.");
             await c.CreateFolderAsync(segs, ct).ConfigureAwait(false);
             return ToNode(mount, segs, new ExternalStorageEntry(segs[^1], true, 0, DateTimeOffset.UtcNow), actor);
         }, ct).ConfigureAwait(false);
@@ -418,7 +418,7 @@ public sealed class ExternalStorageMountService : BackgroundService
     {
         EnsureUsable(mount, write: true);
         var segs = FilePaths.Split(path);
-        if (segs.Count == 0) throw new FileStorageException(FileErrorCode.Invalid, "Der Stammordner kann nicht gelöscht werden.");
+        if (segs.Count == 0) throw new FileStorageException(FileErrorCode.BadRequest, "Der Stammordner kann nicht gelöscht werden.");
         await RunAsync(mount, async c =>
         {
             var entry = await c.StatAsync(segs, ct).ConfigureAwait(false)

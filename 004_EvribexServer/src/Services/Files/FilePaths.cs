@@ -125,5 +125,5 @@ public static class FilePaths
         return $"{baseName} ({n}){ext}";
     }
 
-    private static FileStorageException Invalid(string message) => new(FileErrorCode.InvalidPath, message);
+    private static FileStorageException Invalid(string message) => new(FileErrorCode.BadRequest, message);
 }

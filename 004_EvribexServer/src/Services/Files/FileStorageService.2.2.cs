@@ -61,7 +61,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
 
         // Größen- und Quotenprüfung (bekannte Länge vorab; der geschriebene Stream ist ebenfalls begrenzt)
         if (options.DeclaredLength is { } dl && dl > policy.MaxUploadBytes)
-            throw new FileStorageException(FileErrorCode.PayloadTooLarge,
+            throw new FileStorageException(FileErrorCode.TooLarge,
                 $"Die Datei überschreitet die maximale Uploadgröße von {policy.MaxUploadBytes / 1048576} MB.");
         // Only a new file adds a node to the space; overwriting keeps the node count.
         if (resolved.Node is null)

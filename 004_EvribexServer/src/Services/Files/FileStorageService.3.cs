@@ -66,7 +66,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         if (res.Node is null && !res.ParentExists)
             throw new FileStorageException(FileErrorCode.NotFound, "Der übergeordnete Ordner existiert nicht.");
         if (ownerXml is not null && ownerXml.Length > MaxLockOwnerLength)
-            throw new FileStorageException(FileErrorCode.FileTooLarge, "Die Sperrinformation ist zu groß.");
+            throw new FileStorageException(FileErrorCode.TooLarge, "Die Sperrinformation ist zu groß.");
         var key = res.Key;
         var existingLocks = await _store.ListLocksAsync(res.Space.Id, DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
         foreach (var existing in existingLocks)

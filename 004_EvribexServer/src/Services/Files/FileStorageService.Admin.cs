@@ -21,7 +21,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         // A legal hold blocks every purge of the space, including bulk purges, before anything is
         // read.
         if (guard.LegalHold)
-            throw new FileStorageException(FileErrorCode.RetentionLocked,
+            throw new FileStorageException(FileErrorCode.LegalHold,
                 "Für dieses Konto gilt eine Aufbewahrungspflicht (Legal Hold); endgültiges Löschen ist gesperrt.");
 
         List<FileNode> entries;
@@ -44,7 +44,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
             if (await PurgeEntryCoreAsync(space, entry, guard, ct).ConfigureAwait(false))
                 purged++;
             else if (trashId.HasValue)
-                throw new FileStorageException(FileErrorCode.RetentionLocked,
+                throw new FileStorageException(FileErrorCode.LegalHold,
                     "Die Aufbewahrungsfrist (Retention) dieses Elements läuft noch; endgültiges Löschen ist gesperrt.");
         }
         return purged;
@@ -222,7 +222,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         // Tokens are compared ignoring case. Only the lock's own principal may refresh it.
         var l = covering.FirstOrDefault(x => string.Equals(x.Token, token, StringComparison.OrdinalIgnoreCase));
         if (l is null || l.PrincipalId != ctx.Actor.Id)
-            throw new FileStorageException(FileErrorCode.InvalidRequest,
+            throw new FileStorageException(FileErrorCode.BadRequest,
                 "Die Sperre wurde nicht gefunden oder gehört einem anderen Benutzer.");
         // A timeout of zero or less keeps the lock's previous timeout. The result is then kept
         // within 1 to MaxLockTimeoutSeconds.
@@ -270,10 +270,10 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         // an existing name, and removals are not subtracted.
         var keys = existing.Count + ops.Count(o => !o.Remove);
         if (keys > MaxDeadPropertiesPerNode)
-            throw new FileStorageException(FileErrorCode.BadState, "Zu viele Eigenschaften an diesem Element.");
+            throw new FileStorageException(FileErrorCode.Conflict, "Zu viele Eigenschaften an diesem Element.");
         if (ops.Any(o => o.Prop.ValueXml.Length > MaxDeadPropertyLength ||
                           o.Prop.Namespace.Length > 300 || o.Prop.Name.Length > MaxDeadPropertiesPerNode))
-            throw new FileStorageException(FileErrorCode.BadState, "Eine Eigenschaft ist zu groß.");
+            throw new FileStorageException(FileErrorCode.Conflict, "Eine Eigenschaft ist zu groß.");
         // Operations are applied in order, so a later operation on the same namespace and name
         // wins.
         var dict = existing.ToDictionary(p => (p.Namespace, p.Name));
@@ -289,7 +289,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         var oldSize = PropsSize(existing);
         var newSize = PropsSize(dict.Values);
         if (newSize > 262_144)
-            throw new FileStorageException(FileErrorCode.BadState,
+            throw new FileStorageException(FileErrorCode.Conflict,
                 "Die Eigenschaften dieses Elements sind zu groß.");
         // Only growth is charged against free quota; a patch that shrinks the properties never
         // fails on quota.
@@ -323,7 +323,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         var n = FilePaths.ValidateName(name);
         // '@' is rejected in team folder names.
         if (n.Contains('@'))
-            throw new FileStorageException(FileErrorCode.PathInvalid, "Teamordner-Namen dürfen kein @ enthalten.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Teamordner-Namen dürfen kein @ enthalten.");
         var space = new FileSpace
         {
             Id = Guid.CreateVersion7(), TenantId = tenantId, Kind = FileSpaceKind.Team, Name = n,

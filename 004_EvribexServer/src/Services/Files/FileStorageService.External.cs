@@ -36,7 +36,7 @@ public sealed partial class FileStorageService
                 throw new FileStorageException(FileErrorCode.PreconditionFailed, "Die Datei wurde zwischenzeitlich geändert (ETag).");
         }
         if (options.DeclaredLength is { } dl && dl > policy.MaxUploadBytes)
-            throw new FileStorageException(FileErrorCode.PayloadTooLarge,
+            throw new FileStorageException(FileErrorCode.TooLarge,
                 $"Die Datei überschreitet die maximale Uploadgröße von {policy.MaxUploadBytes / 1048576} MB.");
 
         // The upload is spooled first, so the size limit and the malware scan hold before the
@@ -86,7 +86,7 @@ public sealed partial class FileStorageService
         var source = FilePaths.Canonical(path);
         var target = FilePaths.Canonical(targetPath);
         if (FilePaths.Split(source).Count == 0)
-            throw new FileStorageException(FileErrorCode.Invalid, "Der Stammordner kann nicht übertragen werden.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Der Stammordner kann nicht übertragen werden.");
         if (FilePaths.Split(target).Count == 0)
             throw new FileStorageException(FileErrorCode.Conflict, "Der Stammordner kann nicht überschrieben werden.");
         if (spaceId == targetSpaceId && FilePaths.IsSameOrBelow(FilePaths.Key(target), FilePaths.Key(source)))

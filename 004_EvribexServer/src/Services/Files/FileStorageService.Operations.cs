@@ -23,11 +23,11 @@ partial class FileStorageService
             // An empty path names the root, which always exists, so it is reported as a name
             // conflict.
             if (extSegs.Count == 0)
-                throw new FileStorageException(FileErrorCode.NameConflict, "Der Stammordner existiert bereits.");
+                throw new FileStorageException(FileErrorCode.AlreadyExists, "Der Stammordner existiert bereits.");
             var extPolicy = await PolicyForAsync(extMetaSpace, ctx.Actor, ct).ConfigureAwait(false);
             EnsureEnabled(extPolicy);
             if (extPolicy.FilterAppleDouble && FilePaths.IsAppleDouble(extSegs[^1]))
-                throw new FileStorageException(FileErrorCode.Invalid,
+                throw new FileStorageException(FileErrorCode.BadRequest,
                     "macOS-Metadateien werden laut Server-Einstellung nicht gespeichert.");
             var extTeamRights = await TeamRightsAsync(ctx.Actor, extMetaSpace, ct).ConfigureAwait(false);
             // Rights here come from the team rights alone, not from a folder chain.
@@ -39,13 +39,13 @@ partial class FileStorageService
 
         var r = await ResolveAsync(spaceId, path, ct).ConfigureAwait(false);
         if (r.IsRoot || r.Node != null)
-            throw new FileStorageException(FileErrorCode.NameConflict, "Ein Element mit diesem Namen existiert bereits.");
+            throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Element mit diesem Namen existiert bereits.");
         if (!r.ParentExists)
             throw new FileStorageException(FileErrorCode.Conflict, "Der übergeordnete Ordner existiert nicht.");
         var policy = await PolicyForAsync(r.Space, ctx.Actor, ct).ConfigureAwait(false);
         EnsureEnabled(policy);
         if (policy.FilterAppleDouble && FilePaths.IsAppleDouble(r.Name))
-            throw new FileStorageException(FileErrorCode.Invalid,
+            throw new FileStorageException(FileErrorCode.BadRequest,
                 "macOS-Metadateien werden laut Server-Einstellung nicht gespeichert.");
         var rights = await RightsForChainAsync(ctx.Actor, r.Space, r.Chain, ct).ConfigureAwait(false);
         Require(rights, FileRights.Write, "Kein Schreibzugriff auf diesen Ordner.");
@@ -59,7 +59,7 @@ partial class FileStorageService
         // it. The lookup goes by FileNameKey, so any name with the same key clashes.
         var clash = await _store.GetChildAsync(r.ParentId, FileMetadataSqlStore.FileNameKey(r.Name), ct).ConfigureAwait(false);
         if (clash != null)
-            throw new FileStorageException(FileErrorCode.NameConflict, "Ein Element mit diesem Namen existiert bereits.");
+            throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Element mit diesem Namen existiert bereits.");
         // The sequence number is taken inside the lock. The new node and its parent share it, and
         // CreatedSeq equals ChangeSeq.
         var seq = await NextSeqAsync(r.Space, ct).ConfigureAwait(false);
@@ -99,7 +99,7 @@ partial class FileStorageService
                 // The cap counts the root too, so 500000 entries pass and the next one throws. It
                 // is checked per child, so it fires before a huge folder is fully listed.
                 if (result.Count > 500000)
-                    throw new FileStorageException(FileErrorCode.Limit, "Der Ordner enthält zu viele Elemente.");
+                    throw new FileStorageException(FileErrorCode.QuotaExceeded, "Der Ordner enthält zu viele Elemente.");
             }
         }
         return result;
@@ -122,7 +122,7 @@ partial class FileStorageService
         }
 
         var r = await ResolveAsync(spaceId, path, ct).ConfigureAwait(false);
-        if (r.IsRoot) throw new FileStorageException(FileErrorCode.Invalid, "Der Stammordner kann nicht gelöscht werden.");
+        if (r.IsRoot) throw new FileStorageException(FileErrorCode.BadRequest, "Der Stammordner kann nicht gelöscht werden.");
         if (r.Node == null) throw new FileStorageException(FileErrorCode.NotFound, "Das Element wurde nicht gefunden.");
         // Deleting needs Delete on the containing folder chain, not on the item itself.
         var rights = await RightsForChainAsync(ctx.Actor, r.Space, r.ParentChain, ct).ConfigureAwait(false);
@@ -193,12 +193,12 @@ partial class FileStorageService
         // The order of checks decides the reported error. Structural errors such as NotFound or
         // Conflict come before any rights check.
         if (source.IsRoot)
-            throw new FileStorageException(FileErrorCode.Invalid, "Der Stammordner kann nicht verschoben oder kopiert werden.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Der Stammordner kann nicht verschoben oder kopiert werden.");
         if (source.Node == null)
             throw new FileStorageException(FileErrorCode.NotFound, "Das Quellelement wurde nicht gefunden.");
         var target = await ResolveAsync(targetSpaceId, targetPath, ct).ConfigureAwait(false);
         if (target.IsRoot)
-            throw new FileStorageException(FileErrorCode.Invalid, "Das Ziel darf nicht der Stammordner sein.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Das Ziel darf nicht der Stammordner sein.");
         if (!target.ParentExists)
             throw new FileStorageException(FileErrorCode.Conflict, "Der Zielordner existiert nicht.");
 
@@ -209,12 +209,12 @@ partial class FileStorageService
         // when the target resolves to the source node.
         if (sameSpace && !sameNode &&
             source.Node.IsFolder && FilePaths.IsSameOrBelow(target.Key, source.Key))
-            throw new FileStorageException(FileErrorCode.Invalid,
+            throw new FileStorageException(FileErrorCode.BadRequest,
                 "Ein Ordner kann nicht in sich selbst verschoben oder kopiert werden.");
         // If the target resolves to the source node, only a move with a differing Name is
         // accepted, i.e. a pure rename. Copies onto themselves always fail.
         if (sameNode && (!isMove || target.Name == source.Node.Name))
-            throw new FileStorageException(FileErrorCode.Invalid, "Quelle und Ziel sind identisch.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Quelle und Ziel sind identisch.");
 
         // Keine Pfade in Zugriffsfehlern: sie führen zu URLs mit Klartext-Namen im Log.
         var srcRights = await RightsForChainAsync(ctx.Actor, source.Space, source.Chain, ct).ConfigureAwait(false);
@@ -362,7 +362,7 @@ partial class FileStorageService
                                 : new List<FileNode> { src.Node! };
         // The per-copy cap is checked before the node room of the target space.
         if (subtree.Count > MaxNodesPerCopy)
-            throw new FileStorageException(FileErrorCode.Limit, $"Eine Kopie darf höchstens {MaxNodesPerCopy} Elemente umfassen.");
+            throw new FileStorageException(FileErrorCode.QuotaExceeded, $"Eine Kopie darf höchstens {MaxNodesPerCopy} Elemente umfassen.");
         await EnsureNodeRoomAsync(dst.Space.Id, subtree.Count, ct).ConfigureAwait(false);
 
         var propsOf = new Dictionary<Guid, List<FileDeadProperty>>();

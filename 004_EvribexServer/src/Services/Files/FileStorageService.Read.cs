@@ -14,7 +14,7 @@ public sealed partial class FileStorageService
     public async Task<Stream> OpenReadAsync(Principal actor, FileNode node, Guid? versionId = null, CancellationToken ct = default)
     {
         if (node.IsFolder)
-            throw new FileStorageException(FileErrorCode.IsAFolder, "Ein Ordner hat keinen Inhalt.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Ein Ordner hat keinen Inhalt.");
         // Eingebundenes externes Laufwerk: Inhalt über die Einbindung, mit den Rechten der Bereichsmitglieder.
         if (_externalMounts is not null && _externalMounts.TryGetMount(node.SpaceId, out var extMount))
         {

@@ -21,7 +21,7 @@ public sealed partial class FileStorageService
     {
         var n = name is null ? space.Name : FilePaths.ValidateName(name);
         if (n.Contains('@'))
-            throw new FileStorageException(FileErrorCode.PathInvalid, "Teamordner-Namen dürfen kein @ enthalten.");
+            throw new FileStorageException(FileErrorCode.BadRequest, "Teamordner-Namen dürfen kein @ enthalten.");
         var quota = quotaBytes is { } q ? Math.Max(0, q) : space.QuotaBytes;
         if (!await _store.UpdateSpaceAsync(space.Id, n, FileMetadataSqlStore.FileNameKey(n), quota, ct).ConfigureAwait(false))
             throw new FileStorageException(FileErrorCode.AlreadyExists, "Ein Teamordner mit diesem Namen existiert bereits.");
@@ -39,7 +39,7 @@ public sealed partial class FileStorageService
         var live = await _store.ListLiveNodesAsync(space.Id, int.MaxValue, ct).ConfigureAwait(false);
         var trash = await _store.ListTrashEntriesAsync(space.Id, ct).ConfigureAwait(false);
         if (!force && (live.Count > 0 || trash.Count > 0))
-            throw new FileStorageException(FileErrorCode.NonEmptyFolder, "Der Teamordner ist nicht leer.");
+            throw new FileStorageException(FileErrorCode.Conflict, "Der Teamordner ist nicht leer.");
 
         var nodes = new List<FileNode>(live);
         foreach (var entry in trash)
@@ -49,7 +49,7 @@ public sealed partial class FileStorageService
             throw new FileStorageException(FileErrorCode.LegalHold, "Für diesen Teamordner gilt eine Aufbewahrungspflicht (Legal Hold).");
         if (guard.LockMode != BlobLockMode.None && guard.RetentionDays > 0 &&
             nodes.Any(n => !n.IsFolder && n.CreatedAtUtc.AddDays(guard.RetentionDays) > DateTimeOffset.UtcNow))
-            throw new FileStorageException(FileErrorCode.RetentionLocked,
+            throw new FileStorageException(FileErrorCode.LegalHold,
                 "Die Aufbewahrungsfrist (Retention) von Dateien dieses Teamordners läuft noch; Löschen ist gesperrt.");
 
         var blobs = new HashSet<string>(StringComparer.Ordinal);

@@ -68,7 +68,7 @@ public sealed partial class FileStorageService
         {
             name = FilePaths.NumberedName(trashed.Name, i);
             if (i > MaxLocksPerPrincipal)
-                throw new FileStorageException(FileErrorCode.NameConflict, "Kein freier Name zum Wiederherstellen gefunden.");
+                throw new FileStorageException(FileErrorCode.AlreadyExists, "Kein freier Name zum Wiederherstellen gefunden.");
         }
 
         foreach (var node in await _store.ListByTrashIdAsync(trashId, ct).ConfigureAwait(false))

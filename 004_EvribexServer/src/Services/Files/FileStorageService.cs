@@ -149,7 +149,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
 
         // Ein paralleler Anforderer war schneller — den entstandenen Platz liefern.
         return await _store.GetPersonalSpaceAsync(owner.Id, ct).ConfigureAwait(false)
-            ?? throw new FileStorageException(FileErrorCode.Invalid, "Der persönliche Dateibereich konnte nicht angelegt werden.");
+            ?? throw new FileStorageException(FileErrorCode.BadRequest, "Der persönliche Dateibereich konnte nicht angelegt werden.");
     }
 
     /// <summary>Gesamtrechte für einen Pfad: Team-Bereiche über ihre Mitglieder, persönliche
@@ -396,7 +396,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         }
         var r = await ResolveAsync(spaceId, path, ct).ConfigureAwait(false);
         if (r.Node is null) throw new FileStorageException(FileErrorCode.NotFound, "Der Ordner wurde nicht gefunden.");
-        if (!r.Node.IsFolder) throw new FileStorageException(FileErrorCode.Invalid, "Das Element ist kein Ordner.");
+        if (!r.Node.IsFolder) throw new FileStorageException(FileErrorCode.BadRequest, "Das Element ist kein Ordner.");
         var rights = await RightsForChainAsync(actor, r.Space, r.Chain, ct).ConfigureAwait(false);
         Require(rights, FileRights.Read, "Kein Lesezugriff auf diesen Ordner.");
         // Trashed children are left out.

@@ -1,0 +1,24 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Evribex.Core.Abstractions;
+using Xunit;
+
+namespace Evribex.Tests.Core;
+
+public class EnumNameTests
+{
+    // File API error codes (FileStorageEndpoints.ErrorName) are written by ToString() or the HTTP
+    // JSON options' JsonStringEnumConverter; each value must come out under its own name.
+    [Theory]
+    [InlineData(typeof(FileErrorCode))]
+    public void Each_value_is_written_under_its_own_name(Type type)
+    {
+        var json = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
+        foreach (var name in Enum.GetNames(type))
+        {
+            var value = Enum.Parse(type, name);
+            Assert.Equal(name, value.ToString());
+            Assert.Equal($"\"{name}\"", JsonSerializer.Serialize(value, type, json));
+        }
+    }
+}
