@@ -391,7 +391,7 @@ public sealed class SieveEngine
             {
                 var sys = token.ToLowerInvariant() switch
                 {
-                    "\\seen" => MessageFlags.Read,
+                    "\\seen" => MessageFlags.Seen,
                     "\\answered" => MessageFlags.Answered,
                     "\\flagged" => MessageFlags.Flagged,
                     "\\deleted" => MessageFlags.Deleted,

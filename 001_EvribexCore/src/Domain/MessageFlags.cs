@@ -20,15 +20,4 @@ public enum MessageFlags
     Junk = 128,
     /// <summary>Archived (hidden from the normal folder view).</summary>
     Archived = 256,
-
-    // Other names the callers use for the same bits.
-    Read = Seen,
-    ImapDeleted = Deleted,
-    Spam = Junk,
-
-    /// <summary>
-    /// MAPI PidTagMessageFlags MSGFLAG_SUBMIT (0x4), set on the MAPI property bag of a message in
-    /// the outbox; never stored in a message's own flags.
-    /// </summary>
-    Submit = 0x4,
 }

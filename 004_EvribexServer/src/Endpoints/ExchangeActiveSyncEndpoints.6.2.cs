@@ -176,9 +176,9 @@ public static partial class ExchangeActiveSyncEndpoints
 
                         var readFlags = msg.Flags;
 
-                        if (readVal == "1") readFlags |= MessageFlags.Read;
+                        if (readVal == "1") readFlags |= MessageFlags.Seen;
 
-                        else if (readVal == "0") readFlags &= ~MessageFlags.Read;
+                        else if (readVal == "0") readFlags &= ~MessageFlags.Seen;
 
                         await store.UpdateMessageFlagsAsync(msg.Id, readFlags, msg.Keywords, ct);
 
@@ -193,7 +193,7 @@ public static partial class ExchangeActiveSyncEndpoints
                         // The receipt check uses the flags from before the update. A receipt goes
                         // out only when the message moves from unread to read, never when it is
                         // already read.
-                        if (readVal == "1" && !msg.Flags.HasFlag(MessageFlags.Read))
+                        if (readVal == "1" && !msg.Flags.HasFlag(MessageFlags.Seen))
 
                         {
 
@@ -209,9 +209,9 @@ public static partial class ExchangeActiveSyncEndpoints
 
                     var readAppliedVal = chApp?.Elements().FirstOrDefault(e => e.Name.LocalName == "Read")?.Value.Trim();
 
-                    if (readAppliedVal == "1") newFlags |= MessageFlags.Read;
+                    if (readAppliedVal == "1") newFlags |= MessageFlags.Seen;
 
-                    else if (readAppliedVal == "0") newFlags &= ~MessageFlags.Read;
+                    else if (readAppliedVal == "0") newFlags &= ~MessageFlags.Seen;
 
                     var flagElm = chApp?.Elements().FirstOrDefault(e => e.Name.LocalName == "Flag");
 
@@ -267,7 +267,7 @@ public static partial class ExchangeActiveSyncEndpoints
 
                     clientModifiedIds.Add(msg.Id);
 
-                    if (readAppliedVal == "1" && !msg.Flags.HasFlag(MessageFlags.Read))
+                    if (readAppliedVal == "1" && !msg.Flags.HasFlag(MessageFlags.Seen))
 
                     {
 

@@ -57,7 +57,7 @@ public sealed class MessageReceiptService
         var mailbox = mailboxes.FirstOrDefault(b => b.Id == meta.MailboxId);
         // The Spam flag counts even outside Junk. A mailbox absent from the list does not block
         // here.
-        if (mailbox?.SpecialUse == SpecialUseFolder.Junk || (meta.Flags & MessageFlags.Spam) != 0)
+        if (mailbox?.SpecialUse == SpecialUseFolder.Junk || (meta.Flags & MessageFlags.Junk) != 0)
             return new ReadReceiptResult("junk", null, null);
         // Mail in Sent or Drafts is your own: there is nothing to acknowledge.
         if (mailbox?.SpecialUse is SpecialUseFolder.Sent or SpecialUseFolder.Drafts)

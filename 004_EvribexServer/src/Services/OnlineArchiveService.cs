@@ -559,7 +559,7 @@ public sealed class OnlineArchiveService : BackgroundService, IAuxiliaryStoreAcc
             // Messages that are already soft-deleted or flagged IMAP \Deleted are not counted
             // again.
             var candidates = msgs.Where(m => m.DeletedAtUtc is null &&
-                !m.Flags.HasFlag(MessageFlags.ImapDeleted) &&
+                !m.Flags.HasFlag(MessageFlags.Deleted) &&
                 m.InternalDateUtc < nowUtc.AddDays(-minAge))
                 .OrderBy(m => m.InternalDateUtc).ToList();
             if (candidates.Count == 0) continue;

@@ -1,16 +1,19 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Evribex.Core.Abstractions;
+using Evribex.Core.Domain;
 using Xunit;
 
 namespace Evribex.Tests.Core;
 
 public class EnumNameTests
 {
-    // File API error codes (FileStorageEndpoints.ErrorName) are written by ToString() or the HTTP
-    // JSON options' JsonStringEnumConverter; each value must come out under its own name.
+    // File API error codes (FileStorageEndpoints.ErrorName) and the admin trace's message flags are
+    // written by ToString(), API bodies by the HTTP JSON options'
+    // JsonStringEnumConverter; each value must come out under its own name.
     [Theory]
     [InlineData(typeof(FileErrorCode))]
+    [InlineData(typeof(MessageFlags))]
     public void Each_value_is_written_under_its_own_name(Type type)
     {
         var json = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };

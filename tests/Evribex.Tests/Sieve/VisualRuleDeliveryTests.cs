@@ -97,7 +97,7 @@ public class VisualRuleDeliveryTests
         Assert.Equal(["Shops"], result.TargetFolders);
         Assert.True(result.KeepInInbox);
         Assert.False(result.Discard);
-        Assert.True(result.Flags.HasFlag(Evribex.Core.Domain.MessageFlags.Read));
+        Assert.True(result.Flags.HasFlag(Evribex.Core.Domain.MessageFlags.Seen));
         Assert.Contains("stop", result.ExecutionTrace);
     }
 

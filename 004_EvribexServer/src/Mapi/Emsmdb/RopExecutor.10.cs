@@ -73,7 +73,7 @@ public sealed partial class RopExecutor
         var mailbox = logon.Mailbox;
         // The Submit flag is set before saving so the stored copy carries it. AbortSubmitAsync
         // clears it again.
-        msg.Props.Set(PropTags.MessageFlags, msg.Props.GetValue<int>(PropTags.MessageFlags) | (int)MessageFlags.Submit);
+        msg.Props.Set(PropTags.MessageFlags, msg.Props.GetValue<int>(PropTags.MessageFlags) | MsgFlagSubmitted);
         var globCnt = await _mapi.AllocateGlobCntAsync(mailbox.Owner.Id, 1, ct).ConfigureAwait(false);
         await SaveMessageAsync(msg, globCnt, ct).ConfigureAwait(false);
         var entry = new MapiOutboundQueue.Entry(mailbox.Owner.Id, msg.Key, new DateTimeOffset(due, TimeSpan.Zero), prepared);
@@ -124,7 +124,7 @@ public sealed partial class RopExecutor
         var props = await _mapi.GetPropertiesAsync(mailbox.Owner.Id, key, ct).ConfigureAwait(false);
         var bag = new PropertyBag();
         bag.Overlay(props, null);
-        var flags = bag.GetValue<int>(PropTags.MessageFlags) & ~(int)MessageFlags.Submit;
+        var flags = bag.GetValue<int>(PropTags.MessageFlags) & ~MsgFlagSubmitted;
         await _mapi.SetPropertiesAsync(mailbox.Owner.Id, key,
             [PropertyBag.Encode(new PropValue(PropTags.MessageFlags, flags))], ct).ConfigureAwait(false);
         // The hold property is dropped so a later restore cannot queue the message again.

@@ -203,7 +203,7 @@ public sealed partial class ArchiveIngestSink : IArchiveIngestSink
             }
             switch (f.ToLowerInvariant())
             {
-                case "\\seen" or "seen" or "read": map |= MessageFlags.Read; break;
+                case "\\seen" or "seen" or "read": map |= MessageFlags.Seen; break;
                 case "\\answered" or "answered": map |= MessageFlags.Answered; break;
                 case "\\flagged" or "flagged": map |= MessageFlags.Flagged; break;
                 case "\\draft" or "draft": map |= MessageFlags.Draft; break;
