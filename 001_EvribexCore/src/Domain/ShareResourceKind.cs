@@ -13,25 +13,4 @@ public enum ShareResourceKind
 
     /// <summary>File Station folders and files.</summary>
     Files = 3,
-
-    // Other names the callers use for the same kinds.
-    Mail = Mailbox,
-    MailFolder = Mailbox,
-    Mailfolder = Mailbox,
-    SharedMailbox = Mailbox,
-    DataStore = Mailbox,
-
-    CalendarCollection = Calendar,
-    Collection = Calendar,
-    TaskCollection = Calendar,
-    Groupware = Calendar,
-
-    Addressbook = AddressBook,
-    ContactBook = AddressBook,
-    Contacts = AddressBook,
-
-    File = Files,
-    FileNode = Files,
-    Folder = Files,
-    Resource = Files,
 }

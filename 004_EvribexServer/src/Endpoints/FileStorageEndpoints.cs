@@ -81,7 +81,7 @@ public static partial class FileStorageEndpoints
                 // The shared-folder markers are filled only when the actor owns this personal
                 // space. For everyone else sharedPersonal stays false.
                 if (sp is { Kind: FileSpaceKind.Personal, OwnerPrincipalId: { } owner } && owner == actor.Id)
-                    foreach (var gr in http.RequestServices.GetRequiredService<SharingService>().ListGrantsByOwner(owner, ShareResourceKind.FileNode))
+                    foreach (var gr in http.RequestServices.GetRequiredService<SharingService>().ListGrantsByOwner(owner, ShareResourceKind.Files))
                         shared.Add(gr.ResourceId);
                 // Sperren (WebDAV-Locks) je Eintrag — gemeinsame Ordner zeigen Sperren Dritter.
                 var locks = await files.Store.ListLocksAsync(space, DateTimeOffset.UtcNow, http.RequestAborted);
@@ -267,7 +267,7 @@ public static partial class FileStorageEndpoints
             {
                 var (ownerId, resourceId) = await ShareTargetAsync(http, actor, files, space, path);
                 var sharing = http.RequestServices.GetRequiredService<SharingService>();
-                var grants = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.FileNode)
+                var grants = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Files)
                     .Where(gr => string.Equals(gr.ResourceId, resourceId, StringComparison.OrdinalIgnoreCase)).ToList();
                 return Results.Ok(new { grants = await GrantDtosAsync(http, grants) });
             }));
@@ -332,12 +332,12 @@ public static partial class FileStorageEndpoints
                 foreach (var (kind, gid) in targets.Distinct())
                 {
                     var r = await sharing.UpsertGrantAsync(new ShareGrantRequest(
-                        OwnerPrincipalId: ownerId, Kind: ShareResourceKind.FileNode, ResourceId: resourceId,
+                        OwnerPrincipalId: ownerId, Kind: ShareResourceKind.Files, ResourceId: resourceId,
                         GranteeKind: kind, GranteeId: gid, Permissions: perm, IncludeSubtree: true), actor, http.RequestAborted);
                     if (!r.Succeeded)
                         return Results.BadRequest(new { error = r.ErrorCode, message = r.ErrorMessage });
                 }
-                var list = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.FileNode)
+                var list = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Files)
                     .Where(gr => string.Equals(gr.ResourceId, resourceId, StringComparison.OrdinalIgnoreCase)).ToList();
                 return Results.Ok(new { grants = await GrantDtosAsync(http, list) });
             }));
@@ -347,10 +347,10 @@ public static partial class FileStorageEndpoints
             {
                 var sharing = http.RequestServices.GetRequiredService<SharingService>();
                 var grant = sharing.GetGrant(grantId);
-                if (grant is null || grant.Kind != ShareResourceKind.FileNode)
+                if (grant is null || grant.Kind != ShareResourceKind.Files)
                     throw new FileStorageException(FileErrorCode.NotFound, "Freigabe nicht gefunden.");
                 // Freigaben verwaltet der Eigentümer (weitere zusätzlich, die "Verwalten" halten)
-                if (!await sharing.CanManageGrantsAsync(actor, grant.OwnerPrincipalId, ShareResourceKind.FileNode, grant.ResourceId, http.RequestAborted))
+                if (!await sharing.CanManageGrantsAsync(actor, grant.OwnerPrincipalId, ShareResourceKind.Files, grant.ResourceId, http.RequestAborted))
                     throw new FileStorageException(FileErrorCode.Forbidden, "Keine Berechtigung, diese Freigabe zu entfernen.");
                 await sharing.RemoveGrantAsync(grantId, actor, http.RequestAborted);
                 return Results.NoContent();

@@ -224,7 +224,7 @@ public static class RetentionPolicyEndpoints
                     domainId = p.DomainId,
                     name = p.Name,
                     displayName = p.DisplayName,
-                    hasGrants = sharing?.ListGrantsByOwner(p.Id, ShareResourceKind.SharedMailbox).Count > 0
+                    hasGrants = sharing?.ListGrantsByOwner(p.Id, ShareResourceKind.Mailbox).Count > 0
                 })
                 .ToArray();
 

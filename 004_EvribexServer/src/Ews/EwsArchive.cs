@@ -83,7 +83,7 @@ public static class EwsArchive
         // caller's store-wide ("*") data-store rights on the archive.
         SharePermissions rights = sharing is null ? SharePermissions.FullControl
             : await sharing.GetEffectivePermissionsAsync(ctx.User, archive.Id,
-                ShareResourceKind.DataStore, "*", ctx.Ct);
+                ShareResourceKind.Mailbox, "*", ctx.Ct);
         // Read is required to see the root. The full rights value is carried on the folder.
         if (!rights.HasFlag(SharePermissions.Read))
             throw EwsError.AccessDenied();

@@ -49,7 +49,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         // Grants store the folder id in "N" form (32 hex digits, no hyphens), so matching must use
         // the same format.
         var resourceId = folder.Id.ToString("N");
-        var existing = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Folder)
+        var existing = sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Files)
             .Where(g => g.ResourceId == resourceId)
             .ToList();
         // Grants the owner holds on this folder but that are absent from the request are kept in
@@ -60,7 +60,7 @@ public sealed partial class JmapFileNodeExtension : IJmapExtension, IJmapQuotaSo
         foreach (var (granteeId, permissions) in wanted)
         {
             var result = await sharing.UpsertGrantAsync(
-                new ShareGrantRequest(ownerId, ShareResourceKind.Folder, resourceId, ShareGranteeKind.User, granteeId, permissions, true),
+                new ShareGrantRequest(ownerId, ShareResourceKind.Files, resourceId, ShareGranteeKind.User, granteeId, permissions, true),
                 ctx.User, ctx.Ct).ConfigureAwait(false);
             // Upserts already applied stay saved when a later one fails.
             if (!result.Succeeded)

@@ -37,7 +37,7 @@ public sealed class JmapStateTracker
         // The own account always comes first, followed by mail owners, groupware owners and then
         // extra accounts, each added once in first-seen order.
         List<string> ids = [user.Id.ToString("D")];
-        foreach (ShareResourceKind kind in new[] { ShareResourceKind.Mail, ShareResourceKind.Groupware })
+        foreach (ShareResourceKind kind in new[] { ShareResourceKind.Mailbox, ShareResourceKind.Calendar })
         {
             IReadOnlyList<SharedResource> sharedWithMe =
                 await sharing.ListSharedWithAsync(user, kind, ct).ConfigureAwait(false);

@@ -297,7 +297,7 @@ public sealed class MapiNotificationRelay : BackgroundService
                     || gw.Kind switch
                     {
                         DavCollectionKind.Calendar => await CanReadAsync(ShareResourceKind.Calendar, gw.Slug).ConfigureAwait(false),
-                        DavCollectionKind.Addressbook => await CanReadAsync(ShareResourceKind.Addressbook, gw.Slug).ConfigureAwait(false),
+                        DavCollectionKind.Addressbook => await CanReadAsync(ShareResourceKind.AddressBook, gw.Slug).ConfigureAwait(false),
                         _ => false,
                     });
             if (ok) visible.Add(p);

@@ -279,8 +279,8 @@ public sealed class PublicFolderService : BackgroundService,
 
         PublicFolderRecord? folder = kind switch
         {
-            ShareResourceKind.Mailfolder when Guid.TryParse(resourceId, out Guid mid) => FolderOfMailbox(mid),
-            ShareResourceKind.CalendarCollection or ShareResourceKind.ContactBook or ShareResourceKind.TaskCollection
+            ShareResourceKind.Mailbox when Guid.TryParse(resourceId, out Guid mid) => FolderOfMailbox(mid),
+            ShareResourceKind.Calendar or ShareResourceKind.AddressBook
                 => _state.Current.Folders.FirstOrDefault(f => f.TenantId == storeRec.TenantId && f.DavSlug == resourceId),
             _ => null,
         };
@@ -299,7 +299,7 @@ public sealed class PublicFolderService : BackgroundService,
         }
 
         // Mail folders that can be read also get Lookup.
-        return kind == ShareResourceKind.Mailfolder && (rights & SharePermissions.Read) != 0
+        return kind == ShareResourceKind.Mailbox && (rights & SharePermissions.Read) != 0
             ? rights | SharePermissions.Lookup
             : rights;
     }

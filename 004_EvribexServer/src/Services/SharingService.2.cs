@@ -38,8 +38,19 @@ public sealed partial class SharingService : BackgroundService, IShareAccessReso
     private static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
-        Converters = { new JsonStringEnumConverter() }
+        Converters = { new KindConverter(), new JsonStringEnumConverter() }
     };
+
+    /// <summary>Catalogues written while ShareResourceKind had alias members hold a calendar as "Groupware".</summary>
+    private sealed class KindConverter : JsonConverter<ShareResourceKind>
+    {
+        public override ShareResourceKind Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+            => reader.TokenType == JsonTokenType.Number ? (ShareResourceKind)reader.GetInt32()
+                : reader.GetString() is "Groupware" ? ShareResourceKind.Calendar : Enum.Parse<ShareResourceKind>(reader.GetString()!, true);
+
+        public override void Write(Utf8JsonWriter writer, ShareResourceKind value, JsonSerializerOptions options)
+            => writer.WriteStringValue(value.ToString());
+    }
 
     private readonly IMailStore _store;
     private readonly IMailEventBus _eventBus;

@@ -8,12 +8,13 @@ namespace Evribex.Tests.Core;
 
 public class EnumNameTests
 {
-    // File API error codes (FileStorageEndpoints.ErrorName) and the admin trace's message flags are
-    // written by ToString(), API bodies by the HTTP JSON options'
-    // JsonStringEnumConverter; each value must come out under its own name.
+    // File API error codes (FileStorageEndpoints.ErrorName), the admin trace's message flags and the
+    // sharing event's resource kind are written by ToString(), API bodies and the sharing catalogue
+    // by JsonStringEnumConverter; each value must come out under its own name.
     [Theory]
     [InlineData(typeof(FileErrorCode))]
     [InlineData(typeof(MessageFlags))]
+    [InlineData(typeof(ShareResourceKind))]
     public void Each_value_is_written_under_its_own_name(Type type)
     {
         var json = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };

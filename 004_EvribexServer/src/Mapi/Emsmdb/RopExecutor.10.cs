@@ -272,9 +272,9 @@ public sealed partial class RopExecutor
         if (t.Folder == null || sharing == null) return rows;
         var folder = await PermissionFolderAsync(mailbox, t.Folder, ct).ConfigureAwait(false);
         // A folder without a share resource maps to Mail grants with the resource ID "*".
-        var (kind, resourceId) = MapiAccess.ResourceOf(folder) ?? (ShareResourceKind.Mail, "*");
+        var (kind, resourceId) = MapiAccess.ResourceOf(folder) ?? (ShareResourceKind.Mailbox, "*");
         var freeBusy = (t.Flags & 2) != 0;
-        var calendar = kind == ShareResourceKind.Collection;
+        var calendar = kind == ShareResourceKind.Calendar;
         // Unless flag bit 2 is set, rights bits 0x1800 are masked out of every row.
         uint Visible(uint memberRights) => freeBusy ? memberRights : memberRights & ~0x1800u;
         var grants = sharing.ListGrantsByOwner(mailbox.Owner.Id, kind).Where(g => g.ResourceId == resourceId).ToList();

@@ -554,7 +554,7 @@ public sealed partial class RopExecutor
     internal static SharePermissions NormalizeFolderRights(SharePermissions p)
     {
         return MapiRights.FromMemberRights(
-            MapiRights.ToMemberRights(SharePermissionEvaluator.Normalize(ShareResourceKind.Folder, p), false),
+            MapiRights.ToMemberRights(SharePermissionEvaluator.Normalize(ShareResourceKind.Files, p), false),
             false);
     }
 

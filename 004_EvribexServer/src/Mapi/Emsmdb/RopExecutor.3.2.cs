@@ -84,7 +84,7 @@ public sealed partial class RopExecutor
 				// the same error as missing Read permission.
 				if (principal.DeletedAtUtc is not null || _services.ShareAccess is null) throw new RopException(0x80040111, null);
 				SharePermissions perms = await _services.ShareAccess.GetEffectivePermissionsAsync(
-					signedIn, principal.Id, ShareResourceKind.MailFolder, "*", ct).ConfigureAwait(false);
+					signedIn, principal.Id, ShareResourceKind.Mailbox, "*", ct).ConfigureAwait(false);
 				if (!perms.HasFlag(SharePermissions.Read)) throw new RopException(0x80040111, null);
 				// A shared mailbox is opened as its own store; the signed-in user is kept as the store owner user.
 				storeOwnerUser = signedIn;

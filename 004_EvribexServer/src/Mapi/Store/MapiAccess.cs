@@ -83,7 +83,7 @@ public sealed class MapiAccess
                 return (ShareResourceKind.Calendar, c.Slug);
 
             case MapiFolderSource.DavCollection when f.Dav is { Kind: DavCollectionKind.AddressBook } c:
-                return (ShareResourceKind.Contacts, c.Slug);
+                return (ShareResourceKind.AddressBook, c.Slug);
         }
 
         // Root and IPM subtree map to the mailbox-wide "*" grant. Every other folder not matched

@@ -17,7 +17,7 @@ internal sealed class ShareHandler : IConfigKindHandler {
   private static readonly Dictionary<ShareResourceKind, string> KindNames = new() {
     [ShareResourceKind.Mailbox] = "mailbox",
     [ShareResourceKind.Calendar] = "calendar",
-    [ShareResourceKind.Addressbook] = "addressbook",
+    [ShareResourceKind.AddressBook] = "addressbook",
     [ShareResourceKind.Files] = "files"
   };
 

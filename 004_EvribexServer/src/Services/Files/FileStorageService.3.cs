@@ -25,7 +25,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
                 continue;
             spaces.Add(new FileSpaceAccess(team, rights, "/", team.Name, null, false));
         }
-        var shares = await _sharing.ListSharedWithAsync(actor, ShareResourceKind.Resource, ct).ConfigureAwait(false);
+        var shares = await _sharing.ListSharedWithAsync(actor, ShareResourceKind.Files, ct).ConfigureAwait(false);
         foreach (var share in shares)
         {
             var space = await _store.GetPersonalSpaceAsync(share.OwnerPrincipalId, ct).ConfigureAwait(false);

@@ -182,7 +182,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         if (space.OwnerPrincipalId == actor.Id) return FileRights.Read | FileRights.Write | FileRights.Delete | FileRights.Manage;
         // A foreign tenant, or a personal space without an owner id, gets no rights at all.
         if (space.TenantId != actor.TenantId || space.OwnerPrincipalId is not { } ownerId) return FileRights.None;
-        var grants = _sharing.ListGrantsByOwner(ownerId, ShareResourceKind.File);
+        var grants = _sharing.ListGrantsByOwner(ownerId, ShareResourceKind.Files);
         if (grants.Count == 0) return FileRights.None;
         var actorRef = ShareActor.From(actor);
         SharePermissions perms = 0;
