@@ -18,16 +18,6 @@ public enum SecurityPermissionFlags
     /// <summary>May submit mail from local domains without authentication.</summary>
     Submission = 4,
 
-    /// <summary>What an ordinary internet host gets.</summary>
-    DefaultInternet = Connect,
-
     /// <summary>Every permission.</summary>
     AllowAll = Connect | Relay | Submission,
-
-    // Other names the callers use for the same permissions.
-    Connection = Connect,
-    Allow = Connect,
-    Default = DefaultInternet,
-    TLS = Relay,
-    APS = Submission,
 }

@@ -63,7 +63,7 @@ public sealed record SecurityRule
     /// </summary>
     public SecurityAction Action
     {
-        // A rule given only Name and CidrNetwork admits the connection with DefaultInternet
+        // A rule given only Name and CidrNetwork admits the connection with Connect
         // permissions.
         get;
         init;
@@ -76,7 +76,7 @@ public sealed record SecurityRule
     {
         get;
         init;
-    } = SecurityPermissionFlags.DefaultInternet;
+    } = SecurityPermissionFlags.Connect;
 
     /// <summary>
     /// Gets a value indicating whether this rule is a dynamic auto-ban generated

@@ -83,7 +83,7 @@ public sealed class UnblockRequestService
         var verdict = _hotCache.EvaluateIp(ip);
         // An address with no matching rule is treated as not blocked.
         return verdict is not null && (verdict.Action == SecurityAction.Reject ||
-            !verdict.Permissions.HasFlag(SecurityPermissionFlags.Allow));
+            !verdict.Permissions.HasFlag(SecurityPermissionFlags.Connect));
     }
 
     /// <summary>Anti-abuse throttle per key (remote address and target e-mail).</summary>

@@ -486,7 +486,7 @@ public sealed class Pop3ServerService : BackgroundService
 
         var secRule = _hotCache.EvaluateIp(remoteIp);
         if (secRule is not null && (secRule.Action == SecurityAction.Deny ||
-            !secRule.Permissions.HasFlag(SecurityPermissionFlags.Connection)))
+            !secRule.Permissions.HasFlag(SecurityPermissionFlags.Connect)))
         {
             if (!implicitTls)
             {

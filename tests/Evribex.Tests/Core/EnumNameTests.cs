@@ -8,13 +8,15 @@ namespace Evribex.Tests.Core;
 
 public class EnumNameTests
 {
-    // File API error codes (FileStorageEndpoints.ErrorName), the admin trace's message flags and the
-    // sharing event's resource kind are written by ToString(), API bodies and the sharing catalogue
-    // by JsonStringEnumConverter; each value must come out under its own name.
+    // File API error codes (FileStorageEndpoints.ErrorName), the admin trace's message flags, the
+    // sharing event's resource kind and config-as-code firewall permissions are written by ToString(),
+    // API bodies and the sharing catalogue by JsonStringEnumConverter; each value must come out under
+    // its own name.
     [Theory]
     [InlineData(typeof(FileErrorCode))]
     [InlineData(typeof(MessageFlags))]
     [InlineData(typeof(ShareResourceKind))]
+    [InlineData(typeof(SecurityPermissionFlags))]
     public void Each_value_is_written_under_its_own_name(Type type)
     {
         var json = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };

@@ -12,7 +12,11 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
     private static readonly SecurityPermissionFlags[] Single = Enum.GetValues<SecurityPermissionFlags>()
         .Where(f => f != 0 && ((int)f & ((int)f - 1)) == 0).ToArray();
     /// Flags that grant relaying.
-    private static readonly SecurityPermissionFlags Relay = SecurityPermissionFlags.TLS | SecurityPermissionFlags.APS;
+    private static readonly SecurityPermissionFlags Relay = SecurityPermissionFlags.Relay | SecurityPermissionFlags.Submission;
+    /// Names that exports written while the enum had alias members hold for Connect, Relay and Submission.
+    private static readonly Dictionary<string, SecurityPermissionFlags> Legacy = new() {
+        ["Default"] = SecurityPermissionFlags.Connect, ["TLS"] = SecurityPermissionFlags.Relay, ["APS"] = SecurityPermissionFlags.Submission,
+    };
 
     public string Kind => "FirewallRule";
     public string Area => "security";
@@ -69,7 +73,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
         }
         if (!Spec.IsEnum<SecurityAction>(Spec.Str(m, "action")))
             issues.Add(ConfigIssue.Error("action must be Allow, Deny or Tarpit.", Kind, change.Name, "action"));
-        foreach (var unknown in Spec.Strings(m, "permissions").Where(p => !Single.Any(f => f.ToString() == p)))
+        foreach (var unknown in Spec.Strings(m, "permissions").Where(p => !Single.Any(f => f.ToString() == p) && !Legacy.ContainsKey(p)))
             issues.Add(ConfigIssue.Error($"Unknown permission '{unknown}' (known: {string.Join(", ", Single)}).", Kind, change.Name, "permissions"));
         var flags = Flags(m);
         if ((flags & Relay) != 0) {
@@ -87,7 +91,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
     /// </summary>
     private static SecurityPermissionFlags Flags(JsonObject m)
         => Spec.Strings(m, "permissions").Aggregate(SecurityPermissionFlags.None,
-            (acc, p) => Enum.TryParse<SecurityPermissionFlags>(p, out var f) ? acc | f : acc);
+            (acc, p) => Legacy.TryGetValue(p, out var f) || Enum.TryParse(p, out f) ? acc | f : acc);
     public async Task ApplyAsync(ConfigContext ctx, ConfigChange change, JsonObject m) {
         // Matching on the derived key keeps the Id and CreatedAtUtc, so key order stays stable.
         var existing = (await RulesAsync(ctx)).FirstOrDefault(x => x.Key.Equals(change.Name, StringComparison.OrdinalIgnoreCase)).Rule;
@@ -96,7 +100,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
             Name = change.Name, CidrNetwork = Spec.Str(m, "cidr")!.Trim(),
             Action = Spec.Enum(Spec.Str(m, "action"), SecurityAction.Allow),
             Priority = Spec.Int(m, "priority") ?? 100,
-            Permissions = m["permissions"] is JsonArray ? Flags(m) : (existing?.Permissions ?? SecurityPermissionFlags.Default),
+            Permissions = m["permissions"] is JsonArray ? Flags(m) : (existing?.Permissions ?? SecurityPermissionFlags.Connect),
             Comment = Spec.Str(m, "comment") ?? string.Empty,
             ExpiresAtUtc = Spec.Str(m, "expiresAt") is { Length: > 0 } e && DateTimeOffset.TryParse(e, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal, out var exp)
