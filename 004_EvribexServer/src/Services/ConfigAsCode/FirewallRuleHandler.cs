@@ -14,7 +14,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
     /// Flags that grant relaying.
     private static readonly SecurityPermissionFlags Relay = SecurityPermissionFlags.Relay | SecurityPermissionFlags.Submission;
     /// Names that exports written while the enum had alias members hold for Connect, Relay and Submission.
-    private static readonly Dictionary<string, SecurityPermissionFlags> Legacy = new() {
+    private static readonly Dictionary<string, SecurityPermissionFlags> Legacy = new(StringComparer.OrdinalIgnoreCase) {
         ["Default"] = SecurityPermissionFlags.Connect, ["TLS"] = SecurityPermissionFlags.Relay, ["APS"] = SecurityPermissionFlags.Submission,
     };
 
@@ -60,7 +60,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
                 ["expiresAt"] = x.Rule.ExpiresAtUtc?.ToString("O") },
         }).ToList();
 
-    public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions");
+    public void Normalize(string name, JsonObject spec) => Spec.NormalizeList(spec, "permissions", lower: false);
 
     public Task ValidateAsync(ConfigContext ctx, ConfigChange change, JsonObject m, List<ConfigIssue> issues) {
         if (change.Action == ConfigAction.Delete) return Task.CompletedTask;
@@ -73,7 +73,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
         }
         if (!Spec.IsEnum<SecurityAction>(Spec.Str(m, "action")))
             issues.Add(ConfigIssue.Error("action must be Allow, Deny or Tarpit.", Kind, change.Name, "action"));
-        foreach (var unknown in Spec.Strings(m, "permissions").Where(p => !Single.Any(f => f.ToString() == p) && !Legacy.ContainsKey(p)))
+        foreach (var unknown in Spec.Strings(m, "permissions").Where(p => !Single.Any(f => f.ToString().Equals(p, StringComparison.OrdinalIgnoreCase)) && !Legacy.ContainsKey(p)))
             issues.Add(ConfigIssue.Error($"Unknown permission '{unknown}' (known: {string.Join(", ", Single)}).", Kind, change.Name, "permissions"));
         var flags = Flags(m);
         if ((flags & Relay) != 0) {
@@ -91,7 +91,7 @@ internal sealed class FirewallRuleHandler : IConfigKindHandler {
     /// </summary>
     private static SecurityPermissionFlags Flags(JsonObject m)
         => Spec.Strings(m, "permissions").Aggregate(SecurityPermissionFlags.None,
-            (acc, p) => Legacy.TryGetValue(p, out var f) || Enum.TryParse(p, out f) ? acc | f : acc);
+            (acc, p) => Legacy.TryGetValue(p, out var f) || Enum.TryParse(p, true, out f) ? acc | f : acc);
     public async Task ApplyAsync(ConfigContext ctx, ConfigChange change, JsonObject m) {
         // Matching on the derived key keeps the Id and CreatedAtUtc, so key order stays stable.
         var existing = (await RulesAsync(ctx)).FirstOrDefault(x => x.Key.Equals(change.Name, StringComparison.OrdinalIgnoreCase)).Rule;
