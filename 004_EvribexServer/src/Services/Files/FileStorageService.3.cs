@@ -25,7 +25,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
                 continue;
             spaces.Add(new FileSpaceAccess(team, rights, "/", team.Name, null, false));
         }
-        var shares = await _sharing.ListSharedWithAsync(actor, ShareResourceKind.Resource, ct).ConfigureAwait(false);
+        var shares = await _sharing.ListSharedWithAsync(actor, ShareResourceKind.Files, ct).ConfigureAwait(false);
         foreach (var share in shares)
         {
             var space = await _store.GetPersonalSpaceAsync(share.OwnerPrincipalId, ct).ConfigureAwait(false);
@@ -66,7 +66,7 @@ public sealed partial class FileStorageService : BackgroundService, IFileStorage
         if (res.Node is null && !res.ParentExists)
             throw new FileStorageException(FileErrorCode.NotFound, "Der übergeordnete Ordner existiert nicht.");
         if (ownerXml is not null && ownerXml.Length > MaxLockOwnerLength)
-            throw new FileStorageException(FileErrorCode.FileTooLarge, "Die Sperrinformation ist zu groß.");
+            throw new FileStorageException(FileErrorCode.TooLarge, "Die Sperrinformation ist zu groß.");
         var key = res.Key;
         var existingLocks = await _store.ListLocksAsync(res.Space.Id, DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
         foreach (var existing in existingLocks)
