@@ -8,11 +8,13 @@ namespace Evribex.Tests.Core;
 
 public class EnumNameTests
 {
-    // File API error codes (FileStorageEndpoints.ErrorName), the admin trace's message flags, the
-    // sharing event's resource kind and config-as-code firewall permissions are written by ToString(),
-    // API bodies and the sharing catalogue by JsonStringEnumConverter; each value must come out under
-    // its own name.
+    // Roles (/api/auth/me, account lists), principal kinds (GET /api/admin/principals), file API error
+    // codes (FileStorageEndpoints.ErrorName), the admin trace's message flags, the sharing event's
+    // resource kind and config-as-code firewall permissions are written by ToString(), API bodies and
+    // the sharing catalogue by JsonStringEnumConverter; each value must come out under its own name.
     [Theory]
+    [InlineData(typeof(AdminRole))]
+    [InlineData(typeof(PrincipalType))]
     [InlineData(typeof(FileErrorCode))]
     [InlineData(typeof(MessageFlags))]
     [InlineData(typeof(ShareResourceKind))]
