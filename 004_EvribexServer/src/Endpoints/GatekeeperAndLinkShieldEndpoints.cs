@@ -179,6 +179,31 @@ public static class GatekeeperAndLinkShieldEndpoints
         return expectedHex.Length <= 32 ? expectedHex : expectedHex[..32];
     }
 
+    /// <summary>
+    /// Points each http(s) link of the sanitized <paramref name="safeHtml"/> at GET
+    /// /api/link-shield/analyze, signed by <see cref="SignLinkShieldUrl"/> for message
+    /// <paramref name="messageId"/>; other hrefs stay as they are.
+    /// </summary>
+    public static Task<string> RewriteLinksForShieldAsync(string safeHtml, Guid messageId, ServerSecretKeyring keyring, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var html = LinkHrefRegex.Replace(safeHtml, m =>
+        {
+            var raw = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+            var url = System.Net.WebUtility.HtmlDecode(raw).Trim();
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+                return m.Value;
+            var shield = $"/api/link-shield/analyze?u={Uri.EscapeDataString(url)}&m={messageId}&sig={SignLinkShieldUrl(keyring, url, messageId)}";
+            return "href=\"" + System.Net.WebUtility.HtmlEncode(shield) + "\"";
+        });
+        return Task.FromResult(html);
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex LinkHrefRegex = new(
+        @"(?<![\w-])href\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s""'>]+))",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+        TimeSpan.FromMilliseconds(500));
+
     private static string ResolveUiLang(HttpContext http, UserLanguageService svc)
     {
         if (http.Request.Headers.TryGetValue("X-UI-Language", out var h) &&

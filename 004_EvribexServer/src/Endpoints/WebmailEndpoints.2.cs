@@ -479,6 +479,25 @@ public static partial class WebmailEndpoints
                 Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(string.Join("\n<!-- part -->\n\n", mime.BodyParts.Select(p => (p as TextPart)?.Text ?? string.Empty))).SafeHtml,
                 meta.FromAddress);
             bool senderTrusted = trusted.IsTrusted(p.Id, meta.FromAddress);
+            // Time-of-click link shield: the links of a mail that no trust signal vouches for (known
+            // sender, trusted sender, gatekeeper pass) point at the link analysis, archived views aside.
+            var trust = Evribex.Security.EmailAuth.MessageTrustSignals.Read(mime, smtpOptions?.Value.ServerHostName);
+            var fromAddr = MailboxManagementService.BareAddress(meta.FromAddress) ?? string.Empty;
+            var fromDomainOnly = fromAddr.Contains('@') ? fromAddr[(fromAddr.LastIndexOf('@') + 1)..] : string.Empty;
+            // A domain in the hot cache counts only with an authenticated From, and a failed
+            // SPF/DKIM/DMARC result skips the correspondent lookup.
+            var knownSender = fromDomainOnly.Length > 0 && hotCache?.GetDomain(fromDomainOnly) != null && trust.FromAuthenticated;
+            if (!knownSender && !trust.AuthFailed && fromAddr.Length > 0
+                && await activeDefense.IsKnownCorrespondentAsync([p.Name], fromAddr, fromDomainOnly, ct))
+                knownSender = true;
+            var gatekeeperVerified = string.Equals(mime.Headers["X-Evribex-Gatekeeper-Verified"], "pass", StringComparison.OrdinalIgnoreCase);
+            var linkShieldBouncerApplied = false;
+            if (activeDefense.ResolveForAccount(p).TimeOfClickLinkShield && (meta.Flags & MessageFlags.Archived) == 0
+                && !knownSender && !(senderTrusted && !trust.AuthFailed) && !gatekeeperVerified)
+            {
+                effectiveBody = await GatekeeperAndLinkShieldEndpoints.RewriteLinksForShieldAsync(effectiveBody, meta.Id, secretKeyring, ct);
+                linkShieldBouncerApplied = true;
+            }
             // One-click trust arrives only after meta has been loaded for the authenticated principal and campaign scope.
             DateTime technicalEvidenceTime = mime.Date.UtcDateTime;
             string senderDomain = SenderTrustView.Domain(meta.FromAddress);
@@ -754,6 +773,7 @@ public static partial class WebmailEndpoints
                 BodyHtml = bodyHtml,
                 BodyText = bodyText,
                 EffectiveBodyHtml = effectiveBody,
+                LinkShieldBouncerApplied = linkShieldBouncerApplied,
                 SenderTrusted = senderTrusted,
                 PrimaryLinkHost = primaryLinkHost,
                 SenderDomain = senderDomain,

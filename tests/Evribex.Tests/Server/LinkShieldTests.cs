@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using Evribex.Server.Endpoints;
 using Evribex.Server.Services;
@@ -8,8 +9,9 @@ using Xunit;
 
 namespace Evribex.Tests.Server;
 
-/// <summary>GET /api/link-shield/analyze judges a link signed by the server's link signer (the verdict goes to the
-/// security audit log through WebAuthnAndStepUpService.LinkShieldHeuristicsAsync) and refuses an unsigned one.</summary>
+/// <summary>The message view points the links of a mail from an unknown sender at GET /api/link-shield/analyze, signed by
+/// the server's link signer; the analysis judges such a link (the verdict goes to the security audit log through
+/// WebAuthnAndStepUpService.LinkShieldHeuristicsAsync) and refuses an unsigned one.</summary>
 public sealed class LinkShieldTests : IClassFixture<CliServerFixture>
 {
     private readonly CliServerFixture _server;
@@ -17,22 +19,43 @@ public sealed class LinkShieldTests : IClassFixture<CliServerFixture>
     public LinkShieldTests(CliServerFixture server) => _server = server;
 
     [Fact]
-    public async Task Analyze_SignedLink_IsJudged_AndRecordedWithItsVerdict()
+    public async Task MessageView_FromAnUnknownSender_PointsItsLinksAtTheAnalysis_WhichJudgesThem_ATrustedSenderKeepsThem()
     {
-        // The server's own keyring, read from its data folder, signs the link as the server does.
-        var keyring = new ServerSecretKeyring(Options.Create(new StorageOptions { DataDirectory = _server.DataDirectory }));
-        const string url = "http://paypal-login.xyz/verify";
-        var message = Guid.NewGuid();
-        using var http = new HttpClient();
+        var web = new WebJobTests(_server);
+        const string password = "Shield-User-Passw0rd!9";
+        var user = (await web.CreateMailboxesAsync("shield", ("erin", password)))[0];
+        var session = await web.LoginAsync(user, password);
+        await new MailJobTests(_server).SendToMxAsync(user, "Two links",
+            "<p><a href=\"http://paypal-login.xyz/verify\">Pay</a> <a href='https://www.example.org/account'>Account</a></p>");
+        var inbox = await web.FolderAsync(session, "Inbox");
+        JsonElement list = default;
+        await MailJobTests.WaitForAsync(async () =>
+            (list = await web.SendAsync(HttpMethod.Get, $"/api/mail/folders/{inbox}/messages", session)).GetArrayLength() == 1);
+        var path = $"/api/mail/messages/{list[0].GetProperty("id").GetString()}";
 
-        using var answer = await http.GetAsync(Url(url, message, GatekeeperAndLinkShieldEndpoints.SignLinkShieldUrl(keyring, url, message)));
+        var view = await web.SendAsync(HttpMethod.Get, path, session);
+        Assert.True(view.GetProperty("linkShieldBouncerApplied").GetBoolean());
+        var links = Links(view);
+        Assert.Equal(2, links.Count);
+        Assert.All(links, l => Assert.StartsWith("/api/link-shield/analyze?u=", l));
+        using var http = new HttpClient();
+        using var answer = await http.GetAsync(_server.BaseUrl + links[0]);
         Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
         var verdict = JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement;
         Assert.False(verdict.GetProperty("safe").GetBoolean());
         Assert.Equal("High", verdict.GetProperty("phishing").GetProperty("risk").GetString());
         var audit = await File.ReadAllLinesAsync(Path.Combine(_server.DataDirectory, "logs", "security-audit.jsonl"));
-        Assert.Contains(audit, l => l.Contains("\"LinkShield.Analyzed\"") && l.Contains(url + " risk=High"));
+        Assert.Contains(audit, l => l.Contains("\"LinkShield.Analyzed\"") && l.Contains("http://paypal-login.xyz/verify risk=High"));
+
+        await web.SendAsync(HttpMethod.Post, "/api/mail/settings/trusted-image-senders", session, new { entry = "carol@sender.example" });
+        var trusted = await web.SendAsync(HttpMethod.Get, path, session);
+        Assert.False(trusted.GetProperty("linkShieldBouncerApplied").GetBoolean());
+        Assert.Equal(new[] { "http://paypal-login.xyz/verify", "https://www.example.org/account" }, Links(trusted));
     }
+
+    private static List<string> Links(JsonElement view) =>
+        Regex.Matches(view.GetProperty("effectiveBodyHtml").GetString()!, "href=[\"']([^\"']+)")
+            .Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
 
     [Fact]
     public async Task Analyze_UnsignedOrOtherMessage_IsRefused()

@@ -151,13 +151,13 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         throw new InvalidOperationException("No listener " + pattern + " in the log:\n" + _server.ServerLog);
     }
 
-    private static MimeMessage Message(string from, string to, string subject)
+    private static MimeMessage Message(string from, string to, string subject, string? html = null)
     {
         var message = new MimeMessage();
         message.From.Add(MailboxAddress.Parse(from));
         message.To.AddRange(InternetAddressList.Parse(to));
         message.Subject = subject;
-        message.Body = new TextPart("plain") { Text = "Body of " + subject + "." };
+        message.Body = html is null ? new TextPart("plain") { Text = "Body of " + subject + "." } : new TextPart("html") { Text = html };
         return message;
     }
 
@@ -167,7 +167,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
     /// a port on this machine where nothing answers, which the check treats as a resolver failure
     /// and lets pass.
     /// </summary>
-    internal async Task SendToMxAsync(string to, string subject)
+    internal async Task SendToMxAsync(string to, string subject, string? html = null)
     {
         using (var http = AdminHttp())
         {
@@ -180,7 +180,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         }
         using var smtp = new SmtpClient { LocalDomain = "sender.example" };
         await smtp.ConnectAsync("127.0.0.1", Port(@"MX:(\d+)"), SecureSocketOptions.None);
-        await smtp.SendAsync(Message("carol@sender.example", to, subject));
+        await smtp.SendAsync(Message("carol@sender.example", to, subject, html));
         await smtp.DisconnectAsync(true);
     }
 

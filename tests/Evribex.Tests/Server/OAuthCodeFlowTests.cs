@@ -25,15 +25,7 @@ public sealed class OAuthCodeFlowTests : IClassFixture<CliServerFixture>
     [Fact]
     public async Task AuthorizationCodeWithPkce_GivesCodeTokenAndUserinfo_AndTheTokenSignsInToImap()
     {
-        using var admin = new HttpClient { BaseAddress = new Uri(_server.BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
-        using (var on = await admin.PutAsJsonAsync("/api/admin/modern-auth/oauth", new
-        {
-            enabled = true, issuer = _server.BaseUrl, accessTokenMinutes = 60, refreshTokenDays = 30, grantMaxDays = 90,
-            allowDeviceFlow = false, builtInClients = false,
-        }))
-            Assert.True(on.IsSuccessStatusCode, await on.Content.ReadAsStringAsync());
+        using var admin = await AdminWithOAuthAsync();
         using (var app = await admin.PostAsJsonAsync("/api/admin/modern-auth/oauth/clients", new
         {
             clientId = "test-app", name = "Test app", redirectUris = new[] { Redirect },
@@ -79,5 +71,63 @@ public sealed class OAuthCodeFlowTests : IClassFixture<CliServerFixture>
         await imap.ConnectAsync("127.0.0.1", int.Parse(Regex.Match(_server.ServerLog, @"IMAP:(\d+)").Groups[1].Value), SecureSocketOptions.StartTls);
         await imap.AuthenticateAsync(new SaslMechanismOAuth2(user, accessToken));
         Assert.True(imap.IsAuthenticated);
+    }
+
+    /// <summary>An OIDC identity source saved without allowedTenantIds (the program itself as the provider) signs a user in.</summary>
+    [Fact]
+    public async Task OidcSource_WithoutAllowedTenantIds_IsSaved_AndSignsInThroughTheProvider()
+    {
+        using var admin = await AdminWithOAuthAsync();
+        var callback = _server.BaseUrl + "/api/auth/sso/callback";
+        using (var app = await admin.PostAsJsonAsync("/api/admin/modern-auth/oauth/clients", new
+        {
+            clientId = "sso-app", name = "SSO", redirectUris = new[] { callback }, grantTypes = new[] { "authorization_code" }, trusted = true, confidential = false,
+        }))
+            Assert.True(app.IsSuccessStatusCode, await app.Content.ReadAsStringAsync());
+        using var saved = await admin.PostAsJsonAsync("/api/admin/identity/sources", new
+        {
+            name = "Own provider", kind = "oidc", enabled = true,
+            oidc = new { provider = "generic", authority = _server.BaseUrl, clientId = "sso-app", allowInsecureMetadata = true, redirectBaseUrl = _server.BaseUrl },
+        });
+        Assert.True(saved.StatusCode == HttpStatusCode.OK, await saved.Content.ReadAsStringAsync());
+        var sourceId = (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        var user = "sso@" + CliServerFixture.Domain;
+        const string password = "Sso-User-Passw0rd-1";
+        var (created, _, err) = await _server.RunCliAsync("create", "Account", "email=" + user, "password=" + password);
+        Assert.True(created == 0, err);
+
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri(_server.BaseUrl) };
+        using var login = await browser.PostAsJsonAsync("/api/auth/login", new { email = user, password });
+        var session = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString();
+        using var start = await browser.GetAsync($"/api/auth/sso/{sourceId}/start");
+        using var authorize = new HttpRequestMessage(HttpMethod.Get, start.Headers.Location);
+        authorize.Headers.Add("Cookie", "evribex_session=" + session);
+        using var code = await browser.SendAsync(authorize);
+        Assert.StartsWith(callback + "?code=", code.Headers.Location?.ToString());
+        using var back = new HttpRequestMessage(HttpMethod.Get, code.Headers.Location);
+        back.Headers.Add("Cookie", Cookie(start, "evribex_sso_state"));
+        using var signedIn = await browser.SendAsync(back);
+        Assert.DoesNotContain("sso_error", await signedIn.Content.ReadAsStringAsync());
+        using var me = new HttpRequestMessage(HttpMethod.Get, "/api/auth/me");
+        me.Headers.Add("Cookie", Cookie(signedIn, "evribex_session"));
+        using var who = await browser.SendAsync(me);
+        Assert.Contains(user, await who.Content.ReadAsStringAsync());
+    }
+
+    private static string Cookie(HttpResponseMessage response, string name) =>
+        response.Headers.GetValues("Set-Cookie").First(c => c.StartsWith(name + "=")).Split(';')[0];
+
+    private async Task<HttpClient> AdminWithOAuthAsync()
+    {
+        var admin = new HttpClient { BaseAddress = new Uri(_server.BaseUrl), Timeout = TimeSpan.FromSeconds(60) };
+        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(CliServerFixture.AdminName + ":" + CliServerFixture.AdminPassword)));
+        using var on = await admin.PutAsJsonAsync("/api/admin/modern-auth/oauth", new
+        {
+            enabled = true, issuer = _server.BaseUrl, accessTokenMinutes = 60, refreshTokenDays = 30, grantMaxDays = 90,
+            allowDeviceFlow = false, builtInClients = false,
+        });
+        Assert.True(on.IsSuccessStatusCode, await on.Content.ReadAsStringAsync());
+        return admin;
     }
 }

@@ -261,7 +261,7 @@ public sealed class OidcSourceSettings
     public List<OidcRoleMapping> RoleMappings { get; set; } = [];
 
     /// <summary>Permitted email-claim names, in priority order.</summary>
-    public List<string>? EmailClaims { get; set; }
+    public List<string> EmailClaims { get; set; } = [];
 
     public string ButtonLabel { get; set; } = "Sign in with your identity provider";
     public bool ShowOnLoginPage { get; set; }
@@ -272,7 +272,7 @@ public sealed class OidcSourceSettings
     /// <summary>
     /// Entra-style <c>tid</c> values that are permitted.
     /// </summary>
-    public List<string>? AllowedTenantIds { get; set; }
+    public List<string> AllowedTenantIds { get; set; } = [];
 
     public bool ScimEnabled { get; set; }
 
@@ -290,10 +290,10 @@ public sealed class OidcSourceSettings
     public bool AcceptAccessTokens { get; set; }
 
     /// <summary>Which <c>aud</c> values are accepted for access tokens.</summary>
-    public List<string>? AccessTokenAudiences { get; set; }
+    public List<string> AccessTokenAudiences { get; set; } = [];
 
     /// <summary>The issuers accepted for access tokens.</summary>
-    public List<string>? AccessTokenIssuers { get; set; }
+    public List<string> AccessTokenIssuers { get; set; } = [];
 }
 
 /// <summary>
