@@ -394,7 +394,7 @@ public sealed class DkimSignerService
         // The extra 1536 bytes of capacity leave room for the added signature headers and avoid
         // early regrowth.
         using var outMs = new MemoryStream(rawEmlBytes.Length + 1536);
-        message.WriteTo(FormatOptions.Default, outMs);
+        message.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, outMs);
         return outMs.ToArray();
     }
 

@@ -398,7 +398,7 @@ public sealed class SpfDkimDmarcArcService
         customSigner.Sign(message, signedHeaders);
 
         using var outStream = new MemoryStream(rawEmlBytes.Length + 1024);
-        message.WriteTo(FormatOptions.Default, outStream);
+        message.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, outStream);
         return outStream.ToArray();
     }
 

@@ -175,7 +175,7 @@ public static class MailboxAtRestEncryptor
     public static byte[] ToBytes(MimeMessage message)
     {
         using var stream = new MemoryStream();
-        message.WriteTo(FormatOptions.Default, stream);
+        message.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, stream);
         return stream.ToArray();
     }
 

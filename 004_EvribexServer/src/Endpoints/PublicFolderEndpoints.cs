@@ -86,7 +86,7 @@ public static class PublicFolderEndpoints
             // The message is serialised once, and the same bytes go to the blob store and to the
             // pipeline, so the stored blob and the indexed raw copy match.
             using var rawStream = new MemoryStream();
-            await mime.WriteToAsync(rawStream, ct);
+            await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, rawStream, ct);
             var raw = rawStream.ToArray();
             var blob = await blobs.PutAsync(new MemoryStream(raw), null, ct);
             // The message is stored as the tenant's store principal, not as the poster. The poster

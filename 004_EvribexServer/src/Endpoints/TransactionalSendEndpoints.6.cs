@@ -794,7 +794,7 @@ public static partial class TransactionalSendEndpoints
 						return null;
 
 					await using var outStream = new MemoryStream();
-					await copy.WriteToAsync(outStream, token).ConfigureAwait(false);
+					await copy.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, outStream, token).ConfigureAwait(false);
 					return outStream.ToArray();
 				};
 

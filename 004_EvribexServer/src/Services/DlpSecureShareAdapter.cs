@@ -294,7 +294,7 @@ internal sealed class ServiceProviderDlpApprovalDispatcher : IDlpApprovalDispatc
             using var ms = new MemoryStream();
             // The message is serialised once, and the same bytes go to blob storage and to the
             // mailbox store, so the stored copy matches the parsed notice.
-            await notice.WriteToAsync(ms, ct).ConfigureAwait(false);
+            await notice.WriteToAsync(new MimeKit.FormatOptions { NewLineFormat = MimeKit.NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
             var rawBytes = ms.ToArray();
 
             var descriptor = await blobStore.PutAsync(

@@ -528,7 +528,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
         }
 
         using var mimeStream = new MemoryStream();
-        await mime.WriteToAsync(mimeStream, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, mimeStream, ct).ConfigureAwait(false);
 
         var bytes = mimeStream.ToArray();
 
@@ -777,7 +777,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
                             domainName, senderIdentity, mime, localReceiptRecipients, req.Language);
 
                         using var notifyStream = new MemoryStream();
-                        await deliveryNotice.WriteToAsync(notifyStream, ct).ConfigureAwait(false);
+                        await deliveryNotice.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, notifyStream, ct).ConfigureAwait(false);
                         var notifyBytes = notifyStream.ToArray();
                         // Receipts are stored with a Standard lock and no retain-until date,
                         // whatever the message's own retention is.
@@ -1109,7 +1109,7 @@ public sealed partial class LocalMailDeliveryAndComposeService
         mime.Body = builder.ToMessageBody();
 
         using var mimeStream = new MemoryStream();
-        await mime.WriteToAsync(mimeStream, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, mimeStream, ct).ConfigureAwait(false);
 
         var bytes = mimeStream.ToArray();
 

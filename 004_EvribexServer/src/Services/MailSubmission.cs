@@ -98,7 +98,7 @@ public static class MailSubmission
         // The same serialized bytes feed the blob, the sent copy and every local delivery, so all
         // of them see the message after signatures, transport rules and the Bcc removal.
         using var cleanStream = new MemoryStream();
-        await mime.WriteToAsync(cleanStream, ct);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, cleanStream, ct);
         var finalMimeBytes = cleanStream.ToArray();
         var blobDesc = await blobStore.PutAsync(new MemoryStream(finalMimeBytes), null, ct);
 

@@ -288,7 +288,7 @@ public sealed class MailVotingService : BackgroundService
         }
         if (!replaced) return null;
         using var outStream = new MemoryStream();
-        await msg.WriteToAsync(outStream, ct).ConfigureAwait(false);
+        await msg.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, outStream, ct).ConfigureAwait(false);
         return outStream.ToArray();
     }
 

@@ -674,7 +674,7 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
         // The full serialised message is kept, so an approval can later release it byte for byte.
         // It is Base64-encoded because the protector takes and returns strings.
         await using var ms = new MemoryStream();
-        await mime.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         var rawBytes = ms.ToArray();
         var rawBase64 = Convert.ToBase64String(rawBytes);
         var protectedSnapshot = await _secretProtector.ProtectAsync(QuarantineEncryptionPurpose, rawBase64, ct).ConfigureAwait(false);

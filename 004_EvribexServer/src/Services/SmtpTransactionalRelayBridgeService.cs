@@ -411,7 +411,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
         await using var neutralMs = new MemoryStream();
         // Serialised after header stripping, Message-ID assignment and footer injection, so all
         // copies start from the same content.
-        await mime.WriteToAsync(neutralMs, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, neutralMs, ct).ConfigureAwait(false);
         var neutralBytes = neutralMs.ToArray();
         BlobDescriptor? neutralBlob = null;
         // Stored lazily; a send where every copy is modified never writes the untracked blob.
@@ -503,7 +503,7 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
                 return (mime, neutralBytes, await NeutralBlobAsync().ConfigureAwait(false));
 
             await using var outputStream = new MemoryStream();
-            await copy.WriteToAsync(outputStream, ct).ConfigureAwait(false);
+            await copy.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, outputStream, ct).ConfigureAwait(false);
             var copyBytes = outputStream.ToArray();
             var copyBlob = await _blobStore.PutAsync(new MemoryStream(copyBytes, writable: false), new BlobWriteRequest
             {

@@ -469,7 +469,7 @@ public sealed partial class MailDeliveryPipeline
 
         OutboundMimeNormalizer.NormalizeComposedMessage(dsn);
         using var ms = new MemoryStream();
-        await dsn.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await dsn.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         var raw = ms.ToArray();
         // Stored once; the same blob backs local delivery and external queueing.
         var blob = await _blobStore.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);

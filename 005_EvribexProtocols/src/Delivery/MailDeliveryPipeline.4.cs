@@ -247,7 +247,7 @@ public sealed partial class MailDeliveryPipeline
         // The report is serialized once, so local delivery and the outbound queue share the same
         // bytes and the same stored blob.
         using var ms = new MemoryStream();
-        await dsn.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await dsn.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         byte[] raw = ms.ToArray();
         var blob = await _blobStore.PutAsync(new MemoryStream(raw), null, ct).ConfigureAwait(false);
         var resolved = await ResolveRecipientAddressAsync(bareSender, "<>", 0, ct).ConfigureAwait(false);

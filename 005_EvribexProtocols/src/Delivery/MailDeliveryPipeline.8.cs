@@ -74,7 +74,7 @@ public sealed partial class MailDeliveryPipeline
         OutboundMimeNormalizer.NormalizeComposedMessage(mime);
 
         using var ms = new MemoryStream();
-        await mime.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         // The same byte array is handed to every local delivery, so all copies are identical.
         var bytes = ms.ToArray();
 

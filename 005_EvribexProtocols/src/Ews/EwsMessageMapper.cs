@@ -451,7 +451,7 @@ public static class EwsMessageMapper
     public static byte[] Serialize(MimeMessage mime)
     {
         using var ms = new MemoryStream();
-        mime.WriteTo(FormatOptions.Default, ms);
+        mime.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms);
         return ms.ToArray();
     }
 

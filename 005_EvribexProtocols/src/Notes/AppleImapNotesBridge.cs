@@ -335,7 +335,7 @@ public static partial class AppleImapNotesBridge
         var now = DateTimeOffset.UtcNow;
         var mime = BuildAppleNoteMime(user, uid, title, bodyText, now);
         using var ms = new MemoryStream();
-        await mime.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         var rawBytes = ms.ToArray();
         // ToArray leaves the stream position at the end. The position is reset so the blob store
         // reads the whole message from the start.

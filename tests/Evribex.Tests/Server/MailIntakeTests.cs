@@ -10,8 +10,8 @@ namespace Evribex.Tests.Server;
 
 /// <summary>
 /// Mail taken in by the running program: the MX port hands a journal address to the journal
-/// archive, a received message is stored with CRLF line ends, and an OpenPGP sign+encrypt message
-/// between two local mailboxes is read decrypted.
+/// archive, a received message and a webmail-sent, draft and OpenPGP mail are stored with CRLF
+/// line ends, and an OpenPGP sign+encrypt message between two local mailboxes is read decrypted.
 /// </summary>
 public sealed class MailIntakeTests : IClassFixture<CliServerFixture>
 {
@@ -54,23 +54,45 @@ public sealed class MailIntakeTests : IClassFixture<CliServerFixture>
     }
 
     [Fact]
-    public async Task ReceivedMessage_ImapBodyAndPop3Retr_HaveCrlfLineEnds_AndListSizeMatches()
+    public async Task ReceivedWebmailSentDraftAndPgpMail_ImapBodyAndPop3Retr_HaveCrlfLineEnds_AndListSizeMatches()
     {
         var user = await _mail.CreateMailboxAsync("crlf");
         await _mail.SendToMxAsync(user, "Line ends");
+        var session = await _web.LoginAsync(user, MailJobTests.Password);
+        await _web.SendAsync(HttpMethod.Post, "/api/mail/crypto/pgp/generate", session, new { });
+        foreach (var (path, crypto) in new (string, object?)[] { ("send", null), ("send", new { sign = true, encrypt = true, method = "pgp" }), ("drafts", null) })
+            await _web.SendAsync(HttpMethod.Post, "/api/mail/" + path, session, new
+            {
+                fromAddress = user, to = new[] { user }, cc = Array.Empty<string>(), bcc = Array.Empty<string>(),
+                subject = path, textBody = "Line one\nLine two", crypto,
+            });
 
         using var imap = await _mail.ConnectImapAsync(user);
-        await MailJobTests.WaitForAsync(async () => { await imap.Inbox.StatusAsync(StatusItems.Count); return imap.Inbox.Count == 1; });
-        await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
-        var imapBytes = await ReadAllAsync(await imap.Inbox.GetStreamAsync(0, string.Empty));
-        Assert.DoesNotContain("\n", imapBytes.Replace("\r\n", string.Empty));
+        await MailJobTests.WaitForAsync(async () => { await imap.Inbox.StatusAsync(StatusItems.Count); return imap.Inbox.Count == 3; });
+        var stored = new List<(string Folder, string Bytes)>();
+        foreach (var name in new[] { "INBOX", "Sent", "Drafts" })
+        {
+            var folder = await imap.GetFolderAsync(name);
+            await folder.OpenAsync(FolderAccess.ReadOnly);
+            for (var i = 0; i < folder.Count; i++)
+            {
+                var bytes = await ReadAllAsync(await folder.GetStreamAsync(i, string.Empty));
+                Assert.DoesNotContain("\n", bytes.Replace("\r\n", string.Empty));
+                stored.Add((name, bytes));
+            }
+        }
+        Assert.Equal(6, stored.Count);
 
         using var pop = new Pop3Client { ServerCertificateValidationCallback = (_, _, _, _) => true, CheckCertificateRevocation = false };
         await pop.ConnectAsync("127.0.0.1", _mail.Port(@"POP3:(\d+)"), SecureSocketOptions.StartTls);
         await pop.AuthenticateAsync(user, MailJobTests.Password);
-        var popBytes = await ReadAllAsync(await pop.GetStreamAsync(0));
-        Assert.Equal(imapBytes, popBytes);
-        Assert.Equal(Encoding.UTF8.GetByteCount(popBytes), (await pop.GetMessageSizesAsync())[0]);
+        var sizes = await pop.GetMessageSizesAsync();
+        for (var i = 0; i < pop.Count; i++)
+        {
+            var popBytes = await ReadAllAsync(await pop.GetStreamAsync(i));
+            Assert.Equal(stored[i].Bytes, popBytes);
+            Assert.Equal(Encoding.UTF8.GetByteCount(popBytes), sizes[i]);
+        }
         await pop.DisconnectAsync(true);
     }
 

@@ -372,7 +372,7 @@ public class MapiSubmitService
         // The message is re-serialized after the signature, rule and DLP changes. This single blob
         // backs the Sent copy, the owner copy, local deliveries and the external queue.
         await using var store = new MemoryStream();
-        await mime.WriteToAsync(store, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, store, ct).ConfigureAwait(false);
         var bytes = store.ToArray();
         // The domain's lock mode wins over the tenant's, while retention takes the longer of the
         // two. For example, domain 30 days and tenant 90 days gives 90 days; no lock or 0 days
@@ -508,7 +508,7 @@ public class MapiSubmitService
             mime.Date = clientDate;
 
         await using var ms = new MemoryStream();
-        await mime.WriteToAsync(ms, ct).ConfigureAwait(false);
+        await mime.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, ms, ct).ConfigureAwait(false);
         var bytes = ms.ToArray();
 
         // Drafts must not be sealed into compliance immutability — the

@@ -59,7 +59,7 @@ public static class PstMimeBuilder
         {
             // The raw bytes are taken after the full build, so Raw and Message describe the same
             // content.
-            message.WriteTo(FormatOptions.Default, mem);
+            message.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, mem);
             raw = mem.ToArray();
         }
 
