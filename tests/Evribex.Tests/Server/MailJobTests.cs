@@ -165,9 +165,9 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
     /// Sends a message from an outside sender to the MX port, to one address or a comma-separated
     /// list. The sender's domain check asks the DNS servers set by the administrator; they point at
     /// a port on this machine where nothing answers, which the check treats as a resolver failure
-    /// and lets pass.
+    /// and lets pass, unless a DNS server ("host:port") is given.
     /// </summary>
-    internal async Task SendToMxAsync(string to, string subject)
+    internal async Task SendToMxAsync(string to, string subject, string from = "carol@sender.example", string? dnsServer = null)
     {
         using (var http = AdminHttp())
         {
@@ -175,12 +175,12 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
             var silentPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
             probe.Close();
             using var set = await http.PostAsJsonAsync(_server.BaseUrl + "/admin/network/dns-servers",
-                new { dnsServers = new[] { "127.0.0.1:" + silentPort } });
+                new { dnsServers = new[] { dnsServer ?? "127.0.0.1:" + silentPort } });
             Assert.Equal(HttpStatusCode.OK, set.StatusCode);
         }
         using var smtp = new SmtpClient { LocalDomain = "sender.example" };
         await smtp.ConnectAsync("127.0.0.1", Port(@"MX:(\d+)"), SecureSocketOptions.None);
-        await smtp.SendAsync(Message("carol@sender.example", to, subject));
+        await smtp.SendAsync(Message(from, to, subject));
         await smtp.DisconnectAsync(true);
     }
 
