@@ -91,7 +91,13 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
             await message.WriteToAsync(buffer, ct).ConfigureAwait(false);
             raw = buffer.ToArray();
         }
-        var arcDomain = await ResolveArcSigningDomainAsync(domain.TenantId, host, ct).ConfigureAwait(false);
+        return await ArcSealAsync(raw, domain.TenantId, host, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>ARC-seals a message with the tenant's signing domain; unchanged when none has a key.</summary>
+    private async Task<byte[]> ArcSealAsync(byte[] raw, Guid tenantId, string host, CancellationToken ct)
+    {
+        var arcDomain = await ResolveArcSigningDomainAsync(tenantId, host, ct).ConfigureAwait(false);
         if (arcDomain is null) return raw;
         var sealer = new SpfDkimDmarcArcService(new LiveDnsAuthResolver());
         return sealer.SealArcChain(raw, arcDomain, host + "; none");
@@ -129,12 +135,15 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
             request = request with { Recipients = request.Recipients.Except(journal).ToList() };
         }
 
-        // Only the header block is read, for the queue listing and the alerts.
+        // The headers give the queue listing and the alerts their fields; a message that cannot be
+        // parsed is spooled as it came.
+        MimeMessage? message = null;
         HeaderList headers;
         try
         {
             using var headerStream = new MemoryStream(raw, writable: false);
-            headers = HeaderList.Load(headerStream, cancellationToken);
+            message = MimeMessage.Load(headerStream, cancellationToken);
+            headers = message.Headers;
         }
         catch (FormatException)
         {
@@ -142,6 +151,21 @@ public sealed class BackupMxGatewayService : IBackupMxGateway
         }
         var from = InternetAddressList.TryParse(headers[HeaderId.From] ?? string.Empty, out var fromList)
             ? fromList.Mailboxes.FirstOrDefault()?.Address : null;
+
+        // A message that has passed more relays than allowed is looping (RFC 5321 §6.3).
+        if (headers.Count(h => h.Id == HeaderId.Received) > _options.MaxReceivedHops)
+            return new BackupMxIngestResult(554, "5.4.6", "Too many hops (mail loop prevented)");
+
+        // This hop's trace header goes on top, in the form the delivery pipeline writes it, and the
+        // message is ARC-sealed where the tenant has a signing domain, as the self-test's is.
+        if (message is not null)
+        {
+            message.Headers.Insert(0, HeaderId.Received,
+                $"from {request.HeloHost} ([{request.RemoteIp}]) by {request.LocalServerHostName} (evribex ESMTP) with {(request.IsTls ? "ESMTPS" : "ESMTP")} id {Guid.NewGuid():N}; {MimeKit.Utils.DateUtils.FormatDate(_time.GetUtcNow())}");
+            using var traced = new MemoryStream();
+            await message.WriteToAsync(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, traced, cancellationToken).ConfigureAwait(false);
+            raw = await ArcSealAsync(traced.ToArray(), domain.TenantId, request.LocalServerHostName, cancellationToken).ConfigureAwait(false);
+        }
 
         string spoolPath;
         try
