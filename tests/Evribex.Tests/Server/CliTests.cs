@@ -19,7 +19,7 @@ internal static class ServerProgram
 {
     public static string AssemblyPath => typeof(EvribexCliRunner).Assembly.Location;
 
-    public static ProcessStartInfo StartInfo(IEnumerable<string> args)
+    public static ProcessStartInfo StartInfo(IEnumerable<string> args, IReadOnlyDictionary<string, string>? environment = null)
     {
         var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH");
         var info = new ProcessStartInfo(string.IsNullOrEmpty(dotnet) ? "dotnet" : dotnet)
@@ -32,6 +32,7 @@ internal static class ServerProgram
         };
         info.ArgumentList.Add(AssemblyPath);
         foreach (var a in args) info.ArgumentList.Add(a);
+        foreach (var (key, value) in environment ?? new Dictionary<string, string>()) info.Environment[key] = value;
         return info;
     }
 
@@ -80,7 +81,10 @@ public sealed class CliServer : IAsyncDisposable
 
     /// <param name="seed">Writes into the data folder before the program starts.</param>
     /// <param name="extraArgs">Settings that come last and so outrank the ones above.</param>
-    public static async Task<CliServer> StartAsync(Func<string, Task>? seed, params string[] extraArgs)
+    public static Task<CliServer> StartAsync(Func<string, Task>? seed, params string[] extraArgs) => StartAsync(seed, null, extraArgs);
+
+    /// <param name="environment">Environment variables of the server process.</param>
+    public static async Task<CliServer> StartAsync(Func<string, Task>? seed, IReadOnlyDictionary<string, string>? environment, params string[] extraArgs)
     {
         var data = Path.Combine(Path.GetTempPath(), "evribex-cli-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
@@ -104,7 +108,7 @@ public sealed class CliServer : IAsyncDisposable
             "--ManageSieve:Port=0",
             // The update check goes to this machine, where nothing answers.
             "--Updates:PortalUrl=http://127.0.0.1:9",
-        }.Concat(extraArgs)))!;
+        }.Concat(extraArgs), environment))!;
         var log = new System.Text.StringBuilder();
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         process.OutputDataReceived += (_, e) =>
@@ -201,7 +205,7 @@ public sealed class CliServer : IAsyncDisposable
 /// One running server for the CLI tests, with an administrator account (the install's initial
 /// account) and the domain cli.test created through the CLI.
 /// </summary>
-public sealed class CliServerFixture : IAsyncLifetime
+public class CliServerFixture : IAsyncLifetime
 {
     public const string Domain = "cli.test";
     public const string AdminName = "admin@" + Domain;
@@ -214,11 +218,13 @@ public sealed class CliServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Server = await CliServer.StartAsync();
+        Server = await StartServerAsync();
         await Server.SeedAdministratorAsync(AdminName, AdminPassword);
         var (code, _, err) = await RunCliAsync("create", "Domain", "name=" + Domain);
         if (code != 0) throw new InvalidOperationException("create Domain failed: " + err + "\n" + Server.Log);
     }
+
+    protected virtual Task<CliServer> StartServerAsync() => CliServer.StartAsync();
 
     /// <summary>The CLI signed in as the administrator.</summary>
     public Task<(int ExitCode, string Stdout, string Stderr)> RunCliAsync(params string[] args)

@@ -236,18 +236,23 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         return replies;
     }
 
-    /// <summary>The recipient's MX for outbound delivery: a plain SMTP listener on a loopback port that keeps the first message.</summary>
-    private sealed class TestMx : IDisposable
+    /// <summary>
+    /// The recipient's MX for outbound delivery: an SMTP listener on a loopback port that keeps the
+    /// first message; with a certificate it offers STARTTLS.
+    /// </summary>
+    internal sealed class TestMx : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly System.Security.Cryptography.X509Certificates.X509Certificate2? _certificate;
 
         public TaskCompletionSource<(string From, string[] Recipients, string Data)> Received { get; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-        public TestMx()
+        public TestMx(System.Security.Cryptography.X509Certificates.X509Certificate2? certificate = null)
         {
+            _certificate = certificate;
             _listener.Start();
             _ = AcceptAsync();
         }
@@ -265,7 +270,7 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
         private async Task ServeAsync(TcpClient client)
         {
             using var _ = client;
-            var stream = client.GetStream();
+            Stream stream = client.GetStream();
             var reader = new StreamReader(stream, Encoding.ASCII);
             var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
             await writer.WriteLineAsync("220 testmx ready");
@@ -277,6 +282,22 @@ public sealed class MailJobTests : IClassFixture<CliServerFixture>
                 if (verb.StartsWith("MAIL FROM:")) from = line[10..].Trim().Split(' ')[0].Trim('<', '>');
                 if (verb.StartsWith("RCPT TO:")) recipients.Add(line[8..].Trim().Split(' ')[0].Trim('<', '>'));
                 if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); return; }
+                if (verb.StartsWith("EHLO") && _certificate is not null && stream is not SslStream)
+                {
+                    await writer.WriteLineAsync("250-testmx");
+                    await writer.WriteLineAsync("250 STARTTLS");
+                    continue;
+                }
+                if (verb == "STARTTLS")
+                {
+                    await writer.WriteLineAsync("220 go ahead");
+                    var tls = new SslStream(stream);
+                    await tls.AuthenticateAsServerAsync(_certificate!);
+                    stream = tls;
+                    reader = new StreamReader(tls, Encoding.ASCII);
+                    writer = new StreamWriter(tls, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
+                    continue;
+                }
                 if (verb != "DATA") { await writer.WriteLineAsync(verb.StartsWith("EHLO") || verb.StartsWith("HELO") ? "250 testmx" : "250 ok"); continue; }
                 await writer.WriteLineAsync("354 go on");
                 var data = new StringBuilder();
