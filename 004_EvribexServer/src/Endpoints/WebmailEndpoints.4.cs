@@ -26,19 +26,14 @@ public static partial class WebmailEndpoints
                 return Results.Unauthorized();
             }
 
-            MailMessageMeta? aMeta = await store.GetMessageByIdAsync(draftId, ct);
             // With check set, a missing or moved draft is reported as a 409, just as in the save
             // endpoint. Without it, nothing is reported.
-            if (check == true)
+            if (check == true && await DraftGoneAsync(store, pAbort, draftId, force: false, ct) is { } gone)
             {
-                Mailbox? aMb = aMeta is null ? null : await store.GetMailboxByIdAsync(aMeta.MailboxId, ct);
-                if (aMeta is null || aMeta.PrincipalId != pAbort.Id || aMeta.DeletedAtUtc is not null || aMb is not { SpecialUse: SpecialUseFolder.Drafts })
-                {
-                    return Results.Json(
-                        new { error = "DRAFT_GONE", message = "The draft was changed, sent or deleted on another device." },
-                        statusCode: 409);
-                }
+                return gone;
             }
+
+            MailMessageMeta? aMeta = await store.GetMessageByIdAsync(draftId, ct);
 
             // Only the owner's message is deleted. For any other draftId the response still
             // reports removed = true, so it gives no hint about whether that id exists.
