@@ -136,12 +136,11 @@ public static class PublicApiV1AdminEndpoints
                 return Results.Conflict(new { error = "SENDER_IN_USE", message = $"Die Absenderadresse '{addr}' ist bereits dem Konto '{owner.Name}' zugeordnet." });
 
             var keyId = Guid.CreateVersion7();
-            var rawKey = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20));
             var label = string.IsNullOrWhiteSpace(req.Label) ? "Integration key" : req.Label.Trim();
             var synthDomain = addr?.Split('@').Last() ?? domain?.Name.ToLowerInvariant() ?? "cli.local";
             var allowed = (req.AllowedCidrs ?? new()).Select(c => c?.Trim() ?? string.Empty).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             var expires = req.ExpiresInDays is int d && d > 0 ? DateTimeOffset.UtcNow.AddDays(Math.Min(d, 3650)) : (DateTimeOffset?)null;
-            await store.UpsertPrincipalAsync(new Principal
+            var token = await TransactionalSendEndpoints.IssueApiKeyAsync(store, new Principal
             {
                 Id = keyId,
                 TenantId = tenantId,
@@ -151,17 +150,7 @@ public static class PublicApiV1AdminEndpoints
                 DisplayName = label,
                 PasswordPhc = null,
                 IsBulkExempt = true,
-            }, ct);
-            await store.InsertAppPasswordAsync(new AppPassword
-            {
-                PrincipalId = keyId,
-                Label = label,
-                TokenHashHex = Evribex.Core.Crypto.SecretTokenHasher.HashToken(rawKey),
-                AllowedCidrs = allowed,
-                ExpiresAtUtc = expires,
-            }, ct);
-            if (addr is not null)
-                await store.UpsertAddressAsync(new PrincipalAddress { Address = addr, PrincipalId = keyId, TenantId = tenantId, IsPrimary = false, Description = label }, ct);
+            }, label, allowed, expires, addr, ct);
             await scopes.SetAsync(new ApiKeyScopeEntry
             {
                 KeyId = keyId,
@@ -175,7 +164,7 @@ public static class PublicApiV1AdminEndpoints
             }, ct);
             await hotCache.RefreshAsync(ct);
             if (cluster.IsClusterActive) await cluster.BroadcastInvalidationAsync("hotcache", ct);
-            return Results.Ok(new { id = keyId, token = $"smk_{keyId:N}_{rawKey}", name = label, tenantId, mode, scopes = wanted, userId = user?.Id, senderAddress = addr, allowedIps = allowed, expiresAt = expires });
+            return Results.Ok(new { id = keyId, token, name = label, tenantId, mode, scopes = wanted, userId = user?.Id, senderAddress = addr, allowedIps = allowed, expiresAt = expires });
         });
 
         g.MapDelete("/keys/{id:guid}", async (Guid id, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ApiKeyScopeService scopes, WebhookService webhooks, HotPathCache hotCache, IClusterCoordinator cluster, CancellationToken ct) =>

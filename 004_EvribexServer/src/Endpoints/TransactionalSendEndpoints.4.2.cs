@@ -107,12 +107,6 @@ public static partial class TransactionalSendEndpoints
         var syntheticLocal = $"apikey-{keyId:N}";
         var syntheticAddr = $"{syntheticLocal}@{synthDomain}";
 
-        // The raw key is 20 random bytes rendered as 40 lowercase hex characters; only its hash is
-        // stored, so the plaintext token exists solely in this response and cannot be recovered
-        // later.
-        var rawKey = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20));
-        var hash = Evribex.Core.Crypto.SecretTokenHasher.HashToken(rawKey);
-
         var label = string.IsNullOrWhiteSpace(req.Label)
             ? (req.Role == AdminRole.User ? "Transactional Send API Key" : "CLI & Management API Key")
             : req.Label.Trim();
@@ -143,31 +137,7 @@ public static partial class TransactionalSendEndpoints
             OutboundDailyLimit = Math.Max(10, req.OutboundDailyLimit ?? MaxIdempotencyEntries),
             IsBulkExempt = true,
         };
-        // The principal must exist before the app password and address rows that reference its Id.
-        await store.UpsertPrincipalAsync(apiPrincipal, ct);
-
-        await store.InsertAppPasswordAsync(new AppPassword
-        {
-            PrincipalId = apiPrincipal.Id,
-            Label = label,
-            TokenHashHex = hash,
-            AllowedCidrs = allowed,
-            ExpiresAtUtc = expires,
-        }, ct);
-
-        // Register the real sender address so the system can look up the API key
-        // when routing: `GetAddressOwnerAsync("sender@tenant.example")` → the synthetic principal.
-        if (addr is not null)
-        {
-            await store.UpsertAddressAsync(new PrincipalAddress
-            {
-                Address = addr,
-                PrincipalId = apiPrincipal.Id,
-                TenantId = tenantId,
-                IsPrimary = false,
-                Description = label,
-            }, ct);
-        }
+        var fullToken = await IssueApiKeyAsync(store, apiPrincipal, label, allowed, expires, addr, ct);
 
         // Optional per-key default category applied when a client omits the category.
         if (!string.IsNullOrWhiteSpace(req.DefaultCategory))
@@ -206,12 +176,53 @@ public static partial class TransactionalSendEndpoints
         await hotCache.RefreshAsync(ct);
         if (cluster.IsClusterActive) await cluster.BroadcastInvalidationAsync("hotcache", ct);
 
-        // Token layout is smk_{32-hex key id}_{40-hex secret}; the id part must match the
-        // principal Id so lookup can find the principal before hashing the secret.
-        var fullToken = $"smk_{keyId:N}_{rawKey}";
         // The default category is read back from the policy service, so the response shows the
         // stored value rather than the raw request text.
         return Results.Ok(new { id = keyId, principalId = apiPrincipal.Id, token = fullToken, role = apiPrincipal.Role.ToString(), senderAddress = addr, defaultCategory = txPolicy.GetApiKeyDefaultCategory(apiPrincipal.Id), monthlyQuotaLimit = effectiveMonthlyQuotaLimit, allowedCidrs = allowed, expiresAtUtc = expires, label });
+    }
+
+    /// <summary>
+    /// Stores a key: its hidden principal, one app password and, when given, its sender address;
+    /// returns the token, which exists only in the caller's answer.
+    /// </summary>
+    internal static async Task<string> IssueApiKeyAsync(IMailStore store, Principal apiPrincipal, string label,
+        string[] allowed, DateTimeOffset? expires, string? addr, CancellationToken ct)
+    {
+        // The raw key is 20 random bytes rendered as 40 lowercase hex characters; only its hash is
+        // stored, so the plaintext token exists solely in this response and cannot be recovered
+        // later.
+        var rawKey = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20));
+        var hash = Evribex.Core.Crypto.SecretTokenHasher.HashToken(rawKey);
+
+        // The principal must exist before the app password and address rows that reference its Id.
+        await store.UpsertPrincipalAsync(apiPrincipal, ct);
+
+        await store.InsertAppPasswordAsync(new AppPassword
+        {
+            PrincipalId = apiPrincipal.Id,
+            Label = label,
+            TokenHashHex = hash,
+            AllowedCidrs = allowed,
+            ExpiresAtUtc = expires,
+        }, ct);
+
+        // Register the real sender address so the system can look up the API key
+        // when routing: `GetAddressOwnerAsync("sender@tenant.example")` → the synthetic principal.
+        if (addr is not null)
+        {
+            await store.UpsertAddressAsync(new PrincipalAddress
+            {
+                Address = addr,
+                PrincipalId = apiPrincipal.Id,
+                TenantId = apiPrincipal.TenantId,
+                IsPrimary = false,
+                Description = label,
+            }, ct);
+        }
+
+        // Token layout is smk_{32-hex key id}_{40-hex secret}; the id part must match the
+        // principal Id so lookup can find the principal before hashing the secret.
+        return $"smk_{apiPrincipal.Id:N}_{rawKey}";
     }
 
 }
