@@ -208,13 +208,17 @@ public sealed class WebAuthnAndStepUpService
         }
 
         // Retain the revocation until one hour past the token's own expiry so the record is
-        // shed by the normal sweep; a token that no longer validates is retained for 366 days.
+        // shed by the normal sweep; a token that no longer validates needs no record.
         var retainUntil = DateTimeOffset.UtcNow.AddDays(366);
         // This must run before the hash is added to the revoked list below. Once the hash is
-        // listed, validation fails and the 366-day fallback would always apply.
+        // listed, validation fails and no record would be written.
         if (TryValidateSession(rawToken, out var info) && info is not null)
         {
             retainUntil = info.ExpiresAtUtc.AddHours(1);
+        }
+        else
+        {
+            return;
         }
 
         var tokenHash = SecretTokenHasher.HashToken(rawToken);
