@@ -52,7 +52,9 @@ public sealed record AuthResultsView(
     /// the binding RFC 7489 alignment that actually stops From: forgery (a genuine pass
     /// for one domain proves nothing about another). Null header.d never aligns.</summary>
     public bool DkimAlignedWith(string fromDomain)
-        => DkimPass && SpfDkimDmarcArcService.IsRelaxedAligned(DkimDomain, fromDomain);
+        => Results.Any(r => r.Method.Equals("dkim", StringComparison.OrdinalIgnoreCase)
+                            && r.Result == "pass"
+                            && SpfDkimDmarcArcService.IsRelaxedAligned(r.Property("header.d"), fromDomain));
 
     /// <summary>True when an SPF pass applies to the message's own From: domain (RFC 7489
     /// §3.1.1 alignment on the envelope sender).</summary>
