@@ -119,6 +119,7 @@ public sealed class SpfDkimDmarcArcService
                 {
                     var includeDomain = currentMech.Substring(8).Trim();
                     var nestedResult = await EvaluateSpfDomainAsync(clientIp, includeDomain, visited, lookups, ct).ConfigureAwait(false);
+                    visited.Remove(includeDomain); // only the current include/redirect path counts as a loop
                     if (nestedResult == "permerror") return "permerror";
                     if (nestedResult == "temperror") return "temperror";
                     if (nestedResult == "pass")
@@ -156,7 +157,9 @@ public sealed class SpfDkimDmarcArcService
         if (!string.IsNullOrEmpty(redirectTarget))
         {
             if (++lookups.Count > 10) return "permerror";
-            return await EvaluateSpfDomainAsync(clientIp, redirectTarget, visited, lookups, ct).ConfigureAwait(false);
+            var redirectResult = await EvaluateSpfDomainAsync(clientIp, redirectTarget, visited, lookups, ct).ConfigureAwait(false);
+            visited.Remove(redirectTarget);
+            return redirectResult;
         }
 
         return "neutral"; // RFC 7208 §4.7: falling through all mechanisms with no terminating match is "neutral", never "softfail"
