@@ -562,6 +562,7 @@ public static partial class AttachmentSandboxAndCdrEngine
 
                     // Execution pathway denylist: VBA modules, XLM 4.0 sheets, OLE embeddings
                     bool isVbaProj = path.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase) ||
+                                     path.EndsWith("vbaProject.bin.rels", StringComparison.OrdinalIgnoreCase) ||
                                      path.EndsWith("vbaData.xml", StringComparison.OrdinalIgnoreCase) ||
                                      path.EndsWith("vbaProjectSignature.bin", StringComparison.OrdinalIgnoreCase);
 
@@ -633,6 +634,7 @@ public static partial class AttachmentSandboxAndCdrEngine
                                                   "application/vnd.openxmlformats-officedocument.presentationml.presentation.main+xml", StringComparison.OrdinalIgnoreCase);
 
                         xmlText = VbaContentTypeOverrideRegex().Replace(xmlText, string.Empty);
+                        xmlText = RemovedPartOverrideRegex().Replace(xmlText, string.Empty);
 
                         if (!string.Equals(originalXml, xmlText, StringComparison.Ordinal))
                         {
@@ -662,6 +664,8 @@ public static partial class AttachmentSandboxAndCdrEngine
                             return string.Empty;
                         });
 
+                        relsText = RemovedPartRelRegex().Replace(relsText, string.Empty);
+
                         entryBytes = Encoding.UTF8.GetBytes(relsText);
                     }
 
@@ -672,7 +676,8 @@ public static partial class AttachmentSandboxAndCdrEngine
                         if (docXml.Contains("DDEAUTO", StringComparison.OrdinalIgnoreCase) || docXml.Contains("DDE ", StringComparison.OrdinalIgnoreCase))
                         {
                             docXml = docXml.Replace("DDEAUTO", "REM_DDE", StringComparison.OrdinalIgnoreCase);
-                            removed.Add("DDEAUTO-Befehlsfeld in word/document.xml entschärft");
+                            docXml = DdeFieldRegex().Replace(docXml, "REM_DDE");
+                            removed.Add("DDE-/DDEAUTO-Befehlsfeld in word/document.xml entschärft");
                             entryBytes = Encoding.UTF8.GetBytes(docXml);
                         }
                     }
@@ -1358,7 +1363,7 @@ public static partial class AttachmentSandboxAndCdrEngine
         string[] archiveExecutableStrings = [".exe", ".scr", ".vbs", ".js", ".hta", ".lnk", ".ps1", ".bat", ".cmd", ".iso"];
         foreach (var exeToken in archiveExecutableStrings)
         {
-            if (asciiView.Contains(exeToken, StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(asciiView, Regex.Escape(exeToken) + "(?![A-Za-z0-9])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(500)))
             {
                 findings.Add(new AttachmentSecurityFinding(
                     "ATTACHMENT_ARCHIVE_CONTAINS_EXECUTABLE", "critical", 6.8,
@@ -1386,6 +1391,18 @@ public static partial class AttachmentSandboxAndCdrEngine
     // Regex: every <Relationship> element carrying TargetMode="External" – callers screen each one for URI-scheme danger
     [System.Text.RegularExpressions.GeneratedRegex(@"<Relationship\b[^>]*TargetMode\s*=\s*[""']External[""'][^>]*/?>", RegexOptions.IgnoreCase | RegexOptions.Singleline, 500)]
     private static partial System.Text.RegularExpressions.Regex ExternalDangerousRelRegex();
+
+    // Regex: <Relationship> elements whose Target points at a part dropped during disarming
+    [System.Text.RegularExpressions.GeneratedRegex(@"<Relationship\b[^>]*\bTarget\s*=\s*[""'][^""']*(?:vbaProject|vbaData|macrosheets/|embeddings/)[^""']*[""'][^>]*/?>", RegexOptions.IgnoreCase | RegexOptions.Singleline, 500)]
+    private static partial System.Text.RegularExpressions.Regex RemovedPartRelRegex();
+
+    // Regex: <Override> entries in [Content_Types].xml for parts dropped during disarming
+    [System.Text.RegularExpressions.GeneratedRegex(@"<Override\b[^>]*PartName\s*=\s*[""'][^""']*(?:vbaData|macrosheets/|embeddings/)[^""']*[""'][^>]*/>", RegexOptions.IgnoreCase | RegexOptions.Singleline, 500)]
+    private static partial System.Text.RegularExpressions.Regex RemovedPartOverrideRegex();
+
+    // Regex: standalone DDE field keyword
+    [System.Text.RegularExpressions.GeneratedRegex(@"\bDDE\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 500)]
+    private static partial System.Text.RegularExpressions.Regex DdeFieldRegex();
 
     [System.Text.RegularExpressions.GeneratedRegex(@"https?://[^\s<>""')\]]+", RegexOptions.IgnoreCase, 500)]
     private static partial System.Text.RegularExpressions.Regex UrlInTextRegex();
@@ -1499,6 +1516,7 @@ public static partial class AttachmentSandboxAndCdrEngine
         catch
         {
             // cloud lookup timed out or offline - ignore
+            return ("clean", null);
         }
 
         SetHashVerdict(sha256Hex, "clean", null);
