@@ -343,7 +343,7 @@ public sealed partial class PhishingHeuristics
             }
 
             if (MatchesAnyBrandPattern(patterns, displayName) ||
-                brand.Keywords.Any(k => k.Length >= 6 && compactName.Contains(k.Replace(" ", string.Empty).ToLowerInvariant(), StringComparison.Ordinal)))
+                brand.Keywords.Any(k => k != null && k.Length >= 6 && compactName.Contains(k.Replace(" ", string.Empty).ToLowerInvariant(), StringComparison.Ordinal)))
             {
                 impersonated = brand;
                 var score = Math.Clamp(_opts.PhishingBrandScore, 0.5, Math.Min(8.0, normalBound));
