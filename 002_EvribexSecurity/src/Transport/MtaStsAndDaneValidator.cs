@@ -294,7 +294,9 @@ public static partial class MtaStsAndDaneValidator
             return (false, []);
 
         var qname = $"_{port}._tcp.{host}";
-        var resolvers = new List<IPEndPoint>(SharedDnsLookup.GetEffectiveResolvers(true));
+        var resolvers = new List<IPEndPoint>(SharedDnsLookup.GetEffectiveResolvers(false));
+        // Only the effective resolvers listed before any public fallback are trusted for the AD bit.
+        var trustedResolverCount = resolvers.Count;
         // Public fallback resolvers are appended only when no custom resolver is configured, and
         // duplicates are skipped.
         if (!SharedDnsLookup.IsCustomConfigured)
@@ -321,6 +323,9 @@ public static partial class MtaStsAndDaneValidator
                 await udp.SendAsync(packet, resolver, linked.Token).ConfigureAwait(false);
                 var response = await udp.ReceiveAsync(linked.Token).ConfigureAwait(false);
                 var parsed = ParseTlsaDnsPacket(response.Buffer, txId);
+                // An answer from a public fallback resolver is never treated as authenticated.
+                if (resolvers.IndexOf(resolver) >= trustedResolverCount)
+                    parsed = (false, parsed.Records);
                 // A DNSSEC-authenticated answer ends the search at once.
                 if (parsed.DaneAuthenticatedZone)
                     return parsed;
