@@ -42,7 +42,13 @@ public static partial class HtmlMailSanitizer
                 return styleTokenPrefix + idx + "__";
             });
 
-            value = DangerousVoidTagRegex().Replace(value, string.Empty);
+            string previousValue;
+            do
+            {
+                previousValue = value;
+                value = DangerousVoidTagRegex().Replace(value, string.Empty);
+            }
+            while (!string.Equals(previousValue, value, StringComparison.Ordinal));
 
             for (var i = 0; i < styleBlocks.Count; i++)
             {
