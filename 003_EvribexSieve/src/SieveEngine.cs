@@ -799,7 +799,7 @@ public sealed class SieveEngine
                     continue;
                 }
             }
-            else if (pi < pattern.Length
+            else if (pi < pattern.Length && pattern[pi] != '*'
                 && (pattern[pi] == '?' || char.ToUpperInvariant(text[ti]) == char.ToUpperInvariant(pattern[pi])))
             {
                 ti++;
