@@ -36,8 +36,10 @@ public static partial class EvribexCliRunner
         req.Content = new StringContent(rawNdjson, Encoding.UTF8, "application/x-ndjson");
         using HttpResponseMessage resp = await SendAsync(client, req, opts, stderr, ct);
         string body = await resp.Content.ReadAsStringAsync(ct);
-        // A body that is JSON but not an object goes to the raw-output branch below.
-        var obj = System.Text.Json.Nodes.JsonNode.Parse(body) as System.Text.Json.Nodes.JsonObject;
+        // A body that is not a JSON object goes to the raw-output branch below.
+        System.Text.Json.Nodes.JsonObject? obj;
+        try { obj = System.Text.Json.Nodes.JsonNode.Parse(body) as System.Text.Json.Nodes.JsonObject; }
+        catch (System.Text.Json.JsonException) { obj = null; }
         if (obj is null)
         {
             if (!resp.IsSuccessStatusCode)
@@ -290,6 +292,8 @@ public static partial class EvribexCliRunner
                                     retries++;
                                     await stderr.WriteLineAsync("Upload interrupted (" + ex.Message + "), resuming...");
 
+                                    try
+                                    {
                                     using (HttpRequestMessage statusReq = BuildRequest(HttpMethod.Get, api + "/uploads/" + uploadId, opts))
                                     using (HttpResponseMessage statusResp = await SendAsync(client, statusReq, opts, stderr, ct))
                                     {
@@ -304,6 +308,10 @@ public static partial class EvribexCliRunner
                                                 offset = st["received"]?.GetValue<long>() ?? offset;
                                             }
                                         }
+                                    }
+                                    }
+                                    catch (Exception sx) when ((sx is HttpRequestException || sx is TaskCanceledException) && !ct.IsCancellationRequested)
+                                    {
                                     }
                                     // Skips the progress output and re-reads the buffer from the
                                     // possibly changed offset.
