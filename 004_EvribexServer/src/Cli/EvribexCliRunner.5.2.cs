@@ -89,8 +89,10 @@ public static partial class EvribexCliRunner
             upload.Content = new ByteArrayContent(await File.ReadAllBytesAsync(configPath!, ct));
             upload.Content!.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
             (var uploaded, var uploadBody) = await SendAsync(upload);
-            if (uploadBody is null || uploaded >= 400)
+            if (uploadBody is null || uploaded is 0 or >= 400 || uploadBody["ok"]?.GetValue<bool>() == false)
             {
+                await stderr.WriteLineAsync(Colorize("Upload failed: " + (uploadBody?["message"]?.GetValue<string>() ?? "unknown error"),
+                    "1;31", opts.UseColor));
                 return 1;
             }
 
@@ -266,7 +268,13 @@ public static partial class EvribexCliRunner
         var finish = Req(HttpMethod.Post, "/finish");
         finish.Content = new StringContent(new JsonObject { ["restart"] = shouldRestart }.ToJsonString(),
             Encoding.UTF8, "application/json");
-        (_, var finished) = await SendAsync(finish);
+        (var finishStatus, var finished) = await SendAsync(finish);
+        if (finished is null || finishStatus is 0 or >= 400 || finished["ok"]?.GetValue<bool>() == false)
+        {
+            await stderr.WriteLineAsync(Colorize("Finishing setup failed: " + (finished?["message"]?.GetValue<string>() ?? "unknown error"),
+                "1;31", opts.UseColor));
+            return 1;
+        }
         // "service" and "supervisor" mean the server restarts itself. Any other value, or no
         // answer, leaves the restart to the user.
         var restart = finished?["restarting"]?.GetValue<string>() ?? "none";
