@@ -215,7 +215,9 @@ public static partial class EvribexCliRunner
             var raw = await response.Content.ReadAsStringAsync(ct);
             // A body that is valid JSON but not an object gives null, and the caller stops with
             // exit 1.
-            var node = JsonNode.Parse(raw) as JsonObject;
+            JsonObject? node = null;
+            try { node = JsonNode.Parse(raw) as JsonObject; }
+            catch (JsonException) when (!response.IsSuccessStatusCode) { }
             if (!response.IsSuccessStatusCode)
             {
                 await stderr.WriteLineAsync(Colorize(
