@@ -53,13 +53,13 @@ public class FormMessageSanitizer
         string sanitized = html;
 
         // Strip Script tags (Always strip)
-        sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"<script\b[^>]*>(.*?)</script\s*>|<script(\b[^>]*?)/?>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+        sanitized = StripScriptTags(sanitized);
 
         // IFRAME filtering (Policy: Always strip iframes in forms for security)
         sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"<iframe\b[^>]*>(.*?)</iframe\s*>|<iframe(\b[^>]*?)/?>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
 
         // Remove event handlers
-        sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"\s+on\w+=""[^""]*""", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"[\s/]+on\w+\s*=\s*(?:""[^""]*""|'[^']*'|[^\s>]*)", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"\s+on\w+='[^']*'", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         if (!settings.AllowLinkHRefs)
@@ -71,7 +71,7 @@ public class FormMessageSanitizer
         else
         {
             // Remove dangerous URI schemes in href
-            sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"href\s*=\s*""javascript:[^""]*""", @"href=""""", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            sanitized = NeutralizeUnsafeHrefs(sanitized);
             sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"href\s*=\s*'javascript:[^']*'", "href=''", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"href\s*=\s*""data:[^""]*""", @"href=""""", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"href\s*=\s*'data:[^']*'", "href=''", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -99,7 +99,39 @@ public class FormMessageSanitizer
             sanitized = System.Text.RegularExpressions.Regex.Replace(sanitized, @"\s+style='[^']*'", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
+        sanitized = StripScriptTags(sanitized);
+
         // Apply the sanitized HTML back to the MimeMessage body
         textPart.Text = sanitized;
+    }
+
+    private static string StripScriptTags(string input)
+    {
+        string previous;
+        do
+        {
+            previous = input;
+            input = System.Text.RegularExpressions.Regex.Replace(input, @"<script\b[^>]*>(.*?)</script\s*>|<script(\b[^>]*?)/?>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+        } while (input != previous);
+        return input;
+    }
+
+    private static string NeutralizeUnsafeHrefs(string input)
+    {
+        return System.Text.RegularExpressions.Regex.Replace(input, @"\bhref\s*=\s*(?:""(?<v>[^""]*)""|'(?<v>[^']*)'|(?<v>[^\s>]*))", m =>
+        {
+            string value = System.Text.RegularExpressions.Regex.Replace(m.Groups["v"].Value, @"&#(x[0-9a-f]+|\d+);?", e =>
+            {
+                string n = e.Groups[1].Value;
+                int code;
+                bool ok = n.StartsWith("x", StringComparison.OrdinalIgnoreCase)
+                    ? int.TryParse(n.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out code)
+                    : int.TryParse(n, out code);
+                return ok && code > 0 && code <= 0xFFFF ? ((char)code).ToString() : string.Empty;
+            }, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            value = System.Net.WebUtility.HtmlDecode(value);
+            value = System.Text.RegularExpressions.Regex.Replace(value, @"[\x00-\x20]|&(tab|newline);?", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return System.Text.RegularExpressions.Regex.IsMatch(value, @"^(javascript|data)(:|&colon;)", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? @"href=""""" : m.Value;
+        }, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
     }
 }
