@@ -229,9 +229,9 @@ public static partial class AdminEndpoints
             BimiHostedVmcPem = bimiVmcPem
         };
 
-        var needsDkimGeneration = !string.IsNullOrEmpty(domainEntity.DkimPrivateKeyPem)
-            || !string.IsNullOrEmpty(domainEntity.DkimRsaPrivateKeyPem)
-            || !string.IsNullOrEmpty(domainEntity.DkimEd25519PrivateKeyPem);
+        var needsDkimGeneration = string.IsNullOrEmpty(domainEntity.DkimPrivateKeyPem)
+            || string.IsNullOrEmpty(domainEntity.DkimRsaPrivateKeyPem)
+            || string.IsNullOrEmpty(domainEntity.DkimEd25519PrivateKeyPem);
         // EnsureDualDkimKeys sets dkimChanged through out and returns an updated copy of the
         // record.
         var dkimChanged = false;
