@@ -147,7 +147,7 @@ public static class ArchiveSourceEndpoints
             return Results.Ok(new { mailbox = ProjectMailbox(r.Value!), license = await LicenseAsync(svc, ct) });
         });
 
-        g.MapPost("/{id:guid}/run", async (Guid id, ArchiveRunNowDto dto, HttpContext http, IMailStore store,
+        g.MapPost("/{id:guid}/run", async (Guid id, ArchiveRunNowDto? dto, HttpContext http, IMailStore store,
             WebAuthnAndStepUpService auth, ArchiveSourceService svc, CancellationToken ct) =>
         {
             var (actor, fail) = await AdminEndpoints.RequireAdminAsync(http, auth, store, AdminRole.TenantAdmin, ct);
