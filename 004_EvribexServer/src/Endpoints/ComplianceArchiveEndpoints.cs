@@ -355,6 +355,15 @@ public static class ComplianceArchiveEndpoints
                 }, ct);
             }
 
+            var auditLog = http.RequestServices.GetService<SecurityAuditLogService>();
+            auditLog?.Record(
+                actor: auditor.Name,
+                action: "Compliance.ExtendRetention",
+                target: cleanHash,
+                remoteIp: http.Connection.RemoteIpAddress,
+                detail: $"LockMode={req.LockMode}; RetainUntilUtc={req.RetainUntilUtc:O}",
+                tenantId: auditor.TenantId);
+
             return Results.Ok(new
             {
                 sha256 = cleanHash,
