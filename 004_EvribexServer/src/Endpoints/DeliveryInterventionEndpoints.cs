@@ -95,7 +95,7 @@ public static class DeliveryInterventionEndpoints
                 {
                     action,
                     attempted = 1,
-                    applied = 0,
+                    applied = item!.Applied ? 1 : 0,
                     items = new[] { ItemJson(item!) }
                 });
             }
