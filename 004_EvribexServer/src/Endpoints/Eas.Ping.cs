@@ -132,6 +132,7 @@ namespace Evribex.Server.Endpoints
 								{
 									Evribex.Core.Domain.DavCollectionKind.Calendar when gce.PrincipalId != user.Id => "cal:" + Evribex.Server.Services.SharedCalendarDav.SlugFor(gce.PrincipalId, gce.Slug), 
 									Evribex.Core.Domain.DavCollectionKind.Calendar => "cal:" + gce.Slug, 
+									_ when gce.PrincipalId != user.Id => null, 
 									Evribex.Core.Domain.DavCollectionKind.Contacts => "card:" + gce.Slug, 
 									Evribex.Core.Domain.DavCollectionKind.Notes => "notes:" + gce.Slug, 
 									Evribex.Core.Domain.DavCollectionKind.Tasks => "tasks:" + gce.Slug, 
