@@ -390,9 +390,9 @@ public static class EmailTrackingAndDomainsEndpoints
         }
 
         var (ownershipName, ownershipValue) = await trackingSvc.BuildDomainOwnershipVerificationRecordAsync(d, ct).ConfigureAwait(false);
-        // The ownership TXT record is marked required only once the domain is active, as built
+        // The ownership TXT record is marked required only while the domain is inactive, as built
         // here.
-        var ownership = new { Type = "TXT", Name = ownershipName, Value = ownershipValue, Required = d.IsActive };
+        var ownership = new { Type = "TXT", Name = ownershipName, Value = ownershipValue, Required = !d.IsActive };
         var postmaster = string.IsNullOrWhiteSpace(d.PostmasterAddress) ? "postmaster@" + d.Name : d.PostmasterAddress;
         // The SPF record authorises the domain's MX hosts and this server's host name, and rejects
         // all other senders.
