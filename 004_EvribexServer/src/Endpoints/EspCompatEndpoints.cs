@@ -120,9 +120,9 @@ public static partial class EspCompatEndpoints
                         // is enough.
                         if (appPasswords.Count == 0 || appPasswords.All(p => p.ExpiresAtUtc is { } e && e <= DateTimeOffset.UtcNow))
                             return (null, 401, "INVALID_TOKEN", "API key has expired.");
-                        // At least one app password must allow the client IP. Its CIDR list is
+                        // At least one unexpired app password must allow the client IP. Its CIDR list is
                         // judged by CidrAllows.
-                        if (!appPasswords.Any(p => ApiKeyScopeService.CidrAllows(remoteIp, p.AllowedCidrs)))
+                        if (!appPasswords.Any(p => !(p.ExpiresAtUtc is { } pe && pe <= DateTimeOffset.UtcNow) && ApiKeyScopeService.CidrAllows(remoteIp, p.AllowedCidrs)))
                             return (null, 401, "IP_NOT_ALLOWED", "Client IP not permitted for this API key.");
 
                         key = tokKey;
@@ -366,10 +366,10 @@ public static partial class EspCompatEndpoints
         for (var i = 0; i < parsedDtos.Count; i++)
         {
             // The item index is appended, so a retried batch under the same header key replays
-            // item by item. This key leaves out the OwnerId that the single-send key includes.
+            // item by item. Like the single-send key, this key includes the acting OwnerId.
             var scopedIdempotency = rawIdem is null
                 ? null
-                : $"resend-batch:{caller.Key.Id:N}:{rawIdem}:{i}";
+                : $"resend-batch:{caller.Key.Id:N}:{caller.OwnerId?.ToString("N") ?? "-"}:{rawIdem}:{i}";
 
             var outcome = await TransactionalSendEndpoints.ExecuteSingleUnitAsync(
                 http.RequestServices,
