@@ -114,7 +114,8 @@ public static partial class ExchangeActiveSyncEndpoints
 		{
 			case EasVerb.Options:
 				http.Response.Headers.Append(EasProtocol.HeaderProtocolVersion,
-					string.Join(',', EasProtocol.SupportedVersions));
+					string.Join(',', EasProtocol.SupportedVersions.Select(static v => v.ToString("0.0",
+						CultureInfo.InvariantCulture))));
 				http.Response.Headers.Append(EasProtocol.HeaderProtocolSupported,
 					string.Join(',', EasProtocol.SupportedCommands));
 				http.Response.Headers.Append(EasProtocol.HeaderServerVersion,
