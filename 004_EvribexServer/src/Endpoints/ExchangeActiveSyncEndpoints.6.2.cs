@@ -540,9 +540,9 @@ public static partial class ExchangeActiveSyncEndpoints
 
             }
 
-            absent.AddRange(messages.Where(m => m.DeletedAtUtc is null
+            absent.AddRange(messages.Where(m => m.DeletedAtUtc is not null
 
-                && (m.Flags & MessageFlags.Deleted) == 0));
+                || (m.Flags & MessageFlags.Deleted) != 0));
 
             foreach (var m in absent.OrderByDescending(m => m.InternalDateUtc).Take(MaxStaleDeletesOnFreshSync))
 
