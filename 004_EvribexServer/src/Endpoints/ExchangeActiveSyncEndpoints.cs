@@ -275,9 +275,17 @@ public static partial class ExchangeActiveSyncEndpoints
     {
         XNamespace ns = EasWbxmlCodec.NsFolderHierarchy;
         var displayName = reqXml.Descendants().FirstOrDefault(e => e.Name.LocalName == "DisplayName")?.Value?.Trim() ?? "Neuer Ordner";
+        var parentIdStr = reqXml.Descendants().FirstOrDefault(e => e.Name.LocalName == "ParentId")?.Value?.Trim();
+        Guid? parentId = null;
+        if (TryParseMailboxGuid(parentIdStr, out var pId))
+        {
+            var parent = await store.GetMailboxByIdAsync(pId, ct);
+            if (parent is not null && parent.PrincipalId == user.Id)
+                parentId = pId;
+        }
 
         // Legt ein neues Postfach in der Datenbank an
-        var mb = new Mailbox { PrincipalId = user.Id, Name = displayName, SpecialUse = SpecialUseFolder.None };
+        var mb = new Mailbox { PrincipalId = user.Id, Name = displayName, SpecialUse = SpecialUseFolder.None, ParentId = parentId };
         await store.UpsertMailboxAsync(mb, ct);
 
         // The key includes the newly created folder, so it matches the next FolderSync without
