@@ -6,6 +6,7 @@ using Evribex.Server.Services;
 using Evribex.Security.Auth;
 using System.Text.Json;
 using Evribex.Core.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Evribex.Server.Endpoints;
 
@@ -67,13 +68,13 @@ public static class FormsEndpoints
         });
 
         // Map Service Data Endpoints
-        g.MapGet("/{subId}/forms/service/{serviceName}/stats-mini", static (string subId, string serviceName) => SDB_Bootstrap.GetStatsMini(subId, serviceName));
+        g.MapGet("/{subId}/forms/service/{serviceName}/stats-mini", static (string subId, string serviceName) => SDB_Bootstrap.GetStatsMini(subId, serviceName)).AddEndpointFilter(ViewerFilter);
 
-        g.MapGet("/{subId}/forms/service/{serviceName}/list", static (string subId, string serviceName) => SDB_Bootstrap.GetList(subId, serviceName));
+        g.MapGet("/{subId}/forms/service/{serviceName}/list", static (string subId, string serviceName) => SDB_Bootstrap.GetList(subId, serviceName)).AddEndpointFilter(ViewerFilter);
 
-        g.MapGet("/{subId}/forms/service/{serviceName}", static (string subId, string serviceName) => SDB_Bootstrap.GetDetailed(subId, serviceName));
+        g.MapGet("/{subId}/forms/service/{serviceName}", static (string subId, string serviceName) => SDB_Bootstrap.GetDetailed(subId, serviceName)).AddEndpointFilter(ViewerFilter);
 
-        g.MapPost("/{subId}/forms/service/{serviceName}/trigger", static (string subId, string serviceName) => SDB_Bootstrap.TriggerNow(subId, serviceName));
+        g.MapPost("/{subId}/forms/service/{serviceName}/trigger", static (string subId, string serviceName) => SDB_Bootstrap.TriggerNow(subId, serviceName)).AddEndpointFilter(AdminFilter);
 
         // Health status
         g.MapGet("/{subId}/forms/status", async (HttpContext http, IMailStore store, IClusterCoordinator cluster, WebAuthnAndStepUpService auth, CancellationToken ct) =>
@@ -113,6 +114,20 @@ public static class FormsEndpoints
     // AUTH HELPERS
     static bool RequireViewer(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, out IResult? problem)
         => AuthHelpers.Require(http, store, auth, ProtoScopes.MailView, out problem);
+
+    private static async ValueTask<object?> ViewerFilter(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
+    {
+        var http = ctx.HttpContext;
+        if (!RequireViewer(http, http.RequestServices.GetRequiredService<IMailStore>(), http.RequestServices.GetRequiredService<WebAuthnAndStepUpService>(), out var problem)) return problem;
+        return await next(ctx);
+    }
+
+    private static async ValueTask<object?> AdminFilter(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
+    {
+        var http = ctx.HttpContext;
+        if (!RequireAdmin(http, http.RequestServices.GetRequiredService<IMailStore>(), http.RequestServices.GetRequiredService<WebAuthnAndStepUpService>(), out var problem)) return problem;
+        return await next(ctx);
+    }
 
     static bool RequireAdmin(HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, out IResult? problem)
     {
