@@ -200,7 +200,9 @@ public static class IdentitySourceEndpoints
                 Name = req.Name.Trim(),
                 Kind = req.Kind,
                 Enabled = req.Enabled,
-                DomainIds = req.DomainIds?.Distinct().ToList() ?? [],
+                DomainIds = admin.Role == AdminRole.ServerAdmin
+                    ? req.DomainIds?.Distinct().ToList() ?? []
+                    : existing?.DomainIds.ToList() ?? [],
                 Ldap = req.Kind == "ldap" ? req.Ldap : null,
                 Oidc = req.Kind == "oidc" ? req.Oidc : null
             };
