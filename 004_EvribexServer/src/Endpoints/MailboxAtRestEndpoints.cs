@@ -72,7 +72,7 @@ public static class MailboxAtRestEndpoints
                 : error == "ACK_REQUIRED" ? 409 : 400);
         });
 
-        group.MapPost("/test", async (AtRestTestDto req, HttpContext http, IMailStore store, IBlobStore blobs,
+        group.MapPost("/test", async (AtRestTestDto? req, HttpContext http, IMailStore store, IBlobStore blobs,
             WebAuthnAndStepUpService auth, MailboxAtRestService atRest, MailDeliveryPipeline pipeline,
             CancellationToken ct) =>
         {
