@@ -261,6 +261,10 @@ public static class MeetingProviderEndpoints
                     // room.
                     if (hintOwns && !hintCanAccess)
                         return Results.NotFound(new { error = "ROOM_NOT_FOUND", message = "Meeting room not found." });
+                    // Without an active call, a room with no ownership record cannot be joined
+                    // by way of a channel hint.
+                    if (!hintOwns && string.IsNullOrWhiteSpace(active))
+                        return Results.NotFound(new { error = "ROOM_NOT_FOUND", message = "Meeting room not found." });
                     // A room with an ownership record that was not created from chat cannot be
                     // joined by way of a channel hint.
                     if (hintOwns && !string.Equals(hintSource, "chat", StringComparison.OrdinalIgnoreCase))
