@@ -180,6 +180,10 @@ public static class ModernAuthEndpoints
                 // the mail sign-in, so the marker also prevents an endless reload loop.
                 if (q["ss"] != "1")
                     return Navigate(lang, http.Request.Path + http.Request.QueryString.Add("ss", "1"));
+                // prompt=none forbids showing the sign-in, so a session still missing after the
+                // reload is answered with login_required.
+                if (string.Equals((string?)q["prompt"], "none", StringComparison.Ordinal))
+                    return ErrorRedirect("login_required", "The user is not signed in.", ref a);
                 // The return path drops ss, so after signing in the flow starts over with a normal
                 // first pass instead of jumping straight to the sign-in redirect again.
                 var returnUri = http.Request.Path + QueryWithout(http.Request.Query, "ss");
