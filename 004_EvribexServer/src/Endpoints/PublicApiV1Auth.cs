@@ -70,7 +70,8 @@ public static class PublicApiV1Auth
             if (keys.Count == 0 || keys.All(p => p.ExpiresAtUtc is { } e && e <= DateTimeOffset.UtcNow))
                 return (null, Unauthorized("INVALID_TOKEN", "The API key of this token has expired."));
             // The client IP needs to be allowed by at least one of the key's app passwords.
-            if (!keys.Any(p => ApiKeyScopeService.CidrAllows(http.Connection.RemoteIpAddress, p.AllowedCidrs)))
+            if (!keys.Any(p => !(p.ExpiresAtUtc is { } e && e <= DateTimeOffset.UtcNow)
+                    && ApiKeyScopeService.CidrAllows(http.Connection.RemoteIpAddress, p.AllowedCidrs)))
                 return (null, Unauthorized("IP_NOT_ALLOWED", "Client IP not permitted for this API key."));
             // token scopes, narrowed to what the key still grants
             var current = scopes.ScopesOf(key.Id);
