@@ -881,7 +881,7 @@ public static partial class ScimEndpoints
             // ??= lets an address from proxyAddresses win over emails. The emails value then only
             // adds aliases.
             primary ??= chosen;
-            aliases.AddRange(parsed.Select(e => e.Value!).Where(v => v != chosen));
+            aliases.AddRange(parsed.Select(e => e.Value!).Where(v => v != primary));
         }
 
         // userName is the last source of the address, and only when it is itself an address.
