@@ -111,6 +111,13 @@ public static class SharingEndpoints
             var grants = new List<object>();
             foreach (var grant in sharing.ListGrantsByOwner(owner, kindFilter))
             {
+                // Without a kind filter, a non-owner only sees grants of kinds they may manage.
+                if (owner != principal.Id && kindFilter is null && grant.Kind != ShareResourceKind.Mailbox &&
+                    !await sharing.CanManageGrantsAsync(principal, owner, grant.Kind, "*", ct))
+                {
+                    continue;
+                }
+
                 grants.Add(await ToViewAsync(grant, store, lookup, ct));
             }
 
