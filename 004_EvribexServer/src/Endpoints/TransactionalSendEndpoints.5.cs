@@ -62,7 +62,12 @@ public static partial class TransactionalSendEndpoints
             // the upstream IdempotentReplay flag tells us it didn't allocate
             // new send work — no point charging twice.
             if (send.Accepted && !send.IdempotentReplay)
-                quotaService.UsedToday++;
+            {
+                lock (quotaService)
+                {
+                    quotaService.UsedToday++;
+                }
+            }
 
             return Results.Ok(send);
         });
