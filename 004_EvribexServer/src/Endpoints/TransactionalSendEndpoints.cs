@@ -226,7 +226,8 @@ public static (string Address, string? Name) SplitFrom(string from)
                         if (tokKey is { Type: PrincipalType.ApiKey, IsActive: true, DeletedAtUtc: null } &&
                             (await mailStore.ListAppPasswordsAsync(tokKey.Id, ct).ConfigureAwait(false)) is { Count: > 0 } tokKeys &&
                             !tokKeys.All(p => p.ExpiresAtUtc is { } kexp && kexp <= DateTimeOffset.UtcNow) &&
-                            tokKeys.Any(p => ApiKeyScopeService.CidrAllows(http.Connection.RemoteIpAddress, p.AllowedCidrs)))
+                            tokKeys.Any(p => !(p.ExpiresAtUtc is { } aexp && aexp <= DateTimeOffset.UtcNow) &&
+                                ApiKeyScopeService.CidrAllows(http.Connection.RemoteIpAddress, p.AllowedCidrs)))
                         {
                             senderPrincipal = tokKey;
                         }
