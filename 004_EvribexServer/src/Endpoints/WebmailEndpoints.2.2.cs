@@ -254,11 +254,13 @@ public static class WebmailEndpoints
                 return Results.StatusCode(StatusCodes.Status499ClientClosedRequest);
             }
         }).DisableAntiforgery().RequireRateLimiting(AuthPolicy.WriteRateLimit).ExcludeFromDescription();
-        // This endpoint authenticates only through the web session and does not run the write
-        // step-up check.
+        // This endpoint authenticates through the web session and runs the write step-up check.
         endpoints.MapPost("/api/mail/manage-link", async (HttpContext http, IMailStore store,
+            Evribex.Security.Auth.WebAuthnAndStepUpService auth,
             LocalMailDeliveryAndComposeService delivery, CancellationToken ct) =>
         {
+            http.Response.RegisterForDispose(auth);
+            if (await auth.EnforceWriteStepUpAsync(http, ct) is { } denied) return denied;
 #pragma warning disable ASP0020
             var user = await delivery.DropboxUserFromWebSessionAsync(http.Request, http.Response, http.RequestAborted).ConfigureAwait(false);
 #pragma warning restore ASP0020
