@@ -35,11 +35,15 @@ public static partial class WebmailEndpoints
 
             MailMessageMeta? aMeta = await store.GetMessageByIdAsync(draftId, ct);
 
-            // Only the owner's message is deleted. For any other draftId the response still
-            // reports removed = true, so it gives no hint about whether that id exists.
+            // Only the owner's message in the Drafts folder is deleted. For any other draftId the
+            // response still reports removed = true, so it gives no hint about whether that id exists.
             if (aMeta is { } && aMeta.PrincipalId == pAbort.Id)
             {
-                await store.SoftDeleteOrExpungeAsync(draftId, true, ct);
+                Mailbox? delMb = await store.GetMailboxByIdAsync(aMeta.MailboxId, ct);
+                if (delMb is { SpecialUse: SpecialUseFolder.Drafts })
+                {
+                    await store.SoftDeleteOrExpungeAsync(draftId, true, ct);
+                }
             }
 
             return Results.Ok(new { removed = true });
