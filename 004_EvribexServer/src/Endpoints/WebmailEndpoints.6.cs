@@ -285,7 +285,7 @@ public static partial class WebmailEndpoints
             // A failed SPF/DKIM/DMARC result skips the correspondent lookup, so a forged From
             // cannot inherit known-sender status.
             if (!knownSender && !trust.AuthFailed && fromAddr.Length > 0 &&
-                await activeDefense.IsKnownCorrespondentAsync(new { principal.Name }, fromAddr, fromDomainOnly, ct))
+                await activeDefense.IsKnownCorrespondentAsync([principal.Name], fromAddr, fromDomainOnly, ct))
             {
                 knownSender = true;
             }
