@@ -360,12 +360,15 @@ public static class EwsItemWrites
             : ctx.OptionalService<CalendarService>() is { } calendars
                 ? await MeetingNotifications.PlanAsync(calendars, folder.Owner, oldCal, cal,
                     null, ctx.Ct) : null;
-        // An existing event keeps its href; a new one is stored at the href derived from its UID.
+        // An existing event keeps its href; a new one is stored at the href derived from its UID,
+        // or at a fresh version-7 GUID href when another object already occupies that href.
         var saved = await SaveCalendarWithinLimitsAsync(
             ctx,
             folder,
             existing,
-            existing?.HrefName ?? HrefStem(uid) + ".ics",
+            existing?.HrefName ?? (await ctx.Store.GetDavItemByHrefAsync(
+                folder.Collection.Id, HrefStem(uid) + ".ics", ctx.Ct) is null
+                ? HrefStem(uid) + ".ics" : $"{Guid.CreateVersion7():N}.ics"),
             cal);
         // Extended properties are saved after the object, because their key is the stored object's
         // id.
