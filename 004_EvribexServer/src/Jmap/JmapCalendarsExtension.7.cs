@@ -35,9 +35,13 @@ public sealed partial class JmapCalendarsExtension : JmapGroupwareBase, IJmapExt
         if (JmapJson.Str(js, "start") is null
             && JmapJson.TryParseUtc(JmapJson.Str(js, "utcStart"), out DateTimeOffset utcStart))
         {
-            // Start is written without an offset and paired with Etc/UTC, so it keeps the UTC
-            // instant.
-            js["start"] = utcStart.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss",
+            // Start is written without an offset as clock time in the given timeZone, or paired
+            // with Etc/UTC when none is given, so it keeps the UTC instant.
+            string? zone = JmapJson.Str(js, "timeZone");
+            DateTime local = utcStart.UtcDateTime;
+            if (zone is not null && TimeZoneInfo.TryFindSystemTimeZoneById(zone, out TimeZoneInfo? tz))
+                local = TimeZoneInfo.ConvertTime(utcStart, tz).DateTime;
+            js["start"] = local.ToString("yyyy-MM-dd'T'HH:mm:ss",
                 CultureInfo.InvariantCulture);
             js["timeZone"] ??= "Etc/UTC";
             // The duration is set only when the end is after the start, so a 09:00Z to 10:30Z pair
