@@ -1050,7 +1050,15 @@ public sealed class JmapContactsExtension : JmapGroupwareBase, IJmapExtension
                         "createdAfter" => E.TryParseUtc(v, out var a) && o.Created >= a,
                         "updatedBefore" => E.TryParseUtc(v, out var b) && o.Updated < b,
                         "updatedAfter" => E.TryParseUtc(v, out var a) && o.Updated >= a,
-                        "text" => (cardText ??= card.ToJsonString()).Contains(v, StringComparison.OrdinalIgnoreCase),
+                        "text" => (cardText ??= string.Join("\n", NameParts(card, null)
+                            .Concat(Texts(card["nicknames"], "name"))
+                            .Concat(Texts(card["organizations"], "name"))
+                            .Concat(Texts(card["emails"], "address", "label"))
+                            .Concat(Texts(card["phones"], "number", "label"))
+                            .Concat(Texts(card["onlineServices"], "service", "uri", "user", "label"))
+                            .Concat(Texts(card["addresses"], "full", "countryCode"))
+                            .Concat(Texts(card["notes"], "note"))))
+                            .Contains(v, StringComparison.OrdinalIgnoreCase),
                         "name" => Any(NameParts(card, null), v),
                         "name/given" => Any(NameParts(card, "given"), v),
                         "name/surname" => Any(NameParts(card, "surname"), v),
