@@ -280,6 +280,23 @@ public static class JmapWebSocketEndpoints
             // Owners are fixed when push is enabled; accounts added later are not watched by this
             // loop.
             var owners = JmapStateTracker.OwnersOf(await tracker.AccountIdsAsync(user, ct));
+
+            // Capacity one with DropWrite means any burst of events leaves at most one pending
+            // signal.
+            var signals = System.Threading.Channels.Channel.CreateBounded<bool>(new
+                System.Threading.Channels.BoundedChannelOptions(1)
+                    { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropWrite });
+            // Started inline, so the subscription is in place before the snapshot below.
+            var pump = ((Func<Task>)(async () =>
+            {
+                try
+                {
+                    await foreach (var _ in bus.SubscribeAsync(e => JmapStateTracker.Concerns(e, user, owners), ct))
+                        signals.Writer.TryWrite(true);
+                }
+                catch (OperationCanceledException) { }
+            }))();
+
             var last = await tracker.StatesAsync(user, ct);
 
             // A stale client pushState gets one StateChange at once, diffed against nothing. A
@@ -291,21 +308,6 @@ public static class JmapWebSocketEndpoints
                     ["changed"] = JmapStateTracker.Diff(null, last, types),
                     ["pushState"] = JmapStateTracker.PushStateOf(last),
                 });
-
-            // Capacity one with DropWrite means any burst of events leaves at most one pending
-            // signal.
-            var signals = System.Threading.Channels.Channel.CreateBounded<bool>(new
-                System.Threading.Channels.BoundedChannelOptions(1)
-                    { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropWrite });
-            var pump = Task.Run(async () =>
-            {
-                try
-                {
-                    await foreach (var _ in bus.SubscribeAsync(e => JmapStateTracker.Concerns(e, user, owners), ct))
-                        signals.Writer.TryWrite(true);
-                }
-                catch (OperationCanceledException) { }
-            }, CancellationToken.None);
 
             while (await signals.Reader.WaitToReadAsync(ct))
             {
