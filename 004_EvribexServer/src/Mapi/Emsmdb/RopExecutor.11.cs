@@ -64,6 +64,19 @@ public sealed partial class RopExecutor
         var existing = sharing.ListGrantsByOwner(owner.Id, kind).Where(GrantCoversResource).ToList();
         if ((r.ModifyFlags & 0x01) != 0)
         {
+            // Every add row's EntryId must map to a principal before any grant is removed.
+            foreach (var addRow in r.Rows)
+            {
+                if (addRow.Flags == 0x01 && addRow.Values.FirstOrDefault(v => v.Tag == PropTags.EntryId).Value is byte[] addEntryId && addEntryId.Length > 0)
+                {
+                    var addDn = MapiIds.ParseAddressBookEntryId(addEntryId);
+                    var addPrincipalId = addDn is null ? (Guid?)null : MapiIds.PrincipalIdFromDn(addDn);
+                    if (addPrincipalId is null)
+                    {
+                        throw new RopException(MapiError.NotFound);
+                    }
+                }
+            }
             foreach (var g in existing)
             {
                 await sharing.RemoveGrantAsync(g.Id, actor, ct).ConfigureAwait(false);
