@@ -130,7 +130,7 @@ public sealed partial class RopExecutor
         var rows = new List<TableRow>();
         switch (t.Kind)
         {
-            case TableKind.Contents when t.Search:
+            case TableKind.Contents when t.Search && !t.FreeBusyOnly:
                 {
                     if (t.SearchRows is null)
                     {
