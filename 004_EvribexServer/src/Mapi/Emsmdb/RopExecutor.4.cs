@@ -27,7 +27,7 @@ public sealed partial class RopExecutor
         var folder = await ResolveFolderAsync(source.Logon, r.FolderId, ct);
         var target2 = target.Folder;
         Require(mb, folder, SharePermissions.DeleteOwn);
-        Require(mb, target2, SharePermissions.DeleteOwn);
+        Require(mb, target2, SharePermissions.CreateSubfolders);
         if (folder.Special != MapiSpecialFolder.None || folder.Source is MapiFolderSource.Special or MapiFolderSource.DavCollection)
             throw new RopException(2147942405u /*ecAccessDenied: special folder not movable*/);
         var all = await mb.GetFoldersAsync(ct);
