@@ -96,6 +96,9 @@ public sealed partial class RopExecutor
             }
             else if (existing.Source == MapiFolderSource.MapiNative)
             {
+                // A folder cannot be moved under itself or any of its own subfolders.
+                for (var anc = parent; anc != null; anc = all.FirstOrDefault(f => f.Key == anc.ParentKey))
+                    if (anc.Key == existing.Key) throw new RopException(MapiError.InvalidParam);
                 var row = await _mapi.GetObjectAsync(mb.Owner.Id, existing.Key, ct);
                 if (row != null)
                     await _mapi.UpsertObjectAsync(row with
