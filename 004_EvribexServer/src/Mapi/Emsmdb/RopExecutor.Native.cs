@@ -107,7 +107,14 @@ public sealed partial class RopExecutor
             }
             else if (await FindDavItemAsync(src.Folder, key, ct) is { } item)
             {
-                await MoveDavItemAsync(mailbox, src.Folder, dst.Folder, item, key, ct);
+                if (dst.Folder.Dav is { } dstDav && src.Folder.Dav is { } srcDav && dstDav.Kind == srcDav.Kind)
+                    await MoveDavItemAsync(mailbox, src.Folder, dst.Folder, item, key, ct);
+                else
+                {
+                    bool ok = await CopyItemAsync(src.Logon, src.Folder, key, dst.Logon, dst.Folder, ct);
+                    if (!ok) { partial = true; continue; }
+                    await DeleteItemAsync(mailbox, src.Folder, key, cn, ct);
+                }
             }
             else if (key.StartsWith("mm:", StringComparison.Ordinal)
                 && await _mapi.GetObjectAsync(mailbox.Owner.Id, key, ct) is { } o
