@@ -332,7 +332,8 @@ public sealed partial class RopExecutor
                     foreach (var key in await ItemKeysAsync(fromFolder.Logon.Mailbox, fromFolder.Folder, ct).ConfigureAwait(false))
                         await CopyItemAsync(fromFolder.Logon, fromFolder.Folder, key, toFolder.Logon, toFolder.Folder, ct).ConfigureAwait(false);
                     foreach (var child in await fromFolder.Logon.Mailbox.GetChildrenAsync(fromFolder.Folder, ct).ConfigureAwait(false))
-                        await CopyFolderTreeAsync(fromFolder.Logon, child, toFolder.Logon, toFolder.Folder, child.DisplayName, true, 1, ct).ConfigureAwait(false);
+                        if (fromFolder.Logon.Mailbox.Access.RightsOf(child) != SharePermissions.None)
+                            await CopyFolderTreeAsync(fromFolder.Logon, child, toFolder.Logon, toFolder.Folder, child.DisplayName, true, 1, ct).ConfigureAwait(false);
                     toFolder.Logon.Mailbox.Invalidate();
                 }
                 break;
