@@ -656,7 +656,9 @@ public sealed partial class MapiMailbox
             {
                 // The Mailbox is set for every ImapMailbox-sourced folder built here. The record
                 // copy carries the new name.
-                await _mail.UpsertMailboxAsync(f.Mailbox! with { Name = name }, ct);
+                var oldName = f.Mailbox!.Name;
+                var fullName = oldName.Contains('/') ? oldName[..(oldName.LastIndexOf('/') + 1)] + name : name;
+                await _mail.UpsertMailboxAsync(f.Mailbox! with { Name = fullName }, ct);
                 Invalidate();
                 continue;
             }
