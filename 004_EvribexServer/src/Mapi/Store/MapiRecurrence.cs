@@ -123,7 +123,7 @@ public static partial class MapiRecurrence
             // instead.
             int deletedCount = r.ReadCount32(4); var deleted = r.ReadUInt32Array(deletedCount);
             int modifiedCount = r.ReadCount32(4); r.ReadUInt32Array(modifiedCount);
-            r.ReadUInt32(); uint end = r.ReadUInt32();
+            uint start = r.ReadUInt32(); uint end = r.ReadUInt32();
             uint startOffset = 0;
             var overrides = new List<MapiException>();
             // A blob without this trailer yields no overrides and a start offset of zero.
@@ -198,6 +198,8 @@ public static partial class MapiRecurrence
                     bool yearly = freq == FreqYearly || (period % 12 == 0 && period >= 12);
                     rule.Freq = yearly ? "YEARLY" : "MONTHLY"; // YEARLY: period is in months
                     rule.Interval = (int)Math.Max(1, yearly ? period / 12 : period);
+                    // The start date falls in the series' month, which YEARLY needs as BYMONTH.
+                    if (yearly) rule.ByMonth = [FromMinutes(start).Month];
                     // An ordinal of 5 or more means the last such weekday, written as -1.
                     if (pattern == PatternMonthNth)
                         rule.ByDay = MaskDays(day2).Select(d => (ord >= 5 ? -1 : (int)ord, d)).ToList();
