@@ -168,9 +168,14 @@ public sealed class ApiKeyScopeService : BackgroundService
     /// Each entry is either an exact IP or a CIDR range ("192.168.1.0/24").</summary>
     public static bool CidrAllows(System.Net.IPAddress? ip, IReadOnlyList<string> cidrs)
     {
-        if (cidrs.Count == 0 || ip is null)
+        if (cidrs.Count == 0)
         {
             return true;
+        }
+
+        if (ip is null)
+        {
+            return false;
         }
 
         var candidate = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
