@@ -149,9 +149,9 @@ public static partial class JournalReportParser
             return new ParsedJournalMessage(raw, reportEnvelope, false);
         }
 
-        // If the carried bytes fail to parse, innerId can stay null here despite the
-        // null-forgiving operator.
-        innerId ??= TryMessageId(carried);
+        // If the carried bytes fail to parse or name no Message-ID, the journal
+        // message's own ID is used.
+        innerId ??= TryMessageId(carried) ?? report.MessageId;
         var envelope = new JournalEnvelope(sender, recipients, innerId!, FormatEnvelope);
         return new ParsedJournalMessage(carried, envelope, true);
     }
