@@ -349,7 +349,7 @@ namespace Evribex.Server.Services.ArchiveSources.Microsoft365
                 // in the cursor, so this costs requests only on the first run or after a setting
                 // is turned on.
                 await ResolveSpecialFoldersAsync(session, settings, user, cursor, ct).ConfigureAwait(false);
-                var folders = await EnumerateFoldersAsync(session, user, budget, cursor.Specials.Values.Where(v => v.Length > 0).ToHashSet(StringComparer.Ordinal), ct).ConfigureAwait(false);
+                var folders = await EnumerateFoldersAsync(session, user, budget, cursor.Specials.Where(kv => kv.Value.Length > 0 && ((kv.Key == "deleteditems" && settings.SkipDeletedItems) || (kv.Key == "junkemail" && settings.SkipJunk))).Select(kv => kv.Value).ToHashSet(StringComparer.Ordinal), ct).ConfigureAwait(false);
                 var selected = SelectFolders(settings, cursor, folders);
                 // Folders that are no longer selected lose their cursor state. If a folder is
                 // selected again later, it starts a full initial delta sync.
@@ -687,7 +687,7 @@ namespace Evribex.Server.Services.ArchiveSources.Microsoft365
         private static Dictionary<string, string> SelectFolders(Microsoft365ArchiveSettings settings,
             Microsoft365ArchiveCursor cursor, List<FolderEntry> folders)
         {
-            var skipSubtrees = cursor.Specials.Values.Where(v => v.Length > 0).ToHashSet(StringComparer.Ordinal);
+            var skipSubtrees = cursor.Specials.Where(kv => kv.Value.Length > 0 && ((kv.Key == "deleteditems" && settings.SkipDeletedItems) || (kv.Key == "junkemail" && settings.SkipJunk))).Select(kv => kv.Value).ToHashSet(StringComparer.Ordinal);
             var byId = folders.ToDictionary(f => f.Id, StringComparer.Ordinal);
             var result = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var f in folders)
