@@ -100,8 +100,16 @@ public sealed class GraphSession {
 		// The per-request timeout covers both the send and the body read.
 		cts.CancelAfter(options.RequestTimeout);
 
-		using HttpResponseMessage resp = await SendAsync(method, url, contentFactory, headers,
-			HttpCompletionOption.ResponseContentRead, cts.Token).ConfigureAwait(false);
+		HttpResponseMessage sent;
+
+		try {
+			sent = await SendAsync(method, url, contentFactory, headers,
+				HttpCompletionOption.ResponseContentRead, cts.Token).ConfigureAwait(false);
+		} catch (OperationCanceledException) when (!ct.IsCancellationRequested) {
+			throw new GraphThrottledException(options.DefaultUnavailableRetryAfter, 504);
+		}
+
+		using HttpResponseMessage resp = sent;
 
 		// 204 has no body to parse, so callers get an empty object instead of a parse error.
 		if (resp.StatusCode == HttpStatusCode.NoContent)
