@@ -1453,7 +1453,10 @@ public sealed partial class BackupMxDrainWorker : BackgroundService
 
                 // Allow a small burst capacity to accumulate between sends
                 _tokens = Math.Min(capacity, _tokens + (elapsedSec * tokensPerSec));
-                _lastTokenRefillUtc = nowUtc;
+                if (nowUtc > _lastTokenRefillUtc)
+                {
+                    _lastTokenRefillUtc = nowUtc;
+                }
 
                 // A whole token is spent only when one is available. Otherwise the caller is told
                 // how long to wait for the missing fraction.
@@ -1465,15 +1468,17 @@ public sealed partial class BackupMxDrainWorker : BackgroundService
 
                 var requiredTokens = 1.0 - _tokens;
                 // The missing fraction is reserved for this caller by zeroing the bucket and
-                // stamping the refill time. The next caller then measures its own wait from this
-                // point and does not share the same token. Example at 30/min with 0.2 tokens: the
+                // stamping the refill time at the end of its wait. The next caller then measures
+                // its own wait from that point and does not share the same token. Example at 30/min with 0.2 tokens: the
                 // shortfall is 0.8, so the wait is 0.8 / 0.5 = 1.6 s.
                 _tokens = 0.0;
 
                 var waitSec = requiredTokens / tokensPerSec;
                 // The wait is bounded to 50 ms to 30 s. At 1 msg/min a full token would take 60 s,
                 // but the caller waits only 30 s before sending.
-                return TimeSpan.FromSeconds(Math.Clamp(waitSec, 0.05, 30.0));
+                var wait = TimeSpan.FromSeconds(Math.Clamp(waitSec, 0.05, 30.0));
+                _lastTokenRefillUtc = nowUtc + wait;
+                return wait;
             }
         }
 
