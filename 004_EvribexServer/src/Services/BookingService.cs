@@ -96,11 +96,18 @@ public sealed class BookingService
         try
         {
             // Entries are keyed by PrincipalId or Id, so a duplicate in the file resolves to the
-            // later one. A read failure is logged, and startup keeps whatever was loaded before
-            // it.
+            // later one. A read failure is logged, and startup keeps whatever was loaded from that
+            // file before it; the other file is still read.
             if (File.Exists(_profilesPath))
                 foreach (BookingProfile p in JsonSerializer.Deserialize<List<BookingProfile>>(File.ReadAllText(_profilesPath)) ?? [])
                     _profiles[p.PrincipalId] = p;
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "Could not load booking data.");
+        }
+        try
+        {
             if (File.Exists(_bookingsPath))
                 foreach (BookingRecord b in JsonSerializer.Deserialize<List<BookingRecord>>(File.ReadAllText(_bookingsPath)) ?? [])
                     _bookings[b.Id] = b;
@@ -197,7 +204,8 @@ public sealed class BookingService
         if (SlugTaken(slug, user.Id)) slug = NormalizeSlug(localPart + "-" + domainPart);
         // Then numbered variants of the local part alone, from "-2" upwards, until one is valid
         // and free.
-        for (int n = 2; SlugTaken(slug, user.Id) || !IsValidSlug(slug); n++) slug = NormalizeSlug($"{localPart}-{n}");
+        string head = NormalizeSlug(localPart);
+        for (int n = 2; SlugTaken(slug, user.Id) || !IsValidSlug(slug); n++) slug = NormalizeSlug($"{head[..Math.Min(head.Length, 39 - n.ToString(CultureInfo.InvariantCulture).Length)]}-{n}");
 
         return new BookingProfile
         {
