@@ -9,7 +9,7 @@ namespace Evribex.Server.Services;
 /// </summary>
 public static partial class BounceClassifier
 {
-    [GeneratedRegex(@"\b([245])\.(\d{1,3})\.(\d{1,3})\b", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?<!\d\.)\b([245])\.(\d{1,3})\.(\d{1,3})\b(?!\.\d)", RegexOptions.CultureInvariant)]
     private static partial Regex StatusPattern();
 
     /// <summary>
