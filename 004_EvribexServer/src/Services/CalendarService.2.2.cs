@@ -236,6 +236,7 @@ public sealed partial class CalendarService
         // spellings naively made every such booking look changed, which re-timezoned the
         // exception and deleted every override -- so an edit of one meeting removed them all.
         string? tz = string.IsNullOrWhiteSpace(req.TimeZone) ? null : req.TimeZone.Trim();
+        if (tz is not null && tz.Equals("UTC", StringComparison.OrdinalIgnoreCase)) tz = "UTC";
         // Any zone name that resolves to UTC but is spelled differently is treated as "no zone",
         // so the comparison below sees the same value as before.
         if (tz is not null
@@ -426,9 +427,9 @@ public sealed partial class CalendarService
             if (normalized.Count > 0 || (masterEdited && doc.Overrides.Any(x =>
                         CalendarEventFields.GetAttendees(x).Count > 0)))
             {
-                CalendarEventFields.SetOrganizer(target, user.Name, user.DisplayName);
+                CalendarEventFields.SetOrganizer(target, owner.Name, owner.DisplayName);
                 if (!masterEdited)
-                    CalendarEventFields.SetOrganizer(master, user.Name, user.DisplayName);
+                    CalendarEventFields.SetOrganizer(master, owner.Name, owner.DisplayName);
             }
             else if (masterEdited)
             {
