@@ -91,7 +91,7 @@ public sealed partial class CalendarService
                 PrincipalType.SharedMailbox => "global",
                 _ => "user",
             };
-            // CanManage is also true for a ReadWrite grant, so write access alone enables manage
+            // CanManage requires a FullControl grant; write access alone does not enable manage
             // actions.
             result.Add(new
             {
@@ -101,7 +101,7 @@ public sealed partial class CalendarService
                 Kind = kind,
                 CanRead = g.Permissions.HasFlag(SharePermissions.Read),
                 CanWrite = g.Permissions.HasFlag(SharePermissions.ReadWrite),
-                CanManage = g.Permissions.HasFlag(SharePermissions.FullControl) || g.Permissions.HasFlag(SharePermissions.ReadWrite),
+                CanManage = g.Permissions.HasFlag(SharePermissions.FullControl),
             });
         }
 
