@@ -138,8 +138,8 @@ public sealed class ChatUserSidebarPreferences
             {
                 // A fresh id is "grp-" plus 12 hex characters, 16 characters in all, well under
                 // the 64-character limit checked above.
-                id = "grp-" + Guid.CreateVersion7().ToString("N")[..12]; // mint / re-id (dup)
-                existingGroupIds.Add(id);
+                do id = "grp-" + Guid.NewGuid().ToString("N")[..12]; // mint / re-id (dup)
+                while (!existingGroupIds.Add(id));
             }
             var ids = new List<Guid>();
             foreach (var cid in g.ChannelIds ?? new List<Guid>())
