@@ -166,6 +166,8 @@ internal sealed class AccountHandler : IConfigKindHandler
         // A domain that is created by the same file passes here, because it is planned.
         if (maildomain is null && !ctx.Planned.Contains(ConfigFormat.KeyOf("Domain", domain)))
             issues.Add(ConfigIssue.Error($"Domain '{domain}' does not exist and is not in the file.", Kind, change.Name));
+        else if (maildomain is not null && ctx.TenantScope is { } primaryScope && maildomain.TenantId != primaryScope)
+            issues.Add(ConfigIssue.Error($"Domain '{domain}' does not belong to your tenant.", Kind, change.Name));
 
         var type = Str(m, "type") ?? "user";
         if (!Types.Contains(type))
@@ -193,6 +195,8 @@ internal sealed class AccountHandler : IConfigKindHandler
             issues.Add(ConfigIssue.Error("forwarding.address is not an e-mail address.", Kind, change.Name, "forwarding.address"));
 
         var existing = await ctx.Store.GetAddressOwnerAsync(email, ctx.Ct);
+        // A soft-deleted owner counts as absent, the same as in apply.
+        if (existing is { DeletedAtUtc: not null }) existing = null;
         if (change.Action == ConfigAction.Create && existing is not null)
             issues.Add(ConfigIssue.Error($"The address already belongs to '{existing.Name}' ({existing.Type}).", Kind, change.Name));
         else if (existing is not null)
