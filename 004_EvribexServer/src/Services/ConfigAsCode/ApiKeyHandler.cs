@@ -89,7 +89,7 @@ internal sealed class ApiKeyHandler : IConfigKindHandler
                              ReadOnly.Contains(f.Path.Split('.')[0])))
                     issues.Add(ConfigIssue.Error("Read-only for API keys (create a new key instead).",
                         Kind, change.Name, f.Path));
-                if (change.Fields.Any(f => f.Path == "scopes"))
+                if (change.Fields.Any(f => f.Path.Split('.')[0] == "scopes"))
                 {
                     if (Spec.Str(m, "mode") == "legacy")
                         issues.Add(ConfigIssue.Error(
