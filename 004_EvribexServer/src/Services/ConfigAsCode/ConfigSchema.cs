@@ -79,7 +79,9 @@ public static class ConfigSchema
                 {
                     continue;          // object branch handles its children
                 }
-                var isSecret = handler.SecretFields.Contains(path);
+                // A dotted path whose parent is not declared makes the parent an object.
+                var topType = path == top ? typeName : "object";
+                var isSecret = path == top && handler.SecretFields.Contains(path);
                 // Nested secrets: the parent becomes an open object whose
                 // declared children are secretRefs (everything else passes).
                 var childSecrets = handler.SecretFields
@@ -89,9 +91,9 @@ public static class ConfigSchema
                 // Precedence is: a secret leaf, then an object holding nested secrets (left open),
                 // then an array whose items hold secrets, then a plain nullable type.
                 fieldProps[top] = isSecret ? new JsonObject { ["$ref"] = "#/$defs/secretRef" }
-                    : typeName == "object" && handler.SecretFields.Any(s => s.StartsWith(top + ".", StringComparison.Ordinal))
+                    : topType == "object" && handler.SecretFields.Any(s => s.StartsWith(top + ".", StringComparison.Ordinal))
                         ? new JsonObject { ["type"] = "object", ["additionalProperties"] = true }
-                    : typeName == "array" && childSecrets.Count > 0
+                    : topType == "array" && childSecrets.Count > 0
                         ? new JsonObject
                         {
                             ["type"] = new JsonArray("array", "null"),
@@ -104,7 +106,7 @@ public static class ConfigSchema
                         }
                     : new JsonObject
                     {
-                        ["type"] = new JsonArray(typeName, "null"),
+                        ["type"] = new JsonArray(topType, "null"),
                     };
             }
             // Top-level secrets are written last, so they replace any typed entry and are present
