@@ -132,10 +132,17 @@ internal sealed class RouteHandler : IConfigKindHandler
             // Any filter other than "from=..." is ignored and yields no senders.
             if (filter.StartsWith("from=", StringComparison.OrdinalIgnoreCase))
                 senders = filter[5..].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(s => s.ToLowerInvariant()).Order(StringComparer.Ordinal).ToList();
+                    .Select(s => s.ToLowerInvariant()).Distinct().Order(StringComparer.Ordinal).ToList();
         }
         // The domain is trimmed and lowercased, so it compares equal to the name NameOf builds.
         return (domain.Trim().ToLowerInvariant(), senders);
+    }
+
+    /// <summary>Normalized name in the same form NameOf builds.</summary>
+    private static string Key(string name)
+    {
+        var (domain, senders) = Parse(name);
+        return domain + (senders.Count > 0 ? ";from=" + string.Join(",", senders) : string.Empty);
     }
 
     /// <summary>
@@ -184,7 +191,8 @@ internal sealed class RouteHandler : IConfigKindHandler
         var routes = Routes(ctx);
         // A route is identified by its normalized name, case-insensitively. A match is replaced in
         // place and keeps its list position; otherwise the route is appended.
-        var index = routes.FindIndex(r => NameOf(r).Equals(change.Name, StringComparison.OrdinalIgnoreCase));
+        var key = Key(change.Name);
+        var index = routes.FindIndex(r => NameOf(r).Equals(key, StringComparison.OrdinalIgnoreCase));
         var current = index >= 0 ? routes[index] : null;
 
         // Host, port, TLS mode and priority fall back to the existing route, then to defaults (25,
@@ -222,7 +230,8 @@ internal sealed class RouteHandler : IConfigKindHandler
         var routes = Routes(ctx);
         // Removes every route with that name. If none matches, the unchanged list is still
         // written.
-        routes.RemoveAll(r => NameOf(r).Equals(change.Name, StringComparison.OrdinalIgnoreCase));
+        var key = Key(change.Name);
+        routes.RemoveAll(r => NameOf(r).Equals(key, StringComparison.OrdinalIgnoreCase));
         var service = ctx.Get<SmtpQueueSettingsService>();
         var (ok, error, _) = await service.UpdateAsync(new UpdateSmtpQueueSettingsDto
         {
