@@ -39,6 +39,9 @@ public sealed class MailCryptoKeyStore
     private readonly Microsoft.Extensions.Logging.ILogger<MailCryptoKeyStore> _logger;
     private readonly ConcurrentDictionary<Guid, MailCryptoUserState> _cache = new();
     private readonly ConcurrentDictionary<Guid, SemaphoreSlim> _locks = new();
+    // Odd while an update of the user runs; bumped when an update starts and when it ends.
+    private readonly ConcurrentDictionary<Guid, long> _versions = new();
+    private readonly AsyncLocal<bool> _loadForUpdate = new();
 
     public MailCryptoKeyStore(IOptions<StorageOptions> storage, ServerSecretKeyring keyring,
         IClusterCoordinator cluster, Microsoft.Extensions.Logging.ILogger<MailCryptoKeyStore> logger)
@@ -61,6 +64,7 @@ public sealed class MailCryptoKeyStore
         if (_cache.TryGetValue(principalId, out var cached))
             return cached;
 
+        var version = _versions.GetOrAdd(principalId, 0);
         MailCryptoUserState? state = null;
         try
         {
@@ -78,14 +82,16 @@ public sealed class MailCryptoKeyStore
                 state = JsonSerializer.Deserialize<MailCryptoUserState>(
                     await File.ReadAllTextAsync(path, ct).ConfigureAwait(false), Json);
         }
-        catch (Exception ex) when (ex is JsonException or IOException)
+        catch (Exception ex) when ((ex is JsonException or IOException) && !_loadForUpdate.Value)
         {
             _logger.LogWarning(ex, "Encryption key document of {PrincipalId} could not be read; starting empty.", principalId);
         }
         state ??= new MailCryptoUserState { PrincipalId = principalId };
         // The id always follows the lookup key, whatever the document contains.
         state.PrincipalId = principalId;
-        _cache[principalId] = state;
+        // Only a load that no update overlapped is cached, and it never replaces a newer entry.
+        if (version % 2 == 0 && _versions.GetOrAdd(principalId, 0) == version)
+            _cache.TryAdd(principalId, state);
         return state;
     }
 
@@ -99,10 +105,13 @@ public sealed class MailCryptoKeyStore
         await gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            _versions.AddOrUpdate(principalId, 1, (_, v) => v + 1);
             // Dropping the cache forces the update to start from the shared copy or file rather
             // than a possibly stale cached object.
             _cache.TryRemove(principalId, out _);
+            _loadForUpdate.Value = true;
             var current = await GetAsync(principalId, ct).ConfigureAwait(false);
+            _loadForUpdate.Value = false;
             // Work on a detached current state: cancellation/errors leave the cache untouched.
             var copy = JsonSerializer.Deserialize<MailCryptoUserState>(JsonSerializer.Serialize(current, Json), Json)!;
             await change(copy).ConfigureAwait(false);
@@ -124,13 +133,14 @@ public sealed class MailCryptoKeyStore
                 await _cluster.BroadcastInvalidationAsync(InvalidationPrefix + principalId.ToString("N"), ct)
                     .ConfigureAwait(false);
             }
-            // The cache takes the new state only after every write succeeded; on failure it keeps
-            // the state loaded above.
+            // The cache takes the new state only after every write succeeded; on failure the next
+            // read loads the state again.
             _cache[principalId] = copy;
             return copy;
         }
         finally
         {
+            _versions.AddOrUpdate(principalId, 1, (_, v) => v + 1);
             gate.Release();
         }
     }
