@@ -47,6 +47,8 @@ public sealed class DataBackupDeltaSource : IDeltaSource, IDisposable
         var opened = new Opened(store);
         lock (_lock)
         {
+            if (_cached is { } c && c.Key == key)
+                return c.Value;
             // Replacing the cached target disposes the previous one and its keyrings, so a caller
             // still holding it loses those keyrings.
             _cached?.Value.Dispose();
@@ -145,7 +147,10 @@ public sealed class DataBackupDeltaSource : IDeltaSource, IDisposable
             // The cache key joins version and table with a newline, so each version keeps its own
             // column list.
             var cacheKey = versionId + "\n" + t.Name;
-            if (!o.Columns.TryGetValue(cacheKey, out var columns))
+            IReadOnlyList<string>? columns;
+            lock (o.Columns)
+                columns = o.Columns.GetValueOrDefault(cacheKey);
+            if (columns is null)
             {
                 columns = [];
                 await foreach (var row in o.Reader.ReadTableAsync(catalog, t.Name, keyring, ct).ConfigureAwait(false))
@@ -156,7 +161,8 @@ public sealed class DataBackupDeltaSource : IDeltaSource, IDisposable
                         columns = [.. cols.EnumerateArray().Select(c => c.GetProperty("name").GetString() ?? string.Empty)];
                     break;
                 }
-                o.Columns[cacheKey] = columns;
+                lock (o.Columns)
+                    o.Columns[cacheKey] = columns;
             }
             content.Tables.Add(new DeltaTable(t.Name, columns, t.PlainSha256, t.Rows));
         }
@@ -193,7 +199,17 @@ public sealed class DataBackupDeltaSource : IDeltaSource, IDisposable
         // Blobs are tried against every keyring opened so far, newest version id first in ordinal
         // order, so a blob can only be read after some version has been unlocked; with no keyring
         // open the loop is empty and the call fails.
-        foreach (var keyring in o.Keyrings.OrderByDescending(k => k.Key, StringComparer.Ordinal).Select(k => k.Value).ToList())
+        List<DataBackupKeyring> keyrings;
+        await o.Gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            keyrings = o.Keyrings.OrderByDescending(k => k.Key, StringComparer.Ordinal).Select(k => k.Value).ToList();
+        }
+        finally
+        {
+            o.Gate.Release();
+        }
+        foreach (var keyring in keyrings)
         {
             try
             {
