@@ -90,6 +90,11 @@ public sealed partial class DataBackupService
                         case BlobOutcomeKind.Known:
                             catalog.Blobs.Unchanged++;
                             dataKeyIds.Add(o.Entry!.DataKeyId);
+                            if (await ExtendBlobLockAsync(store, o.Entry, lockNow, ct) is { } locked)
+                            {
+                                if (locked) record.LockExtended++;
+                                else lockFailed++;
+                            }
                             break;
                         case BlobOutcomeKind.MissingAtSource:
                             lock (catalog.Blobs.MissingAtSource)
