@@ -42,6 +42,8 @@ public sealed class DnsFailoverService : BackgroundService
     /// When false, the next leading round rebuilds _states from the records currently in DNS.
     /// </summary>
     private bool _statesFromDns;
+    /// <summary>Leader lock held across rounds while this node leads; released when the service stops.</summary>
+    private IAsyncDisposable? _leaderLock;
 
     // Local view, published for the admin status (every node probes).
     private Dictionary<string, DnsFailoverProbeResult> _lastLocal =
@@ -189,6 +191,13 @@ public sealed class DnsFailoverService : BackgroundService
         catch (OperationCanceledException)
         {
         }
+
+        if (_leaderLock is not null)
+        {
+            IsLeader = false;
+            await _leaderLock.DisposeAsync();
+            _leaderLock = null;
+        }
     }
 
     /// <summary>One probe + (if leader) aggregate-and-sync round.</summary>
@@ -234,22 +243,23 @@ public sealed class DnsFailoverService : BackgroundService
             }
 
             // Database session lock: single writer; vanishes if the node dies.
-            IAsyncDisposable? leaderLock;
-            try
+            if (_leaderLock is null)
             {
-                leaderLock = await _cluster.TryAcquireLeaderLockAsync(LeaderLockId, ct).ConfigureAwait(false);
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException)
-            {
-                _logger.LogDebug(ex, "DNS failover leader lock unavailable (database not reachable); staying passive.");
-                leaderLock = null;
+                try
+                {
+                    _leaderLock = await _cluster.TryAcquireLeaderLockAsync(LeaderLockId, ct).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogDebug(ex, "DNS failover leader lock unavailable (database not reachable); staying passive.");
+                    _leaderLock = null;
+                }
             }
 
-            // Disposing the lock at the end of the block gives up leadership after every round, so
-            // any node may win the next round. `await using` on null skips disposal.
-            await using (leaderLock)
+            // The lock is kept across rounds, so leadership stays on this node until the service
+            // stops or the node dies.
             {
-                if (leaderLock is null)
+                if (_leaderLock is null)
                 {
                     IsLeader = false;
                     _statesFromDns = false; // re-seed whenever this node regains leadership
