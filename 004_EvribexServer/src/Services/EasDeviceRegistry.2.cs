@@ -86,6 +86,7 @@ public sealed class EasDeviceRegistry : BackgroundService
         string? userAgent, string command, int protocolVersion, CancellationToken ct)
     {
         var now = DateTimeOffset.UtcNow;
+        deviceId = Clip(deviceId, 128);
         // Stamped before any early return, so List reflects every command even when nothing is
         // persisted.
         _lastSeen[Key(userId, deviceId)] = now;
