@@ -323,8 +323,8 @@ public sealed partial class EmailTemplateService : BackgroundService, IEmailTemp
         }
 
         // Ties on slug go to the tenant-wide template first, because false sorts before true. A
-        // template bound to another domain can still match when no tenant-wide one exists.
-        return tenantTemplates.OrderBy(t => t.DomainId is not null ? 1 : 0).FirstOrDefault(t => t.Slug.Equals(q, StringComparison.OrdinalIgnoreCase));
+        // template bound to a domain can still match when no domain is given and no tenant-wide one exists.
+        return tenantTemplates.OrderBy(t => t.DomainId is not null ? 1 : 0).FirstOrDefault(t => (domainId is null || t.DomainId is null) && t.Slug.Equals(q, StringComparison.OrdinalIgnoreCase));
     }
 
     public async Task<(EmailTemplateEntry? Template, string? ErrorCode, string? ErrorMessage)> UpsertTemplateAsync(
