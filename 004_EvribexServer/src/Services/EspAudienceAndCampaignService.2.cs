@@ -173,12 +173,36 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
     {
         // The rebuild only adds or overwrites entries. Entries whose email vanished from
         // TopicPreferences, or that came from audience contacts, are left as they are.
+        // Bounced and complained contacts of loaded books are kept marketing-off afterwards.
         foreach (var entry in _meta.Current.TopicPreferences)
         {
             var emailKey = NormalizeEmail(entry.Email);
             if (emailKey.Length == 0) continue;
             var topics = new HashSet<string>(entry.UnsubscribedTopics, StringComparer.OrdinalIgnoreCase);
             _fastTopicIndex[(entry.TenantId, emailKey)] = (entry.MarketingUnsubscribed, topics);
+        }
+
+        foreach (var kv in _books)
+        {
+            var book = kv.Value;
+            if (!book.Loaded) continue;
+            book.Lock.Wait();
+            try
+            {
+                foreach (var c in book.ByEmail.Values)
+                {
+                    if (c.Status is not ("bounced" or "complained")) continue;
+                    var emailKey = NormalizeEmail(c.Email);
+                    if (emailKey.Length == 0) continue;
+                    _fastTopicIndex.AddOrUpdate((kv.Key.TenantId, emailKey),
+                        _ => (true, new HashSet<string>(c.UnsubscribedTopics, StringComparer.OrdinalIgnoreCase)),
+                        (_, cur) => (true, cur.TopicIds));
+                }
+            }
+            finally
+            {
+                book.Lock.Release();
+            }
         }
     }
 
@@ -570,13 +594,19 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
 
         if (removed)
         {
-            // The cached book is dropped so that a later load cannot serve deleted contacts. Other
-            // nodes' caches and the shared cluster value are not touched here.
+            // The cached book is dropped so that a later load cannot serve deleted contacts. The
+            // shared cluster value is cleared; other nodes' caches are not touched here.
             _books.TryRemove((tenantId, audienceId), out _);
             try
             {
                 var path = AudienceContactsPath(tenantId, audienceId);
                 if (File.Exists(path)) File.Delete(path);
+
+                if (_cluster.IsClusterActive)
+                {
+                    await _cluster.SetSharedValueAsync(AudienceClusterKey(tenantId, audienceId), string.Empty, ct).ConfigureAwait(false);
+                    await _cluster.BroadcastInvalidationAsync(ContactsInvalidationScope, ct).ConfigureAwait(false);
+                }
 
                 var legacyPath = LegacyAudienceContactsPath(audienceId);
                 if (File.Exists(legacyPath))
