@@ -165,13 +165,14 @@ public sealed class EspAudienceAndCampaignService
             if (arr is null) return set;
             foreach (var s in arr)
             {
-                if (Guid.TryParse(s.Trim(), out var id))
+                if (Guid.TryParse(s?.Trim(), out var id))
                     set.Add(id);
             }
         }
-        catch
+        catch (JsonException ex)
         {
-            // ignore invalid JSON
+            // invalid JSON must not be treated as an empty list
+            throw new InvalidOperationException("Audience user id list is not valid JSON.", ex);
         }
         return set;
     }
