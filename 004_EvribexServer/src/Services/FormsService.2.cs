@@ -133,6 +133,7 @@ public sealed partial class FormsService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not load forms state from {Dir}.", _baseDir);
+            throw;
         }
     }
 
@@ -440,13 +441,15 @@ public sealed partial class FormsService
             };
         }
 
-        if (req.Title != null) form.Title = CleanSingleLine(req.Title, 160);
-        if (string.IsNullOrWhiteSpace(form.Title)) return (null, "INVALID_TITLE", I18n.T(lang, "server.forms.pleaseEnterTitle"));
+        var title = req.Title != null ? CleanSingleLine(req.Title, 160) : form.Title;
+        if (string.IsNullOrWhiteSpace(title)) return (null, "INVALID_TITLE", I18n.T(lang, "server.forms.pleaseEnterTitle"));
 
+        var kind = req.Kind is "survey" or "check" ? req.Kind : form.Kind;
+        if (kind == "survey" && !eff.AllowPublicSurveys) return (null, "SURVEYS_DISABLED", I18n.T(lang, "server.forms.publicSurveysAreDisabledBy"));
+        if (kind == "check" && !eff.AllowExternalChecks) return (null, "CHECKS_DISABLED", I18n.T(lang, "server.forms.n11CustomerChecksAre"));
+        form.Title = title;
         if (req.Description != null) form.Description = CleanMultiLine(req.Description, 2000);
-        if (req.Kind is "survey" or "check") form.Kind = req.Kind;
-        if (form.Kind == "survey" && !eff.AllowPublicSurveys) return (null, "SURVEYS_DISABLED", I18n.T(lang, "server.forms.publicSurveysAreDisabledBy"));
-        if (form.Kind == "check" && !eff.AllowExternalChecks) return (null, "CHECKS_DISABLED", I18n.T(lang, "server.forms.n11CustomerChecksAre"));
+        form.Kind = kind;
 
         if (req.Enabled.HasValue) form.Enabled = req.Enabled.Value;
         if (req.RequireName.HasValue) form.RequireName = req.RequireName.Value;
