@@ -115,8 +115,8 @@ public sealed class FormsService
         catch (Exception ex) { sendError = ex.Message; _log.LogError(ex, "Failed to send DAF form {Form}", formId); }
 
         var submissionId = await _catalog.AddSubmissionAsync(subscriptionId, formId, sanitized, userAgent, senderIp, false, ct);
-        var okMessage = ResolveSuccessMessage(inst, settings.Scopes.ReCaptcha);
-        return new { ok = true, submissionId, message = okMessage, redirectUrl = inst.Form.Messaging.RedirectUrl, spam = probe.Spam };
+        var okMessage = sent ? ResolveSuccessMessage(inst, settings.Scopes.ReCaptcha) : sendError;
+        return new { ok = sent, submissionId, message = okMessage, redirectUrl = inst.Form.Messaging.RedirectUrl, spam = probe.Spam };
     }
 
     private static string? ResolveSuccessMessage(FormInstance inst, FormScopeSettings recaptcha)
