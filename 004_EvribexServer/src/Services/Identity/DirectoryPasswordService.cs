@@ -263,8 +263,13 @@ public sealed class DirectoryPasswordService
                 // The first base with a hit wins.
                 foreach (var searchBase in l.UserSearchBases.Count > 0 ? l.UserSearchBases : [l.BaseDn])
                 {
-                    var hit = session.Search(searchBase, filter,
-                        new[] { "distinguishedName", template.IdAttribute }, 2).FirstOrDefault();
+                    var hits = session.Search(searchBase, filter,
+                        new[] { "distinguishedName", template.IdAttribute }, 2).ToList();
+                    if (hits.Count > 1)
+                    {
+                        throw new LdapPasswordChangeException("FAILED", "The directory object of this account is ambiguous.");
+                    }
+                    var hit = hits.FirstOrDefault();
                     if (hit is not null)
                     {
                         return hit.DistinguishedName;
