@@ -98,7 +98,7 @@ public abstract record ScimFilter
             if (hit) return true;
         }
         // "ne" semantics: a missing attribute is "not equal" as well.
-        return c.Op == "ne" && values.Count == 0;
+        return c.Op == "ne" && values.All(v => v is null);
     }
 
     /// <summary>Resolves an attribute path (with optional schema prefix, value filter, sub-attribute)
