@@ -75,8 +75,8 @@ public sealed class SdsLdapConnector : ILdapConnector
     /// <paramref name="preferredServer"/> moved to the front (the per-source sticky failover choice). Exposed for tests.</summary>
     public static List<(string Host, int Port)> OrderedServers(LdapSourceSettings settings, string? preferredServer)
     {
-        // With Port 0, "ldaps" in any case gives 636 and every other value gives 389.
-        var defaultPort = settings.Port > 0 ? settings.Port : (string.Equals(settings.Security, "ldaps", StringComparison.OrdinalIgnoreCase) ? 636 : 389);
+        // With Port 0, "ldaps" in any case or no value gives 636 and every other value gives 389.
+        var defaultPort = settings.Port > 0 ? settings.Port : (string.Equals(settings.Security ?? "ldaps", "ldaps", StringComparison.OrdinalIgnoreCase) ? 636 : 389);
         var list = new List<(string Host, int Port)>();
         foreach (var raw in settings.Servers)
         {
