@@ -569,7 +569,11 @@ public sealed class MailMigrationService
         while (true)
         {
             int r = await stream.ReadAsync(b.AsMemory(0, 1), ct).ConfigureAwait(false);
-            if (r == 0) break;
+            if (r == 0)
+            {
+                if (ms.Length == 0) throw new EndOfStreamException();
+                break;
+            }
 
             if (b[0] == (byte)'\n')
             {
