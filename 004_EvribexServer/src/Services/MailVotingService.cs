@@ -265,7 +265,8 @@ public sealed class MailVotingService : BackgroundService
                 // RegexMatchTimeoutException.
                 var re = new Regex("<div data-nx-poll=\"" + poll.Id + "\"[\\s\\S]*?</div><!--/nx-poll-->",
                     RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
-                var newHtml = re.Replace(html, PersonalHtml(poll, baseUrl, token), 1);
+                var personalHtml = PersonalHtml(poll, baseUrl, token);
+                var newHtml = re.Replace(html, _ => personalHtml, 1);
                 // Regex.Replace returns the same string instance when nothing matched, so the
                 // reference check skips the string comparison in that case.
                 if (!ReferenceEquals(newHtml, html) && newHtml != html)
