@@ -42,7 +42,7 @@ public sealed class MailboxManagementService
         // instead of the connection.
         if (!string.IsNullOrWhiteSpace(fromEmail))
         {
-            var fromDomain = ExtractDomain(fromEmail);
+            var fromDomain = ExtractDomain(IbexOwnerIdentity.ExtractEmailAddress(fromEmail));
             if (!string.IsNullOrWhiteSpace(fromDomain))
             {
                 var senderState = await MailStore.GetTrustStateAsync($"from-domain:{fromDomain}", cancellationToken);
