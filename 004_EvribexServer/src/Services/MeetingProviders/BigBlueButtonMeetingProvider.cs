@@ -142,6 +142,7 @@ public sealed class BigBlueButtonMeetingProvider : IMeetingProvider
 
         var createUrl = BuildSignedApiUrl(apiBase, "create", createParams, sharedSecret);
         string body;
+        BbbRoomPasswords? existing = null;
         try
         {
             using var client = _httpClientFactory.CreateClient(HttpClientName);
@@ -159,11 +160,11 @@ public sealed class BigBlueButtonMeetingProvider : IMeetingProvider
             }
 
             var parsed = ParseBbbXmlResponse(body);
-            // idNotUnique is treated as success, so creating the same meetingID twice goes on to
-            // build links. The passwords generated on this call are the ones cached and signed
-            // into the URLs, so they only work if BBB accepts them for the existing room.
+            // idNotUnique is treated as success only when this node still holds the passwords of
+            // the existing room; those cached passwords are then signed into the URLs.
             var ok = string.Equals(parsed.ReturnCode, "SUCCESS", StringComparison.OrdinalIgnoreCase)
-                     || string.Equals(parsed.MessageKey, "idNotUnique", StringComparison.OrdinalIgnoreCase);
+                     || (string.Equals(parsed.MessageKey, "idNotUnique", StringComparison.OrdinalIgnoreCase)
+                         && _rooms.TryGetValue(meetingId, out existing));
             if (!ok)
             {
                 var msg = string.IsNullOrWhiteSpace(parsed.Message) ? parsed.MessageKey : parsed.Message;
@@ -184,6 +185,12 @@ public sealed class BigBlueButtonMeetingProvider : IMeetingProvider
 
         // Passwords are cached only after BBB accepted the create; every failure path above throws
         // before reaching here, so the cache never holds rooms BBB refused.
+        if (existing != null)
+        {
+            moderatorPw = existing.ModeratorPassword;
+            attendeePw = existing.AttendeePassword;
+        }
+
         RememberRoomPasswords(meetingId, moderatorPw, attendeePw, now);
 
         var organizerName = string.IsNullOrWhiteSpace(request.OrganizerName)
