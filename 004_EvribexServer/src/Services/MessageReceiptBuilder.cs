@@ -115,7 +115,7 @@ public static class MessageReceiptBuilder
         var message = new MimeMessage();
         message.From.Add(new MailboxAddress(
             I18n.T(lang, "server.receipt.mailDeliverySystem"),
-            "postmaster@" + (DomainOf(sender) ?? reportingMta)));
+            "postmaster@" + reportingMta));
         message.To.Add(MailboxAddress.Parse(sender));
         string subject = original.Subject ?? string.Empty;
         message.Subject = I18n.T(lang, "server.receipt.deliveredSubject", subject);
