@@ -1565,7 +1565,7 @@ public sealed partial class NotificationService : BackgroundService
             {
                 await HandleArrivalAsync(arrived, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogDebug(ex, "VIP mail notification skipped.");
             }
