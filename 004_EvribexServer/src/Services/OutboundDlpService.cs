@@ -49,6 +49,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
     private readonly IDlpSecretProtector _secretProtector;
     private readonly IDlpSecureShareAdapter? _secureShareAdapter;
     private readonly IDlpApprovalDispatcher? _approvalDispatcher;
+    // Pending IDs whose approval is being dispatched. Guarded by _mutex.
+    private readonly HashSet<string> _approvalsInFlight = new(StringComparer.OrdinalIgnoreCase);
 
     private DlpPolicy _policy = new();
     private List<DlpRule> _rules = new();
@@ -775,6 +777,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 return (false, "FORBIDDEN", "Zugriff ausserhalb Ihres Mandanten nicht erlaubt.", null);
             if (entry.Status != DlpApprovalStatus.Pending)
                 return (false, "ALREADY_PROCESSED", $"Eintrag hat bereits den Status '{entry.Status}'.", ProjectApproval(entry, DateTimeOffset.UtcNow));
+            if (_approvalsInFlight.Contains(entry.PendingId))
+                return (false, "ALREADY_PROCESSED", "Eintrag wird bereits bearbeitet.", ProjectApproval(entry, DateTimeOffset.UtcNow));
             // Expiry is applied lazily at approval time. The status flips to Expired and the
             // encrypted snapshot is discarded, so an expired message can never be released.
             if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow)
@@ -790,49 +794,59 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
             if (string.IsNullOrWhiteSpace(entry.ProtectedMimeSnapshot))
                 return (false, "SNAPSHOT_MISSING", "Verschluesselter MIME-Snapshot fehlt.", null);
             protectedSnapshot = entry.ProtectedMimeSnapshot!;
+            _approvalsInFlight.Add(entry.PendingId);
         }
         finally { _mutex.Release(); }
 
         // Decryption and dispatch run outside the lock, so slow I/O does not block enforcement or
         // other admin calls. The entry is only marked Approved after dispatch succeeds.
-        var plaintext = await _secretProtector.UnprotectAsync(QuarantineEncryptionPurpose, protectedSnapshot, ct).ConfigureAwait(false);
-        if (string.IsNullOrWhiteSpace(plaintext))
-            return (false, "DECRYPT_FAILED", "MIME-Snapshot konnte nicht entschluesselt werden.", null);
-
-        byte[] rawBytes;
-        try { rawBytes = Convert.FromBase64String(plaintext); }
-        catch (FormatException)
-        {
-            return (false, "CORRUPT_SNAPSHOT", "Entschluesselter MIME-Snapshot ist beschaedigt.", null);
-        }
-
-        // Without a dispatcher, the entry is still marked Approved and audited, but nothing is
-        // handed to a queue here.
-        if (_approvalDispatcher is not null)
-        {
-            var dispatch = await _approvalDispatcher.ReleaseApprovedMessageAsync(
-                entry,
-                rawBytes,
-                ct).ConfigureAwait(false);
-            if (!dispatch.Ok)
-                return (false, "RELEASE_FAILED", dispatch.Error ?? "Nachricht konnte nicht an die Warteschlange uebergeben werden.", null);
-        }
-
-        await _mutex.WaitAsync(ct).ConfigureAwait(false);
         DlpPendingApprovalSummaryDto summary;
         try
         {
-            // The snapshot is cleared once the message has been released, so the plaintext copy no
-            // longer exists at rest.
-            entry.Status = DlpApprovalStatus.Approved;
-            entry.ProtectedMimeSnapshot = null;
-            entry.ReviewedBy = reviewerEmail.Trim().ToLowerInvariant();
-            entry.ReviewedAtUtc = DateTimeOffset.UtcNow;
-            entry.ReviewNote = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
-            await PersistApprovalsLockedAsync(ct).ConfigureAwait(false);
-            summary = ProjectApproval(entry, DateTimeOffset.UtcNow);
+            var plaintext = await _secretProtector.UnprotectAsync(QuarantineEncryptionPurpose, protectedSnapshot, ct).ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(plaintext))
+                return (false, "DECRYPT_FAILED", "MIME-Snapshot konnte nicht entschluesselt werden.", null);
+
+            byte[] rawBytes;
+            try { rawBytes = Convert.FromBase64String(plaintext); }
+            catch (FormatException)
+            {
+                return (false, "CORRUPT_SNAPSHOT", "Entschluesselter MIME-Snapshot ist beschaedigt.", null);
+            }
+
+            // Without a dispatcher, the entry is still marked Approved and audited, but nothing is
+            // handed to a queue here.
+            if (_approvalDispatcher is not null)
+            {
+                var dispatch = await _approvalDispatcher.ReleaseApprovedMessageAsync(
+                    entry,
+                    rawBytes,
+                    ct).ConfigureAwait(false);
+                if (!dispatch.Ok)
+                    return (false, "RELEASE_FAILED", dispatch.Error ?? "Nachricht konnte nicht an die Warteschlange uebergeben werden.", null);
+            }
+
+            await _mutex.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                // The snapshot is cleared once the message has been released, so the plaintext copy no
+                // longer exists at rest.
+                entry.Status = DlpApprovalStatus.Approved;
+                entry.ProtectedMimeSnapshot = null;
+                entry.ReviewedBy = reviewerEmail.Trim().ToLowerInvariant();
+                entry.ReviewedAtUtc = DateTimeOffset.UtcNow;
+                entry.ReviewNote = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
+                await PersistApprovalsLockedAsync(ct).ConfigureAwait(false);
+                summary = ProjectApproval(entry, DateTimeOffset.UtcNow);
+            }
+            finally { _mutex.Release(); }
         }
-        finally { _mutex.Release(); }
+        finally
+        {
+            await _mutex.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+            _approvalsInFlight.Remove(entry.PendingId);
+            _mutex.Release();
+        }
 
         await AppendAuditAsync(new DlpAuditEntry(
             NewEventId(), DateTimeOffset.UtcNow, entry.TenantId, entry.SenderEmail, entry.ExternalRecipients, entry.Subject,
@@ -862,6 +876,8 @@ public sealed class OutboundDlpService : IOutboundDlpEnforcer
                 return (false, "FORBIDDEN", "Zugriff ausserhalb Ihres Mandanten nicht erlaubt.", null);
             if (entry.Status != DlpApprovalStatus.Pending)
                 return (false, "ALREADY_PROCESSED", $"Eintrag hat bereits den Status '{entry.Status}'.", ProjectApproval(entry, DateTimeOffset.UtcNow));
+            if (_approvalsInFlight.Contains(entry.PendingId))
+                return (false, "ALREADY_PROCESSED", "Eintrag wird bereits bearbeitet.", ProjectApproval(entry, DateTimeOffset.UtcNow));
 
             entry.Status = DlpApprovalStatus.Rejected;
             entry.ProtectedMimeSnapshot = null;
