@@ -56,6 +56,9 @@ public static class RestoreLocationPolicy
         // back-then-forward forms above ("\/\/server/share").
         if (source.StartsWith(@"\/", StringComparison.Ordinal) || source.StartsWith(@"/\", StringComparison.Ordinal))
             return true;
+        // The NT object-namespace prefix reaches a share as well ("\??\UNC\server\share").
+        if (source.Replace('/', '\\').StartsWith(@"\??\UNC\", StringComparison.OrdinalIgnoreCase))
+            return true;
         return false;
     }
 
