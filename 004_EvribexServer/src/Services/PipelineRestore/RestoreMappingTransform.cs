@@ -103,25 +103,41 @@ public sealed class RestoreMappingTransform : ConfigBackupService.IRestoreTransf
 
     public string Rewrite(string file, string text)
     {
+        var taken = new List<(int Start, int End, string To)>();
         foreach (var (kind, from, to, pattern) in _rules)
         {
             var count = 0;
-            // The evaluator returns the target as literal text, so a dollar sign in it is never
-            // read as a group reference.
-            var result = pattern.Replace(text, _ =>
+            // Every rule matches the original text; a match overlapping one taken by an earlier
+            // rule is skipped, and the target is inserted as literal text.
+            foreach (Match match in pattern.Matches(text))
             {
+                var start = match.Index;
+                var end = match.Index + match.Length;
+                if (taken.Any(t => start < t.End && t.Start < end))
+                {
+                    continue;
+                }
+                taken.Add((start, end, to));
                 count++;
-                return to;
-            });
+            }
             if (count > 0)
             {
                 Changes.Add(new RestoreMappingChange(file, kind, from, to, count));
             }
-            // Replacement-driven transform: a later rule rewrites the text an earlier
-            // one produced.
-            text = result;
         }
-        return text;
+        if (taken.Count == 0)
+        {
+            return text;
+        }
+        var builder = new StringBuilder();
+        var position = 0;
+        foreach (var (start, end, to) in taken.OrderBy(t => t.Start))
+        {
+            builder.Append(text, position, start - position).Append(to);
+            position = end;
+        }
+        builder.Append(text, position, text.Length - position);
+        return builder.ToString();
     }
 
     // ACME settings belong to the old deployment; when the mapping lets ACME issue
