@@ -920,14 +920,20 @@ public sealed class PstImportService
             var idx = _svc.IndexPath(_user.Id);
             // One index per principal, shared by every import into that account. Each non-empty
             // line is one dedup key, and the file is only ever appended to.
-            if (File.Exists(idx)) _imported = File.ReadLines(idx).Where(l => l.Length > 0).ToHashSet(StringComparer.Ordinal);
+            if (File.Exists(idx))
+            {
+                using var reader = new StreamReader(new FileStream(idx, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                string? line;
+                while ((line = await reader.ReadLineAsync(_ct).ConfigureAwait(false)) is not null)
+                    if (line.Length > 0) _imported.Add(line);
+            }
 
             if (req.IncludeCalendar || req.IncludeContacts || req.IncludeNotes || req.IncludeTasks)
                 await _svc._store.EnsureDefaultDavCollectionsAsync(_user.Id, _ct).ConfigureAwait(false);
 
             // The index is opened for append only after the existing keys are read. Keys from this
             // run go into _imported as they are written.
-            _index = new StreamWriter(new FileStream(idx, FileMode.Append, FileAccess.Write, FileShare.Read));
+            _index = new StreamWriter(new FileStream(idx, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
 
             try
             {
