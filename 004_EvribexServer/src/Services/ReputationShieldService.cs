@@ -67,6 +67,10 @@ public sealed partial class ReputationShieldService : IReputationShield, IHosted
     /// </summary>
     private volatile bool _suppressionsDirty;
 
+    /// <summary>When the last suppression snapshot was taken; entries upserted since then are
+    /// unflushed. Guarded by <see cref="_saveLock"/>.</summary>
+    private DateTimeOffset _suppressionsSavedAtUtc = DateTimeOffset.UtcNow;
+
     private static readonly JsonSerializerOptions JsonOpts = new()
     {
         PropertyNameCaseInsensitive = true,
@@ -607,7 +611,28 @@ public sealed partial class ReputationShieldService : IReputationShield, IHosted
                         };
                     }
 
+                    // Local changes that have not been flushed yet (upserted since the last
+                    // snapshot) are kept when they are missing from the peer table or newer than
+                    // the peer's entry, so the next flush carries them to the cluster.
+                    var previous = _suppressions;
+                    void KeepUnflushed()
+                    {
+                        if (!_suppressionsDirty)
+                            return;
+                        foreach (var kvp in previous)
+                        {
+                            if (kvp.Value.CreatedAtUtc < _suppressionsSavedAtUtc)
+                                continue;
+                            if (!newDict.TryGetValue(kvp.Key, out var peer) || peer.CreatedAtUtc < kvp.Value.CreatedAtUtc)
+                                newDict[kvp.Key] = kvp.Value;
+                        }
+                    }
+
+                    KeepUnflushed();
                     _suppressions = newDict;
+                    // Upserts that landed in the old table while it was being swapped are carried
+                    // over as well.
+                    KeepUnflushed();
                     PersistSuppressionsToDiskUnsafe();
                 }
             }
@@ -670,6 +695,7 @@ public sealed partial class ReputationShieldService : IReputationShield, IHosted
         // Explicit saves/broadcasts always create a fresh, authoritative snapshot and
         // therefore supersede any deferred background flush.
         _suppressionsDirty = false;
+        _suppressionsSavedAtUtc = DateTimeOffset.UtcNow;
         PersistSuppressionsToDiskUnsafe();
 
         if (_cluster.IsClusterActive)
