@@ -304,7 +304,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         return candidates
             .OrderByDescending(c => c.SpecificityRank)
             .ThenByDescending(c => ActionSafetyRank(c.Action))
-            .ThenBy(c => c.RetentionDays ?? int.MaxValue)
+            .ThenByDescending(c => c.RetentionDays ?? int.MaxValue)
             .ThenByDescending(c => c.RequireDispositionApproval)
             .ThenByDescending(c => c.Priority)
             .ThenBy(c => c.PolicyId ?? Guid.Empty)
