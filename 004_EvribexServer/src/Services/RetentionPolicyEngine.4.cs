@@ -260,7 +260,9 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         return filtered.ToList();
     }
 
-    private async Task<Dictionary<Guid, List<MapiTagEntry>>> LoadMapiFolderTagsAsync(
+    /// <summary>Null when the MAPI store fails, so callers skip the folders instead of acting
+    /// against tags they could not read.</summary>
+    private async Task<Dictionary<Guid, List<MapiTagEntry>>?> LoadMapiFolderTagsAsync(
         Guid ownerId, List<Mailbox> boxes, CancellationToken ct)
     {
         var result = new Dictionary<Guid, List<MapiTagEntry>>();
@@ -282,12 +284,15 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _logger.LogDebug(ex, "MAPI folder tag lookup skipped for {Owner}.", ownerId);
+            _logger.LogWarning(ex, "MAPI folder tag lookup failed for {Owner}.", ownerId);
+            return null;
         }
         return result;
     }
 
-    private async Task<Dictionary<Guid, List<MapiTagEntry>>> LoadMapiItemTagsAsync(
+    /// <summary>Null when the MAPI store fails, so callers skip the messages instead of acting
+    /// against tags they could not read.</summary>
+    private async Task<Dictionary<Guid, List<MapiTagEntry>>?> LoadMapiItemTagsAsync(
         Guid ownerId, IReadOnlyList<MailMessageMeta> messages, CancellationToken ct)
     {
         var result = new Dictionary<Guid, List<MapiTagEntry>>();
@@ -312,7 +317,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _logger.LogDebug(ex, "MAPI item tag lookup skipped for {Owner}.", ownerId);
+            _logger.LogWarning(ex, "MAPI item tag lookup failed for {Owner}.", ownerId);
+            return null;
         }
         return result;
     }
