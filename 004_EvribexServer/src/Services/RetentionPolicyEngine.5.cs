@@ -208,8 +208,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 {
                     return RetentionOpResult<bool>.Fail(StatusCodes.Status403Forbidden, "PRINCIPAL_NOT_IN_TENANT", "Target account or group does not belong to this tenant.");
                 }
-                // This check only runs when the target is given by id; an address target is not
-                // checked for the archive-mailbox type.
+                // Destructive rules may not target an archive mailbox, whether given by id or address.
                 if (principal.Type == PrincipalType.Archive && dto.Action is RetentionAction.SoftDelete or RetentionAction.HardPurge)
                 {
                     return RetentionOpResult<bool>.Fail(StatusCodes.Status400BadRequest, "ARCHIVE_MAILBOX_PROTECTED", "Destructive rules cannot target an ArchiveMailbox.");
@@ -232,6 +231,10 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     if (principal is not null && principal.TenantId != tenantId)
                     {
                         return RetentionOpResult<bool>.Fail(StatusCodes.Status403Forbidden, "PRINCIPAL_NOT_IN_TENANT", "Target account does not belong to this tenant.");
+                    }
+                    if (principal is not null && principal.Type == PrincipalType.Archive && dto.Action is RetentionAction.SoftDelete or RetentionAction.HardPurge)
+                    {
+                        return RetentionOpResult<bool>.Fail(StatusCodes.Status400BadRequest, "ARCHIVE_MAILBOX_PROTECTED", "Destructive rules cannot target an ArchiveMailbox.");
                     }
                 }
             }
