@@ -96,7 +96,6 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                 var folderRule = ResolveEffectiveRuleForFolder(ctx, mailbox, folderPath, byId,
                     state.FolderTags ?? new(), mapiTags, policies);
                 var isDraftOrOutbox = IsDraftOrOutbox(mailbox, byId);
-                var draftOutboxOptIn = folderRule?.ExplicitlyTargetsDrafts == true;
                 // Folders with no effective rule are skipped before any messages are listed.
                 if (folderRule is null)
                     continue;
@@ -126,8 +125,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     if (rule.Action == RetentionAction.NeverDelete || rule.Action == RetentionAction.NeverArchive)
                         continue;
                     // Drafts and Outbox items, whether by folder or by the Draft flag, are touched
-                    // only when the folder rule explicitly targets drafts.
-                    if ((isDraftOrOutbox || meta.Flags.HasFlag(MessageFlags.Draft)) && !draftOutboxOptIn)
+                    // only when the resolved rule explicitly targets drafts.
+                    if ((isDraftOrOutbox || meta.Flags.HasFlag(MessageFlags.Draft)) && rule.ExplicitlyTargetsDrafts != true)
                         continue;
                     // A message that is already deleted is not archived or soft-deleted again. It
                     // can only be reached here by a hard purge.
