@@ -37,10 +37,10 @@ public sealed class S3BucketGuardHostedService : BackgroundService
                 {
                     await _guard.CheckAsync(ensureBucket: true, ct: stoppingToken).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
                 {
-                    // A failed check is only logged and the schedule goes on; cancellation passes
-                    // through and ends the loop.
+                    // A failed check is only logged and the schedule goes on; cancellation on shutdown
+                    // passes through and ends the loop.
                     _logger.LogWarning(ex, "S3 bucket check failed.");
                 }
             }
