@@ -799,6 +799,11 @@ public sealed class SmtpTransactionalRelayBridgeService : ISmtpTransactionalRela
                 parseError = "X-SMTPAPI header contains invalid JSON";
                 return new ExtractedRelayControlHeaders(null, new List<string>(), null, null, null, null, null, null, null);
             }
+            catch (ArgumentOutOfRangeException)
+            {
+                parseError = "X-SMTPAPI send_at is out of range";
+                return new ExtractedRelayControlHeaders(null, new List<string>(), null, null, null, null, null, null, null);
+            }
         }
 
         // Strip every control header so nothing internal rides out on a
