@@ -393,8 +393,8 @@ public sealed class SpamGuardSettingsService
                 _opts.GreylistRetryDelaySeconds = Math.Clamp(req.GreylistRetryDelaySeconds.Value, 10, 86_400);
             if (req.JunkScoreThreshold.HasValue)
                 _opts.JunkScoreThreshold = Math.Clamp(req.JunkScoreThreshold.Value, 0.5d, 50d);
-            if (req.RejectScoreThreshold.HasValue)
-                _opts.RejectScoreThreshold = Math.Max(_opts.JunkScoreThreshold + 0.5, Math.Clamp(req.RejectScoreThreshold.Value, 1d, 100d));
+            if (req.RejectScoreThreshold.HasValue || req.JunkScoreThreshold.HasValue)
+                _opts.RejectScoreThreshold = Math.Max(_opts.JunkScoreThreshold + 0.5, Math.Clamp(req.RejectScoreThreshold ?? _opts.RejectScoreThreshold, 1d, 100d));
             if (req.TagSubjectOnJunk.HasValue)
                 _opts.TagSubjectOnJunk = req.TagSubjectOnJunk.Value;
             if (req.SubjectTagPrefix != null)
