@@ -1747,8 +1747,15 @@ public sealed partial class SplitDomainCoexistenceService : BackgroundService, I
         {
             if (!string.IsNullOrWhiteSpace(cfg.RemoteRelayPasswordProtected))
             {
-                var plaintext = await _keyring.UnprotectAsync(RelaySecretPurpose(cfg.DomainName), cfg.RemoteRelayPasswordProtected, ct).ConfigureAwait(false);
-                _relayPasswordCache[cfg.DomainName] = (cfg.RemoteRelayPasswordProtected, plaintext);
+                try
+                {
+                    var plaintext = await _keyring.UnprotectAsync(RelaySecretPurpose(cfg.DomainName), cfg.RemoteRelayPasswordProtected, ct).ConfigureAwait(false);
+                    _relayPasswordCache[cfg.DomainName] = (cfg.RemoteRelayPasswordProtected, plaintext);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogWarning(ex, "Could not unprotect relay password for split-domain {Domain} during cache warm-up.", cfg.DomainName);
+                }
             }
         }
     }
