@@ -1914,7 +1914,7 @@ public sealed partial class TransactionalSendPolicyService : IDisposable
         public bool Enabled { get; set; } = true;
         public bool WarmingEnabled { get; set; }
 
-        public DateTimeOffset? WarmingStartedAtUtc { get; set; } = DateTimeOffset.UtcNow;
+        public DateTimeOffset? WarmingStartedAtUtc { get; set; }
 
         public int[] WarmingDailyRampPercents { get; set; } = BuildDefault28DayRamp();
 
