@@ -95,12 +95,17 @@ public sealed class WopiLockManager
             return new(StatusCodes.Status400BadRequest, CurrentLock: null,
                 "Missing or invalid X-WOPI-Lock header.");
 
+    retry:
         SweepExpiredIfNeeded();
         // The factory is static and allocates only a bare slot. If two racing adds each build one,
         // GetOrAdd still returns a single shared instance, so both callers lock the same gate.
         var slot = _slots.GetOrAdd(fileId, static _ => new LockSlot());
         lock (slot.Gate)
         {
+            // Removal happens under the gate, so a slot evicted before the gate was taken is
+            // replaced by a fresh lookup.
+            if (!_slots.TryGetValue(fileId, out var current) || !ReferenceEquals(current, slot))
+                goto retry;
             var now = _time.GetUtcNow();
             // A slot that exists but is empty or expired is treated like an absent one, so a stale
             // holder never blocks a new claim.
