@@ -172,7 +172,7 @@ public static class EasContactMapper
         var i = uri.IndexOf(':');
         // Only the listed schemes are stripped, and other URIs are sent whole. i > 0 keeps a value
         // that starts with ':' intact.
-        return i > 0 && uri[..i] is "xmpp" or "sip" or "im" or "aim" or "skype" or "msnim" ? uri[(i + 1)..] : uri;
+        return i > 0 && (uri[..i] is "xmpp" || (uri[..i] is "sip" && uri[(i + 1)..].StartsWith('+'))) ? uri[(i + 1)..] : uri;
     }
 
     /// <summary>
@@ -231,9 +231,10 @@ public static class EasContactMapper
         foreach (var a in AddressFields)
         {
             // Prefer the exact adr TYPE (home/work/other); the "other" slot
-            // falls back to the third address. Street keeps line 1 and puts
+            // falls back to the third address unless it already fills the work
+            // or home slot. Street keeps line 1 and puts
             // line 2 on its own line in the single EAS street element.
-            var v = c.Addresses.FirstOrDefault(v => v.Type == a.Type) ?? (a.Type == "other" ? c.Addresses.Skip(2).FirstOrDefault() : null);
+            var v = c.Addresses.FirstOrDefault(v => v.Type == a.Type) ?? (a.Type == "other" ? c.Addresses.Skip(2).FirstOrDefault(x => !ReferenceEquals(x, c.Addresses.FirstOrDefault(y => y.Type == x.Type && x.Type is "work" or "home"))) : null);
             if (v != null)
             {
                 // Extended is appended after a newline. The inbound mapping does not split it back
