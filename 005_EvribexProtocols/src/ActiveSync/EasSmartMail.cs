@@ -128,7 +128,7 @@ public static partial class EasSmartMail
 
         // Inline images referenced by Content-ID are carried over as linked resources; text parts
         // are excluded because they are the bodies already quoted.
-        foreach (MimePart linked in original.BodyParts
+        foreach (MimePart linked in outgoing.BodyParts.Concat(original.BodyParts)
                      .OfType<MimePart>()
                      .Where(p => !p.IsAttachment && !string.IsNullOrEmpty(p.ContentId) && p is not TextPart))
         {
