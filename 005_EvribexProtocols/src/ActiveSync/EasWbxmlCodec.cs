@@ -827,8 +827,8 @@ public static class EasWbxmlCodec
                             case 0x03: itemId = System.Text.Encoding.UTF8.GetString(val); break;
                             // Only bit 0 of the first value byte sets SaveInSent. An empty value
                             // leaves the default of true.
-                            case 0x06: if (vlen >= 1) sis = (val[0] & 0x01) != 0; break;
-                            case 0x07: user = System.Text.Encoding.UTF8.GetString(val); break;
+                            case 0x07: if (vlen >= 1) sis = (val[0] & 0x01) != 0; break;
+                            case 0x08: user = System.Text.Encoding.UTF8.GetString(val); break;
                             default: break;
                         }
                     }
