@@ -47,10 +47,11 @@ public static class CalendarEventFields
         this ICalComponent ev, IEnumerable<CalendarAttendee> attendees)
     {
         // Kept properties are keyed case-insensitively, so a change in address casing still reuses
-        // the old property and its other parameters. Two existing attendees with the same address
-        // make ToDictionary throw.
+        // the old property and its other parameters. When two existing attendees share an address,
+        // the first one is kept.
         var existing = ev.GetAll("ATTENDEE")
-            .ToDictionary(p => EmailFromCalAddress(p.Value), StringComparer.OrdinalIgnoreCase);
+            .GroupBy(p => EmailFromCalAddress(p.Value), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // Remembers where the first attendee stood so the rewritten list goes back to the same
         // place instead of the end.
