@@ -185,9 +185,9 @@ public sealed class CalendarObject
         }
 
         var rule = RecurrenceRule.Parse(master.Get("RRULE")?.Value);
-        // STATUS:CANCELLED on the master only suppresses output when there is no RRULE; a
-        // cancelled recurring master still expands.
-        var masterCancelled = master.GetText("STATUS").Equals("CANCELLED", StringComparison.OrdinalIgnoreCase) && rule is null;
+        // STATUS:CANCELLED on the master suppresses its own occurrences, with or without an
+        // RRULE.
+        var masterCancelled = master.GetText("STATUS").Equals("CANCELLED", StringComparison.OrdinalIgnoreCase);
 
         if (rule is null)
         {
@@ -195,7 +195,7 @@ public sealed class CalendarObject
             if (!masterCancelled && end > fromUtc && start < toUtc && (end > start || start >= fromUtc))
                 list.Add(new EventOccurrence(start, end, allDay, null, master, false));
         }
-        else
+        else if (!masterCancelled)
         {
             var exset = new HashSet<DateTimeOffset>(master.GetAll("EXDATE").SelectMany(ICalDateTime.ListFromProperty).Select(d => d.ToUtc(Zones)));
             // For DATE series, EXDATEs are also compared by UTC date, so an EXDATE with any time
