@@ -2,6 +2,7 @@ namespace Evribex.Protocols.Contacts;
 
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// vCard 3.0 (RFC 2426) read/write as used by Apple Contacts: photos as
@@ -442,8 +443,7 @@ public sealed class VCardContact
 	}
 
 	private static string Unescape(string s) =>
-		s.Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\,", ",").Replace("\\;", ";")
-			.Replace("\\:", ":").Replace("\\\\", "\\");
+		Regex.Replace(s, @"\\([nN,;:\\])", m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
 
 	private static string Escape(string s) =>
 		(s ?? string.Empty).Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,")
