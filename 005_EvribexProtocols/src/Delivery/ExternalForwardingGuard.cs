@@ -32,9 +32,8 @@ public static class ExternalForwardingGuard {
         var approved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(principal.ForwardAddress)) approved.Add(principal.ForwardAddress.Trim());
         var scripts = await store.ListSieveScriptsAsync(principal.Id, ct).ConfigureAwait(false);
-        // Every stored script is read here, whatever its active state, since the list call is not
-        // filtered.
-        foreach (var script in scripts)
+        // The list call is not filtered, so only the active scripts are read here.
+        foreach (var script in scripts.Where(s => s.IsActive))
             foreach (var t in RedirectTargets(script.SieveSource))
                 approved.Add(t.Trim().Trim('<', '>'));
 
