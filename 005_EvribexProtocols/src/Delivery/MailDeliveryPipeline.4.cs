@@ -450,8 +450,11 @@ public sealed partial class MailDeliveryPipeline
     {
         string[] parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         int code = parts.Length > 0 && int.TryParse(parts[0], out int parsed) ? parsed : 550;
-        string enhanced = parts.Length > 1 ? parts[1] : "5.1.1";
-        string message = parts.Length > 2 ? parts[2] : line;
+        bool hasEnhanced = parts.Length > 1 && ExtractEnhancedStatusCode(parts[1], string.Empty).Length > 0;
+        string enhanced = hasEnhanced ? parts[1] : "5.1.1";
+        string message = hasEnhanced
+            ? (parts.Length > 2 ? parts[2] : line)
+            : (parts.Length > 1 && int.TryParse(parts[0], out _) ? string.Join(' ', parts[1..]) : line);
         return new InboundDeliveryOutcome(false, code, enhanced, message, null);
     }
 }
