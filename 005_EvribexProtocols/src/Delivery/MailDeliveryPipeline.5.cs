@@ -43,10 +43,10 @@ public sealed partial class MailDeliveryPipeline
     {
         // For each recipient, compute its own envelope sender and queue it separately.
         // Recipients without a valid per-recipient sender fall back to the given sender.
+        var queueId = Guid.Empty;
         if (envelopeSenderFor is not null && recipients.Count > 0)
         {
             var droppedRecipients = new List<string>();
-            var queueId = Guid.Empty;
             foreach (var r in recipients)
             {
                 var rEnv = envelopeSenderFor(r);
@@ -97,7 +97,7 @@ public sealed partial class MailDeliveryPipeline
         }
 
         if (syntacticallyValid.Length == 0)
-            return Guid.Empty;
+            return queueId;
         recipients = syntacticallyValid;
 
         // The blob reference is stored before any queue item that names it by hash.
