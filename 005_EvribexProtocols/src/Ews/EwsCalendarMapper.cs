@@ -576,7 +576,8 @@ public static partial class EwsCalendarMapper
             {
                 // An absent group keeps its current attendees.
                 result.AddRange(current.Where(a => a.IsResource == resource
-                    && (resource || a.IsOptional == optional)));
+                    && (resource || a.IsOptional == optional)
+                    && !result.Any(r => r.Email.Equals(a.Email, StringComparison.OrdinalIgnoreCase))));
                 continue;
             }
             foreach (var att in EwsXml.Children(group, "Attendee"))
