@@ -357,6 +357,10 @@ public static class EwsContactMapper
                 continue;
             }
             int i = c.Addresses.FindIndex(a => a.Type.Equals(key.Type, StringComparison.OrdinalIgnoreCase));
+            if (i < 0 && key.Ews == "Other")
+            {
+                i = c.Addresses.FindIndex(a => !AddressKeys.Any(k => k.Type.Equals(a.Type, StringComparison.OrdinalIgnoreCase)));
+            }
             VCardAddress address = i >= 0 ? c.Addresses[i] : new VCardAddress(key.Type, "", "", "", "", "", "", "");
 
             // A missing child element keeps the current value; a present but empty element clears
@@ -508,7 +512,8 @@ public static class EwsContactMapper
         List<(VCardTypedValue V, int Index)> sameType = c.Phones.Select((p, i) => (p, i))
             .Where(x => x.p.Type.Equals(slot.Type, StringComparison.OrdinalIgnoreCase))
             .ToList();
-        // An occurrence past the existing numbers of that type appends rather than padding, so
+        // An occurrence past the existing numbers of that type first updates the phone that ToEws
+        // wrote to that generic key, if any; otherwise it appends rather than padding, so
         // setting HomePhone2 on a record with no home number adds it as the first home number.
         if (occurrence < sameType.Count)
         {
@@ -519,10 +524,50 @@ public static class EwsContactMapper
                 c.Phones[sameType[occurrence].Index] = new VCardTypedValue(slot.Type, value);
             }
         }
+        else if (CatchAllPhoneIndex(c.Phones, slot.Ews) is var other && other >= 0)
+        {
+            if (value.Length == 0)
+            {
+                c.Phones.RemoveAt(other);
+            } else {
+                c.Phones[other] = new VCardTypedValue(c.Phones[other].Type, value);
+            }
+        }
         else if (value.Length > 0)
         {
             c.Phones.Add(new VCardTypedValue(slot.Type, value));
         }
+    }
+
+    /// <summary>Index of the phone that ToEws writes to a generic key as a fallback, or -1.</summary>
+    private static int CatchAllPhoneIndex(List<VCardTypedValue> phones, string key)
+    {
+        HashSet<string> used = new HashSet<string>(StringComparer.Ordinal);
+        List<int> rest = new List<int>();
+        for (int i = 0; i < phones.Count; i++)
+        {
+            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => k.Type.Equals(phones[i].Type, StringComparison.OrdinalIgnoreCase) && !used.Contains(k.Ews));
+            if (slot.Ews is null)
+            {
+                rest.Add(i);
+            } else {
+                used.Add(slot.Ews);
+            }
+        }
+        foreach (int i in rest)
+        {
+            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => !used.Contains(k.Ews) && (k.Ews == "OtherTelephone" || k.Ews == "BusinessPhone2" || k.Ews == "HomePhone2" || k.Ews == "PrimaryPhone"));
+            if (slot.Ews is null)
+            {
+                break;
+            }
+            if (slot.Ews == key)
+            {
+                return i;
+            }
+            used.Add(slot.Ews);
+        }
+        return -1;
     }
 
     /// <summary>Sets or clears element <paramref name="index"/> of a list (null value clears).</summary>
