@@ -45,7 +45,11 @@ public sealed record EwsItemKey(
         };
 
     // The item this key names once any occurrence narrowing is set aside.
-    public EwsItemKey Master => this with { Kind = EwsItemIdKind.Dav, OccurrenceUtc = null };
+    public EwsItemKey Master => this with
+    {
+        Kind = Kind == EwsItemIdKind.Message || MessageId != default ? EwsItemIdKind.Message : EwsItemIdKind.Dav,
+        OccurrenceUtc = null,
+    };
 
     /// <summary>
     /// Built only from OwnerId, DavKind and Slug. For a message key these are the default Guid, the
