@@ -58,7 +58,7 @@ internal static class ImapSharedMailboxes
     public static bool TryParse(string name, out string ownerAddress, out string folder)
     {
         ownerAddress = folder = string.Empty;
-        string n = name.Trim().Trim('/');
+        string n = name.Trim().Trim('"').Trim('/');
         if (!n.StartsWith(Prefix + "/", System.StringComparison.OrdinalIgnoreCase)) return false;
         string rest = n[(Prefix.Length + 1)..];
         int slash = rest.IndexOf('/');
