@@ -110,6 +110,7 @@ public static class JsCalendarMapper
         // Overridden instances become sparse patches against the master,
         // ignoring the envelope keys.
         var masterJsStripped = Strip(obj);
+        ApplyJsProps(ev, masterJsStripped);
 
         // Child VEVENTs run last, so a modified instance's patch replaces any EXDATE or RDATE
         // marker at the same key.
@@ -120,6 +121,7 @@ public static class JsCalendarMapper
                 continue;
             string key = LocalKey(cal, dtstart, recurrenceValue);
             var childJs = Strip(EventToJs(cal, child, blobIdOf));
+            ApplyJsProps(child, childJs);
             overrides[key] = JmapJson.Diff(masterJsStripped, childJs, OverrideIgnore);
         }
 
