@@ -57,8 +57,8 @@ public static class JsContactMapper
     return string.Empty;
   }
 
-  private static string UnescapeText(string s) => s.Replace("\\n", "\n").Replace("\\N", "\n")
-      .Replace("\\,", ",").Replace("\\;", ";").Replace("\\:", ":").Replace("\\\\", "\\");
+  private static string UnescapeText(string s) => System.Text.RegularExpressions.Regex.Replace(s, @"\\([nN,;:\\])",
+      m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
 
   private static string EscapeText(string s) => s.Replace("\\", "\\\\").Replace(",", "\\,")
       .Replace(";", "\\;").Replace("\r\n", "\\n").Replace("\n", "\\n");
