@@ -58,9 +58,9 @@ namespace Evribex.Protocols.Mapi
         public const uint ChangeKey           = 0x65E20102; // edkmdb PR_CHANGE_KEY
         public const uint PredecessorChangeList
                                               = 0x65E30102; // edkmdb PR_PREDECESSOR_CHANGE_LIST
-        public const uint LocalCommitTime     = 0x670A0040; // edkmdb PR_LOCAL_COMMIT_TIME
-        public const uint LocalCommitTimeMax  = 0x670B0040; // edkmdb PR_LOCAL_COMMIT_TIME_MAX
-        public const uint DeletedCountTotal   = 0x670C0003; // edkmdb PR_DELETED_COUNT_TOTAL
+        public const uint LocalCommitTime     = 0x67090040; // edkmdb PR_LOCAL_COMMIT_TIME
+        public const uint LocalCommitTimeMax  = 0x670A0040; // edkmdb PR_LOCAL_COMMIT_TIME_MAX
+        public const uint DeletedCountTotal   = 0x670B0003; // edkmdb PR_DELETED_COUNT_TOTAL
 
         /// <summary>
         /// Shares id 0x0E08 with MessageSizeExtended. Only the type differs: a 32-bit size here,
