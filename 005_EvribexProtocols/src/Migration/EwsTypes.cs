@@ -24,4 +24,9 @@ public sealed class EwsException : System.Exception
     /// <summary>The Exchange-specific response code (NoError /
     /// ErrorFolderNotFound / ErrorItemNotFound / etc.).</summary>
     public string Code { get; }
+
+    public EwsException(string code = "", string? message = null) : base(message)
+    {
+        Code = code;
+    }
 }
