@@ -170,7 +170,21 @@ public static class PstRtf
         BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan(4), (uint)raw.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan(8), 0x75465A4Cu);
         body.CopyTo(result, 16);
+        BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan(12), Crc32(result.AsSpan(16)));
         return result;
+    }
+
+    /// <summary>CRC-32 over the compressed data (reflected polynomial, start value 0, no final XOR).</summary>
+    private static uint Crc32(ReadOnlySpan<byte> data)
+    {
+        uint crc = 0;
+        foreach (byte b in data)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++)
+                crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+        }
+        return crc;
     }
 
     /// <summary>
