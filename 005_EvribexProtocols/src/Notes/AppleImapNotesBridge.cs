@@ -98,7 +98,14 @@ public static partial class AppleImapNotesBridge
         if (notesCol is not null)
         {
             var hrefName = SanitizeFileStem(uid) + ".ics";
-            var ics = BuildVJournalIcs(uid, title, bodyText, null);
+            var existingDav = await mailStore.GetDavItemByHrefAsync(notesCol.Id, hrefName, ct).ConfigureAwait(false);
+            var existingCategory = existingDav is not null ? ParseVJournal(existingDav).Category : null;
+            var ics = BuildVJournalIcs(
+                uid,
+                title,
+                bodyText,
+                string.IsNullOrWhiteSpace(existingCategory) ? null : existingCategory,
+                MergeExtraLines(existingDav?.RawData, null));
             var davItem = new DavResourceItem
             {
                 CollectionId = notesCol.Id,
