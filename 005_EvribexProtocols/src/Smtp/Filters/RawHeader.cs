@@ -1,3 +1,4 @@
+using System.Buffers;
 using System.Text;
 
 namespace Evribex.Protocols.Smtp.Filters;
@@ -28,7 +29,7 @@ public static class SmtpMessageEditor
 		var sepAt = FindHeaderEnd(message, out var sepLen);
 		// With no blank line, the whole message is treated as headers and the body is empty.
 		var headerEnd = sepAt < 0 ? message.Length : sepAt;
-		var text = Encoding.UTF8.GetString(message, 0, headerEnd);
+		var text = DecodeHeaderText(message.AsSpan(0, headerEnd));
 		var headers = new List<RawHeader>();
 		string? name = null;
 		var raw = new StringBuilder();
@@ -62,6 +63,41 @@ public static class SmtpMessageEditor
 		return (headers, body);
 	}
 
+	// UTF-8 decode; each byte of an invalid sequence is kept as a lone U+DC80..U+DCFF char.
+	private static string DecodeHeaderText(ReadOnlySpan<byte> b)
+	{
+		var sb = new StringBuilder(b.Length);
+		while (!b.IsEmpty)
+		{
+			var status = Rune.DecodeFromUtf8(b, out var rune, out var used);
+			if (status == OperationStatus.Done) sb.Append(rune.ToString());
+			else for (var k = 0; k < used; k++) sb.Append((char)(0xDC00 + b[k]));
+			b = b[used..];
+		}
+		return sb.ToString();
+	}
+
+	// UTF-8 encode; lone U+DC80..U+DCFF chars are written back as the single byte they stand for.
+	private static byte[] EncodeHeaderText(string s)
+	{
+		var bytes = new List<byte>(s.Length);
+		var buf = new byte[4];
+		for (var i = 0; i < s.Length;)
+		{
+			var status = Rune.DecodeFromUtf16(s.AsSpan(i), out var rune, out var used);
+			if (status != OperationStatus.Done && s[i] >= '\uDC80' && s[i] <= '\uDCFF')
+			{
+				bytes.Add((byte)(s[i] - 0xDC00));
+				i++;
+				continue;
+			}
+			var n = rune.EncodeToUtf8(buf);
+			for (var k = 0; k < n; k++) bytes.Add(buf[k]);
+			i += used;
+		}
+		return bytes.ToArray();
+	}
+
 	// index of the LF ending the last header line; sepLen covers LF LF or LF CR LF.
 	private static int FindHeaderEnd(byte[] m, out int sepLen)
 	{
@@ -91,7 +127,7 @@ public static class SmtpMessageEditor
 		// Headers are always re-emitted with CRLF and a CRLF blank line, whatever line endings the
 		// input had.
 		sb.Append("\r\n");
-		var head = Encoding.UTF8.GetBytes(sb.ToString());
+		var head = EncodeHeaderText(sb.ToString());
 		var result = new byte[head.Length + body.Length];
 		head.CopyTo(result, 0);
 		body.CopyTo(result, head.Length);
