@@ -193,7 +193,7 @@ public static class ProxyProtocolReader
                     // A LF inside the first six bytes means the match was only a prefix of "PROXY
                     // ", so the data is not a header.
                     if (total < 6 || !line.AsSpan(0, 6).SequenceEqual(V1Magic))
-                        break; // malformed → treat as plain stream
+                        return (new PrefixedReadStream(line, 0, total, rawStream), socketPeerIp, false); // malformed → treat as plain stream
                     // A trailing CR is dropped; a bare LF ending is accepted too.
                     int lineEnd = idx > 0 && line[idx - 1] == 0x0D ? idx - 1 : idx;
                     var headerLine = Encoding.ASCII.GetString(line, 0, lineEnd);
