@@ -179,7 +179,8 @@ public sealed class FileSystemBlobStore : IBlobStore
         // A Compliance lock is sticky: once stored, the saved mode stays Compliance whatever mode
         // the caller passes. Governance can still be raised to Compliance.
         var updatedMeta = new LocalLockMeta(
-            Mode: existingMeta?.Mode == BlobLockMode.Compliance ? BlobLockMode.Compliance : mode,
+            Mode: existingMeta?.Mode == BlobLockMode.Compliance ? BlobLockMode.Compliance
+                : mode == BlobLockMode.None ? existingMeta?.Mode ?? BlobLockMode.None : mode,
             RetainUntilUtc: retainUntilUtc,
             LegalHold: existingMeta?.LegalHold ?? false,
             Md5Base64: existingMeta?.Md5Base64 ?? string.Empty,
