@@ -167,9 +167,9 @@ public sealed class HybridBlobStore : IBlobStore
         bool deletedRemote = await remoteStore.DeleteAsync(sha256Hex, bypassGovernanceRetention, cancellationToken).ConfigureAwait(false);
         if (await localStore.ExistsAsync(sha256Hex, cancellationToken).ConfigureAwait(false))
         {
-            // The local copy is always removed with governance bypass, even when the remote delete
-            // reported false.
-            await localStore.DeleteAsync(sha256Hex, bypassGovernanceRetention: true, cancellationToken).ConfigureAwait(false);
+            // The local copy is removed with governance bypass only once the remote delete has
+            // succeeded; otherwise the caller's bypass choice applies to it.
+            await localStore.DeleteAsync(sha256Hex, bypassGovernanceRetention: deletedRemote || bypassGovernanceRetention, cancellationToken).ConfigureAwait(false);
         }
 
         return deletedRemote;
