@@ -419,6 +419,8 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS mta_sts_mode TEXT NOT NULL DEFAULT '';
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS mta_sts_max_age_seconds INTEGER NOT NULL DEFAULT 0;
             ALTER TABLE domains ADD COLUMN IF NOT EXISTS mta_sts_mx_hosts TEXT NOT NULL DEFAULT '';
+            ALTER TABLE principals ADD COLUMN IF NOT EXISTS signature_html TEXT NOT NULL DEFAULT '';
+            ALTER TABLE principals ADD COLUMN IF NOT EXISTS signature_text TEXT NOT NULL DEFAULT '';
 
             DO $$
             BEGIN
