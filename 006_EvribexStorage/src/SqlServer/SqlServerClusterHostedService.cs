@@ -23,6 +23,7 @@ public sealed class SqlServerClusterHostedService : BackgroundService
     private readonly HotPathCache _hotPathCache;
     private readonly ILogger<SqlServerClusterHostedService> _logger;
     private readonly IExceptionRecorder _exceptions;
+    private long? _tailCursor;
     /// <summary>
     /// When 2048 payloads are waiting, the oldest is discarded, so raising a local event never
     /// blocks, but a long database outage loses the earliest events.
@@ -129,14 +130,16 @@ public sealed class SqlServerClusterHostedService : BackgroundService
 
         long lastSeqId = 0;
 
-        // The cursor starts at the current table maximum, so rows already in the table when a
-        // connection opens, including any written while this node was disconnected, are never
-        // replayed.
+        // On the first connection the cursor starts at the current table maximum, so rows already
+        // in the table at startup are never replayed; after a reconnect it resumes from the last
+        // row read.
         await using (var initCmd = new SqlCommand("SELECT ISNULL(MAX(seq_id), 0) FROM dbo.cluster_events;", conn))
         {
             var maxSeq = await initCmd.ExecuteScalarAsync(stoppingToken).ConfigureAwait(false);
             if (maxSeq is long l) { lastSeqId = l; }
         }
+        if (_tailCursor is long saved) { lastSeqId = saved; }
+        _tailCursor = lastSeqId;
 
         _logger.LogInformation(
             "evribex SQL Server Active-Active Cluster ready on node '{NodeId}' (cursor={Seq}, peers={Peers})",
@@ -151,7 +154,7 @@ public sealed class SqlServerClusterHostedService : BackgroundService
             // Each poll reads at most 128 rows in sequence order; a longer backlog is worked
             // through over several 250 ms polls.
             await using (var cmd = new SqlCommand(
-                "SELECT TOP (128) seq_id, payload FROM dbo.cluster_events WITH (NOLOCK) WHERE seq_id > @last ORDER BY seq_id ASC;", conn))
+                "SELECT TOP (128) seq_id, payload FROM dbo.cluster_events WITH (READCOMMITTEDLOCK) WHERE seq_id > @last ORDER BY seq_id ASC;", conn))
             {
                 cmd.Parameters.AddWithValue("@last", lastSeqId);
                 var batch = new List<(long seqId, string payload)>();
@@ -169,6 +172,7 @@ public sealed class SqlServerClusterHostedService : BackgroundService
                     // deserialize, rows from this node and rows whose dispatch throws are all
                     // skipped for good rather than retried.
                     lastSeqId = seqId;
+                    _tailCursor = seqId;
                     var (originNode, deserialized) = PostgresClusterWireSerializer.TryDeserialize(payload);
                     // Events whose origin is this node are dropped here, because they were already
                     // published locally before being queued for the table.
