@@ -377,8 +377,8 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
         cmd.CommandText = """
                           ;WITH NextItem AS (
                               SELECT TOP (1) id
-                              FROM dbo.smtp_queue WITH (INDEX(idx_smtp_queue_ready), UPDLOCK, READPAST, ROWLOCK)
-                              WHERE status IN (@queued, @deferred)
+                              FROM dbo.smtp_queue WITH (UPDLOCK, READPAST, ROWLOCK)
+                              WHERE (status IN (@queued, @deferred) OR (status = @proc AND locked_until_utc <= @now))
                                 AND next_attempt_at_utc <= @now
                                 AND (locked_until_utc IS NULL OR locked_until_utc <= @now)
                               ORDER BY priority DESC, next_attempt_at_utc ASC
