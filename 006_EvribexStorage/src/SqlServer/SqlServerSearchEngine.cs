@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -533,7 +534,8 @@ public sealed partial class SqlServerSearchEngine : ISearchEngine
     // Keys are case-insensitive and each token keeps the highest weight of any field it appears
     // in, so a word in both subject and body keeps 4.0. The whole map is capped at 4096 tokens,
     // and fields added first get the space, so subject and sender are favoured.
-    var map = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+    var map = new Dictionary<string, float>(StringComparer.Create(CultureInfo.InvariantCulture,
+      CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace | CompareOptions.IgnoreKanaType | CompareOptions.IgnoreWidth));
     AddTokens(map, subject, 4.0f, maxTokensFromField: 512);
     AddTokens(map, sender, 2.5f, maxTokensFromField: 256);
     AddTokens(map, attachmentNames, 2.5f, maxTokensFromField: 256);
