@@ -305,7 +305,10 @@ ON CONFLICT(id) DO UPDATE SET
                 // ON CONFLICT(address) reassigns an existing row to this principal and marks it
                 // primary. The availability check run earlier in the same transaction is what
                 // stops this from taking an address from another live owner.
-                addrCmd.CommandText = @"INSERT INTO principal_addresses (address, principal_id, tenant_id, is_primary, is_masked, description, is_enabled, created_at_utc)
+                // Any other primary row this principal still holds (its name before a rename) is
+                // first made an alias, so only the current name stays primary.
+                addrCmd.CommandText = @"UPDATE principal_addresses SET is_primary = 0 WHERE principal_id = $pid AND is_primary = 1 AND address <> $addr;
+INSERT INTO principal_addresses (address, principal_id, tenant_id, is_primary, is_masked, description, is_enabled, created_at_utc)
 VALUES ($addr, $pid, $tid, 1, 0, 'Primary', 1, $created)
 ON CONFLICT(address) DO UPDATE SET principal_id = excluded.principal_id, is_primary = 1;";
                 addrCmd.Parameters.AddWithValue("$addr", p.Name.ToLowerInvariant());
