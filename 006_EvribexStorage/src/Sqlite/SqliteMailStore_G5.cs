@@ -229,7 +229,7 @@ public sealed partial class SqliteMailStore
 			    attempts = attempts + 1
 			WHERE id = (
 			    SELECT id FROM smtp_queue
-			    WHERE status IN ($queued, $deferred)
+			    WHERE (status IN ($queued, $deferred) OR (status = $proc AND locked_until_utc <= $now))
 			      AND next_attempt_at_utc <= $now
 			      AND (locked_until_utc IS NULL OR locked_until_utc <= $now)
 			    ORDER BY priority DESC, next_attempt_at_utc ASC
