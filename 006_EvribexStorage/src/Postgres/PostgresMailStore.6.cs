@@ -208,7 +208,7 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
                 attempts = q.attempts + 1
             WHERE q.id = (
                 SELECT id FROM smtp_queue
-                WHERE status IN (@queued, @deferred)
+                WHERE (status IN (@queued, @deferred) OR (status = @proc AND locked_until_utc <= @now))
                   AND next_attempt_at_utc <= @now
                   AND (locked_until_utc IS NULL OR locked_until_utc <= @now)
                 ORDER BY priority DESC, next_attempt_at_utc ASC
