@@ -2,8 +2,8 @@ namespace Evribex.Core.Domain;
 
 /// <summary>
 /// State of an outbound SMTP queue item or one of its recipients. Persisted as its integer value:
-/// the stores claim items in <see cref="Queued"/> or <see cref="Deferred"/>, list 0–2 as active and
-/// purge 3–5 as terminal.
+/// the stores claim items in <see cref="Queued"/> or <see cref="Deferred"/> (and in
+/// <see cref="Processing"/> once the lease has run out), list 0–2 as active and purge 3–5 as terminal.
 /// </summary>
 public enum QueueItemStatus
 {
