@@ -318,7 +318,9 @@ public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionS
             // On conflict, only principal_id and is_primary change, so an existing row keeps its
             // description, is_masked, is_enabled and created_at_utc. Re-saving the same principal
             // therefore leaves any edits made to its primary address row in place.
+            // Any other primary row of this principal (its name before a rename) becomes an alias.
             addrCmd.CommandText = """
+                UPDATE principal_addresses SET is_primary = FALSE WHERE principal_id = @pid AND is_primary AND address <> @addr;
                 INSERT INTO principal_addresses (address, principal_id, tenant_id, is_primary, is_masked, description, is_enabled, created_at_utc)
                 VALUES (@addr, @pid, @tid, TRUE, FALSE, 'Primary', TRUE, @created)
                 ON CONFLICT(address) DO UPDATE SET principal_id = EXCLUDED.principal_id, is_primary = TRUE;
