@@ -109,7 +109,10 @@ WHEN NOT MATCHED THEN INSERT
                     // primary. The check above has already confirmed that no other live principal
                     // owns it. The row's description, masking and enabled flag are left unchanged
                     // on that path.
-                    const string addrSql = @"MERGE dbo.principal_addresses WITH (HOLDLOCK) AS t
+                    // Any other primary row of this principal (its name before a rename) becomes
+                    // an alias first.
+                    const string addrSql = @"UPDATE dbo.principal_addresses SET is_primary = 0 WHERE principal_id = @pid AND is_primary = 1 AND address <> @addr;
+MERGE dbo.principal_addresses WITH (HOLDLOCK) AS t
 USING (SELECT @addr AS address) AS s ON t.address = s.address
 WHEN MATCHED THEN UPDATE SET principal_id = @pid, is_primary = 1
 WHEN NOT MATCHED THEN INSERT (address, principal_id, tenant_id, is_primary, is_masked, description, is_enabled, created_at_utc)
