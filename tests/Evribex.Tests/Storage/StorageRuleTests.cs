@@ -107,6 +107,41 @@ public sealed class StorageRuleTests
     }
 
     [Fact]
+    public async Task QueueItem_LeftInProcessingByAWorker_IsClaimedAgainOnceItsLeaseRunsOut()
+    {
+        await using var host = new StorageTestHost();
+        var (store, tenant, _) = await SeedAsync(host);
+        var item = new SmtpQueueItem { TenantId = tenant.Id, SenderAddress = "a@example.test", BlobSha256Hex = new string('b', 64) };
+        await store.EnqueueSmtpAsync(item);
+
+        // The worker that claims it never completes or defers it.
+        Assert.Equal(item.Id, (await store.DequeueNextSmtpAsync(TimeSpan.FromSeconds(1)))?.Id);
+        Assert.Null(await store.DequeueNextSmtpAsync(TimeSpan.FromSeconds(1)));
+
+        await Task.Delay(TimeSpan.FromMilliseconds(1200));
+        var again = await store.DequeueNextSmtpAsync(TimeSpan.FromMinutes(3));
+        Assert.Equal(item.Id, again?.Id);
+        Assert.Equal(2, again!.Attempts);
+    }
+
+    [Fact]
+    public async Task Principal_Renamed_KeepsOnePrimaryAddress_AndTheOldOneAsAlias()
+    {
+        await using var host = new StorageTestHost();
+        var (store, tenant, domain) = await SeedAsync(host);
+        var dora = new Principal { TenantId = tenant.Id, DomainId = domain.Id, Name = "dora@example.test" };
+        await store.UpsertPrincipalAsync(dora);
+
+        var stored = await store.GetPrincipalByIdAsync(dora.Id);
+        await store.UpsertPrincipalAsync(stored! with { Name = "dora.miller@example.test" });
+
+        var addresses = await store.ListAddressesAsync(dora.Id);
+        Assert.Equal("dora.miller@example.test", Assert.Single(addresses, a => a.IsPrimary).Address);
+        Assert.Contains(addresses, a => a.Address == "dora@example.test" && !a.IsPrimary);
+        Assert.Equal(dora.Id, (await store.GetPrincipalByAddressAsync("dora@example.test"))?.Id);
+    }
+
+    [Fact]
     public async Task FileSystemBlobs_Compressed_RoundTrip_AndComplianceLockBlocksDelete()
     {
         await using var host = new StorageTestHost(new Dictionary<string, string?> { ["Storage:Compression"] = "ZstdLevel3" });
