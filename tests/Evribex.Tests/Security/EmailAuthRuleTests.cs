@@ -66,6 +66,20 @@ public sealed class EmailAuthRuleTests
     }
 
     [Fact]
+    public async Task Spf_reaches_a_domain_included_by_two_branches_twice_without_calling_it_a_loop()
+    {
+        var zone = new ZoneResolver();
+        zone.Txt["sender.example"] = ["v=spf1 include:crm.example include:newsletter.example -all"];
+        zone.Txt["crm.example"] = ["v=spf1 include:_spf.cloud.example -all"];
+        zone.Txt["newsletter.example"] = ["v=spf1 include:_spf.cloud.example ip4:203.0.113.7 -all"];
+        zone.Txt["_spf.cloud.example"] = ["v=spf1 ip4:192.0.2.0/24 -all"];
+        var spf = new SpfDkimDmarcArcService(zone);
+
+        Assert.Equal("pass", await spf.EvaluateSpfAsync(IPAddress.Parse("203.0.113.7"), "news@sender.example"));
+        Assert.Equal("fail", await spf.EvaluateSpfAsync(IPAddress.Parse("198.51.100.9"), "news@sender.example"));
+    }
+
+    [Fact]
     public async Task Dmarc_uses_the_organizational_domain_record_and_its_subdomain_policy_and_alignment_modes()
     {
         var zone = new ZoneResolver();
