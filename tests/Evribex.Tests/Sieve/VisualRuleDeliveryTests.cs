@@ -126,6 +126,22 @@ public class VisualRuleDeliveryTests
     }
 
     [Fact]
+    public void Ends_with_matches_a_subject_that_starts_with_a_star()
+    {
+        var script = VisualRuleCompiler.Compile(
+        [
+            new VisualRule
+            {
+                Name = "Reports",
+                Conditions = [new VisualRuleCondition { Field = VisualField.Subject, Operator = VisualOperator.EndsWith, Value = "weekly report" }],
+                Actions = [new VisualRuleAction { Type = VisualActionType.MoveToFolder, Value = "Reports" }],
+            },
+        ]);
+
+        Assert.Equal(["Reports"], new SieveEngine().Evaluate(script, Message("*Draft* weekly report")).TargetFolders);
+    }
+
+    [Fact]
     public void Attachment_condition_reads_the_message_not_a_sender_header()
     {
         var script = VisualRuleCompiler.Compile(
