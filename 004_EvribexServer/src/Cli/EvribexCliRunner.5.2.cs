@@ -252,6 +252,8 @@ public static partial class EvribexCliRunner
             }
             else
             {
+                await stderr.WriteLineAsync(Colorize("Data restore failed: " + ((started?["error"] ?? started?["message"])?.GetValue<string>() ?? "unknown error"),
+                    "1;31", opts.UseColor));
                 dataErrors = 1;
             }
         }
