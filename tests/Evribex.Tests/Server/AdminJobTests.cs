@@ -137,6 +137,18 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal("integration", me.GetProperty("data").GetProperty("apiKeyName").GetString());
     }
 
+    // "Run now" without a body runs every mailbox of the source.
+    [Fact]
+    public async Task ArchiveSource_RunNowWithoutBody_IsQueued()
+    {
+        using var created = await _admin.PostAsJsonAsync("/api/admin/archive-sources", new { kind = "Imap", name = "Old server", enabled = true });
+        Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("source").GetProperty("id").GetString();
+
+        using var run = await _admin.PostAsync($"/api/admin/archive-sources/{id}/run", null);
+        Assert.True(run.StatusCode == HttpStatusCode.Accepted, (int)run.StatusCode + " " + await run.Content.ReadAsStringAsync());
+    }
+
     private async Task<(string DomainId, string TenantId)> CreateDomainAsync(string name)
     {
         var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
