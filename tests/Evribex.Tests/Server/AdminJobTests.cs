@@ -119,6 +119,38 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal(1, (await sends.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("total").GetInt32());
     }
 
+    // Redirecting an undelivered recipient queues a new row and reports that one action applied.
+    [Fact]
+    public async Task Delivery_RedirectRecipient_ReportsTheActionApplied()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("redirect.test");
+        await CreateMailboxAsync(tenantId, domainId, "rey@redirect.test", "Rey-Passw0rd-42");
+        var session = await LoginAsync("rey@redirect.test", "Rey-Passw0rd-42");
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        using var send = new HttpRequestMessage(HttpMethod.Post, "/api/v1/send")
+        {
+            Content = JsonContent.Create(new { from = "rey@redirect.test", to = new[] { "rita@example.net" }, subject = "Hello", text = "Hello Rita" }),
+        };
+        send.Headers.Add("Cookie", "evribex_session=" + session);
+        using var sent = await client.SendAsync(send);
+        var sendId = (await sent.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sendId").GetString();
+
+        var detail = await _admin.GetFromJsonAsync<JsonElement>($"/api/v1/sends/{sendId}");
+        var recipientId = detail.GetProperty("data").GetProperty("recipients")[0].GetProperty("recipientId").GetString();
+        // While a delivery attempt is under way the redirect is refused with IN_FLIGHT and tried again.
+        HttpStatusCode status;
+        string body;
+        for (var attempt = 0; ; attempt++)
+        {
+            using var redirect = await _admin.PostAsJsonAsync($"/api/v1/sends/{sendId}/recipients/{recipientId}/redirect", new { to = "rita@example.org" });
+            (status, body) = (redirect.StatusCode, await redirect.Content.ReadAsStringAsync());
+            if (attempt == 50 || !body.Contains("\"IN_FLIGHT\"")) break;
+            await Task.Delay(200);
+        }
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.Equal(1, JsonDocument.Parse(body).RootElement.GetProperty("data").GetProperty("applied").GetInt32());
+    }
+
     [Fact]
     public async Task PublicApiV1_AdminMintedKey_AuthenticatesMe()
     {
