@@ -151,6 +151,38 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal(1, JsonDocument.Parse(body).RootElement.GetProperty("data").GetProperty("applied").GetInt32());
     }
 
+    // A tenant key acting for two users may send a batch for each under the same Idempotency-Key.
+    [Fact]
+    public async Task ResendBatch_TenantKeyActingForTwoUsers_SameIdempotencyKey_SendsBoth()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("batch.test");
+        await CreateMailboxAsync(tenantId, domainId, "ada@batch.test", "Ada-Passw0rd-42");
+        await CreateMailboxAsync(tenantId, domainId, "ben@batch.test", "Ben-Passw0rd-42");
+        using var session = await AdminApi.ClientAsync(_server);
+        using var created = await session.SendAsync(await AdminApi.WithStepUpAsync(session, _server, HttpMethod.Post, "/api/admin/integrations/keys",
+            new { label = "crm-batch", scopes = new[] { "mail.send" }, mode = "tenant", tenantId, senderAddress = "noreply@batch.test" }));
+        Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        var token = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
+
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        var ids = new List<string>();
+        foreach (var user in new[] { "ada@batch.test", "ben@batch.test" })
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/compat/resend/emails/batch")
+            {
+                Content = JsonContent.Create(new[] { new { from = "noreply@batch.test", to = new[] { "rita@example.net" }, subject = "Hello", text = "Hello Rita" } }),
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            request.Headers.Add("X-Evribex-Act-As", user);
+            request.Headers.Add("Idempotency-Key", "order-17");
+            using var response = await client.SendAsync(request);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            ids.Add(JsonDocument.Parse(body).RootElement.GetProperty("data")[0].GetProperty("id").GetString()!);
+        }
+        Assert.NotEqual(ids[0], ids[1]);
+    }
+
     [Fact]
     public async Task PublicApiV1_AdminMintedKey_AuthenticatesMe()
     {
