@@ -284,6 +284,12 @@ public static partial class ExchangeActiveSyncEndpoints
 
             var existing = await store.GetDavItemByHrefAsync(col.Id, href, ct);
             if (existing?.DeletedAtUtc is not null) existing = null;
+            // A new event whose UID only shares its href with another event gets an href of its own.
+            if (string.IsNullOrWhiteSpace(existingServerId) && existing is not null && existing.Uid != slug)
+            {
+                href = $"{Guid.CreateVersion7():N}.ics";
+                existing = null;
+            }
 
             // An unparseable stored object is replaced by a fresh calendar rather than failing.
             var cal = (existing is not null ? CalendarObject.Parse(existing.RawData) : null)
