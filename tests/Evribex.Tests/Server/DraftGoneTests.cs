@@ -39,4 +39,19 @@ public sealed class DraftGoneTests : IClassFixture<CliServerFixture>
         Assert.Equal("DRAFT_GONE", (await gone.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.OK, (await SaveAsync("?force=true")).StatusCode);
     }
+
+    /// <summary>Discarding a just-saved draft that was moved out of Drafts meanwhile keeps the message.</summary>
+    [Fact]
+    public async Task SaveAbort_OfADraftMovedToTheInbox_KeepsTheMessage()
+    {
+        var box = (await _web.CreateMailboxesAsync("abort", ("gina", Password)))[0];
+        var session = await _web.LoginAsync(box, Password);
+        var id = (await _web.SendAsync(HttpMethod.Post, "/api/mail/drafts", session, new
+        {
+            fromAddress = box, to = new[] { box }, cc = Array.Empty<string>(), bcc = Array.Empty<string>(), subject = "Keep", textBody = "Keep",
+        })).GetProperty("draftMessageId").GetString();
+        await _web.SendAsync(HttpMethod.Post, $"/api/mail/messages/{id}/move", session, new { targetMailboxId = await _web.FolderAsync(session, "Inbox") });
+        await _web.SendAsync(HttpMethod.Post, $"/api/mail/drafts/save-abort?draftId={id}", session);
+        Assert.Equal("Keep", (await _web.SendAsync(HttpMethod.Get, $"/api/mail/messages/{id}", session)).GetProperty("subject").GetString());
+    }
 }

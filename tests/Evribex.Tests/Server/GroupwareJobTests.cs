@@ -129,6 +129,43 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
         Assert.True(call[1].GetProperty("list")[0].GetProperty("isDefault").GetBoolean());
     }
 
+    /// <summary>An event created from utcStart in its own zone starts at that instant; a card text search
+    /// reads the cards' texts, not their JSON.</summary>
+    [Fact]
+    public async Task Jmap_EventFromUtcStartInItsZone_KeepsTheInstant_CardTextSearch_MatchesOnlyTheCardsTexts()
+    {
+        var user = await CreateMailboxUserAsync();
+        var accountId = (await user.GetJsonAsync("/.well-known/jmap")).GetProperty("primaryAccounts").GetProperty("urn:ietf:params:jmap:core").GetString()!;
+        async Task<JsonElement> CallAsync(string method, object args) => (await user.PostJsonAsync("/jmap", new
+        {
+            @using = new[] { "urn:ietf:params:jmap:core", "urn:ietf:params:jmap:calendars", "urn:ietf:params:jmap:contacts" },
+            methodCalls = new object[] { new object[] { method, args, "0" } },
+        })).GetProperty("methodResponses")[0][1];
+
+        var calendarId = (await CallAsync("Calendar/get", new { accountId })).GetProperty("list")[0].GetProperty("id").GetString()!;
+        var set = await CallAsync("CalendarEvent/set", new { accountId, create = new Dictionary<string, object>
+        {
+            ["e"] = new Dictionary<string, object>
+            {
+                ["calendarIds"] = new Dictionary<string, bool> { [calendarId] = true }, ["title"] = "Call",
+                ["timeZone"] = "Europe/Berlin", ["utcStart"] = "2026-07-01T08:00:00Z", ["utcEnd"] = "2026-07-01T09:00:00Z",
+            },
+        } });
+        var eventId = set.GetProperty("created").GetProperty("e").GetProperty("id").GetString();
+        var stored = (await CallAsync("CalendarEvent/get", new { accountId, ids = new[] { eventId }, properties = new[] { "start", "utcStart" } })).GetProperty("list")[0];
+        Assert.Equal("2026-07-01T10:00:00", stored.GetProperty("start").GetString());
+        Assert.Equal("2026-07-01T08:00:00Z", stored.GetProperty("utcStart").GetString());
+
+        var cards = await CallAsync("ContactCard/set", new { accountId, create = new Dictionary<string, object>
+        {
+            ["bob"] = new { name = new { full = "Bob Builder" }, emails = new Dictionary<string, object> { ["e1"] = new { address = "bob@example.test" } } },
+            ["shop"] = new { name = new { full = "Mail Order" } },
+        } });
+        var shopId = cards.GetProperty("created").GetProperty("shop").GetProperty("id").GetString();
+        var found = (await CallAsync("ContactCard/query", new { accountId, filter = new { text = "mail" } })).GetProperty("ids");
+        Assert.Equal(shopId, Assert.Single(found.EnumerateArray()).GetString());
+    }
+
     [Fact]
     public async Task BackupAndArchive_ConfigBackup_RetentionPolicies_ComplianceArchive_EvidenceExports()
     {

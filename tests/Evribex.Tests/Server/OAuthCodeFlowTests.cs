@@ -73,6 +73,26 @@ public sealed class OAuthCodeFlowTests : IClassFixture<CliServerFixture>
         Assert.True(imap.IsAuthenticated);
     }
 
+    /// <summary>A silent authorize (prompt=none) without a session answers the client with login_required.</summary>
+    [Fact]
+    public async Task Authorize_PromptNone_WithoutASession_RedirectsLoginRequired()
+    {
+        using var admin = await AdminWithOAuthAsync();
+        using (var app = await admin.PostAsJsonAsync("/api/admin/modern-auth/oauth/clients", new
+        {
+            clientId = "silent-app", name = "Silent app", redirectUris = new[] { Redirect },
+            grantTypes = new[] { "authorization_code" }, trusted = false, confidential = false,
+        }))
+            Assert.True(app.IsSuccessStatusCode, await app.Content.ReadAsStringAsync());
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri(_server.BaseUrl) };
+        var challenge = Convert.ToBase64String(SHA256.HashData(RandomNumberGenerator.GetBytes(32))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var reload = await browser.GetStringAsync("/oauth/authorize?response_type=code&client_id=silent-app&redirect_uri=" +
+            Uri.EscapeDataString(Redirect) + "&scope=mail&state=s2&prompt=none&code_challenge=" + challenge + "&code_challenge_method=S256");
+        using var answer = await browser.GetAsync(WebUtility.HtmlDecode(Regex.Match(reload, "url=([^\"]+)\"").Groups[1].Value));
+        Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
+        Assert.StartsWith(Redirect + "?error=login_required", answer.Headers.Location?.ToString());
+    }
+
     /// <summary>An OIDC identity source saved without allowedTenantIds (the program itself as the provider) signs a user in.</summary>
     [Fact]
     public async Task OidcSource_WithoutAllowedTenantIds_IsSaved_AndSignsInThroughTheProvider()
