@@ -91,8 +91,11 @@ public sealed partial class RopExecutor
                 var newParent = parent.Special == MapiSpecialFolder.IpmSubtree ? null
                     : parent.Source == MapiFolderSource.ImapMailbox ? parent.Mailbox!.Id
                     : existing.Mailbox!.ParentId;
+                // A rename in place keeps the parent path of a hierarchical mailbox name.
+                var oldName = existing.Mailbox!.Name;
+                var fullName = newParent == existing.Mailbox.ParentId && oldName.Contains('/') ? oldName[..(oldName.LastIndexOf('/') + 1)] + name : name;
                 await _mail.UpsertMailboxAsync(
-                    existing.Mailbox! with { Name = name, ParentId = newParent }, ct);
+                    existing.Mailbox! with { Name = fullName, ParentId = newParent }, ct);
             }
             else if (existing.Source == MapiFolderSource.MapiNative)
             {
