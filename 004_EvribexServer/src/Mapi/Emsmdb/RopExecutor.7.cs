@@ -84,6 +84,9 @@ public sealed partial class RopExecutor
             {
                 var item = await FindDavItemAsync(srcFolder, key, ct).ConfigureAwait(false)
                     ?? throw new RopException(0x80040800, null);
+                // A DAV item can only move into a collection of the same kind.
+                if (dst.Dav?.Kind != srcFolder.Dav?.Kind)
+                    throw new RopException(0x80040102, null); // MAPI_E_NO_SUPPORT
                 await MoveDavItemAsync(mailbox, srcFolder, dst, item, key, ct).ConfigureAwait(false);
                 // The DAV move may change the object's key, so the key is looked up again by
                 // GlobCnt. If that lookup returns null, the previous key stays.
