@@ -1,0 +1,25 @@
+using Evribex.Protocols.Calendar;
+using Evribex.Server.Mapi.Store;
+using Xunit;
+
+namespace Evribex.Tests.Server;
+
+/// <summary>An Outlook client saves a series as its recurrence blob (PidLidAppointmentRecur); the server stores the
+/// parsed rule as the event's RRULE, which CalDAV clients expand by RFC 5545.</summary>
+public sealed class MapiRecurrenceTests
+{
+    [Fact]
+    public void YearlySeries_ReadBackFromItsBlob_KeepsItsMonth()
+    {
+        var start = new DateTimeOffset(2025, 3, 15, 9, 0, 0, TimeSpan.Zero);
+        foreach (var rrule in new[] { "FREQ=YEARLY;BYMONTHDAY=15", "FREQ=YEARLY;BYDAY=3SA" })
+        {
+            var blob = MapiRecurrence.Build(RecurrenceRule.Parse(rrule)!, start, start.AddHours(1), false, TimeZoneInfo.Utc, [], [])!;
+
+            var parsed = MapiRecurrence.Parse(blob.Blob, TimeZoneInfo.Utc)!;
+
+            // Without BYMONTH, RFC 5545 expands a yearly BYMONTHDAY to every month, a yearly BYDAY to the whole year.
+            Assert.Equal(rrule.Replace("YEARLY;", "YEARLY;BYMONTH=3;"), parsed.Rule.ToString());
+        }
+    }
+}
