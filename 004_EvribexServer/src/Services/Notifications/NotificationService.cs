@@ -1122,7 +1122,7 @@ public sealed partial class NotificationService : BackgroundService
                     ok++;
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogWarning(ex, "Notification on {Channel} failed.", channel);
             }
