@@ -213,6 +213,38 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.True(run.StatusCode == HttpStatusCode.Accepted, (int)run.StatusCode + " " + await run.Content.ReadAsStringAsync());
     }
 
+    // A source server that drops the connection after LOGIN ends the migration with an error
+    // instead of leaving it reading empty lines forever.
+    [Fact]
+    public async Task ImapMigration_SourceClosesAfterLogin_EndsWithAnError()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("migrate.test");
+        var principalId = await CreateMailboxAsync(tenantId, domainId, "mia@migrate.test", "Mia-Passw0rd-7");
+        var source = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        source.Start();
+        try
+        {
+            var serve = Task.Run(async () =>
+            {
+                using var client = await source.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                await stream.WriteAsync("* OK IMAP4rev1 ready\r\n"u8.ToArray());
+                await new StreamReader(stream).ReadLineAsync();
+            });
+            using var response = await _admin.PostAsJsonAsync("/api/admin/migrate/imap", new
+            {
+                targetPrincipalId = principalId, remoteHost = "127.0.0.1", remotePort = ((IPEndPoint)source.LocalEndpoint).Port,
+                useImplicitTls = false, remoteUsername = "mia", remotePassword = "Remote-Passw0rd-7",
+            });
+            await serve;
+            Assert.NotEqual(HttpStatusCode.OK, response.StatusCode);
+        }
+        finally
+        {
+            source.Stop();
+        }
+    }
+
     private async Task<(string DomainId, string TenantId)> CreateDomainAsync(string name)
     {
         var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
