@@ -86,6 +86,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             report.MailboxesEvaluated++;
             var byId = candidateMailboxes.ToDictionary(b => b.Id);
             var mapiTags = await LoadMapiFolderTagsAsync(principal.Id, candidateMailboxes, ct).ConfigureAwait(false);
+            if (mapiTags is null)
+                continue;
 
             foreach (var mailbox in candidateMailboxes)
             {
@@ -107,6 +109,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
                     continue;
 
                 var mapiMessageTags = await LoadMapiItemTagsAsync(principal.Id, messages, ct).ConfigureAwait(false);
+                if (mapiMessageTags is null)
+                    continue;
 
                 foreach (var meta in messages)
                 {

@@ -30,7 +30,7 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
         // Covers only non-deleted folders, so path building and inheritance below never walk
         // through a deleted folder.
         var mailboxesById = mailboxes.ToDictionary(static mailbox => mailbox.Id);
-        var folderTags = await LoadMapiFolderTagsAsync(user.Id, mailboxes, ct).ConfigureAwait(false);
+        var folderTags = await LoadMapiFolderTagsAsync(user.Id, mailboxes, ct).ConfigureAwait(false) ?? new();
         // A missing policy list counts as empty, and disabled policies are dropped before
         // resolution so they can never win.
         var policies = (state.Policies ?? []).Where(static policy => policy.Enabled).ToList();
