@@ -166,12 +166,13 @@ public static partial class TransactionalSendEndpoints
 
 		var now = DateTimeOffset.UtcNow;
 		// ScheduledAtUtc takes priority over SendAt. SendAt counts only when positive, and 0 or a
-		// negative value means send now.
+		// negative value means send now. A value past the year 9999 (e.g. milliseconds) is capped, so
+		// the 30-day limit below refuses it.
 		DateTimeOffset? requestedUtc =
 			req.ScheduledAtUtc is { } scheduled
 				? scheduled.ToUniversalTime()
 				: req.SendAt is > 0
-					? DateTimeOffset.FromUnixTimeSeconds(req.SendAt.Value)
+					? DateTimeOffset.FromUnixTimeSeconds(Math.Min(req.SendAt.Value, DateTimeOffset.MaxValue.ToUnixTimeSeconds()))
 					: (DateTimeOffset?)null;
 
 		if (requestedUtc is { } su)
