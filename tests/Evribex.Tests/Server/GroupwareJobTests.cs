@@ -183,6 +183,28 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
         Assert.Equal("Ed25519", (await admin.GetFromJsonAsync<JsonElement>("/api/compliance/exports/public-key")).GetProperty("algorithm").GetString());
     }
 
+    [Fact]
+    public async Task RetentionPolicies_OfEqualScopeAndAction_TheLongerRetentionWins()
+    {
+        var user = await CreateMailboxUserAsync();
+        using var admin = AdminClient();
+        var tenantId = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants"))[0].GetProperty("id").GetString();
+        foreach (var days in new[] { 30, 365 })
+        {
+            var created = await admin.PostAsJsonAsync("/api/admin/retention/policies", new
+            {
+                tenantId, name = $"Delete after {days} days", enabled = true, scope = "Mailbox", scopeId = user.Id,
+                action = "SoftDelete", retentionDays = days,
+            });
+            Assert.True(created.IsSuccessStatusCode, (int)created.StatusCode + " " + await created.Content.ReadAsStringAsync());
+        }
+
+        var effective = await admin.GetFromJsonAsync<JsonElement>("/api/admin/retention/effective/" + user.Id);
+        var inbox = effective.GetProperty("policies").EnumerateArray()
+            .Single(p => p.GetProperty("folderName").GetString()!.Equals("INBOX", StringComparison.OrdinalIgnoreCase));
+        Assert.Equal(365, inbox.GetProperty("effectiveDays").GetInt32());
+    }
+
     private static string Event(string uid, string summary) =>
         "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//gw//EN\r\nBEGIN:VEVENT\r\nUID:" + uid +
         "\r\nDTSTAMP:20261201T100000Z\r\nDTSTART:20261215T100000Z\r\nDTEND:20261215T110000Z\r\nSUMMARY:" + summary +
@@ -218,10 +240,11 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
         var login = await http.PostAsJsonAsync("/api/auth/login", new { email, password = UserPassword });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
         var session = (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString()!;
-        return new MailboxUser(http, email, session);
+        var id = (await mailbox.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        return new MailboxUser(http, email, session, id);
     }
 
-    private sealed record MailboxUser(HttpClient Http, string Email, string Session)
+    private sealed record MailboxUser(HttpClient Http, string Email, string Session, string Id)
     {
         /// <summary>A protocol request (DAV, ActiveSync, EWS, JMAP) with the user's Basic credentials.</summary>
         public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? body = null, string? contentType = null, string? depth = null)
