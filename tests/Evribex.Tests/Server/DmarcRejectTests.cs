@@ -47,4 +47,25 @@ public sealed class DmarcRejectTests : IClassFixture<CliServerFixture>
         Assert.Equal(550, (int)refused.StatusCode);
         Assert.Contains("DMARC", refused.Message);
     }
+
+    [Fact]
+    public async Task RaisingOnlyTheJunkThreshold_AboveReject_MovesRejectAboveIt()
+    {
+        var before = await _web.AdminAsync(HttpMethod.Get, "/api/admin/spamguard/settings");
+        var junk = before.GetProperty("rejectScoreThreshold").GetDouble() + 5;
+        try
+        {
+            var after = await _web.AdminAsync(HttpMethod.Put, "/api/admin/spamguard/settings", new { junkScoreThreshold = junk });
+            Assert.Equal(junk, after.GetProperty("junkScoreThreshold").GetDouble());
+            Assert.True(after.GetProperty("rejectScoreThreshold").GetDouble() > junk);
+        }
+        finally
+        {
+            await _web.AdminAsync(HttpMethod.Put, "/api/admin/spamguard/settings", new
+            {
+                junkScoreThreshold = before.GetProperty("junkScoreThreshold").GetDouble(),
+                rejectScoreThreshold = before.GetProperty("rejectScoreThreshold").GetDouble(),
+            });
+        }
+    }
 }
