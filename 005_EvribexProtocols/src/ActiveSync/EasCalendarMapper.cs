@@ -371,7 +371,7 @@ public static class EasCalendarMapper
         if (atts is not null)
         {
             var old = CalendarEventFields.GetAttendees(vevent)
-                .ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
+                .DistinctBy(a => a.Email, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
             var result = new List<CalendarAttendee>();
             foreach (var a in atts.Elements().Where(e => e.Name.LocalName == "Attendee"))
             {
@@ -579,7 +579,7 @@ public static class EasCalendarMapper
         if (exAtts is not null && exAtts.HasElements)
         {
             var old = CalendarEventFields.GetAttendees(ov)
-                .ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
+                .DistinctBy(a => a.Email, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
             CalendarEventFields.SetAttendees(ov,
                 exAtts.Elements().Where(e => e.Name.LocalName == "Attendee").Select(a =>
                 {
