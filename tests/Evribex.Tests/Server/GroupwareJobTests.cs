@@ -64,6 +64,22 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
     }
 
     [Fact]
+    public async Task CalendarAndContacts_CancelledSeriesShowsNoMeeting_ContactNoteKeepsBackslashN()
+    {
+        var user = await CreateMailboxUserAsync();
+
+        var series = Event("retro@gw.test", "Retro").Replace("SUMMARY:", "RRULE:FREQ=DAILY;COUNT=3\r\nSTATUS:CANCELLED\r\nSUMMARY:");
+        Assert.True((await user.SendAsync(HttpMethod.Put, $"/dav/calendars/{user.Email}/default/retro.ics", series, "text/calendar")).IsSuccessStatusCode);
+        var events = await user.GetJsonAsync("/api/mail/calendar/events?from=2026-01-01T00:00:00Z&to=2027-01-01T00:00:00Z");
+        Assert.DoesNotContain(events.GetProperty("events").EnumerateArray(), e => e.ToString().Contains("Retro"));
+
+        var card = "BEGIN:VCARD\r\nVERSION:3.0\r\nUID:carol@gw.test\r\nFN:Carol\r\nNOTE:share C:\\\\new\r\nEND:VCARD\r\n";
+        Assert.True((await user.SendAsync(HttpMethod.Put, $"/dav/addressbooks/{user.Email}/default/carol.vcf", card, "text/vcard")).IsSuccessStatusCode);
+        var contacts = await user.GetJsonAsync("/api/mail/contacts");
+        Assert.Contains(contacts.GetProperty("items").EnumerateArray(), c => c.GetProperty("note").GetString() == "share C:\\new");
+    }
+
+    [Fact]
     public async Task Files_WebDavPutGetPropfind_FileApiSpaces_TeamChat()
     {
         var user = await CreateMailboxUserAsync();
