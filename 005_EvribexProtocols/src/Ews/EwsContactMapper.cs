@@ -190,8 +190,8 @@ public static class EwsContactMapper
         // - Instant messaging (channels 1..3) and single-valued scalars.
         if (c.ImAddresses.Count > 0)
         {
-            // Only the first three IM addresses are written, with xmpp, sip and im schemes
-            // stripped.
+            // Only the first three IM addresses are written, with the xmpp scheme that ToImpp
+            // restores stripped.
             list.Add(new XElement(T + "ImAddresses", c.ImAddresses.Take(3).Select((a, i) => new XElement(T + "Entry", new XAttribute("Key", "ImAddress" + (i + 1)), EwsXml.Sanitize(FromImpp(a))))));
         }
         Factory("JobTitle", c.Title);
@@ -620,7 +620,7 @@ public static class EwsContactMapper
     /// <summary>Wraps a plain IM handle as an xmpp:-style URI if it has no scheme.</summary>
     private static string ToImpp(string v) => v.Contains(':') ? v : "xmpp:" + v;
 
-    /// <summary>Strips a known URI scheme back to the bare handle.</summary>
+    /// <summary>Strips the xmpp scheme back to the bare handle.</summary>
     private static string FromImpp(string uri)
     {
         int colon = uri.IndexOf(':');
@@ -628,7 +628,7 @@ public static class EwsContactMapper
         if (colon > 0)
         {
             string scheme = uri.Substring(0, colon);
-            if (scheme == "xmpp" || scheme == "sip" || scheme == "im")
+            if (scheme == "xmpp")
             {
                 return uri.Substring(colon + 1);
             }
