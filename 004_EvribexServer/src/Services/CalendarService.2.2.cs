@@ -360,7 +360,7 @@ public sealed partial class CalendarService
             // arrived in the meantime. When the range itself changed there is no reply left
             // to preserve: that is what "new invitation, please answer again" means.
             Dictionary<string, CalendarAttendee> before =
-                beforeAttendees.ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
+                beforeAttendees.DistinctBy(a => a.Email, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Email, StringComparer.OrdinalIgnoreCase);
             List<CalendarAttendee> normalized = [];
             foreach (CalendarAttendeeDto a in req.Attendees)
             {
