@@ -607,7 +607,8 @@ public sealed partial class CalendarService
         }
 
         DavItem resource = await CalendarStore.SaveAsync(
-            store, eventBus, col, owner.Id, existing, existing?.HrefName ?? HrefFor(uid),
+            store, eventBus, col, owner.Id, existing,
+            existing?.HrefName ?? (deleteTarget is null or { DeletedAtUtc: not null } ? HrefFor(uid) : $"{Guid.CreateVersion7():N}.ics"),
             doc, ct).ConfigureAwait(false);
 
         int attendeesMailed = 0;
