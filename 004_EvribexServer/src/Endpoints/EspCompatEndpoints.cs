@@ -1549,7 +1549,7 @@ public static partial class EspCompatEndpoints
         // date parsing.
         if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var unix) && unix > 1_000_000_000L)
         {
-            scheduledUtc = DateTimeOffset.FromUnixTimeSeconds(unix);
+            scheduledUtc = DateTimeOffset.FromUnixTimeSeconds(Math.Min(unix, DateTimeOffset.MaxValue.ToUnixTimeSeconds()));
             return true;
         }
 
