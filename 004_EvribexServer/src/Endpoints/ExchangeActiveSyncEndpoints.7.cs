@@ -1,5 +1,0 @@
-namespace Evribex.Server.Endpoints;
-
-public static partial class ExchangeActiveSyncEndpoints
-{
-}
