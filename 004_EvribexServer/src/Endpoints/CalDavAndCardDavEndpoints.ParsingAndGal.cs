@@ -57,14 +57,14 @@ public static partial class CalDavAndCardDavEndpoints
 
     private static async Task<XDocument?> TryReadXmlBodyAsync(Stream body, CancellationToken ct)
     {
-        // KF-1188 Win#10: harter Obergrenze gegen überdimensionierte PROPFIND/REPORT-Bodies.
+        // Harte Obergrenze gegen überdimensionierte PROPFIND/REPORT-Bodies.
         byte[] raw = await ReadBoundedBytesAsync(body, maxBytes: 256 * 1024, ct);
         // Both an empty body and unparsable XML come back as null. The 413 from the bounded read
         // is raised outside the try, so it is never turned into null.
         if (raw.Length == 0) return null;
         try
         {
-            // KF-1141: SafeXml (Policy 256-KB/64-Tiefe) statt Raw-XDocument. Der 256-KB-Cap bleibt zusätzlich aktiv.
+            // SafeXml (Policy 256-KB/64-Tiefe) statt Raw-XDocument. Der 256-KB-Cap bleibt zusätzlich aktiv.
             return SafeXml.Load(raw, SafeXml.CreateSettings(256L * 1024, 256), 64, int.MaxValue);
         }
         catch
@@ -93,7 +93,7 @@ public static partial class CalDavAndCardDavEndpoints
 
     private static (string Uid, string? Summary, string? Secondary, DateTimeOffset? StartUtc, DateTimeOffset? EndUtc) ParseICalMetadata(string rawIcs, string fallbackHref)
     {
-        // KF-934/KF-978: nutze den zentralen CalendarStore.Metadata(), damit Startzeiten einheitlich ermittelt werden.
+        // Nutze den zentralen CalendarStore.Metadata(), damit Startzeiten einheitlich ermittelt werden.
         var parsed = CalendarObject.Parse(rawIcs);
         if (parsed?.Master != null)
         {
@@ -173,7 +173,7 @@ public static partial class CalDavAndCardDavEndpoints
 
     private static bool IsGalSlug(string segment) => segment.Equals(GalSlug, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Anzeigename anhand der Accept-Language-Praeferenz des Clients (GEN-220).</summary>
+    /// <summary>Anzeigename anhand der Accept-Language-Praeferenz des Clients.</summary>
     private static string GalDisplayName(HttpContext http)
     {
         var lang = http.Request.Headers.AcceptLanguage.FirstOrDefault() ?? string.Empty;

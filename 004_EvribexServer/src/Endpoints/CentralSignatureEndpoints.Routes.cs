@@ -10,7 +10,7 @@ using Evribex.Security.Outbound;
 namespace Evribex.Server.Endpoints;
 
 /// <summary>
-/// Endpoints for Phase 4.2 Central Signatures & Campaign Manager.
+/// Endpoints for Central Signatures & Campaign Manager.
 /// Tenant admins: CRUD rules, campaigns, profiles; preview rendering.
 /// All users: read-only effective signature endpoint.
 /// </summary>

@@ -324,7 +324,7 @@ public static partial class CliManagementEndpoints
     /// True when the field is absent (fallback used) or names a defined
     /// role; false for a present-but-unrecognized (e.g. typo'd) role, which
     /// callers must reject rather than silently keep the target's current
-    /// role. See #603.
+    /// role.
     /// </returns>
     static bool TryRoleField(JsonObject fields, AdminRole fallback, out AdminRole role)
     {

@@ -9,7 +9,7 @@ using Evribex.Storage;
 
 namespace Evribex.Server.Endpoints;
 
-// NEXT-082 — ESP audiences and campaign recipients. All routes are authenticated (no
+// ESP audiences and campaign recipients. All routes are authenticated (no
 // AllowAnonymous) and tenant-scoped: the caller resolves a tenant membership through
 // ITenantResolver, matching the EPP/DNS endpoint pattern. Cross-tenant access surfaces as
 // 404 (NULL tenant) or 403 (tenant mismatch) by inheriting ResourceTenancy semantics. The

@@ -14,7 +14,7 @@ using Evribex.Server.Services.ConfigAsCode;
 using Evribex.Server.Services.Protect;
 
 /// <summary>
-/// PG-08 — Protect › Log: read-only activity feed. Protect shows
+/// Protect › Log: read-only activity feed. Protect shows
 /// sensitive activity, it does not create it, so this only projects
 /// the existing config-audit + security-audit rings (records already written
 /// elsewhere) into one categorised, filterable, read-only view. Access is

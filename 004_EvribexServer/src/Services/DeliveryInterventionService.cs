@@ -172,7 +172,7 @@ public sealed class DeliveryInterventionService
     /// <summary>
     /// Send recipients that have not reached a final state now (at null) or at a
     /// chosen time. This only holds or releases them: the gateway's own delivery
-    /// loop does the attempt (ADR-0017).
+    /// loop does the attempt.
     /// </summary>
     private async Task<IReadOnlyList<DeliveryActionItem>> MoveAsync(
         IReadOnlyList<DeliveryRecipientRecord> rows, DateTimeOffset? at, string actor, string ip, string target, CancellationToken ct)
@@ -228,7 +228,7 @@ public sealed class DeliveryInterventionService
                 // A reschedule marks the rows "scheduled"; a retry marks them "queued".
                 lane.State = at.HasValue ? "scheduled" : "queued";
                 // An explicit reschedule that points in the past still has to
-                // move the attempt (audit 2026-02-05-01 H6: a past date used to
+                // move the attempt (a past date used to
                 // leave the row due now). A release means "now".
                 lane.NextAttemptAtUtc = at ?? now;
                 lane.ThrottleReason = null;
@@ -381,7 +381,7 @@ public sealed class DeliveryInterventionService
         await _insight.WriteChangesAsync([row], [created], r => r.RecipientId == row.RecipientId ? "delivery.redirected" : null, ct).ConfigureAwait(false);
 
         // The copy enters the outbound queue the funnel would have built -
-        // same row, same body, its own envelope (ADR-0017: nothing here
+        // same row, same body, its own envelope (nothing here
         // resolves MX, relays or sends SMTP).
         await _store.EnqueueSmtpAsync(new SmtpQueueItem
         {

@@ -177,7 +177,7 @@ public static class ChatReportCategories
     };
 }
 
-/// <summary>TC-43: Review outcome for a message report. `open` = unreviewed,
+/// <summary>Review outcome for a message report. `open` = unreviewed,
 /// `under_review` = claimed by a moderator, `resolved_action_taken` = remediation taken,
 /// `dismissed` = unfounded / no action needed.</summary>
 public static class ChatReportStatuses
