@@ -1,7 +1,7 @@
 namespace Evribex.Core.Abstractions;
 
 /// <summary>
-/// Abstraction boundary for multi-node coordination. Phase 0 ships a deterministic
+/// Abstraction boundary for multi-node coordination. It ships with a deterministic
 /// single-node coordinator so the runtime and IMH code unify on one seam without
 /// compromising single-node behavior.
 /// </summary>

@@ -21,7 +21,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     /// <summary>The credential-use policy these transports enforce.</summary>
     public ICredentialUsePolicy CredentialPolicy => _policy;
     /// <summary>
-    /// Whether a successfully authenticated API key's principal may send mail (the FR-ADMIN-09
+    /// Whether a successfully authenticated API key's principal may send mail (the
     /// <c>mail.send</c> scope), checked when a key is used on SMTP; null treats every key as send-scoped.
     /// </summary>
     public Func<Guid, bool>? ApiKeyMailSendScopeCheck { get; set; }
@@ -146,7 +146,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     /// <summary>Floor for the configurable auto-ban threshold.</summary>
     public const int MinAutoBanThreshold = 5;
     /// <summary>
-    /// Account-level lockout that slows distributed brute force even when attempts come from fresh IPs (FR-SEC-09):
+    /// Account-level lockout that slows distributed brute force even when attempts come from fresh IPs:
     /// every failure charges the account's shared counter; from the fifth failure on the account is paused for a time
     /// that doubles from <see cref="AccountLockBase"/> up to <see cref="AccountLockMax"/>. While paused, an attempt
     /// from an IP that already owns a recent success for the account is still allowed. An hour without failures
@@ -163,19 +163,19 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     public TimeSpan AutoBanDuration { get; set; } = TimeSpan.FromMinutes(30);
     /// <summary>First pause after the threshold; doubles per further failure while the streak persists.</summary>
     public static readonly TimeSpan AccountLockBase = TimeSpan.FromMinutes(1);
-    /// <summary>Pause ceiling: 5 tries → 1 min, 6 → 2, 7 → 4, 8 → 8, 9 → 15, 10+ → 15 (FR-SEC-09).</summary>
+    /// <summary>Pause ceiling: 5 tries → 1 min, 6 → 2, 7 → 4, 8 → 8, 9 → 15, 10+ → 15.</summary>
     public static readonly TimeSpan AccountLockMax = TimeSpan.FromMinutes(15);
-    /// <summary>Gap without failures that resets the streak (FR-SEC-09).</summary>
+    /// <summary>Gap without failures that resets the streak.</summary>
     public static readonly TimeSpan AccountFailureMemory = TimeSpan.FromHours(1);
     public static readonly TimeSpan KnownIpLifetime = TimeSpan.FromDays(30);
     private static readonly TimeSpan KnownIpRefreshInterval = TimeSpan.FromDays(1);
 
-    // Failures each IP charged to each account within that IP's window, so a later success can forgive them (FR-SEC-18).
+    // Failures each IP charged to each account within that IP's window, so a later success can forgive them.
     private readonly ConcurrentDictionary<string, IpAccountFailures> _ipAccountFailures = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<Guid, AccountFailures> _accountFailures = new();
     private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<string, DateTimeOffset>> _accountKnownIps = new();
 
-    /// <summary>Raised with a copy of an account's known IPs (FR-SEC-18) — the addresses it has succeeded from, up to 20 per
+    /// <summary>Raised with a copy of an account's known IPs — the addresses it has succeeded from, up to 20 per
     /// account, each remembered for 30 days — whenever a new non-loopback address is added, so they can be persisted.</summary>
     public event Action<Guid, IReadOnlyDictionary<string, DateTimeOffset>>? KnownIpsChanged;
 
@@ -215,7 +215,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     public Func<DateTimeOffset> UtcNow { get; set; } = () => DateTimeOffset.UtcNow;
 
     /// <summary>A wrong secret repeated against the same account within <see cref="AccountFailureMemory"/> is charged
-    /// only once (FR-SEC-16).</summary>
+    /// only once.</summary>
     private bool IsRepeatedAccountSecret(Guid accountId, string? secret)
     {
         if (secret is null) return false;
@@ -242,7 +242,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         return !IsKnownIp(principalId, remoteIp);
     }
 
-    /// <summary>FR-SEC-18: an IP the account has succeeded from recently — its own (maliciously) failing attempts don't lock it.</summary>
+    /// <summary>An IP the account has succeeded from recently — its own (maliciously) failing attempts don't lock it.</summary>
     private bool IsKnownIp(Guid principalId, IPAddress? remoteIp)
     {
         if (remoteIp is null || !_accountKnownIps.TryGetValue(principalId, out ConcurrentDictionary<string, DateTimeOffset>? ips)) return false;
@@ -262,7 +262,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                     _accountFailures.TryRemove(kv.Key, out _);
         _accountFailures.AddOrUpdate(principalId,
             _ => Escalate(0),
-            // FR-SEC-09: memory resets the streak itself — not just an overdue response — so a quiet
+            // Memory resets the streak itself — not just an overdue response — so a quiet
             // hour of mistyping can never inherit last week's pause.
             (_, prev) => Escalate(prev.LastFailureUtc < now - AccountFailureMemory && prev.LockedUntilUtc <= now ? 0 : prev.Count));
 
@@ -283,7 +283,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         }
     }
 
-    /// <summary>Clears the account's failure streak and records the address as known (FR-SEC-18); a new address is reported through <see cref="KnownIpsChanged"/>.</summary>
+    /// <summary>Clears the account's failure streak and records the address as known; a new address is reported through <see cref="KnownIpsChanged"/>.</summary>
     private void RecordAccountSuccess(Guid principalId, IPAddress? remoteIp)
     {
         // Any success wipes the account streak, including its running pause.
@@ -301,14 +301,14 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         bool newIp = !ips.TryGetValue(ipText, out DateTimeOffset lastSeen) || lastSeen < now - KnownIpRefreshInterval;
         // The address's timestamp is always refreshed, so a reused address stays among the 20
         // newest and is not trimmed.
-        ips[ipText] = now;                                              // FR-SEC-18: refreshing an address doesn't rotate pins out
+        ips[ipText] = now;                                              // Refreshing an address doesn't rotate pins out
         TrimKnownIps(ips);
         // Past the account cap, a fifth (10000) of the accounts are dropped in enumeration order,
         // not by age.
         if (_accountKnownIps.Count > MaxTrackedAccounts)
             foreach (KeyValuePair<Guid, ConcurrentDictionary<string, DateTimeOffset>> kv in _accountKnownIps.Take(MaxTrackedAccounts / 5).ToList())
                 _accountKnownIps.TryRemove(kv.Key, out _);
-        if (newIp && !IPAddress.IsLoopback(clean)) // localhost logins are usually the admin (FR-SEC-23); they are not reported for persistence
+        if (newIp && !IPAddress.IsLoopback(clean)) // localhost logins are usually the admin; they are not reported for persistence
         {
             // The handler gets a copy, and a throwing handler is recorded so it cannot fail the
             // login.
@@ -365,13 +365,13 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         return false;
     }
 
-    /// <param name="remoteIp">Used for temporary IP blocking (FR-ADMIN-12) and account-login-protection.</param>
+    /// <param name="remoteIp">Used for temporary IP blocking and account-login-protection.</param>
     public Task<ProtocolAuthResult> AuthenticateCredentialsAsync(string username, string secret, string requiredScope, IPAddress? remoteIp = null, CancellationToken ct = default)
         => AuthenticateCredentialsWithClientAsync(username, secret, requiredScope, remoteIp, null, ct);
 
-    /// <summary>Same decision as <see cref="AuthenticateCredentialsAsync"/>, plus the login-activity ledger row
-    /// (FR-SEC-08): who tried from where, when, over which scope, and — on a miss — the reason. <paramref name="clientInfo"/>
-    /// is the client's self-identification, if it sent one (SMTP <c>EHLO</c>/<c>HELO</c> name, IMAP <c>ID</c> command; FR-ADMIN-65).</summary>
+    /// <summary>Same decision as <see cref="AuthenticateCredentialsAsync"/>, plus the login-activity ledger row:
+    /// who tried from where, when, over which scope, and — on a miss — the reason. <paramref name="clientInfo"/>
+    /// is the client's self-identification, if it sent one (SMTP <c>EHLO</c>/<c>HELO</c> name, IMAP <c>ID</c> command).</summary>
     public async Task<ProtocolAuthResult> AuthenticateCredentialsWithClientAsync(
         string username, string secret, string requiredScope, IPAddress? remoteIp, string? clientInfo, CancellationToken ct = default)
     {
@@ -391,7 +391,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(secret))
             return new ProtocolAuthResult(false, null, null, FailureReason: "Empty credentials.");
 
-        // FR-SEC-24: oversized credentials are refused before any lookup.
+        // Oversized credentials are refused before any lookup.
         if (username.Length > 320 || secret.Length > 512)
         {
             // A too-long name is cut to 80 characters before it is recorded.
@@ -399,7 +399,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
             return new ProtocolAuthResult(false, null, null, FailureReason: "Invalid username or password.");
         }
 
-        // FR-SEC-24: refuse credentials that a log file or directory query could distort.
+        // Refuse credentials that a log file or directory query could distort.
         if (CredentialGuard.ContainsNul(username) || CredentialGuard.ContainsNul(secret) || secret.Trim().Length == 0)
         {
             await RecordFailedAttemptAsync(remoteIp, SafeLogName(username), ct).ConfigureAwait(false);
@@ -436,7 +436,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                 await RecordFailedAttemptAsync(remoteIp, normalizedUser, ct, keyPrincipal.Id, secret).ConfigureAwait(false);
                 return new ProtocolAuthResult(false, null, null, FailureReason: "Username is not permitted for this API key.");
             }
-            // FR-ADMIN-09: the key's scope is authentication-time truth here too — an unscoped (auth-only) or mail.read key
+            // The key's scope is authentication-time truth here too — an unscoped (auth-only) or mail.read key
             // cannot send through the transport, and the client learns why (5.7.8 instead of a generic 5.7.0).
             if (ApiKeyMailSendScopeCheck?.Invoke(keyPrincipal.Id) == false)
                 return new ProtocolAuthResult(false, null, null, "This API key lacks the scope 'mail.send'.", false, false,
@@ -463,7 +463,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
             return new ProtocolAuthResult(false, null, null,
                 FailureReason: "Account exceeds licensed mailbox ceiling. Activate license in /admin/.");
 
-        // Optional external directory (GAP-12): supersedes the stored hash when configured; otherwise the stored password, unchanged.
+        // Optional external directory: supersedes the stored hash when configured; otherwise the stored password, unchanged.
         if (externalVerifier is not null && principal.Type != PrincipalType.ApiKey && !externalVerifier.IsPasswordAuthAllowed(principal, requiredScope))
             return new ProtocolAuthResult(false, null, null,
                 FailureReason: "Password authentication is switched off for this protocol; use OAuth or Kerberos.");
@@ -512,7 +512,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         }
         if (principal.Type != PrincipalType.ApiKey && !string.IsNullOrEmpty(principal.PasswordPhc))
         {
-            // FR-ADMIN-05: inline primary+2FA (<password>:<TOTP_CODE>).
+            // Inline primary+2FA (<password>:<TOTP_CODE>).
             string pwPart = secret;
             string? inlineTotp = null;
             // Inline 2FA is split only for accounts with TOTP and only for "...:dddddd". For
@@ -566,7 +566,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     }
 
     /// <summary>
-    /// FR-SEC-29: after the account password matched (locally, or via an external directory), honor TOTP 2FA or an
+    /// After the account password matched (locally, or via an external directory), honor TOTP 2FA or an
     /// enrolled passkey and clear the failure bookkeeping.
     /// </summary>
     private async Task<ProtocolAuthResult> AcceptPrimaryPasswordAsync(
@@ -578,7 +578,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         bool smtpish = AuthProtocols.Normalize(requiredScope) is not null;
         if (!string.IsNullOrWhiteSpace(principal.TotpSecret))
         {
-            // FR-ADMIN-05: inline primary+2FA (<password>:<TOTP_CODE>).
+            // Inline primary+2FA (<password>:<TOTP_CODE>).
             if (smtpish && _policy.EnforceMfaOnProtocols)
                 return MfaRequiresAppPassword();
             if (inlineTotp is not null
@@ -601,7 +601,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         }
         if ((await mailStore.ListPasskeysAsync(principal.Id, ct).ConfigureAwait(false)).Count > 0)
         {
-            // I24 enforcement (FR-ADMIN-15): an enrolled passkey is a second factor — it
+            // An enrolled passkey is a second factor — it
             // restricts this account to the modern-auth family like any other. Account
             // password + passkey use is a legacy use (it predates enforcement), so with
             // passkeys enrolled the primary-password path is refused the same way.
@@ -617,7 +617,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         FailureReason: "Multi-factor authentication is enabled on this account: sign in with an App Password, OAuth or Kerberos instead of the account password.");
 
     /// <summary>
-    /// FR-ADMIN-09: an API key presented as a transport password is accepted for the integration API, and for SMTP
+    /// An API key presented as a transport password is accepted for the integration API, and for SMTP
     /// submission only with the <c>mail.send</c> scope; any other transport refuses it, unless the operator
     /// deliberately left the legacy credential switch on.
     /// </summary>
@@ -644,7 +644,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
 
     /// <summary>An API key's password submitted as the login name is permitted only when the key is for that identity already:
     /// the reserved transport words (SMTP AUTH PLAIN clients differ on what machine name they send), its own name or id, or
-    /// a mailbox it really owns (FR-ADMIN-09).
+    /// a mailbox it really owns.
     /// </summary>
     private async Task<bool> IsAllowedApiKeyLoginNameAsync(Principal keyPrincipal, string normalizedUser, CancellationToken ct)
     {
@@ -673,7 +673,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         return keyPrincipal.DomainId is null || d.Id == keyPrincipal.DomainId;
     }
 
-    // FR-SEC-24: the name as it may appear in the failure ledger and logs — NUL-free and at most 80 characters.
+    // The name as it may appear in the failure ledger and logs — NUL-free and at most 80 characters.
     private static string SafeLogName(string username)
     {
         string clean = username.Replace('\0', '?');
@@ -737,7 +737,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         return new ProtocolAuthResult(true, p, via);
     }
 
-    /// <summary>Microsoft-cloud guard (FR-SEC-11): a successful guarded login (new Outlook over IMAP/SMTP) that the domain's policy denies is refused outright — the verdict rides on the result so every transport handshake rejects with its own phrasing. <paramref name="account"/> is the presented name. Fail-open on any guard failure.</summary>
+    /// <summary>Microsoft-cloud guard: a successful guarded login (new Outlook over IMAP/SMTP) that the domain's policy denies is refused outright — the verdict rides on the result so every transport handshake rejects with its own phrasing. <paramref name="account"/> is the presented name. Fail-open on any guard failure.</summary>
     private async ValueTask<ProtocolAuthResult> ApplyCloudGuardAsync(string? account, string? scope, ProtocolAuthResult result, IPAddress? remoteIp, CancellationToken ct)
     {
         // The guard runs only with an address, a name and a guarded protocol.
@@ -756,8 +756,8 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
                 false, false, refusal);
     }
 
-    /// <summary>Account name for a login-activity event (FR-SEC-08): the name as presented, trimmed, capped at 129
-    /// characters and lowercased so `smtp` and `SMTP` are one term (I15 parity).</summary>
+    /// <summary>Account name for a login-activity event: the name as presented, trimmed, capped at 129
+    /// characters and lowercased so `smtp` and `SMTP` are one term.</summary>
     internal static string LogAccount(string user)
     {
         string trimmed = user.Trim();
@@ -766,7 +766,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         return trimmed.ToLowerInvariant();
     }
 
-    /// <summary>Emits one login-activity ledger event for a modern-auth exchange (FR-SEC-08).</summary>
+    /// <summary>Emits one login-activity ledger event for a modern-auth exchange.</summary>
     private void PublishLogin(string? user, string scope, ProtocolAuthResult result, IPAddress? remoteIp, string? clientInfo, string via)
     {
         if (string.IsNullOrWhiteSpace(user)) return;
@@ -781,7 +781,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     {
         string dirPw = secret;
         string? inlineTotp = null;
-        // FR-ADMIN-05: inline primary+2FA (<password>:<TOTP_CODE>) — the directory does not
+        // Inline primary+2FA (<password>:<TOTP_CODE>) — the directory does not
         // know TOTP, so the inline part is split off here and checked once the directory
         // accepted the password; it is never forwarded.
         if (!string.IsNullOrWhiteSpace(principal.TotpSecret) && secret.Length > 7
@@ -814,9 +814,9 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     }
 
     /// <summary>
-    /// Authenticate an API key presented AS a password on SMTP submission(FR-ADMIN-09), HTTP submission session, or the
+    /// Authenticate an API key presented AS a password on SMTP submission, HTTP submission session, or the
     /// integration API. Accepts a self-contained<c>smk_&lt;id&gt;_&lt;secret&gt;</c> key or a<c>login:key</c> pair.
-    /// Brute-force protection matches SMTP login (FR-SEC-10).
+    /// Brute-force protection matches SMTP login.
     /// </summary>
     public async Task<ProtocolAuthResult> AuthenticateApiKeyAsync(
         string rawApiKey, IPAddress? remoteIp = null, CancellationToken ct = default)
@@ -914,7 +914,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     }
 
     /// <summary>
-    /// Clears credential-failure windows from an HTTP-layer credential attempt (API key or session login) once it succeeded (FR-ADMIN-09, FR-SEC-10).
+    /// Clears credential-failure windows from an HTTP-layer credential attempt (API key or session login) once it succeeded.
     /// </summary>
     public void ClearWebAuthFailures(IPAddress? ip, Guid? principalId = null)
     {
@@ -922,7 +922,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         if (principalId is { } accountId) ClearFailures(ip, accountId);
     }
 
-    /// <summary>Charge one credential failure from an HTTP-layer credential attempt to shared brute-force tracking (FR-ADMIN-09, FR-SEC-10).</summary>
+    /// <summary>Charge one credential failure from an HTTP-layer credential attempt to shared brute-force tracking.</summary>
     /// <remarks>
     /// <paramref name="secret"/> is the credential presented for THIS attempt, so a client retrying one wrong password
     /// is charged once rather than on every retry. Omit it and every failure is charged.
@@ -959,7 +959,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
         if (accountId is { } acct && !IsRepeatedAccountSecret(acct, secret)) RecordAccountFailure(acct);
         // Once this (IP, user, secret) tag was seen within ten minutes, the IP window is not
         // charged again. A null IP or secret never counts as a repeat.
-        if (IsRepeatedFailure(ip, attemptedUser, secret)) return; // retry ledger (FR-SEC-16)
+        if (IsRepeatedFailure(ip, attemptedUser, secret)) return; // retry ledger
 
         if (ip == null || IPAddress.IsLoopback(ip)) return;
 
@@ -1065,7 +1065,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     private static IPAddress NormalizeIp(IPAddress ip)
         => ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
 
-    /// <summary>Failures one IP charged to one account within the current fail2ban window, forgiven once that account succeeds from the IP (FR-SEC-18).</summary>
+    /// <summary>Failures one IP charged to one account within the current fail2ban window, forgiven once that account succeeds from the IP.</summary>
     private sealed record IpAccountFailures(int Count, DateTimeOffset WindowExpiresUtc);
 
     private sealed record AccountFailures(int Count, DateTimeOffset LastFailureUtc, DateTimeOffset LockedUntilUtc);

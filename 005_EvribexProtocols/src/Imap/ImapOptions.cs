@@ -1,6 +1,6 @@
 namespace Evribex.Protocols.Imap;
 
-/// <summary>Configuration for the IMAP inbound server (IMAP-1).</summary>
+/// <summary>Configuration for the IMAP inbound server.</summary>
 public sealed class ImapOptions
 {
     public const string SectionName = "Imap";
@@ -32,16 +32,16 @@ public sealed class ImapOptions
     /// <c>{n+}\r\n</c>) before acknowledgement or streaming.</summary>
     public int MaxAppendBytes { get; set; } = 50 * 1024 * 1024;
 
-    /// <summary>IMAP-4 — server-wide cap on concurrent IMAP connections ACROSS protocols
-    /// (AC-23). <c>ImapSessionLimits</c> is a plain GUID registry shared between this server and
-    /// POP3 (AC-19 cross-protocol accounting — enforces the AC-23 cap across BOTH); this cap is on
+    /// <summary>Server-wide cap on concurrent IMAP connections ACROSS protocols.
+    /// <c>ImapSessionLimits</c> is a plain GUID registry shared between this server and
+    /// POP3 (cross-protocol accounting — enforces the cap across BOTH); this cap is on
     /// the server's OWN count (its registry size at accept time, including itself), 2048 is
     /// equal to POP3's default (<c>Pop3Options.MaxConcurrentConnections</c>) so neither
     /// server's own ceiling can starve out the other configured at its default.</summary>
     public int MaxConcurrentConnections { get; set; } = 2048;
 
-    /// <summary>IMAP-4 — per remote IP, enforced at accept time; lowered to 64 from DESIGN's 256
-    /// (AC-23) — matching POP3's own decision record (a public listener an unauthenticated
+    /// <summary>Per remote IP, enforced at accept time; lowered to 64 from DESIGN's 256
+    /// — matching POP3's own decision record (a public listener an unauthenticated
     /// attacker can reach).</summary>
     public int MaxConnectionsPerIp { get; set; } = 64;
 }
