@@ -107,7 +107,7 @@ public sealed class DeliveryInterventionService
             if (row.QueueItemId is { } workedOn && _insight.IsInFlight(workedOn))
             {
                 // The gateway is mid attempt; the row is reported back instead
-                // of being stopped behind its back (review 2026-02-07-01 R3).
+                // of being stopped behind its back.
                 items.Add(new DeliveryActionItem(row.RecipientId, row.Address, row.State, false, "in_flight"));
                 continue;
             }
@@ -130,7 +130,7 @@ public sealed class DeliveryInterventionService
 
         // The queue items that now have nothing left worth sending move with
         // them, so the queue view does not keep an item whose every recipient
-        // is already gone (audit 2026-02-05-01 H6). Only when every recipient
+        // is already gone. Only when every recipient
         // of an item is stopped - if another recipient of the same message
         // stays, the item stays and is still worked.
         var queues = changed.Where(r => r.QueueItemId.HasValue).Select(r => r.QueueItemId!.Value).Distinct().ToList();
@@ -205,22 +205,22 @@ public sealed class DeliveryInterventionService
         {
             if (!active.TryGetValue(queueId, out var item))
             {
-                // Retried or sent since the caller's read (audit 2026-02-05-01
-                // H6): the item is gone, and a completed attempt owns the row
-                // now - moving it back to "queued" would undo the delivery.
+                // Retried or sent since the caller's read: the item is gone, and a
+                // completed attempt owns the row now - moving it back to "queued"
+                // would undo the delivery.
                 items.AddRange(group.Select(r => new DeliveryActionItem(r.RecipientId, r.Address, r.State, false, "not_in_queue")));
                 continue;
             }
             if (_insight.IsInFlight(queueId) || IsLocked(item))
             {
                 // Held, not final - the caller must keep retrying until the
-                // attempt ends, not give up (review 2026-02-07-01 R3).
+                // attempt ends, not give up.
                 items.AddRange(group.Select(r => new DeliveryActionItem(r.RecipientId, r.Address, r.State, false, "in_flight")));
                 continue;
             }
 
             // Every open recipient of the item moves with it - one attempt
-            // serves them all (review 2026-02-06-01 R2).
+            // serves them all.
             var lanes = (await _insight.Store.ListRecipientsByQueueItemAsync(queueId, ct).ConfigureAwait(false))
                 .Where(r => IsOpen(r.State)).ToList();
             foreach (var lane in lanes)
@@ -300,7 +300,7 @@ public sealed class DeliveryInterventionService
         if (row.QueueItemId is { } inUse && _insight.IsInFlight(inUse))
             return (null, new DeliveryActionError(409, "IN_FLIGHT", "The recipient is being delivered right now; try again in a moment."));
 
-        // Cap the chain (review 2026-02-06-01 R5): every hop past the cap would
+        // Cap the chain: every hop past the cap would
         // queue another independent copy of the mail, so a client following a
         // response's own redirect action links until the caller's daily
         // outbound budget is spent. A depth-3 chain still lets an application
@@ -330,8 +330,7 @@ public sealed class DeliveryInterventionService
             return (null, new DeliveryActionError(409, "MESSAGE_GONE", "The message is no longer stored on the server."));
 
         // The new hop counts against the send's app and domain limits - a
-        // redirect is a recipient that was not in the caller's budget (audit
-        // 2026-02-05-01 H3).
+        // redirect is a recipient that was not in the caller's budget.
         var pipeline = _services.GetService<MailDeliveryPipeline>();
         if (pipeline is not null)
         {
@@ -354,8 +353,8 @@ public sealed class DeliveryInterventionService
         // both carry it.
         var queueId = Guid.CreateVersion7();
         var created = _insight.NewRedirectRecipient(row, domain, queueId);
-        // The hop's bounces must name the redirect's own row, not its parent's
-        // (review 2026-02-09-01 R1): the byte copy still carries the original
+        // The hop's bounces must name the redirect's own row, not its parent's:
+        // the byte copy still carries the original
         // row's tag. Re-tag only when the parent actually carried this app's
         // VERP tag - full bounce-address rewriting is a separate feature, not
         // something a redirect quietly does.
