@@ -5,7 +5,7 @@ using System.Text;
 namespace Evribex.Core.Crypto;
 
 /// <summary>
-/// E6 — per-mailbox hash chain over message contents. Each message's
+/// Per-mailbox hash chain over message contents. Each message's
 /// <c>IntegrityChainHash</c> binds the previous entry's hash plus its own immutable
 /// fields (mailbox, UID, blob SHA-256, size, internal date), so a node cannot silently
 /// drop, reorder, or replace a message — the tampering breaks the chain for every entry

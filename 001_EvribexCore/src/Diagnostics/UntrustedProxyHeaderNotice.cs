@@ -5,7 +5,7 @@ using Evribex.Core.Events;
 namespace Evribex.Core.Diagnostics;
 
 /// <summary>
-/// E30 — process-wide advisory observer based on peer IP supplied by transport, never on
+/// Process-wide advisory observer based on peer IP supplied by transport, never on
 /// peer-supplied PROXY protocol headers. Internet-facing nodes must sit behind a trusted L4/L7
 /// proxy or load balancer; operators configure <c>Cluster:TrustedProxyCidrs</c> for any proxy /
 /// LB IP. If a client header (<c>X-Forwarded-*</c>, <c>X-Real-IP</c>) or a PROXY-protocol prefix

@@ -26,13 +26,13 @@ public static partial class TransactionalSendEndpoints
         // TenantAdmin request, falls back to the caller's own tenant.
         var tenantId = principal.Role == AdminRole.ServerAdmin && req.TenantId != Guid.Empty ? req.TenantId : principal.TenantId;
 
-        // H-13: Enforce valid role definition
+        // Enforce valid role definition
         if (!AdminRoles.IsDefined(req.Role))
         {
             return Results.BadRequest(new { error = "INVALID_ROLE", message = "Unbekannte Rolle." });
         }
 
-        // M-08: Enforce principle of least privilege when issuing privileged API keys.
+        // Enforce principle of least privilege when issuing privileged API keys.
         if (!AdminRoles.CanAssignRole(principal, req.Role))
         {
             return Results.Json(
@@ -40,7 +40,7 @@ public static partial class TransactionalSendEndpoints
                 statusCode: StatusCodes.Status403Forbidden);
         }
 
-        // M-17: A transactional (SendOnly) key must be bound to exactly one mail
+        // A transactional (SendOnly) key must be bound to exactly one mail
         // address – its sender. We fail closed: no usable sender, no key.
         if (req.Role == AdminRole.User &&
             (string.IsNullOrWhiteSpace(req.SenderAddress) || !req.SenderAddress.Contains('@')))

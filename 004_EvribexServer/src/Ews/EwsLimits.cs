@@ -2,7 +2,7 @@ using System.Xml.Linq;
 
 namespace Evribex.Server.Ews;
 
-// EWS-P08: EWS batch- and restriction-size limits (deviation D20). Oversized requests are
+// EWS batch- and restriction-size limits. Oversized requests are
 // refused with a specific error code before any processing.
 public static class EwsLimits
 {
@@ -12,7 +12,7 @@ public static class EwsLimits
     public const int MaxRestrictionNodes = 1000;
     public const int MaxQueryStringLength = 2048;
 
-    // EWS-P08: the 100 MB EWS response cap.
+    // The 100 MB EWS response cap.
     public const long MaxResponseChars = 104_857_600;
 
     private static readonly HashSet<string> BatchContainers = new(StringComparer.Ordinal)

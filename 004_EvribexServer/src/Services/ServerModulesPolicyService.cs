@@ -24,8 +24,8 @@ public static class ServerModulePresets
 }
 
 /// <summary>
-///     Global deployment-wide collaboration module toggles (E3). Tenant overrides may only
-///     restrict; Team Inbox still requires shared mailbox domains (APT IX).
+///     Global deployment-wide collaboration module toggles. Tenant overrides may only
+///     restrict; Team Inbox still requires shared mailbox domains.
 /// </summary>
 public sealed class ServerModulesPolicyDto
 {
@@ -37,19 +37,19 @@ public sealed class ServerModulesPolicyDto
     public bool Notes { get; set; } = true;
     public bool Tasks { get; set; } = true;
 
-    /// <summary>SharedMailbox / Team Inbox (APT IX).</summary>
+    /// <summary>SharedMailbox / Team Inbox.</summary>
     public bool TeamInbox { get; set; } = true;
 
-    /// <summary>IM chat + 1:1 video conference (E5).</summary>
+    /// <summary>IM chat + 1:1 video conference.</summary>
     public bool ChatAndVideo { get; set; } = true;
 
-    /// <summary>Named teams + channel rooms (E6).</summary>
+    /// <summary>Named teams + channel rooms.</summary>
     public bool TeamsRooms { get; set; } = true;
 
-    /// <summary>Public booking pages (E7).</summary>
+    /// <summary>Public booking pages.</summary>
     public bool Booking { get; set; } = true;
 
-    /// <summary>No-code forms (E8).</summary>
+    /// <summary>No-code forms.</summary>
     public bool Forms { get; set; } = true;
 
     /// <summary>Personal and team file storage library.</summary>
@@ -64,7 +64,7 @@ public sealed class ServerModulesPolicyDto
     /// <summary>Built-in AI assistant (Toolbox card + /aiassistant/* API).</summary>
     public bool AiAssistant { get; set; } = true;
 
-    /// <summary>Hierarchical shared folders with retention, per-folder append ACLs and archive search (APT IX).</summary>
+    /// <summary>Hierarchical shared folders with retention, per-folder append ACLs and archive search.</summary>
     public bool ArchiveAndPublicFolders { get; set; } = true;
 
     /// <summary>

@@ -36,7 +36,7 @@ public static class ChatMemberRoles
 }
 
 /// <summary>
-/// C-18: Stable curated reaction vocabulary. Closed set so search/filter and metrics
+/// Stable curated reaction vocabulary. Closed set so search/filter and metrics
 /// stay clean — the client picker enumerates this list.
 /// </summary>
 public static class ChatReactionKeys
@@ -130,7 +130,7 @@ public static class ChatReactionKeys
     }
 }
 
-/// <summary>C-20: per-room (per-channel) visibility mode.</summary>
+/// <summary>Per-room (per-channel) visibility mode.</summary>
 public static class TeamChatVisibilityModes
 {
     public const string Gal = "gal";
@@ -211,7 +211,7 @@ public sealed class TeamChatSettingsDto
     public bool AllowPrivateChannels { get; set; } = true;
     public bool AllowFileSharing { get; set; } = true;
     public bool AllowAdHocMeetings { get; set; } = true;
-    /// <summary>C-20: tenant-wide default per-room visibility mode. One of
+    /// <summary>Tenant-wide default per-room visibility mode. One of
     /// TeamChatVisibilityModes.Gal | Domain | Tenant (case-insensitive when set,
     /// canonicalized to lowercase on normalization). Default = gal.</summary>
     public string MemberVisibility { get; set; } = TeamChatVisibilityModes.Gal;
@@ -281,7 +281,7 @@ public sealed class TeamChatTenantOverrideDto
     public bool? AllowPrivateChannels { get; set; }
     public bool? AllowFileSharing { get; set; }
     public bool? AllowAdHocMeetings { get; set; }
-    /// <summary>C-20: per-tenant default per-room visibility-mode override. null = inherit
+    /// <summary>Per-tenant default per-room visibility-mode override. null = inherit
     /// the global default (TeamChatSettings.MemberVisibility).</summary>
     public string? MemberVisibility { get; set; }
     public bool? AllowMessageEditing { get; set; }
