@@ -5,8 +5,8 @@ namespace Evribex.Server.Services.Notifications;
 
 /// JSON API client for ASPSMS (https://json.aspsms.com/). Status contract:
 /// endpoints answer with POST and a JSON body. Credentials travel in the body
-/// (the gateway's documented shape); the base URL is fixed (F540). No bearer
-/// token ever crosses the wire. REF:F299 REF:providers
+/// (the gateway's documented shape); the base URL is fixed. No bearer
+/// token ever crosses the wire.
 public sealed class AspSmsSender : ISmsSender
 {
     public const string BaseUrl = "https://json.aspsms.com/";
@@ -28,7 +28,7 @@ public sealed class AspSmsSender : ISmsSender
     public bool IsConfigured => cfg.UserKey.Length > 0 && cfg.Password.Length > 0;
 
     /// ASPSMS status codes (the subset the gateway contract names). Unknown
-    /// codes are provider failures. REF:F299 REF:aspsms-error-codes
+    /// codes are provider failures.
     public static string MapStatus(string code)
     {
         // Any code not listed, including an empty string from a missing StatusCode, maps to
@@ -99,7 +99,7 @@ public sealed class AspSmsSender : ISmsSender
     }
 
     /// Live credit check via CheckCredits (credentials in body; the balance
-    /// is returned in the JSON body — F540).
+    /// is returned in the JSON body).
     public async Task<SmsCreditsResult> CheckCreditsAsync(CancellationToken ct)
     {
         // This method handles its own exceptions. A timeout or network failure becomes a result,

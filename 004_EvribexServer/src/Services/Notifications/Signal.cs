@@ -5,7 +5,7 @@ namespace Evribex.Server.Services.Notifications;
 
 /// <summary>
 /// Minimal client for a signal-cli-rest-api container (api_mode json-rpc) — the self-hostable
-/// Signal bridge the Protocols charter offers (R66.23). Send/receive only; host-link setup stays
+/// Signal bridge the Protocols charter offers. Send/receive only; host-link setup stays
 /// on the container's registration flow.
 /// </summary>
 public sealed class SignalCliClient(HttpClient http, string baseUrl, string number, string apiToken)
@@ -41,7 +41,7 @@ public sealed class SignalCliClient(HttpClient http, string baseUrl, string numb
         }, ct);
 
     /// <summary>
-    /// The bus's inbound subscription (R76.12): polls the signal-cli receive endpoint, which
+    /// The bus's inbound subscription: polls the signal-cli receive endpoint, which
     /// flushes its queue, and yields the inbound text messages addressed to this bridge — the
     /// operator controlling the system from their phone.
     /// </summary>

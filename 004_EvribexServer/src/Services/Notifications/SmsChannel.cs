@@ -1,7 +1,7 @@
 namespace Evribex.Server.Services.Notifications;
 
 /// Notification channel adapter for the SMS provider, so SMS can be queued,
-/// retried and audited by the router like any other channel. REF:F299
+/// retried and audited by the router like any other channel.
 public sealed class SmsChannel : INotificationChannel
 {
     private readonly ISmsSender sender;

@@ -5,7 +5,7 @@ namespace Evribex.Server.Services.Notifications;
 
 /// Tiny Bot API client: sendMessage, getUpdates (long poll) and webhook
 /// management. The bot TOKEN is part of the URL path — the HttpClient that
-/// calls it must never be exposed through admin diagnostics. REF:F299
+/// calls it must never be exposed through admin diagnostics.
 public sealed class TelegramBotClient
 {
     public const string ApiBase = "https://api.telegram.org/bot";
@@ -28,7 +28,7 @@ public sealed class TelegramBotClient
 
     /// Chat ids serialise as JSON numbers; arrays can hold the same 64-bit
     /// range. ChatId is a string end to end (storage, validation, egress) —
-    /// nothing here may narrow it to int (F540). The reply text is clamped to
+    /// nothing here may narrow it to int. The reply text is clamped to
     /// the Bot API's 4096-char limit.
     public Task<NotificationSendResult> SendMessageAsync(string chatId, string text, CancellationToken ct)
     {
@@ -50,7 +50,7 @@ public sealed class TelegramBotClient
     }
 
     /// One long-poll step. `timeoutSeconds` is the Bot API long-poll window;
-    /// only message updates are requested. REF:F299
+    /// only message updates are requested.
     public async Task<(bool ok, IReadOnlyList<JsonNode> updates, string error)> GetUpdatesAsync(long offset, int timeoutSeconds, CancellationToken ct)
     {
         (bool ok, JsonNode? result, string error) = await CallAsync("getUpdates", new JsonObject
@@ -92,7 +92,7 @@ public sealed class TelegramBotClient
 
     /// Pure update parser, exposed so the inbound dispatch path is testable
     /// without a network. Returns chat id as a string (64-bit safe end to
-    /// end). Updates without a chat id yield a null chat id. REF:F540
+    /// end). Updates without a chat id yield a null chat id.
     public static (long updateId, string? chatId, string text, string? fromUsername) ParseUpdate(JsonNode update)
     {
         // A missing or non-integer update_id yields 0.

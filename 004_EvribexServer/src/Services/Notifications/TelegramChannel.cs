@@ -1,6 +1,6 @@
 namespace Evribex.Server.Services.Notifications;
 
-/// <summary>Adapts the TelegramBotClient (R66.34/40) to the notification bus.</summary>
+/// <summary>Adapts the TelegramBotClient to the notification bus.</summary>
 public sealed class TelegramChannel(TelegramBotClient client) : INotificationChannel
 {
     public string Name => "telegram";

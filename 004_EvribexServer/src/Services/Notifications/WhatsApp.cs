@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace Evribex.Server.Services.Notifications;
 
 /// <summary>
-/// Connection settings for WhatsApp Cloud API (R66.24): app secret and verify token live in
+/// Connection settings for WhatsApp Cloud API: app secret and verify token live in
 /// their own notification secrets; templates are approved out of band and referenced by name.
 /// </summary>
 public sealed record WhatsAppOptions(
@@ -140,7 +140,7 @@ public sealed class WhatsAppCloudClient(HttpClient http, WhatsAppOptions options
 
     /// <summary>
     /// Parses the Cloud API's inbound webhook bodies into (from-number, message text, contact
-    /// name) tuples (R76.12). Servers verify Meta's X-Hub-Signature-256 before handing the body
+    /// name) tuples. Servers verify Meta's X-Hub-Signature-256 before handing the body
     /// here.
     /// </summary>
     public static IReadOnlyList<(string From, string Text, string? Name)> ParseWebhook(JsonNode? root)
