@@ -1,7 +1,7 @@
 namespace Evribex.Server.Services.PipelineRestore.LiveSync;
 
-/// <summary>The scope-controlling parameters of a delta call. Protocols (H4) supplies these (§15.4): under
-/// mail scopes it must serve only that mailbox's tables (M151); the FTP scope returns its file manifest (M21).</summary>
+/// <summary>The scope-controlling parameters of a delta call. Protocols supplies these: under
+/// mail scopes it must serve only that mailbox's tables; the FTP scope returns its file manifest.</summary>
 public sealed record DeltaRequest(
     DataRestoreSource Source,
     string ScopeKind,             // "all" | "mail" | "ftp"

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Evribex.Server.Services.PipelineRestore.LiveSync;
 
-/// <summary>An opened and authenticated rapid data backup version (§15.4): its signature already verified,
+/// <summary>An opened and authenticated rapid data backup version: its signature already verified,
 /// its manifest parsed.</summary>
 public sealed class DeltaVersionContent
 {

@@ -2,10 +2,10 @@ using System.Text.Json;
 
 namespace Evribex.Server.Services.PipelineRestore.LiveSync;
 
-/// <summary>The client side of the protected delta protocol (§15.4). <c>live-sync</c> talks to the
-/// built-but-not-yet-running protected path (C3): listing versions, opening one (signature verified, M20
-/// fail-closed at the seam), streaming its blobs, and reading table rows. H1 defines the shape and ships
-/// <see cref="UnavailableDeltaSource"/> until C3's data backup reader and H4's protected HTTPS path land.</summary>
+/// <summary>The client side of the protected delta protocol. <c>live-sync</c> talks to the
+/// built-but-not-yet-running protected path: listing versions, opening one (signature verified,
+/// fail-closed at the seam), streaming its blobs, and reading table rows. This build defines the shape and ships
+/// <see cref="UnavailableDeltaSource"/> until the data backup reader and the protected HTTPS path land.</summary>
 public interface IDeltaSource
 {
     /// <summary>
@@ -18,8 +18,8 @@ public interface IDeltaSource
     /// missing signature unless <see cref="DeltaRequest.AllowUnsigned"/>.</summary>
     Task<DeltaVersionContent> OpenVersionAsync(DeltaRequest request, string versionId, CancellationToken ct);
 
-    /// <summary>Blob bytes with frames already decrypted (M97): the caller may freely re-encrypt for the
-    /// restoring server's own master key (M111).</summary>
+    /// <summary>Blob bytes with frames already decrypted: the caller may freely re-encrypt for the
+    /// restoring server's own master key.</summary>
     IAsyncEnumerable<DataRestoreBlob> ReadBlobsAsync(DeltaRequest request, string versionId, CancellationToken ct);
     /// <summary>
     /// Opens one blob's content as a stream; the caller owns the returned stream and must dispose
@@ -28,8 +28,8 @@ public interface IDeltaSource
     Task<Stream> OpenBlobAsync(DeltaRequest request, DataRestoreBlob blob, CancellationToken ct);
 
     /// <summary>One table's current rows for <paramref name="versionId"/> -- the coherent current row set
-    /// as of that rapid version, PK-addressable for merge (M113). Under mail scopes the source must serve
-    /// only that mailbox's tables (§15.4): implementations refuse wider reads.</summary>
+    /// as of that rapid version, PK-addressable for merge. Under mail scopes the source must serve
+    /// only that mailbox's tables: implementations refuse wider reads.</summary>
     IAsyncEnumerable<JsonElement> ReadRowsAsync(DeltaRequest request, string versionId, string table, CancellationToken ct);
 
     /// <summary>

@@ -13,8 +13,8 @@ public sealed class LiveSyncRequest
     /// Defaults to true, so a run changes nothing unless the caller explicitly turns this off.
     /// </summary>
     public bool DryRun { get; set; } = true;
-    /// <summary>Ignore the resume intent; recompute the delta and table diff from scratch (M166).</summary>
+    /// <summary>Ignore the resume intent; recompute the delta and table diff from scratch.</summary>
     public bool FullDiff { get; set; }
-    /// <summary>Diagnostic escape hatch (§15.4): proceed with an unsigned delta, loudly.</summary>
+    /// <summary>Diagnostic escape hatch: proceed with an unsigned delta, loudly.</summary>
     public bool AllowUnsigned { get; set; }
 }

@@ -5,9 +5,9 @@ namespace Evribex.Server.Services.PipelineRestore.LiveSync;
 /// </summary>
 public sealed record LiveSyncTableResult(string Name, string Status, int Upserts, int Deletes, string? Detail = null);
 // Status: "unchanged" (whole-table hash matched -- table skipped) | "synced" | "paged" (tables whose full
-// row hashes exceed a page, M163 -- see details) | "skipped" (blocked, or its schema changed).
+// row hashes exceed a page -- see details) | "skipped" (blocked, or its schema changed).
 
-/// <summary>The output of catching up to the live source (§15.4): per-step detail, per-table detail, and the
+/// <summary>The output of catching up to the live source: per-step detail, per-table detail, and the
 /// safety-first instructions.</summary>
 public sealed class LiveSyncResult
 {
@@ -40,7 +40,7 @@ public sealed class LiveSyncResult
     public int RowsUpserted { get; set; }
     public int RowsDeleted { get; set; }
     public int FilesChanged { get; set; }
-    /// <summary>True when a kept table carries a column LOCAL lacks (M161): rows still apply harmlessly
+    /// <summary>True when a kept table carries a column LOCAL lacks: rows still apply harmlessly
     /// under the intersection, and the operator is pointed at <c>upgrade</c> rather than failing on it.</summary>
     public bool RestartRecommended { get; set; }
 
@@ -56,7 +56,7 @@ public sealed class LiveSyncResult
     public List<PipelineRestoreStep> Steps { get; } = [];
     public List<string> Warnings { get; } = [];
     public List<string> Instructions { get; } = [];
-    /// <summary>Honest lag report (M165): versions applied and how far the source has moved since.</summary>
+    /// <summary>Honest lag report: versions applied and how far the source has moved since.</summary>
     public LiveSyncRemaining Remaining { get; set; } = new();
 }
 

@@ -3,8 +3,8 @@ using System.Text.Json;
 
 namespace Evribex.Server.Services.PipelineRestore.LiveSync;
 
-/// <summary>The honest default <see cref="IDeltaSource"/>: the data backup reader (C3) is built but not yet
-/// running, so H1 cannot pull a live source's rapid versions. Every operation throws
+/// <summary>The honest default <see cref="IDeltaSource"/>: the data backup reader is built but not yet
+/// running, so live sync cannot pull a live source's rapid versions. Every operation throws
 /// <see cref="NotSupportedException"/>-- which <c>live-sync</c> classifies as
 /// <c>LIVE_SOURCE_READER_UNAVAILABLE</c> -- rather than pretending a source with no rows got nothing.</summary>
 public sealed class UnavailableDeltaSource : IDeltaSource
