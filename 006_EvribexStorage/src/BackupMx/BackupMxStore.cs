@@ -13,7 +13,7 @@ using Evribex.Storage.Sqlite;
 namespace Evribex.Storage.BackupMx;
 
 /// <summary>
-/// S1: EOP Backup MX persistence. Provider-aware (SQLite / PostgreSQL / SQL Server),
+/// EOP Backup MX persistence. Provider-aware (SQLite / PostgreSQL / SQL Server),
 /// mirroring <c>OutboundStore</c>/<c>AppVersionStore</c>: one class, dialect-specific
 /// SQL, parameters built via <see cref="ParamSpec"/> keyed on the provider. Concurrency
 /// follows the established pattern exactly — serialized per-operation connections with
@@ -27,7 +27,7 @@ namespace Evribex.Storage.BackupMx;
 /// </summary>
 public sealed partial class BackupMxStore : IBackupMxStore
 {
-    /// <summary>S1 MUST-FIX: exact freeze message asserted by the >20% fail-safe drop test.</summary>
+    /// <summary>Exact freeze message asserted by the >20% fail-safe drop test.</summary>
     public const string FailSafeFreezeErrorMessage =
         "Fail-safe freeze: Graph returned >20% fewer recipients than previously known.";
 
@@ -36,7 +36,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
     private const string QueueTable = "backup_mx_queue";
     private const string HourlyStatsTable = "backup_mx_hourly_stats";
     private const string ShadowDedupTable = "backup_mx_shadow_dedup";
-    /// <summary>S20: durable mail-data-continuity outbox (Microsoft B2B Direct-Mode
+    /// <summary>Durable mail-data-continuity outbox (Microsoft B2B Direct-Mode
     /// mirror of <c>OutboxTable</c>).</summary>
     private const string ContinuityOutboxTable = "backup_mx_continuity_outbox";
 
@@ -412,7 +412,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
     /// True for a unique-key/primary-key violation on SQLite / PostgreSQL / SQL Server.
     /// Used by the UI create path to distinguish a duplicate domain-name conflict from
     /// a generic failure; the store also uses it internally to no-op duplicate
-    /// recipient inserts race-safely (documented sync deviation, S1).
+    /// recipient inserts race-safely (documented sync deviation).
     /// </summary>
     public static bool IsUniqueViolation(Exception ex) => ex switch
     {

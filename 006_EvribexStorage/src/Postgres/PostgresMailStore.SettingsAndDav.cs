@@ -11,7 +11,7 @@ namespace Evribex.Storage.Postgres;
 
 public sealed partial class PostgresMailStore : IMailStore, ISmtpQueueRetentionStore, IAsyncDisposable
 {
-    // ── Phase 6: Security Rules ──
+    // ── Security Rules ──
     public async Task UpsertSecurityRuleAsync(SecurityRule rule, CancellationToken ct = default)
     {
         await using var conn = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);
@@ -78,7 +78,7 @@ ON CONFLICT(id) DO UPDATE SET
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
-    // ── Phase 6: Quota Tracking ──
+    // ── Quota Tracking ──
     public async Task UpsertOutboundDailyStatAsync(OutboundDailyStat stat, CancellationToken ct = default)
     {
         await using var conn = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);
@@ -125,7 +125,7 @@ ON CONFLICT(stat_date, scope_key) DO UPDATE SET
         return list;
     }
 
-    // ── Phase 6: Certificates ──
+    // ── Certificates ──
     public async Task UpsertTlsCertificateAsync(TlsCertificateRecord cert, CancellationToken ct = default)
     {
         await using var conn = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);
@@ -191,7 +191,7 @@ ON CONFLICT(domain_name) DO UPDATE SET
         await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 
-    // ── Phase 5: principal members (mailing lists) ──────────────────────────
+    // ── Principal members (mailing lists) ──────────────────────────
     public async Task SetListMembersAsync(Guid listPrincipalId, IReadOnlyList<string> memberAddresses, CancellationToken ct = default)
     {
         await using var conn = await _dataSource.OpenConnectionAsync(ct).ConfigureAwait(false);

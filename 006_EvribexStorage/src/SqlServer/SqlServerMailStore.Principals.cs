@@ -102,7 +102,7 @@ WHEN NOT MATCHED THEN INSERT
 
                 await cmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 
-                // tier F3: MERGE writes the principal's primary address row.
+                // MERGE writes the principal's primary address row.
                 if (p.DeletedAtUtc is null && p.Name.Contains('@'))
                 {
                     // An existing row for this address is reassigned to this principal and marked
@@ -143,7 +143,7 @@ WHEN NOT MATCHED THEN INSERT (address, principal_id, tenant_id, is_primary, is_m
         }
     }
 
-    // tier F3: the admin-created principal already occupies its own primary
+    // The admin-created principal already occupies its own primary
     // address (insert), so a conflict check must look only at OTHER rows.
     private static async Task AssertAddressAvailableAsync(SqlConnection conn, SqlTransaction tx, string lowerAddress, Guid targetPrincipalId, bool checkSoftDeletedName, CancellationToken ct)
     {
@@ -194,7 +194,7 @@ WHERE deleted_at_utc IS NULL AND id <> @pid
         finally { await conn.DisposeAsync(); }
     }
 
-    // gap G1: identity + login both accept any enabled email address bound to the
+    // Identity + login both accept any enabled email address bound to the
     // principal (primary or alias).
     public async Task<Principal?> GetPrincipalByAddressAsync(string emailAddress, CancellationToken ct = default)
     {

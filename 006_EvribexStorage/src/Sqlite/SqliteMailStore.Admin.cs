@@ -37,7 +37,7 @@ public sealed partial class SqliteMailStore
         };
     }
 
-    // --- C8e: Sicherheitsregelwerk (FIREWALL §6.2) --------------------------
+    // --- Sicherheitsregelwerk ------------------------------------------------
 
     public async Task UpsertSecurityRuleAsync(SecurityRule rule, CancellationToken ct = default)
     {
@@ -132,7 +132,7 @@ public sealed partial class SqliteMailStore
         finally { _writeLock.Release(); }
     }
 
-    // --- C8g: Outbound-Statistik (FIREWALL §9) ------------------------------
+    // --- Outbound-Statistik -------------------------------------------------
 
     public async Task UpsertOutboundDailyStatAsync(OutboundDailyStat stat, CancellationToken ct = default)
     {
@@ -189,7 +189,7 @@ public sealed partial class SqliteMailStore
         return list;
     }
 
-    // --- C8h: TLS-Zertifikate (Ch.08 §3, 17_TLS_MANAGEMENT_KONZEPT.md 1.1) ---
+    // --- TLS-Zertifikate ---------------------------------------------------
 
     public async Task UpsertTlsCertificateAsync(TlsCertificateRecord cert, CancellationToken ct = default)
     {
@@ -273,7 +273,7 @@ public sealed partial class SqliteMailStore
         finally { _writeLock.Release(); }
     }
 
-    // --- C8n: Verteilerlisten-Mitglieder ------------------------------------
+    // --- Verteilerlisten-Mitglieder -----------------------------------------
 
     public async Task SetListMembersAsync(Guid listPrincipalId, IReadOnlyList<string> memberAddresses, CancellationToken ct = default)
     {
@@ -326,7 +326,7 @@ public sealed partial class SqliteMailStore
         return list;
     }
 
-    // --- C4b: DAV-Sammlungen (RFC 4791/6352, Phase 4 Nr.1) -----------------
+    // --- DAV-Sammlungen (RFC 4791/6352) -------------------------------------
 
     /// <summary>
     /// Legt die Standardsammlungen eines benannten Postfach-Principals an, falls sie fehlen.

@@ -9,7 +9,7 @@ using Evribex.Core.Domain;
 
 namespace Evribex.Storage.Sqlite;
 
-/// <summary>Internal Sqlite ACID + SMTP queue methods for <see cref="SqliteMailStore"/> (G-5).</summary>
+/// <summary>Internal Sqlite ACID + SMTP queue methods for <see cref="SqliteMailStore"/>.</summary>
 public sealed partial class SqliteMailStore
 {
 	/// <inheritdoc />
