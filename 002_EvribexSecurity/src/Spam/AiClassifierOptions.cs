@@ -51,7 +51,7 @@ public sealed class AiProviderTierOptions
     };
 }
 
-/// <summary>Grey-zone AI classifier (PLAN_SPAM Phase 8). Disabled by default; every cloud
+/// <summary>Grey-zone AI classifier. Disabled by default; every cloud
 /// send needs <see cref="CloudConsent"/>, and the daily ceilings keep local spend near zero.</summary>
 public sealed class AiClassifierOptions
 {

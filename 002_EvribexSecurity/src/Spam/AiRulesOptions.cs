@@ -1,6 +1,6 @@
 namespace Evribex.Security.Spam;
 
-/// <summary>AI Sieve rules (PLAN_SIEVE_AI Phase B): natural-language rules compiled to Sieve.</summary>
+/// <summary>AI Sieve rules: natural-language rules compiled to Sieve.</summary>
 public sealed class AiRulesOptions
 {
     public bool Enabled { get; set; }

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Evribex.Security.Spam;
 
-/// <summary>GeoIP and ASN reputation (PLAN_SPAM Phase 7). Disabled by default. The databases
+/// <summary>GeoIP and ASN reputation. Disabled by default. The databases
 /// (~5 MB) download on first start and refresh every <see cref="UpdateIntervalDays"/> days.</summary>
 public sealed class GeoIpSpamOptions
 {

@@ -1,6 +1,6 @@
 namespace Evribex.Security.Spam;
 
-/// <summary>Pyzor collaborative signature checking (PLAN_SPAM Phase 6). Disabled by default;
+/// <summary>Pyzor collaborative signature checking. Disabled by default;
 /// when enabled, the server makes a single UDP query per inbound message.</summary>
 public sealed class PyzorOptions
 {

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Evribex.Security.Spam;
 
-/// <summary>Spam-trap addresses (PLAN_SPAM Phase 5). Emails to these addresses never
+/// <summary>Spam-trap addresses. Emails to these addresses never
 /// leave the spool: false = silent-discard, true = hard-reject (550). Every arrival also
 /// trains the Bayes classifier and increases the source IP/sender penalty.</summary>
 public sealed class SpamTrapOptions

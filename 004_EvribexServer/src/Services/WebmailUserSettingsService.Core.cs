@@ -14,7 +14,7 @@ namespace Evribex.Server.Services;
 /// Live across nodes and restarts via the shared <see cref="ClusterJsonStateStore{T}"/>.</summary>
 public sealed class WebmailUserSettingsService : BackgroundService
 {
-    /// <summary>Valid tenant directory-picture policies (Feature #9 emit-side enforcement).</summary>
+    /// <summary>Valid tenant directory-picture policies (emit-side enforcement).</summary>
     public static readonly string[] ProfilePolicies = ["all", "contact", "none"];
 
     /// <summary>
@@ -159,7 +159,7 @@ public sealed class WebmailUserSettingsService : BackgroundService
             current.FolderListView = new();
             current.ConversationOrder = def.ConversationOrder;
             current.ConversationShowDeleted = def.ConversationShowDeleted;
-            // #579: quick-action slots share the "give back to mailbox defaults" contract.
+            // Quick-action slots share the "give back to mailbox defaults" contract.
             current.QuickActions = def.QuickActions;
             merged = current.Normalized();
             s.Users[principalId] = merged;
@@ -168,7 +168,7 @@ public sealed class WebmailUserSettingsService : BackgroundService
         return merged!;
     }
 
-    // ── #472: per-user categories / labels ──
+    // ── Per-user categories / labels ──
 
     /// <summary>The principal's category definitions, or <c>null</c> when they never defined any.</summary>
     public IReadOnlyList<MailLabelDef>? GetLabels(Guid principalId)
@@ -194,12 +194,12 @@ public sealed class WebmailUserSettingsService : BackgroundService
             return s;
         }, ct);
 
-    // ── #10.1 Mail/Calendar depth settings ─────────
+    // ── Mail/Calendar depth settings ─────────
 
     internal static string Clip(string? v, int max) => string.IsNullOrEmpty(v) ? string.Empty
         : v.Length <= max ? v : v[..max];
 
-    /// <summary>This principal's auto-reply extension fields (#10.1.1); an empty record when none are stored.</summary>
+    /// <summary>This principal's auto-reply extension fields; an empty record when none are stored.</summary>
     public AutoReplyExtras GetAutoReply(Guid principalId)
         => _state.Current.AutoReplies.TryGetValue(principalId, out var a) ? a : new AutoReplyExtras();
 
@@ -225,7 +225,7 @@ public sealed class WebmailUserSettingsService : BackgroundService
         return clean;
     }
 
-    /// <summary>A distribution list's self-service settings (#10.1.6); empty record = no settings.</summary>
+    /// <summary>A distribution list's self-service settings; empty record = no settings.</summary>
     public GroupSelfService GetGroup(Guid listPrincipalId)
         => _state.Current.Groups.TryGetValue(listPrincipalId, out var g) ? g : new GroupSelfService();
 

@@ -46,7 +46,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     private readonly record struct CachedAuthTag(byte[] Tag, long ExpiresUnixMs);
 
     /// <summary>
-    /// Verifies a password against a principal's stored hash (M4 P2). A verified (principal, hash, password) tag is
+    /// Verifies a password against a principal's stored hash. A verified (principal, hash, password) tag is
     /// remembered for 300 seconds and a mismatch for 30 seconds, so repeats are served from memory rather than another
     /// Argon2 run. Passwords over 512 characters are rejected outright.
     /// </summary>
@@ -100,7 +100,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     }
 
     /// <summary>
-    /// Bounded-cache discipline (M4 P2): a brute-force flood of UNIQUE (principal, password) pairs would otherwise grow the caches without limit.
+    /// Bounded-cache discipline: a brute-force flood of UNIQUE (principal, password) pairs would otherwise grow the caches without limit.
     /// Opportunistically drop expired entries, then — if still full — roughly a quarter of the entries that expire soonest.
     /// </summary>
     private static void EvictCacheIfFull<TKey, TValue>(ConcurrentDictionary<TKey, TValue> dict, int maxEntries, long nowKey, Func<TValue, long> getExpiresKey)
@@ -229,8 +229,7 @@ public sealed class ProtocolAuthenticator(IMailStore mailStore, HotPathCache hot
     }
 
     /// <summary>
-    /// True while a principal is account-locked and the attempt comes from an address the account hasn't succeeded from recently
-    /// (M4 P2).
+    /// True while a principal is account-locked and the attempt comes from an address the account hasn't succeeded from recently.
     /// </summary>
     /// <param name="remoteIp">Only used to decide whether the client is already trusted from a recent success for THIS account.</param>
     public bool IsAccountLocked(Guid principalId, IPAddress? remoteIp)

@@ -7,7 +7,7 @@ namespace Evribex.Server.Mapi.Emsmdb;
 
 public sealed record MapiPreparedSubmission(Guid ActorId, SendDelegation? Delegation, byte[] Mime, string[] Recipients, bool SaveSentCopy, Guid? SentMailboxId = null);
 
-/// <summary>Deferred (immediate=1) submissions awaiting their undo window (cotodo-112 phase 10.5):
+/// <summary>Deferred (immediate=1) submissions awaiting their undo window:
 /// RopSubmitMessage enqueues rather than sending; the queue flushes due items (and deletes the
 /// store's pending-marker copy of each as it goes), and an undoing RopAbortSubmit removes the
 /// marker plus the queue entry. Entries deliberately survive their session — Send then Disconnect

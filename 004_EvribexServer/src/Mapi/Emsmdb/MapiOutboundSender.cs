@@ -4,7 +4,7 @@ using Evribex.Core.Abstractions;
 
 namespace Evribex.Server.Mapi.Emsmdb;
 
-/// <summary>cotodo-112 phase 10.5: 5s poll over the in-memory deferral queue. An entry stays
+/// <summary>5s poll over the in-memory deferral queue. An entry stays
 /// in the queue for its whole lifetime (so an undo-on-same-session-reconnect still works — the
 /// reconnect gets a NEW session, so session-scoped queues could never undo a cross-session
 /// send). Each tick: send whatever's due — sending = delegated-if-flagged, the SAME tail Link
@@ -50,7 +50,7 @@ public sealed class MapiOutboundSender(MapiOutboundQueue queue, MapiSubmitServic
             foreach (var att in attachments) await mapi.DeleteObjectAsync(e.OwnerId, att.ObjectKey, cn, ct).ConfigureAwait(false);
             await mapi.DeleteObjectAsync(e.OwnerId, e.ObjectKey, cn, ct).ConfigureAwait(false);
 
-            // Phase 10.14 (cotodo-112) — the send just landed in SENT ITEMS, and TopInbox/
+            // The send just landed in SENT ITEMS, and TopInbox/
             // TableVersion/Sent are per-user global counters, so wake every live session (even a
             // same-user one: its ghosted-marker/Sent-Items visibility is stale until told).
             registry.SignalUser(e.OwnerId);
