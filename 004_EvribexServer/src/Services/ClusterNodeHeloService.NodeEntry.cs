@@ -5,11 +5,11 @@ namespace Evribex.Server.Services;
 public sealed class ClusterNodeHeloService
 {
     /// <summary>
-    /// Entries built without Round3Addenda carry an empty string.
+    /// Entries built without Addenda carry an empty string.
     /// </summary>
     private sealed record NodeEntry(
         ClusterNodeStatus Node,
         bool IsMe,
         string HeloPayload,
-        string Round3Addenda = "");
+        string Addenda = "");
 }

@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 namespace Evribex.Server.Services;
 
 /// <summary>
-/// SEC-RT-4: a safe subset of the Mustache templating language used to render text
+/// A safe subset of the Mustache templating language used to render text
 /// from a caller-supplied template and a bound variable map. This is intentionally NOT a
 /// general-purpose Mustache implementation and is deliberately NOT built on a sandboxed
 /// regex/C# expression evaluator (the pattern to avoid).

@@ -27,7 +27,7 @@ public sealed class DataRestorePlan
     public string? VersionId { get; set; }
     public string? SigningKeyId { get; set; }
     public List<string> Warnings { get; } = new();
-    /// <summary>Vor Dry-Run-/Plan-Auswertung zu behebende Hindernisse (Audit #4).</summary>
+    /// <summary>Vor Dry-Run-/Plan-Auswertung zu behebende Hindernisse.</summary>
     public List<string> Issues { get; } = new();
 }
 
@@ -117,7 +117,7 @@ public sealed class PipelineRestoreRequest
     public int HashSample { get; set; } = 20;
     public string? DataVersion { get; set; }
     public string? DataFrom { get; set; }
-    /// <summary>Nur Erststart: Sicherheitsschnappschuss ohne Änderungen überspringen (Audit #1.2).</summary>
+    /// <summary>Nur Erststart: Sicherheitsschnappschuss ohne Änderungen überspringen.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     internal bool FirstStart { get; set; }
     /// <summary>Testmeldung an diese Adresse schicken (in den Restart-Auftrag geschrieben).</summary>
