@@ -19,9 +19,9 @@ public sealed partial class BackupMxStore : IBackupMxStore
         bool forceShrink = false,
         CancellationToken ct = default)
     {
-        var sync = new ye
+        var sync = new GraphRecipientSync
         {
-            lrb = this,
+            store = this,
             ct = ct,
             domainId = domainId,
             graphRecipients = graphRecipients,
@@ -36,9 +36,9 @@ public sealed partial class BackupMxStore : IBackupMxStore
     }
 
     /// <summary>The arguments of one ApplyGraphRecipientsSnapshotAsync call, with the sync that runs on them.</summary>
-    private sealed partial class ye
+    private sealed partial class GraphRecipientSync
     {
-        public required BackupMxStore lrb;
+        public required BackupMxStore store;
         public CancellationToken ct;
         public Guid domainId;
         public IReadOnlyList<BackupMxRecipient>? graphRecipients;
@@ -58,7 +58,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
             // timestamp column written below receives the same UTC value.
             var nowUtc = syncedAtUtc.ToUniversalTime();
             var outboundSnapshot = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            await using (var snapshotCommand = lrb.Cmd(connection, transaction, $"SELECT vip_addresses_json FROM {lrb.T(DomainsTable)} WHERE domain_id = @dom", ("@dom", lrb.PG(domainId))))
+            await using (var snapshotCommand = store.Cmd(connection, transaction, $"SELECT vip_addresses_json FROM {store.T(DomainsTable)} WHERE domain_id = @dom", ("@dom", store.PG(domainId))))
             {
                 var scalar = await snapshotCommand.ExecuteScalarAsync(ct).ConfigureAwait(false);
                 // A null or DBNull VIP column leaves the outbound VIP set empty. Blank entries are
@@ -75,7 +75,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
 
             var existingRecipients = new Dictionary<string, BackupMxRecipient>(StringComparer.OrdinalIgnoreCase);
             var existingActiveCount = 0;
-            await using (var recipientsCommand = lrb.Cmd(connection, transaction, $"SELECT {RecipientCols} FROM {lrb.T(RecipientsTable)} WHERE domain_id = @dom", ("@dom", lrb.PG(domainId))))
+            await using (var recipientsCommand = store.Cmd(connection, transaction, $"SELECT {RecipientCols} FROM {store.T(RecipientsTable)} WHERE domain_id = @dom", ("@dom", store.PG(domainId))))
             await using (var recipientsReader = await recipientsCommand.ExecuteReaderAsync(ct).ConfigureAwait(false))
             {
                 while (await recipientsReader.ReadAsync(ct).ConfigureAwait(false))
@@ -122,7 +122,7 @@ public sealed partial class BackupMxStore : IBackupMxStore
             // Example: 10 active rows and 7 incoming gives 35 < 40, so the snapshot is treated as
             // bad; 8 incoming gives 40, which is not less than 40, so the sync proceeds.
             var looksLikeBadSnapshot = isFullSnapshot && !forceShrink && existingActiveCount >= 5 && recipientsToApply.Count * 5L < existingActiveCount * 4L;
-            var upsertActiveSql = $@"UPDATE {lrb.T(RecipientsTable)}
+            var upsertActiveSql = $@"UPDATE {store.T(RecipientsTable)}
 SET source = @src,
     external_object_id = @ext,
     display_name = @dn,
@@ -130,7 +130,7 @@ SET source = @src,
     last_seen_at_utc = @last,
     soft_deleted_until_utc = NULL
 WHERE domain_id = @dom AND address = @addr";
-            var insertActiveSql = $@"INSERT INTO {lrb.T(RecipientsTable)} ({RecipientCols})
+            var insertActiveSql = $@"INSERT INTO {store.T(RecipientsTable)} ({RecipientCols})
 VALUES (@dom, @addr, @src, @ext, @dn, @vip, @first, @last, NULL)";
             foreach (var (address, incoming) in recipientsToApply)
             {
@@ -143,14 +143,14 @@ VALUES (@dom, @addr, @src, @ext, @dn, @vip, @first, @last, NULL)";
                     // domain's outbound VIP list keeps the row a VIP.
                     var isDirectoryVip = existing.IsVip || incoming.IsVip || outboundSnapshot.Contains(address);
                     // Rehydrate a possibly-soft-deleted row rather than leaving it as if it never came back.
-                    await using (var updateCommand = lrb.Cmd(connection, transaction, upsertActiveSql, ("@dom", lrb.PG(domainId)), ("@addr", PS(address)), ("@src", PS(incoming.Source)), ("@ext", PS(incoming.ExternalObjectId)), ("@dn", PS(incoming.DisplayName)), ("@vip", PB(isDirectoryVip)), ("@last", lrb.PT(nowUtc))))
+                    await using (var updateCommand = store.Cmd(connection, transaction, upsertActiveSql, ("@dom", store.PG(domainId)), ("@addr", PS(address)), ("@src", PS(incoming.Source)), ("@ext", PS(incoming.ExternalObjectId)), ("@dn", PS(incoming.DisplayName)), ("@vip", PB(isDirectoryVip)), ("@last", store.PT(nowUtc))))
                     await updateCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
                     continue;
                 }
                 // A new row is a VIP if the directory marks it so or the domain's outbound VIP
                 // list names it.
                 var isVip = incoming.IsVip || outboundSnapshot.Contains(address);
-                await using var insertCommand = lrb.Cmd(connection, transaction, insertActiveSql, ("@dom", lrb.PG(domainId)), ("@addr", PS(address)), ("@src", PS(incoming.Source)), ("@ext", PS(incoming.ExternalObjectId)), ("@dn", PS(incoming.DisplayName)), ("@vip", PB(isVip)), ("@first", lrb.PT(nowUtc)), ("@last", lrb.PT(nowUtc)));
+                await using var insertCommand = store.Cmd(connection, transaction, insertActiveSql, ("@dom", store.PG(domainId)), ("@addr", PS(address)), ("@src", PS(incoming.Source)), ("@ext", PS(incoming.ExternalObjectId)), ("@dn", PS(incoming.DisplayName)), ("@vip", PB(isVip)), ("@first", store.PT(nowUtc)), ("@last", store.PT(nowUtc)));
                 await insertCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
             // The freeze path commits the inserts and updates above but skips soft-deletes, purge
@@ -160,15 +160,15 @@ VALUES (@dom, @addr, @src, @ext, @dn, @vip, @first, @last, NULL)";
             {
                 // This count is taken after the inserts and updates above, so it reflects what is
                 // committed alongside the freeze.
-                var liveCount = await lrb.CountActiveNonBlockedRecipientsCoreAsync(connection, transaction, domainId, nowUtc, ct).ConfigureAwait(false);
-                await using (var freezeCommand = lrb.Cmd(connection, transaction, $@"UPDATE {lrb.T(DomainsTable)}
+                var liveCount = await store.CountActiveNonBlockedRecipientsCoreAsync(connection, transaction, domainId, nowUtc, ct).ConfigureAwait(false);
+                await using (var freezeCommand = store.Cmd(connection, transaction, $@"UPDATE {store.T(DomainsTable)}
 SET recipient_count = @cnt,
     sync_frozen = 1,
     last_sync_at_utc = @now,
     last_sync_ok = 0,
     last_sync_error = @err,
     updated_at_utc = @now
-WHERE domain_id = @dom", ("@cnt", PI(liveCount)), ("@now", lrb.PT(nowUtc)), ("@err", PS(FailSafeFreezeErrorMessage)), ("@dom", lrb.PG(domainId))))
+WHERE domain_id = @dom", ("@cnt", PI(liveCount)), ("@now", store.PT(nowUtc)), ("@err", PS(FailSafeFreezeErrorMessage)), ("@dom", store.PG(domainId))))
                 await freezeCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
                 await transaction.CommitAsync(ct).ConfigureAwait(false);
                 return (liveCount, true);
@@ -184,7 +184,7 @@ WHERE domain_id = @dom", ("@cnt", PI(liveCount)), ("@now", lrb.PT(nowUtc)), ("@e
             // Every row soft-deleted in this run shares one expiry, the sync time plus
             // SoftDeleteGraceWindow.
             var softDeleteUntilUtc = nowUtc.Add(SoftDeleteGraceWindow);
-            var softDeleteMissingSql = $@"UPDATE {lrb.T(RecipientsTable)}
+            var softDeleteMissingSql = $@"UPDATE {store.T(RecipientsTable)}
 SET soft_deleted_until_utc = @grace
 WHERE domain_id = @dom AND address = @addr AND soft_deleted_until_utc IS NULL";
             foreach (var (address, currentRecipient) in existingRecipients)
@@ -192,21 +192,21 @@ WHERE domain_id = @dom AND address = @addr AND soft_deleted_until_utc IS NULL";
                 // Only graph-managed rows are subject to object-id/full-snapshot soft-delete; manual rows
                 // must survive any Graph snapshot outcome.
                 if (!IsGraphSource(currentRecipient.Source) || recipientsToApply.ContainsKey(address) || (!isFullSnapshot && (string.IsNullOrWhiteSpace(currentRecipient.ExternalObjectId) || (!removedObjectIds.Contains(currentRecipient.ExternalObjectId.Trim()) && !incomingObjectIds.Contains(currentRecipient.ExternalObjectId.Trim())))) || currentRecipient.SoftDeletedUntilUtc is not null) continue;
-                await using var softDeleteCommand = lrb.Cmd(connection, transaction, softDeleteMissingSql, ("@grace", lrb.PT(softDeleteUntilUtc)), ("@dom", lrb.PG(domainId)), ("@addr", PS(address)));
+                await using var softDeleteCommand = store.Cmd(connection, transaction, softDeleteMissingSql, ("@grace", store.PT(softDeleteUntilUtc)), ("@dom", store.PG(domainId)), ("@addr", PS(address)));
                 await softDeleteCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             }
             // The purge runs after soft-deletes, so a row soft-deleted in this run survives until
             // its grace window ends. It also removes any graph row whose window expired in an
             // earlier run. The purge is limited to graph_ sources, so manual rows are never
             // touched.
-            await using (var purgeCommand = lrb.Cmd(connection, transaction, $"DELETE FROM {lrb.T(RecipientsTable)}\nWHERE domain_id = @dom\n  AND source LIKE 'graph_%'\n  AND soft_deleted_until_utc IS NOT NULL\n  AND soft_deleted_until_utc <= @now", ("@dom", lrb.PG(domainId)), ("@now", lrb.PT(nowUtc))))
+            await using (var purgeCommand = store.Cmd(connection, transaction, $"DELETE FROM {store.T(RecipientsTable)}\nWHERE domain_id = @dom\n  AND source LIKE 'graph_%'\n  AND soft_deleted_until_utc IS NOT NULL\n  AND soft_deleted_until_utc <= @now", ("@dom", store.PG(domainId)), ("@now", store.PT(nowUtc))))
             await purgeCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
-            var finalCount = await lrb.CountActiveNonBlockedRecipientsCoreAsync(connection, transaction, domainId, nowUtc, ct).ConfigureAwait(false);
+            var finalCount = await store.CountActiveNonBlockedRecipientsCoreAsync(connection, transaction, domainId, nowUtc, ct).ConfigureAwait(false);
             // A full snapshot always overwrites both delta links, null included. A delta sync
             // keeps the stored link when no new one is passed.
             var usersLinkClause = isFullSnapshot ? "graph_delta_users_link = @uLink" : "graph_delta_users_link = COALESCE(@uLink, graph_delta_users_link)";
             var groupsLinkClause = isFullSnapshot ? "graph_delta_groups_link = @gLink" : "graph_delta_groups_link = COALESCE(@gLink, graph_delta_groups_link)";
-            await using (var updateDomainCommand = lrb.Cmd(connection, transaction, $@"UPDATE {lrb.T(DomainsTable)}
+            await using (var updateDomainCommand = store.Cmd(connection, transaction, $@"UPDATE {store.T(DomainsTable)}
 SET recipient_count = @cnt,
     sync_frozen = 0,
     last_sync_at_utc = @now,
@@ -215,7 +215,7 @@ SET recipient_count = @cnt,
     {usersLinkClause},
     {groupsLinkClause},
     updated_at_utc = @now
-WHERE domain_id = @dom", ("@cnt", PI(finalCount)), ("@now", lrb.PT(nowUtc)), ("@uLink", PS(usersDeltaLink)), ("@gLink", PS(groupsDeltaLink)), ("@dom", lrb.PG(domainId))))
+WHERE domain_id = @dom", ("@cnt", PI(finalCount)), ("@now", store.PT(nowUtc)), ("@uLink", PS(usersDeltaLink)), ("@gLink", PS(groupsDeltaLink)), ("@dom", store.PG(domainId))))
             await updateDomainCommand.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
             await transaction.CommitAsync(ct).ConfigureAwait(false);
             return (finalCount, false);
