@@ -11,7 +11,7 @@ namespace Evribex.Security.EmailAuth;
 
 /// <summary>
 /// Live-DNS-Resolver auf Basis des globalen SharedDnsLookup-Resolvers
-/// (eigene DNS-Server / System-Resolver mit DNS-Cache; §12.3 N3 – kein
+/// (eigene DNS-Server / System-Resolver mit DNS-Cache; kein
 /// rohes System.Net.Dns).
 /// </summary>
 public sealed class LiveDnsAuthResolver : IDnsAuthResolver

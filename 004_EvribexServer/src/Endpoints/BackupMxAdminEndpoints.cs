@@ -346,7 +346,7 @@ public static class BackupMxAdminEndpoints
             // Queued messages are purged while the config row still exists; ForgetDomainAsync runs
             // afterwards, and only after the step-up action is consumed.
             await BackupMxPurgeService.PurgeMessagesAsync(backupStore, req.Domain, ct).ConfigureAwait(false);
-            // BMX-1: per-domain drains now run as scoped DomainDrainHost instances.
+            // Per-domain drains now run as scoped DomainDrainHost instances.
             // The runner is singular; nothing to stop here beyond drainWorker.PauseDomainAsync.
             await auth.ConsumeStepUpActionAsync(http.GetAuthenticatedAccountKeyId()!, BackupMxStepUpActions.DeleteDomain, ServerHostname.Get(), ct).ConfigureAwait(false);
             await backupStore.ForgetDomainAsync(req.Domain, ct).ConfigureAwait(false);

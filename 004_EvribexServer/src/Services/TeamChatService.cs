@@ -153,7 +153,7 @@ public static class TeamChatVisibilityModes
         string.IsNullOrWhiteSpace(raw) ? null : Normalize(raw);
 }
 
-/// <summary>A-15: Stable vocabulary for the user reporting flow. One category per message report.</summary>
+/// <summary>Stable vocabulary for the user reporting flow. One category per message report.</summary>
 public static class ChatReportCategories
 {
     public const string Harassment = "harassment";
@@ -215,19 +215,19 @@ public sealed class TeamChatSettingsDto
     /// TeamChatVisibilityModes.Gal | Domain | Tenant (case-insensitive when set,
     /// canonicalized to lowercase on normalization). Default = gal.</summary>
     public string MemberVisibility { get; set; } = TeamChatVisibilityModes.Gal;
-    /// <summary>A-10-13: when false, authors cannot edit their own messages.</summary>
+    /// <summary>When false, authors cannot edit their own messages.</summary>
     public bool AllowMessageEditing { get; set; } = true;
-    /// <summary>A-10-13: when false, authors cannot delete their own messages.</summary>
+    /// <summary>When false, authors cannot delete their own messages.</summary>
     public bool AllowMessageDeletion { get; set; } = true;
-    /// <summary>A-10-13: when true, channel owners can delete any message in their own channel.</summary>
+    /// <summary>When true, channel owners can delete any message in their own channel.</summary>
     public bool AllowChannelOwnersDeleteAny { get; set; } = true;
-    /// <summary>A-10-13: minutes after creation within which an author may edit. 0 = unlimited.</summary>
+    /// <summary>Minutes after creation within which an author may edit. 0 = unlimited.</summary>
     public int EditWindowMinutes { get; set; }
-    /// <summary>A-10-13: whether prior body versions are retained for compliance/eDiscovery.</summary>
+    /// <summary>Whether prior body versions are retained for compliance/eDiscovery.</summary>
     public bool KeepRevisionHistoryForCompliance { get; set; } = true;
-    /// <summary>A-10-13: compliance hold switch.</summary>
+    /// <summary>Compliance hold switch.</summary>
     public bool ComplianceHoldEnabled { get; set; }
-    /// <summary>A-10-13: master switch for the user "Report message" flow.</summary>
+    /// <summary>Master switch for the user "Report message" flow.</summary>
     public bool AllowUserReporting { get; set; } = true;
     public int RetentionDays { get; set; }
     public int MaxMessageLength { get; set; } = 8000;
@@ -264,7 +264,7 @@ public sealed class TeamChatSettingsDto
 }
 
 /// <summary>
-/// A-10-14: per-tenant override of the globally-seeded team-chat policy. Only the fields
+/// Per-tenant override of the globally-seeded team-chat policy. Only the fields
 /// set here (non-null) shadow the global TeamChatSettings — everything else still inherits
 /// from the global default.
 /// </summary>
@@ -298,7 +298,7 @@ public sealed class TeamChatTenantOverrideDto
     public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
 }
 
-/// <summary>A-18: Linked-email provenance on a chat room.
+/// <summary>Linked-email provenance on a chat room.
 /// One chat room MAY be linked to a mailbox conversation. The mailbox provenance
 /// is captured at link time.</summary>
 public sealed class ChatLinkedEmailContext
@@ -334,7 +334,7 @@ public sealed class ChatChannelState
     public Guid CreatedByPrincipalId { get; set; }
     public DateTimeOffset CreatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
-    /// <summary>A-18: Linked-email provenance on the room. Null when chat is a plain room.</summary>
+    /// <summary>Linked-email provenance on the room. Null when chat is a plain room.</summary>
     public ChatLinkedEmailContext? LinkedEmail { get; set; }
     /// <summary>PR 10.1: video-meeting identity for this room (null until first meeting).</summary>
     public ChatMeetingCallInfo? ActiveCall { get; set; }
@@ -360,7 +360,7 @@ public sealed class ChatMessageRevision
 }
 
 // ---------------------------------------------------------------------------
-// Report message flow. An end-user report on a single message, holding
+// Report message flow. An end-user report on a single message, holding
 // the message content captured at the time of the report.
 // ---------------------------------------------------------------------------
 

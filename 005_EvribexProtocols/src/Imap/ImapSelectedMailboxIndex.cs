@@ -6,7 +6,7 @@ namespace Evribex.Protocols.Imap;
 
 /// <summary>Per-connection cache of the SELECTED mailbox's UID map (PERF-14a, spec 5.7).</summary>
 /// <remarks>
-/// Per C#-6 (D-70), a mailbox's UID map is fetched ONCE per Select/Examine (invalidated on the
+/// A mailbox's UID map is fetched ONCE per Select/Examine (invalidated on the
 /// mailbox's state triple) instead of re-reading every message row per FETCH/SEARCH/READ-ONLY-STORE
 /// command; only the STORE WRITE path keeps its fresh fetch (then refreshes this cache);
 /// <c>ListMessagesByUidRangesAsync</c> assembles a SPARSE, UID-gap-aware result.
