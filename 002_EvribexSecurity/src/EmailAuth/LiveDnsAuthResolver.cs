@@ -25,7 +25,7 @@ public sealed class LiveDnsAuthResolver : IDnsAuthResolver
 
     // Globaler, konfigurierbarer Resolver (eigene DNS-Server / System-Resolver).
     // Der LookupClient cached positive Ergebnisse gemäß TTL; fehlgeschlagene
-    // Abfragen werden nicht gecacht (§15 N1/N4, §12.3 N3).
+    // Abfragen werden nicht gecacht.
     private static LookupClient Dns => SharedDnsLookup.Default;
 
     public async Task<IReadOnlyList<string>> QueryTxtAsync(string fqdn, CancellationToken ct = default)

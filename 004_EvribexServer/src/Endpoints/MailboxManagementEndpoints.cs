@@ -34,17 +34,17 @@ public static class MailboxManagementEndpoints
         trustOnlyContactsAndSafe = s.TrustOnlyContactsAndSafe,
         junkFilterOff = s.JunkFilterOff,
         contactsTrusted = s.ContactsTrusted,
-        // §1 Focused/Other toggle.
+        // Focused/Other toggle.
         focusedEnabled = s.FocusedEnabled,
         focusedOverrides = s.FocusedOverrides
             .OrderBy(k => k.Key, StringComparer.Ordinal)
             .Select(k => new { sender = k.Key, view = k.Value }),
-        // §1 Planned cleanup: per-sender bulk sweep rules (created by
+        // Planned cleanup: per-sender bulk sweep rules (created by
         // `POST /sweep`).
         sweepRules = s.SweepRules
             .OrderBy(r => r.Sender, StringComparer.Ordinal)
             .Select(r => new { id = r.Id, sender = r.Sender, mode = r.Mode, days = r.Days, mailboxId = r.MailboxId, createdAtUtc = r.CreatedAtUtc }),
-        // §1 Snooze: number of currently parked threads.
+        // Snooze: number of currently parked threads.
         snoozedCount = s.Snoozed.Count,
     };
 
@@ -243,7 +243,7 @@ public static class MailboxManagementEndpoints
             return Results.Ok(new { entry, moved });
         });
 
-        // §1 Planned cleanup — bulk sweep. Applies the chosen action to
+        // Planned cleanup — bulk sweep. Applies the chosen action to
         // `sender`'s mail into `mailboxId`, and (when the action is a
         // persistent one) stores a sender→action rule for later mail.
         // Accepts any mailbox the principal owns.
@@ -398,7 +398,7 @@ public static class MailboxManagementEndpoints
             }));
         });
 
-        // §1 Focused/Other tabs for one mailbox (typically Inbox).
+        // Focused/Other tabs for one mailbox (typically Inbox).
         group.MapGet("/focused", async (
             Guid mailboxId,
             HttpContext http,

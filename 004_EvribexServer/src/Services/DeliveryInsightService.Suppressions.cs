@@ -13,8 +13,8 @@ namespace Evribex.Server.Services;
 /// <summary>
 /// Delivery Insight: correlates per-recipient delivery events into the
 /// sent → accepted → delivered → bounced/deferred lifecycle, derives hard
-/// suppressions from policy boundaries (review §3.5), and runs the bounded
-/// retention sweep. The watch list (review §12) makes the
+/// suppressions from policy boundaries, and runs the bounded
+/// retention sweep. The watch list makes the
 /// change event stream EXACT: a tracked send emits an up-to-date snapshot for
 /// every one of its own recipients on every change, so the live feed is not
 /// sampled and needs no periodic refresh — it is purely event-driven. The
