@@ -5,7 +5,7 @@ using Evribex.Sieve.Models;
 namespace Evribex.Sieve;
 
 /// <summary>
-/// Phase B — compiles a <see cref="IReadOnlyList{T}">list</see> of
+/// Compiles a <see cref="IReadOnlyList{T}">list</see> of
 /// <see cref="VisualRule"/> objects plus optional
 /// <see cref="VacationSchedule"/> and <see cref="ForwardingRule"/> singletons
 /// into a single Sieve script (RFC 5228) ready to be passed to

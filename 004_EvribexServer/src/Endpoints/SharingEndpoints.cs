@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Evribex.Server.Endpoints;
 
 /// <summary>
-/// Sharing & delegation of access (M55): per-resource Grants
+/// Sharing & delegation of access: per-resource Grants
 /// (mailbox/calendar/addressbook/files) between principals, scoped to a tenant.
 /// Two surfaces:
 ///

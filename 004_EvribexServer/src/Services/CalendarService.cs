@@ -78,7 +78,7 @@ public sealed partial class CalendarService(
     private static string HrefFor(string uid)
         => string.Concat((new string(uid.Select(c => c is ':' or '@' ? '-' : c).ToArray())).TrimEnd('.'), ".ics");
 
-    // ---- shared calendars (PROD-79) ----------------------------------
+    // ---- shared calendars ----------------------------------
 
     /// <summary>A calendar's identifier — the collection slug, namespaced by its owner so slugs stay unique across shared calendars.</summary>
     public static string CalendarIdOf(Guid ownerId, string slug) => $"{ownerId:N}:{slug}";
@@ -126,7 +126,7 @@ public sealed partial class CalendarService(
     // ---- listing ------------------------------------------------------
 
     /// <summary>Event list for the view (expanded) in the given timeframe. <paramref name="calendarId"/> selects one of the actor's own or shared
-    /// calendars (PROD-79); events that are private for another user are masked (times visible, no title/details, PROD-57).</summary>
+    /// calendars; events that are private for another user are masked (times visible, no title/details).</summary>
     public async Task<List<Dictionary<string, object?>>> ListAsync(Principal user, DateTimeOffset from, DateTimeOffset to, CancellationToken ct, string? calendarId = null)
     {
         var access = await OpenCalendarAsync(user, calendarId, ct).ConfigureAwait(false) ?? throw new UnauthorizedAccessException("No access to this calendar.");
@@ -255,7 +255,7 @@ public sealed partial class CalendarService(
         if (access is null || (access.Owner.Id != user.Id && !access.CanRead)) return null;
         // Lookup is by href only; no UID fallback is attempted.
         var item = await ResolveAsync(access.Col.Id, hrefName, null, ct).ConfigureAwait(false);
-        // The item view only opens someone else's events when they are not private (PROD-57).
+        // The item view only opens someone else's events when they are not private.
         if (item is not null && access.Owner.Id != user.Id
             && CalendarObject.Parse(item.RawData)?.Master is { } m && CalendarEventFields.IsPrivate(m))
             return null;

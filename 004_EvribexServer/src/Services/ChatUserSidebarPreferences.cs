@@ -1,7 +1,7 @@
 namespace Evribex.Server.Services;
 
 /// <summary>
-/// M4 — a per-user grouping of chats/channels ("Work", "Job hunt", "Project Alpha"): a flat
+/// A per-user grouping of chats/channels ("Work", "Job hunt", "Project Alpha"): a flat
 /// one-level grouping. Each group holds an ordered list of conversation ids.
 /// </summary>
 public sealed class ChatChannelGroupState
@@ -19,7 +19,7 @@ public sealed class ChatChannelGroupState
 }
 
 /// <summary>
-/// M4 — one ⭐ Saved Messages bookmark: a snapshot of where a message lived (channel, author,
+/// One ⭐ Saved Messages bookmark: a snapshot of where a message lived (channel, author,
 /// a short preview) captured at save time.
 /// </summary>
 public sealed class ChatSavedMessageEntry
@@ -52,15 +52,15 @@ public sealed class ChatUserSidebarPreferences
     public List<string> CollapsedSections { get; set; } = new();
     /// <summary>Conversation ids pinned by the member.</summary>
     public List<Guid> PinnedChannelIds { get; set; } = new();
-    /// <summary>M1 — manual "Your order" ordering of the member's conversations, bounded to
+    /// <summary>Manual "Your order" ordering of the member's conversations, bounded to
     /// 500 ids (the normalizer trims over-long lists rather than rejecting the write).</summary>
     public List<Guid> CustomChannelOrder { get; set; } = new();
-    /// <summary>M4 — the member's chat GROUPS ("Work", "Job hunt", "Project Alpha", …). The
+    /// <summary>The member's chat GROUPS ("Work", "Job hunt", "Project Alpha", …). The
     /// normalizer enforces the caps and keeps each conversation in at most one group.</summary>
     public List<ChatChannelGroupState> Groups { get; set; } = new();
-    /// <summary>M4 — the member's ⭐ Saved Messages bookmarks, most-recent first, bounded.</summary>
+    /// <summary>The member's ⭐ Saved Messages bookmarks, most-recent first, bounded.</summary>
     public List<ChatSavedMessageEntry> SavedMessages { get; set; } = new();
-    /// <summary>M1 — per-channel notification MODE for the member: "all", "mentions", or
+    /// <summary>Per-channel notification MODE for the member: "all", "mentions", or
     /// "none" (see <see cref="ChatChannelNotificationModes"/>). ONLY NON-DEFAULT modes are
     /// stored — an absent key means "all".</summary>
     public Dictionary<Guid, string> ChannelNotifications { get; set; } = new();
@@ -111,7 +111,7 @@ public sealed class ChatUserSidebarPreferences
             .Take(500)
             .ToList();
 
-        // M4 — normalize the chat groups: a conversation belongs to AT MOST one group (the
+        // Normalize the chat groups: a conversation belongs to AT MOST one group (the
         // first occurrence wins across the order-sorted input), and the group/name/membership
         // caps hold.
         var assigned = new HashSet<Guid>();
@@ -162,7 +162,7 @@ public sealed class ChatUserSidebarPreferences
             });
         }
 
-        // M4 — normalize Saved Messages: dedupe by message id, bound the list (100), and
+        // Normalize Saved Messages: dedupe by message id, bound the list (100), and
         // re-cap each entry's snapshot strings so an over-long client value can't bloat the row.
         var seenSaved = new HashSet<Guid>();
         var saved = new List<ChatSavedMessageEntry>();
@@ -194,7 +194,7 @@ public sealed class ChatUserSidebarPreferences
             });
         }
 
-        // M1 — per-channel notification modes: keep ONLY non-default entries ("all" values and
+        // Per-channel notification modes: keep ONLY non-default entries ("all" values and
         // empty ids are never stored), bounded at 500 entries — the surplus is silently
         // trimmed, never a write rejection.
         var channelNotifications = new Dictionary<Guid, string>();

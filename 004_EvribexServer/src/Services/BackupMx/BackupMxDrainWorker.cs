@@ -1014,7 +1014,7 @@ public sealed partial class BackupMxDrainWorker : BackgroundService
         {
             var nowUtc = _time.GetUtcNow();
 
-            // 1. Native Email Alerts (S1)
+            // 1. Native Email Alerts
             if (domain.AlertEmails is { Length: > 0 } && _mailStore is not null && _blobStore is not null)
             {
                 // For outage events, addresses in the affected domain are skipped because their
@@ -1092,7 +1092,7 @@ public sealed partial class BackupMxDrainWorker : BackgroundService
                 }
             }
 
-            // 2. Outbound HTTP Webhook Alerts (S2)
+            // 2. Outbound HTTP Webhook Alerts
             if (!string.IsNullOrWhiteSpace(domain.AlertWebhookUrl) && Uri.TryCreate(domain.AlertWebhookUrl.Trim(), UriKind.Absolute, out var webhookUri))
             {
                 // The webhook target is validated before anything is serialized or signed.
