@@ -76,6 +76,6 @@ WHERE domain_id = @dom",
     /// Outside SQL Server the length is ignored and TEXT is used, so n only bounds SQL Server
     /// columns.
     /// </summary>
-    private string apm(int n) => _dialect == StorageProviderType.SqlServer ? $"NVARCHAR({n})" : "TEXT";
-    private string apn(int n) => _dialect == StorageProviderType.SqlServer ? $"NVARCHAR({n})" : "TEXT";
+    private string TextColumn(int n) => _dialect == StorageProviderType.SqlServer ? $"NVARCHAR({n})" : "TEXT";
+    private string AddedTextColumn(int n) => _dialect == StorageProviderType.SqlServer ? $"NVARCHAR({n})" : "TEXT";
 }

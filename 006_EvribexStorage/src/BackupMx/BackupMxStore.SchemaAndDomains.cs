@@ -32,30 +32,30 @@ namespace Evribex.Storage.BackupMx
             yield return CreateTable(DomainsTable,
                 $"domain_id {G} NOT NULL PRIMARY KEY, " +
                 $"tenant_id {G} NOT NULL, " +
-                $"domain_name {apm(255)} NOT NULL, " +
-                $"mode {apm(32)} NOT NULL, " +
+                $"domain_name {TextColumn(255)} NOT NULL, " +
+                $"mode {TextColumn(32)} NOT NULL, " +
                 $"enabled {I} NOT NULL, " +
-                $"verification_token {apm(128)} NOT NULL, " +
+                $"verification_token {TextColumn(128)} NOT NULL, " +
                 $"verified_at_utc {Ts} NULL, " +
-                $"verification_method {apm(32)} NOT NULL, " +
-                $"target_host {apm(255)} NOT NULL, " +
+                $"verification_method {TextColumn(32)} NOT NULL, " +
+                $"target_host {TextColumn(255)} NOT NULL, " +
                 $"target_port {I} NOT NULL, " +
                 $"allow_custom_target_host {I} NOT NULL, " +
-                $"m365_cloud {apm(32)} NOT NULL, " +
-                $"entra_tenant_id {apm(128)} NULL, " +
-                $"graph_client_id {apm(128)} NULL, " +
-                $"credential_type {apm(32)} NOT NULL, " +
+                $"m365_cloud {TextColumn(32)} NOT NULL, " +
+                $"entra_tenant_id {TextColumn(128)} NULL, " +
+                $"graph_client_id {TextColumn(128)} NULL, " +
+                $"credential_type {TextColumn(32)} NOT NULL, " +
                 $"secret_source_id {G} NULL, " +
-                $"certificate_thumbprint {apm(128)} NULL, " +
+                $"certificate_thumbprint {TextColumn(128)} NULL, " +
                 $"allow_plus_addressing {I} NOT NULL, " +
                 $"hold_days {I} NOT NULL, " +
                 $"drain_rate_per_min {I} NOT NULL, " +
                 $"max_concurrent_connections {I} NOT NULL, " +
                 $"vip_addresses_json {X} NOT NULL, " +
                 $"alert_emails_json {X} NOT NULL, " +
-                $"alert_webhook_url {apm(1024)} NULL, " +
+                $"alert_webhook_url {TextColumn(1024)} NULL, " +
                 $"alert_webhook_secret_protected {X} NULL, " +
-                $"circuit_state {apm(32)} NOT NULL, " +
+                $"circuit_state {TextColumn(32)} NOT NULL, " +
                 $"circuit_changed_at_utc {Ts} NOT NULL, " +
                 $"consecutive_failures {I} NOT NULL, " +
                 $"last_eop_error {X} NULL, " +
@@ -76,9 +76,9 @@ namespace Evribex.Storage.BackupMx
                 $"continuity_emergency_activated_at_utc {Ts} NULL, " +
                 $"continuity_auto_activate_minutes {I} NULL, " +
                 $"shadow_retention_days {I} NULL, " +
-                $"continuity_journal_token {apm(128)} NULL, " +
+                $"continuity_journal_token {TextColumn(128)} NULL, " +
                 $"continuity_require_microsoft_ip {I} NULL, " +
-                $"continuity_dkim_selector {apm(64)} NULL");
+                $"continuity_dkim_selector {TextColumn(64)} NULL");
             // domain_name is unique across all tenants, so a name lookup yields at most one row.
             // An upsert that gives an existing name to a different domain_id fails on this index
             // rather than creating a duplicate.
@@ -89,10 +89,10 @@ namespace Evribex.Storage.BackupMx
             // Recipient mirror per domain. PK domain_id + address.
             yield return CreateTable(RecipientsTable,
                 $"domain_id {G} NOT NULL, " +
-                $"address {apm(320)} NOT NULL, " +
-                $"source {apm(32)} NOT NULL, " +
-                $"external_object_id {apm(256)} NULL, " +
-                $"display_name {apm(320)} NULL, " +
+                $"address {TextColumn(320)} NOT NULL, " +
+                $"source {TextColumn(32)} NOT NULL, " +
+                $"external_object_id {TextColumn(256)} NULL, " +
+                $"display_name {TextColumn(320)} NULL, " +
                 $"is_vip {I} NOT NULL, " +
                 $"first_seen_at_utc {Ts} NOT NULL, " +
                 $"last_seen_at_utc {Ts} NOT NULL, " +
@@ -111,18 +111,18 @@ namespace Evribex.Storage.BackupMx
                 $"queue_id {G} NOT NULL PRIMARY KEY, " +
                 $"domain_id {G} NOT NULL, " +
                 $"tenant_id {G} NOT NULL, " +
-                $"domain_name {apm(255)} NOT NULL, " +
-                $"envelope_from {apm(320)} NOT NULL, " +
+                $"domain_name {TextColumn(255)} NOT NULL, " +
+                $"envelope_from {TextColumn(320)} NOT NULL, " +
                 $"recipients_json {X} NOT NULL, " +
                 $"is_vip {I} NOT NULL, " +
                 $"header_from_authenticated {I} NOT NULL, " +
-                $"header_from_address {apm(320)} NULL, " +
+                $"header_from_address {TextColumn(320)} NULL, " +
                 $"subject {X} NULL, " +
                 $"message_id_header {X} NULL, " +
                 $"size_bytes {L} NOT NULL, " +
                 $"encrypted_blob_path {X} NOT NULL, " +
-                $"plain_sha256_hex {apm(64)} NOT NULL, " +
-                $"status {apm(32)} NOT NULL, " +
+                $"plain_sha256_hex {TextColumn(64)} NOT NULL, " +
+                $"status {TextColumn(32)} NOT NULL, " +
                 $"attempts {I} NOT NULL, " +
                 $"created_at_utc {Ts} NOT NULL, " +
                 $"next_attempt_at_utc {Ts} NOT NULL, " +
@@ -130,7 +130,7 @@ namespace Evribex.Storage.BackupMx
                 $"completed_at_utc {Ts} NULL, " +
                 $"last_smtp_code {I} NULL, " +
                 $"last_smtp_response {X} NULL, " +
-                $"target_host_used {apm(255)} NULL, " +
+                $"target_host_used {TextColumn(255)} NULL, " +
                 $"tls_verified {I} NOT NULL");
             // Column order matters. Within a domain and status, VIP rows sort first, then by next
             // attempt, then by creation time as a tiebreak. Reordering these columns changes which
@@ -157,9 +157,9 @@ namespace Evribex.Storage.BackupMx
             // Message-ID dedup. One row per (principal, message-id).
             yield return CreateTable(ShadowDedupTable,
                 $"principal_id {G} NOT NULL, " +
-                $"message_id_norm {apm(320)} NOT NULL, " +
+                $"message_id_norm {TextColumn(320)} NOT NULL, " +
                 $"domain_id {G} NOT NULL, " +
-                $"blob_sha256_hex {apm(64)} NOT NULL, " +
+                $"blob_sha256_hex {TextColumn(64)} NOT NULL, " +
                 $"stored_at_utc {Ts} NOT NULL, " +
                 "PRIMARY KEY (principal_id, message_id_norm)");
             // The dedup primary key is (principal, message-id), so a per-domain age lookup needs
@@ -172,16 +172,16 @@ namespace Evribex.Storage.BackupMx
                 $"domain_id {G} NOT NULL, " +
                 $"tenant_id {G} NOT NULL, " +
                 $"principal_id {G} NOT NULL, " +
-                $"sender_address {apm(320)} NOT NULL, " +
-                $"internet_message_id {apm(320)} NOT NULL, " +
+                $"sender_address {TextColumn(320)} NOT NULL, " +
+                $"internet_message_id {TextColumn(320)} NOT NULL, " +
                 $"subject {X} NULL, " +
                 $"recipients_json {X} NOT NULL, " +
-                $"blob_sha256_hex {apm(64)} NOT NULL, " +
+                $"blob_sha256_hex {TextColumn(64)} NOT NULL, " +
                 $"size_bytes {L} NOT NULL, " +
-                $"status {apm(32)} NOT NULL, " +
+                $"status {TextColumn(32)} NOT NULL, " +
                 $"attempts {I} NOT NULL, " +
                 $"last_error {X} NULL, " +
-                $"external_graph_id {apm(256)} NULL, " +
+                $"external_graph_id {TextColumn(256)} NULL, " +
                 $"created_at_utc {Ts} NOT NULL, " +
                 $"next_attempt_at_utc {Ts} NOT NULL, " +
                 $"synced_at_utc {Ts} NULL");
@@ -210,9 +210,9 @@ namespace Evribex.Storage.BackupMx
             yield return (DomainsTable, "continuity_emergency_activated_at_utc", Ts);
             yield return (DomainsTable, "continuity_auto_activate_minutes", I);
             yield return (DomainsTable, "shadow_retention_days", I);
-            yield return (DomainsTable, "continuity_journal_token", apn(128));
+            yield return (DomainsTable, "continuity_journal_token", AddedTextColumn(128));
             yield return (DomainsTable, "continuity_require_microsoft_ip", I);
-            yield return (DomainsTable, "continuity_dkim_selector", apn(64));
+            yield return (DomainsTable, "continuity_dkim_selector", AddedTextColumn(64));
         }
 
         // Postgres: native IF NOT EXISTS; SqlServer: COL_LENGTH probe; other dialects: pragma_table_info probe.
