@@ -1,5 +1,0 @@
-namespace Evribex.Server.Services;
-
-public sealed partial class CalendarService
-{
-}
