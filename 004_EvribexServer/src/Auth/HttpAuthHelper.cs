@@ -315,11 +315,11 @@ public static class HttpAuthHelper
     }
 
     /// <summary>
-    /// Normalizes an HTTP Basic username to the compatibility form expected by
-    /// the directory/password layer. Clients may provide a domain as
-    /// <c>DOMAIN\user</c>, while stored app passwords are indexed by the mailbox
-    /// login (for bare users this is the unqualified username). Strip only a
-    /// bare NetBIOS-like prefix; keep UPN/email login names intact.
+    /// Trims an HTTP Basic username given as <c>DOMAIN\user</c> and its two parts. The
+    /// <c>DOMAIN\</c> prefix is kept on purpose: IdentitySourceService.ResolveAccountLoginIdentifierAsync
+    /// strips it and uses it to pick the domain. The prefix is dropped only when the user part
+    /// is an address (contains '@') or the prefix is empty; with an empty user part only the
+    /// prefix is returned. A name without a backslash is only trimmed.
     /// </summary>
     public static string NormalizeBasicUser(string raw)
     {
