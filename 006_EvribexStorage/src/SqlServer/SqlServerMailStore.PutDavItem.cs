@@ -22,7 +22,7 @@ public sealed partial class SqlServerMailStore : IMailStore, ISmtpQueueRetention
     /// tag, ignoring quotes. When a precondition fails, nothing is written and the returned item is
     /// null.
     /// </summary>
-    public async Task<(bool Success, DavResourceItem? Item)> PutDavItemAsync(DavResourceItem item, bool requireAbsent, string? expectedEtag, CancellationToken ct)
+    public async Task<(bool PreconditionFailed, DavResourceItem? Item)> PutDavItemAsync(DavResourceItem item, bool requireAbsent, string? expectedEtag, CancellationToken ct)
     {
         await using var connection = await OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var txn = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
