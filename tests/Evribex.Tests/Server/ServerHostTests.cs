@@ -8,7 +8,7 @@ using Xunit;
 namespace Evribex.Tests.Server;
 
 /// <summary>
-/// Starts the built program (004_EvribexServer) as its own process on loopback ports, with a temp
+/// Starts the built program (Evribex.Server) as its own process on loopback ports, with a temp
 /// data folder and every listener on an ephemeral port, the way an operator starts it.
 /// </summary>
 public sealed class ServerHostTests
