@@ -136,35 +136,9 @@ public static class EwsContactMapper
             list.Add(new XElement(T + "PhysicalAddresses", addresses));
         }
         // - Phone numbers.
-        List<XElement> phones = new List<XElement>();
-        HashSet<string> usedKeys = new HashSet<string>(StringComparer.Ordinal);
-        List<VCardTypedValue> catchAll = new List<VCardTypedValue>();
-
-        foreach (VCardTypedValue p in c.Phones)
-        {
-            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => k.Type.Equals(p.Type, StringComparison.OrdinalIgnoreCase) && !usedKeys.Contains(k.Ews));
-            if (slot.Ews is null)
-            {
-                catchAll.Add(p);
-                continue;
-            }
-            usedKeys.Add(slot.Ews);
-            phones.Add(new XElement(T + "Entry", new XAttribute("Key", slot.Ews), EwsXml.Sanitize(p.Value)));
-        }
-
-        // Phones that found no typed slot fall back to the four generic keys, taken in table
-        // order: BusinessPhone2, HomePhone2, OtherTelephone, PrimaryPhone. Once all four are used
-        // the remaining numbers are dropped.
-        foreach (VCardTypedValue p in catchAll)
-        {
-            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => !usedKeys.Contains(k.Ews) && (k.Ews == "OtherTelephone" || k.Ews == "BusinessPhone2" || k.Ews == "HomePhone2" || k.Ews == "PrimaryPhone"));
-            if (slot.Ews is null)
-            {
-                break;
-            }
-            usedKeys.Add(slot.Ews);
-            phones.Add(new XElement(T + "Entry", new XAttribute("Key", slot.Ews), EwsXml.Sanitize(p.Value)));
-        }
+        List<XElement> phones = AssignPhoneKeys(c.Phones)
+            .Select(a => new XElement(T + "Entry", new XAttribute("Key", a.Key), EwsXml.Sanitize(c.Phones[a.Index].Value)))
+            .ToList();
 
         if (phones.Count > 0)
         {
@@ -541,33 +515,41 @@ public static class EwsContactMapper
 
     /// <summary>Index of the phone that ToEws writes to a generic key as a fallback, or -1.</summary>
     private static int CatchAllPhoneIndex(List<VCardTypedValue> phones, string key)
+        => AssignPhoneKeys(phones).Find(a => a.Key == key) is { Key: not null } found ? found.Index : -1;
+
+    /// <summary>
+    /// The EWS key each phone is written under, typed phones first in list order: a phone takes the
+    /// first free key of its type. Phones that found no typed slot fall back to the four generic
+    /// keys, taken in table order: BusinessPhone2, HomePhone2, OtherTelephone, PrimaryPhone. Once
+    /// all four are used the remaining numbers are dropped.
+    /// </summary>
+    private static List<(int Index, string Key)> AssignPhoneKeys(List<VCardTypedValue> phones)
     {
-        HashSet<string> used = new HashSet<string>(StringComparer.Ordinal);
-        List<int> rest = new List<int>();
+        List<(int Index, string Key)> assigned = new List<(int Index, string Key)>();
+        HashSet<string> usedKeys = new HashSet<string>(StringComparer.Ordinal);
+        List<int> catchAll = new List<int>();
         for (int i = 0; i < phones.Count; i++)
         {
-            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => k.Type.Equals(phones[i].Type, StringComparison.OrdinalIgnoreCase) && !used.Contains(k.Ews));
+            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => k.Type.Equals(phones[i].Type, StringComparison.OrdinalIgnoreCase) && !usedKeys.Contains(k.Ews));
             if (slot.Ews is null)
             {
-                rest.Add(i);
-            } else {
-                used.Add(slot.Ews);
+                catchAll.Add(i);
+                continue;
             }
+            usedKeys.Add(slot.Ews);
+            assigned.Add((i, slot.Ews));
         }
-        foreach (int i in rest)
+        foreach (int i in catchAll)
         {
-            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => !used.Contains(k.Ews) && (k.Ews == "OtherTelephone" || k.Ews == "BusinessPhone2" || k.Ews == "HomePhone2" || k.Ews == "PrimaryPhone"));
+            (string Ews, string Type) slot = PhoneKeys.FirstOrDefault(k => !usedKeys.Contains(k.Ews) && (k.Ews == "OtherTelephone" || k.Ews == "BusinessPhone2" || k.Ews == "HomePhone2" || k.Ews == "PrimaryPhone"));
             if (slot.Ews is null)
             {
                 break;
             }
-            if (slot.Ews == key)
-            {
-                return i;
-            }
-            used.Add(slot.Ews);
+            usedKeys.Add(slot.Ews);
+            assigned.Add((i, slot.Ews));
         }
-        return -1;
+        return assigned;
     }
 
     /// <summary>Sets or clears element <paramref name="index"/> of a list (null value clears).</summary>
