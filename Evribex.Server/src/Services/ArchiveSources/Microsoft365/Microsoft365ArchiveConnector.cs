@@ -349,7 +349,7 @@ namespace Evribex.Server.Services.ArchiveSources.Microsoft365
                 // in the cursor, so this costs requests only on the first run or after a setting
                 // is turned on.
                 await ResolveSpecialFoldersAsync(session, settings, user, cursor, ct).ConfigureAwait(false);
-                var folders = await EnumerateFoldersAsync(session, user, budget, cursor.Specials.Where(kv => kv.Value.Length > 0 && ((kv.Key == "deleteditems" && settings.SkipDeletedItems) || (kv.Key == "junkemail" && settings.SkipJunk))).Select(kv => kv.Value).ToHashSet(StringComparer.Ordinal), ct).ConfigureAwait(false);
+                var folders = await EnumerateFoldersAsync(session, user, budget, SkippedSpecialFolderIds(settings, cursor), ct).ConfigureAwait(false);
                 var selected = SelectFolders(settings, cursor, folders);
                 // Folders that are no longer selected lose their cursor state. If a folder is
                 // selected again later, it starts a full initial delta sync.
@@ -681,13 +681,19 @@ namespace Evribex.Server.Services.ArchiveSources.Microsoft365
             return result;
         }
 
+        /// <summary>Ids of the well-known folders whose subtrees the settings skip (deleted
+        /// items, junk).</summary>
+        private static HashSet<string> SkippedSpecialFolderIds(Microsoft365ArchiveSettings settings,
+            Microsoft365ArchiveCursor cursor)
+            => cursor.Specials.Where(kv => kv.Value.Length > 0 && ((kv.Key == "deleteditems" && settings.SkipDeletedItems) || (kv.Key == "junkemail" && settings.SkipJunk))).Select(kv => kv.Value).ToHashSet(StringComparer.Ordinal);
+
         /// <summary>Keeps the folders that the settings include, leaving out
         /// the subtrees of the skipped well-known folders (deleted items,
         /// junk).</summary>
         private static Dictionary<string, string> SelectFolders(Microsoft365ArchiveSettings settings,
             Microsoft365ArchiveCursor cursor, List<FolderEntry> folders)
         {
-            var skipSubtrees = cursor.Specials.Where(kv => kv.Value.Length > 0 && ((kv.Key == "deleteditems" && settings.SkipDeletedItems) || (kv.Key == "junkemail" && settings.SkipJunk))).Select(kv => kv.Value).ToHashSet(StringComparer.Ordinal);
+            var skipSubtrees = SkippedSpecialFolderIds(settings, cursor);
             var byId = folders.ToDictionary(f => f.Id, StringComparer.Ordinal);
             var result = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var f in folders)
