@@ -92,8 +92,7 @@ public sealed partial class RopExecutor
                     : parent.Source == MapiFolderSource.ImapMailbox ? parent.Mailbox!.Id
                     : existing.Mailbox!.ParentId;
                 // A rename in place keeps the parent path of a hierarchical mailbox name.
-                var oldName = existing.Mailbox!.Name;
-                var fullName = newParent == existing.Mailbox.ParentId && oldName.Contains('/') ? oldName[..(oldName.LastIndexOf('/') + 1)] + name : name;
+                var fullName = newParent == existing.Mailbox!.ParentId ? MapiMailbox.RenamedMailboxName(existing.Mailbox.Name, name) : name;
                 await _mail.UpsertMailboxAsync(
                     existing.Mailbox! with { Name = fullName, ParentId = newParent }, ct);
             }

@@ -633,6 +633,11 @@ public sealed partial class MapiMailbox
         });
     }
 
+    /// <summary>The full IMAP mailbox name after renaming the last level of
+    /// <paramref name="oldName"/> to <paramref name="leaf"/>; the parent path stays.</summary>
+    internal static string RenamedMailboxName(string oldName, string leaf)
+        => oldName.Contains('/') ? oldName[..(oldName.LastIndexOf('/') + 1)] + leaf : leaf;
+
     /// <summary>
     /// Returns null when nothing was stored, 0 when markChanged is false, otherwise the new folder
     /// change number. A rename-only call on an IMAP mailbox also returns null, even though the
@@ -656,9 +661,7 @@ public sealed partial class MapiMailbox
             {
                 // The Mailbox is set for every ImapMailbox-sourced folder built here. The record
                 // copy carries the new name.
-                var oldName = f.Mailbox!.Name;
-                var fullName = oldName.Contains('/') ? oldName[..(oldName.LastIndexOf('/') + 1)] + name : name;
-                await _mail.UpsertMailboxAsync(f.Mailbox! with { Name = fullName }, ct);
+                await _mail.UpsertMailboxAsync(f.Mailbox! with { Name = RenamedMailboxName(f.Mailbox.Name, name) }, ct);
                 Invalidate();
                 continue;
             }
