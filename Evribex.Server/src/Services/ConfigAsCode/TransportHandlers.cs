@@ -142,7 +142,7 @@ internal sealed class RouteHandler : IConfigKindHandler
     private static string Key(string name)
     {
         var (domain, senders) = Parse(name);
-        return domain + (senders.Count > 0 ? ";from=" + string.Join(",", senders) : string.Empty);
+        return NameOf(new SmtpCustomRouteDto(domain, string.Empty, SenderDomains: senders));
     }
 
     /// <summary>
