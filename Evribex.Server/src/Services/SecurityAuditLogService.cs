@@ -92,7 +92,7 @@ public sealed class SecurityAuditLogService
             var prevChainHash = _lastChainHash;
             // The hash is computed from the sanitized values, the same strings that get written,
             // so VerifyChain can recompute it from the stored line alone.
-            var chainHash = ComputeHash(prevChainHash, id, ts, safeActor, safeAction, safeTarget, safeIp, safeDetail);
+            var chainHash = ComputeHash(prevChainHash, id, ts, safeActor, safeAction, safeTarget, safeIp, safeDetail, tenantId);
             var e = new SecurityAuditEntry(
                 id,
                 ts,
@@ -152,6 +152,7 @@ public sealed class SecurityAuditLogService
             // Null means no entry has been seen yet, so the first entry's link is accepted as
             // stored, which fits a chain re-rooted at genesis after a prune.
             string? expectedPrev = null;
+            var v2Seen = false;
             var checked_ = 0;
             var lastHash = GenesisHash;
             foreach (var raw in File.ReadLines(_filePath, Encoding.UTF8))
@@ -187,7 +188,15 @@ public sealed class SecurityAuditLogService
                     parsed.Action,
                     parsed.Target,
                     parsed.RemoteIp,
-                    parsed.Detail);
+                    parsed.Detail,
+                    parsed.TenantId);
+                // Lines written before the tenant id was hashed carry a v1 hash without it; they can
+                // only come before the first v2 line.
+                if (!v2Seen && !string.Equals(recomputed, parsed.ChainHash, StringComparison.Ordinal))
+                    recomputed = ComputeHash(parsed.PrevChainHash ?? string.Empty, parsed.Id, parsed.TimestampUtc,
+                        parsed.Actor, parsed.Action, parsed.Target, parsed.RemoteIp, parsed.Detail, v1: true);
+                else
+                    v2Seen = true;
                 if (!string.Equals(recomputed, parsed.ChainHash, StringComparison.Ordinal))
                     return new SecurityAuditChainVerification(false, checked_, parsed.Id, lastHash);
 
@@ -253,7 +262,7 @@ public sealed class SecurityAuditLogService
                 var sb = new StringBuilder(keep.Count * 220);
                 foreach (var k in keep)
                 {
-                    var newHash = ComputeHash(prevHash, k.Id, k.TimestampUtc, k.Actor, k.Action, k.Target, k.RemoteIp, k.Detail);
+                    var newHash = ComputeHash(prevHash, k.Id, k.TimestampUtc, k.Actor, k.Action, k.Target, k.RemoteIp, k.Detail, k.TenantId);
                     var rewritten = k with { PrevChainHash = prevHash, ChainHash = newHash };
                     reChained.Add(rewritten);
                     sb.Append(JsonSerializer.Serialize(rewritten, JsonOpts)).Append('\n');
@@ -292,12 +301,16 @@ public sealed class SecurityAuditLogService
         string action,
         string target,
         string remoteIp,
-        string? detail)
+        string? detail,
+        Guid? tenantId = null,
+        bool v1 = false)
     {
-        // Field order, the "v1" prefix and millisecond precision are part of the hash; changing
+        // Field order, the "v1"/"v2" prefix and millisecond precision are part of the hash; changing
         // any of them makes every stored ChainHash fail verification. Timestamps keep only whole
-        // milliseconds, so sub-millisecond precision is not covered.
-        var material = $"v1|{prevChainHash}|{id}|{ts.ToUnixTimeMilliseconds()}|{actor}|{action}|{target}|{remoteIp}|{detail}";
+        // milliseconds, so sub-millisecond precision is not covered. v2 also covers the tenant id.
+        var material = v1
+            ? $"v1|{prevChainHash}|{id}|{ts.ToUnixTimeMilliseconds()}|{actor}|{action}|{target}|{remoteIp}|{detail}"
+            : $"v2|{prevChainHash}|{id}|{ts.ToUnixTimeMilliseconds()}|{actor}|{action}|{target}|{remoteIp}|{detail}|{tenantId}";
         Span<byte> hash = stackalloc byte[32];
         // SHA-256 yields 32 bytes, giving a 64-char lowercase hex string, the same length as
         // GenesisHash.

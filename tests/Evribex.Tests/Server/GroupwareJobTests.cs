@@ -200,6 +200,28 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
     }
 
     [Fact]
+    public async Task ComplianceVerifyChain_AfterTheTenantOfAnAuditEntryIsEdited_ReportsTheChainBroken()
+    {
+        using var admin = AdminClient();
+        var tenantId = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants"))[0].GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/admin/domains", new { tenantId, name = "audit.test", postmasterAddress = "postmaster@audit.test" })).StatusCode);
+        Assert.True((await admin.GetFromJsonAsync<JsonElement>("/api/compliance/verify-chain")).GetProperty("audit").GetProperty("valid").GetBoolean());
+        var log = Path.Combine(_server.DataDirectory, "logs", "security-audit.jsonl");
+        var original = await File.ReadAllTextAsync(log);
+        var tenant = System.Text.RegularExpressions.Regex.Match(original, "\"tenantId\":\"([0-9a-f-]{36})\"").Groups[1].Value;
+        Assert.NotEqual(string.Empty, tenant);
+        await File.WriteAllTextAsync(log, original.Replace("\"tenantId\":\"" + tenant + "\"", "\"tenantId\":\"" + Guid.NewGuid() + "\""));
+        try
+        {
+            Assert.False((await admin.GetFromJsonAsync<JsonElement>("/api/compliance/verify-chain")).GetProperty("audit").GetProperty("valid").GetBoolean());
+        }
+        finally
+        {
+            await File.WriteAllTextAsync(log, original);
+        }
+    }
+
+    [Fact]
     public async Task RetentionPolicies_OfEqualScopeAndAction_TheLongerRetentionWins()
     {
         var user = await CreateMailboxUserAsync();
