@@ -747,7 +747,7 @@ public sealed partial class FormsService
     /// <summary>
     /// Anonymous respondent submission. Validates structure, enforces caps, hashes uploaded photos/PDFs,
     /// guards IBAN MOD-97 correctness, and seals the receipt via canonical SHA-256 plus an HMAC-SHA256 keyed by
-    /// the form's secret token and owner. When check-dispatch bound, transitions status to completed.
+    /// a key derived from the server secret. When check-dispatch bound, transitions status to completed.
     /// </summary>
     public async Task<(FormSubmission? Submission, string? ErrorCode, string? Message)> SubmitPublicAsync(
         string token,
@@ -874,7 +874,7 @@ public sealed partial class FormsService
 
         var canonBytes = Encoding.UTF8.GetBytes(sb.ToString());
         var canon = Convert.ToHexString(SHA256.HashData(canonBytes)).ToLowerInvariant();
-        var hmacKey = Encoding.UTF8.GetBytes(form.SecretToken + "|" + form.OwnerId);
+        var hmacKey = await _keyring.DeriveKeyAsync("forms-submission-seal", ct).ConfigureAwait(false);
         var hmac = Convert.ToHexString(HMACSHA256.HashData(hmacKey, canonBytes)).ToLowerInvariant();
 
         var submission = new FormSubmission
