@@ -517,15 +517,19 @@ public static partial class CliManagementEndpoints
                     return (false, 409, "IS_PRIMARY_ADDRESS",
                         $"Address '{address}' is already the primary address of '{targetPrincipal.Name}'.", null);
 
+                // Flags and description left out keep the stored alias row's values.
+                var storedAlias = existingAddress is null ? null
+                    : (await store.ListAddressesAsync(existingAddress.Id, ct)).FirstOrDefault(a =>
+                        a.Address.Equals(address, StringComparison.OrdinalIgnoreCase));
                 var newAddress = new PrincipalAddress
                 {
                     Address = address,
                     PrincipalId = targetPrincipal.Id,
                     TenantId = targetPrincipal.TenantId,
                     IsPrimary = false,
-                    IsMasked = GetBool(fields, "isMasked") ?? false,
-                    Description = GetStr(fields, "description") ?? string.Empty,
-                    IsEnabled = GetBool(fields, "isEnabled") ?? true
+                    IsMasked = GetBool(fields, "isMasked") ?? storedAlias?.IsMasked ?? false,
+                    Description = GetStr(fields, "description") ?? storedAlias?.Description ?? string.Empty,
+                    IsEnabled = GetBool(fields, "isEnabled") ?? storedAlias?.IsEnabled ?? true
                 };
 
                 if (!dryRun)

@@ -400,6 +400,21 @@ public sealed class CliTests : IClassFixture<CliServerFixture>
     }
 
     [Fact]
+    public async Task Cli_UpdateAlias_WithOnlyADescription_KeepsItsFlags()
+    {
+        var alias = "sales@" + CliServerFixture.Domain;
+        var (created, _, createErr) = await _server.RunCliAsync("create", "Alias", "address=" + alias, "target=" + CliServerFixture.AdminName, "isEnabled=false", "isMasked=true");
+        Assert.True(created == 0, createErr);
+
+        var (code, _, stderr) = await _server.RunCliAsync("update", "Alias", alias, "description=Orders");
+
+        Assert.True(code == 0, stderr);
+        var (_, rows, _) = await _server.RunCliAsync("query", "Alias", "--json");
+        Assert.Contains("\"address\":\"" + alias + "\",\"target\":\"" + CliServerFixture.AdminName, rows);
+        Assert.Contains("\"description\":\"Orders\",\"isMasked\":true,\"isEnabled\":false", rows);
+    }
+
+    [Fact]
     public async Task Cli_Delete_DeactivatesTheDomain()
     {
         var (created, _, createErr) = await _server.RunCliAsync("create", "Domain", "name=gone.test");
