@@ -630,7 +630,7 @@ public static partial class NotificationEndpoints
             telegram = Chat(p.Telegram),
             signal = Chat(p.Signal),
             whatsapp = Chat(p.WhatsApp),
-            devices = new { count = push.ListFor(user.Id).Count, maxDevices = p.Devices.Count }
+            devices = new { count = push.ListFor(user.Id).Count, maxDevices = WebPushService.MaxPerPrincipal }
         };
     }
 

@@ -51,6 +51,17 @@ public sealed class GroupwareJobTests : IClassFixture<CliServerFixture>
     }
 
     [Fact]
+    public async Task Notifications_AfterRegisteringADevice_ShowTheDeviceLimit()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        var login = await http.PostAsJsonAsync("/api/auth/login", new { email = CliServerFixture.AdminName, password = CliServerFixture.AdminPassword });
+        var admin = new MailboxUser(http, CliServerFixture.AdminName, (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("sessionToken").GetString()!, string.Empty);
+        await admin.PostJsonAsync("/api/mail/notifications/devices", new { platform = "ios", token = "0123456789abcdef0123456789abcdef", name = "phone" });
+
+        Assert.Equal(10, (await admin.GetJsonAsync("/api/mail/notifications")).GetProperty("devices").GetProperty("maxDevices").GetInt32());
+    }
+
+    [Fact]
     public async Task CalDavPut_IfNoneMatchStar_OnAnExistingEvent_IsRefusedAndKeepsIt()
     {
         var user = await CreateMailboxUserAsync();
