@@ -250,10 +250,10 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         if (!_runningCampaigns.TryAdd(key, cts)) { cts.Dispose(); return; }
         _ = Task.Run(async () =>
         {
-            // The finally block always frees the slot, even when the dispatch throws, so the
-            // campaign can be relaunched.
+            // The finally block always frees the slot if it still holds this worker's token, even when
+            // the dispatch throws, so the campaign can be relaunched; a relaunched worker's token stays.
             try { await DispatchCampaignAsync(tenantId, campaignId, cts.Token).ConfigureAwait(false); }
-            finally { _runningCampaigns.TryRemove(key, out _); }
+            finally { _runningCampaigns.TryRemove(KeyValuePair.Create(key, cts)); }
         });
     }
 
