@@ -1,5 +1,7 @@
 using Evribex.Protocols.Calendar;
+using Evribex.Protocols.Mapi.Wire;
 using Evribex.Server.Mapi.Store;
+using Evribex.Sieve.Models;
 using Xunit;
 
 namespace Evribex.Tests.Server;
@@ -21,5 +23,27 @@ public sealed class MapiRecurrenceTests
             // Without BYMONTH, RFC 5545 expands a yearly BYMONTHDAY to every month, a yearly BYDAY to the whole year.
             Assert.Equal(rrule.Replace("YEARLY;", "YEARLY;BYMONTH=3;"), parsed.Rule.ToString());
         }
+    }
+
+    /// <summary>A rule that files mail under two categories reaches Outlook as one keywords tag action holding both.</summary>
+    [Fact]
+    public async Task RuleWithTwoCategories_ReachesOutlook_WithBoth()
+    {
+        var ctx = new MapiRuleContext
+        {
+            OwnerAddress = "alice@example.test", KeywordsTag = 0x8001101F, Fid = _ => 0,
+            FolderByFid = _ => Task.FromResult<MapiFolder?>(null), FolderByMailboxName = _ => Task.FromResult<MapiFolder?>(null),
+            SmtpOfDn = _ => Task.FromResult<string?>(null),
+        };
+        var rule = new VisualRule
+        {
+            Name = "Projects",
+            Actions = [new() { Type = VisualActionType.AddTag, Value = "Red" }, new() { Type = VisualActionType.AddTag, Value = "Blue" }],
+        };
+
+        var (_, actions) = await MapiRuleMapper.FromVisualAsync(rule, ctx);
+
+        var reader = new MapiReader(Assert.Single(MapiRuleMapper.ParseActions(actions)).Data);
+        Assert.Equal(new[] { "Red", "Blue" }, PropertyValueCodec.ReadTagged(ref reader).Value);
     }
 }

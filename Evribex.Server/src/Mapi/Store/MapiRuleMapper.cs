@@ -659,11 +659,13 @@ public static class MapiRuleMapper
 					actions.Add(new(OpTag, 0, 0, w.ToArray()));
 					break;
 				}
-				// Without a keywords tag, categories fall through and are dropped.
+				// Without a keywords tag, categories fall through and are dropped. A tag action sets the
+				// whole keywords value, so the first category's action carries them all.
 				case VisualActionType.AddTag when ctx.KeywordsTag != 0:
 				{
+					if (!ReferenceEquals(a, v.Actions.First(x => x.Type == VisualActionType.AddTag))) break;
 					var w = new MapiWriter(32);
-					PropertyValueCodec.WriteTagged(w, new(ctx.KeywordsTag, new[] { a.Value }));
+					PropertyValueCodec.WriteTagged(w, new(ctx.KeywordsTag, v.Actions.Where(x => x.Type == VisualActionType.AddTag).Select(x => x.Value).ToArray()));
 					actions.Add(new(OpTag, 0, 0, w.ToArray()));
 					break;
 				}
