@@ -91,9 +91,6 @@ public sealed partial class RopExecutor
         foreach (var folder in scope)
         {
             if (excluded.Contains(folder.Key)) continue;
-            // Folders whose Special is None are never scanned, even when inside the recorded
-            // scope.
-            if (folder.Special == MapiSpecialFolder.None) continue;
             if (!mailbox.Access.IsOwner && ((mailbox.Access.RightsOf(folder) & SharePermissions.ReadItems) == 0 || IsFreeBusyOnly(mailbox, folder))) continue;
             // Checked before loading each folder, so a folder that starts after the budget is
             // spent is never read. The true flag marks the result as incomplete rather than empty.
