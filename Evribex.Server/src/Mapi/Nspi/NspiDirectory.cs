@@ -27,9 +27,11 @@ public sealed class NspiDirectory
     public async Task RefreshAsync(NspiSession session, Principal viewer, CancellationToken ct)
     {
         var entries = await BuildAsync(viewer, ct).ConfigureAwait(false);
-        // Rebuilding renumbers every row, so a MID the client already holds may now resolve to a
-        // different person.
-        session.Replace(entries);
+        // A person already listed keeps the MID the client holds; a newcomer takes one above every
+        // MID the session has issued, so no MID comes to name a different person.
+        var held = session.Entries.ToDictionary(e => e.PrincipalId, e => e.Mid);
+        uint next = session.NextMid;
+        session.Replace(entries.Select(e => e with { Mid = held.TryGetValue(e.PrincipalId, out var m) ? m : next++ }).ToList());
     }
 
     private async Task<IReadOnlyList<NspiEntry>> BuildAsync(Principal viewer, CancellationToken ct)

@@ -14,6 +14,8 @@ public sealed class NspiSession
 
     public IReadOnlyList<NspiEntry> Entries { get; private set; } = Array.Empty<NspiEntry>();
     public Dictionary<uint, NspiEntry> ByMid { get; private set; } = new();
+    /// <summary>Above every MID this session has issued, so a new row never reuses one.</summary>
+    public uint NextMid { get; private set; } = FirstMid;
 
     public NspiSession(Guid principalId, Guid serverGuid, IReadOnlyList<NspiEntry> entries, string emsmdbUrl, string nspiUrl)
     {
@@ -35,6 +37,7 @@ public sealed class NspiSession
         Entries = entries;
         // ToDictionary throws on duplicate MIDs. BuildAsync assigns each one once.
         ByMid = entries.ToDictionary(e => e.Mid);
+        NextMid = Math.Max(NextMid, entries.Count == 0 ? FirstMid : entries.Max(e => e.Mid) + 1);
         // Marks when this snapshot was built, not when the session began.
         LoadedUtc = DateTimeOffset.UtcNow;
     }
