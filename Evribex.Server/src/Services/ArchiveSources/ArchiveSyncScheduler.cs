@@ -152,8 +152,6 @@ public sealed class ArchiveSyncScheduler : Microsoft.Extensions.Hosting.Backgrou
 
         // Saved with ct, unlike the later saves, so a shutdown here leaves no running row.
         await _sources.Store.SaveRunAsync(run, ct).ConfigureAwait(false);   // a running row, visible while it goes
-        await _sources.Sink.EnsurePrincipalAsync(mailbox, ct).ConfigureAwait(false);
-        var ctx = _sources.ContextFor(source);
         var mref = ArchiveSourceService.ToRef(mailbox);
         string cursor = mailbox.Cursor;
         var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -162,6 +160,9 @@ public sealed class ArchiveSyncScheduler : Microsoft.Extensions.Hosting.Backgrou
         var warnings = new List<string>();
         try
         {
+            // Inside the try, so a failing principal setup finishes the running row as failed.
+            await _sources.Sink.EnsurePrincipalAsync(mailbox, ct).ConfigureAwait(false);
+            var ctx = _sources.ContextFor(source);
             for (int page = 0; page < Math.Max(1, o.MaxPagesPerRun); page++)
             {
                 ct.ThrowIfCancellationRequested();
