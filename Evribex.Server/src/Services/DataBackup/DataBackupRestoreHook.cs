@@ -87,8 +87,8 @@ public sealed class DataBackupRestoreHook : IDataBackupRestoreHook
     public async Task<DataRestoreHookResult> RestoreFromAsync(string location, string passphrase, Principal? actor, CancellationToken ct,
         DataRestoreHookOptions? options = null)
     {
-        // Only one run per process; this check is not under the lock, so two calls arriving
-        // together can both pass it.
+        // Only one run per process; this early check spares opening the backup, and the check
+        // under the lock below decides between two calls arriving together.
         if (_running is { IsCompleted: false })
             return new DataRestoreHookResult(false, false, "A data restore is already running.", "RUN_IN_PROGRESS", CurrentJob?.Id);
         DataBackupRestoreSession session;
@@ -123,13 +123,21 @@ public sealed class DataBackupRestoreHook : IDataBackupRestoreHook
             SigningKeyId = session.SigningKeyId,
             UnitsDone = resume ? prev!.UnitsDone : []
         };
-        Save(job);
-        // The run uses the host's stopping token, not the request token, so it outlives the
-        // request and is cancelled only on shutdown.
-        var stopping = _services.GetService<IHostApplicationLifetime>()?.ApplicationStopping ?? CancellationToken.None;
-        // Task.Run gets CancellationToken.None so the task always starts and RunCoreAsync always
-        // records the final status.
-        _running = Task.Run(() => RunAsync(session, job, stopping, options?.OnFinished), CancellationToken.None);
+        lock (_lock)
+        {
+            if (_running is { IsCompleted: false })
+            {
+                session.Dispose();
+                return new DataRestoreHookResult(false, false, "A data restore is already running.", "RUN_IN_PROGRESS", CurrentJob?.Id);
+            }
+            Save(job);
+            // The run uses the host's stopping token, not the request token, so it outlives the
+            // request and is cancelled only on shutdown.
+            var stopping = _services.GetService<IHostApplicationLifetime>()?.ApplicationStopping ?? CancellationToken.None;
+            // Task.Run gets CancellationToken.None so the task always starts and RunCoreAsync always
+            // records the final status.
+            _running = Task.Run(() => RunAsync(session, job, stopping, options?.OnFinished), CancellationToken.None);
+        }
         var sig = session.SigningKeyId is { } key ? $", catalog signed with key {key}" : ", catalog NOT signed (allowed explicitly)";
         return new DataRestoreHookResult(true, true, null, null, job.Id,
             $"Data restore of version {session.Catalog.Id} ({session.Catalog.Blobs.Count} blob(s), {session.Catalog.Database.Tables.Count} table(s){sig}) started" +
