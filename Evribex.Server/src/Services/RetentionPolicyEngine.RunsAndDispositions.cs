@@ -542,8 +542,8 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
     }
 
     /// <summary>
-    /// Rejects a pending batch without cluster leadership, since no message is touched. Every item outcome
-    /// becomes "Rejected" and a rejection audit event is recorded.
+    /// Rejects a pending batch under the run gate and cluster leadership, so no approval executes it meanwhile.
+    /// Every item outcome becomes "Rejected" and a rejection audit event is recorded.
     /// </summary>
     public async Task<RetentionOpResult<RetentionDispositionBatch>> RejectDispositionAsync(
         Principal actor,
@@ -568,33 +568,52 @@ public sealed partial class RetentionPolicyEngine : BackgroundService
             return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "ALREADY_REVIEWED", $"Disposition batch is already {pending.Status}.");
         }
 
-        // Rejection touches no message, so it needs neither the run gate nor cluster leadership.
         var reviewedAt = _time.GetUtcNow();
         var cleanNote = Sanitize(note, 300);
         RetentionDispositionBatch? updated = null;
-        await _state.UpdateAsync(s =>
+        // Rejection touches no message, but it takes the run gate and the leader lock like an
+        // approval, so it waits for an approval that is executing this batch and then finds it
+        // reviewed.
+        await _runGate.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            s.Dispositions ??= [];
-            var batch = s.Dispositions.FirstOrDefault(d => d.Id == batchId);
-            // This repeats the pending check atomically, so a concurrent approval or rejection
-            // wins and this call returns the 409 below.
-            if (batch != null && batch.Status == RetentionDispositionStatus.Pending)
+            await using var lease = await _cluster
+                .TryAcquireLeaderLockAsync(PolicyLeaderLockId, ct)
+                .ConfigureAwait(false);
+            if (lease == null)
             {
-                batch.Status = RetentionDispositionStatus.Rejected;
-                batch.ReviewedBy = actor.Name;
-                batch.ReviewedAtUtc = reviewedAt;
-                batch.ReviewNote = cleanNote;
-                foreach (var item in batch.Items)
-                {
-                    item.ExecutionOutcome = "Rejected";
-                }
-
-                updated = batch;
+                return RetentionOpResult<RetentionDispositionBatch>.Fail(409, "LEADER_LOCK_BUSY",
+                    "Another cluster node currently executes retention policies.");
             }
 
-            TrimDispositions(s);
-            return s;
-        }, ct).ConfigureAwait(false);
+            await _state.UpdateAsync(s =>
+            {
+                s.Dispositions ??= [];
+                var batch = s.Dispositions.FirstOrDefault(d => d.Id == batchId);
+                // This repeats the pending check atomically, so a concurrent approval or rejection
+                // wins and this call returns the 409 below.
+                if (batch != null && batch.Status == RetentionDispositionStatus.Pending)
+                {
+                    batch.Status = RetentionDispositionStatus.Rejected;
+                    batch.ReviewedBy = actor.Name;
+                    batch.ReviewedAtUtc = reviewedAt;
+                    batch.ReviewNote = cleanNote;
+                    foreach (var item in batch.Items)
+                    {
+                        item.ExecutionOutcome = "Rejected";
+                    }
+
+                    updated = batch;
+                }
+
+                TrimDispositions(s);
+                return s;
+            }, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _runGate.Release();
+        }
 
         if (updated == null)
         {

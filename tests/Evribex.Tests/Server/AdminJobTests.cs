@@ -213,6 +213,34 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.True(run.StatusCode == HttpStatusCode.Accepted, (int)run.StatusCode + " " + await run.Content.ReadAsStringAsync());
     }
 
+    // A rejection sent while the approval of the same batch is deleting its items is not
+    // accepted as well: one of the two reviews wins.
+    [Fact]
+    public async Task RetentionDisposition_RejectDuringApproval_OnlyOneReviewWins()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("dispose.test");
+        var principalId = await CreateMailboxAsync(tenantId, domainId, "otto@dispose.test", "Otto-Passw0rd-42");
+        using var user = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        user.DefaultRequestHeaders.Add("Cookie", "evribex_session=" + await LoginAsync("otto@dispose.test", "Otto-Passw0rd-42"));
+        for (int i = 0; i < 200; i++)
+            (await user.PostAsJsonAsync("/api/mail/send", new { to = new[] { "otto@dispose.test" }, subject = "Note " + i, body = "hello" })).EnsureSuccessStatusCode();
+        using var policy = await _admin.PostAsJsonAsync("/api/admin/retention/policies", new
+        {
+            tenantId, name = "Otto's old mail", enabled = true, scope = "Mailbox", scopeId = principalId,
+            action = "SoftDelete", retentionDays = 1, requireDispositionApproval = true,
+        });
+        var policyId = (await policy.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
+        using var run = await _admin.PostAsJsonAsync("/api/admin/retention/run", new { tenantId, principalId, policyId, asOfUtc = DateTimeOffset.UtcNow.AddYears(1) });
+        var batchId = (await run.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("createdDispositionBatchIds")[0].GetString();
+
+        var approve = _admin.PostAsync($"/api/admin/retention/dispositions/{batchId}/approve", null);
+        await Task.Delay(100);
+        using var reject = await _admin.PostAsync($"/api/admin/retention/dispositions/{batchId}/reject", null);
+        using var approved = await approve;
+
+        Assert.False(approved.IsSuccessStatusCode && reject.IsSuccessStatusCode, await approved.Content.ReadAsStringAsync());
+    }
+
     // A source server that drops the connection after LOGIN ends the migration with an error
     // instead of leaving it reading empty lines forever.
     [Fact]
