@@ -184,9 +184,9 @@ public sealed class SenderReachabilityVerifier
 
         var fromDomain = from[(from.IndexOf('@') + 1)..].Trim('.');
         if (fromDomain.Length < 3 || !fromDomain.Contains('.')) return false;
-        // A match between the From domain and the HELO host is tried first because it needs no DNS
-        // query; the PTR lookup runs only if that fails and a remote IP is known.
-        if (SameRegistrableDomain(fromDomain, heloHost)) return true;
+        // The HELO host is chosen by the client, so a match with the From domain counts only when
+        // that name resolves to the remote IP; the PTR lookup runs only if that fails.
+        if (SameRegistrableDomain(fromDomain, heloHost) && remoteIp != null && await HostResolvesToAsync(heloHost!, remoteIp, ct).ConfigureAwait(false)) return true;
         if (remoteIp == null) return false;
 
         try
@@ -198,6 +198,21 @@ public sealed class SenderReachabilityVerifier
         {
             // A failed or timed-out PTR query counts as "not a system message", so the mail falls
             // into the fake-bounce branch.
+            return false;
+        }
+    }
+
+    private async Task<bool> HostResolvesToAsync(string host, IPAddress ip, CancellationToken ct)
+    {
+        if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
+        try
+        {
+            var type = ip.AddressFamily == AddressFamily.InterNetworkV6 ? DnsClient.QueryType.AAAA : DnsClient.QueryType.A;
+            var response = await _dns.QueryAsync(host.Trim().TrimEnd('.'), type, DnsClient.QueryClass.IN, ct).ConfigureAwait(false);
+            return response.Answers.AddressRecords().Any(r => r.Address.Equals(ip));
+        }
+        catch
+        {
             return false;
         }
     }

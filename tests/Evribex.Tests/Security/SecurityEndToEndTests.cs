@@ -132,6 +132,23 @@ public sealed class SecurityEndToEndTests : IDisposable
     }
 
     [Fact]
+    public async Task Null_sender_notice_is_system_mail_only_when_its_helo_name_resolves_to_the_sending_address()
+    {
+        using var host = new SecurityHost();
+        _dns.AddA("relay.example", IPAddress.Parse("192.0.2.10"));
+        _dns.AddA("mx.relay.example", IPAddress.Parse("198.51.100.20"));
+        var inspector = host.Get<CompositeInboundMailInspector>();
+        var raw = Message("postmaster@relay.example", "erin@local.example", "Delivery report", "Your message could not be delivered.");
+        async Task<List<string>> RulesFrom(string ip) => (await inspector.AnalyzeDetailedAsync(new InboundInspectionContext(
+            IPAddress.Parse(ip), "mx.relay.example", "", ["erin@local.example"], false, "mx.local.example",
+            MimeMessage.Load(new MemoryStream(raw)), raw), dryRun: false)).Hits.Select(h => h.RuleId).ToList();
+
+        Assert.Contains("NULL_SENDER_AUTO_NOTIFICATION", await RulesFrom("198.51.100.20"));
+        // The same HELO name from an address it does not resolve to is a fake bounce.
+        Assert.Contains("FAKE_BOUNCE_NULL_SENDER", await RulesFrom("203.0.113.50"));
+    }
+
+    [Fact]
     public async Task First_contact_is_greylisted_and_a_retry_after_the_delay_is_scored_with_phishing_mail_filed_as_junk()
     {
         using var host = new SecurityHost(new Dictionary<string, string?>
