@@ -259,8 +259,8 @@ public static class MustacheTemplateEngine
                     while (true)
                     {
                         // Each pass parses one branch body. The tag that ends it decides the next
-                        // step: the matching close ends the block, "else if" starts a new branch,
-                        // and anything else begins the final else body.
+                        // step: the matching close ends the block, any other close is an error,
+                        // "else if" starts a new branch, and else or ^ begins the final else body.
                         var (body, innerClose, err) = ParseNodes(src, ref pos, depth + 1, ref nodeCount, keyword);
                         if (err is not null) return (null, null, err);
 
@@ -271,6 +271,9 @@ public static class MustacheTemplateEngine
 
                         if (innerClose.Equals("/" + keyword, StringComparison.Ordinal))
                             break;
+
+                        if (innerClose.StartsWith('/'))
+                            return (null, null, "Expected '{{/" + keyword + "}}' to close block, got '{{" + innerClose + "}}'.");
 
                         if (innerClose.StartsWith("else ", StringComparison.Ordinal))
                         {

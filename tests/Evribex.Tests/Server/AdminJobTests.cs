@@ -201,6 +201,24 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal("integration", me.GetProperty("data").GetProperty("apiKeyName").GetString());
     }
 
+    // A closing tag for another name inside an if block is a syntax error, not the start of the else part.
+    [Fact]
+    public async Task PublicApiV1_TemplateWithAStrayClosingTag_IsRefused()
+    {
+        using var session = await AdminApi.ClientAsync(_server);
+        using var created = await session.SendAsync(await AdminApi.WithStepUpAsync(session, _server, HttpMethod.Post, "/api/admin/integrations/keys",
+            new { label = "templates", mode = "tenant", scopes = new[] { "templates.write" } }));
+        Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString());
+
+        using var saved = await client.PostAsJsonAsync("/api/v1/templates",
+            new { slug = "member-note", name = "Member note", subject = "Hi", text = "{{#if vip}}Gold{{/vip}} member{{/if}}" });
+        Assert.Equal(HttpStatusCode.BadRequest, saved.StatusCode);
+        Assert.Contains("INVALID_TEMPLATE_SYNTAX", await saved.Content.ReadAsStringAsync());
+    }
+
     // "Run now" without a body runs every mailbox of the source.
     [Fact]
     public async Task ArchiveSource_RunNowWithoutBody_IsQueued()
