@@ -311,7 +311,9 @@ public static partial class SenderServiceDetector {
 		}
 
 		if (spfPassed && spfAligned) { return true; }
-		if (dkimPassed && dkimAligned) { return true; }
+		// dkimPassed does not say which signature passed, so DKIM counts only when every
+		// DKIM-Signature header names the provider.
+		if (dkimPassed && dkimAligned && dkimDomains.All(d => provider.Dkim.Concat(provider.Hosts).Any(s => SuffixMatch(d, s)))) { return true; }
 		// Matching connection names need backing from DMARC, or from both SPF and DKIM passing,
 		// because HELO and PTR names alone are not authenticated.
 		if ((match.Evidence.Contains("helo") || match.Evidence.Contains("ptr"))
