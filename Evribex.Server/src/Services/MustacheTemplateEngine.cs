@@ -310,6 +310,8 @@ public static class MustacheTemplateEngine
                     var (itemBody, itemClose, itemErr) = ParseNodes(src, ref pos, depth + 1, ref nodeCount, "each");
                     if (itemErr is not null) return (null, null, itemErr);
                     if (itemClose is null) return (null, null, "Unclosed '{{#each}}' block.");
+                    if (itemClose.StartsWith('/') && !itemClose.Equals("/each", StringComparison.Ordinal))
+                        return (null, null, "Expected '{{/each}}' to close block, got '{{" + itemClose + "}}'.");
 
                     var emptyBody = new List<AstNode>();
                     if (!itemClose.Equals("/each", StringComparison.Ordinal))
@@ -336,6 +338,8 @@ public static class MustacheTemplateEngine
                     var (bodyS, closingS, errS) = ParseNodes(src, ref pos, depth + 1, ref nodeCount, inner);
                     if (errS is not null) return (null, null, errS);
                     if (closingS is null) return (null, null, "Unclosed '{{#" + inner + "}}' section.");
+                    if (closingS.StartsWith('/') && !closingS.Equals("/" + inner, StringComparison.Ordinal))
+                        return (null, null, "Expected '{{/" + inner + "}}' to close section.");
 
                     var elseBodyS = new List<AstNode>();
                     if (!closingS.Equals("/" + inner, StringComparison.Ordinal))

@@ -201,7 +201,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal("integration", me.GetProperty("data").GetProperty("apiKeyName").GetString());
     }
 
-    // A closing tag for another name inside an if block is a syntax error, not the start of the else part.
+    // A closing tag for another name inside an if or each block is a syntax error, not the start of the else part.
     [Fact]
     public async Task PublicApiV1_TemplateWithAStrayClosingTag_IsRefused()
     {
@@ -217,6 +217,9 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
             new { slug = "member-note", name = "Member note", subject = "Hi", text = "{{#if vip}}Gold{{/vip}} member{{/if}}" });
         Assert.Equal(HttpStatusCode.BadRequest, saved.StatusCode);
         Assert.Contains("INVALID_TEMPLATE_SYNTAX", await saved.Content.ReadAsStringAsync());
+        using var list = await client.PostAsJsonAsync("/api/v1/templates",
+            new { slug = "order-lines", name = "Order lines", subject = "Hi", text = "{{#each lines}}{{name}}{{/line}} none{{/each}}" });
+        Assert.Equal(HttpStatusCode.BadRequest, list.StatusCode);
     }
 
     // "Run now" without a body runs every mailbox of the source.
