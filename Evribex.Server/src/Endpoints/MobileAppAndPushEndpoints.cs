@@ -155,12 +155,13 @@ public static class MobileAppAndPushEndpoints
             if (principal is null)
                 return Results.Unauthorized();
 
-            // A null principal id is passed when allAccounts is true, so the removal is not
-            // limited to the caller's account. Any other value, including a missing one, limits it
-            // to the signed-in principal.
+            // With allAccounts true the whole device is removed, but only when the signed-in
+            // principal is bound to it. Any other value, including a missing one, limits the
+            // removal to the signed-in principal's binding.
             var removed = await mobilePush.UnregisterDeviceAsync(
                     deviceId,
-                    allAccounts == true ? null : principal.Id,
+                    principal.Id,
+                    allAccounts == true,
                     ct)
                 .ConfigureAwait(false);
             return Results.Ok(new { removed });

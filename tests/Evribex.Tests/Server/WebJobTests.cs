@@ -95,6 +95,20 @@ public sealed class WebJobTests : IClassFixture<CliServerFixture>
         Assert.DoesNotContain("Content-Transfer-Encoding", body);
     }
 
+    // Removing a push device for all its accounts takes an account bound to it; another user's call leaves it bound.
+    [Fact]
+    public async Task PushDevice_AllAccountsRemoval_ByAnUnboundUser_LeavesItBound()
+    {
+        const string password = "Push-User-Passw0rd!9";
+        var addresses = await CreateMailboxesAsync("push", ("pia", password), ("paul", password));
+        var pia = await LoginAsync(addresses[0], password);
+        var paul = await LoginAsync(addresses[1], password);
+        await SendAsync(HttpMethod.Post, "/api/mail/push/devices", pia, new { deviceId = "pia-phone", platform = "android", provider = "poll" });
+
+        Assert.False((await SendAsync(HttpMethod.Delete, "/api/mail/push/devices/pia-phone?allAccounts=true", paul)).GetProperty("removed").GetBoolean());
+        Assert.True((await SendAsync(HttpMethod.Delete, "/api/mail/push/devices/pia-phone?allAccounts=true", pia)).GetProperty("removed").GetBoolean());
+    }
+
     /// <summary>
     /// A domain named <paramref name="prefix"/>.webjobs.test and one mailbox per (local part,
     /// password), created by the administrator through the admin API; answers the addresses.
