@@ -17,7 +17,7 @@ public sealed class GatekeeperVerifyRequestDto
 {
     public string? MutationKind { get; set; }
     public string? TargetId { get; set; }
-    public bool? TotpUnlocked { get; set; }
+    public string? TotpCode { get; set; }
 }
 
 public static class GatekeeperAndLinkShieldEndpoints
@@ -34,7 +34,7 @@ public static class GatekeeperAndLinkShieldEndpoints
 
     public static void MapGatekeeperAndLinkShieldEndpoints(this IEndpointRouteBuilder endpoints)
     {
-        endpoints.MapPost("/api/gatekeeper/verify", async Task<IResult> (string token, GatekeeperVerifyRequestDto req, HttpContext http, ActiveSpamDefenseRuntimeService activeDefense, ServerSecretKeyring keyring, SecurityAuditLogService audit, UserLanguageService languages, CancellationToken ct) =>
+        endpoints.MapPost("/api/gatekeeper/verify", async Task<IResult> (string token, GatekeeperVerifyRequestDto req, HttpContext http, IMailStore store, WebAuthnAndStepUpService auth, ActiveSpamDefenseRuntimeService activeDefense, ServerSecretKeyring keyring, SecurityAuditLogService audit, UserLanguageService languages, CancellationToken ct) =>
         {
             var lang = ResolveUiLang(http, languages);
             var tok = (token ?? string.Empty).Trim();
@@ -54,7 +54,11 @@ public static class GatekeeperAndLinkShieldEndpoints
             var expTid = claims.TargetId?.Trim() ?? "";
             if (expTid.Length != 0 && !string.Equals(expTid, tid, StringComparison.Ordinal))
                 return TypedResults.Json(new { allow = false, kind = "target_id_mismatch" }, statusCode: StatusCodes.Status403Forbidden);
-            var unlocked = req?.TotpUnlocked ?? false;
+            // Only a current TOTP code of the token's user unlocks a mode that needs it.
+            var unlocked = false;
+            if (SystemGatekeeper.NeedsTotpUnlock(claims.Mode) && Guid.TryParse(claims.UserId, out var userId)
+                && await store.GetPrincipalByIdAsync(userId, ct) is { } user)
+                unlocked = (await auth.VerifyTotpOnceAsync(user, req?.TotpCode ?? string.Empty, ct)).IsValid;
             if (SystemGatekeeper.NeedsTotpUnlock(claims.Mode) && !unlocked)
             {
                 return TypedResults.Json(new { allow = false, kind = "totp_required", mode = NxchSecurityModes.Normalize(claims.Mode) }, statusCode: StatusCodes.Status403Forbidden);

@@ -70,6 +70,20 @@ public sealed class LinkShieldTests : IClassFixture<CliServerFixture>
         Assert.Equal(HttpStatusCode.Forbidden, otherMessage.StatusCode);
     }
 
+    // A gatekeeper token whose mode needs a TOTP unlock is not unlocked by the caller's own flag.
+    [Fact]
+    public async Task GatekeeperVerify_ElevatedToken_WithTheUnlockFlagButNoCode_IsRefused()
+    {
+        var keyring = new ServerSecretKeyring(Options.Create(new StorageOptions { DataDirectory = _server.DataDirectory }));
+        var claims = new GatekeeperMutationClaims(Guid.NewGuid().ToString(), "delete", "t1", NxchSecurityModes.Elevated, null, null, DateTimeOffset.UtcNow.AddMinutes(5));
+        var token = await keyring.SignAsync("gatekeeper-mutation", JsonSerializer.SerializeToUtf8Bytes(claims));
+        using var http = new HttpClient();
+
+        using var answer = await http.PostAsync($"{_server.BaseUrl}/api/gatekeeper/verify?token={token}",
+            new StringContent("{\"mutationKind\":\"delete\",\"targetId\":\"t1\",\"totpUnlocked\":true}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+    }
+
     private string Url(string link, Guid message, string sig) =>
         $"{_server.BaseUrl}/api/link-shield/analyze?u={Uri.EscapeDataString(link)}&m={message}&sig={sig}";
 }
