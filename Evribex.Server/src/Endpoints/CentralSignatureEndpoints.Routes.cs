@@ -504,7 +504,9 @@ public static class CentralSignatureEndpoints
                      string.Equals(p.DisplayName, value, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(p.Id.ToString("D"), value, StringComparison.OrdinalIgnoreCase)));
             case SignatureScopeType.Department:
-                return value.Length > 0;
+                // A department name matches senders of every tenant, so like Global it is left to
+                // server administrators.
+                return false;
             default:
                 return false;
         }

@@ -294,6 +294,22 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         }
     }
 
+    // A department name matches senders of every tenant, so a tenant administrator may not aim a signature rule at one.
+    [Fact]
+    public async Task Signatures_TenantAdminsDepartmentScopedRule_IsRefused()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("sigscope.test");
+        using (var created = await _admin.PostAsJsonAsync("/api/admin/principals",
+            new { tenantId, domainId, email = "tia@sigscope.test", displayName = "Tia", initialPassword = "Tia-Passw0rd-7", role = "TenantAdmin" }))
+            Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
+        client.DefaultRequestHeaders.Add("Cookie", "evribex_session=" + await LoginAsync("tia@sigscope.test", "Tia-Passw0rd-7"));
+
+        using var rule = await client.PostAsJsonAsync("/api/admin/signatures/rules",
+            new { name = "Sales", scopeType = "Department", scopeValue = "Sales", enabled = true, htmlTemplate = "<p>Sales</p>" });
+        Assert.Equal(HttpStatusCode.Forbidden, rule.StatusCode);
+    }
+
     private async Task<(string DomainId, string TenantId)> CreateDomainAsync(string name)
     {
         var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
