@@ -118,16 +118,11 @@ public static class BackupMxAdminEndpoints
             if (!string.Equals(role, "owner", StringComparison.Ordinal)) return OpaqueError.NotAuthorized();
 
             var existing = await backupStore.GetAsync(req.Domain, ct).ConfigureAwait(false);
-            // Only the first add of a domain asks for a step-up assertion; updates to an existing
-            // row are allowed on the admin session and owner role alone.
-            if (existing is null)
-            {
-                // A backup-MX domain-add is a configuration change; step-up gated.
-                var stepUp = await http.VerifyStepUpAssertionAsync(
-                    auth, BackupMxStepUpActions.UpsertDomain, ServerHostname.Get(), http.RequestKeyworkerPublicKey(), ct)
-                    .ConfigureAwait(false);
-                if (!stepUp.Ok) return OpaqueError.NotAuthorized();
-            }
+            // A backup-MX domain add or update is a configuration change; step-up gated.
+            var stepUp = await http.VerifyStepUpAssertionAsync(
+                auth, BackupMxStepUpActions.UpsertDomain, ServerHostname.Get(), http.RequestKeyworkerPublicKey(), ct)
+                .ConfigureAwait(false);
+            if (!stepUp.Ok) return OpaqueError.NotAuthorized();
 
             // When both routes are explicitly set to the same value, the backup-MX relay
             // data-plane probe engine cannot distinguish them. Reject at the API boundary;
