@@ -103,7 +103,7 @@ public static class AuthAndSecurityEndpoints
 
             // When the administrator has disabled webmail, only the listed roles may still sign in here.
             if (sessionTrackerForPolicy is not null && !sessionTrackerForPolicy.Policy.WebmailEnabled &&
-                principal.Role is not (AdminRole.User or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor))
+                principal.Role is not (AdminRole.User or AdminRole.TenantAdmin or AdminRole.ServerAdmin or AdminRole.ComplianceAuditor))
             {
                 return Results.Json(new { error = "WEBMAIL_DISABLED", message = "Webmail ist auf diesem Server durch den Administrator deaktiviert." }, statusCode: 403);
             }

@@ -310,6 +310,29 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal(HttpStatusCode.Forbidden, rule.StatusCode);
     }
 
+    // Disabling webmail leaves the admin roles their sign-in, a tenant administrator's included.
+    [Fact]
+    public async Task WebmailDisabled_TenantAdminStillSignsIn()
+    {
+        var (domainId, tenantId) = await CreateDomainAsync("nowebmail.test");
+        using (var created = await _admin.PostAsJsonAsync("/api/admin/principals",
+            new { tenantId, domainId, email = "tom@nowebmail.test", displayName = "Tom", initialPassword = "Tom-Passw0rd-7", role = "TenantAdmin" }))
+            Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        var policy = System.Text.Json.Nodes.JsonNode.Parse((await _admin.GetFromJsonAsync<JsonElement>("/api/admin/sessions")).GetProperty("policy").GetRawText())!;
+        policy["webmailEnabled"] = false;
+        using (var off = await _admin.PutAsJsonAsync("/api/admin/session-policy", policy))
+            Assert.True(off.StatusCode == HttpStatusCode.OK, await off.Content.ReadAsStringAsync());
+        try
+        {
+            Assert.NotEmpty(await LoginAsync("tom@nowebmail.test", "Tom-Passw0rd-7"));
+        }
+        finally
+        {
+            policy["webmailEnabled"] = true;
+            (await _admin.PutAsJsonAsync("/api/admin/session-policy", policy)).Dispose();
+        }
+    }
+
     private async Task<(string DomainId, string TenantId)> CreateDomainAsync(string name)
     {
         var tenants = await _admin.GetFromJsonAsync<JsonElement>("/api/admin/tenants");
