@@ -302,7 +302,8 @@ public static partial class SenderServiceDetector {
 			.Where(m => m.Success)
 			.Select(m => m.Groups[1].Value.ToLowerInvariant())
 			.ToList();
-		var dkimAligned = dkimDomains.Any(d => provider.Dkim.Concat(provider.Hosts).Any(s => SuffixMatch(d, s)));
+		bool NamesProvider(string d) => provider.Dkim.Concat(provider.Hosts).Any(s => SuffixMatch(d, s));
+		var dkimAligned = dkimDomains.Any(NamesProvider);
 
 		if (!emailAuthEvaluated) {
 			// When authentication was not evaluated, the provider's domains appearing in the
@@ -313,7 +314,7 @@ public static partial class SenderServiceDetector {
 		if (spfPassed && spfAligned) { return true; }
 		// dkimPassed does not say which signature passed, so DKIM counts only when every
 		// DKIM-Signature header names the provider.
-		if (dkimPassed && dkimAligned && dkimDomains.All(d => provider.Dkim.Concat(provider.Hosts).Any(s => SuffixMatch(d, s)))) { return true; }
+		if (dkimPassed && dkimAligned && dkimDomains.All(NamesProvider)) { return true; }
 		// Matching connection names need backing from DMARC, or from both SPF and DKIM passing,
 		// because HELO and PTR names alone are not authenticated.
 		if ((match.Evidence.Contains("helo") || match.Evidence.Contains("ptr"))
