@@ -663,9 +663,10 @@ public static class MapiRuleMapper
 				// whole keywords value, so the first category's action carries them all.
 				case VisualActionType.AddTag when ctx.KeywordsTag != 0:
 				{
-					if (!ReferenceEquals(a, v.Actions.First(x => x.Type == VisualActionType.AddTag))) break;
+					var tags = v.Actions.Where(x => x.Type == VisualActionType.AddTag).ToList();
+					if (!ReferenceEquals(a, tags[0])) break;
 					var w = new MapiWriter(32);
-					PropertyValueCodec.WriteTagged(w, new(ctx.KeywordsTag, v.Actions.Where(x => x.Type == VisualActionType.AddTag).Select(x => x.Value).ToArray()));
+					PropertyValueCodec.WriteTagged(w, new(ctx.KeywordsTag, tags.Select(x => x.Value).ToArray()));
 					actions.Add(new(OpTag, 0, 0, w.ToArray()));
 					break;
 				}
