@@ -299,9 +299,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
     public async Task Signatures_TenantAdminsDepartmentScopedRule_IsRefused()
     {
         var (domainId, tenantId) = await CreateDomainAsync("sigscope.test");
-        using (var created = await _admin.PostAsJsonAsync("/api/admin/principals",
-            new { tenantId, domainId, email = "tia@sigscope.test", displayName = "Tia", initialPassword = "Tia-Passw0rd-7", role = "TenantAdmin" }))
-            Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        await CreateMailboxAsync(tenantId, domainId, "tia@sigscope.test", "Tia-Passw0rd-7", "TenantAdmin");
         using var client = new HttpClient { BaseAddress = new Uri(_server.BaseUrl) };
         client.DefaultRequestHeaders.Add("Cookie", "evribex_session=" + await LoginAsync("tia@sigscope.test", "Tia-Passw0rd-7"));
 
@@ -315,9 +313,7 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
     public async Task WebmailDisabled_TenantAdminStillSignsIn()
     {
         var (domainId, tenantId) = await CreateDomainAsync("nowebmail.test");
-        using (var created = await _admin.PostAsJsonAsync("/api/admin/principals",
-            new { tenantId, domainId, email = "tom@nowebmail.test", displayName = "Tom", initialPassword = "Tom-Passw0rd-7", role = "TenantAdmin" }))
-            Assert.True(created.StatusCode == HttpStatusCode.OK, await created.Content.ReadAsStringAsync());
+        await CreateMailboxAsync(tenantId, domainId, "tom@nowebmail.test", "Tom-Passw0rd-7", "TenantAdmin");
         var policy = System.Text.Json.Nodes.JsonNode.Parse((await _admin.GetFromJsonAsync<JsonElement>("/api/admin/sessions")).GetProperty("policy").GetRawText())!;
         policy["webmailEnabled"] = false;
         using (var off = await _admin.PutAsJsonAsync("/api/admin/session-policy", policy))
@@ -343,10 +339,10 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         return (domain.GetProperty("id").GetString()!, tenantId);
     }
 
-    private async Task<string> CreateMailboxAsync(string tenantId, string domainId, string email, string password)
+    private async Task<string> CreateMailboxAsync(string tenantId, string domainId, string email, string password, string role = "User")
     {
         using var response = await _admin.PostAsJsonAsync("/api/admin/principals",
-            new { tenantId, domainId, email, displayName = email, initialPassword = password, role = "User" });
+            new { tenantId, domainId, email, displayName = email, initialPassword = password, role });
         Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
     }
