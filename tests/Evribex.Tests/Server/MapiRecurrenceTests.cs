@@ -46,4 +46,15 @@ public sealed class MapiRecurrenceTests
         var reader = new MapiReader(Assert.Single(MapiRuleMapper.ParseActions(actions)).Data);
         Assert.Equal(new[] { "Red", "Blue" }, PropertyValueCodec.ReadTagged(ref reader).Value);
     }
+
+    /// <summary>A rule condition on one category, with the multi-value instance type, reads back with its value.</summary>
+    [Fact]
+    public void CategoryInstanceCondition_WrittenAndRead_KeepsItsValue()
+    {
+        var condition = new Restriction.Content(0, 0, 0x8001301F, new PropValue(0x8001301F, "Red"));
+
+        var back = Assert.IsType<Restriction.Content>(MapiRuleMapper.ParseCondition(MapiRuleMapper.WriteCondition(condition)));
+
+        Assert.Equal("Red", back.Value.Value);
+    }
 }

@@ -73,6 +73,9 @@ public static class PropertyValueCodec
                 return;
         }
 
+        // Multi-value instance types: written as the underlying single-valued type, as ReadValue reads them.
+        if ((type & MvInstanceFlag) != 0 && (type & PropType.MultiFlag) != 0)
+        { WriteValue(w, (ushort)(type & ~(MvInstanceFlag | PropType.MultiFlag)), value, wideCounts); return; }
         // This runs after the switch, so a multi-valued type is reached only when no single-valued
         // case matched it.
         if ((type & PropType.MultiFlag) != 0) { WriteMulti(w, type, value, wideCounts); return; }
