@@ -57,4 +57,15 @@ public sealed class MapiRecurrenceTests
 
         Assert.Equal("Red", back.Value.Value);
     }
+
+    /// <summary>The same condition in the address book's form reads back with its value.</summary>
+    [Fact]
+    public void CategoryInstanceValue_InAddressBookForm_KeepsItsValue()
+    {
+        var w = new MapiWriter();
+        AddressBookCodec.WriteTaggedValue(w, new PropValue(0x8001301F, "Red"));
+
+        var reader = new MapiReader(w.ToArray());
+        Assert.Equal("Red", AddressBookCodec.ReadTaggedValue(ref reader).Value);
+    }
 }

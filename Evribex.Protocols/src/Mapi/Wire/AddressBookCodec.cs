@@ -32,6 +32,9 @@ public static class AddressBookCodec
 
     public static void WriteValue(MapiWriter w, ushort type, object? value)
     {
+        // A multi-value instance type is written as its base type, as ReadValue reads it.
+        if ((type & 0x2000) != 0 && (type & 0x1000) != 0)
+            type = (ushort)(type & ~0x3000);
         // Fixed-size types have no prefix byte, so null cannot be represented for them.
         if (!HasValuePrefix(type)) { PropertyValueCodec.WriteValue(w, type, value!); return; }
         if (value is null) { w.WriteByte(0x00); return; } // 0x00 = no value
