@@ -25,9 +25,9 @@ public sealed partial class EsmtpServerService
     /// backup-MX domains; those two gateways take the mail of their recipients.
     /// </summary>
     private async Task RunEsmtpSessionAsync(TcpClient client, IPAddress remoteIp, string sessionId,
-        SmtpEndpointMode mode, CancellationToken ct)
+        SmtpEndpointMode mode, CancellationToken ct, Action onClientBytes)
     {
-        Stream stream = client.GetStream();
+        Stream stream = new IdleDeadlineStream(client.GetStream(), onClientBytes);
         var isTls = false;
         if (mode == SmtpEndpointMode.ImplicitTls465)
         {
@@ -566,6 +566,39 @@ public sealed partial class EsmtpServerService
             if (filters is not null) await filters.DisposeAsync().ConfigureAwait(false);
             await reader.CompleteAsync().ConfigureAwait(false);
             if (stream is System.Net.Security.SslStream ssl) await ssl.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The client's network stream. Every read that brings bytes starts the session's idle
+    /// deadline again, so only a silent client runs into it.
+    /// </summary>
+    private sealed class IdleDeadlineStream(Stream inner, Action onBytesRead) : Stream
+    {
+        public override bool CanRead => inner.CanRead;
+        public override bool CanSeek => false;
+        public override bool CanWrite => inner.CanWrite;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => inner.Flush();
+        public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
+        public override int Read(byte[] buffer, int offset, int count) => Seen(inner.Read(buffer, offset, count));
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+            => Seen(await inner.ReadAsync(buffer, cancellationToken).ConfigureAwait(false));
+        public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            => inner.WriteAsync(buffer, offset, count, cancellationToken);
+        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+            => inner.WriteAsync(buffer, cancellationToken);
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        private int Seen(int read)
+        {
+            if (read > 0) onBytesRead();
+            return read;
         }
     }
 }

@@ -429,11 +429,13 @@ public sealed partial class EsmtpServerService : BackgroundService
         {
             // The session is bounded by the idle timeout as well as by server shutdown.
             using var langRouteCts = CancellationTokenSource.CreateLinkedTokenSource(serverCt);
-            // The session deadline is never shorter than 15 seconds. Example: a configured 5
-            // becomes 15. It is linked to the forced-shutdown token, so either one ends the
-            // session.
-            langRouteCts.CancelAfter(TimeSpan.FromSeconds(Math.Max(15, _opts.SessionIdleTimeoutSeconds)));
-            await RunEsmtpSessionAsync(client, remoteIp, sessionId, mode, langRouteCts.Token).ConfigureAwait(false);
+            // The idle deadline is never shorter than 15 seconds. Example: a configured 5
+            // becomes 15. It starts again whenever the client sends bytes, and it is linked to the
+            // forced-shutdown token, so either one ends the session.
+            var idleTimeout = TimeSpan.FromSeconds(Math.Max(15, _opts.SessionIdleTimeoutSeconds));
+            langRouteCts.CancelAfter(idleTimeout);
+            await RunEsmtpSessionAsync(client, remoteIp, sessionId, mode, langRouteCts.Token,
+                () => langRouteCts.CancelAfter(idleTimeout)).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (serverCt.IsCancellationRequested) { }
         catch (Exception ex) when (ex is OperationCanceledException or IOException

@@ -10,6 +10,7 @@ using Evribex.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace Evribex.Tests.Protocols;
@@ -195,5 +196,28 @@ public sealed class SmtpServerLoopbackTests(SmtpServerFixture fixture) : IClassF
         Assert.StartsWith("354 ", await smtp.CommandAsync("DATA"));
         await smtp.SendRawAsync("Subject: x\r\n\r\nline one\nline two\r\n.\r\n");
         Assert.StartsWith("550 5.5.2", await smtp.ReadReplyAsync());
+    }
+
+    /// <summary>The idle timeout ends a silent session only: a client that keeps talking stays connected past it.</summary>
+    [Fact]
+    public async Task ActiveSessionOutlastsTheIdleTimeout()
+    {
+        var options = fixture.Services.GetRequiredService<IOptions<SmtpOptions>>().Value;
+        options.SessionIdleTimeoutSeconds = 15;
+        try
+        {
+            await using var smtp = await SmtpTestClient.ConnectAsync(fixture.Port);
+            await smtp.ReadReplyAsync();
+            await smtp.CommandAsync("EHLO client.sender.example");
+            for (var i = 0; i < 4; i++)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5));
+                Assert.StartsWith("250 ", await smtp.CommandAsync("NOOP"));
+            }
+        }
+        finally
+        {
+            options.SessionIdleTimeoutSeconds = 120;
+        }
     }
 }
