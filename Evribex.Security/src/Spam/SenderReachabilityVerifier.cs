@@ -436,10 +436,15 @@ public sealed class SenderReachabilityVerifier
         try
         {
             var mxResponse = await _dns.QueryAsync(domain, DnsClient.QueryType.MX, DnsClient.QueryClass.IN, ct).ConfigureAwait(false);
-            // Only NXDOMAIN rejects; SERVFAIL or an empty answer goes on to the MX/A checks.
+            // Only NXDOMAIN rejects; SERVFAIL or another resolver error accepts, as a thrown error
+            // does below, and an empty answer goes on to the MX/A checks.
             if (mxResponse.Header.ResponseCode == DnsClient.DnsHeaderResponseCode.NotExistentDomain)
             {
                 return (Array.Empty<string>(), $"Domain '{domain}' existiert nicht (NXDOMAIN)");
+            }
+            if (mxResponse.HasError)
+            {
+                return (new[] { domain }, null);
             }
 
             var mxRecords = mxResponse.Answers.MxRecords().OrderBy(m => m.Preference).ToList();
@@ -497,6 +502,8 @@ public sealed class SenderReachabilityVerifier
 
             var aaaaResponse = await _dns.QueryAsync(host, DnsClient.QueryType.AAAA, DnsClient.QueryClass.IN, ct).ConfigureAwait(false);
             if (aaaaResponse.Answers.AaaaRecords().Any(r => IsPublicRoutableIp(r.Address))) return true;
+            // A resolver error other than NXDOMAIN (e.g. SERVFAIL) accepts, as a thrown error does.
+            if (new[] { aResponse, aaaaResponse }.Any(r => r.HasError && r.Header.ResponseCode != DnsClient.DnsHeaderResponseCode.NotExistentDomain)) return true;
         }
         catch
         {

@@ -7,7 +7,7 @@ namespace Evribex.Tests.Security;
 
 /// <summary>
 /// A DNS server on 127.0.0.1 (random UDP port) that answers TXT and A queries from fixed zone
-/// data, NXDOMAIN for names it does not hold. The program's DNS setting
+/// data, SERVFAIL for names marked failing and NXDOMAIN for names it does not hold. The program's DNS setting
 /// (SharedDnsLookup.Configure) points its resolvers at it.
 /// </summary>
 internal sealed class LocalDnsServer : IDisposable
@@ -16,6 +16,7 @@ internal sealed class LocalDnsServer : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly Dictionary<string, List<string>> _txt = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<IPAddress>> _a = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _servFail = new(StringComparer.OrdinalIgnoreCase);
     private readonly Task _loop;
 
     public LocalDnsServer()
@@ -41,6 +42,11 @@ internal sealed class LocalDnsServer : IDisposable
             if (!_a.TryGetValue(name.TrimEnd('.'), out var list)) _a[name.TrimEnd('.')] = list = new List<IPAddress>();
             list.Add(address);
         }
+    }
+
+    public void AddServFail(string name)
+    {
+        lock (_servFail) _servFail.Add(name.TrimEnd('.'));
     }
 
     private async Task LoopAsync()
@@ -111,7 +117,8 @@ internal sealed class LocalDnsServer : IDisposable
 
         var response = new List<byte>();
         response.AddRange(query.AsSpan(0, 2).ToArray());
-        var rcode = known ? 0 : 3;
+        int rcode;
+        lock (_servFail) rcode = _servFail.Contains(name) ? 2 : known ? 0 : 3;
         response.Add(0x81); // QR, RD
         response.Add((byte)(0x80 | rcode)); // RA, rcode
         response.AddRange(new byte[] { 0, 1, (byte)(answers.Count >> 8), (byte)answers.Count, 0, 0, 0, 0 });

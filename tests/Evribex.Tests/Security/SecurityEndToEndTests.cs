@@ -4,6 +4,7 @@ using MimeKit;
 using Evribex.Core.Domain;
 using Evribex.Security.EmailAuth;
 using Evribex.Security.Inbound;
+using Evribex.Security.Spam;
 using Xunit;
 
 namespace Evribex.Tests.Security;
@@ -191,5 +192,16 @@ public sealed class SecurityEndToEndTests : IDisposable
         Assert.Contains(retry.PrependHeaders!, h => h.Name == "X-Spam-Flag" && h.Value == "YES");
         Assert.Contains(retry.PrependHeaders!, h => h.Name == "X-Spam-Rules" && h.Value.Contains("BRAND_IMPERSONATION"));
         Assert.StartsWith("[SPAM] ", retryContext.Message.Subject);
+    }
+
+    [Fact]
+    public async Task Sender_domain_whose_dns_answers_servfail_is_not_rejected_by_the_reachability_check()
+    {
+        _dns.AddServFail("servfail-sender.example");
+        var message = MimeMessage.Load(new MemoryStream(
+            Message("bob@servfail-sender.example", "alice@evribex.example", "Hello", "Hello Alice.\r\n")));
+        var result = await new SenderReachabilityVerifier().VerifyAsync("bob@servfail-sender.example",
+            "bob@servfail-sender.example", message, new ActiveSpamDefenseOptions().Resolve("evribex.example"), dryRun: true);
+        Assert.False(result.Reject, result.RejectReason);
     }
 }
