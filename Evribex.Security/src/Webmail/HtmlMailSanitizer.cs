@@ -300,7 +300,7 @@ public static partial class HtmlMailSanitizer
     private static string GetRegistrableDomain(string host)
     {
         var parts = host.Trim('.').ToLowerInvariant().Split('.', StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length < 2 ? host.ToLowerInvariant() : parts[^2] + "." + parts[^1];
+        return parts.Length < 2 ? host.ToLowerInvariant() : EmailAuth.PublicSuffixList.Default.GetOrganizationalDomain(host);
     }
 
     [GeneratedRegex(@"<\s*(script|iframe|object|embed|applet|svg|math|frameset|title|xmp|noembed|noframes|plaintext|template|noscript)\b[^>]*>.*?<\s*/\s*\1\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase, 500)]

@@ -84,6 +84,15 @@ public sealed class LinkShieldTests : IClassFixture<CliServerFixture>
         Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
     }
 
+    // Link text on one domain and a target on another under the same two-part suffix (co.uk) is a deceptive link.
+    [Fact]
+    public void Sanitize_LinkTextAndTargetOnTwoDomainsUnderOneTwoPartSuffix_IsWarned()
+    {
+        var sanitized = Evribex.Security.Webmail.HtmlMailSanitizer.Sanitize(
+            "<p>Please sign in at <a href=\"https://evil.co.uk/login\">www.mybank.co.uk</a></p>");
+        Assert.Equal("https://evil.co.uk/login", Assert.Single(sanitized.PhishingWarnings).Href);
+    }
+
     private string Url(string link, Guid message, string sig) =>
         $"{_server.BaseUrl}/api/link-shield/analyze?u={Uri.EscapeDataString(link)}&m={message}&sig={sig}";
 }
