@@ -109,7 +109,7 @@ public sealed class DoclingOcrClient : IOcrClient
             // A response without any known text field counts as no text.
             return null;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
@@ -117,8 +117,8 @@ public sealed class DoclingOcrClient : IOcrClient
         {
             _exceptions.Record(ex, source: "DoclingOcr", operation: $"Extract:{fileName}");
             _logger.LogWarning(ex, "Docling OCR request failed for {FileName}.", fileName);
-            // Every non-cancellation error becomes null, so the caller treats it like a blank
-            // result.
+            // Every error but the caller's cancellation, the HttpClient timeout too, becomes null, so
+            // the caller treats it like a blank result.
             return null;
         }
     }

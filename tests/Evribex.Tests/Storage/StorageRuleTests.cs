@@ -7,6 +7,7 @@ using Evribex.Storage;
 using Evribex.Storage.BackupMx;
 using Evribex.Storage.Blobs;
 using Evribex.Storage.Caching;
+using Evribex.Storage.Indexing;
 using Evribex.Storage.Licensing;
 using Evribex.Storage.Sqlite;
 using Xunit;
@@ -212,6 +213,29 @@ public sealed class StorageRuleTests
         Assert.False(frozen);
         Assert.False((await bmx.GetDomainByIdAsync(domainId))!.SyncFrozen);
         Assert.Equal(2, (await bmx.ListRecipientsAsync(domainId)).Count(r => r.SoftDeletedUntilUtc is not null));
+    }
+
+    [Fact]
+    public async Task DoclingOcr_ServiceThatNeverAnswers_GivesNoTextAfterTheTimeout()
+    {
+        // The OCR service accepts the connection and never answers.
+        var service = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        service.Start();
+        try
+        {
+            await using var host = new StorageTestHost(new Dictionary<string, string?>
+            {
+                ["Storage:Docling:Enabled"] = "true",
+                ["Storage:Docling:EndpointUrl"] = $"http://127.0.0.1:{((IPEndPoint)service.LocalEndpoint).Port}",
+                ["Storage:Docling:TimeoutSeconds"] = "5",
+            });
+            using var scan = new MemoryStream(new byte[6000]);
+            Assert.Null(await host.Get<IOcrClient>().ExtractTextWithOcrAsync(scan, "scan.png", "image/png"));
+        }
+        finally
+        {
+            service.Stop();
+        }
     }
 
     [Fact]
