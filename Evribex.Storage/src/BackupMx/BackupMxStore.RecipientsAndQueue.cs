@@ -356,9 +356,9 @@ public sealed partial class BackupMxStore : IBackupMxStore
         var now = nowUtc.ToUniversalTime();
         var leaseUntil = now.Add(leaseDuration);
 
-        // The candidate select and the claiming update run without a transaction. A row that
-        // another claimer picks between the two steps can be claimed twice; the lease in
-        // hold_until_utc is what limits repeat pickup afterwards.
+        // The candidate select and the claiming update run without a transaction. The update
+        // claims only rows that are still due, and the re-read returns only rows carrying this
+        // claim's lease, so a row another worker claimed or completed in between is left to it.
         return await WriteAsync(async c =>
         {
             // Find candidate ids first, then UPDATE rows -> processing with a
@@ -398,6 +398,8 @@ public sealed partial class BackupMxStore : IBackupMxStore
                 ("@proc", PS("processing")),
                 ("@holdUntil", PT(leaseUntil)),
                 ("@now", PT(now)),
+                ("@sQueued", PS("queued")),
+                ("@sDeferred", PS("deferred")),
             };
             var updateSql =
                 $"""
@@ -406,6 +408,8 @@ public sealed partial class BackupMxStore : IBackupMxStore
                      hold_until_utc = @holdUntil,
                      next_attempt_at_utc = CASE WHEN next_attempt_at_utc <= @now THEN @now ELSE next_attempt_at_utc END
                  WHERE queue_id IN ({inClause})
+                   AND ((status IN (@sQueued, @sDeferred) AND next_attempt_at_utc <= @now)
+                    OR (status = @proc AND hold_until_utc <= @now))
                  """;
             await using (var up = Cmd(c, null, updateSql, ps))
             {
@@ -413,9 +417,9 @@ public sealed partial class BackupMxStore : IBackupMxStore
             }
 
             // Re-read so the caller sees the canonical rows.
-            var selectSql = $"SELECT {QueueCols} FROM {T(QueueTable)} WHERE queue_id IN ({inClause}) ORDER BY next_attempt_at_utc ASC, queue_id ASC";
+            var selectSql = $"SELECT {QueueCols} FROM {T(QueueTable)} WHERE queue_id IN ({inClause}) AND status = @proc AND hold_until_utc = @holdUntil ORDER BY next_attempt_at_utc ASC, queue_id ASC";
             var out1 = new List<BackupMxQueueItem>(candidates.Count);
-            await using (var sel = Cmd(c, null, selectSql, inPs))
+            await using (var sel = Cmd(c, null, selectSql, ps))
             await using (var r2 = await sel.ExecuteReaderAsync(ct).ConfigureAwait(false))
             {
                 while (await r2.ReadAsync(ct).ConfigureAwait(false))
