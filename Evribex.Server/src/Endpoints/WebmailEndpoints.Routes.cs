@@ -1550,11 +1550,13 @@ public static partial class WebmailEndpoints
 
             // A cancelled reply to a protected message leaves the original's read state as it was.
             if (markAsUnread == false
-                && meta.Subject?.StartsWith("[NXG: protected]", StringComparison.OrdinalIgnoreCase) == true)
+                && meta.Subject?.StartsWith("[NXG: protected]", StringComparison.OrdinalIgnoreCase) == true
+                && meta.Subject.Split(" ref:") is [_, var refText, ..] && Guid.TryParse(refText, out var originalId))
             {
                 // The original message id is read from the text after " ref:" in a subject of the
-                // form "[NXG: protected] ... ref:<message id>".
-                var original = await store.GetMessageByIdAsync(Guid.Parse(meta.Subject.Split(" ref:")[1]), ct);
+                // form "[NXG: protected] ... ref:<message id>". A subject without a valid id there
+                // leaves nothing to restore.
+                var original = await store.GetMessageByIdAsync(originalId, ct);
                 if (original is not null)
                     await store.UpdateMessageFlagsAsync(original.Id, original.Flags, original.Keywords, ct);
             }

@@ -54,4 +54,17 @@ public sealed class DraftGoneTests : IClassFixture<CliServerFixture>
         await _web.SendAsync(HttpMethod.Post, $"/api/mail/drafts/save-abort?draftId={id}", session);
         Assert.Equal("Keep", (await _web.SendAsync(HttpMethod.Get, $"/api/mail/messages/{id}", session)).GetProperty("subject").GetString());
     }
+
+    /// <summary>Deleting a draft whose subject has the protected prefix but no ref marker, with markAsUnread=false, answers OK.</summary>
+    [Fact]
+    public async Task DeleteDraft_WithProtectedPrefixAndNoRef_IsOk()
+    {
+        var box = (await _web.CreateMailboxesAsync("protdel", ("hana", Password)))[0];
+        var session = await _web.LoginAsync(box, Password);
+        var id = (await _web.SendAsync(HttpMethod.Post, "/api/mail/drafts", session, new
+        {
+            fromAddress = box, to = new[] { box }, cc = Array.Empty<string>(), bcc = Array.Empty<string>(), subject = "[NXG: protected] Note", textBody = "Note",
+        })).GetProperty("draftMessageId").GetString();
+        await _web.SendAsync(HttpMethod.Delete, $"/api/mail/drafts/{id}?markAsUnread=false", session);
+    }
 }
