@@ -894,12 +894,13 @@ public static class MustacheTemplateEngine
 
         if (val is JsonValue jv)
         {
-            // Tried in the order bool, long, double, string. A JsonValue matching none of these is
-            // returned unchanged.
+            // Tried in the order bool, long, double, string. A JsonValue matching none of these (a
+            // constructed node holding an int, decimal or date, say) gives its CLR value.
             if (jv.TryGetValue(out bool b)) return b;
             if (jv.TryGetValue(out long l)) return l;
             if (jv.TryGetValue(out double d)) return d;
             if (jv.TryGetValue(out string? s)) return s;
+            if (jv.TryGetValue(out object? o)) return o;
         }
 
         return val;

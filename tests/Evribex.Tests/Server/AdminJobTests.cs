@@ -222,6 +222,17 @@ public sealed class AdminJobTests : IClassFixture<CliServerFixture>
         Assert.Equal(HttpStatusCode.BadRequest, list.StatusCode);
     }
 
+    // A constructed JSON node holding an int or decimal renders its number, and zero is false.
+    [Fact]
+    public void Template_ConstructedJsonNumbers_RenderAndTestLikeNumbers()
+    {
+        var vars = new Dictionary<string, object?> { ["order"] = new System.Text.Json.Nodes.JsonObject { ["items"] = 0, ["total"] = 12.5m } };
+        var (output, code, _) = Evribex.Server.Services.MustacheTemplateEngine.Render(
+            "{{#if order.items}}some{{else}}none{{/if}} {{order.total}}", vars, htmlEscape: false, strictVariables: false);
+        Assert.Null(code);
+        Assert.Equal("none 12.5", output);
+    }
+
     // "Run now" without a body runs every mailbox of the source.
     [Fact]
     public async Task ArchiveSource_RunNowWithoutBody_IsQueued()
