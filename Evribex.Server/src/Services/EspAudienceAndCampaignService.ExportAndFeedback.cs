@@ -98,10 +98,11 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
     /// Ingests the Delivery Insight event ledger since the last synced seq, and for every
     /// audience of the event's tenant sets the <see cref="AudienceContact.Status"/> of the
     /// matching contact to the corresponding provider-feedback state. The cursor advances on
-    /// every event seen (matched or not).
+    /// every event seen (matched or not), and goes back when the batch could not be applied.
     /// </summary>
     public async Task SyncFeedbackProviderEventsIntoContactStatusAsync(CancellationToken ct)
     {
+        var startSeq = _lastSyncedEventSeq;
         try
         {
             // A negative cursor is treated as the start of the ledger.
@@ -252,7 +253,8 @@ public sealed partial class EspAudienceAndCampaignService : BackgroundService, I
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Failures other than cancellation are logged and swallowed so the caller keeps
-            // running; cursor advances made before the failure are kept.
+            // running; the cursor goes back so the next pass applies the batch again.
+            _lastSyncedEventSeq = startSeq;
             _logger.LogDebug(ex, "Could not sync Delivery Insight bounce/complaint events to ESP audiences.");
         }
     }
